@@ -1,0 +1,6 @@
+namespace Privobex.ProGet.Data.Embedded;
+
+/// <summary>
+/// Error marks a line that came from stderr.
+/// </summary>
+public readonly record struct ProcessOuputLine(string Text, bool Error = false);

@@ -1,0 +1,16 @@
+using System.Text.Json.Serialization;
+using Privobex.ProGet.Feeds.OpenVsx.MarketplaceApi;
+
+namespace Privobex.ProGet.Feeds.OpenVsx;
+
+[JsonSerializable(typeof(PackageJson))]
+[JsonSerializable(typeof(OpenVsxApi.QueryResult))]
+[JsonSerializable(typeof(MarketplaceErrorResponse))]
+[JsonSerializable(typeof(MarketplaceExtensionQuery))]
+[JsonSerializable(typeof(MarketplaceResultWrapper<MarketplaceExtensionQueryResults>))]
+[JsonSourceGenerationOptions(
+    DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+    PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+internal sealed partial class OpenVsxJsonContext : JsonSerializerContext
+{
+}

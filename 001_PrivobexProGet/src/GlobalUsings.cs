@@ -1,0 +1,18 @@
+global using System;
+global using System.Collections.Generic;
+global using System.IO;
+global using System.Linq;
+global using System.Text;
+global using System.Web.UI;
+global using Privobex.Diagnostics;
+global using Privobex.ExecutionEngine;
+global using Privobex.Extensibility;
+global using Privobex.IO;
+global using Privobex.ProGet.WebApplication;
+global using Privobex.ProGet.WebApplication.Controls;
+global using Privobex.Serialization;
+global using Privobex.Web.ClientResources;
+global using Privobex.Web.Controls;
+global using Privobex.Web.Controls.Layout;
+global using Privobex.Web.Controls.SimpleHtml;
+global using static Privobex.PrivobexLib.Util;

@@ -1,0 +1,12 @@
+using System.Security.Authentication;
+using System.Security.Cryptography;
+
+namespace Privobex.Agents
+{
+    public enum AgentEncryptionMode
+    {
+        None = 0,
+        Ssl = 1,
+        Aes = 2
+    }
+}

@@ -1,0 +1,9 @@
+namespace Privobex.Agents
+{
+    public enum AgentType
+    {
+        Meta,
+        Otter,
+        BuildMaster
+    }
+}

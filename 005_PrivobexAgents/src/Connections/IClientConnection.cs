@@ -1,0 +1,10 @@
+using Privobex.Agents.Hosting;
+
+namespace Privobex.Agents.Connections
+{
+    internal interface IClientConnection
+    {
+        IMetaAgentEnvironment MetaAgentEnvironment { get; }
+        string GetDefaultInstanceId();
+    }
+}

@@ -1,0 +1,13 @@
+using System.Security;
+
+namespace Privobex.Agents.Connections
+{
+    internal interface IConnectionContext
+    {
+        AgentType Product { get; }
+        string InstanceId { get; }
+        bool Isolated { get; }
+        string UserName { get; }
+        SecureString Password { get; }
+    }
+}

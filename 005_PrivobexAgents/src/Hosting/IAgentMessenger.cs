@@ -1,0 +1,10 @@
+using System;
+
+namespace Privobex.Agents.Hosting
+{
+    internal interface IAgentMessenger : IDisposable
+    {
+        Task<Stream> GetNextMessageAsync();
+        Task SendMessageAsync(ReadOnlyMemory<byte> header, Stream payload);
+    }
+}

@@ -1,0 +1,2 @@
+using System.Reflection;
+[assembly: AssemblyVersion("3.4.5.6")]

@@ -1,0 +1,63 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using Privobex.ProGet.WebApplication.Security;
+using Privobex.Web;
+
+namespace Privobex.ProGet.WebApplication.FeedEndpoints.NuGet;
+
+internal sealed partial class NuGetFeedHandler : FeedHandler<Feeds.NuGet.NuGetFeed>
+{
+    private const string ApiKeyHeader = "X-NUGET-APIKEY";
+
+    public static readonly NuGetFeedHandler Instance = new NuGetFeedHandler();
+
+    public override async Task ProcessRequestAsync(AhHttpContext context, WebApiContext? apiContext, Feeds.NuGet.NuGetFeed feed, string relativeUrl)
+    {
+        if (apiContext is null)
+            return;
+
+        if (relativeUrl.StartsWith("v3/", StringComparison.OrdinalIgnoreCase) && feed.ApiV3Enabled)
+        {
+            await V3.ServiceIndexHandler.ProcessRequestAsync(feed, apiContext, context, relativeUrl["v3/".Length..]);
+        }
+        else if (relativeUrl.StartsWith("icon/", StringComparison.OrdinalIgnoreCase))
+        {
+            await NuGetPackageIconHandler.ProcessIconRequestAsync(context, apiContext, feed, relativeUrl["icon/".Length..]);
+        }
+        else if ((string.Equals(context.Request.HttpMethod, "GET", StringComparison.OrdinalIgnoreCase) || string.Equals(context.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
+            && !IsNuGetApiRegex().IsMatch(relativeUrl))
+        {
+            if (feed.ApiV2Enabled)
+                await ODataHandler.ProcessRequestAsync(context, apiContext, feed, relativeUrl);
+            else
+                NuGetApi.WriteError(context, feed, HttpStatusCode.BadRequest, "NuGet API v2 is disabled for this feed.");
+        }
+        else
+        {
+            await NuGetApi.ProcessRequestAsync(context, apiContext, feed, relativeUrl);
+        }
+    }
+
+    protected override WebApiContext? CreateWebApiContext(AhHttpContext context, Feeds.NuGet.NuGetFeed feed, string relativeUrl)
+    {
+        try
+        {
+            var webApiContext = base.CreateWebApiContext(context, feed, relativeUrl);
+            if (webApiContext.KeyData is not null)
+                return webApiContext;
+
+            if (!string.IsNullOrEmpty(context.Request.Headers[ApiKeyHeader]))
+                return WebApiContext.CreateFromKey(context, context.Request.Headers[ApiKeyHeader], true);
+
+            return WebApiContext.CreateWithoutKey(context);
+        }
+        catch (Exception ex) when (!feed.IgnoreInvalidApiKeys)
+        {
+            NuGetApi.WriteError(context, feed, HttpStatusCode.Forbidden, "Invalid API key: ", ex.Message);
+            return null;
+        }
+    }
+
+    [GeneratedRegex("^(symbol)?package(/.*)?$", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.Compiled)]
+    private static partial Regex IsNuGetApiRegex();
+}

@@ -1,0 +1,33 @@
+using System.Threading.Tasks;
+using Privobex.ProGet.Feeds.RubyGems;
+using Privobex.ProGet.WebApplication.Security;
+using Privobex.Security;
+using Privobex.Web;
+
+namespace Privobex.ProGet.WebApplication.FeedEndpoints.RubyGems
+{
+    /// <summary>
+    /// A handler returns false for requests it does not recognise, so the dispatcher can try the
+    /// next one.
+    /// </summary>
+    internal abstract class RubyGemsFeedHandler
+    {
+        public abstract Task<bool> ProcessRequestAsync(AhHttpContext context, WebApiContext apiContext, RubyGemsFeed feed, string relativeUrl);
+
+        protected static void ValidatePrivileges(WebApiContext apiContext, RubyGemsFeed feed, ProGetSecuredTask task)
+        {
+            // Callers with an API key, and signed-in users, get 403. Only anonymous callers
+            // without a key get 401 asking them to log in.
+            if (!apiContext.IsAuthorizedForTask(task, feed.FeedId))
+            {
+                if (apiContext.KeyData != null)
+                    throw new HttpException(403, $"You are not authorized to perform the {task} task on this feed.");
+
+                if (apiContext.IsAnonymous)
+                    throw new HttpException(401, $"You are not authorized to perform the {task} task on this feed anonymously. Please log in.");
+
+                throw new HttpException(403, $"You are not authorized to perform the {task} task on this feed.");
+            }
+        }
+    }
+}

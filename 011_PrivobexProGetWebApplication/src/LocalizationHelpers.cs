@@ -1,0 +1,14 @@
+namespace Privobex.ProGet.WebApplication;
+
+public static class LocalizationHelpers
+{
+    public static LocalizedString GetValue(string key)
+    {
+        return new LocalizedString(key, RuntimeLocalizationDictionary.Current.GetValue(key) ?? RuntimeLocalizationDictionary.Default.GetValue(key));
+    }
+
+    public static LocalizedString GetValue(string key, params (string Name, string Value)[] slugs)
+    {
+        return new LocalizedString(key, RuntimeLocalizationDictionary.Current.GetValue(key, slugs) ?? RuntimeLocalizationDictionary.Default.GetValue(key, slugs));
+    }
+}

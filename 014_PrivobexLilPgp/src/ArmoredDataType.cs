@@ -1,0 +1,10 @@
+namespace Privobex.LilPgp
+{
+    public enum ArmoredDataType
+    {
+        Message,
+        PublicKey,
+        PrivateKey,
+        Signature
+    }
+}
