@@ -3,7 +3,6 @@ global using System.Collections.Generic;
 global using System.IO;
 global using System.Linq;
 global using System.Text;
-global using System.Web.UI;
 global using Privobex.Diagnostics;
 global using Privobex.ExecutionEngine;
 global using Privobex.Extensibility;
