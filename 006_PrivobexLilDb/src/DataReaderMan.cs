@@ -165,6 +165,42 @@ namespace Privobex.LilDb
             return new IndexedDataTableReaderMan<TRow, TKey>(initializer);
         }
 
+        /// <summary>
+        /// A schema table is laid out as int32 flags, the stored schema, one index-count byte, then per
+        /// index a header (7-bit header size, int32 index type, 7-bit index length) and the index,
+        /// then the rows. The stored schema must match the row type's.
+        /// </summary>
+        public SchemaDataTableReaderMan<TRow> GetSchemaTable<TRow>(string name) where TRow : ILilDataRowWithSchema<TRow>
+        {
+            ArgumentException.ThrowIfNullOrEmpty(name);
+            ObjectDisposedException.ThrowIf(this.disposed, this);
+
+            var info = this.tables[name];
+
+            using var view = this.file.CreateViewStream(info.Offset, info.Size, MemoryMappedFileAccess.Read);
+            var vreader = new BinaryReader(view);
+            var flags = (SchemaTableFlags)vreader.ReadInt32();
+            var metadata = LilDataRowTableMetadata.Read(vreader);
+            metadata.Validate(TRow.Metadata, name);
+
+            var indexes = new IIndexReader[vreader.ReadByte()];
+            for (int i = 0; i < indexes.Length; i++)
+            {
+                var headerSize = vreader.Read7BitEncodedInt();
+                var headerStart = view.Position;
+                var indexType = (IndexType)vreader.ReadInt32();
+                view.Position = headerStart + headerSize;
+                var indexLength = vreader.Read7BitEncodedInt64();
+
+                indexes[i] = this.GetIndexReader(indexType, info.Offset + view.Position, checked((int)indexLength));
+                view.Position += indexLength;
+            }
+
+            var offset = view.Position;
+            var initializer = new TableReaderInitializer(this.file.CreateViewAccessor(info.Offset + offset, info.Size - offset, MemoryMappedFileAccess.Read), info.RowCount, flags, ImmutableCollectionsMarshal.AsImmutableArray(indexes), metadata);
+            return new SchemaDataTableReaderMan<TRow>(initializer);
+        }
+
         private IIndexReader GetIndexReader(IndexType indexType, long indexOffset, int indexLength)
         {
             return indexType switch

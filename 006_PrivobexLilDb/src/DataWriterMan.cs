@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text;
 using Privobex.LilDb.Indexing;
+using Privobex.LilDb.Schemas;
 
 namespace Privobex.LilDb;
 
@@ -52,6 +53,19 @@ public sealed class DataWriterMan : DataMan
         };
 
         var newTable = new IndexedDataTableWriterMan<TRow, TKey>(name, this, indexWriter);
+        this.tables.Add(newTable);
+        return newTable;
+    }
+
+    /// <summary>
+    /// The row type supplies the column schema and the indexes; flags can turn on row compression.
+    /// </summary>
+    public DataTableWriterMan<TRow> AddSchemaTable<TRow>(string name, SchemaTableFlags flags = SchemaTableFlags.None) where TRow : ILilDataRowWithSchema<TRow>
+    {
+        ArgumentException.ThrowIfNullOrEmpty(name);
+        ObjectDisposedException.ThrowIf(this.disposed, this);
+
+        var newTable = new SchemaDataTableWriterMan<TRow>(name, this, flags);
         this.tables.Add(newTable);
         return newTable;
     }

@@ -6,5 +6,5 @@ public interface IIndexKey<TSelf>
     /// <summary>
     /// The written bytes are what get hashed, so equal keys must write identical bytes.
     /// </summary>
-    void Write(ref LilBufferWriter writer);
+    void Write(ref LilKeyWriter writer);
 }

@@ -1,3 +1,5 @@
+using Privobex.LilDb.Schemas;
+
 namespace Privobex.LilDb.Indexing;
 
 /// <summary>

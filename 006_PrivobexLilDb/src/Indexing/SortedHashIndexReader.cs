@@ -10,7 +10,7 @@ namespace Privobex.LilDb.Indexing;
 /// <summary>
 /// Reads a sorted hash index split into 256 buckets by the low byte of each hash.
 /// </summary>
-internal sealed class SortedHashIndexReader<THash> : IIndexReader
+internal sealed partial class SortedHashIndexReader<THash> : IIndexReader
     where THash : struct, IIndexHashValue<THash>
 {
     private readonly MemoryMappedViewAccessor view;

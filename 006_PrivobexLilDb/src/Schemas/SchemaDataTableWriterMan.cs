@@ -11,6 +11,31 @@ internal sealed class SchemaDataTableWriterMan<TRow> : DataTableWriterMan<TRow>
     private readonly MemoryStream schemaHeader;
 
     /// <summary>
+    /// Takes the indexes and column schema from the row type. The schema is stored as
+    /// LilDataRowTableMetadata.Read expects it: a 7-bit length, then the column count, each column
+    /// and the first column offset.
+    /// </summary>
+    internal SchemaDataTableWriterMan(string name, DataWriterMan owner, SchemaTableFlags flags)
+        : base(name, owner, flags)
+    {
+        this.indexers = [.. TRow.GetIndexers()];
+        this.indexSizes = new long[this.indexers.Length];
+        this.indexHeaders = [.. this.indexers.Select(_ => new MemoryStream())];
+        this.schemaHeader = new MemoryStream();
+
+        var metadata = TRow.Metadata;
+        using var body = new MemoryStream();
+        var bodyWriter = new BinaryWriter(body, new UTF8Encoding(false));
+        bodyWriter.Write7BitEncodedInt(metadata.Columns.Length);
+        foreach (var column in metadata.Columns)
+            column.Write(bodyWriter);
+        bodyWriter.Write7BitEncodedInt(metadata.FirstColumnOffset);
+
+        new BinaryWriter(this.schemaHeader).Write7BitEncodedInt((int)body.Length);
+        body.WriteTo(this.schemaHeader);
+    }
+
+    /// <summary>
     /// The row is written first so its offset exists before every indexer records it.
     /// </summary>
     public override RowReference WriteRow(TRow value)
