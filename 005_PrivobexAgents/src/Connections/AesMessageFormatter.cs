@@ -91,7 +91,7 @@ namespace Privobex.Agents.Connections
                     {
                         using (var decr = new CryptoStream(messageData, transform, CryptoStreamMode.Read))
                         {
-                            decr.Read(iv, 0, 16);
+                            decr.ReadExactly(iv, 0, 16);
 
                             var buf = new MemoryStream();
                             decr.CopyTo(buf);

@@ -22,7 +22,7 @@ namespace Privobex.Agents.Connections
             lock (this.decryption)
             {
                 var iv = new byte[16];
-                messageData.Read(iv, 0, 16);
+                messageData.ReadExactly(iv, 0, 16);
 
                 this.decryption.IV = iv;
 
