@@ -38,7 +38,10 @@ public static partial class Program
                 return Help(args.Length > 1 ? args[1] : null);
 
             default:
-                return 0;
+                // Reported like an unknown help topic.
+                Console.Error.WriteLine("Unrecognized command: " + args[0]);
+                Usage();
+                return -1;
         }
     }
 
@@ -231,7 +234,6 @@ public static partial class Program
             Console.WriteLine("  (nothing available)");
         }
 
-        Console.ReadLine();
         return 0;
     }
 

@@ -89,6 +89,7 @@ namespace TordeLin.Configuration
                 element(nameof(this.RompExtensionsPath), this.RompExtensionsPath),
                 element(nameof(this.IntegrationUrl), this.IntegrationUrl),
                 element(nameof(this.PortableMode), this.PortableMode),
+                element(nameof(this.ShowCIBuilds), this.ShowCIBuilds),
                 element(nameof(this.Culture), this.Culture),
                 this.Proxy.IsDefault ? Enumerable.Empty<object>() : this.Proxy.ToXElement()
             );
