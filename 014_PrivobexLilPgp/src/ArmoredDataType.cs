@@ -4,6 +4,7 @@ namespace Privobex.LilPgp
     {
         Message,
         PublicKey,
+        Key = PublicKey,
         PrivateKey,
         Signature
     }

@@ -259,7 +259,7 @@ public static class AsciiArmor
         // Ends the text with a newline so the signature armor starts on its own line.
         output.WriteByte(0x0A);
 
-        var sig = PgpSignaturePacket.Sign(buffer.Data, privateKey, digestAlgorithm, creationTime: creationTime);
+        var sig = PgpSignaturePacket.Sign(buffer.Data, privateKey, digestAlgorithm, signingTime: creationTime);
         AsciiArmor.Encode(PgpMessage.Create(sig).RawBytes.Span, output, ArmoredDataType.Signature);
     }
 

@@ -17,9 +17,9 @@ namespace Privobex.LilPgp
         public required BigInteger Q { get; init; }
         public required BigInteger U { get; init; }
 
-        public static PgpRsaPrivateKeyPacket CreatePrivateKey(int keySize)
+        public static PgpRsaPrivateKeyPacket CreatePrivateKey(int bits)
         {
-            using var rsa = RSA.Create(keySize);
+            using var rsa = RSA.Create(bits);
             var rsaParams = rsa.ExportParameters(true);
             var p = new BigInteger(rsaParams.P!, isBigEndian: true, isUnsigned: true);
             var q = new BigInteger(rsaParams.Q!, isBigEndian: true, isUnsigned: true);
@@ -31,7 +31,7 @@ namespace Privobex.LilPgp
                 D = new BigInteger(rsaParams.D!, isBigEndian: true, isUnsigned: true),
                 P = p,
                 Q = q,
-                U = BigInteger.ModInverse(p, q)
+                U = p.ModInverse(q)
             };
         }
 
@@ -89,7 +89,7 @@ namespace Privobex.LilPgp
         {
             var dp = BigInteger.Remainder(this.D, this.P - BigInteger.One);
             var dq = BigInteger.Remainder(this.D, this.Q - BigInteger.One);
-            var invq = BigInteger.ModInverse(this.Q, this.P);
+            var invq = this.Q.ModInverse(this.P);
 
             return new RSAParameters
             {
@@ -215,8 +215,8 @@ namespace Privobex.LilPgp
 
             }
 
-            var iv = data.Slice(0, keySize);
-            data = data[keySize..];
+            var iv = data.Slice(0, 16); // AES block size, whatever the key size
+            data = data[16..];
 
             var key = GetKey(salt, passphrase, iterationCount, digest, keySize);
             return AesCfbDecryptor.Decrypt(key, iv, data);

@@ -60,7 +60,7 @@ namespace Privobex.LilPgp
             return Sign(block.Data, privateKey, digestAlgorithm, 0x13, expirationDate);
         }
 
-        public static PgpSignaturePacket Sign(ReadOnlySpan<byte> data, PgpRsaPrivateKeyPacket privateKey, PgpHashAlgorithm digestAlgorithm, byte signatureClass = 0x00, DateTimeOffset? expirationDate = null, DateTimeOffset? creationTime = null)
+        public static PgpSignaturePacket Sign(ReadOnlySpan<byte> data, PgpRsaPrivateKeyPacket privateKey, PgpHashAlgorithm digestAlgorithm, byte signatureClass = 0x00, DateTimeOffset? expirationDate = null, DateTimeOffset? signingTime = null)
         {
             ArgumentNullException.ThrowIfNull(privateKey);
             using var signatureData = new MiniBufferWriter();
@@ -74,7 +74,7 @@ namespace Privobex.LilPgp
             span[3] = (byte)digestAlgorithm;
             signatureData.Advance(4);
 
-            var createdTimestamp = creationTime ?? DateTimeOffset.UtcNow;
+            var createdTimestamp = signingTime ?? DateTimeOffset.UtcNow;
             var fingerprint = privateKey.GetPublicKeyPacket().Fingerprint;
 
             TimeSpan? keyExpiresAfter = null;
