@@ -1,0 +1,221 @@
+// Stand-in for the maker's database layer (Privobex.Data): the base of generated data contexts,
+// which call stored procedures by name with named arguments.
+
+using System.Data.Common;
+
+namespace Privobex.Data;
+
+/// <summary>
+/// How a stored procedure's results are read.
+/// </summary>
+public enum DatabaseCommandReturnType
+{
+    /// <summary>Only output arguments are read back.</summary>
+    NonQuery,
+    /// <summary>The caller reads the rows of one or more result sets.</summary>
+    DataReader,
+    /// <summary>The procedure returns several result sets, read in order.</summary>
+    MultipleResults
+}
+
+/// <summary>
+/// A stored procedure call prepared for one database platform.
+/// </summary>
+public interface IGenericDbCommand : IDisposable
+{
+    /// <summary>
+    /// Runs the call and stores the returned output values in the InputOutput/ReturnValue
+    /// arguments.
+    /// </summary>
+    Task ExecuteNonQueryAsync(bool async);
+    Task<DbDataReader> ExecuteReaderAsync(bool async);
+    /// <summary>
+    /// Stores output values in the arguments after a reader has been closed.
+    /// </summary>
+    void CopyOutputValues();
+}
+
+/// <summary>
+/// Calls stored procedures. With keepConnection, one connection is opened on first use and kept
+/// until the context is disposed; otherwise each call opens and closes its own.
+/// </summary>
+public abstract class DatabaseContext : IDisposable
+{
+    private readonly bool keepConnection;
+    private DbConnection? connection;
+
+    protected DatabaseContext()
+        : this(false)
+    {
+    }
+    protected DatabaseContext(bool keepConnection)
+    {
+        this.keepConnection = keepConnection;
+    }
+
+    public virtual bool EnableUserContext => false;
+    public virtual string? UserName => null;
+
+    protected abstract string GetConnectionString();
+    /// <summary>
+    /// Returns a new connection that is not yet open.
+    /// </summary>
+    protected abstract DbConnection CreateConnection();
+    protected virtual Task<DbConnection> CreateConnectionAsync() => Task.FromResult(this.CreateConnection());
+    protected abstract IGenericDbCommand CreateCommand(string storedProcName, ReadOnlySpan<GenericDbParameter> parameters, DatabaseCommandReturnType returnType, DbConnection connection);
+
+    protected DatabaseCommandResult Execute(string storedProcName) => this.Execute(storedProcName, [], DatabaseCommandReturnType.DataReader);
+    protected DatabaseCommandResult Execute(string storedProcName, GenericDbParameter[] args, DatabaseCommandReturnType returnType) => this.ExecuteInternalAsync(storedProcName, args, returnType, false).GetAwaiter().GetResult();
+    protected Task<DatabaseCommandResult> ExecuteAsync(string storedProcName, GenericDbParameter[] args, DatabaseCommandReturnType returnType) => this.ExecuteInternalAsync(storedProcName, args, returnType, true);
+
+    protected void ExecuteNonQuery(string storedProcName, GenericDbParameter[] args) => this.ExecuteNonQueryInternalAsync(storedProcName, args, false).GetAwaiter().GetResult();
+    protected Task ExecuteNonQueryAsync(string storedProcName, GenericDbParameter[] args) => this.ExecuteNonQueryInternalAsync(storedProcName, args, true);
+
+    /// <summary>
+    /// Runs the procedure and returns the value of the output argument at <paramref name="outputIndex"/>.
+    /// </summary>
+    protected T ExecuteScalar<T>(string storedProcName, GenericDbParameter[] args, int outputIndex)
+    {
+        this.ExecuteNonQuery(storedProcName, args);
+        return (T)StrongDataReader.ConvertValue(args[outputIndex].Value, typeof(T))!;
+    }
+    protected async Task<T> ExecuteScalarAsync<T>(string storedProcName, GenericDbParameter[] args, int outputIndex)
+    {
+        await this.ExecuteNonQueryAsync(storedProcName, args).ConfigureAwait(false);
+        return (T)StrongDataReader.ConvertValue(args[outputIndex].Value, typeof(T))!;
+    }
+
+    /// <summary>
+    /// Returns the first row, or null when there is none.
+    /// </summary>
+    protected T ExecuteRow<T>(string storedProcName, GenericDbParameter[] args) => this.EnumerateTable<T>(storedProcName, args).FirstOrDefault()!;
+    protected async Task<T> ExecuteRowAsync<T>(string storedProcName, GenericDbParameter[] args) => (await this.ExecuteTableAsync<T>(storedProcName, args).ConfigureAwait(false)).FirstOrDefault()!;
+
+    /// <summary>
+    /// Rows are read as they are enumerated; the call ends when the enumeration does.
+    /// </summary>
+    protected IEnumerable<T> EnumerateTable<T>(string storedProcName, GenericDbParameter[] args) => StrongDataReader.Read<T>(this.Execute(storedProcName, args, DatabaseCommandReturnType.DataReader));
+    protected async Task<IList<T>> ExecuteTableAsync<T>(string storedProcName, GenericDbParameter[] args)
+    {
+        using var result = await this.ExecuteAsync(storedProcName, args, DatabaseCommandReturnType.DataReader).ConfigureAwait(false);
+        return await StrongDataReader.ReadRowsAsync<T>(result.Reader).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Reads every row of the current result set and moves to the next one.
+    /// </summary>
+    protected static List<T> ReadAndAdvance<T>(DatabaseCommandResult result)
+    {
+        var rows = StrongDataReader.ReadRows<T>(result.Reader).ToList();
+        result.Reader.NextResult();
+        return rows;
+    }
+    protected static async Task<List<T>> ReadAndAdvanceAsync<T>(DatabaseCommandResult result)
+    {
+        var rows = await StrongDataReader.ReadRowsAsync<T>(result.Reader).ConfigureAwait(false);
+        await result.Reader.NextResultAsync().ConfigureAwait(false);
+        return rows;
+    }
+
+    public void Dispose()
+    {
+        this.Dispose(true);
+        GC.SuppressFinalize(this);
+    }
+    protected virtual void Dispose(bool disposing)
+    {
+        if (disposing)
+        {
+            this.connection?.Dispose();
+            this.connection = null;
+        }
+    }
+
+    private async Task<DatabaseCommandResult> ExecuteInternalAsync(string storedProcName, GenericDbParameter[] args, DatabaseCommandReturnType returnType, bool async)
+    {
+        var conn = await this.OpenConnectionAsync(async).ConfigureAwait(false);
+        IGenericDbCommand? command = null;
+        try
+        {
+            command = this.CreateCommand(storedProcName, args, returnType, conn);
+            var reader = await command.ExecuteReaderAsync(async).ConfigureAwait(false);
+            return new DatabaseCommandResult(command, reader, this.keepConnection ? null : conn);
+        }
+        catch
+        {
+            command?.Dispose();
+            if (!this.keepConnection)
+                conn.Dispose();
+            throw;
+        }
+    }
+    private async Task ExecuteNonQueryInternalAsync(string storedProcName, GenericDbParameter[] args, bool async)
+    {
+        var conn = await this.OpenConnectionAsync(async).ConfigureAwait(false);
+        try
+        {
+            using var command = this.CreateCommand(storedProcName, args, DatabaseCommandReturnType.NonQuery, conn);
+            await command.ExecuteNonQueryAsync(async).ConfigureAwait(false);
+        }
+        finally
+        {
+            if (!this.keepConnection)
+                conn.Dispose();
+        }
+    }
+    private async Task<DbConnection> OpenConnectionAsync(bool async)
+    {
+        if (this.connection != null)
+            return this.connection;
+
+        var conn = async ? await this.CreateConnectionAsync().ConfigureAwait(false) : this.CreateConnection();
+        if (async)
+            await conn.OpenAsync().ConfigureAwait(false);
+        else
+            conn.Open();
+
+        if (this.keepConnection)
+            this.connection = conn;
+
+        return conn;
+    }
+}
+
+/// <summary>
+/// The open reader of a stored procedure call; disposing it ends the call.
+/// </summary>
+public sealed class DatabaseCommandResult : IDisposable
+{
+    private readonly IGenericDbCommand command;
+    private readonly DbConnection? ownedConnection;
+
+    internal DatabaseCommandResult(IGenericDbCommand command, DbDataReader reader, DbConnection? ownedConnection)
+    {
+        this.command = command;
+        this.Reader = reader;
+        this.ownedConnection = ownedConnection;
+    }
+
+    public DbDataReader Reader { get; }
+
+    /// <summary>
+    /// Reads the current result set into objects, then disposes this result.
+    /// </summary>
+    public IEnumerable<T> Read<T>() => StrongDataReader.Read<T>(this);
+    /// <summary>
+    /// Closes the reader and stores the output values in <paramref name="args"/>, the arguments the
+    /// call was made with.
+    /// </summary>
+    public void CopyOutputValues(GenericDbParameter[] args)
+    {
+        this.Reader.Close();
+        this.command.CopyOutputValues();
+    }
+
+    public void Dispose()
+    {
+        this.Reader.Dispose();
+        this.command.Dispose();
+        this.ownedConnection?.Dispose();
+    }
+}

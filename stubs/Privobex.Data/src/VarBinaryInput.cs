@@ -1,0 +1,14 @@
+// Stand-in for the maker's database layer (Privobex.Data): a binary value sent as a
+// VARBINARY(MAX) / bytea argument.
+
+namespace Privobex.Data;
+
+/// <summary>
+/// Binary content passed to a stored procedure argument.
+/// </summary>
+public readonly struct VarBinaryInput(byte[]? bytes)
+{
+    public byte[]? Bytes { get; } = bytes;
+
+    public static explicit operator VarBinaryInput(byte[]? bytes) => new(bytes);
+}
