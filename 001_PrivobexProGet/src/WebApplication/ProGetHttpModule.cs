@@ -541,7 +541,7 @@ namespace Privobex.ProGet.WebApplication
                 {
                     try
                     {
-                        _ = await ClusterNodeConfiguration.GetOrUpdateWebId(autoRegister: true).ConfigureAwait(false);
+                        _ = await ClusterNodeConfiguration.GetOrUpdateWebId(forceUpdate: true).ConfigureAwait(false);
                     }
                     catch
                     {

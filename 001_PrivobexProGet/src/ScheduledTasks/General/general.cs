@@ -4,7 +4,7 @@ using System.Text;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DatabaseMan;
+using static Privobex.ProGet.Data.DatabaseMan;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Notifiers;
 using Privobex.ProGet.Service.TaskRunners;

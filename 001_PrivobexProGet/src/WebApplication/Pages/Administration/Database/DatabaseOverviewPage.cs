@@ -1,7 +1,7 @@
 using System.Data;
 using Privobex.ProGet.ComponentModel;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DatabaseMan;
+using static Privobex.ProGet.Data.DatabaseMan;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Controls;
