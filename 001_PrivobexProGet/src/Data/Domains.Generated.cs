@@ -19,7 +19,7 @@ using Privobex.ProGet.Policies;
 
 namespace Privobex.ProGet.Data
 {
-    public static partial class Domains
+    namespace Domains
     {
         [DbDataDomain]
         public static class AssessmentSeverityCodes

@@ -11,7 +11,7 @@ using Privobex.ProGet.Policies;
 
 namespace Privobex.ProGet.Data
 {
-    public static partial class Domains
+    namespace Domains
     {
         /// <summary>
         /// Each constant is the short code stored in the database. Its [Description] text matches

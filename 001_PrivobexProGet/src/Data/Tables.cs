@@ -25,7 +25,7 @@ namespace Privobex.ProGet.Data
     /// Row types that map database tables and views one-to-one by property name; the helpers on
     /// them only read or cache what the row holds.
     /// </summary>
-    public static class Tables
+    namespace Tables
     {
         #region ApiKeys
 

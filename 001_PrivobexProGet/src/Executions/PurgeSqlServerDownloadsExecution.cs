@@ -2,7 +2,7 @@ using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Privobex.Serialization;

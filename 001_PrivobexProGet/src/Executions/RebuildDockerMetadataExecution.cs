@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.Serialization;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Helm;
 using Privobex.Serialization;

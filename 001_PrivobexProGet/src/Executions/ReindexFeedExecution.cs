@@ -1,7 +1,7 @@
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Feeds;
 using Privobex.Serialization;
 

@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.FileSystems;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Extensibility.PackageStores;
 using Privobex.ProGet.Extensions.FileSystems;
 using Privobex.ProGet.Feeds.Docker;

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.IO;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 
 namespace Privobex.ProGet.Feeds;
 

@@ -1,6 +1,6 @@
 using System.Data;
 using Privobex.Diagnostics;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using System.Web;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Security;
 using Privobex.ProGet.WebApplication;

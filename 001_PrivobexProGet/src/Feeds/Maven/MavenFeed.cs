@@ -14,7 +14,7 @@ using Privobex.ExecutionEngine.Executer;
 using Privobex.IO;
 using Privobex.Packaging.Maven;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Extensibility.PackageSources;
 using Privobex.ProGet.Feeds.Maven.ApplicationIntegration;

@@ -6,7 +6,7 @@ using Privobex.Data.Caching;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility.FileSystems;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Rpm.Metadata;

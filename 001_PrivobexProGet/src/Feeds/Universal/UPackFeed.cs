@@ -7,7 +7,7 @@ using System.Text.Json.Nodes;
 using Privobex.Data;
 using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Universal;

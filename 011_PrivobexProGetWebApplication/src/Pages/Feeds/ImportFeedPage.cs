@@ -1,6 +1,6 @@
 using Privobex.Diagnostics;
 using Privobex.PrivobexLib;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Executions;
 using Privobex.ProGet.Executions.FeedDownloaders;
 using Privobex.ProGet.Executions.Standard;

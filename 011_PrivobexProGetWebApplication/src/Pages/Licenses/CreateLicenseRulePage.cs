@@ -1,6 +1,6 @@
 using System.Linq;
 using Privobex.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Controls;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.WebApplication.Controls;

@@ -6,7 +6,7 @@ using System.Web;
 using Privobex.Common.WebApplication.SimpleHandlers.Api;
 using Privobex.IO;
 using Privobex.ProGet.Common;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Extensibility.UserDirectories;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Npm;

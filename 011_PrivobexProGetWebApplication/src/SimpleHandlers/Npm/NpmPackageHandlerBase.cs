@@ -1,4 +1,4 @@
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Extensibility.UserDirectories;
 using Privobex.ProGet.Feeds;

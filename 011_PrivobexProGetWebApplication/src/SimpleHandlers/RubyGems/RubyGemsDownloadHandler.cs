@@ -6,7 +6,7 @@ using System.Web;
 using Privobex.Common.WebApplication.SimpleHandlers.Api;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Feeds.RubyGems;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web.Handlers;
 using Privobex.ProGet.Feeds;

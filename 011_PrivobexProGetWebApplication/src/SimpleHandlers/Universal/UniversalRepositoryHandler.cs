@@ -15,7 +15,7 @@ using ICSharpCode.SharpZipLib.Tar;
 using Privobex.Common.WebApplication.SimpleHandlers.Api;
 using Privobex.Data;
 using Privobex.IO;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.NuGet;

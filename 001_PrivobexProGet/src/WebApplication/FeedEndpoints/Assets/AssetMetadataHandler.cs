@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.TableTypes;
 using Privobex.ProGet.Feeds.Assets;
 using Privobex.ProGet.WebApplication.Security;

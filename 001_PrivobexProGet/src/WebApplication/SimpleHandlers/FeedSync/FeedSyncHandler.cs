@@ -13,7 +13,7 @@ using Privobex.IO;
 using Privobex.ProGet.ClientApi;
 using Privobex.ProGet.Configurations;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Data.TableTypes;
 using Privobex.ProGet.Documents;

@@ -3,7 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.ExecutionEngine;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Feeds.Debian;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;

@@ -10,7 +10,7 @@ using Privobex.Web.Controls.ProGet.Feeds;
 using Privobex.Web.Controls.ProGet.Packages;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Feeds
 {

@@ -1,4 +1,4 @@
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.WebApplication.Pages.Docker.Repositories;
 using Privobex.ProGet.WebApplication.Security;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.Extensibility.PackageContainerScanners;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.WebApplication.Pages.Vulnerabilities;
 using Privobex.Web;
 using Privobex.Web.Controls;

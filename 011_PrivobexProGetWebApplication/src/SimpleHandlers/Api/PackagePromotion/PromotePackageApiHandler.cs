@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Docker;

@@ -1,6 +1,6 @@
 using Privobex.Data;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.Security;
 using Privobex.Web;

@@ -16,7 +16,7 @@ using Privobex.Web.PageFree;
 using Newtonsoft.Json;
 using Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement.Models;
 using Privobex.ProGet.WebApplication.Security;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using System.Linq;

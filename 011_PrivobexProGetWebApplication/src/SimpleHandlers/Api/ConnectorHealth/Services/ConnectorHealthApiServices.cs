@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.WebApplication.SimpleHandlers.Api.ConnectorHealth.Models;
 using Newtonsoft.Json;
 

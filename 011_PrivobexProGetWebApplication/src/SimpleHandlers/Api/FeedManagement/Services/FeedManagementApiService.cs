@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using System.Web;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement.Models;

@@ -1,5 +1,5 @@
 using System.Text;
-using Privobex.ProGet.Data.DB;
+using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Extensions.Docker;
