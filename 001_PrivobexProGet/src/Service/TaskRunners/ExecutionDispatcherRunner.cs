@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Data;
 using Privobex.Agents;
 using Privobex.CommandLine;

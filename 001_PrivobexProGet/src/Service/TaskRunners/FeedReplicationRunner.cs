@@ -181,7 +181,7 @@ internal sealed class FeedReplicationRunner : TaskRunnerWithSubtasks<int>
                 // never return.
                 execution.ExecutionCompleted += (s, e) => _ = Task.Factory.StartNew(() => tcs.SetResult());
 
-                this.Manager.ExecutionDispatcher.StartDirect(execId, execution);
+                this.Manager.TaskRunners.OfType<ExecutionDispatcherRunner>().First().StartDirect(execId, execution);
                 await tcs.Task;
 
                 var dbExec = await DB.Executions_GetExecutionAsync(execId);
@@ -259,7 +259,7 @@ internal sealed class FeedReplicationRunner : TaskRunnerWithSubtasks<int>
             var execution = new ActiveFeedSyncExecution(execId, logScopeId, replicator, startTime);
             execution.ExecutionCompleted += (s, e) => _ = Task.Factory.StartNew(() => tcs.SetResult());
 
-            this.Manager.ExecutionDispatcher.StartDirect(execId, execution);
+            this.Manager.TaskRunners.OfType<ExecutionDispatcherRunner>().First().StartDirect(execId, execution);
             await tcs.Task;
 
             var dbExec = await DB.Executions_GetExecutionAsync(execId);
