@@ -1,5 +1,6 @@
-// Stand-in for the maker's configuration library (Privobex.Configuration): where the web server's
-// HTTPS certificate comes from, either a file or a certificate store.
+// Stands in for Privobex.Configuration.PrivobexProductCertificateConfiguration from the maker's
+// configuration library: where the web server's HTTPS certificate comes from, either a file or a
+// certificate store.
 using System.Security.Cryptography.X509Certificates;
 
 namespace Privobex.Configuration;
