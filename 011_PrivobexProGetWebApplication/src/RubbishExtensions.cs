@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Text.RegularExpressions;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using System.Linq;
 using Privobex.Diagnostics;
 

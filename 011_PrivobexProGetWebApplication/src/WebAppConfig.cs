@@ -1,5 +1,5 @@
 using System.Configuration;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication

@@ -3,7 +3,7 @@ namespace Privobex.ProGet.Feeds;
 using System;
 using System.Collections.Generic;
 using Privobex.Diagnostics;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Serialization;
 
 /// <summary>

@@ -1,4 +1,4 @@
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.ProGet.WebApplication.Resources.ClientResources;
 using Privobex.Web;
 using Privobex.Web.ClientResources;

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Web;
 using System.Web.Caching;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.IO;
 using Privobex.Licensing;
 using Privobex.ProGet.Extensibility.Management;

@@ -4,7 +4,7 @@ using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using Privobex.IO;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 
 namespace Privobex.ProGet.Feeds.Conda;
 

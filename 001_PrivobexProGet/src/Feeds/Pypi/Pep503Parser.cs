@@ -3,7 +3,7 @@ using System.Buffers;
 using System.Collections.Generic;
 using System.IO;
 using System.Web;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 
 namespace Privobex.ProGet.Feeds.Pypi;
 

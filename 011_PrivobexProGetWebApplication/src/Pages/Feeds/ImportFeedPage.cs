@@ -1,5 +1,5 @@
 using Privobex.Diagnostics;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Executions;
 using Privobex.ProGet.Executions.FeedDownloaders;

@@ -1,4 +1,4 @@
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.NuGet;
 using Privobex.ProGet;
 using Privobex.ProGet.Data;

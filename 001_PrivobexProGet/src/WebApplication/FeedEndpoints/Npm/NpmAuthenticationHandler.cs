@@ -1,5 +1,5 @@
 using System.Text.Json;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.ProGet.Web.Security;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;

@@ -1,6 +1,6 @@
 using System.Linq;
 using Privobex.Extensibility.UserDirectories;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.WebApplication.Controls;

@@ -9,7 +9,7 @@ using Privobex.ProGet.WebApplication.Pages.Executions;
 using Privobex.ProGet.WebApplication.Pages.Packages;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
-using Privobex.Serialization.Persistence;
+using static Privobex.Serialization.Persistence;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -34,7 +34,7 @@ using Privobex.ProGet.Storage;
 using Privobex.ProGet.WebApplication;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Serialization;
-using Privobex.Serialization.Persistence;
+using static Privobex.Serialization.Persistence;
 using Privobex.Web;
 using Privobex.Web.PageFree;
 using Newtonsoft.Json;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.ProGet.Feeds.Maven;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

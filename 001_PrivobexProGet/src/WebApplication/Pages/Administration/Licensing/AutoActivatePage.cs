@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Licensing;
 using Privobex.ProGet.Licensing;
 using Privobex.Security;

@@ -1,7 +1,7 @@
 using System.Linq;
 using System.Security;
 using Privobex.Extensions.TextParameters;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds.Bower;
 using Privobex.ProGet.WebApplication.Controls;

@@ -1,6 +1,6 @@
 using System.Text.Json;
 using Privobex.Diagnostics;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Logging;
 using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data;

@@ -2,7 +2,7 @@ using System.Reflection;
 using System.Text;
 using Privobex.Data;
 using Privobex.Documentation;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Security;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.Security;

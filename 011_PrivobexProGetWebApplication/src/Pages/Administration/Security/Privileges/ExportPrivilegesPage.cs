@@ -3,7 +3,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Web;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Security;
 using Privobex.Security;

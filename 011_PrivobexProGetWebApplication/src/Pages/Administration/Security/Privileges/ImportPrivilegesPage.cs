@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Executions.Security;
 using Privobex.ProGet.Security;

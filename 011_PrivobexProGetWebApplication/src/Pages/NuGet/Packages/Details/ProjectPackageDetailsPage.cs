@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.WebApplication.Controls;
