@@ -1,0 +1,91 @@
+// Stand-in for the maker's web framework: helpers that add content to control collections.
+using System.Collections;
+
+namespace Privobex.Web.Controls;
+
+public static class AhControls
+{
+    /// <summary>
+    /// Adds content to a control collection: controls as they are, strings and other values as
+    /// HTML-encoded text, sequences item by item; nulls are skipped.
+    /// </summary>
+    public static void Add(this IList<ISimpleControl> controls, params object?[]? content)
+    {
+        if (content == null)
+            return;
+
+        foreach (var item in content)
+        {
+            switch (item)
+            {
+                case null:
+                    break;
+                case ISimpleControl control:
+                    controls.Add(control);
+                    break;
+                case string text:
+                    controls.Add(new LiteralText(text));
+                    break;
+                case IEnumerable items:
+                    controls.Add(items.Cast<object?>().ToArray());
+                    break;
+                default:
+                    controls.Add(new LiteralText(item.ToString()));
+                    break;
+            }
+        }
+    }
+    public static void AddRange(this IList<ISimpleControl> controls, params object?[] content) => controls.Add(content);
+    /// <summary>
+    /// Adds items to a typed control collection (for example the rows of a table); nulls are
+    /// skipped.
+    /// </summary>
+    public static void Add<T>(this IList<T> collection, params T?[] items) where T : ISimpleControl
+    {
+        foreach (var item in items)
+        {
+            if (item is not null)
+                collection.Add(item);
+        }
+    }
+    public static void AddRange<T>(this IList<T> collection, IEnumerable<T> items) where T : ISimpleControl => collection.Add(items.ToArray());
+    /// <summary>
+    /// Adds HTML that is written as it is.
+    /// </summary>
+    public static void AhAdd(this IList<ISimpleControl> controls, params object?[]? content) => controls.Add(content);
+    public static void AddLiteral(this IList<ISimpleControl> controls, string? html) => controls.Add(new LiteralHtml(html));
+
+    /// <summary>
+    /// Makes the link open its page as a modal page: the dialog script reads the data attributes
+    /// (reload or update the page beneath when it closes, or go to a URL; open at once); without
+    /// that script the link simply goes to the page.
+    /// </summary>
+    public static T ToModalLink<T>(this T link, bool refreshOnClose = false, bool autoOpen = false) where T : Element
+    {
+        link.Attributes["data-modal"] = "true";
+        if (refreshOnClose)
+            link.Attributes["data-modal-refresh"] = "true";
+        if (autoOpen)
+            link.Attributes["data-modal-autoopen"] = "true";
+        return link;
+    }
+    public static T ToModalLink<T>(this T link, SimplePageControl updateOnClose) where T : Element
+    {
+        updateOnClose.IsIdRequired = true;
+        link.Attributes["data-modal-update"] = updateOnClose.ID;
+        return link.ToModalLink();
+    }
+    public static T ToModalLink<T>(this T link, string redirectOnClose) where T : Element
+    {
+        link.Attributes["data-modal-redirect"] = redirectOnClose;
+        return link.ToModalLink();
+    }
+    /// <summary>
+    /// Adds a CSS class to the element.
+    /// </summary>
+    public static T WithClass<T>(this T element, string className) where T : Element
+    {
+        element.Classes.Add(className);
+        return element;
+    }
+}

@@ -1,0 +1,161 @@
+// Stand-in for the maker's web framework: further form controls (file upload, tag picker,
+// searchable drop-down, filters) and a two-column layout.
+using Privobex.Web.Controls.SimpleHtml;
+using static Privobex.PrivobexLib.Util;
+
+namespace Privobex.Web.Controls;
+
+/// <summary>
+/// A file input; after a postback UploadedFile reads the posted file (null when none was sent).
+/// </summary>
+public class AhFileUpload : Element, ISimplePostControl, ISimplePostProcessor
+{
+    public AhFileUpload() : base("input") => this.Attributes["type"] = "file";
+
+    public Stream? UploadedFile { get; private set; }
+    public string? FileName { get; private set; }
+
+    string ISimplePostControl.Key
+    {
+        get => this.Attributes["name"]!;
+        set => this.Attributes["name"] = value;
+    }
+    void ISimplePostControl.SetValues(string[] values)
+    {
+    }
+    void ISimplePostProcessor.ProcessPost(System.Collections.Specialized.NameValueCollection form)
+    {
+        var request = AhHttpContext.Current?.Request;
+        var key = ((ISimplePostControl)this).Key;
+        var file = key != null && request != null && request.NativeRequest.HasFormContentType ? request.NativeRequest.Form.Files.GetFile(key) : null;
+        if (file != null && file.Length > 0)
+        {
+            this.UploadedFile = file.OpenReadStream();
+            this.FileName = file.FileName;
+        }
+    }
+}
+
+/// <summary>
+/// A multi-select list of tags (the available ones and those selected); after a postback
+/// SelectedTags holds the chosen ones.
+/// </summary>
+public class TagTextBox : Element, ISimplePostControl
+{
+    private readonly IEnumerable<string> availableTags;
+
+    public TagTextBox(IEnumerable<string> availableTags, IEnumerable<string>? selectedTags = null) : base("select")
+    {
+        this.availableTags = availableTags;
+        this.SelectedTags = selectedTags?.ToArray() ?? [];
+        this.Attributes["multiple"] = "multiple";
+        this.Classes.Add("tag-text-box");
+    }
+
+    public string[] SelectedTags { get; set; }
+    public string? Placeholder
+    {
+        get => this.Attributes["data-placeholder"];
+        set => this.Attributes["data-placeholder"] = value;
+    }
+    public bool AllowTagCreation
+    {
+        get => this.Attributes["data-allow-create"] != null;
+        set => this.Attributes["data-allow-create"] = value ? "true" : null;
+    }
+
+    string ISimplePostControl.Key
+    {
+        get => this.Attributes["name"]!;
+        set => this.Attributes["name"] = value;
+    }
+    void ISimplePostControl.SetValues(string[] values) => this.SelectedTags = values;
+
+    protected override void WriteInnerHtml(SlimHtmlTextWriter writer)
+    {
+        foreach (var tag in this.availableTags.Union(this.SelectedTags))
+            ((ISimpleControl)new Option(tag, tag, this.SelectedTags.Contains(tag))).WriteHtml(writer);
+    }
+}
+
+public class TagTextBox2(IEnumerable<string> availableTags, IEnumerable<string>? selectedTags = null) : TagTextBox(availableTags, selectedTags)
+{
+}
+
+/// <summary>
+/// A date input.
+/// </summary>
+public class AhDateInput : AhInputBase
+{
+    public AhDateInput() : base("date") { }
+}
+
+/// <summary>
+/// A link that opens its page in a new window of the given size in pixels.
+/// </summary>
+public class PopupHyperlink : A
+{
+    public PopupHyperlink(string? href, params object?[] content) : base(href, content) { }
+
+    public int WindowWidth { get; set; } = 800;
+    public int WindowHeight { get; set; } = 600;
+
+    protected override void WriteHtml(SlimHtmlTextWriter writer)
+    {
+        this.Attributes["onclick"] = "window.open(this.href,'_blank','width=" + this.WindowWidth + ",height=" + this.WindowHeight + "');return false;";
+        base.WriteHtml(writer);
+    }
+}
+
+/// <summary>
+/// A style element with the given CSS.
+/// </summary>
+public class StyleBlock(string css) : SimplePageControl
+{
+    protected override void WriteHtml(SlimHtmlTextWriter writer)
+    {
+        if (this.Visible)
+            writer.Write("<style type=\"text/css\">" + css + "</style>");
+    }
+}
+
+/// <summary>
+/// A drop-down list with a search box (class "select2").
+/// </summary>
+public class Select2 : Select
+{
+    public Select2(params object?[] items) : base(items) => this.Classes.Add("select2");
+}
+
+/// <summary>
+/// Query string filters of a list: when one of the inputs changes, the page is loaded again with
+/// the input's value as the named argument. Filters are added with a collection initializer
+/// (<c>{ { "Count", ddlCount } }</c>).
+/// </summary>
+public class SimpleFilter(ISimpleControl target) : SimplePageControl, System.Collections.IEnumerable
+{
+    private readonly List<(string Name, Element Input)> filters = [];
+
+    public ISimpleControl Target { get; } = target;
+
+    public void Add(string name, Element input)
+    {
+        input.IsIdRequired = true;
+        this.filters.Add((name, input));
+    }
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this.filters.GetEnumerator();
+
+    protected override void WriteHtml(SlimHtmlTextWriter writer)
+    {
+        if (!this.Visible || this.filters.Count == 0)
+            return;
+
+        writer.Write("<script type=\"text/javascript\">document.addEventListener('DOMContentLoaded',function(){");
+        foreach (var (name, input) in this.filters)
+        {
+            writer.Write("document.getElementById(" + JavaScript.ToJson(input.ID) + ").addEventListener('change',function(){var u=new URL(window.location.href);u.searchParams.set(" + JavaScript.ToJson(name) + ",this.value);window.location.href=u;});");
+        }
+        writer.Write("});</script>");
+    }
+}
