@@ -23,12 +23,16 @@ namespace Privobex.ProGet.Data
             }
 
             /// <summary>
-            /// Only this class can build a context with keepConnection set; the flag goes straight
-            /// to the base constructor. Public callers get the parameterless form.
+            /// The keepConnection flag goes straight to the base constructor.
             /// </summary>
-            private Context(bool keepConnection) : base(keepConnection)
+            public Context(bool keepConnection) : base(keepConnection)
             {
             }
+
+            /// <summary>
+            /// Shared context without a kept connection: each call opens and closes its own.
+            /// </summary>
+            public static Context Default { get; } = new();
 
             /// <summary>
             /// Creates or updates an API key; the key id is the InputOutput argument. The returned

@@ -109,7 +109,7 @@ public static class ComplianceMan
         // Ensures the package URL has a database id before analysis or licenses are recorded
         // against it.
         int packageId = package.PUrl.EnsureDatabaseId().Id!.Value;
-        var locallyStored = package.PackageState is FeedPackageState.HostedLocal or FeedPackageState.HostedRemote;
+        var locallyStored = package.PackageState is FeedPackageState.Local or FeedPackageState.Cached;
         if (locallyStored && !alwaysReanalyze)
         {
              var feedPackageAnalysis = DB.FeedPackageVersions_GetAnalysis(feed.FeedId, packageId);

@@ -79,7 +79,7 @@ public sealed class PackageAnalyzer : ILogSink
         var packageId = package.PUrl.EnsureDatabaseId().Id!.Value;
         // Only cached or directly uploaded packages read and write a stored analysis; other
         // packages are analyzed from remote metadata each time and nothing is recorded.
-        var locallyStored = package.PackageState is FeedPackageState.DirectUpload or FeedPackageState.Cached;
+        var locallyStored = package.PackageState is FeedPackageState.Local or FeedPackageState.Cached;
 
         var log = this;
 

@@ -65,8 +65,8 @@ public static class PolicyMan
         /// deleting that feed changes the policy's kind and priority without touching the policy
         /// itself.
         /// </summary>
-        public bool IsFeed() => FeedCache.GetFeed(new(this.Name)) is not null;
-        public Data.Tables.Feeds? GetFeed() => FeedCache.GetFeed(new(this.Name));
+        public bool IsFeed() => FeedCache.GetFeed(this.Name) is not null;
+        public Data.Tables.Feeds? GetFeed() => FeedCache.GetFeed(this.Name);
         /// <summary>
         /// Shared means neither global nor feed. This is the only kind that the Basic edition
         /// limits to one.

@@ -1,6 +1,7 @@
 // Stand-in for the maker's database layer (Privobex.Data): the base of generated data contexts,
 // which call stored procedures by name with named arguments.
 
+using System.Data;
 using System.Data.Common;
 
 namespace Privobex.Data;
@@ -33,16 +34,24 @@ public interface IGenericDbCommand : IDisposable
     /// Stores output values in the arguments after a reader has been closed.
     /// </summary>
     void CopyOutputValues();
+    /// <summary>
+    /// Sets the open transaction of the context (or null) and the timeout in seconds the call runs
+    /// with.
+    /// </summary>
+    void Prepare(DbTransaction? transaction, int timeout);
 }
 
 /// <summary>
 /// Calls stored procedures. With keepConnection, one connection is opened on first use and kept
-/// until the context is disposed; otherwise each call opens and closes its own.
+/// until the context is disposed; otherwise each call opens and closes its own. While a
+/// transaction is open, every call runs on its connection, which is kept until the transaction
+/// ends.
 /// </summary>
 public abstract class DatabaseContext : IDisposable
 {
     private readonly bool keepConnection;
     private DbConnection? connection;
+    private DbTransaction? transaction;
 
     protected DatabaseContext()
         : this(false)
@@ -55,6 +64,16 @@ public abstract class DatabaseContext : IDisposable
 
     public virtual bool EnableUserContext => false;
     public virtual string? UserName => null;
+    /// <summary>
+    /// Time in seconds a call may run before it is cancelled.
+    /// </summary>
+    public int Timeout { get; set; } = 30;
+
+    public void BeginTransaction(IsolationLevel isolationLevel = IsolationLevel.ReadCommitted) => this.BeginTransactionInternalAsync(isolationLevel, false, default).GetAwaiter().GetResult();
+    public Task BeginTransactionAsync(IsolationLevel isolationLevel = IsolationLevel.ReadCommitted, CancellationToken cancellationToken = default) => this.BeginTransactionInternalAsync(isolationLevel, true, cancellationToken);
+    public void CommitTransaction() => this.EndTransactionAsync(true, false, default).GetAwaiter().GetResult();
+    public Task CommitTransactionAsync(CancellationToken cancellationToken = default) => this.EndTransactionAsync(true, true, cancellationToken);
+    public void RollbackTransaction() => this.EndTransactionAsync(false, false, default).GetAwaiter().GetResult();
 
     protected abstract string GetConnectionString();
     /// <summary>
@@ -126,6 +145,9 @@ public abstract class DatabaseContext : IDisposable
     {
         if (disposing)
         {
+            // An uncommitted transaction is rolled back when its connection closes.
+            this.transaction?.Dispose();
+            this.transaction = null;
             this.connection?.Dispose();
             this.connection = null;
         }
@@ -138,13 +160,14 @@ public abstract class DatabaseContext : IDisposable
         try
         {
             command = this.CreateCommand(storedProcName, args, returnType, conn);
+            command.Prepare(this.transaction, this.Timeout);
             var reader = await command.ExecuteReaderAsync(async).ConfigureAwait(false);
-            return new DatabaseCommandResult(command, reader, this.keepConnection ? null : conn);
+            return new DatabaseCommandResult(command, reader, conn == this.connection ? null : conn);
         }
         catch
         {
             command?.Dispose();
-            if (!this.keepConnection)
+            if (conn != this.connection)
                 conn.Dispose();
             throw;
         }
@@ -155,12 +178,45 @@ public abstract class DatabaseContext : IDisposable
         try
         {
             using var command = this.CreateCommand(storedProcName, args, DatabaseCommandReturnType.NonQuery, conn);
+            command.Prepare(this.transaction, this.Timeout);
             await command.ExecuteNonQueryAsync(async).ConfigureAwait(false);
         }
         finally
         {
-            if (!this.keepConnection)
+            if (conn != this.connection)
                 conn.Dispose();
+        }
+    }
+    private async Task BeginTransactionInternalAsync(IsolationLevel isolationLevel, bool async, CancellationToken cancellationToken)
+    {
+        if (this.transaction != null)
+            throw new InvalidOperationException("A transaction is already open on this context.");
+
+        var conn = this.connection ?? await this.OpenConnectionAsync(async).ConfigureAwait(false);
+        this.connection = conn;
+        this.transaction = async ? await conn.BeginTransactionAsync(isolationLevel, cancellationToken).ConfigureAwait(false) : conn.BeginTransaction(isolationLevel);
+    }
+    private async Task EndTransactionAsync(bool commit, bool async, CancellationToken cancellationToken)
+    {
+        var tran = this.transaction ?? throw new InvalidOperationException("No transaction is open on this context.");
+        this.transaction = null;
+        try
+        {
+            if (commit && async)
+                await tran.CommitAsync(cancellationToken).ConfigureAwait(false);
+            else if (commit)
+                tran.Commit();
+            else
+                tran.Rollback();
+        }
+        finally
+        {
+            tran.Dispose();
+            if (!this.keepConnection)
+            {
+                this.connection?.Dispose();
+                this.connection = null;
+            }
         }
     }
     private async Task<DbConnection> OpenConnectionAsync(bool async)

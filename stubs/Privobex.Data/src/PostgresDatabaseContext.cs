@@ -44,6 +44,8 @@ public abstract class PostgresDatabaseContext : DatabaseContext
         private NpgsqlCommand? command;
         private NpgsqlBatch? fetchBatch;
         private NpgsqlTransaction? transaction;
+        private NpgsqlTransaction? outerTransaction;
+        private int timeout = 30;
 
         public async Task ExecuteNonQueryAsync(bool async)
         {
@@ -74,7 +76,7 @@ public abstract class PostgresDatabaseContext : DatabaseContext
             var (isProcedure, returnsCursors) = await GetRoutineAsync(connection, name, async).ConfigureAwait(false);
 
             var sql = new StringBuilder(isProcedure ? "CALL " : "SELECT * FROM ").Append(Quote(name)).Append('(');
-            this.command = new NpgsqlCommand { Connection = connection };
+            this.command = new NpgsqlCommand { Connection = connection, Transaction = this.outerTransaction, CommandTimeout = this.timeout };
             foreach (var arg in args)
             {
                 // A function gives back its OUT and return values as columns; they are not passed in.
@@ -92,10 +94,14 @@ public abstract class PostgresDatabaseContext : DatabaseContext
             if (!returnsCursors)
                 return async ? await this.command.ExecuteReaderAsync().ConfigureAwait(false) : this.command.ExecuteReader();
 
-            // Cursors live until the end of the transaction, so it stays open until Dispose.
-            this.transaction = async ? await connection.BeginTransactionAsync().ConfigureAwait(false) : connection.BeginTransaction();
-            this.command.Transaction = this.transaction;
-            this.fetchBatch = new NpgsqlBatch(connection, this.transaction);
+            // Cursors live until the end of the transaction, so it stays open until Dispose (unless
+            // the context's own transaction is open: the cursors then live in that one).
+            if (this.outerTransaction == null)
+            {
+                this.transaction = async ? await connection.BeginTransactionAsync().ConfigureAwait(false) : connection.BeginTransaction();
+                this.command.Transaction = this.transaction;
+            }
+            this.fetchBatch = new NpgsqlBatch(connection, this.command.Transaction) { Timeout = this.timeout };
             await using (var cursors = async ? await this.command.ExecuteReaderAsync().ConfigureAwait(false) : this.command.ExecuteReader())
             {
                 while (async ? await cursors.ReadAsync().ConfigureAwait(false) : cursors.Read())
@@ -106,6 +112,11 @@ public abstract class PostgresDatabaseContext : DatabaseContext
         }
         public void CopyOutputValues()
         {
+        }
+        public void Prepare(DbTransaction? transaction, int timeout)
+        {
+            this.outerTransaction = (NpgsqlTransaction?)transaction;
+            this.timeout = timeout;
         }
         public void Dispose()
         {

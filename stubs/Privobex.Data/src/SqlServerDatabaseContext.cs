@@ -82,6 +82,11 @@ public abstract class SqlServerDatabaseContext : DatabaseContext
         }
         public async Task<DbDataReader> ExecuteReaderAsync(bool async) => async ? await command.ExecuteReaderAsync().ConfigureAwait(false) : command.ExecuteReader();
         public void CopyOutputValues() => SqlServerDatabaseContext.CopyOutputValues(command, args);
+        public void Prepare(DbTransaction? transaction, int timeout)
+        {
+            command.Transaction = (SqlTransaction?)transaction;
+            command.CommandTimeout = timeout;
+        }
         public void Dispose() => command.Dispose();
     }
 }

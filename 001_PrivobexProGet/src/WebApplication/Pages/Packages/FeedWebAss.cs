@@ -1421,7 +1421,7 @@ internal static class FeedWebAss
         {
             // Extended gem data can be edited only for normal packages, and only by users with
             // FeedManage.
-            if (package.PackageState == FeedPackageState.Normal && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage, this.Feed.FeedId))
+            if (package.PackageState == FeedPackageState.Local && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage, this.Feed.FeedId))
             {
                 yield return new ModalHyperLink(Pages.RubyGems.Gems.EditGemExtendedDataPage.BuildUrl(this.Feed.FeedId, package.Name), Localization.FeedUrlProvider.Ruby.EditGem) { ID = "btnEditPackage" };
             }
@@ -1615,7 +1615,7 @@ internal static class FeedWebAss
             }
 
             // Editing is offered only for normal packages, and only to users with FeedManage.
-            if (package.PackageState == FeedPackageState.Normal && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage, this.Feed.FeedId))
+            if (package.PackageState == FeedPackageState.Local && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage, this.Feed.FeedId))
             {
                 yield return new A(Pages.Universal.Packages.EditUniversalPackagePage.BuildUrl(this.Feed.FeedId, package.PUrl), "Edit Package") { ID = "btnEdit" }.ToModalLink();
             }
@@ -1815,7 +1815,7 @@ internal static class FeedWebAss
             }
 
             // A status can be set only on normal, locally stored packages.
-            if (package.PackageState == FeedPackageState.Normal && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.PackageUnlist, this.Feed.FeedId))
+            if (package.PackageState == FeedPackageState.Local && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.PackageUnlist, this.Feed.FeedId))
             {
                 yield return new A(SetPackageStatusPage.BuildUrl(this.Feed.FeedId, package.PUrl), $"Set {this.Feed.TypeInfo.PackageTypeName} Status")
                 {
@@ -1825,7 +1825,7 @@ internal static class FeedWebAss
 
             // Repackaging needs the feed to implement IRepackageFeed, a normal package and the
             // FeedManage privilege, all at once.
-            if (this.Feed is IRepackageFeed && package.PackageState == FeedPackageState.Normal && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage, this.Feed.FeedId))
+            if (this.Feed is IRepackageFeed && package.PackageState == FeedPackageState.Local && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage, this.Feed.FeedId))
             {
                 yield return new A(RepackagePage.BuildUrl(this.Feed.FeedId, package.PUrl), $"Repackage {this.Feed.TypeInfo.PackageTypeName}")
                 {
@@ -1834,8 +1834,8 @@ internal static class FeedWebAss
             }
 
             // Pulling stores a copy in this feed, so both the pull and the push privileges are
-            // required. Packages that are already normal never show this link.
-            if (package.PackageState != FeedPackageState.Normal &&
+            // required. Packages that are already local never show this link.
+            if (package.PackageState != FeedPackageState.Local &&
                 WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedPull, this.Feed.FeedId) &&
                 WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedPush, this.Feed.FeedId))
             {

@@ -796,7 +796,7 @@ internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
             if (!string.IsNullOrEmpty(r.IconUrl))
                 iconContainer.Style = $"background-image: url('{r.IconUrl}')";
 
-            // Virtual packages get their own badge. Every other state except Permanent is marked
+            // Virtual packages get their own badge. Every other state except Local is marked
             // as coming from a connector.
             if (r.PackageState == FeedPackageState.Virtual)
             {
@@ -807,7 +807,7 @@ internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
                     }
                 );
             }
-            else if (r.PackageState != FeedPackageState.Permanent)
+            else if (r.PackageState != FeedPackageState.Local)
             {
                 iconContainer.Controls.Add(
                     new Img("/Resources/Images/Icons/package-remote.30.png", "Connector/Remote Package")

@@ -98,7 +98,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Maven2.Artifacts
 
                                 await foreach (var foundPackage in feed.GetPackagesAsync(new PackageNameId(FeedType.Maven2, txtArtifactId.Value, txtGroupId.Value), txtVersion.Value))
                                 {
-                                    if (foundPackage.PackageState != FeedPackageState.Available)
+                                    if (foundPackage.PackageState == FeedPackageState.Remote)
                                         await feed.PullPackageAsync(foundPackage, this.Context.CancellationToken);
                                 }
                             }
