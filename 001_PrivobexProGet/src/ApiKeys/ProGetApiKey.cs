@@ -6,6 +6,8 @@ using Privobex.Security;
 
 namespace Privobex.ProGet.ApiKeys;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// Wraps a stored key row and its task rows, and exposes them to the web handlers through
 /// IApiKeyData.

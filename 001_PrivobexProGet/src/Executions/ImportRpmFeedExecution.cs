@@ -72,7 +72,7 @@ public sealed class ImportRpmFeedExecution : ManualExecution
 
             try
             {
-                await feed.InstallPackageAsync(responseStream, this.Overwrite ? InstallPackageOptions.Overwrite : InstallPackageOptions.FailOnExists);
+                await feed.InstallPackageAsync(responseStream, this.Overwrite ? InstallPackageOptions.Overwrite : InstallPackageOptions.CreateOnly);
             }
             catch (PackageAlreadyExistsException)
             {

@@ -15,5 +15,9 @@ public enum OpenPackageOptions
     DoNotRecordDownload = 2,
     RandomAccess = 4,
     DoNotUseConnectors = 8,
-    RescanIfMissingFileCache = 16
+    RescanIfMissingFileCache = 16,
+    /// <summary>
+    /// A connector's package is passed through without keeping a copy in the feed.
+    /// </summary>
+    DoNotCache = 32
 }

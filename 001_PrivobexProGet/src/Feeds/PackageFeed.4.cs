@@ -247,7 +247,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                     : null)
                 ?? throw new ArgumentException($"{purl} cannot be loaded");
 
-            await otherFeed.AddPackageAsync(packageStream, InstallPackageOptions.Promotion, new PackageInstallMetadata(p), cancellationToken);
+            await otherFeed.AddPackageAsync(packageStream, InstallPackageOptions.Default, new PackageInstallMetadata(p), cancellationToken);
             packagePromoted = true;
         }
 

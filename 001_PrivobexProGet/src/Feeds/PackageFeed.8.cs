@@ -50,7 +50,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                     // still open for reading here.
                     using (var file = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete, 4096, true))
                     {
-                        var options = allowOverwrite ? InstallPackageOptions.OverwriteInstall : InstallPackageOptions.DefaultInstall;
+                        var options = allowOverwrite ? InstallPackageOptions.Overwrite : InstallPackageOptions.Default;
 
                         await this.AddPackageAsync(
                             file,

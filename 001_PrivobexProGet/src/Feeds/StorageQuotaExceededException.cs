@@ -1,5 +1,7 @@
 namespace Privobex.ProGet.Feeds;
 
+using Web = Privobex.Web;
+
 public sealed class StorageQuotaExceededException : Web.HttpException
 {
     /// <summary>

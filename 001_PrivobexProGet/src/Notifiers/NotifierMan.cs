@@ -16,6 +16,8 @@ using Privobex.Web;
 
 namespace Privobex.ProGet.Notifiers
 {
+    using Web = Privobex.Web;
+
     /// <summary>
     /// Routes repository activities to the configured notifiers and records the outcome of each
     /// delivery attempt.

@@ -15,6 +15,7 @@ namespace Privobex.ProGet.Notifiers
     {
         [Persistent]
         public string EventCode { get; set; }
+        public override string Description => "Package " + Data.Domains.NotifierPackageEventTypes.GetName(this.EventCode);
         protected override string DefaultWebhookContent => "$ToJson(%(\n    package: $PackageId,\n    version: $PackageVersion,\n    event: $PackageEvent,\n    user: $UserName,\n    feed: $FeedName\n))";
         protected override string DefaultEmailSubject => AH.CoalesceString(this.EmailSubject, "$PackageId $PackageVersion $PackageEvent(true) to $FeedName");
         protected override string DefaultEmailBody => AH.CoalesceString(this.EmailBody, "$PackageId $PackageVersion $PackageEvent(true) to $FeedName by $UserName");

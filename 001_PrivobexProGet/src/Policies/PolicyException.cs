@@ -28,7 +28,7 @@ public sealed class PolicyException
             this.PackageNameFilter = info.PackageNameFilter;
             this.VersionFilter = info.VersionRange;
             this.ExpirationDate = info.Expiry;
-            this.Exemptions = info.Exemptions;
+            this.Exemptions = info.Exemptions ?? PolicyRuleExemptions.None;
 
             if (!string.IsNullOrEmpty(info.VersionRange))
             {
@@ -82,7 +82,7 @@ public sealed class PolicyException
     public string? PackageNameFilter { get; }
     public string? VersionFilter { get; }
     public DateTime? ExpirationDate { get; }
-    public PolicyRuleExemptions? Exemptions { get; }
+    public PolicyRuleExemptions Exemptions { get; }
     public string? LoadError { get; }
 
     public bool MatchesName(string name, string? group)

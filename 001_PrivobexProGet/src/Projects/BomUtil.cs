@@ -9,7 +9,6 @@ using Privobex.Data;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.IO;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.BaseDb;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Licenses;
 using Privobex.Web;
@@ -255,7 +254,7 @@ public static class BomUtil
         var project = (DB.Projects_GetProject(projectId, null) ?? throw new ArgumentException("Invalid project ID."));
         var projectConfig = ProjectConfiguration.FromData(project);
 
-        var build = DB.Projects_GetBuildByProject(projectId: projectId, buildNumber: buildNumber) ?? throw new ArgumentException("Project release not found.");
+        var build = DB.Projects_GetBuildByProject(projectId, buildNumber) ?? throw new ArgumentException("Project release not found.");
         var buildInfo = DB.Projects_GetBuildInfo(build.ProjectBuild_Id);
         var buildPackages = buildInfo.ProjectBuildPackages_Extended;
         var packageLicenses = buildInfo.PackageLicenses_Extended;

@@ -20,6 +20,6 @@ internal sealed class ProGetWebService : BackgroundService
     {
         // Runs the web application with no command-line arguments, and stops it when the host
         // signals the service to stop.
-        return Program.RunAsync([], stoppingToken);
+        return WebApplication.Program.RunAsync([], stoppingToken);
     }
 }

@@ -400,9 +400,9 @@ namespace Privobex.ProGet.WebApplication
                 ["/debian2-feeds/delete-key"] = new HandlerFactory<Pages.Debian2.Feeds.DeleteSigningKeyPage>(),
                 ["/debian2-feeds/set-key-expiration"] = new HandlerFactory<SetKeyExpirationPage>(),
                 ["/debian2-feeds/upload-key"] = new HandlerFactory<UploadPrivateKeyPage>(),
-                ["/debian2-packages/add-package"] = new HandlerFactory<AddDebianPackagePage>(),
+                ["/debian2-packages/add-package"] = new HandlerFactory<Pages.Debian2.Packages.AddDebianPackagePage>(),
                 ["/debian2-packages/push-curl"] = new HandlerFactory<Pages.Debian2.Packages.PushViaCurlPage>(),
-                ["/debian2-packages/add-package/upload"] = new HandlerFactory<UploadDebianPackagePage>(),
+                ["/debian2-packages/add-package/upload"] = new HandlerFactory<Pages.Debian2.Packages.UploadDebianPackagePage>(),
 
                 // /debian-feeds
                 ["/debian-feeds/configure"] = new HandlerFactory<ConfigureDebianRepositoryPage>(),
@@ -653,7 +653,7 @@ namespace Privobex.ProGet.WebApplication
                 ["/vulnerabilities/bulk-edit"] = new HandlerFactory<BulkEditVulnerabilitiesPage>(),
                 ["/vulnerabilities/vulnerability/create-comment"] = new HandlerFactory<CreateCommentPage>(),
                 ["/vulnerabilities/cvss-detail"] = new HandlerFactory<CvssScoreDetailsPage>(),
-                ["/vulnerabilities"] = new HandlerFactory<ListVulnerabilitiesPage>(),
+                ["/vulnerabilities"] = new HandlerFactory<Pages.Vulnerabilities.ListVulnerabilitiesPage>(),
                 ["/vulnerabilities/assess-pgvd/edit-scope"] = new HandlerFactory<SetAssessmentScopePage>(),
                 ["/vulnerable-nuget-package-info"] = new HandlerFactory<VulnerabilityDetailsFreePage>(),
                 ["/vulnerabilities/vulnerability"] = new HandlerFactory<VulnerabilityDetailsPage>(),

@@ -49,7 +49,7 @@ internal static class WUtil
     /// </summary>
     /// <param name="count">Count.</param>
     /// <returns>Friendly display string.</returns>
-    public static string FormatCount(int count)
+    public static string FormatCount(this int count)
     {
         return count == 0 ? "0" : count.ToString("N0");
     }
@@ -67,7 +67,7 @@ internal static class WUtil
     /// </summary>
     /// <param name="time">Amount of time.</param>
     /// <returns>Friendly display string.</returns>
-    public static string FormatTimeSpan(TimeSpan time)
+    public static string FormatTimeSpan(this TimeSpan time)
     {
         double approxSeconds = time.TotalSeconds;
         if (approxSeconds < 60)
@@ -91,7 +91,8 @@ internal static class WUtil
     /// <param name="dateTime">Date/time to format.</param>
     /// <param name="format">Format to use.</param>
     /// <returns>Friendly display string.</returns>
-    public static string? FormatUtcDateTime(DateTime? dateTime, DateTimeFormat format = DateTimeFormat.Full)
+    public static string? FormatUtcDateTime(this DateTime dateTime, DateTimeFormat format = DateTimeFormat.Full) => FormatUtcDateTime((DateTime?)dateTime, format);
+    public static string? FormatUtcDateTime(this DateTime? dateTime, DateTimeFormat format = DateTimeFormat.Full)
     {
         if (!dateTime.HasValue)
             return null;

@@ -119,7 +119,7 @@ public sealed class AhHttpServerUtility
 /// <summary>
 /// An in-memory cache shared by all requests of the process.
 /// </summary>
-public sealed class AhHttpCache
+public sealed class AhHttpCache : IEnumerable<KeyValuePair<string, object>>
 {
     internal static readonly AhHttpCache Instance = new();
     private readonly MemoryCache cache = new(new MemoryCacheOptions());
@@ -135,4 +135,18 @@ public sealed class AhHttpCache
     /// <paramref name="absoluteExpiration"/>.
     /// </summary>
     public void Add(string key, object value, DateTime absoluteExpiration) => this.cache.Set(key, value, new DateTimeOffset(absoluteExpiration.ToUniversalTime()));
+    public void Remove(string key) => this.cache.Remove(key);
+
+    /// <summary>
+    /// The entries stored now (those that expired meanwhile are left out).
+    /// </summary>
+    public IEnumerator<KeyValuePair<string, object>> GetEnumerator()
+    {
+        foreach (var key in this.cache.Keys.OfType<string>().ToList())
+        {
+            if (this.cache.TryGetValue(key, out var value) && value is not null)
+                yield return new(key, value);
+        }
+    }
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this.GetEnumerator();
 }

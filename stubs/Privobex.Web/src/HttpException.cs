@@ -3,6 +3,13 @@ namespace Privobex.Web;
 
 public class HttpException : Exception
 {
+    /// <summary>
+    /// An error without its own status code is answered with 500.
+    /// </summary>
+    public HttpException(string? message)
+        : this(500, message)
+    {
+    }
     public HttpException(int httpCode, string? message)
         : base(message)
     {
@@ -15,4 +22,6 @@ public class HttpException : Exception
     }
 
     public int HttpCode { get; }
+
+    public int GetHttpCode() => this.HttpCode;
 }

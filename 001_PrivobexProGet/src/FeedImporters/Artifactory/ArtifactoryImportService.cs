@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 using System.Text.Encodings.Web;
@@ -370,7 +371,7 @@ public sealed partial class ArtifactoryImportService : FeedImportService
 
                     await debian2Feed.AddPackageAsync(
                         debianStream,
-                        InstallPackageOptions.AllowPublish,
+                        InstallPackageOptions.Default,
                         new PackageInstallMetadata
                         {
                             PUrl = packageId,
@@ -431,7 +432,7 @@ public sealed partial class ArtifactoryImportService : FeedImportService
 
                     await feed.AddPackageAsync(
                         mavenStream,
-                        InstallPackageOptions.AllowPublish,
+                        InstallPackageOptions.Default,
                         new PackageInstallMetadata
                         {
                             PUrl = packageId,
@@ -495,7 +496,7 @@ public sealed partial class ArtifactoryImportService : FeedImportService
 
                         await feed.AddPackageAsync(
                             composerStream,
-                            InstallPackageOptions.AllowPublish,
+                            InstallPackageOptions.Default,
                             new PackageInstallMetadata
                             {
                                 FileName = Privobex.IO.PathEx.GetFileName(file.uri),
@@ -554,7 +555,7 @@ public sealed partial class ArtifactoryImportService : FeedImportService
 
                     await feed.AddPackageAsync(
                         genericStream,
-                        InstallPackageOptions.AllowPublish,
+                        InstallPackageOptions.Default,
                         new PackageInstallMetadata
                         {
                             FileName = Privobex.IO.PathEx.GetFileName(file.uri),

@@ -19,6 +19,8 @@ using Privobex.Web;
 
 namespace Privobex.ProGet.FeedImporters.Azure;
 
+using Web = Privobex.Web;
+
 [DisplayName("Azure Artifacts")]
 [Description("Import packages stored from an Azure Artifacts feed.")]
 public sealed class AzureImportService : FeedImportService

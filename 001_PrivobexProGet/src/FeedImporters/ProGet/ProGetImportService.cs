@@ -220,7 +220,7 @@ public sealed class ProGetImportService : FeedImportService
 
                     // The source publish date is kept only when SetPublishedDate is on. Otherwise
                     // the destination assigns its own.
-                    await destinationPackageFeed.AddPackageAsync(packageData, InstallPackageOptions.GetApiMetadata, new() { PUrl =  packageGuid, Published = importOptions.SetPublishedDate ? publishDate : null }, context.CancellationToken);
+                    await destinationPackageFeed.AddPackageAsync(packageData, InstallPackageOptions.Default, new() { PUrl =  packageGuid, Published = importOptions.SetPublishedDate ? publishDate : null }, context.CancellationToken);
 
                     importedPackages++;
                 }

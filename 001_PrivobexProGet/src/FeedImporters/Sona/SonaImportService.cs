@@ -277,7 +277,7 @@ public sealed class SonaImportService : FeedImportService
                             await pUrl!.EnsureDatabaseIdAsync();
                             await packageFeed.AddPackageAsync(
                                     artifactStream,
-                                    InstallPackageOptions.OverwriteExisting,
+                                    InstallPackageOptions.Overwrite,
                                     new PackageInstallMetadata()
                                     {
                                         PUrl = pUrl,
@@ -304,7 +304,7 @@ public sealed class SonaImportService : FeedImportService
                             // version are left to the feed to read from the file.
                             await packageFeed.AddPackageAsync(
                                     artifactStream,
-                                    InstallPackageOptions.OverwriteExisting,
+                                    InstallPackageOptions.Overwrite,
                                     new PackageInstallMetadata()
                                     {
                                         FileName = fileName,
@@ -322,7 +322,7 @@ public sealed class SonaImportService : FeedImportService
                             await pUrl.EnsureDatabaseIdAsync();
                             await packageFeed.AddPackageAsync(
                                     artifactStream,
-                                    InstallPackageOptions.OverwriteExisting,
+                                    InstallPackageOptions.Overwrite,
                                     new PackageInstallMetadata()
                                     {
                                         PUrl = pUrl,
@@ -357,7 +357,7 @@ public sealed class SonaImportService : FeedImportService
                             await pUrl.EnsureDatabaseIdAsync();
                             await packageFeed.AddPackageAsync(
                                     artifactStream,
-                                    InstallPackageOptions.OverwriteExisting,
+                                    InstallPackageOptions.Overwrite,
                                     new PackageInstallMetadata()
                                     {
                                         PUrl = pUrl,
@@ -373,7 +373,7 @@ public sealed class SonaImportService : FeedImportService
 
                             await packageFeed.AddPackageAsync(
                                     artifactStream,
-                                    InstallPackageOptions.OverwriteExisting,
+                                    InstallPackageOptions.Overwrite,
                                     new PackageInstallMetadata()
                                     {
                                         PUrl = pUrl,

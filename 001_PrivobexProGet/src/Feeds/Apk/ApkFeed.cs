@@ -17,10 +17,8 @@ using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.IO;
-using Privobex.ProGet.ApkPackages;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Feeds.Folders;
 using Privobex.ProGet.Feeds.Maven;
 using Privobex.Serialization;
 

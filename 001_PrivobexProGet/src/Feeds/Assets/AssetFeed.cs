@@ -963,7 +963,7 @@ public sealed partial class AssetFeed : Feed<AssetConnector>, IRetentionFeed<Ass
 		_ = NotifierMan.DispatchNotificationsAsync(new AssetEventActivity(this.FeedId, eventCode, package, username));
 	}
 
-	private sealed class AssetEventActivity(int feedId, string eventCode, AssetItem ass, string userName) : IPackageActivity
+	private sealed class AssetEventActivity(int feedId, string eventCode, AssetItem ass, string userName) : IPackageActivity, IEventActivity
 	{
 		FeedId? IActivity.FeedId => new(feedId);
 		string IEventActivity.UserName => userName;

@@ -315,7 +315,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
 
     public PackageLicenseDeclaration LicenseDeclaration => this.GetLicenseDeclaration();
 
-    public static (CargoMetadata Metadata, byte[] ManifestBytes) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    public static (CargoMetadata, byte[]) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         using var manifestStream = new MemoryStream();
 

@@ -1,11 +1,9 @@
 using System.IO.Compression;
 using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
-using Privobex.Packaging.Composer;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Deployment;
-using Privobex.ProGet.Feeds.Npm.Legacy.Api;
 using Privobex.ProGet.Jobs;
 using Privobex.Serialization;
 using Privobex.Serialization.Json;

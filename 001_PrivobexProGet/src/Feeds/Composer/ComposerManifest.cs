@@ -178,7 +178,7 @@ public sealed partial class ComposerManifest : IPackageManifest<ComposerManifest
     public string? AutoLoadJson { get; }
     public string? ExtraJson { get; }
 
-    static (ComposerManifest manifest, byte[] bytes) IPackageManifest<ComposerManifest>.ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata? context)
+    static (ComposerManifest, byte[]) IPackageManifest<ComposerManifest>.ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata? context)
     {
         ArgumentNullException.ThrowIfNull(packageStream);
 

@@ -424,7 +424,7 @@ public sealed partial class ConanFeed(Privobex.ProGet.Data.Tables.Feeds f)
             {
                 await using (var stream = File.OpenRead(fileName))
                 {
-                    await AddPackageAsync(stream, allowOverwrite ? InstallPackageOptions.None : InstallPackageOptions.FailOnVersionConflict, new PackageInstallMetadata { PUrl = purl, Published = importModifiedDate ? File.GetLastWriteTimeUtc(fileName) : null }, cancellationToken);
+                    await AddPackageAsync(stream, allowOverwrite ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly, new PackageInstallMetadata { PUrl = purl, Published = importModifiedDate ? File.GetLastWriteTimeUtc(fileName) : null }, cancellationToken);
                 }
                 this.LogDebug($"Imported as {purl}.");
             }

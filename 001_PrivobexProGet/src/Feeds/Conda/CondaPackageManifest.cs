@@ -213,7 +213,7 @@ public sealed partial class CondaPackageManifest : IPackageManifest<CondaPackage
 
     public PackageLicenseDeclaration LicenseDeclaration => !string.IsNullOrEmpty(this.License) ? new PackageLicenseDeclaration.Spdx([this.License]) : new PackageLicenseDeclaration.None();
 
-    public static (CondaPackageManifest manifest, byte[] serialized) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    public static (CondaPackageManifest, byte[]) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         var manifest = ReadFromPackage(packageStream, out var serialized) ?? throw new InvalidPackageException();
 

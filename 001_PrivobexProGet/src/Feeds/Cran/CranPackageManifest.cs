@@ -151,7 +151,7 @@ public sealed partial class CranPackageManifest : IPackageManifest<CranPackageMa
         }
     }
 
-    static (CranPackageManifest Meta, byte[] Metadata) IPackageManifest<CranPackageManifest>.ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    static (CranPackageManifest, byte[]) IPackageManifest<CranPackageManifest>.ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         // Each format is tried in order, and each attempt rewinds the stream afterwards. The first
         // one that yields a DESCRIPTION wins.

@@ -93,7 +93,7 @@ namespace Privobex.ProGet.Feeds.Helm
             }
         }
 
-        static (ChartYamlFile Metadata, byte[] ManifestData) IPackageManifest<ChartYamlFile>.ReadAndParseMetadataFromPackage(
+        static (ChartYamlFile, byte[]) IPackageManifest<ChartYamlFile>.ReadAndParseMetadataFromPackage(
             Stream packageStream,
             PackageInstallMetadata installMetadata)
         {

@@ -12,12 +12,10 @@ using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.IO;
-using Privobex.Packaging.Maven;
 using Privobex.ProGet.Data;
 using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Extensibility.PackageSources;
-using Privobex.ProGet.Feeds.Maven.ApplicationIntegration;
 using Privobex.Serialization;
 using IFS = Privobex.Extensibility.FileSystems.IFileSystem;
 

@@ -179,7 +179,7 @@ namespace Privobex.ProGet.Feeds.Maven2
                     this.LogInformation("Importing artifact " + pomFileName);
                     using (var stream = pomFile.OpenRead())
                     {
-                        await AddPackageAsync(stream, allowOverwrite ? InstallPackageOptions.None : InstallPackageOptions.EnsureNew, new PackageInstallMetadata
+                        await AddPackageAsync(stream, allowOverwrite ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly, new PackageInstallMetadata
                         {
                             FileName = pomFile.Name,
                             PUrl = purl,

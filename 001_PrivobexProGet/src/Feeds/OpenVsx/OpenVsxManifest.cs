@@ -117,7 +117,7 @@ public sealed partial class OpenVsxManifest : IPackageManifest<OpenVsxManifest>
         return new PackageLicenseDeclaration.Spdx(license);
     }
 
-    public static (OpenVsxManifest Manifest, byte[] ManifestData) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    public static (OpenVsxManifest, byte[]) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         // leaveOpen keeps the caller's stream usable after the archive is disposed.
         using var archive = new ZipArchive(packageStream, ZipArchiveMode.Read, leaveOpen: true);

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.OpenVsx.OpenVsxApi;
-using Privobex.ProGet.Feeds.Pub.Api;
 using ICSharpCode.SharpZipLib.Tar;
 using System.Text;
 using System.IO.Compression;

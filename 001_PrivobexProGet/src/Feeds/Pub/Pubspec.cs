@@ -77,7 +77,7 @@ public sealed class Pubspec : IPackageManifest<Pubspec>
   /// Converts pubspec.yaml from the archive into compact JSON, returning both the parsed manifest
   /// and the JSON bytes to be stored as the manifest blob.
   /// </summary>
-  public static (Pubspec Pubspec, byte[] PackageMetadataBlob) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+  public static (Pubspec, byte[]) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
   {
     // leaveOpen keeps the caller's package stream usable after parsing.
     using var gzip = new GZipStream(packageStream, CompressionMode.Decompress, leaveOpen: true);

@@ -129,7 +129,7 @@ public sealed partial class PypiPackageMetadata : IPackageManifest<PypiPackageMe
         return new PypiPackageMetadata(ms);
     }
 
-    public static (PypiPackageMetadata Metadata, byte[] MetadataBytes) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    public static (PypiPackageMetadata, byte[]) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         if (string.IsNullOrEmpty(installMetadata.FileName))
             throw new ArgumentException("FileName is required when adding a Python package.");

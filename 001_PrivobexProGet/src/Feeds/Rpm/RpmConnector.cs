@@ -5,7 +5,6 @@ using Privobex.IO;
 using Privobex.ProGet.Feeds.Rpm.Metadata;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Rpm.Xml;
-using Privobex.ProGet.Feeds.Rpm.FileList;
 
 namespace Privobex.ProGet.Feeds.Rpm;
 

@@ -15,6 +15,7 @@ using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
 using Privobex.IO;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Feeds.RubyGems.Marshal;
 using Privobex.ProGet.Licenses;
 using Privobex.Web.Controls.SimpleHtml;
 

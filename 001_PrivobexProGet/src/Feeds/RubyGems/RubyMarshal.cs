@@ -2,6 +2,7 @@ using System.Buffers;
 using System.CodeDom.Compiler;
 using System.Numerics;
 using System.Runtime.CompilerServices;
+using Privobex.ProGet.Feeds.RubyGems.Marshal;
 
 namespace Privobex.ProGet.Feeds.RubyGems;
 

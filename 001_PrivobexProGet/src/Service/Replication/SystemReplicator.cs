@@ -11,6 +11,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.SimpleHandlers;
+using SystemSync = Privobex.ProGet.WebApplication.SimpleHandlers.SystemSync;
 using Privobex.Web;
 using Microsoft.Data.SqlClient;
 

@@ -1,3 +1,5 @@
+using Privobex.ProGet.Licensing;
+
 namespace Privobex.ProGet.WebApplication.FeedEndpoints;
 
 internal abstract class FeedHandler<TFeed> : IFeedHandler

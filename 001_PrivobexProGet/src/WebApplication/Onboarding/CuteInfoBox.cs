@@ -3,6 +3,8 @@ using Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.ProGet.WebApplication.Onboarding
 {
+    using Web = Privobex.Web;
+
     /// <summary>The official InfoBox, with a little bit of color in case you need to be welcoming!  Display in place of a standard InfoBox.</summary>
     internal class CuteInfoBox : InfoBox
     {

@@ -86,7 +86,7 @@ internal sealed class RootPage : ProGetSimplePage, IPrivilegesValidator
                 }
             }
 
-            Privobex.Web.AhHttpContext.Current.Response.Redirect(LogInPage.BuildUrl(returnToCurrentUrl: true));
+            Privobex.Web.AhHttpContext.Current.Response.Redirect(LogInPage.BuildUrl(true));
         }
     }
 

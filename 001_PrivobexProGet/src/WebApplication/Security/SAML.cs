@@ -116,9 +116,9 @@ internal static class SAML
         using var response = await client.SendAsync(request).ConfigureAwait(false);
         if (!response.IsSuccessStatusCode)
         {
-            Logger.Log(Diagnostics.MessageLevel.Error, "Federation metadata URL returned failure error code: " + (int)response.StatusCode, "SAML");
+            Logger.Log(MessageLevel.Error, "Federation metadata URL returned failure error code: " + (int)response.StatusCode, "SAML");
             var respText = await response.Content.ReadAsStringAsync();
-            Logger.Log(Diagnostics.MessageLevel.Debug, "Federation Metadata Content of response: " + respText, "SAML");
+            Logger.Log(MessageLevel.Debug, "Federation Metadata Content of response: " + respText, "SAML");
             throw new InvalidOperationException("Federation metadata URL returned failure error code: " + (int)response.StatusCode);
         }
         var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);

@@ -109,7 +109,7 @@ namespace Privobex.ProGet.WebApplication.Security
                     // Anonymous visitors are sent to the login page so they can sign in; signed-in
                     // users get a plain denial instead.
                     if (IsAnonymous)
-                        throw new SecuredTaskValidationException(LogInPage.BuildUrl(selfReferencingUrl: true));
+                        throw new SecuredTaskValidationException(LogInPage.BuildUrl(true));
                     else
                         throw new SecuredTaskDeniedException(ProGetSecuredTask.FeedsView, UserInfo.Name);
                 }
@@ -117,7 +117,7 @@ namespace Privobex.ProGet.WebApplication.Security
             else if (feeds.All(f => !IsAuthorizedForTask(ProGetSecuredTask.FeedsView, feedId: f.Feed_Id)))
             {
                 if (IsAnonymous)
-                    throw new SecuredTaskValidationException(LogInPage.BuildUrl(selfReferencingUrl: true));
+                    throw new SecuredTaskValidationException(LogInPage.BuildUrl(true));
                 else
                     throw new SecuredTaskDeniedException(ProGetSecuredTask.FeedsView, UserInfo.Name);
             }

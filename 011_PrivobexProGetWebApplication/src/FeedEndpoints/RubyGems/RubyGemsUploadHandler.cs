@@ -19,7 +19,7 @@ internal sealed class RubyGemsUploadHandler : RubyGemsFeedHandler
         ValidatePrivileges(apiContext, feed, ProGetSecuredTask.PublishPackages);
 
         // Without overwrite rights the push may not replace an existing version.
-        var options = apiContext.IsAuthorizedForTask(ProGetSecuredTask.OverwritePackages, feed.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.DoNotOverwrite;
+        var options = apiContext.IsAuthorizedForTask(ProGetSecuredTask.OverwritePackages, feed.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly;
         await feed.InstallPackageAsync(await WUtil.GetUnlimitedInputStreamAsync(context.Request), options);
         return true;
     }

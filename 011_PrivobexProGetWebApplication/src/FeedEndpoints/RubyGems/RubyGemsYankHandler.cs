@@ -36,7 +36,7 @@ internal sealed class RubyGemsYankHandler : RubyGemsFeedHandler
             // The platform is escaped into a qualifier, so "x86-linux" becomes
             // "platform=x86-linux". Gem name, version and platform together identify the version
             // to yank.
-            await feed.SetPackageStatusAsync(new PackageVersionId(new PackageNameId("gem", gemName, null, null), gemVersion, $"platform={Uri.EscapeDataString(gemPlatform)}", null), new PackageStatus(null, false, null, false, null, null, null, null), context.CancellationToken);
+            await feed.SetPackageStatusAsync(new PackageVersionId(new PackageNameId("gem", gemName, null, null), gemVersion, $"platform={Uri.EscapeDataString(gemPlatform)}", null), new PackageStatus(Listed: false), cancellationToken: context.CancellationToken);
         }
         catch (ArgumentException)
         {

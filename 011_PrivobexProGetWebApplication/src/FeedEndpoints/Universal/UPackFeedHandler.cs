@@ -514,7 +514,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
             if (fromAsset.IsDirectory)
                 throw new HttpException(400, "The \"from\" property must specify the path to the package file to import, not a directory.");
 
-            await feed.ImportPackageFromAssetAsync(assetFeed, fromAsset, !apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.Add : InstallPackageOptions.None, move);
+            await feed.ImportPackageFromAssetAsync(assetFeed, fromAsset, !apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.CreateOnly : InstallPackageOptions.None, move);
         }
         else
         {
@@ -522,7 +522,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
                 throw new HttpException(400, $"Package file not found at {args.From}.");
 
             using (var localFile = File.OpenRead(args.From))
-                await feed.AddPackageAsync(localFile, !apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.Add : InstallPackageOptions.None);
+                await feed.AddPackageAsync(localFile, !apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.CreateOnly : InstallPackageOptions.None);
 
             if (move)
                 File.Delete(args.From);
@@ -662,7 +662,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
 
         try
         {
-            await feed.AddPackageAsync(packageStream, canOverwrite ? InstallPackageOptions.None : InstallPackageOptions.Add);
+            await feed.AddPackageAsync(packageStream, canOverwrite ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly);
             context.Response.StatusCode = 201;
         }
         catch (InvalidPackageException ipe)

@@ -7,6 +7,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration;
 
+using Web = Privobex.Web;
+
 [LicenseNotRequired]
 [PageTitle(PageTitle)]
 [ModalPage(MinimumWidth = 600, MinimumHeight = 500)]

@@ -79,7 +79,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                     new StyledTableHeaderRow("Version", "Downloads", "Source"),
                     from v in packageVersions.OrderByDescending(v => v.Version)
                     select new StyledTableRow(
-                        new A(PackageOverviewPage.BuildUrl(this.Feed.FeedId, new CommonPackageId(this.PackageGroup, this.PackageName, v.Version)), v.Version.ToString()),
+                        new A(PackageOverviewPage.BuildUrl(this.Feed.FeedId, this.PackageGroup, this.PackageName, v.Version.ToString()), v.Version.ToString()),
                         v.Downloads != null ? WUtil.FormatCount(v.Downloads.GetValueOrDefault()) : "-",
                         AH.CoalesceString(v.Source, "local")
                     )

@@ -56,7 +56,7 @@ internal sealed class EdgeNodeDataHandler : ApiHandlerBase
         // validate that the token matches an active pull replication
         var isValid = DB.Context.Default
             .FeedReplications_GetReplications()
-            .Where(r => !r.Draft_Indicator && r.Configuration.Direction == ReplicationDirection.Pull)
+            .Where(r => !r.Draft_Indicator && r.Configuration.Direction == ReplicationDirection.Incoming)
             .Any(r => r.Configuration.SyncToken == token);
 
         if (!isValid)

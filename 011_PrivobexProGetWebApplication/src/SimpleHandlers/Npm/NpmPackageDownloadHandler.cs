@@ -50,7 +50,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Npm
             {
                 await RecordPackageDownloadAsync(context, packageInfo, feed, packageVersion);
 
-                using (var package = await feed.OpenPackageAsync(packageName, packageVersion, OpenPackageOptions.DoNotUseCache))
+                using (var package = await feed.OpenPackageAsync(packageName, packageVersion, OpenPackageOptions.DoNotRecordDownload))
                     await context.Response.TransmitStreamAsync(package, "package.tgz", "application/octet-stream");
             }
             else

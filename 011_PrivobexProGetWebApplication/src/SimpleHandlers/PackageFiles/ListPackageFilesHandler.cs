@@ -62,7 +62,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.PackageFiles
 
                 return new RequestData
                 {
-                    Package = new PackageStorePackageId(group, name, GetArgument(q, "version")),
+                    Package = new ReplicationPackageId(group, name, GetArgument(q, "version")),
                     FeedName = GetArgument(q, "feedName")
                 };
             }
@@ -71,7 +71,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.PackageFiles
             {
             }
 
-            public PackageStorePackageId Package { get; private set; }
+            public ReplicationPackageId Package { get; private set; }
             public string FeedName { get; private set; }
 
             /// <summary>

@@ -571,7 +571,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Universal
 
                 try
                 {
-                    await feed.InstallPackageAsync(packageStream, canOverwrite ? InstallPackageOptions.Overwrite : InstallPackageOptions.FailIfExists);
+                    await feed.InstallPackageAsync(packageStream, canOverwrite ? InstallPackageOptions.Overwrite : InstallPackageOptions.CreateOnly);
                 }
                 catch (InvalidPackageException ex)
                 {

@@ -170,7 +170,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Vsix
 
             // Serving an image must not count as a download, unlike the "downloads" branch, which
             // opens with no options and so increments the count.
-            using (var packageStream = await feed.OpenPackageAsync(package.Id, package.Version, OpenPackageOptions.DoNotIncrementDownloadCount))
+            using (var packageStream = await feed.OpenPackageAsync(package.Id, package.Version, OpenPackageOptions.DoNotRecordDownload))
             using (var zip = new ZipArchive(packageStream, ZipArchiveMode.Read))
             {
                 // GetEntry does an exact, case-sensitive lookup. A path the manifest names but the

@@ -24,5 +24,9 @@ public sealed class SecuredTaskDeniedException(Enum task, string? userName)
     : Exception($"The user \"{userName}\" is not authorized to perform the task {task}.")
 {
     public Enum Task { get; } = task;
+    /// <summary>
+    /// The task's id: the numeric value of <see cref="Task"/>.
+    /// </summary>
+    public int SecuredTask => Convert.ToInt32(this.Task);
     public string? UserName { get; } = userName;
 }

@@ -10,16 +10,22 @@ using static Privobex.PrivobexLib.Util;
 namespace Privobex.Web.Handlers
 {
     /// <summary>
-    /// Marks a static method the browser may call through <see cref="Controls.Ajax.GetUrl"/>.
+    /// Marks a static method the browser may call through <see cref="Ajax.GetUrl"/>.
     /// </summary>
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class AjaxMethodAttribute : Attribute
     {
-    }
-}
+        public AjaxMethodAttribute() { }
+        /// <summary>
+        /// With <paramref name="validateAntiCsrfToken"/>, the method is called only from pages
+        /// of the same site: a request whose Origin (else Referer) header is missing or names
+        /// another host is refused with 403.
+        /// </summary>
+        public AjaxMethodAttribute(bool validateAntiCsrfToken) => this.ValidateAntiCsrfToken = validateAntiCsrfToken;
 
-namespace Privobex.Web.Controls
-{
+        public bool ValidateAntiCsrfToken { get; }
+    }
+
     /// <summary>
     /// Calls of [AjaxMethod] methods. The URL is the current page's path with the method named in
     /// the query string; the page serving it invokes the method instead of rendering, when the
@@ -77,6 +83,13 @@ namespace Privobex.Web.Controls
 
         internal static async Task InvokeAsync(AhHttpContext context, MethodInfo method)
         {
+            if (method.GetCustomAttribute<AjaxMethodAttribute>()!.ValidateAntiCsrfToken)
+            {
+                var source = context.Request.Headers["Origin"] ?? context.Request.UrlReferrer?.ToString();
+                if (source == null || !Uri.TryCreate(source, UriKind.Absolute, out var sourceUri) || !string.Equals(sourceUri.Authority, context.Request.Url.Authority, StringComparison.OrdinalIgnoreCase))
+                    throw new HttpException(403, "The request did not come from a page of this site.");
+            }
+
             var args = method.GetParameters().Select(p => GetArgument(context, p)).ToArray();
             object? result;
             try
@@ -129,7 +142,10 @@ namespace Privobex.Web.Controls
             }
         }
     }
+}
 
+namespace Privobex.Web.Controls
+{
     /// <summary>
     /// A call of an [AjaxMethod] method with its arguments, made when a link is clicked.
     /// </summary>

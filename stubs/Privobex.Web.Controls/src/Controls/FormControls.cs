@@ -40,7 +40,7 @@ public class AhFileUpload : Element, ISimplePostControl, ISimplePostProcessor
 /// A multi-select list of tags (the available ones and those selected); after a postback
 /// SelectedTags holds the chosen ones.
 /// </summary>
-public class TagTextBox : Element, ISimplePostControl
+public class TagTextBox : ServerValidatedElement, ISimplePostControl
 {
     private readonly IEnumerable<string> availableTags;
 
@@ -58,6 +58,11 @@ public class TagTextBox : Element, ISimplePostControl
         get => this.Attributes["data-placeholder"];
         set => this.Attributes["data-placeholder"] = value;
     }
+    public bool Required
+    {
+        get => this.Attributes["required"] != null;
+        set => this.Attributes["required"] = value ? "required" : null;
+    }
     public bool AllowTagCreation
     {
         get => this.Attributes["data-allow-create"] != null;
@@ -70,6 +75,10 @@ public class TagTextBox : Element, ISimplePostControl
         set => this.Attributes["name"] = value;
     }
     void ISimplePostControl.SetValues(string[] values) => this.SelectedTags = values;
+    /// <summary>
+    /// The selected tags, comma-separated.
+    /// </summary>
+    protected override string? ValidatedValue => string.Join(",", this.SelectedTags);
 
     protected override void WriteInnerHtml(SlimHtmlTextWriter writer)
     {
@@ -120,11 +129,73 @@ public class StyleBlock(string css) : SimplePageControl
 }
 
 /// <summary>
-/// A drop-down list with a search box (class "select2").
+/// A drop-down list with a search box (class "select2"). With GetOptionsAsync, the options are
+/// those it gives for an empty search when the page is written, and the browser can ask for the
+/// options of a search at data-options-url (the page answers with [{id, text}] as JSON); a
+/// selected or posted value that is not among the options yet is added as an option.
 /// </summary>
-public class Select2 : Select
+public class Select2 : Select, IControlDataProvider
 {
     public Select2(params object?[] items) : base(items) => this.Classes.Add("select2");
+
+    public Func<string, AhHttpContext, IAsyncEnumerable<Option>>? GetOptionsAsync { get; set; }
+    /// <summary>
+    /// Lets the user enter a value that is not among the options.
+    /// </summary>
+    public bool AllowOptionCreation
+    {
+        get => this.Attributes["data-tags"] != null;
+        set => this.Attributes["data-tags"] = value ? "true" : null;
+    }
+    public string? PlaceHolder
+    {
+        get => this.Attributes["data-placeholder"];
+        set => this.Attributes["data-placeholder"] = value;
+    }
+    public bool AllowMultiple
+    {
+        get => this.Multiple;
+        set => this.Multiple = value;
+    }
+
+    protected override void SelectValues(string[] values)
+    {
+        base.SelectValues(values);
+        if (this.GetOptionsAsync != null || this.AllowOptionCreation)
+        {
+            foreach (var value in values.Where(v => !this.Items.Any(i => i.Value == v)))
+                this.Items.Add(new Option(value, value, true));
+        }
+    }
+
+    async Task<string> IControlDataProvider.GetDataJsonAsync(AhHttpContext context, string term)
+    {
+        var options = this.GetOptionsAsync != null ? await this.GetOptionsAsync(term, context).ToListAsync(context.CancellationToken).ConfigureAwait(false) : [];
+        return JavaScript.ToJson(options.Select(o => new { id = o.Value, text = o.InnerText }));
+    }
+
+    protected override async Task BeforeWriteHtmlAsync()
+    {
+        if (this.GetOptionsAsync != null)
+        {
+            var context = AhHttpContext.Current!;
+            this.Attributes["data-options-url"] = PageFree.SimplePageBase.GetControlDataUrl(context, this.ID!);
+            await foreach (var option in this.GetOptionsAsync(string.Empty, context).ConfigureAwait(false))
+            {
+                var index = this.Items.FindIndex(i => i.Value == option.Value);
+                if (index < 0)
+                {
+                    this.Items.Add(option);
+                }
+                else
+                {
+                    option.Selected = this.Items[index].Selected;
+                    this.Items[index] = option;
+                }
+            }
+        }
+        await base.BeforeWriteHtmlAsync().ConfigureAwait(false);
+    }
 }
 
 /// <summary>

@@ -44,3 +44,12 @@ public interface ISimpleEventProcessor
 {
     Task ProcessEventAsync(string eventName, string eventArgument);
 }
+
+/// <summary>
+/// A control that answers requests of the page for its data (such as suggestions for the text
+/// typed) with JSON; see SimplePageBase.ControlDataField.
+/// </summary>
+internal interface IControlDataProvider
+{
+    Task<string> GetDataJsonAsync(AhHttpContext context, string term);
+}

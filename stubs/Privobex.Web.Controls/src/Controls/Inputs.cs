@@ -1,10 +1,12 @@
 // Stand-in for the maker's web framework: form inputs whose values are posted back to the page.
+using static Privobex.PrivobexLib.Util;
+
 namespace Privobex.Web.Controls;
 
 /// <summary>
 /// An input element of the given type; after a postback it holds the posted value.
 /// </summary>
-public abstract class AhInputBase : Element, ISimplePostControl
+public abstract class AhInputBase : ServerValidatedElement, ISimplePostControl
 {
     protected AhInputBase(string type) : base("input") => this.Attributes["type"] = type;
 
@@ -38,6 +40,11 @@ public abstract class AhInputBase : Element, ISimplePostControl
         get => int.TryParse(this.Attributes["maxlength"], out var n) ? n : null;
         set => this.Attributes["maxlength"] = value?.ToString();
     }
+    public string? ToolTip
+    {
+        get => this.Attributes["title"];
+        set => this.Attributes["title"] = value;
+    }
     /// <summary>
     /// Unless set, the browser is asked not to fill the input in itself.
     /// </summary>
@@ -55,9 +62,10 @@ public abstract class AhInputBase : Element, ISimplePostControl
     void ISimplePostControl.SetValues(string[] values) => this.SetValue(values.FirstOrDefault() ?? string.Empty);
 
     protected virtual void SetValue(string value) => this.Value = value;
+    protected override string? ValidatedValue => this.Value;
 }
 
-public class AhTextInput : AhInputBase
+public class AhTextInput : AhInputBase, IControlDataProvider
 {
     public AhTextInput() : base("text") => this.AllowBrowserAutoComplete = false;
 
@@ -78,16 +86,54 @@ public class AhTextInput : AhInputBase
         }
     }
     private ValidationType? type;
+    /// <summary>
+    /// The smallest number the browser accepts.
+    /// </summary>
+    public int? Minimum
+    {
+        get => int.TryParse(this.Attributes["min"], out var n) ? n : null;
+        set => this.Attributes["min"] = value?.ToString();
+    }
+    /// <summary>
+    /// The regular expression the whole value must match in the browser, which shows
+    /// ValueValidationMessage (unless a ToolTip is set) when it does not.
+    /// </summary>
+    public string? Pattern
+    {
+        get => this.Attributes["pattern"];
+        set => this.Attributes["pattern"] = value;
+    }
+    public string? ValueValidationMessage { get; set; }
 
     /// <summary>
     /// Values the browser offers as the user types.
     /// </summary>
     public IEnumerable<string>? AutoCompleteValues { get; set; }
+    /// <summary>
+    /// Gives the values offered for the text typed so far: the browser asks for them again as the
+    /// text changes (the page answers with the list as JSON).
+    /// </summary>
+    public Func<string, AhHttpContext, IAsyncEnumerable<string>>? GetAutoCompleteValues { get; set; }
+
+    async Task<string> IControlDataProvider.GetDataJsonAsync(AhHttpContext context, string term)
+    {
+        var values = this.GetAutoCompleteValues != null ? await this.GetAutoCompleteValues(term, context).ToListAsync(context.CancellationToken).ConfigureAwait(false) : [];
+        return JavaScript.ToJson(values);
+    }
+
+    protected override async Task BeforeWriteHtmlAsync()
+    {
+        if (this.GetAutoCompleteValues != null && this.AutoCompleteValues == null)
+            this.AutoCompleteValues = await this.GetAutoCompleteValues(this.Value ?? string.Empty, AhHttpContext.Current!).ToListAsync().ConfigureAwait(false);
+        await base.BeforeWriteHtmlAsync().ConfigureAwait(false);
+    }
 
     protected override void WriteHtml(SlimHtmlTextWriter writer)
     {
+        // Browsers add the title to their message for a value that does not match.
+        this.Attributes["title"] ??= this.ValueValidationMessage;
         var values = this.AutoCompleteValues?.ToList();
-        if (values == null || values.Count == 0 || !this.Visible)
+        if (values == null || (values.Count == 0 && this.GetAutoCompleteValues == null) || !this.Visible)
         {
             base.WriteHtml(writer);
             return;
@@ -95,6 +141,11 @@ public class AhTextInput : AhInputBase
 
         var listId = this.ID + "-values";
         this.Attributes["list"] = listId;
+        if (this.GetAutoCompleteValues != null)
+        {
+            // Refills the list with the values the page gives for the text typed.
+            this.Attributes["oninput"] = "var l=document.getElementById(" + JavaScript.ToJson(listId) + ");fetch(" + JavaScript.ToJson(PageFree.SimplePageBase.GetControlDataUrl(AhHttpContext.Current!, this.ID!)) + "+'&" + PageFree.SimplePageBase.ControlDataTermField + "='+encodeURIComponent(this.value)).then(function(r){return r.json();}).then(function(v){l.innerHTML='';v.forEach(function(s){var o=document.createElement('option');o.value=s;l.appendChild(o);});});";
+        }
         base.WriteHtml(writer);
         writer.WriteStartTag("datalist");
         writer.WriteAttribute("id", listId);
@@ -124,6 +175,7 @@ public class AhPasswordInput : AhInputBase
     public string? PasswordValue => this.Password;
 
     protected override void SetValue(string value) => this.Password = value;
+    protected override string? ValidatedValue => this.Password;
 }
 
 /// <summary>
@@ -135,6 +187,11 @@ public class AhCheckboxInput : AhInputBase, ISimplePostProcessor
     public AhCheckboxInput(string? labelText) : this() => this.LabelText = labelText;
 
     public string? LabelText { get; set; }
+    public string? Label
+    {
+        get => this.LabelText;
+        set => this.LabelText = value;
+    }
     public bool Checked
     {
         get => this.Attributes["checked"] != null;
@@ -163,7 +220,7 @@ public class AhCheckboxInput : AhInputBase, ISimplePostProcessor
 /// <summary>
 /// A multi-line text input; after a postback it holds the posted text.
 /// </summary>
-public class AhTextArea : Element, ISimplePostControl
+public class AhTextArea : ServerValidatedElement, ISimplePostControl
 {
     public AhTextArea() : base("textarea") { }
 
@@ -195,6 +252,7 @@ public class AhTextArea : Element, ISimplePostControl
         set => this.Attributes["name"] = value;
     }
     void ISimplePostControl.SetValues(string[] values) => this.Value = values.FirstOrDefault();
+    protected override string? ValidatedValue => this.Value;
 
     protected override void WriteInnerHtml(SlimHtmlTextWriter writer)
     {

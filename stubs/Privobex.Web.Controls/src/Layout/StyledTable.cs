@@ -60,13 +60,18 @@ public class StyledTableCell : Element
         set => this.Attributes["colspan"] = value?.ToString();
     }
     /// <summary>
-    /// The width in pixels.
+    /// The width (a plain number is in pixels).
     /// </summary>
-    public int? Width
+    public CssUnit? Width
     {
-        get => int.TryParse(this.Attributes["width"], out var n) ? n : null;
-        set => this.Attributes["width"] = value?.ToString();
+        get => this.width;
+        set
+        {
+            this.width = value;
+            this.Attributes["width"] = value?.ToString();
+        }
     }
+    private CssUnit? width;
 }
 
 public class StyledTableHeaderCell : StyledTableCell

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Text;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
+using Privobex.Web.Handlers;
 
 namespace Privobex.Web.PageFree;
 
@@ -30,6 +31,11 @@ public abstract class SimplePageBase : IHttpAsyncHandler
     /// Query string argument naming the element a partial render returns.
     /// </summary>
     public const string PartialRenderField = "__AhPartialRender";
+    /// <summary>
+    /// Query string arguments asking a control of the page for data (its ID, and the text typed).
+    /// </summary>
+    public const string ControlDataField = "__AhControlData";
+    public const string ControlDataTermField = "term";
 
     private const string FooterTemplate = "<footer class=\"page-footer\"><span class=\"product-version\">$PRODUCT_VERSION$</span> <span class=\"build-info\">$RIGHT_SIDE_BUILD_INFO_SUFFIX$</span></footer>";
 
@@ -70,7 +76,8 @@ public abstract class SimplePageBase : IHttpAsyncHandler
     public bool IsModal => this.GetType().IsDefined(typeof(ModalPageAttribute), true);
     public virtual bool IsDarkModeEnabled => false;
     /// <summary>
-    /// False when a validator of the page failed while handling the postback.
+    /// False when a validator of the page failed while handling the postback (validators run
+    /// unless the posting button has CausesValidation turned off).
     /// </summary>
     public bool IsValid { get; private set; } = true;
     public bool IsPostBack => this.Context.Request.HttpMethod == "POST" && this.Context.Request.Form[EventTargetField] != null;
@@ -84,6 +91,16 @@ public abstract class SimplePageBase : IHttpAsyncHandler
     public bool IsPartialRender() => this.Context.Request.QueryString[PartialRenderField] != null;
 
     public static KeyValuePair<string, object?> Arg(string name, object? value) => new(name, value);
+
+    /// <summary>
+    /// The URL of the current page that asks the control with the given ID for its data (see
+    /// IControlDataProvider); the text typed is added as the "term" argument.
+    /// </summary>
+    internal static string GetControlDataUrl(AhHttpContext context, string controlId)
+    {
+        var url = context.Request.RawUrl;
+        return url + (url.Contains('?') ? "&" : "?") + ControlDataField + "=" + Uri.EscapeDataString(controlId);
+    }
 
     public virtual async Task ProcessRequestAsync(AhHttpContext context)
     {
@@ -109,6 +126,15 @@ public abstract class SimplePageBase : IHttpAsyncHandler
         var controls = this.GetAllControls().ToList();
         foreach (var c in controls)
             AssignClientId(c);
+
+        var dataId = context.Request.QueryString[ControlDataField];
+        if (dataId != null)
+        {
+            var provider = controls.FirstOrDefault(c => c.HasId && c.ID == dataId) as IControlDataProvider ?? throw new HttpException(404, "The page has no element " + dataId + ".");
+            response.ContentType = "application/json";
+            response.Write(await provider.GetDataJsonAsync(context, context.Request.QueryString[ControlDataTermField] ?? string.Empty).ConfigureAwait(false));
+            return;
+        }
 
         if (this.IsPostBack)
         {
@@ -225,6 +251,14 @@ public abstract class SimplePageBase : IHttpAsyncHandler
 
         var targetId = form[EventTargetField];
         var target = visible.FirstOrDefault(c => c.HasId && c.ID == targetId) as ISimpleEventProcessor;
+        if (target is not Controls.ButtonLinks.PostBackButtonLink { CausesValidation: false })
+        {
+            foreach (var v in visible.OfType<ISimpleValidator>())
+            {
+                if (!(await v.ValidateAsync().ConfigureAwait(false)).IsValid)
+                    this.IsValid = false;
+            }
+        }
         if (target != null)
             await target.ProcessEventAsync(form[EventNameField] ?? string.Empty, form[EventArgumentField] ?? string.Empty).ConfigureAwait(false);
     }

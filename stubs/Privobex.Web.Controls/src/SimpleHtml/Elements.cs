@@ -186,7 +186,7 @@ public class A : Element
 /// <summary>
 /// A drop-down list; after a postback the posted choice is selected.
 /// </summary>
-public class Select : Element, ISimplePostControl
+public class Select : ServerValidatedElement, ISimplePostControl
 {
     public Select() : base("select") { }
     /// <summary>
@@ -217,11 +217,13 @@ public class Select : Element, ISimplePostControl
     public string[] SelectedValues
     {
         get => this.Items.Where(i => i.Selected).Select(i => i.Value ?? string.Empty).ToArray();
-        set
-        {
-            foreach (var item in this.Items)
-                item.Selected = value.Contains(item.Value);
-        }
+        set => this.SelectValues(value);
+    }
+
+    protected virtual void SelectValues(string[] values)
+    {
+        foreach (var item in this.Items)
+            item.Selected = values.Contains(item.Value);
     }
 
     string ISimplePostControl.Key
@@ -230,6 +232,7 @@ public class Select : Element, ISimplePostControl
         set => this.Attributes["name"] = value;
     }
     void ISimplePostControl.SetValues(string[] values) => this.SelectedValues = values;
+    protected override string? ValidatedValue => this.SelectedValue;
 
     protected override void WriteInnerHtml(SlimHtmlTextWriter writer)
     {

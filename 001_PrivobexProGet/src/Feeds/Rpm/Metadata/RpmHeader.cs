@@ -181,7 +181,7 @@ public sealed class RpmHeader : IPackageManifest<RpmHeader>
             || fileName.StartsWith("/usr/sbin/", StringComparison.Ordinal);
     }
 
-    static (RpmHeader Manifest, byte[] SerializedManifest) IPackageManifest<RpmHeader>.ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    static (RpmHeader, byte[]) IPackageManifest<RpmHeader>.ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         var sourcePackage = false;
         if (installMetadata.PUrl is not null)

@@ -1,5 +1,4 @@
 using System.Xml;
-using Privobex.ProGet.Feeds.Rpm.Signatures;
 
 namespace Privobex.ProGet.Feeds.Rpm.Xml;
 

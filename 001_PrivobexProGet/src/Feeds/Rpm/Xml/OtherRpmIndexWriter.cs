@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Xml;
-using Privobex.ProGet.Feeds.Rpm.Signatures;
 
 namespace Privobex.ProGet.Feeds.Rpm.Xml
 {

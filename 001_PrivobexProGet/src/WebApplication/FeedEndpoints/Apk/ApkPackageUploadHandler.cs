@@ -27,7 +27,7 @@ internal sealed class ApkPackageUploadHandler : EndpointSubhandler<ApkFeed>
         // overwrite privilege.
         await feed.AddPackageAsync(
             context.Request.GetBufferlessInputStream(),
-            apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.Default : InstallPackageOptions.NoOverwrite,
+            apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.Default : InstallPackageOptions.CreateOnly,
             cancellationToken: context.CancellationToken
         ).ConfigureAwait(false);
 

@@ -27,7 +27,7 @@ internal sealed partial class CargoWebApiHandler : EndpointSubhandler<CargoFeed>
             // on this feed; otherwise DoNotOverwrite is passed.
             await feed.AddPackageAsync(
                 context.Request.InputStream,
-                apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.DoNotOverwrite,
+                apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly,
                 cancellationToken: default
             );
 

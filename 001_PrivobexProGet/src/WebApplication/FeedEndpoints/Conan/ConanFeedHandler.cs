@@ -337,7 +337,7 @@ internal sealed partial class ConanFeedHandler : FeedHandler<ConanFeed>
 
         // The request body is streamed without buffering. Overwriting an existing file is refused
         // unless the caller has overwrite rights on this feed.
-        await feed.AddPackageAsync(context.Request.GetBufferlessInputStream(), apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.NoOverwrite, new PackageInstallMetadata { PUrl = puid });
+        await feed.AddPackageAsync(context.Request.GetBufferlessInputStream(), apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly, new PackageInstallMetadata { PUrl = puid });
         context.Response.StatusCode = 201;
     }
 

@@ -23,7 +23,7 @@ internal sealed class CranPackageUploadHandler : EndpointSubhandler<CranFeed>
         apiContext.ValidatePrivileges(SecuredTasks.PackageAccess_Writer, feed.FeedId);
         await feed.AddPackageAsync(
             context.Request.GetBufferlessInputStream(),
-            apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.Default : InstallPackageOptions.NoOverwrite,
+            apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.Default : InstallPackageOptions.CreateOnly,
             null,
             context.CancellationToken
         ).ConfigureAwait(false);

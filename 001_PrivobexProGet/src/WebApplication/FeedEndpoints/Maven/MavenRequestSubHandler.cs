@@ -7,7 +7,6 @@ using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Maven2;
 using Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers;
 using Privobex.ProGet.WebApplication.Security;
-using MavenArtifact = Privobex.ProGet.Feeds.Maven2.Maven2Artifact;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven;
 

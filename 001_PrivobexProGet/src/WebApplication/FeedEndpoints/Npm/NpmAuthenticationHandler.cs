@@ -1,5 +1,6 @@
 using System.Text.Json;
 using static Privobex.PrivobexLib;
+using Privobex.ProGet.Feeds.Npm;
 using Privobex.ProGet.Web.Security;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;

@@ -1,6 +1,8 @@
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Privobex.ProGet.Feeds.Npm;
+using Privobex.ProGet.WebApplication.Security;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Npm;
 

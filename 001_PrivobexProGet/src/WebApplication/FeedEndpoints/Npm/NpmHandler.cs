@@ -1,6 +1,8 @@
 using System.Text.Json;
 using Privobex.Web.PageFree;
 using Privobex.Web.Security;
+using Privobex.ProGet.Feeds.Npm;
+using Privobex.ProGet.WebApplication.Security;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Npm;
 

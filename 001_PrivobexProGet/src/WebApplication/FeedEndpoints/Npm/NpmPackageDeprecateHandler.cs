@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Privobex.ProGet.Feeds.Npm;
+using Privobex.ProGet.WebApplication.Security;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Npm;
 

@@ -47,7 +47,7 @@ internal sealed class NpmPackagePublishHandler : NpmFeedHandlerBase
             packageStream = ReadPackage(inputStream, out distTags);
             using (packageStream)
             {
-                var package = await feed.AddPackageAsync(packageStream, unvalidated ? Feeds.InstallPackageOptions.None : Feeds.InstallPackageOptions.IsNotValidated);
+                var package = await feed.AddPackageAsync(packageStream, unvalidated ? Feeds.InstallPackageOptions.None : Feeds.InstallPackageOptions.CreateOnly);
                 // Tags are applied only after the package is added, because each tag needs the
                 // stored package's name id. Each tag value must parse as a semantic version, or
                 // the request fails with the package already stored.

@@ -25,7 +25,7 @@ internal sealed class PubPublishHandler : EndpointSubhandler<PubFeed>
         apiContext.ValidatePrivileges(ProGetSecuredTask.AddPackages, feed.FeedId);
         // Without overwrite rights the upload is added with PreventOverwrite, so an existing
         // version is not replaced.
-        await feed.AddPackageAsync(context.Request.Files[0].InputStream, apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.PreventOverwrite);
+        await feed.AddPackageAsync(context.Request.Files[0].InputStream, apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly);
 
         context.Response.StatusCode = 204;
         // Replies 204 and points Location at the finalize url.

@@ -42,7 +42,7 @@ internal sealed class LegacyUploadHandler : EndpointSubhandler<PypiFeed>
         {
             await feed.AddPackageAsync(
                 file.InputStream,
-                canOverwrite ? InstallPackageOptions.RetainNewest : InstallPackageOptions.FailOnConflict,
+                canOverwrite ? InstallPackageOptions.Overwrite : InstallPackageOptions.CreateOnly,
                 new PackageInstallMetadata
                 {
                     FileName = fileName

@@ -38,7 +38,7 @@ internal sealed class SimpleUploadHandler : EndpointSubhandler<PypiFeed>
             {
                 await src.CopyToAsync(tempStream, context.CancellationToken);
                 tempStream.Position = 0;
-                await feed.AddPackageAsync(tempStream, canOverwrite ? InstallPackageOptions.None : InstallPackageOptions.PreventOverwrite, new PackageInstallMetadata() { FileName = fileName }, context.CancellationToken);
+                await feed.AddPackageAsync(tempStream, canOverwrite ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly, new PackageInstallMetadata() { FileName = fileName }, context.CancellationToken);
             }
         }
         catch (PackageAlreadyExistsException) when (!canOverwrite)

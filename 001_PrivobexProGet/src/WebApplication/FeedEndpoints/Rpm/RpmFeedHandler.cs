@@ -62,7 +62,7 @@ internal sealed class RpmFeedHandler : FeedHandler<RpmFeed>
             // DoNotOverwrite, which surfaces as PackageAlreadyExistsException.
             await feed.InstallPackageAsync(
                 context.Request.GetBufferlessInputStream(),
-                apiContext.IsAuthorizedForTask(ProGetSecuredTask.OverwriteUploadedPackages, feed.FeedId) ? InstallPackageOptions.Default : InstallPackageOptions.DoNotOverwrite
+                apiContext.IsAuthorizedForTask(ProGetSecuredTask.OverwriteUploadedPackages, feed.FeedId) ? InstallPackageOptions.Default : InstallPackageOptions.CreateOnly
             );
         }
         catch (InvalidPackageException)

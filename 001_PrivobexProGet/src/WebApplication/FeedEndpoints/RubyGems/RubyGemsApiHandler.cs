@@ -52,11 +52,11 @@ internal sealed partial class RubyGemsApiHandler : RubyGemsFeedHandler
             // The caller must be allowed to add packages before the body is read.
             ValidatePrivileges(apiContext, feed, ProGetSecuredTask.AddPackageFeed);
 
-            // Callers who already hold the install privilege on this feed get
-            // SkipPackageInstallation. Everyone else gets RunPackageInstallationIfAuthorized.
+            // Callers who already hold the install privilege on this feed may replace an existing
+            // version. Everyone else gets CreateOnly.
             var installOptions = apiContext.IsAuthorizedForTask(ProGetSecuredTask.FeedPackageInstall, feed.FeedId)
-                ? InstallPackageOptions.SkipPackageInstallation
-                : InstallPackageOptions.RunPackageInstallationIfAuthorized;
+                ? InstallPackageOptions.None
+                : InstallPackageOptions.CreateOnly;
 
             // The request body is passed through as the gem file stream, with no parsing here.
             await feed.AddPackageAsync(context.Request.InputStream, installOptions);

@@ -54,7 +54,7 @@ internal sealed partial class AdministrationOverviewPage : ProGetSimplePage, IPr
             {
                 // Anonymous users are redirected to log in with a return URL. Signed-in users
                 // without the task get a warning on the page instead.
-                this.Context.Response.Redirect(LogInPage.BuildUrl(returnUrl: true));
+                this.Context.Response.Redirect(LogInPage.BuildUrl(true));
             }
             else
             {

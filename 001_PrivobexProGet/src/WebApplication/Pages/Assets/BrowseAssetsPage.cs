@@ -16,6 +16,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Assets;
 
+using Web = Privobex.Web;
+
 [CanonicalRegexUrl]
 [SecuredTaskRequired(ProGetSecuredTask.Feed_Connect)]
 internal sealed partial class BrowseAssetsPage : ProGetSimplePage, IScopedByFeed, IPageFreeRegexHandler

@@ -1,3 +1,4 @@
+using Privobex.ProGet.Licenses;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

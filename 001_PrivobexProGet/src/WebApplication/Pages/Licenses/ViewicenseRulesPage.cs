@@ -12,6 +12,8 @@ using SlimForm = Privobex.Web.Controls.SlimFormField;
 
 namespace Privobex.ProGet.WebApplication.Pages.Licenses;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// Modal page listing, for one license, the rule every policy applies to it; only users allowed to
 /// manage global license rules may open it.

@@ -15,7 +15,6 @@ using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Loupe.Extensibility.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Packages;
 

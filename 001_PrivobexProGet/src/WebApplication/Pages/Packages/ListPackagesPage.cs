@@ -30,6 +30,8 @@ using Tag = Privobex.Web.Controls.Element;
 
 namespace Privobex.ProGet.WebApplication.Pages.Packages;
 
+using Web = Privobex.Web;
+
 [SecuredTaskRequired(ProGetSecuredTask.FeedUsage)]
 internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
 {

@@ -352,7 +352,7 @@ internal class PackageOverviewPage : PackagePageBase
 
     private SimplePageControl AddMigrationAlert()
     {
-        if (this.PackageFeed.FeedType != ProGetFeedType.NuGet || this.PackageVersion.Split(".").Length >= 3)
+        if (this.PackageFeed.FeedType != FeedType.NuGet || this.PackageVersion.Split(".").Length >= 3)
             return [];
 
         var hasWriteAccess = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.DeletePackage, this.PackageFeed.FeedId) && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.UploadPackage, this.PackageFeed.FeedId);

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Privobex.ProGet.Licensing;
 using Privobex.Web.Controls.Layout.Modifiers;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;

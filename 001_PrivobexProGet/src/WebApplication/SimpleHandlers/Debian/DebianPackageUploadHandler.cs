@@ -98,13 +98,13 @@ public sealed class DebianPackageUploadHandler : IHttpAsyncHandler
 
             using (var feed = new DebianFeed(feedDto))
             {
-                // Callers without approve permission can still upload, but their packages are
-                // installed as not approved.
+                // Callers without approve permission can still upload, but may not replace an
+                // existing version.
                 var approve = apiContext.IsAuthorizedForTask(SecuredTasks.Packages_Approve, feed.FeedId);
 
                 try
                 {
-                    await feed.InstallPackageAsync(componentPath, stream, approve ? InstallPackageOptions.None : InstallPackageOptions.NotApproved);
+                    await feed.InstallPackageAsync(componentPath, stream, approve ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly);
                 }
                 catch (PackageAlreadyExistsException ex)
                 {

@@ -12,6 +12,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement
 {
+    using Web = Privobex.Web;
+
     [ModalPage]
     [PageTitle("Configure Node Messenger Endpoint")]
     [SecuredTaskRequired(ProGetSecuredTask.ManageConfiguration)]

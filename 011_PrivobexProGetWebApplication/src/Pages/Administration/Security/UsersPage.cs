@@ -15,6 +15,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Security
 {
+    using Web = Privobex.Web;
+
     /// <summary>
     /// Lists the built-in directory's users with their groups and flags reserved names and an
     /// unchanged default Admin password; other directories get only a notice and the privilege test
@@ -79,7 +81,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security
 
             foreach (var user in selected)
             {
-                var idCell = new StyledTableCell(new ModalHyperLink(CreateOrEditUserPage.BuildUrl(user.User_Name), user.User_Name)
+                var idCell = new StyledTableCell(new ModalHyperLink(Users.CreateOrEditUserPage.BuildUrl(user.User_Name), user.User_Name)
                 {
                     UpdateOnClose = table
                 });

@@ -11,6 +11,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Debian.Packages;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// Pulls a package from the feed's connectors or from a one-off repository and installs it into
 /// this feed.
@@ -139,7 +141,7 @@ internal sealed class PullDebianPackagePage : ProGetSimplePage, IScopedByFeed
                                 if (packageStream == null)
                                     continue;
 
-                                await feed.InstallPackageAsync(component, packageStream, InstallPackageOptions.ShowInHistory);
+                                await feed.InstallPackageAsync(component, packageStream, InstallPackageOptions.Default);
                             }
 
                             // Stops at the first connector that installs the package.

@@ -63,7 +63,7 @@ internal sealed class UploadDebianPackagePage : ProGetSimplePage, IScopedByFeed
                         await feed.InstallPackageAsync(
                             txtComponent.Value,
                             ctlFile.UploadedFile,
-                            WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage, this.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.ShowInHistory
+                            WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage, this.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly
                         );
                     }
                 }

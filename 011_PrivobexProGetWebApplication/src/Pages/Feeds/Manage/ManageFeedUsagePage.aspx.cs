@@ -37,7 +37,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
         internal static InfoBlock CreateStatusBlock(PackageUsage u)
         {
             // Any status other than Installed is treated as removed and shows the removal date.
-            if (u.PackageStatus_Code == PackageStatus.Installed)
+            if (u.PackageStatus_Code == Privobex.ProGet.Data.Domains.PackageStatus.Installed)
                 return InfoBlock.Success("Installed " + WUtil.FormatUtcDateTime(u.Installed_Date, DateTimeFormat.Relative));
             return InfoBlock.Info("Removed " + WUtil.FormatUtcDateTime(u.Removed_Date, DateTimeFormat.Relative));
         }

@@ -18,6 +18,8 @@ using Privobex.Web.Handlers;
 
 namespace Privobex.ProGet.WebApplication.Pages.Npm.Feeds
 {
+    using Web = Privobex.Web;
+
     /// <summary>
     /// The route accepts three or four path segments after the prefix; the atomic group stops
     /// backtracking once the segments are consumed.

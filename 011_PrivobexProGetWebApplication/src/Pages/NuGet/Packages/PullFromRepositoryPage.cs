@@ -93,9 +93,9 @@ internal sealed class PullFromRepositoryPage : ProGetSimplePage, IScopedByFeed
                     }
                     tempStream.Position = 0;
 
-                    // Users without package admin rights on this feed install with auditing
-                    // enabled.
-                    await feed.InstallPackageAsync(tempStream, WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.PackagesAdmin, this.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.EnableAudit);
+                    // Users without package admin rights on this feed may not replace an existing
+                    // version.
+                    await feed.InstallPackageAsync(tempStream, WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.PackagesAdmin, this.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly);
                 }
                 catch (Exception ex)
                 {

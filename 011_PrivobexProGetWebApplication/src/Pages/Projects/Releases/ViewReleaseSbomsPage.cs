@@ -15,6 +15,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Projects.Releases
 {
+    using Web = Privobex.Web;
+
     /// <summary>
     /// Lists a release's uploaded SBOM files, newest first, with download and delete.
     /// </summary>

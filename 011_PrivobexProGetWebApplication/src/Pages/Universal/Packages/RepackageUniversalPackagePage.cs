@@ -212,7 +212,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Universal.Packages
                                 targetFeedId
                             )
                             ? InstallPackageOptions.Default
-                            : InstallPackageOptions.NoOverwrite
+                            : InstallPackageOptions.CreateOnly
                         );
 
                         // A promotion is recorded only for cross-feed moves. The record keeps the
@@ -234,7 +234,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Universal.Packages
 
                     // On success the modal closes and goes to the new version's overview in the
                     // target feed, which may differ from the feed it was opened from.
-                    this.CloseModalWindow(PackageOverviewPage.BuildUrl(targetFeedId, new CommonPackageId(this.Group, this.Name, newVersion)));
+                    this.CloseModalWindow(PackageOverviewPage.BuildUrl(targetFeedId, this.Group, this.Name, newVersion.ToString()));
                 }
             };
 

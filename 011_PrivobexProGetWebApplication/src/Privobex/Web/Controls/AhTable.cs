@@ -94,7 +94,7 @@ namespace Privobex.Web.Controls
         }
 
         public void AddRow(AhTableRow row) => this.Body.Rows.Add(row);
-        public void AddHeaderRow(AhTableRow row) => this.Head.Rows.Add(row);
+        public void AddHeaderRow(AhTableHeaderRow row) => this.Head.Rows.Add(row);
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
@@ -166,7 +166,7 @@ namespace Privobex.Web.Controls
         /// Any failure after the event check is logged and returned as a single error row, so the
         /// client still gets valid JSON.
         /// </summary>
-        async Task ISimpleCallbackHandler.ProcessRequestAsync(System.Web.HttpContext context, string eventName, string eventArgument)
+        async Task ISimpleCallbackHandler.ProcessRequestAsync(AhHttpContext context, string eventName, string eventArgument)
         {
             if (eventName != "ahTable")
                 throw new InvalidOperationException("Expected event code ahTable.");

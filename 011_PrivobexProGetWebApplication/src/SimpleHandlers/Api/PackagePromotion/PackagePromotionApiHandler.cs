@@ -299,7 +299,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                     throw new HttpException(400, "toFeed cannot be used when the fromFeed has configured a target feed in the Promote To Feed setting.");
             }
         }
-        private async Task<PackageStorePackageId> GetPackageId(PromotePackageUrlArguments args, Feed fromFeed, ISyncFeed fromSyncFeed, bool isDockerFeed)
+        private async Task<ReplicationPackageId> GetPackageId(PromotePackageUrlArguments args, Feed fromFeed, ISyncFeed fromSyncFeed, bool isDockerFeed)
         {
             if (!isDockerFeed)
             {
@@ -316,9 +316,9 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
 
             // For a repackage Version was cleared in Validate, so the source version then comes
             // from OldVersion.
-            return new PackageStorePackageId(args.GroupName, args.PackageName, AH.CoalesceString(args.Version, args.OldVersion));
+            return new ReplicationPackageId(args.GroupName, args.PackageName, AH.CoalesceString(args.Version, args.OldVersion));
         }
-        private async Task SyncDockerImage(ISyncFeed fromSyncFeed, ISyncFeed toSyncFeed, PackageStorePackageId packageId)
+        private async Task SyncDockerImage(ISyncFeed fromSyncFeed, ISyncFeed toSyncFeed, ReplicationPackageId packageId)
         {
             var fromDockerFeed = fromSyncFeed as DockerFeed;
             var toDockerFeed = toSyncFeed as DockerFeed;
@@ -330,7 +330,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
             var db = new Context(true);
             try
             {
-                await SyncItemAsync(new PackageStorePackageId(null, packageId.Name, packageId.Version, "repo"));
+                await SyncItemAsync(new ReplicationPackageId(null, packageId.Name, packageId.Version, "repo"));
 
                 // Blobs are copied only when at least one feed keeps its own blob storage; with
                 // common storage on both sides the layers are already shared and only the repo,
@@ -347,16 +347,16 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                         throw new InvalidOperationException($"Specified image ({packageId.Name}:{srcTag.Tag_Name}) includes a fat manifest and cannot be promoted.  Please tag and push this image via the docker command line");
 
                     if (manifest.Config != null)
-                        await SyncItemAsync(new PackageStorePackageId(null, manifest.Config.Digest.ToString(), "(blob)", "blob"));
+                        await SyncItemAsync(new ReplicationPackageId(null, manifest.Config.Digest.ToString(), "(blob)", "blob"));
 
                     foreach (var layer in manifest.Layers)
-                        await SyncItemAsync(new PackageStorePackageId(null, layer.Digest.ToString(), "(blob)", "blob"));
+                        await SyncItemAsync(new ReplicationPackageId(null, layer.Digest.ToString(), "(blob)", "blob"));
                 }
 
                 // The image and then the tag are installed after the repository and all blobs, so
                 // the tag never points at an image whose content has not arrived yet.
-                await SyncItemAsync(new PackageStorePackageId(packageId.Name, srcTag.Image_Digest, srcTag.Tag_Name, "image"));
-                await SyncItemAsync(new PackageStorePackageId(packageId.Name, srcTag.Tag_Name, "(tag)", "tag"));
+                await SyncItemAsync(new ReplicationPackageId(packageId.Name, srcTag.Image_Digest, srcTag.Tag_Name, "image"));
+                await SyncItemAsync(new ReplicationPackageId(packageId.Name, srcTag.Tag_Name, "(tag)", "tag"));
             }
             finally
             {
@@ -364,7 +364,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                     db.Dispose();
             }
 
-            async Task SyncItemAsync(PackageStorePackageId itemId)
+            async Task SyncItemAsync(ReplicationPackageId itemId)
             {
                 using (var from = await fromSyncFeed.GetSyncPackageAsync(itemId))
                 {
@@ -383,7 +383,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                 }
             }
         }
-        private async Task SyncPackage(ISyncFeed fromSyncFeed, ISyncFeed toSyncFeed, PackageStorePackageId packageId, PromotePackageUrlArguments args)
+        private async Task SyncPackage(ISyncFeed fromSyncFeed, ISyncFeed toSyncFeed, ReplicationPackageId packageId, PromotePackageUrlArguments args)
         {
             var fromFeed = fromSyncFeed as Feed;
             var fromRepackageFeed = fromFeed as IRepackageFeed;

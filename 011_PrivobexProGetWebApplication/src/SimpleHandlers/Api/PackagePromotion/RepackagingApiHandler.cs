@@ -85,7 +85,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                     {
                         // ForcePromote is passed only when the caller also holds PromotePackages
                         // on this feed. Otherwise the call uses no options.
-                        await repackageFeed.RepackageAsync(args.GroupName, args.PackageName, args.Version, args.NewVersion, args.Comments, WebUserContext.IsAuthorizedForTask(Privobex.Security.ProGetSecuredTask.PromotePackages, feed.Feed_Id) ? InstallPackageOptions.ForcePromote : InstallPackageOptions.None);
+                        await repackageFeed.RepackageAsync(args.GroupName, args.PackageName, args.Version, args.NewVersion, args.Comments, WebUserContext.IsAuthorizedForTask(Privobex.Security.ProGetSecuredTask.PromotePackages, feed.Feed_Id) ? InstallPackageOptions.Overwrite : InstallPackageOptions.None);
                     }
                     catch (Exception ex)
                     {

@@ -164,7 +164,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.Packages
                     // Keys without overwrite rights install with DontOverwrite, which surfaces as
                     // PackageAlreadyExistsException and is reported as 403 below.
                     if (!apiContext.CanOverwritePackage(feed.FeedId))
-                        options |= InstallPackageOptions.DontOverwrite;
+                        options |= InstallPackageOptions.CreateOnly;
 
                     try
                     {

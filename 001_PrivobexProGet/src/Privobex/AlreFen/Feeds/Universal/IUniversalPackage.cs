@@ -1,8 +1,8 @@
 using System.Diagnostics.CodeAnalysis;
-using Privobex.AlreFen.Feeds.Universal.JsonModels;
-using Privobex.AlreFen.Licenses;
+using Privobex.ProGet.Feeds.Universal.JsonModels;
+using Privobex.ProGet.Licenses;
 
-namespace Privobex.AlreFen.Feeds.Universal;
+namespace Privobex.ProGet.Feeds.Universal;
 public interface IUniversalPackage : IPackageMetadata
 {
     UPackJsonData UPackMetadata { get; }

@@ -1,6 +1,6 @@
 using Privobex.Serialization;
 
-namespace Privobex.AlreFen.Feeds.Universal;
+namespace Privobex.ProGet.Feeds.Universal;
 
 public sealed class UniversalFeedConfig : FeedConfig
 {

@@ -3,11 +3,11 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Privobex.AlreFen.Data;
-using Privobex.AlreFen.Data.Tables;
-using Privobex.AlreFen.Licenses;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Data.Tables;
+using Privobex.ProGet.Licenses;
 
-namespace Privobex.AlreFen.Feeds.Vsix;
+namespace Privobex.ProGet.Feeds.Vsix;
 
 /// <summary>
 /// Manifest read from either of two XML layouts, chosen by the root element's local name; any other

@@ -3,7 +3,7 @@ using System.Diagnostics.CodeAnalysis;
 
 #nullable disable
 
-namespace Privobex.AlreFen.Feeds.Vsix;
+namespace Privobex.ProGet.Feeds.Vsix;
 
 public sealed class VsixVersion : IEquatable<VsixVersion>, IComparable<VsixVersion>, IPackageVersion<VsixVersion>
 #if NET7_0_OR_GREATER

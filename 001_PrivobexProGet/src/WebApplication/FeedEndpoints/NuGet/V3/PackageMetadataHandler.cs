@@ -14,8 +14,6 @@ using Privobex.ProGet.WebApplication.Pages.Vulnerabilities;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Serialization;
 using Privobex.Web;
-using Maraiah;
-using MaraiahNuGet;
 
 #nullable enable
 

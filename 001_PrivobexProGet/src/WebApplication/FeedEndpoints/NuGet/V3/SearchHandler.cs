@@ -3,12 +3,9 @@ using System.Text.Json;
 using Privobex.Extensions.NuGet;
 using Privobex.ProGet.Feeds.NuGet;
 using Privobex.ProGet.Feeds.NuGet.V3;
-using Privobex.ProGet.WebApplication.Ecosystems.NuGet.V3;
 using Privobex.ProGet.WebApplication.FeedEndpoints;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
-using Maraiah;
-using MaraiahNuGet;
 #nullable enable
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.NuGet.V3;

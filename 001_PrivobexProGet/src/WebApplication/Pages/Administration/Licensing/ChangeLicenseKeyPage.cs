@@ -9,6 +9,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Licensing;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// License-exempt so a bad or expired key can still be replaced.
 /// </summary>

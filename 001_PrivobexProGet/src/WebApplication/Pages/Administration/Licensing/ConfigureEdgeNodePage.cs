@@ -16,6 +16,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Licensing;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// Turns this instance into an edge node or turns that mode off. License-exempt so it can be
 /// reached before a full license is in place.

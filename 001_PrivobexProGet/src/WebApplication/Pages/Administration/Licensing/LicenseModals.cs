@@ -1,4 +1,12 @@
+using System.Web;
+using Privobex.ProGet.Licensing;
+using Privobex.Web.Controls.ButtonLinks;
+using Privobex.Web.HttpArgs;
+using Privobex.Web.PageFree;
+
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Licensing;
+
+using Localization = Privobex.ProGet.WebApplication.Localization;
 
 /// <summary>
 /// Modal for activating a license by hand when automatic activation fails. It skips the license

@@ -13,6 +13,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Licensing;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// Admin overview of key, license and activation state, or of edge node settings when edge mode is
 /// on. License-exempt so it can be viewed in any license state.

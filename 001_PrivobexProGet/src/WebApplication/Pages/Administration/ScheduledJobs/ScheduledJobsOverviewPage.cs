@@ -100,7 +100,7 @@ internal sealed class ScheduledJobsOverviewPage : ProGetSimplePage
                     // Any finished status other than "S" is a warning; only "E" is shown as an
                     // error block.
                     warnings++;
-                    lastExecution = new InfoBlock(lastExecution) { Title = $"Execution resulted in {ExecutionStatus.GetName(task.LastExecution_Status_Code)}", BlockType = task.LastExecution_Status_Code == "E" ? InfoBlockType.Error : InfoBlockType.Warning };
+                    lastExecution = new InfoBlock(lastExecution) { Title = $"Execution resulted in {Data.Domains.ExecutionStatus.GetName(task.LastExecution_Status_Code)}", BlockType = task.LastExecution_Status_Code == "E" ? InfoBlockType.Error : InfoBlockType.Warning };
                 }
                 else
                 {

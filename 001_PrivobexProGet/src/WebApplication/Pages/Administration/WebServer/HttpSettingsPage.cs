@@ -15,6 +15,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.WebServer;
 
+using Web = Privobex.Web;
+
 [Privobex.Web.PageFree.CanonicalUrl("/administration/web-server/http-settings")]
 [Privobex.Web.PageFree.PageTitle("HTTP/S & Certificate Settings")]
 [SecuredTaskRequired(ProGetSecuredTask.ManageGlobalConfig)]
@@ -48,7 +50,7 @@ internal sealed partial class HttpSettingsPage : ProGetSimplePage
         var isLinux = (this.IsLinux == null && OperatingSystem.IsLinux()) || this.IsLinux == true;
         // This follows the same override rule. When no flag is given, the load-balanced-only
         // edition or high availability mode turns this on, and the bindings table is hidden.
-        var haLbEnabled = (this.HaLbEnabled == null && (Licensing.LicensingInformation.IsLoadBalancedOnlyEdition || ProGetConfig.Service.HighAvailabilityMode)) ||
+        var haLbEnabled = (this.HaLbEnabled == null && (ProGet.Licensing.LicensingInformation.IsLoadBalancedOnlyEdition || ProGetConfig.Service.HighAvailabilityMode)) ||
                           this.HaLbEnabled == true;
         var httpBindings = SharedConfig.WebServerUrls23.Where(u => !u.IsHttps)
                                        .ToList();
@@ -435,7 +437,7 @@ internal sealed partial class HttpSettingsPage : ProGetSimplePage
             // && binds tighter than ||, so HA mode alone is enough. Otherwise the edition must
             // qualify and more than one distinct node name must exist. Several rows sharing one
             // name count as a single node.
-            var loadBalancededOrHa = ProGetConfig.Service.HighAvailabilityMode || (Licensing.LicensingInformation.IsEnterpriseEdition || Licensing.LicensingInformation.IsLoadBalancedOnlyEdition) &&
+            var loadBalancededOrHa = ProGetConfig.Service.HighAvailabilityMode || (ProGet.Licensing.LicensingInformation.IsEnterpriseEdition || ProGet.Licensing.LicensingInformation.IsLoadBalancedOnlyEdition) &&
                 DB
                     .ClusterNodes_GetNodes(null)
                     .GroupBy(s => s.Node_Name)

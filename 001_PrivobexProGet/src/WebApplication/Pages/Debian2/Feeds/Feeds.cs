@@ -168,7 +168,7 @@ internal sealed class ConfigureFeedSigningKeyPage : ProGetSimplePage, IScopedByF
 
         // Three outcomes: a usable key, a stored key that could not be read (the error text is
         // set), or no key at all (no key and an empty error).
-        if (debian2Feed.FeedConfig.TryGetPrivateKey(out var privkey, out var privKeyError))
+        if (debian2Feed.FeedConfig.TryGetPrivateKey(out var privkey, out _, out var privKeyError))
         {
             var pub = privkey.GetPublicKeyPacket();
 

@@ -10,6 +10,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Helm.Charts;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// Shows a ready-to-use cURL command for pushing a chart to this feed. The user, password and file
 /// name stay as placeholders for the user to fill in.

@@ -14,6 +14,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Npm.Packages;
 
+using Web = Privobex.Web;
+
 [ModalPage(Width = 640, Height = 480)]
 [PageTitle("Edit npm Package")]
 [CanonicalUrl("/npm-packages/edit-package")]

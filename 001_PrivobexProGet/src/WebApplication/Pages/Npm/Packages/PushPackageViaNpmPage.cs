@@ -12,6 +12,8 @@ using Privobex.Security;
 
 namespace Privobex.ProGet.WebApplication.Pages.Npm.Packages;
 
+using Web = Privobex.Web;
+
 [ModalPage(Width = 640, Height = 480)]
 [PageTitle("Publish Package using npm")]
 [CanonicalUrl("/npm-packages/add-package/publish")]

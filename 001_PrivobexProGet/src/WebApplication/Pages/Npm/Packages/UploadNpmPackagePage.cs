@@ -11,6 +11,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Npm.Packages;
 
+using Web = Privobex.Web;
+
 [ModalPage(Width = 640, Height = 480)]
 [PageTitle("Upload npm Package")]
 [CanonicalUrl("/npm-packages/add-package/upload")]
@@ -52,7 +54,7 @@ internal sealed class UploadNpmPackagePage : ProGetSimplePage, IScopedByFeed
                 {
                     using (var feed = NpmFeed.GetNpmFeed(this.FeedId))
                     {
-                        await feed.AddPackageAsync(ctlFile.UploadedFile, WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedListAll, this.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.Stage);
+                        await feed.AddPackageAsync(ctlFile.UploadedFile, WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedListAll, this.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly);
                     }
                 }
                 catch

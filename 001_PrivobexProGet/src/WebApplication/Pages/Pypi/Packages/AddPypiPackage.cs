@@ -165,12 +165,12 @@ internal sealed class UploadPypiPackagePage : ProGetSimplePage, IScopedByFeed
                 try
                 {
                     using var feed = PypiFeed.GetPypiFeed(this.FeedId);
-                    // Whether the package is preapproved depends on whether the user may manage
+                    // Whether an existing version may be replaced depends on whether the user may manage
                     // packages in this feed. Only the bare file name is kept from the
                     // client-supplied path.
                     await feed.AddPackageAsync(
                         ctlFile.UploadedFile,
-                        WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManagePackagesInAnyFeed, feedId: this.FeedId) ? 0 : InstallPackageOptions.Preapproved,
+                        WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManagePackagesInAnyFeed, feedId: this.FeedId) ? 0 : InstallPackageOptions.CreateOnly,
                         new PackageInstallMetadata
                         {
                             FileName = Privobex.IO.PathEx.GetFileName( ctlFile.FileName )

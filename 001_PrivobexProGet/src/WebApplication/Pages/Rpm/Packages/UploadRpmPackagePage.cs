@@ -59,8 +59,8 @@ internal sealed class UploadRpmPackagePage : ProGetSimplePage, IScopedByFeed
                     await feed.InstallPackageAsync(
                         ctlFile.UploadedFile,
                         WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeedTier1Packages, this.FeedId)
-                            ? InstallPackageOptions.AllowForceUpdate
-                            : InstallPackageOptions.CreateAsUnapproved
+                            ? InstallPackageOptions.Overwrite
+                            : InstallPackageOptions.CreateOnly
                     );
                 }
                 catch (Exception ex)

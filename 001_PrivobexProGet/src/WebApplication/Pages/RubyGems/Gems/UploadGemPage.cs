@@ -54,10 +54,10 @@ internal sealed class UploadGemPage : ProGetSimplePage, IScopedByFeed
                 }
 
                 // Users who can manage tier-one packages may overwrite an existing version;
-                // everyone else's uploads start out unapproved.
+                // everyone else's uploads fail when the version exists.
                 var opts = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeedTier1Packages, this.FeedId)
-                    ? InstallPackageOptions.AllowForceUpdate
-                    : InstallPackageOptions.CreateAsUnapproved;
+                    ? InstallPackageOptions.Overwrite
+                    : InstallPackageOptions.CreateOnly;
 
                 try
                 {

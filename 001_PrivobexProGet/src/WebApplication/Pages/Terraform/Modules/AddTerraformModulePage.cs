@@ -16,6 +16,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Terraform.Modules;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// Entry modal that only offers a pick list leading to the upload page below.
 /// </summary>

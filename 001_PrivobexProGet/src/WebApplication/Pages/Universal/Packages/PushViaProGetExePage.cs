@@ -10,6 +10,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Universal.Packages;
 
+using Web = Privobex.Web;
+
 /// <summary>
 /// Modal page that only shows the upack command line for this feed; it uploads nothing itself, but
 /// still requires the upload permission.

@@ -11,6 +11,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Universal.Packages;
 
+using Web = Privobex.Web;
+
 [ModalPage]
 [PageTitle("Upload Universal Package")]
 [CanonicalUrl("/universal-packages/add-package/upload")]

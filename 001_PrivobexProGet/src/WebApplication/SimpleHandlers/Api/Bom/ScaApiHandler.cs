@@ -18,6 +18,8 @@ using static Privobex.ProGet.Data.DB.Outputs;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.Bom;
 
+using Web = Privobex.Web;
+
 using Projects = Privobex.ProGet.Data.Tables.Projects;
 
 [Web.PageFree.CanonicalRegexUrl]

@@ -71,7 +71,7 @@ internal sealed class AddFeedPackageContainerScannerPage : ProGetSimplePage, ISc
             {
                 // Shown only on free, edge-node or invalid licences; scanners can still be
                 // attached there but are ignored.
-                Visible = Licensing.LicensingInformation.IsFreeEditionEdgeNodeOrInvalid
+                Visible = ProGet.Licensing.LicensingInformation.IsFreeEditionEdgeNodeOrInvalid
             });
 
             // With nothing left to add, only a link to the scanner overview and a close button are

@@ -101,7 +101,7 @@ internal sealed class ConfigureFeedUsageScannerPage : ProGetSimplePage, IScopedB
         this.MainContent.AhAdd(
             new InfoBox(InfoBoxType.Warning, "Usage Scanning is not available in ProGet Free. You can still configure scanners, but they won't actually run.")
             {
-                Visible = Licensing.LicensingInformation.IsFreeEditionEdgeNodeOrInvalid
+                Visible = ProGet.Licensing.LicensingInformation.IsFreeEditionEdgeNodeOrInvalid
             },
             new SlimFormField("Usage scanner:", ddlUsageScanners)
             {

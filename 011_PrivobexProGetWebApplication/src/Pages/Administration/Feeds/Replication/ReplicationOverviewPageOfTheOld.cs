@@ -162,7 +162,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Replication
                     new InfoBox("Viewing feed replication logs requires granted permissions for the Administer role.") { BoxType = InfoBoxType.Warning, Visible = !canConfigureProGet },
 
                     new InfoBox(new LiteralHtml("Feed replication allows a ProGet feed to have its packages replicated across one more multiple installations. Refer to the <a href=\"https://docs.example/proget/advanced/feed-replication?utm_source=proget&utm_medium=product&utm_campaign=proget5\" target=\"_blank\">Feed Replication documentation</a> for more information and examples of configuring feed replication.")) { BoxType = InfoBoxType.Information, Visible = !anyServers && !anyClients },
-                    new InfoBox("Feed replication requires a ProGet Enterprise license.") { BoxType = InfoBoxType.Information, Visible = !Licensing.LicensingInformation.HasEnterpriseFeatures },
+                    new InfoBox("Feed replication requires a ProGet Enterprise license.") { BoxType = InfoBoxType.Information, Visible = !ProGet.Licensing.LicensingInformation.HasEnterpriseFeatures },
 
                     new TitledContainer(
                         new TitledContainerHeading(

@@ -28,7 +28,7 @@ internal sealed class ConfigureSamlAuthenticationPage : ProGetSimplePage
 
     protected override void CreateChildControls()
     {
-        if (!Licensing.LicensingInformation.IsEnterpriseEdition)
+        if (!ProGet.Licensing.LicensingInformation.IsEnterpriseEdition)
             this.MainContent.Add(InfoBox.Warning("SAML & Single Sign-on is a ProGet Enterprise feature, which means you can still be configure it, but it won't actually be used to authenticate users at log-in in ProGet Basic or ProGet Free editions."));
 
         // When StartOver is set, every field is rendered blank instead of pre-filled from the

@@ -58,7 +58,7 @@ internal sealed class ConfigureSamlAzureAdAuthenticationPage : ProGetSimplePage
     {
         var controls = new List<ISimpleControl>();
 
-        if (!Licensing.LicensingInformation.IsEnterpriseEdition)
+        if (!ProGet.Licensing.LicensingInformation.IsEnterpriseEdition)
             controls.Add(InfoBox.Warning("SAML & Single Sign-on is a ProGet Enterprise feature, which means you can still be configure it, but it won't actually be used to authenticate users at log-in in ProGet Basic or ProGet Free editions."));
 
         // This is the reply URL the administrator must register. A base URL that is not https only

@@ -15,6 +15,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirectories
 {
+    using Web = Privobex.Web;
+
     /// <summary>
     /// Checks a user against the chosen directory and, if that user can manage security, makes the
     /// directory active and restarts the web application.

@@ -1,29 +1,29 @@
-using Privobex.AlreFen.Policies;
-using Privobex.AlreFen.Vulnerabilities;
-using Privobex.AlreFen.WebApplication.Controls;
-using Privobex.AlreFen.WebApplication.Controls.Vulnerabilities;
+using Privobex.ProGet.Policies;
+using Privobex.ProGet.Vulnerabilities;
+using Privobex.ProGet.WebApplication.Controls;
+using Privobex.ProGet.WebApplication.Controls.Vulnerabilities;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Web.Controls;
-using Privobex.AlreFen.WebApplication.Security;
-using Privobex.AlreFen.Licensing;
-using Privobex.AlreFen.Security;
-using Privobex.AlreFen.WebApplication.Pages.Admin;
+using Privobex.ProGet.WebApplication.Security;
+using Privobex.ProGet.Licensing;
+using Privobex.ProGet.Security;
+using Privobex.ProGet.WebApplication.Pages.Admin;
 using Privobex.Diagnostics;
-using Privobex.AlreFen.Auditing;
+using Privobex.ProGet.Auditing;
 using Privobex.UPath;
 using Privobex.Extensibility.Symbols;
 #nullable disable
 
-namespace Privobex.AlreFen.WebApplication.Pages.Vulnerabilities;
+namespace Privobex.ProGet.WebApplication.Pages.Vulnerabilities;
 
 [ModalPage(MinimumWidth = 640, MinimumHeight = 400)]
 [PageTitle("Vulnerability Assessment")]
 [CanonicalUrl("/vulnerabilities/assessment")]
-internal sealed class AssessmentDetailsPage : AlreFenSimplePage, IPrivilegesValidator
+internal sealed class AssessmentDetailsPage : ProGetSimplePage, IPrivilegesValidator
 {
     [QueryStringArgument]
     [System.Diagnostics.CodeAnalysis.NotNull]
@@ -51,7 +51,7 @@ internal sealed class AssessmentDetailsPage : AlreFenSimplePage, IPrivilegesVali
     protected override void CreateChildControls()
     {
         // Anonymous users get an empty dialog when the home page is hidden from them.
-        if (AlreFenConfig.Web.HideHomePageFromAnonymousUser && WebUserContext.IsAnonymous)
+        if (ProGetConfig.Web.HideHomePageFromAnonymousUser && WebUserContext.IsAnonymous)
             return;
 
         // PgvdId is a required query argument, so it is not null here.

@@ -46,7 +46,7 @@ internal sealed class ConfigurePackageStorePage : ProGetSimplePage, IScopedByFee
 
         // Free or invalid licences are forced onto the directory store, overriding any type passed
         // in the query string.
-        if (Licensing.LicensingInformation.IsFreeEditionOrInvalid)
+        if (ProGet.Licensing.LicensingInformation.IsFreeEditionOrInvalid)
         {
             this.PackageStoreType = typeof(DirectoryFileSystem);
         }

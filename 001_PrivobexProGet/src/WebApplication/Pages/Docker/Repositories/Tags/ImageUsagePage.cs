@@ -21,6 +21,8 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
 {
+    using Web = Privobex.Web;
+
     [DockerPageUrl("usage")]
     [SecuredTaskRequired(ProGetSecuredTask.FeedContents)]
     internal sealed class ImageUsagePage : DockerTagPageBase

@@ -85,7 +85,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
             {
                 if (WebUserContext.IsAnonymous)
                 {
-                    this.CloseModalWindow(LogInPage.BuildUrl(returnUrl: true));
+                    this.CloseModalWindow(LogInPage.BuildUrl(true));
                     return;
                 }
 
