@@ -8,6 +8,10 @@ namespace Privobex.ProGet;
 public interface IPackageVersion
 {
     bool IsPrerelease { get; }
+    /// <summary>
+    /// Version types that keep text their rules reject as a parsed value say false here.
+    /// </summary>
+    bool IsValid => true;
     string ToNormalizedUniqueString();
 }
 

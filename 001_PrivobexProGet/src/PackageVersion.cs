@@ -19,6 +19,20 @@ public abstract class PackageVersion : IEquatable<PackageVersion>, IComparable<P
     public abstract bool MajorMinorEquals(PackageVersion other);
     public abstract bool Equals(PackageVersion? other);
     public abstract int CompareTo(PackageVersion? other);
+    /// <summary>
+    /// Parses other text by the rules of this version's type.
+    /// </summary>
+    public abstract PackageVersion ParseOther(string s);
+
+    public static bool operator ==(PackageVersion? a, PackageVersion? b) => a is null ? b is null : a.Equals(b);
+    public static bool operator !=(PackageVersion? a, PackageVersion? b) => !(a == b);
+    /// <summary>
+    /// Null sorts before every version.
+    /// </summary>
+    public static bool operator <(PackageVersion? a, PackageVersion? b) => a is null ? b is not null : a.CompareTo(b) < 0;
+    public static bool operator >(PackageVersion? a, PackageVersion? b) => b < a;
+    public static bool operator <=(PackageVersion? a, PackageVersion? b) => !(b < a);
+    public static bool operator >=(PackageVersion? a, PackageVersion? b) => !(a < b);
 
     int IComparable.CompareTo(object? obj) => this.CompareTo(obj as PackageVersion);
     public override bool Equals(object? obj) => this.Equals(obj as PackageVersion);
@@ -27,16 +41,24 @@ public abstract class PackageVersion : IEquatable<PackageVersion>, IComparable<P
 }
 
 /// <summary>
-/// A package version parsed by the rules of <typeparamref name="TVersion"/>.
+/// A package version parsed by the rules of <typeparamref name="TVersion"/>. Text those rules do not
+/// accept is kept as an invalid version: ParsedVersion is then null and it compares by its text.
 /// </summary>
 public sealed class PackageVersion<TVersion> : PackageVersion where TVersion : IPackageVersion<TVersion>
 {
-    public PackageVersion(TVersion parsedVersion, string originalString) : base(originalString) => this.ParsedVersion = parsedVersion;
+    public PackageVersion(TVersion? parsedVersion, string originalString) : base(originalString) => this.ParsedVersion = parsedVersion;
+    public PackageVersion(TVersion parsedVersion) : this(parsedVersion, parsedVersion.ToString()!)
+    {
+    }
 
-    public TVersion ParsedVersion { get; }
-    public override bool IsPrerelease => this.ParsedVersion.IsPrerelease;
+    public TVersion? ParsedVersion { get; }
+    public bool Valid => this.ParsedVersion is not null && this.ParsedVersion.IsValid;
+    public override bool IsPrerelease => this.ParsedVersion?.IsPrerelease ?? false;
 
-    public static PackageVersion<TVersion> Parse(string s, IFormatProvider? provider = null) => new(TVersion.Parse(s, provider), s);
+    /// <summary>
+    /// Never fails: text that is not a valid version gives an invalid version.
+    /// </summary>
+    public static PackageVersion<TVersion> Parse(string s, IFormatProvider? provider = null) => new(TVersion.TryParse(s, provider, out var parsed) ? parsed : default, s);
     public static bool TryParse([NotNullWhen(true)] string? s, IFormatProvider? provider, [NotNullWhen(true)] out PackageVersion<TVersion>? result)
     {
         result = s is not null && TVersion.TryParse(s, provider, out var parsed) && parsed is not null ? new(parsed, s) : null;
@@ -47,12 +69,13 @@ public sealed class PackageVersion<TVersion> : PackageVersion where TVersion : I
     /// </summary>
     public static PackageVersion<TVersion>? ParseN(string? s) => TryParse(s, null, out var result) ? result : null;
 
-    public override string ToNormalizedUniqueString() => this.ParsedVersion.ToNormalizedUniqueString();
-    public bool MajorMinorEquals(PackageVersion<TVersion> other) => this.ParsedVersion.MajorMinorEquals(other.ParsedVersion);
+    public override PackageVersion ParseOther(string s) => Parse(s);
+    public override string ToNormalizedUniqueString() => this.ParsedVersion?.ToNormalizedUniqueString() ?? this.OriginalString;
+    public bool MajorMinorEquals(PackageVersion<TVersion> other) => this.ParsedVersion is not null && other.ParsedVersion is not null ? this.ParsedVersion.MajorMinorEquals(other.ParsedVersion) : this.Equals(other);
     public override bool MajorMinorEquals(PackageVersion other) => other is PackageVersion<TVersion> v && this.MajorMinorEquals(v);
     public override bool Equals(PackageVersion? other)
     {
-        if (other is PackageVersion<TVersion> v)
+        if (other is PackageVersion<TVersion> { ParsedVersion: not null } v && this.ParsedVersion is not null)
             return this.ParsedVersion.Equals(v.ParsedVersion);
         return other is not null && this.OriginalString == other.OriginalString;
     }
@@ -63,7 +86,7 @@ public sealed class PackageVersion<TVersion> : PackageVersion where TVersion : I
     {
         if (other is null)
             return 1;
-        if (other is PackageVersion<TVersion> v)
+        if (other is PackageVersion<TVersion> { ParsedVersion: not null } v && this.ParsedVersion is not null)
             return this.ParsedVersion.CompareTo(v.ParsedVersion);
         return string.Compare(this.OriginalString, other.OriginalString, StringComparison.OrdinalIgnoreCase);
     }

@@ -25,6 +25,7 @@ namespace Privobex.ProGet;
 public sealed record PackageVersionId(PackageNameId Name, string Version, PUrlQualifier Qualifier = default, int? Id = null)
 {
     public static explicit operator PackageVersionId(PUrl purl) => FromPUrl(purl);
+    public static implicit operator PUrl(PackageVersionId id) => id.ToPurl();
 
     public static PackageVersionId FromPUrl(PUrl purl) => new(new PackageNameId(purl.PackageType, purl.PackageName, purl.PackageGroupName), purl.PackageVersion ?? throw new FormatException($"{purl} has no version."), purl.Qualifier, purl.Id);
     public static PackageVersionId FromTable(IPackageVersionId row) => new(PackageNameId.FromTable(row), row.Package_Version, row.Qualifier_Text, row.PackageVersion_Id);

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using Privobex.ProGet.Data;
 using Privobex.Security;
+using Tables = Privobex.ProGet.Data.Tables;
 
 #nullable disable
 

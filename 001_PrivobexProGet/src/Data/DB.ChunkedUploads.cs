@@ -55,13 +55,13 @@ partial class DB
         {
             return this.ExecuteRowAsync<Tables.ChunkedUploads>("ChunkedUploads_GetUpload", ArgFactory.ChunkedUploads_GetUpload(Feed_Id, Value1));
         }
-        public IEnumerable<Tables.ChunkedUploads> ChunkedUploads_GetUploadParts()
+        public IEnumerable<Tables.ChunkedUploadParts> ChunkedUploads_GetUploadParts()
         {
-            return this.EnumerateTable<Tables.ChunkedUploads>("ChunkedUploads_GetUploadParts", ArgFactory.ChunkedUploads_GetUploadParts());
+            return this.EnumerateTable<Tables.ChunkedUploadParts>("ChunkedUploads_GetUploadParts", ArgFactory.ChunkedUploads_GetUploadParts());
         }
-        public Task<IList<Tables.ChunkedUploads>> ChunkedUploads_GetUploadPartsAsync()
+        public Task<IList<Tables.ChunkedUploadParts>> ChunkedUploads_GetUploadPartsAsync()
         {
-            return this.ExecuteTableAsync<Tables.ChunkedUploads>("ChunkedUploads_GetUploadParts", ArgFactory.ChunkedUploads_GetUploadParts());
+            return this.ExecuteTableAsync<Tables.ChunkedUploadParts>("ChunkedUploads_GetUploadParts", ArgFactory.ChunkedUploads_GetUploadParts());
         }
         public IEnumerable<Tables.ChunkedUploads> ChunkedUploads_GetUploads(int? Feed_Id)
         {

@@ -11,10 +11,10 @@ partial class DB
     public static Task<Tables.CustomLanguages> CustomLanguages_GetLanguageAsync(int? CustomLanguage_Id)
         => Context.Default.CustomLanguages_GetLanguageAsync(CustomLanguage_Id);
 
-    public static IList<Tables.CustomLanguages> CustomLanguages_GetLanguages()
+    public static IList<Tables.CustomLanguages_Slim> CustomLanguages_GetLanguages()
         => Context.Default.CustomLanguages_GetLanguages().ToList();
 
-    public static Task<IList<Tables.CustomLanguages>> CustomLanguages_GetLanguagesAsync()
+    public static Task<IList<Tables.CustomLanguages_Slim>> CustomLanguages_GetLanguagesAsync()
         => Context.Default.CustomLanguages_GetLanguagesAsync();
 
     partial class Context
@@ -27,13 +27,13 @@ partial class DB
         {
             return this.ExecuteRowAsync<Tables.CustomLanguages>("CustomLanguages_GetLanguage", ArgFactory.CustomLanguages_GetLanguage(CustomLanguage_Id));
         }
-        public IEnumerable<Tables.CustomLanguages> CustomLanguages_GetLanguages()
+        public IEnumerable<Tables.CustomLanguages_Slim> CustomLanguages_GetLanguages()
         {
-            return this.EnumerateTable<Tables.CustomLanguages>("CustomLanguages_GetLanguages", ArgFactory.CustomLanguages_GetLanguages());
+            return this.EnumerateTable<Tables.CustomLanguages_Slim>("CustomLanguages_GetLanguages", ArgFactory.CustomLanguages_GetLanguages());
         }
-        public Task<IList<Tables.CustomLanguages>> CustomLanguages_GetLanguagesAsync()
+        public Task<IList<Tables.CustomLanguages_Slim>> CustomLanguages_GetLanguagesAsync()
         {
-            return this.ExecuteTableAsync<Tables.CustomLanguages>("CustomLanguages_GetLanguages", ArgFactory.CustomLanguages_GetLanguages());
+            return this.ExecuteTableAsync<Tables.CustomLanguages_Slim>("CustomLanguages_GetLanguages", ArgFactory.CustomLanguages_GetLanguages());
         }
 
         private static partial class ArgFactory

@@ -89,10 +89,10 @@ partial class DB
     public static Task<Tables.DockerRepositories_Extended> DockerImages_GetRepositoryAsync(int? Repository_Id)
         => Context.Default.DockerImages_GetRepositoryAsync(Repository_Id);
 
-    public static Tables.DockerRepositories DockerImages_GetRepositoryByName(int? Feed_Id, string Repository_Name)
+    public static Tables.DockerRepositories_Extended DockerImages_GetRepositoryByName(int? Feed_Id, string Repository_Name)
         => Context.Default.DockerImages_GetRepositoryByName(Feed_Id, Repository_Name);
 
-    public static Task<Tables.DockerRepositories> DockerImages_GetRepositoryByNameAsync(int? Feed_Id, string Repository_Name)
+    public static Task<Tables.DockerRepositories_Extended> DockerImages_GetRepositoryByNameAsync(int? Feed_Id, string Repository_Name)
         => Context.Default.DockerImages_GetRepositoryByNameAsync(Feed_Id, Repository_Name);
 
     public static IList<Tables.DockerImages_Retention> DockerImages_GetRetentionDataImages(int? Feed_Id)
@@ -101,16 +101,16 @@ partial class DB
     public static Task<IList<Tables.DockerImages_Retention>> DockerImages_GetRetentionDataImagesAsync(int? Feed_Id)
         => Context.Default.DockerImages_GetRetentionDataImagesAsync(Feed_Id);
 
-    public static IList<Tables.DockerImages> DockerImages_GetRetentionDataTags(int? Feed_Id)
+    public static IList<Tables.DockerRepositoryTags_Retention> DockerImages_GetRetentionDataTags(int? Feed_Id)
         => Context.Default.DockerImages_GetRetentionDataTags(Feed_Id).ToList();
 
-    public static Task<IList<Tables.DockerImages>> DockerImages_GetRetentionDataTagsAsync(int? Feed_Id)
+    public static Task<IList<Tables.DockerRepositoryTags_Retention>> DockerImages_GetRetentionDataTagsAsync(int? Feed_Id)
         => Context.Default.DockerImages_GetRetentionDataTagsAsync(Feed_Id);
 
-    public static Tables.DockerImages DockerImages_GetTag(int? Feed_Id, string Repository_Name, string Tag_Name)
+    public static Tables.DockerRepositoryTags_Extended DockerImages_GetTag(int? Feed_Id, string Repository_Name, string Tag_Name)
         => Context.Default.DockerImages_GetTag(Feed_Id, Repository_Name, Tag_Name);
 
-    public static Task<Tables.DockerImages> DockerImages_GetTagAsync(int? Feed_Id, string Repository_Name, string Tag_Name)
+    public static Task<Tables.DockerRepositoryTags_Extended> DockerImages_GetTagAsync(int? Feed_Id, string Repository_Name, string Tag_Name)
         => Context.Default.DockerImages_GetTagAsync(Feed_Id, Repository_Name, Tag_Name);
 
     public static IList<Tables.DockerRepositoryTags_Extended> DockerImages_GetTags(int? Feed_Id, string Repository_Name)
@@ -271,13 +271,13 @@ partial class DB
         {
             return this.ExecuteRowAsync<Tables.DockerRepositories_Extended>("DockerImages_GetRepository", ArgFactory.DockerImages_GetRepository(Repository_Id));
         }
-        public Tables.DockerRepositories DockerImages_GetRepositoryByName(int? Feed_Id, string Repository_Name)
+        public Tables.DockerRepositories_Extended DockerImages_GetRepositoryByName(int? Feed_Id, string Repository_Name)
         {
-            return this.ExecuteRow<Tables.DockerRepositories>("DockerImages_GetRepositoryByName", ArgFactory.DockerImages_GetRepositoryByName(Feed_Id, Repository_Name));
+            return this.ExecuteRow<Tables.DockerRepositories_Extended>("DockerImages_GetRepositoryByName", ArgFactory.DockerImages_GetRepositoryByName(Feed_Id, Repository_Name));
         }
-        public Task<Tables.DockerRepositories> DockerImages_GetRepositoryByNameAsync(int? Feed_Id, string Repository_Name)
+        public Task<Tables.DockerRepositories_Extended> DockerImages_GetRepositoryByNameAsync(int? Feed_Id, string Repository_Name)
         {
-            return this.ExecuteRowAsync<Tables.DockerRepositories>("DockerImages_GetRepositoryByName", ArgFactory.DockerImages_GetRepositoryByName(Feed_Id, Repository_Name));
+            return this.ExecuteRowAsync<Tables.DockerRepositories_Extended>("DockerImages_GetRepositoryByName", ArgFactory.DockerImages_GetRepositoryByName(Feed_Id, Repository_Name));
         }
         public IEnumerable<Tables.DockerImages_Retention> DockerImages_GetRetentionDataImages(int? Feed_Id)
         {
@@ -287,21 +287,21 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.DockerImages_Retention>("DockerImages_GetRetentionDataImages", ArgFactory.DockerImages_GetRetentionDataImages(Feed_Id));
         }
-        public IEnumerable<Tables.DockerImages> DockerImages_GetRetentionDataTags(int? Feed_Id)
+        public IEnumerable<Tables.DockerRepositoryTags_Retention> DockerImages_GetRetentionDataTags(int? Feed_Id)
         {
-            return this.EnumerateTable<Tables.DockerImages>("DockerImages_GetRetentionDataTags", ArgFactory.DockerImages_GetRetentionDataTags(Feed_Id));
+            return this.EnumerateTable<Tables.DockerRepositoryTags_Retention>("DockerImages_GetRetentionDataTags", ArgFactory.DockerImages_GetRetentionDataTags(Feed_Id));
         }
-        public Task<IList<Tables.DockerImages>> DockerImages_GetRetentionDataTagsAsync(int? Feed_Id)
+        public Task<IList<Tables.DockerRepositoryTags_Retention>> DockerImages_GetRetentionDataTagsAsync(int? Feed_Id)
         {
-            return this.ExecuteTableAsync<Tables.DockerImages>("DockerImages_GetRetentionDataTags", ArgFactory.DockerImages_GetRetentionDataTags(Feed_Id));
+            return this.ExecuteTableAsync<Tables.DockerRepositoryTags_Retention>("DockerImages_GetRetentionDataTags", ArgFactory.DockerImages_GetRetentionDataTags(Feed_Id));
         }
-        public Tables.DockerImages DockerImages_GetTag(int? Feed_Id, string Repository_Name, string Tag_Name)
+        public Tables.DockerRepositoryTags_Extended DockerImages_GetTag(int? Feed_Id, string Repository_Name, string Tag_Name)
         {
-            return this.ExecuteRow<Tables.DockerImages>("DockerImages_GetTag", ArgFactory.DockerImages_GetTag(Feed_Id, Repository_Name, Tag_Name));
+            return this.ExecuteRow<Tables.DockerRepositoryTags_Extended>("DockerImages_GetTag", ArgFactory.DockerImages_GetTag(Feed_Id, Repository_Name, Tag_Name));
         }
-        public Task<Tables.DockerImages> DockerImages_GetTagAsync(int? Feed_Id, string Repository_Name, string Tag_Name)
+        public Task<Tables.DockerRepositoryTags_Extended> DockerImages_GetTagAsync(int? Feed_Id, string Repository_Name, string Tag_Name)
         {
-            return this.ExecuteRowAsync<Tables.DockerImages>("DockerImages_GetTag", ArgFactory.DockerImages_GetTag(Feed_Id, Repository_Name, Tag_Name));
+            return this.ExecuteRowAsync<Tables.DockerRepositoryTags_Extended>("DockerImages_GetTag", ArgFactory.DockerImages_GetTag(Feed_Id, Repository_Name, Tag_Name));
         }
         public IEnumerable<Tables.DockerRepositoryTags_Extended> DockerImages_GetTags(int? Feed_Id, string Repository_Name)
         {

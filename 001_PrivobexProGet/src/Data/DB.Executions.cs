@@ -5,10 +5,10 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static void Executions_AddLogEntry(int? Execution_Id, int? Scope_Sequence, int? Value2, VarBinaryInput Value3, DateTime? UtcNow)
+    public static void Executions_AddLogEntry(int? Execution_Id, int? Scope_Sequence, int? Value2, byte[] Value3, DateTime? UtcNow)
         => Context.Default.Executions_AddLogEntry(Execution_Id, Scope_Sequence, Value2, Value3, UtcNow);
 
-    public static Task Executions_AddLogEntryAsync(int? Execution_Id, int? Scope_Sequence, int? Value2, VarBinaryInput Value3, DateTime? UtcNow)
+    public static Task Executions_AddLogEntryAsync(int? Execution_Id, int? Scope_Sequence, int? Value2, byte[] Value3, DateTime? UtcNow)
         => Context.Default.Executions_AddLogEntryAsync(Execution_Id, Scope_Sequence, Value2, Value3, UtcNow);
 
     public static void Executions_BeginExecution(int? Execution_Id)
@@ -35,10 +35,10 @@ partial class DB
     public static Task<int?> Executions_CreateExecutionAsync(DateTime? UtcNow = null, string Value1 = null, string name = null, string Value3 = null, string Value4 = null, int? scheduledTask_Id = null, int? feedId = null, int? connector_Id = null, string Value8 = null, string Value9 = null, DateTime? started = null, string status = null, string plan = null, int? feedReplicationId = null, DateTime? QueuedDate = null, string Description = null, string SerializedConfiguration = null, string Execution_Xml = null, DateTime? StartDate = null, string StatusCode = null, string JobName = null, string Configuration_Xml = null, string PersistedExecutionType = null, string ExecutionDescription = null, string ExecutionData_Xml = null, DateTime? queueDate_Date = null, string executionType_Code = null, DateTime? queuedAt = null, string conditionOperator = null, string ExecutionName = null, string executionConfig = null, DateTime? TStart = null, string ExecutionMode = null, string ExecutionRule = null, int? NotifyUserId = null, string NotifyWhen = null, int? RetryCount = null, string execution_type = null, int? source_feed_id = null, int? Execution_Id = null)
         => Context.Default.Executions_CreateExecutionAsync(UtcNow, Value1, name, Value3, Value4, scheduledTask_Id, feedId, connector_Id, Value8, Value9, started, status, plan, feedReplicationId, QueuedDate, Description, SerializedConfiguration, Execution_Xml, StartDate, StatusCode, JobName, Configuration_Xml, PersistedExecutionType, ExecutionDescription, ExecutionData_Xml, queueDate_Date, executionType_Code, queuedAt, conditionOperator, ExecutionName, executionConfig, TStart, ExecutionMode, ExecutionRule, NotifyUserId, NotifyWhen, RetryCount, execution_type, source_feed_id, Execution_Id);
 
-    public static int? Executions_CreateLogScope(int? executionId = null, VarBinaryInput Value1 = default, int? Value2 = null, DateTime? UtcNow = null, string Value4 = null, byte[] scopeConfiguration = null, DateTime? completed = null)
+    public static int? Executions_CreateLogScope(int? executionId = null, byte[] Value1 = null, int? Value2 = null, DateTime? UtcNow = null, string Value4 = null, byte[] scopeConfiguration = null, DateTime? completed = null)
         => Context.Default.Executions_CreateLogScope(executionId, Value1, Value2, UtcNow, Value4, scopeConfiguration, completed);
 
-    public static Task<int?> Executions_CreateLogScopeAsync(int? executionId = null, VarBinaryInput Value1 = default, int? Value2 = null, DateTime? UtcNow = null, string Value4 = null, byte[] scopeConfiguration = null, DateTime? completed = null)
+    public static Task<int?> Executions_CreateLogScopeAsync(int? executionId = null, byte[] Value1 = null, int? Value2 = null, DateTime? UtcNow = null, string Value4 = null, byte[] scopeConfiguration = null, DateTime? completed = null)
         => Context.Default.Executions_CreateLogScopeAsync(executionId, Value1, Value2, UtcNow, Value4, scopeConfiguration, completed);
 
     public static void Executions_FailRunningExecutions()
@@ -73,11 +73,11 @@ partial class DB
 
     partial class Context
     {
-        public void Executions_AddLogEntry(int? Execution_Id, int? Scope_Sequence, int? Value2, VarBinaryInput Value3, DateTime? UtcNow)
+        public void Executions_AddLogEntry(int? Execution_Id, int? Scope_Sequence, int? Value2, byte[] Value3, DateTime? UtcNow)
         {
             this.ExecuteNonQuery("Executions_AddLogEntry", ArgFactory.Executions_AddLogEntry(Execution_Id, Scope_Sequence, Value2, Value3, UtcNow));
         }
-        public Task Executions_AddLogEntryAsync(int? Execution_Id, int? Scope_Sequence, int? Value2, VarBinaryInput Value3, DateTime? UtcNow)
+        public Task Executions_AddLogEntryAsync(int? Execution_Id, int? Scope_Sequence, int? Value2, byte[] Value3, DateTime? UtcNow)
         {
             return this.ExecuteNonQueryAsync("Executions_AddLogEntry", ArgFactory.Executions_AddLogEntry(Execution_Id, Scope_Sequence, Value2, Value3, UtcNow));
         }
@@ -113,11 +113,11 @@ partial class DB
         {
             return this.ExecuteScalarAsync<int?>("Executions_CreateExecution", ArgFactory.Executions_CreateExecution(UtcNow, Value1, name, Value3, Value4, scheduledTask_Id, feedId, connector_Id, Value8, Value9, started, status, plan, feedReplicationId, QueuedDate, Description, SerializedConfiguration, Execution_Xml, StartDate, StatusCode, JobName, Configuration_Xml, PersistedExecutionType, ExecutionDescription, ExecutionData_Xml, queueDate_Date, executionType_Code, queuedAt, conditionOperator, ExecutionName, executionConfig, TStart, ExecutionMode, ExecutionRule, NotifyUserId, NotifyWhen, RetryCount, execution_type, source_feed_id, Execution_Id), 39);
         }
-        public int? Executions_CreateLogScope(int? executionId = null, VarBinaryInput Value1 = default, int? Value2 = null, DateTime? UtcNow = null, string Value4 = null, byte[] scopeConfiguration = null, DateTime? completed = null)
+        public int? Executions_CreateLogScope(int? executionId = null, byte[] Value1 = null, int? Value2 = null, DateTime? UtcNow = null, string Value4 = null, byte[] scopeConfiguration = null, DateTime? completed = null)
         {
             return this.ExecuteScalar<int?>("Executions_CreateLogScope", ArgFactory.Executions_CreateLogScope(executionId, Value1, Value2, UtcNow, Value4, scopeConfiguration, completed), 0);
         }
-        public Task<int?> Executions_CreateLogScopeAsync(int? executionId = null, VarBinaryInput Value1 = default, int? Value2 = null, DateTime? UtcNow = null, string Value4 = null, byte[] scopeConfiguration = null, DateTime? completed = null)
+        public Task<int?> Executions_CreateLogScopeAsync(int? executionId = null, byte[] Value1 = null, int? Value2 = null, DateTime? UtcNow = null, string Value4 = null, byte[] scopeConfiguration = null, DateTime? completed = null)
         {
             return this.ExecuteScalarAsync<int?>("Executions_CreateLogScope", ArgFactory.Executions_CreateLogScope(executionId, Value1, Value2, UtcNow, Value4, scopeConfiguration, completed), 0);
         }
@@ -192,7 +192,7 @@ partial class DB
                 int? Execution_Id,
                 int? Scope_Sequence,
                 int? Value2,
-                VarBinaryInput Value3,
+                byte[] Value3,
                 DateTime? UtcNow)
             {
                 return new GenericDbParameter[]
@@ -322,7 +322,7 @@ partial class DB
             }
             public static GenericDbParameter[] Executions_CreateLogScope(
                 int? Execution_Id = null,
-                VarBinaryInput Value1 = default,
+                byte[] Value1 = null,
                 int? Value2 = null,
                 DateTime? UtcNow = null,
                 string Value4 = null,

@@ -83,10 +83,10 @@ partial class DB
     public static Task<IList<Tables.FeedPackageVersions_Qualifiers>> FeedPackageVersions_GetUniqueQualifiersAsync(int? Feed_Id)
         => Context.Default.FeedPackageVersions_GetUniqueQualifiersAsync(Feed_Id);
 
-    public static int? FeedPackageVersions_ImportData(int? feedId, string PackageType_Name, string PackageGroup_Name, string packageName, string Package_Version, string Qualifier_Text, DateTime? Published_Date, long? packageSize, long? downloadCount, DateTime? LastDownloaded_Date, YNIndicator? cachedIndicator, YNIndicator? Listed_Indicator, VarBinaryInput Manifest_Bytes, byte[] Hash_MD5_Bytes, byte[] Hash_SHA1_Bytes, byte[] Hash_SHA256_Bytes, byte[] Hash_SHA512_Bytes, string FileName_Text, int? PackageName_Id = null)
+    public static int? FeedPackageVersions_ImportData(int? feedId, string PackageType_Name, string PackageGroup_Name, string packageName, string Package_Version, string Qualifier_Text, DateTime? Published_Date, long? packageSize, long? downloadCount, DateTime? LastDownloaded_Date, YNIndicator? cachedIndicator, YNIndicator? Listed_Indicator, VarBinaryInput Manifest_Bytes = default, byte[] Hash_MD5_Bytes = null, byte[] Hash_SHA1_Bytes = null, byte[] Hash_SHA256_Bytes = null, byte[] Hash_SHA512_Bytes = null, string FileName_Text = null, int? PackageName_Id = null)
         => Context.Default.FeedPackageVersions_ImportData(feedId, PackageType_Name, PackageGroup_Name, packageName, Package_Version, Qualifier_Text, Published_Date, packageSize, downloadCount, LastDownloaded_Date, cachedIndicator, Listed_Indicator, Manifest_Bytes, Hash_MD5_Bytes, Hash_SHA1_Bytes, Hash_SHA256_Bytes, Hash_SHA512_Bytes, FileName_Text, PackageName_Id);
 
-    public static Task<int?> FeedPackageVersions_ImportDataAsync(int? feedId, string PackageType_Name, string PackageGroup_Name, string packageName, string Package_Version, string Qualifier_Text, DateTime? Published_Date, long? packageSize, long? downloadCount, DateTime? LastDownloaded_Date, YNIndicator? cachedIndicator, YNIndicator? Listed_Indicator, VarBinaryInput Manifest_Bytes, byte[] Hash_MD5_Bytes, byte[] Hash_SHA1_Bytes, byte[] Hash_SHA256_Bytes, byte[] Hash_SHA512_Bytes, string FileName_Text, int? PackageName_Id = null)
+    public static Task<int?> FeedPackageVersions_ImportDataAsync(int? feedId, string PackageType_Name, string PackageGroup_Name, string packageName, string Package_Version, string Qualifier_Text, DateTime? Published_Date, long? packageSize, long? downloadCount, DateTime? LastDownloaded_Date, YNIndicator? cachedIndicator, YNIndicator? Listed_Indicator, VarBinaryInput Manifest_Bytes = default, byte[] Hash_MD5_Bytes = null, byte[] Hash_SHA1_Bytes = null, byte[] Hash_SHA256_Bytes = null, byte[] Hash_SHA512_Bytes = null, string FileName_Text = null, int? PackageName_Id = null)
         => Context.Default.FeedPackageVersions_ImportDataAsync(feedId, PackageType_Name, PackageGroup_Name, packageName, Package_Version, Qualifier_Text, Published_Date, packageSize, downloadCount, LastDownloaded_Date, cachedIndicator, Listed_Indicator, Manifest_Bytes, Hash_MD5_Bytes, Hash_SHA1_Bytes, Hash_SHA256_Bytes, Hash_SHA512_Bytes, FileName_Text, PackageName_Id);
 
     public static string FeedPackageVersions_MergePackageVersion(int? Feed_Id, int? Source_PackageVersion_Id, int? Target_PackageVersion_Id, string SourceAction_Code = null)
@@ -479,12 +479,12 @@ partial class DB
                 DateTime? LastDownloaded_Date,
                 YNIndicator? Cached_Indicator,
                 YNIndicator? Listed_Indicator,
-                VarBinaryInput Manifest_Bytes,
-                byte[] Hash_MD5_Bytes,
-                byte[] Hash_SHA1_Bytes,
-                byte[] Hash_SHA256_Bytes,
-                byte[] Hash_SHA512_Bytes,
-                string FileName_Text,
+                VarBinaryInput Manifest_Bytes = default,
+                byte[] Hash_MD5_Bytes = null,
+                byte[] Hash_SHA1_Bytes = null,
+                byte[] Hash_SHA256_Bytes = null,
+                byte[] Hash_SHA512_Bytes = null,
+                string FileName_Text = null,
                 int? PackageName_Id = null)
             {
                 return new GenericDbParameter[]

@@ -65,10 +65,10 @@ partial class DB
     public static Task<IList<Tables.FeedStorageStats>> Feeds_GetFeedSizesAsync()
         => Context.Default.Feeds_GetFeedSizesAsync();
 
-    public static IList<Tables.Feeds> Feeds_GetFeeds(YNIndicator? IncludeInactive_Indicator)
+    public static IList<Tables.Feeds> Feeds_GetFeeds(YNIndicator? IncludeInactive_Indicator = null)
         => Context.Default.Feeds_GetFeeds(IncludeInactive_Indicator).ToList();
 
-    public static Task<IList<Tables.Feeds>> Feeds_GetFeedsAsync(YNIndicator? IncludeInactive_Indicator)
+    public static Task<IList<Tables.Feeds>> Feeds_GetFeedsAsync(YNIndicator? IncludeInactive_Indicator = null)
         => Context.Default.Feeds_GetFeedsAsync(IncludeInactive_Indicator);
 
     public static IList<Tables.FeedHealthReports> Feeds_GetHealth(int? Feed_Id = null)
@@ -95,11 +95,11 @@ partial class DB
     public static Task Feeds_SetFeedGroupAsync(int? Feed_Id, int? Group_Id)
         => Context.Default.Feeds_SetFeedGroupAsync(Feed_Id, Group_Id);
 
-    public static void Feeds_SetFeedProperty(int? feedId = null, string Model_Name = null, string Description = null, YNIndicator? Active = null, YNIndicator? CacheConnectors = null, string Feed_Type = null, string dropPath = null, string FeedPathOverride = null, string packageStoreConfiguration_Xml = null, string Value9 = null, string feedConfigurationXml = null, string configXml = null, string ReplicationConfiguration_Xml = null, string Value13 = null, string feedConfig_Xml = null, YNIndicator? feed_Active = null, string feedType_Name = null, string feedConfig = null, string config = null, int? feeds_Id = null, string ConfigurationXml = null, YNIndicator? cache_Connectors_Indicator = null, YNIndicator? enabled_Indicator = null, string feedProperties_Xml = null, string Config_Persisted = null, string feedDescription = null, string FeedPathOverride_Text = null, string FeedConfiguration_Data = null, string serializedConfigXml = null, string feedConfiguration = null, string allowNoncompliant = null, YNIndicator? isActive = null, string featureFlags = null, string storagePath = null, string FeedName = null, string EnableReleaseMode = null, string EnableCache = null, string EnableFeedCacheCleanup = null, YNIndicator? AllowReleaseOverwrites_Indicator = null, YNIndicator? AllowFeedOverwrites_Indicator = null, YNIndicator? FeedCacheRetention_Indicator = null, string AllowUnknownLicenses_Indicator = null, string QuotaBytes_ClearValue = null, string QuotaBytes_NewValue = null, string AllowUnknownLicenses = null)
-        => Context.Default.Feeds_SetFeedProperty(feedId, Model_Name, Description, Active, CacheConnectors, Feed_Type, dropPath, FeedPathOverride, packageStoreConfiguration_Xml, Value9, feedConfigurationXml, configXml, ReplicationConfiguration_Xml, Value13, feedConfig_Xml, feed_Active, feedType_Name, feedConfig, config, feeds_Id, ConfigurationXml, cache_Connectors_Indicator, enabled_Indicator, feedProperties_Xml, Config_Persisted, feedDescription, FeedPathOverride_Text, FeedConfiguration_Data, serializedConfigXml, feedConfiguration, allowNoncompliant, isActive, featureFlags, storagePath, FeedName, EnableReleaseMode, EnableCache, EnableFeedCacheCleanup, AllowReleaseOverwrites_Indicator, AllowFeedOverwrites_Indicator, FeedCacheRetention_Indicator, AllowUnknownLicenses_Indicator, QuotaBytes_ClearValue, QuotaBytes_NewValue, AllowUnknownLicenses);
+    public static void Feeds_SetFeedProperty(int? feedId = null, string feedName = null, string feedDescription = null, YNIndicator? feed_Active = null, YNIndicator? cache_Connectors_Indicator = null, string feedType_Name = null, string dropPath = null, string FeedPathOverride_Text = null, string packageStoreConfiguration_Xml = null, string AllowUnknownLicenses_Indicator = null, YNIndicator? enabled_Indicator = null, string feedConfig = null, string ReplicationConfiguration = null, string storagePath = null, YNIndicator? allowNoncompliant = null)
+        => Context.Default.Feeds_SetFeedProperty(feedId, feedName, feedDescription, feed_Active, cache_Connectors_Indicator, feedType_Name, dropPath, FeedPathOverride_Text, packageStoreConfiguration_Xml, AllowUnknownLicenses_Indicator, enabled_Indicator, feedConfig, ReplicationConfiguration, storagePath, allowNoncompliant);
 
-    public static Task Feeds_SetFeedPropertyAsync(int? feedId = null, string Model_Name = null, string Description = null, YNIndicator? Active = null, YNIndicator? CacheConnectors = null, string Feed_Type = null, string dropPath = null, string FeedPathOverride = null, string packageStoreConfiguration_Xml = null, string Value9 = null, string feedConfigurationXml = null, string configXml = null, string ReplicationConfiguration_Xml = null, string Value13 = null, string feedConfig_Xml = null, YNIndicator? feed_Active = null, string feedType_Name = null, string feedConfig = null, string config = null, int? feeds_Id = null, string ConfigurationXml = null, YNIndicator? cache_Connectors_Indicator = null, YNIndicator? enabled_Indicator = null, string feedProperties_Xml = null, string Config_Persisted = null, string feedDescription = null, string FeedPathOverride_Text = null, string FeedConfiguration_Data = null, string serializedConfigXml = null, string feedConfiguration = null, string allowNoncompliant = null, YNIndicator? isActive = null, string featureFlags = null, string storagePath = null, string FeedName = null, string EnableReleaseMode = null, string EnableCache = null, string EnableFeedCacheCleanup = null, YNIndicator? AllowReleaseOverwrites_Indicator = null, YNIndicator? AllowFeedOverwrites_Indicator = null, YNIndicator? FeedCacheRetention_Indicator = null, string AllowUnknownLicenses_Indicator = null, string QuotaBytes_ClearValue = null, string QuotaBytes_NewValue = null, string AllowUnknownLicenses = null)
-        => Context.Default.Feeds_SetFeedPropertyAsync(feedId, Model_Name, Description, Active, CacheConnectors, Feed_Type, dropPath, FeedPathOverride, packageStoreConfiguration_Xml, Value9, feedConfigurationXml, configXml, ReplicationConfiguration_Xml, Value13, feedConfig_Xml, feed_Active, feedType_Name, feedConfig, config, feeds_Id, ConfigurationXml, cache_Connectors_Indicator, enabled_Indicator, feedProperties_Xml, Config_Persisted, feedDescription, FeedPathOverride_Text, FeedConfiguration_Data, serializedConfigXml, feedConfiguration, allowNoncompliant, isActive, featureFlags, storagePath, FeedName, EnableReleaseMode, EnableCache, EnableFeedCacheCleanup, AllowReleaseOverwrites_Indicator, AllowFeedOverwrites_Indicator, FeedCacheRetention_Indicator, AllowUnknownLicenses_Indicator, QuotaBytes_ClearValue, QuotaBytes_NewValue, AllowUnknownLicenses);
+    public static Task Feeds_SetFeedPropertyAsync(int? feedId = null, string feedName = null, string feedDescription = null, YNIndicator? feed_Active = null, YNIndicator? cache_Connectors_Indicator = null, string feedType_Name = null, string dropPath = null, string FeedPathOverride_Text = null, string packageStoreConfiguration_Xml = null, string AllowUnknownLicenses_Indicator = null, YNIndicator? enabled_Indicator = null, string feedConfig = null, string ReplicationConfiguration = null, string storagePath = null, YNIndicator? allowNoncompliant = null)
+        => Context.Default.Feeds_SetFeedPropertyAsync(feedId, feedName, feedDescription, feed_Active, cache_Connectors_Indicator, feedType_Name, dropPath, FeedPathOverride_Text, packageStoreConfiguration_Xml, AllowUnknownLicenses_Indicator, enabled_Indicator, feedConfig, ReplicationConfiguration, storagePath, allowNoncompliant);
 
     public static void Feeds_SetLastSyncDate(int? Feed_Id, DateTime? StartTime)
         => Context.Default.Feeds_SetLastSyncDate(Feed_Id, StartTime);
@@ -181,13 +181,13 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("Feeds_SetFeedGroup", ArgFactory.Feeds_SetFeedGroup(Feed_Id, Group_Id));
         }
-        public void Feeds_SetFeedProperty(int? feedId = null, string Model_Name = null, string Description = null, YNIndicator? Active = null, YNIndicator? CacheConnectors = null, string Feed_Type = null, string dropPath = null, string FeedPathOverride = null, string packageStoreConfiguration_Xml = null, string Value9 = null, string feedConfigurationXml = null, string configXml = null, string ReplicationConfiguration_Xml = null, string Value13 = null, string feedConfig_Xml = null, YNIndicator? feed_Active = null, string feedType_Name = null, string feedConfig = null, string config = null, int? feeds_Id = null, string ConfigurationXml = null, YNIndicator? cache_Connectors_Indicator = null, YNIndicator? enabled_Indicator = null, string feedProperties_Xml = null, string Config_Persisted = null, string feedDescription = null, string FeedPathOverride_Text = null, string FeedConfiguration_Data = null, string serializedConfigXml = null, string feedConfiguration = null, string allowNoncompliant = null, YNIndicator? isActive = null, string featureFlags = null, string storagePath = null, string FeedName = null, string EnableReleaseMode = null, string EnableCache = null, string EnableFeedCacheCleanup = null, YNIndicator? AllowReleaseOverwrites_Indicator = null, YNIndicator? AllowFeedOverwrites_Indicator = null, YNIndicator? FeedCacheRetention_Indicator = null, string AllowUnknownLicenses_Indicator = null, string QuotaBytes_ClearValue = null, string QuotaBytes_NewValue = null, string AllowUnknownLicenses = null)
+        public void Feeds_SetFeedProperty(int? feedId = null, string feedName = null, string feedDescription = null, YNIndicator? feed_Active = null, YNIndicator? cache_Connectors_Indicator = null, string feedType_Name = null, string dropPath = null, string FeedPathOverride_Text = null, string packageStoreConfiguration_Xml = null, string AllowUnknownLicenses_Indicator = null, YNIndicator? enabled_Indicator = null, string feedConfig = null, string ReplicationConfiguration = null, string storagePath = null, YNIndicator? allowNoncompliant = null)
         {
-            this.ExecuteNonQuery("Feeds_SetFeedProperty", ArgFactory.Feeds_SetFeedProperty(feedId, Model_Name, Description, Active, CacheConnectors, Feed_Type, dropPath, FeedPathOverride, packageStoreConfiguration_Xml, Value9, feedConfigurationXml, configXml, ReplicationConfiguration_Xml, Value13, feedConfig_Xml, feed_Active, feedType_Name, feedConfig, config, feeds_Id, ConfigurationXml, cache_Connectors_Indicator, enabled_Indicator, feedProperties_Xml, Config_Persisted, feedDescription, FeedPathOverride_Text, FeedConfiguration_Data, serializedConfigXml, feedConfiguration, allowNoncompliant, isActive, featureFlags, storagePath, FeedName, EnableReleaseMode, EnableCache, EnableFeedCacheCleanup, AllowReleaseOverwrites_Indicator, AllowFeedOverwrites_Indicator, FeedCacheRetention_Indicator, AllowUnknownLicenses_Indicator, QuotaBytes_ClearValue, QuotaBytes_NewValue, AllowUnknownLicenses));
+            this.ExecuteNonQuery("Feeds_SetFeedProperty", ArgFactory.Feeds_SetFeedProperty(feedId, feedName, feedDescription, feed_Active, cache_Connectors_Indicator, feedType_Name, dropPath, FeedPathOverride_Text, packageStoreConfiguration_Xml, AllowUnknownLicenses_Indicator, enabled_Indicator, feedConfig, ReplicationConfiguration, storagePath, allowNoncompliant));
         }
-        public Task Feeds_SetFeedPropertyAsync(int? feedId = null, string Model_Name = null, string Description = null, YNIndicator? Active = null, YNIndicator? CacheConnectors = null, string Feed_Type = null, string dropPath = null, string FeedPathOverride = null, string packageStoreConfiguration_Xml = null, string Value9 = null, string feedConfigurationXml = null, string configXml = null, string ReplicationConfiguration_Xml = null, string Value13 = null, string feedConfig_Xml = null, YNIndicator? feed_Active = null, string feedType_Name = null, string feedConfig = null, string config = null, int? feeds_Id = null, string ConfigurationXml = null, YNIndicator? cache_Connectors_Indicator = null, YNIndicator? enabled_Indicator = null, string feedProperties_Xml = null, string Config_Persisted = null, string feedDescription = null, string FeedPathOverride_Text = null, string FeedConfiguration_Data = null, string serializedConfigXml = null, string feedConfiguration = null, string allowNoncompliant = null, YNIndicator? isActive = null, string featureFlags = null, string storagePath = null, string FeedName = null, string EnableReleaseMode = null, string EnableCache = null, string EnableFeedCacheCleanup = null, YNIndicator? AllowReleaseOverwrites_Indicator = null, YNIndicator? AllowFeedOverwrites_Indicator = null, YNIndicator? FeedCacheRetention_Indicator = null, string AllowUnknownLicenses_Indicator = null, string QuotaBytes_ClearValue = null, string QuotaBytes_NewValue = null, string AllowUnknownLicenses = null)
+        public Task Feeds_SetFeedPropertyAsync(int? feedId = null, string feedName = null, string feedDescription = null, YNIndicator? feed_Active = null, YNIndicator? cache_Connectors_Indicator = null, string feedType_Name = null, string dropPath = null, string FeedPathOverride_Text = null, string packageStoreConfiguration_Xml = null, string AllowUnknownLicenses_Indicator = null, YNIndicator? enabled_Indicator = null, string feedConfig = null, string ReplicationConfiguration = null, string storagePath = null, YNIndicator? allowNoncompliant = null)
         {
-            return this.ExecuteNonQueryAsync("Feeds_SetFeedProperty", ArgFactory.Feeds_SetFeedProperty(feedId, Model_Name, Description, Active, CacheConnectors, Feed_Type, dropPath, FeedPathOverride, packageStoreConfiguration_Xml, Value9, feedConfigurationXml, configXml, ReplicationConfiguration_Xml, Value13, feedConfig_Xml, feed_Active, feedType_Name, feedConfig, config, feeds_Id, ConfigurationXml, cache_Connectors_Indicator, enabled_Indicator, feedProperties_Xml, Config_Persisted, feedDescription, FeedPathOverride_Text, FeedConfiguration_Data, serializedConfigXml, feedConfiguration, allowNoncompliant, isActive, featureFlags, storagePath, FeedName, EnableReleaseMode, EnableCache, EnableFeedCacheCleanup, AllowReleaseOverwrites_Indicator, AllowFeedOverwrites_Indicator, FeedCacheRetention_Indicator, AllowUnknownLicenses_Indicator, QuotaBytes_ClearValue, QuotaBytes_NewValue, AllowUnknownLicenses));
+            return this.ExecuteNonQueryAsync("Feeds_SetFeedProperty", ArgFactory.Feeds_SetFeedProperty(feedId, feedName, feedDescription, feed_Active, cache_Connectors_Indicator, feedType_Name, dropPath, FeedPathOverride_Text, packageStoreConfiguration_Xml, AllowUnknownLicenses_Indicator, enabled_Indicator, feedConfig, ReplicationConfiguration, storagePath, allowNoncompliant));
         }
         public void Feeds_SetLastSyncDate(int? Feed_Id, DateTime? StartTime)
         {
@@ -327,7 +327,7 @@ partial class DB
                 };
             }
             public static GenericDbParameter[] Feeds_GetFeeds(
-                YNIndicator? IncludeInactive_Indicator)
+                YNIndicator? IncludeInactive_Indicator = null)
             {
                 return new GenericDbParameter[]
                 {
@@ -418,98 +418,38 @@ partial class DB
             }
             public static GenericDbParameter[] Feeds_SetFeedProperty(
                 int? Feed_Id = null,
-                string Model_Name = null,
-                string Description = null,
-                YNIndicator? Active = null,
-                YNIndicator? CacheConnectors = null,
-                string Feed_Type = null,
-                string Drop_Path = null,
-                string FeedPathOverride = null,
-                string PackageStoreConfigurationXML = null,
-                string Value9 = null,
-                string FeedConfiguration_Xml = null,
-                string Config_Xml = null,
-                string ReplicationConfiguration_Xml = null,
-                string Value13 = null,
-                string FeedConfig_Xml = null,
-                YNIndicator? Feed_Active = null,
-                string FeedType_Name = null,
-                string FeedConfig = null,
-                string Config = null,
-                int? Feeds_Id = null,
-                string Configuration_Xml = null,
-                YNIndicator? Cache_Connectors_Indicator = null,
-                YNIndicator? Enabled_Indicator = null,
-                string FeedProperties_Xml = null,
-                string Config_Persisted = null,
-                string Feed_Description = null,
-                string FeedPathOverride_Text = null,
-                string FeedConfiguration_Data = null,
-                string SerializedConfig_Xml = null,
-                string Feed_Configuration = null,
-                string AllowNoncompliant = null,
-                YNIndicator? Active_Indicator = null,
-                string FeatureFlags = null,
-                string Storage_Path = null,
                 string Feed_Name = null,
-                string EnableReleaseMode = null,
-                string EnableCache = null,
-                string EnableFeedCacheCleanup = null,
-                YNIndicator? AllowReleaseOverwrites_Indicator = null,
-                YNIndicator? AllowFeedOverwrites_Indicator = null,
-                YNIndicator? FeedCacheRetention_Indicator = null,
+                string Feed_Description = null,
+                YNIndicator? Active_Indicator = null,
+                YNIndicator? CacheConnectors_Indicator = null,
+                string FeedType_Name = null,
+                string DropPath_Text = null,
+                string FeedPathOverride_Text = null,
+                string PackageStoreConfiguration_Xml = null,
                 string AllowUnknownLicenses_Indicator = null,
-                string QuotaBytes_ClearValue = null,
-                string QuotaBytes_NewValue = null,
-                string AllowUnknownLicenses = null)
+                YNIndicator? Enabled_Indicator = null,
+                string FeedConfiguration_Xml = null,
+                string ReplicationConfiguration_Xml = null,
+                string StoragePath_Text = null,
+                YNIndicator? AllowNoncompliant_Indicator = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Model_Name", DbType.String, -1, ParameterDirection.Input, Model_Name),
-                    new GenericDbParameter("@Description", DbType.String, -1, ParameterDirection.Input, Description),
-                    new GenericDbParameter("@Active", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Active),
-                    new GenericDbParameter("@CacheConnectors", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, CacheConnectors),
-                    new GenericDbParameter("@Feed_Type", DbType.String, -1, ParameterDirection.Input, Feed_Type),
-                    new GenericDbParameter("@Drop_Path", DbType.String, -1, ParameterDirection.Input, Drop_Path),
-                    new GenericDbParameter("@FeedPathOverride", DbType.String, -1, ParameterDirection.Input, FeedPathOverride),
-                    new GenericDbParameter("@PackageStoreConfigurationXML", DbType.String, -1, ParameterDirection.Input, PackageStoreConfigurationXML),
-                    new GenericDbParameter("@Value9", DbType.String, -1, ParameterDirection.Input, Value9),
-                    new GenericDbParameter("@FeedConfiguration_Xml", DbType.String, -1, ParameterDirection.Input, FeedConfiguration_Xml),
-                    new GenericDbParameter("@Config_Xml", DbType.String, -1, ParameterDirection.Input, Config_Xml),
-                    new GenericDbParameter("@ReplicationConfiguration_Xml", DbType.String, -1, ParameterDirection.Input, ReplicationConfiguration_Xml),
-                    new GenericDbParameter("@Value13", DbType.String, -1, ParameterDirection.Input, Value13),
-                    new GenericDbParameter("@FeedConfig_Xml", DbType.String, -1, ParameterDirection.Input, FeedConfig_Xml),
-                    new GenericDbParameter("@Feed_Active", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Feed_Active),
-                    new GenericDbParameter("@FeedType_Name", DbType.String, -1, ParameterDirection.Input, FeedType_Name),
-                    new GenericDbParameter("@FeedConfig", DbType.String, -1, ParameterDirection.Input, FeedConfig),
-                    new GenericDbParameter("@Config", DbType.String, -1, ParameterDirection.Input, Config),
-                    new GenericDbParameter("@Feeds_Id", DbType.Int32, -1, ParameterDirection.Input, Feeds_Id),
-                    new GenericDbParameter("@Configuration_Xml", DbType.String, -1, ParameterDirection.Input, Configuration_Xml),
-                    new GenericDbParameter("@Cache_Connectors_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Cache_Connectors_Indicator),
-                    new GenericDbParameter("@Enabled_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Enabled_Indicator),
-                    new GenericDbParameter("@FeedProperties_Xml", DbType.String, -1, ParameterDirection.Input, FeedProperties_Xml),
-                    new GenericDbParameter("@Config_Persisted", DbType.String, -1, ParameterDirection.Input, Config_Persisted),
-                    new GenericDbParameter("@Feed_Description", DbType.String, -1, ParameterDirection.Input, Feed_Description),
-                    new GenericDbParameter("@FeedPathOverride_Text", DbType.String, -1, ParameterDirection.Input, FeedPathOverride_Text),
-                    new GenericDbParameter("@FeedConfiguration_Data", DbType.String, -1, ParameterDirection.Input, FeedConfiguration_Data),
-                    new GenericDbParameter("@SerializedConfig_Xml", DbType.String, -1, ParameterDirection.Input, SerializedConfig_Xml),
-                    new GenericDbParameter("@Feed_Configuration", DbType.String, -1, ParameterDirection.Input, Feed_Configuration),
-                    new GenericDbParameter("@AllowNoncompliant", DbType.String, -1, ParameterDirection.Input, AllowNoncompliant),
-                    new GenericDbParameter("@Active_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Active_Indicator),
-                    new GenericDbParameter("@FeatureFlags", DbType.String, -1, ParameterDirection.Input, FeatureFlags),
-                    new GenericDbParameter("@Storage_Path", DbType.String, -1, ParameterDirection.Input, Storage_Path),
                     new GenericDbParameter("@Feed_Name", DbType.String, -1, ParameterDirection.Input, Feed_Name),
-                    new GenericDbParameter("@EnableReleaseMode", DbType.String, -1, ParameterDirection.Input, EnableReleaseMode),
-                    new GenericDbParameter("@EnableCache", DbType.String, -1, ParameterDirection.Input, EnableCache),
-                    new GenericDbParameter("@EnableFeedCacheCleanup", DbType.String, -1, ParameterDirection.Input, EnableFeedCacheCleanup),
-                    new GenericDbParameter("@AllowReleaseOverwrites_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, AllowReleaseOverwrites_Indicator),
-                    new GenericDbParameter("@AllowFeedOverwrites_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, AllowFeedOverwrites_Indicator),
-                    new GenericDbParameter("@FeedCacheRetention_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, FeedCacheRetention_Indicator),
+                    new GenericDbParameter("@Feed_Description", DbType.String, -1, ParameterDirection.Input, Feed_Description),
+                    new GenericDbParameter("@Active_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Active_Indicator),
+                    new GenericDbParameter("@CacheConnectors_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, CacheConnectors_Indicator),
+                    new GenericDbParameter("@FeedType_Name", DbType.String, -1, ParameterDirection.Input, FeedType_Name),
+                    new GenericDbParameter("@DropPath_Text", DbType.String, -1, ParameterDirection.Input, DropPath_Text),
+                    new GenericDbParameter("@FeedPathOverride_Text", DbType.String, -1, ParameterDirection.Input, FeedPathOverride_Text),
+                    new GenericDbParameter("@PackageStoreConfiguration_Xml", DbType.String, -1, ParameterDirection.Input, PackageStoreConfiguration_Xml),
                     new GenericDbParameter("@AllowUnknownLicenses_Indicator", DbType.String, -1, ParameterDirection.Input, AllowUnknownLicenses_Indicator),
-                    new GenericDbParameter("@QuotaBytes_ClearValue", DbType.String, -1, ParameterDirection.Input, QuotaBytes_ClearValue),
-                    new GenericDbParameter("@QuotaBytes_NewValue", DbType.String, -1, ParameterDirection.Input, QuotaBytes_NewValue),
-                    new GenericDbParameter("@AllowUnknownLicenses", DbType.String, -1, ParameterDirection.Input, AllowUnknownLicenses),
+                    new GenericDbParameter("@Enabled_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Enabled_Indicator),
+                    new GenericDbParameter("@FeedConfiguration_Xml", DbType.String, -1, ParameterDirection.Input, FeedConfiguration_Xml),
+                    new GenericDbParameter("@ReplicationConfiguration_Xml", DbType.String, -1, ParameterDirection.Input, ReplicationConfiguration_Xml),
+                    new GenericDbParameter("@StoragePath_Text", DbType.String, -1, ParameterDirection.Input, StoragePath_Text),
+                    new GenericDbParameter("@AllowNoncompliant_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, AllowNoncompliant_Indicator),
                 };
             }
             public static GenericDbParameter[] Feeds_SetLastSyncDate(

@@ -41,10 +41,10 @@ partial class DB
     public static Task<Tables.Notifiers> Notifiers_GetNotifierAsync(int? Notifier_Id)
         => Context.Default.Notifiers_GetNotifierAsync(Notifier_Id);
 
-    public static void Notifiers_GetNotifiers()
-        => Context.Default.Notifiers_GetNotifiers();
+    public static IList<Tables.Notifiers_Extended> Notifiers_GetNotifiers()
+        => Context.Default.Notifiers_GetNotifiers().ToList();
 
-    public static Task Notifiers_GetNotifiersAsync()
+    public static Task<IList<Tables.Notifiers_Extended>> Notifiers_GetNotifiersAsync()
         => Context.Default.Notifiers_GetNotifiersAsync();
 
     partial class Context
@@ -97,13 +97,13 @@ partial class DB
         {
             return this.ExecuteRowAsync<Tables.Notifiers>("Notifiers_GetNotifier", ArgFactory.Notifiers_GetNotifier(Notifier_Id));
         }
-        public void Notifiers_GetNotifiers()
+        public IEnumerable<Tables.Notifiers_Extended> Notifiers_GetNotifiers()
         {
-            this.ExecuteNonQuery("Notifiers_GetNotifiers", ArgFactory.Notifiers_GetNotifiers());
+            return this.EnumerateTable<Tables.Notifiers_Extended>("Notifiers_GetNotifiers", ArgFactory.Notifiers_GetNotifiers());
         }
-        public Task Notifiers_GetNotifiersAsync()
+        public Task<IList<Tables.Notifiers_Extended>> Notifiers_GetNotifiersAsync()
         {
-            return this.ExecuteNonQueryAsync("Notifiers_GetNotifiers", ArgFactory.Notifiers_GetNotifiers());
+            return this.ExecuteTableAsync<Tables.Notifiers_Extended>("Notifiers_GetNotifiers", ArgFactory.Notifiers_GetNotifiers());
         }
         public void Notifiers_PurgeOldDispatchResults(int? KeepDispatchResult_Count)
         {

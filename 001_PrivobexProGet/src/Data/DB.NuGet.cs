@@ -5,10 +5,10 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static void NuGet_CreateOrUpdateSymbolPackage(int? Feed_Id, int? PackageVersion_Id, DateTime? Value2, long? Length, string SymbolFiles)
+    public static void NuGet_CreateOrUpdateSymbolPackage(int? Feed_Id, int? PackageVersion_Id, DateTime? Value2, long? Length, System.Collections.IEnumerable SymbolFiles)
         => Context.Default.NuGet_CreateOrUpdateSymbolPackage(Feed_Id, PackageVersion_Id, Value2, Length, SymbolFiles);
 
-    public static Task NuGet_CreateOrUpdateSymbolPackageAsync(int? Feed_Id, int? PackageVersion_Id, DateTime? Value2, long? Length, string SymbolFiles)
+    public static Task NuGet_CreateOrUpdateSymbolPackageAsync(int? Feed_Id, int? PackageVersion_Id, DateTime? Value2, long? Length, System.Collections.IEnumerable SymbolFiles)
         => Context.Default.NuGet_CreateOrUpdateSymbolPackageAsync(Feed_Id, PackageVersion_Id, Value2, Length, SymbolFiles);
 
     public static void NuGet_DeleteSymbolPackage(int? Feed_Id, string Value1, string UniquePart)
@@ -17,10 +17,10 @@ partial class DB
     public static Task NuGet_DeleteSymbolPackageAsync(int? Feed_Id, string Value1, string UniquePart)
         => Context.Default.NuGet_DeleteSymbolPackageAsync(Feed_Id, Value1, UniquePart);
 
-    public static IList<Tables.NuGetPackagesV2_PackageIds> NuGet_GetFeedSyncPackages(int? Feed_Id, YNIndicator? Value1)
+    public static IList<Tables.Packages_FeedSync> NuGet_GetFeedSyncPackages(int? Feed_Id, YNIndicator? Value1)
         => Context.Default.NuGet_GetFeedSyncPackages(Feed_Id, Value1).ToList();
 
-    public static Task<IList<Tables.NuGetPackagesV2_PackageIds>> NuGet_GetFeedSyncPackagesAsync(int? Feed_Id, YNIndicator? Value1)
+    public static Task<IList<Tables.Packages_FeedSync>> NuGet_GetFeedSyncPackagesAsync(int? Feed_Id, YNIndicator? Value1)
         => Context.Default.NuGet_GetFeedSyncPackagesAsync(Feed_Id, Value1);
 
     public static IList<Tables.NuGetFeedPackageVersions_Extended> NuGet_GetLatestPackages(int? Feed_Id)
@@ -85,19 +85,19 @@ partial class DB
 
     partial class Context
     {
-        public void NuGet_CreateOrUpdatePackageVersion(int? Feed_Id, int? PackageVersion_Id, YNIndicator? Value2, YNIndicator? Value3, string Value4, string SymbolFiles)
+        public void NuGet_CreateOrUpdatePackageVersion(int? Feed_Id, int? PackageVersion_Id, YNIndicator? Value2, YNIndicator? Value3, string Value4, System.Collections.IEnumerable SymbolFiles)
         {
             this.ExecuteNonQuery("NuGet_CreateOrUpdatePackageVersion", ArgFactory.NuGet_CreateOrUpdatePackageVersion(Feed_Id, PackageVersion_Id, Value2, Value3, Value4, SymbolFiles));
         }
-        public Task NuGet_CreateOrUpdatePackageVersionAsync(int? Feed_Id, int? PackageVersion_Id, YNIndicator? Value2, YNIndicator? Value3, string Value4, string SymbolFiles)
+        public Task NuGet_CreateOrUpdatePackageVersionAsync(int? Feed_Id, int? PackageVersion_Id, YNIndicator? Value2, YNIndicator? Value3, string Value4, System.Collections.IEnumerable SymbolFiles)
         {
             return this.ExecuteNonQueryAsync("NuGet_CreateOrUpdatePackageVersion", ArgFactory.NuGet_CreateOrUpdatePackageVersion(Feed_Id, PackageVersion_Id, Value2, Value3, Value4, SymbolFiles));
         }
-        public void NuGet_CreateOrUpdateSymbolPackage(int? Feed_Id, int? PackageVersion_Id, DateTime? Value2, long? Length, string SymbolFiles)
+        public void NuGet_CreateOrUpdateSymbolPackage(int? Feed_Id, int? PackageVersion_Id, DateTime? Value2, long? Length, System.Collections.IEnumerable SymbolFiles)
         {
             this.ExecuteNonQuery("NuGet_CreateOrUpdateSymbolPackage", ArgFactory.NuGet_CreateOrUpdateSymbolPackage(Feed_Id, PackageVersion_Id, Value2, Length, SymbolFiles));
         }
-        public Task NuGet_CreateOrUpdateSymbolPackageAsync(int? Feed_Id, int? PackageVersion_Id, DateTime? Value2, long? Length, string SymbolFiles)
+        public Task NuGet_CreateOrUpdateSymbolPackageAsync(int? Feed_Id, int? PackageVersion_Id, DateTime? Value2, long? Length, System.Collections.IEnumerable SymbolFiles)
         {
             return this.ExecuteNonQueryAsync("NuGet_CreateOrUpdateSymbolPackage", ArgFactory.NuGet_CreateOrUpdateSymbolPackage(Feed_Id, PackageVersion_Id, Value2, Length, SymbolFiles));
         }
@@ -109,13 +109,13 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("NuGet_DeleteSymbolPackage", ArgFactory.NuGet_DeleteSymbolPackage(Feed_Id, Value1, UniquePart));
         }
-        public IEnumerable<Tables.NuGetPackagesV2_PackageIds> NuGet_GetFeedSyncPackages(int? Feed_Id, YNIndicator? Value1)
+        public IEnumerable<Tables.Packages_FeedSync> NuGet_GetFeedSyncPackages(int? Feed_Id, YNIndicator? Value1)
         {
-            return this.EnumerateTable<Tables.NuGetPackagesV2_PackageIds>("NuGet_GetFeedSyncPackages", ArgFactory.NuGet_GetFeedSyncPackages(Feed_Id, Value1));
+            return this.EnumerateTable<Tables.Packages_FeedSync>("NuGet_GetFeedSyncPackages", ArgFactory.NuGet_GetFeedSyncPackages(Feed_Id, Value1));
         }
-        public Task<IList<Tables.NuGetPackagesV2_PackageIds>> NuGet_GetFeedSyncPackagesAsync(int? Feed_Id, YNIndicator? Value1)
+        public Task<IList<Tables.Packages_FeedSync>> NuGet_GetFeedSyncPackagesAsync(int? Feed_Id, YNIndicator? Value1)
         {
-            return this.ExecuteTableAsync<Tables.NuGetPackagesV2_PackageIds>("NuGet_GetFeedSyncPackages", ArgFactory.NuGet_GetFeedSyncPackages(Feed_Id, Value1));
+            return this.ExecuteTableAsync<Tables.Packages_FeedSync>("NuGet_GetFeedSyncPackages", ArgFactory.NuGet_GetFeedSyncPackages(Feed_Id, Value1));
         }
         public IEnumerable<Tables.NuGetFeedPackageVersions_Extended> NuGet_GetLatestPackages(int? Feed_Id)
         {
@@ -142,7 +142,7 @@ partial class DB
                 YNIndicator? Value2,
                 YNIndicator? Value3,
                 string Value4,
-                string SymbolFiles)
+                System.Collections.IEnumerable SymbolFiles)
             {
                 return new GenericDbParameter[]
                 {
@@ -151,7 +151,7 @@ partial class DB
                     new GenericDbParameter("@Value2", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Value2),
                     new GenericDbParameter("@Value3", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Value3),
                     new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
-                    new GenericDbParameter("@SymbolFiles", DbType.String, -1, ParameterDirection.Input, SymbolFiles),
+                    new GenericDbParameter("@SymbolFiles", SymbolFiles),
                 };
             }
             public static GenericDbParameter[] NuGet_CreateOrUpdateSymbolPackage(
@@ -159,7 +159,7 @@ partial class DB
                 int? PackageVersion_Id,
                 DateTime? Value2,
                 long? Length,
-                string SymbolFiles)
+                System.Collections.IEnumerable SymbolFiles)
             {
                 return new GenericDbParameter[]
                 {
@@ -167,7 +167,7 @@ partial class DB
                     new GenericDbParameter("@PackageVersion_Id", DbType.Int32, -1, ParameterDirection.Input, PackageVersion_Id),
                     new GenericDbParameter("@Value2", DbType.DateTime, -1, ParameterDirection.Input, Value2),
                     new GenericDbParameter("@Length", DbType.Int64, -1, ParameterDirection.Input, Length),
-                    new GenericDbParameter("@SymbolFiles", DbType.String, -1, ParameterDirection.Input, SymbolFiles),
+                    new GenericDbParameter("@SymbolFiles", SymbolFiles),
                 };
             }
             public static GenericDbParameter[] NuGet_DeleteSymbolPackage(

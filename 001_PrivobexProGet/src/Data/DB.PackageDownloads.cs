@@ -17,10 +17,10 @@ partial class DB
     public static Task PackageDownloads_DeleteFakeDownloadsAsync(string Feed_Name, string Package_Id, string Version_Text)
         => Context.Default.PackageDownloads_DeleteFakeDownloadsAsync(Feed_Name, Package_Id, Version_Text);
 
-    public static IList<Tables.PackageDownloads> PackageDownloads_GetDownloads(string Feed_Name, string Package_Id, string Version_Text, int? Downloads_Count = null)
+    public static IList<Tables.PackageDownloads> PackageDownloads_GetDownloads(string Feed_Name, string Package_Id, string Version_Text = null, int? Downloads_Count = null)
         => Context.Default.PackageDownloads_GetDownloads(Feed_Name, Package_Id, Version_Text, Downloads_Count).ToList();
 
-    public static Task<IList<Tables.PackageDownloads>> PackageDownloads_GetDownloadsAsync(string Feed_Name, string Package_Id, string Version_Text, int? Downloads_Count = null)
+    public static Task<IList<Tables.PackageDownloads>> PackageDownloads_GetDownloadsAsync(string Feed_Name, string Package_Id, string Version_Text = null, int? Downloads_Count = null)
         => Context.Default.PackageDownloads_GetDownloadsAsync(Feed_Name, Package_Id, Version_Text, Downloads_Count);
 
     partial class Context
@@ -60,7 +60,7 @@ partial class DB
             public static GenericDbParameter[] PackageDownloads_GetDownloads(
                 string Feed_Name,
                 string Package_Id,
-                string Version_Text,
+                string Version_Text = null,
                 int? Downloads_Count = null)
             {
                 return new GenericDbParameter[]

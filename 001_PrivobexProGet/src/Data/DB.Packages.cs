@@ -47,22 +47,22 @@ partial class DB
     public static Task<IList<Tables.PackagePromotions_Extended>> Packages_GetPackagePromotionsAsync(string Package_Name = null, string Group_Name = null, string From_Feed_Name = null, string To_Feed_Name = null, string Version_Text = null)
         => Context.Default.Packages_GetPackagePromotionsAsync(Package_Name, Group_Name, From_Feed_Name, To_Feed_Name, Version_Text);
 
-    public static IList<Tables.FeedPackageVersions_Extended> Packages_GetPackages(string FeedIds_Csv, string PackgeIdSearch_Text, YNIndicator? Cached_Indicator, YNIndicator? NoLicense_Indicator, string OrderBy_Name, YNIndicator? OrderByDesc_Indicator, int? Skip_Count, int? Take_Count)
+    public static IList<Tables.FeedPackageVersions_Extended> Packages_GetPackages(string FeedIds_Csv, string PackgeIdSearch_Text, YNIndicator? Cached_Indicator = null, YNIndicator? NoLicense_Indicator = null, string OrderBy_Name = null, YNIndicator? OrderByDesc_Indicator = null, int? Skip_Count = null, int? Take_Count = null)
         => Context.Default.Packages_GetPackages(FeedIds_Csv, PackgeIdSearch_Text, Cached_Indicator, NoLicense_Indicator, OrderBy_Name, OrderByDesc_Indicator, Skip_Count, Take_Count).ToList();
 
-    public static Task<IList<Tables.FeedPackageVersions_Extended>> Packages_GetPackagesAsync(string FeedIds_Csv, string PackgeIdSearch_Text, YNIndicator? Cached_Indicator, YNIndicator? NoLicense_Indicator, string OrderBy_Name, YNIndicator? OrderByDesc_Indicator, int? Skip_Count, int? Take_Count)
+    public static Task<IList<Tables.FeedPackageVersions_Extended>> Packages_GetPackagesAsync(string FeedIds_Csv, string PackgeIdSearch_Text, YNIndicator? Cached_Indicator = null, YNIndicator? NoLicense_Indicator = null, string OrderBy_Name = null, YNIndicator? OrderByDesc_Indicator = null, int? Skip_Count = null, int? Take_Count = null)
         => Context.Default.Packages_GetPackagesAsync(FeedIds_Csv, PackgeIdSearch_Text, Cached_Indicator, NoLicense_Indicator, OrderBy_Name, OrderByDesc_Indicator, Skip_Count, Take_Count);
 
-    public static void Packages_PurgeDeleteRecords(int? Feed_Id, DateTime? Before_Date, YNIndicator? UseOldTable_Indicator)
+    public static void Packages_PurgeDeleteRecords(int? Feed_Id, DateTime? Before_Date = null, YNIndicator? UseOldTable_Indicator = null)
         => Context.Default.Packages_PurgeDeleteRecords(Feed_Id, Before_Date, UseOldTable_Indicator);
 
-    public static Task Packages_PurgeDeleteRecordsAsync(int? Feed_Id, DateTime? Before_Date, YNIndicator? UseOldTable_Indicator)
+    public static Task Packages_PurgeDeleteRecordsAsync(int? Feed_Id, DateTime? Before_Date = null, YNIndicator? UseOldTable_Indicator = null)
         => Context.Default.Packages_PurgeDeleteRecordsAsync(Feed_Id, Before_Date, UseOldTable_Indicator);
 
-    public static int? Packages_RecordPackageDeployment(int? feedId, string Package_Name, string Group_Name, string Version_Text, string applicationName, string Url_Text, string DeploymentTarget_Name, DateTime? Deployment_Date, string DeployedBy_User_Name, string Description_Text, int? PackageDeployment_Id = null)
+    public static int? Packages_RecordPackageDeployment(int? feedId, string Package_Name = null, string Group_Name = null, string Version_Text = null, string applicationName = null, string Url_Text = null, string DeploymentTarget_Name = null, DateTime? Deployment_Date = null, string DeployedBy_User_Name = null, string Description_Text = null, int? PackageDeployment_Id = null)
         => Context.Default.Packages_RecordPackageDeployment(feedId, Package_Name, Group_Name, Version_Text, applicationName, Url_Text, DeploymentTarget_Name, Deployment_Date, DeployedBy_User_Name, Description_Text, PackageDeployment_Id);
 
-    public static Task<int?> Packages_RecordPackageDeploymentAsync(int? feedId, string Package_Name, string Group_Name, string Version_Text, string applicationName, string Url_Text, string DeploymentTarget_Name, DateTime? Deployment_Date, string DeployedBy_User_Name, string Description_Text, int? PackageDeployment_Id = null)
+    public static Task<int?> Packages_RecordPackageDeploymentAsync(int? feedId, string Package_Name = null, string Group_Name = null, string Version_Text = null, string applicationName = null, string Url_Text = null, string DeploymentTarget_Name = null, DateTime? Deployment_Date = null, string DeployedBy_User_Name = null, string Description_Text = null, int? PackageDeployment_Id = null)
         => Context.Default.Packages_RecordPackageDeploymentAsync(feedId, Package_Name, Group_Name, Version_Text, applicationName, Url_Text, DeploymentTarget_Name, Deployment_Date, DeployedBy_User_Name, Description_Text, PackageDeployment_Id);
 
     public static void Packages_RecordPackageLicenses<TPackageLicenseEntry>(int? PackageVersion_Id, IEnumerable<TPackageLicenseEntry> Licenses_Table) where TPackageLicenseEntry : TableTypes.IPackageLicenseEntry

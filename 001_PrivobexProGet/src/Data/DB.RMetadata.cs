@@ -35,10 +35,10 @@ partial class DB
     public static Task<IList<Tables.RMetadataPackages>> RMetadata_GetPackageVersionsAsync(int? RMetadataProvider_Id, int? Value1 = null)
         => Context.Default.RMetadata_GetPackageVersionsAsync(RMetadataProvider_Id, Value1);
 
-    public static IList<Tables.RMetadataProviders> RMetadata_GetProviders()
+    public static IList<Tables.RMetadataProviders_Extended> RMetadata_GetProviders()
         => Context.Default.RMetadata_GetProviders().ToList();
 
-    public static Task<IList<Tables.RMetadataProviders>> RMetadata_GetProvidersAsync()
+    public static Task<IList<Tables.RMetadataProviders_Extended>> RMetadata_GetProvidersAsync()
         => Context.Default.RMetadata_GetProvidersAsync();
 
     public static void RMetadata_SetPackage(int? RMetadataProvider_Id, int? PackageName_Id, DateTime? UtcNow, string Value3, string Value4, string Value5)
@@ -95,13 +95,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.RMetadataPackages>("RMetadata_GetPackageVersions", ArgFactory.RMetadata_GetPackageVersions(RMetadataProvider_Id, Value1));
         }
-        public IEnumerable<Tables.RMetadataProviders> RMetadata_GetProviders()
+        public IEnumerable<Tables.RMetadataProviders_Extended> RMetadata_GetProviders()
         {
-            return this.EnumerateTable<Tables.RMetadataProviders>("RMetadata_GetProviders", ArgFactory.RMetadata_GetProviders());
+            return this.EnumerateTable<Tables.RMetadataProviders_Extended>("RMetadata_GetProviders", ArgFactory.RMetadata_GetProviders());
         }
-        public Task<IList<Tables.RMetadataProviders>> RMetadata_GetProvidersAsync()
+        public Task<IList<Tables.RMetadataProviders_Extended>> RMetadata_GetProvidersAsync()
         {
-            return this.ExecuteTableAsync<Tables.RMetadataProviders>("RMetadata_GetProviders", ArgFactory.RMetadata_GetProviders());
+            return this.ExecuteTableAsync<Tables.RMetadataProviders_Extended>("RMetadata_GetProviders", ArgFactory.RMetadata_GetProviders());
         }
         public void RMetadata_SetPackage(int? RMetadataProvider_Id, int? PackageName_Id, DateTime? UtcNow, string Value3, string Value4, string Value5)
         {

@@ -17,11 +17,11 @@ partial class DB
     public static Task Security_CopyPrivilegesAsync(int? Value0, string Value1)
         => Context.Default.Security_CopyPrivilegesAsync(Value0, Value1);
 
-    public static int? Security_CreateOrUpdateRole(int? roleId = null, string roleName = null, string Role_Description = null, string TaskIds_Csv = null)
-        => Context.Default.Security_CreateOrUpdateRole(roleId, roleName, Role_Description, TaskIds_Csv);
+    public static int? Security_CreateOrUpdateRole(int? roleId = null, string name = null, string description = null, string taskIds = null)
+        => Context.Default.Security_CreateOrUpdateRole(roleId, name, description, taskIds);
 
-    public static Task<int?> Security_CreateOrUpdateRoleAsync(int? roleId = null, string roleName = null, string Role_Description = null, string TaskIds_Csv = null)
-        => Context.Default.Security_CreateOrUpdateRoleAsync(roleId, roleName, Role_Description, TaskIds_Csv);
+    public static Task<int?> Security_CreateOrUpdateRoleAsync(int? roleId = null, string name = null, string description = null, string taskIds = null)
+        => Context.Default.Security_CreateOrUpdateRoleAsync(roleId, name, description, taskIds);
 
     public static void Security_DeleteRole(int? Role_Id)
         => Context.Default.Security_DeleteRole(Role_Id);
@@ -44,13 +44,13 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("Security_CopyPrivileges", ArgFactory.Security_CopyPrivileges(Value0, Value1));
         }
-        public int? Security_CreateOrUpdateRole(int? roleId = null, string roleName = null, string Role_Description = null, string TaskIds_Csv = null)
+        public int? Security_CreateOrUpdateRole(int? roleId = null, string name = null, string description = null, string taskIds = null)
         {
-            return this.ExecuteScalar<int?>("Security_CreateOrUpdateRole", ArgFactory.Security_CreateOrUpdateRole(roleId, roleName, Role_Description, TaskIds_Csv), 0);
+            return this.ExecuteScalar<int?>("Security_CreateOrUpdateRole", ArgFactory.Security_CreateOrUpdateRole(roleId, name, description, taskIds), 0);
         }
-        public Task<int?> Security_CreateOrUpdateRoleAsync(int? roleId = null, string roleName = null, string Role_Description = null, string TaskIds_Csv = null)
+        public Task<int?> Security_CreateOrUpdateRoleAsync(int? roleId = null, string name = null, string description = null, string taskIds = null)
         {
-            return this.ExecuteScalarAsync<int?>("Security_CreateOrUpdateRole", ArgFactory.Security_CreateOrUpdateRole(roleId, roleName, Role_Description, TaskIds_Csv), 0);
+            return this.ExecuteScalarAsync<int?>("Security_CreateOrUpdateRole", ArgFactory.Security_CreateOrUpdateRole(roleId, name, description, taskIds), 0);
         }
         public void Security_DeleteRole(int? Role_Id)
         {

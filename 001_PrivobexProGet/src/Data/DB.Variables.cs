@@ -7,11 +7,11 @@ partial class DB
 {
     partial class Context
     {
-        public int? Variables_CreateOrUpdateVariable(string Variable_Name, string ValueType_Code, VarBinaryInput Variable_Value, int? feedId = null, YNIndicator? Sensitive_Indicator = null, YNIndicator? EvaluateVariables_Indicator = null, int? variableId = null)
+        public int? Variables_CreateOrUpdateVariable(string Variable_Name = null, string ValueType_Code = null, VarBinaryInput Variable_Value = default, int? feedId = null, YNIndicator? Sensitive_Indicator = null, YNIndicator? EvaluateVariables_Indicator = null, int? variableId = null)
         {
             return this.ExecuteScalar<int?>("Variables_CreateOrUpdateVariable", ArgFactory.Variables_CreateOrUpdateVariable(Variable_Name, ValueType_Code, Variable_Value, feedId, Sensitive_Indicator, EvaluateVariables_Indicator, variableId), 6);
         }
-        public Task<int?> Variables_CreateOrUpdateVariableAsync(string Variable_Name, string ValueType_Code, VarBinaryInput Variable_Value, int? feedId = null, YNIndicator? Sensitive_Indicator = null, YNIndicator? EvaluateVariables_Indicator = null, int? variableId = null)
+        public Task<int?> Variables_CreateOrUpdateVariableAsync(string Variable_Name = null, string ValueType_Code = null, VarBinaryInput Variable_Value = default, int? feedId = null, YNIndicator? Sensitive_Indicator = null, YNIndicator? EvaluateVariables_Indicator = null, int? variableId = null)
         {
             return this.ExecuteScalarAsync<int?>("Variables_CreateOrUpdateVariable", ArgFactory.Variables_CreateOrUpdateVariable(Variable_Name, ValueType_Code, Variable_Value, feedId, Sensitive_Indicator, EvaluateVariables_Indicator, variableId), 6);
         }
@@ -51,9 +51,9 @@ partial class DB
         private static partial class ArgFactory
         {
             public static GenericDbParameter[] Variables_CreateOrUpdateVariable(
-                string Variable_Name,
-                string ValueType_Code,
-                VarBinaryInput Variable_Value,
+                string Variable_Name = null,
+                string ValueType_Code = null,
+                VarBinaryInput Variable_Value = default,
                 int? Feed_Id = null,
                 YNIndicator? Sensitive_Indicator = null,
                 YNIndicator? EvaluateVariables_Indicator = null,

@@ -58,7 +58,7 @@ public sealed class MigrateFeedsForProGet23Execution : ManualExecution
                         anyErrors = true;
                     }
 
-                    await DB.Feeds_SetFeedPropertyAsync(feed.FeedId, feedConfig_Xml: feed.FeedConfig.SerializeToPersistedObjectXml());
+                    await DB.Feeds_SetFeedPropertyAsync(feed.FeedId, feedConfig: feed.FeedConfig.SerializeToPersistedObjectXml());
 
                     continue;
                 }
@@ -73,7 +73,7 @@ public sealed class MigrateFeedsForProGet23Execution : ManualExecution
                     {
                         context.Log.LogInformation($"Feed has already been migrated to ProGet 2023. Remigrating...");
                         feed.FeedConfig.MigratedTo23 = false;
-                        await DB.Feeds_SetFeedPropertyAsync(feed.FeedId, feedConfig_Xml: feed.FeedConfig.SerializeToPersistedObjectXml());
+                        await DB.Feeds_SetFeedPropertyAsync(feed.FeedId, feedConfig: feed.FeedConfig.SerializeToPersistedObjectXml());
                     }
 
                     // The feed stays inactive while its data is rewritten. If the import throws,
@@ -102,7 +102,7 @@ public sealed class MigrateFeedsForProGet23Execution : ManualExecution
                     // last.
                     feed.FeedConfig.MigratedTo23 = true;
                     feed.FeedConfig.Migration23Skipped = false;
-                    await DB.Feeds_SetFeedPropertyAsync(feed.FeedId, feedConfig_Xml: feed.FeedConfig.SerializeToPersistedObjectXml());
+                    await DB.Feeds_SetFeedPropertyAsync(feed.FeedId, feedConfig: feed.FeedConfig.SerializeToPersistedObjectXml());
                 }
                 catch (Exception ex)
                 {

@@ -131,8 +131,8 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                 // All four hashes are written together from the hashers just run over this file,
                 // so one mismatching algorithm refreshes every stored hash for the row.
                 await DB.FeedPackageVersions_CreateOrUpdatePackageVersionAsync(
-                    Feed_Id: package.Feed_Id,
-                    PackageVersion_Id: package.PackageVersion_Id,
+                    feedId: package.Feed_Id,
+                    packageVersionId: package.PackageVersion_Id,
                     Hash_MD5: md5.Hash,
                     Hash_SHA1: sha1.Hash,
                     Hash_SHA256: sha256.Hash,
@@ -493,7 +493,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         }
 
         await DB.FeedPackageVersions_CreateOrUpdatePackageVersionAsync(
-            Feed_Id: this.FeedId,
+            feedId: this.FeedId,
             Package: this.PackageType,
             Package_Name: manifestReader.PackageVersionId.Name.Name,
             Package_Group: manifestReader.PackageVersionId.Name.Group,
@@ -502,7 +502,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             Package_Description: manifestReader.Description,
             Package_Summary: manifestReader.Summary,
             Package_Url: optionalString(installMetadata.PackageUrl),
-            Publish_Date: DateTimeOffset.UtcNow,
+            publishDate: DateTimeOffset.UtcNow,
             PackageIcon_Content_Type: installMetadata.Icon?.ContentType,
             PackageIcon_Bits: installMetadata.Icon?.Content,
             ReadmeType: installMetadata.Readme.Type,

@@ -91,23 +91,23 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         var packageVersionId = db.PackageVersionIds_GetOrCreatePackageVersionId(packageNameId, purl.PackageVersion, purl.Qualifier, true).Value;
 
         db.FeedPackageVersions_CreateOrUpdatePackageVersion(
-            FeedId: this.FeedId,
-            PackageVersionId: packageVersionId,
-            PublishDate: publishDate?.ToUniversalTime(),
-            PublishedBy: publishedBy,
-            PackageSize: packageSize,
+            feedId: this.FeedId,
+            packageVersionId: packageVersionId,
+            publishDate: publishDate?.ToUniversalTime(),
+            publishedBy: publishedBy,
+            Package_Size: packageSize,
             Cached: cached,
             Listed: listed,
             Allow: allow,
-            Manifest: manifest,
-            Md5: md5,
-            Sha1: sha1,
-            Sha256: sha256,
-            Sha512: sha512,
-            FileName: fileName,
+            manifest: manifest,
+            md5: md5,
+            sha1: sha1,
+            sha256: sha256,
+            sha512: sha512,
+            fileName: fileName,
             Deprecated: deprecated,
             DeprecationReason: deprecationReason,
-            OriginUrl: originUrl
+            originUrl: originUrl
         );
 
         // The latest markers are recomputed from all versions of the name in this feed, including

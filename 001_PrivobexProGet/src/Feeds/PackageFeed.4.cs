@@ -283,8 +283,8 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             var packageVersionId = (await typedPackage.PUrl.EnsureDatabaseIdAsync()).Id!.Value;
 
             await DB.FeedPackageVersions_CreateOrUpdatePackageVersionAsync(
-                FeedId: this.FeedId,
-                Package_Version_Id: packageVersionId,
+                feedId: this.FeedId,
+                packageVersionId: packageVersionId,
                 Package_Hash: default,
                 Package_Size: default,
                 Cached_Indicator: false,
@@ -293,10 +293,10 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                 Metadata_JSON: default,
                 Title_Text: default,
                 Description_Text: default,
-                ReadMe_Text: default,
+                ReadmeText: default,
                 ReadMe_ContentType_Text: default,
                 License_Expression: default,
-                Origin_Url: typedPackage.OriginUrl,
+                originUrl: typedPackage.OriginUrl,
                 Enhanced_Indicator: default
             );
         }

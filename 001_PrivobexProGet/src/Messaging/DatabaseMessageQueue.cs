@@ -194,7 +194,7 @@ public sealed class DatabaseMessageQueue : IDisposable
                                 targetNodeId: message.Source_ClusterNode_Id,
                                 messageBytes: SlimBinaryFormatter.SerializeToByteArray(response),
                                 responseTo_NodeMessage_Id: message.NodeMessage_Id,
-                                responseExpected: null,
+                                ResponseExpected: null,
                                 sentViaPostgreSQL_NodeId: null
                             ).ConfigureAwait(false);
                         }

@@ -132,10 +132,10 @@ public sealed class AhHttpCache : IEnumerable<KeyValuePair<string, object>>
 
     /// <summary>
     /// Stores <paramref name="value"/> under <paramref name="key"/> until
-    /// <paramref name="absoluteExpiration"/>.
+    /// <paramref name="absoluteExpiration"/>. The cache has no regions: callers pass none.
     /// </summary>
-    public void Add(string key, object value, DateTime absoluteExpiration) => this.cache.Set(key, value, new DateTimeOffset(absoluteExpiration.ToUniversalTime()));
-    public void Remove(string key) => this.cache.Remove(key);
+    public void Add(string key, object value, DateTime absoluteExpiration, string? regionName = null) => this.cache.Set(key, value, new DateTimeOffset(absoluteExpiration.ToUniversalTime()));
+    public void Remove(string key, string? regionName = null) => this.cache.Remove(key);
 
     /// <summary>
     /// The entries stored now (those that expired meanwhile are left out).

@@ -399,7 +399,7 @@ public sealed class DebianFeed : LegacyFeed, ILegacyImportableFeed
     {
         var packageNameId = db.PackageNameIds_GetOrCreatePackageNameId(myPurl.PackageType, myPurl.PackageGroupName, myPurl.PackageName, true).Value;
         var packageVersionId = db.PackageVersionIds_GetOrCreatePackageVersionId(packageNameId, myPurl.PackageVersion, (string)myPurl.Qualifier, true).Value;
-        db.FeedPackageVersions_CreateOrUpdatePackageVersion(this.FeedId, packageVersionId, publishDate: publishDate, publishedBy: publishedBy, packageSize: packageSize, cached: cached, listed: listed, allow: allow, manifest: manifest, md5: md5, sha1: sha1, sha256: sha256, sha512: sha512, fileName: fileName, originUrl: originUrl);
+        db.FeedPackageVersions_CreateOrUpdatePackageVersion(this.FeedId, packageVersionId, publishDate: publishDate, publishedBy: publishedBy, Package_Size: packageSize, cached: cached, listed: listed, allow: allow, manifest: manifest, md5: md5, sha1: sha1, sha256: sha256, sha512: sha512, fileName: fileName, originUrl: originUrl);
         this.SetLatesDebianVersions(db, packageNameId, db.FeedPackageVersions_GetPackageVersions(this.FeedId, packageNameId));
         return (packageVersionId, packageNameId);
     }
@@ -422,7 +422,7 @@ public sealed class DebianFeed : LegacyFeed, ILegacyImportableFeed
             // deleted. It is used to recompute the latest versions.
             var packageVersions = this.GetPackageVersions(id, db).ToList();
 
-            var packageToDelete = packageVersions.FirstOrDefault(v => (Privobex.ProGet.Data.IPackageVersionId)v == id);
+            var packageToDelete = packageVersions.FirstOrDefault(v => PackageVersionId.FromTable(v) == id);
             if (packageToDelete == null)
                 return null;
 

@@ -100,7 +100,7 @@ public sealed class NpmFeed(Privobex.ProGet.Data.Tables.Feeds f) : PackageFeed<F
             yield return new()
             {
                 Tag = tag.Tag_Name,
-                Purl = new PackageVersionId(new(FeedTypes.ToPUrlPackageType(this.FeedType), tag.Package_Name, tag.PackageGroup_Name, tag.PackageName_Id), version: tag.Tag_Version).ToPurl().ToString(),
+                Purl = new PackageVersionId(new(FeedTypes.ToPUrlPackageType(this.FeedType), tag.Package_Name, tag.PackageGroup_Name, tag.PackageName_Id), Version: tag.Tag_Version).ToPurl().ToString(),
                 UpdatedDate = tag.Modified_Date.ToUniversalTime()
             };
         }
@@ -113,7 +113,7 @@ public sealed class NpmFeed(Privobex.ProGet.Data.Tables.Feeds f) : PackageFeed<F
             yield return new()
             {
                 Tag = tag.Tag_Name,
-                Purl = new PackageVersionId(new(FeedTypes.ToPUrlPackageType(this.FeedType), tag.Package_Name, tag.PackageGroup_Name, tag.PackageName_Id), version: tag.Tag_Version).ToPurl().ToString(),
+                Purl = new PackageVersionId(new(FeedTypes.ToPUrlPackageType(this.FeedType), tag.Package_Name, tag.PackageGroup_Name, tag.PackageName_Id), Version: tag.Tag_Version).ToPurl().ToString(),
                 UpdatedDate = tag.Deleted_Date.GetValueOrDefault()
             };
         }

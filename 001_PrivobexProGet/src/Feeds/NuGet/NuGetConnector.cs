@@ -495,7 +495,7 @@ public sealed class NuGetConnector : Connector<NuGetVersion>, IV2PackageSource, 
                     feedConfig.V2DeprecatedQueriesUsed = true;
                     DB.Feeds_SetFeedProperty(
                         this.FeedId,
-                        config: Persistence.SerializeToPersistedObjectXml(feedConfig)
+                        feedConfig: Persistence.SerializeToPersistedObjectXml(feedConfig)
                     );
                     // The cache is invalidated so later reads of the feed see the stored flag.
                     FeedCache.Invalidate();

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
 using System.Xml.Linq;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds.NuGet.V3;
@@ -12,7 +11,7 @@ namespace Privobex.ProGet.Feeds.NuGet;
 /// are served back unchanged. Elements are matched by local name, whatever nuspec schema version
 /// the namespace names.
 /// </summary>
-public sealed class NuGetPackageMetadata : IPackageManifest<NuGetPackageMetadata>
+public class NuGetPackageMetadata : IPackageManifest<NuGetPackageMetadata>
 {
     private readonly byte[] nuspec;
 
@@ -39,6 +38,7 @@ public sealed class NuGetPackageMetadata : IPackageManifest<NuGetPackageMetadata
         this.Description = get("description");
         this.Summary = get("summary");
         this.ReleaseNotes = get("releaseNotes");
+        this.Copyright = get("copyright");
         this.Icon = get("icon");
         this.IconUrl = get("iconUrl");
         this.Language = get("language");
@@ -82,6 +82,7 @@ public sealed class NuGetPackageMetadata : IPackageManifest<NuGetPackageMetadata
     public string? Description { get; }
     public string? Summary { get; }
     public string? ReleaseNotes { get; }
+    public string? Copyright { get; }
     public string? Icon { get; }
     public string? IconUrl { get; }
     public string? Language { get; }
@@ -122,17 +123,13 @@ public sealed class NuGetPackageMetadata : IPackageManifest<NuGetPackageMetadata
         return new NuGetPackageMetadata(buffer.ToArray());
     }
     /// <summary>
-    /// Reads the .nuspec file at the root of a .nupkg; the returned bytes are that file.
+    /// Reads the whole .nupkg (see <see cref="ParsedNuGetPackage"/>); the returned bytes are its
+    /// .nuspec file.
     /// </summary>
     public static (NuGetPackageMetadata, byte[]) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata? installMetadata)
     {
-        using var zip = new ZipArchive(packageStream, ZipArchiveMode.Read, true);
-        var entry = zip.Entries.FirstOrDefault(e => !e.FullName.Contains('/') && e.FullName.EndsWith(".nuspec", StringComparison.OrdinalIgnoreCase))
-            ?? throw new InvalidPackageException("The package has no .nuspec file at its root.");
-
-        using var entryStream = entry.Open();
-        var metadata = ReadFromNuspecFile(entryStream);
-        return (metadata, metadata.nuspec);
+        var package = ParsedNuGetPackage.Read(packageStream);
+        return (package, ((NuGetPackageMetadata)package).nuspec);
     }
     public static NuGetPackageMetadata ReadMetadataFromDataRow(IFeedPackageVersionTable row) => new(row.Manifest_Bytes);
 

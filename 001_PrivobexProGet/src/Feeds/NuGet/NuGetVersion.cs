@@ -82,6 +82,19 @@ public class NuGetVersion : IEquatable<NuGetVersion>, IComparable<NuGetVersion>,
     /// The normalized form, e.g. 1.0 and 1.0.0.0 both give 1.0.0, without metadata.
     /// </summary>
     public string ToNormalizedString() => this.v?.ToNormalizedString() ?? this.Text;
+    /// <summary>
+    /// The normalized form, which identifies the version in storage.
+    /// </summary>
+    public string UniquePart => this.ToNormalizedString();
+    /// <summary>
+    /// The text the version was parsed from, without metadata.
+    /// </summary>
+    public string OriginalUniquePart => this.Text.Split('+')[0];
+    /// <summary>
+    /// The original text (without metadata) when it differs from the normalized form, e.g. "1.0"
+    /// for 1.0.0; files stored under that spelling are found by it. Null otherwise.
+    /// </summary>
+    public string? GetAlias() => this.OriginalUniquePart != this.UniquePart ? this.OriginalUniquePart : null;
     public bool MajorMinorEquals(NuGetVersion other) => other is not null && this.Major == other.Major && this.Minor == other.Minor;
 
     int IComparable.CompareTo(object? obj) => this.CompareTo(obj as NuGetVersion);

@@ -36,7 +36,7 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
 
         db ??= Data.DB.Context.Default;
         db.Feeds_SetFeedProperty(
-            feeds_Id: this.FeedId,
+            feedId: this.FeedId,
             feedConfig: Serialization.Persistence.SerializeToPersistedObjectXml(this.FeedConfig)
         );
     }

@@ -8,7 +8,7 @@ namespace Privobex.ProGet.Feeds.RubyGems;
 /// Base for gem versions; the private constructor means the only subclasses are the two nested
 /// ones, so comparisons can rely on type tests between them.
 /// </summary>
-public abstract class RubyGemVersion : IEquatable<RubyGemVersion>, IComparable<RubyGemVersion>, IComparable, IPackageVersion<RubyGemVersion>
+public abstract class RubyGemVersion : IEquatable<RubyGemVersion>, IComparable<RubyGemVersion>, IComparable, IPackageVersion<RubyGemVersion>, ISpanFormattable
 {
     public abstract string RawVersion { get; }
     public abstract bool IsPrerelease { get; }

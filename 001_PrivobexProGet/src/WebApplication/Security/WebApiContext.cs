@@ -10,6 +10,7 @@ using Privobex.ProGet.WebApplication.SimpleHandlers;
 using Privobex.ProGet.Web.Security;
 using Privobex.Security;
 using Privobex.Web;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.WebApplication.Security;
 
@@ -402,7 +403,7 @@ public sealed class WebApiContext : IPackageDownloadContext
 
             if (feedId != null)
             {
-                Feeds? feed = null;
+                Tables.Feeds? feed = null;
                 foreach (var keyTask in this.keyTasks)
                 {
                     if (keyTask.FeedGroup_Id != null)

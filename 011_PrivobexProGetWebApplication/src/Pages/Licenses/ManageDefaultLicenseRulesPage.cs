@@ -101,8 +101,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Licenses
                             allowUnknownLicenses = "";
 
                         context.Feeds_SetFeedProperty(
-                            Feed_Id: feed.Feed_Id,
-                            AllowUnknownLicenses: allowUnknownLicenses
+                            feedId: feed.Feed_Id,
+                            AllowUnknownLicenses_Indicator: allowUnknownLicenses
                         );
                     }
 

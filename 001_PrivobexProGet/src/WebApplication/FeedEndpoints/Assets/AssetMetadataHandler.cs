@@ -79,7 +79,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Assets
                         feed.FeedId,
                         null,
                         ContentType_Text: expectedType,
-                        Id: item.Id,
+                        id: item.Id,
                         LastUpdated_Date: DateTime.UtcNow
                     );
                 }
@@ -100,7 +100,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Assets
                             _ => "",
                         };
 
-                        await db.Assets_CreateOrUpdateItemAsync(feed.FeedId, null, Id: item.Id, LastUpdated_Date: DateTime.UtcNow, CacheConfigurationXML_Text: cac);
+                        await db.Assets_CreateOrUpdateItemAsync(feed.FeedId, null, id: item.Id, LastUpdated_Date: DateTime.UtcNow, CacheConfigurationXML_Text: cac);
                     }
                 }
 

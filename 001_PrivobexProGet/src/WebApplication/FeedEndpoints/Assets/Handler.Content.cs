@@ -147,7 +147,7 @@ internal partial class AssetContentHandler : AssetSubHandler
                                 created: null,
                                 modified: null,
                                 isDirectory: null,
-                                assetItemId: item.Id
+                                AssetItemId: item.Id
                             );
                         }
                         else

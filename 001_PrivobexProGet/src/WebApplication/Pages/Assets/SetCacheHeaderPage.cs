@@ -166,7 +166,7 @@ internal sealed class SetCacheHeaderPage : ProGetSimplePage, IScopedByFeed
                 // Only the cache configuration is passed here. The item's id and feed are taken
                 // from the row that was loaded, not from the query string.
                 DB.Assets_CreateOrUpdateItem(
-                    FeedId: asset.Feed_Id,
+                    feedId: asset.Feed_Id,
                     AssetItemId: asset.AssetItem_Id,
                     CacheConfiguration_XML: serializedConfig
                 );

@@ -60,9 +60,9 @@ internal sealed class SetContentTypePage : ProGetSimplePage, IScopedByFeed
         // No validation runs: whatever text is entered is saved as it stands.
         var inheritFolder = new PostBackButtonLink("Save", () => {
             DB.Assets_CreateOrUpdateItem(
-                FeedId: asset.Feed_Id,
+                feedId: asset.Feed_Id,
                 AssetItemId: asset.AssetItem_Id,
-                ContentType: (txtContentType.Value ?? string.Empty).Trim()
+                contentType: (txtContentType.Value ?? string.Empty).Trim()
             );
             this.CloseModalWindow(true);
         });

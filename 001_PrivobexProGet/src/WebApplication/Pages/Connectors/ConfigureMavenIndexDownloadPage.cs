@@ -175,7 +175,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
 
             // Only a pending execution counts; while one exists no new download can be queued from
             // this page.
-            var currentExecution = DB.Executions_GetExecutions(scheduledTask_Id: task.ScheduledTask_Id, executionStatuses: "P").FirstOrDefault();
+            var currentExecution = DB.Executions_GetExecutions(scheduledTaskId: task.ScheduledTask_Id, executionStatuses: "P").FirstOrDefault();
 
             object downloadOrPending;
             if (currentExecution == null)
@@ -188,7 +188,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
                         queueDate_Date: DateTime.UtcNow,
                         executionType_Code: "T",
                         scheduledTask_Id: task.ScheduledTask_Id,
-                        feed_Id: task.Feed_Id,
+                        feedId: task.Feed_Id,
                         connector_Id: task.Connector_Id
                     );
                     Context.Response.Redirect(Context.Request.RawUrl!);

@@ -321,11 +321,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
 
             // The feed id is optional and may point to a feed that no longer exists; then the
             // breadcrumb falls back to the global connector list.
-            var feed = this.FeedId != null ? Feed.GetFeedOrNull(this.FeedId) : null;
+            var feed = this.FeedId != null ? Feed.GetFeedOrNull(this.FeedId.Value) : null;
             if (feed != null)
             {
-                banner.Add(feed.FeedName, feed.FeedType == FeedType.Docker ? ListRepositoriesPage.BuildUrl(this.FeedId) : ListPackagesPage.BuildUrl(this.FeedId));
-                banner.Add("Manage Connectors & Replication", ManageFeedConnectorsPage.BuildUrl(this.FeedId));
+                banner.Add(feed.FeedName, feed.FeedType == FeedType.Docker ? ListRepositoriesPage.BuildUrl(feed.FeedId) : ListPackagesPage.BuildUrl(feed.FeedId));
+                banner.Add("Manage Connectors & Replication", ManageFeedConnectorsPage.BuildUrl(feed.FeedId));
             }
             else
             {

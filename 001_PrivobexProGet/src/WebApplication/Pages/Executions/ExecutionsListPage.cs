@@ -122,7 +122,7 @@ internal sealed class ExecutionsListPage : ProGetSimplePage
             executionRunState_Code: this.RunState,
             executionStatus_Code: this.Status,
             executionMode_Code: parsedMode,
-            feed_Id: this.FeedId
+            feedId: this.FeedId
         );
 
         // Materialized so the empty-state row can test for rows without running the query again.

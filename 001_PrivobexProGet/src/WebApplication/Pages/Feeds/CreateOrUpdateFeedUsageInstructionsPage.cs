@@ -135,7 +135,7 @@ internal sealed class CreateOrUpdateFeedUsageInstructionsPage : ProGetSimplePage
                                   : feed.FeedConfig.HiddenUsageInstructionNames?.Concat(ids).ToArray() ?? ids;
                         DB.Feeds_SetFeedProperty(
                             feedId: feed.FeedId,
-                            serializedConfigXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
+                            feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
                        );
                     }
                     else
@@ -150,7 +150,7 @@ internal sealed class CreateOrUpdateFeedUsageInstructionsPage : ProGetSimplePage
                             .ToArray();
                             DB.Feeds_SetFeedProperty(
                                 feedId: feed.FeedId,
-                                serializedConfigXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
+                                feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
                            );
                         }
                     }
@@ -166,7 +166,7 @@ internal sealed class CreateOrUpdateFeedUsageInstructionsPage : ProGetSimplePage
                                   : feed.FeedConfig.HiddenUsageInstructionNames?.Concat(originalIds).ToArray() ?? originalIds;
                         DB.Feeds_SetFeedProperty(
                             feedId: feed.FeedId,
-                            serializedConfigXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
+                            feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
                        );
                     }
 

@@ -144,13 +144,13 @@ internal sealed class CreateOrUpdatePackageInstallationInstructionsPage : ProGet
                         : (feed.FeedConfig.HiddenPackageInstallInstructionNames?.Concat(hidden).ToArray() ?? hidden);
 
                     // The whole feed config is serialized and saved, not just the hidden list.
-                    DB.Feeds_SetFeedProperty(feed.FeedId, configXml:Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                    DB.Feeds_SetFeedProperty(feed.FeedId, feedConfig:Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                 }
                 else if (feed.FeedConfig.HiddenPackageInstallInstructionNames != null)
                 {
                     feed.FeedConfig.HiddenPackageInstallInstructionNames = feed.FeedConfig.HiddenPackageInstallInstructionNames?.Where(i => i != id).ToArray();
 
-                    DB.Feeds_SetFeedProperty(feed.FeedId, configXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                    DB.Feeds_SetFeedProperty(feed.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                 }
 
                 if (cbHideDuplicated.Checked)
@@ -162,7 +162,7 @@ internal sealed class CreateOrUpdatePackageInstallationInstructionsPage : ProGet
                         ? hidden
                         : (feed.FeedConfig.HiddenPackageInstallInstructionNames?.Concat(hidden).ToArray() ?? hidden);
 
-                    DB.Feeds_SetFeedProperty(feed.FeedId, configXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                    DB.Feeds_SetFeedProperty(feed.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                 }
                 // Always signals changes, even when only the hidden state was saved.
                 this.CloseModalWindow(hasChanges: true);

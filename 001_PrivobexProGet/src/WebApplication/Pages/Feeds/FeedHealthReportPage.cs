@@ -278,7 +278,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds
             {
                 // save the property update
                 feed.FeedConfiguration.IntegrityCheck = FeedIntegrityCheckOptions.All;
-                DB.Feeds_SetFeedProperty(feed.Feed_Id, feedConfiguration: Persistence.SerializeToPersistedObjectXml(feed.FeedConfiguration));
+                DB.Feeds_SetFeedProperty(feed.Feed_Id, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfiguration));
 
                 // reload the page to show the fixed experience
                 this.Context.Response.Redirect(this.Context.Request.RawUrl);

@@ -667,7 +667,7 @@ internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
                     }
 
                     // See if there is a pending execution
-                    var executions = Data.DB.Executions_GetExecutions(ScheduledTaskId: task.ScheduledTask_Id, PageNumber_Indicator: 1);
+                    var executions = Data.DB.Executions_GetExecutions(scheduledTaskId: task.ScheduledTask_Id, PageNumber_Indicator: 1);
 
                     // Only the first page of executions is fetched. Any of them whose run state is
                     // not "C" is treated as still pending, and only the first such execution is

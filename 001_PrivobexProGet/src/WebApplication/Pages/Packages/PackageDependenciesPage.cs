@@ -91,7 +91,7 @@ internal class PackageDependenciesPage : PackagePageBase
             // alone.
             tblImages.AddRow(new(
                 img.FeedName is not null
-                    ? new A(Docker.Repositories.Tags.TagOverviewPage.BuildUrl(img.FeedId, img.RepositoryName, img.Tag), Feed.GetFeed(img.FeedId).ProGetBaseUrl + img.RepositoryName)
+                    ? new A(Docker.Repositories.Tags.TagOverviewPage.BuildUrl(img.FeedId!.Value, img.RepositoryName, img.Tag), Feed.GetFeed(img.FeedId!.Value).ProGetBaseUrl + img.RepositoryName)
                     : img.RepositoryName,
                 img.Tag
             ));

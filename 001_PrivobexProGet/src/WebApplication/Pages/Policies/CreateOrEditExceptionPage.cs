@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using Privobex.ProGet.Data;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.Policies;
 using static Privobex.ProGet.Policies.PolicyMan;

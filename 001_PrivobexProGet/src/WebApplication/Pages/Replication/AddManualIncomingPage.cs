@@ -126,7 +126,7 @@ internal sealed class AddManualIncomingPage : ProGetSimplePage
                     // A record with the same IP or instance name is overwritten rather than
                     // duplicated.
                     DB.ReplicationClients_CreateOrUpdateEntry(
-                        feed_Id: AH.ParseInt(ddlFeed.SelectedValue),
+                        feedId: AH.ParseInt(ddlFeed.SelectedValue),
                         ipAddress: AH.CoalesceString(txtIPAddress.Value.Trim(), txtIPAddress.Placeholder),
                         clientName: AH.CoalesceString(txtInstanceName.Value.Trim(), txtInstanceName.Placeholder),
                         userAgent: AH.CoalesceString(txtUserAgent.Value.Trim(), txtUserAgent.Placeholder),

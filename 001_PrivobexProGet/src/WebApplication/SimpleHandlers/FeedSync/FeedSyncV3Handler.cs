@@ -281,7 +281,7 @@ internal sealed partial class FeedSyncV3Handler : ApiHandlerBase, IPageFreeRegex
             lastError: ex?.Message,
             eventText: AH.CoalesceString(eventText.NullIf(string.Empty), statusInformation.EventText.NullIf(string.Empty)),
             executionLogUrl: statusInformation.ExecutionLogUrl.NullIf(string.Empty),
-            complete: statusInformation.Completed,
+            Complete: statusInformation.Completed,
             lastReplicationExecutionInfo: lastReplicationInfo == null ? null : Persistence.SerializeToPersistedObjectXml(lastReplicationInfo)
         );
     }

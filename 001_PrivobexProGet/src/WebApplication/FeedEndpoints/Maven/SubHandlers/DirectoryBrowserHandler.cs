@@ -246,7 +246,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
 
                 // Snapshot builds collapse to their unresolved snapshot version, so many
                 // timestamped builds list as a single "-SNAPSHOT" directory.
-                var version = item.Version.ParsedVersion?.GetUnresolvedSnapshot() ?? item.Version.OriginalString;
+                var version = ((PackageVersion<Maven2Version>)item.Version).ParsedVersion?.GetUnresolvedSnapshot() ?? item.Version.OriginalString;
                 if (!returned.Add(version))
                     continue;
 
@@ -290,7 +290,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
 
                 if (isSnapshot)
                 {
-                    var version = artifact.Version.ParsedVersion;
+                    var version = ((PackageVersion<Maven2Version>)artifact.Version).ParsedVersion;
                     if (version == null || !purl.Version.Equals(version.GetUnresolvedSnapshot(), StringComparison.OrdinalIgnoreCase))
                         continue;
                 }

@@ -40,7 +40,7 @@ internal sealed class ListNotifierDispatchesPage : ProGetSimplePage
             table.AddRow(
                 dispatchDateDisplay,
                 notifierName,
-                notifier?.Feed_Id == null ? "(all)" : new FeedLink(notifier.Feed_Id!)
+                notifier?.Feed_Id == null ? "(all)" : new FeedLink(notifier.Feed_Id.Value)
             );
         }
 

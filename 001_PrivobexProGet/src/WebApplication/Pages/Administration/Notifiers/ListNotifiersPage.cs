@@ -106,7 +106,7 @@ internal sealed class ListNotifiersPage : ProGetSimplePage
                         notifier.ConditionPackage != null ? $"Package \"{notifier.ConditionPackage}\"" :
                         null;
 
-                object feedDisplay = item.Feed_Id == null ? new I("all feeds") : new FeedLink(item.Feed_Id!);
+                object feedDisplay = item.Feed_Id == null ? new I("all feeds") : new FeedLink(item.Feed_Id.Value);
                 if (triggerType != null)
                     feedDisplay = new SimplePageControl(feedDisplay, " (", triggerType!, ")");
 

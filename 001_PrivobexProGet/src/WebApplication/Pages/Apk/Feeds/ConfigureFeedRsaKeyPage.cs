@@ -90,8 +90,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Apk.Feeds
                             // and persisted, so other in-memory config values are written back
                             // too.
                             Data.DB.Feeds_SetFeedProperty(
-                                Feed_Id: this.FeedId,
-                                FeedConfig_Xml: feed.FeedConfig.SerializeToPersistedObjectXml()
+                                feedId: this.FeedId,
+                                feedConfig: feed.FeedConfig.SerializeToPersistedObjectXml()
                             );
 
                             this.CloseModalWindow(refreshPage: true);

@@ -35,7 +35,7 @@ internal sealed class RegisterPackageViaBowerPage : ProGetSimplePage, IScopedByF
         }
 
         this.MainContent.Add(
-            new InfoBox(default(InfoBoxType), new P("To register with Bower, use the following command (once you have ", new A("configured bower") { Href = FeedUsageInstructionsPage.BuildUrl(this.FeedId) }, "):")),
+            new InfoBox(default(InfoBoxType), new P("To register with Bower, use the following command (once you have ", new A("configured bower") { Href = FeedUsageInstructionsPage.BuildUrl((FeedId)this.FeedId) }, "):")),
             new ConsoleCode("bower register <name> <url>"),
             new ActionButtonContainer(new CloseModalButtonLink())
         );

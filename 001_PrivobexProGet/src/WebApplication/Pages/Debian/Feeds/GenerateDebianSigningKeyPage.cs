@@ -50,7 +50,7 @@ internal sealed class GenerateDebianSigningKeyPage : ProGetSimplePage, IScopedBy
 
                 // The whole Debian feed configuration is reserialized and written back, which
                 // persists the key together with the other settings.
-                DB.Feeds_SetFeedProperty(this.FeedId, feed_Config_Xml: Persistence.SerializeToPersistedObjectXml(feed.DebianFeedConfig));
+                DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.DebianFeedConfig));
 
                 // Redirecting back to the configuration page lets it re-read the stored key and
                 // show its status.

@@ -123,8 +123,8 @@ internal sealed partial class ConfigureAdditionalHeadersPage : ProGetSimplePage,
                         feed.FeedConfig.AdditionalHeaders = additionalHeaders.Count > 0 ? additionalHeaders : null;
 
                         DB.Feeds_SetFeedProperty(
-                            FeedId: this.FeedId,
-                            FeedConfiguration_Data: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
+                            feedId: this.FeedId,
+                            feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
                         );
 
                         this.CloseModalWindow(refreshParent: true);

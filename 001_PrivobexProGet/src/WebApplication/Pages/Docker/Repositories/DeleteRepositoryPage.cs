@@ -32,7 +32,7 @@ internal sealed class DeleteRepositoryPage : ProGetSimplePage, IPrivilegesValida
         // URL gets a null feed id.
         if (repository is null || !UserContext.Current.CanPerformTask(ProGetSecuredTask.CreateDeleteDockerImage, repository.Feed_Id))
         {
-            this.CloseModalWindow(ListRepositoriesPage.BuildUrl(repository?.Feed_Id));
+            this.CloseModalWindow(ListRepositoriesPage.BuildUrl((FeedId)repository?.Feed_Id));
             return;
         }
 

@@ -586,7 +586,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
             // The new state is passed in by the caller, which renders the negation of the current
             // Active_Indicator. The handler therefore sets a state rather than flipping whatever
             // is stored at call time.
-            await DB.Feeds_SetFeedPropertyAsync(feedId, isActive: active);
+            await DB.Feeds_SetFeedPropertyAsync(feedId, feed_Active: active);
             FeedCache.Invalidate();
         }
 
@@ -604,7 +604,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
             // warning box from showing. The page condition requires the hide flag to be false and
             // the used flag to be true.
             cfg.V2DeprecatedQueriesUsed = false;
-            DB.Feeds_SetFeedProperty(feedId, featureFlags: Persistence.SerializeToPersistedObjectXml(cfg));
+            DB.Feeds_SetFeedProperty(feedId, feedConfig: Persistence.SerializeToPersistedObjectXml(cfg));
             FeedCache.Invalidate();
             // Both handlers also clear the warning from the notification bar for the current
             // request context, so the page and the bar agree after the change.
@@ -622,7 +622,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
             // then stays hidden until something sets V2DeprecatedQueriesUsed again.
             cfg.HideV2DeprecatedQueriesUsedMessage = false;
             cfg.V2DeprecatedQueriesUsed = false;
-            DB.Feeds_SetFeedProperty(feedId, featureFlags: Persistence.SerializeToPersistedObjectXml(cfg));
+            DB.Feeds_SetFeedProperty(feedId, feedConfig: Persistence.SerializeToPersistedObjectXml(cfg));
             FeedCache.Invalidate();
             NotificationBar.ClearV2DeprecatedQueriesUsedWarning(AhHttpContext.Current);
         }
@@ -641,7 +641,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 else
                     feed.FeedConfig.HiddenUsageInstructionNames = feed.FeedConfig.HiddenUsageInstructionNames.Concat(feedInstructionToHide).ToArray();
 
-                DB.Feeds_SetFeedProperty(feed.FeedId, featureFlags: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                DB.Feeds_SetFeedProperty(feed.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
             }
         }
 
@@ -656,7 +656,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                     // Every occurrence of the id is removed. When the list is null nothing is
                     // hidden, so nothing is written.
                     feed.FeedConfig.HiddenUsageInstructionNames = feed.FeedConfig.HiddenUsageInstructionNames.Where(i => i != feedInstructionId).ToArray();
-                    DB.Feeds_SetFeedProperty(feed.FeedId, featureFlags: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                    DB.Feeds_SetFeedProperty(feed.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                 }
             }
         }
@@ -689,7 +689,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 else
                     feed.FeedConfig.HiddenPackageInstallInstructionNames = feed.FeedConfig.HiddenPackageInstallInstructionNames.Concat(instructionToHide).ToArray();
 
-                DB.Feeds_SetFeedProperty(feed.FeedId, featureFlags: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                DB.Feeds_SetFeedProperty(feed.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
             }
         }
 
@@ -702,7 +702,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 if (feed.FeedConfig.HiddenPackageInstallInstructionNames is not null)
                 {
                     feed.FeedConfig.HiddenPackageInstallInstructionNames = feed.FeedConfig.HiddenPackageInstallInstructionNames.Where(i => i != instructionId).ToArray();
-                    DB.Feeds_SetFeedProperty(feed.FeedId, featureFlags: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                    DB.Feeds_SetFeedProperty(feed.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                 }
             }
         }

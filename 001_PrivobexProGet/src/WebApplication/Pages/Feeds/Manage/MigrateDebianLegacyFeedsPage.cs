@@ -107,7 +107,7 @@ internal sealed class MigrateDebianLegacyFeedsPage : ProGetSimplePage, IScopedBy
                         Execution_Xml: Persistence.SerializeToPersistedObjectXml(execution),
                         NotifyUserId: null,
                         NotifyWhen: null,
-                        FeedId: null,
+                        feedId: null,
                         RetryCount: null
                     ).Value;
 

@@ -136,7 +136,7 @@ internal sealed class MigrateMavenLegacyFeedPage : ProGetSimplePage, IScopedByFe
                             Execution_Xml: Persistence.SerializeToPersistedObjectXml(execution),
                             NotifyUserId: null,
                             NotifyWhen: null,
-                            FeedId: null,
+                            feedId: null,
                             RetryCount: null
                         ).Value;
 

@@ -38,7 +38,7 @@ internal sealed class PushPackageViaNpmPage : ProGetSimplePage, Security.IScoped
                     "To publish with npm, use the following command (once you have ",
                     new A("configured npm")
                     {
-                        Href = FeedUsageInstructionsPage.BuildUrl(this.FeedId)
+                        Href = FeedUsageInstructionsPage.BuildUrl((FeedId)this.FeedId)
                     },
                     "):"
                 )

@@ -67,8 +67,8 @@ internal sealed class DeleteSigningKeyPage : ProGetSimplePage, IScopedByFeed
                             // whole deletion; no key material is kept.
                             feed.FeedConfig.FeedSigningKey = null;
                             DB.Feeds_SetFeedProperty(
-                                FeedId: this.FeedId,
-                                FeedConfigurationXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
+                                feedId: this.FeedId,
+                                feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
                             );
 
                             // Refreshing the parent lets the configure page show the missing-key

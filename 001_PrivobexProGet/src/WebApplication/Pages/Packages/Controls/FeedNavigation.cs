@@ -127,8 +127,8 @@ internal class FeedNavigation(Feed feed, Element? button = null) : SimplePageCon
 
         // The whole feed configuration is reserialized and stored, not just the cleared flags.
         DB.Feeds_SetFeedProperty(
-            Feed_Id: feed.Feed_Id,
-            Feed_Config: Persistence.SerializeToPersistedObjectXml(feed.FeedConfiguration)
+            feedId: feed.Feed_Id,
+            feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfiguration)
         );
     }
 

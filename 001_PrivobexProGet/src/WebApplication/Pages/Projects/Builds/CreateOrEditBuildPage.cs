@@ -366,7 +366,7 @@ internal sealed class CreateOrEditBuildPage : ProGetSimplePage, IScopedByFeedGro
                                 var packageList = (txtPurls.Value ?? string.Empty).Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
                                 foreach (var purl in packageList)
                                 {
-                                    pidList.Add(PUrl.Parse(purl));
+                                    pidList.Add((PackageVersionId)PUrl.Parse(purl));
                                 }
 
                                 // Except compares parsed package ids against the ids already on

@@ -171,7 +171,7 @@ internal sealed class CreateUniversalPackagePage : ProGetSimplePage, IScopedByFe
 
         protected override async Task<FineUploaderResponse> ProcessUploadAsync(AhHttpContext context)
         {
-            var builder = new UPackBuilder(this.FeedId, PackageVersionId.FromPUrl(Privobex.ProGet.PUrl.Parse(this.PUrl)));
+            var builder = new UPackBuilder(this.FeedId!.Value, PackageVersionId.FromPUrl(Privobex.ProGet.PUrl.Parse(this.PUrl)));
 
             // The uploader sends every file as its own request, then a final request that marks
             // the upload complete. Only that final request builds the package.
@@ -195,7 +195,7 @@ internal sealed class CreateUniversalPackagePage : ProGetSimplePage, IScopedByFe
             }
             else
             {
-                using var feed = UPackFeed.GetUniversalFeed(this.FeedId)!;
+                using var feed = UPackFeed.GetUniversalFeed(this.FeedId!.Value)!;
                 try
                 {
                     // The request body is read unbuffered and copied straight into feed storage,

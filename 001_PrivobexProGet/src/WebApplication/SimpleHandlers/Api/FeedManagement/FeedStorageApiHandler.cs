@@ -189,7 +189,7 @@ internal sealed class FeedStorageApiHandler : ProGetApiKeySecuredHandler
                     // A null or missing StoragePath becomes "", which resets to the default path;
                     // an empty configuration XML is what the GET branch reads back as "disk".
                     DB.Feeds_SetFeedProperty(
-                        feed_Id: feed.Feed_Id,
+                        feedId: feed.Feed_Id,
                         storagePath: path ?? string.Empty,
                         packageStoreConfiguration_Xml: string.Empty
                     );
@@ -234,7 +234,7 @@ internal sealed class FeedStorageApiHandler : ProGetApiKeySecuredHandler
                     // Choosing an extension store clears the disk path so that only one storage
                     // setting stays in effect.
                     DB.Feeds_SetFeedProperty(
-                        feed_Id: feed.Feed_Id,
+                        feedId: feed.Feed_Id,
                         storagePath: string.Empty,
                         packageStoreConfiguration_Xml: Persistence.SerializeToPersistedObjectXml(ps)
                     );

@@ -302,7 +302,7 @@ internal sealed partial class CommonPackagesApiHandler : ProGetApiKeySecuredHand
                 listed_Indicator: status.Listed.HasValue ? (YNIndicator?)status.Listed.Value : null,
                 allow_Indicator: status.Allow.HasValue ? (YNIndicator?)status.Allow.Value : null,
                 deprecated_Indicator: status.Deprecated.HasValue ? (YNIndicator?)status.Deprecated.Value : null,
-                deprecationReason: status.DeprecationReason,
+                DeprecationReason: status.DeprecationReason,
                 force_Indicator: (!status.Allow.HasValue && status.AllowSpecified) ? YNIndicator.Yes : YNIndicator.No //we want to force an update of allow back to null if it's explicitly specified as null
                 );
 
@@ -384,7 +384,7 @@ internal sealed partial class CommonPackagesApiHandler : ProGetApiKeySecuredHand
 
         // The result is passed through the feed's canonicalization, so callers get the feed's own
         // form of the identifier rather than the raw input.
-        return queryFeed.GetCanonicalPackageVersionId(pUrl);
+        return queryFeed.GetCanonicalPackageVersionId((PackageVersionId)pUrl);
     }
     private static void WritePackageProperties(Utf8JsonWriter writer, IFeedQueryPackage package)
     {

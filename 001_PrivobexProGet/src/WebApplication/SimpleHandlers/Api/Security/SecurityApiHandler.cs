@@ -336,9 +336,9 @@ internal sealed partial class SecurityApiHandler : ProGetApiKeySecuredHandler, I
 
         DB.Security_CreateOrUpdateRole(
             roleId: existingRole?.Role_Id,
-            roleName: role.Name,
+            name: role.Name,
             description: role.Description ?? existingRole?.Role_Description,
-            roleTasks: string.Join(',', role.Attributes.Select(name =>
+            taskIds: string.Join(',', role.Attributes.Select(name =>
             {
                 if (!taskIdLookup.TryGetValue(name, out var id))
                     throw new HttpException(400, "Invalid attribute: " + name);

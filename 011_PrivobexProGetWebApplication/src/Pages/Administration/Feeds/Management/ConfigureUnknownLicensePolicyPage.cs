@@ -42,14 +42,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management
                 // Only the license indicator is passed a value; every other property is passed
                 // null, as for fields this dialog does not edit.
                 DB.Feeds_SetFeedProperty(
-                    FeedId: this.FeedId,
-                    FeedName: null,
+                    feedId: this.FeedId,
+                    feedName: null,
                     EnableReleaseMode: null,
                     EnableCache: null,
                     EnableFeedCacheCleanup: null,
                     AllowReleaseOverwrites_Indicator: null,
                     AllowFeedOverwrites_Indicator: null,
-                    FeedDescription: null,
+                    feedDescription: null,
                     FeedCacheRetention_Indicator: null,
                     AllowUnknownLicenses_Indicator: ddlMode.SelectedValue,
                     QuotaBytes_ClearValue: null,

@@ -82,7 +82,7 @@ internal sealed class DeleteFeedPage : ProGetSimplePage, IScopedByFeed
                     DateTime.UtcNow,
                     "O",
                     name: "Delete " + feed.Feed_Name + " feed",
-                    executionXml: Persistence.SerializeToPersistedObjectXml(
+                    Execution_Xml: Persistence.SerializeToPersistedObjectXml(
                         new DeleteFeedExecution
                         {
                             FeedId = this.FeedId,

@@ -78,7 +78,7 @@ internal sealed class SetFeedFeaturesPage : ProGetSimplePage, IScopedByFeed
             // The XML is built only after all flags are updated; serializing earlier would save a
             // half-applied set.
             var xml = feed.FeedConfig.SerializeToPersistedObjectXml();
-            DB.Feeds_SetFeedProperty(this.FeedId, FeedConfig_Xml: xml);
+            DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: xml);
 
             this.CloseModalWindow();
 

@@ -45,7 +45,7 @@ internal sealed class SetFeedPathOverridePage : ProGetSimplePage, IScopedByFeed
                 // The trimmed value is stored as given. Whitespace-only input becomes an empty
                 // string, not null.
                 DB.Feeds_SetFeedProperty(
-                    Feed_Id: feed.Feed_Id,
+                    feedId: feed.Feed_Id,
                     FeedPathOverride_Text: txtFeedPath.Value?.Trim());
 
                 CloseModalWindow(false);

@@ -55,8 +55,8 @@ internal abstract class SetFeedPropertyPageBase<TFeed,TConfig> : ProGetSimplePag
                setProperties(config);
 
                DB.Feeds_SetFeedProperty(
-                   Feed_Id: this.FeedId,
-                   FeedConfiguration_Xml: Persistence.SerializeToPersistedObjectXml(config)
+                   feedId: this.FeedId,
+                   feedConfig: Persistence.SerializeToPersistedObjectXml(config)
                );
 
                // Other readers of FeedCache would keep the old configuration until the cache is

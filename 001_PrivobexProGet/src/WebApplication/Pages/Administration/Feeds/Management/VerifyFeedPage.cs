@@ -110,7 +110,7 @@ internal sealed class VerifyFeedPage : ProGetSimplePage, IScopedByFeed
                             PersistedExecutionType: "O",
                             ExecutionDescription: "Verify " + feedName + " feed",
                             ExecutionData_Xml: Persistence.SerializeToPersistedObjectXml(data),
-                            Feed_Id: this.FeedId
+                            feedId: this.FeedId
                         )).Value;
 
                         ProGetServiceMessenger.RunExecuter("Execution Dispatch");

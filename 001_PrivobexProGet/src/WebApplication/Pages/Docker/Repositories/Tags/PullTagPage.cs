@@ -59,7 +59,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                             queuedAt: DateTime.UtcNow,
                             conditionOperator: "O",
                             null,
-                            executionName: "Pull Docker Image",
+                            ExecutionName: "Pull Docker Image",
                             executionConfig: Persistence.SerializeToPersistedObjectXml(new PullDockerImageExecution()
                             {
                                 FeedId = this.FeedId,

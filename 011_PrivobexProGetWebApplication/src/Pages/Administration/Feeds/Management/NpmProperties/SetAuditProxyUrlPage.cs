@@ -58,7 +58,7 @@ internal sealed class SetAuditProxyUrlPage : ProGetSimplePage, IScopedByFeed
 
             // The full config is serialized and written back, so any other property on npmconfig
             // is saved in the same write.
-            DB.Feeds_SetFeedProperty(this.FeedId, feedConfigXml: Persistence.SerializeToPersistedObjectXml(npmconfig));
+            DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(npmconfig));
             this.CloseModalWindow(reopenParent: false);
         });
 

@@ -50,7 +50,7 @@ internal sealed class ConfigureVersioningPage : ProGetSimplePage, IScopedByFeed
                         if (config.VersioningEnabled != chkVersioning.Checked)
                         {
                             config.VersioningEnabled = chkVersioning.Checked;
-                            DB.Feeds_SetFeedProperty(this.FeedId, ConfigurationXml: Persistence.SerializeToPersistedObjectXml(config));
+                            DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(config));
                             // Cached feeds are dropped so later requests see the new setting.
                             FeedCache.Invalidate();
                         }

@@ -56,7 +56,7 @@ internal sealed class SetCaseSensitivityModePage : ProGetSimplePage, IScopedByFe
                         if (config.CaseSensitiveMode != chkCaseSensitive.Checked)
                         {
                             config.CaseSensitiveMode = chkCaseSensitive.Checked;
-                            DB.Feeds_SetFeedProperty(this.FeedId, ConfigurationXml: Persistence.SerializeToPersistedObjectXml(config));
+                            DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(config));
                             // Cached feeds are dropped so name matching uses the new mode on later
                             // requests.
                             FeedCache.Invalidate();

@@ -66,7 +66,7 @@ internal sealed class SetCargoDependencyResolutionPage : ProGetSimplePage, IScop
                 // flags never disagree with the chosen option.
                 cConfig.ForceUnspecifiedDependencyResolutionThroughFeed = ddlDependencyResolution.SelectedValue is "U" or "A";
                 cConfig.OverrideAllDependencyResolutionThroughFeed = ddlDependencyResolution.SelectedValue is "A";
-                DB.Feeds_SetFeedProperty(this.FeedId, ConfigurationXml: Persistence.SerializeToPersistedObjectXml(cConfig));
+                DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(cConfig));
 
                 this.CloseModalWindow(false);
             }

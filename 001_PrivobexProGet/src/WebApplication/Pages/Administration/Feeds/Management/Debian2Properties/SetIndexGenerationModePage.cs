@@ -71,7 +71,7 @@ internal sealed class SetIndexGenerationModePage : ProGetSimplePage, IScopedByFe
                         // Checked with blank or non-numeric input saves 5; "15" saves 15;
                         // unchecked saves 0 whatever the box holds.
                         feed.FeedConfig.IndexPollRate = chkEnabled.Checked ? AH.ParseInt(txtPollRate.Value) ?? 5 : 0;
-                        DB.Feeds_SetFeedProperty(this.FeedId, ConfigurationXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                        DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                         this.CloseModalWindow(false);
                     }
                 ),

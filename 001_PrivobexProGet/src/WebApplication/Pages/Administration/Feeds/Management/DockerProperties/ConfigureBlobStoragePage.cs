@@ -77,7 +77,7 @@ internal sealed class ConfigureBlobStoragePage : ProGetSimplePage, IScopedByFeed
                             // of its configuration.
                             var dockerFeed = DockerFeed.GetDockerFeed(this.FeedId);
                             dockerFeed.FeedConfig.UseCommonBlobStorage = chkUseCommonBlobStorage.Checked;
-                            DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfigurationXml: Persistence.SerializeToPersistedObjectXml(dockerFeed.FeedConfig));
+                            DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(dockerFeed.FeedConfig));
                             FeedCache.Invalidate();
                         }
                         this.CloseModalWindow();

@@ -55,7 +55,7 @@ internal sealed class ConfigureExternalLayersPage : ProGetSimplePage, IScopedByF
                         // changes in the configuration being saved.
                         var dockerFeed = DockerFeed.GetDockerFeed(this.FeedId);
                         dockerFeed.FeedConfig.BlockExternalLayers = chkBlockExternalLayers.Checked;
-                        DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfigurationXml: Persistence.SerializeToPersistedObjectXml(dockerFeed.FeedConfig));
+                        DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(dockerFeed.FeedConfig));
                         // The cached feeds are cleared so the upload path sees the new setting.
                         FeedCache.Invalidate();
                         this.CloseModalWindow();

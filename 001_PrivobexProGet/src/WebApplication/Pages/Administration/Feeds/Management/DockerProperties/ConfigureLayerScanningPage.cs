@@ -74,7 +74,7 @@ internal sealed class ConfigureLayerScanningPage : ProGetSimplePage, IScopedByFe
                         bool shouldRescan = !dockerFeed.FeedConfig.EnableLayerScanning && chkEnableLayerScanning.Checked;
 
                         dockerFeed.FeedConfig.EnableLayerScanning = chkEnableLayerScanning.Checked;
-                        DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfigurationXml: Persistence.SerializeToPersistedObjectXml(dockerFeed.FeedConfig));
+                        DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(dockerFeed.FeedConfig));
 
                         if (shouldRescan)
                         {

@@ -88,7 +88,7 @@ internal sealed class ConfigureVersioningPage : ProGetSimplePage, IScopedByFeed
 
                         // The whole configuration is serialized and stored, so every setting in it
                         // is written, not only the three edited here.
-                        DB.Feeds_SetFeedProperty(this.FeedId, ConfigurationXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                        DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                         // Cached feeds are dropped so the following load reads the configuration
                         // just saved.
                         FeedCache.Invalidate();

@@ -79,7 +79,7 @@ internal sealed class ConfigurePromoteToFeedPage : ProGetSimplePage, IScopedByFe
                     // The selected value is parsed back to an int, so the empty "any feed" value
                     // and "-1" are stored as whatever AH.ParseInt returns for them.
                     feed.FeedConfig.PromoteToFeedId = AH.ParseInt(ddlFeed.SelectedValue);
-                    DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfigurationXml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                    DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                     // The cache is cleared after the write so later feed reads see the new target.
                     FeedCache.Invalidate();
                     this.CloseModalWindow();

@@ -100,7 +100,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management.N
 
                 DB.Feeds_SetFeedProperty(
                     feedId: this.FeedId,
-                    feedProperties_Xml: Persistence.SerializeToPersistedObjectXml(npmconfig)
+                    feedConfig: Persistence.SerializeToPersistedObjectXml(npmconfig)
                 );
 
                 // The cache is cleared after saving, because feed config read through the cache

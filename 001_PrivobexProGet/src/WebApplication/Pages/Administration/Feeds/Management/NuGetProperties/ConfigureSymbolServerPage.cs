@@ -80,7 +80,7 @@ internal sealed class ConfigureSymbolServerPage : ProGetSimplePage, IScopedByFee
             // The config is serialized as a single XML value, and the feed row's persisted config
             // is replaced with it.
             var persistedConfig = Persistence.SerializeToPersistedObjectXml(config);
-            DB.Feeds_SetFeedProperty(FeedId: this.FeedId, Config_Persisted: persistedConfig);
+            DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: persistedConfig);
             CloseModalWindow();
         });
 

@@ -55,7 +55,7 @@ internal sealed class SetDelistedPackageOptionsPage : ProGetSimplePage, IScopedB
             nugetConfig.ExcludeAllDelistedPackages = chkDelisted.Checked;
             var persistedConfig = Persistence.SerializeToPersistedObjectXml(nugetConfig);
             // Replaces the feed's whole persisted config with the serialized object.
-            DB.Feeds_SetFeedProperty(FeedId: this.FeedId, Config_Persisted: persistedConfig);
+            DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: persistedConfig);
             CloseModalWindow();
         });
 

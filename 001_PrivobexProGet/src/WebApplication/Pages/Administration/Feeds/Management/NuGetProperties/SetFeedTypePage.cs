@@ -53,7 +53,7 @@ internal sealed class SetFeedTypePage : ProGetSimplePage, IScopedByFeed
             var feedType = ddlFeedType.SelectedValue;
             // Writes the feed type name directly, rather than into the serialized config like the
             // other NuGet dialogs.
-            DB.Feeds_SetFeedProperty(FeedId: this.FeedId, FeedType_Name: feedType);
+            DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedType_Name: feedType);
             CloseModalWindow();
         });
 

@@ -55,7 +55,7 @@ internal sealed class SetInvalidApiKeysPage : ProGetSimplePage, IScopedByFeed
             // Only "true" (in any letter case) turns the flag on; any other value turns it off.
             nugetConfig.IgnoreInvalidApiKeys = select.SelectedValue.Equals("true", StringComparison.InvariantCultureIgnoreCase);
             var persistedConfig = Persistence.SerializeToPersistedObjectXml(nugetConfig);
-            DB.Feeds_SetFeedProperty(FeedId: this.FeedId, Config_Persisted: persistedConfig);
+            DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: persistedConfig);
             // Unlike the sibling dialogs, this one clears the feed cache after saving, so the new
             // key handling takes effect without waiting on cached feed data.
             FeedCache.Invalidate();

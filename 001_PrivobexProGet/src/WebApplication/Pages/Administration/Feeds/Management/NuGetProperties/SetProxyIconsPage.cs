@@ -53,7 +53,7 @@ internal sealed class SetProxyIconsPage : ProGetSimplePage, IScopedByFeed
             // overwrites the stored value.
             nugetConfig.ProxyIcons = chkProxyIcons.Checked;
             var persistedConfig = Persistence.SerializeToPersistedObjectXml(nugetConfig);
-            DB.Feeds_SetFeedProperty(FeedId: this.FeedId, Config_Persisted: persistedConfig);
+            DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: persistedConfig);
             CloseModalWindow();
         });
 

@@ -100,7 +100,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management.N
                 // settings in FeedConfig are written back as loaded.
                 DB.Feeds_SetFeedProperty(
                     feedId: this.FeedId,
-                    feedProperties_Xml: Persistence.SerializeToPersistedObjectXml(nugetfeed.FeedConfig)
+                    feedConfig: Persistence.SerializeToPersistedObjectXml(nugetfeed.FeedConfig)
                 );
                 this.CloseModalWindow(false);
                 return;

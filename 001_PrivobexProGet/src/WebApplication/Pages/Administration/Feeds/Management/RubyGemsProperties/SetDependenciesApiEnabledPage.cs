@@ -71,8 +71,8 @@ internal sealed class SetDependenciesApiEnabledPage : ProGetSimplePage, IScopedB
                         config.EnableDependenciesApi = chkEnableDependenciesApi.Checked;
 
                         context.Feeds_SetFeedProperty(
-                            Feed_Id: this.FeedId,
-                            FeedConfiguration_Xml: Persistence.SerializeToPersistedObjectXml(config)
+                            feedId: this.FeedId,
+                            feedConfig: Persistence.SerializeToPersistedObjectXml(config)
                         );
 
                         context.CommitTransaction();

@@ -57,8 +57,8 @@ internal sealed class SetVirtualPackageConstructionPage : ProGetSimplePage, ISco
 
                         // The whole configuration is serialized back, not just this flag.
                         DB.Feeds_SetFeedProperty(
-                            Feed_Id: this.FeedId,
-                            FeedConfiguration_Xml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
+                            feedId: this.FeedId,
+                            feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
                         );
 
                         CloseModalWindow(false);
