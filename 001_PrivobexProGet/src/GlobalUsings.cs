@@ -15,6 +15,8 @@ global using Privobex.Web.ClientResources;
 global using Privobex.Web.Controls;
 global using Privobex.Web.Controls.Layout;
 global using Privobex.Web.Controls.SimpleHtml;
+global using Privobex.Web.HttpArgs;
+global using Privobex.Web.PageFree;
 global using static Privobex.PrivobexLib.Util;
 global using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
 global using HttpArgs = Privobex.Web.HttpArgs;

@@ -7,6 +7,11 @@ namespace Privobex.ProGet;
 /// </summary>
 public sealed class InvalidPackageException : Exception
 {
+    public InvalidPackageException()
+        : base("The file is not a valid package.")
+    {
+    }
+
     public InvalidPackageException(string message)
         : base(message)
     {

@@ -13,6 +13,9 @@ public interface IPackageQueryableFeed<TPackageVersionRow, TVersion> : IPackageQ
     where TPackageVersionRow : class, IFeedPackageVersionTable<TPackageVersionRow>
     where TVersion : IPackageVersion<TVersion>, IParsable<TVersion>, IEquatable<TVersion>, IComparable<TVersion>
 {
+    IEnumerable<TPackageVersionRow> GetPackageVersions(PackageNameId? nameId = null, DB.Context? db = null);
+    TPackageVersionRow? GetPackageVersion(PackageVersionId id, DB.Context? db = null);
+
     IAsyncEnumerable<FeedQueryLatestPackage> IPackageQueryableFeed.GetLatestPackagesAsync(string group, string name, bool stableOnly, CancellationToken cancellationToken)
     {
         return GetLatest().ToAsyncEnumerable();

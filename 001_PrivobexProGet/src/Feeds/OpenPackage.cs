@@ -1,5 +1,4 @@
 using Privobex.ProGet.Packages;
-using Privobex.ProGet.Packages.Reader;
 
 namespace Privobex.ProGet.Feeds;
 

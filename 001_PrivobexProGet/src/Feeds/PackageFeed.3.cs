@@ -205,8 +205,8 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         using var db = new Context();
         db.BeginTransaction();
 
-        var packages = this.GetPackageVersions(id, db).ToList();
-        var packageRow = packages.FirstOrDefault(v => v == id);
+        var packages = this.GetPackageVersions(id.Name, db).ToList();
+        var packageRow = packages.FirstOrDefault(v => v.GetPUrl() == id);
 
         if (packageRow == null)
             return default;

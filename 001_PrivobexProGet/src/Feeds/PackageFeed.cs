@@ -27,15 +27,13 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 {
     public abstract IEnumerable<string> PackageFileExtensions { get; }
 
-    public abstract bool HasMultiplePackagesPerVersion { get; }
-
     private protected PackageFeed(Tables.Feeds f)
         : base(f)
     {
     }
 
-    protected virtual PackageFileArchiveType ArchiveType => PackageFileArchiveType.Unspecified;
-    protected abstract string GetStoragePath(PackageVersionId purl);
+    public IEnumerable<TPackageVersionRow> GetPackageVersions(PackageNameId? nameId = null, DB.Context? db = null) => TPackageVersionRow.EnumerateRows(this.FeedId, nameId, null, db);
+    public TPackageVersionRow? GetPackageVersion(PackageVersionId id, DB.Context? db = null) => TPackageVersionRow.GetRow(this.FeedId, id, db);
     protected virtual string GetStoragePath(TPackageVersionRow row) => this.GetStoragePath(row.GetPUrl());
     string IPackageFeed.GetStoragePath(PackageVersionId purl) => this.GetStoragePath(purl);
     public override async Task ClearCacheAsync()
@@ -211,7 +209,6 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         };
     }
     protected virtual IEnumerable<string> GetPotentialAlternateFileNames(TPackageVersionRow package) => [];
-    protected abstract TPackage GetLocalPackage(TPackageVersionRow row);
     /// <summary>
     /// The base rule accepts every name. An override that returns false must supply a non-null
     /// corrected id.

@@ -129,6 +129,7 @@ public sealed class AhHttpCache : IEnumerable<KeyValuePair<string, object>>
     }
 
     public object? this[string key] => this.cache.Get(key);
+    public object? Get(string key, string? regionName = null) => this.cache.Get(key);
 
     /// <summary>
     /// Stores <paramref name="value"/> under <paramref name="key"/> until

@@ -166,6 +166,10 @@ public sealed class AhHttpPostedFile
     internal AhHttpPostedFile(IFormFile file) => this.file = file;
 
     public Stream InputStream => this.file.OpenReadStream();
+    /// <summary>
+    /// The file name the browser sent (it may include a client path).
+    /// </summary>
+    public string FileName => this.file.FileName;
 }
 
 public sealed class AhHttpFileCollection

@@ -93,6 +93,14 @@ public sealed class AhHttpResponse
     public void Write(char c) => this.Output.Write(c);
     public void Write(object? obj) => this.Output.Write(obj);
 
+    /// <summary>
+    /// Minutes from now until the response expires, written as its Expires header.
+    /// </summary>
+    public int Expires
+    {
+        set => this.NativeResponse.Headers.Expires = DateTime.UtcNow.AddMinutes(value).ToString("R");
+    }
+
     public void AddHeader(string name, string? value) => this.AppendHeader(name, value);
     public void AppendHeader(string name, string? value) => this.NativeResponse.Headers.Append(name, value);
 

@@ -109,7 +109,7 @@ public sealed class PkgInfo : IPackageManifest<PkgInfo>
         return checksum != null;
     }
 
-    public static (PkgInfo Manifest, byte[]? ManifestBytes) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    public static (PkgInfo, byte[]?) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         var segment = FindControlSegment(ReadAll(packageStream), out var pkgInfo) ?? throw new InvalidPackageException("The file is not an Alpine package: no .PKGINFO found.");
         return (new PkgInfo(Parse(pkgInfo!), SHA1.HashData(segment.Span)), pkgInfo);

@@ -26,7 +26,7 @@ public sealed partial class ConanPackageManifest : IPackageManifest<ConanPackage
     public PackageLicenseDeclaration LicenseDeclaration => this.Licenses.Length > 0 ? new PackageLicenseDeclaration.Spdx(this.Licenses) : new PackageLicenseDeclaration.None();
     PackageLicenseDeclaration? IPackageManifest.LicenseDeclaration => this.LicenseDeclaration;
 
-    public static (ConanPackageManifest Manifest, byte[]? ManifestBytes) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    public static (ConanPackageManifest, byte[]?) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         string[] licenses = [];
         string? description = null;

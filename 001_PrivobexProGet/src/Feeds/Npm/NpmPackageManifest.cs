@@ -38,7 +38,7 @@ public sealed partial class NpmPackageManifest : IPackageManifest<NpmPackageMani
 
     public bool TryGetProperty(string name, [MaybeNullWhen(false)] out object value) => INpmPackage.TryGetProperty(this.Data, name, out value);
 
-    public static (NpmPackageManifest Manifest, byte[]? ManifestBytes) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    public static (NpmPackageManifest, byte[]?) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         using var gzip = new GZipStream(packageStream, CompressionMode.Decompress, leaveOpen: true);
         using var tar = new TarReader(gzip);

@@ -97,7 +97,7 @@ public sealed class RubyGemSpec : IPackageManifest<RubyGemSpec>
         return FromYaml(root);
     }
 
-    public static (RubyGemSpec Manifest, byte[]? ManifestBytes) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
+    public static (RubyGemSpec, byte[]?) ReadAndParseMetadataFromPackage(Stream packageStream, PackageInstallMetadata installMetadata)
     {
         using var tar = new TarReader(packageStream, leaveOpen: true);
         while (tar.GetNextEntry() is { } entry)

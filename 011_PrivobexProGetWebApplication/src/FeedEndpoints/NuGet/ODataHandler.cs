@@ -13,7 +13,6 @@ using Privobex.ProGet.Feeds.NuGet.V2.OData;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
-using ProGetCoreEx;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.NuGet;
 

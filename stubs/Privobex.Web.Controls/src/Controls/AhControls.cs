@@ -81,6 +81,43 @@ public static class AhControls
         return link.ToModalLink();
     }
     /// <summary>
+    /// The items with a new separator control between each two.
+    /// </summary>
+    public static SimplePageControl Interleave<T>(IEnumerable<T> items, Func<ISimpleControl> separator) where T : ISimpleControl
+    {
+        var result = new SimplePageControl();
+        foreach (var item in items)
+        {
+            if (result.Controls.Count > 0)
+                result.Controls.Add(separator());
+            result.Controls.Add(item);
+        }
+        return result;
+    }
+    /// <summary>
+    /// Runs <paramref name="configure"/> on the control and returns it.
+    /// </summary>
+    public static T With<T>(this T control, Action<T> configure) where T : ISimpleControl
+    {
+        configure(control);
+        return control;
+    }
+    public static T Apply<T>(this T control, Action<T> configure) where T : ISimpleControl => control.With(configure);
+    /// <summary>
+    /// The condition that shows a Hideable while the checkbox is checked.
+    /// </summary>
+    public static Hideable.Condition ShowIfChecked(this AhCheckboxInput checkbox) => Hideable.ShowIfChecked(checkbox);
+    public static T AddCssClasses<T>(this T element, params string[] classNames) where T : Element
+    {
+        element.Classes.AddRange(classNames);
+        return element;
+    }
+    public static T Red<T>(this T button) where T : ButtonLinks.ButtonLink
+    {
+        button.Color = ButtonLinks.ButtonColor.Red;
+        return button;
+    }
+    /// <summary>
     /// Adds a CSS class to the element.
     /// </summary>
     public static T WithClass<T>(this T element, string className) where T : Element

@@ -116,6 +116,8 @@ public sealed class AttributeCollection : IEnumerable<KeyValuePair<string, strin
 
     public int Count => this.items.Count;
 
+    public bool ContainsKey(string name) => this[name] != null;
+
     public void Add(string name, string? value) => this[name] = value;
     public string? GetValueOrDefault(string name) => this[name];
 

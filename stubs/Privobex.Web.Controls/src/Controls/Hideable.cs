@@ -25,7 +25,12 @@ public class Hideable : Element, IEnumerable<Hideable.Condition>
     public static Condition ShowIfChecked(Element input) => new(input, [], true, false);
     public static Condition HideIfChecked(Element input) => new(input, [], true, true);
 
-    public void Add(Condition condition) => this.conditions.Add(condition);
+    public Hideable Add(Condition condition)
+    {
+        this.conditions.Add(condition);
+        return this;
+    }
+    public Hideable With(Condition condition) => this.Add(condition);
 
     public IEnumerator<Condition> GetEnumerator() => this.conditions.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();

@@ -13,6 +13,18 @@ public class InfoBox : Div
     public InfoBox(InfoBoxType type, params object?[] content) : base(content) => this.BoxType = type;
 
     public InfoBoxType BoxType { get; set; } = InfoBoxType.Normal;
+    /// <summary>
+    /// The box's content; setting it replaces the content.
+    /// </summary>
+    public object?[] Contents
+    {
+        get => [.. this.Controls];
+        set
+        {
+            this.Controls.Clear();
+            AhControls.Add(this.Controls, value);
+        }
+    }
 
     public static InfoBox Info(params object?[] content) => new(InfoBoxType.Info, content);
     public static InfoBox Warning(params object?[] content) => new(InfoBoxType.Warning, content);

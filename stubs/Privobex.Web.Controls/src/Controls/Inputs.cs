@@ -162,6 +162,15 @@ public class AhTextInput : AhInputBase, IControlDataProvider
 public class AhHiddenInput : AhInputBase
 {
     public AhHiddenInput() : base("hidden") { }
+
+    /// <summary>
+    /// The name the value is posted under.
+    /// </summary>
+    public string? Key
+    {
+        get => this.Attributes["name"];
+        set => this.Attributes["name"] = value;
+    }
 }
 
 /// <summary>
@@ -187,6 +196,10 @@ public class AhCheckboxInput : AhInputBase, ISimplePostProcessor
     public AhCheckboxInput(string? labelText) : this() => this.LabelText = labelText;
 
     public string? LabelText { get; set; }
+    /// <summary>
+    /// Attributes of the label element.
+    /// </summary>
+    public AttributeCollection LabelAttributes { get; } = new();
     public string? Label
     {
         get => this.LabelText;
@@ -211,6 +224,7 @@ public class AhCheckboxInput : AhInputBase, ISimplePostProcessor
         {
             writer.WriteStartTag("label");
             writer.WriteAttribute("for", this.ID);
+            writer.WriteAttributes(this.LabelAttributes);
             writer.WriteEncodedText(this.LabelText);
             writer.WriteEndTag();
         }

@@ -20,6 +20,15 @@ public class P : Element
     public P() : base("p") { }
     public P(object? content) : base("p", content) { }
     public P(params object?[] content) : base("p", content) { }
+
+    /// <summary>
+    /// Replaces the paragraph's content with the text, written HTML-encoded.
+    /// </summary>
+    public string? Text
+    {
+        get => this.InnerText;
+        set => this.InnerText = value;
+    }
 }
 
 public class I : Element
@@ -195,6 +204,7 @@ public class Select : ServerValidatedElement, ISimplePostControl
     public Select(params object?[] items) : base("select") => this.Items.AddRange(items.SelectMany(i => i as IEnumerable<Option> ?? (i is Option o ? [o] : [])));
 
     public List<Option> Items { get; } = [];
+    public List<Option> Options => this.Items;
     public bool Required
     {
         get => this.Attributes["required"] != null;

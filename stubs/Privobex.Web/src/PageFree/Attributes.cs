@@ -28,7 +28,11 @@ public enum RedirectType
     None,
     Permanent,
     Temporary,
-    Temporary_307 = Temporary
+    Temporary_307 = Temporary,
+    TemporaryRedirect = Temporary,
+    PreserveMethod = Temporary,
+    Redirect301 = Permanent,
+    PermanentRedirect = Permanent
 }
 
 /// <summary>

@@ -28,7 +28,16 @@ public class NuGetPackageV2
     public string? Description => this.GetPropertyValueOrDefault<string>("Description");
     public string? IconUrl => this.GetPropertyValueOrDefault<string>("IconUrl");
     public string? LicenseUrl => this.GetPropertyValueOrDefault<string>("LicenseUrl");
+    /// <summary>
+    /// The licence expression, when the feed gives one.
+    /// </summary>
+    public NuGetPackageLicense? License => this.GetPropertyValueOrDefault<string>("License") is { Length: > 0 } license ? new(license) : null;
     public string? ProjectUrl => this.GetPropertyValueOrDefault<string>("ProjectUrl");
+    public string? ReleaseNotes => this.GetPropertyValueOrDefault<string>("ReleaseNotes");
+    /// <summary>
+    /// Null when the feed gives no repository URL.
+    /// </summary>
+    public NuGetRepository? Repository => this.GetPropertyValueOrDefault<string>("RepositoryUrl") is { Length: > 0 } url ? new(this.GetPropertyValueOrDefault<string>("RepositoryType"), url, null, null) : null;
     public string? Language => this.GetPropertyValueOrDefault<string>("Language");
     public string? Tags => this.GetPropertyValueOrDefault<string>("Tags");
     public bool IsPrerelease => this.GetPropertyValueOrDefault<bool>("IsPrerelease");
@@ -77,6 +86,11 @@ public class NuGetPackageV2
     /// </summary>
     private long? GetInt64(string name) => this.properties.TryGetValue(name, out var p) && p.PropertyValue is IConvertible c ? c.ToInt64(null) : null;
 }
+
+/// <summary>
+/// The licence expression of a v2 feed entry.
+/// </summary>
+public sealed record NuGetPackageLicense(string Value);
 
 /// <summary>
 /// One dependency of a v2 feed entry.

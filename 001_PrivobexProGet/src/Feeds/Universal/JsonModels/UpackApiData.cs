@@ -17,6 +17,7 @@ public sealed record UpackVersionData : UPackJsonData
     public List<UPackFileData>? FileList { get; init; }
 
     public static UpackVersionData Deserialize(JsonElement element) => element.Deserialize(UPackJsonContext.Default.UpackVersionData)!;
+    public void Serialize(Utf8JsonWriter writer) => JsonSerializer.Serialize(writer, this, UPackJsonContext.Default.UpackVersionData);
 }
 
 /// <summary>
@@ -31,6 +32,7 @@ public sealed record UpackPackageData : UPackJsonData
     public long? Downloads { get; init; }
 
     public static UpackPackageData Deserialize(JsonElement element) => element.Deserialize(UPackJsonContext.Default.UpackPackageData)!;
+    public void Serialize(Utf8JsonWriter writer) => JsonSerializer.Serialize(writer, this, UPackJsonContext.Default.UpackPackageData);
 }
 
 /// <summary>

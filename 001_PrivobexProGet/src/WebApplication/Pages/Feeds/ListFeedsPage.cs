@@ -254,7 +254,7 @@ internal sealed class ListFeedsPage : ProGetSimplePage, IPrivilegesValidator
             return feedLink;
         if (!dashboardFeed.WarningsDetected_Indicator && !dashboardFeed.ErrorsDetected_Indicator)
             return feedLink;
-        if (feed.FeedConfiguration.IntegrityCheck == Privobex.ProGet.Feeds.FeedIntegrityCheckOptions.DoNotCheck)
+        if (feed.FeedConfiguration.IntegrityCheck == Privobex.ProGet.Feeds.FeedIntegrityCheckOptions.None)
             return feedLink;
 
         if (!WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeed, feed.Feed_Id))

@@ -1,6 +1,4 @@
 using System;
-using Privobex.ExecutionEngine.Config;
-using Privobex.Extensions.Credentials;
 using Privobex.Licensing;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Licensing;

@@ -68,7 +68,7 @@ internal class ManageFeedStoragePage : ManageFeedPageBase
                 content.Controls.Add(
                     InfoBox.Warning(
                         new P(PrivobexDocsLink.RetentionRules("Feed retention"), " is inactive on this feed. You can still configure and dry-run rules, but nothing will actually get deleted."),
-                        new ActionButtonContainer(new ButtonLink(ActivateRetentionRulesPage.BuildUrl(this.FeedId.Value), "Activate Feed Retention").ToModalLink(true))
+                        new ActionButtonContainer(new ButtonLink(ActivateRetentionRulesPage.BuildUrl(this.FeedId.Id), "Activate Feed Retention").ToModalLink(true))
                     )
                 );
             }
@@ -87,11 +87,11 @@ internal class ManageFeedStoragePage : ManageFeedPageBase
                 new TitledContainerHeading(
                     "Retention Rules",
                     new SimplePageControl(
-                        new A(ActivateRetentionRulesPage.BuildUrl(this.FeedId.Value), "activate")
+                        new A(ActivateRetentionRulesPage.BuildUrl(this.FeedId.Id), "activate")
                         {
                             Visible = !this.Feed.FeedConfig.RetentionRulesEnabled
                         }.ToModalLink(true),
-                        new ActionHyperLink(ActionHandlerDirective.Create<int>(InactivateRetention, this.FeedId.Value), "inactivate")
+                        new ActionHyperLink(ActionHandlerDirective.Create<int>(InactivateRetention, this.FeedId.Id), "inactivate")
                         {
                             Visible = this.Feed.FeedConfig.RetentionRulesEnabled,
                             RefreshOnClose = true

@@ -299,9 +299,9 @@ internal sealed partial class CommonPackagesApiHandler : ProGetApiKeySecuredHand
             await db.FeedPackageVersions_CreateOrUpdatePackageVersionAsync(
                 feedId: feed.FeedId,
                 packageVersionId: packageVersion.PackageVersion_Id,
-                listed_Indicator: status.Listed.HasValue ? (YNIndicator?)status.Listed.Value : null,
-                allow_Indicator: status.Allow.HasValue ? (YNIndicator?)status.Allow.Value : null,
-                deprecated_Indicator: status.Deprecated.HasValue ? (YNIndicator?)status.Deprecated.Value : null,
+                listed: status.Listed.HasValue ? (YNIndicator?)status.Listed.Value : null,
+                allow: status.Allow.HasValue ? (YNIndicator?)status.Allow.Value : null,
+                Deprecated: status.Deprecated.HasValue ? (YNIndicator?)status.Deprecated.Value : null,
                 DeprecationReason: status.DeprecationReason,
                 force_Indicator: (!status.Allow.HasValue && status.AllowSpecified) ? YNIndicator.Yes : YNIndicator.No //we want to force an update of allow back to null if it's explicitly specified as null
                 );
