@@ -2,6 +2,7 @@ using System.Security.Cryptography;
 using Privobex.ProGet.Data;
 using Privobex.Security;
 using Tables = Privobex.ProGet.Data.Tables;
+using TableTypes = Privobex.ProGet.Data.TableTypes;
 
 #nullable disable
 

@@ -9,6 +9,7 @@ using System.Text.Json;
 using Privobex.ProGet.Executions;
 using Privobex.IO;
 using Npgsql;
+using PostgresMigrator = Privobex.ProGet.Executions.PostgresMigrator;
 
 namespace Privobex.ProGet.Data;
 

@@ -4,6 +4,7 @@ using Privobex.ExecutionEngine.Executer;
 using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Feeds;
 using Privobex.Serialization;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.Executions
 {

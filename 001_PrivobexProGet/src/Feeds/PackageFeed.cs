@@ -15,6 +15,7 @@ using Privobex.ProGet.Feeds.Xml;
 using Privobex.ProGet.Policies;
 using Privobex.ProGet.Xml;
 using Privobex.Serialization;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.Feeds;
 

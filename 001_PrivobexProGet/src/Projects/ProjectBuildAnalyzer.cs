@@ -16,6 +16,7 @@ using NpgsqlTypes;
 using static Privobex.ProGet.Data.PackageVersionIdExtensions;
 using static Privobex.ProGet.Licenses.LicenseMan;
 using static Privobex.ProGet.Policies.PolicyMan;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.Projects;
 

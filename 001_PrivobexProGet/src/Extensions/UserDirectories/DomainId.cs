@@ -1,4 +1,5 @@
 using System.DirectoryServices;
+using Privobex.ProGet.WebApplication.Security.UserDirectory;
 
 namespace Privobex.ProGet.Extensions.UserDirectories;
 

@@ -5,6 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Privobex.ProGet.Feeds.Maven;
+using Privobex.ProGet.Licenses;
 
 namespace Privobex.ProGet.Feeds.Cargo;
 

@@ -7,6 +7,7 @@ using Privobex.ProGet.Licenses;
 using SharpCompress.Compressors;
 using SharpCompress.Compressors.BZip2;
 using SharpCompress.Compressors.Xz;
+using System.Collections.Frozen;
 
 namespace Privobex.ProGet.Feeds.Cran;
 #pragma warning disable SYSLIB1061 // C# 13 ref struct types are not allowed to inherit interfaces

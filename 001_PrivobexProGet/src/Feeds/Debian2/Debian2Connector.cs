@@ -10,6 +10,7 @@ using Privobex.ExecutionEngine.Logging;
 using Privobex.Hosting;
 using Privobex.Web;
 using SharpCompress.Compressors.Xz;
+using TableTypes = Privobex.ProGet.Data.TableTypes;
 
 namespace Privobex.ProGet.Feeds.Debian2;
 

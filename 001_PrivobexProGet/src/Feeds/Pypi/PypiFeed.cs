@@ -7,6 +7,9 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Privobex.IO;
 using Privobex.ProGet.Web;
+using Privobex.ProGet.Data.Tables;
+using Privobex.ProGet.Data;
+using Privobex.Data;
 
 namespace Privobex.ProGet.Feeds.Pypi;
 

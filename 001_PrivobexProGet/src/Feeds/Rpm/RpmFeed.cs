@@ -12,6 +12,7 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Rpm.Metadata;
 using Privobex.ProGet.Feeds.Rpm.Xml;
 using Privobex.Serialization;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.Feeds.Rpm;
 

@@ -13,6 +13,7 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Universal;
 using Privobex.ProGet.Feeds.Universal.JsonModels;
 using Privobex.UPack;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.Feeds.Universal;
 

@@ -2,6 +2,7 @@ using System.ComponentModel;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.Service.TaskRunners;
 

@@ -6,6 +6,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Assets;
 using Privobex.ProGet.Feeds.Conan;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.Service.TaskRunners;
 

@@ -4,6 +4,7 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.WebApplication.Pages.Docker;
 using Privobex.ProGet.WebApplication.Pages.Packages;
 using Privobex.Web.Controls.SimpleHtml;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.WebApplication.Controls;
 

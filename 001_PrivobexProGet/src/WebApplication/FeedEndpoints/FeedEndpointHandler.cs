@@ -1,4 +1,33 @@
 using Privobex.ProGet.Licensing;
+using Privobex.ProGet.WebApplication.Security;
+using Privobex.Web.Handlers;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Terraform;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Cargo;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Composer;
+using Privobex.ProGet.Feeds;
+using Privobex.Web.PageFree;
+using System.Collections.Frozen;
+using Privobex.ProGet.WebApplication.FeedEndpoints.NuGet;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Npm;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Bower;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Maven;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Universal;
+using Privobex.ProGet.WebApplication.FeedEndpoints.RubyGems;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Vsix;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Pypi;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Assets;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Helm;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Rpm;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Conda;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Debian2;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Apk;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Cran;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Pub;
+using Privobex.ProGet.WebApplication.FeedEndpoints.Conan;
+using Privobex.ProGet.WebApplication.FeedEndpoints.OpenVsx;
+using System.Security.Cryptography;
+using Privobex.ProGet.Data;
+using System.Net;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints;
 

@@ -1,4 +1,6 @@
 using Privobex.ProGet.Licensing;
+using Privobex.ProGet.WebApplication.Security;
+using Privobex.ProGet.Feeds;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints;
 

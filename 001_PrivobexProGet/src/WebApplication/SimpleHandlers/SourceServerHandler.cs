@@ -81,9 +81,9 @@ internal sealed partial class SourceServerHandler : IHttpAsyncHandler, IPageFree
 
         var config = feed.FeedConfig;
 
-        // Source files are served only when the feed keeps symbols inside the package, so the None
+        // Source files are served only when the feed keeps symbols inside the package, so the Disabled
         // and Snupkg modes answer 404.
-        if (config.SymbolServerSupport is SymbolServerSupport.None or SymbolServerSupport.Snupkg)
+        if (config.SymbolServerSupport is SymbolServerSupport.Disabled or SymbolServerSupport.Snupkg)
         {
             WriteFileNotFound(context);
             return;

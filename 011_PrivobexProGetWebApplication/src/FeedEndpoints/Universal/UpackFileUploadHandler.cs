@@ -7,6 +7,7 @@ using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.UPack;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Universal;
 

@@ -4,6 +4,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.Web.Controls.ButtonLinks;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration;
 

@@ -18,6 +18,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Web.WebApplication.PageFree;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Feeds;
 

@@ -9,6 +9,9 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
+using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Licenses
 {

@@ -13,6 +13,7 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.WebApplication.Pages.Packages;
 

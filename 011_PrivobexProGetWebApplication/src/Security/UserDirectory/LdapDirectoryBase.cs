@@ -4,6 +4,7 @@ using System.DirectoryServices;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Privobex.ProGet.Extensibility.UserDirectories;
+using Privobex.Extensibility.UserDirectories;
 
 namespace Privobex.ProGet.WebApplication.Security.UserDirectory
 {

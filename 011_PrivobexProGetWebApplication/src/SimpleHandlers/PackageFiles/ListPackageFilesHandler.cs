@@ -21,7 +21,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.PackageFiles
             {
                 // Permissions are checked before the null test, so a caller without download
                 // rights gets the permission outcome rather than learning whether the feed exists.
-                Util.Users.CheckFeedPermissions(feed?.FeedId, Security.ProGetSecuredTask.Download_DownloadPackage);
+                Util.Users.CheckFeedPermissions(feed?.FeedId, ProGetSecuredTask.Download_DownloadPackage);
                 if (feed == null)
                     throw new HttpException(404, "No such feed: " + request.FeedName);
                 if (!feed.SupportsPackageFileAccess)

@@ -3,6 +3,7 @@ using System.Text.Json;
 using Connector;
 using Privobex;
 using Privobex.IO;
+using Privobex.ProGet.Feeds;
 
 namespace Privobex.ProGet.Feeds.NuGet.V3;
 

@@ -15,6 +15,7 @@ using Privobex.ProGet.Feeds.Assets;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
+using Privobex.Extensibility.FileSystems;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Assets;
 

@@ -3,6 +3,8 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Privobex.ProGet.Feeds.Npm;
 using Privobex.ProGet.WebApplication.Security;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Npm;
 

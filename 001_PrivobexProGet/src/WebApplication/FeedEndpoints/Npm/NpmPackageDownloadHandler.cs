@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using Privobex.ProGet.Feeds.Npm;
 using Privobex.ProGet.WebApplication.Security;
+using Privobex.ProGet.Feeds;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Npm;
 

@@ -2,6 +2,7 @@ using System.Text.Json;
 using Privobex.ProGet.Feeds.OpenVsx;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
+using OpenVsxApi = Privobex.ProGet.Feeds.OpenVsx.OpenVsxApi;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.OpenVsx;
 

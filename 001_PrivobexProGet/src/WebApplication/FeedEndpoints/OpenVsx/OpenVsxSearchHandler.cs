@@ -4,6 +4,7 @@ using Privobex.ProGet.Feeds.OpenVsx;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
 using static Privobex.ProGet.Feeds.OpenVsx.OpenVsxApi;
+using Privobex.ProGet.Feeds.OpenVsx.OpenVsxApi;
 
 #nullable enable
 

@@ -11,6 +11,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
 using Privobex.Security;
 using Privobex.ProGet.WebApplication.Security;
+using Privobex.Web.Handlers;
 
 namespace Privobex.ProGet.WebApplication.Pages.Assets;
 

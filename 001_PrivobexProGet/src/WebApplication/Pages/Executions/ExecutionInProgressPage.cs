@@ -2,6 +2,10 @@ using System.Collections.Immutable;
 using System.Runtime.Caching;
 using Privobex.ProGet.Executions;
 using Privobex.Web.Handlers;
+using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
+using Privobex.ProGet.WebApplication.Pages.Administration;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Executions;
 

@@ -1,3 +1,10 @@
+using Privobex.ProGet.WebApplication.Security;
+using Privobex.Web.PageFree;
+using Privobex.ProGet.Data.Tables;
+using Privobex.ProGet.Data;
+using Privobex.Web.HttpArgs;
+using Privobex.ProGet.Data.Domains;
+
 namespace Privobex.ProGet.WebApplication.Pages.Executions;
 
 internal abstract class ExecutionPageBase : ProGetSimplePage, IPrivilegesValidator

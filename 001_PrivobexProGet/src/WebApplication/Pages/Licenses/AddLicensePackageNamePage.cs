@@ -18,6 +18,7 @@ using Privobex.Web.Files;
 using Privobex.Web.Handling;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using System.Diagnostics.CodeAnalysis;
 
 namespace Privobex.ProGet.WebApplication.Pages.Licenses;
 

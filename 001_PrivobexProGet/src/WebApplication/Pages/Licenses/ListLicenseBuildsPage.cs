@@ -13,6 +13,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.ProGet.WebApplication.Pages.Projects;
 
 #nullable enable
 

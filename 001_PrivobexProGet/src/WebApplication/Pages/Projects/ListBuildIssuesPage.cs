@@ -11,6 +11,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.ProGet.WebApplication.Pages.Projects.Builds;
 
 namespace Privobex.ProGet.WebApplication.Pages.Projects
 {

@@ -8,6 +8,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Handlers.Api;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.ProGet.WebApplication.SimpleHandlers.Api;
 
 namespace Privobex.ProGet.WebApplication.Pages.Reference;
 

@@ -1,9 +1,13 @@
 using System.Text.Json.Serialization;
 using Privobex.ProGet.Licensing;
+using Privobex.ProGet.WebApplication.Controls.Layout;
 using Privobex.Web.Controls.Layout.Modifiers;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
+using Privobex.ProGet.Data;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.WebApplication.Pages.Replication;
 

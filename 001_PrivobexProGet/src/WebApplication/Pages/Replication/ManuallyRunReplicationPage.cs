@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.ProGet.Data;
+using Privobex.ProGet.Web.Security;
 using Privobex.ProGet.WebApplication.Pages.Administration;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

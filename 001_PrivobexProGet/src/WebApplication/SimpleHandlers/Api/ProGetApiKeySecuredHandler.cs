@@ -13,6 +13,7 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.Handlers.Api;
+using Privobex.Web.PageFree;
 #nullable enable
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api;

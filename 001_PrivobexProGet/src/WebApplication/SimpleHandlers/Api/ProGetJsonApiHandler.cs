@@ -5,6 +5,7 @@ using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.Handlers.Api;
 using Privobex.Web.PageFree;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api;
 

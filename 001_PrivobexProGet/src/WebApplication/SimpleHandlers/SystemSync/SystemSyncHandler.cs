@@ -7,6 +7,7 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.PageFree;
+using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.SystemSync;
 

@@ -10,6 +10,7 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.Extensibility.VariableFunctions;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Credentials
 {

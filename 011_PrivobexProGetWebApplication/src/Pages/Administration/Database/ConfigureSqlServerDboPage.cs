@@ -14,7 +14,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Data;
-using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
 {

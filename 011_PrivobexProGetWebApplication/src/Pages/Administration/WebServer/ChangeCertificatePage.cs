@@ -13,6 +13,8 @@ using Privobex.Web.Controls.Extenders;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
+using Privobex.Web.Controls.ButtonLinks;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.WebServer;
 

@@ -27,6 +27,8 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
+using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
 {

@@ -13,6 +13,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using A = Privobex.Web.Controls.SimpleHtml.A;
+using Privobex.Web.Controls.ButtonLinks;
 
 namespace Privobex.ProGet.WebApplication.Pages.Projects.Releases;
 

@@ -10,6 +10,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Security;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Projects.Releases
 {

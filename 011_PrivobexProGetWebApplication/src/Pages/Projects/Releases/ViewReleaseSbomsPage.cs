@@ -12,6 +12,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.ProGet.WebApplication.Pages.Projects.Releases
 {

@@ -11,6 +11,7 @@ using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Handlers.Api;
 using Newtonsoft.Json;
+using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
 {

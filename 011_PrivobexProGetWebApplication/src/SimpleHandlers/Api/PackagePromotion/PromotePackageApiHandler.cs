@@ -7,6 +7,7 @@ using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
 using Privobex.Web.Handlers.Api;
+using Privobex.Web.PageFree;
 
 #nullable enable
 

@@ -4,6 +4,7 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.ApiKeys;
 

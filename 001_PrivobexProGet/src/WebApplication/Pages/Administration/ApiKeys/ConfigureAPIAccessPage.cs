@@ -8,6 +8,7 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.ApiKeys;
 

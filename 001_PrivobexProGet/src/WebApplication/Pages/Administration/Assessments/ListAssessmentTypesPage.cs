@@ -17,6 +17,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.ProGet.Policies;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Assessments;
 

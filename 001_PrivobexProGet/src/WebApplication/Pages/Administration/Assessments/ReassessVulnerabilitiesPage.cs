@@ -7,6 +7,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
 using Privobex.ProGet.Vulnerabilities;
 using Privobex.ProGet.WebApplication.Onboarding;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Assessments;
 

@@ -8,6 +8,7 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Microsoft.Data.SqlClient;
+using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Database;
 

@@ -2,6 +2,7 @@ using Privobex.ProGet.Data;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
+using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
 {

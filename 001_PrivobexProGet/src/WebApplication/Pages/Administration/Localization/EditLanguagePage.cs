@@ -10,6 +10,7 @@ using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Web.Security;
 using static Privobex.Web.PageFree.SimplePageBase;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Localization;
 

@@ -9,6 +9,8 @@ using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Web.Security;
 using static Privobex.Web.PageFree.SimplePageBase;
+using Privobex.ProGet.WebApplication.Pages.Users;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Localization;
 

@@ -10,6 +10,7 @@ using Privobex.Web.PageFree;
 using Privobex.Web.Security;
 using Privobex.Web.Handlers;
 using A = Privobex.Web.Controls.SimpleHtml.A;
+using Privobex.Web.Controls.ButtonLinks;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Localization;
 

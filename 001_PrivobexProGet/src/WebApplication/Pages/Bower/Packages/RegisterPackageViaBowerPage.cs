@@ -8,6 +8,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.ProGet.WebApplication.Security;
 
 namespace Privobex.ProGet.WebApplication.Pages.Bower.Packages;
 

@@ -18,6 +18,7 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.SimplePostback;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage;
 

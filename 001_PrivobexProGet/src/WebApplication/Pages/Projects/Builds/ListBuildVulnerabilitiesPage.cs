@@ -19,6 +19,7 @@ using Privobex.Web.Controls.HtmlControls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls;
+using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Projects.Builds;
 

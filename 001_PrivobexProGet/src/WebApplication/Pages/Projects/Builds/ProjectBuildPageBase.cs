@@ -2,6 +2,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web.PageFree;
+using Privobex.Web.HttpArgs;
 
 #nullable enable
 

@@ -16,7 +16,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.ApiKeys;
 [CanonicalRegexUrl(@"^/api/api-keys/(?<1>.*)$")]
 internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Match match) : ProGetApiKeySecuredHandler, IPageFreeRegexHandler
 {
-    protected override async Task ProcessRequestAsync(AhHttpContext context, Stream output, Security.WebApiContext apiContext)
+    protected override async Task ProcessRequestAsync(AhHttpContext context, Stream output, WebApplication.Security.WebApiContext apiContext)
     {
         var action = match.Groups[1].Value;
 
@@ -31,7 +31,7 @@ internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Ma
                 // one colon is rejected.
                 if (pseudoKeyParts is [var pseudoKeyName, var pseudoKeyValue])
                 {
-                    var pseudoApiContext = Security.WebApiContext.TryCreateForPseudoKey(context, pseudoKeyName, pseudoKeyValue, allowCreateKey: true);
+                    var pseudoApiContext = WebApplication.Security.WebApiContext.TryCreateForPseudoKey(context, pseudoKeyName, pseudoKeyValue, allowCreateKey: true);
                     if (pseudoApiContext is not null)
                     {
                         // The method check happens only once the pseudo key is accepted, so an
@@ -87,7 +87,7 @@ internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Ma
         );
     }
 
-    private static async Task CreateKeyAsync(AhHttpContext context, Stream output, Security.WebApiContext apiContext, bool limitToPersonalKeys = false)
+    private static async Task CreateKeyAsync(AhHttpContext context, Stream output, WebApplication.Security.WebApiContext apiContext, bool limitToPersonalKeys = false)
     {
         ApiKeyConfig config;
         try
@@ -246,7 +246,7 @@ internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Ma
         );
     }
 
-    private static PersonalApiKeyOptions ParsePersonalApiKeyOptions(Security.WebApiContext apiContext, ApiKeyConfig config)
+    private static PersonalApiKeyOptions ParsePersonalApiKeyOptions(WebApplication.Security.WebApiContext apiContext, ApiKeyConfig config)
     {
         if (LicensingInformation.IsFreeEditionOrInvalid)
             throw new HttpException(400, "ProGet Free Edition does not support personal license keys");

@@ -4,6 +4,7 @@ using System.Linq;
 using Privobex.ProGet.ApiKeys;
 using Privobex.Serialization;
 using Privobex.Web.Handlers;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.ApiKeys
 {

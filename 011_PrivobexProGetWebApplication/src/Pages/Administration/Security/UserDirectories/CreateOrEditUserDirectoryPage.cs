@@ -16,9 +16,6 @@ using Privobex.Web.Editors;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.ProGet.WebApplication.Security;
-using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
-using Layout = Privobex.Web.Controls.Layout;
-using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirectories
 {

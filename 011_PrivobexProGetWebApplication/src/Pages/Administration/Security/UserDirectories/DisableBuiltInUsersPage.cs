@@ -11,9 +11,6 @@ using Privobex.Web.HttpArgs;
 using Privobex.Web.Security;
 using Privobex.Licensing;
 using Privobex.Security;
-using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
-using Layout = Privobex.Web.Controls.Layout;
-using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirectories
 {

@@ -7,6 +7,8 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Microsoft.AspNetCore.Http;
+using Privobex.Web.Controls.ButtonLinks;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Groups;
 

@@ -1,3 +1,9 @@
+using Privobex.Web.PageFree;
+using Privobex.ProGet.WebApplication.Security;
+using Privobex.Web.HttpArgs;
+using Privobex.ProGet.Feeds;
+using Privobex.Web.Controls.ButtonLinks;
+
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Retention;
 
 /// <summary>

@@ -12,6 +12,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Notifiers.Variables;
 
