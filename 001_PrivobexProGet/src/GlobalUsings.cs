@@ -14,6 +14,7 @@ global using Privobex.Web;
 global using Privobex.Web.ClientResources;
 global using Privobex.Web.Controls;
 global using Privobex.Web.Controls.Layout;
+global using Privobex.Web.Controls.ButtonLinks;
 global using Privobex.Web.Controls.SimpleHtml;
 global using Privobex.Web.HttpArgs;
 global using Privobex.Web.PageFree;

@@ -149,4 +149,12 @@ public static class AH
 
         public TOut Default(TOut result) => this.matched ? this.result! : result;
     }
+
+    /// <summary>
+    /// Separator arrays shared by string.Split calls.
+    /// </summary>
+    public static class Separators
+    {
+        public static readonly char[] Slash = ['/'];
+    }
 }

@@ -10,7 +10,7 @@ using Privobex.ExecutionEngine.Logging;
 using Privobex.Hosting;
 using Privobex.Web;
 using SharpCompress.Compressors.Xz;
-using TableTypes = Privobex.ProGet.Data.TableTypes;
+using TableTypes = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.Feeds.Debian2;
 

@@ -600,7 +600,7 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
     /// Stores the highest version overall and the highest version whose manifest is not marked
     /// prerelease. The second is null when every version is prerelease.
     /// </summary>
-    protected override void SetLatestVersions(Data.DB.Context db, int packageNameId, IEnumerable<IFeedPackageVersionTable> packageVersions)
+    protected override void SetLatestVersions(Data.DB.Context db, int packageNameId, IEnumerable<Data.IFeedPackageVersionTable> packageVersions)
     {
         var all = packageVersions.ToList();
 

@@ -400,15 +400,15 @@ public sealed partial class PypiFeed : PackageFeed<FeedPackageVersions_Extended,
                     this.LogInformation($"Importing {purl}...");
 
                 var packageVersionId = await DB.FeedPackageVersions_ImportDataAsync(
-                    FeedId: this.FeedId,
+                    feedId: this.FeedId,
                     purl.Name.Type,
                     purl.Name.Group,
                     purl.Name.Name,
                     purl.Version,
                     purl.Qualifier!,
                     PublishDate: old.Published_Date,
-                    PackageSize: old.Package_Size,
-                    DownloadCount: old.Download_Count,
+                    packageSize: old.Package_Size,
+                    downloadCount: old.Download_Count,
                     LastDownloaded_Date: old.LastDownloaded_Date,
                     IsCached: old.Cached_Indicator,
                     IsProcessed: YNIndicator.Yes,

@@ -53,7 +53,7 @@ public sealed class RpmFeed : PackageFeed<FeedPackageVersions_Extended, FullRpmV
             this.feedData.Value.ManualKeyManagement = !value;
 
             // The whole settings object is reserialized and saved on every set.
-            DB.Feeds_SetFeedProperty(this.FeedId, FeedConfiguration_Xml: Persistence.SerializeToPersistedObjectXml(this.feedData.Value));
+            DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(this.feedData.Value));
         }
     }
 
@@ -72,7 +72,7 @@ public sealed class RpmFeed : PackageFeed<FeedPackageVersions_Extended, FullRpmV
     }
     public static RpmFeed? GetRpmFeed(string feedName)
     {
-        var feed = DB.Feeds_GetFeed(FeedName: feedName);
+        var feed = DB.Feeds_GetFeed(feedName: feedName);
         if (feed == null)
             return null;
 

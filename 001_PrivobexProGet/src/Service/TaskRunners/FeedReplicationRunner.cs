@@ -160,7 +160,7 @@ internal sealed class FeedReplicationRunner : TaskRunnerWithSubtasks<int>
             {
                 var execId = (int)await DB.Executions_CreateExecutionAsync(
                     started: startTime,
-                    status: "S",
+                    ExecutionMode: "S",
                     plan: "X",
                     feedId: feed.FeedId,
                     feedReplicationId: feedReplicationId
@@ -242,7 +242,7 @@ internal sealed class FeedReplicationRunner : TaskRunnerWithSubtasks<int>
 
             var execId = (int)await DB.Executions_CreateExecutionAsync(
                 started: startTime,
-                status: "S",
+                ExecutionMode: "S",
                 plan: "X",
                 feedId: feed.FeedId,
                 feedReplicationId: replicator.Config.FeedReplicationId

@@ -1,7 +1,6 @@
 using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Web.Security;
-using Privobex.ProGet.WebApplication.Media;
 using Privobex.ProGet.WebApplication.Pages;
 using Privobex.ProGet.WebApplication.Pages.Administration;
 using Privobex.ProGet.WebApplication.Pages.Administration.Security.Users;
@@ -11,11 +10,9 @@ using Privobex.ProGet.WebApplication.Pages.Feeds;
 using Privobex.ProGet.WebApplication.Pages.Notifications;
 using Privobex.ProGet.WebApplication.Pages.Packages;
 using Privobex.ProGet.WebApplication.Pages.Replication;
-using Privobex.ProGet.WebApplication.Pages.Retention;
 using Privobex.ProGet.WebApplication.Pages.Sca;
 using Privobex.ProGet.WebApplication.Pages.Users;
 using Privobex.ProGet.WebApplication.Security;
-using Privobex.ProGet.WebApplication.UserSettings;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
@@ -23,7 +20,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.UserSettingsNavigation;
-using Localization = Privobex.ProGet.WebApplication.Pages.Localization;
+using Localization = Privobex.ProGet.WebApplication.Localization;
 
 namespace Privobex.ProGet.WebApplication.Controls
 {

@@ -43,15 +43,15 @@ public enum ButtonColor
 public class PostBackButtonLink : ButtonLink, ISimpleEventProcessor, ISimplePostControl
 {
     public PostBackButtonLink() => this.Href = "#";
-    public PostBackButtonLink(object? text, Action click) : this()
+    public PostBackButtonLink(object? text, Action onClick) : this()
     {
         AhControls.Add(this.Controls, text);
-        this.Click = click ?? throw new ArgumentNullException(nameof(click));
+        this.Click = onClick ?? throw new ArgumentNullException(nameof(onClick));
     }
-    public PostBackButtonLink(object? text, Func<Task> clickAsync) : this()
+    public PostBackButtonLink(object? text, Func<Task> onClick) : this()
     {
         AhControls.Add(this.Controls, text);
-        this.ClickAsync = clickAsync ?? throw new ArgumentNullException(nameof(clickAsync));
+        this.ClickAsync = onClick ?? throw new ArgumentNullException(nameof(onClick));
     }
 
     public Action? Click { get; set; }

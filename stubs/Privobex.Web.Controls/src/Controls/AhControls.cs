@@ -75,6 +75,13 @@ public static class AhControls
         link.Attributes["data-modal-update"] = updateOnClose.ID;
         return link.ToModalLink();
     }
+    public static T ToModalLink<T>(this T link, PartialRenderDirective updateOnClose) where T : Element
+    {
+        foreach (var control in updateOnClose.Controls)
+            control.IsIdRequired = true;
+        link.Attributes["data-modal-update"] = string.Join(" ", updateOnClose.Controls.Select(c => c.ID));
+        return link.ToModalLink();
+    }
     public static T ToModalLink<T>(this T link, string redirectOnClose) where T : Element
     {
         link.Attributes["data-modal-redirect"] = redirectOnClose;
@@ -125,4 +132,12 @@ public static class AhControls
         element.Classes.Add(className);
         return element;
     }
+}
+
+/// <summary>
+/// The controls of a page to render again (each in place, by its ID) when a modal page closes.
+/// </summary>
+public sealed class PartialRenderDirective(params SimplePageControl[] controls)
+{
+    public IReadOnlyList<SimplePageControl> Controls { get; } = controls;
 }

@@ -276,17 +276,3 @@ public class AhTextArea : ServerValidatedElement, ISimplePostControl
         writer.WriteEncodedText(this.Value);
     }
 }
-
-/// <summary>
-/// The kind of value a text input takes.
-/// </summary>
-public enum ValidationType
-{
-    Number,
-    Float,
-    Integer,
-    Int,
-    WholeNumber,
-    PositiveInteger,
-    IntegerPositive
-}

@@ -115,11 +115,11 @@ public class InlineButtonContainer : Span
 /// </summary>
 public class TwoColumnContainer : Div
 {
-    public TwoColumnContainer(object? left = null, object? right = null)
+    public TwoColumnContainer(object? lhs = null, object? rhs = null)
     {
         this.Class = "two-column-container";
-        this.Left = new Div(left) { Class = "left-column" };
-        this.Right = new Div(right) { Class = "right-column" };
+        this.Left = new Div(lhs) { Class = "left-column" };
+        this.Right = new Div(rhs) { Class = "right-column" };
         this.Controls.Add(this.Left, this.Right);
     }
 

@@ -19,9 +19,9 @@ public class StyledTable : Element
 /// </summary>
 public class StyledTableRow : Element
 {
-    public StyledTableRow(params object?[] cells) : base("tr")
+    public StyledTableRow(params object?[] rowDataStrings) : base("tr")
     {
-        foreach (var cell in Flatten(cells))
+        foreach (var cell in Flatten(rowDataStrings))
             this.Controls.Add(cell as StyledTableCell ?? this.CreateCell(cell));
     }
 

@@ -110,11 +110,3 @@ public interface IAuthenticationRequired
 {
     bool AuthenticationRequired { get; }
 }
-
-/// <summary>
-/// A handler whose own type decides whether the current user may use it.
-/// </summary>
-public interface IPrivilegesValidator
-{
-    void ValidatePrivileges();
-}

@@ -89,14 +89,14 @@ internal sealed class MavenFeedHandler : FeedHandler<Feed>
             return;
         }
 
-        var info = ParsedArtifactInfo.Parse(relativeUrl);
+        var info = MavenPath.Parse(relativeUrl);
 
         if (info is null)
         {
             // request for version listing or something
 
             var parsedUrl = new ParsedMavenPath(relativeUrl);
-            if (await LegacyMavenPathHandler.ProcessRequestAsync(context, apiContext, feed, parsedUrl))
+            if (await TheApacheishMavenRepositoryEndpoint.ProcessRequestAsync(context, apiContext, feed, parsedUrl))
                 return;
             else
                 throw new HttpException(404, "Endpoint not available at this url.");

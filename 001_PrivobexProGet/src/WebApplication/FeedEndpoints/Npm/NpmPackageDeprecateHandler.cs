@@ -51,8 +51,8 @@ internal sealed class NpmPackageDeprecateHandler : NpmFeedHandlerBase
                 var deprecated = deprecatedElement.GetString();
 
                 await DB.FeedPackageVersions_CreateOrUpdatePackageVersionAsync(
-                    Feed_Id: feed.FeedId,
-                    PackageVersion_Id: pkgVersionId,
+                    feedId: feed.FeedId,
+                    packageVersionId: pkgVersionId,
                     IsDeprecated: !string.IsNullOrEmpty(deprecated),
                     DeprecatedMessage: deprecated
                 );

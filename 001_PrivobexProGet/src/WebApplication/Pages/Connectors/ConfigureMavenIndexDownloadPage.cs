@@ -185,8 +185,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
                     // Queues a run of the scheduled task now; the redirect reloads the page so it
                     // shows the pending state.
                     DB.Executions_CreateExecution(
-                        queueDate_Date: DateTime.UtcNow,
-                        executionType_Code: "T",
+                        started: DateTime.UtcNow,
+                        ExecutionMode: "T",
                         scheduledTask_Id: task.ScheduledTask_Id,
                         feedId: task.Feed_Id,
                         connector_Id: task.Connector_Id

@@ -2,7 +2,6 @@ using Privobex.Documentation;
 using Privobex.Licensing;
 using Privobex.ProGet.Web.Security;
 using Privobex.ProGet.WebApplication.Security;
-using Privobex.ProGet.WebApplication.Security.OAuth;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -1,7 +1,6 @@
 using Privobex.Documentation;
 using Privobex.Licensing;
 using Privobex.ProGet.Web.Security;
-using Privobex.ProGet.WebApplication.Security.OAuth;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -35,7 +35,7 @@ internal sealed class FeedUsageInstructionsPage : ProGetSimplePage, IScopedByFee
 
         // An instruction is kept only if its Id is not in the feed's hidden list and either no
         // InstructionId was given or it matches exactly; a null hidden list hides nothing.
-        var relatedInstructions = feed.GetAllFeedUsageInstructions()
+        var relatedInstructions = FeedWebAss.GetAllFeedUsageInstructions(feed)
             .Where(i => feed.FeedConfig.HiddenUsageInstructionNames?.Contains(i.Id) != true && (string.IsNullOrWhiteSpace(this.InstructionId) || i.Id == this.InstructionId))
             .ToList();
 

@@ -361,7 +361,7 @@ internal sealed class EdgeNodesOverviewPage : ProGetSimplePage
                             instanceCategory_text: txtCategory.Value.Trim().NullIf(string.Empty),
                             instanceSubcategory_text: txtSubcategory.Value.Trim().NullIf(string.Empty),
                             error_ind: chkError.Checked,
-                            error_text: txtErrorText.Value.Trim().NullIf(string.Empty),
+                            errorText: txtErrorText.Value.Trim().NullIf(string.Empty),
                             lastEvent_text: txtLastEvent.Value.Trim().NullIf(string.Empty)
                         );
 

@@ -274,7 +274,7 @@ internal sealed partial class FeedSyncV3Handler : ApiHandlerBase, IPageFreeRegex
             clientAddress: context.Request.GetClientIPAddress()?.Truncate(50),
             instanceName: statusInformation.InstanceName?.Truncate(50).NullIf(string.Empty),
             clientUserAgent: context.Request.UserAgent?.Truncate(50).NullIf(string.Empty),
-            edgeNodeInd: statusInformation.EdgeNodeIndicator,
+            edgeNode_ind: statusInformation.EdgeNodeIndicator,
             instanceCategoryName: statusInformation.InstanceCategoryName?.Truncate(50).NullIf(string.Empty),
             instanceSubcategoryName: statusInformation.InstanceSubcategoryName?.Truncate(50).NullIf(string.Empty),
             isError: ex is not null,

@@ -100,9 +100,9 @@ internal sealed class MigrateDebianLegacyFeedsPage : ProGetSimplePage, IScopedBy
                     // The execution row holds the serialized job. It is stored with mode "O" and
                     // no feed id, and Value unwraps the returned id.
                     var executionId = DB.Executions_CreateExecution(
-                        TStart: DateTime.UtcNow,
+                        started: DateTime.UtcNow,
                         ExecutionMode: "O",
-                        ExecutionRule: null,
+                        plan: null,
                         ExecutionName: "Feed Migration",
                         Execution_Xml: Persistence.SerializeToPersistedObjectXml(execution),
                         NotifyUserId: null,

@@ -129,9 +129,9 @@ internal sealed class MigrateMavenLegacyFeedPage : ProGetSimplePage, IScopedByFe
                         var execution = new MigrateLegacyMavenFeedExecution { FeedId = this.FeedId };
 
                         var executionId = DB.Executions_CreateExecution(
-                            TStart: DateTime.UtcNow,
+                            started: DateTime.UtcNow,
                             ExecutionMode: "O",
-                            ExecutionRule: null,
+                            plan: null,
                             ExecutionName: "Feed Migration",
                             Execution_Xml: Persistence.SerializeToPersistedObjectXml(execution),
                             NotifyUserId: null,

@@ -13,7 +13,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management
     [ModalPage(MinimumWidth = 640, MinimumHeight = 200)]
     [SecuredTaskRequired(ProGetSecuredTask.ConfigureFeeds)]
     [CanonicalUrl("/administration/feeds/configure-unknown-license-policy")]
-    internal sealed class ConfigureUnknownLicensePolicyPage : ProGetSimplePageBase, Security.IScopedByFeed
+    internal sealed class ConfigureUnknownLicensePolicyPage : ProGetSimplePageBase, WebApplication.Security.IScopedByFeed
     {
         [QueryStringArgument]
         public int FeedId { get; set; }
@@ -21,7 +21,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management
         /// Exposes the feed id to the ConfigureFeeds check so that permission can be scoped to this
         /// one feed.
         /// </summary>
-        int? Security.IScopedByFeed.FeedId => this.FeedId;
+        int? WebApplication.Security.IScopedByFeed.FeedId => this.FeedId;
 
         public static string BuildUrl(int feedId) => HttpArgumentProvider.BuildUrl<ConfigureUnknownLicensePolicyPage>(Arg("FeedId", feedId));
 

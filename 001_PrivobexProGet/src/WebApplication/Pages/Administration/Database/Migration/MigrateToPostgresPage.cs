@@ -55,11 +55,11 @@ internal sealed class MigrateToPostgresPage : ProGetSimplePage
                 // The migration runs as a queued execution rather than inside the request, since
                 // it can outlast the page.
                 var executionId = DB.Executions_CreateExecution(
-                    QueuedDate: DateTime.UtcNow,
+                    started: DateTime.UtcNow,
                     "O",
                     null,
-                    Description: "Migrate to PostgreSQL",
-                    SerializedConfiguration: Persistence.SerializeToPersistedObjectXml(new MigrateToPostgresExecution())
+                    ExecutionName: "Migrate to PostgreSQL",
+                    Execution_Xml: Persistence.SerializeToPersistedObjectXml(new MigrateToPostgresExecution())
                 );
                 // Wakes the dispatcher so the newly queued execution is picked up now rather than
                 // on its next cycle.

@@ -81,7 +81,7 @@ internal sealed class DeleteFeedPage : ProGetSimplePage, IScopedByFeed
                 executionId = (await db.Executions_CreateExecutionAsync(
                     DateTime.UtcNow,
                     "O",
-                    name: "Delete " + feed.Feed_Name + " feed",
+                    ExecutionName: "Delete " + feed.Feed_Name + " feed",
                     Execution_Xml: Persistence.SerializeToPersistedObjectXml(
                         new DeleteFeedExecution
                         {

@@ -41,10 +41,10 @@ internal sealed class RescanLayersPage : ProGetSimplePage, IScopedByFeed
                     // The job name uses the cached feed name. If the feed is not in the cache, the
                     // name ends after "in ".
                     int execId = DB.Executions_CreateExecution(
-                        StartDate: DateTime.UtcNow,
-                        StatusCode: "O",
-                        JobName: "Scan Docker Blobs in " + FeedCache.GetFeed(this.FeedId)?.Feed_Name,
-                        Configuration_Xml: new ScanDockerBlobsExecution
+                        started: DateTime.UtcNow,
+                        ExecutionMode: "O",
+                        ExecutionName: "Scan Docker Blobs in " + FeedCache.GetFeed(this.FeedId)?.Feed_Name,
+                        Execution_Xml: new ScanDockerBlobsExecution
                         {
                             FeedId = this.FeedId
                         }.SerializeToPersistedObjectXml()

@@ -53,10 +53,10 @@ internal sealed class TestPackageStorePage : ProGetSimplePage
                     // The execution row is created with status "O" and the serialized test
                     // settings. Value assumes the insert returned an id.
                     int execId = DB.Executions_CreateExecution(
-                        StartDate: DateTime.UtcNow,
-                        StatusCode: "O",
-                        JobName: "Test " + feedName + " storage",
-                        Configuration_Xml: Persistence.SerializeToPersistedObjectXml(new FileSystemTestExecution
+                        started: DateTime.UtcNow,
+                        ExecutionMode: "O",
+                        ExecutionName: "Test " + feedName + " storage",
+                        Execution_Xml: Persistence.SerializeToPersistedObjectXml(new FileSystemTestExecution
                         {
                             FeedId = this.FeedId
                         })

@@ -106,10 +106,10 @@ internal sealed class VerifyFeedPage : ProGetSimplePage, IScopedByFeed
                         // afterwards, so the dispatcher can find the queued job. The "O" type and
                         // the serialized ReindexFeedExecution describe the job for the dispatcher.
                         int executionId = (await DB.Executions_CreateExecutionAsync(
-                            StartDate: DateTime.UtcNow,
-                            PersistedExecutionType: "O",
-                            ExecutionDescription: "Verify " + feedName + " feed",
-                            ExecutionData_Xml: Persistence.SerializeToPersistedObjectXml(data),
+                            started: DateTime.UtcNow,
+                            ExecutionMode: "O",
+                            ExecutionName: "Verify " + feedName + " feed",
+                            Execution_Xml: Persistence.SerializeToPersistedObjectXml(data),
                             feedId: this.FeedId
                         )).Value;
 

@@ -56,11 +56,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                         // The execution row is created first; Value assumes the database returns
                         // an ID and throws if it is null.
                         var executionId = Data.DB.Executions_CreateExecution(
-                            queuedAt: DateTime.UtcNow,
-                            conditionOperator: "O",
+                            started: DateTime.UtcNow,
+                            ExecutionMode: "O",
                             null,
                             ExecutionName: "Pull Docker Image",
-                            executionConfig: Persistence.SerializeToPersistedObjectXml(new PullDockerImageExecution()
+                            Execution_Xml: Persistence.SerializeToPersistedObjectXml(new PullDockerImageExecution()
                             {
                                 FeedId = this.FeedId,
                                 Repository = this.Repository,

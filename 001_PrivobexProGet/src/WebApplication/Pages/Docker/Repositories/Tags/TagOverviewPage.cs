@@ -76,7 +76,7 @@ internal sealed class TagOverviewPage : DockerTagPageBase
             {
                 // For a multi-architecture manifest with a single sub-image, that sub-image's id
                 // is scanned instead of the manifest's own id.
-                var vulnerabilities = Vulnerabilities.VulnerabilityMan.EnumerateVulnerabilitiesForImage(this.SingleSubImage?.DockerImage_Id ?? this.Image.DockerImage_Id).ToList();
+                var vulnerabilities = ProGet.Vulnerabilities.VulnerabilityMan.EnumerateVulnerabilitiesForImage(this.SingleSubImage?.DockerImage_Id ?? this.Image.DockerImage_Id).ToList();
                 if (vulnerabilities.Count > 0)
                 {
                     // Precedence matters: any unassessed entry wins over severity, then critical

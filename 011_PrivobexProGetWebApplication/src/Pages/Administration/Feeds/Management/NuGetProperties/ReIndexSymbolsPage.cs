@@ -89,7 +89,7 @@ internal sealed class ReIndexSymbolsPage : ProGetSimplePageBase, IScopedByFeed
                         // The execution row stores the serialized definition, so the background
                         // job receives the checkbox values as they were at click time; the
                         // trailing ! and .Value assume the insert always returns an id.
-                        var exeId = (await DB.Executions_CreateExecutionAsync(started: DateTime.UtcNow, execution_type: "O", ExecutionName: $"Re-index packages in {feedName} feed", Execution_Xml: Persistence.SerializeToPersistedObjectXml(definition), source_feed_id: this.FeedId))!.Value;
+                        var exeId = (await DB.Executions_CreateExecutionAsync(started: DateTime.UtcNow, ExecutionMode: "O", ExecutionName: $"Re-index packages in {feedName} feed", Execution_Xml: Persistence.SerializeToPersistedObjectXml(definition), feedId: this.FeedId))!.Value;
                         // Closing the modal and opening the progress page hands the user straight
                         // to the running execution by its id.
                         this.CloseModalWindow(ExecutionInProgressPage.BuildUrl(exeId));
