@@ -172,7 +172,8 @@ CREATE OR REPLACE PROCEDURE "FeedPackageVersions_CreateOrUpdatePackageVersion"("
     "Cached_Indicator2" boolean DEFAULT NULL, "Listed_Indicator2" boolean DEFAULT NULL, "Allow_Indicator2" boolean DEFAULT NULL,
     "Deprecated_Indicator" boolean DEFAULT NULL, "DeprecationReason" text DEFAULT NULL, "Package_Hash" text DEFAULT NULL, "Metadata_JSON" text DEFAULT NULL,
     "Title_Text" text DEFAULT NULL, "Description_Text" text DEFAULT NULL, "ReadMe_ContentType_Text" text DEFAULT NULL, "License_Expression" text DEFAULT NULL,
-    "Enhanced_Indicator" boolean DEFAULT NULL, "Force_Indicator" boolean DEFAULT NULL)
+    "Enhanced_Indicator" boolean DEFAULT NULL, "Deprecated_Indicator2" boolean DEFAULT NULL, "DeprecatedMessage" text DEFAULT NULL,
+    "Force_Indicator" boolean DEFAULT NULL)
 LANGUAGE plpgsql
 AS $$
 DECLARE
@@ -201,8 +202,8 @@ BEGIN
                                            "Manifest_Bytes", "Origin_Url", "Package_Size", "PackageVersion_Id", "Published_Date", "PublishedBy_User_Name")
         VALUES (coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Allow_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Allow_Indicator2"),
                 coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Cached_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Cached_Indicator2", false),
-                coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Deprecated_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Value14"),
-                coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecationReason", "FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecatedReason"),
+                coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Deprecated_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Deprecated_Indicator2", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Value14"),
+                coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecationReason", "FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecatedReason", "FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecatedMessage"),
                 0, feed_id,
                 "FeedPackageVersions_CreateOrUpdatePackageVersion"."File_Name",
                 coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Hash_MD5", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Md5", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Md5_Hash"),
@@ -220,8 +221,8 @@ BEGIN
         UPDATE "FeedPackageVersions" FPV
            SET "Allow_Indicator" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Allow_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Allow_Indicator2", FPV."Allow_Indicator"),
                "Cached_Indicator" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Cached_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Cached_Indicator2", FPV."Cached_Indicator"),
-               "Deprecated_Indicator" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Deprecated_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Value14", FPV."Deprecated_Indicator"),
-               "DeprecationReason_Text" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecationReason", "FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecatedReason", FPV."DeprecationReason_Text"),
+               "Deprecated_Indicator" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Deprecated_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Deprecated_Indicator2", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Value14", FPV."Deprecated_Indicator"),
+               "DeprecationReason_Text" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecationReason", "FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecatedReason", "FeedPackageVersions_CreateOrUpdatePackageVersion"."DeprecatedMessage", FPV."DeprecationReason_Text"),
                "FileName_Text" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."File_Name", FPV."FileName_Text"),
                "Hash_MD5_Bytes" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Hash_MD5", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Md5", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Md5_Hash", FPV."Hash_MD5_Bytes"),
                "Hash_SHA1_Bytes" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Hash_SHA1", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Sha1", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Sha1_Hash", FPV."Hash_SHA1_Bytes"),

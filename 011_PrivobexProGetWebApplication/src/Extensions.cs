@@ -24,8 +24,6 @@ using Privobex.ProGet.WebApplication.Controls.HelpRequests;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.ErrorReporting;
-using Privobex.Web.Plugins;
 using Newtonsoft.Json;
 using ProGetCoreEx;
 using FileHandle = Privobex.ProGet.Data.Tables.FileHandles_Extended;

@@ -14,7 +14,6 @@ using Privobex.Web.Handlers;
 using Privobex.Serialization;
 using Microsoft.AspNetCore.Http;
 using Privobex.ProGet.Feeds.Docker;
-using Privobex.Web.Integration;
 using Privobex.Extensibility;
 using Privobex.ProGet.Licensing;
 

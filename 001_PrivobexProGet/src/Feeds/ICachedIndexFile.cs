@@ -1,7 +1,6 @@
 using System.Data.SQLite;
 using Privobex.Data;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Feeds.IncrementalFeeds;
 
 namespace Privobex.ProGet.Feeds;
 

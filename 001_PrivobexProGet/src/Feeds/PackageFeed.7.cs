@@ -21,7 +21,6 @@ using Privobex.ProGet.WebApplication.CustomerSuccess;
 using Privobex.Security.Licensing;
 using Privobex.Serialization;
 using Privobex.Web;
-using Privobex.Web.Media;
 using Privobex.Web.Security;
 
 namespace Privobex.ProGet.Feeds;

@@ -16,7 +16,6 @@ using Privobex.UPack.Packaging;
 using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.Handlers.Api;
-using Privobex.Web.IO;
 
 namespace Privobex.ProGet.WebApplication;
 

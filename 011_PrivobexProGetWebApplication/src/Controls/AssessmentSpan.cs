@@ -1,7 +1,6 @@
 using Privobex.ProGet.Data.Domains;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Rendering;
 
 namespace Privobex.ProGet.WebApplication.Controls
 {

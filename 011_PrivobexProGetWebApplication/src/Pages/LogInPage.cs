@@ -18,7 +18,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.Operations;
 using Privobex.Web.PageFree;
 using Privobex.Web.Security;
 

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Privobex.Web.Pages;
 
 namespace Privobex.ProGet.WebApplication.Pages
 {

@@ -5,7 +5,6 @@ using Privobex.ProGet.WebApplication.Resources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
-using Privobex.Web.Reporting;
 
 namespace Privobex.ProGet.WebApplication.Pages;
 

@@ -91,17 +91,17 @@ public abstract class DatabaseContext : IDisposable
     protected Task ExecuteNonQueryAsync(string storedProcName, GenericDbParameter[] args) => this.ExecuteNonQueryInternalAsync(storedProcName, args, true);
 
     /// <summary>
-    /// Runs the procedure and returns the value of the output argument at <paramref name="outputIndex"/>.
+    /// Runs the procedure and returns the value of the output argument at <paramref name="DbScalarOutputArgumentIndex"/>.
     /// </summary>
-    protected T ExecuteScalar<T>(string storedProcName, GenericDbParameter[] args, int outputIndex)
+    protected T ExecuteScalar<T>(string storedProcName, GenericDbParameter[] args, int DbScalarOutputArgumentIndex)
     {
         this.ExecuteNonQuery(storedProcName, args);
-        return (T)StrongDataReader.ConvertValue(args[outputIndex].Value, typeof(T))!;
+        return (T)StrongDataReader.ConvertValue(args[DbScalarOutputArgumentIndex].Value, typeof(T))!;
     }
-    protected async Task<T> ExecuteScalarAsync<T>(string storedProcName, GenericDbParameter[] args, int outputIndex)
+    protected async Task<T> ExecuteScalarAsync<T>(string storedProcName, GenericDbParameter[] args, int DbScalarOutputArgumentIndex)
     {
         await this.ExecuteNonQueryAsync(storedProcName, args).ConfigureAwait(false);
-        return (T)StrongDataReader.ConvertValue(args[outputIndex].Value, typeof(T))!;
+        return (T)StrongDataReader.ConvertValue(args[DbScalarOutputArgumentIndex].Value, typeof(T))!;
     }
 
     /// <summary>

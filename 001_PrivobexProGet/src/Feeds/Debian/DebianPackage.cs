@@ -61,7 +61,7 @@ public sealed class DebianPackage : IEnumerable<KeyValuePair<string, string>>
     public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => this.fields.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
 
-    private static byte[] ReadControlFile(Stream stream)
+    internal static byte[] ReadControlFile(Stream stream)
     {
         Span<byte> magic = stackalloc byte[8];
         stream.ReadExactly(magic);

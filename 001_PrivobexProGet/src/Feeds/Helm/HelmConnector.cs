@@ -126,7 +126,7 @@ public sealed class HelmConnector : Connector<SemanticVersion2>, IConnector<IHel
                         if (string.Equals(chart.PUrl.Name.Name, chartName))
                         {
                             var c = new IndexYamlChart(this, versionNode);
-                            if (PackageVersion<SemanticVersion2>.Parse(artifactChart.PUrl.Version, null) == c.Version)
+                            if (PackageVersion<SemanticVersion2>.Parse(artifactChart.PUrl.Version, null) == ((IPackageMetadata)c).Version)
                             {
                                 indexChart = c;
                                 break;

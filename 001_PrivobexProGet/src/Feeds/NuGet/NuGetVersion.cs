@@ -105,9 +105,11 @@ public class NuGetVersion : IEquatable<NuGetVersion>, IComparable<NuGetVersion>,
 /// <summary>
 /// Version text that NuGet's rules do not accept; kept as text so such packages can still be listed.
 /// </summary>
-public sealed class InvalidNuGetVersion : NuGetVersion
+public sealed class InvalidNuGetVersion : NuGetVersion, IPackageVersion
 {
     internal InvalidNuGetVersion(string text) : base(null, text)
     {
     }
+
+    bool IPackageVersion.IsValid => false;
 }

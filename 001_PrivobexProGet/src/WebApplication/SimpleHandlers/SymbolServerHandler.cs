@@ -20,7 +20,6 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.PageFree;
-using Privobex.Web.Responses;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers
 {

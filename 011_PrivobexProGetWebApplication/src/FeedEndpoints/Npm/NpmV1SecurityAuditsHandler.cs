@@ -9,7 +9,6 @@ using Privobex.ProGet.Feeds.Npm;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.Web.Files;
 using Privobex.Web.Handlers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -11,13 +11,11 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.AspNetMvc;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.WebApplication.PageFree;
 using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Feeds;

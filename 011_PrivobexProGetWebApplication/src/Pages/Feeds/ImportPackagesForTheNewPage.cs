@@ -25,7 +25,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Navigation;
 
 namespace Privobex.ProGet.WebApplication.Pages.Feeds;
 

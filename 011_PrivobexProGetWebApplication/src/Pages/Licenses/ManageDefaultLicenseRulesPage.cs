@@ -5,7 +5,6 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.AhExtensions;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

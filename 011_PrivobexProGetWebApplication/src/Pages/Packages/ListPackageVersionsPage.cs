@@ -11,7 +11,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
-using Privobex.Web.Razor;
 
 namespace Privobex.ProGet.WebApplication.Pages.Packages
 {

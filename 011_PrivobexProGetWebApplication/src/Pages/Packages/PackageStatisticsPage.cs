@@ -12,7 +12,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Pages;
 using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.WebApplication.Pages.Packages

@@ -10,7 +10,6 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.Yts;
 
 namespace Privobex.ProGet.WebApplication.Pages.Packages
 {

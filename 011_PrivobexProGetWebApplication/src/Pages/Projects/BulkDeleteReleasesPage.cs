@@ -5,7 +5,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.Threading;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Security;

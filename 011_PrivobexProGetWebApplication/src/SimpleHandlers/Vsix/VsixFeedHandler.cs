@@ -12,7 +12,6 @@ using Privobex.ProGet.Feeds.Native;
 using Privobex.ProGet.Feeds.Vsix;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
-using Privobex.Web.CodeEntities;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 

@@ -4,7 +4,6 @@ using Privobex.ProGet.Feeds.Bower;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.Web.Routing;
 using Newtonsoft.Json;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Bower;

@@ -2,7 +2,6 @@ using Privobex.ProGet.Feeds.Cargo;
 using Privobex.ProGet.WebApplication.Pages.Administration.ApiKeys;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
-using Privobex.Web.Routing;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.Cargo;
 

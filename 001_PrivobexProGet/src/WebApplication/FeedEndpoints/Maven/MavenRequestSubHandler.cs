@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using Privobex.ExecutionEngine;
 using Privobex.Web;
-using Privobex.Web.Routing;
 using Privobex.Web.Security;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Maven2;

@@ -147,7 +147,7 @@ internal sealed class NpmAuditHandler : NpmFeedHandlerBase
                     // A vulnerability is kept when any submitted version falls in any of its
                     // affected ranges.
                     var vulns = VulnerabilityMan.EnumerateVulnerabilitiesForPackageName(packageNameId)
-                        .Where(vul => vul.Packages.Any(p => package.Versions.Any(v => v.IsInRange(p.AffectedVersions))))
+                        .Where(vul => vul.Packages.Any(p => package.Versions.Any(v => p.AffectedVersions.IsVersionAffected(v))))
                         .ToList();
 
                     writer.WriteStartArray();

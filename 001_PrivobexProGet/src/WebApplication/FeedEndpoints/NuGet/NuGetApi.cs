@@ -221,15 +221,15 @@ internal static partial class NuGetApi
 
             string packageFileName = package.FileName;
 
-            bool includeSymbols = feed.FeedType is not NuGetFeedType.Secure
+            bool includeSymbols = feed.FeedType is not FeedType.NuGet
                 || !feed.StripSymbolFiles
                 || string.Equals(context.Request.QueryString["includeSymbols"], YNIndicator.Yes, StringComparison.OrdinalIgnoreCase);
 
-            bool includeSource = feed.FeedType is not NuGetFeedType.Secure
+            bool includeSource = feed.FeedType is not FeedType.NuGet
                 || !feed.StripSourceCode
                 || string.Equals(context.Request.QueryString["includeSymbols"], YNIndicator.Yes, StringComparison.OrdinalIgnoreCase);
 
-            bool includeSignature = feed.FeedType is not NuGetFeedType.Secure 
+            bool includeSignature = feed.FeedType is not FeedType.NuGet 
                 || !feed.StripSignature 
                 || string.Equals(context.Request.QueryString["includeSignature"], YNIndicator.Yes, StringComparison.OrdinalIgnoreCase);
 

@@ -6,7 +6,6 @@ using Privobex.ProGet.Feeds.NuGet;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.Web.FormBuilders;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.NuGet;
 

@@ -3,8 +3,6 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Layout;
-using Privobex.Web.Plugins;
 using System.Linq;
 using Privobex.ProGet.Extensions.Feeds;
 using Privobex.ProGet.Feeds;

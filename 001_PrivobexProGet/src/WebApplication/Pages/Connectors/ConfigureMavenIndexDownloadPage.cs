@@ -10,7 +10,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Layout;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Security;
 using Quartz;

@@ -11,8 +11,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Layout;
-using Privobex.Web.Plugins;
 using System;
 
 namespace Privobex.ProGet.WebApplication.Pages.Connectors

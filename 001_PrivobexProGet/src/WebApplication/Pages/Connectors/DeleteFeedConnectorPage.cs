@@ -7,7 +7,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.Internal;
 using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Connectors;

@@ -400,7 +400,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds
                                 };
                                 // The whole configuration is re-serialized and saved, not only the
                                 // integrity option.
-                                DB.Feeds_SetFeedProperty(feed.Feed_Id, feedConfiguration: Persistence.SerializeToPersistedObjectXml(feed.FeedConfiguration));
+                                DB.Feeds_SetFeedProperty(feed.Feed_Id, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfiguration));
 
                                 // removed cached integrity errors if check is disabled
                                 if (feed.FeedConfiguration.IntegrityCheck == FeedIntegrityCheckOptions.None)

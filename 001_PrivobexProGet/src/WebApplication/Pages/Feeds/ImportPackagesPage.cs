@@ -7,7 +7,6 @@ using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Serialization;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Bootstrap;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

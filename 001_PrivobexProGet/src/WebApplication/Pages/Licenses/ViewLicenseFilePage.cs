@@ -4,7 +4,6 @@ using Privobex.Serialization;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.HttpRequestHandling;
 using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Licenses;

@@ -12,7 +12,6 @@ using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using static Privobex.Web.Controls.SimpleHtml.A;
-using static Privobex.Web.RenderFormatting.DateTimeFormatSettings;
 
 namespace Privobex.ProGet.WebApplication.Pages.Notifications;
 

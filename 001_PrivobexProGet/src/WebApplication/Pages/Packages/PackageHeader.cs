@@ -9,7 +9,6 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
-using Privobex.Web.ClientResources.SideBySide;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

@@ -409,7 +409,7 @@ internal class PackageOverviewPage : PackagePageBase
     }
     private SimplePageControl AddUsageInstructions()
     {
-        var instructions = this.PackageFeed.GetInstallInstructionsForPackage(this.Package)
+        var instructions = FeedWebAss.GetInstallInstructionsForPackage(this.PackageFeed, this.Package)
             .Where(i => !(this.PackageFeed.FeedConfig.HiddenPackageInstallInstructionNames?.Contains(i.Id) ?? false))
             .ToList();
 

@@ -14,7 +14,6 @@ using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Rendering;
 using Privobex.Web.HttpArgs;
 
 namespace Privobex.ProGet.WebApplication.Pages.Packages;

@@ -22,7 +22,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.TabStrip;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 

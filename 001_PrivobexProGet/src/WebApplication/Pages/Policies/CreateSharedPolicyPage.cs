@@ -13,8 +13,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
-using Privobex.Web.ParamBinding;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.PageFree;
 using Privobex.ProGet.WebApplication.Security;

@@ -15,7 +15,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Routing;
 
 namespace Privobex.ProGet.WebApplication.Pages.Policies;
 

@@ -1,7 +1,6 @@
 using System.Text.Json.Serialization;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Controls.Layout;
-using Privobex.Web.Controls.Layout.Modifiers;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;

@@ -8,7 +8,6 @@ using Privobex.ProGet.Web.WebApplication.Controls.Layout;
 using Privobex.Security;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.AH;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;

@@ -33,12 +33,10 @@ using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Ajax;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Security.Tokens;
 using Newtonsoft.Json;
 
 #nullable enable

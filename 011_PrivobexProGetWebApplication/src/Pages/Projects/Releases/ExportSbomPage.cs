@@ -4,7 +4,6 @@ using Privobex.ProGet.Projects;
 using Privobex.ProGet.WebApplication.Handlers;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.Web.AssetHandlers;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

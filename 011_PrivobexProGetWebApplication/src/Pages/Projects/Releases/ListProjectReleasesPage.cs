@@ -5,7 +5,6 @@ using Privobex.ProGet.Web.WebApplication.Controls.Layout;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
-using Privobex.Web.AssetHandlers;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

@@ -15,7 +15,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 
 namespace Privobex.ProGet.WebApplication.Pages.Projects.Releases
 {

@@ -252,7 +252,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
 
                 // An entry is marked remote when the first matching item is not local. Later
                 // duplicates do not change the mark.
-                yield return new A(version + "/", version + "/") { Class = item.PackageState != RemotePackageState.Local ? "remote" : null };
+                yield return new A(version + "/", version + "/") { Class = item.PackageState != FeedPackageState.Local ? "remote" : null };
             }
 
             // The metadata link is added only when at least one version exists, so an artifact
@@ -295,7 +295,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
                         continue;
                 }
 
-                yield return new A(artifact.FileName, artifact.FileName) { Class = artifact.PackageState != RemotePackageState.Local ? "remote" : null };
+                yield return new A(artifact.FileName, artifact.FileName) { Class = artifact.PackageState != FeedPackageState.Local ? "remote" : null };
             }
 
             // This count includes files that the snapshot filter rejected, so maven-metadata.xml

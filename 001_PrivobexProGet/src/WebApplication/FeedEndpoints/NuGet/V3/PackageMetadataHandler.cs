@@ -87,7 +87,7 @@ internal sealed class PackageMetadataHandler(bool gzip) : NuGetV3Resource(gzip ?
                         upper = p.Version;
 
                     // Keeps only advisories whose affected range includes this exact version.
-                    var vulnsForPackage = vulns.Where(v => v.Packages!.Any(n => n.NameId == p.PUrl.Name && p.Version.IsInRange(n.AffectedVersions))).ToList();
+                    var vulnsForPackage = vulns.Where(v => v.Packages!.Any(n => n.NameId == p.PUrl.Name && n.AffectedVersions.IsVersionAffected(p.Version))).ToList();
 
                     this.WriteCatalogEntryWithLeaves(feed, writer, p, vulnsForPackage);
                 }
@@ -312,7 +312,7 @@ internal sealed class PackageMetadataHandler(bool gzip) : NuGetV3Resource(gzip ?
                 {
                     foreach (var v in vulns)
                     {
-                        if (v.Packages!.Any(p => p.NameId == package.PUrl.Name && package.Version.IsInRange(p.AffectedVersions)))
+                        if (v.Packages!.Any(p => p.NameId == package.PUrl.Name && p.AffectedVersions.IsVersionAffected(package.Version)))
                         {
                             var assessment = v.GetAssessment(new FeedId(feed.FeedId, feed.FeedName));
                             // Maps the assessment severity letter to NuGet's numeric scale, 0 for

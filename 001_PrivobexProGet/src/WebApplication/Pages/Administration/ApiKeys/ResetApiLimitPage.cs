@@ -10,9 +10,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.RenderOutput;
 using Privobex.Web.Security;
-using Privobex.Web.Security.AntiForgery;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.ApiKeys;
 

@@ -5,7 +5,6 @@ using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Routing;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement;
 

@@ -18,7 +18,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Web.Security;
-using Privobex.Web.Skinning;
 using Microsoft.Data.SqlClient;
 using Npgsql;
 

@@ -2,7 +2,6 @@ using System.Collections.Frozen;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.AdminLayout;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

@@ -10,7 +10,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Extensions;
 using Tables = Privobex.ProGet.Data.Tables;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Notifiers;

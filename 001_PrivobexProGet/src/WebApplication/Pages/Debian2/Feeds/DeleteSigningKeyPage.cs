@@ -13,12 +13,10 @@ using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
-using Privobex.Web.Controls.DataVisualization;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Rendering;
 
 #nullable enable
 

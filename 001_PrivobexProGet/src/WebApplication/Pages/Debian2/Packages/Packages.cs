@@ -12,7 +12,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using static Privobex.Web.Controls.SimpleHtml.HtmlNames;
 
 namespace Privobex.ProGet.WebApplication.Pages.Debian2.Packages;
 

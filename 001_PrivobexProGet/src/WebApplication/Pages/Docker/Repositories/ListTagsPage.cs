@@ -13,8 +13,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
-using Privobex.Web.Rendering;
 using Newtonsoft.Json;
 
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories;

@@ -10,12 +10,10 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
-using Privobex.Web.Controls.Html;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Pages.Packages;
 using Privobex.ProGet.Data;
-using Privobex.Web.Controls.CompositeControls;
 
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories
 {

@@ -10,7 +10,6 @@ using Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.Html;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 

@@ -15,7 +15,6 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.SimplePostback;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 using Privobex.Web.HttpArgs;

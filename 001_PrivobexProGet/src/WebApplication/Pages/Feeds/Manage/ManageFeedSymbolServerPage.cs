@@ -10,13 +10,11 @@ using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.BootstrapControls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.Moustache;
 using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage;

@@ -9,7 +9,6 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.BootstrapControls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

@@ -8,7 +8,6 @@ using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.BootstrapControls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

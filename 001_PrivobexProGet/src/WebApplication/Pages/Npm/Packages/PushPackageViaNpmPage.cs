@@ -6,7 +6,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.RenderFormatting;
 using static Privobex.Web.Controls.SimpleHtml.A;
 using Privobex.Security;
 

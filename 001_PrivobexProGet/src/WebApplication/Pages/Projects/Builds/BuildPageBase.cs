@@ -5,7 +5,6 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.Controls.ProGetCore;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.ProGet.WebApplication.Controls;

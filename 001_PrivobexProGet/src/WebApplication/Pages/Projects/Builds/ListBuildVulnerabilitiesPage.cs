@@ -15,7 +15,6 @@ using Privobex.ProGet.WebApplication.Pages.Vulnerabilities;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
-using Privobex.Web.Controls.HtmlControls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls;

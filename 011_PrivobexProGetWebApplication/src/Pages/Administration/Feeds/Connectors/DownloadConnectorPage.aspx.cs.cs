@@ -8,7 +8,6 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Serialization;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
-using Privobex.Web.Controls.FormFields;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;

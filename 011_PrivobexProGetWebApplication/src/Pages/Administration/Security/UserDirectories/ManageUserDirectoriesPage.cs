@@ -25,8 +25,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
-using Privobex.Web.Scripting;
-using Privobex.Web.Scripting.ContentExpressions.Evaluators;
 using static Privobex.ProGet.UserDirectories.Factory;
 
 #nullable enable

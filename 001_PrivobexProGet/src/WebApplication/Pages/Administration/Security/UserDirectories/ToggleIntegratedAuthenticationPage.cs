@@ -8,7 +8,6 @@ using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.Web.Security;
 using Privobex.Security;
-using Privobex.Web.Utils;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Web.Security;

@@ -9,10 +9,6 @@ using Privobex.Security;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.HtmlEncoders;
-using Privobex.Web.Rendering;
-using Privobex.Web.Web;
-using Privobex.Web.Web.Middleware.HAL;
 
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags;
 

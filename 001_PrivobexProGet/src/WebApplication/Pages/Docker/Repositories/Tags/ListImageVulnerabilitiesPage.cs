@@ -14,8 +14,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
-using Privobex.Web.Web;
-using Privobex.Web.Web.Middleware.HAL;
 
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags;
 

@@ -5,7 +5,6 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Serialization;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
-using Privobex.Web.Controls.Forms.Layout;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;

@@ -1,0 +1,355 @@
+using System.Data;
+using Privobex.Data;
+
+namespace Privobex.ProGet.Data;
+
+partial class DB
+{
+    public static int? Assets_CreateOrUpdateItem(int? feedId, string Value1 = null, int? parentId = null, string path = null, long? size = null, string contentType = null, byte[] md5Hash = null, byte[] sha1Hash = null, byte[] sha256Hash = null, byte[] sha512Hash = null, DateTime? modified = null, DateTime? created = null, YNIndicator? deleted = null, int? id = null, DateTime? LastUpdated_Date = null, string CacheConfigurationXML_Text = null, string ContentType_Text = null, string fullName = null, string parent_AssetItemId = null, byte[] md5 = null, byte[] sha1 = null, byte[] sha256 = null, byte[] sha512 = null, string isDirectory = null, int? AssetItemId = null, string CacheConfiguration_XML = null, int? Asset_Id = null)
+        => Context.Default.Assets_CreateOrUpdateItem(feedId, Value1, parentId, path, size, contentType, md5Hash, sha1Hash, sha256Hash, sha512Hash, modified, created, deleted, id, LastUpdated_Date, CacheConfigurationXML_Text, ContentType_Text, fullName, parent_AssetItemId, md5, sha1, sha256, sha512, isDirectory, AssetItemId, CacheConfiguration_XML, Asset_Id);
+
+    public static Task<int?> Assets_CreateOrUpdateItemAsync(int? feedId, string Value1 = null, int? parentId = null, string path = null, long? size = null, string contentType = null, byte[] md5Hash = null, byte[] sha1Hash = null, byte[] sha256Hash = null, byte[] sha512Hash = null, DateTime? modified = null, DateTime? created = null, YNIndicator? deleted = null, int? id = null, DateTime? LastUpdated_Date = null, string CacheConfigurationXML_Text = null, string ContentType_Text = null, string fullName = null, string parent_AssetItemId = null, byte[] md5 = null, byte[] sha1 = null, byte[] sha256 = null, byte[] sha512 = null, string isDirectory = null, int? AssetItemId = null, string CacheConfiguration_XML = null, int? Asset_Id = null)
+        => Context.Default.Assets_CreateOrUpdateItemAsync(feedId, Value1, parentId, path, size, contentType, md5Hash, sha1Hash, sha256Hash, sha512Hash, modified, created, deleted, id, LastUpdated_Date, CacheConfigurationXML_Text, ContentType_Text, fullName, parent_AssetItemId, md5, sha1, sha256, sha512, isDirectory, AssetItemId, CacheConfiguration_XML, Asset_Id);
+
+    public static void Assets_CreateOrUpdateUserMetadataEntry(int? assetItemId = null, string keyName = null, string valueText = null, YNIndicator? includeInResponseHeader_Boolean = null, YNIndicator? overwriteIfExists_Boolean = null)
+        => Context.Default.Assets_CreateOrUpdateUserMetadataEntry(assetItemId, keyName, valueText, includeInResponseHeader_Boolean, overwriteIfExists_Boolean);
+
+    public static Task Assets_CreateOrUpdateUserMetadataEntryAsync(int? assetItemId = null, string keyName = null, string valueText = null, YNIndicator? includeInResponseHeader_Boolean = null, YNIndicator? overwriteIfExists_Boolean = null)
+        => Context.Default.Assets_CreateOrUpdateUserMetadataEntryAsync(assetItemId, keyName, valueText, includeInResponseHeader_Boolean, overwriteIfExists_Boolean);
+
+    public static void Assets_DeleteItem(int? AssetItem_Id, YNIndicator? VersioningEnabled)
+        => Context.Default.Assets_DeleteItem(AssetItem_Id, VersioningEnabled);
+
+    public static Task Assets_DeleteItemAsync(int? AssetItem_Id, YNIndicator? VersioningEnabled)
+        => Context.Default.Assets_DeleteItemAsync(AssetItem_Id, VersioningEnabled);
+
+    public static void Assets_DeleteUserMetadataEntry(int? AssetItem_Id, string Key_Name)
+        => Context.Default.Assets_DeleteUserMetadataEntry(AssetItem_Id, Key_Name);
+
+    public static Task Assets_DeleteUserMetadataEntryAsync(int? AssetItem_Id, string Key_Name)
+        => Context.Default.Assets_DeleteUserMetadataEntryAsync(AssetItem_Id, Key_Name);
+
+    public static IList<Tables.AssetDirectories> Assets_GetAssetDirectories()
+        => Context.Default.Assets_GetAssetDirectories().ToList();
+
+    public static Task<IList<Tables.AssetDirectories>> Assets_GetAssetDirectoriesAsync()
+        => Context.Default.Assets_GetAssetDirectoriesAsync();
+
+    public static IList<Tables.AssetItemOldVersions> Assets_GetItemHistory(int? AssetItem_Id)
+        => Context.Default.Assets_GetItemHistory(AssetItem_Id).ToList();
+
+    public static Task<IList<Tables.AssetItemOldVersions>> Assets_GetItemHistoryAsync(int? AssetItem_Id)
+        => Context.Default.Assets_GetItemHistoryAsync(AssetItem_Id);
+
+    public static IList<Tables.AssetItems_Extended> Assets_GetItems(int? feedId, int? Directory_Id = null, YNIndicator? Value2 = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        => Context.Default.Assets_GetItems(feedId, Directory_Id, Value2, IncludeDeleted, includeProperties, includeMetadata).ToList();
+
+    public static Task<IList<Tables.AssetItems_Extended>> Assets_GetItemsAsync(int? feedId, int? Directory_Id = null, YNIndicator? Value2 = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        => Context.Default.Assets_GetItemsAsync(feedId, Directory_Id, Value2, IncludeDeleted, includeProperties, includeMetadata);
+
+    public static void Assets_IncrementDownloadCount(int? Item_Id)
+        => Context.Default.Assets_IncrementDownloadCount(Item_Id);
+
+    public static Task Assets_IncrementDownloadCountAsync(int? Item_Id)
+        => Context.Default.Assets_IncrementDownloadCountAsync(Item_Id);
+
+    public static IList<Tables.AssetItems_SearchResults> Assets_SearchItems(int? Feed_Id, string SearchString, string Asset_Path, int? Value3)
+        => Context.Default.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, Value3).ToList();
+
+    public static Task<IList<Tables.AssetItems_SearchResults>> Assets_SearchItemsAsync(int? Feed_Id, string SearchString, string Asset_Path, int? Value3)
+        => Context.Default.Assets_SearchItemsAsync(Feed_Id, SearchString, Asset_Path, Value3);
+
+    public static void Assets_UpdateUserMetadata(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? Value2)
+        => Context.Default.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, Value2);
+
+    public static Task Assets_UpdateUserMetadataAsync(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? Value2)
+        => Context.Default.Assets_UpdateUserMetadataAsync(Asset_Id, UserMetadata, Value2);
+
+    partial class Context
+    {
+        public int? Assets_CreateOrUpdateItem(int? feedId, string Value1 = null, int? parentId = null, string path = null, long? size = null, string contentType = null, byte[] md5Hash = null, byte[] sha1Hash = null, byte[] sha256Hash = null, byte[] sha512Hash = null, DateTime? modified = null, DateTime? created = null, YNIndicator? deleted = null, int? id = null, DateTime? LastUpdated_Date = null, string CacheConfigurationXML_Text = null, string ContentType_Text = null, string fullName = null, string parent_AssetItemId = null, byte[] md5 = null, byte[] sha1 = null, byte[] sha256 = null, byte[] sha512 = null, string isDirectory = null, int? AssetItemId = null, string CacheConfiguration_XML = null, int? Asset_Id = null)
+        {
+            return this.ExecuteScalar<int?>("Assets_CreateOrUpdateItem", ArgFactory.Assets_CreateOrUpdateItem(feedId, Value1, parentId, path, size, contentType, md5Hash, sha1Hash, sha256Hash, sha512Hash, modified, created, deleted, id, LastUpdated_Date, CacheConfigurationXML_Text, ContentType_Text, fullName, parent_AssetItemId, md5, sha1, sha256, sha512, isDirectory, AssetItemId, CacheConfiguration_XML, Asset_Id), 26);
+        }
+        public Task<int?> Assets_CreateOrUpdateItemAsync(int? feedId, string Value1 = null, int? parentId = null, string path = null, long? size = null, string contentType = null, byte[] md5Hash = null, byte[] sha1Hash = null, byte[] sha256Hash = null, byte[] sha512Hash = null, DateTime? modified = null, DateTime? created = null, YNIndicator? deleted = null, int? id = null, DateTime? LastUpdated_Date = null, string CacheConfigurationXML_Text = null, string ContentType_Text = null, string fullName = null, string parent_AssetItemId = null, byte[] md5 = null, byte[] sha1 = null, byte[] sha256 = null, byte[] sha512 = null, string isDirectory = null, int? AssetItemId = null, string CacheConfiguration_XML = null, int? Asset_Id = null)
+        {
+            return this.ExecuteScalarAsync<int?>("Assets_CreateOrUpdateItem", ArgFactory.Assets_CreateOrUpdateItem(feedId, Value1, parentId, path, size, contentType, md5Hash, sha1Hash, sha256Hash, sha512Hash, modified, created, deleted, id, LastUpdated_Date, CacheConfigurationXML_Text, ContentType_Text, fullName, parent_AssetItemId, md5, sha1, sha256, sha512, isDirectory, AssetItemId, CacheConfiguration_XML, Asset_Id), 26);
+        }
+        public void Assets_CreateOrUpdateUserMetadataEntry(int? assetItemId = null, string keyName = null, string valueText = null, YNIndicator? includeInResponseHeader_Boolean = null, YNIndicator? overwriteIfExists_Boolean = null)
+        {
+            this.ExecuteNonQuery("Assets_CreateOrUpdateUserMetadataEntry", ArgFactory.Assets_CreateOrUpdateUserMetadataEntry(assetItemId, keyName, valueText, includeInResponseHeader_Boolean, overwriteIfExists_Boolean));
+        }
+        public Task Assets_CreateOrUpdateUserMetadataEntryAsync(int? assetItemId = null, string keyName = null, string valueText = null, YNIndicator? includeInResponseHeader_Boolean = null, YNIndicator? overwriteIfExists_Boolean = null)
+        {
+            return this.ExecuteNonQueryAsync("Assets_CreateOrUpdateUserMetadataEntry", ArgFactory.Assets_CreateOrUpdateUserMetadataEntry(assetItemId, keyName, valueText, includeInResponseHeader_Boolean, overwriteIfExists_Boolean));
+        }
+        public void Assets_DeleteItem(int? AssetItem_Id, YNIndicator? VersioningEnabled)
+        {
+            this.ExecuteNonQuery("Assets_DeleteItem", ArgFactory.Assets_DeleteItem(AssetItem_Id, VersioningEnabled));
+        }
+        public Task Assets_DeleteItemAsync(int? AssetItem_Id, YNIndicator? VersioningEnabled)
+        {
+            return this.ExecuteNonQueryAsync("Assets_DeleteItem", ArgFactory.Assets_DeleteItem(AssetItem_Id, VersioningEnabled));
+        }
+        public void Assets_DeleteUserMetadataEntry(int? AssetItem_Id, string Key_Name)
+        {
+            this.ExecuteNonQuery("Assets_DeleteUserMetadataEntry", ArgFactory.Assets_DeleteUserMetadataEntry(AssetItem_Id, Key_Name));
+        }
+        public Task Assets_DeleteUserMetadataEntryAsync(int? AssetItem_Id, string Key_Name)
+        {
+            return this.ExecuteNonQueryAsync("Assets_DeleteUserMetadataEntry", ArgFactory.Assets_DeleteUserMetadataEntry(AssetItem_Id, Key_Name));
+        }
+        public IEnumerable<Tables.AssetDirectories> Assets_GetAssetDirectories()
+        {
+            return this.EnumerateTable<Tables.AssetDirectories>("Assets_GetAssetDirectories", ArgFactory.Assets_GetAssetDirectories());
+        }
+        public Task<IList<Tables.AssetDirectories>> Assets_GetAssetDirectoriesAsync()
+        {
+            return this.ExecuteTableAsync<Tables.AssetDirectories>("Assets_GetAssetDirectories", ArgFactory.Assets_GetAssetDirectories());
+        }
+        public IEnumerable<Tables.AssetItemOldVersions> Assets_GetItemHistory(int? AssetItem_Id)
+        {
+            return this.EnumerateTable<Tables.AssetItemOldVersions>("Assets_GetItemHistory", ArgFactory.Assets_GetItemHistory(AssetItem_Id));
+        }
+        public Task<IList<Tables.AssetItemOldVersions>> Assets_GetItemHistoryAsync(int? AssetItem_Id)
+        {
+            return this.ExecuteTableAsync<Tables.AssetItemOldVersions>("Assets_GetItemHistory", ArgFactory.Assets_GetItemHistory(AssetItem_Id));
+        }
+        public IEnumerable<Tables.AssetItems_Extended> Assets_GetItems(int? feedId, int? Directory_Id = null, YNIndicator? Value2 = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        {
+            return this.EnumerateTable<Tables.AssetItems_Extended>("Assets_GetItems", ArgFactory.Assets_GetItems(feedId, Directory_Id, Value2, IncludeDeleted, includeProperties, includeMetadata));
+        }
+        public Task<IList<Tables.AssetItems_Extended>> Assets_GetItemsAsync(int? feedId, int? Directory_Id = null, YNIndicator? Value2 = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        {
+            return this.ExecuteTableAsync<Tables.AssetItems_Extended>("Assets_GetItems", ArgFactory.Assets_GetItems(feedId, Directory_Id, Value2, IncludeDeleted, includeProperties, includeMetadata));
+        }
+        public void Assets_IncrementDownloadCount(int? Item_Id)
+        {
+            this.ExecuteNonQuery("Assets_IncrementDownloadCount", ArgFactory.Assets_IncrementDownloadCount(Item_Id));
+        }
+        public Task Assets_IncrementDownloadCountAsync(int? Item_Id)
+        {
+            return this.ExecuteNonQueryAsync("Assets_IncrementDownloadCount", ArgFactory.Assets_IncrementDownloadCount(Item_Id));
+        }
+        public IEnumerable<Tables.AssetItems_SearchResults> Assets_SearchItems(int? Feed_Id, string SearchString, string Asset_Path, int? Value3)
+        {
+            return this.EnumerateTable<Tables.AssetItems_SearchResults>("Assets_SearchItems", ArgFactory.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, Value3));
+        }
+        public Task<IList<Tables.AssetItems_SearchResults>> Assets_SearchItemsAsync(int? Feed_Id, string SearchString, string Asset_Path, int? Value3)
+        {
+            return this.ExecuteTableAsync<Tables.AssetItems_SearchResults>("Assets_SearchItems", ArgFactory.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, Value3));
+        }
+        public void Assets_UpdateUserMetadata(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? Value2)
+        {
+            this.ExecuteNonQuery("Assets_UpdateUserMetadata", ArgFactory.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, Value2));
+        }
+        public Task Assets_UpdateUserMetadataAsync(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? Value2)
+        {
+            return this.ExecuteNonQueryAsync("Assets_UpdateUserMetadata", ArgFactory.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, Value2));
+        }
+
+        private static partial class ArgFactory
+        {
+            public static GenericDbParameter[] Assets_CreateOrUpdateItem(
+                int? Feed_Id,
+                string Value1 = null,
+                int? Parent_Id = null,
+                string Path = null,
+                long? Size = null,
+                string Content_Type = null,
+                byte[] Md5_Hash = null,
+                byte[] Sha1_Hash = null,
+                byte[] Sha256_Hash = null,
+                byte[] Sha512_Hash = null,
+                DateTime? Modified = null,
+                DateTime? Created = null,
+                YNIndicator? Deleted_Indicator = null,
+                int? Id = null,
+                DateTime? LastUpdated_Date = null,
+                string CacheConfigurationXML_Text = null,
+                string ContentType_Text = null,
+                string Full_Name = null,
+                string Parent_AssetItemId = null,
+                byte[] Md5 = null,
+                byte[] Sha1 = null,
+                byte[] Sha256 = null,
+                byte[] Sha512 = null,
+                string IsDirectory = null,
+                int? AssetItem_Id = null,
+                string CacheConfiguration_XML = null,
+                int? Asset_Id = null)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@Value1", DbType.String, -1, ParameterDirection.Input, Value1),
+                    new GenericDbParameter("@Parent_Id", DbType.Int32, -1, ParameterDirection.Input, Parent_Id),
+                    new GenericDbParameter("@Path", DbType.String, -1, ParameterDirection.Input, Path),
+                    new GenericDbParameter("@Size", DbType.Int64, -1, ParameterDirection.Input, Size),
+                    new GenericDbParameter("@Content_Type", DbType.String, -1, ParameterDirection.Input, Content_Type),
+                    new GenericDbParameter("@Md5_Hash", DbType.Binary, -1, ParameterDirection.Input, Md5_Hash),
+                    new GenericDbParameter("@Sha1_Hash", DbType.Binary, -1, ParameterDirection.Input, Sha1_Hash),
+                    new GenericDbParameter("@Sha256_Hash", DbType.Binary, -1, ParameterDirection.Input, Sha256_Hash),
+                    new GenericDbParameter("@Sha512_Hash", DbType.Binary, -1, ParameterDirection.Input, Sha512_Hash),
+                    new GenericDbParameter("@Modified", DbType.DateTime, -1, ParameterDirection.Input, Modified),
+                    new GenericDbParameter("@Created", DbType.DateTime, -1, ParameterDirection.Input, Created),
+                    new GenericDbParameter("@Deleted_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Deleted_Indicator),
+                    new GenericDbParameter("@Id", DbType.Int32, -1, ParameterDirection.Input, Id),
+                    new GenericDbParameter("@LastUpdated_Date", DbType.DateTime, -1, ParameterDirection.Input, LastUpdated_Date),
+                    new GenericDbParameter("@CacheConfigurationXML_Text", DbType.String, -1, ParameterDirection.Input, CacheConfigurationXML_Text),
+                    new GenericDbParameter("@ContentType_Text", DbType.String, -1, ParameterDirection.Input, ContentType_Text),
+                    new GenericDbParameter("@Full_Name", DbType.String, -1, ParameterDirection.Input, Full_Name),
+                    new GenericDbParameter("@Parent_AssetItemId", DbType.String, -1, ParameterDirection.Input, Parent_AssetItemId),
+                    new GenericDbParameter("@Md5", DbType.Binary, -1, ParameterDirection.Input, Md5),
+                    new GenericDbParameter("@Sha1", DbType.Binary, -1, ParameterDirection.Input, Sha1),
+                    new GenericDbParameter("@Sha256", DbType.Binary, -1, ParameterDirection.Input, Sha256),
+                    new GenericDbParameter("@Sha512", DbType.Binary, -1, ParameterDirection.Input, Sha512),
+                    new GenericDbParameter("@IsDirectory", DbType.String, -1, ParameterDirection.Input, IsDirectory),
+                    new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, AssetItem_Id),
+                    new GenericDbParameter("@CacheConfiguration_XML", DbType.String, -1, ParameterDirection.Input, CacheConfiguration_XML),
+                    new GenericDbParameter("@Asset_Id", DbType.Int32, -1, ParameterDirection.InputOutput, Asset_Id),
+                };
+            }
+            public static GenericDbParameter[] Assets_CreateOrUpdateUserMetadataEntry(
+                int? AssetItem_Id = null,
+                string Key_Name = null,
+                string Value_Text = null,
+                YNIndicator? IncludeInResponseHeader_Boolean = null,
+                YNIndicator? OverwriteIfExists_Boolean = null)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, AssetItem_Id),
+                    new GenericDbParameter("@Key_Name", DbType.String, -1, ParameterDirection.Input, Key_Name),
+                    new GenericDbParameter("@Value_Text", DbType.String, -1, ParameterDirection.Input, Value_Text),
+                    new GenericDbParameter("@IncludeInResponseHeader_Boolean", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeInResponseHeader_Boolean),
+                    new GenericDbParameter("@OverwriteIfExists_Boolean", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, OverwriteIfExists_Boolean),
+                };
+            }
+            public static GenericDbParameter[] Assets_DeleteItem(
+                int? AssetItem_Id,
+                YNIndicator? VersioningEnabled)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, AssetItem_Id),
+                    new GenericDbParameter("@VersioningEnabled", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, VersioningEnabled),
+                };
+            }
+            public static GenericDbParameter[] Assets_DeleteUserMetadataEntry(
+                int? AssetItem_Id,
+                string Key_Name)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, AssetItem_Id),
+                    new GenericDbParameter("@Key_Name", DbType.String, -1, ParameterDirection.Input, Key_Name),
+                };
+            }
+            public static GenericDbParameter[] Assets_GetAssetDirectories()
+            {
+                return System.Array.Empty<GenericDbParameter>();
+            }
+            public static GenericDbParameter[] Assets_GetItem(
+                int? AssetItem_Id,
+                string Item_Path = null,
+                string Value2 = null,
+                string Value3 = null,
+                int? Feed_Id = null)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, AssetItem_Id),
+                    new GenericDbParameter("@Item_Path", DbType.String, -1, ParameterDirection.Input, Item_Path),
+                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
+                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                };
+            }
+            public static GenericDbParameter[] Assets_GetItemFromPath(
+                int? Feed_Id,
+                string Full_Path,
+                YNIndicator? IncludeDeleted = null,
+                YNIndicator? CaseInsensitiveMode = null,
+                string Value4 = null,
+                string Value5 = null,
+                string Value6 = null,
+                YNIndicator? IncludeProperties_Indicator = null,
+                YNIndicator? IncludeMetadata_Indicator = null)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@Full_Path", DbType.String, -1, ParameterDirection.Input, Full_Path),
+                    new GenericDbParameter("@IncludeDeleted", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeDeleted),
+                    new GenericDbParameter("@CaseInsensitiveMode", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, CaseInsensitiveMode),
+                    new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
+                    new GenericDbParameter("@Value5", DbType.String, -1, ParameterDirection.Input, Value5),
+                    new GenericDbParameter("@Value6", DbType.String, -1, ParameterDirection.Input, Value6),
+                    new GenericDbParameter("@IncludeProperties_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeProperties_Indicator),
+                    new GenericDbParameter("@IncludeMetadata_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeMetadata_Indicator),
+                };
+            }
+            public static GenericDbParameter[] Assets_GetItemHistory(
+                int? AssetItem_Id)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, AssetItem_Id),
+                };
+            }
+            public static GenericDbParameter[] Assets_GetItems(
+                int? Feed_Id,
+                int? Directory_Id = null,
+                YNIndicator? Value2 = null,
+                YNIndicator? IncludeDeleted = null,
+                YNIndicator? IncludeProperties_Indicator = null,
+                YNIndicator? IncludeMetadata_Indicator = null)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@Directory_Id", DbType.Int32, -1, ParameterDirection.Input, Directory_Id),
+                    new GenericDbParameter("@Value2", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Value2),
+                    new GenericDbParameter("@IncludeDeleted", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeDeleted),
+                    new GenericDbParameter("@IncludeProperties_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeProperties_Indicator),
+                    new GenericDbParameter("@IncludeMetadata_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeMetadata_Indicator),
+                };
+            }
+            public static GenericDbParameter[] Assets_IncrementDownloadCount(
+                int? Item_Id)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Item_Id", DbType.Int32, -1, ParameterDirection.Input, Item_Id),
+                };
+            }
+            public static GenericDbParameter[] Assets_SearchItems(
+                int? Feed_Id,
+                string SearchString,
+                string Asset_Path,
+                int? Value3)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@SearchString", DbType.String, -1, ParameterDirection.Input, SearchString),
+                    new GenericDbParameter("@Asset_Path", DbType.String, -1, ParameterDirection.Input, Asset_Path),
+                    new GenericDbParameter("@Value3", DbType.Int32, -1, ParameterDirection.Input, Value3),
+                };
+            }
+            public static GenericDbParameter[] Assets_UpdateUserMetadata(
+                int? Asset_Id,
+                System.Collections.IEnumerable UserMetadata,
+                YNIndicator? Value2)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Asset_Id", DbType.Int32, -1, ParameterDirection.Input, Asset_Id),
+                    new GenericDbParameter("@UserMetadata", UserMetadata),
+                    new GenericDbParameter("@Value2", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Value2),
+                };
+            }
+        }
+    }
+}

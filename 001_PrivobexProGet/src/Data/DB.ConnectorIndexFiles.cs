@@ -1,0 +1,87 @@
+using System.Data;
+using Privobex.Data;
+
+namespace Privobex.ProGet.Data;
+
+partial class DB
+{
+    public static void ConnectorIndexFiles_DeleteEntry(int? Connector_Id, string Machine_Name)
+        => Context.Default.ConnectorIndexFiles_DeleteEntry(Connector_Id, Machine_Name);
+
+    public static Task ConnectorIndexFiles_DeleteEntryAsync(int? Connector_Id, string Machine_Name)
+        => Context.Default.ConnectorIndexFiles_DeleteEntryAsync(Connector_Id, Machine_Name);
+
+    public static IList<Tables.ConnectorIndexFiles> ConnectorIndexFiles_GetConnectorIndexFiles()
+        => Context.Default.ConnectorIndexFiles_GetConnectorIndexFiles().ToList();
+
+    public static Task<IList<Tables.ConnectorIndexFiles>> ConnectorIndexFiles_GetConnectorIndexFilesAsync()
+        => Context.Default.ConnectorIndexFiles_GetConnectorIndexFilesAsync();
+
+    public static void ConnectorIndexFiles_PurgeUnknownNodes()
+        => Context.Default.ConnectorIndexFiles_PurgeUnknownNodes();
+
+    public static Task ConnectorIndexFiles_PurgeUnknownNodesAsync()
+        => Context.Default.ConnectorIndexFiles_PurgeUnknownNodesAsync();
+
+    partial class Context
+    {
+        public void ConnectorIndexFiles_DeleteEntry(int? Connector_Id, string Machine_Name)
+        {
+            this.ExecuteNonQuery("ConnectorIndexFiles_DeleteEntry", ArgFactory.ConnectorIndexFiles_DeleteEntry(Connector_Id, Machine_Name));
+        }
+        public Task ConnectorIndexFiles_DeleteEntryAsync(int? Connector_Id, string Machine_Name)
+        {
+            return this.ExecuteNonQueryAsync("ConnectorIndexFiles_DeleteEntry", ArgFactory.ConnectorIndexFiles_DeleteEntry(Connector_Id, Machine_Name));
+        }
+        public IEnumerable<Tables.ConnectorIndexFiles> ConnectorIndexFiles_GetConnectorIndexFiles()
+        {
+            return this.EnumerateTable<Tables.ConnectorIndexFiles>("ConnectorIndexFiles_GetConnectorIndexFiles", ArgFactory.ConnectorIndexFiles_GetConnectorIndexFiles());
+        }
+        public Task<IList<Tables.ConnectorIndexFiles>> ConnectorIndexFiles_GetConnectorIndexFilesAsync()
+        {
+            return this.ExecuteTableAsync<Tables.ConnectorIndexFiles>("ConnectorIndexFiles_GetConnectorIndexFiles", ArgFactory.ConnectorIndexFiles_GetConnectorIndexFiles());
+        }
+        public void ConnectorIndexFiles_PurgeUnknownNodes()
+        {
+            this.ExecuteNonQuery("ConnectorIndexFiles_PurgeUnknownNodes", ArgFactory.ConnectorIndexFiles_PurgeUnknownNodes());
+        }
+        public Task ConnectorIndexFiles_PurgeUnknownNodesAsync()
+        {
+            return this.ExecuteNonQueryAsync("ConnectorIndexFiles_PurgeUnknownNodes", ArgFactory.ConnectorIndexFiles_PurgeUnknownNodes());
+        }
+
+        private static partial class ArgFactory
+        {
+            public static GenericDbParameter[] ConnectorIndexFiles_DeleteEntry(
+                int? Connector_Id,
+                string Machine_Name)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Connector_Id", DbType.Int32, -1, ParameterDirection.Input, Connector_Id),
+                    new GenericDbParameter("@Machine_Name", DbType.String, -1, ParameterDirection.Input, Machine_Name),
+                };
+            }
+            public static GenericDbParameter[] ConnectorIndexFiles_GetConnectorIndexFiles()
+            {
+                return System.Array.Empty<GenericDbParameter>();
+            }
+            public static GenericDbParameter[] ConnectorIndexFiles_IsLockTaken(
+                int? Connector_Id,
+                string Machine_Name,
+                string Value2)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Connector_Id", DbType.Int32, -1, ParameterDirection.Input, Connector_Id),
+                    new GenericDbParameter("@Machine_Name", DbType.String, -1, ParameterDirection.Input, Machine_Name),
+                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
+                };
+            }
+            public static GenericDbParameter[] ConnectorIndexFiles_PurgeUnknownNodes()
+            {
+                return System.Array.Empty<GenericDbParameter>();
+            }
+        }
+    }
+}

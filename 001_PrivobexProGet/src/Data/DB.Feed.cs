@@ -1,0 +1,24 @@
+using System.Data;
+using Privobex.Data;
+
+namespace Privobex.ProGet.Data;
+
+partial class DB
+{
+    partial class Context
+    {
+        private static partial class ArgFactory
+        {
+            public static GenericDbParameter[] Feed_Packages_GetFeedPackageStatistics2(
+                int? Feed_Id,
+                int? Value1)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@Value1", DbType.Int32, -1, ParameterDirection.Input, Value1),
+                };
+            }
+        }
+    }
+}

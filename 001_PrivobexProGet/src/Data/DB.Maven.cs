@@ -1,0 +1,111 @@
+using System.Data;
+using Privobex.Data;
+
+namespace Privobex.ProGet.Data;
+
+partial class DB
+{
+    public static IList<Tables.MavenFeedPackageVersions_Extended> Maven_FindPackageVersionsByGroup(int? Feed_Id, string Search_Path)
+        => Context.Default.Maven_FindPackageVersionsByGroup(Feed_Id, Search_Path).ToList();
+
+    public static Task<IList<Tables.MavenFeedPackageVersions_Extended>> Maven_FindPackageVersionsByGroupAsync(int? Feed_Id, string Search_Path)
+        => Context.Default.Maven_FindPackageVersionsByGroupAsync(Feed_Id, Search_Path);
+
+    partial class Context
+    {
+        public IEnumerable<Tables.MavenFeedPackageVersions_Extended> Maven_FindPackageVersionsByGroup(int? Feed_Id, string Search_Path)
+        {
+            return this.EnumerateTable<Tables.MavenFeedPackageVersions_Extended>("Maven_FindPackageVersionsByGroup", ArgFactory.Maven_FindPackageVersionsByGroup(Feed_Id, Search_Path));
+        }
+        public Task<IList<Tables.MavenFeedPackageVersions_Extended>> Maven_FindPackageVersionsByGroupAsync(int? Feed_Id, string Search_Path)
+        {
+            return this.ExecuteTableAsync<Tables.MavenFeedPackageVersions_Extended>("Maven_FindPackageVersionsByGroup", ArgFactory.Maven_FindPackageVersionsByGroup(Feed_Id, Search_Path));
+        }
+        public IEnumerable<Tables.MavenFeedPackageVersions_Extended> Maven_GetLatestPackageVersions(int? Feed_Id, YNIndicator? StableOnly, string SearchTerm)
+        {
+            return this.EnumerateTable<Tables.MavenFeedPackageVersions_Extended>("Maven_GetLatestPackageVersions", ArgFactory.Maven_GetLatestPackageVersions(Feed_Id, StableOnly, SearchTerm));
+        }
+        public Task<IList<Tables.MavenFeedPackageVersions_Extended>> Maven_GetLatestPackageVersionsAsync(int? Feed_Id, YNIndicator? StableOnly, string SearchTerm)
+        {
+            return this.ExecuteTableAsync<Tables.MavenFeedPackageVersions_Extended>("Maven_GetLatestPackageVersions", ArgFactory.Maven_GetLatestPackageVersions(Feed_Id, StableOnly, SearchTerm));
+        }
+        public Tables.MavenFeedPackageVersions_Extended Maven_GetPackageVersion(int? Feed_Id, int? Id_Id, string Type, string Group, string Name_Name, string Version, string Qualifier)
+        {
+            return this.ExecuteRow<Tables.MavenFeedPackageVersions_Extended>("Maven_GetPackageVersion", ArgFactory.Maven_GetPackageVersion(Feed_Id, Id_Id, Type, Group, Name_Name, Version, Qualifier));
+        }
+        public Task<Tables.MavenFeedPackageVersions_Extended> Maven_GetPackageVersionAsync(int? Feed_Id, int? Id_Id, string Type, string Group, string Name_Name, string Version, string Qualifier)
+        {
+            return this.ExecuteRowAsync<Tables.MavenFeedPackageVersions_Extended>("Maven_GetPackageVersion", ArgFactory.Maven_GetPackageVersion(Feed_Id, Id_Id, Type, Group, Name_Name, Version, Qualifier));
+        }
+        public IEnumerable<Tables.MavenFeedPackageVersions_Extended> Maven_GetPackageVersions(int? Feed_Id, int? Name_Id, string Maven_Type, string Value3, string Maven_Name)
+        {
+            return this.EnumerateTable<Tables.MavenFeedPackageVersions_Extended>("Maven_GetPackageVersions", ArgFactory.Maven_GetPackageVersions(Feed_Id, Name_Id, Maven_Type, Value3, Maven_Name));
+        }
+        public Task<IList<Tables.MavenFeedPackageVersions_Extended>> Maven_GetPackageVersionsAsync(int? Feed_Id, int? Name_Id, string Maven_Type, string Value3, string Maven_Name)
+        {
+            return this.ExecuteTableAsync<Tables.MavenFeedPackageVersions_Extended>("Maven_GetPackageVersions", ArgFactory.Maven_GetPackageVersions(Feed_Id, Name_Id, Maven_Type, Value3, Maven_Name));
+        }
+
+        private static partial class ArgFactory
+        {
+            public static GenericDbParameter[] Maven_FindPackageVersionsByGroup(
+                int? Feed_Id,
+                string Search_Path)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@Search_Path", DbType.String, -1, ParameterDirection.Input, Search_Path),
+                };
+            }
+            public static GenericDbParameter[] Maven_GetLatestPackageVersions(
+                int? Feed_Id,
+                YNIndicator? StableOnly,
+                string SearchTerm)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@StableOnly", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, StableOnly),
+                    new GenericDbParameter("@SearchTerm", DbType.String, -1, ParameterDirection.Input, SearchTerm),
+                };
+            }
+            public static GenericDbParameter[] Maven_GetPackageVersion(
+                int? Feed_Id,
+                int? Id_Id,
+                string Type,
+                string Group,
+                string Name_Name,
+                string Version,
+                string Qualifier)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@Id_Id", DbType.Int32, -1, ParameterDirection.Input, Id_Id),
+                    new GenericDbParameter("@Type", DbType.String, -1, ParameterDirection.Input, Type),
+                    new GenericDbParameter("@Group", DbType.String, -1, ParameterDirection.Input, Group),
+                    new GenericDbParameter("@Name_Name", DbType.String, -1, ParameterDirection.Input, Name_Name),
+                    new GenericDbParameter("@Version", DbType.String, -1, ParameterDirection.Input, Version),
+                    new GenericDbParameter("@Qualifier", DbType.String, -1, ParameterDirection.Input, Qualifier),
+                };
+            }
+            public static GenericDbParameter[] Maven_GetPackageVersions(
+                int? Feed_Id,
+                int? Name_Id,
+                string Maven_Type,
+                string Value3,
+                string Maven_Name)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@Name_Id", DbType.Int32, -1, ParameterDirection.Input, Name_Id),
+                    new GenericDbParameter("@Maven_Type", DbType.String, -1, ParameterDirection.Input, Maven_Type),
+                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
+                    new GenericDbParameter("@Maven_Name", DbType.String, -1, ParameterDirection.Input, Maven_Name),
+                };
+            }
+        }
+    }
+}
