@@ -78,3 +78,85 @@ AS $$
      WHERE FC."Connector_Id" = "Connectors_GetFeeds"."Connector_Id"
      ORDER BY FC."Feed_Name";
 $$;
+
+-- The connector metadata cache (Connector.GetCachedResponseAsync, ConnectorCacheCheckRunner and
+-- the metadata cache pages): responses keyed by connector and the hash of the request URL.
+
+CREATE OR REPLACE VIEW "ConnectorResponses_Slim" AS
+SELECT R."Connector_Id",
+       R."ConnectorResponse_Id",
+       R."Content_Length",
+       R."Content_Type",
+       R."LastUsed_Date",
+       R."Populated_Date",
+       R."Request_Count",
+       R."Request_Hash",
+       R."Request_Url"
+  FROM "ConnectorResponses" R;
+
+-- The cached responses (without their content) of one connector, or of all.
+CREATE OR REPLACE FUNCTION "Connectors_GetCachedResponses"("Connector_Id" integer DEFAULT NULL)
+RETURNS SETOF "ConnectorResponses_Slim"
+LANGUAGE sql
+AS $$
+    SELECT *
+      FROM "ConnectorResponses_Slim" R
+     WHERE "Connectors_GetCachedResponses"."Connector_Id" IS NULL
+        OR R."Connector_Id" = "Connectors_GetCachedResponses"."Connector_Id"
+     ORDER BY R."Connector_Id", R."LastUsed_Date" DESC;
+$$;
+
+-- The cached response of a URL; reading it counts as a use.
+CREATE OR REPLACE FUNCTION "Connectors_GetCachedResponse"("Connector_Id" integer, "Url_Hash" bytea)
+RETURNS SETOF "ConnectorResponses"
+LANGUAGE sql
+AS $$
+    UPDATE "ConnectorResponses" R
+       SET "Request_Count" = R."Request_Count" + 1,
+           "LastUsed_Date" = now()
+     WHERE R."ConnectorResponse_Id" = (SELECT X."ConnectorResponse_Id"
+                                         FROM "ConnectorResponses" X
+                                        WHERE X."Connector_Id" = "Connectors_GetCachedResponse"."Connector_Id"
+                                          AND X."Request_Hash" = "Connectors_GetCachedResponse"."Url_Hash"
+                                        ORDER BY X."Populated_Date" DESC
+                                        LIMIT 1)
+    RETURNING R.*;
+$$;
+
+-- Stores a freshly fetched response (Connector_Hash the URL hash, Connector_Url the URL bytes,
+-- Compressed_Data the content), replacing the one cached for that URL.
+CREATE OR REPLACE PROCEDURE "Connectors_UpdateCachedResponse"("Connector_Id" integer, "Connector_Hash" bytea, "Connector_Url" bytea, "Content_Type" text, "UncompressedLength" integer, "Compressed_Data" bytea)
+LANGUAGE plpgsql
+AS $$
+BEGIN
+    UPDATE "ConnectorResponses" R
+       SET "Content_Bytes" = coalesce("Connectors_UpdateCachedResponse"."Compressed_Data", '\x'::bytea),
+           "Content_Length" = coalesce("Connectors_UpdateCachedResponse"."UncompressedLength", 0),
+           "Content_Type" = coalesce("Connectors_UpdateCachedResponse"."Content_Type", ''),
+           "Request_Url" = coalesce("Connectors_UpdateCachedResponse"."Connector_Url", R."Request_Url"),
+           "Populated_Date" = now(),
+           "LastUsed_Date" = now()
+     WHERE R."Connector_Id" = "Connectors_UpdateCachedResponse"."Connector_Id"
+       AND R."Request_Hash" = "Connectors_UpdateCachedResponse"."Connector_Hash";
+
+    IF NOT FOUND THEN
+        INSERT INTO "ConnectorResponses" ("Connector_Id", "Content_Bytes", "Content_Length", "Content_Type", "LastUsed_Date", "Populated_Date", "Request_Count", "Request_Hash", "Request_Url")
+        VALUES ("Connectors_UpdateCachedResponse"."Connector_Id", coalesce("Connectors_UpdateCachedResponse"."Compressed_Data", '\x'::bytea),
+                coalesce("Connectors_UpdateCachedResponse"."UncompressedLength", 0), coalesce("Connectors_UpdateCachedResponse"."Content_Type", ''), now(), now(), 0,
+                "Connectors_UpdateCachedResponse"."Connector_Hash", coalesce("Connectors_UpdateCachedResponse"."Connector_Url", '\x'::bytea));
+    END IF;
+END
+$$;
+
+-- Removes a cached response, unless it was refreshed or used since it was read (Populated_Date and
+-- Request_Count, when given, must still match).
+CREATE OR REPLACE PROCEDURE "Connectors_DeleteCachedResponse"("ConnectorResponse_Id" integer, "Populated_Date" timestamptz DEFAULT NULL, "Request_Count" integer DEFAULT NULL)
+LANGUAGE plpgsql
+AS $$
+BEGIN
+    DELETE FROM "ConnectorResponses" R
+     WHERE R."ConnectorResponse_Id" = "Connectors_DeleteCachedResponse"."ConnectorResponse_Id"
+       AND ("Connectors_DeleteCachedResponse"."Populated_Date" IS NULL OR R."Populated_Date" = "Connectors_DeleteCachedResponse"."Populated_Date")
+       AND ("Connectors_DeleteCachedResponse"."Request_Count" IS NULL OR R."Request_Count" = "Connectors_DeleteCachedResponse"."Request_Count");
+END
+$$;

@@ -356,3 +356,41 @@ BEGIN
             coalesce("PackageDownloads_AddDownload"."User_Name", ''), coalesce("PackageDownloads_AddDownload"."UserAgent_Name", ''), "PackageDownloads_AddDownload"."Version_Text");
 END
 $$;
+
+-- What the retention rules look at: every version of the feed (only cached ones when
+-- CachedOnly_Indicator is Y), with when it was last used (downloaded, else published), last
+-- analysed, and whether an active SCA build uses it.
+CREATE OR REPLACE FUNCTION "FeedPackageVersions_GetRetentionPackages"("Feed_Id" integer, "CachedOnly_Indicator" boolean)
+RETURNS TABLE ("Cached_Indicator" boolean, "Download_Count" bigint, "Feed_Id" integer, "LastAnalyzed_Date" timestamptz, "LastUsed_Date" timestamptz,
+               "Package_Name" text, "Package_Size" bigint, "Package_Version" text, "PackageGroup_Name" text, "PackageName_Id" integer, "PackageType_Name" text,
+               "PackageVersion_Id" integer, "Published_Date" timestamptz, "Qualifier_Text" text, "UsedByActiveBuild_Indicator" boolean)
+LANGUAGE sql
+AS $$
+    SELECT P."Cached_Indicator",
+           P."Download_Count",
+           P."Feed_Id",
+           A."Analysis_Date",
+           coalesce(P."LastDownloaded_Date", P."Published_Date"),
+           P."Package_Name",
+           P."Package_Size",
+           P."Package_Version",
+           P."PackageGroup_Name",
+           P."PackageName_Id",
+           P."PackageType_Name",
+           P."PackageVersion_Id",
+           P."Published_Date",
+           P."Qualifier_Text",
+           EXISTS (SELECT 1
+                     FROM "ProjectBuildPackages" BP
+                          INNER JOIN "ProjectBuilds" B
+                                  ON B."ProjectBuild_Id" = BP."ProjectBuild_Id"
+                    WHERE BP."PackageVersion_Id" = P."PackageVersion_Id"
+                      AND B."BuildStatus_Code" = 'A')
+      FROM "FeedPackageVersions_Extended" P
+           LEFT JOIN "FeedPackageVersionAnalyses" A
+                  ON A."Feed_Id" = P."Feed_Id"
+                 AND A."PackageVersion_Id" = P."PackageVersion_Id"
+     WHERE P."Feed_Id" = "FeedPackageVersions_GetRetentionPackages"."Feed_Id"
+       AND (NOT coalesce("FeedPackageVersions_GetRetentionPackages"."CachedOnly_Indicator", false) OR P."Cached_Indicator")
+     ORDER BY P."PackageName_Id", P."Published_Date";
+$$;

@@ -233,3 +233,19 @@ AS $$
        AND (coalesce("Executions_GetPartialExecutionLog"."IncludeDebug_Indicator", false) OR L."LogEntry_Level" > 0)
      ORDER BY L."LogEntry_Sequence";
 $$;
+
+-- A cancel request: a pending execution ends at once as canceled; a running one is marked and the
+-- dispatcher stops it (it then completes with status C).
+CREATE OR REPLACE PROCEDURE "Executions_CancelExecution"("Execution_Id" integer)
+LANGUAGE plpgsql
+AS $$
+BEGIN
+    UPDATE "Executions" E
+       SET "CanceledOn_Date" = now(),
+           "ExecutionRunState_Code" = CASE WHEN E."ExecutionRunState_Code" = 'P' THEN 'C' ELSE E."ExecutionRunState_Code" END,
+           "ExecutionStatus_Code" = CASE WHEN E."ExecutionRunState_Code" = 'P' THEN 'C' ELSE E."ExecutionStatus_Code" END,
+           "End_Date" = CASE WHEN E."ExecutionRunState_Code" = 'P' THEN now() ELSE E."End_Date" END
+     WHERE E."Execution_Id" = "Executions_CancelExecution"."Execution_Id"
+       AND E."ExecutionRunState_Code" IN ('P', 'X');
+END
+$$;

@@ -30,7 +30,7 @@ public sealed class BuildMavenFeedIndexScheduledTask : ScheduledTaskBase
 
         // The feed is disposed when the method returns, including after the early return for
         // legacy feeds.
-        using var feed = Feed.GetFeed(context.FeedId.Value);
+        using var feed = Feeds.Feed.GetFeed(context.FeedId.Value);
         // Legacy Maven feeds are skipped without error; only Maven2 feeds get an index, and any
         // other type is treated as a bad context.
         if (feed is MavenFeed)

@@ -25,7 +25,7 @@ internal sealed partial class ProGetJsonApiHandler : JsonApiHandlerBase, IPageFr
     /// </summary>
     protected override bool TryGetApiKey(string name, out IApiKeyData? key)
     {
-        byte[] hashedKey = ApiKeys.ApiKey.HashApiKey(name);
+        byte[] hashedKey = ProGet.ApiKeys.ApiKey.HashApiKey(name);
         key = DB.ApiKeys_GetApiKeyByKey(name, hashedKey);
         this.apiKeyId = (key as Tables.ApiKeys)?.ApiKey_Id;
 
