@@ -394,3 +394,58 @@ AS $$
        AND (NOT coalesce("FeedPackageVersions_GetRetentionPackages"."CachedOnly_Indicator", false) OR P."Cached_Indicator")
      ORDER BY P."PackageName_Id", P."Published_Date";
 $$;
+
+-- The id of a version by type, group, name (without regard to case), version and qualifier, in
+-- PackageVersion_Id (null when there is none; nothing is created).
+CREATE OR REPLACE PROCEDURE "PackageVersionIds_GetPackageVersionId"("PackageType_Name" text, "PackageGroup_Name" text, "Package_Name" text, "Package_Version" text, "Qualifier_Text" text, INOUT "PackageVersion_Id" integer DEFAULT NULL)
+LANGUAGE plpgsql
+AS $$
+BEGIN
+    SELECT V."PackageVersion_Id" INTO "PackageVersionIds_GetPackageVersionId"."PackageVersion_Id"
+      FROM "PackageVersionIds" V
+           INNER JOIN "PackageNameIds" N
+                   ON N."PackageName_Id" = V."PackageName_Id"
+     WHERE N."PackageType_Name" = "PackageVersionIds_GetPackageVersionId"."PackageType_Name"
+       AND N."Package_Name_Lower" = lower("PackageVersionIds_GetPackageVersionId"."Package_Name")
+       AND N."PackageGroup_Name_Lower" IS NOT DISTINCT FROM lower(nullif("PackageVersionIds_GetPackageVersionId"."PackageGroup_Name", ''))
+       AND V."Package_Version" = "PackageVersionIds_GetPackageVersionId"."Package_Version"
+       AND V."Qualifier_Text" IS NOT DISTINCT FROM nullif("PackageVersionIds_GetPackageVersionId"."Qualifier_Text", '')
+     ORDER BY V."PackageVersion_Id"
+     LIMIT 1;
+END
+$$;
+
+CREATE OR REPLACE FUNCTION "FeedPackageVersions_GetPackageVersionsByQualifier"("Feed_Id" integer, "Qualifier_Text" text)
+RETURNS SETOF "FeedPackageVersions_Extended"
+LANGUAGE sql
+AS $$
+    SELECT *
+      FROM "FeedPackageVersions_Extended" P
+     WHERE P."Feed_Id" = "FeedPackageVersions_GetPackageVersionsByQualifier"."Feed_Id"
+       AND P."Qualifier_Text" = "FeedPackageVersions_GetPackageVersionsByQualifier"."Qualifier_Text"
+     ORDER BY P."PackageName_Id", P."Published_Date" DESC;
+$$;
+
+-- The feed's version stored under a file name (matched without regard to case).
+CREATE OR REPLACE FUNCTION "FeedPackageVersions_GetPackageFromFileName"("Feed_Id" integer, "File_Name" text)
+RETURNS SETOF "FeedPackageVersions_Extended"
+LANGUAGE sql
+AS $$
+    SELECT *
+      FROM "FeedPackageVersions_Extended" P
+     WHERE P."Feed_Id" = "FeedPackageVersions_GetPackageFromFileName"."Feed_Id"
+       AND lower(P."FileName_Text") = lower("FeedPackageVersions_GetPackageFromFileName"."File_Name")
+     LIMIT 1;
+$$;
+
+-- Records a deleted package (names as UTF-8 bytes) so feed replication can delete it too.
+CREATE OR REPLACE PROCEDURE "Packages_RecordPackageDelete"("Feed_Id" integer, "Group_Name" bytea, "Package_Name" bytea, "Version_Text" bytea, "File_Type" bytea, "DeletedOn_Date" timestamptz)
+LANGUAGE plpgsql
+AS $$
+BEGIN
+    INSERT INTO "DeletedPackages" ("DeletedOn_Date", "Feed_Id", "File_Type", "Group_Name", "Package_Name", "Version_Text")
+    VALUES (coalesce("Packages_RecordPackageDelete"."DeletedOn_Date", now()), "Packages_RecordPackageDelete"."Feed_Id",
+            coalesce("Packages_RecordPackageDelete"."File_Type", '\x'::bytea), coalesce("Packages_RecordPackageDelete"."Group_Name", '\x'::bytea),
+            "Packages_RecordPackageDelete"."Package_Name", coalesce("Packages_RecordPackageDelete"."Version_Text", '\x'::bytea));
+END
+$$;

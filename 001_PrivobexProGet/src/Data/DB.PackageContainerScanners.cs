@@ -1,5 +1,7 @@
 using System.Data;
 using Privobex.Data;
+using DbType = System.Data.DbType;
+using ParameterDirection = System.Data.ParameterDirection;
 
 namespace Privobex.ProGet.Data;
 

@@ -8,6 +8,7 @@ using System.ComponentModel;
 using System.Linq;
 using Privobex.Data;
 using Privobex.ProGet.Policies;
+using DescriptionAttribute = System.ComponentModel.DescriptionAttribute;
 
 namespace Privobex.ProGet.Data
 {

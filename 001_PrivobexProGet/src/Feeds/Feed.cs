@@ -517,9 +517,9 @@ namespace Privobex.ProGet.Feeds
             GetFeedConstructors().ToFrozenDictionary(k => k.feedType, v => v.ctor, StringComparer.OrdinalIgnoreCase);
         private static IEnumerable<(string feedType, Func<Data.Tables.Feeds, Feed> ctor)> GetFeedConstructors()
         {
-            foreach (var feedType in Data.Domains.FeedTypes.GetValues())
+            foreach (var feedType in Privobex.ProGet.Data.Domains.FeedTypes.GetValues())
             {
-                var feedTypeType = Data.Domains.FeedTypes.ToType(feedType)
+                var feedTypeType = Privobex.ProGet.Data.Domains.FeedTypes.ToType(feedType)
                     ?? throw new InvalidDataException("Domains.FeedTypes.ToType is missing Type for \"" + feedType + "\"");
                 var ctor = feedTypeType.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, [typeof(Data.Tables.Feeds)])
                     ?? throw new InvalidDataException($"ctor(Tables.Feeds) missing from Type \"{feedTypeType}\"");

@@ -85,7 +85,7 @@ public interface IPackageQueryableFeed : IPackageFeed, IReindexFeed
 
         // The purl's package type must map to this feed's type. Any mismatch is a client error
         // (400), not a server fault.
-        if (purl.Name.Type != Data.Domains.FeedTypes.ToPUrlPackageType(this.FeedType))
+        if (purl.Name.Type != Privobex.ProGet.Data.Domains.FeedTypes.ToPUrlPackageType(this.FeedType))
             throw new HttpException(400, $"Invalid purl: this feed only supports {this.FeedType} packages.");
 
         // Where one version holds only one package, the version alone identifies it, so any

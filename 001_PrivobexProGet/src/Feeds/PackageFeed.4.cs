@@ -437,7 +437,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     public void RecordDownload(PackageVersionId purl)
     {
         ArgumentNullException.ThrowIfNull(purl);
-        DownloadHistory.Instance.RecordDownload(this.FeedId, purl);
+        FeedDownloadRecorder.Instance.RecordDownload(this.FeedId, purl);
     }
 
     public virtual async Task<FeedReplicationPackageInfo25?> GetReplicationPackage25Async(PackageVersionId packageVersionId, bool randomAccess, CancellationToken cancellationToken)

@@ -115,7 +115,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         // download context supplies that data. A null context skips this step.
         if (this.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.DeploymentRecords) && context?.GetDeploymentData() is IPackageDeploymentData deploymentData)
         {
-            await Data.DB.Packages_RecordPackageDeploymentAsync(
+            await Privobex.ProGet.Data.DB.Packages_RecordPackageDeploymentAsync(
                 this.FeedId,
                 package.Name,
                 null,
@@ -135,7 +135,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         // The values are truncated to 200, 128 and 255 characters so they fit their stored
         // columns. Missing context values are stored as empty strings, not null.
         if (this.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatistics))
-            await Data.DB.PackageDownloads_AddDownloadAsync(this.FeedName, package.PUrl.Name.ToReadableName().Truncate(200), package.Version.OriginalString.Truncate(128), context?.UserName ?? "", context?.ClientIPAddress ?? "", context?.UserAgent?.Truncate(255) ?? "");
+            await Privobex.ProGet.Data.DB.PackageDownloads_AddDownloadAsync(this.FeedName, package.PUrl.Name.ToReadableName().Truncate(200), package.Version.OriginalString.Truncate(128), context?.UserName ?? "", context?.ClientIPAddress ?? "", context?.UserAgent?.Truncate(255) ?? "");
     }
 
     protected virtual async IAsyncEnumerable<TPackage> GetConnectorPackagesAsync(
@@ -233,7 +233,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         // A package version can arrive as several rows, one per file or qualifier. The rows are
         // grouped by name id and parsed version, so every version becomes one retention candidate
         // that holds all of its rows.
-        foreach (var p in Data.DB.FeedPackageVersions_GetRetentionPackages(this.FeedId, rule.DeleteCached))
+        foreach (var p in Privobex.ProGet.Data.DB.FeedPackageVersions_GetRetentionPackages(this.FeedId, rule.DeleteCached))
         {
             var version = PackageVersion<TVersion>.Parse(p.Package_Version, null);
             // When the rule targets prerelease versions, stable versions are never offered for

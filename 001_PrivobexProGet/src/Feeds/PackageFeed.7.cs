@@ -83,7 +83,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                         ts.Position = 0;
 
                         if (!options.HasFlag(OpenPackageOptions.DoNotRecordDownload))
-                            await this.RecordDownloadAsync(package, context, cancellationToken);
+                            await this.OnPackageDownloadedAsync(package, context, cancellationToken);
                     }
                     catch (Exception ex)
                     {
@@ -113,7 +113,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
         // record download and open for local packages
         if (!options.HasFlag(OpenPackageOptions.DoNotRecordDownload))
-            await this.RecordDownloadAsync(package, context, cancellationToken);
+            await this.OnPackageDownloadedAsync(package, context, cancellationToken);
         
         return await this.OpenLocalPackageAsync(package.PUrl, options, cancellationToken);
     }

@@ -211,6 +211,16 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     }
     protected virtual IEnumerable<string> GetPotentialAlternateFileNames(TPackageVersionRow package) => [];
     /// <summary>
+    /// The latest version of each stored package whose name matches the query, at most
+    /// <paramref name="maxCount"/> of them.
+    /// </summary>
+    protected virtual IEnumerable<TPackage> SearchLatestLocalPackages(string? query, int? maxCount, bool includePrerelease, CancellationToken cancellationToken)
+        => TPackageVersionRow.EnumerateLatestVersionRows(this.FeedId, !includePrerelease, query, null).Take(maxCount ?? int.MaxValue).Select(this.GetLocalPackage);
+    /// <summary>
+    /// True when the query is exactly the package name, ignoring case.
+    /// </summary>
+    private static bool NameMatches(string? query, string name) => string.Equals(query, name, StringComparison.OrdinalIgnoreCase);
+    /// <summary>
     /// The base rule accepts every name. An override that returns false must supply a non-null
     /// corrected id.
     /// </summary>

@@ -1,5 +1,5 @@
 using static Privobex.PrivobexLib.Util;
-using Privobex.ProGet.WebApplication.Resources.ClientResources;
+using Privobex.ProGet.WebApplication.Resources;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

@@ -7,6 +7,7 @@ using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Assets;
 using Privobex.ProGet.Feeds.Conan;
 using Tables = Privobex.ProGet.Data.Tables;
+using DescriptionAttribute = System.ComponentModel.DescriptionAttribute;
 
 namespace Privobex.ProGet.Service.TaskRunners;
 

@@ -12,6 +12,7 @@ using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.Licensing;
 using Privobex.TaskRunners;
+using DescriptionAttribute = System.ComponentModel.DescriptionAttribute;
 
 namespace Privobex.ProGet.Service.TaskRunners;
 

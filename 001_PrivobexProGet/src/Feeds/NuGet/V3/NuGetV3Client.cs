@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Connector;
+using static Privobex.ProGet.Feeds.Connector;
 using Privobex;
 using Privobex.IO;
 using Privobex.ProGet.Feeds;

@@ -13,6 +13,7 @@ using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.PageFree;
+using DescriptionAttribute = System.ComponentModel.DescriptionAttribute;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement;
 

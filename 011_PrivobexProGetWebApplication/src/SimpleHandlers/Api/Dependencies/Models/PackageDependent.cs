@@ -4,6 +4,7 @@ using System.Web;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Newtonsoft.Json;
+using Privobex.Web;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.Dependencies.Models
 {
@@ -67,7 +68,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.Dependencies.Models
         [JsonProperty("comments")]
         public string Comments { get; set; } = string.Empty;
 
-        public static PackageDependent? FromRequest(HttpRequest request)
+        public static PackageDependent? FromRequest(AhHttpRequest request)
         {
             // Matches the whole header exactly, so a content type carrying a charset parameter
             // such as "application/json; charset=utf-8" takes the 400 branch.

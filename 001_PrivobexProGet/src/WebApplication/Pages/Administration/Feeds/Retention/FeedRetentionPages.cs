@@ -3,6 +3,9 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web.HttpArgs;
 using Privobex.ProGet.Feeds;
 using Privobex.Web.Controls.ButtonLinks;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Executions;
+using Privobex.ProGet.WebApplication.Pages.Executions;
 
 namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Retention;
 
