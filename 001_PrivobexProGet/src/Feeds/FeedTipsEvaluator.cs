@@ -27,6 +27,19 @@ internal class FeedTipsEvaluator
 {
 	private IPackageFeed feed;
 	private ILookup<PackageNameId, PackageVersion> packageVersions;
+
+	/// <summary>
+	/// Starts from the tips the feed's configuration already marks eligible and cleared;
+	/// <paramref name="packageVersions"/> holds every version in the feed by package name.
+	/// </summary>
+	public FeedTipsEvaluator(IPackageFeed feed, ILookup<PackageNameId, PackageVersion> packageVersions)
+	{
+		this.feed = feed;
+		this.packageVersions = packageVersions;
+		this.ExpectedTips = GetEligibleFeedTips(feed);
+		this.EligibleTips = feed.FeedConfig.FeedTipsEligible;
+		this.ClearedTips = feed.FeedConfig.FeedTipsCleared;
+	}
 	public FeedTips ExpectedTips
 	{
 		get; private set;

@@ -63,16 +63,16 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             log.LogWarning("Compliance checking has been disabled. This should be enabled unless you are facing specific performance issues.");
 
         ILookup<PackageNameId, PackageVersion>? allPackageVersionsLookup = null;
-        FeedTipMan? feedTipMan = null;
+        FeedTipsEvaluator? feedTipMan = null;
         if (compliance)
         {
             // Every version in the feed is grouped by package name up front so the tip manager can
             // see sibling versions of each package.
             allPackageVersionsLookup = DB.Context.Default.FeedPackageVersions_GetPackageVersions(this.FeedId).ToLookup(
-                keySelector: n => n.GetPackageNameId(),
-                elementSelector: v => v.AsPackageVersion()
+                keySelector: n => n.ToPackageName(),
+                elementSelector: v => (PackageVersion)PackageVersion<TVersion>.Parse(v.Package_Version, null)
             );
-            feedTipMan = new FeedTipMan(this, allPackageVersionsLookup);
+            feedTipMan = new FeedTipsEvaluator(this, allPackageVersionsLookup);
         }
 
         using var md5 = System.Security.Cryptography.MD5.Create();
@@ -186,7 +186,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         // same way.
         var orphanedNames = DB.FeedPackages_GetOrphaned(this.FeedId)
             .Take(50)
-            .Select(n => n.GetPackageNameId())
+            .Select(n => n.ToPackageName())
             .ToList();
 
         if (feedTipMan != null)
@@ -199,17 +199,21 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
         return new FeedHealthInfo
         {
-            NonnormalizedVersions = nonnormalizedVersions.ToImmutableArray(),
-            MissingHashes = missingHashes.ToImmutableArray(),
-            IncorrectHashes = incorrectHashes.ToImmutableArray(),
-            MissingFiles = missingFiles.ToImmutableArray(),
-            IncorrectNames = incorrectNames.ToImmutableArray(),
-            OrphanedFeedPackages = orphanedNames.ToImmutableArray(),
-            DuplicateNames = duplicateNames.ToImmutableArray(),
-            DuplicateVersions = duplicateVersions.ToImmutableArray(),
+            NonnormalizedVersions = ToHealthList(nonnormalizedVersions),
+            MissingHashes = ToHealthList(missingHashes),
+            IncorrectHashes = ToHealthList(incorrectHashes),
+            MissingFiles = ToHealthList(missingFiles),
+            IncorrectNames = ToHealthList(incorrectNames),
+            OrphanedFeedPackages = ToHealthList(orphanedNames),
+            DuplicateNames = ToHealthList(duplicateNames),
+            DuplicateVersions = ToHealthList(duplicateVersions),
         };
     }
     protected virtual IEnumerable<string> GetPotentialAlternateFileNames(TPackageVersionRow package) => [];
+    /// <summary>
+    /// An empty set is stored as null, which the health report reads as nothing found.
+    /// </summary>
+    private static string[]? ToHealthList<T>(IReadOnlyCollection<T> items) where T : notnull => items.Count > 0 ? items.Select(i => i.ToString()!).ToArray() : null;
     /// <summary>
     /// The latest version of each stored package whose name matches the query, at most
     /// <paramref name="maxCount"/> of them.
