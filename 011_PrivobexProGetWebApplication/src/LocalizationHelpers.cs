@@ -7,8 +7,8 @@ public static class LocalizationHelpers
         return new LocalizedString(key, RuntimeLocalizationDictionary.Current.GetValue(key) ?? RuntimeLocalizationDictionary.Default.GetValue(key));
     }
 
-    public static LocalizedString GetValue(string key, params (string Name, string Value)[] slugs)
+    public static LocalizedString GetValue(string key, params (string Name, string Value)[] arguments)
     {
-        return new LocalizedString(key, RuntimeLocalizationDictionary.Current.GetValue(key, slugs) ?? RuntimeLocalizationDictionary.Default.GetValue(key, slugs));
+        return new LocalizedString(key, RuntimeLocalizationDictionary.Current.GetValue(key, arguments) ?? RuntimeLocalizationDictionary.Default.GetValue(key, arguments));
     }
 }

@@ -1,4 +1,6 @@
+using System.Data;
 using System.Data.SQLite;
+using Privobex.Diagnostics;
 
 namespace Privobex.ProGet.Feeds;
 
@@ -8,6 +10,8 @@ namespace Privobex.ProGet.Feeds;
 /// </summary>
 public abstract class CachedIndexFile : IDisposable
 {
+    private SQLiteTransaction? updateTransaction;
+
     private protected CachedIndexFile(SQLiteConnection connection, Dictionary<string, string> config, Connector connector)
     {
         this.Connection = connection;
@@ -33,8 +37,61 @@ public abstract class CachedIndexFile : IDisposable
         ((Dictionary<string, string>)this.Config)[key] = value;
     }
 
+    /// <summary>
+    /// True while this instance holds the update lock taken by <see cref="RequestExclusiveLock"/>.
+    /// </summary>
+    public bool LockTaken => this.updateTransaction != null;
+
+    /// <summary>
+    /// Starts an update: takes the file's write lock and opens the transaction that
+    /// <see cref="ReleaseExclusiveLock"/> ends. False when another connection is updating the
+    /// file.
+    /// </summary>
+    public bool RequestExclusiveLock(string statusText)
+    {
+        if (this.updateTransaction != null)
+            return true;
+
+        try
+        {
+            this.updateTransaction = this.Connection.BeginTransaction(IsolationLevel.Serializable);
+        }
+        catch (SQLiteException ex) when (ex.ResultCode is SQLiteErrorCode.Busy or SQLiteErrorCode.Locked)
+        {
+            return false;
+        }
+
+        this.UpdateStatus(statusText);
+        return true;
+    }
+    /// <summary>
+    /// Ends the update, keeping its changes only when <paramref name="saveChanges"/> is true.
+    /// </summary>
+    public void ReleaseExclusiveLock(bool saveChanges)
+    {
+        var transaction = this.updateTransaction ?? throw new InvalidOperationException("The index update lock is not held.");
+        this.updateTransaction = null;
+
+        if (saveChanges)
+            transaction.Commit();
+        else
+            transaction.Rollback();
+
+        transaction.Dispose();
+    }
+    public void UpdateStatus(string statusText) => this.Connector.LogDebug(statusText);
+    /// <summary>
+    /// Compacts the file; runs outside an update.
+    /// </summary>
+    public void Vacuum()
+    {
+        using var command = new SQLiteCommand("VACUUM;", this.Connection);
+        command.ExecuteNonQuery();
+    }
+
     public void Dispose()
     {
+        this.updateTransaction?.Dispose();
         this.Connection.Dispose();
         GC.SuppressFinalize(this);
     }

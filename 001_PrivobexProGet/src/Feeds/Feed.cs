@@ -95,6 +95,7 @@ namespace Privobex.ProGet.Feeds
         /// Parsed on every access, case-insensitively, from the stored type name.
         /// </summary>
         public FeedType FeedType => Enum.Parse<FeedType>(this.Data.FeedType_Name, true);
+        public string FeedTypeName => this.Data.FeedType_Name;
         /// <summary>
         /// Gets the storage path.
         /// </summary>

@@ -11,7 +11,6 @@ using Privobex.ProGet.Feeds.NuGet;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.Notifiers;
 using Privobex.ProGet.Policies;
-using Privobex.ProGet.Policies.PolicyMan;
 using Privobex.ProGet.Vulnerabilities;
 using Privobex.Serialization;
 

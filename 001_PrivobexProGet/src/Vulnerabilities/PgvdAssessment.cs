@@ -16,6 +16,7 @@ public class PgvdAssessment(IPgvdAssessmentType type)
     /// The severity code (N, L, M, H or C) reported to clients such as audit tools.
     /// </summary>
     public string EmittedSeverity { get; } = type.Severity_Code;
+    public Color Color { get; } = PgvdAssessmentTypes.GetColor(type.Color_Value, type.Severity_Code);
 }
 
 /// <summary>

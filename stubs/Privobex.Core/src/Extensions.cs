@@ -9,6 +9,8 @@ public static class DateTimeExtensions
 
 public static class EnumerableExtensions
 {
+    public static SortedSet<T> ToSortedSet<T>(this IEnumerable<T> source) => new(source);
+
     public static async IAsyncEnumerable<T> ToAsyncEnumerable<T>(IEnumerable<T> source)
     {
         foreach (var item in source)

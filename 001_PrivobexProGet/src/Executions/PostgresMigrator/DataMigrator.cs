@@ -130,6 +130,13 @@ internal sealed partial class DataMigrator : IAsyncDisposable, IDisposable
             _ => throw new NotImplementedException()
         };
     }
+    private static void CopyFieldValue<T>(SqlDataReader reader, NpgsqlBinaryImporter writer, int ordinal, SqlColumnInfo src, PgColumnInfo dest)
+    {
+        if (src.Nullable && reader.IsDBNull(ordinal))
+            writer.WriteNull();
+        else
+            writer.Write(reader.GetFieldValue<T>(ordinal), dest.Type);
+    }
     private static void CopyYNFieldValue(SqlDataReader reader, NpgsqlBinaryImporter writer, int ordinal, SqlColumnInfo src, PgColumnInfo dest)
     {
         // A non-nullable source column is never checked for null and is read as a value directly.

@@ -1,6 +1,6 @@
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Controls;
-using Privobex.ProGet.WebApplication.Extensions;
+using static Privobex.ProGet.WebApplication.Extensions;
 using Privobex.ProGet.WebApplication.Onboarding;
 using Privobex.ProGet.WebApplication.Pages.Administration.ApiKeys;
 using Privobex.ProGet.WebApplication.Pages.Administration.Licensing;
@@ -9,7 +9,6 @@ using Privobex.ProGet.WebApplication.Security;
 using Privobex.ProGet.WebApplication.SimpleHandlers.Api;
 using Privobex.ProGet.WebApplication.SimpleHandlers.Api.Bom;
 using Privobex.ProGet.WebApplication.SimpleHandlers.Api.Packages;
-using Privobex.ProGet.WebApplication.Templates.SingleColumn;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -4,7 +4,7 @@ using System.Xml.Linq;
 using Privobex.Documentation;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility;
-using Privobex.ProGet.Data.DB.Outputs;
+using static Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Executions;
 using Privobex.ProGet.Feeds;

@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.DirectoryServices;
 using System.Linq;
 using System.Text.RegularExpressions;
-using Privobex.ProGet.Extensibility.UserDirectories;
 using Privobex.Extensibility.UserDirectories;
 
 namespace Privobex.ProGet.WebApplication.Security.UserDirectory
 {
-    internal abstract class LdapDirectoryBase : UserDirectoryBase
+    internal abstract class LdapDirectoryBase : UserDirectory
     {
         /// <summary>
         /// Each matched special character becomes a backslash and two hex digits, e.g. "," becomes

@@ -11,7 +11,6 @@ using Privobex.ProGet.Data.TableTypes;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.Licensing;
-using Privobex.ProGet.Packages.PackageUrls;
 using Privobex.Web;
 using Privobex.Web.PageFree;
 
@@ -74,7 +73,7 @@ internal sealed class EdgeNodeDataHandler : ApiHandlerBase
         if (doc.RootElement.ValueKind != JsonValueKind.Object)
             throw new HttpException(400, "Expected object as root element.");
 
-        if (feed is IStandardPackageFeed spf)
+        if (feed is IPackageFeed spf)
         {
             // Lazy reader: entries without a string "p" are skipped, so a malformed entry never
             // fails the request, but an unparsable package URL still throws from PUrl.Parse.
@@ -111,7 +110,7 @@ internal sealed class EdgeNodeDataHandler : ApiHandlerBase
             // Rows are sent in groups of 1000 as they are read; earlier batches stay stored if a
             // later entry throws, e.g. 2500 entries give calls of 1000, 1000 and 500.
             foreach (var batch in Batch(ReadPackages(), 1000))
-                await DB.ReplicationClients_RecordEdgeNodePackageStatsAsync(client.ReplicationClient_Id, spf.PUrlPackageType, batch);
+                await DB.ReplicationClients_RecordEdgeNodePackageStatsAsync(client.ReplicationClient_Id, Privobex.ProGet.Data.Domains.FeedTypes.ToPUrlPackageType(spf.FeedType), batch);
         }
         else if (feed is DockerFeed df)
         {

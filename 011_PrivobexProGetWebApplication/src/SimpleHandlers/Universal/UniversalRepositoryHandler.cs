@@ -29,7 +29,6 @@ using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Privobex.UPack;
 
 namespace Privobex.ProGet.WebApplication.SimpleHandlers.Universal
 {

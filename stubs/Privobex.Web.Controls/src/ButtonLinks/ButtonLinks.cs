@@ -102,11 +102,20 @@ public class OpenModalButtonLink : ButtonLink
         get => this.Attributes["data-modal-refresh"] != null;
         set => this.Attributes["data-modal-refresh"] = value ? "true" : null;
     }
-    public bool UpdateOnClose
+    /// <summary>
+    /// The control of the page beneath to render again when the modal page closes.
+    /// </summary>
+    public SimplePageControl? UpdateOnClose
     {
-        get => this.Attributes["data-modal-update"] != null;
-        set => this.Attributes["data-modal-update"] = value ? "true" : null;
+        get => this.updateOnClose;
+        set
+        {
+            this.updateOnClose = value;
+            if (value != null)
+                this.ToModalLink(value);
+        }
     }
+    private SimplePageControl? updateOnClose;
 }
 
 /// <summary>

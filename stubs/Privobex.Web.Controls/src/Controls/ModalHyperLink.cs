@@ -16,9 +16,31 @@ public class ModalHyperLink : A
         get => this.Attributes["data-modal-refresh"] != null;
         set => this.Attributes["data-modal-refresh"] = value ? "true" : null;
     }
-    public bool UpdateOnClose
+    /// <summary>
+    /// The control of the page beneath to render again when the modal page closes.
+    /// </summary>
+    public SimplePageControl? UpdateOnClose
     {
-        get => this.Attributes["data-modal-update"] != null;
-        set => this.Attributes["data-modal-update"] = value ? "true" : null;
+        get => this.updateOnClose;
+        set
+        {
+            this.updateOnClose = value;
+            if (value != null)
+                this.ToModalLink(value);
+        }
+    }
+    private SimplePageControl? updateOnClose;
+    /// <summary>
+    /// The size (in pixels) the modal page opens at; unset, the dialog script picks it.
+    /// </summary>
+    public int? ModalWidth
+    {
+        get => int.TryParse(this.Attributes["data-modal-width"], out var width) ? width : null;
+        set => this.Attributes["data-modal-width"] = value?.ToString();
+    }
+    public int? ModalHeight
+    {
+        get => int.TryParse(this.Attributes["data-modal-height"], out var height) ? height : null;
+        set => this.Attributes["data-modal-height"] = value?.ToString();
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Privobex.ProGet.WebApplication.UserSettings;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

@@ -19,7 +19,6 @@ using Privobex.ProGet.WebApplication.Pages.Executions;
 using Privobex.ProGet.WebApplication.Pages.Notifications;
 using Privobex.ProGet.WebApplication.Pages.Policies;
 using Privobex.ProGet.WebApplication.Pages.Replication;
-using Privobex.ProGet.WebApplication.Pages.Sdk;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;

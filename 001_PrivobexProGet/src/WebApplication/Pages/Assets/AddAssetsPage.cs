@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.Extensibility.FileSystems;
-using Privobex.Extensions.TextParameters;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

@@ -1,10 +1,8 @@
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Assets;
-using Privobex.ProGet.UI.WebUtilities;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
-using Privobex.Threading.Tasks;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -3,7 +3,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Assets;
-using Privobex.ProGet.WebApplication.Extensions;
+using static Privobex.ProGet.WebApplication.Extensions;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;

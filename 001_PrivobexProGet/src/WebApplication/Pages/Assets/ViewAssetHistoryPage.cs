@@ -2,7 +2,6 @@ using System.Text.RegularExpressions;
 using Privobex.IO;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Extensibility;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Assets;
 using Privobex.ProGet.WebApplication.Controls;

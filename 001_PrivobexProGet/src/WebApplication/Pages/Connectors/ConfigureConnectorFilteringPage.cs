@@ -4,13 +4,11 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.PageFree;
 using System.Linq;
-using Privobex.ProGet.Extensions.Feeds;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.ProGet.Data;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.HttpArgs;
-using Privobex.ProGet.WebApplication.Pages.Feeds.Connectors;
 
 namespace Privobex.ProGet.WebApplication.Pages.Connectors
 {

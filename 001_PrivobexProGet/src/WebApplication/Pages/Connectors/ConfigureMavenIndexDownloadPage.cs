@@ -15,7 +15,6 @@ using Privobex.ProGet.WebApplication.Security;
 using Quartz;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.WebApplication.Pages.Executions;
-using Privobex.ProGet.Extensions.Feeds;
 using Privobex.Web.HttpArgs;
 
 namespace Privobex.ProGet.WebApplication.Pages.Connectors

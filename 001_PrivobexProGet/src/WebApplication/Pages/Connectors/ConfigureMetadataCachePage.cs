@@ -1,5 +1,4 @@
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Extensions.Feeds;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Controls;

@@ -4,7 +4,6 @@ using Privobex.Extensibility.UserDirectories;
 using Privobex.Web;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
-using Privobex.ProGet.Extensibility;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

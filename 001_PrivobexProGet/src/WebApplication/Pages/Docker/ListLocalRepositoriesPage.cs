@@ -1,11 +1,8 @@
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.DockerContainers;
-using Privobex.ProGet.DockerContainers.Auditing;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.Web.WebApplication;
-using Privobex.ProGet.Web.WebApplication.Controls.Feeds;
 using Privobex.ProGet.Web.WebApplication.Controls.Layout;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags;

@@ -17,7 +17,6 @@ using Privobex.Web.PageFree;
 using Privobex.ProGet.WebApplication.Pages.Docker.Repositories;
 using Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags;
 using Privobex.ProGet.Web.WebApplication.Controls.Layout;
-using Privobex.ProGet.Extensibility.Feeds;
 using Loc = Privobex.ProGet.WebApplication.Localization.ListRepositoriesPage;
 
 namespace Privobex.ProGet.WebApplication.Pages.Docker;

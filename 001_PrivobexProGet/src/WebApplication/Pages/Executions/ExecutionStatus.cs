@@ -1,6 +1,5 @@
 using Privobex.Diagnostics;
 using Privobex.ProGet.Executions;
-using Privobex.ProGet.WebServices;
 using static Privobex.ProGet.Data.DB;
 
 namespace Privobex.ProGet.WebApplication.Pages.Executions;

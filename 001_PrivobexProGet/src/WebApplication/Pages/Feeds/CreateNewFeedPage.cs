@@ -5,7 +5,6 @@ using Privobex.ProGet.WebApplication.Controls._ToPrivobexLib;
 using Privobex.ProGet.WebApplication.Controls.Layout;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
-using Privobex.Security.Privileges;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

@@ -1,6 +1,5 @@
 using Privobex.Data;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Extensibility.Operations;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Controls.Layout;

@@ -1,5 +1,4 @@
 using Privobex.ProGet.FeedImporters;
-using Privobex.ProGet.FeedImporters.Standard;
 using Privobex.Serialization;
 using Privobex.Web.Editors;
 using Privobex.Web.Handlers;

@@ -1,8 +1,5 @@
-using Privobex.Linq;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Conan;
-using Privobex.ProGet.FeedSources.Exceptions;
-using Privobex.ProGet.FeedSources.Maven;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Serialization;

@@ -1,5 +1,4 @@
 using Privobex.Data;
-using Privobex.Extensibility.Credentials;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;

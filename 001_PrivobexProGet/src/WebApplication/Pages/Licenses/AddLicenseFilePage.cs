@@ -1,10 +1,7 @@
 using System.Threading.Tasks;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.DependencyData.Cyclonedx;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Licenses;
-using Privobex.ProGet.Qualities;
-using Privobex.ProGet.Qualities.Providers;
 using Privobex.ProGet.Security;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.Security;

@@ -1,10 +1,6 @@
 using Privobex.ProGet.Data;
-using Privobex.ProGet.DependencyData.Cyclonedx;
 using Privobex.ProGet.Feeds;
-using Privobex.ProGet.Feeds.NugetFeeds;
 using Privobex.ProGet.Licenses;
-using Privobex.ProGet.Qualities;
-using Privobex.ProGet.Qualities.Providers;
 using Privobex.ProGet.Security;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.Security;

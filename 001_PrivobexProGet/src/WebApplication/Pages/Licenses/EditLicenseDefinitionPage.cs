@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.DB.Outputs;
+using static Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Licenses;
 using Privobex.ProGet.WebApplication.Controls;

@@ -7,7 +7,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Workflows;
 using SlimForm = Privobex.Web.Controls.SlimFormField;
 
 namespace Privobex.ProGet.WebApplication.Pages.Licenses;

@@ -9,7 +9,6 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Conan;
-using Privobex.ProGet.WebApplication.Feeds;
 using Privobex.ProGet.WebApplication.Pages.Conan.Packages;
 using Privobex.Security;
 using Privobex.Web.Controls;

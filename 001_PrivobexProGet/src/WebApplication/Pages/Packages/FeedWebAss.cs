@@ -29,7 +29,6 @@ using Privobex.ProGet.Feeds.Universal;
 using Privobex.ProGet.Feeds.Vsix;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.Policies;
-using Privobex.ProGet.UI.Controls;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

@@ -1,9 +1,7 @@
-using Privobex.Data.Models;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Conan;
 using Privobex.ProGet.Feeds.NuGet;
 using Privobex.ProGet.Security;
-using Privobex.ProGet.UI;
 using Privobex.ProGet.WebApplication.Pages.Packages.Versions;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

@@ -1,9 +1,4 @@
 using Privobex.ExecutionEngine.Executer;
-using Privobex.Extensions.Scripting;
-using Privobex.Extensions.Scripting.ProGet;
-using Privobex.Extensions.Scripting.ProGet.Helm;
-using Privobex.Extensions.Scripting.ProGet.Vulnerabilities;
-using Privobex.ProGet.Extensibility.Helm;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Helm;
 using Privobex.ProGet.Vulnerabilities;

@@ -1,17 +1,10 @@
 using Privobex.Data;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.ExecutionEngine;
-using Privobex.Extensibility.SecureResources;
-using Privobex.Extensions.SecureResources;
-using Privobex.Extensions.Scripting;
-using Privobex.Extensions.Scripting.ProGet;
-using Privobex.Extensions.Scripting.ProGet.Vulnerabilities;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Drivers;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Licensing;
-using Privobex.ProGet.Scripting.ExecutionCommands.Vulnerabilities;
 using Privobex.ProGet.Vulnerabilities;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Security;

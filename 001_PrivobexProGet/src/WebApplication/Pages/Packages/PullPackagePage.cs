@@ -6,7 +6,6 @@ using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Cran;
 using Privobex.ProGet.Feeds.RubyGems;
 using Privobex.ProGet.WebApplication.Security;
-using Privobex.SDK;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

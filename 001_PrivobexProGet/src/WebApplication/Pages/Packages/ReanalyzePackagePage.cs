@@ -1,6 +1,5 @@
 using Privobex.Data;
 using Privobex.Diagnostics;
-using Privobex.ProGet.Consumption;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Licenses;
 using Privobex.ProGet.Policies;

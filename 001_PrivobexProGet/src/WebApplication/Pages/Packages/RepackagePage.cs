@@ -6,7 +6,6 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
-using Privobex.ProGet.Feeds.AsyncFeedServices;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

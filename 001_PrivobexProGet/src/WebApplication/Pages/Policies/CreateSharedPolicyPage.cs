@@ -14,7 +14,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.ProGet.WebApplication.Controls;
-using Privobex.ProGet.WebApplication.PageFree;
 using Privobex.ProGet.WebApplication.Security;
 
 namespace Privobex.ProGet.WebApplication.Pages.Policies;

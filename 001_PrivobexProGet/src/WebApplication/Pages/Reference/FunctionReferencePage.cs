@@ -1,5 +1,4 @@
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.Extensions;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -8,7 +8,7 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Privobex.Serialization;
 using Privobex.Web.Controls;
-using Privobex.Web.Controls.AhControls;
+using static Privobex.Web.Controls.AhControls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

@@ -4,8 +4,6 @@ using System.Linq;
 using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.WebApplication.Controls;
-using Privobex.ProGet.WebApplication.Controls.Badges;
-using Privobex.ProGet.WebApplication.Serialization;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;

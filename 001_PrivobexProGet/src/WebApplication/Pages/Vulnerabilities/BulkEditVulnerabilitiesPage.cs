@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Privobex.Data;
-using Privobex.ExecutionEngine.Format;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Vulnerabilities;

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Privobex.Data;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Projects.UI;
 using Privobex.ProGet.Vulnerabilities;
 using Privobex.ProGet.Web.WebApplication.Controls.Layout;
 using Privobex.ProGet.WebApplication.Pages.Projects;

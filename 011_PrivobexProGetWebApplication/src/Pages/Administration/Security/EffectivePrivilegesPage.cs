@@ -63,7 +63,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security
                     var results = WebSecurity.FindUsers(searchTerm)
                         .ToList();
 
-                    return Task.FromResult(results.Select(u => new Option(u.Name, u.Name)));
+                    return results.Select(u => new Option(u.Name, u.Name)).ToAsyncEnumerable();
                 }
             };
             var ddlGroup = new Select2
@@ -75,7 +75,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security
                     var results = WebSecurity.FindGroups(searchTerm)
                         .ToList();
 
-                    return Task.FromResult(results.Select(g => new Option(g.Name, g.Name)));
+                    return results.Select(g => new Option(g.Name, g.Name)).ToAsyncEnumerable();
                 }
             };
 
@@ -85,14 +85,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security
                 from f in DB.Feeds_GetFeeds(null).OrderBy(a => a.Feed_Name)
                 select new Option(f.Feed_Name, f.Feed_Id.ToString()))
             {
-                ID = nameof(ddlFeed)
+                ID = "ddlFeed"
             };
 
             // The empty value stands for global access. It goes first, so it is the initial
             // selection.
             ddlFeed.Items.Insert(0, new Option("«no feed (global access)»", ""));
 
-            var ctlContainer = new Div { ID = nameof(ctlContainer), Style = "margin-top: 10px;" };
+            var ctlContainer = new Div { ID = "ctlContainer", Style = "margin-top: 10px;" };
 
             this.MainContent.Add(
                 new SlimFormField("Type:", ddlUserGroup),

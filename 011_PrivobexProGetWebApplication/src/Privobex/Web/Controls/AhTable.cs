@@ -136,7 +136,7 @@ namespace Privobex.Web.Controls
             pageLengthOptions.Add(this.PageLength ?? 50);
             // A "take" value that fails to parse leaves PageLength as configured, and 50 is used
             // when it is unset.
-            this.PageLength = Int32.TryParse(PrivobexHttpContext.Current?.Request?.QueryString["take"], out var take) ? take : this.PageLength;
+            this.PageLength = Int32.TryParse(AhHttpContext.Current?.Request?.QueryString["take"], out var take) ? take : this.PageLength;
             pageLengthOptions.Add(this.PageLength ?? 50);
             pageLengthDropDown.Items.AddRange(
                 pageLengthOptions

@@ -1,5 +1,4 @@
 using Privobex.ProGet.Data;
-using Privobex.ProGet.WebApplication.Controls.PackageDetails;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;

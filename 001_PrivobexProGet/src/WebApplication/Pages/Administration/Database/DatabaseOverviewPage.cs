@@ -1,5 +1,4 @@
 using System.Data;
-using Privobex.ProGet.ComponentModel;
 using Privobex.ProGet.Data;
 using static Privobex.ProGet.Data.DatabaseMan;
 using Privobex.ProGet.Data.Tables;

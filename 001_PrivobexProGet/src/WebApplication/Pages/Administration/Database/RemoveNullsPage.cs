@@ -1,6 +1,5 @@
 using System;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.Semver;
 using Privobex.ProGet.Web;
 using Privobex.Security;
 using Privobex.UPack.Net;

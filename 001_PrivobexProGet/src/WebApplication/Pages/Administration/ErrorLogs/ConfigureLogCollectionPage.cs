@@ -1,6 +1,5 @@
 using Privobex.Diagnostics;
 using Privobex.ProGet.WebApplication.Controls;
-using Privobex.ProGet.WebApplication.Serialization;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web.Controls;

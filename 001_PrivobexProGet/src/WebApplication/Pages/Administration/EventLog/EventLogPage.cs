@@ -2,7 +2,6 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
-using Privobex.UI;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

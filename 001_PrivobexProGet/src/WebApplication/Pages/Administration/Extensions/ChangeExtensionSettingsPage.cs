@@ -1,4 +1,3 @@
-using Privobex.ProGet.Extensibility.Directories.Caching;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;

@@ -1,5 +1,4 @@
 using Privobex.ExecutionEngine.Variables;
-using Privobex.ProGet.ReleaseNotes;
 using Privobex.ProGet.Security;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

@@ -1,4 +1,3 @@
-using Privobex.ProGet.ReleaseNotes;
 using Privobex.ProGet.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

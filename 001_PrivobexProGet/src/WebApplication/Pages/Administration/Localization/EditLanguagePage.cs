@@ -106,7 +106,7 @@ internal sealed class EditLanguagePage : ProGetSimplePage
 
                             var dictionary = new RuntimeLocalizationDictionary(language.Culture, language.NativeName, dict);
                             var customLanguageId = language.CustomId;
-                            DB.CustomLanguages_CreateOrUpdateLanguage(language.Culture, language.NativeName, Data.YNIndicator.Yes, dictionary.ToXmlString(), customLanguageId);
+                            DB.CustomLanguages_CreateOrUpdateLanguage(language.Culture, language.NativeName, Privobex.Data.YNIndicator.Yes, dictionary.ToXmlString(), customLanguageId);
                             // Cached languages must be dropped after the write or the old
                             // translations keep showing.
                             LanguageCache.Invalidate();

@@ -100,7 +100,7 @@ internal sealed class EditLanguageValuePage : ProGetSimplePage
 
                         var dictionary = new RuntimeLocalizationDictionary(language.Culture, language.NativeName, data);
                         var customLanguageId = language.CustomId;
-                        DB.CustomLanguages_CreateOrUpdateLanguage(language.Culture, language.NativeName, Data.YNIndicator.Yes, dictionary.ToXmlString(), customLanguageId);
+                        DB.CustomLanguages_CreateOrUpdateLanguage(language.Culture, language.NativeName, Privobex.Data.YNIndicator.Yes, dictionary.ToXmlString(), customLanguageId);
                         LanguageCache.Invalidate();
                         this.CloseModalWindow();
                     }

@@ -88,7 +88,7 @@ internal sealed class ImportLanguagePage : ProGetSimplePage
                 }
             }
 
-            customLanguageId = DB.CustomLanguages_CreateOrUpdateLanguage(data.Culture, name, Data.YNIndicator.Yes, data.ToXmlString(), customLanguageId);
+            customLanguageId = DB.CustomLanguages_CreateOrUpdateLanguage(data.Culture, name, Privobex.Data.YNIndicator.Yes, data.ToXmlString(), customLanguageId);
             this.CloseModalWindow(EditLanguagePage.BuildUrl(customLanguageId.Value));
 
             // Finds the first free suffix among custom languages of this culture, e.g. "Deutsch 1"

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Security;
-using Privobex.Extensions.TextParameters;
 using static Privobex.PrivobexLib.Util;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds.Bower;

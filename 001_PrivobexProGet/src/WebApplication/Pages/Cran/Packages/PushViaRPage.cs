@@ -4,7 +4,6 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Cran;
 using Privobex.ProGet.WebApplication.Security;
-using Privobex.ProGet.WebApplication.UI;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

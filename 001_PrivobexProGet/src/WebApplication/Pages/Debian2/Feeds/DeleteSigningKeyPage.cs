@@ -1,13 +1,10 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using Privobex.ExecutionEngine.Serialization;
 using Privobex.LilPgp;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds.Debian2;
-using Privobex.ProGet.Web.Controls;
 using Privobex.ProGet.WebApplication.Security;
-using Privobex.ProGet.WebApplication.UI;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;

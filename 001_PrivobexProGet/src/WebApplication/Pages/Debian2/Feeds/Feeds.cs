@@ -4,7 +4,6 @@ using Privobex.LilPgp;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Debian2;
-using Privobex.ProGet.WebApplication.Controls.Centurion;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Serialization;

@@ -1,5 +1,4 @@
 using Privobex.ExecutionEngine;
-using Privobex.Packages;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Debian2;
 using Privobex.ProGet.WebApplication.Security;

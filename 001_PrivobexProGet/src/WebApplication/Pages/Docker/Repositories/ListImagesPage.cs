@@ -4,7 +4,6 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.Licensing;
-using Privobex.ProGet.WebApplication.Filters;
 using Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags;
 using Privobex.Security;
 using Privobex.Web;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Runtime.CompilerServices;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Extensibility.WebApplication;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.Licensing;

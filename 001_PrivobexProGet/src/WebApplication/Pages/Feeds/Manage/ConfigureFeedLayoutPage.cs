@@ -4,7 +4,6 @@ using System.Linq;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.WebApplication.Controls;
-using Privobex.ProGet.WebApplication.Pages.Feeds.Manage.Layout;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Serialization;

@@ -2,7 +2,6 @@ using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
-using Privobex.ProGet.Feeds.PackageFilters;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Controls.Layout;

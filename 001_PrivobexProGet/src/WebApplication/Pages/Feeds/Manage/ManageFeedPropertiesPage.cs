@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web;
-using System.Web.SessionState;
 using Privobex.Agents;
 using Privobex.Data;
 using Privobex.ProGet.Data;

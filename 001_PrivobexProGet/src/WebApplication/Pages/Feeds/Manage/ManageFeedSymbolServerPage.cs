@@ -1,11 +1,8 @@
 using Privobex.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.NuGet;
-using Privobex.ProGet.Rdbms;
 using Privobex.ProGet.WebApplication.Controls;
-using Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management.Common;
 using Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management.NuGetProperties;
-using Privobex.ProGet.WebApplication.Pages.Feeds.Common;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;

@@ -2,7 +2,6 @@
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Executions;
-using Privobex.ProGet.Feeds.RuntimeHosting;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Pages.Executions;
 using Privobex.ProGet.WebApplication.Security;

@@ -1,8 +1,6 @@
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Executions;
-using Privobex.ProGet.Feeds.RuntimeHosting;
 using Privobex.ProGet.WebApplication.Pages.Executions;
-using Privobex.ProGet.WebApplication.Pages.Feeds.Common;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Serialization;

@@ -3,7 +3,6 @@ using System.Text;
 using System.Threading.Tasks;
 using Privobex.ProGet;
 using Privobex.ProGet.WebApplication.Packages;
-using Privobex.ProGet.WebApplication.Pages.Packages.Shared;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web.Controls;

@@ -1,7 +1,6 @@
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Projects;
-using Privobex.ProGet.WebApplication.Security.JobMonitoring;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

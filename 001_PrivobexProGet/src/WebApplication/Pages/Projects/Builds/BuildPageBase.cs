@@ -1,6 +1,6 @@
 using Privobex.ProGet.Data;
 using static Privobex.ProGet.Data.DB;
-using Privobex.ProGet.Data.DB.Outputs;
+using static Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -1,15 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
-using Privobex.Ajax;
 using Privobex.ExecutionEngine;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Extensibility.PackageSources;
 using Privobex.ProGet.Licensing;
-using Privobex.ProGet.PackageIndexing;
 using Privobex.ProGet.Vulnerabilities;
 using Privobex.ProGet.WebApplication.Controls.Vulnerabilities;
-using Privobex.ProGet.WebApplication.HostingInternals;
 using Privobex.ProGet.WebApplication.Pages.Packages;
 using Privobex.ProGet.WebApplication.Pages.Vulnerabilities;
 using Privobex.Security;

@@ -16,7 +16,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.WebApplication.Controls;
 
 namespace Privobex.ProGet.WebApplication.Pages.Projects.Builds;
 

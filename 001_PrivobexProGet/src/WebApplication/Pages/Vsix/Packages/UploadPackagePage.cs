@@ -1,5 +1,4 @@
 using Privobex.Diagnostics;
-using Privobex.Extensions.Providers.FileUpload;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Vsix;
 using Privobex.ProGet.WebApplication.Security;

@@ -210,7 +210,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Replication
 
         private static object GetFeedSyncUrl(Data.Tables.Feeds feed)
         {
-            var baseUrl = AH.CoalesceString(ProGetConfig.Web.BaseUrl, PrivobexHttpContext.Current?.Request?.Url?.GetLeftPart(UriPartial.Authority)) ?? string.Empty;
+            var baseUrl = AH.CoalesceString(ProGetConfig.Web.BaseUrl, AhHttpContext.Current?.Request?.Url?.GetLeftPart(UriPartial.Authority)) ?? string.Empty;
             baseUrl = baseUrl.TrimEnd('/') + "/api/feed-replication/" + Uri.EscapeDataString(feed.Feed_Name);
 
             return WrapWithCodeElement(baseUrl);

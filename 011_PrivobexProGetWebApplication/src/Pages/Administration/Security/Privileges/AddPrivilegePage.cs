@@ -57,7 +57,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Privilege
                         searchTerm = searchTerm[..searchTerm.IndexOf("@")];
 
                     var users = WebSecurity.FindUsers(searchTerm).ToList();
-                    return Task.FromResult(users.Select(u => new Option(u.Name, u.Name)));
+                    return users.Select(u => new Option(u.Name, u.Name)).ToAsyncEnumerable();
                 },
                 AllowMultiple = true
             };
@@ -70,7 +70,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Privilege
                         searchTerm = searchTerm[..searchTerm.IndexOf("@")];
 
                     var groups = WebSecurity.FindGroups(searchTerm).ToList();
-                    return Task.FromResult(groups.Select(u => new Option(u.Name, u.Name)));
+                    return groups.Select(u => new Option(u.Name, u.Name)).ToAsyncEnumerable();
 
                 },
                 AllowMultiple = true
@@ -116,8 +116,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Privilege
                 var principals = AH.Switch<string, string[]>(ddlUserGroup.SelectedValue)
                     .Case("U", ddlUser.SelectedValues)
                     .Case("G", ddlGroup.SelectedValues)
-                    .Default(new string[] { ddlUserGroup.SelectedValue })
-                    .End();
+                    .Default(new string[] { ddlUserGroup.SelectedValue });
 
                 foreach (var principalName in principals)
                 {

@@ -133,7 +133,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Users
                     // without waiting for the cache to expire.
                     WebUserContext.ClearCache();
 
-                    this.CloseModalWindow(reload: true);
+                    this.CloseModalWindow(refreshParent: true);
                 }
             };
 

@@ -2,7 +2,6 @@ using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Embedded;
 using Privobex.ProGet.Executions.PostgresMigrator;
-using Privobex.ProGet.Extensibility.ApplicationStatus;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Onboarding;
 using Privobex.Serialization;

@@ -1,4 +1,3 @@
-using Privobex.ProGet.Extensibility.ApplicationStatus;
 using Privobex.ProGet.WebApplication.Resources;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Privobex.Data;
-using Privobex.Data.SqlClient;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Executions;

@@ -1,6 +1,5 @@
 using Privobex.Data;
 using Privobex.ExecutionEngine.Variables;
-using Privobex.ProGet.ReleaseNotes;
 using Privobex.ProGet.Security;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

@@ -3,7 +3,6 @@ using System.Reflection;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility;
 using Privobex.Extensibility.VariableFunctions;
-using Privobex.Internals;
 using Privobex.ProGet.Notifiers;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Security;

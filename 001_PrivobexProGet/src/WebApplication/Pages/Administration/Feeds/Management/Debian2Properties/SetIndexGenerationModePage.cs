@@ -1,4 +1,4 @@
-using Privobex.AH;
+using static Privobex.AH;
 using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds.Debian2;

@@ -1,5 +1,4 @@
 using Privobex.Data;
-using Privobex.ProGet.Controls;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds.NuGet;
 using Privobex.ProGet.WebApplication.Controls;

@@ -1,5 +1,4 @@
 using Privobex.Data;
-using Privobex.ProGet.Controls;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Feeds;

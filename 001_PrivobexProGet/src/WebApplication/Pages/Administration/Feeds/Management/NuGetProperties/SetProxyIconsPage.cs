@@ -1,4 +1,3 @@
-using Privobex.ProGet.Controls;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds.NuGet;
 using Privobex.ProGet.WebApplication.Security;
