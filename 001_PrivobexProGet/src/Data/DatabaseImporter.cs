@@ -503,7 +503,7 @@ public static class DatabaseImporter
 
                 // Matches case-insensitively and returns the known spelling; an unknown value is
                 // kept as it was.
-                foreach (var v in Privobex.ProGet.Domains.FeedTypes.GetValues())
+                foreach (var v in Privobex.ProGet.Data.Domains.FeedTypes.GetValues())
                 {
                     if (v.Equals(feedType, StringComparison.OrdinalIgnoreCase))
                         return v;

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using Privobex.Diagnostics;
-using Privobex.ExecutionEngine.Executions;
 using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
 using Privobex.ProGet.Feeds;

@@ -1,6 +1,5 @@
 using Privobex.Data;
 using Privobex.Diagnostics;
-using Privobex.ExecutionEngine.Executions;
 using Privobex.Extensibility;
 using Privobex.IO;
 using Privobex.ProGet.Data;

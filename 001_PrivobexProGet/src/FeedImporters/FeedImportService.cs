@@ -5,7 +5,6 @@ using Privobex.Agents;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.Extensibility.Credentials;
 using Privobex.IO;
 using Privobex.ProGet.Executions;
 using Privobex.ProGet.FeedImporters.Artifactory;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.SqlServer;
 using Privobex.Serialization;
 using Npgsql;
 

@@ -1,6 +1,4 @@
 using Privobex.Diagnostics;
-using Privobex.Extensibility.Providers;
-using Privobex.PackageVulnerabilityReports.Models;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Data.Tables;

@@ -7,7 +7,6 @@ using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Licenses;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.Notifiers;
-using Privobex.ProGet.Npgsql;
 using Privobex.ProGet.Policies;
 using Privobex.ProGet.RMetadata;
 using Privobex.ProGet.Vulnerabilities;

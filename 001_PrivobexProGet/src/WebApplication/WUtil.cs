@@ -1,15 +1,11 @@
 using System.Diagnostics;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
-using Privobex.ExecutionEngine.IO;
 using Privobex.Extensibility;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.IO;
-using Privobex.ProGet.Api;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
-using Privobex.ProGet.IO;
-using Privobex.ProGet.Storage;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.UPack;
 using Privobex.UPack.Packaging;

@@ -7,7 +7,6 @@ using System.Text.Json.Serialization;
 using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
 using Privobex.Documentation;
-using Privobex.ProGet.FeedImporters.Input;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Composer;
 using Privobex.ProGet.Feeds.Debian2;

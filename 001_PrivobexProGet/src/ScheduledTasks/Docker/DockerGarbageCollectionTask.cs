@@ -1,4 +1,3 @@
-using Privobex.Extensions.Scheduling;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.ScheduledTasks;
 

@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
-using Privobex.Extensions.Scheduling;
 using Privobex.ProGet.Extensions.FileSystems;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Assets;

@@ -1,6 +1,5 @@
 using Privobex.Data;
 using Privobex.Diagnostics;
-using Privobex.Extensions.Scheduling;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.HealthCheck;

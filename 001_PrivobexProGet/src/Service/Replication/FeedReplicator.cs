@@ -14,7 +14,6 @@ using System.Threading.Tasks;
 using Gibraltar.Agent;
 using Gibraltar.Agent.Metrics;
 using Privobex.Diagnostics;
-using Privobex.Hosting;
 using Privobex.IO;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;

@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using Privobex.Data;
 using Privobex.Diagnostics;
-using Privobex.ProGet.Configurations;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Assets;

@@ -1,11 +1,9 @@
 using System.ComponentModel;
 using System.Data;
 using Privobex.Agents;
-using Privobex.CommandLine;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Executions;
-using Privobex.ProGet.Plugins;
 using Privobex.ProGet.Service.Executions;
 using Privobex.TaskRunners;
 using Privobex.Serialization;

@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using Privobex.ProGet.Configurations;
 using Privobex.ProGet.Data;
 using Privobex.TaskRunners;
 #nullable enable

@@ -7,7 +7,6 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Service.Executions;
 using Privobex.ProGet.Service.Replication;
-using CategoryAttribute = Privobex.Web.CategoryAttribute;
 
 namespace Privobex.ProGet.Service.TaskRunners;
 

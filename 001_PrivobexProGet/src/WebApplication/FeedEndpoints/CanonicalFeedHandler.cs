@@ -3,7 +3,6 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Diagnostics;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Licensing;
-using Privobex.ProGet.WebApplication.Improbable;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;

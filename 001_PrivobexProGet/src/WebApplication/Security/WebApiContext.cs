@@ -66,7 +66,7 @@ public sealed class WebApiContext : IPackageDownloadContext
             // Without a key, the browser identity is used, falling back to the anonymous user's
             // name.
             if (this.keyData == null)
-                return this.httpContext.User?.Identity?.Name ?? UserDirectory.AnonymousUser.Name;
+                return this.httpContext.User?.Identity?.Name ?? Privobex.Extensibility.UserDirectories.UserDirectory.AnonymousUser.Name;
             
             if(this.keyUser != null)
                 return this.keyUser.Name + " (API)"; // We should always have a user name for keyUser; but this is here just in case
@@ -371,7 +371,7 @@ public sealed class WebApiContext : IPackageDownloadContext
         // Without a key the browser user, or the anonymous user, is checked; an impersonating key
         // checks its user; only a key without a user uses its task list.
         if (this.KeyData == null)
-            user = WebSecurity.UserInfo ?? UserDirectory.AnonymousUser;
+            user = WebSecurity.UserInfo ?? Privobex.Extensibility.UserDirectories.UserDirectory.AnonymousUser;
         else if (this.keyUser != null)
             user = this.keyUser;
         else

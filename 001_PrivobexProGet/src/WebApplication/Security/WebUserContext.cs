@@ -17,7 +17,7 @@ namespace Privobex.ProGet.WebApplication.Security
         /// Compares the current user against the shared anonymous user object, so a missing context
         /// (null user) is not treated as anonymous.
         /// </summary>
-        public static bool IsAnonymous => object.Equals(UserContext.Current?.UserInfo, UserDirectory.AnonymousUser);
+        public static bool IsAnonymous => object.Equals(UserContext.Current?.UserInfo, Privobex.Extensibility.UserDirectories.UserDirectory.AnonymousUser);
         public static IUserDirectoryUser UserInfo => UserContext.Current?.UserInfo;
 
         public static void ClearCache()

@@ -15,7 +15,6 @@ using Privobex.ExecutionEngine;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.NuGet;
-using Privobex.ProGet.Symbols;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;

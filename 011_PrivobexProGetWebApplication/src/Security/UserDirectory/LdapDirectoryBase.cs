@@ -7,7 +7,7 @@ using Privobex.Extensibility.UserDirectories;
 
 namespace Privobex.ProGet.WebApplication.Security.UserDirectory
 {
-    internal abstract class LdapDirectoryBase : UserDirectory
+    internal abstract class LdapDirectoryBase : Privobex.Extensibility.UserDirectories.UserDirectory
     {
         /// <summary>
         /// Each matched special character becomes a backslash and two hex digits, e.g. "," becomes

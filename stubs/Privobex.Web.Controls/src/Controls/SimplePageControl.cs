@@ -1,4 +1,5 @@
 // Stand-in for the maker's web framework: the base of page controls.
+using System.Collections;
 using Privobex.Web.ClientResources;
 using Privobex.Web.PageFree;
 
@@ -7,9 +8,10 @@ namespace Privobex.Web.Controls;
 /// <summary>
 /// A control with child controls. Its life on a page: InitializeAsync when the page is built,
 /// then BeforeWriteHtmlAsync and WriteHtml when it is rendered; GetClientResources names the
-/// scripts and styles it needs. A hidden control (Visible false) renders nothing.
+/// scripts and styles it needs. A hidden control (Visible false) renders nothing. Content can be
+/// given with a collection initializer (it is added as AhControls.Add adds it).
 /// </summary>
-public class SimplePageControl : ISimpleControl
+public class SimplePageControl : ISimpleControl, IEnumerable<ISimpleControl>
 {
     private IList<ISimpleControl>? controls;
     private string? id;
@@ -20,6 +22,9 @@ public class SimplePageControl : ISimpleControl
     public SimplePageControl(params object?[] content) => AhControls.Add(this.Controls, content);
 
     public IList<ISimpleControl> Controls => this.controls ??= this.CreateControlCollection();
+    public void Add(params object?[]? content) => AhControls.Add(this.Controls, content);
+    public IEnumerator<ISimpleControl> GetEnumerator() => this.Controls.GetEnumerator();
+    IEnumerator IEnumerable.GetEnumerator() => this.GetEnumerator();
     public SimplePageControl? Parent { get; internal set; }
     /// <summary>
     /// The page being served for the current request.

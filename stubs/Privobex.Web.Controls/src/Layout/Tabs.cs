@@ -41,6 +41,8 @@ public abstract class TabsBase : Ul
         this.Class = "tabs " + style;
         AhControls.Add(this.Controls, tabs);
     }
+
+    public void Add(object? text, string? url, bool selected = false) => this.Controls.Add(new Tab(text, url, selected));
 }
 
 public class UnderlinedTabs(IEnumerable<Tab> tabs) : TabsBase("underlined", tabs)

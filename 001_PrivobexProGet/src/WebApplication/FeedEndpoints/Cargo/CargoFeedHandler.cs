@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using Privobex.App;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Cargo;
 using Privobex.ProGet.WebApplication.Pages.Administration.ApiKeys;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Privobex.App;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Composer;
 using Privobex.ProGet.Vulnerabilities;

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.Internal;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Debian2;
 using Privobex.Security;

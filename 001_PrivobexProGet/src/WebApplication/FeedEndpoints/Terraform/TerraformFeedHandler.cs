@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Privobex.IO;
 using Privobex.ProGet.Feeds;
-using Privobex.ProGet.Feeds.Packages;
 using Privobex.ProGet.Feeds.Terraform;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Licensing;
-using Privobex.ProGet.WebApplication.Api;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
 using Privobex.Web.Handlers;

@@ -4,7 +4,6 @@ using Privobex.Data;
 using Privobex.Licensing;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
-using Privobex.ProGet.UI.Controls;
 using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;

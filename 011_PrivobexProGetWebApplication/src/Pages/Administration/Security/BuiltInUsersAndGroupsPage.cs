@@ -230,9 +230,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security
             );
         }
 
-        protected override WebApplication.Controls._ToPrivobexLib.MultiButtonLink GetTopRightMultiButtonLink()
+        protected override MultiButtonLink GetTopRightMultiButtonLink()
         {
-            return new WebApplication.Controls._ToPrivobexLib.MultiButtonLink(
+            return new MultiButtonLink(
                 new ModalHyperLink(ExportUsersAndGroupsPage.BuildUrl(false), "Export Users & Groups"),
                 new ModalHyperLink(ImportUsersAndGroupsPage.BuildUrl(), "Import Users & Groups")
             );

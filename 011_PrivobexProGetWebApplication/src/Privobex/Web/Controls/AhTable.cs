@@ -421,6 +421,20 @@ namespace Privobex.Web.Controls
         public AhTableHeaderCell(object content) : base("th", content) { }
         public AhTableHeaderCell(params object[] content) : base("th", content) { }
 
+        /// <summary>
+        /// The column width in pixels, written as the cell's inline style.
+        /// </summary>
+        public int? Width
+        {
+            get => this.width;
+            set
+            {
+                this.width = value;
+                this.Style = value.HasValue ? $"width: {value}px;" : null;
+            }
+        }
+        private int? width;
+
         public string OrderByKey
         {
             get => this.Attributes["data-orderby"];

@@ -2,7 +2,6 @@ using System;
 using System.Data.Common;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.ExecutionEngine.Exporters;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Security;

@@ -6,7 +6,6 @@ using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.NuGet;
 using Privobex.ProGet.Feeds.NuGet.V3;
 using Privobex.ProGet.Licensing;
-using Privobex.ProGet.PackageDetailProviders;
 using Privobex.ProGet.Vulnerabilities;
 using Privobex.ProGet.WebApplication;
 using Privobex.ProGet.WebApplication.FeedEndpoints;

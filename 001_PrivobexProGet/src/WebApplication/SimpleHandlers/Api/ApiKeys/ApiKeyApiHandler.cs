@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Privobex.Diagnostics;
 using static Privobex.PrivobexLib;
-using Privobex.Logging;
 using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;

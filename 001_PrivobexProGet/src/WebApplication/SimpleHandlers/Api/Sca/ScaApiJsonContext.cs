@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Privobex.ProGet.Insights;
 using Privobex.Web;
 
 using System.Text.Json;

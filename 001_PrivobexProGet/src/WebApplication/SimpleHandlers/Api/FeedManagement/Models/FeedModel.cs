@@ -2,7 +2,6 @@ using System.Text;
 using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Extensions.Docker;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.ProGet.Feeds.NuGet;
