@@ -1,5 +1,5 @@
-// Stand-in for Privobex.SDK from the maker's core library: the running product's name, version and
-// public URL, and HTTP clients that identify the product.
+// Stand-in for the maker's Privobex.SDK: what the running product says about itself (name,
+// version, public base URL) and the HTTP client it uses for outgoing requests.
 namespace Privobex;
 
 public static class SDK
@@ -7,10 +7,13 @@ public static class SDK
     public static string ProductName => PrivobexLib.ApplicationName;
     public static Version ProductVersion => PrivobexLib.ApplicationVersion;
     /// <summary>
-    /// The product's public base URL, when the application has set one.
+    /// The product's public URL, set by the host; null until it is.
     /// </summary>
     public static string? BaseUrl { get; set; }
 
+    /// <summary>
+    /// A client that names the product in its User-Agent header and uses the default proxy.
+    /// </summary>
     public static HttpClient CreateHttpClient()
     {
         var client = new HttpClient();
