@@ -13,6 +13,12 @@ partial class DB
     public static Task FeedPackages_DeletePackageAsync(int? Feed_Id, int? PackageName_Id)
         => Context.Default.FeedPackages_DeletePackageAsync(Feed_Id, PackageName_Id);
 
+    public static IList<Tables.PackageNameIds> FeedPackages_GetOrphaned(int? Feed_Id)
+        => Context.Default.FeedPackages_GetOrphaned(Feed_Id).ToList();
+
+    public static Task<IList<Tables.PackageNameIds>> FeedPackages_GetOrphanedAsync(int? Feed_Id)
+        => Context.Default.FeedPackages_GetOrphanedAsync(Feed_Id);
+
     public static void FeedPackages_SetLatestVersions(int? Feed_Id, int? PackageName_Id, string Value2, string Value3)
         => Context.Default.FeedPackages_SetLatestVersions(Feed_Id, PackageName_Id, Value2, Value3);
 
@@ -34,6 +40,14 @@ partial class DB
         public Task FeedPackages_DeletePackageAsync(int? Feed_Id, int? PackageName_Id)
         {
             return this.ExecuteNonQueryAsync("FeedPackages_DeletePackage", ArgFactory.FeedPackages_DeletePackage(Feed_Id, PackageName_Id));
+        }
+        public IEnumerable<Tables.PackageNameIds> FeedPackages_GetOrphaned(int? Feed_Id)
+        {
+            return this.EnumerateTable<Tables.PackageNameIds>("FeedPackages_GetOrphaned", ArgFactory.FeedPackages_GetOrphaned(Feed_Id));
+        }
+        public Task<IList<Tables.PackageNameIds>> FeedPackages_GetOrphanedAsync(int? Feed_Id)
+        {
+            return this.ExecuteTableAsync<Tables.PackageNameIds>("FeedPackages_GetOrphaned", ArgFactory.FeedPackages_GetOrphaned(Feed_Id));
         }
         public void FeedPackages_SetLatestVersions(int? Feed_Id, int? PackageName_Id, string Value2, string Value3)
         {

@@ -96,6 +96,7 @@ namespace Privobex.ProGet.Feeds
         /// </summary>
         public FeedType FeedType => Enum.Parse<FeedType>(this.Data.FeedType_Name, true);
         public string FeedTypeName => this.Data.FeedType_Name;
+        public string? FeedDescription => this.Data.Feed_Description;
         /// <summary>
         /// Gets the storage path.
         /// </summary>

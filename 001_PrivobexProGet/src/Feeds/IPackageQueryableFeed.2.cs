@@ -24,7 +24,7 @@ public interface IPackageQueryableFeed<TPackageVersionRow, TVersion> : IPackageQ
         {
             // Versions are parsed rather than compared as strings; with stableOnly, prereleases
             // are dropped before grouping per package name.
-            foreach (var packageRows in Privobex.ProGet.Data.DB.FeedPackageVersions_GetPackageVersions(this.FeedId, null, this.FeedType.ToPUrlPackageType(), group, name).Where(v => !stableOnly || !PackageVersion<TVersion>.Parse(v.Package_Version).IsPrerelease).GroupBy(v => v.PackageName_Id))
+            foreach (var packageRows in Privobex.ProGet.Data.DB.FeedPackageVersions_GetPackageVersions(this.FeedId, null, FeedTypes.ToPUrlPackageType(this.FeedType), group, name).Where(v => !stableOnly || !PackageVersion<TVersion>.Parse(v.Package_Version).IsPrerelease).GroupBy(v => v.PackageName_Id))
             {
                 // Newest first, so rows[0] is the latest version, and the version list keeps that
                 // order because Distinct keeps first occurrences.
@@ -44,7 +44,7 @@ public interface IPackageQueryableFeed<TPackageVersionRow, TVersion> : IPackageQ
             // A null or empty version means no filter, so every version of the package is
             // returned.
             var parsedVersion = !string.IsNullOrEmpty(version) ? PackageVersion<TVersion>.Parse(version) : null;
-            var packageRows = Privobex.ProGet.Data.DB.FeedPackageVersions_GetPackageVersions(this.FeedId, null, this.FeedType.ToPUrlPackageType(), group, name);
+            var packageRows = Privobex.ProGet.Data.DB.FeedPackageVersions_GetPackageVersions(this.FeedId, null, FeedTypes.ToPUrlPackageType(this.FeedType), group, name);
 
             foreach (var p in packageRows)
             {

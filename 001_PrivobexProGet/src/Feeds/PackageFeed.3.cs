@@ -1,12 +1,9 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using Privobex.Diagnostics;
-using Privobex.ExecutionEngine.IO;
 using Privobex.IO;
 using Privobex.ProGet.Data;
 using static Privobex.ProGet.Data.DB;
-using Privobex.ProGet.Documentation;
-using Privobex.ProGet.Extensibility.Connectors;
 using Privobex.ProGet.Feeds.Assets;
 using Privobex.ProGet.Notifiers;
 

@@ -9,27 +9,13 @@ using System.Text.Json.Serialization;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
-using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
-using Privobex.Net;
-using Privobex.ProGet.Auditing;
-using Privobex.ProGet.Connectors;
-using Privobex.ProGet.Credentials;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Extensions;
-using Privobex.ProGet.Extensions.Client;
-using Privobex.ProGet.Extensions.Connectors;
-using Privobex.ProGet.Feeds.Arsenal;
-using Privobex.ProGet.Feeds.Symbols;
-using Privobex.ProGet.IsolatedExecution.Agent;
 using Privobex.ProGet.Licenses;
-using Privobex.ProGet.UPack;
-using Privobex.ProGet.UPack.Protocol;
-using Privobex.ProGet.WebApplications;
 using Privobex.Security;
-using CompressionMode = Privobex.ProGet.UPack.Protocol.CompressionMode;
 
 #nullable enable
 

@@ -8,18 +8,13 @@ using System.Threading.Tasks;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.FileSystems;
-using Privobex.Extensibility.Notifications;
-using Privobex.Extensibility.Operations;
 using Privobex.ExecutionEngine;
-using Privobex.ExecutionEngine.Mappers;
 using Privobex.Serialization;
 using Privobex.UPack;
 using Privobex.UPack.Packaging;
 using Privobex.Web;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.Import;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Webhooks;
 
 namespace Privobex.ProGet.Feeds;
 

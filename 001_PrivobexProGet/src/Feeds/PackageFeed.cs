@@ -4,16 +4,11 @@ using System.Xml.Serialization;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.FileSystems;
-using Privobex.Extensibility.RetentionPolicies;
 using Privobex.IO;
-using Privobex.ProGet.Compliance;
-using Privobex.ProGet.ComponentModel;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.HealthCheck;
-using Privobex.ProGet.Feeds.Xml;
 using Privobex.ProGet.Policies;
-using Privobex.ProGet.Xml;
 using Privobex.Serialization;
 using Tables = Privobex.ProGet.Data.Tables;
 

@@ -22,7 +22,7 @@ namespace Privobex.ProGet.WebApplication.Controls
                     new Tab("Overview", ScaOverviewPage.BuildUrl(), typeof(T) == typeof(ScaOverviewPage)),
                     new Tab("Projects & Builds", ListProjectsPage.BuildUrl(), typeof(T) == typeof(ListProjectsPage)),
                     new Tab("Licenses", LicensesOverviewPage.BuildUrl(), typeof(T) == typeof(LicensesOverviewPage)),
-                    new Tab("Vulnerabilities", VulnerabilitiesOverviewPage.BuildUrl(), typeof(T) == typeof(VulnerabilitiesOverviewPage))
+                    new Tab("Vulnerabilities", Pages.Vulnerabilities.ListVulnerabilitiesPage.BuildUrl(), typeof(T) == typeof(Pages.Vulnerabilities.ListVulnerabilitiesPage))
                 );
 
             // With no multi-button, only the tabs are rendered. showMultiButton hides the button

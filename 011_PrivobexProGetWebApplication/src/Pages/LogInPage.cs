@@ -384,7 +384,7 @@ internal sealed class LogInPage : ProGetSimplePage, IPrivilegesValidator
                     throw new InvalidOperationException("Username and Password are required.");
                 }
 
-                var authTicketUser = WebSecurity.GetUser(txtUserName.Value, txtPassword.Password);
+                var authTicketUser = WebSecurity.GetUser(txtUserName.Value, txtPassword.PasswordValue);
 
                 // Failed credentials show only the generic message and do not reveal whether the
                 // user exists.

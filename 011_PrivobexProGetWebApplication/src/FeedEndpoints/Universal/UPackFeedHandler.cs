@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
-using Privobex.Extensibility.SecureResources;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
@@ -107,7 +106,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         }
         else
         {
-            var pkg = await feed.GetPackagesAsync(packageNameId, null, includeVirtual: true, cancellationToken)
+            var pkg = await feed.GetPackagesAsync(packageNameId, null, includeConnectors: true, cancellationToken)
               .OrderByDescending(p => p.Version)
               .FirstOrDefaultAsync(cancellationToken);
 
@@ -252,7 +251,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
 
         var package = await GetPackageAsync(feed, url, cancellationToken: context.CancellationToken);
 
-        await feed.DeletePackageAsync(package.PUrl, false, null, context.CancellationToken);
+        await feed.DeletePackageAsync(package.PUrl, false, context.CancellationToken);
     }
     private static async Task ProcessDownloadRequestAsync(UPackFeed feed, AhHttpContext context, Security.WebApiContext apiContext, string url)
     {
@@ -377,7 +376,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
             return;
         }
 
-        using var packageStream = await feed.OpenLocalPackageAsync(package, OpenPackageOptions.None, context.CancellationToken)
+        using var packageStream = await feed.OpenLocalPackageAsync(package.PUrl, OpenPackageOptions.None, context.CancellationToken)
             ?? throw new HttpException(404, "The package file was not found.");
 
         using var sourceZip = new ZipArchive(packageStream, ZipArchiveMode.Read);
@@ -444,7 +443,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
 
         if (string.IsNullOrEmpty(package.IconUrl))
         {
-            context.Response.Redirect(feed.FeedType == FeedType.Romp ? "/resources/images/icons/package-romp.svg" : "/resources/images/icons/package.svg");
+            context.Response.Redirect("/resources/images/icons/package.svg");
             return;
         }
 
@@ -461,7 +460,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         {
             var iconEntryName = "package/" + package.IconUrl["package://".Length..];
 
-            var file = await feed.GetFileWithinPackageAsync(package, iconEntryName, context.CancellationToken)
+            var file = await feed.GetFileWithinPackageAsync(package.PUrl, iconEntryName, context.CancellationToken)
                 ?? throw new HttpException(404, $"Icon {iconEntryName} not found in package.");
 
             context.Response.ContentType = MimeMapping.GetMimeMapping(iconEntryName);
@@ -754,7 +753,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         {
             try
             {
-                var fileInfos = await feed.ListFilesWithinPackageAsync(package).ToListAsync(context.CancellationToken);
+                var fileInfos = await feed.ListFilesWithinPackageAsync(package.PUrl).ToListAsync(context.CancellationToken);
                 return MungeFileData(fileInfos);
             }
             catch

@@ -183,7 +183,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
             // "unchanged". When none is stored it reads "not required".
             var txtPassword = new AhPasswordInput {
                 Placeholder = config.Password != null ? "unchanged" : "not required",
-                Password = config.Password
+                PasswordValue = config.Password
             };
 
             var ddlAuthMode = new Select(
@@ -339,7 +339,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
                     }
 
                     cfg.UserName = txtUserName.Value;
-                    cfg.Password = txtPassword.Password;
+                    cfg.Password = txtPassword.PasswordValue;
                     // The "Default" option has the value "", which fails bool.TryParse and is
                     // stored as null. "false" and "true" map to Basic and Bearer.
                     cfg.UseBearerAuth = bool.TryParse(ddlAuthMode.SelectedValue, out var useBearerAuth) ? useBearerAuth : null;

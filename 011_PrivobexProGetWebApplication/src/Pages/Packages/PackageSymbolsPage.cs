@@ -22,17 +22,17 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
         /// <summary>
         /// Builds the link to the symbols tab for one package version in the given feed.
         /// </summary>
-        public static string BuildUrl(FeedId feedId, BrowsablePackageId package)
+        public static string BuildUrl(FeedId feedId, PackageVersionId package)
         {
             return BuildPackageUrl<PackageSymbolsPage>(feedId, package);
         }
         protected override async Task AddContentControlsAsync(ContentContainer content)
         {
-            this.Title = this.Package.Title + " Symbols";
+            this.Title = this.Package.DisplayName + " Symbols";
 
             // Symbol data is only queried for NuGet feeds, so any other feed type gets an error
             // box and no table.
-            if (this.Feed is not NuGetFeed)
+            if (this.PackageFeed is not NuGetFeed)
             {
                 content.Controls.Add(InfoBox.Error(new P("Symbols are only supported for NuGet feeds.")));
                 return;
@@ -40,12 +40,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
 
             using var context = new Context();
 
-            var allVersions = await context.NuGet_GetPackageAsync(feedId: this.Feed.FeedId, packageName: this.PackageName, version: this.PackageVersion);
+            var allVersions = await context.NuGet_GetPackageAsync(feedId: this.PackageFeed.FeedId, packageName: this.PackageName, version: this.PackageVersion);
             // The lookup can return several rows; only the first is used, and an empty result
             // becomes a 404.
             var packageFile = allVersions.FirstOrDefault() ?? throw new HttpException(404, "Package not found.");
 
-            var symbols = await context.NuGet_GetPackageSymbolsAsync(feedId: this.Feed.FeedId, packageVersionId: packageFile.PackageVersion_Id);
+            var symbols = await context.NuGet_GetPackageSymbolsAsync(feedId: this.PackageFeed.FeedId, packageVersionId: packageFile.PackageVersion_Id);
 
             // A 16-byte Symbol_Id is shown in GUID form; any other length is shown as hex.
             var symbolTable = symbols.Select(s => new
@@ -79,7 +79,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                     InfoBoxType.Warning,
                     "No symbols in this package have been indexed, but this package does have symbols. ",
                     "It may be possible to fix this by re-indexing the symbols in this feed from the ",
-                    new A(Feeds.Manage.ManageFeedPropertiesPage.BuildUrl(this.Feed.FeedId), "manage feed page") { Target = "_top" },
+                    new A(Feeds.Manage.ManageFeedPropertiesPage.BuildUrl(this.PackageFeed.FeedId), "manage feed page") { Target = "_top" },
                     "."
                 )
                 {

@@ -37,6 +37,14 @@ public static class AhControls
     }
     public static void AddRange(this IList<ISimpleControl> controls, params object?[] content) => controls.Add(content);
     /// <summary>
+    /// Adds content as Add does and returns the collection, so further calls can be chained.
+    /// </summary>
+    public static IList<ISimpleControl> AddFluent(this IList<ISimpleControl> controls, params object?[]? content)
+    {
+        controls.Add(content);
+        return controls;
+    }
+    /// <summary>
     /// Adds items to a typed control collection (for example the rows of a table); nulls are
     /// skipped.
     /// </summary>

@@ -191,11 +191,14 @@ namespace Privobex.Web.Controls
         public ActionHandlerDirective Action { get; }
         public string? ConfirmationMessage { get; set; }
         public bool RefreshOnClose { get; set; }
-        public bool UpdateOnClose { get; set; }
+        /// <summary>
+        /// The control the call changes; the page is then reloaded to show it.
+        /// </summary>
+        public SimplePageControl? UpdateOnClose { get; set; }
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
-            this.Attributes["onclick"] = GetScript(this.Action, this.ConfirmationMessage, this.RefreshOnClose || this.UpdateOnClose);
+            this.Attributes["onclick"] = GetScript(this.Action, this.ConfirmationMessage, this.RefreshOnClose || this.UpdateOnClose != null);
             base.WriteHtml(writer);
         }
 
@@ -216,11 +219,14 @@ namespace Privobex.Web.Controls
         public ActionHandlerDirective Action { get; }
         public string? ConfirmationMessage { get; set; }
         public bool RefreshOnClose { get; set; }
-        public bool UpdateOnClose { get; set; }
+        /// <summary>
+        /// The control the call changes; the page is then reloaded to show it.
+        /// </summary>
+        public SimplePageControl? UpdateOnClose { get; set; }
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
-            this.Attributes["onclick"] = ActionHyperLink.GetScript(this.Action, this.ConfirmationMessage, this.RefreshOnClose || this.UpdateOnClose);
+            this.Attributes["onclick"] = ActionHyperLink.GetScript(this.Action, this.ConfirmationMessage, this.RefreshOnClose || this.UpdateOnClose != null);
             base.WriteHtml(writer);
         }
     }

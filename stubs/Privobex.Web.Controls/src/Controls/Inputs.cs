@@ -1,4 +1,5 @@
 // Stand-in for the maker's web framework: form inputs whose values are posted back to the page.
+using System.Security;
 using static Privobex.PrivobexLib.Util;
 
 namespace Privobex.Web.Controls;
@@ -180,11 +181,15 @@ public class AhPasswordInput : AhInputBase
 {
     public AhPasswordInput() : base("password") => this.AllowBrowserAutoComplete = false;
 
-    public string? Password { get; set; }
-    public string? PasswordValue => this.Password;
+    public SecureString? Password
+    {
+        get => this.PasswordValue is null ? null : AH.CreateSecureString(this.PasswordValue);
+        set => this.PasswordValue = value.Unprotect();
+    }
+    public string? PasswordValue { get; set; }
 
-    protected override void SetValue(string value) => this.Password = value;
-    protected override string? ValidatedValue => this.Password;
+    protected override void SetValue(string value) => this.PasswordValue = value;
+    protected override string? ValidatedValue => this.PasswordValue;
 }
 
 /// <summary>

@@ -88,7 +88,7 @@ public class ExtensionEditor
                 case FieldEditMode.Password:
                     var password = new AhPasswordInput();
                     string? bound = null;
-                    return new(property, password, v => bound = (string?)v, () => string.IsNullOrEmpty(password.Password) ? bound : password.Password);
+                    return new(property, password, v => bound = (string?)v, () => string.IsNullOrEmpty(password.PasswordValue) ? bound : password.PasswordValue);
                 case FieldEditMode.Multiline:
                     var area = new AhTextArea { Rows = 5 };
                     return new(property, area, v => area.Value = (string?)v, () => EmptyToNull(area.Value));

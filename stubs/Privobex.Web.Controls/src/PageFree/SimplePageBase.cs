@@ -18,8 +18,13 @@ namespace Privobex.Web.PageFree;
 /// postback form, and the footer). A request naming an [AjaxMethod] method calls it instead (see
 /// Ajax). A redirect, Response.End or CloseModalWindow stops it early.
 /// </summary>
-public abstract class SimplePageBase : IHttpAsyncHandler
+public abstract class SimplePageBase : IHttpAsyncHandler, Privobex.Diagnostics.ILogSink
 {
+    /// <summary>
+    /// A page logs to the process-wide log.
+    /// </summary>
+    void Privobex.Diagnostics.ILogSink.Log(Privobex.Diagnostics.IMessage message) => Privobex.Diagnostics.Logger.Log(message);
+
     /// <summary>
     /// Form fields a postback carries: the client ID of the control it targets, the event name
     /// and the event argument.

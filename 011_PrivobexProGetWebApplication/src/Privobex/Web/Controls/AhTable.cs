@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using static Privobex.PrivobexLib.Util;
@@ -56,6 +57,10 @@ namespace Privobex.Web.Controls
         public AhTableHead Head { get; } = new AhTableHead();
         public AhTableBody Body { get; } = new AhTableBody();
         public Func<(int? Skip, int? Take, string OrderBy, bool Descending), Task<IEnumerable<AhTableRow>>> GetRows { get; set; }
+        /// <summary>
+        /// Fetches the rows for the "ahTable" callback when GetRows is not set.
+        /// </summary>
+        public Func<AhTableFilter, CancellationToken, IAsyncEnumerable<AhTableRow>> GetRowsAsync { get; set; }
         public string[] SelectedValues { get; set; }
 
         /// <summary>
@@ -92,8 +97,20 @@ namespace Privobex.Web.Controls
         {
             this.Body.Rows.Add(bodyRows);
         }
+        public AhTable(AhTableHeaderRow headerRow, IEnumerable<AhTableRow> rows)
+            : this(headerRow, rows.ToArray())
+        {
+        }
+        public AhTable(IEnumerable<AhTableRow> rows)
+            : this(rows.ToArray())
+        {
+        }
 
         public void AddRow(AhTableRow row) => this.Body.Rows.Add(row);
+        /// <summary>
+        /// Adds a body row with one cell per item.
+        /// </summary>
+        public void AddRow(object first, object second, params object[] rest) => this.Body.Rows.Add(new AhTableRow([first, second, .. rest]));
         public void AddHeaderRow(AhTableHeaderRow row) => this.Head.Rows.Add(row);
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
@@ -173,19 +190,22 @@ namespace Privobex.Web.Controls
 
             try
             {
-                if (this.GetRows == null)
+                if (this.GetRows == null && this.GetRowsAsync == null)
                     throw new InvalidOperationException("GetRows is not set");
 
                 var state = JsonConvert.DeserializeObject<JObject>(eventArgument);
 
                 // Only "descending" must be present; Value<bool> on a missing token throws and
                 // ends up in the error branch.
-                var rows = await this.GetRows((
+                var filter = (
                     Skip: state["skip"].Value<int?>(),
                     Take: state["take"].Value<int?>(),
                     OrderBy: state["orderBy"].Value<string>(),
                     Descending: state["descending"].Value<bool>()
-                ));
+                );
+                var rows = this.GetRows != null
+                    ? await this.GetRows(filter)
+                    : await this.GetRowsAsync(new AhTableFilter(filter.Skip, filter.Take, filter.OrderBy, filter.Descending), context.CancellationToken).ToListAsync(context.CancellationToken);
 
                 if (this.AllowSelecting)
                 {
@@ -265,6 +285,11 @@ namespace Privobex.Web.Controls
             }
         }
     }
+
+    /// <summary>
+    /// The page, order and direction of the rows an AhTable asks for.
+    /// </summary>
+    public sealed record AhTableFilter(int? Skip, int? Take, string OrderBy, bool Descending);
 
     public class AhTableHead : Element
     {

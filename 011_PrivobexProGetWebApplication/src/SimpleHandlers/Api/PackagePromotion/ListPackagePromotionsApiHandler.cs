@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.ProGet.Api.Security;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.WebApplication.Security;
@@ -18,7 +17,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
     [CanonicalUrl("/api/promotions/list")]
     internal sealed class ListPackagePromotionsApiHandler : ProGetApiKeySecuredHandler
     {
-        protected override Task ProcessRequestAsync(AhHttpContext context, LoggedResponseStream output, WebApiContext apiContext)
+        protected override Task ProcessRequestAsync(AhHttpContext context, Stream output, WebApiContext apiContext)
         {
             StandardApiHandler.EnsureMethod(context, "GET");
 

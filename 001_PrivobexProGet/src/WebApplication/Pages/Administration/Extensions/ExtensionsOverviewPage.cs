@@ -170,7 +170,7 @@ internal sealed class ExtensionsOverviewPage : ProGetSimplePage
         {
             var extensionsTable = new AhTable(
                 headerRow: new("Name", "Latest Version", "Description"),
-                dataRows: (from e in newExtensions
+                rows: (from e in newExtensions
                           where !unloadedExtensions.Any(u => u.Name == e.denName)
                           select new AhTableRow(
                               new AhTableCell(
@@ -199,7 +199,7 @@ internal sealed class ExtensionsOverviewPage : ProGetSimplePage
         {
             var extensionsTable = new AhTable(
                 headerRow: new("Name", "Installed Version", "Latest Version", "Description", new AhTableHeaderCell()),
-                dataRows: (from e in installedExtensions
+                rows: (from e in installedExtensions
                           select new AhTableRow(
                               new AhTableCell(
                                   new Img(e.icon is not null ? Ajax.GetUrl(DownloadPackageIcon) + "?iconUrl=" + HttpUtility.UrlEncode(e.icon): "/resources/images/layout/logo.svg", e.name),

@@ -39,7 +39,7 @@ internal sealed class FeedModel
         this.Description = f.Feed_Description;
         this.Active = f.Active_Indicator;
         this.CacheConnectors = f.Cache_Connectors_Indicator;
-        this.Connectors = db.Feeds_GetFeedConnectors(feed_Id: f.Feed_Id).Select(s => s.Connector_Name).ToArray();
+        this.Connectors = db.Feeds_GetFeedConnectors(Feed_Id: f.Feed_Id).Select(s => s.Connector_Name).ToArray();
         // Global variables (null Feed_Id) are included with the feed's own; ToDictionary throws if
         // a global and a feed variable share a name.
         this.VariableDictionary = db.Variables_GetVariables().Where(v => v.Feed_Id == f.Feed_Id || (v.Feed_Id == null)).ToDictionary(mc => mc.Variable_Name.ToString(), mc => PrivobexLib.UTF8Encoding.GetString(mc.Variable_Value));
@@ -81,7 +81,7 @@ internal sealed class FeedModel
 
         // throwOnError makes one unreadable stored rule fail the whole model rather than drop that
         // rule.
-        this.RetentionRules = [.. db.FeedRetentionRules_GetRules(feed_Id: f.Feed_Id).Select(s => new FeedRetentionJsonModel(Persistence.DeserializeFromPersistedObjectXml<FeedRetentionRuleConfiguration>(s.FeedRetention_Configuration, throwOnError: true)))];
+        this.RetentionRules = [.. db.FeedRetentionRules_GetRules(Feed_Id: f.Feed_Id).Select(s => new FeedRetentionJsonModel(Persistence.DeserializeFromPersistedObjectXml<FeedRetentionRuleConfiguration>(s.FeedRetention_Configuration, throwOnError: true)))];
         // Depends on the caller's permissions, so the same feed can report different values to
         // different users.
         this.CanPublish = apiContext.CanAddPackage(f.Feed_Id);
