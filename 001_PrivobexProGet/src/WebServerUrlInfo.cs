@@ -20,6 +20,14 @@ public sealed partial record WebServerUrlInfo(string Url, bool IsHttps, string H
     }
 
     /// <summary>
+    /// The port the URL names, else the scheme's default port.
+    /// </summary>
+    public int Port => PortRegex().Match(this.Url) is { Success: true } match ? int.Parse(match.Groups[1].Value) : this.IsHttps ? 443 : 80;
+
+    [GeneratedRegex(@"^\w+://(?:\[[^\]]*\]|[^:/]*):(\d+)")]
+    private static partial Regex PortRegex();
+
+    /// <summary>
     /// Matches scheme and host, e.g. "https://*:8625/" gives https and *.
     /// </summary>
     [GeneratedRegex(@"^(\w+)://(\[[^\]]*\]|[^:/]*)")]

@@ -13,20 +13,15 @@ using System.Security.Cryptography.X509Certificates;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Variables;
-using Privobex.ExecutionEngine.Variables.HostedExpressions;
 using Privobex.IO;
-using Privobex.ProGet.Api;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Maven;
-using Privobex.ProGet.Secrets;
-using Privobex.ProGet.WebApplication.Controls.HelpRequests;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
 using Privobex.Web.Controls.SimpleHtml;
 using Newtonsoft.Json;
-using ProGetCoreEx;
-using FileHandle = Privobex.ProGet.Data.Tables.FileHandles_Extended;
+using Quartz;
 
 namespace Privobex.ProGet.WebApplication;
 

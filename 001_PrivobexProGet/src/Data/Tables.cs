@@ -526,6 +526,7 @@ namespace Privobex.ProGet.Data
         #region PackageVersionIds_Extended
         public class PackageVersionIds_Extended : IPackageVersionId
         {
+            public int? Max_PackageVersion_Id { get; set; }
             public required string Package_Name { get; set; }
             public string? Package_Name_Lower { get; set; }
             public required string Package_Version { get; set; }

@@ -34,7 +34,7 @@ public sealed class MigrateFeedsForProGet23Execution : ManualExecution
         {
             ProGetConfig.Feeds.ProGet23FeedMigrationState = $"P{context.ExecutionId}";
 
-            var feeds = await DB.Feeds_GetFeedsAsync(feedType_IsLegacy: true);
+            var feeds = await DB.Feeds_GetFeedsAsync(IncludeInactive_Indicator: true);
             foreach (var feedRow in feeds)
             {
                 using var feed = Feed.GetFeed(feedRow);

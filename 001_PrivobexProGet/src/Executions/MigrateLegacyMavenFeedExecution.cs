@@ -190,14 +190,14 @@ public sealed class MigrateLegacyMavenFeedExecution : ManualExecution
                         purl.Name.Type,
                         purl.Name.Group,
                         purl.Name.Name,
-                        isRegistryName: true
+                        CreateId_Indicator: true
                     ).Value;
 
                     var versionId = DB.PackageVersionIds_GetOrCreatePackageVersionId(
                         nameId,
                         purl.Version,
                         purl.Qualifier,
-                        isRegistryName: true
+                        CreateId_Indicator: true
                     ).Value;
 
                     DB.FeedPackageVersions_CreateOrUpdatePackageVersion(

@@ -29,7 +29,7 @@ namespace Privobex.ProGet.Executions
 
             using var db = new Context();
 
-            var feeds = (await db.Feeds_GetFeedsAsync(isDeleted: false))
+            var feeds = (await db.Feeds_GetFeedsAsync(IncludeInactive_Indicator: true))
                 .Where(f => f.FeedType_Name == "Helm")
                 .ToList();
 

@@ -61,7 +61,7 @@ namespace Privobex.ProGet.Executions
             if (wasActive)
             {
                 LogSink.LogInformation(context.Log, "Deactivating feed.");
-                await DB.Feeds_SetFeedPropertyAsync(feedId: this.FeedId, active: false).ConfigureAwait(false);
+                await DB.Feeds_SetFeedPropertyAsync(feedId: this.FeedId, feed_Active: false).ConfigureAwait(false);
             }
 
             try
@@ -75,7 +75,7 @@ namespace Privobex.ProGet.Executions
                 if (wasActive)
                 {
                     LogSink.LogInformation(context.Log, "Re-activating feed.");
-                    await DB.Feeds_SetFeedPropertyAsync(feedId: this.FeedId, active: true).ConfigureAwait(false);
+                    await DB.Feeds_SetFeedPropertyAsync(feedId: this.FeedId, feed_Active: true).ConfigureAwait(false);
                 }
             }
         }

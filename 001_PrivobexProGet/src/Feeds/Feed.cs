@@ -9,7 +9,6 @@ using Privobex.Diagnostics;
 using Privobex.Extensibility.FileSystems;
 using Privobex.ProGet.Data;
 using static Privobex.ProGet.Data.DB;
-using Privobex.ProGet.Extensibility.PackageStores;
 using Privobex.ProGet.Extensions.FileSystems;
 using Privobex.ProGet.Feeds.Docker;
 using Privobex.Serialization;

@@ -58,3 +58,14 @@ public interface IConnector<TPackage, TSelf> : IConnector
     /// </summary>
     Task<Stream?> IConnector.DownloadPackageAsync(IPackageMetadata package, CancellationToken cancellationToken) => this.DownloadPackageAsync((TPackage)package, cancellationToken);
 }
+
+/// <summary>
+/// Provides access to packages of another (upstream) feed without knowing its package type.
+/// </summary>
+public interface IConnector
+{
+    /// <summary>
+    /// Downloads the specified package.
+    /// </summary>
+    Task<Stream?> DownloadPackageAsync(IPackageMetadata package, CancellationToken cancellationToken = default);
+}

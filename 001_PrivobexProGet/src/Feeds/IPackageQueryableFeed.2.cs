@@ -93,7 +93,7 @@ public interface IPackageQueryableFeed<TPackageVersionRow, TVersion> : IPackageQ
 
         var storagePath = this.GetStoragePath(packageVersion.GetPUrl());
         // A row whose file cannot be opened from storage yields null.
-        if (await this.FileSystem.OpenReadAsync(storagePath, Extensibility.FileSystems.FileAccessHints.SequentialScan, cancellationToken).ConfigureAwait(false) is { } stream) 
+        if (await this.FileSystem.OpenReadAsync(storagePath, Privobex.Extensibility.FileSystems.FileAccessHints.SequentialScan, cancellationToken).ConfigureAwait(false) is { } stream) 
             return new(stream, packageVersion.Package_Size, PathEx.GetFileName(storagePath));
 
         return null;

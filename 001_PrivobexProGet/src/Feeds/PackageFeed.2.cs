@@ -2,10 +2,13 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using Privobex.Diagnostics;
+using Privobex.Extensibility.FileSystems;
+using Privobex.IO;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Data.TableTypes;
 using Privobex.ProGet.Feeds.HealthCheck;
+using Privobex.ProGet.Notifiers;
 using Privobex.Serialization;
 
 namespace Privobex.ProGet.Feeds;
@@ -64,7 +67,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             }
 
             var storagePath = this.GetStoragePath(package);
-            using var stream = await file(storagePath, true).ConfigureAwait(false);
+            using var stream = await this.FileSystem.OpenReadAsync(storagePath, FileAccessHints.SequentialScan, cancellationToken).ConfigureAwait(false);
             if (stream is null)
             {
                 var foundMatch = false;
@@ -75,7 +78,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                 // way.
                 foreach (var altName in this.GetPotentialAlternateFileNames(package))
                 {
-                    await using var altStream = await file(altName, false);
+                    await using var altStream = await this.FileSystem.OpenReadAsync(altName, FileAccessHints.SequentialScan, cancellationToken);
                     if (altStream is not null)
                     {
                         var hash = await SHA1.HashDataAsync(altStream, cancellationToken);
@@ -143,7 +146,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
         foreach (var kvp in entriesToNormalize)
         {
-            await this.normalizeVersions(kvp.Key, kvp.Value);
+            await normalizeVersions(kvp.Key, kvp.Value);
         }
 
         // Names are checked again because version normalization above may already have changed or
@@ -289,7 +292,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
                 // Rows whose version can't be parsed as a version number are skipped, leaving both
                 // the file and the row as they are.
-                if (!VersionNumber<TVersion>.TryParse(package.Package_Version, out var oldVer))
+                if (!PackageVersion<TVersion>.TryParse(package.Package_Version, null, out var oldVer))
                     continue;
 
                 this.LogInformation($"Attempting to download to update {this.FeedType} version from {oldVer.ToNormalizedUniqueString()} to {purl.Version}...");
@@ -298,9 +301,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                     // The file is copied to the normalized path before the old one is deleted. If
                     // the copy fails, the database row is removed instead, so no row is left
                     // pointing at a missing normalized path.
-                    var ms = await MemoryPool.File(oldPath);
-                    ms.Position = 0;
-                    await MemoryPool.File(newPath, ms);
+                    await FileSystem.CopyFileAsync(oldPath, newPath, true);
 
                     this.LogInformation($"Successfully downloaded new version of to {newPath}; deleting old version...");
                     await FileSystem.DeleteFileAsync(oldPath);
@@ -356,7 +357,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                     }
                 }
 
-                this.LogInformation($"Imported {this.FeedType} {package.GetPUrl()} from source {fileName}.");
+                this.LogInformation($"Imported {this.FeedType} {package.PUrl} from source {fileName}.");
             }
             catch (Exception ex)
             {
@@ -410,7 +411,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                         IgnoreLatestPrereleasePackageComparer<TVersion>.Default.Compare(version, latest.LatestStableVersion) > 0)
                     {
                         latestVersions[nameId] = (
-                            LatestVersion: IgnoreLatestPrereleasePackageComparer<TVersion>.Default.Compare(version, latest.LatestVersion) > 0 ? version : latest.LatestVersion,
+                            LatestVersion: LatestVersionComparer<TVersion>.Default.Compare(version, latest.LatestVersion) > 0 ? version : latest.LatestVersion,
                             LatestStableVersion: IgnoreLatestPrereleasePackageComparer<TVersion>.Default.Compare(version, latest.LatestStableVersion) > 0 ? version : latest.LatestStableVersion,
                             TotalDownloads: latest.TotalDownloads
                         );
@@ -447,7 +448,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                 PackageName_Id = p.Key,
                 Latest_Package_Version = p.Value.LatestVersion?.ToNormalizedUniqueString(),
                 LatestStable_Package_Version = p.Value.LatestStableVersion?.ToNormalizedUniqueString(),
-                Total_Download_Count = p.Value.TotalDownloads
+                Total_Download_Count = p.Value.TotalDownloads ?? 0
             }),
             DeleteMissing: false
         ).ConfigureAwait(false);
@@ -461,71 +462,106 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     [SuppressMessage("Design", "CA1062:Validate arguments of public methods", Justification = "Validated by ArgumentNullException.Throw call.")]
     public virtual async Task<TPackage> AddPackageAsync(Stream stream, InstallPackageOptions options = InstallPackageOptions.Default, PackageInstallMetadata? installMetadata = null, CancellationToken cancellationToken = default)
     {
-        // Manifest reading needs a seekable stream, so a forward-only stream is first buffered
-        // into memory.
+        ArgumentNullException.ThrowIfNull(stream);
+
+        // The stream is read twice (manifest, then storage), so a forward-only stream is first
+        // buffered into a temporary stream.
+        var source = stream;
         if (!stream.CanSeek)
         {
-            stream = await MemoryPool.Copy(stream);
+            source = new TemporaryStream();
+            await stream.CopyToAsync(source, cancellationToken).ConfigureAwait(false);
+            source.Position = 0;
         }
 
-        TManifest manifestReader;
         try
         {
-            manifestReader = TManifest.Read(stream, out var remainingStream);
-            this.EnsurePackageInstallMetadata(manifestReader, ref installMetadata);
-            // Subclass metadata comes first; defaults apply only when the hook left
-            // installMetadata null.
-            installMetadata ??= this.CreateDefaultInstallMetadata();
-            await this.ValidateManifestBeforeAddAsync(manifestReader, installMetadata, options, cancellationToken).ConfigureAwait(false);
-            // Storage gets the rest of the stream after the manifest, and this happens before the
-            // database row exists. If the database write below fails, the file is already stored.
-            await this.AddPackageToStorageAsync(manifestReader.PackageVersionId, remainingStream, options, cancellationToken).ConfigureAwait(false);
+            installMetadata ??= new PackageInstallMetadata();
+            TManifest manifest;
+            byte[]? manifestBytes;
+            try
+            {
+                (manifest, manifestBytes) = TManifest.ReadAndParseMetadataFromPackage(source, installMetadata);
+            }
+            catch (EndOfStreamException)
+            {
+                this.LogError("End of stream reached; assuming corrupt file.");
+                throw new InvalidPackageException("The package file is corrupt.");
+            }
+            catch (InvalidDataException)
+            {
+                this.LogError("File.Data was not a valid ZIP archive.");
+                throw new InvalidPackageException("The package file is corrupt.");
+            }
+
+            // Subclass metadata comes from the manifest, so the hook runs after reading it.
+            this.EnsurePackageInstallMetadata(manifest, ref installMetadata);
+            await this.ValidateManifestBeforeAddAsync(manifest, installMetadata, options, cancellationToken).ConfigureAwait(false);
+
+            var purl = manifest.PUrl ?? installMetadata.PUrl ?? throw new InvalidPackageException("The package does not identify its name and version.");
+            var existing = this.GetPackageVersion(purl);
+            if (existing != null && options.HasFlag(InstallPackageOptions.CreateOnly))
+                throw new PackageAlreadyExistsException(purl.Name.ToString(), purl.Version);
+
+            this.EnsureQuotaMet(source.Length - (existing?.Package_Size ?? 0));
+
+            using var md5 = MD5.Create();
+            using var sha1 = SHA1.Create();
+            using var sha256 = SHA256.Create();
+            using var sha512 = SHA512.Create();
+
+            // Storage gets the file before the database row exists. If the database write below
+            // fails, the file is already stored.
+            var storagePath = this.GetStoragePath(purl);
+            var parentDir = PathEx.GetDirectoryName(storagePath);
+            if (!string.IsNullOrEmpty(parentDir))
+                await this.FileSystem.CreateDirectoryAsync(parentDir, cancellationToken).ConfigureAwait(false);
+
+            await using (var target = await this.FileSystem.CreateFileAsync(storagePath, FileAccessHints.SequentialScan, cancellationToken).ConfigureAwait(false))
+            {
+                source.Position = 0;
+                await MultiHasher.CopyAndComputeHashesAsync(source, target, null, [md5, sha1, sha256, sha512], cancellationToken).ConfigureAwait(false);
+            }
+
+            await this.AfterPackageCopiedAsync(manifest, installMetadata, cancellationToken).ConfigureAwait(false);
+
+            using (var db = new DB.Context())
+            {
+                db.BeginTransaction();
+                var (packageVersionId, packageNameId) = this.CreateOrUpdatePackage(
+                    (PUrl)purl,
+                    db,
+                    publishDate: installMetadata.Published ?? DateTime.UtcNow,
+                    packageSize: source.Length,
+                    cached: options.HasFlag(InstallPackageOptions.Cache),
+                    listed: installMetadata.Listed,
+                    manifest: manifestBytes,
+                    md5: md5.Hash,
+                    sha1: sha1.Hash,
+                    sha256: sha256.Hash,
+                    sha512: sha512.Hash,
+                    fileName: installMetadata.FileName,
+                    originUrl: installMetadata.OriginUrl,
+                    deprecated: installMetadata.Deprecated,
+                    deprecationReason: installMetadata.DeprecationReason
+                );
+                await this.AfterPackageIndexedAsync(db, packageNameId, packageVersionId, manifest, installMetadata, cancellationToken).ConfigureAwait(false);
+                db.CommitTransaction();
+            }
+
+            // The row is looked up again to get the IDs the database assigned.
+            var package = this.GetLocalPackage(this.GetPackageVersion(purl) ?? throw new InvalidOperationException($"{purl} was not recorded."));
+            if (!options.HasFlag(InstallPackageOptions.Cache))
+                await NotifierMan.SendPackageNotificationsAsync(this, package, "PKGADD", cancellationToken).ConfigureAwait(false);
+
+            return package;
         }
-        catch (EndOfStreamException)
+        finally
         {
-            this.LogError("End of stream reached; assuming corrupt file.");
-            throw PackageCorruptException.FromCorruptStream();
+            // Only the temporary buffer created here is disposed. The caller's stream stays open.
+            if (source != stream)
+                await source.DisposeAsync().ConfigureAwait(false);
         }
-        catch (InvalidDataException)
-        {
-            this.LogError("File.Data was not a valid ZIP archive.");
-            throw PackageCorruptException.FromCorruptStream();
-        }
-
-        await DB.FeedPackageVersions_CreateOrUpdatePackageVersionAsync(
-            feedId: this.FeedId,
-            Package: this.PackageType,
-            Package_Name: manifestReader.PackageVersionId.Name.Name,
-            Package_Group: manifestReader.PackageVersionId.Name.Group,
-            Package_Version: manifestReader.PackageVersionId.Version.ToString(),
-            Package_Title: manifestReader.Title,
-            Package_Description: manifestReader.Description,
-            Package_Summary: manifestReader.Summary,
-            Package_Url: optionalString(installMetadata.PackageUrl),
-            publishDate: DateTimeOffset.UtcNow,
-            PackageIcon_Content_Type: installMetadata.Icon?.ContentType,
-            PackageIcon_Bits: installMetadata.Icon?.Content,
-            ReadmeType: installMetadata.Readme.Type,
-            ReadmeText: installMetadata.Readme.Text,
-            ReadmeHtml: installMetadata.Readme.Html,
-            SourceRepository_Id: null,
-            SourceCommitId: null,
-            ProjectUrl: optionalString(installMetadata.ProjectUrl),
-            Created_Package_Version_Id: null,
-            Package_Size: installMetadata.PackageSize
-        ).ConfigureAwait(false);
-
-        var pkg = this.GetPackageVersion(manifestReader.PackageVersionId);
-        // The row is looked up again by identity to get the IDs the database assigned, for the
-        // created event and the package name.
-        this.RaisePackageCreatedEvent(pkg!.PackageVersion_Id);
-
-        var name = DB.FeedPackages_GetPackageName(this.FeedId, pkg.PackageName_Id)!;
-
-        return this.CreatePackageMetadataObject(manifestReader, name, pkg);
-
-        // Blank or whitespace-only URLs are stored as null, not as empty text.
-        static string? optionalString(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
     }
     protected virtual Task ValidateManifestBeforeAddAsync(TManifest manifest, PackageInstallMetadata installMetadata, InstallPackageOptions options, CancellationToken cancellationToken) => Task.CompletedTask;
 }

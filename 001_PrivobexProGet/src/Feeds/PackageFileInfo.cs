@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using ICSharpCode.SharpZipLib.Zip;
 using Privobex.IO;
-using Privobex.Text;
 
 namespace Privobex.ProGet.Feeds;
 

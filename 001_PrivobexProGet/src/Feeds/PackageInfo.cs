@@ -1,4 +1,3 @@
-using Privobex.ProGet.AuditLogs;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 

@@ -254,16 +254,16 @@ public sealed class ProjectBuildAnalyzer : ILogSink, IDisposable
 
     var build = buildInfo.ProjectBuilds_Extended;
     await DB.Projects_CreateOrUpdateBuildAsync(
-      project_Id: build.Project_Id,
-      v4_ReleaseName: build.Release_Number,
-      build_Number: build.Build_Number,
-      v4_StageName: build.ProjectBuildStage_Name,
-      buildStatus_Code: build.BuildStatus_Code,
-      build_Configuration: build.ProjectBuild_Configuration,
-      build_Date: DateTime.UtcNow,
-      results_Code: buildResults,
-      vulnerability_Count: buildVulns.Count,
-      projectBuild_Id: build.ProjectBuild_Id
+      Project_Id: build.Project_Id,
+      Release_Number: build.Release_Number,
+      Build_Number: build.Build_Number,
+      ProjectBuildStage_Name: build.ProjectBuildStage_Name,
+      BuildStatus_Code: build.BuildStatus_Code,
+      ProjectBuild_Configuration: build.ProjectBuild_Configuration,
+      LastAnalyzed_Date: DateTime.UtcNow,
+      LastAnalyzed_Result_Code: buildResults,
+      Vulnerability_Count: buildVulns.Count,
+      ProjectBuild_Id: build.ProjectBuild_Id
     );
 
     if (createIssues)
@@ -303,16 +303,16 @@ public sealed class ProjectBuildAnalyzer : ILogSink, IDisposable
     var build = buildInfo.ProjectBuilds_Extended;
 
     DB.Projects_CreateOrUpdateBuild(
-      project_Id: build.Project_Id,
-      v4_ReleaseName: build.Release_Number,
-      build_Number: build.Build_Number,
-      v4_StageName: build.ProjectBuildStage_Name,
-      buildStatus_Code: build.BuildStatus_Code,
-      build_Configuration: build.ProjectBuild_Configuration,
-      build_Date: DateTime.UtcNow,
-      results_Code: "I",
-      vulnerability_Count: build.Vulnerability_Count,
-      projectBuild_Id: build.ProjectBuild_Id
+      Project_Id: build.Project_Id,
+      Release_Number: build.Release_Number,
+      Build_Number: build.Build_Number,
+      ProjectBuildStage_Name: build.ProjectBuildStage_Name,
+      BuildStatus_Code: build.BuildStatus_Code,
+      ProjectBuild_Configuration: build.ProjectBuild_Configuration,
+      LastAnalyzed_Date: DateTime.UtcNow,
+      LastAnalyzed_Result_Code: "I",
+      Vulnerability_Count: build.Vulnerability_Count,
+      ProjectBuild_Id: build.ProjectBuild_Id
     );
   }
 

@@ -23,7 +23,7 @@ internal sealed class SamlLoginPage : ProGetSimplePage, IPrivilegesValidator
     /// <summary>
     /// The argument name must match the ReturnUrl property so the query string binds back to it.
     /// </summary>
-    public static string BuildUrl(string returnUrl = null) => BuildUrl<SamlLoginPage>(Arg("ReturnUrl", returnUrl));
+    public static string BuildUrl(string returnUrl = null) => HttpArgumentProvider.BuildUrl<SamlLoginPage>(Arg("ReturnUrl", returnUrl));
 
     /// <summary>
     /// The empty body means every visitor passes the privilege check, which this sign-in page needs
@@ -55,7 +55,7 @@ internal sealed class SamlLoginPage : ProGetSimplePage, IPrivilegesValidator
         {
             // Only the message reaches the page; the full exception goes to the log.
             error = ex.Message;
-            this.LogError(ex);
+            Logger.Log(MessageLevel.Error, ex.Message, "SAML", ex.ToString(), ex);
         }
 
         var content = new Div(new Div(new Img { Src = "/Resources/Images/Layout/logo.png", Alt = "ProGet" })

@@ -62,6 +62,11 @@ public sealed class AhHttpRequest
     }
 
     public NameValueCollection QueryString => this.queryString ??= ToCollection(this.NativeRequest.Query);
+
+    /// <summary>
+    /// A value by name from the query string, else the posted form, else the cookies.
+    /// </summary>
+    public string? this[string key] => this.QueryString[key] ?? this.Form[key] ?? this.Cookies[key]?.Value;
     public NameValueCollection Headers => this.headers ??= ToCollection(this.NativeRequest.Headers);
 
     /// <summary>

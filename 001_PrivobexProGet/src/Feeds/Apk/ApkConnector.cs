@@ -7,10 +7,7 @@ using System.Text;
 using Privobex.ProGet.Feeds.Apk;
 using Privobex.ProGet.Licenses;
 using Privobex.ProGet.Packages;
-using Privobex.ProGet.Synchronization;
 using ICSharpCode.SharpZipLib.Tar;
-using Privobex.ProGet.PackageDetails;
-using Privobex.ProGet.UPack;
 
 namespace Privobex.ProGet.Feeds.Apk;
 

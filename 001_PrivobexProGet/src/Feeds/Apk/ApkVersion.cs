@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
 using System.Text.RegularExpressions;
-using Privobex.ProGet.Providers;
 
 namespace Privobex.ProGet.Feeds.Apk;
 

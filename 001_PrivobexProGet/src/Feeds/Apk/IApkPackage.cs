@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Privobex.ProGet.Providers;
 
 namespace Privobex.ProGet.Feeds.Apk;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Privobex.Catalog.IO;
 using Privobex.IO;
 
 namespace Privobex.ProGet.Feeds.Apk;

@@ -14,7 +14,6 @@ using Privobex.ProGet.Data.TableTypes;
 using Privobex.ProGet.Extensibility;
 using Privobex.ProGet.Extensions.FileSystems;
 using Privobex.ProGet.Feeds.HealthCheck;
-using Privobex.ProGet.FeedRuleGroups;
 using Privobex.ProGet.Notifiers;
 using Privobex.Security;
 using Privobex.Web;

@@ -8,7 +8,7 @@ namespace Privobex.ProGet.Feeds.Cargo
             bool optional = false,
             string package = null,
             string target = null,
-            string dependency = null,
+            string section = null,
             string rename = null)
         {
             this.Name = name;
@@ -17,7 +17,7 @@ namespace Privobex.ProGet.Feeds.Cargo
             this.Optional = optional;
             this.Package = package;
             this.Target = target;
-            this.Dependency = dependency;
+            this.Dependency = section;
         }
 
         public string Name { get; }

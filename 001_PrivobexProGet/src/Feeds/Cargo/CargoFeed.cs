@@ -12,7 +12,7 @@ using Privobex.Serialization;
 
 namespace Privobex.ProGet.Feeds.Cargo;
 
-public sealed class CargoFeed(Feeds f) : PackageFeed<FeedPackageVersions_Extended, SemanticVersion2, CargoMetadata, ICargoPackage, CargoConnector>(f), IReindexFeed
+public sealed class CargoFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageVersions_Extended, SemanticVersion2, CargoMetadata, ICargoPackage, CargoConnector>(f), IReindexFeed
 {
     public enum CargoDependencyKind
     {
@@ -41,7 +41,7 @@ public sealed class CargoFeed(Feeds f) : PackageFeed<FeedPackageVersions_Extende
 		var dbFeed = DB.Feeds_GetFeed(feedName: feedName);
 		return dbFeed != null ? new CargoFeed(dbFeed) : null;
 	}
-	private protected override FeedConfig CreateFeedConfig(Feeds f) => base.CreateFeedConfig(f).EnsureType<CargoFeedConfig>();
+	private protected override FeedConfig CreateFeedConfig(Data.Tables.Feeds f) => base.CreateFeedConfig(f).EnsureType<CargoFeedConfig>();
 
 	protected override ICargoPackage GetLocalPackage(FeedPackageVersions_Extended row) => new LocalPackage(row, this);
     private sealed class LocalPackage(FeedPackageVersions_Extended row, CargoFeed feed) : LocalPackageMetadata(row), ICargoPackage

@@ -153,7 +153,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
                             if (innerObj is TomlTable inner)
                             {
                                 result.Add(new CargoDependency(
-                                    rename: inner.GetNullableProperty<string>("rename") ?? key,
+                                    name: inner.GetNullableProperty<string>("rename") ?? key,
                                     version: inner.GetProperty<string>("version"),
                                     optional: inner.GetBoolProperty("optional"),
                                     package: (inner.GetNullableProperty<string>("package") ?? (inner.ContainsKey("rename") ? key : null)),
@@ -189,7 +189,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
                             if (innerObj is TomlTable inner)
                             {
                                 result.Add(new CargoDependency(
-                                    rename: inner.GetNullableProperty<string>("rename") ?? key,
+                                    name: inner.GetNullableProperty<string>("rename") ?? key,
                                     version: inner.GetProperty<string>("version"),
                                     optional: inner.GetBoolProperty("optional"),
                                     package: (inner.GetNullableProperty<string>("package") ?? (inner.ContainsKey("rename") ? key : null)),
@@ -223,7 +223,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
                             if (innerObj is TomlTable inner)
                             {
                                 result.Add(new CargoDependency(
-                                    rename: inner.GetNullableProperty<string>("rename") ?? key,
+                                    name: inner.GetNullableProperty<string>("rename") ?? key,
                                     version: inner.GetProperty<string>("version"),
                                     optional: inner.GetBoolProperty("optional"),
                                     package: (inner.GetNullableProperty<string>("package") ?? (inner.ContainsKey("rename") ? key : null)),
@@ -254,7 +254,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
                 else
                 {
                     return [new CargoDependency(
-                        rename: table.GetNullableProperty<string>("rename") ?? dependency.Key,
+                        name: table.GetNullableProperty<string>("rename") ?? dependency.Key,
                         version: table.GetNullableProperty<string>("version"),
                         optional: table.GetBoolProperty("optional"),
                         package: (table.GetNullableProperty<string>("package") ?? (table.ContainsKey("rename") ? dependency.Key : null)),
@@ -438,7 +438,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
         // InvalidPackageException.
         var kind = GetRequiredString(element, "kind");
         var dependency = new CargoDependency(
-            rename: GetNullableString(element, "explicit_name_in_toml") ?? GetRequiredString(element, "name"),
+            name: GetNullableString(element, "explicit_name_in_toml") ?? GetRequiredString(element, "name"),
             version: GetRequiredString(element, "req"),
             optional: element.TryGetProperty("optional", out var o) ? o.GetBoolean() : false,
             package: GetNullableString(element, "package") ?? (GetNullableString(element, "explicit_name_in_toml") != null ? GetRequiredString(element, "name") : null),

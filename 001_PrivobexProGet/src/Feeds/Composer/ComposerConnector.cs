@@ -13,10 +13,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.Extensions;
-using Privobex.Extensions.SecureResources;
 using Privobex.IO;
 using Privobex.ProGet.Licenses;
-using Privobex.ProGet.PackageSearch.SearchFilters;
 
 #nullable enable
 

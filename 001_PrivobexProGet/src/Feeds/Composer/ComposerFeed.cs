@@ -3,10 +3,7 @@ using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Deployment;
-using Privobex.ProGet.Jobs;
 using Privobex.Serialization;
-using Privobex.Serialization.Json;
 
 namespace Privobex.ProGet.Feeds.Composer;
 
@@ -19,7 +16,7 @@ public sealed partial class ComposerFeed : PackageFeed<FeedPackageVersions_Exten
     /// Initializes a new <see cref="ComposerFeed"/> instance.
     /// </summary>
     /// <param name="f">Row representing the feed's data.</param>
-    public ComposerFeed(Feeds f) : base(f) { }
+    public ComposerFeed(Data.Tables.Feeds f) : base(f) { }
 
     /// <inheritdoc />
     public override IEnumerable<string> PackageFileExtensions { get; } = [".zip"];

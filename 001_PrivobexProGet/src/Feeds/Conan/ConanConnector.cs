@@ -3,7 +3,6 @@ using System.Text.Json;
 using Privobex.IO;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Licenses;
-using Privobex.ProGet.Web.RemoteFeeds;
 
 namespace Privobex.ProGet.Feeds.Conan;
 

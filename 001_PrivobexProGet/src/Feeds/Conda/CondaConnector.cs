@@ -12,7 +12,6 @@ using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.IO;
 using Privobex.ProGet.Feeds.Pypi;
-using Privobex.ProGet.Feeds.RemoteFeeds;
 using Privobex.ProGet.Projects;
 using Privobex.ProGet.Web;
 using Privobex.Web;

@@ -6,22 +6,16 @@ using System.Threading;
 using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
-using Privobex.ExecutionEngine.IO;
 using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
 using Privobex.ProGet.Feeds.Pypi;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Data.Migration;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Diagnostics;
-using Privobex.ProGet.FileSystems;
 using Privobex.Web;
 using System.Linq;
 using static Privobex.AH;
-using static Privobex.ProGet.Data.SqlMethods;
 using System.Text.Json;
-using Privobex.ProGet.IO;
-using Privobex.Text;
 using Microsoft.Data.SqlClient;
 
 namespace Privobex.ProGet.Feeds.Conda
@@ -32,7 +26,7 @@ namespace Privobex.ProGet.Feeds.Conda
     /// </summary>
     public sealed class CondaFeed : PackageFeed<CondaFeedPackageVersions_Extended, PypiVersion, CondaPackageManifest, ICondaPackage, CondaConnector>, ILegacyImportableFeed
     {
-        public CondaFeed(Feeds f) : base(f)
+        public CondaFeed(Data.Tables.Feeds f) : base(f)
         {
         }
 

@@ -177,14 +177,14 @@ internal sealed class RepoDataBuilder : IDisposable
             // Short inputs are encoded on the stack; if all three do not fit in 128 bytes, the
             // concatenated string is encoded on the heap instead, giving the same bytes.
             Span<byte> buffer = stackalloc byte[128];
-            if (UTF8Encoding.TryGetBytes(name, buffer, out int nameWritten) && UTF8Encoding.TryGetBytes(version, buffer[nameWritten..], out int versionWritten) && UTF8Encoding.TryGetBytes(build, buffer[(nameWritten + versionWritten)..], out int buildWritten))
+            if (PrivobexLib.UTF8Encoding.TryGetBytes(name, buffer, out int nameWritten) && PrivobexLib.UTF8Encoding.TryGetBytes(version, buffer[nameWritten..], out int versionWritten) && PrivobexLib.UTF8Encoding.TryGetBytes(build, buffer[(nameWritten + versionWritten)..], out int buildWritten))
             {
                 buffer = buffer[..(nameWritten + versionWritten + buildWritten)];
                 return new PackageHash(SHA1.HashData(buffer));
             }
             else
             {
-                return new PackageHash(SHA1.HashData(UTF8Encoding.GetBytes(name + version + build)));
+                return new PackageHash(SHA1.HashData(PrivobexLib.UTF8Encoding.GetBytes(name + version + build)));
             }
         }
     }

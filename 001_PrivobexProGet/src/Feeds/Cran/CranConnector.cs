@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
 using System.Net;
 using Privobex.ProGet.Feeds.Debian2;
-using Privobex.ProGet.IndexFiles;
 using Privobex.ProGet.Licenses;
 
 namespace Privobex.ProGet.Feeds.Cran;

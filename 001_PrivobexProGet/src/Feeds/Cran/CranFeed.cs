@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 using ICSharpCode.SharpZipLib.Tar;
-using Privobex.ExecutionEngine.IO;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Debian2;
@@ -10,13 +9,12 @@ using SharpCompress.Compressors;
 using SharpCompress.Compressors.BZip2;
 using SharpCompress.Compressors.Xz;
 using static Privobex.ProGet.Data.DB;
-using static Privobex.ProGet.Data.Tables.ProGetDB;
 
 namespace Privobex.ProGet.Feeds.Cran;
 
 public sealed partial class CranFeed : PackageFeed<FeedPackageVersions_Extended, CranVersion, CranPackageManifest, ICranPackage, CranConnector>
 {
-    public CranFeed(Feeds f) : base(f)
+    public CranFeed(Data.Tables.Feeds f) : base(f)
     {
     }
 

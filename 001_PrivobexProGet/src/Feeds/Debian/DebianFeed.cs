@@ -1,11 +1,9 @@
 using System.Data;
 using System.Runtime.InteropServices;
-using Privobex.Collections;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
 using Privobex.LilPgp;
-using Privobex.ProGet.Jobs;
 using Quartz;
 
 #nullable enable

@@ -6,8 +6,6 @@ using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
-using Privobex.ExecutionEngine.Logging;
-using Privobex.Hosting;
 using Privobex.Web;
 using SharpCompress.Compressors.Xz;
 using TableTypes = Privobex.ProGet.Data.Tables;

@@ -33,7 +33,7 @@ public sealed partial class Debian2Feed : PackageFeed<FeedPackageVersions_Extend
     /// Initializes a new <see cref="Debian2Feed"/> instance from the provided feeds row.
     /// </summary>
     /// <param name="f">Feeds instance.</param>
-    public Debian2Feed(Feeds f) : base(f)
+    public Debian2Feed(Data.Tables.Feeds f) : base(f)
     {
     }
 
@@ -355,7 +355,7 @@ public sealed partial class Debian2Feed : PackageFeed<FeedPackageVersions_Extend
     protected override IDebian2Package GetLocalPackage(FeedPackageVersions_Extended row) => new LocalPackage(row);
 
     /// <inheritdoc/>
-    private protected override FeedConfig CreateFeedConfig(Feeds f)
+    private protected override FeedConfig CreateFeedConfig(Data.Tables.Feeds f)
     {
         return base.CreateFeedConfig(f).EnsureType<DebianFeedConfig>();
     }

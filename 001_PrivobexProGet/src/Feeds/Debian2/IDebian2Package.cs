@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
-using Privobex.ProGet.Common;
 using Privobex.ProGet.Feeds.Debian;
 using Privobex.ProGet.Licenses;
 using Privobex.Web;

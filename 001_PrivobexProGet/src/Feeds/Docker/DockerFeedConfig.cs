@@ -1,6 +1,4 @@
-using Privobex.Extensibility.Feeds;
 using Privobex.Extensibility.FileSystems;
-using Privobex.ProGet.Feeds.Extensibility.Docker;
 using Privobex.Serialization;
 
 namespace Privobex.ProGet.Feeds.Docker

@@ -21,7 +21,7 @@ public sealed class DockerManifest
         this.rawManifest = rawManifest ?? throw new ArgumentNullException(nameof(rawManifest));
 
         using var ms = new MemoryStream(this.rawManifest, false);
-        using var tr = new StreamReader(ms, UTF8Encoding);
+        using var tr = new StreamReader(ms, PrivobexLib.UTF8Encoding);
         using JsonReader reader = new JsonTextReader(tr);
         var obj = JObject.Load(reader);
 
@@ -113,7 +113,7 @@ public sealed class DockerManifest
         using var ms = new MemoryStream();
         // A 16 character buffer is used; leaveOpen keeps the memory stream readable after the
         // writer is disposed and flushed.
-        using (var sw = new StreamWriter(ms, UTF8Encoding, 16, true))
+        using (var sw = new StreamWriter(ms, PrivobexLib.UTF8Encoding, 16, true))
             reader.CopyTo(sw);
 
         return new DockerManifest(ms.ToArray());
@@ -146,7 +146,7 @@ public sealed class DockerManifest
     private byte[] GetRawBytesWithoutSignature()
     {
         using var ms = new MemoryStream(this.rawManifest, false);
-        using var tr = new StreamReader(ms, UTF8Encoding);
+        using var tr = new StreamReader(ms, PrivobexLib.UTF8Encoding);
         using JsonReader reader = new JsonTextReader(tr);
         var obj = JObject.Load(reader);
         var signatures = obj.Property("signatures");
@@ -156,7 +156,7 @@ public sealed class DockerManifest
             using var ms1 = new MemoryStream();
             // Re-serialized with "\n" line endings and three-space indentation; the hash depends
             // on this exact formatting.
-            using (var sw = new StreamWriter(ms1, UTF8Encoding, 16, true) { NewLine = "\n" })
+            using (var sw = new StreamWriter(ms1, PrivobexLib.UTF8Encoding, 16, true) { NewLine = "\n" })
             using (var jsonWriter = new JsonTextWriter(sw) { Formatting = Formatting.Indented, IndentChar = ' ', Indentation = 3 })
                 obj.WriteTo(jsonWriter);
             return ms1.ToArray();

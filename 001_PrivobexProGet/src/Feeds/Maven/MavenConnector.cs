@@ -10,10 +10,8 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Linq;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Extensibility.Credentials;
 using Privobex.ProGet.Feeds.Maven;
 using Privobex.ProGet.Web;
-using Privobex.ProGet.WebApi;
 using Microsoft.Extensions.DependencyInjection;
 using String = System.String;
 

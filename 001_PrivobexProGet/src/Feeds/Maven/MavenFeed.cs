@@ -15,15 +15,13 @@ using Privobex.IO;
 using Privobex.ProGet.Data;
 using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Extensibility.PackageSources;
 using Privobex.Serialization;
-using IFS = Privobex.Extensibility.FileSystems.IFileSystem;
 
 namespace Privobex.ProGet.Feeds.Maven
 {
     public sealed class MavenFeed : LegacyFeed<MavenConnector>
     {
-        public MavenFeed(Feeds feed) : base(feed)
+        public MavenFeed(Data.Tables.Feeds feed) : base(feed)
         {
         }
 

@@ -1,4 +1,3 @@
-using Privobex.Feeds;
 using Privobex.Web.Controls;
 
 namespace Privobex.ProGet.Feeds.Maven2;

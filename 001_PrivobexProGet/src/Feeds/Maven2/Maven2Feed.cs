@@ -44,7 +44,7 @@ namespace Privobex.ProGet.Feeds.Maven2
 
         public static Maven2Feed GetMaven2Feed(int feedId)
         {
-            var feed = Data.DB.Feeds_GetFeed(feedId);
+            var feed = ProGet.Data.DB.Feeds_GetFeed(feedId);
             if (feed == null)
                 return null;
 
@@ -52,7 +52,7 @@ namespace Privobex.ProGet.Feeds.Maven2
         }
         public static Maven2Feed GetMaven2Feed(string feedName)
         {
-            var feed = Data.DB.Feeds_GetFeed(null, feedName);
+            var feed = ProGet.Data.DB.Feeds_GetFeed(null, feedName);
             if (feed == null)
                 return null;
 
@@ -94,12 +94,12 @@ namespace Privobex.ProGet.Feeds.Maven2
 
         public Task SetReleaseVersionAsync(PackageNameId nameId, string version)
         {
-            return Data.DB.Maven_SetReleaseVersionAsync(this.FeedId, nameId.EnsureDatabaseId().Id, version);
+            return ProGet.Data.DB.Maven_SetReleaseVersionAsync(this.FeedId, nameId.EnsureDatabaseId().Id, version);
         }
 
         public Task<string?> GetReleaseVersionAsync(PackageNameId nameId)
         {
-            return Data.DB.Maven_GetReleaseVersionAsync(this.FeedId, nameId.EnsureDatabaseId().Id, null);
+            return ProGet.Data.DB.Maven_GetReleaseVersionAsync(this.FeedId, nameId.EnsureDatabaseId().Id, null);
         }
 
         /// <summary>
@@ -596,7 +596,7 @@ namespace Privobex.ProGet.Feeds.Maven2
             {
                 var feedId = feed.FeedId;
                 var feedType = feed.FeedType.ToPUrlPackageType();
-                var artifacts = Data.Tables.MavenFeedPackageVersions_Extended.EnumerateRows(feedId, feedType, groupName: groupName)
+                var artifacts = ProGet.Data.Tables.MavenFeedPackageVersions_Extended.EnumerateRows(feedId, feedType, groupName: groupName)
                     .Where(r => r.Qualifier_Text == null && (r.PackageGroup_Name?.Equals(groupName, StringComparison.OrdinalIgnoreCase) ?? false))
                     .Select(feed.GetLocalPackage)
                     .Where(p =>

@@ -5,15 +5,11 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Privobex.Data;
 using Privobex.Diagnostics;
-using Privobex.Extensibility.Credentials;
 using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
-using Privobex.Net;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Extensibility.FeedServices;
-using Privobex.ProGet.Extensibility.Feeds;
 
 namespace Privobex.ProGet.Feeds.Npm;
 

@@ -7,7 +7,6 @@ using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.IO;
 using Privobex.Licensing;
-using Privobex.ProGet.ContainerRegistry;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds;

@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using Privobex.Annotations;
 
 namespace Privobex.ProGet.Feeds.NuGet;
 

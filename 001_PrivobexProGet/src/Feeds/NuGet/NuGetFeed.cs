@@ -26,7 +26,7 @@ public sealed class NuGetFeed : PackageFeed<NuGetFeedPackageVersions_Extended, N
 {
     private readonly Lazy<LocalPackageSource> localPackages;
 
-    public NuGetFeed(Feeds feed)
+    public NuGetFeed(Data.Tables.Feeds feed)
         : base(feed)
     {
         this.localPackages = new(() => new LocalPackageSource(this));
@@ -439,7 +439,7 @@ public sealed class NuGetFeed : PackageFeed<NuGetFeedPackageVersions_Extended, N
     public static PackageVersionId CreatePUrl(string name, PackageVersion<NuGetVersion> version)
         => new(new PackageNameId(FeedType.NuGet, name), version.ToNormalizedUniqueString(), default);
 
-    private protected override FeedConfig CreateFeedConfig(Feeds f) => base.CreateFeedConfig(f).EnsureType<NuGetFeedConfig>();
+    private protected override FeedConfig CreateFeedConfig(Data.Tables.Feeds f) => base.CreateFeedConfig(f).EnsureType<NuGetFeedConfig>();
 
     protected override string GetStoragePath(PackageVersionId purl) => $"{purl.Name.Name}/{purl.Name.Name}.{purl.Version}.nupkg";
 

@@ -34,7 +34,7 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
     {
         this.FeedConfig.GenerateKey();
 
-        db ??= Data.DB.Context.Default;
+        db ??= ProGet.Data.DB.Context.Default;
         db.Feeds_SetFeedProperty(
             feedId: this.FeedId,
             feedConfig: Serialization.Persistence.SerializeToPersistedObjectXml(this.FeedConfig)
@@ -105,7 +105,7 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
             // and namespace filters below narrow them.
             IEnumerable<Data.Tables.OpenVsxFeedPackageVersions_Extended> rows = requestName is not null
                 ? this.GetPackageVersions(requestName)
-                : Data.DB.Context.Default.OpenVsx_GetLatestPackageVersions(this.FeedId, null, null);
+                : ProGet.Data.DB.Context.Default.OpenVsx_GetLatestPackageVersions(this.FeedId, null, null);
 
             foreach (var row in rows)
             {
@@ -195,11 +195,11 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
             if (string.IsNullOrEmpty(targetPlatform))
                 rows = this.GetPackageVersions(null);
             else
-                rows = Data.DB.Context.Default.OpenVsx_GetPackageVersionsByQualifier(this.FeedId, "platform=" + Uri.EscapeDataString(targetPlatform));
+                rows = ProGet.Data.DB.Context.Default.OpenVsx_GetPackageVersionsByQualifier(this.FeedId, "platform=" + Uri.EscapeDataString(targetPlatform));
         }
         else
         {
-            rows = Data.DB.Context.Default.OpenVsx_GetLatestPackageVersions(this.FeedId, null, query);
+            rows = ProGet.Data.DB.Context.Default.OpenVsx_GetLatestPackageVersions(this.FeedId, null, query);
         }
 
         var localQuery = rows.Select(this.GetLocalPackage);
@@ -493,11 +493,11 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
             // search-text criterion, or this throws.
             var q = filter.Criteria.FirstOrDefault(c => c.FilterType == MarketplaceFilterType.SearchText)!.Value;
 
-            packages = Data.DB.Context.Default.OpenVsx_GetLatestPackageVersions(this.FeedId, true, q).Select(this.GetLocalPackage);
+            packages = ProGet.Data.DB.Context.Default.OpenVsx_GetLatestPackageVersions(this.FeedId, true, q).Select(this.GetLocalPackage);
         }
         else if (ids.Count > 0 && names.Count == 0)
         {
-            packages = Data.DB.Context.Default.OpenVsx_GetPackageVersionsByExtensionId(this.FeedId, string.Join(',', ids.Select(i => i.ToString("N")))).Select(this.GetLocalPackage);
+            packages = ProGet.Data.DB.Context.Default.OpenVsx_GetPackageVersionsByExtensionId(this.FeedId, string.Join(',', ids.Select(i => i.ToString("N")))).Select(this.GetLocalPackage);
         }
         else if (ids.Count == 0 && names.Count == 1)
         {

@@ -60,15 +60,15 @@ internal static class Pep503Parser
             {
                 if (attrBuffer.AsSpan(attr.NameOffset, attr.NameLength).SequenceEqual(HrefAttr))
                 {
-                    href = HttpUtility.HtmlDecode(UTF8Encoding.GetString(attrBuffer.AsSpan(attr.ValueOffset, attr.ValueLength)));
+                    href = HttpUtility.HtmlDecode(PrivobexLib.UTF8Encoding.GetString(attrBuffer.AsSpan(attr.ValueOffset, attr.ValueLength)));
                 }
                 else if (attrBuffer.AsSpan(attr.NameOffset, attr.NameLength).SequenceEqual(DataRequiresPythonAttr))
                 {
-                    reqPython = HttpUtility.HtmlDecode(UTF8Encoding.GetString(attrBuffer.AsSpan(attr.ValueOffset, attr.ValueLength)));
+                    reqPython = HttpUtility.HtmlDecode(PrivobexLib.UTF8Encoding.GetString(attrBuffer.AsSpan(attr.ValueOffset, attr.ValueLength)));
                 }
                 else if (attrBuffer.AsSpan(attr.NameOffset, attr.NameLength).SequenceEqual(DataYankedAttr))
                 {
-                    yanked = HttpUtility.HtmlDecode(UTF8Encoding.GetString(attrBuffer.AsSpan(attr.ValueOffset, attr.ValueLength)));
+                    yanked = HttpUtility.HtmlDecode(PrivobexLib.UTF8Encoding.GetString(attrBuffer.AsSpan(attr.ValueOffset, attr.ValueLength)));
                 }
             }
 
@@ -87,7 +87,7 @@ internal static class Pep503Parser
             if (stream.ReadByte() != '/' || stream.ReadByte() != 'a' || stream.ReadByte() != '>')
                 yield break;
 
-            string content = HttpUtility.HtmlDecode(UTF8Encoding.GetString(attrBuffer.AsSpan(0, buffered)));
+            string content = HttpUtility.HtmlDecode(PrivobexLib.UTF8Encoding.GetString(attrBuffer.AsSpan(0, buffered)));
 
             // some indexes have the last directory linked to "..", we need to ignore this and anything that doesn't have href
             if (!string.IsNullOrEmpty(href) && content != "..")

@@ -22,7 +22,7 @@ public sealed partial class PypiFeed : PackageFeed<FeedPackageVersions_Extended,
     /// Initializes a new instance of the <see cref="PypiFeed"/> class.
     /// </summary>
     /// <param name="f">Database row.</param>
-    public PypiFeed(Feeds f) : base(f)
+    public PypiFeed(Data.Tables.Feeds f) : base(f)
     {
     }
 

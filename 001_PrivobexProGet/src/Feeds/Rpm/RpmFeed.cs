@@ -2,12 +2,11 @@ using System.Buffers;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using Privobex.Data;
-using Privobex.Data.Caching;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility.FileSystems;
 using static Privobex.ProGet.Data.DB;
-using Privobex.ProGet.Data.DB.Outputs;
+using static Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Rpm.Metadata;
 using Privobex.ProGet.Feeds.Rpm.Xml;
@@ -22,7 +21,7 @@ public sealed class RpmFeed : PackageFeed<FeedPackageVersions_Extended, FullRpmV
 
     private readonly Lazy<RpmFeedData> feedData;
 
-    public RpmFeed(Feeds feed) : base(feed)
+    public RpmFeed(Data.Tables.Feeds feed) : base(feed)
     {
         // The feed configuration is parsed lazily on first use. Unreadable or empty XML falls back
         // to default settings instead of failing construction.

@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.IO.Compression;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Feeds.ProGet;
 using Privobex.ProGet.Feeds.RubyGems.Marshal;
 using Privobex.Serialization;
 using Privobex.Web;

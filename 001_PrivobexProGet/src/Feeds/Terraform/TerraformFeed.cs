@@ -16,7 +16,7 @@ public sealed class TerraformFeed
 {
     public override IEnumerable<string> PackageFileExtensions { get; } = [".zip"];
 
-    public TerraformFeed(Feeds f) : base(f)
+    public TerraformFeed(Data.Tables.Feeds f) : base(f)
     {
     }
 

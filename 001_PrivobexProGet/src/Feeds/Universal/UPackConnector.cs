@@ -4,7 +4,6 @@ using System.Text;
 using System.Text.Json;
 using Privobex.IO;
 using Privobex.ProGet.Feeds.Universal.JsonModels;
-using Privobex.ProGet.Feeds.Universal.Packages;
 using Privobex.UPack;
 
 namespace Privobex.ProGet.Feeds.Universal;

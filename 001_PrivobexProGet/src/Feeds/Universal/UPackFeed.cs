@@ -8,7 +8,7 @@ using Privobex.Data;
 using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
 using static Privobex.ProGet.Data.DB;
-using Privobex.ProGet.Data.DB.Outputs;
+using static Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Feeds.Universal;
 using Privobex.ProGet.Feeds.Universal.JsonModels;
@@ -22,7 +22,7 @@ namespace Privobex.ProGet.Feeds.Universal;
 /// </summary>
 public sealed class UPackFeed : PackageFeed<UniversalFeedPackageVersions_Extended, SemanticVersion2, UPackManifest, IUniversalPackage, UPackConnector>, ILegacyImportableFeed, IRepackageFeed
 {
-    public UPackFeed(Feeds f) : base(f)
+    public UPackFeed(Data.Tables.Feeds f) : base(f)
     {
     }
 
@@ -113,7 +113,7 @@ public sealed class UPackFeed : PackageFeed<UniversalFeedPackageVersions_Extende
     /// </summary>
     public new UniversalFeedConfig FeedConfig => (UniversalFeedConfig)base.FeedConfig;
 
-    private protected override FeedConfig CreateFeedConfig(Feeds f) => base.CreateFeedConfig(f).EnsureType<UniversalFeedConfig>();
+    private protected override FeedConfig CreateFeedConfig(Data.Tables.Feeds f) => base.CreateFeedConfig(f).EnsureType<UniversalFeedConfig>();
 
     /// <summary>
     /// Gets the universal feed from the specified data.

@@ -10,7 +10,7 @@ namespace Privobex.ProGet.Feeds.Vsix;
 /// <summary>
 /// Feed of locally stored extension files, with one file per version.
 /// </summary>
-public sealed class VsixFeed(Feeds f) : PackageFeed<FeedPackageVersions_Extended, VsixVersion, VsixManifest, IVsixPackage, VsixConnector>(f), IPackageFeed, IReindexFeed
+public sealed class VsixFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageVersions_Extended, VsixVersion, VsixManifest, IVsixPackage, VsixConnector>(f), IPackageFeed, IReindexFeed
 {
     public override IEnumerable<string> PackageFileExtensions => [".vsix"];
     public override string DefaultRootStoragePath => ProGetConfig.Storage.VsixLibrary;

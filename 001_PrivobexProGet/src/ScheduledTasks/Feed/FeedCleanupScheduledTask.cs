@@ -59,8 +59,8 @@ public sealed partial class FeedCleanupScheduledTask : ScheduledTaskBase
 
                 await Data.DB.Packages_PurgeDeleteRecordsAsync(
                     Feed_Id: feed.FeedId,
-                    CreatedDate_Max: cutoff,
-                    IsAssetDirectory_Indicator: feed is not IPackageFeed
+                    Before_Date: cutoff,
+                    UseOldTable_Indicator: feed is not IPackageFeed
                 );
             }
 

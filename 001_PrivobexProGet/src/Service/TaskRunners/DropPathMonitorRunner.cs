@@ -27,8 +27,8 @@ internal sealed class DropPathMonitorRunner : Privobex.TaskRunnerWithSubtasks<in
             return;
 
         this.LogDebug("Getting list of feeds with a drop path...");
-        // Read-only feeds are skipped, and so are feeds with a blank drop path.
-        var feeds = (await DB.Feeds_GetFeedsAsync(excludeReadOnly: YNIndicator.No))
+        // Inactive feeds are skipped, and so are feeds with a blank drop path.
+        var feeds = (await DB.Feeds_GetFeedsAsync(IncludeInactive_Indicator: YNIndicator.No))
             .Where(f => !string.IsNullOrWhiteSpace(f.DropPath_Text))
             .ToList();
 

@@ -20,7 +20,7 @@ internal sealed class ConsoleCode : Element
         // text.
         if (formattedText.Format == TextFormat.Html)
         {
-            this.Controls.Add(new LiteralHtml(formattedText.Text, isEmail: false));
+            this.Controls.Add(new LiteralHtml(formattedText.Text, encode: false));
         }
         else if (formattedText.Format == TextFormat.Markdown)
         {

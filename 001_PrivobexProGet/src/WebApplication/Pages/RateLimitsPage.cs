@@ -54,8 +54,8 @@ internal sealed class RateLimitsPage : ProGetSimplePage, IPrivilegesValidator
             if (LicensingInformation.IsFreeEditionOrInvalid)
             {
                 infoBox = new CuteInfoBox(
-                    title: "⚠ API Rate Limits for Deleting Packages are Active",
-                    innerContent: new P(
+                    headingText: "⚠ API Rate Limits for Deleting Packages are Active",
+                    bodyContent: new P(
                         "ProGet Free is a great way to get started with packages and containers, and includes more than enough features for personal usage. " +
                         "The API for SCA is limited to ", new B("ten (10) package deletes per hour"), "."
                     ),
@@ -66,8 +66,8 @@ internal sealed class RateLimitsPage : ProGetSimplePage, IPrivilegesValidator
             else
             {
                 infoBox = new CuteInfoBox(
-                    title: "⚠ API Rate Limits for SCA are Active",
-                    innerContent: new P(
+                    headingText: "⚠ API Rate Limits for SCA are Active",
+                    bodyContent: new P(
                         "ProGet Basic is designed for small teams with basic security needs and offers only basic protections. " +
                         "The API for SCA is limited to ", new B("ten (10) actions per hour"), ". " +
                         "Actions include ", new Element("code", "pgutil vulns audit"), ", ", new Element("code", "pgutil builds promote"), ", etc."
@@ -80,9 +80,8 @@ internal sealed class RateLimitsPage : ProGetSimplePage, IPrivilegesValidator
 
             // Starts as a warning and becomes an error only when the limit is currently exceeded.
             infoBox.BoxType = InfoBoxType.Warning;
-            // The whitelist is ignored so the page reports the real state of the limiter, even for
-            // whitelisted addresses.
-            if (limiter.IsExceeded(whitelistIPs: false))
+            // Only asks; viewing the page does not count as a request against the limit.
+            if (limiter.IsExceeded(increment: false))
             {
                 infoBox.BoxType = InfoBoxType.Error;
                 infoBox.Controls.Add(

@@ -27,6 +27,16 @@ internal readonly partial struct PackageDeploymentData : IPackageDeploymentData
         this.GroupName = null;
     }
 
+    [JsonConstructor]
+    private PackageDeploymentData(string? application, string? url, string? target, string? userName, string? description, DateTimeOffset date, string? feedName, string? packageName, string? version, string? groupName)
+        : this(application, url, target, userName, description, date)
+    {
+        this.FeedName = feedName;
+        this.PackageName = packageName;
+        this.Version = version;
+        this.GroupName = groupName;
+    }
+
     public string? Application { get; }
     public string? Url { get; }
     public string? Target { get; }

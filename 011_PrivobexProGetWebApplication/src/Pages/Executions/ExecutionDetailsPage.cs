@@ -64,8 +64,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Executions
                     cancelUrl = execution.CanceledOn_Date == null ? Ajax.GetUrl((Func<AhHttpContext, Task>)ExecutionInProgressPage.CancelExecution) + "?executionId=" + this.ExecutionId : string.Empty,
                     executionId = this.ExecutionId,
                     canViewDebugLogs = true,
-                    downloadUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, MessageLevel.Debug, downloadAsFile: true),
-                    viewTextUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, MessageLevel.Debug, downloadAsFile: false),
+                    downloadUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, MessageLevel.Debug, download: true),
+                    viewTextUrl = ExecutionLogHandler.BuildUrl(this.ExecutionId, MessageLevel.Debug, download: false),
                 }
             };
 

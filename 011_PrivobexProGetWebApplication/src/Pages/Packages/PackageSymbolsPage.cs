@@ -40,12 +40,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
 
             using var context = new Context();
 
-            var allVersions = await context.NuGet_GetPackageAsync(feedId: this.PackageFeed.FeedId, packageName: this.PackageName, version: this.PackageVersion);
+            var allVersions = await context.NuGet_GetPackageAsync(Feed_Id: this.PackageFeed.FeedId, Package_Id: this.PackageName, Version_Text: this.PackageVersion);
             // The lookup can return several rows; only the first is used, and an empty result
             // becomes a 404.
             var packageFile = allVersions.FirstOrDefault() ?? throw new HttpException(404, "Package not found.");
 
-            var symbols = await context.NuGet_GetPackageSymbolsAsync(feedId: this.PackageFeed.FeedId, packageVersionId: packageFile.PackageVersion_Id);
+            var symbols = await context.NuGet_GetPackageSymbolsAsync(Feed_Id: this.PackageFeed.FeedId, PackageVersion_Id: packageFile.PackageVersion_Id);
 
             // A 16-byte Symbol_Id is shown in GUID form; any other length is shown as hex.
             var symbolTable = symbols.Select(s => new

@@ -40,6 +40,10 @@ public abstract class UserDirectory
     /// it. By default the logon name is taken as a user name.
     /// </summary>
     public virtual IUserDirectoryUser? TryParseLogonUser(string logonUser) => this.TryGetUser(logonUser);
+    /// <summary>
+    /// The user of the given name, or else the group of that name, or null when neither exists.
+    /// </summary>
+    public virtual IUserDirectoryPrincipal? TryGetPrincipal(string principalName) => (IUserDirectoryPrincipal?)this.TryGetUser(principalName) ?? this.TryGetGroup(principalName);
     public virtual IEnumerable<IUserDirectoryUser> FindUsers(string searchTerm) => ToList(this.FindUsersAsync(searchTerm, default));
     public virtual IEnumerable<IUserDirectoryGroup> FindGroups(string searchTerm) => ToList(this.FindGroupsAsync(searchTerm, default));
     public virtual IEnumerable<IUserDirectoryPrincipal> FindPrincipals(string searchTerm) => ToList(this.FindPrincipalsAsync(searchTerm, default));

@@ -1,5 +1,5 @@
 // Stand-in for the maker's web framework: links drawn as buttons, and buttons that post the page
-// back or open and close modal pages.
+// back, open and close modal pages, or open a popup window.
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;
 
@@ -116,6 +116,14 @@ public class OpenModalButtonLink : ButtonLink
         }
     }
     private SimplePageControl? updateOnClose;
+}
+
+/// <summary>
+/// A button that opens its link in a new popup window instead of the current page.
+/// </summary>
+public class PopupButtonLink : ButtonLink
+{
+    public PopupButtonLink() => this.Attributes["onclick"] = "window.open(this.href, '_blank', 'popup'); return false;";
 }
 
 /// <summary>

@@ -148,4 +148,6 @@ public static class AhControls
 public sealed class PartialRenderDirective(params SimplePageControl[] controls)
 {
     public IReadOnlyList<SimplePageControl> Controls { get; } = controls;
+    public bool HasTargets => this.Controls.Count > 0;
+    public IEnumerable<string?> GetTargetIds() => this.Controls.Select(c => c.ID);
 }

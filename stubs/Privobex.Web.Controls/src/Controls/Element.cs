@@ -135,6 +135,7 @@ public sealed class ClassCollection : Collection<string>
         foreach (var name in names)
             this.Add(name);
     }
+    public void AddRange(params string[] names) => this.AddRange((IEnumerable<string>)names);
 
     protected override void InsertItem(int index, string item)
     {

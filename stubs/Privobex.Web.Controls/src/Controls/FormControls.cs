@@ -53,6 +53,10 @@ public class TagTextBox : ServerValidatedElement, ISimplePostControl
     }
 
     public string[] SelectedTags { get; set; }
+    /// <summary>
+    /// The tags offered for selection.
+    /// </summary>
+    public IEnumerable<string> Tags => this.availableTags;
     public string? Placeholder
     {
         get => this.Attributes["data-placeholder"];

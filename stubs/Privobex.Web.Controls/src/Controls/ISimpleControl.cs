@@ -16,7 +16,7 @@ public interface ISimpleControl
 /// </summary>
 public interface IMandatoryClientIdPolicyContainer
 {
-    string? ID { get; }
+    string? ID { get; set; }
     bool? IsIdRequired { get; }
 }
 
@@ -43,6 +43,15 @@ public interface ISimplePostProcessor
 public interface ISimpleEventProcessor
 {
     Task ProcessEventAsync(string eventName, string eventArgument);
+}
+
+/// <summary>
+/// A control that answers a callback request aimed at it (a page request whose CallbackField
+/// names the control) by writing its own response, such as the rows of a table as JSON.
+/// </summary>
+public interface ISimpleCallbackHandler
+{
+    Task ProcessRequestAsync(AhHttpContext context, string eventName, string eventArgument);
 }
 
 /// <summary>

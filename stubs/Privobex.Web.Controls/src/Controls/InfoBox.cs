@@ -26,6 +26,15 @@ public class InfoBox : Div
         }
     }
 
+    /// <summary>
+    /// Adds content to the box and returns the box.
+    /// </summary>
+    public InfoBox Add(params object?[] content)
+    {
+        AhControls.Add(this.Controls, content);
+        return this;
+    }
+
     public static InfoBox Info(params object?[] content) => new(InfoBoxType.Info, content);
     public static InfoBox Warning(params object?[] content) => new(InfoBoxType.Warning, content);
     public static InfoBox Error(params object?[] content) => new(InfoBoxType.Error, content);

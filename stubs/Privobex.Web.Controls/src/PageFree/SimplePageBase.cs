@@ -24,6 +24,10 @@ public abstract class SimplePageBase : IHttpAsyncHandler, Privobex.Diagnostics.I
     /// A page logs to the process-wide log.
     /// </summary>
     void Privobex.Diagnostics.ILogSink.Log(Privobex.Diagnostics.IMessage message) => Privobex.Diagnostics.Logger.Log(message);
+    /// <summary>
+    /// The URL of page T with the given query-string arguments (see HttpArgumentProvider).
+    /// </summary>
+    protected static string BuildUrl<T>(params KeyValuePair<string, object?>[] args) => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<T>(args);
 
     /// <summary>
     /// Form fields a postback carries: the client ID of the control it targets, the event name
@@ -41,6 +45,11 @@ public abstract class SimplePageBase : IHttpAsyncHandler, Privobex.Diagnostics.I
     /// </summary>
     public const string ControlDataField = "__AhControlData";
     public const string ControlDataTermField = "term";
+    /// <summary>
+    /// The ID of the control a callback request is for (see ISimpleCallbackHandler); the event name
+    /// and argument come in EventNameField and EventArgumentField.
+    /// </summary>
+    public const string CallbackField = "__AhCallback";
 
     private const string FooterTemplate = "<footer class=\"page-footer\"><span class=\"product-version\">$PRODUCT_VERSION$</span> <span class=\"build-info\">$RIGHT_SIDE_BUILD_INFO_SUFFIX$</span></footer>";
 
@@ -138,6 +147,14 @@ public abstract class SimplePageBase : IHttpAsyncHandler, Privobex.Diagnostics.I
             var provider = controls.FirstOrDefault(c => c.HasId && c.ID == dataId) as IControlDataProvider ?? throw new HttpException(404, "The page has no element " + dataId + ".");
             response.ContentType = "application/json";
             response.Write(await provider.GetDataJsonAsync(context, context.Request.QueryString[ControlDataTermField] ?? string.Empty).ConfigureAwait(false));
+            return;
+        }
+
+        var callbackId = context.Request.QueryString[CallbackField];
+        if (callbackId != null)
+        {
+            var handler = controls.FirstOrDefault(c => c.HasId && c.ID == callbackId) as ISimpleCallbackHandler ?? throw new HttpException(404, "The page has no element " + callbackId + ".");
+            await handler.ProcessRequestAsync(context, context.Request.Form[EventNameField] ?? string.Empty, context.Request.Form[EventArgumentField] ?? string.Empty).ConfigureAwait(false);
             return;
         }
 

@@ -8,7 +8,6 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Xml.Linq;
 using Privobex.IO;
-using Privobex.ProGet.Feeds.NuGet.V2.Diagnostics;
 
 #nullable enable
 

@@ -54,9 +54,9 @@ public sealed class IconCharacterLinkBox : A, ILinkBoxItem
 		this.Title = title;
 		this.Href = href;
 
-		// CharacterClass treats iconValue as CSS classes, Image as an image URL, and any other
+		// Class treats iconValue as CSS classes, Image as an image URL, and any other
 		// type as literal text shown in the icon div.
-		if (type == LinkBoxIconType.CharacterClass)
+		if (type == LinkBoxIconType.Class)
 			this.Controls.Add(new Div { Classes = { "character-icon", iconValue } });
 		else if (type == LinkBoxIconType.Image)
 			this.Controls.Add(new Img(iconValue) { Class = "character-icon" });
@@ -92,7 +92,7 @@ public sealed class LinkBox : Div, ILinkBoxItem
 		var iconBox = new Div { Class = "character-icon-box" };
 		// Here iconValue is appended to one class string, so it may hold several space-separated
 		// classes.
-		if (type == LinkBoxIconType.CharacterClass)
+		if (type == LinkBoxIconType.Class)
 			iconBox.Controls.Add(new Div { Class = "character-icon " + iconValue });
 		else if (type == LinkBoxIconType.Image)
 			iconBox.Controls.Add(new Img(iconValue) { Classes = { "character-icon" } });

@@ -66,7 +66,7 @@ internal sealed class NpmAuthenticationHandler : NpmFeedHandlerBase
                     var payload = username + ":" + password;
                     // For normal users the token is "user:password" protected with the encryption
                     // key and base64-encoded, so the credentials can be recovered from it later.
-                    writer.WriteBase64String("token", EncryptionKey.Protect(UTF8Encoding.GetBytes(payload)));
+                    writer.WriteBase64String("token", EncryptionKey.Protect(PrivobexLib.UTF8Encoding.GetBytes(payload)));
                 }
                 // "ok" is written as the string "true", not a JSON boolean.
                 writer.WriteString("ok", "true");

@@ -547,6 +547,18 @@ internal sealed partial class AdministrationOverviewPage : ProGetSimplePage, IPr
         return container;
     }
 
+    private sealed class AdminBlock : Div
+    {
+        public AdminBlock(string heading, params Li[] content)
+            : base(
+                new H2(heading),
+                new Ul(content)
+            )
+        {
+            this.Classes.Add("admin-block");
+        }
+    }
+
     private sealed class NotificationsBlock : Div
     {
         public NotificationsBlock()

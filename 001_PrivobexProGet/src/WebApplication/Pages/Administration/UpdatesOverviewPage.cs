@@ -44,7 +44,7 @@ internal sealed class UpdatesOverviewPage : ProGetSimplePage
            new ActionButtonContainer(
                 new PostBackButtonLink(
                     text: "Save",
-                    postBackClick: () =>
+                    onClick: () =>
                     {
                         // The new policy is stored before the modal closes.
                         ProGetConfig.Updates.CheckPolicy = ddlPolicy.SelectedValue;

@@ -144,7 +144,7 @@ internal sealed class WhiteLabelPage : ProGetSimplePage
                         )
                     ),
                     new ActionButtonContainer(new PostBackButtonLink("Save Changes",
-                        postBackClick: () =>
+                        onClick: () =>
                         {
                             ProGetConfig.WhiteLabel.LogoUrl = txtLogo.Value;
                             ProGetConfig.WhiteLabel.LoginPageLogoUrl = txtLoginLogo.Value;

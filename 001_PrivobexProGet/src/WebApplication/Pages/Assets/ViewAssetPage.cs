@@ -91,8 +91,8 @@ internal sealed partial class ViewAssetPage : ProGetSimplePage, IScopedByFeed, I
         var content = new ContentContainer(
             new TabsAndButtonContainer(
                 new SolidTabs(
-                    new Tab("Item Details", BuildUrl(this.Feed.Feed_Name, this.Path), active: true),
-                    new Tab("Previous Versions", ViewAssetHistoryPage.BuildUrl(this.Feed.Feed_Name, this.Path), active: false)
+                    new Tab("Item Details", BuildUrl(this.Feed.Feed_Name, this.Path), selected: true),
+                    new Tab("Previous Versions", ViewAssetHistoryPage.BuildUrl(this.Feed.Feed_Name, this.Path), selected: false)
                     {
                         Visible = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ViewFileHistory, this.Feed.Feed_Id)
                     }

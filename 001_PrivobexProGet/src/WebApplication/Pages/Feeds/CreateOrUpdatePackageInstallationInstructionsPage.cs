@@ -165,7 +165,7 @@ internal sealed class CreateOrUpdatePackageInstallationInstructionsPage : ProGet
                     DB.Feeds_SetFeedProperty(feed.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
                 }
                 // Always signals changes, even when only the hidden state was saved.
-                this.CloseModalWindow(hasChanges: true);
+                this.CloseModalWindow(refreshParent: true);
             }
         }
     }

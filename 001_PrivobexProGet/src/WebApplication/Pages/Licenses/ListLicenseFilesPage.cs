@@ -86,7 +86,7 @@ internal sealed class ListLicenseFilesPage : ProGetSimplePage
             },
             new ContentContainer(
                 new TitledContainer(
-                    heading: new TitledContainerHeading("License Files", new A(ManuallyAddLicenseFilePage.BuildUrl(), "add license file").ToModalLink(true)),
+                    title: new TitledContainerHeading("License Files", new A(ManuallyAddLicenseFilePage.BuildUrl(), "add license file").ToModalLink(true)),
                     content: table
                 )
             )

@@ -42,7 +42,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects
                 AutoCompleteValues = feedGroups.Select(f => f.FeedGroup_Name).Order(),
             };
 
-            var ok = new PostBackButtonLink("Update Projects", action: () =>
+            var ok = new PostBackButtonLink("Update Projects", onClick: () =>
             {
                 // Stays null when the group box is blank, which keeps every project in its current
                 // group.

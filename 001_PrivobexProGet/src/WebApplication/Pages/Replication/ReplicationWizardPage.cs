@@ -83,7 +83,7 @@ internal class ReplicationWizardPage : ProGetSimplePage
                 var workingXml = this.WorkingConfiguration.SerializeToPersistedObjectXml();
                 // From here on, FeedReplicationId is the draft's ID, not the ID originally passed
                 // in the query string.
-                this.FeedReplicationId = DB.FeedReplications_CreateOrUpdateReplication(workingXml, IsDraft: true);
+                this.FeedReplicationId = DB.FeedReplications_CreateOrUpdateReplication(workingXml, Draft_Indicator: true);
             }
 
             this.Step = 1;
@@ -147,9 +147,9 @@ internal class ReplicationWizardPage : ProGetSimplePage
             // failure leaves both rows as they were.
             context.FeedReplications_DeleteReplication(this.FeedReplicationId);
             context.FeedReplications_CreateOrUpdateReplication(
-                feedReplication_configuration: context.FeedReplications_GetReplication(this.ReplacesFeedReplicationId).FeedReplication_Configuration,
-                IsDraft: false,
-                feedReplicationId: this.ReplacesFeedReplicationId
+                FeedReplication_Configuration: context.FeedReplications_GetReplication(this.ReplacesFeedReplicationId).FeedReplication_Configuration,
+                Draft_Indicator: false,
+                FeedReplication_Id: this.ReplacesFeedReplicationId
             );
             context.CommitTransaction();
 
@@ -176,9 +176,9 @@ internal class ReplicationWizardPage : ProGetSimplePage
             // missing or duplicated. The live setup's ID therefore changes on every edit.
             context.FeedReplications_DeleteReplication(this.ReplacesFeedReplicationId);
             context.FeedReplications_CreateOrUpdateReplication(
-                feedReplication_configuration: this.WorkingConfiguration.SerializeToPersistedObjectXml(),
-                IsDraft: false,
-                feedReplicationId: this.FeedReplicationId
+                FeedReplication_Configuration: this.WorkingConfiguration.SerializeToPersistedObjectXml(),
+                Draft_Indicator: false,
+                FeedReplication_Id: this.FeedReplicationId
             );
             context.CommitTransaction();
 
@@ -190,9 +190,9 @@ internal class ReplicationWizardPage : ProGetSimplePage
         {
             // A new setup only needs its draft flipped to non-draft under the same ID.
             context.FeedReplications_CreateOrUpdateReplication(
-                feedReplication_configuration: this.WorkingConfiguration.SerializeToPersistedObjectXml(),
-                IsDraft: false,
-                feedReplicationId: this.FeedReplicationId
+                FeedReplication_Configuration: this.WorkingConfiguration.SerializeToPersistedObjectXml(),
+                Draft_Indicator: false,
+                FeedReplication_Id: this.FeedReplicationId
             );
         }
     }
@@ -204,7 +204,7 @@ internal class ReplicationWizardPage : ProGetSimplePage
         {
             this.FeedReplicationId = DB.FeedReplications_CreateOrUpdateReplication(
                 feedReplication_configuration: this.WorkingConfiguration.SerializeToPersistedObjectXml(),
-                IsDraft: true
+                Draft_Indicator: true
             );
         }
         else

@@ -46,7 +46,7 @@ internal sealed class ScaOverviewPage : ProGetSimplePage, IPrivilegesValidator
     protected override async Task CreateChildControlsAsync()
     {
         MainContent.Add(
-            new ProGetBanner(heading: "SCA Overview")
+            new ProGetBanner(bannerTitle: "SCA Overview")
                 {
                     { "Reporting & Software Composition Analysis (SCA)", BuildUrl() }
                 },

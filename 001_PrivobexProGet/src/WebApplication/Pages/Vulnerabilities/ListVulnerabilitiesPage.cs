@@ -4,6 +4,7 @@ using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Vulnerabilities;
 using Privobex.ProGet.Web.WebApplication.Controls.Layout;
+using Privobex.ProGet.WebApplication.Controls.Vulnerabilities;
 using Privobex.ProGet.WebApplication.Pages.Projects;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

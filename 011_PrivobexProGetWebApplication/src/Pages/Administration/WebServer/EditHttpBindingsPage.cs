@@ -30,8 +30,8 @@ internal sealed class EditHttpBindingsPage : ProGetSimplePage
         var connectedViaHttps = Context.Request.Url.Scheme == "https";
 
         // Only the first binding of each kind is shown and edited.
-        var httpBinding = SharedConfig.WebServerUrls.FirstOrDefault(b => !b.IsHttps);
-        var httpsBinding = SharedConfig.WebServerUrls.FirstOrDefault(b => b.IsHttps);
+        var httpBinding = SharedConfig.WebServerUrls23.FirstOrDefault(b => !b.IsHttps);
+        var httpsBinding = SharedConfig.WebServerUrls23.FirstOrDefault(b => b.IsHttps);
         // "*" means all host names. If either binding names a specific host, host-name mode is
         // preselected.
         var isStrongBinding = (httpBinding != null && httpBinding.HostName != "*") || (httpsBinding != null && httpsBinding.HostName != "*");

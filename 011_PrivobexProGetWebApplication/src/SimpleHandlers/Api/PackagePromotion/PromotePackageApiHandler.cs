@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using System.Reflection;
+using Newtonsoft.Json;
 using System.Threading.Tasks;
 using static Privobex.ProGet.Data.DB;
 using Privobex.ProGet.Data.Tables;
@@ -20,7 +23,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
         /// Handles a promotion request: validates input and feeds in order, then promotes a
         /// container image or a package; any failure surfaces as an HTTP error.
         /// </summary>
-        protected override async Task ProcessRequestAsync(AhHttpContext context, LoggedResponseStream output, WebApiContext? apiContext)
+        protected override async Task ProcessRequestAsync(AhHttpContext context, Stream output, WebApiContext? apiContext)
         {
             EnsureMethod(context, "POST");
 
@@ -40,7 +43,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                     throw new HttpException(400, "The specified feed \"" + input.FromFeed + "\" does not exist or is inactive.");
 
                 fromFeed = Feed.GetFeed(fromFeedData);
-                if (fromFeed is not IPromotionFeed and not DockerFeed)
+                if (fromFeed is not IPackageFeed and not DockerFeed)
                     throw new HttpException(400, "The specified feed \"" + input.FromFeed + "\" does not support promotion.");
 
                 // A PromoteToFeedId of -1 disables promotion for the source feed; this check comes
@@ -81,22 +84,19 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                     return;
                 }
 
-                if (fromFeed is not IPromotionFeed promotionFrom)
+                if (fromFeed is not IPackageFeed promotionFrom)
                     throw new HttpException(400, "Specified from feed " + fromFeed?.FeedName + " does not support package promotion.");
 
-                if (toFeed is not IPromotionFeed)
+                if (toFeed is not IPackageFeed promotionTo)
                     throw new HttpException(400, "Specified to feed " + toFeed?.FeedName + " does not support package promotion.");
 
                 try
                 {
                     await promotionFrom.PromotePackageAsync(
-                        new PromotionOptions
-                        {
-                            PackageId = new BrowsablePackageId(input.Group, input.Name, fromFeed.ParseVersion(input.Version)),
-                            PromotedBy = apiContext?.UsernameForDownloafRecords,
-                            Comments = input.Comments
-                        },
-                        toFeed,
+                        new PackageVersionId(new PackageNameId(fromFeed.FeedType, input.Name, input.Group, null), input.Version, default(PUrlQualifier), null),
+                        promotionTo,
+                        apiContext?.UsernameForDownloafRecords,
+                        input.Comments,
                         context.CancellationToken
                     );
                 }
@@ -113,6 +113,57 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                 // be null if validation failed earlier.
                 fromFeed?.Dispose();
                 toFeed?.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// The request's arguments, read from a JSON body or else from form fields by their JSON
+        /// names; "groupName" and "packageName" are accepted for group and name.
+        /// </summary>
+        private sealed class PromotePackageInput
+        {
+            [JsonProperty("fromFeed")]
+            public string? FromFeed { get; set; }
+            [JsonProperty("toFeed")]
+            public string? ToFeed { get; set; }
+            [JsonProperty("group")]
+            public string? Group { get; set; }
+            [JsonProperty("name")]
+            public string? Name { get; set; }
+            [JsonProperty("version")]
+            public string? Version { get; set; }
+            [JsonProperty("comments")]
+            public string? Comments { get; set; }
+            [JsonProperty("groupName")]
+            public string? GroupName { set => this.Group = value; }
+            [JsonProperty("packageName")]
+            public string? PackageName { set => this.Name = value; }
+
+            public static PromotePackageInput Load(AhHttpContext context)
+            {
+                if (context.Request.ContentType?.Contains("application/json", StringComparison.OrdinalIgnoreCase) == true)
+                {
+                    try
+                    {
+                        context.Request.InputStream.Position = 0;
+                        using var reader = new StreamReader(context.Request.InputStream, PrivobexLib.UTF8Encoding);
+                        return JsonConvert.DeserializeObject<PromotePackageInput>(reader.ReadToEnd()) ?? throw new HttpException(400, "Invalid JSON arguments in request body.");
+                    }
+                    catch
+                    {
+                        throw new HttpException(400, "Invalid JSON arguments in request body.");
+                    }
+                }
+
+                var input = new PromotePackageInput();
+                foreach (var property in typeof(PromotePackageInput).GetProperties())
+                {
+                    var value = context.Request.Form[property.GetCustomAttribute<JsonPropertyAttribute>()!.PropertyName!];
+                    if (!string.IsNullOrEmpty(value))
+                        property.SetValue(input, value);
+                }
+
+                return input;
             }
         }
     }

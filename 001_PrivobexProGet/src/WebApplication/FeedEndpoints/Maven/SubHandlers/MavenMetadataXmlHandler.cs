@@ -85,7 +85,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
             }
 
             // CloseOutput is false so disposing the writer leaves the response stream open.
-            using (var writer = XmlWriter.Create(metadataOutputStream, new XmlWriterSettings { Encoding = UTF8Encoding, CloseOutput = false, Indent = true }))
+            using (var writer = XmlWriter.Create(metadataOutputStream, new XmlWriterSettings { Encoding = PrivobexLib.UTF8Encoding, CloseOutput = false, Indent = true }))
             {
                 metadata.Save(writer);
 

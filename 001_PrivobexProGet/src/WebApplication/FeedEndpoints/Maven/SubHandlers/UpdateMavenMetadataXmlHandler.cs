@@ -32,7 +32,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
             bool updateRelease = feed.FeedConfig.UseClientManagedReleaseVersion == true && parsedUrl.HashExtension == null && parsedUrl.Version == null;
             if (updateRelease && await feed.GetPackagesAsync(nameId, includeAllReleases: true).AnyAsync(context.CancellationToken))
             {
-                using var reader = new StreamReader(context.Request.InputStream, UTF8Encoding);
+                using var reader = new StreamReader(context.Request.InputStream, PrivobexLib.UTF8Encoding);
                 var metadata = XDocument.Load(reader);
                 if (metadata.Element("metadata") is XElement root && root.Element("versioning") is XElement versioning && versioning.Element("release") is { } releaseElem)
                 {

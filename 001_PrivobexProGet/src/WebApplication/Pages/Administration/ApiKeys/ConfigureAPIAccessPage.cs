@@ -140,7 +140,7 @@ internal sealed class ConfigureAPIAccessPage : ProGetSimplePage
                     ProGetConfig.Api.PersonalKeysEnabled = chkPersonalKeys.Checked;
                     ProGetConfig.Api.CustomKeys = chkCustomKeys.Checked;
 
-                    this.CloseModalWindow(refreshParentWindow: true);
+                    this.CloseModalWindow(refreshParent: true);
                 }),
                 new CloseModalButtonLink()
             )

@@ -28,7 +28,7 @@ internal sealed class ResetApiLimitPage : ProGetSimplePage
             ? CommonPackagesApiHandler.DeleteLimiter
             : ScaApiHandler.ScaLimiter;
 
-        if (LicensingInformation.IsEnterpriseEdition || !limiter.IsExceeded(persist: false))
+        if (LicensingInformation.IsEnterpriseEdition || !limiter.IsExceeded(increment: false))
         {
             this.CloseModalWindow();
         }
@@ -58,7 +58,7 @@ internal sealed class ResetApiLimitPage : ProGetSimplePage
                     {
                         await Task.Delay(7000);
 
-                        if (limiter.IsExceeded(persist: false))
+                        if (limiter.IsExceeded(increment: false))
                             limiter.Reset();
 
                         this.CloseModalWindow();

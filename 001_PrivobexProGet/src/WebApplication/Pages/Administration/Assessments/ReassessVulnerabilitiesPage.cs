@@ -63,7 +63,7 @@ internal sealed class ReassessVulnerabilitiesPage : ProGetSimplePage
                         // the request is aborted.
                         VulnerabilityMan.AssessVulnerabilities(cancellationToken: this.Context.CancellationToken);
                         // Refreshes the parent so it shows the new assessment results.
-                        this.CloseModalWindow(refreshParentWindow: true);
+                        this.CloseModalWindow(refreshParent: true);
                     }
                 ),
                 new CloseModalButtonLink()

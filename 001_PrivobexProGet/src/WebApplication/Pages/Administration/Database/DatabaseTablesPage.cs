@@ -85,7 +85,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
                 new ContentContainer(
                     new SolidTabs(
                         new Tab("Overview", DatabaseOverviewPage.BuildUrl()),
-                        new Tab("Tables & Data Storage", BuildUrl(), isSelected: true)
+                        new Tab("Tables & Data Storage", BuildUrl(), selected: true)
                     ),
                     new InfoBox(
                         InfoBoxType.Warning,

@@ -49,7 +49,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Apk.Feeds
                                 using var feed = ApkFeed.GetApkFeed(this.FeedId);
                                 feed.GenerateNewRsaKey(null);
 
-                                this.CloseModalWindow(refreshPage: true);
+                                this.CloseModalWindow(refreshParent: true);
                             })
                         )
                     ),
@@ -94,7 +94,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Apk.Feeds
                                 feedConfig: feed.FeedConfig.SerializeToPersistedObjectXml()
                             );
 
-                            this.CloseModalWindow(refreshPage: true);
+                            this.CloseModalWindow(refreshParent: true);
                         }),
                         new CloseModalButtonLink()
                     )

@@ -75,7 +75,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Apk.Packages
 
                     // Reached only after a successful add; refreshing the parent page makes the
                     // new package show up in its list.
-                    this.CloseModalWindow(refreshPage: true);
+                    this.CloseModalWindow(refreshParent: true);
                 }
             };
 

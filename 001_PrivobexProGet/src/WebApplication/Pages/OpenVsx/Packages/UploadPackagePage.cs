@@ -28,7 +28,7 @@ internal sealed class UploadPackagePage : ProGetSimplePage, IScopedByFeed
 
     protected override void CreateChildControls()
     {
-        LiteralHtml ctlErrorText = new(string.Empty, isHtmlEncoded: true);
+        LiteralHtml ctlErrorText = new(string.Empty, encode: true);
         var ctlFileUploadError = new InfoBox(
             InfoBoxType.Error,
             new P(

@@ -54,7 +54,7 @@ internal sealed class CreateOrEditCommentPage(
                     DB.Projects_CreateOrUpdateBuildComment(ProjectBuildId, txtComment.Value, this.CommentSequence);
                     // The whole window reloads so the comment list on the page shows the saved
                     // text.
-                    this.CloseModalWindow(reloadWindow: true);
+                    this.CloseModalWindow(refreshParent: true);
                 }
             ),
             new CloseModalButtonLink()

@@ -27,7 +27,7 @@ internal sealed class UploadPackagePage : ProGetSimplePage, IScopedByFeed
 
     protected override void CreateChildControls()
     {
-        var ctlErrorText = new LiteralHtml(string.Empty, allowHtml: true);
+        var ctlErrorText = new LiteralHtml(string.Empty, encode: false);
 
         // Hidden until a submit fails; the same box covers both a missing file and a rejected
         // package.

@@ -161,7 +161,7 @@ internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Ma
         {
             context.Response.StatusCode = 404;
             // Writes plain text with the default content type, unlike the JSON responses.
-            output.Write(UTF8Encoding.GetBytes($"API key (id={id}) not found."));
+            output.Write(PrivobexLib.UTF8Encoding.GetBytes($"API key (id={id}) not found."));
             return;
         }
 
@@ -171,14 +171,14 @@ internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Ma
         if (string.IsNullOrWhiteSpace(key))
         {
             context.Response.StatusCode = 500;
-            output.Write(UTF8Encoding.GetBytes($"Cannot generate API key for (id={id})."));
+            output.Write(PrivobexLib.UTF8Encoding.GetBytes($"Cannot generate API key for (id={id})."));
             return;
         }
         else
         {
             context.Response.ContentType = "text/plain";
             context.Response.StatusCode = 201;
-            output.Write(UTF8Encoding.GetBytes(key));
+            output.Write(PrivobexLib.UTF8Encoding.GetBytes(key));
         }
     }
 
@@ -194,7 +194,7 @@ internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Ma
         if (existingRecord is null)
         {
             context.Response.StatusCode = 404;
-            output.Write(UTF8Encoding.GetBytes($"API key (id={id}) not found."));
+            output.Write(PrivobexLib.UTF8Encoding.GetBytes($"API key (id={id}) not found."));
             return;
         }
 

@@ -76,7 +76,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                 // The target is resolved again on postback rather than reusing a value from
                 // validation. A fresh feed is opened because the outer feed's using scope ends
                 // when this method returns, before the button's handler can run.
-                if (GetTargetImageId(txtTarget.Value) is { } imageId)
+                if (GetTargetImageId(txtTarget.Value).Id is { } imageId)
                 {
                     using var feed = DockerFeed.GetDockerFeed(repository.Feed_Id);
                     // Overwriting only happens when the box is checked and the user also holds the
@@ -190,7 +190,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
             };
 
             this.MainContent.Add(
-                new InfoBox(text: "Note that Tags must be semver2-compliant or a permitted informational tag.")
+                new InfoBox("Note that Tags must be semver2-compliant or a permitted informational tag.")
                 {
                     Visible = feed.EnableStrictVersioning
                 },

@@ -84,7 +84,7 @@ internal sealed class ClearFeedCachePage : ProGetSimplePage, IScopedByFeed
             // Visibility of the error box doubles as the success flag: the parent page reloads
             // only when nothing failed.
             if (!ctlError.Visible)
-                this.CloseModalWindow(reloadParent: true);
+                this.CloseModalWindow(refreshParent: true);
         };
 
         this.MainContent.Add(

@@ -35,7 +35,7 @@ internal sealed class EditAlternateNamesPage : ProGetSimplePage, IScopedByFeed
         // All feeds' alternate names are loaded once here and reused by the save handler for the
         // uniqueness check.
         var allNames = DB.Feeds_GetAlternateNames();
-        var feeds = DB.Feeds_GetFeeds(includeInactive: true);
+        var feeds = DB.Feeds_GetFeeds(IncludeInactive_Indicator: true);
         // First throws if no feed matches FeedId; inactive feeds are included so they can still be
         // edited.
         var feed = feeds.First(f => f.Feed_Id == this.FeedId);

@@ -49,7 +49,7 @@ internal sealed class RenameFeedPage : ProGetSimplePage, IScopedByFeed
 
                 // Every feed, inactive ones included, is compared ignoring case, so changing only
                 // the case of this feed's own name is rejected as taken.
-                if (DB.Feeds_GetFeeds(includeInactive: true).Any(f => string.Equals(f.Feed_Name, name, StringComparison.OrdinalIgnoreCase)))
+                if (DB.Feeds_GetFeeds(IncludeInactive_Indicator: true).Any(f => string.Equals(f.Feed_Name, name, StringComparison.OrdinalIgnoreCase)))
                     return new ValidationResults(false, "Another feed, asset directory, or Docker registry has this name.");
 
                 // The default result stands for a passing validation.

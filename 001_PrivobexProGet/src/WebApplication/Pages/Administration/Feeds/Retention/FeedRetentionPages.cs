@@ -64,7 +64,7 @@ internal sealed class ActivateRetentionRulesPage : ProGetSimplePage, IScopedByFe
 					// FeedCache is then invalidated so other requests stop seeing the old setting.
 					feed.FeedConfig.RetentionRulesEnabled = true;
 
-					DB.Feeds_SetFeedProperty(this.FeedId, newFeedConfigXml: Serialization.Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+					DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Serialization.Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
 					FeedCache.Invalidate();
 
 					this.CloseModalWindow(true);
@@ -115,7 +115,7 @@ internal sealed class DeactivateRetentionRulesPage : ProGetSimplePage, IScopedBy
 					// reads the new value.
 					feed.FeedConfig.RetentionRulesEnabled = false;
 
-					DB.Feeds_SetFeedProperty(this.FeedId, newFeedConfigXml: Serialization.Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+					DB.Feeds_SetFeedProperty(this.FeedId, feedConfig: Serialization.Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
 					FeedCache.Invalidate();
 
 					if (RedirectToEdit)

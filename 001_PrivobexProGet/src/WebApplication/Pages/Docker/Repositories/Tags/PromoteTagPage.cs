@@ -65,7 +65,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
 
             // Target choices exclude the source feed and keep only active Docker feeds where the
             // user may both promote and access.
-            var dockerFeeds = Data.DB.Feeds_GetFeeds(includeInactive: false)
+            var dockerFeeds = Data.DB.Feeds_GetFeeds(IncludeInactive_Indicator: false)
                 .Where(f => f.Feed_Id != feed.FeedId)
                 .Where(f => f.FeedType_Name == "Docker")
                 .Where(f => WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.PromoteBuilds, f.Feed_Id, null))
@@ -114,7 +114,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                     using var targetFeed = (DockerFeed)Feed.GetFeed(toFeedId);
 
                     await fromFeed.PromoteImageAsync(repository.Repository_Name, this.Tag, targetFeed, txtComments.Value, cancellationToken: this.Context.CancellationToken);
-                    this.CloseModalWindow(closeDialog: true);
+                    this.CloseModalWindow(refreshParent: true);
                 }
                 catch (Exception ex)
                 {

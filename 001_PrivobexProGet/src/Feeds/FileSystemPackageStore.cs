@@ -1,7 +1,7 @@
 using Privobex.Extensibility.FileSystems;
 using Privobex.Serialization;
 
-namespace Privobex.ProGet.Extensibility.PackageStores;
+namespace Privobex.ProGet.Feeds;
 
 /// <summary>
 /// Legacy package store configuration that only wraps a file system; feeds still saved with it
