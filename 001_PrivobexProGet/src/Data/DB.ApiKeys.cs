@@ -13,6 +13,12 @@ partial class DB
     public static Task<int?> ApiKeys_CreateOrUpdateApiKeyAsync<TApiKeyTaskEntry>(string ApiKey_Text, string ApiKey_Description, string ApiKey_Configuration, string ApiKey_Name, IEnumerable<TApiKeyTaskEntry> ApiKeyTasks_Table, DateTime? Expiration_Date, byte[] ApiKey_Bytes, YNIndicator? Disabled_Indicator, int? ApiKey_Id = null) where TApiKeyTaskEntry : TableTypes.IApiKeyTaskEntry
         => Context.Default.ApiKeys_CreateOrUpdateApiKeyAsync(ApiKey_Text, ApiKey_Description, ApiKey_Configuration, ApiKey_Name, ApiKeyTasks_Table, Expiration_Date, ApiKey_Bytes, Disabled_Indicator, ApiKey_Id);
 
+    public static Outputs.ApiKeys_GetApiKeys ApiKeys_GetApiKeys()
+        => Context.Default.ApiKeys_GetApiKeys();
+
+    public static Task<Outputs.ApiKeys_GetApiKeys> ApiKeys_GetApiKeysAsync()
+        => Context.Default.ApiKeys_GetApiKeysAsync();
+
     public static void ApiKeys_DeleteApiKey(int? ApiKey_Id)
         => Context.Default.ApiKeys_DeleteApiKey(ApiKey_Id);
 

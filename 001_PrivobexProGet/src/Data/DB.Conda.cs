@@ -7,10 +7,10 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static IList<Tables.CondaPackages> Conda_GetLatestPackages(int? Feed_Id)
+    public static IList<Tables.CondaFeedPackageVersions_Extended> Conda_GetLatestPackages(int? Feed_Id)
         => Context.Default.Conda_GetLatestPackages(Feed_Id).ToList();
 
-    public static Task<IList<Tables.CondaPackages>> Conda_GetLatestPackagesAsync(int? Feed_Id)
+    public static Task<IList<Tables.CondaFeedPackageVersions_Extended>> Conda_GetLatestPackagesAsync(int? Feed_Id)
         => Context.Default.Conda_GetLatestPackagesAsync(Feed_Id);
 
     public static IList<Tables.CondaFeedPackageVersions_Extended> Conda_GetPackages(int? feedId, string Value1 = null, string Conda_Version = null)
@@ -43,13 +43,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.CondaFeedPackageVersions_Extended>("Conda_GetLatestPackageVersions", ArgFactory.Conda_GetLatestPackageVersions(Feed_Id, StableOnly, SearchTerm));
         }
-        public IEnumerable<Tables.CondaPackages> Conda_GetLatestPackages(int? Feed_Id)
+        public IEnumerable<Tables.CondaFeedPackageVersions_Extended> Conda_GetLatestPackages(int? Feed_Id)
         {
-            return this.EnumerateTable<Tables.CondaPackages>("Conda_GetLatestPackages", ArgFactory.Conda_GetLatestPackages(Feed_Id));
+            return this.EnumerateTable<Tables.CondaFeedPackageVersions_Extended>("Conda_GetLatestPackages", ArgFactory.Conda_GetLatestPackages(Feed_Id));
         }
-        public Task<IList<Tables.CondaPackages>> Conda_GetLatestPackagesAsync(int? Feed_Id)
+        public Task<IList<Tables.CondaFeedPackageVersions_Extended>> Conda_GetLatestPackagesAsync(int? Feed_Id)
         {
-            return this.ExecuteTableAsync<Tables.CondaPackages>("Conda_GetLatestPackages", ArgFactory.Conda_GetLatestPackages(Feed_Id));
+            return this.ExecuteTableAsync<Tables.CondaFeedPackageVersions_Extended>("Conda_GetLatestPackages", ArgFactory.Conda_GetLatestPackages(Feed_Id));
         }
         public Tables.CondaFeedPackageVersions_Extended Conda_GetPackageVersion(int? Feed_Id, int? Id_Id, string Type, string Group, string Name_Name, string Version, string Qualifier)
         {

@@ -153,6 +153,23 @@ partial class DB
 
     partial class Context
     {
+        /// <summary>
+        /// Reads the procedure's four result sets in order: repositories, images, tags, blobs.
+        /// </summary>
+        public Outputs.DockerImages_GetFeedSyncData DockerImages_GetFeedSyncData(int? Feed_Id)
+        {
+            var args = ArgFactory.DockerImages_GetFeedSyncData(Feed_Id);
+            using var results = this.Execute("DockerImages_GetFeedSyncData", args, DatabaseCommandReturnType.MultipleResults);
+            var outputs = new Outputs.DockerImages_GetFeedSyncData
+            {
+                DockerRepositories = ReadAndAdvance<Tables.DockerRepositories>(results),
+                DockerImages = ReadAndAdvance<Tables.DockerImages>(results),
+                DockerRepositoryTags = ReadAndAdvance<Tables.DockerRepositoryTags>(results),
+                DockerBlobs = ReadAndAdvance<Tables.DockerBlobs>(results)
+            };
+            results.CopyOutputValues(args);
+            return outputs;
+        }
         public int? DockerImages_CreateImage(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
         {
             return this.ExecuteScalar<int?>("DockerImages_CreateImage", ArgFactory.DockerImages_CreateImage(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id), 10);

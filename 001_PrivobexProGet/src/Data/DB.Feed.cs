@@ -7,8 +7,15 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
+    public static Task<IList<Tables.PackageVersionIds_Extended>> Feed_Packages_GetFeedPackageStatistics2Async(int? Feed_Id, int? Value1)
+        => Context.Default.Feed_Packages_GetFeedPackageStatistics2Async(Feed_Id, Value1);
+
     partial class Context
     {
+        public Task<IList<Tables.PackageVersionIds_Extended>> Feed_Packages_GetFeedPackageStatistics2Async(int? Feed_Id, int? Value1)
+        {
+            return this.ExecuteTableAsync<Tables.PackageVersionIds_Extended>("Feed_Packages_GetFeedPackageStatistics2", ArgFactory.Feed_Packages_GetFeedPackageStatistics2(Feed_Id, Value1));
+        }
         private static partial class ArgFactory
         {
             public static GenericDbParameter[] Feed_Packages_GetFeedPackageStatistics2(

@@ -37,7 +37,7 @@ partial class DB
     public static Task<IList<Tables.FeedPackageVersions_Extended>> FeedPackageVersions_GetEdgeNodeDataAsync(int? Feed_Id)
         => Context.Default.FeedPackageVersions_GetEdgeNodeDataAsync(Feed_Id);
 
-    public static IList<Tables.FeedPackageVersions_Extended> FeedPackageVersions_GetLatestPackageVersions(int? Feed_Id, YNIndicator? StableOnly, string SearchTerm)
+    public static IList<Tables.FeedPackageVersions_Extended> FeedPackageVersions_GetLatestPackageVersions(int? Feed_Id, YNIndicator? StableOnly = null, string SearchTerm = null)
         => Context.Default.FeedPackageVersions_GetLatestPackageVersions(Feed_Id, StableOnly, SearchTerm).ToList();
 
     public static Task<IList<Tables.FeedPackageVersions_Extended>> FeedPackageVersions_GetLatestPackageVersionsAsync(int? Feed_Id, YNIndicator? StableOnly, string SearchTerm)

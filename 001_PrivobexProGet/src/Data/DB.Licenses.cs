@@ -55,11 +55,11 @@ partial class DB
     public static Task<IList<Tables.DockerImages_Slim>> Licenses_GetPackageVersionsByLicenseAsync(int? License_Id, int? Count)
         => Context.Default.Licenses_GetPackageVersionsByLicenseAsync(License_Id, Count);
 
-    public static void Licenses_ImportLicense(string License_Id, string License_Name, string Value2, System.Collections.IEnumerable Value3 = null)
-        => Context.Default.Licenses_ImportLicense(License_Id, License_Name, Value2, Value3);
+    public static void Licenses_ImportLicense<TImportLicenseFileEntry>(string License_Id, string License_Name, string License_Urls, IEnumerable<TImportLicenseFileEntry> LicenseFiles_Table) where TImportLicenseFileEntry : TableTypes.IImportLicenseFileEntry
+        => Context.Default.Licenses_ImportLicense(License_Id, License_Name, License_Urls, LicenseFiles_Table);
 
-    public static Task Licenses_ImportLicenseAsync(string License_Id, string License_Name, string Value2, System.Collections.IEnumerable Value3 = null)
-        => Context.Default.Licenses_ImportLicenseAsync(License_Id, License_Name, Value2, Value3);
+    public static Task Licenses_ImportLicenseAsync<TImportLicenseFileEntry>(string License_Id, string License_Name, string License_Urls, IEnumerable<TImportLicenseFileEntry> LicenseFiles_Table) where TImportLicenseFileEntry : TableTypes.IImportLicenseFileEntry
+        => Context.Default.Licenses_ImportLicenseAsync(License_Id, License_Name, License_Urls, LicenseFiles_Table);
 
     public static void Licenses_UpdateLicenseData(int? License_Id, string App_PackageVersion_Ids = null, string TxtTitle = null, string Value3 = null, string NameIdList = null, string SpdxIdList = null, string Value6 = null, string SPDX_Ids = null, string License_Urls = null)
         => Context.Default.Licenses_UpdateLicenseData(License_Id, App_PackageVersion_Ids, TxtTitle, Value3, NameIdList, SpdxIdList, Value6, SPDX_Ids, License_Urls);
@@ -67,8 +67,59 @@ partial class DB
     public static Task Licenses_UpdateLicenseDataAsync(int? License_Id, string App_PackageVersion_Ids = null, string TxtTitle = null, string Value3 = null, string NameIdList = null, string SpdxIdList = null, string Value6 = null, string SPDX_Ids = null, string License_Urls = null)
         => Context.Default.Licenses_UpdateLicenseDataAsync(License_Id, App_PackageVersion_Ids, TxtTitle, Value3, NameIdList, SpdxIdList, Value6, SPDX_Ids, License_Urls);
 
+    public static Outputs.Licenses_GetAllLicenseData Licenses_GetAllLicenseData()
+        => Context.Default.Licenses_GetAllLicenseData();
+
     partial class Context
     {
+        /// <summary>
+        /// Reads the six result sets in the order of <see cref="Outputs.Licenses_GetAllLicenseData"/>'s lists.
+        /// </summary>
+        public Outputs.Licenses_GetAllLicenseData Licenses_GetAllLicenseData()
+        {
+            var args = ArgFactory.Licenses_GetAllLicenseData();
+            using var results = this.Execute("Licenses_GetAllLicenseData", args, DatabaseCommandReturnType.MultipleResults);
+            var outputs = new Outputs.Licenses_GetAllLicenseData
+            {
+                Licenses = ReadAndAdvance<Tables.Licenses>(results),
+                LicenseSpdxIds = ReadAndAdvance<Tables.LicenseSpdxIds>(results),
+                LicenseUrls = ReadAndAdvance<Tables.LicenseUrls>(results),
+                LicenseFiles = ReadAndAdvance<Tables.LicenseFiles>(results),
+                LicensePackageNameIds_Extended = ReadAndAdvance<Tables.LicensePackageNameIds_Extended>(results),
+                LicensePackageVersionIds_Extended = ReadAndAdvance<Tables.LicensePackageVersionIds_Extended>(results)
+            };
+            results.CopyOutputValues(args);
+            return outputs;
+        }
+
+        /// <summary>
+        /// Reads two result sets: the licenses, then their URLs.
+        /// </summary>
+        public Outputs.Licenses_GetLicenses Licenses_GetLicenses()
+        {
+            var args = ArgFactory.Licenses_GetLicenses();
+            using var results = this.Execute("Licenses_GetLicenses", args, DatabaseCommandReturnType.MultipleResults);
+            var outputs = new Outputs.Licenses_GetLicenses
+            {
+                Licenses_Extended = ReadAndAdvance<Tables.Licenses_Extended>(results),
+                LicenseUrls = ReadAndAdvance<Tables.LicenseUrls>(results)
+            };
+            results.CopyOutputValues(args);
+            return outputs;
+        }
+
+        public async Task<Outputs.Licenses_GetLicenses> Licenses_GetLicensesAsync()
+        {
+            var args = ArgFactory.Licenses_GetLicenses();
+            using var results = await this.ExecuteAsync("Licenses_GetLicenses", args, DatabaseCommandReturnType.MultipleResults).ConfigureAwait(false);
+            var outputs = new Outputs.Licenses_GetLicenses
+            {
+                Licenses_Extended = await ReadAndAdvanceAsync<Tables.Licenses_Extended>(results).ConfigureAwait(false),
+                LicenseUrls = await ReadAndAdvanceAsync<Tables.LicenseUrls>(results).ConfigureAwait(false)
+            };
+            results.CopyOutputValues(args);
+            return outputs;
+        }
         public int? Licenses_CreateLicense(string TxtNewLicense_Id, string TxtNewLicenseTitle, string Value2 = null, int? License_Id = null)
         {
             return this.ExecuteScalar<int?>("Licenses_CreateLicense", ArgFactory.Licenses_CreateLicense(TxtNewLicense_Id, TxtNewLicenseTitle, Value2, License_Id), 3);
@@ -133,13 +184,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.DockerImages_Slim>("Licenses_GetPackageVersionsByLicense", ArgFactory.Licenses_GetPackageVersionsByLicense(License_Id, Count));
         }
-        public void Licenses_ImportLicense(string License_Id, string License_Name, string Value2, System.Collections.IEnumerable Value3 = null)
+        public void Licenses_ImportLicense<TImportLicenseFileEntry>(string License_Id, string License_Name, string License_Urls, IEnumerable<TImportLicenseFileEntry> LicenseFiles_Table) where TImportLicenseFileEntry : TableTypes.IImportLicenseFileEntry
         {
-            this.ExecuteNonQuery("Licenses_ImportLicense", ArgFactory.Licenses_ImportLicense(License_Id, License_Name, Value2, Value3));
+            this.ExecuteNonQuery("Licenses_ImportLicense", ArgFactory.Licenses_ImportLicense(License_Id, License_Name, License_Urls, LicenseFiles_Table));
         }
-        public Task Licenses_ImportLicenseAsync(string License_Id, string License_Name, string Value2, System.Collections.IEnumerable Value3 = null)
+        public Task Licenses_ImportLicenseAsync<TImportLicenseFileEntry>(string License_Id, string License_Name, string License_Urls, IEnumerable<TImportLicenseFileEntry> LicenseFiles_Table) where TImportLicenseFileEntry : TableTypes.IImportLicenseFileEntry
         {
-            return this.ExecuteNonQueryAsync("Licenses_ImportLicense", ArgFactory.Licenses_ImportLicense(License_Id, License_Name, Value2, Value3));
+            return this.ExecuteNonQueryAsync("Licenses_ImportLicense", ArgFactory.Licenses_ImportLicense(License_Id, License_Name, License_Urls, LicenseFiles_Table));
         }
         public void Licenses_UpdateLicenseData(int? License_Id, string App_PackageVersion_Ids = null, string TxtTitle = null, string Value3 = null, string NameIdList = null, string SpdxIdList = null, string Value6 = null, string SPDX_Ids = null, string License_Urls = null)
         {
@@ -245,15 +296,15 @@ partial class DB
             public static GenericDbParameter[] Licenses_ImportLicense(
                 string License_Id,
                 string License_Name,
-                string Value2,
-                System.Collections.IEnumerable Value3 = null)
+                string License_Urls,
+                System.Collections.IEnumerable LicenseFiles_Table)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@License_Id", DbType.String, -1, ParameterDirection.Input, License_Id),
                     new GenericDbParameter("@License_Name", DbType.String, -1, ParameterDirection.Input, License_Name),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
-                    new GenericDbParameter("@Value3", Value3),
+                    new GenericDbParameter("@License_Urls", DbType.String, -1, ParameterDirection.Input, License_Urls),
+                    new GenericDbParameter("@LicenseFiles_Table", LicenseFiles_Table),
                 };
             }
             public static GenericDbParameter[] Licenses_UpdateLicenseData(

@@ -14,6 +14,8 @@ partial class DB
         {
             public List<Tables.ApiKeys> ApiKeys { get; set; } = [];
             public List<Tables.ApiKeyTasks> ApiKeyTasks { get; set; } = [];
+
+            public void Deconstruct(out List<Tables.ApiKeys> apiKeys, out List<Tables.ApiKeyTasks> apiKeyTasks) => (apiKeys, apiKeyTasks) = (this.ApiKeys, this.ApiKeyTasks);
         }
 
         public sealed class Dashboards_GetDashboardInfo
@@ -30,6 +32,39 @@ partial class DB
             public List<Tables.PolicyExceptions> PolicyExceptions { get; set; } = [];
             public List<Tables.FeedPolicies> FeedPolicies { get; set; } = [];
             public List<Tables.ProjectPolicies> ProjectPolicies { get; set; } = [];
+        }
+
+        /// <summary>
+        /// Every license with its SPDX ids, URLs, files and assigned package names and versions.
+        /// </summary>
+        public sealed class Licenses_GetAllLicenseData
+        {
+            public List<Tables.Licenses> Licenses { get; set; } = [];
+            public List<Tables.LicenseSpdxIds> LicenseSpdxIds { get; set; } = [];
+            public List<Tables.LicenseUrls> LicenseUrls { get; set; } = [];
+            public List<Tables.LicenseFiles> LicenseFiles { get; set; } = [];
+            public List<Tables.LicensePackageNameIds_Extended> LicensePackageNameIds_Extended { get; set; } = [];
+            public List<Tables.LicensePackageVersionIds_Extended> LicensePackageVersionIds_Extended { get; set; } = [];
+        }
+
+        public sealed class Licenses_GetLicenses
+        {
+            public List<Tables.Licenses_Extended> Licenses_Extended { get; set; } = [];
+            public List<Tables.LicenseUrls> LicenseUrls { get; set; } = [];
+        }
+
+        /// <summary>
+        /// A feed's Docker content for replication: repositories, images, tags and blobs, in that order.
+        /// </summary>
+        public sealed class DockerImages_GetFeedSyncData
+        {
+            public List<Tables.DockerRepositories> DockerRepositories { get; set; } = [];
+            public List<Tables.DockerImages> DockerImages { get; set; } = [];
+            public List<Tables.DockerRepositoryTags> DockerRepositoryTags { get; set; } = [];
+            public List<Tables.DockerBlobs> DockerBlobs { get; set; } = [];
+
+            public void Deconstruct(out List<Tables.DockerRepositories> repositories, out List<Tables.DockerImages> images, out List<Tables.DockerRepositoryTags> tags, out List<Tables.DockerBlobs> blobs)
+                => (repositories, images, tags, blobs) = (this.DockerRepositories, this.DockerImages, this.DockerRepositoryTags, this.DockerBlobs);
         }
 
         /// <summary>

@@ -61,11 +61,11 @@ partial class DB
     public static Task Packages_PurgeDeleteRecordsAsync(int? Feed_Id, DateTime? Before_Date = null, YNIndicator? UseOldTable_Indicator = null)
         => Context.Default.Packages_PurgeDeleteRecordsAsync(Feed_Id, Before_Date, UseOldTable_Indicator);
 
-    public static int? Packages_RecordPackageDeployment(int? feedId, string Package_Name = null, string Group_Name = null, string Version_Text = null, string applicationName = null, string Url_Text = null, string DeploymentTarget_Name = null, DateTime? Deployment_Date = null, string DeployedBy_User_Name = null, string Description_Text = null, int? PackageDeployment_Id = null)
-        => Context.Default.Packages_RecordPackageDeployment(feedId, Package_Name, Group_Name, Version_Text, applicationName, Url_Text, DeploymentTarget_Name, Deployment_Date, DeployedBy_User_Name, Description_Text, PackageDeployment_Id);
+    public static int? Packages_RecordPackageDeployment(int? feedId, string name = null, string group = null, string version = null, string applicationName = null, string url = null, string targetName = null, DateTime? date = null, string username = null, string description = null, int? PackageDeployment_Id = null)
+        => Context.Default.Packages_RecordPackageDeployment(feedId, name, group, version, applicationName, url, targetName, date, username, description, PackageDeployment_Id);
 
-    public static Task<int?> Packages_RecordPackageDeploymentAsync(int? feedId, string Package_Name = null, string Group_Name = null, string Version_Text = null, string applicationName = null, string Url_Text = null, string DeploymentTarget_Name = null, DateTime? Deployment_Date = null, string DeployedBy_User_Name = null, string Description_Text = null, int? PackageDeployment_Id = null)
-        => Context.Default.Packages_RecordPackageDeploymentAsync(feedId, Package_Name, Group_Name, Version_Text, applicationName, Url_Text, DeploymentTarget_Name, Deployment_Date, DeployedBy_User_Name, Description_Text, PackageDeployment_Id);
+    public static Task<int?> Packages_RecordPackageDeploymentAsync(int? feedId, string name = null, string group = null, string version = null, string applicationName = null, string url = null, string targetName = null, DateTime? date = null, string username = null, string description = null, int? PackageDeployment_Id = null)
+        => Context.Default.Packages_RecordPackageDeploymentAsync(feedId, name, group, version, applicationName, url, targetName, date, username, description, PackageDeployment_Id);
 
     public static void Packages_RecordPackageLicenses<TPackageLicenseEntry>(int? PackageVersion_Id, IEnumerable<TPackageLicenseEntry> Licenses_Table) where TPackageLicenseEntry : TableTypes.IPackageLicenseEntry
         => Context.Default.Packages_RecordPackageLicenses(PackageVersion_Id, Licenses_Table);

@@ -7,6 +7,25 @@ partial class DB
 {
     partial class Context
     {
+        /// <summary>
+        /// Async form of Policies_GetAllPolicyData: the same six result sets, read in the same order.
+        /// </summary>
+        public async Task<Outputs.Policies_GetAllPolicyData> Policies_GetAllPolicyDataAsync()
+        {
+            var args = ArgFactory.Policies_GetAllPolicyData();
+            using var results = await this.ExecuteAsync("Policies_GetAllPolicyData", args, DatabaseCommandReturnType.MultipleResults).ConfigureAwait(false);
+            var outputs = new Outputs.Policies_GetAllPolicyData
+            {
+                Policies = await ReadAndAdvanceAsync<Tables.Policies>(results).ConfigureAwait(false),
+                PolicyAssessmentTypeRules26 = await ReadAndAdvanceAsync<Tables.PolicyAssessmentTypeRules26>(results).ConfigureAwait(false),
+                PolicyLicenseRules = await ReadAndAdvanceAsync<Tables.PolicyLicenseRules>(results).ConfigureAwait(false),
+                PolicyExceptions = await ReadAndAdvanceAsync<Tables.PolicyExceptions>(results).ConfigureAwait(false),
+                FeedPolicies = await ReadAndAdvanceAsync<Tables.FeedPolicies>(results).ConfigureAwait(false),
+                ProjectPolicies = await ReadAndAdvanceAsync<Tables.ProjectPolicies>(results).ConfigureAwait(false)
+            };
+            results.CopyOutputValues(args);
+            return outputs;
+        }
         public void Policies_SetFeeds(int? Policy_Id, string? FeedIds_Csv)
         {
             this.ExecuteNonQuery("Policies_SetFeeds", ArgFactory.Policies_SetFeeds(Policy_Id, FeedIds_Csv));

@@ -474,7 +474,7 @@ public abstract class Connector : ILogSink, IProGetLogContext
     /// </summary>
     public Task<TextReader> GetCachedTextReaderAsync(string url)
         => this.GetCachedTextReaderAsync(url, false, CancellationToken.None);
-    public async Task<TextReader> GetCachedTextReaderAsync(string url, bool bufferEntireResponse, CancellationToken cancellationToken = default)
+    public async Task<TextReader> GetCachedTextReaderAsync(string url, bool bufferEntireResponse = false, CancellationToken cancellationToken = default)
     {
         var response = await this.GetCachedResponseAsync(url, cancellationToken).ConfigureAwait(false);
 

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Runtime.CompilerServices;
 using Privobex.Diagnostics;
+using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
 using Privobex.ProGet.Data;
 using static Privobex.ProGet.Data.DB;
@@ -109,7 +110,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
         // The latest markers are recomputed from all versions of the name in this feed, including
         // the one just written, so an older version added later does not replace a newer latest.
-        var packages = db.FeedPackageVersions_GetPackageVersions(FeedId: this.FeedId, PackageNameId: packageNameId);
+        var packages = db.FeedPackageVersions_GetPackageVersions(Feed_Id: this.FeedId, PackageName_Id: packageNameId);
         this.SetLatestVersions(db, packageNameId, packages);
 
         return (packageVersionId, packageNameId);
@@ -125,18 +126,12 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     /// <param name="cancellationToken">Used to cancel the operation.</param>
     public async Task ImportPackageFromAssetAsync(AssetFeed assetFeed, AssetItem asset, InstallPackageOptions options = InstallPackageOptions.Default, bool deleteFromSource = true, CancellationToken cancellationToken = default)
     {
-        var metadata = asset.ToInstallMetadata();
-        metadata.Options |= options;
-        // A publish date already present on the asset is kept; the current time is used only when
-        // none is known.
-        metadata.PublishDate ??= DateTime.UtcNow;
-
-        using var sourceFile = await assetFeed.OpenAssetAsync(asset.AssetPath, cancellationToken).ConfigureAwait(false) ?? throw new InvalidOperationException("Asset not found: " + asset.AssetPath);
-        // The source is not deleted by the copy itself, so the asset file is removed only after
-        // the copy has completed successfully, and only when deleteFromSource is set.
-        await this.CopyPackageAsync(sourceFile, metadata, deleteSource: false, cancellationToken).ConfigureAwait(false);
+        using var sourceFile = await assetFeed.OpenFileAsync(asset.FullName, FileAccessHints.SequentialScan).ConfigureAwait(false) ?? throw new InvalidOperationException("Asset not found: " + asset.FullName);
+        // The source is not deleted by the add itself, so the asset file is removed only after
+        // the package has been added successfully, and only when deleteFromSource is set.
+        await this.AddPackageAsync(sourceFile, options, new PackageInstallMetadata { Published = DateTime.UtcNow }, cancellationToken).ConfigureAwait(false);
         if (deleteFromSource)
-            await FileSystem.DeleteFileAsync(assetFeed.GetStoragePath(asset.AssetPath), cancellationToken).ConfigureAwait(false);
+            await assetFeed.DeleteFileAsync(asset.FullName).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -255,35 +250,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     bool IRetentionFeed.HasCaseSensitivePackageNames => this.RequiresCaseSensitiveFileSystem;
 
     IAsyncEnumerable<StandardRetentionPackage<TVersion>> IRetentionFeed<StandardRetentionPackage<TVersion>>.EnumerateItemsAsync(FeedRetentionRuleConfiguration rule, CancellationToken cancellationToken)
-    {
-        var includes = rule.GetCompiledIncludeList();
-        var excludes = rule.GetCompiledExcludeList();
-
-        // Feeds with several packages per version also group by qualifier, so each qualified file
-        // becomes its own retention item; otherwise all rows sharing a name and version form one
-        // item. ParseN is used for grouping, so strings that normalize to the same version are
-        // grouped together.
-        IEnumerable<StandardRetentionPackage<TVersion>> packages = this.HasMultiplePackagesPerVersion
-            ? from p in this.GetPackageVersions()
-              where includes.IsMatch(p.Package_Name) && !excludes.IsMatch(p.Package_Name)
-              group p by new { 
-                Package_Name = p.Package_Name, 
-                Package_Version = PackageVersion<TVersion>.ParseN(p.Package_Version), 
-                Qualifier = p.Qualifier_Text 
-              }
-              into g
-              select new StandardRetentionPackage<TVersion>(new(g), this.FeedName, g.Key.Package_Name, g.Key.Package_Version)
-            : from p in this.GetPackageVersions()
-              where includes.IsMatch(p.Package_Name) && !excludes.IsMatch(p.Package_Name)
-              group p by new { 
-                Package_Name = p.Package_Name, 
-                Package_Version = PackageVersion<TVersion>.ParseN(p.Package_Version)
-              }
-              into g
-              select new StandardRetentionPackage<TVersion>(new(g), this.FeedName, g.Key.Package_Name, g.Key.Package_Version);
-
-        return packages.ToAsyncEnumerable();
-    }
+        => this.GetAllPackagesWithRetentionRule(rule).ToAsyncEnumerable();
     async Task IRetentionFeed<StandardRetentionPackage<TVersion>>.DeleteItemAsync(StandardRetentionPackage<TVersion> item, CancellationToken cancellationToken)
     {
         // Every package URL in the item is deleted as a purge, so the notification sent for each
@@ -557,9 +524,9 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         // stream was opened.
         IAsyncEnumerable<SlimFileSystemInfo>? files = this.ArchiveType switch
         {
-            PackageFileArchiveType.Zip => PackageFileInfo.EnumerateZipEntries(stream),
-            PackageFileArchiveType.Tar => PackageFileInfo.EnumerateTarEntries(stream),
-            PackageFileArchiveType.Tgz => PackageFileInfo.EnumerateTarGzipEntries(stream),
+            PackageFileArchiveType.Zip => PackageFileInfo.ListZipEntries(stream).ToAsyncEnumerable(),
+            PackageFileArchiveType.Tar => PackageFileInfo.ListTarEntries(stream).ToAsyncEnumerable(),
+            PackageFileArchiveType.Tgz => PackageFileInfo.ListTgzEntries(stream).ToAsyncEnumerable(),
             _ => null
         };
         if (files == null)

@@ -90,7 +90,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         {
             // Only remote packages reach this branch; if the package has no connector, the await
             // is on a null task and throws a NullReferenceException rather than returning null.
-            var remote = await package.Connector?.DownloadPackageAsync(package, cancellationToken)!;
+            var remote = await ((IConnector?)package.Connector)?.DownloadPackageAsync(package, cancellationToken)!;
             return remote;
         }
     }
@@ -165,37 +165,31 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
         async Task MigratePackagesAsync(IEnumerable<(TPackage package, Stream packageStream)> migrations)
         {
-            var owner = $"{this.FeedName} ({this.FeedType})";
-
-            // Packages are migrated in batches of 20 so that each batch gets its own timed log
-            // entry; within a batch they are migrated one at a time.
-            foreach (var batch in migrations.GetBatches(20))
+            // Packages are migrated in batches of 20 so that each batch gets its own log entry;
+            // within a batch they are migrated one at a time.
+            foreach (var batch in migrations.Chunk(20))
             {
-                using var timer = this.InfoTimedOperation($"Migrating {batch.Count} package(s)...");
+                this.LogInformation($"Migrating {batch.Length} package(s)...");
 
                 foreach (var m in batch)
                 {
                     var package = m.package;
 
-                    using var scopedTimer = this.InfoTimedOperation($"Migrating {package.PUrl} ({package.PackageState})...");
+                    this.LogInformation($"Migrating {package.PUrl} ({package.PackageState})...");
 
                     try
                     {
                         var packageStream = await this.DownloadPackageAsync(package, default);
-                        // A null stream falls back to the connector directly. That fallback is
-                        // counted against the download quota under the feed's migration owner.
+                        // A null stream falls back to the connector directly.
                         if (packageStream == null)
-                        {
-                            await Quota.TrackDownloadAsync(owner, $"{this.FeedName} (migration)");
-                            packageStream = await package.Connector!.DownloadPackageAsync(package, default);
-                        }
+                            packageStream = await ((IConnector)package.Connector!).DownloadPackageAsync(package, default);
 
                         // The package is stored as Cached, not Local, so it remains a mirror of
                         // the remote package.
-                        await this.AddCachedPackageAsync(package, packageStream, default);
-                        await packageStream.DisposeAsync();
+                        await this.AddPackageAsync(packageStream!, InstallPackageOptions.Cache, new PackageInstallMetadata(package), default);
+                        await packageStream!.DisposeAsync();
 
-                        this.Log(LogLevel.Debug, $"Migrated {package.PUrl}.");
+                        this.LogDebug($"Migrated {package.PUrl}.");
                     }
                     catch (Exception ex)
                     {
@@ -286,7 +280,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                 Enhanced_Indicator: default
             );
         }
-        else if (typedPackage.PackageState == FeedPackageState.Remote && typedPackage.Connector is { } connector)
+        else if (typedPackage.PackageState == FeedPackageState.Remote && typedPackage.Connector is IConnector connector)
         {
             // A remote package is downloaded and added as a new local package. A remote package
             // with no connector, or any other state, is a silent no-op.
@@ -316,7 +310,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             Listed = row.Listed_Indicator,
             Deprecated = row.Deprecated_Indicator ?? default,
             DeprecationReason = row.DeprecationReason_Text,
-            DownloadCount = row.Download_Count,
+            DownloadCount = (int)row.Download_Count,
             PublishedBy = row.PublishedBy_User_Name,
             PublishedDate = row.Published_Date,
             DownloadDate = row.LastDownloaded_Date
@@ -324,14 +318,14 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
         return Task.FromResult(status);
     }
+    private static readonly SemaphoreSlim packageStatusLock = new(1, 1);
     public async Task SetPackageStatusAsync(PackageVersionId purl, PackageStatus status, bool notify = true, CancellationToken cancellationToken = default)
     {
         var changes = new List<string>();
 
-        // The per-package lock serializes status changes; failing to get it throws
-        // TimeoutException instead of waiting indefinitely.
-        var l = this.GetPackageLock(purl);
-        if (!await l.TryEnterAsync(cancellationToken))
+        // The status lock serializes status changes; failing to get it throws TimeoutException
+        // instead of waiting indefinitely.
+        if (!await packageStatusLock.WaitAsync(TimeSpan.FromMinutes(1), cancellationToken))
             throw new TimeoutException("Failed to acquire package lock.");
 
         try
@@ -341,82 +335,92 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                 .Where(r => PackageVersion<TVersion>.Parse(r.Package_Version).Equals(version))
                 .FirstOrDefault() ?? throw new ArgumentOutOfRangeException(nameof(purl), "Package version not found.");
 
+            // The new values start from the stored ones and are written back in one call below.
+            bool listed = package.Listed_Indicator;
+            bool? allow = package.Allow_Indicator;
+            bool? deprecated = package.Deprecated_Indicator;
+            string? deprecationReason = package.DeprecationReason_Text;
+
             // A null Listed or Allow leaves that field unchanged. A value equal to the current one
             // is still assigned but is not recorded as a change.
             if (status.Listed != null)
             {
-                if (package.Listed_Indicator != status.Listed)
+                if (listed != status.Listed)
                 {
                     changes.Add($"listed = {status.Listed}");
                 }
 
-                package.Listed_Indicator = status.Listed.Value;
+                listed = status.Listed.Value;
             }
 
             if (status.Allow != null)
             {
-                if (package.Allow_Indicator != status.Allow)
+                if (allow != status.Allow)
                 {
                     changes.Add($"allowed = {status.Allow}");
                 }
 
-                package.Allow_Indicator = status.Allow.Value;
+                allow = status.Allow.Value;
             }
 
             // A deprecation reason is applied only when the request also deprecates the package
             // and the reason differs from the stored one.
-            if (status.Deprecated is true && status.DeprecationReason != null && package.DeprecationReason_Text != status.DeprecationReason)
+            if (status.Deprecated is true && status.DeprecationReason != null && deprecationReason != status.DeprecationReason)
             {
                 changes.Add($"deprecation reason = {status.DeprecationReason}");
 
-                package.DeprecationReason_Text = status.DeprecationReason;
+                deprecationReason = status.DeprecationReason;
             }
 
             // When the deprecation flag does not change and the package is already deprecated, the
             // reason text is cleared. This clearing happens after the reason may have been set
             // just above.
-            if (package.Deprecated_Indicator != status.Deprecated)
+            if (deprecated != status.Deprecated)
             {
                 changes.Add($"deprecation = {status.Deprecated}");
-                package.Deprecated_Indicator = status.Deprecated;
+                deprecated = status.Deprecated;
             }
-            else if (package.Deprecated_Indicator is true)
+            else if (deprecated is true)
             {
-                package.DeprecationReason_Text = null;
+                deprecationReason = null;
             }
 
-            await package.UpdateAsync(cancellationToken);
+            await DB.FeedPackageVersions_CreateOrUpdatePackageVersionAsync(
+                feedId: this.FeedId,
+                packageVersionId: package.PackageVersion_Id,
+                listed: listed,
+                allow: allow,
+                Deprecated: deprecated,
+                DeprecationReason: deprecationReason
+            ).ConfigureAwait(false);
 
-            // The audit wording uses a format-specific noun; feed types not listed here fall back
+            // The logged wording uses a format-specific noun; feed types not listed here fall back
             // to "asset(s)".
             var objectName = this.FeedType switch
             {
-                FeedType.PyPI => "releases",
-                FeedType.ProGetMaven or FeedType.GenericMaven => "artifacts",
-                FeedType.RemoteZip => "archives",
+                FeedType.Pypi => "releases",
+                FeedType.Maven or FeedType.Maven2 => "artifacts",
                 FeedType.Npm => "packages",
-                FeedType.GoProxy => "modules",
-                FeedType.GitLfs => "objects",
                 FeedType.NuGet => "packages",
                 _ => "asset(s)"
             };
 
-            // A deprecated package is always audited, even when nothing changed, and that audit
-            // entry replaces the change-list entry.
-            if (package.Deprecated_Indicator is true)
+            // A deprecated package is always logged, even when nothing changed, and that entry
+            // replaces the change-list entry.
+            if (deprecated is true)
             {
-                this.LogDebug($"Deprecated {purl}: {package.DeprecationReason_Text}");
-                AuditRecord.Create(AuditPriority.Normal, $"Deprecated {objectName} in {this.FeedName}", $"{purl}\n\n{package.DeprecationReason_Text}").Save();
+                this.LogDebug($"Deprecated {purl}: {deprecationReason}");
+                this.LogInformation($"Deprecated {objectName} in {this.FeedName}: {purl}: {deprecationReason}");
             }
             else if (changes.Count > 0)
             {
                 this.LogDebug($"Package status changed for {purl}: {string.Join(", ", changes)}");
-                AuditRecord.Create(AuditPriority.Normal, $"Changed status for {objectName} in {this.FeedName}", $"{purl}\n\n" + string.Join(", ", changes)).Save();
+                this.LogInformation($"Changed status for {objectName} in {this.FeedName}: {purl}: " + string.Join(", ", changes));
             }
         }
         finally
         {
-            await l.ExitAsync();
+            packageStatusLock.Release();
         }
     }
 
@@ -454,35 +458,8 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     {
         return this.DeletePackageAsync(packageVersionId, false, cancellationToken);
     }
-    public virtual async Task SetReplicationPackageMetadata25Async(FeedReplicationPackageMetadata packageMetadata, CancellationToken cancellationToken)
-    {
-        // A metadata entry without a tag carries status. An unset Allowed or Listed flag becomes
-        // false, so replication un-allows or unlists the package when the flag is absent.
-        if (string.IsNullOrEmpty(packageMetadata.Tag))
-        {
-            var status = new PackageStatus
-            {
-                Allow = packageMetadata.Allowed ?? false,
-                Listed = packageMetadata.Listed ?? false
-            };
-
-            // Notification is turned off for status changes that come from replication.
-            await this.SetPackageStatusAsync(packageMetadata.Purl, status, false, cancellationToken);
-        }
-        else
-        {
-            // With a tag present, Listed == false means the tag should be removed; any other
-            // value, including null, sets the tag to the version in the purl.
-            if (packageMetadata.Listed == false)
-            {
-                await this.DeletePackageTagAsync(packageMetadata.Purl.Name, packageMetadata.Tag, cancellationToken);
-            }
-            else
-            {
-                await this.SetPackageTagAsync(packageMetadata.Purl.Name, packageMetadata.Tag, packageMetadata.Purl.Version, cancellationToken);
-            }
-        }
-    }
+    public virtual Task SetReplicationPackageMetadata25Async(FeedReplicationPackageMetadata packageMetadata, CancellationToken cancellationToken)
+        => this.ApplyReplicatedPackageMetadataAsync(packageMetadata, cancellationToken);
 
     public virtual Task<FeedReplicationPackageInfo25?> GetReplicationSymbolPackage25Async(PackageVersionId packageVersionId, CancellationToken cancellationToken)
     {
@@ -502,7 +479,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     }
     public virtual IAsyncEnumerable<FeedReplicationPackage25> GetReplicationPackages25Async(CancellationToken cancellationToken)
     {
-        var initialPackages = this.GetInitialReplicationPackages25();
+        var initialPackages = this.GetPackagesForReplication();
 
         return initialPackages.OrderBy(p => p.Purl.PackageGroupName).ThenBy(p => p.Purl.PackageName).ToAsyncEnumerable();
     }
@@ -535,34 +512,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     }
     public virtual IAsyncEnumerable<Packages_FeedSync> GetReplicationPackagesAsync(FeedSyncContext context, CancellationToken cancellationToken)
     {
-        // Only non-prerelease versions are kept. Sorting newest first before DistinctBy keeps the
-        // highest version for each name and universal tag.
-        var initialPackages = this.GetPackages()
-            .Where(p => !p.Prerelease)
-            .OrderByDescending(p => p.Version)
-            .DistinctBy(p => new { p.PUrl.Name, Tag = p.AsUniversalTag() })
-            .Where(p => p.Listed && (bool)p.AllowOverride!)
-            .Select(p => new Packages_FeedSync
-            {
-                Group_Name = p.PUrl.Name.Group,
-                Package_Name = p.PUrl.Name.Name,
-                SubPath_Text = null,
-                Package_Version = p.PUrl.Version,
-                Tag_Text = p.AsUniversalTag(),
-                UniversalTag_Text = p.AsUniversalTag(),
-                AdditionalTags_Text = null,
-                Listed_Indicator = p.Listed,
-                Cached_Indicator = p.PackageState == FeedPackageState.Cached,
-                Local_Indicator = p.PackageState == FeedPackageState.Local,
-                Published_Date = p.Published,
-                VersionDate_Date = null,
-                Feed_Name = this.FeedName,
-                Package_Size = p.Size ?? 0,
-                Title_Text = null,
-                Description_Text = null,
-                Origin_Purl = null,
-            })
-            .ToBlockingEnumerable(cancellationToken);
+        var initialPackages = this.QueryPackages(cancellationToken);
 
         return initialPackages.OrderBy(p => p.Group_Name).ThenBy(p => p.Package_Name).ToAsyncEnumerable();
     }

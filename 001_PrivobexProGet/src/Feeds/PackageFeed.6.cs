@@ -33,41 +33,6 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     where TConnector : Connector, IConnector<TPackage, TConnector>
 {
     /// <summary>
-    /// Method used to import data from ProGet 5.4.x.
-    /// </summary>
-    /// <typeparam name="TOldRow">Row type from ProGet 5.4.x.</typeparam>
-    /// <param name="context">Import context.</param>
-    /// <param name="packageTable">Package data.</param>
-    /// <param name="filenameFormat">Filename format.</param>
-    protected async Task ImportLegacyPackages<TOldRow>(ImportLegacyPackageDataContext context, IEnumerable<TOldRow> packageTable, string filenameFormat, Func<TOldRow, Task<(int, PackageVersion<TVersion>, long)>> importAsync)
-    {
-        var latestVersions = new SortedList<int, LegacyImportVersionInfo>();
-        var rowCount = 0;
-        foreach (var old in packageTable)
-        {
-            // The counter starts at 1 for the first row and is used only for the verbose log
-            // messages.
-            rowCount++;
-            if (context.VerboseLogging)
-                this.LogDebug($"Reading package #{rowCount}...");
-
-            (var packageNameId, var version, long id) = await importAsync(old).ConfigureAwait(false);
-
-            if (context.VerboseLogging)
-                this.LogDebug($"Read as (NameId={packageNameId},Ver={version}).");
-
-            // A single tracking entry is kept per package name id, and it is created the first
-            // time that name is seen.
-            if (!latestVersions.TryGetValue(packageNameId, out var existing))
-                latestVersions[packageNameId] = existing = new();
-
-            // Every imported row is passed to Update with its version and id, so the entry
-            // reflects all rows for that name rather than only the last one.
-            existing.Update(version, id);
-        }
-    }
-
-    /// <summary>
     /// Opens a read stream to the file.
     /// </summary>
     /// <param name="fileName">Name of the file to open.</param>
@@ -222,9 +187,9 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             };
         }
     }
-    IEnumerable<StandardRetentionPackage<TVersion>> IRetentionFeed<StandardRetentionPackage<TVersion>>.GetAllPackagesWithRetentionRule(FeedRetentionRuleConfiguration rule)
+    private IEnumerable<StandardRetentionPackage<TVersion>> GetAllPackagesWithRetentionRule(FeedRetentionRuleConfiguration rule)
     {
-        var packages = new Dictionary<PackageId, StandardRetentionPackage<TVersion>>();
+        var packages = new Dictionary<(int, PackageVersion<TVersion>), StandardRetentionPackage<TVersion>>();
         // A package version can arrive as several rows, one per file or qualifier. The rows are
         // grouped by name id and parsed version, so every version becomes one retention candidate
         // that holds all of its rows.
@@ -236,7 +201,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             if (rule.DeletePrereleaseVersions && !version.IsPrerelease)
                 continue;
 
-            var key = new PackageId(p.PackageName_Id, version);
+            var key = (p.PackageName_Id, version);
             if (!packages.TryGetValue(key, out var existing))
             {
                 // The first row seen creates the entry, and later rows for the same key are added
@@ -248,15 +213,5 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             existing.Add(p);
         }
         return packages.Values;
-    }
-    public async IAsyncEnumerable<IUniversalFeedEntry<TPackage>> IterateUniversalGetPackageVersions(string name, string version)
-    {
-        // Each row's version string is parsed, then compared as an object against the version
-        // string argument.
-        var entries = this.GetPackageVersions(name, null)
-            .Where(r => PackageVersion<TVersion>.Parse(r.Package_Version, null).Equals((object)version));
-
-        await foreach (var entry in this.CreateUniversalFeedEntriesAsync(entries))
-            yield return entry;
     }
 }

@@ -119,7 +119,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         {
             cancellationToken.ThrowIfCancellationRequested();
             
-            await foreach (var package in getConnectorPackages(connector, cancellationToken).WithExceptionHandling(this.HandleConnectorException))
+            await foreach (var package in getConnectorPackages(connector, cancellationToken).WithExceptionHandling(this.IgnoreConnectorException))
             {
                 // Add returns false for a package already yielded, so each package appears once,
                 // with local entries winning over remote ones and earlier connectors over later

@@ -214,7 +214,7 @@ public static class PolicyMan
 
         if (global is null)
         {
-            DB.Policies_CreateOrUpdatePolicy("Global");
+            DB.Policies_CreateOrUpdatePolicy("Global", null, null, null);
             policies.Invalidate();
         }
     }

@@ -37,6 +37,11 @@ public static class AH
     /// </summary>
     public static string Truncate(this string value, int maxLength) => value.Length <= maxLength ? value : value[..maxLength];
 
+    /// <summary>
+    /// string.Format with this string as the format.
+    /// </summary>
+    public static string FormatString(this string format, params object?[] args) => string.Format(format, args);
+
     public static string? NullIf(this string? value, string? nullValue) => value == nullValue ? null : value;
     public static T? NullIf<T>(this T value, T? nullValue) where T : struct => Nullable.Equals(value, nullValue) ? null : value;
     public static T? NullIf<T>(this T? value, T? nullValue) where T : struct => Nullable.Equals(value, nullValue) ? null : value;

@@ -11,7 +11,6 @@ using Privobex.IO;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Data.TableTypes;
-using Privobex.ProGet.Extensibility;
 using Privobex.ProGet.Extensions.FileSystems;
 using Privobex.ProGet.Feeds.HealthCheck;
 using Privobex.ProGet.Notifiers;
@@ -945,12 +944,12 @@ public sealed partial class AssetFeed : Feed<AssetConnector>, IRetentionFeed<Ass
 
 		public int Id { get; } = a.AssetItem_Id;
 		public int ParentId { get; } = a.Parent_AssetItem_Id ?? -1;
-		public int Downloads { get; } = a.Download_Count ?? 0;
+		public int Downloads { get; } = a.Download_Count;
 		public string Name { get; } = a.AssetItem_Name;
-		public DateTime LastUsed { get; } = a.Last_Download_Date ?? a.AssetItem_Date ?? a.AssetItem_Created ?? a.AssetItem_Modified ?? DateTime.UtcNow;
+		public DateTime LastUsed { get; } = a.LastDownloaded_Date ?? a.Modified_Date ?? a.Created_Date;
 		public long Size => Math.Max(this.size, 0);
 		public bool IsDirectory => this.size < 0;
-		public DateTime Published { get; } = a.AssetItem_Created ?? a.AssetItem_Modified ?? a.AssetItem_Date ?? DateTime.UtcNow;
+		public DateTime Published { get; } = a.Created_Date;
 	}
 
 	private void SendAssetNotifications(AssetItem package, string eventCode)

@@ -43,10 +43,10 @@ namespace Privobex.ProGet.Feeds.Composer
                     return displayProperties;
 
                 // Type is the only property added unconditionally once a manifest exists.
-                displayProperties.Add(new("Type", new(Manifest.PackageType)));
+                displayProperties.Add(new("Type", new(Manifest.PackageType, TextFormat.Text)));
                 // A null Bin makes the lifted comparison false, so the row is skipped.
                 if (Manifest.Bin?.Length > 0)
-                    displayProperties.Add(new("Bin", new($"[{string.Join(',', Manifest.Bin)}]")));
+                    displayProperties.Add(new("Bin", new($"[{string.Join(',', Manifest.Bin)}]", TextFormat.Text)));
                 if (!string.IsNullOrWhiteSpace(Manifest.Homepage))
                     displayProperties.Add(new("Homepage", new(IsLinkable(Manifest.Homepage)
                         ? $"<a href=\"{WebUtility.HtmlEncode(Manifest.Homepage)}\" target=\"_blank\" >{WebUtility.HtmlEncode(Manifest.Homepage)}</a>"

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Extensibility;
 
 namespace Privobex.ProGet.Feeds.Conan;
 

@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.FileSystems;
 using Privobex.IO;
+using Privobex.ProGet.Data;
 using Privobex.LilPgp;
 using Quartz;
 
@@ -418,7 +419,7 @@ public sealed class DebianFeed : LegacyFeed, ILegacyImportableFeed
         {
             // The list holds every version of the same package name, not only the one being
             // deleted. It is used to recompute the latest versions.
-            var packageVersions = this.GetPackageVersions(id, db).ToList();
+            var packageVersions = this.GetPackageVersions(id.Name, db).ToList();
 
             var packageToDelete = packageVersions.FirstOrDefault(v => PackageVersionId.FromTable(v) == id);
             if (packageToDelete == null)

@@ -468,7 +468,7 @@ public sealed class HelmConnector : Connector<SemanticVersion2>, IConnector<IHel
     /// </summary>
     private static async Task<IEnumerable<(string, YamlMappingNode)>> ParseIndexYamlAsync(Connector connector, string yamlUrl, CancellationToken cancellationToken)
     {
-        using var reader = await connector.GetCachedTextReaderAsync(yamlUrl, useFileCache: true, cancellationToken).ConfigureAwait(false);
+        using var reader = await connector.GetCachedTextReaderAsync(yamlUrl, bufferEntireResponse: true, cancellationToken).ConfigureAwait(false);
         var yaml = new YamlStream();
         yaml.Load(reader);
         return

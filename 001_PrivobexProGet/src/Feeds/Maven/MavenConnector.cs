@@ -116,7 +116,7 @@ namespace Privobex.ProGet.Feeds.Maven
                                 {
                                     return Enumerable.Empty<MavenVersion>();
                                 }
-                            }))).ConfigureAwait(false)
+                            })).ConfigureAwait(false))
                         .SelectMany(v => v);
 
                     // The generic snapshot entries are removed so only concrete snapshot versions

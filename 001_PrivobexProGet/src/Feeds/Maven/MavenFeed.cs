@@ -650,12 +650,12 @@ namespace Privobex.ProGet.Feeds.Maven
         private Task DeletePackageDeletionRecordAsync(DB.Context db, string? group, string name, object? version, string? fileType)
         {
             return db.Packages_RecordPackageDeleteAsync(
-                feedId: this.FeedId,
-                @group: PrivobexLib.UTF8Encoding.GetBytes(group?.ToLowerInvariant() ?? string.Empty),
-                name: PrivobexLib.UTF8Encoding.GetBytes(name.ToLowerInvariant()),
-                version: PrivobexLib.UTF8Encoding.GetBytes(version.ToString()!.ToLowerInvariant()),
-                fileType: PrivobexLib.UTF8Encoding.GetBytes(fileType?.ToLowerInvariant() ?? string.Empty),
-                deletedDate: null);
+                this.FeedId,
+                PrivobexLib.UTF8Encoding.GetBytes(group?.ToLowerInvariant() ?? string.Empty),
+                PrivobexLib.UTF8Encoding.GetBytes(name.ToLowerInvariant()),
+                PrivobexLib.UTF8Encoding.GetBytes(version.ToString()!.ToLowerInvariant()),
+                PrivobexLib.UTF8Encoding.GetBytes(fileType?.ToLowerInvariant() ?? string.Empty),
+                null);
         }
         /// <summary>
         /// Uses the same key encoding as DeletePackageDeletionRecordAsync so that both write to the
@@ -666,12 +666,12 @@ namespace Privobex.ProGet.Feeds.Maven
             if (this.HasActiveReplicationConfiguration)
             {
                 return db.Packages_RecordPackageDeleteAsync(
-                    feedId: this.FeedId,
-                    @group: PrivobexLib.UTF8Encoding.GetBytes(group?.ToLowerInvariant() ?? string.Empty),
-                    name: PrivobexLib.UTF8Encoding.GetBytes(name.ToLowerInvariant()),
-                    version: PrivobexLib.UTF8Encoding.GetBytes(version.ToString()!.ToLowerInvariant()),
-                    fileType: PrivobexLib.UTF8Encoding.GetBytes(fileType?.ToLowerInvariant() ?? string.Empty),
-                    deletedDate: DateTime.UtcNow);
+                    this.FeedId,
+                    PrivobexLib.UTF8Encoding.GetBytes(group?.ToLowerInvariant() ?? string.Empty),
+                    PrivobexLib.UTF8Encoding.GetBytes(name.ToLowerInvariant()),
+                    PrivobexLib.UTF8Encoding.GetBytes(version.ToString()!.ToLowerInvariant()),
+                    PrivobexLib.UTF8Encoding.GetBytes(fileType?.ToLowerInvariant() ?? string.Empty),
+                    DateTime.UtcNow);
             }
 
             return Task.CompletedTask;

@@ -69,7 +69,7 @@ public interface IMaven2Artifact : IPackageMetadata
                 return this.PomFile.Dependencies
                     .GroupBy(d => d.Scope ?? "compile")
                     .Select(g => new DisplayableDependencyGroup(
-                        framework: g.Key,
+                        title: g.Key,
                         dependencies: g.Select(d => d.ToBrowsablePackageDependency())
                     ))
                     .ToList();

@@ -595,7 +595,7 @@ namespace Privobex.ProGet.Feeds.Maven2
             static XDocument? GetMetadataXmlForPluginsInternal(Maven2Feed feed, string groupName)
             {
                 var feedId = feed.FeedId;
-                var feedType = feed.FeedType.ToPUrlPackageType();
+                var feedType = ProGet.Data.Domains.FeedTypes.ToPUrlPackageType(feed.FeedType);
                 var artifacts = ProGet.Data.Tables.MavenFeedPackageVersions_Extended.EnumerateRows(feedId, feedType, groupName: groupName)
                     .Where(r => r.Qualifier_Text == null && (r.PackageGroup_Name?.Equals(groupName, StringComparison.OrdinalIgnoreCase) ?? false))
                     .Select(feed.GetLocalPackage)

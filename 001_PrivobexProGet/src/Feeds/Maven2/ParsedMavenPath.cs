@@ -171,7 +171,7 @@ public sealed partial class ParsedMavenPath
             ourPackageExtension = new PUrlQualifier("file=" + this.FileName);
         }
 
-        purl = new(ourPackageName, fileVersion, ourPackageExtension);
+        purl = new(ourPackageName, fileVersion, ourPackageExtension ?? default);
         return true;
     }
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.ProGet.Feeds.NuGet.V3;
-using Privobex.ProGet.Web.Controls;
-using Privobex.ProGet.Web.Download;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 

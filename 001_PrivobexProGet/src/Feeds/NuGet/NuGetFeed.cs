@@ -699,7 +699,7 @@ public sealed class NuGetFeed : PackageFeed<NuGetFeedPackageVersions_Extended, N
         await toFeed.AddPackageAsync(output, InstallPackageOptions.Default, cancellationToken: cancellationToken).ConfigureAwait(false);
 
         if (toFeed.FeedId != this.FeedId)
-            await DB.Packages_RecordPackagePromotionAsync(purl.Name.Name, purl.Version, purl.Name.Group, this.FeedName, toFeed.FeedName, repackagedBy, comments, targetVersion: newVersion).ConfigureAwait(false);
+            await DB.Packages_RecordPackagePromotionAsync(purl.Name.Name, purl.Version, purl.Name.Group, this.FeedName, toFeed.FeedName, repackagedBy, comments, newVersion).ConfigureAwait(false);
     }
 
     async Task ILegacyImportableFeed.ImportLegacyPackageDataAsync(ImportLegacyPackageDataContext context, CancellationToken cancellationToken)

@@ -794,7 +794,7 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
                         new KeyValuePair<string, string>("Microsoft.VisualStudio.Services.Branding.Theme", string.Empty),
                         new KeyValuePair<string, string>("Microsoft.VisualStudio.Services.Links.Source", string.Empty),
                         new KeyValuePair<string, string>("Microsoft.VisualStudio.Code.SponsorLink", string.Empty),
-                        new KeyValuePair<string, string>("Microsoft.VisualStudio.Code.Engine", localVersion.Extension.Engines.Vscode ?? string.Empty),
+                        new KeyValuePair<string, string>("Microsoft.VisualStudio.Code.Engine", localVersion.Extension.Engines?.Vscode ?? string.Empty),
                         new KeyValuePair<string, string>("Microsoft.VisualStudio.Code.ExtensionDependencies", string.Empty),
                         new KeyValuePair<string, string>("Microsoft.VisualStudio.Code.ExtensionPack", string.Empty),
                         new KeyValuePair<string, string>("Microsoft.VisualStudio.Code.LocalizedLanguages", string.Empty),

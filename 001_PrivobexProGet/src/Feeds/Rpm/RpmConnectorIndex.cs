@@ -345,13 +345,13 @@ internal sealed class RpmConnectorIndex : CachedIndexFile, ICachedIndexFile<RpmC
                 continue;
 
             yield return new IndexedRpmConnectorPackage(
-                name: reader.GetString(0),
-                version: PackageVersion<FullRpmVersion>.Parse(reader.GetString(1)),
-                architecture: reader.GetString(2),
-                location: reader.GetString(3),
-                primaryBytes: (byte[])reader.GetValue(4),
-                otherBytes: !reader.IsDBNull(5) ? (byte[])reader.GetValue(5) : null,
-                fileListBytes: !reader.IsDBNull(6) ? (byte[])reader.GetValue(6) : null
+                reader.GetString(0),
+                PackageVersion<FullRpmVersion>.Parse(reader.GetString(1)),
+                reader.GetString(2),
+                reader.GetString(3),
+                (byte[])reader.GetValue(4),
+                !reader.IsDBNull(5) ? (byte[])reader.GetValue(5) : null,
+                !reader.IsDBNull(6) ? (byte[])reader.GetValue(6) : null
             );
         }
     }

@@ -292,7 +292,7 @@ public sealed class RpmFeed : PackageFeed<FeedPackageVersions_Extended, FullRpmV
     public async Task<List<IRpmPackage>> GetPackageVersionAllArchitectures(string name, PackageVersion<FullRpmVersion> version)
     {
         return await this.GetPackagesAsync(
-            new PackageVersionId(new PackageNameId(FeedType.Rpm, name), version.ToNormalizedUniqueString())
+            new PackageNameId(FeedType.Rpm, name), version.ToNormalizedUniqueString()
         ).ToListAsync();
     }
     /// <summary>

@@ -213,7 +213,7 @@ public sealed class RubyGemsFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageV
                 // it had already yielded and then skips the rest of that connector, and the
                 // remaining connectors still run.
                 await using var enumerator = connector.SearchPackagesAsync(query, maxCount).ConfigureAwait(false).GetAsyncEnumerator();
-                while (await enumerator.MoveNextAsync().ConfigureAwait(false))
+                while (await enumerator.MoveNextAsync())
                 {
                     var gem = enumerator.Current;
                     if (!includePrerelease && gem.Version.IsPrerelease)

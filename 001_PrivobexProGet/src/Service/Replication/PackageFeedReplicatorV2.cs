@@ -1035,7 +1035,7 @@ internal sealed partial class PackageFeedReplicatorV2 : FeedReplicator
                 Name = this.names.Intern(purl.PackageName),
                 Group = purl.PackageGroupName == null ? null : this.groups.Intern(purl.PackageGroupName),
                 Version = purl.PackageVersion,
-                Qualifier = purl.Qualifier.IsEmpty ? null : this.qualifiers.Intern(purl.Qualifier.ToString())
+                Qualifier = purl.Qualifier is null ? null : this.qualifiers.Intern(purl.Qualifier)
             };
 
             return p;

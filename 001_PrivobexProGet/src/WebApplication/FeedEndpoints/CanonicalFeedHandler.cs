@@ -63,7 +63,7 @@ internal abstract class CanonicalFeedHandler<TFeed> : FeedHandler<TFeed>, ICanon
                 using var sha256 = HashFactory.GetSHA256();
 #pragma warning restore SCS0006
                 var hashBytes = sha256.ComputeHash(PrivobexLib.UTF8Encoding.GetBytes((ipAddress + ua).ToLowerInvariant()));
-                DB.ProGetLicensingViolations_RecordViolation(feed.FeedId, apiKeyId: null, hashBytes, userId: null, ipAddress, ua);
+                DB.ProGetLicensingViolations_RecordViolation(feed.FeedId, null, hashBytes, null, ipAddress, ua);
             }
 
             await this.ProcessRequestAsync(context, CreateWebApiContext(context, feed, url), feed, url);

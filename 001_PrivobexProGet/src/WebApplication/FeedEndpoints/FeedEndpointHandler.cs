@@ -373,9 +373,11 @@ internal sealed class FeedEndpointHandler : Handler
 
                 await DB.ProGetLicensingViolations_RecordViolationAsync(
                     Feed_Id: this.Feed.FeedId,
-                    Violation_Hash: hash,
-                    IPAddress: ipAddress,
-                    UserAgent: userAgent
+                    Connector_Id: null,
+                    Lookup_Hash: hash,
+                    ConnectedTo_Url: null,
+                    ConnectedFrom_IP: ipAddress,
+                    ConnectedFrom_UserAgent: userAgent
                 );
             }
             catch (Exception ex)

@@ -181,14 +181,27 @@ namespace Privobex.Web.Controls
 
     /// <summary>
     /// A link that calls an [AjaxMethod] method (after confirming ConfirmationMessage, if set),
-    /// then reloads the page when RefreshOnClose or UpdateOnClose is set; a failed call shows its
-    /// message.
+    /// then reloads the page when RefreshOnClose or UpdateOnClose is set, or goes to
+    /// RedirectToOnClose; a failed call shows its message.
     /// </summary>
     public class ActionHyperLink : SimpleHtml.A
     {
+        public ActionHyperLink() : base("#") { }
         public ActionHyperLink(ActionHandlerDirective action, params object?[] content) : base("#", content) => this.Action = action;
 
-        public ActionHandlerDirective Action { get; }
+        public ActionHandlerDirective Action { get; set; } = null!;
+        /// <summary>
+        /// The same as <see cref="Action"/>.
+        /// </summary>
+        public ActionHandlerDirective ActionHandler
+        {
+            get => this.Action;
+            set => this.Action = value;
+        }
+        /// <summary>
+        /// The URL to go to after a successful call.
+        /// </summary>
+        public string? RedirectToOnClose { get; set; }
         public string? ConfirmationMessage { get; set; }
         public bool RefreshOnClose { get; set; }
         /// <summary>
@@ -198,13 +211,14 @@ namespace Privobex.Web.Controls
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
-            this.Attributes["onclick"] = GetScript(this.Action, this.ConfirmationMessage, this.RefreshOnClose || this.UpdateOnClose != null);
+            this.Attributes["onclick"] = GetScript(this.Action, this.ConfirmationMessage, this.RefreshOnClose || this.UpdateOnClose != null, this.RedirectToOnClose);
             base.WriteHtml(writer);
         }
 
-        internal static string GetScript(ActionHandlerDirective action, string? confirmationMessage, bool reload)
+        internal static string GetScript(ActionHandlerDirective action, string? confirmationMessage, bool reload, string? redirectUrl = null)
         {
-            var call = "fetch(" + JavaScript.ToJson(action.Url) + ",{method:'POST'}).then(function(r){if(!r.ok)return r.text().then(function(t){alert(t);});" + (reload ? "window.location.reload();" : string.Empty) + "});";
+            var after = redirectUrl != null ? "window.location=" + JavaScript.ToJson(redirectUrl) + ";" : reload ? "window.location.reload();" : string.Empty;
+            var call = "fetch(" + JavaScript.ToJson(action.Url) + ",{method:'POST'}).then(function(r){if(!r.ok)return r.text().then(function(t){alert(t);});" + after + "});";
             return (confirmationMessage != null ? "if(confirm(" + JavaScript.ToJson(confirmationMessage) + ")){" + call + "}" : call) + "return false;";
         }
     }

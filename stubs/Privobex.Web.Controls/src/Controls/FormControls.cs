@@ -101,6 +101,15 @@ public class TagTextBox2(IEnumerable<string> availableTags, IEnumerable<string>?
 public class AhDateInput : AhInputBase
 {
     public AhDateInput() : base("date") { }
+
+    /// <summary>
+    /// The chosen day (the input's value, written yyyy-MM-dd); null when empty or unreadable.
+    /// </summary>
+    public new DateOnly? Value
+    {
+        get => DateOnly.TryParseExact(base.Value, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var day) ? day : null;
+        set => base.Value = value?.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
+    }
 }
 
 /// <summary>

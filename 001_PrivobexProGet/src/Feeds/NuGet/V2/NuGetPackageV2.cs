@@ -1,3 +1,5 @@
+using System.IO.Compression;
+
 namespace Privobex.ProGet.Feeds.NuGet.V2;
 
 /// <summary>
@@ -75,6 +77,30 @@ public class NuGetPackageV2
     }
 
     public IEnumerable<NuGetPackagePropertyInfo> GetAllProperties() => this.properties.Values;
+
+    /// <summary>
+    /// The entry of a package file (.nupkg), read from the .nuspec at its root; null when there is
+    /// none. The stream is left open.
+    /// </summary>
+    public static NuGetPackageV2? ReadFromNupkgFile(Stream stream)
+    {
+        using var zip = new ZipArchive(stream, ZipArchiveMode.Read, true);
+        var nuspecEntry = zip.Entries.FirstOrDefault(e => !e.FullName.Contains('/') && e.FullName.EndsWith(".nuspec", StringComparison.OrdinalIgnoreCase));
+        if (nuspecEntry is null)
+            return null;
+
+        using var nuspecStream = nuspecEntry.Open();
+        var metadata = NuGetPackageMetadata.ReadFromNuspecFile(nuspecStream);
+        return new NuGetPackageV2(
+        [
+            new("Id", metadata.Id),
+            new("Version", PackageVersion<NuGetVersion>.Parse(metadata.Version, null)),
+            new("Title", typeof(string), metadata.Title),
+            new("Description", typeof(string), metadata.Description),
+            new("Summary", typeof(string), metadata.Summary),
+            new("IconUrl", typeof(string), metadata.IconUrl)
+        ]);
+    }
 
     /// <summary>
     /// The default of <typeparamref name="T"/> when the property is absent, null or of another type.

@@ -8,9 +8,10 @@ namespace Privobex.ProGet.WebApplication.Controls.Vulnerabilities;
 
 #nullable enable
 
-public sealed class PvrsScoreDisplay : SimplePageControl
+public sealed class PvrsScoreDisplay : Element
 {
 	public PvrsScoreDisplay(PvrsCategory pvrs) 
+		: base("img")
 	{
 		this.PvrsCategory = pvrs;
 	}

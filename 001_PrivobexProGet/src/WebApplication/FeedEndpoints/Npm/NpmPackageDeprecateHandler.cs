@@ -38,10 +38,11 @@ internal sealed class NpmPackageDeprecateHandler : NpmFeedHandlerBase
             if (prop.Value.TryGetProperty("deprecated", out var deprecatedElement) && deprecatedElement.ValueKind == JsonValueKind.String)
             {
                 var versionId = await DB.PackageVersionIds_GetPackageVersionIdAsync(
-                    PackageType: "npm",
-                    Group: nameId.Group,
+                    PackageType_Name: "npm",
+                    PackageGroup_Name: nameId.Group,
                     Package_Name: nameId.Name,
-                    Version: PackageVersion<SemanticVersion2>.Parse(prop.Name).ToNormalizedUniqueString()
+                    Package_Version: PackageVersion<SemanticVersion2>.Parse(prop.Name).ToNormalizedUniqueString(),
+                    Qualifier_Text: null
                 );
 
                 // One unknown version stops the request with 404, but updates already written for

@@ -177,19 +177,19 @@ internal sealed class SetCacheHeaderPage : ProGetSimplePage, IScopedByFeed
         MainContent.Add(
             new Div(
                 new SlimFormField("Cache type:", ddCacheType),
-                new Hideable(new Div(new InfoBox(default(InfoBoxType), new P("Inherit from parent folder")))).ShowIf(ddCacheType, string.Empty),
+                new Hideable(new Div(new InfoBox(default(InfoBoxType), new P("Inherit from parent folder")))).With(Hideable.ShowIf(ddCacheType, string.Empty)),
                 new Hideable(new InfoBox(default(InfoBoxType), new P("ProGet instructs the browser to not cache files."), new P("This will add the header value ", new I("\"Cache-Control: no-cache, no-store, max-age=0\"")) { Class = "small" }))
-                    .ShowIf(ddCacheType, typeof(DoNotCacheCacheConfiguration).ToString()),
+                    .With(Hideable.ShowIf(ddCacheType, typeof(DoNotCacheCacheConfiguration).ToString())),
                 new Hideable(new Div(
                     new InfoBox(default(InfoBoxType), new P("Determine the length of time ProGet the browser to cache files. During this period, the browser loads the files from its local cache, speeding up page loads."),
                                 new P("This will add the header value ", new I("\"Cache-Control: public, max-age=<timeout>\"")) { Class = "small" }),
                     new SlimFormField("Cache Duration", ddQuickAge),
-                    new Hideable(new SlimFormField("Cache period (in seconds):", txtMaxAge, cvCacheConfigMaxAge)).ShowIf(ddQuickAge, "Custom")
-                 )).ShowIf(ddCacheType, typeof(MaxAgeCacheConfiguration).ToString()),
+                    new Hideable(new SlimFormField("Cache period (in seconds):", txtMaxAge, cvCacheConfigMaxAge)).With(Hideable.ShowIf(ddQuickAge, "Custom"))
+                 )).With(Hideable.ShowIf(ddCacheType, typeof(MaxAgeCacheConfiguration).ToString())),
                 new Hideable(new Div(
                     new InfoBox(default(InfoBoxType), new P("Specify a custom Cache-Control header."), new P("See ", new A("MDN Web Docs for Cache-Control Settings") { Href = "https://developer.mozilla.org/en-US/docs/Web/HTTP/Headers/Cache-Control" }, " for more information.") { Class = "small" }),
                    new SlimFormField("Cache-Control:", txtCustom, cvCacheConfigCustom)
-                )).ShowIf(ddCacheType, typeof(CustomCacheConfiguration).ToString()),
+                )).With(Hideable.ShowIf(ddCacheType, typeof(CustomCacheConfiguration).ToString())),
                 new ActionButtonContainer(savePbl, new CloseModalButtonLink())
             )
             { Class = "cache-header-configuration" }

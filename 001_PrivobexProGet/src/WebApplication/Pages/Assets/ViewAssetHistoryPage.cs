@@ -22,7 +22,7 @@ internal sealed class ViewAssetHistoryPage : ProGetSimplePage, IScopedByFeed
 {
     private static readonly LazyRegex UrlRegex = new(@"^/asset-history/(?<1>[^/]+)(?<2>.*)$", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
-    private readonly Lazy<Feeds?> getFeed;
+    private readonly Lazy<Data.Tables.Feeds?> getFeed;
     private readonly Lazy<(string FeedName, string? Path)> getUrlData;
 
     public ViewAssetHistoryPage()
@@ -35,7 +35,7 @@ internal sealed class ViewAssetHistoryPage : ProGetSimplePage, IScopedByFeed
             return DB.Feeds_GetFeed(null, feedName);
         });
     }
-    private Feeds? Feed => this.getFeed.Value;
+    private Data.Tables.Feeds? Feed => this.getFeed.Value;
     private string? Path => this.getUrlData.Value.Path;
     int? IScopedByFeed.FeedId => this.Feed?.Feed_Id;
 
@@ -134,7 +134,7 @@ internal sealed class ViewAssetHistoryPage : ProGetSimplePage, IScopedByFeed
         }
     }
 
-    private Breadcrumb GetBreadcrumb(Feeds feed, string? path)
+    private Breadcrumb GetBreadcrumb(Data.Tables.Feeds feed, string? path)
     {
         var b = new Breadcrumb()
             .Add("Asset Directories", AssetDirectoriesPage.BuildUrl())

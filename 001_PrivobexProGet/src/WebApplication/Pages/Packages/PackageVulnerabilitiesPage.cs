@@ -92,7 +92,7 @@ internal class PackageVulnerabilitiesPage : PackagePageBase
             }
             else
             {
-                var fdDocker = Feeds.Docker.DockerFeed.GetDockerFeed(img.FeedId.Value);
+                var fdDocker = Privobex.ProGet.Feeds.Docker.DockerFeed.GetDockerFeed(img.FeedId.Value);
                 if (!fdDocker.FeedConfig.EnableLayerScanning)
                 {
                     infoBlock = new InfoBlock(InfoBlockType.Warning, innerHtml: "Scanning Not Enabled") { Solid = false, Title = $"Layer scanning not enabled on {fdDocker.FeedName} feed" };

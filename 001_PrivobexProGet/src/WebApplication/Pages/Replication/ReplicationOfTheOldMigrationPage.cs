@@ -45,7 +45,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Replication
                             context.BeginTransaction();
                             // The list is built before the loop, so the feed query is finished
                             // before new rows are written through the same context.
-                            foreach (Feeds feed in context.Feeds_GetFeeds(false).ToList())
+                            foreach (Data.Tables.Feeds feed in context.Feeds_GetFeeds(false).ToList())
                             {
                                 if (string.IsNullOrEmpty(feed.ReplicationConfiguration_Xml))
                                     continue;

@@ -79,7 +79,7 @@ internal sealed class BulkEditVulnerabilitiesPage : ProGetSimplePage, IPrivilege
             Rows = 4
         };
 
-        LinkButton actionButton = new PostBackButtonLink("Save", () =>
+        PostBackButtonLink actionButton = new PostBackButtonLink("Save", () =>
         {
             foreach (var v in vulnerabilities)
             {

@@ -44,7 +44,7 @@ internal sealed class CreateCommentPage : ProGetSimplePage, IPrivilegesValidator
         {
             Rows = 5
         };
-        LinkButton actionButton = new PostBackButtonLink("Post Comment", () =>
+        PostBackButtonLink actionButton = new PostBackButtonLink("Post Comment", () =>
         {
             // The text is trimmed but not checked for emptiness, so an empty comment is still
             // passed to the database.

@@ -4,7 +4,6 @@ using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Vulnerabilities;
 using Privobex.ProGet.Web.WebApplication.Controls.Layout;
-using Privobex.ProGet.WebApplication.Controls.Vulnerabilities;
 using Privobex.ProGet.WebApplication.Pages.Projects;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
@@ -96,7 +95,7 @@ internal sealed class ListVulnerabilitiesPage : ProGetSimplePage, IPrivilegesVal
                     this.Title,
                     new BannerSection("Assessment type:", ddlAssessmentTypes),
                     new BannerSection("Package type:", ddlEcosystem)
-                ).Add("Reporting & Software Composition Analysis (SCA)", ListProjectsPage.BuildUrl()),
+                ) { { "Reporting & Software Composition Analysis (SCA)", ListProjectsPage.BuildUrl() } },
                 new ContentContainer(
                     this.BulkEdit ? InfoBox.Warning(
                                 new P("Bulk Override Mode is currently enabled, which allows you to assess or delete multiple vulnerabilities by selecting them and using one of the buttons below"),

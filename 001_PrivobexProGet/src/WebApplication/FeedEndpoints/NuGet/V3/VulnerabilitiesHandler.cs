@@ -198,7 +198,7 @@ internal sealed partial class VulnerabilitiesHandler : NuGetV3Resource
 
             var assessments = PgvdAssessments_GetAssessments().ToLookup(v => v.PgvdId_Text);
 
-            var assessmentTypes = PgvdAssessmentTypes_GetPgvdAssessmentTypes(includeDiscontinuedAndPendingTypes: false);
+            var assessmentTypes = PgvdAssessmentTypes_GetPgvdAssessmentTypes(IncludeInactive_Indicator: false);
             foreach (var (vuln, packages) in VulnerabilityMan.EnumerateLilDbVulnerabilities())
             {
                 // Withdrawn vulnerabilities are skipped, as are those with no package URL whose

@@ -7,6 +7,7 @@ using static Privobex.ProGet.Policies.PolicyMan;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Controls.Vulnerabilities;
 using Privobex.ProGet.WebApplication.Onboarding;
+using Privobex.ProGet.WebApplication.Pages.Administration.Vulnerabilities;
 using Privobex.ProGet.WebApplication.Pages.Vulnerabilities;
 using Privobex.Security;
 using Privobex.Web;
@@ -72,9 +73,8 @@ internal sealed class ListAssessmentTypesPage : ProGetSimplePage
        .ToDictionary(k => k.Key, v => v.Count());
 
         var showingInactive = bool.TryParse(this.Inactive, out var i) && i;
-        // Fetched with isActive: true, yet rows are still filtered and classed by Active_Indicator
-        // below, so the "Inactive" choice only has rows if this call also returns inactive types.
-        var assessmentTypes = DB.PgvdAssessmentTypes_GetPgvdAssessmentTypes(isActive: true);
+        // Inactive types are fetched too; rows are filtered and classed by Active_Indicator below.
+        var assessmentTypes = DB.PgvdAssessmentTypes_GetPgvdAssessmentTypes(IncludeInactive_Indicator: true);
 
         // Each set starts as the full scale and active types remove what they cover; anything left
         // over is an uncovered rating that GetWarnings reports.

@@ -20,7 +20,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.EventLog
         /// Lazy so the feed list is loaded once per page and shared by the privilege check, the
         /// feed filter and the table's feed names.
         /// </summary>
-        private readonly Lazy<SortedList<int, Feeds>> feeds = new(() => DB.Feeds_GetFeeds(false).ToSortedList(f => f.Feed_Id));
+        private readonly Lazy<SortedList<int, Data.Tables.Feeds>> feeds = new(() => DB.Feeds_GetFeeds(false).ToSortedList(f => f.Feed_Id));
 
         [QueryStringArgument(IsOptional = true)]
         public int? Count { get; set; } = 25;

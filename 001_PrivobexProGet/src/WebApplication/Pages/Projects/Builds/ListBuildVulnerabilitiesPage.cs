@@ -65,7 +65,7 @@ internal sealed class ListBuildVulnerabilitiesPage : BuildPageBase
                     {
                         a.vuln,
                         a.package,
-                        pvrs = new PvrsScoreDisplay(a.vuln, pvrsCategoryId: null, this.Project.Project_Id),
+                        pvrs = new PvrsScoreDisplay(a.vuln, feedId: null, this.Project.Project_Id),
                         ass = new VulnerabilityAssessmentStatus(a.vuln, null, null),
                     })
                     .Select(a => new

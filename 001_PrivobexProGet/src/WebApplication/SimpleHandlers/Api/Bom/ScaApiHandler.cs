@@ -989,7 +989,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, Web.IP
 
         // Only active assessment types match, ignoring case. An inactive type is reported as not
         // defined.
-        var assessmentType = (await DB.PgvdAssessmentTypes_GetPgvdAssessmentTypesAsync(isActive: true)).FirstOrDefault(a => a.AssessmentType_Name.Equals(type, StringComparison.OrdinalIgnoreCase))
+        var assessmentType = (await DB.PgvdAssessmentTypes_GetPgvdAssessmentTypesAsync(IncludeInactive_Indicator: true)).FirstOrDefault(a => a.AssessmentType_Name.Equals(type, StringComparison.OrdinalIgnoreCase))
             ?? throw new Privobex.Web.HttpException(400, $"Assessment type {type} is not defined.");
 
         int? policyId = null;

@@ -11,11 +11,7 @@ using Privobex.Web.Controls;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.Security;
-using Privobex.ProGet.WebApplication.Pages.Admin;
 using Privobex.Diagnostics;
-using Privobex.ProGet.Auditing;
-using Privobex.UPath;
-using Privobex.Extensibility.Symbols;
 #nullable disable
 
 namespace Privobex.ProGet.WebApplication.Pages.Vulnerabilities;
