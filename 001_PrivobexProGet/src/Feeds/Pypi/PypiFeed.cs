@@ -93,7 +93,7 @@ public sealed partial class PypiFeed : PackageFeed<FeedPackageVersions_Extended,
     {
         // Requires a "file" qualifier. Names ending in .tar.gz are read as tar.gz, and everything
         // else as zip.
-        var handler = purl.Qualifier!["file"]!.EndsWith(".tar.gz") ? PackageFileInfo.OpenTgzEntry : PackageFileInfo.OpenZipEntry;
+        Func<Stream, string, PackageFileInfo?> handler = purl.Qualifier!["file"]!.EndsWith(".tar.gz") ? PackageFileInfo.OpenTgzEntry : PackageFileInfo.OpenZipEntry;
         var stream = await this.OpenLocalPackageAsync(purl, OpenPackageOptions.NoVirtual, cancellationToken).ConfigureAwait(false);
         try
         {
@@ -117,7 +117,7 @@ public sealed partial class PypiFeed : PackageFeed<FeedPackageVersions_Extended,
     /// <inheritdoc/>
     public override async IAsyncEnumerable<SlimFileSystemInfo> ListFilesWithinPackageAsync(PackageVersionId purl, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        var handler = purl.Qualifier!["file"]!.EndsWith(".tar.gz") ? PackageFileInfo.ListTgzEntries : PackageFileInfo.ListZipEntries;
+        Func<Stream, IEnumerable<SlimFileSystemInfo>> handler = purl.Qualifier!["file"]!.EndsWith(".tar.gz") ? PackageFileInfo.ListTgzEntries : PackageFileInfo.ListZipEntries;
         using (var stream = await this.OpenLocalPackageAsync(purl, OpenPackageOptions.NoVirtual, cancellationToken).ConfigureAwait(false))
         {
             if (stream == null)
@@ -468,7 +468,7 @@ public sealed partial class PypiFeed : PackageFeed<FeedPackageVersions_Extended,
                     list.Add(new("Maintainer", new(this.Manifest.Maintainer, TextFormat.Text)));
 
                 if (!string.IsNullOrWhiteSpace(this.Manifest.Homepage))
-                    list.Add(new TitledItem<FormattedText>("Homepage", new(Html.A(this.Manifest.Homepage, this.Manifest.Homepage).ToString(), TextFormat.Html)));
+                    list.Add(new TitledItem<FormattedText>("Homepage", new(new A(this.Manifest.Homepage, this.Manifest.Homepage).ToString(), TextFormat.Html)));
 
                 return list;
             }

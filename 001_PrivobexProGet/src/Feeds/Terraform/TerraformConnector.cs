@@ -67,7 +67,7 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
                 // "modules.v1" may be relative, such as "/v1/modules/", so it is resolved against
                 // the registry URL.
                 registryApiBase = new Uri(registryUrl, moduleOrigin.ToString()).ToString();
-                cachedDiscovery.Add(cacheKey, registryApiBase, new() { SlidingExpiration = TimeSpan.FromMinutes(5) });
+                cachedDiscovery.Add(cacheKey, registryApiBase, new CacheItemPolicy { SlidingExpiration = TimeSpan.FromMinutes(5) });
             }
         }
         // The trailing slash is trimmed so that joining with the leading-slash path gives exactly
@@ -137,6 +137,7 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
     async Task<Stream?> IConnector<ITerraformModule, TerraformConnector>.DownloadPackageAsync(ITerraformModule packageMeatdata, CancellationToken cancellationToken)
     {
         var contentStream = new TemporaryStream();
+        TemporaryStream? packageStream = null;
         try
         {
             if (!await GetModuleTarball().ConfigureAwait(false))
@@ -146,7 +147,7 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
             // from the start.
             contentStream.Position = 0;
 
-            var packageStream = new TemporaryStream();
+            packageStream = new TemporaryStream();
             await TranscodeToUniversalPackage().ConfigureAwait(false);
             packageStream.Position = 0;
             return packageStream;

@@ -85,7 +85,7 @@ internal sealed partial class CargoWebApiHandler : EndpointSubhandler<CargoFeed>
             var crateName = versionsMatch.Groups[1].Value;
             // All versions of the crate are loaded with extra properties, which supply the
             // manifest, checksum and size, and are sorted by version using the default comparer.
-            var packages = await feed.GetPackagesAsync(new(FeedType.Cargo, crateName, null), null, extraProperties: true, context.CancellationToken)
+            var packages = await feed.GetPackagesAsync(new(FeedType.Cargo, crateName, null), null, includeConnectors: true, context.CancellationToken)
                 .OrderBy(p => p.Version, null)
                 .ToListAsync();
             // An empty list is taken to mean the crate does not exist, so the reply is 404, not an

@@ -49,7 +49,7 @@ internal sealed partial class ComposerPackageHandler : EndpointSubhandler<Compos
             var vendor = m.Groups[1].Value;
             var name = m.Groups[2].Value;
 
-            var packages = feed.GetPackagesAsync(new PackageNameId(FeedType.Composer, name, vendor), null, releasesOnly: true, context.CancellationToken);
+            var packages = feed.GetPackagesAsync(new PackageNameId(FeedType.Composer, name, vendor), null, includeConnectors: true, context.CancellationToken);
 
             // A name with no release versions gets a 404 rather than an empty listing.
             if (!await packages.AnyAsync().ConfigureAwait(false))
@@ -89,7 +89,7 @@ internal sealed partial class ComposerPackageHandler : EndpointSubhandler<Compos
             var name = m.Groups[1].Value;
             var vendor = m.Groups[2].Value;
             var pnid = new PackageNameId(FeedType.Composer, vendor, name);
-            var packages = feed.GetPackagesAsync(pnid, null, releasesOnly: true, context.CancellationToken);
+            var packages = feed.GetPackagesAsync(pnid, null, includeConnectors: true, context.CancellationToken);
             if (!await packages.AnyAsync().ConfigureAwait(false))
                 throw new HttpException(404, "Package not found");
 
@@ -317,7 +317,7 @@ internal sealed partial class ComposerPackageHandler : EndpointSubhandler<Compos
             var name = m.Groups[2].Value;
             var version = m.Groups[3].Value;
 
-            var package = await feed.GetPackageAsync(new PackageVersionId(new PackageNameId(FeedType.Composer, name, vendor), version), releasesOnly: true, context.CancellationToken).ConfigureAwait(false)
+            var package = await feed.GetPackageAsync(new PackageVersionId(new PackageNameId(FeedType.Composer, name, vendor), version), includeConnectors: true, context.CancellationToken).ConfigureAwait(false)
                 ?? throw new HttpException(404, $"Package {vendor}/{name} {version} not found.");
 
             // Normalised to UTC for the Last-Modified header. An unpublished package uses the

@@ -94,7 +94,7 @@ internal sealed class NpmPackageMetadataHandler : NpmFeedHandlerBase
 
             writer.WriteStartObject("dist-tags");
             // Prerelease versions are included, so a tag such as "next" can point at one.
-            var tags = await feed.GetPackageTagsAsync(packageName, includePrereleases: true);
+            var tags = await feed.GetPackageTagsAsync(packageName, includeConnectors: true);
             foreach (var tag in tags)
                 writer.WriteString(tag.Key, tag.Value.ToNormalizedUniqueString());
             writer.WriteEndObject();

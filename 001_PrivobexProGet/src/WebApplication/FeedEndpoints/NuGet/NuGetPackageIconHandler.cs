@@ -40,7 +40,7 @@ internal static class NuGetPackageIconHandler
 
             var package = await feed.GetPackageAsync(
                 NuGetFeed.CreatePUrl(packageName, packageVersion),
-                withMetadata: true,
+                includeConnectors: true,
                 default
             );
 

@@ -95,7 +95,7 @@ internal sealed class PubFeedHandler : FeedHandler<PubFeed>
         {
             // The token is trimmed, so "Bearer  abc " gives "abc".
             var token = authHeader["Bearer ".Length..].Trim();
-            return WebApiContext.CreateFromKey(context, token, verifyAuthenticated: true);
+            return WebApiContext.CreateFromKey(context, token, resolvePseudoKeys: true);
         }
 
         // With no usable header, the request goes on without a key.

@@ -25,7 +25,7 @@ internal sealed partial class PubPackageDownloadHandler : EndpointSubhandler<Pub
 
         var package = await feed.GetPackageAsync(
                 new PackageVersionId(new PackageNameId(FeedType.Pub, packageName), packageVersion),
-                ensureListed: true,
+                includeConnectors: true,
                 context.CancellationToken
             )
             ?? throw new HttpException(404, $"Package {packageName} {packageVersion} not found.");

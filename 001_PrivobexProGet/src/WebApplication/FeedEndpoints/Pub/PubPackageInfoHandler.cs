@@ -24,7 +24,7 @@ internal sealed partial class PubPackageInfoHandler : EndpointSubhandler<PubFeed
         var packages = await feed.GetPackagesAsync(
             new PackageNameId(FeedType.Pub, packageName),
             null,
-            getLatestVersion: true,
+            includeConnectors: true,
             context.CancellationToken
         )
         .OrderBy(p => p.Version)

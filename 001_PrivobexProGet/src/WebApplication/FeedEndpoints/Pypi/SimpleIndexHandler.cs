@@ -95,7 +95,7 @@ internal sealed partial class SimpleIndexHandler : EndpointSubhandler<PypiFeed>
     {
         // The list has one entry per file, so a version with several files shows up several times.
         // That is why versions are made distinct below.
-        var packages = await feed.GetPackagesAsync(new PackageNameId("pypi", normalizedName), null, getLatestVersion: true, context.CancellationToken).ToListAsync();
+        var packages = await feed.GetPackagesAsync(new PackageNameId("pypi", normalizedName), null, includeConnectors: true, context.CancellationToken).ToListAsync();
         // The 404 is thrown before the content type is set and the output stream is opened.
         if (packages.Count == 0)
             throw new HttpException(404, "Package not found.");
@@ -213,7 +213,7 @@ internal sealed partial class SimpleIndexHandler : EndpointSubhandler<PypiFeed>
     }
     private static async Task HtmlProcessPackageVersionsRequestAsync(AhHttpContext context, PypiFeed feed, string normalizedName)
     {
-        var packages = await feed.GetPackagesAsync(new PackageNameId("pypi", normalizedName), null, getLatestVersion: true, context.CancellationToken).ToListAsync();
+        var packages = await feed.GetPackagesAsync(new PackageNameId("pypi", normalizedName), null, includeConnectors: true, context.CancellationToken).ToListAsync();
         if (packages.Count == 0)
             throw new HttpException(404, "Package not found.");
 

@@ -92,7 +92,7 @@ public sealed class DebianReleaseIndexHandler : IHttpAsyncHandler
 
     public static async Task<byte[]> GenerateReleaseIndexAsync(DebianFeed feed)
     {
-        var allPackages = await feed.GetAllPackagesAsync(null, includeMetadata: true);
+        var allPackages = await feed.GetAllPackagesAsync(null);
 
         var groups = allPackages.GroupBy(
             p => new { p.Component, p.Architecture }

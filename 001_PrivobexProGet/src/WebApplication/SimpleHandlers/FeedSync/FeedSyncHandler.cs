@@ -323,7 +323,7 @@ internal sealed class FeedSyncHandler : ApiHandlerBase
             // needs add rights, pull deletes need delete rights.
             if (syncToken != replication.Configuration.SyncToken)
             {
-                var authHandler = WebApiContext.CreateFromKey(context, syncToken, impersonateServerAccount: true);
+                var authHandler = WebApiContext.CreateFromKey(context, syncToken, resolvePseudoKeys: true);
                 if (authHandler.CanDownloadPackage(null) == false && (replication.Configuration.PushContent || replication.Configuration.PushDeletes))
                     throw new HttpException(403, "API key does not have permission to download packages.");
 

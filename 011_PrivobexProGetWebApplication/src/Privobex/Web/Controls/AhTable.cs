@@ -322,6 +322,11 @@ namespace Privobex.Web.Controls
         public AhTableRow(object content) : base("tr", ExpandToCells(content, c => new AhTableCell(c))) { }
         public AhTableRow(params object[] content) : base("tr", ExpandToCells(content, c => new AhTableCell(c))) { }
 
+        /// <summary>
+        /// A row of the one cell.
+        /// </summary>
+        public static implicit operator AhTableRow(AhTableCell cell) => new(cell);
+
         public bool Selected { get; set; }
 
         public string DataId { get; set; }

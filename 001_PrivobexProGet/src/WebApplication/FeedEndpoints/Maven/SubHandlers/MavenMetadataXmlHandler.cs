@@ -46,9 +46,9 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
                 // Strips the suffix so that "1.2-SNAPSHOT" looks up snapshots of base version
                 // "1.2".
                 metadata = await feed.GetMetadataXmlForSnapshotsAsync(
-                    packageName: nameId,
-                    versionBase: parsedUrl.Version[..^"-SNAPSHOT".Length],
-                    fallbackOnReleases: true,
+                    nameId: nameId,
+                    versionPrefix: parsedUrl.Version[..^"-SNAPSHOT".Length],
+                    includeConnectors: true,
                     cancellationToken: context.CancellationToken
                 );
             }
@@ -57,14 +57,14 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
             {
                 // Plugin-group paths try plugin metadata first and fall back to release metadata;
                 // general packages do the reverse below.
-                metadata = await feed.GetMetadataXmlForPluginsAsync(nameId.Group + "." + nameId.Name, fallbackOnArtifacts: true, context.CancellationToken)
-                    ?? await feed.GetMetadataXmlForReleaseAsync(nameId, fallbackOnArtifacts: true, context.CancellationToken);
+                metadata = await feed.GetMetadataXmlForPluginsAsync(nameId.Group + "." + nameId.Name, includeConnectors: true, context.CancellationToken)
+                    ?? await feed.GetMetadataXmlForReleaseAsync(nameId, includeConnectors: true, context.CancellationToken);
             }
             // general package
             else
             {
-                metadata = await feed.GetMetadataXmlForReleaseAsync(nameId, fallbackOnArtifacts: true, context.CancellationToken)
-                    ?? await feed.GetMetadataXmlForPluginsAsync(nameId.Group + "." + nameId.Name, fallbackOnArtifacts: true, context.CancellationToken);
+                metadata = await feed.GetMetadataXmlForReleaseAsync(nameId, includeConnectors: true, context.CancellationToken)
+                    ?? await feed.GetMetadataXmlForPluginsAsync(nameId.Group + "." + nameId.Name, includeConnectors: true, context.CancellationToken);
             }
 
             if (metadata == null)

@@ -30,7 +30,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
             // The release is read only when the feed uses client-managed releases, the upload is
             // the artifact-level XML rather than a hash, and the package already has versions.
             bool updateRelease = feed.FeedConfig.UseClientManagedReleaseVersion == true && parsedUrl.HashExtension == null && parsedUrl.Version == null;
-            if (updateRelease && await feed.GetPackagesAsync(nameId, includeAllReleases: true).AnyAsync(context.CancellationToken))
+            if (updateRelease && await feed.GetPackagesAsync(nameId, includeConnectors: true).AnyAsync(context.CancellationToken))
             {
                 using var reader = new StreamReader(context.Request.InputStream, PrivobexLib.UTF8Encoding);
                 var metadata = XDocument.Load(reader);

@@ -129,8 +129,8 @@ internal sealed class ManageFeedPoliciesPage : ManageFeedPageBase, IScopedByFeed
             // string and the global setting then applies.
             var ddlFeedSetting = new Select(
                 new Option("Use Global Setting", ""),
-                new Option("Block noncompliant packages", YNIndicator.No),
-                new Option("Allow noncompliant packages", YNIndicator.Yes)
+                new Option("Block noncompliant packages", YNIndicator.No.ToString()),
+                new Option("Allow noncompliant packages", YNIndicator.Yes.ToString())
             )
             {
                 SelectedValue = feed.Data?.AllowNoncompliant_Indicator?.ToString() ?? string.Empty
@@ -138,8 +138,8 @@ internal sealed class ManageFeedPoliciesPage : ManageFeedPageBase, IScopedByFeed
 
             // The global setting has no empty option, as it always holds a value.
             var ddlGlobalSetting = new Select(
-                new Option("Block noncompliant packages", YNIndicator.No),
-                new Option("Allow noncompliant packages", YNIndicator.Yes)
+                new Option("Block noncompliant packages", YNIndicator.No.ToString()),
+                new Option("Allow noncompliant packages", YNIndicator.Yes.ToString())
             )
             {
                 SelectedValue = ((YNIndicator)ProGetConfig.Feeds.AllowNoncompliantDownloads).ToString()

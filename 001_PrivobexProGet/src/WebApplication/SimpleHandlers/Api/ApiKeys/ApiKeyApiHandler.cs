@@ -30,7 +30,7 @@ internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Ma
                 // one colon is rejected.
                 if (pseudoKeyParts is [var pseudoKeyName, var pseudoKeyValue])
                 {
-                    var pseudoApiContext = WebApplication.Security.WebApiContext.TryCreateForPseudoKey(context, pseudoKeyName, pseudoKeyValue, allowCreateKey: true);
+                    var pseudoApiContext = WebApplication.Security.WebApiContext.TryCreateForPseudoKey(context, pseudoKeyName, pseudoKeyValue, bypassDisabledPseudoKeys: true);
                     if (pseudoApiContext is not null)
                     {
                         // The method check happens only once the pseudo key is accepted, so an
@@ -238,10 +238,10 @@ internal sealed partial class ApiKeyApiHandler(System.Text.RegularExpressions.Ma
         return new FeedApiKeyOptions(
             FeedIds: feedIds?.ToArray(),
             FeedGroupIds: feedGroupIds?.ToArray(),
-            View: list.Contains("view"),
+            DownloadAndView: list.Contains("view"),
             Add: list.Contains("add"),
             Promote: list.Contains("promote"),
-            Delete: list.Contains("delete")
+            OverwriteAndDelete: list.Contains("delete")
         );
     }
 
