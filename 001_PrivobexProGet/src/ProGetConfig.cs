@@ -311,6 +311,34 @@ public static partial class ProGetConfig
             set => WriteValue(value);
         }
 
+        /// <summary>
+        /// The version the user chose to skip; the update check leaves its stored information as
+        /// it is when the latest version is this one.
+        /// </summary>
+        [Undisclosed]
+        public static string? SkipVersion
+        {
+            get => ReadValue();
+            set => WriteValue(value);
+        }
+
+        /// <summary>
+        /// The last update check's result: the update XML, gzip-compressed and base64-encoded.
+        /// </summary>
+        [Undisclosed]
+        public static string? LatestUpdates
+        {
+            get => ReadValue();
+            set => WriteValue(value);
+        }
+
+        [Undisclosed]
+        public static bool IncludeBeta
+        {
+            get => ReadValue<bool>() ?? false;
+            set => WriteValue(value);
+        }
+
         private static string? ReadValue([CallerMemberName] string? key = null)
         {
             ArgumentNullException.ThrowIfNull(key);

@@ -163,7 +163,7 @@ internal sealed class ClusterNodeConfigurationState
             }
             catch (Exception ex)
             {
-                Logger.Log(MessageLevel.Warning, "Failed to record node status: " + ex.Message, "Cluster Nodes", exDetails: ex.ToString(), ex: ex);
+                Logger.Log(MessageLevel.Warning, "Failed to record node status: " + ex.Message, "Cluster Nodes", details: ex.ToString(), exception: ex);
                 // Failure yields null, while callers inside the five-minute window keep getting
                 // the last stored id.
                 return null;

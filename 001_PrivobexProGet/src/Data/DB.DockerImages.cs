@@ -31,6 +31,9 @@ partial class DB
     public static Task DockerImages_DeleteRepositoryAsync(int? DockerRepository_Id)
         => Context.Default.DockerImages_DeleteRepositoryAsync(DockerRepository_Id);
 
+    public static Task DockerImages_DeleteImageAsync(int? Feed_Id, string Repository_Name, string DockerImage_Digest)
+        => Context.Default.DockerImages_DeleteImageAsync(Feed_Id, Repository_Name, DockerImage_Digest);
+
     public static void DockerImages_DeleteTag(int? Feed_Id, string Repository_Name, string Tag_Name)
         => Context.Default.DockerImages_DeleteTag(Feed_Id, Repository_Name, Tag_Name);
 
@@ -201,6 +204,10 @@ partial class DB
         public Task DockerImages_CreateTagAsync(int? DockerImage_Id, string Tag_Name, string Value2)
         {
             return this.ExecuteNonQueryAsync("DockerImages_CreateTag", ArgFactory.DockerImages_CreateTag(DockerImage_Id, Tag_Name, Value2));
+        }
+        public Task DockerImages_DeleteImageAsync(int? Feed_Id, string Repository_Name, string DockerImage_Digest)
+        {
+            return this.ExecuteNonQueryAsync("DockerImages_DeleteImage", ArgFactory.DockerImages_DeleteImage(Feed_Id, Repository_Name, DockerImage_Digest));
         }
         public void DockerImages_DeleteRepository(int? DockerRepository_Id)
         {

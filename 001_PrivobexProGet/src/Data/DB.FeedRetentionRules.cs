@@ -13,6 +13,9 @@ partial class DB
     public static Task<int?> FeedRetentionRules_CreateOrUpdateRuleAsync(int? Feed_Id, string FeedRetention_Configuration = null, YNIndicator? Active_Indicator = null, int? Sequence_Number = null)
         => Context.Default.FeedRetentionRules_CreateOrUpdateRuleAsync(Feed_Id, FeedRetention_Configuration, Active_Indicator, Sequence_Number);
 
+    public static void FeedRetentionRules_DeleteRule(int? Feed_Id, int? Sequence_Number)
+        => Context.Default.FeedRetentionRules_DeleteRule(Feed_Id, Sequence_Number);
+
     public static IList<Tables.FeedRetentionRules_Extended> FeedRetentionRules_GetRules(int? Feed_Id)
         => Context.Default.FeedRetentionRules_GetRules(Feed_Id).ToList();
 

@@ -13,8 +13,22 @@ partial class DB
     public static Task<IList<Tables.MavenFeedPackageVersions_Extended>> Maven_FindPackageVersionsByGroupAsync(int? Feed_Id, string Search_Path)
         => Context.Default.Maven_FindPackageVersionsByGroupAsync(Feed_Id, Search_Path);
 
+    public static Task Maven_SetReleaseVersionAsync(int? Feed_Id, int? PackageName_Id, string Release_Version)
+        => Context.Default.Maven_SetReleaseVersionAsync(Feed_Id, PackageName_Id, Release_Version);
+
+    public static Task<string> Maven_GetReleaseVersionAsync(int? Feed_Id, int? PackageName_Id, string Release_Version = null)
+        => Context.Default.Maven_GetReleaseVersionAsync(Feed_Id, PackageName_Id, Release_Version);
+
     partial class Context
     {
+        public Task Maven_SetReleaseVersionAsync(int? Feed_Id, int? PackageName_Id, string Release_Version)
+        {
+            return this.ExecuteNonQueryAsync("Maven_SetReleaseVersion", ArgFactory.Maven_SetReleaseVersion(Feed_Id, PackageName_Id, Release_Version));
+        }
+        public Task<string> Maven_GetReleaseVersionAsync(int? Feed_Id, int? PackageName_Id, string Release_Version = null)
+        {
+            return this.ExecuteScalarAsync<string>("Maven_GetReleaseVersion", ArgFactory.Maven_GetReleaseVersion(Feed_Id, PackageName_Id, Release_Version), 2);
+        }
         public IEnumerable<Tables.MavenFeedPackageVersions_Extended> Maven_FindPackageVersionsByGroup(int? Feed_Id, string Search_Path)
         {
             return this.EnumerateTable<Tables.MavenFeedPackageVersions_Extended>("Maven_FindPackageVersionsByGroup", ArgFactory.Maven_FindPackageVersionsByGroup(Feed_Id, Search_Path));
@@ -50,6 +64,30 @@ partial class DB
 
         private static partial class ArgFactory
         {
+            public static GenericDbParameter[] Maven_SetReleaseVersion(
+                int? Feed_Id,
+                int? PackageName_Id,
+                string Release_Version)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@PackageName_Id", DbType.Int32, -1, ParameterDirection.Input, PackageName_Id),
+                    new GenericDbParameter("@Release_Version", DbType.String, -1, ParameterDirection.Input, Release_Version),
+                };
+            }
+            public static GenericDbParameter[] Maven_GetReleaseVersion(
+                int? Feed_Id,
+                int? PackageName_Id,
+                string Release_Version = null)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@PackageName_Id", DbType.Int32, -1, ParameterDirection.Input, PackageName_Id),
+                    new GenericDbParameter("@Release_Version", DbType.String, -1, ParameterDirection.InputOutput, Release_Version),
+                };
+            }
             public static GenericDbParameter[] Maven_FindPackageVersionsByGroup(
                 int? Feed_Id,
                 string Search_Path)

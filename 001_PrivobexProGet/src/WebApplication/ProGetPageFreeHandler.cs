@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Privobex.ProGet.WebApplication.FeedEndpoints.Terraform.TerraformFeedHandler;
+using static Privobex.ProGet.WebApplication.FeedEndpoints.Terraform.TerraformFeedHandler;
 using Privobex.ProGet.WebApplication.FeedEndpoints.Universal;
 using Privobex.ProGet.WebApplication.Pages;
 using Privobex.ProGet.WebApplication.Pages.Administration;

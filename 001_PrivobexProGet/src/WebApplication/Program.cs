@@ -27,12 +27,14 @@ namespace Privobex.ProGet.WebApplication
             Privobex.PrivobexLib.ApplicationVersion = typeof(Program).Assembly.GetName().Version;
 
             SharedConfig.Initialize(false);
+            SDK.BaseUrl = ProGetConfig.Web.BaseUrl;
 
             return Task.CompletedTask;
         }
         protected override Task ReInitializationAsync(CancellationToken cancellationToken)
         {
             SharedConfig.Initialize(true);
+            SDK.BaseUrl = ProGetConfig.Web.BaseUrl;
             return Task.CompletedTask;
         }
         protected override IAhWebModule CreateModule(IServiceProvider services)

@@ -1,5 +1,4 @@
 using Privobex.Extensibility;
-using Privobex.ProGet.Extensibility;
 
 namespace Privobex.ProGet.WebApplication.Properties
 {

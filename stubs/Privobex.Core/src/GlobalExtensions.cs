@@ -1,5 +1,6 @@
 // Stands in for Privobex.GlobalExtensions from the maker's core library: the cancellable forms of
-// HttpWebRequest.GetResponseAsync and GetRequestStreamAsync.
+// HttpWebRequest.GetResponseAsync and GetRequestStreamAsync, and reading a compressed response body.
+using System.IO.Compression;
 using System.Net;
 
 namespace Privobex;
@@ -22,5 +23,20 @@ public static class GlobalExtensions
     {
         using var registration = cancellationToken.Register(request.Abort);
         return await request.GetRequestStreamAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// The response body, decompressed when its Content-Encoding is br, gzip or deflate.
+    /// </summary>
+    public static async Task<Stream> GetPossiblyCompressedStreamAsync(this HttpResponseMessage response, CancellationToken cancellationToken)
+    {
+        var stream = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
+        return response.Content.Headers.ContentEncoding.LastOrDefault()?.ToLowerInvariant() switch
+        {
+            "br" => new BrotliStream(stream, CompressionMode.Decompress),
+            "gzip" => new GZipStream(stream, CompressionMode.Decompress),
+            "deflate" => new DeflateStream(stream, CompressionMode.Decompress),
+            _ => stream
+        };
     }
 }

@@ -19,6 +19,24 @@ public static class PrivobexLib
     public static Task NullTask => Task.CompletedTask;
     public static bool IsWindows => OperatingSystem.IsWindows();
 
+    /// <summary>
+    /// The operating system's name for people: on Linux the PRETTY_NAME of /etc/os-release when it
+    /// has one, else the runtime's OS description.
+    /// </summary>
+    public static async Task<string> GetFriendlyOSNameAsync()
+    {
+        if (OperatingSystem.IsLinux() && File.Exists("/etc/os-release"))
+        {
+            foreach (var line in await File.ReadAllLinesAsync("/etc/os-release").ConfigureAwait(false))
+            {
+                if (line.StartsWith("PRETTY_NAME=", StringComparison.Ordinal))
+                    return line["PRETTY_NAME=".Length..].Trim('"');
+            }
+        }
+
+        return System.Runtime.InteropServices.RuntimeInformation.OSDescription;
+    }
+
     public static class Util
     {
         public static T? Coalesce<T>(params T?[] values) where T : class => values.FirstOrDefault(v => v is not null);

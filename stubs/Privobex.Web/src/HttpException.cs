@@ -24,4 +24,9 @@ public class HttpException : Exception
     public int HttpCode { get; }
 
     public int GetHttpCode() => this.HttpCode;
+
+    /// <summary>
+    /// A 400 (Bad Request) error with the message.
+    /// </summary>
+    public static HttpException BadRequest(string? message) => new(400, message);
 }

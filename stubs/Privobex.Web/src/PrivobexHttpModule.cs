@@ -135,7 +135,7 @@ public abstract class PrivobexHttpModule : IAhWebModule
 
     /// <summary>
     /// True when errors of <paramref name="handler"/> are answered as plain text: its type (or the
-    /// type declaring the method it delegates to) carries [WriteExceptionsAsText].
+    /// method it delegates to, or that method's type) carries [WriteExceptionsAsText].
     /// </summary>
     protected static bool ShouldWriteExceptionAsText(IHttpAsyncHandler? handler)
     {
@@ -143,7 +143,7 @@ public abstract class PrivobexHttpModule : IAhWebModule
             return false;
 
         return handler.GetType().IsDefined(typeof(WriteExceptionsAsTextAttribute), true)
-            || (handler is IDelegatingHttpHandler d && d.Method?.DeclaringType?.IsDefined(typeof(WriteExceptionsAsTextAttribute), true) == true);
+            || (handler is IDelegatingHttpHandler d && (d.Method?.IsDefined(typeof(WriteExceptionsAsTextAttribute), true) == true || d.Method?.DeclaringType?.IsDefined(typeof(WriteExceptionsAsTextAttribute), true) == true));
     }
 
     /// <summary>

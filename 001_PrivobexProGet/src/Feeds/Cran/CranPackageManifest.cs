@@ -173,7 +173,7 @@ public sealed partial class CranPackageManifest : IPackageManifest<CranPackageMa
         return (new CranPackageManifest(dict, installMetadata.CranPath, installMetadata.CranExtension), data);
 
         byte[]? GetMetadataFromGZip() => TryDescriptionFilesInTar(() => new System.IO.Compression.GZipStream(packageStream, System.IO.Compression.CompressionMode.Decompress, leaveOpen: true));
-        byte[]? GetMetadataFromBZip2() => TryDescriptionFilesInTar(() => BZip2Stream.Create(packageStream, SharpCompress.Compressors.CompressionMode.Decompress, isMultiStream: false, leaveOpen: true));
+        byte[]? GetMetadataFromBZip2() => TryDescriptionFilesInTar(() => BZip2Stream.Create(packageStream, SharpCompress.Compressors.CompressionMode.Decompress, decompressConcatenated: false, leaveOpen: true));
         byte[]? GetMetadataFromXZ() => TryDescriptionFilesInTar(() => new XZStream(packageStream));
         byte[]? GetMetadataFromZip() => TryDescriptionFilesInZip();
         byte[]? TryDescriptionFilesInTar(Func<Stream> getStream)

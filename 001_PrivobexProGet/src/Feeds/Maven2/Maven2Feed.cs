@@ -596,7 +596,7 @@ namespace Privobex.ProGet.Feeds.Maven2
             {
                 var feedId = feed.FeedId;
                 var feedType = ProGet.Data.Domains.FeedTypes.ToPUrlPackageType(feed.FeedType);
-                var artifacts = ProGet.Data.Tables.MavenFeedPackageVersions_Extended.EnumerateRows(feedId, feedType, groupName: groupName)
+                var artifacts = ProGet.Data.Tables.MavenFeedPackageVersions_Extended.EnumerateRows(feedId, feedType, group: groupName)
                     .Where(r => r.Qualifier_Text == null && (r.PackageGroup_Name?.Equals(groupName, StringComparison.OrdinalIgnoreCase) ?? false))
                     .Select(feed.GetLocalPackage)
                     .Where(p =>

@@ -431,7 +431,7 @@ public sealed partial class PypiFeed : PackageFeed<FeedPackageVersions_Extended,
     private sealed class LocalPackage(FeedPackageVersions_Extended row, string endpointUrl) : LocalPackageMetadata(row), IPypiPackage
     {
         public string FileName => this.PUrl.Qualifier!["file"]!;
-        public string Url => endpointUrl + this.DownloadUrl;
+        public string Url => endpointUrl + ((IPackageMetadata)this).DownloadUrl;
         public string? RequiresPython => this.Manifest.RequiresPython;
 
         public Dictionary<string, string> Hashes

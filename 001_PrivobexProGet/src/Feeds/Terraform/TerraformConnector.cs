@@ -67,7 +67,7 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
                 // "modules.v1" may be relative, such as "/v1/modules/", so it is resolved against
                 // the registry URL.
                 registryApiBase = new Uri(registryUrl, moduleOrigin.ToString()).ToString();
-                cachedDiscovery.Add(cacheKey, registryApiBase, new CacheItemPolicy { SlidingExpiration = TimeSpan.FromMinutes(5) });
+                cachedDiscovery.Add(cacheKey, registryApiBase, new System.Runtime.Caching.CacheItemPolicy { SlidingExpiration = TimeSpan.FromMinutes(5) });
             }
         }
         // The trailing slash is trimmed so that joining with the leading-slash path gives exactly

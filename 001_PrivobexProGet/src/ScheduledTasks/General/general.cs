@@ -22,7 +22,7 @@ namespace Privobex.ProGet.ScheduledTasks.General;
 )]
 public sealed partial class SystemCleanupScheduledTask : ScheduledTaskBase
 {
-    private record ApiKeyActivity(IList<ApiKeys> ApiKeys) : IApiKeyActivity
+    private record ApiKeyActivity(IList<Data.Tables.ApiKeys> ApiKeys) : IApiKeyActivity
     {
         FeedId? IActivity.FeedId => null;
     }

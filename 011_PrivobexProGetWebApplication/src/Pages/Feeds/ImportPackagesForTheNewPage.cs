@@ -5,7 +5,6 @@ using System.Reflection;
 using Privobex.Extensibility.Credentials;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
-using Privobex.ProGet.Extensibility.UserSources;
 using Privobex.ProGet.FeedImporters;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Security;

@@ -40,9 +40,11 @@ public static class Persistence
     /// <param name="throwOnError">When false, XML that cannot be read gives null.</param>
     /// <param name="deflate">The text may also be base64 of deflate-compressed XML.</param>
     /// <param name="logErrors">A failure is also written to the log.</param>
-    public static T? DeserializeFromPersistedObjectXml<T>(string? xml, bool throwOnError = false, bool deflate = false, bool logErrors = false) where T : class
+    /// <param name="throwIfUnknownElement">An element naming no persistent property throws instead of being passed over.</param>
+    public static T? DeserializeFromPersistedObjectXml<T>(string? xml, bool throwOnError = false, bool deflate = false, bool logErrors = false, bool throwIfUnknownElement = false) where T : class
     {
-        var value = Deserialize(xml, throwOnError, deflate, logErrors);
+        throwOnError |= throwIfUnknownElement;
+        var value = Deserialize(xml, throwOnError, deflate, logErrors, throwIfUnknownElement);
         if (value is null or T)
             return (T?)value;
 
@@ -81,7 +83,7 @@ public static class Persistence
         }
     }
 
-    private static object? Deserialize(string? xml, bool throwOnError, bool deflate, bool logErrors)
+    private static object? Deserialize(string? xml, bool throwOnError, bool deflate, bool logErrors, bool throwIfUnknownElement = false)
     {
         if (string.IsNullOrWhiteSpace(xml))
             return null;
@@ -95,7 +97,7 @@ public static class Persistence
                 xml = reader.ReadToEnd();
             }
 
-            return ReadObject(XElement.Parse(xml));
+            return ReadObject(XElement.Parse(xml), throwIfUnknownElement);
         }
         catch (Exception ex) when (!throwOnError)
         {
@@ -151,7 +153,7 @@ public static class Persistence
         }
     }
 
-    private static object ReadObject(XElement element)
+    private static object ReadObject(XElement element, bool throwIfUnknownElement)
     {
         var typeName = (string?)element.Attribute("Type") ?? throw new InvalidDataException("Persisted object has no Type attribute.");
         var type = ResolveType(typeName) ?? throw new InvalidDataException($"Persisted type {typeName} was not found.");
@@ -163,6 +165,8 @@ public static class Persistence
         {
             if (!properties.TryGetValue(child.Name.LocalName, out var property) || !property.CanWrite)
             {
+                if (throwIfUnknownElement)
+                    throw new InvalidDataException($"Persisted type {typeName} has no property {child.Name.LocalName}.");
                 (missing ??= [])[child.Name.LocalName] = child.Value;
                 continue;
             }
@@ -175,7 +179,7 @@ public static class Persistence
             }
             else
             {
-                value = ReadValue(child, property.PropertyType);
+                value = ReadValue(child, property.PropertyType, throwIfUnknownElement);
             }
 
             property.SetValue(instance, value);
@@ -187,7 +191,7 @@ public static class Persistence
         return instance;
     }
 
-    private static object? ReadValue(XElement element, Type type)
+    private static object? ReadValue(XElement element, Type type, bool throwIfUnknownElement)
     {
         if ((bool?)element.Attribute("Null") == true)
             return null;
@@ -196,10 +200,10 @@ public static class Persistence
             return ParseScalar(element.Value, type);
 
         if (element.Element(RootName) is { } nested && !element.Elements(ItemName).Any())
-            return ReadObject(nested);
+            return ReadObject(nested, throwIfUnknownElement);
 
         var itemType = type.IsArray ? type.GetElementType()! : type.IsGenericType ? type.GetGenericArguments()[0] : typeof(object);
-        var items = element.Elements(ItemName).Select(i => ReadValue(i, itemType)).ToList();
+        var items = element.Elements(ItemName).Select(i => ReadValue(i, itemType, throwIfUnknownElement)).ToList();
         var array = Array.CreateInstance(itemType, items.Count);
         for (int i = 0; i < items.Count; i++)
             array.SetValue(items[i], i);

@@ -104,6 +104,29 @@ public sealed class PrivobexExtension(string name, Version version, Assembly? as
     public string? Description { get; init; }
     public string? IconUrl { get; init; }
     public ExtensionLoadResult LoadResult { get; } = loadResult;
+    /// <summary>
+    /// The extension package file.
+    /// </summary>
+    public string Path { get; init; } = string.Empty;
+
+    /// <summary>
+    /// The component classes of the extension's assembly, each under the nearest base class it
+    /// takes from outside that assembly.
+    /// </summary>
+    public IEnumerable<ExtensionComponent> AllComponents =>
+        from t in this.Assembly?.GetExportedTypes() ?? []
+        where t.IsClass && !t.IsAbstract && t.BaseType is not null && t.BaseType != typeof(object)
+        let baseType = GetOuterBaseType(t)
+        where baseType is not null
+        select new ExtensionComponent(t, baseType);
+
+    private Type? GetOuterBaseType(Type type)
+    {
+        var baseType = type.BaseType;
+        while (baseType is not null && baseType.Assembly == this.Assembly)
+            baseType = baseType.BaseType;
+        return baseType == typeof(object) ? null : baseType;
+    }
 }
 
 public sealed class ExtensionLoadResult(bool loaded, IReadOnlyList<Exception> loadExceptions)

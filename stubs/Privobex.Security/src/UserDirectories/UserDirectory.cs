@@ -1,6 +1,9 @@
 // Stand-in for the maker's user-directory extensibility (Privobex.Extensibility.UserDirectories):
 // the base of every user directory, and the built-in principals every directory shares.
+using System.ComponentModel;
+using System.Reflection;
 using Privobex.Diagnostics;
+using Privobex.Documentation;
 
 namespace Privobex.Extensibility.UserDirectories;
 
@@ -32,6 +35,11 @@ public abstract class UserDirectory
     /// </summary>
     public event EventHandler<LogMessageEventArgs>? MessageLogged;
 
+    /// <summary>
+    /// By default the directory's [DisplayName], or else its class name.
+    /// </summary>
+    public virtual RichDescription GetDescription() => new(this.GetType().GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? this.GetType().Name);
+
     public virtual IUserDirectoryUser? TryGetUser(string userName) => Wait(this.TryGetUserAsync(userName, default));
     public virtual IUserDirectoryGroup? TryGetGroup(string groupName) => Wait(this.TryGetGroupAsync(groupName, default));
     public virtual IUserDirectoryUser? TryGetAndValidateUser(string userName, string password) => Wait(this.TryGetAndValidateUserAsync(userName, password, default));
@@ -49,10 +57,10 @@ public abstract class UserDirectory
     public virtual IEnumerable<IUserDirectoryPrincipal> FindPrincipals(string searchTerm) => ToList(this.FindPrincipalsAsync(searchTerm, default));
     public virtual IEnumerable<IUserDirectoryUser>? GetGroupMembers(string groupName) => ToList(this.GetGroupMembersAsync(groupName, default));
 
-    public virtual Task<IUserDirectoryUser?> TryGetUserAsync(string userName, CancellationToken cancellationToken) => Task.FromResult(this.TryGetUser(userName));
+    public virtual Task<IUserDirectoryUser?> TryGetUserAsync(string userName, CancellationToken cancellationToken = default) => Task.FromResult(this.TryGetUser(userName));
     public virtual Task<IUserDirectoryGroup?> TryGetGroupAsync(string groupName, CancellationToken cancellationToken) => Task.FromResult(this.TryGetGroup(groupName));
     public virtual Task<IUserDirectoryUser?> TryGetAndValidateUserAsync(string userName, string password, CancellationToken cancellationToken) => Task.FromResult(this.TryGetAndValidateUser(userName, password));
-    public virtual Task<IUserDirectoryUser?> TryParseLogonUserAsync(string logonUser, CancellationToken cancellationToken) => Task.FromResult(this.TryParseLogonUser(logonUser));
+    public virtual Task<IUserDirectoryUser?> TryParseLogonUserAsync(string logonUser, CancellationToken cancellationToken = default) => Task.FromResult(this.TryParseLogonUser(logonUser));
     public virtual IAsyncEnumerable<IUserDirectoryUser> FindUsersAsync(string? searchTerm, CancellationToken cancellationToken) => this.FindUsers(searchTerm ?? string.Empty).ToAsyncEnumerable();
     public virtual IAsyncEnumerable<IUserDirectoryGroup> FindGroupsAsync(string? searchTerm, CancellationToken cancellationToken) => this.FindGroups(searchTerm ?? string.Empty).ToAsyncEnumerable();
     public virtual IAsyncEnumerable<IUserDirectoryPrincipal> FindPrincipalsAsync(string? searchTerm, CancellationToken cancellationToken) => this.FindPrincipals(searchTerm ?? string.Empty).ToAsyncEnumerable();

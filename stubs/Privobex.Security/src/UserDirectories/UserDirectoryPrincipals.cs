@@ -8,11 +8,11 @@ namespace Privobex.Extensibility.UserDirectories;
 public interface IUserDirectoryPrincipal : IEquatable<IUserDirectoryPrincipal>
 {
     string Name { get; }
+    string DisplayName { get; }
 }
 
 public interface IUserDirectoryUser : IUserDirectoryPrincipal, IEquatable<IUserDirectoryUser>
 {
-    string DisplayName { get; }
     string EmailAddress { get; }
 
     bool IsMemberOfGroup(string groupName);
@@ -20,7 +20,6 @@ public interface IUserDirectoryUser : IUserDirectoryPrincipal, IEquatable<IUserD
 
 public interface IUserDirectoryGroup : IUserDirectoryPrincipal
 {
-    string DisplayName { get; }
 }
 
 /// <summary>

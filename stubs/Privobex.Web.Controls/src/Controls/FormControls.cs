@@ -47,12 +47,12 @@ public class TagTextBox : ServerValidatedElement, ISimplePostControl
     public TagTextBox(IEnumerable<string> availableTags, IEnumerable<string>? selectedTags = null) : base("select")
     {
         this.availableTags = availableTags;
-        this.SelectedTags = selectedTags?.ToArray() ?? [];
+        this.SelectedTags = selectedTags?.ToList() ?? [];
         this.Attributes["multiple"] = "multiple";
         this.Classes.Add("tag-text-box");
     }
 
-    public string[] SelectedTags { get; set; }
+    public List<string> SelectedTags { get; set; }
     /// <summary>
     /// The tags offered for selection.
     /// </summary>
@@ -78,7 +78,7 @@ public class TagTextBox : ServerValidatedElement, ISimplePostControl
         get => this.Attributes["name"]!;
         set => this.Attributes["name"] = value;
     }
-    void ISimplePostControl.SetValues(string[] values) => this.SelectedTags = values;
+    void ISimplePostControl.SetValues(string[] values) => this.SelectedTags = [.. values];
     /// <summary>
     /// The selected tags, comma-separated.
     /// </summary>

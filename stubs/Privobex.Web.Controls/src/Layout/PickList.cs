@@ -32,7 +32,14 @@ public class Breadcrumb : Ul, System.Collections.IEnumerable
             this.Add(link.Item1, link.Item2);
     }
 
-    public void Add(object? text, string? url) => this.Controls.Add(new Li(string.IsNullOrEmpty(url) ? text : new A(url, text)));
+    /// <summary>
+    /// Adds a link and returns the breadcrumb, so links can be chained.
+    /// </summary>
+    public Breadcrumb Add(object? text, string? url)
+    {
+        this.Controls.Add(new Li(string.IsNullOrEmpty(url) ? text : new A(url, text)));
+        return this;
+    }
 
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => this.Controls.GetEnumerator();
 }

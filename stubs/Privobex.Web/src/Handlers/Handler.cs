@@ -116,7 +116,7 @@ public sealed class RedirectHandler : Handler, IHttpAsyncHandler
 /// <summary>
 /// Errors of a handler marked with this are answered as plain text instead of an error page.
 /// </summary>
-[AttributeUsage(AttributeTargets.Class, Inherited = true)]
+[AttributeUsage(AttributeTargets.Class | AttributeTargets.Method, Inherited = true)]
 public sealed class WriteExceptionsAsTextAttribute : Attribute
 {
 }

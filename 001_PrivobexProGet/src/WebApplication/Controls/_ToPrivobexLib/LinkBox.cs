@@ -16,7 +16,7 @@ public sealed class LinkBoxCollection : Div
 	public LinkBoxCollection(params ILinkBoxItem[] boxes)
 	{
 		this.IsIdRequired = true;
-		this.Controls.AddRange(boxes);
+		this.Controls.Add(boxes);
 	}
 	protected override IEnumerable<ClientResource> GetClientResources()
 	{

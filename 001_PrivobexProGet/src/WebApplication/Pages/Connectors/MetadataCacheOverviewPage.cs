@@ -62,7 +62,7 @@ internal sealed class MetadataCacheOverviewPage : ManageConnectorPageBase
         foreach (var r in responses.OrderByDescending(r => r.Request_Count).ThenByDescending(r => r.LastUsed_Date))
         {
             // Request_Url is stored as bytes and decoded as UTF-8 for display.
-            string url = UTF8Encoding.GetString(r.Request_Url);
+            string url = PrivobexLib.UTF8Encoding.GetString(r.Request_Url);
 
             tblResponses.Rows.Add(
                 new StyledTableRow(

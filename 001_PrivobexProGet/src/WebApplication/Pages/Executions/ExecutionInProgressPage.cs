@@ -102,9 +102,9 @@ internal sealed class ExecutionInProgressPage : ExecutionPageBase
     {
         public string text { get; } = entry.Message;
         public string @class { get; } = entry.Level switch {
-            < ExecutionLogLevel.Info => "debug",
-            < ExecutionLogLevel.Warning => "info",
-            < ExecutionLogLevel.Error => "warning",
+            < MessageLevel.Information => "debug",
+            < MessageLevel.Warning => "info",
+            < MessageLevel.Error => "warning",
             _ => "error"
         };
     }

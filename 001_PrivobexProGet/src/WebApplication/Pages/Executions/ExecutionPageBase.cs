@@ -52,7 +52,7 @@ internal abstract class ExecutionPageBase : ProGetSimplePage, IPrivilegesValidat
         private static string GetConflatedStatus(string runState, string status)
         {
             if (runState == "C")
-                return ExecutionStatus.GetName(status);
+                return Data.Domains.ExecutionStatus.GetName(status);
             else
                 return ExecutionRunState.GetName(runState);
         }

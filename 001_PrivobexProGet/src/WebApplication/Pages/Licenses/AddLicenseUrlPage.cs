@@ -44,7 +44,7 @@ internal sealed class AddLicenseUrlPage : ProGetSimplePage
         {
             Placeholder = "e.g. RSGPL",
             ServerValidateIfNullOrEmpty = true,
-            ServerValidate = val => string.IsNullOrEmpty(val) && ddlLicense.SelectedValue == "_new" ? new(false, "Required") : true
+            ServerValidate = val => string.IsNullOrEmpty(val) && ddlLicense.SelectedValue == "_new" ? new ValidationResults(false, "Required") : true
         };
         var txtNewLicenseTitle = new AhTextInput() { Placeholder = "Optional" };
 

@@ -267,7 +267,7 @@ internal static class FeedWebAss
             throw new HttpException(400, "Missing package version.");
 
         // A feed that exists but is not a NuGet feed gets the same 404 as a missing one.
-        using var feed = (Feeds.Feed.GetFeed(feedId) as NuGetFeed) ?? throw new HttpException(404, "Feed not found.");
+        using var feed = (ProGet.Feeds.Feed.GetFeed(feedId) as NuGetFeed) ?? throw new HttpException(404, "Feed not found.");
         // A version that cannot be parsed fails in Parse, before any lookup. A missing symbol
         // package gives a 404.
         using var stream = await feed.OpenSymbolPackageAsync(packageId, PackageVersion<NuGetVersion>.Parse(packageVersionString)) ?? throw new HttpException(404, "Package not found.");

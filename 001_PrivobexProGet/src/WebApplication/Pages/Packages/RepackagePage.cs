@@ -102,7 +102,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
             );
             var txtVersion = new AhTextInput { Required = true };
             var txtReason = new AhTextArea();
-            var ctlError = new InfoBox(InfoBoxTypes.Error) { Visible = false };
+            var ctlError = new InfoBox(InfoBoxType.Error) { Visible = false };
 
             this.MainContent.AhControls().AddRange(
                 ctlError,

@@ -45,9 +45,9 @@ internal sealed class ComplianceReportPage : ProGetSimplePage, IPrivilegesValida
         // configuration is dropped because the null-conditional result is compared with true.
         var feedsForProject = authorizedFeeds
             .Where(f =>
-                f.FeedType is not Feeds.FeedType.Docker
+                f.FeedType is not ProGet.Feeds.FeedType.Docker
                 && f.FeedConfiguration?.FeedFeatures.HasFlag(
-                    Feeds.FeedFeatures.ProjectsAndBuilds
+                    ProGet.Feeds.FeedFeatures.ProjectsAndBuilds
                 ) == true
             )
             .ToList();

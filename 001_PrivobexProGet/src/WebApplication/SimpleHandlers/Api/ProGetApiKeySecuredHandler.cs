@@ -144,7 +144,7 @@ internal abstract partial class ProGetApiKeySecuredHandler : StandardApiHandler,
 
     internal static bool TryGetApiKey(string keyText, [MaybeNullWhen(false)] out ProGetApiKey key)
     {
-        var hashedKey = ApiKey.HashApiKey(keyText);
+        var hashedKey = ProGetApiKey.HashApiKey(keyText);
         var keyData = DB.ApiKeys_GetApiKeyByKey(keyText, hashedKey);
         // Task rows are only fetched when the key exists.
         var tasks = keyData == null ? [] : DB.ApiKeys_GetApiKeyTasks(keyData.ApiKey_Id);

@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;
-using Privobex.ProGet.WebApplication.UI.Controls;
+using System.Reflection;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -1,6 +1,9 @@
 // Stand-in for the maker's extensibility library: the file system abstraction that feeds store
 // their files in (Privobex.Extensibility.FileSystems.FileSystem).
 using System.Buffers.Binary;
+using System.ComponentModel;
+using System.Reflection;
+using Privobex.Documentation;
 using Privobex.Extensions.FileSystems;
 
 namespace Privobex.Extensibility.FileSystems;
@@ -10,6 +13,11 @@ namespace Privobex.Extensibility.FileSystems;
 /// </summary>
 public abstract class FileSystem : IDisposable
 {
+    /// <summary>
+    /// By default the file system's [DisplayName], or else its class name.
+    /// </summary>
+    public virtual RichDescription GetDescription() => new(this.GetType().GetCustomAttribute<DisplayNameAttribute>()?.DisplayName ?? this.GetType().Name);
+
     /// <summary>
     /// Whether two names that differ only in case name two different files.
     /// </summary>

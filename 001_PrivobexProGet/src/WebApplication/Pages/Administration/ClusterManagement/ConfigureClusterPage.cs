@@ -43,7 +43,7 @@ internal sealed class ConfigureClusterPage : ProGetSimplePage
         var chkEnableHA = new AhCheckboxInput
         {
             LabelText = "Enable High-Availability (Automatic Fail-over)",
-            Checked = ProGetConfig.Service!.HighAvailabilityMode
+            Checked = ProGetConfig.Service.HighAvailabilityMode
         };
         var chkAutoDeleteStale = new AhCheckboxInput
         {

@@ -54,6 +54,6 @@ internal sealed class ExportDatabasePage : ProGetSimplePage
         await DatabaseExporter.ExportDatabaseAsync(tempStream, context.CancellationToken);
         // Rewind after writing, otherwise nothing would be transmitted.
         tempStream.Position = 0;
-        await context.Response.TransmitStreamAsync(tempStream, filename: $"ProGetDatabaseExport_{now:yyyyMMdd}_{now:HHmmss}.ahdbexp");
+        await context.Response.TransmitStreamAsync(tempStream, fileName: $"ProGetDatabaseExport_{now:yyyyMMdd}_{now:HHmmss}.ahdbexp");
     }
 }

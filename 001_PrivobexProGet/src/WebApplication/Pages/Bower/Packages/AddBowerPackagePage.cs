@@ -37,17 +37,17 @@ internal sealed class AddBowerPackagePage : ProGetSimplePage, IScopedByFeed
             new SimpleHtml.P("Select how you'd like to add a package to the local repository."),
             new PickList(
             [
-                new(
+                new PickListItem(
                     CreateOrEditBowerPackagePage.BuildUrl(this.FeedId),
                     "Create Package",
                     "Specify a package name and repository URL directory in your browser."
                 ),
-                new(
+                new PickListItem(
                     RegisterPackageViaBowerPage.BuildUrl(this.FeedId),
                     "Register via Bower (command line)",
                     ""
                 ),
-                new(
+                new PickListItem(
                     PullBowerPackagePage.BuildUrl(this.FeedId),
                     "Pull from External Registry",
                     "Pulls a package from another Bower registry (such as bower.io)."

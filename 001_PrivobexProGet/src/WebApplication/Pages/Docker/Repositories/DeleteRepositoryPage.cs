@@ -41,7 +41,7 @@ internal sealed class DeleteRepositoryPage : ProGetSimplePage, IPrivilegesValida
             InnerText = "Delete Repository",
             ClickAsync = async () =>
             {
-                using var feed = Feeds.Docker.DockerFeed.GetDockerFeed(repository.Feed_Id);
+                using var feed = ProGet.Feeds.Docker.DockerFeed.GetDockerFeed(repository.Feed_Id);
                 await feed.DeleteRepositoryAsync(repository);
                 // Deleting a repository can unlink helm charts, so a chart metadata rebuild is
                 // flagged and cached configuration dropped to pick up the flag.

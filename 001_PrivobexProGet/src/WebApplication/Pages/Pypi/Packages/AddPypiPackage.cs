@@ -139,7 +139,7 @@ internal sealed class UploadPypiPackagePage : ProGetSimplePage, IScopedByFeed
     {
         // One LiteralHtml instance sits inside the error box, so setting its Text later changes
         // the message the box shows.
-        LiteralHtml error = "";
+        LiteralHtml error = new("");
 
         var ctlFileUploadError = new InfoBox(InfoBoxType.Error,
             new P("The file you uploaded is not a valid PyPI package: ", error),

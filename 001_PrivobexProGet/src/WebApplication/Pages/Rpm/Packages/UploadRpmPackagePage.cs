@@ -32,7 +32,7 @@ internal sealed class UploadRpmPackagePage : ProGetSimplePage, IScopedByFeed
     {
         // The single LiteralHtml instance is placed inside the error box, so setting its Text
         // later changes the message that box shows.
-        LiteralHtml error = string.Empty;
+        LiteralHtml error = new(string.Empty);
 
         // The box starts hidden and appears only after a failed upload.
         var ctlFileUploadError = new InfoBox(InfoBoxType.Error, new P(["The file you uploaded is not a valid RPM package: ", error]), new P("Please select a new file and try again."))

@@ -59,7 +59,7 @@ internal sealed class AddTerraformModulePage : ProGetSimplePage, IScopedByFeed
         public int FeedId { get; set; }
         int? IScopedByFeed.FeedId => this.FeedId;
 
-        public static string BuildUrl(int feedId) => Web.HttpArgs.HttpArgumentProvider.BuildUrl<UploadModulePage>(ModalPageBase.Arg("FeedId", feedId));
+        public static string BuildUrl(int feedId) => Web.HttpArgs.HttpArgumentProvider.BuildUrl<UploadModulePage>(Arg("FeedId", feedId));
 
         protected override void CreateChildControls()
         {

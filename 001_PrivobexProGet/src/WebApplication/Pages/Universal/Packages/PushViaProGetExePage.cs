@@ -25,7 +25,7 @@ internal sealed class PushViaProGetExePage : ProGetSimplePage, IScopedByFeed
     public int FeedId { get; set; }
     int? IScopedByFeed.FeedId => this.FeedId;
 
-    public static string BuildUrl(int? feedId = null) => Web.HttpArgs.HttpArgumentProvider.BuildUrl<PushViaProGetExePage>(ModalPageBase.Arg("FeedId", feedId));
+    public static string BuildUrl(int? feedId = null) => Web.HttpArgs.HttpArgumentProvider.BuildUrl<PushViaProGetExePage>(Arg("FeedId", feedId));
 
     protected override void CreateChildControls()
     {

@@ -23,7 +23,7 @@ internal sealed class UploadPackagePage : ProGetSimplePage, IScopedByFeed
     public int FeedId { get; set; }
     int? IScopedByFeed.FeedId => this.FeedId;
 
-    public static string BuildUrl(int feedId) => Web.HttpArgs.HttpArgumentProvider.BuildUrl<UploadPackagePage>(ModalPageBase.Arg("FeedId", feedId));
+    public static string BuildUrl(int feedId) => Web.HttpArgs.HttpArgumentProvider.BuildUrl<UploadPackagePage>(Arg("FeedId", feedId));
 
     protected override void CreateChildControls()
     {

@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement.Models;
 using Privobex.ProGet.WebApplication.Security;
 using static Privobex.ProGet.Data.DB;
-using Privobex.ProGet.Data.DB.Outputs;
 using Privobex.ProGet.Data.Tables;
 using System.Linq;
 using Privobex.ProGet.Data.Domains;
@@ -553,7 +552,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement
                 // check.
                 if (isNewFeed || !string.Equals(originalName, model.Name, StringComparison.OrdinalIgnoreCase))
                 {
-                    Feeds existing = db.Feeds_GetFeed(null, model.Name);
+                    var existing = db.Feeds_GetFeed(null, model.Name);
                     if (existing != null)
                     {
                         throw new HttpException(400, $"A {FeedTypes.GetName(existing.FeedType_Name)} feed (ID={existing.Feed_Id}) already exists with the same feed name ({model.Name}).");

@@ -156,7 +156,7 @@ internal sealed partial class SettingsInfo
         // Nullable types report the type they wrap. Only bool and int get their own kind;
         // everything else, arrays included, is reported as Text.
         this.ValueType = valueType == typeof(bool) ? SettingsInfoValueType.Boolean
-            : valueType == typeof(int) ? SettingsInfoValueType.Number
+            : valueType == typeof(int) ? SettingsInfoValueType.Integer
             : SettingsInfoValueType.Text;
     }
 

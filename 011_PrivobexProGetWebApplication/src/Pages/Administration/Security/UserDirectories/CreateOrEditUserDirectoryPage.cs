@@ -8,6 +8,7 @@ using System.Web;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.ProGet.Data;
+using Privobex.ProGet.Extensions.UserDirectories;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;

@@ -8,13 +8,10 @@ using Privobex.Documentation;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility;
 using Privobex.Extensibility.UserDirectories;
-using Privobex.Extensions.Legacy.Credentials;
 using Privobex.Licensing;
 using Privobex.ProGet.Data;
-using Privobex.ProGet.Extensibility.Credentials;
 using Privobex.ProGet.Extensions.UserDirectories;
 using Privobex.ProGet.Licensing;
-using Privobex.ProGet.UserDirectories;
 using Privobex.ProGet.Web.Security;
 using Privobex.ProGet.WebApplication.Controls._ToPrivobexLib;
 using Privobex.Security;
@@ -25,7 +22,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
-using static Privobex.ProGet.UserDirectories.Factory;
 
 #nullable enable
 

@@ -1,6 +1,6 @@
 using Privobex.Diagnostics;
 using Privobex.Extensibility.UserDirectories;
-using Privobex.ProGet.Administration;
+using Privobex.ProGet.Extensions.UserDirectories;
 using Privobex.ProGet.Web.Security;
 using Privobex.Security;
 using Privobex.Web.ClientResources;

@@ -34,7 +34,7 @@ internal sealed class MigrateToPostgresPage : ProGetSimplePage
             || await EmbeddedDatabaseMan.GetDatabaseStatusAsync() != EmbeddedDatabaseStatus.Running
             )
         {
-            this.Context.Response.Redirect(InitializeEmbeddedDatabasePage.BuildUrl(returnTo: BuildUrl()));
+            this.Context.Response.Redirect(InitializeEmbeddedDatabasePage.BuildUrl(returnUrl: BuildUrl()));
             // Returns so no migration controls render under the redirect.
             return;
         }

@@ -31,7 +31,7 @@ internal sealed class ManageFeedAndProjectGroupsPage : ProGetSimplePage
                 new AhTable(
                     new AhTableHeaderRow("Name", "Feeds", "Projects", string.Empty),
                     GetTableRows()
-                        .DefaultIfEmpty(new AhTableRow(new SimpleHtml.Td("No groups have been created.") { ColumnSpan = 4 }))
+                        .DefaultIfEmpty(new AhTableRow(new AhTableCell("No groups have been created.") { ColumnSpan = 4 }))
                         .ToArray()
                 ),
                 new ActionButtonContainer(

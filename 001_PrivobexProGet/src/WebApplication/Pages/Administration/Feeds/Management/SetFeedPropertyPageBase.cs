@@ -76,5 +76,5 @@ internal abstract class SetFeedPropertyPageBase<TFeed,TConfig> : ProGetSimplePag
     }
 
     protected abstract TFeed? CreateFeed();
-    protected abstract (SimplePageControl Editor, Action<TConfig> SetProperties) BuildPropertyEditor(TFeed feed);
+    protected abstract (SimplePageControl Editor, Action<TConfig> ApplyProperties) BuildPropertyEditor(TFeed feed);
 }

@@ -61,7 +61,7 @@ internal sealed class EditVariablePage : ProGetSimplePage, IPrivilegesValidator
         var txtValue = new AhTextArea
         {
             Required = true,
-            Value = UTF8Encoding.GetString(variable?.Variable_Value ?? []),
+            Value = PrivobexLib.UTF8Encoding.GetString(variable?.Variable_Value ?? []),
             Rows = 3
         };
 
@@ -108,7 +108,7 @@ internal sealed class EditVariablePage : ProGetSimplePage, IPrivilegesValidator
                     DB.Variables_CreateOrUpdateVariable(
                         txtName.Value.Trim().TrimStart('$', '@', '%'),
                         valueType,
-                        UTF8Encoding.GetBytes(txtValue.Value.Trim()),
+                        PrivobexLib.UTF8Encoding.GetBytes(txtValue.Value.Trim()),
                         feedId,
                         chkHide.Checked,
                         false,

@@ -113,7 +113,7 @@ internal sealed class ListVariablesPage : ProGetSimplePage, IPrivilegesValidator
                 Name: v.Variable_Name,
                 Row: new AhTableRow(
                     new A(EditVariablePage.BuildUrl(v.Variable_Id), $"{p}{v.Variable_Name}").ToModalLink(table),
-                    !v.Sensitive_Indicator ? (object)UTF8Encoding.GetString(v.Variable_Value) : new I("(hidden)"),
+                    !v.Sensitive_Indicator ? (object)PrivobexLib.UTF8Encoding.GetString(v.Variable_Value) : new I("(hidden)"),
                     $"Custom ({feedName})",
                     new  ActionButtonContainer(
                         new SmallDeleteActionButton(ActionHandlerDirective.Create(DeleteVariable, v.Variable_Id), "Deleting a custom variable may cause errors in notifiers using them. Are you sure you want to delete this custom variable?")

@@ -71,7 +71,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
             foreach (var d in deploys.OrderByDescending(o => o.Deployment_Date).Take(20))
             {
                 deployTable.AddRow(new AhTableRow(
-                    d.DeploymentTarget_Name ?? new SimpleHtml.I("unknown"),
+                    (object?)d.DeploymentTarget_Name ?? new SimpleHtml.I("unknown"),
                     d.Application_Name ?? this.RepositoryName,
                     d.Url_Text != null ? new SimpleHtml.A(d.Url_Text, d.Url_Text) : "-",
                     WUtil.FormatUtcDateTime(d.Deployment_Date, DateTimeFormat.Relative),
@@ -357,7 +357,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
             protected override void CreateChildControls()
             {
                 // If statistics are off on the feed the modal closes without adding anything.
-                var feed = Feed.GetFeed(this.FeedId);
+                var feed = ProGet.Feeds.Feed.GetFeed(this.FeedId);
                 if (!feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatistics))
                 {
                     this.CloseModalWindow();

@@ -74,7 +74,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
 
                         // Repository and Tag are assumed non-null here to build the return link to
                         // the tag overview after the job finishes.
-                        this.CloseModalWindow(ExecutionInProgressPage.BuildUrl(executionId, returnUrl: TagOverviewPage.BuildUrl(feedId: this.FeedId, this.Repository!, this.Tag!)));
+                        this.CloseModalWindow(ExecutionInProgressPage.BuildUrl(executionId, redirectUrl: TagOverviewPage.BuildUrl(feedId: this.FeedId, this.Repository!, this.Tag!)));
                     }),
                     new CloseModalButtonLink()
                 )
