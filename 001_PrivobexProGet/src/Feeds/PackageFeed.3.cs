@@ -218,6 +218,8 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         return packageRow;
     }
 
+    internal override Connector GetFeedConnector(Data.Tables.Connectors c) => TConnector.Create(c);
+
     internal override async Task PurgeFeedAsync(CancellationToken cancellationToken)
     {
         int deleted = 0;
@@ -293,8 +295,9 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     /// <param name="packageId">Package URL.</param>
     /// <param name="includeConnectors">Indicates whether the package should also be retrieved from upstream repositories if not in the current feed.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
+    /// <param name="skipFilter">Indicates whether connectors are asked regardless of their package filters.</param>
     /// <returns>Package instance or <i>null</i> if the package URL was not found on this feed.</returns>
-    public async Task<TPackage?> GetPackageAsync(PackageVersionId packageId, bool includeConnectors = true, CancellationToken cancellationToken = default)
+    public async Task<TPackage?> GetPackageAsync(PackageVersionId packageId, bool includeConnectors = true, CancellationToken cancellationToken = default, bool skipFilter = false)
     {
         ArgumentNullException.ThrowIfNull(packageId);
 
@@ -307,7 +310,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         {
             foreach (var connector in this.Connectors)
             {
-                if (!connector.IsPackageIncluded(packageId.Name.ToReadableName()))
+                if (!skipFilter && !connector.IsPackageIncluded(packageId.Name.ToReadableName()))
                     continue;
 
                 // A failing connector is treated like a missing package, and the next connector is
@@ -333,8 +336,9 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     /// <param name="version">Optional version to match.</param>
     /// <param name="includeConnectors">Indicates whether the package should also be retrieved from upstream repositories if not in the current feed.</param>
     /// <param name="cancellationToken">Cancellation token.</param>
+    /// <param name="skipFilter">Indicates whether connectors are asked regardless of their package filters.</param>
     /// <returns>List of packages.</returns>
-    public IAsyncEnumerable<TPackage> GetPackagesAsync(PackageNameId nameId, string? version = null, bool includeConnectors = true, CancellationToken cancellationToken = default)
+    public IAsyncEnumerable<TPackage> GetPackagesAsync(PackageNameId nameId, string? version = null, bool includeConnectors = true, CancellationToken cancellationToken = default, bool skipFilter = false)
     {
         ArgumentNullException.ThrowIfNull(nameId);
         // An empty version string means any version. Local versions are compared after parsing, so
@@ -365,7 +369,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             {
                 return this.AggregateWithConnectors(
                     localPackages,
-                    (connector, token) => connector.IsPackageIncluded(nameId.ToReadableName()) ? connector.GetPackagesAsync(nameId, version, token) : AsyncEnumerable.Empty<TPackage>(),
+                    (connector, token) => skipFilter || connector.IsPackageIncluded(nameId.ToReadableName()) ? connector.GetPackagesAsync(nameId, version, token) : AsyncEnumerable.Empty<TPackage>(),
                     cancellationToken
                 );
             }

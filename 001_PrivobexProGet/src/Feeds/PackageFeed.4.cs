@@ -630,6 +630,13 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     /// </summary>
     protected abstract class LocalPackageMetadata
     {
+        protected LocalPackageMetadata(TPackageVersionRow row)
+        {
+            this.Row = row;
+            this.Manifest = TManifest.ReadMetadataFromDataRow(row);
+            this.Version = PackageVersion<TVersion>.Parse(row.Package_Version);
+        }
+
         public string Name => this.PUrl.Name.ToReadableName();
         public bool? AllowOverride => this.Row.Allow_Indicator;
         public long? Downloads => this.Row.Download_Count;

@@ -135,7 +135,7 @@ public sealed partial class CranFeed : PackageFeed<FeedPackageVersions_Extended,
             }
         }
     }
-    public Task<ICranPackage?> GetPackageAsync(string name, string version, string? path, string? extension) => base.GetPackageAsync(GetPUrl(name, version, path, extension), performRefresh: true, CancellationToken.None);
+    public Task<ICranPackage?> GetPackageAsync(string name, string version, string? path, string? extension) => base.GetPackageAsync(GetPUrl(name, version, path, extension), includeConnectors: true, CancellationToken.None);
 
     protected override ICranPackage GetLocalPackage(FeedPackageVersions_Extended row) => new LocalPackage(row);
     protected override string GetStoragePath(PackageVersionId purl)

@@ -160,7 +160,7 @@ public sealed class UPackFeed : PackageFeed<UniversalFeedPackageVersions_Extende
     {
         if (!options.HasFlag(OpenPackageOptions.NoVirtual))
         {
-            var package = await this.GetPackageAsync(packageVersionId, excluded: false, cancellationToken).ConfigureAwait(false);
+            var package = await this.GetPackageAsync(packageVersionId, includeConnectors: false, cancellationToken).ConfigureAwait(false);
             if (package is LocalUniversalPackage { PackageState: FeedPackageState.Virtual } localPackage)
             {
                 return await this.OpenLocalVirtualPackageAsync(localPackage, options, cancellationToken).ConfigureAwait(false);

@@ -486,7 +486,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
         /// Global ManageConnectors rights are checked first; otherwise manage rights on any one
         /// feed linked to the connector are enough. With neither, the request is denied.
         /// </summary>
-        private static Connectors GetManageTaskValidatedConnector(int connectorId)
+        private static Data.Tables.Connectors GetManageTaskValidatedConnector(int connectorId)
         {
             var conn = DB.Connectors_GetConnector(connectorId);
             if (WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageConnectors))

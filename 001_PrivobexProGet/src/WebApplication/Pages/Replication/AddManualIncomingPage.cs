@@ -10,13 +10,13 @@ using Privobex.Web.Controls.ButtonLinks;
 
 namespace Privobex.ProGet.WebApplication.Pages.Replication;
 
-[WI.PageTitle("Add Manual Connection Record")]
-[WI.CanonicalUrl("/replication/add-manual-connection")]
-[WI.SecuredTaskRequired(ProGetSecuredTask.ManageFeeds)]
-[WI.ModalPage]
+[PageTitle("Add Manual Connection Record")]
+[CanonicalUrl("/replication/add-manual-connection")]
+[SecuredTaskRequired(ProGetSecuredTask.ManageFeeds)]
+[ModalPage]
 internal sealed class AddManualIncomingPage : ProGetSimplePage
 {
-    public static string BuildUrl() => HA.BuildUrl<AddManualIncomingPage>();
+    public static string BuildUrl() => HttpArgumentProvider.BuildUrl<AddManualIncomingPage>();
 
     protected override void CreateChildControls()
     {

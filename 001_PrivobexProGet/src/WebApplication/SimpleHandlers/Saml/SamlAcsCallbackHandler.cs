@@ -40,7 +40,7 @@ internal sealed class SamlAcsCallbackHandler : SimpleAsyncHandler
             Logger.Log(MessageLevel.Error, $"The DisplayName is null for user {parsedResponse.SubjectNameID}. DisplayName is a required value, please ensure that the claim configured on your SAML provider is using a claim that ALWAYS has a value.  Falling back to SubjectNameID for DisplayName.", "SAML");
         }
 
-        var user = new Extensions.UserDirectories.ExternalUserInfo(parsedResponse.SubjectNameID, parsedResponse.DisplayName ?? parsedResponse.SubjectNameID, parsedResponse.Email, parsedResponse.Groups);
+        var user = new ProGet.Extensions.UserDirectories.ExternalUserInfo(parsedResponse.SubjectNameID, parsedResponse.DisplayName ?? parsedResponse.SubjectNameID, parsedResponse.Email, parsedResponse.Groups);
         WebSecurity.EnsureUser(user);
 
         if (LicensingInformation.IsEnterpriseEdition || LicensingInformation.IsEdgeNode)
@@ -140,7 +140,7 @@ internal sealed class SamlAcsCallbackHandler : SimpleAsyncHandler
         );
         response.Output.Write(html.ToString());
     }
-    private static void RenderNonEnterprisePage(AhHttpResponse response, Extensions.UserDirectories.ExternalUserInfo user)
+    private static void RenderNonEnterprisePage(AhHttpResponse response, ProGet.Extensions.UserDirectories.ExternalUserInfo user)
     {
         response.ContentType = "text/html";
         var html = new Element("html",

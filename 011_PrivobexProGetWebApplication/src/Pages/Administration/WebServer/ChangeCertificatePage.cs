@@ -3,7 +3,6 @@ using System.Net.NetworkInformation;
 using System.Security.Cryptography.X509Certificates;
 using Privobex.Configuration;
 using Privobex.Diagnostics;
-using Privobex.Extensibility.UI;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;

@@ -77,4 +77,16 @@ internal sealed class AuditVulnerabilityInfo
     /// </summary>
     [JsonPropertyName("severity")]
     public string? Severity { get; init; }
+
+    /// <summary>
+    /// Gets the PVRS category (1 to 5) of the vulnerability under the applicable risk profile.
+    /// </summary>
+    [JsonPropertyName("pvrs")]
+    public int? Pvrs { get; init; }
+
+    /// <summary>
+    /// Gets the name of the vulnerability's global assessment type, if assessed.
+    /// </summary>
+    [JsonPropertyName("assessment")]
+    public string? Assessment { get; init; }
 }

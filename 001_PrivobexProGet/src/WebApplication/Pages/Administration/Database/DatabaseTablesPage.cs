@@ -157,7 +157,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
                     )
                     {
                         AllowOrdering = true,
-                        GetRowsAsync = async IAsyncEnumerable<AhTableRow> (filter, [EnumeratorCancellation]token) =>
+                        GetRowsAsync = (filter, token) =>
                         {
                             // Sorting works on the list already loaded for this request, so
                             // changing the order does not query the database again.
@@ -170,6 +170,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
                                 _ => filter.Descending ? data.OrderByDescending(t => t.Name) : data.OrderBy(t => t.Name)
                             };
 
+                            var rows = new List<AhTableRow>();
                             foreach (var info in data)
                             {
                                 // These are typed as object so a plain string can be replaced by
@@ -190,12 +191,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
                                     size = new InfoBlock(InfoBlockType.Warning, size) { Title = "Excessive Size (delete recommended)", Solid = false };
                                 }
 
-                                yield return new AhTableRow(
+                                rows.Add(new AhTableRow(
                                     name,
                                     $"{info.Rows:N0}",
                                     size
-                                );
+                                ));
                             }
+
+                            return rows.ToAsyncEnumerable();
                         }
                     }
                 )

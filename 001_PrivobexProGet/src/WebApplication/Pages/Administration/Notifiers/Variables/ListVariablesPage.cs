@@ -108,7 +108,7 @@ internal sealed class ListVariablesPage : ProGetSimplePage, IPrivilegesValidator
             if (!canIUse)
                 continue;
 
-            var feedName = v.Feed_Id == null ? "Global" : FeedCache.GetFeed(v.Feed_Id)?.Feed_Name;
+            var feedName = v.Feed_Id == null ? "Global" : FeedCache.GetFeed(v.Feed_Id.Value)?.Feed_Name;
             rows.Add((
                 Name: v.Variable_Name,
                 Row: new AhTableRow(
