@@ -68,6 +68,35 @@ partial class DB
         }
 
         /// <summary>
+        /// A feed's packages from the pre-2023 npm tables, for the legacy import.
+        /// </summary>
+        public sealed class Legacy_GetNpmPackages
+        {
+            public List<Tables.NpmPackages> NpmPackages { get; set; } = [];
+            public List<Tables.NpmPackageVersions> NpmPackageVersions { get; set; } = [];
+            public List<Tables.NpmPackageTags> NpmPackageTags { get; set; } = [];
+        }
+
+        public sealed class Legacy_GetNuGetPackages
+        {
+            public List<Tables.NuGetPackagesV2> NuGetPackagesV2 { get; set; } = [];
+            public List<Tables.NuGetPackageVersionsV2> NuGetPackageVersionsV2 { get; set; } = [];
+            public List<Tables.NuGetPackageSymbolsV2> NuGetPackageSymbolsV2 { get; set; } = [];
+        }
+
+        public sealed class Legacy_GetRpmPackages
+        {
+            public List<Tables.RpmPackages> RpmPackages { get; set; } = [];
+            public List<Tables.RpmPackageVersions> RpmPackageVersions { get; set; } = [];
+        }
+
+        public sealed class Legacy_GetUniversalPackages
+        {
+            public List<Tables.ProGetPackages> ProGetPackages { get; set; } = [];
+            public List<Tables.ProGetPackageVersions> ProGetPackageVersions { get; set; } = [];
+        }
+
+        /// <summary>
         /// ProjectBuilds_Extended is the build's single row.
         /// </summary>
         public sealed class Projects_GetBuildInfo

@@ -12,7 +12,6 @@ using Privobex.Extensibility.FileSystems;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Data.TableTypes;
-using Privobex.ProGet.Extensibility.Credentials;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Assets;
 using Privobex.ProGet.Licensing;
