@@ -37,6 +37,22 @@ partial class DB
     public static Task<IList<Tables.AssetDirectories>> Assets_GetAssetDirectoriesAsync()
         => Context.Default.Assets_GetAssetDirectoriesAsync();
 
+    /// <summary>
+    /// Returns the item as an XML data set (see AssetFeed.GetAssetItemFromXml). The item is looked
+    /// up by id, or by feed and path when no id is given.
+    /// </summary>
+    public static string Assets_GetItem(int? assetItemId, string ItemPath = null, int? FeedId = null)
+        => Context.Default.Assets_GetItem(assetItemId, ItemPath, FeedId);
+
+    public static Task<string> Assets_GetItemAsync(int? assetItemId, string ItemPath = null, int? FeedId = null)
+        => Context.Default.Assets_GetItemAsync(assetItemId, ItemPath, FeedId);
+
+    /// <summary>
+    /// Returns the item at the path as an XML data set (see AssetFeed.GetAssetItemFromXml).
+    /// </summary>
+    public static Task<string> Assets_GetItemFromPathAsync(int? feedId, string fullPath, YNIndicator? includeDeleted, YNIndicator? caseInsensitiveMode)
+        => Context.Default.Assets_GetItemFromPathAsync(feedId, fullPath, includeDeleted, caseInsensitiveMode);
+
     public static IList<Tables.AssetItemOldVersions> Assets_GetItemHistory(int? AssetItem_Id)
         => Context.Default.Assets_GetItemHistory(AssetItem_Id).ToList();
 
@@ -108,6 +124,18 @@ partial class DB
         public Task<IList<Tables.AssetDirectories>> Assets_GetAssetDirectoriesAsync()
         {
             return this.ExecuteTableAsync<Tables.AssetDirectories>("Assets_GetAssetDirectories", ArgFactory.Assets_GetAssetDirectories());
+        }
+        public string Assets_GetItem(int? assetItemId, string ItemPath = null, int? FeedId = null)
+        {
+            return this.ExecuteScalar<string>("Assets_GetItem", ArgFactory.Assets_GetItem(assetItemId, ItemPath, FeedId), 3);
+        }
+        public Task<string> Assets_GetItemAsync(int? assetItemId, string ItemPath = null, int? FeedId = null)
+        {
+            return this.ExecuteScalarAsync<string>("Assets_GetItem", ArgFactory.Assets_GetItem(assetItemId, ItemPath, FeedId), 3);
+        }
+        public Task<string> Assets_GetItemFromPathAsync(int? feedId, string fullPath, YNIndicator? includeDeleted, YNIndicator? caseInsensitiveMode)
+        {
+            return this.ExecuteScalarAsync<string>("Assets_GetItemFromPath", ArgFactory.Assets_GetItemFromPath(feedId, fullPath, includeDeleted, caseInsensitiveMode), 4);
         }
         public IEnumerable<Tables.AssetItemOldVersions> Assets_GetItemHistory(int? AssetItem_Id)
         {
@@ -255,17 +283,15 @@ partial class DB
             public static GenericDbParameter[] Assets_GetItem(
                 int? AssetItem_Id,
                 string Item_Path = null,
-                string Value2 = null,
-                string Value3 = null,
-                int? Feed_Id = null)
+                int? Feed_Id = null,
+                string AssetItem_Xml = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, AssetItem_Id),
                     new GenericDbParameter("@Item_Path", DbType.String, -1, ParameterDirection.Input, Item_Path),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
-                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@AssetItem_Xml", DbType.String, -1, ParameterDirection.InputOutput, AssetItem_Xml),
                 };
             }
             public static GenericDbParameter[] Assets_GetItemFromPath(
@@ -273,11 +299,7 @@ partial class DB
                 string Full_Path,
                 YNIndicator? IncludeDeleted = null,
                 YNIndicator? CaseInsensitiveMode = null,
-                string Value4 = null,
-                string Value5 = null,
-                string Value6 = null,
-                YNIndicator? IncludeProperties_Indicator = null,
-                YNIndicator? IncludeMetadata_Indicator = null)
+                string AssetItem_Xml = null)
             {
                 return new GenericDbParameter[]
                 {
@@ -285,11 +307,7 @@ partial class DB
                     new GenericDbParameter("@Full_Path", DbType.String, -1, ParameterDirection.Input, Full_Path),
                     new GenericDbParameter("@IncludeDeleted", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeDeleted),
                     new GenericDbParameter("@CaseInsensitiveMode", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, CaseInsensitiveMode),
-                    new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
-                    new GenericDbParameter("@Value5", DbType.String, -1, ParameterDirection.Input, Value5),
-                    new GenericDbParameter("@Value6", DbType.String, -1, ParameterDirection.Input, Value6),
-                    new GenericDbParameter("@IncludeProperties_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeProperties_Indicator),
-                    new GenericDbParameter("@IncludeMetadata_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeMetadata_Indicator),
+                    new GenericDbParameter("@AssetItem_Xml", DbType.String, -1, ParameterDirection.InputOutput, AssetItem_Xml),
                 };
             }
             public static GenericDbParameter[] Assets_GetItemHistory(

@@ -7,10 +7,10 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static int? DockerImages_CreateImage(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
+    public static int DockerImages_CreateImage(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
         => Context.Default.DockerImages_CreateImage(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id);
 
-    public static Task<int?> DockerImages_CreateImageAsync(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
+    public static Task<int> DockerImages_CreateImageAsync(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
         => Context.Default.DockerImages_CreateImageAsync(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id);
 
     public static void DockerImages_CreateOrUpdateRepository(int? feedId, string Value1 = null, string Icon_Url = null, string Short_Description = null, string Full_Description = null, string Modified = null, string Value6 = null, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, int? repositoryId = null)
@@ -173,13 +173,13 @@ partial class DB
             results.CopyOutputValues(args);
             return outputs;
         }
-        public int? DockerImages_CreateImage(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
+        public int DockerImages_CreateImage(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
         {
-            return this.ExecuteScalar<int?>("DockerImages_CreateImage", ArgFactory.DockerImages_CreateImage(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id), 10);
+            return this.ExecuteScalar<int>("DockerImages_CreateImage", ArgFactory.DockerImages_CreateImage(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id), 10);
         }
-        public Task<int?> DockerImages_CreateImageAsync(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
+        public Task<int> DockerImages_CreateImageAsync(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
         {
-            return this.ExecuteScalarAsync<int?>("DockerImages_CreateImage", ArgFactory.DockerImages_CreateImage(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id), 10);
+            return this.ExecuteScalarAsync<int>("DockerImages_CreateImage", ArgFactory.DockerImages_CreateImage(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id), 10);
         }
         public void DockerImages_CreateOrUpdateRepository(int? feedId, string Value1 = null, string Icon_Url = null, string Short_Description = null, string Full_Description = null, string Modified = null, string Value6 = null, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, int? repositoryId = null)
         {

@@ -209,8 +209,7 @@ public sealed class NpmFeed(Privobex.ProGet.Data.Tables.Feeds f) : PackageFeed<F
             return new FeedSyncPackageInfo(
                 packageId,
                 new MemoryStream(PrivobexLib.UTF8Encoding.GetBytes(tag.Tag_Version), writable: false),
-                modifiedDate: tag.Modified_Date,
-                canSkipIfExists: false
+                PublishDate: tag.Modified_Date
             );
         }
         else

@@ -1,5 +1,6 @@
 // Stand-in for the maker's extensibility library: stored credentials (SecureCredentials) and
 // credentials for connecting to a remote service by URL (ServiceCredentials).
+using Privobex.Diagnostics;
 using Privobex.Documentation;
 using Privobex.Serialization;
 using Privobex.Web;
@@ -15,9 +16,10 @@ public abstract class SecureCredentials
 }
 
 /// <summary>
-/// Credentials of a remote service reached at <see cref="ServiceUrl"/>.
+/// Credentials of a remote service reached at <see cref="ServiceUrl"/>. Messages logged on them go
+/// to the diagnostics center.
 /// </summary>
-public abstract class ServiceCredentials : SecureCredentials
+public abstract class ServiceCredentials : SecureCredentials, ILogSink
 {
     [Persistent]
     public virtual string? ServiceUrl { get; set; }
@@ -27,6 +29,8 @@ public abstract class ServiceCredentials : SecureCredentials
     public abstract ValueTask<ValidationResults?> ValidateAsync(CancellationToken cancellationToken = default);
 
     public override RichDescription GetDescription() => this.GetServiceDescription();
+
+    void ILogSink.Log(IMessage message) => Logger.Log(message);
 
     /// <summary>
     /// The host name of <see cref="ServiceUrl"/>; false when it is not an absolute URL.

@@ -167,7 +167,7 @@ internal sealed class ViewAssetHistoryPage : ProGetSimplePage, IScopedByFeed
         var assetItemId = int.Parse(context.Request.QueryString["assetItemId"]!);
         var oldVersionId = int.Parse(context.Request.QueryString["oldVersionId"]!);
 
-        var xml = await DB.Assets_GetItemAsync(assetItemId, null, null, null);
+        var xml = await DB.Assets_GetItemAsync(assetItemId);
         var (item, _, _, _) = AssetFeed.GetAssetItemFromXml(xml);
         WebUserContext.ValidatePrivileges(ProGetSecuredTask.AdminAssetDirectories, item?.Feed_Id, null);
 

@@ -876,7 +876,7 @@ internal sealed class FeedSyncHandler : ApiHandlerBase
     /// </summary>
     private static async Task HandleGetAssetMetadataAsync(TextWriter output, AssetFeed feed, string path, bool includeContent)
     {
-        var (item, metadata, _, _) = AssetFeed.GetAssetItemFromXml(await DB.Assets_GetItemFromPathAsync(feed.FeedId, path, false, feed.CaseInsensitiveMode, null, null, null));
+        var (item, metadata, _, _) = AssetFeed.GetAssetItemFromXml(await DB.Assets_GetItemFromPathAsync(feed.FeedId, path, false, feed.CaseInsensitiveMode));
         if (item == null || item.Deleted_Date != null)
             throw new HttpException(404, "Asset not found.");
 

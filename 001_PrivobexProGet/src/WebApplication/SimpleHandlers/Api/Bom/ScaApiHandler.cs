@@ -764,7 +764,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, Web.IP
                         writer.WriteString("title", curVuln.Summary);
                         writer.WriteString("description", curVuln.Details);
 
-                        var pvrs = curVuln.GetPvrsCategory(PolicyMan.GetRiskProfile(project: rel.Project_Id));
+                        var pvrs = curVuln.GetPvrsCategory(PolicyMan.GetRiskProfile(projectId: rel.Project_Id));
                         // "score" is written only when the vulnerability has CVSS scores.
                         // "category" is always written.
                         if (curVuln.CvssScores.Length != 0)
@@ -1005,7 +1005,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, Web.IP
         DB.PgvdAssessments_AssessVulnerability(
             pgvuln.PgvdId,
             policyId,
-            feed: null,
+            Project_Id: null,
             assessmentType.AssessmentType_Id,
             assessmentType?.Expiration_Days is int days ? DateTime.UtcNow.AddDays(days) : null,
             WebUserContext.UserInfo?.Name
