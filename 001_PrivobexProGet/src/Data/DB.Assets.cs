@@ -50,8 +50,8 @@ partial class DB
     /// <summary>
     /// Returns the item at the path as an XML data set (see AssetFeed.GetAssetItemFromXml).
     /// </summary>
-    public static Task<string> Assets_GetItemFromPathAsync(int? feedId, string fullPath, YNIndicator? includeDeleted, YNIndicator? caseInsensitiveMode)
-        => Context.Default.Assets_GetItemFromPathAsync(feedId, fullPath, includeDeleted, caseInsensitiveMode);
+    public static Task<string> Assets_GetItemFromPathAsync(int? feedId, string fullPath, YNIndicator? includeDeleted = null, YNIndicator? caseInsensitiveMode = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        => Context.Default.Assets_GetItemFromPathAsync(feedId, fullPath, includeDeleted, caseInsensitiveMode, includeProperties, includeMetadata);
 
     public static IList<Tables.AssetItemOldVersions> Assets_GetItemHistory(int? AssetItem_Id)
         => Context.Default.Assets_GetItemHistory(AssetItem_Id).ToList();
@@ -133,9 +133,9 @@ partial class DB
         {
             return this.ExecuteScalarAsync<string>("Assets_GetItem", ArgFactory.Assets_GetItem(assetItemId, ItemPath, FeedId), 3);
         }
-        public Task<string> Assets_GetItemFromPathAsync(int? feedId, string fullPath, YNIndicator? includeDeleted, YNIndicator? caseInsensitiveMode)
+        public Task<string> Assets_GetItemFromPathAsync(int? feedId, string fullPath, YNIndicator? includeDeleted = null, YNIndicator? caseInsensitiveMode = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
         {
-            return this.ExecuteScalarAsync<string>("Assets_GetItemFromPath", ArgFactory.Assets_GetItemFromPath(feedId, fullPath, includeDeleted, caseInsensitiveMode), 4);
+            return this.ExecuteScalarAsync<string>("Assets_GetItemFromPath", ArgFactory.Assets_GetItemFromPath(feedId, fullPath, includeDeleted, caseInsensitiveMode, includeProperties, includeMetadata), 6);
         }
         public IEnumerable<Tables.AssetItemOldVersions> Assets_GetItemHistory(int? AssetItem_Id)
         {
@@ -299,6 +299,8 @@ partial class DB
                 string Full_Path,
                 YNIndicator? IncludeDeleted = null,
                 YNIndicator? CaseInsensitiveMode = null,
+                YNIndicator? IncludeProperties_Indicator = null,
+                YNIndicator? IncludeMetadata_Indicator = null,
                 string AssetItem_Xml = null)
             {
                 return new GenericDbParameter[]
@@ -307,6 +309,8 @@ partial class DB
                     new GenericDbParameter("@Full_Path", DbType.String, -1, ParameterDirection.Input, Full_Path),
                     new GenericDbParameter("@IncludeDeleted", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeDeleted),
                     new GenericDbParameter("@CaseInsensitiveMode", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, CaseInsensitiveMode),
+                    new GenericDbParameter("@IncludeProperties_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeProperties_Indicator),
+                    new GenericDbParameter("@IncludeMetadata_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeMetadata_Indicator),
                     new GenericDbParameter("@AssetItem_Xml", DbType.String, -1, ParameterDirection.InputOutput, AssetItem_Xml),
                 };
             }

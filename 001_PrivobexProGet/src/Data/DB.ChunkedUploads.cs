@@ -7,10 +7,10 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static void ChunkedUploads_AddPart(int? feedId = null, string uploadId = null, int? bytesReceived = null, string additionalData = null)
+    public static void ChunkedUploads_AddPart(int? feedId = null, string uploadId = null, int? bytesReceived = null, byte[] additionalData = null)
         => Context.Default.ChunkedUploads_AddPart(feedId, uploadId, bytesReceived, additionalData);
 
-    public static Task ChunkedUploads_AddPartAsync(int? feedId = null, string uploadId = null, int? bytesReceived = null, string additionalData = null)
+    public static Task ChunkedUploads_AddPartAsync(int? feedId = null, string uploadId = null, int? bytesReceived = null, byte[] additionalData = null)
         => Context.Default.ChunkedUploads_AddPartAsync(feedId, uploadId, bytesReceived, additionalData);
 
     public static Tables.ChunkedUploads ChunkedUploads_GetUpload(int? Feed_Id, string ChunkedUpload_Id)
@@ -33,19 +33,19 @@ partial class DB
 
     partial class Context
     {
-        public void ChunkedUploads_AddPart(int? feedId = null, string uploadId = null, int? bytesReceived = null, string additionalData = null)
+        public void ChunkedUploads_AddPart(int? feedId = null, string uploadId = null, int? bytesReceived = null, byte[] additionalData = null)
         {
             this.ExecuteNonQuery("ChunkedUploads_AddPart", ArgFactory.ChunkedUploads_AddPart(feedId, uploadId, bytesReceived, additionalData));
         }
-        public Task ChunkedUploads_AddPartAsync(int? feedId = null, string uploadId = null, int? bytesReceived = null, string additionalData = null)
+        public Task ChunkedUploads_AddPartAsync(int? feedId = null, string uploadId = null, int? bytesReceived = null, byte[] additionalData = null)
         {
             return this.ExecuteNonQueryAsync("ChunkedUploads_AddPart", ArgFactory.ChunkedUploads_AddPart(feedId, uploadId, bytesReceived, additionalData));
         }
-        public void ChunkedUploads_DeleteUpload(int? Feed_Id, int? Upload_Id)
+        public void ChunkedUploads_DeleteUpload(int? Feed_Id, string Upload_Id)
         {
             this.ExecuteNonQuery("ChunkedUploads_DeleteUpload", ArgFactory.ChunkedUploads_DeleteUpload(Feed_Id, Upload_Id));
         }
-        public Task ChunkedUploads_DeleteUploadAsync(int? Feed_Id, int? Upload_Id)
+        public Task ChunkedUploads_DeleteUploadAsync(int? Feed_Id, string Upload_Id)
         {
             return this.ExecuteNonQueryAsync("ChunkedUploads_DeleteUpload", ArgFactory.ChunkedUploads_DeleteUpload(Feed_Id, Upload_Id));
         }
@@ -88,24 +88,24 @@ partial class DB
                 int? Feed_Id = null,
                 string Upload_Id = null,
                 int? BytesReceived = null,
-                string Additional_Data = null)
+                byte[] Additional_Data = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
                     new GenericDbParameter("@Upload_Id", DbType.String, -1, ParameterDirection.Input, Upload_Id),
                     new GenericDbParameter("@BytesReceived", DbType.Int32, -1, ParameterDirection.Input, BytesReceived),
-                    new GenericDbParameter("@Additional_Data", DbType.String, -1, ParameterDirection.Input, Additional_Data),
+                    new GenericDbParameter("@Additional_Data", DbType.Binary, -1, ParameterDirection.Input, Additional_Data),
                 };
             }
             public static GenericDbParameter[] ChunkedUploads_DeleteUpload(
                 int? Feed_Id,
-                int? Upload_Id)
+                string Upload_Id)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Upload_Id", DbType.Int32, -1, ParameterDirection.Input, Upload_Id),
+                    new GenericDbParameter("@Upload_Id", DbType.String, -1, ParameterDirection.Input, Upload_Id),
                 };
             }
             public static GenericDbParameter[] ChunkedUploads_GetUpload(

@@ -19,11 +19,11 @@ partial class DB
     public static Task<IList<Tables.CondaFeedPackageVersions_Extended>> Conda_GetPackagesAsync(int? feedId, string Value1 = null, string Conda_Version = null)
         => Context.Default.Conda_GetPackagesAsync(feedId, Value1, Conda_Version);
 
-    public static int? Conda_ImportPackageVersion(int? feedId = null, string packageType = null, string packageGroup = null, string packageName = null, string packageVersion = null, string qualifierText = null, DateTime? publishDate = null, string packageSize = null, int? downloadCount = null, DateTime? lastDownloadDate = null, string @cached = null, string metadata = null, string md5Hash = null, string sha1Hash = null, string sha256Hash = null, int? buildNumber = null, string iconHash = null, string iconSize = null, int? Conda_Id = null)
-        => Context.Default.Conda_ImportPackageVersion(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize, Conda_Id);
+    public static int? Conda_ImportPackageVersion(int? feedId, string packageType, string packageGroup, string packageName, string packageVersion, string qualifierText, DateTime? publishDate, long? packageSize, long? downloadCount, DateTime? lastDownloadDate, YNIndicator? @cached, byte[] metadata, byte[] md5Hash, byte[] sha1Hash, byte[] sha256Hash, int? buildNumber, byte[] iconHash, int? iconSize)
+        => Context.Default.Conda_ImportPackageVersion(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize);
 
-    public static Task<int?> Conda_ImportPackageVersionAsync(int? feedId = null, string packageType = null, string packageGroup = null, string packageName = null, string packageVersion = null, string qualifierText = null, DateTime? publishDate = null, string packageSize = null, int? downloadCount = null, DateTime? lastDownloadDate = null, string @cached = null, string metadata = null, string md5Hash = null, string sha1Hash = null, string sha256Hash = null, int? buildNumber = null, string iconHash = null, string iconSize = null, int? Conda_Id = null)
-        => Context.Default.Conda_ImportPackageVersionAsync(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize, Conda_Id);
+    public static Task<int?> Conda_ImportPackageVersionAsync(int? feedId, string packageType, string packageGroup, string packageName, string packageVersion, string qualifierText, DateTime? publishDate, long? packageSize, long? downloadCount, DateTime? lastDownloadDate, YNIndicator? @cached, byte[] metadata, byte[] md5Hash, byte[] sha1Hash, byte[] sha256Hash, int? buildNumber, byte[] iconHash, int? iconSize)
+        => Context.Default.Conda_ImportPackageVersionAsync(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize);
 
     partial class Context
     {
@@ -67,13 +67,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.CondaFeedPackageVersions_Extended>("Conda_GetPackages", ArgFactory.Conda_GetPackages(feedId, Value1, Conda_Version));
         }
-        public int? Conda_ImportPackageVersion(int? feedId = null, string packageType = null, string packageGroup = null, string packageName = null, string packageVersion = null, string qualifierText = null, DateTime? publishDate = null, string packageSize = null, int? downloadCount = null, DateTime? lastDownloadDate = null, string @cached = null, string metadata = null, string md5Hash = null, string sha1Hash = null, string sha256Hash = null, int? buildNumber = null, string iconHash = null, string iconSize = null, int? Conda_Id = null)
+        public int? Conda_ImportPackageVersion(int? feedId, string packageType, string packageGroup, string packageName, string packageVersion, string qualifierText, DateTime? publishDate, long? packageSize, long? downloadCount, DateTime? lastDownloadDate, YNIndicator? @cached, byte[] metadata, byte[] md5Hash, byte[] sha1Hash, byte[] sha256Hash, int? buildNumber, byte[] iconHash, int? iconSize)
         {
-            return this.ExecuteScalar<int?>("Conda_ImportPackageVersion", ArgFactory.Conda_ImportPackageVersion(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize, Conda_Id), 18);
+            return this.ExecuteScalar<int?>("Conda_ImportPackageVersion", ArgFactory.Conda_ImportPackageVersion(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize), 18);
         }
-        public Task<int?> Conda_ImportPackageVersionAsync(int? feedId = null, string packageType = null, string packageGroup = null, string packageName = null, string packageVersion = null, string qualifierText = null, DateTime? publishDate = null, string packageSize = null, int? downloadCount = null, DateTime? lastDownloadDate = null, string @cached = null, string metadata = null, string md5Hash = null, string sha1Hash = null, string sha256Hash = null, int? buildNumber = null, string iconHash = null, string iconSize = null, int? Conda_Id = null)
+        public Task<int?> Conda_ImportPackageVersionAsync(int? feedId, string packageType, string packageGroup, string packageName, string packageVersion, string qualifierText, DateTime? publishDate, long? packageSize, long? downloadCount, DateTime? lastDownloadDate, YNIndicator? @cached, byte[] metadata, byte[] md5Hash, byte[] sha1Hash, byte[] sha256Hash, int? buildNumber, byte[] iconHash, int? iconSize)
         {
-            return this.ExecuteScalarAsync<int?>("Conda_ImportPackageVersion", ArgFactory.Conda_ImportPackageVersion(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize, Conda_Id), 18);
+            return this.ExecuteScalarAsync<int?>("Conda_ImportPackageVersion", ArgFactory.Conda_ImportPackageVersion(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize), 18);
         }
 
         private static partial class ArgFactory
@@ -147,47 +147,47 @@ partial class DB
                 };
             }
             public static GenericDbParameter[] Conda_ImportPackageVersion(
-                int? Feed_Id = null,
-                string Package_Type = null,
-                string PackageGroup = null,
-                string Package_Name = null,
-                string Package_Version = null,
-                string Qualifier_Text = null,
-                DateTime? Publish_Date = null,
-                string Package_Size = null,
-                int? Download_Count = null,
-                DateTime? LastDownload_Date = null,
-                string @cached = null,
-                string Metadata = null,
-                string Md5_Hash = null,
-                string Sha1_Hash = null,
-                string Sha256_Hash = null,
-                int? Build_Number = null,
-                string Icon_Hash = null,
-                string Icon_Size = null,
-                int? Conda_Id = null)
+                int? Feed_Id,
+                string PackageType_Name,
+                string PackageGroup_Name,
+                string Package_Name,
+                string Package_Version,
+                string Qualifier_Text,
+                DateTime? Published_Date,
+                long? Package_Size,
+                long? Download_Count,
+                DateTime? LastDownloaded_Date,
+                YNIndicator? Cached_Indicator,
+                byte[] Manifest_Bytes,
+                byte[] Hash_MD5_Bytes,
+                byte[] Hash_SHA1_Bytes,
+                byte[] Hash_SHA256_Bytes,
+                int? Build_Number,
+                byte[] IconHash_Bytes,
+                int? Icon_Size,
+                int? PackageVersion_Id = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Package_Type", DbType.String, -1, ParameterDirection.Input, Package_Type),
-                    new GenericDbParameter("@PackageGroup", DbType.String, -1, ParameterDirection.Input, PackageGroup),
+                    new GenericDbParameter("@PackageType_Name", DbType.String, -1, ParameterDirection.Input, PackageType_Name),
+                    new GenericDbParameter("@PackageGroup_Name", DbType.String, -1, ParameterDirection.Input, PackageGroup_Name),
                     new GenericDbParameter("@Package_Name", DbType.String, -1, ParameterDirection.Input, Package_Name),
                     new GenericDbParameter("@Package_Version", DbType.String, -1, ParameterDirection.Input, Package_Version),
                     new GenericDbParameter("@Qualifier_Text", DbType.String, -1, ParameterDirection.Input, Qualifier_Text),
-                    new GenericDbParameter("@Publish_Date", DbType.DateTime, -1, ParameterDirection.Input, Publish_Date),
-                    new GenericDbParameter("@Package_Size", DbType.String, -1, ParameterDirection.Input, Package_Size),
-                    new GenericDbParameter("@Download_Count", DbType.Int32, -1, ParameterDirection.Input, Download_Count),
-                    new GenericDbParameter("@LastDownload_Date", DbType.DateTime, -1, ParameterDirection.Input, LastDownload_Date),
-                    new GenericDbParameter("@@cached", DbType.String, -1, ParameterDirection.Input, @cached),
-                    new GenericDbParameter("@Metadata", DbType.String, -1, ParameterDirection.Input, Metadata),
-                    new GenericDbParameter("@Md5_Hash", DbType.String, -1, ParameterDirection.Input, Md5_Hash),
-                    new GenericDbParameter("@Sha1_Hash", DbType.String, -1, ParameterDirection.Input, Sha1_Hash),
-                    new GenericDbParameter("@Sha256_Hash", DbType.String, -1, ParameterDirection.Input, Sha256_Hash),
+                    new GenericDbParameter("@Published_Date", DbType.DateTime, -1, ParameterDirection.Input, Published_Date),
+                    new GenericDbParameter("@Package_Size", DbType.Int64, -1, ParameterDirection.Input, Package_Size),
+                    new GenericDbParameter("@Download_Count", DbType.Int64, -1, ParameterDirection.Input, Download_Count),
+                    new GenericDbParameter("@LastDownloaded_Date", DbType.DateTime, -1, ParameterDirection.Input, LastDownloaded_Date),
+                    new GenericDbParameter("@Cached_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Cached_Indicator),
+                    new GenericDbParameter("@Manifest_Bytes", DbType.Binary, -1, ParameterDirection.Input, Manifest_Bytes),
+                    new GenericDbParameter("@Hash_MD5_Bytes", DbType.Binary, -1, ParameterDirection.Input, Hash_MD5_Bytes),
+                    new GenericDbParameter("@Hash_SHA1_Bytes", DbType.Binary, -1, ParameterDirection.Input, Hash_SHA1_Bytes),
+                    new GenericDbParameter("@Hash_SHA256_Bytes", DbType.Binary, -1, ParameterDirection.Input, Hash_SHA256_Bytes),
                     new GenericDbParameter("@Build_Number", DbType.Int32, -1, ParameterDirection.Input, Build_Number),
-                    new GenericDbParameter("@Icon_Hash", DbType.String, -1, ParameterDirection.Input, Icon_Hash),
-                    new GenericDbParameter("@Icon_Size", DbType.String, -1, ParameterDirection.Input, Icon_Size),
-                    new GenericDbParameter("@Conda_Id", DbType.Int32, -1, ParameterDirection.InputOutput, Conda_Id),
+                    new GenericDbParameter("@IconHash_Bytes", DbType.Binary, -1, ParameterDirection.Input, IconHash_Bytes),
+                    new GenericDbParameter("@Icon_Size", DbType.Int32, -1, ParameterDirection.Input, Icon_Size),
+                    new GenericDbParameter("@PackageVersion_Id", DbType.Int32, -1, ParameterDirection.InputOutput, PackageVersion_Id),
                 };
             }
         }

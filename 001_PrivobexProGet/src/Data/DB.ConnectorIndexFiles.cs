@@ -19,6 +19,12 @@ partial class DB
     public static Task<IList<Tables.ConnectorIndexFiles>> ConnectorIndexFiles_GetConnectorIndexFilesAsync()
         => Context.Default.ConnectorIndexFiles_GetConnectorIndexFilesAsync();
 
+    /// <summary>
+    /// Whether the machine holds the lock on the connector's index file; given back in Value2.
+    /// </summary>
+    public static YNIndicator? ConnectorIndexFiles_IsLockTaken(int? Connector_Id, string Machine_Name, string Value2 = null)
+        => Context.Default.ConnectorIndexFiles_IsLockTaken(Connector_Id, Machine_Name, Value2);
+
     public static void ConnectorIndexFiles_PurgeUnknownNodes()
         => Context.Default.ConnectorIndexFiles_PurgeUnknownNodes();
 
@@ -42,6 +48,10 @@ partial class DB
         public Task<IList<Tables.ConnectorIndexFiles>> ConnectorIndexFiles_GetConnectorIndexFilesAsync()
         {
             return this.ExecuteTableAsync<Tables.ConnectorIndexFiles>("ConnectorIndexFiles_GetConnectorIndexFiles", ArgFactory.ConnectorIndexFiles_GetConnectorIndexFiles());
+        }
+        public YNIndicator? ConnectorIndexFiles_IsLockTaken(int? Connector_Id, string Machine_Name, string Value2 = null)
+        {
+            return this.ExecuteScalar<YNIndicator?>("ConnectorIndexFiles_IsLockTaken", ArgFactory.ConnectorIndexFiles_IsLockTaken(Connector_Id, Machine_Name, Value2), 2);
         }
         public void ConnectorIndexFiles_PurgeUnknownNodes()
         {
@@ -77,7 +87,7 @@ partial class DB
                 {
                     new GenericDbParameter("@Connector_Id", DbType.Int32, -1, ParameterDirection.Input, Connector_Id),
                     new GenericDbParameter("@Machine_Name", DbType.String, -1, ParameterDirection.Input, Machine_Name),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
+                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.InputOutput, Value2),
                 };
             }
             public static GenericDbParameter[] ConnectorIndexFiles_PurgeUnknownNodes()

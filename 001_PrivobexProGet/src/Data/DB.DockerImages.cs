@@ -7,6 +7,19 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
+    /// <summary>
+    /// Local (and, with isCachedIndicator null or set, cached) tagged images of the feeds in
+    /// Feed_Ids_Csv whose repository name contains Search_Text, one page in the given order.
+    /// </summary>
+    public static IList<Tables.DockerRepositoryTags_Extended> DockerImages_GetLocalImages(string Feed_Ids_Csv, string Search_Text, YNIndicator? isCachedIndicator, string OrderBy_Name, YNIndicator? Descending_Indicator, int? Skip_Count, int? Take_Count)
+        => Context.Default.DockerImages_GetLocalImages(Feed_Ids_Csv, Search_Text, isCachedIndicator, OrderBy_Name, Descending_Indicator, Skip_Count, Take_Count).ToList();
+
+    /// <summary>
+    /// Images whose layers the image starts with, and the tags of those images.
+    /// </summary>
+    public static Outputs.DockerImages_GetPotentialBaseImages DockerImages_GetPotentialBaseImages(int? DockerImage_Id)
+        => Context.Default.DockerImages_GetPotentialBaseImages(DockerImage_Id);
+
     public static int DockerImages_CreateImage(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
         => Context.Default.DockerImages_CreateImage(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id);
 
@@ -156,6 +169,25 @@ partial class DB
 
     partial class Context
     {
+        public IEnumerable<Tables.DockerRepositoryTags_Extended> DockerImages_GetLocalImages(string Feed_Ids_Csv, string Search_Text, YNIndicator? isCachedIndicator, string OrderBy_Name, YNIndicator? Descending_Indicator, int? Skip_Count, int? Take_Count)
+        {
+            return this.EnumerateTable<Tables.DockerRepositoryTags_Extended>("DockerImages_GetLocalImages", ArgFactory.DockerImages_GetLocalImages(Feed_Ids_Csv, Search_Text, isCachedIndicator, OrderBy_Name, Descending_Indicator, Skip_Count, Take_Count));
+        }
+        /// <summary>
+        /// Result sets in order: potential base images, then their tags.
+        /// </summary>
+        public Outputs.DockerImages_GetPotentialBaseImages DockerImages_GetPotentialBaseImages(int? DockerImage_Id)
+        {
+            var args = ArgFactory.DockerImages_GetPotentialBaseImages(DockerImage_Id);
+            using var results = this.Execute("DockerImages_GetPotentialBaseImages", args, DatabaseCommandReturnType.MultipleResults);
+            var outputs = new Outputs.DockerImages_GetPotentialBaseImages
+            {
+                DockerImages_PotentialBaseImages = ReadAndAdvance<Tables.DockerImages_PotentialBaseImages>(results),
+                DockerRepositoryTags_Extended = ReadAndAdvance<Tables.DockerRepositoryTags_Extended>(results)
+            };
+            results.CopyOutputValues(args);
+            return outputs;
+        }
         /// <summary>
         /// Reads the procedure's four result sets in order: repositories, images, tags, blobs.
         /// </summary>
@@ -396,6 +428,26 @@ partial class DB
 
         private static partial class ArgFactory
         {
+            public static GenericDbParameter[] DockerImages_GetLocalImages(
+                string Feed_Ids_Csv,
+                string Search_Text,
+                YNIndicator? isCachedIndicator,
+                string OrderBy_Name,
+                YNIndicator? Descending_Indicator,
+                int? Skip_Count,
+                int? Take_Count)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Feed_Ids_Csv", DbType.String, -1, ParameterDirection.Input, Feed_Ids_Csv),
+                    new GenericDbParameter("@Search_Text", DbType.String, -1, ParameterDirection.Input, Search_Text),
+                    new GenericDbParameter("@Cached_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, isCachedIndicator),
+                    new GenericDbParameter("@OrderBy_Name", DbType.String, -1, ParameterDirection.Input, OrderBy_Name),
+                    new GenericDbParameter("@Descending_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Descending_Indicator),
+                    new GenericDbParameter("@Skip_Count", DbType.Int32, -1, ParameterDirection.Input, Skip_Count),
+                    new GenericDbParameter("@Take_Count", DbType.Int32, -1, ParameterDirection.Input, Take_Count),
+                };
+            }
             public static GenericDbParameter[] DockerImages_CreateImage(
                 int? Feed_Id = null,
                 string Repository_Name = null,

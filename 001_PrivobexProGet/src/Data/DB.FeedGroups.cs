@@ -7,6 +7,9 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
+    public static int? FeedGroups_CreateOrUpdateGroup(string FeedGroup_Name, string Value1 = null, int? FeedGroup_Id = null)
+        => Context.Default.FeedGroups_CreateOrUpdateGroup(FeedGroup_Name, Value1, FeedGroup_Id);
+
     public static void FeedGroups_DeleteGroup(int? FeedGroup_Id)
         => Context.Default.FeedGroups_DeleteGroup(FeedGroup_Id);
 

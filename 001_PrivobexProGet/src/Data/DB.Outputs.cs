@@ -108,5 +108,22 @@ partial class DB
             public List<Tables.ProjectBuildComments> ProjectBuildComments { get; set; } = [];
             public List<Tables.PackageLicenses_Extended> PackageLicenses_Extended { get; set; } = [];
         }
+
+        public sealed class Projects_GetProjectInfo
+        {
+            public Tables.Projects? Projects { get; set; }
+            public List<Tables.ProjectFeeds> ProjectFeeds { get; set; } = [];
+            public List<Tables.ProjectPolicies> ProjectPolicies { get; set; } = [];
+
+            public void Deconstruct(out Tables.Projects? project, out List<Tables.ProjectFeeds> feeds, out List<Tables.ProjectPolicies> policies) => (project, feeds, policies) = (this.Projects, this.ProjectFeeds, this.ProjectPolicies);
+        }
+
+        public sealed class DockerImages_GetPotentialBaseImages
+        {
+            public List<Tables.DockerImages_PotentialBaseImages> DockerImages_PotentialBaseImages { get; set; } = [];
+            public List<Tables.DockerRepositoryTags_Extended> DockerRepositoryTags_Extended { get; set; } = [];
+
+            public void Deconstruct(out List<Tables.DockerImages_PotentialBaseImages> baseImages, out List<Tables.DockerRepositoryTags_Extended> tags) => (baseImages, tags) = (this.DockerImages_PotentialBaseImages, this.DockerRepositoryTags_Extended);
+        }
     }
 }

@@ -7,6 +7,12 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
+    /// <summary>
+    /// The project (null when there is none) with its feed and policy links.
+    /// </summary>
+    public static Outputs.Projects_GetProjectInfo Projects_GetProjectInfo(int? Project_Id)
+        => Context.Default.Projects_GetProjectInfo(Project_Id);
+
     public static int? Projects_CreateOrUpdateRelease(int? Project_Id = null, string Version_Number = null, string ProjectRelease_Configuration = null, YNIndicator? Inactive_Indicator = null, int? ProjectRelease_Id = null)
         => Context.Default.Projects_CreateOrUpdateRelease(Project_Id, Version_Number, ProjectRelease_Configuration, Inactive_Indicator, ProjectRelease_Id);
 
@@ -171,6 +177,22 @@ partial class DB
 
     partial class Context
     {
+        /// <summary>
+        /// Result sets in order: the project, its feeds, its policies.
+        /// </summary>
+        public Outputs.Projects_GetProjectInfo Projects_GetProjectInfo(int? Project_Id)
+        {
+            var args = ArgFactory.Projects_GetProjectInfo(Project_Id);
+            using var results = this.Execute("Projects_GetProjectInfo", args, DatabaseCommandReturnType.MultipleResults);
+            var outputs = new Outputs.Projects_GetProjectInfo
+            {
+                Projects = ReadAndAdvance<Tables.Projects>(results).FirstOrDefault(),
+                ProjectFeeds = ReadAndAdvance<Tables.ProjectFeeds>(results),
+                ProjectPolicies = ReadAndAdvance<Tables.ProjectPolicies>(results)
+            };
+            results.CopyOutputValues(args);
+            return outputs;
+        }
         public void Projects_CreateBuildPackage(int? ProjectBuild_Id, string? PackageType_Name, string? PackageGroup_Name, string? Package_Name, string? Package_Version, string? Qualifier_Text)
         {
             this.ExecuteNonQuery("Projects_CreateBuildPackage", ArgFactory.Projects_CreateBuildPackage(ProjectBuild_Id, PackageType_Name, PackageGroup_Name, Package_Name, Package_Version, Qualifier_Text));

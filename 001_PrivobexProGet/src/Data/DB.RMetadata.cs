@@ -31,11 +31,11 @@ partial class DB
     public static Task<Tables.RMetadataPackageVersions_Extended> RMetadata_GetPackageVersionAsync(int? RMetadataProvider_Id, int? PackageName_Id, string Package_Version)
         => Context.Default.RMetadata_GetPackageVersionAsync(RMetadataProvider_Id, PackageName_Id, Package_Version);
 
-    public static IList<Tables.RMetadataPackages> RMetadata_GetPackageVersions(int? RMetadataProvider_Id, int? Value1 = null)
-        => Context.Default.RMetadata_GetPackageVersions(RMetadataProvider_Id, Value1).ToList();
+    public static IList<Tables.RMetadataPackageVersions_Extended> RMetadata_GetPackageVersions(int? RMetadataProvider_Id, int? PackageName_Id = null)
+        => Context.Default.RMetadata_GetPackageVersions(RMetadataProvider_Id, PackageName_Id).ToList();
 
-    public static Task<IList<Tables.RMetadataPackages>> RMetadata_GetPackageVersionsAsync(int? RMetadataProvider_Id, int? Value1 = null)
-        => Context.Default.RMetadata_GetPackageVersionsAsync(RMetadataProvider_Id, Value1);
+    public static Task<IList<Tables.RMetadataPackageVersions_Extended>> RMetadata_GetPackageVersionsAsync(int? RMetadataProvider_Id, int? PackageName_Id = null)
+        => Context.Default.RMetadata_GetPackageVersionsAsync(RMetadataProvider_Id, PackageName_Id);
 
     public static IList<Tables.RMetadataProviders_Extended> RMetadata_GetProviders()
         => Context.Default.RMetadata_GetProviders().ToList();
@@ -89,13 +89,13 @@ partial class DB
         {
             return this.ExecuteRowAsync<Tables.RMetadataPackageVersions_Extended>("RMetadata_GetPackageVersion", ArgFactory.RMetadata_GetPackageVersion(RMetadataProvider_Id, PackageName_Id, Package_Version));
         }
-        public IEnumerable<Tables.RMetadataPackages> RMetadata_GetPackageVersions(int? RMetadataProvider_Id, int? Value1 = null)
+        public IEnumerable<Tables.RMetadataPackageVersions_Extended> RMetadata_GetPackageVersions(int? RMetadataProvider_Id, int? PackageName_Id = null)
         {
-            return this.EnumerateTable<Tables.RMetadataPackages>("RMetadata_GetPackageVersions", ArgFactory.RMetadata_GetPackageVersions(RMetadataProvider_Id, Value1));
+            return this.EnumerateTable<Tables.RMetadataPackageVersions_Extended>("RMetadata_GetPackageVersions", ArgFactory.RMetadata_GetPackageVersions(RMetadataProvider_Id, PackageName_Id));
         }
-        public Task<IList<Tables.RMetadataPackages>> RMetadata_GetPackageVersionsAsync(int? RMetadataProvider_Id, int? Value1 = null)
+        public Task<IList<Tables.RMetadataPackageVersions_Extended>> RMetadata_GetPackageVersionsAsync(int? RMetadataProvider_Id, int? PackageName_Id = null)
         {
-            return this.ExecuteTableAsync<Tables.RMetadataPackages>("RMetadata_GetPackageVersions", ArgFactory.RMetadata_GetPackageVersions(RMetadataProvider_Id, Value1));
+            return this.ExecuteTableAsync<Tables.RMetadataPackageVersions_Extended>("RMetadata_GetPackageVersions", ArgFactory.RMetadata_GetPackageVersions(RMetadataProvider_Id, PackageName_Id));
         }
         public IEnumerable<Tables.RMetadataProviders_Extended> RMetadata_GetProviders()
         {
@@ -168,12 +168,12 @@ partial class DB
             }
             public static GenericDbParameter[] RMetadata_GetPackageVersions(
                 int? RMetadataProvider_Id,
-                int? Value1 = null)
+                int? PackageName_Id = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@RMetadataProvider_Id", DbType.Int32, -1, ParameterDirection.Input, RMetadataProvider_Id),
-                    new GenericDbParameter("@Value1", DbType.Int32, -1, ParameterDirection.Input, Value1),
+                    new GenericDbParameter("@PackageName_Id", DbType.Int32, -1, ParameterDirection.Input, PackageName_Id),
                 };
             }
             public static GenericDbParameter[] RMetadata_GetProviders()

@@ -547,6 +547,14 @@ FROM sys.dm_db_stats_histogram(
             }
         }
 
+        public override async Task PurgeOldDownloadsAsync(CancellationToken cancellationToken = default)
+        {
+            await using var cmd = new SqlCommand("DELETE [PackageDownloads] WHERE [Download_Date] < @BeforeDate", this.conn, this.transaction) { CommandTimeout = 1000 };
+            cmd.Parameters.AddWithValue("BeforeDate", DateTime.UtcNow.AddYears(-1));
+            await cmd.ExecuteNonQueryAsync(cancellationToken);
+            this.cleanedTables.Add("PackageDownloads");
+        }
+
         public override async Task PurgeOldEventsAsync(CancellationToken cancellationToken = default)
         {
             // The cutoff is the client's UTC time minus one year, not the server clock as in the

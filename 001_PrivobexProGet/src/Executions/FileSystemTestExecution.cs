@@ -49,7 +49,7 @@ internal sealed class FileSystemTestExecution : ManualExecution
             try
             {
                 log.LogInformation("Deleting directory " + rootDir + "...");
-                await fs.DeleteDirectoryAsync(rootDir, recurse: true, context.CancellationToken);
+                await fs.DeleteDirectoryAsync(rootDir, recursive: true, context.CancellationToken);
             }
             catch (Exception ex)
             {

@@ -618,7 +618,7 @@ public abstract class FeedImportService : ServiceCredentials
             // constrains the overload by the service type, which is why the editors read
             // importOptions with "?.". A non-null options object of the wrong type has no matching
             // overload and throws at runtime.
-            return CreateInternalAsync((dynamic)service, importOptions, feed, cancellationToken);
+            return CreateInternalAsync((dynamic)service, (dynamic)importOptions, feed, cancellationToken);
         }
 
         private static async Task<OptionsEditor> CreateInternalAsync(ArtifactoryImportService service, ArtifactoryImportOptions importOptions, Feed feed, CancellationToken cancellationToken)
@@ -851,7 +851,7 @@ public abstract class FeedImportService : ServiceCredentials
             // Same dynamic dispatch as the editors, but the summary overloads dereference
             // importOptions directly. Here the options must be non-null and must match the
             // service's options type.
-            return CreateInternalAsync((dynamic)service, importOptions, feedType, cancellationToken);
+            return CreateInternalAsync((dynamic)service, (dynamic)importOptions, feedType, cancellationToken);
         }
 
         private static async Task<OptionsSummary> CreateInternalAsync(ArtifactoryImportService service, ArtifactoryImportOptions importOptions, FeedType feedType, CancellationToken cancellationToken)
@@ -876,7 +876,7 @@ public abstract class FeedImportService : ServiceCredentials
                 new SlimFormField("Organization:", service.ServiceUrl){ Category = "General" },
                 new SlimFormField("Authentication:", "Personal Access Token"){ Category = "General" },
                 new SlimFormField("Feed:", importOptions.FeedName),
-                new SlimFormField("Project:", importOptions.Project ?? new SimpleHtml.I("none")),
+                new SlimFormField("Project:", (object?)importOptions.Project ?? new SimpleHtml.I("none")),
                 new SlimFormField("Publish Date:", importOptions.SetPublishedDate ? "Use source published date if provided" : "Use current date"),
                 new SlimFormField("Package Count:", await service.GetPackagesCountAsync(importOptions, feedType, cancellationToken))
             );

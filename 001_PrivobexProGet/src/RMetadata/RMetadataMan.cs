@@ -312,7 +312,7 @@ namespace Privobex.ProGet.RMetadata
         private static async IAsyncEnumerable<KeyValuePair<PackageVersion, RemotePackageMetadata?>> FetchPypiRemoteMetadataAsync(RMetadataProviders_Extended provider, PackageNameId packageName, string packageVersion, ILogSink log)
         {
             var connector = new PypiConnector(provider.Url_Text);
-            var info = await connector.GetWarehouseProjectInfoAsync(packageName.Name, packageVersion);
+            var info = await connector.GetWarehouseProjectInfoAsync(packageName.Name, packageVersion, default);
             // The project info call is made for the requested version, so only that version gets
             // full metadata; the other releases are yielded without details.
             var version = info?.FirstOrDefault();
@@ -321,7 +321,7 @@ namespace Privobex.ProGet.RMetadata
 
             yield return KeyValuePair.Create<PackageVersion, RemotePackageMetadata?>(version.Version, new RemotePackageMetadata { Listed = version.Listed, Deprecated = version.Deprecated, DeprecatedReason = version.DeprecationReason, License = version.LicenseDeclaration });
 
-            foreach (var v in await connector.GetWarehouseReleasesAsync(packageName.Name) ?? [])
+            foreach (var v in await connector.GetWarehouseReleasesAsync(packageName.Name, default) ?? [])
             {
                 // The version already yielded with details is skipped so it isn't overwritten with
                 // a version-only cache row; unparseable release strings are dropped.
@@ -363,7 +363,7 @@ namespace Privobex.ProGet.RMetadata
         {
             var connector = new NpmConnector(provider.Url_Text);
 
-            await foreach (var item in connector.GetPackagesAsync(packageName))
+            await foreach (var item in connector.GetPackagesAsync(packageName, null, default))
             {
                 yield return KeyValuePair.Create<PackageVersion, RemotePackageMetadata?>(item.Version, new RemotePackageMetadata { Listed = item.Listed, Deprecated = item.Deprecated, DeprecatedReason = item.DeprecationReason, License = item.LicenseDeclaration });
             }
@@ -378,7 +378,7 @@ namespace Privobex.ProGet.RMetadata
                 yield return KeyValuePair.Create<PackageVersion, RemotePackageMetadata?>(item.Version, new()
                 {
                     Listed = item.Listed,
-                    Deprecated = item.Deprecation?.Message is not null || item.Deprecation?.Reasons?.Length > 0,
+                    Deprecated = item.Deprecation?.Message is not null || item.Deprecation?.Reasons?.Count > 0,
                     DeprecatedReason = item.Deprecation?.Message ?? item.Deprecation?.Reasons?.FirstOrDefault(),
                     License = item.GetLicenseDeclaration(),
                 });
@@ -400,7 +400,7 @@ namespace Privobex.ProGet.RMetadata
         {
             var connector = new ComposerConnector(provider.Url_Text);
 
-            var items = await connector.GetManifestsAsync(packageName).ToListAsync();
+            var items = await connector.GetManifestsAsync(packageName, null, default).ToListAsync();
             foreach (var item in items)
             {
                 yield return KeyValuePair.Create<PackageVersion, RemotePackageMetadata?>((PackageVersion)item.Version, new RemotePackageMetadata { License = item.LicenseDeclaration });

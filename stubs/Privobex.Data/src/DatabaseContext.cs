@@ -153,38 +153,56 @@ public abstract class DatabaseContext : IDisposable
         }
     }
 
+    /// <summary>
+    /// When true, a call that fails with a transient database error outside a transaction is tried
+    /// once more.
+    /// </summary>
+    protected virtual bool ShouldRetry => false;
+    private bool CanRetry(Exception ex, int attempt) => attempt == 0 && this.ShouldRetry && this.transaction == null && ex is DbException { IsTransient: true };
+
     private async Task<DatabaseCommandResult> ExecuteInternalAsync(string storedProcName, GenericDbParameter[] args, DatabaseCommandReturnType returnType, bool async)
     {
-        var conn = await this.OpenConnectionAsync(async).ConfigureAwait(false);
-        IGenericDbCommand? command = null;
-        try
+        for (int attempt = 0; ; attempt++)
         {
-            command = this.CreateCommand(storedProcName, args, returnType, conn);
-            command.Prepare(this.transaction, this.Timeout);
-            var reader = await command.ExecuteReaderAsync(async).ConfigureAwait(false);
-            return new DatabaseCommandResult(command, reader, conn == this.connection ? null : conn);
-        }
-        catch
-        {
-            command?.Dispose();
-            if (conn != this.connection)
-                conn.Dispose();
-            throw;
+            var conn = await this.OpenConnectionAsync(async).ConfigureAwait(false);
+            IGenericDbCommand? command = null;
+            try
+            {
+                command = this.CreateCommand(storedProcName, args, returnType, conn);
+                command.Prepare(this.transaction, this.Timeout);
+                var reader = await command.ExecuteReaderAsync(async).ConfigureAwait(false);
+                return new DatabaseCommandResult(command, reader, conn == this.connection ? null : conn);
+            }
+            catch (Exception ex)
+            {
+                command?.Dispose();
+                if (conn != this.connection)
+                    conn.Dispose();
+                if (!this.CanRetry(ex, attempt))
+                    throw;
+            }
         }
     }
     private async Task ExecuteNonQueryInternalAsync(string storedProcName, GenericDbParameter[] args, bool async)
     {
-        var conn = await this.OpenConnectionAsync(async).ConfigureAwait(false);
-        try
+        for (int attempt = 0; ; attempt++)
         {
-            using var command = this.CreateCommand(storedProcName, args, DatabaseCommandReturnType.NonQuery, conn);
-            command.Prepare(this.transaction, this.Timeout);
-            await command.ExecuteNonQueryAsync(async).ConfigureAwait(false);
-        }
-        finally
-        {
-            if (conn != this.connection)
-                conn.Dispose();
+            var conn = await this.OpenConnectionAsync(async).ConfigureAwait(false);
+            try
+            {
+                using var command = this.CreateCommand(storedProcName, args, DatabaseCommandReturnType.NonQuery, conn);
+                command.Prepare(this.transaction, this.Timeout);
+                await command.ExecuteNonQueryAsync(async).ConfigureAwait(false);
+                return;
+            }
+            catch (Exception ex) when (this.CanRetry(ex, attempt))
+            {
+            }
+            finally
+            {
+                if (conn != this.connection)
+                    conn.Dispose();
+            }
         }
     }
     private async Task BeginTransactionInternalAsync(IsolationLevel isolationLevel, bool async, CancellationToken cancellationToken)

@@ -10,6 +10,6 @@ public readonly struct VarBinaryInput(byte[]? bytes)
 {
     public byte[]? Bytes { get; } = bytes;
 
-    public static explicit operator VarBinaryInput(byte[]? bytes) => new(bytes);
+    public static implicit operator VarBinaryInput(byte[]? bytes) => new(bytes);
     public static implicit operator byte[]?(VarBinaryInput input) => input.Bytes;
 }

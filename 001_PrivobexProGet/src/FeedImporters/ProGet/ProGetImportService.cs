@@ -195,7 +195,7 @@ public sealed class ProGetImportService : FeedImportService
 
                 context.SetDownloadName($"{pUrl.GroupAndName} {pUrl.PackageVersion}");
 
-                context.Log.LogInformation($"Importing {pUrl.GroupAndName} {pUrl.PackageVersion}{(pUrl.Qualifier.Count > 0 ? " " + pUrl.Qualifier.ToString() : string.Empty)}...");
+                context.Log.LogInformation($"Importing {pUrl.GroupAndName} {pUrl.PackageVersion}{(string.IsNullOrEmpty(pUrl.Qualifier) ? string.Empty : " " + pUrl.Qualifier)}...");
 
                 // A Task<Stream> is never null, so failures arrive as exceptions from
                 // GetStreamAsync and are not caught here. They abort the whole import.
@@ -226,7 +226,7 @@ public sealed class ProGetImportService : FeedImportService
                 }
                 catch (PackageAlreadyExistsException)
                 {
-                    context.Log.LogWarning($"Package {pUrl.GroupAndName} {pUrl.PackageVersion}{(pUrl.Qualifier.Count > 0 ? " " + pUrl.Qualifier.ToString() : string.Empty)} already exists, skipping import.");
+                    context.Log.LogWarning($"Package {pUrl.GroupAndName} {pUrl.PackageVersion}{(string.IsNullOrEmpty(pUrl.Qualifier) ? string.Empty : " " + pUrl.Qualifier)} already exists, skipping import.");
                     continue;
                 }
                 catch(Exception ex)

@@ -246,6 +246,11 @@ public sealed class DebianFeed : LegacyFeed, ILegacyImportableFeed
         }
     }
 
+    /// <summary>
+    /// Legacy Debian feeds have no connector type.
+    /// </summary>
+    internal override Connector GetFeedConnector(Privobex.ProGet.Data.Tables.Connectors c) => throw new NotSupportedException("Legacy Debian feeds do not support connectors.");
+
     internal override async Task PurgeFeedAsync(CancellationToken cancellationToken)
     {
         this.LogDebug("Fetching package list...");

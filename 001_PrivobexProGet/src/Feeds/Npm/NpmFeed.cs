@@ -373,23 +373,23 @@ public sealed class NpmFeed(Privobex.ProGet.Data.Tables.Feeds f) : PackageFeed<F
 
                 var nameId = (await DB.FeedPackageVersions_ImportDataAsync(
                     feedId: this.FeedId,
-                    packageType: purl.Name.Type,
-                    packageGroup: purl.Name.Group,
+                    PackageType_Name: purl.Name.Type,
+                    PackageGroup_Name: purl.Name.Group,
                     packageName: purl.Name.Name,
-                    version: canonicalVersion,
-                    qualifier: purl.Qualifier,
-                    publishDate: old.Published_Date,
+                    Package_Version: canonicalVersion,
+                    Qualifier_Text: purl.Qualifier,
+                    Published_Date: old.Published_Date,
                     packageSize: old.Package_Size,
                     downloadCount: old.Download_Count,
-                    lastDownloaded: old.LastDownloaded_Date,
+                    LastDownloaded_Date: old.LastDownloaded_Date,
                     cachedIndicator: old.Cached_Indicator,
                     YNIndicator.Yes,
-                    packageJson: old.PackageJson_Bytes,
-                    releaseNotes: null,
-                    packageHash: old.PackageHash_Bytes,
-                    iconHash: null,
-                    sourceHash: old.SHA512Hash_Bytes,
-                    contentHash: null
+                    Manifest_Bytes: old.PackageJson_Bytes,
+                    Hash_MD5_Bytes: null,
+                    Hash_SHA1_Bytes: old.PackageHash_Bytes,
+                    Hash_SHA256_Bytes: null,
+                    Hash_SHA512_Bytes: old.SHA512Hash_Bytes,
+                    FileName_Text: null
                 ).ConfigureAwait(false))!.Value;
                 // Tags are only collected during the import and written after it completes, so
                 // every referenced version row already exists when a tag is set.
@@ -416,7 +416,7 @@ public sealed class NpmFeed(Privobex.ProGet.Data.Tables.Feeds f) : PackageFeed<F
                     if (!await this.FileSystem.FileExistsAsync(newPath).ConfigureAwait(false))
                     {
                         this.LogDebug($"Copying {oldPath} to {newPath}...");
-                        await this.FileSystem.CopyFileAsync(oldPath, newPath, cancellationToken: cancellationToken).ConfigureAwait(false);
+                        await this.FileSystem.CopyFileAsync(oldPath, newPath, overwrite: false, cancellationToken: cancellationToken).ConfigureAwait(false);
                     }
                     else
                     {

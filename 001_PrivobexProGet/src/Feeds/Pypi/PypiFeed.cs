@@ -406,18 +406,18 @@ public sealed partial class PypiFeed : PackageFeed<FeedPackageVersions_Extended,
                     purl.Name.Name,
                     purl.Version,
                     purl.Qualifier!,
-                    PublishDate: old.Published_Date,
+                    Published_Date: old.Published_Date,
                     packageSize: old.Package_Size,
                     downloadCount: old.Download_Count,
                     LastDownloaded_Date: old.LastDownloaded_Date,
-                    IsCached: old.Cached_Indicator,
-                    IsProcessed: YNIndicator.Yes,
-                    ManifestData: old.PackageMetadata_Bytes,
-                    MD5Hash: old.MD5Hash_Bytes,
-                    SHA1Hash: old.SHA1Hash_Bytes,
-                    SHA256Hash: old.SHA256Hash_Bytes,
-                    SHA512Hash: old.SHA512Hash_Bytes,
-                    FileName: old.File_Name!
+                    cachedIndicator: old.Cached_Indicator,
+                    Listed_Indicator: YNIndicator.Yes,
+                    Manifest_Bytes: old.PackageMetadata_Bytes,
+                    Hash_MD5_Bytes: old.MD5Hash_Bytes,
+                    Hash_SHA1_Bytes: old.SHA1Hash_Bytes,
+                    Hash_SHA256_Bytes: old.SHA256Hash_Bytes,
+                    Hash_SHA512_Bytes: old.SHA512Hash_Bytes,
+                    FileName_Text: old.File_Name!
                 ).ConfigureAwait(false);
 
                 // Returns the new row ID, the parsed version and the old download count.

@@ -324,21 +324,21 @@ public sealed class RpmFeed : PackageFeed<FeedPackageVersions_Extended, FullRpmV
 
                 int legacyId = (await DB.FeedPackageVersions_ImportDataAsync(
                     feedId: this.FeedId,
-                    type: purl.Name.Type,
-                    group: purl.Name.Group,
-                    name: purl.Name.Name,
-                    version: old.UniqueVersion_Text,
-                    qualifier: purl.Qualifier,
-                    published: old.Published_Date,
+                    PackageType_Name: purl.Name.Type,
+                    PackageGroup_Name: purl.Name.Group,
+                    packageName: purl.Name.Name,
+                    Package_Version: old.UniqueVersion_Text,
+                    Qualifier_Text: purl.Qualifier,
+                    Published_Date: old.Published_Date,
                     packageSize: old.Package_Size,
                     downloadCount: old.Download_Count,
-                    lastDownloadDate: old.LastDownloaded_Date,
-                    suppressInFeed: false,
-                    suppressConsistencyChecks: true,
-                    manifest: old.Metadata_Bytes,
-                    sha1: old.SHA1_Bytes,
-                    sha256: old.SHA256_Bytes,
-                    fileName: old.Local_FileName_Text
+                    LastDownloaded_Date: old.LastDownloaded_Date,
+                    cachedIndicator: false,
+                    Listed_Indicator: true,
+                    Manifest_Bytes: old.Metadata_Bytes,
+                    Hash_SHA1_Bytes: old.SHA1_Bytes,
+                    Hash_SHA256_Bytes: old.SHA256_Bytes,
+                    FileName_Text: old.Local_FileName_Text
                 ).ConfigureAwait(false))!.Value;
 
                 // The download count is widened to long for the import routine.

@@ -251,25 +251,25 @@ public sealed class UPackFeed : PackageFeed<UniversalFeedPackageVersions_Extende
                     this.LogInformation($"Importing {id}...");
 
                 var packageVersionId = await DB.Universal_ImportPackageVersionAsync(
-                    feedId: this.FeedId,
-                    type: id.Name.Type,
-                    group: id.Name.Group,
-                    name: id.Name.Name,
-                    version: old.Version_Text,
-                    qualifier: (string)id.Qualifier,
-                    publishDate: old.Published_Date,
-                    packageSize: old.Package_Size,
-                    downloadCount: old.Download_Count,
-                    lastDownloadDate: null,
-                    cachedIndicator: old.Cached_Indicator,
-                    listedIndicator: old.Listed_Indicator,
-                    packageMetadata: old.PackageMetadata_Bytes,
-                    vulnerabilityJson: null,
-                    packageHash: old.PackageHash_Bytes,
-                    sarifJson: null,
-                    promotedFromPackage: null,
-                    virtualIndicator: old.Virtual_Indicator,
-                    constructedDate: old.Constructed_Date
+                    Feed_Id: this.FeedId,
+                    PackageType_Name: id.Name.Type,
+                    PackageGroup_Name: id.Name.Group,
+                    Package_Name: id.Name.Name,
+                    Package_Version: old.Version_Text,
+                    Qualifier_Text: (string)id.Qualifier,
+                    Published_Date: old.Published_Date,
+                    Package_Size: old.Package_Size,
+                    Download_Count: old.Download_Count,
+                    LastDownloaded_Date: null,
+                    Cached_Indicator: old.Cached_Indicator,
+                    Listed_Indicator: old.Listed_Indicator,
+                    Manifest_Bytes: old.PackageMetadata_Bytes,
+                    Hash_MD5_Bytes: null,
+                    Hash_SHA1_Bytes: old.PackageHash_Bytes,
+                    Hash_SHA256_Bytes: null,
+                    Hash_SHA512_Bytes: null,
+                    Virtual_Indicator: old.Virtual_Indicator,
+                    Constructed_Date: old.Constructed_Date
                 ).ConfigureAwait(false);
 
                 return (packageVersionId.Value, ver, Downloads: (long)old.Download_Count);

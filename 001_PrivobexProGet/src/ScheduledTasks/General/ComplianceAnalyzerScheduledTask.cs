@@ -51,7 +51,7 @@ public sealed class ComplianceAnalyzerScheduledTask : ScheduledTaskBase
             // Matches the stage by name, ignoring case. If no stage matches, or it has no
             // configuration, no build issues are created.
             ProjectBuildStages projectBuildStage = stages.FirstOrDefault(s => s.ProjectBuildStage_Name.Equals(build.ProjectBuildStage_Name, StringComparison.OrdinalIgnoreCase));
-            await buildAnalyzer.AnalyzeAsync(build.ProjectBuild_Id, shouldCheckPolicy: true, createBuildIssues: projectBuildStage?.Configuration?.CreateIssues == true, context.CancellationToken);
+            await buildAnalyzer.AnalyzeAsync(build.ProjectBuild_Id, dispatchNotifications: true, createIssues: projectBuildStage?.Configuration?.CreateIssues == true, context.CancellationToken);
             ++num;
             if (num % 100 == 0)
                 LogSink.LogDebug((Privobex.Diagnostics.ILogSink)this, $"{num} builds analyzed...");

@@ -78,7 +78,7 @@ internal sealed class DropPathMonitorRunner : Privobex.TaskRunnerWithSubtasks<in
             // Files are deleted after they are imported so that the next run, 60 seconds later,
             // does not import them again.
             await af.ImportAssetsAsync(
-                dropPath: feed.Data.DropPath_Text,
+                diskPath: feed.Data.DropPath_Text,
                 deleteAfterImport: true,
                 allowOverwrite: ProGetConfig.Feeds.AllowDropPathImportOverwrite,
                 cancellationToken: context.CancellationToken
@@ -87,11 +87,11 @@ internal sealed class DropPathMonitorRunner : Privobex.TaskRunnerWithSubtasks<in
         else if (feed is IPackageFeed pkgFeed)
         {
             await pkgFeed.ImportPackagesAsync(
-                dropPath: feed.Data.DropPath_Text,
+                importPath: feed.Data.DropPath_Text,
                 deleteAfterImport: true,
                 allowOverwrite: ProGetConfig.Feeds.AllowDropPathImportOverwrite,
-                downloadFromThreadPool: false,
-                track64Bit: false,
+                enumerateSubDirectories: false,
+                importModifiedDate: false,
                 cancellationToken: context.CancellationToken
             );
         }

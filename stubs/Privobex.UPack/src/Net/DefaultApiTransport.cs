@@ -5,9 +5,17 @@ namespace Privobex.UPack.Net;
 public class DefaultApiTransport
 {
     public string? UserAgent { get; set; }
+    /// <summary>
+    /// When set, makes the client for the feed at the given address instead of a new one with the
+    /// user agent.
+    /// </summary>
+    public Func<Uri, HttpClient>? HttpClientFactory { get; set; }
 
-    internal HttpClient CreateHttpClient()
+    internal HttpClient CreateHttpClient(Uri feedUri)
     {
+        if (this.HttpClientFactory != null)
+            return this.HttpClientFactory(feedUri);
+
         var client = new HttpClient();
         if (!string.IsNullOrEmpty(this.UserAgent))
             client.DefaultRequestHeaders.TryAddWithoutValidation("User-Agent", this.UserAgent);

@@ -4,6 +4,7 @@
 // file:// endpoint is a directory of .upack files, each read through its upack.json.
 using System.IO.Compression;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace Privobex.UPack.Net;
@@ -12,11 +13,18 @@ public sealed class UniversalFeedClient
 {
     private readonly HttpClient? http;
 
+    /// <summary>
+    /// The url may also be a local directory path.
+    /// </summary>
+    public UniversalFeedClient(string url)
+        : this(new UniversalFeedEndpoint(url, true), new DefaultApiTransport())
+    {
+    }
     public UniversalFeedClient(UniversalFeedEndpoint endpoint, DefaultApiTransport transport)
     {
         this.Endpoint = endpoint;
         if (!endpoint.IsLocalDirectory)
-            this.http = transport.CreateHttpClient();
+            this.http = transport.CreateHttpClient(endpoint.Uri);
     }
 
     public UniversalFeedEndpoint Endpoint { get; }
@@ -30,13 +38,32 @@ public sealed class UniversalFeedClient
         if (this.http == null)
             return this.ListLocalPackages().Select(p => p.Package).Where(p => Matches(p, id)).ToList();
 
-        using var response = await this.http.GetAsync(this.GetUrl($"versions?group={Uri.EscapeDataString(id.Group)}&name={Uri.EscapeDataString(id.Name)}"), cancellationToken).ConfigureAwait(false);
+        return await this.GetVersionsAsync($"versions?group={Uri.EscapeDataString(id.Group)}&name={Uri.EscapeDataString(id.Name)}", cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// All versions of all packages in the group, or in the whole directory feed when no group is
+    /// given.
+    /// </summary>
+    public async IAsyncEnumerable<RemoteUniversalPackageVersion> EnumeratePackageVersionsAsync(string? group = null, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        var versions = this.http == null
+            ? this.ListLocalPackages().Select(p => p.Package).Where(p => group == null || string.Equals(p.Group, group, StringComparison.OrdinalIgnoreCase)).ToList()
+            : await this.GetVersionsAsync($"versions?group={Uri.EscapeDataString(group ?? "")}", cancellationToken).ConfigureAwait(false);
+
+        foreach (var version in versions)
+            yield return version;
+    }
+
+    private async Task<IReadOnlyList<RemoteUniversalPackageVersion>> GetVersionsAsync(string query, CancellationToken cancellationToken)
+    {
+        using var response = await this.http!.GetAsync(this.GetUrl(query), cancellationToken).ConfigureAwait(false);
         if (response.StatusCode == HttpStatusCode.NotFound)
             return [];
 
         response.EnsureSuccessStatusCode();
         using var json = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false), cancellationToken: cancellationToken).ConfigureAwait(false);
-        return json.RootElement.EnumerateArray().Select(RemoteUniversalPackageVersion.FromJson).OfType<RemoteUniversalPackageVersion>().ToList();
+        return json.RootElement.EnumerateArray().Select(v => RemoteUniversalPackageVersion.FromJson(v)).OfType<RemoteUniversalPackageVersion>().ToList();
     }
 
     /// <summary>
@@ -79,7 +106,8 @@ public sealed class UniversalFeedClient
 
             using var stream = manifest.Open();
             using var json = JsonDocument.Parse(stream);
-            if (RemoteUniversalPackageVersion.FromJson(json.RootElement) is { } package)
+            // A package file's time stands for its publish date, as upack.json has none.
+            if (RemoteUniversalPackageVersion.FromJson(json.RootElement, File.GetLastWriteTimeUtc(fileName)) is { } package)
                 yield return (package, fileName);
         }
     }

@@ -5,7 +5,7 @@ namespace Privobex.UPack.Net;
 
 public sealed class UniversalFeedEndpoint
 {
-    public UniversalFeedEndpoint(string uri, bool allowFileSystem)
+    public UniversalFeedEndpoint(string uri, bool allowFileSystem = false)
     {
         this.Uri = new Uri(uri);
         if (this.Uri.IsFile && !allowFileSystem)

@@ -114,7 +114,7 @@ internal sealed class BowerFeedHandler : FeedHandler<BowerFeed>
         using (var jsonWriter = new JsonTextWriter(context.Response.Output))
         {
             jsonWriter.WriteStartArray();
-            foreach (var package in feed.Search(searchTerm))
+            foreach (var package in feed.Search(searchTerm, null))
             {
                 WriteSinglePackage(jsonWriter, package);
             }
@@ -129,7 +129,7 @@ internal sealed class BowerFeedHandler : FeedHandler<BowerFeed>
         using (var jsonWriter = new JsonTextWriter(context.Response.Output))
         {
             jsonWriter.WriteStartArray();
-            foreach (var package in feed.GetPopularPackages())
+            foreach (var package in feed.GetPopularPackages(null))
             {
                 WriteSinglePackage(jsonWriter, package);
             }

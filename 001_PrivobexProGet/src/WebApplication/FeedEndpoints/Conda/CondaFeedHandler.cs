@@ -117,7 +117,7 @@ internal sealed partial class CondaFeedHandler : FeedHandler<CondaFeed>
                         // The buffer batches small writes before they reach the compressor.
                         // Disposing it flushes the buffer and closes the BZip2 stream, which
                         // writes its trailer and then closes the response stream.
-                        using var bzip2 = new BufferedStream(BZip2Stream.Create(context.Response.OutputStream, SharpCompress.Compressors.CompressionMode.Compress, leaveOpen: false, preserveUncompressedStreamBuffer: false));
+                        using var bzip2 = new BufferedStream(BZip2Stream.Create(context.Response.OutputStream, SharpCompress.Compressors.CompressionMode.Compress, decompressConcatenated: false, leaveOpen: false));
                         await feed.WriteRepoDataAsync(fullTextSearch, bzip2, context.CancellationToken);
                     }
                     else
@@ -144,7 +144,7 @@ internal sealed partial class CondaFeedHandler : FeedHandler<CondaFeed>
                     {
                         context.Response.ContentType = "application/x-tar";
 
-                        using var bzip2 = new BufferedStream(BZip2Stream.Create(context.Response.OutputStream, SharpCompress.Compressors.CompressionMode.Compress, leaveOpen: false, preserveUncompressedStreamBuffer: false));
+                        using var bzip2 = new BufferedStream(BZip2Stream.Create(context.Response.OutputStream, SharpCompress.Compressors.CompressionMode.Compress, decompressConcatenated: false, leaveOpen: false));
                         WriteChannelData(bzip2, packageInfos);
                     }
                     else
@@ -302,7 +302,7 @@ internal sealed partial class CondaFeedHandler : FeedHandler<CondaFeed>
             json.WriteNull("tags");
             json.WriteBoolean("text_prefix", package.TextPrefix);
             json.WriteNumber("timestamp", package.Timestamp);
-            json.WriteString("version", package.Version);
+            json.WriteString("version", package.Version.ToString());
 
             json.WriteEndObject();
         }

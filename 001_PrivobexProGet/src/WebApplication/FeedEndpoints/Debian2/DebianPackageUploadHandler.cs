@@ -41,8 +41,8 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Debian2
                 installOptions |= InstallPackageOptions.CreateOnly;
 
             await feed.AddPackageAsync(
-                input: context.Request.GetBufferlessInputStream(),
-                installOptions: installOptions,
+                stream: context.Request.GetBufferlessInputStream(),
+                options: installOptions,
                 new PackageInstallMetadata
                 {
                     DebianDistribution = deb,

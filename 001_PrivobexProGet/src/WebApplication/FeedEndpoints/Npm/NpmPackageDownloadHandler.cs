@@ -17,9 +17,9 @@ internal sealed partial class NpmPackageDownloadHandler : NpmFeedHandlerBase
 
         var purl = new PackageVersionId(
             new PackageNameId(
-                Type: FeedType.Npm,
-                Name: Uri.UnescapeDataString(match.Groups[2].Value),
-                Group: match.Groups[1].Success ? Uri.UnescapeDataString(match.Groups[1].Value) : null
+                type: FeedType.Npm,
+                name: Uri.UnescapeDataString(match.Groups[2].Value),
+                group: match.Groups[1].Success ? Uri.UnescapeDataString(match.Groups[1].Value) : null
             ),
             Version: Uri.UnescapeDataString(match.Groups[3].Value)
         );

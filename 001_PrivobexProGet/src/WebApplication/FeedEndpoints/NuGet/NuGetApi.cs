@@ -223,15 +223,15 @@ internal static partial class NuGetApi
 
             bool includeSymbols = feed.FeedType is not FeedType.NuGet
                 || !feed.StripSymbolFiles
-                || string.Equals(context.Request.QueryString["includeSymbols"], YNIndicator.Yes, StringComparison.OrdinalIgnoreCase);
+                || string.Equals(context.Request.QueryString["includeSymbols"], YNIndicator.Yes.ToString(), StringComparison.OrdinalIgnoreCase);
 
             bool includeSource = feed.FeedType is not FeedType.NuGet
                 || !feed.StripSourceCode
-                || string.Equals(context.Request.QueryString["includeSymbols"], YNIndicator.Yes, StringComparison.OrdinalIgnoreCase);
+                || string.Equals(context.Request.QueryString["includeSymbols"], YNIndicator.Yes.ToString(), StringComparison.OrdinalIgnoreCase);
 
             bool includeSignature = feed.FeedType is not FeedType.NuGet 
                 || !feed.StripSignature 
-                || string.Equals(context.Request.QueryString["includeSignature"], YNIndicator.Yes, StringComparison.OrdinalIgnoreCase);
+                || string.Equals(context.Request.QueryString["includeSignature"], YNIndicator.Yes.ToString(), StringComparison.OrdinalIgnoreCase);
 
             await TransmitPackageAsync(context, apiContext, package, packageFileName, includeSymbols, includeSource, includeSignature, feed);
         }
@@ -248,7 +248,7 @@ internal static partial class NuGetApi
                     throw new HttpException(404, "Package file is missing.");
 
                 var strip = !includeSymbols || !includeSource || !includeSignature;
-                strip = strip && package.PackageState != PackageState.Local ? ((NuGetConnector?)package.Connector)?.StripSymbols == true : strip;
+                strip = strip && package.PackageState != FeedPackageState.Local ? ((NuGetConnector?)package.Connector)?.StripSymbols == true : strip;
 
                 if (strip)
                 {

@@ -43,11 +43,11 @@ internal sealed partial class PubPackageInfoHandler : EndpointSubhandler<PubFeed
 
         writer.WritePropertyName("latest");
         // "latest" is the highest version, and it also appears again in "versions".
-        PubWriter.WritePackageInfo(writer, packages.Last(), feed, includeId: false);
+        PubWriter.WritePackageInfo(writer, packages.Last(), feed, writeMetadataLinks: false);
 
         writer.WriteStartArray("versions");
         foreach (var package in packages)
-            PubWriter.WritePackageInfo(writer, package, feed, includeId: false);
+            PubWriter.WritePackageInfo(writer, package, feed, writeMetadataLinks: false);
         writer.WriteEndArray();
 
         writer.WriteEndObject();

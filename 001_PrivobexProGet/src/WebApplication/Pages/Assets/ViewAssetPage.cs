@@ -198,7 +198,7 @@ internal sealed partial class ViewAssetPage : ProGetSimplePage, IScopedByFeed, I
                     "Additional Metadata",
                     new A(EditUserMetadataEntryPage.BuildUrl(this.Feed.Feed_Id, item.AssetItem_Id, null), "add")
                         .ToModalLink()
-                        .ToSecuredLink(ProGetSecuredTask.OverwriteFilesSameVersion, this.Feed.Feed_Id, requiresFeedDetails: true)
+                        .ToSecuredLink(ProGetSecuredTask.OverwriteFilesSameVersion, this.Feed.Feed_Id)
                 ),
                 GetUserMetadata(item, userMetadata)
             )

@@ -242,7 +242,7 @@ internal sealed class EditConnectorPage : ProGetSimplePage, IPrivilegesValidator
 
         // Only feeds of the same type on which the user may manage connectors are listed. The feed
         // named by AddToFeedId is preselected.
-        var ddlFeeds = new Select2(DB.Feeds_GetFeeds(includeSatelliteDetails: false)
+        var ddlFeeds = new Select2(DB.Feeds_GetFeeds()
             .Where(f => WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ConnectorsManage, f.Feed_Id) && f.FeedType_Name == this.FeedType)
             .OrderBy(f => f.Feed_Name)
             .Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString(), f.Feed_Id == this.AddToFeedId || connectorFeeds.Any(feed => feed.Feed_Id == f.Feed_Id))))

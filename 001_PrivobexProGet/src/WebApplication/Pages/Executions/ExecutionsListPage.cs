@@ -68,7 +68,7 @@ internal sealed class ExecutionsListPage : ProGetSimplePage
         );
         var ctlFeed = new Select(
             new Option("any feed", string.Empty),
-            from f in (await DB.Feeds_GetFeedsAsync(includeDeleted: false)).OrderBy(f => f.Feed_Name)
+            from f in (await DB.Feeds_GetFeedsAsync()).OrderBy(f => f.Feed_Name)
             select new Option(f.Feed_Name, f.Feed_Id.ToString())
         );
 

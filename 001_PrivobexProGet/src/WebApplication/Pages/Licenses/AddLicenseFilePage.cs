@@ -45,7 +45,7 @@ internal sealed class AddLicenseFilePage : ProGetSimplePage
         var purl = PackageVersionId.FromPUrl(PUrl.Parse(this.Purl));
         // Looks the package up by its exact purl first. Feeds that hold several packages per
         // version fall back to the first match by name and version. Otherwise it is a 404.
-        var pkg = await feed.GetPackageAsync(purl, includeLicenseDeclaration: true, this.Context.CancellationToken) ?? (feed.HasMultiplePackagesPerVersion ? await feed.GetPackagesAsync(purl.Name, purl.Version, includeLicenseDeclaration: true, this.Context.CancellationToken).FirstOrDefaultAsync(this.Context.CancellationToken) : null) ?? throw new HttpException(404, "Package not found.");
+        var pkg = await feed.GetPackageAsync(purl, cancellationToken: this.Context.CancellationToken) ?? (feed.HasMultiplePackagesPerVersion ? await feed.GetPackagesAsync(purl.Name, purl.Version, cancellationToken: this.Context.CancellationToken).FirstOrDefaultAsync(this.Context.CancellationToken) : null) ?? throw new HttpException(404, "Package not found.");
 
         // A remote package's file cannot be read, so the page offers only direct assignment and
         // stops.

@@ -35,7 +35,7 @@ internal sealed class BrowsePurlPage : ProGetSimplePage, IPrivilegesValidator
     {
         if (Privobex.ProGet.PUrl.TryParse(this.PUrl, out var purl))
         {
-            var feeds = await DB.Feeds_GetFeedsAsync(allFeedsAreWorkspaces: false);
+            var feeds = await DB.Feeds_GetFeedsAsync();
             // Feeds are kept only when their type maps to the purl's package type and the user may
             // list packages in that feed, so the redirect never points to a feed the user cannot
             // read.

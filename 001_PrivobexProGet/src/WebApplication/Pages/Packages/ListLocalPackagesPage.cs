@@ -90,7 +90,7 @@ internal sealed class ListLocalPackagesPage : ProGetSimplePage, IPrivilegesValid
                             new Span(p.Published_Date.ToLocalTime()),
                             new Span(p.Download_Count),
                             new ActionButtonContainer(
-                                new ModalHyperLink(DeletePackagePage.BuildUrl(p.Feed_Id, PackageVersionId.FromTable(p).Name, p.Package_Version, fromDetailsPage: false), " ")
+                                new ModalHyperLink(DeletePackagePage.BuildUrl(p.Feed_Id, PackageVersionId.FromTable(p).Name, p.Package_Version), " ")
                                 {
                                     Class = "icon delete",
                                     Visible = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeed, p.Feed_Id) && !BulkEdit

@@ -56,7 +56,7 @@ internal sealed class ListPackagesTilePage : ProGetSimplePage, IScopedByFeed
         {
             foreach (var viewInstruction in FeedWebAss.GetVisibleFeedUsageInstructions(this.PackageFeed))
             {
-                multibutton.AddLink(new ModalHyperLink(FeedUsageInstructionsPage.BuildUrl(feedId: PackageFeed.FeedId, usageInstructionId: viewInstruction.Id), viewInstruction.Name));
+                multibutton.AddLink(new ModalHyperLink(FeedUsageInstructionsPage.BuildUrl(feedId: PackageFeed.FeedId, instructionId: viewInstruction.Id), viewInstruction.Name));
             }
         }
 
@@ -135,7 +135,7 @@ internal sealed class ListPackagesTilePage : ProGetSimplePage, IScopedByFeed
             // is smaller, so group and name filters applied afterwards still have enough
             // candidates; e.g. PackageCount 20 still searches 1000, and PackageCount 5000 searches
             // 5000.
-            var result = await feed.SearchLatestPackagesAsync(partialName: string.Empty, maxResults: Math.Max(1000, feed.FeedConfig?.LayoutConfig?.PackageCount ?? 50), isPrerelease: false);
+            var result = await feed.SearchLatestPackagesAsync(query: string.Empty, maxCount: Math.Max(1000, feed.FeedConfig?.LayoutConfig?.PackageCount ?? 50), includePrerelease: false);
             // Connector errors are shown as a warning, but any packages returned are still listed
             // below it.
             if (result.Errors.Count > 0)

@@ -91,7 +91,7 @@ internal class PackageOverviewPage : PackagePageBase
 
         var package = this.Packages.OrderByDescending(p => p.PackageState != FeedPackageState.Local).First();
 
-        var analyzer = new PackageAnalyzer(includeQualityMetrics: false);
+        var analyzer = new PackageAnalyzer();
         var anal = (PackageAnalysisReport.Full)await analyzer.AnalyzeAsync(this.PackageFeed, package, true, this.PackageFeed.GetLatestPatchVersion, this.Context.CancellationToken);
         var (title, icon, box) = anal.Result switch
         {
@@ -347,7 +347,7 @@ internal class PackageOverviewPage : PackagePageBase
     {
         return this.Package.PackageState != FeedPackageState.Local
             ? new SimplePageControl("first pulling the package, and then setting the package status")
-            : new A(SetPackageStatusPage.BuildUrl(this.PackageFeed.FeedId, this.Package.PUrl), "setting the package status").ToModalLink().ToSecuredLink(ProGetSecuredTask.ManageFeeds, feedId: this.PackageFeed.FeedId, hideUnauthorized: true);
+            : new A(SetPackageStatusPage.BuildUrl(this.PackageFeed.FeedId, this.Package.PUrl), "setting the package status").ToModalLink().ToSecuredLink(ProGetSecuredTask.ManageFeeds, feedId: this.PackageFeed.FeedId, visible: false);
     }
 
     private SimplePageControl AddMigrationAlert()

@@ -45,8 +45,7 @@ internal sealed partial class PackagePageHandler : Handler
                 return new RedirectHandler(
                     BrowseAssetsPage.BuildUrl(
                         feed.Feed_Name,
-                        path: null,
-                        recursive: false
+                        path: null
                     )
                 );
             }

@@ -55,7 +55,7 @@ internal sealed partial class PoliciesEditor : Div
                 overridenRow = tblVulnerabilities.Body.Rows[0];
             }
 
-            foreach (var (assType, row) in DB.PgvdAssessmentTypes_GetPgvdAssessmentTypes(negated: false)
+            foreach (var (assType, row) in DB.PgvdAssessmentTypes_GetPgvdAssessmentTypes(false)
                 .Select(assType => (assType, implicitRule: assType.Severity_Code switch
                 {
                     "N" => PolicyRule.Compliant,

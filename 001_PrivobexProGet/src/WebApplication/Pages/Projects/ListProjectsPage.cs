@@ -88,7 +88,7 @@ internal sealed class ListProjectsPage : ProGetSimplePage, IPrivilegesValidator
                     // user can see a different subset than another. In bulk edit mode only
                     // projects the user may manage are listed, which keeps selectable rows limited
                     // to editable ones.
-                    if (WebUserContext.IsAuthorizedForTask(this.BulkEdit ? ProGetSecuredTask.AnalysisManager_Projects_Manage : ProGetSecuredTask.AnalysisManager_Projects_View, feedGroup_Id: project.FeedGroup_Id))
+                    if (WebUserContext.IsAuthorizedForTask(this.BulkEdit ? ProGetSecuredTask.AnalysisManager_Projects_Manage : ProGetSecuredTask.AnalysisManager_Projects_View, feedGroupId: project.FeedGroup_Id))
                     {
                         object latestBuildControl = project.Latest_ProjectBuild_Id == null ? new SimpleHtml.Span("No active builds") : new A(BuildOverviewPage.BuildUrl((int)project.Latest_ProjectBuild_Id), project.Latest_Build_Number);
                         rows.Add(

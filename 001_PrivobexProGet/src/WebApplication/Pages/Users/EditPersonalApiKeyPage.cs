@@ -113,7 +113,7 @@ internal sealed class EditPersonalApiKeyPage : ProGetSimplePage, IPrivilegesVali
                 }
 
                 // Only the hash is passed to storage; the plain key exists only in redirectUrl.
-                ProGetApiKey.CreateOrUpdateApiKey(existingKey?.ApiKey_Id, apiKeyBytes: apiKeyHash, name: txtName.Value.Trim().NullIf(string.Empty), description: txtDescription.Value, expirationDate: txtExpiration.Value?.ToDateTime(TimeOnly.MinValue).ToUniversalTime(), options: options);
+                ProGetApiKey.CreateOrUpdateApiKey(existingKey?.ApiKey_Id, keyText: null, keyBytes: apiKeyHash, name: txtName.Value.Trim().NullIf(string.Empty), description: txtDescription.Value, expirationDate: txtExpiration.Value?.ToDateTime(TimeOnly.MinValue).ToUniversalTime(), options: options, disabled: null);
             }
             else
             {
@@ -126,7 +126,7 @@ internal sealed class EditPersonalApiKeyPage : ProGetSimplePage, IPrivilegesVali
                     redirectUrl = DisplayApiKeyPage.BuildUrl(apiKeyText);
                 }
 
-                ProGetApiKey.CreateOrUpdateApiKey(existingKey?.ApiKey_Id, apiKeyText: apiKeyText, name: txtName.Value.Trim().NullIf(string.Empty), description: txtDescription.Value, expirationDate: txtExpiration.Value?.ToDateTime(TimeOnly.MinValue).ToUniversalTime(), options: options);
+                ProGetApiKey.CreateOrUpdateApiKey(existingKey?.ApiKey_Id, keyText: apiKeyText, keyBytes: null, name: txtName.Value.Trim().NullIf(string.Empty), description: txtDescription.Value, expirationDate: txtExpiration.Value?.ToDateTime(TimeOnly.MinValue).ToUniversalTime(), options: options, disabled: null);
             }
 
 

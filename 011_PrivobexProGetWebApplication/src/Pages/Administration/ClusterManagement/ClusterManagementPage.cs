@@ -11,7 +11,6 @@ using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Onboarding;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Serialization;
-using Privobex.ServiceMessaging;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
@@ -292,30 +291,6 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
     {
         var inclused = new SortedSet<int>();
 
-        if (ProGetServiceMessenger.Messenger is AggregateServiceMessengerClient aggregateClient)
-        {
-            // Refreshes the known endpoints without a reset before probing, so newly registered
-            // nodes can be reached.
-            await aggregateClient.UpdateAsync(forceReset: false).ConfigureAwait(false);
-
-            // All nodes are probed in parallel; any failure just leaves that node out of the set.
-            await Task.WhenAll(
-                nodes.Select(
-                    async node =>
-                    {
-                        try
-                        {
-                            await aggregateClient.SendMessageWithResponseAsync(node.ClusterNode_Id, new HeartbeatMessage()).ConfigureAwait(false);
-                            // The continuations can run concurrently, and SortedSet is not
-                            // thread-safe, so adds are serialized.
-                            lock (inclused)
-                                inclused.Add(node.ClusterNode_Id);
-                        }
-                        catch { }
-                    }
-                )
-            ).ConfigureAwait(false);
-        }
 
         return inclused;
     }
@@ -382,12 +357,6 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
                         "Reconnect Service Messenger",
                         async () =>
                         {
-                            if(ProGetServiceMessenger.Messenger is AggregateServiceMessengerClient aggregateClient)
-                            {
-                                // Forces a full reset of the messenger connections, unlike the
-                                // plain update used when the list is built.
-                                await aggregateClient.UpdateAsync(forceReset: true);
-                            }
                             // Closing with rebind reloads the list so the new connection state is
                             // shown.
                             this.CloseModalWindow(rebind: true);

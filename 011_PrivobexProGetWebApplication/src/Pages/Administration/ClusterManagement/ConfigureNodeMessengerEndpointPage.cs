@@ -67,8 +67,6 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement
                         {
                             // Reconnect only reloads the messenger client and never saves the text
                             // box, so an edited address is discarded by this button.
-                            if (ProGetServiceMessenger.Messenger is AggregateServiceMessengerClient client)
-                                await client.UpdateAsync();
 
                             this.CloseModalWindow(true);
                         })
@@ -84,8 +82,6 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement
                         // refreshed after the write so it reads the new address.
                         DB.ClusterNodes_SetMessengerEndpoint(this.ClusterNodeId, AH.CoalesceString(txtEndpointAddress.Value.Trim()));
                         
-                        if (ProGetServiceMessenger.Messenger is AggregateServiceMessengerClient client)
-                            await client.UpdateAsync();
 
                         this.CloseModalWindow(true);
                     }),

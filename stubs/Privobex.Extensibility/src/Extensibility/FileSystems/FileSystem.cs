@@ -43,6 +43,26 @@ public abstract class FileSystem : IDisposable
     /// </summary>
     public abstract IAsyncEnumerable<FileSystemItem> ListContentsAsync(string path, CancellationToken cancellationToken = default);
 
+    /// <summary>
+    /// The total size of the files in a directory (with <paramref name="recursive"/>, of its
+    /// subdirectories too); null when a file's size is unknown.
+    /// </summary>
+    public virtual async ValueTask<long?> GetDirectoryContentSizeAsync(string path, bool recursive, CancellationToken cancellationToken = default)
+    {
+        long total = 0;
+        await foreach (var item in this.ListContentsAsync(path, cancellationToken).ConfigureAwait(false))
+        {
+            var size = item.IsDirectory
+                ? (recursive ? await this.GetDirectoryContentSizeAsync(path.TrimEnd('/') + "/" + item.Name, true, cancellationToken).ConfigureAwait(false) : 0)
+                : item.Size;
+            if (size is null)
+                return null;
+            total += size.Value;
+        }
+
+        return total;
+    }
+
     public virtual async ValueTask<bool> FileExistsAsync(string fileName, CancellationToken cancellationToken = default)
     {
         var item = await this.GetInfoAsync(fileName, cancellationToken).ConfigureAwait(false);

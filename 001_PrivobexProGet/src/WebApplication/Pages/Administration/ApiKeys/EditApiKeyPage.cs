@@ -325,7 +325,7 @@ sealed class EditApiKeyPage : ProGetSimplePage
                             apiKeyRaw = ProGetApiKey.HashApiKey(key);
                         }
 
-                        ProGetApiKey.CreateOrUpdateApiKey(keyData?.ApiKey_Id, keyText: null, keyData: apiKeyRaw, displayName: displayName, description: description, expirationDate: expiration, options: options, disabled: !chkEnabled.Checked);
+                        ProGetApiKey.CreateOrUpdateApiKey(keyData?.ApiKey_Id, keyText: null, keyBytes: apiKeyRaw, name: displayName, description: description, expirationDate: expiration, options: options, disabled: !chkEnabled.Checked);
 
                     }
                     else
@@ -339,7 +339,7 @@ sealed class EditApiKeyPage : ProGetSimplePage
                             urlToRedirectTo = DisplayApiKeyPage.BuildUrl(apiKey: apiKeyText);
                         }
 
-                        ProGetApiKey.CreateOrUpdateApiKey(keyData?.ApiKey_Id, keyText: apiKeyText, keyData: null, displayName: displayName, description: description, expirationDate: expiration, options: options, disabled: !chkEnabled.Checked);
+                        ProGetApiKey.CreateOrUpdateApiKey(keyData?.ApiKey_Id, keyText: apiKeyText, keyBytes: null, name: displayName, description: description, expirationDate: expiration, options: options, disabled: !chkEnabled.Checked);
                     }
 
                     // A redirect happens only when a key was generated during this save, so that

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Privobex.Diagnostics;
 using Privobex.Extensibility;
 using Privobex.ProGet.Den;
+using ExtensionVersion = Privobex.UPack.UniversalPackageVersion;
 
 #nullable enable
 

@@ -24,7 +24,7 @@ internal sealed class ExtensionsOverviewPage : ProGetSimplePage
     [QueryStringArgument(IsOptional = true)]
     public bool BulkInstall { get; set; }
 
-    public static string BuildUrl(bool? bulkInstall = default) => BuildUrl(Arg(nameof(BulkInstall), bulkInstall));
+    public static string BuildUrl(bool? bulkInstall = default) => BuildUrl<ExtensionsOverviewPage>(Arg(nameof(BulkInstall), bulkInstall));
 
     private static string ExtensionsUrl => ProGetConfig.Extensions.UpdateFeedUrl;
 
@@ -469,7 +469,7 @@ internal sealed class ExtensionsOverviewPage : ProGetSimplePage
                 {
                     this.installedVersion = installed.Version.ToString();
                     if (available != null)
-                        this.updateAvailable = available.Version > installed.Version;
+                        this.updateAvailable = available.Version > new Privobex.UPack.UniversalPackageVersion(installed.Version.Major, installed.Version.Minor, Math.Max(installed.Version.Build, 0));
                 }
                 if (installed.LoadResult != null)
                     this.loaded = installed.LoadResult.Loaded;

@@ -13,6 +13,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
+using ExtensionVersion = Privobex.UPack.UniversalPackageVersion;
 
 #nullable enable
 
@@ -52,8 +53,8 @@ internal sealed class InstallExtensionVersionPage : ProGetSimplePage
         {
             // Matches either the name or the title, ignoring case, and leaves out the installed
             // version so only other versions are offered.
-            extensions = (await client.GetExtensionsAsync(includeExtensionsForOtherVersions: false, stableOnly: true).ConfigureAwait(false))
-                .Where(e => (e.Name.Equals(this.Extension, StringComparison.OrdinalIgnoreCase) || e.Title.Equals(this.Extension, StringComparison.OrdinalIgnoreCase)) && (this.InstalledVersion == null || e.Version != ExtensionVersion.TryParse(this.InstalledVersion)))
+            extensions = (await client.GetExtensionsAsync(allProducts: false, allVersions: true).ConfigureAwait(false))
+                .Where(e => e.Version.Prerelease == null && (e.Name.Equals(this.Extension, StringComparison.OrdinalIgnoreCase) || e.Title.Equals(this.Extension, StringComparison.OrdinalIgnoreCase)) && (this.InstalledVersion == null || e.Version != ExtensionVersion.TryParse(this.InstalledVersion)))
                 .OrderByDescending(e => e.Version);
         }
         catch

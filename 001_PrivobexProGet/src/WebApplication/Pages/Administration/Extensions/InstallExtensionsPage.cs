@@ -28,7 +28,7 @@ internal sealed class InstallExtensionsPage : ProGetSimplePage
     [QueryStringArgument(IsOptional = true)]
     public string? Extensions { get; set; }
 
-    public static string BuildUrl(string? extensions) => HttpArgumentProvider.BuildUrl<InstallExtensionsPage>(Arg(nameof(Extensions), extensions));
+    public static string BuildUrl(string? extensions = null) => HttpArgumentProvider.BuildUrl<InstallExtensionsPage>(Arg(nameof(Extensions), extensions));
 
     protected override void CreateChildControls()
     {

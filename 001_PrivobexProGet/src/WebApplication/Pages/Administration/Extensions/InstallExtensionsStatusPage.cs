@@ -59,5 +59,5 @@ internal sealed class InstallExtensionsStatusPage : ProGetSimplePage
     [AjaxMethod]
     private static void RestartWeb() => ExtensionsManager.Reload();
 
-    protected override void AddSideBySideResources() => this.IncludeClientResource(JavascriptResource.Create("~/pages/administration/extensions/installextensionsstatuspage.cs.js"));
+    protected override void AddSideBySideResources() => this.IncludeClientResource(new JavascriptResource("~/pages/administration/extensions/installextensionsstatuspage.cs.js"));
 }

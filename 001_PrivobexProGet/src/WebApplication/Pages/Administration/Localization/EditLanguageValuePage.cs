@@ -54,7 +54,7 @@ internal sealed class EditLanguageValuePage : ProGetSimplePage
                         "In order to customize a language, you first will need a clone of that language and then select the cloned language in your ",
                         new A(UserPreferencesPage.BuildUrl(), "User Preferences"),
                         ".",
-                        new P("View our ", PrivobexDocsLink.Localization(nameof(Localization), cmsPath: null), " documentation for more information.")
+                        new P("View our ", PrivobexDocsLink.Localization(nameof(Localization)), " documentation for more information.")
                     ),
                     new ActionButtonContainer(new ButtonLink(ListLanguagesPage.BuildUrl(), "View Languages") { Target = "_blank" })
                 ),

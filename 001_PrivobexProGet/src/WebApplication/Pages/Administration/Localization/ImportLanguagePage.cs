@@ -24,10 +24,10 @@ internal sealed class ImportLanguagePage : ProGetSimplePage
 
     protected override void CreateChildControls()
     {
-        AhFileUpload ctlFile;
-        InfoBox ctlExists;
+        AhFileUpload ctlFile = null;
+        InfoBox ctlExists = null;
         P pMessage;
-        PostBackButtonLink btnRename;
+        PostBackButtonLink btnRename = null;
 
         AhControls.Add(
             this.MainContent,

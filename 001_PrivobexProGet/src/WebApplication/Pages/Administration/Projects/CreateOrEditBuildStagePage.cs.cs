@@ -35,15 +35,15 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Projects
 
             // Archive count and days are required with a minimum of 1, even when archiving is off
             // and their field is hidden.
-            var txtStageName = new AhTextInput { Type = InputType.Text, Required = true, MaxLength = 100, FormName = "BuildStage[Name]", Placeholder = "e.g. Release, Deploy" };
-            var txtDisplaySequence = new AhTextInput { Type = InputType.Number, Required = true, Minimum = 0, FormName = "BuildStage[DisplaySequence]", Value = "10", ToolTip = "This can be used to order build stages on the build list page" };
+            var txtStageName = new AhTextInput { Required = true, MaxLength = 100, FormName = "BuildStage[Name]", Placeholder = "e.g. Release, Deploy" };
+            var txtDisplaySequence = new AhTextInput { Type = ValidationType.Number, Required = true, Minimum = 0, FormName = "BuildStage[DisplaySequence]", Value = "10", ToolTip = "This can be used to order build stages on the build list page" };
             var chkCreateIssues = new AhCheckboxInput { FormName = "BuildStage[CreateIssues]", Label = "Create issues for noncompliant packages built/inspected in this stage", ToolTip = "Set this field to false to collect coverage data without reporting noncompliance issues" };
             var chkArchiveBuild = new AhCheckboxInput { FormName = "BuildStage[ArchiveBuild]", Label = "Package archiving", ID = "ArchiveBuild" };
             // The choice only takes effect when the archiving checkbox is ticked; otherwise null
             // is stored.
-            var ddlBuildArchiving = new Select(new ListItemCollection(BuildStageArchiveBehavior.None, BuildStageArchiveBehavior.All, BuildStageArchiveBehavior.Released)) { FormName= "BuildStage[BuildArchiving]" };
-            var txtArchiveBuildCount = new AhTextInput { Type = InputType.Number, Required = true, Minimum = 1, FormName = "BuildStage[ArchiveBuildCount]", Value = "1", ToolTip = "Retain packages level built by up to this many builds per project" };
-            var txtArchiveAfterDays = new AhTextInput { Type = InputType.Number, Required = true, Minimum = 1, FormName = "BuildStage[ArchiveAfterDays]", Value = "30", ToolTip = "Retains any packages built in the past this many days per project" };
+            var ddlBuildArchiving = new Select(new Option(nameof(BuildStageArchiveBehavior.None)), new Option(nameof(BuildStageArchiveBehavior.All)), new Option(nameof(BuildStageArchiveBehavior.Released))) { FormName= "BuildStage[BuildArchiving]" };
+            var txtArchiveBuildCount = new AhTextInput { Type = ValidationType.Number, Required = true, Minimum = 1, FormName = "BuildStage[ArchiveBuildCount]", Value = "1", ToolTip = "Retain packages level built by up to this many builds per project" };
+            var txtArchiveAfterDays = new AhTextInput { Type = ValidationType.Number, Required = true, Minimum = 1, FormName = "BuildStage[ArchiveAfterDays]", Value = "30", ToolTip = "Retains any packages built in the past this many days per project" };
             var chkReleaseBuild = new AhCheckboxInput { FormName = "BuildStage[ReleaseBuild]", Label = "Release package version", ToolTip = "Packages built/inspected in this stage that are above the \"Version release level \" setting on their project will have their \"Release level\" set to reflect that. \"Release level\" is how ProGet indicates which versions of a package are recommended for use." };
 
             if (this.BuildStageId != null)
@@ -69,19 +69,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Projects
             }
 
             this.MainContent.Add(
-                new FormFieldGroup(
-                    "Stage Settings",
-                    new FormField("Stage name:", txtStageName),
-                    new FormField("Stage order:", txtDisplaySequence)
-                ),
-                new FormFieldGroup(
-                    "Issue Options",
-                    new FormField(chkCreateIssues)
-                ),
-                new FormFieldGroup(
-                    "Update Options",
-                    new FormField(chkArchiveBuild, ddlBuildArchiving),
-                    new FormField(
+                new SlimFormField("Stage name:", txtStageName) { Category = "Stage Settings" },
+                new SlimFormField("Stage order:", txtDisplaySequence) { Category = "Stage Settings" },
+                new SlimFormField(null, chkCreateIssues) { Category = "Issue Options" },
+                new SlimFormField(null, chkArchiveBuild, ddlBuildArchiving) { Category = "Update Options" },
+                new Hideable(
+                    new SlimFormField(
                         "Retain packages from:",
                         new SimplePageControl(
                             "up to ",
@@ -90,9 +83,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Projects
                             txtArchiveAfterDays,
                             " days old"
                         )
-                    ).WithDependency(chkArchiveBuild, true),
-                    new FormField(chkReleaseBuild)
-                )
+                    ) { Category = "Update Options" }
+                ) { Hideable.ShowIfChecked(chkArchiveBuild) },
+                new SlimFormField(null, chkReleaseBuild) { Category = "Update Options" }
             );
             // The title is set after the attribute's default, so editing shows "Edit Stage".
             this.Title = this.BuildStageId == null ? "Create Stage" : "Edit Stage";

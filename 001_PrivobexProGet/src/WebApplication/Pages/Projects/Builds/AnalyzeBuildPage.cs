@@ -56,7 +56,7 @@ internal sealed class AnalyzeBuildPage : ProjectBuildPageBase
                     {
                         // Auditing is off for this on-demand run; the analyzer is disposed when
                         // this branch ends.
-                        using var analyzer = new ProjectBuildAnalyzer(dispatchAuditing: false);
+                        using var analyzer = new ProjectBuildAnalyzer();
 
                         // The request's cancellation token is passed, so the analysis stops if the
                         // client disconnects.

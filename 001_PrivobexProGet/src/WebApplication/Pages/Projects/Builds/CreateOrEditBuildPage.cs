@@ -203,10 +203,10 @@ internal sealed class CreateOrEditBuildPage : ProGetSimplePage, IScopedByFeedGro
                             build?.ProjectBuildStage_Name ?? buildstage,
                             ddlStatus.SelectedValue,
                             config.ToPersistedObjectXml(),
-                            last_analyzed_date: build?.LastAnalyzed_Date,
-                            last_analyzed_result_code: build?.LastAnalyzed_Result_Code,
-                            vulnerability_count: build?.Vulnerability_Count,
-                            projectBuildId: this.ProjectBuildId
+                            LastAnalyzed_Date: build?.LastAnalyzed_Date,
+                            LastAnalyzed_Result_Code: build?.LastAnalyzed_Result_Code,
+                            Vulnerability_Count: build?.Vulnerability_Count,
+                            ProjectBuild_Id: this.ProjectBuildId
                         );
 
                         this.CloseModalWindow(true);

@@ -75,6 +75,6 @@ internal sealed class ExportSbomPage : ProjectBuildPageBase
     [AjaxMethod]
     private static Task ExportSbom(AhHttpContext context)
     {
-        return BomUtil.ExportAsync(context, feedGroupId => Security.WebUserContext.ValidatePrivileges(requiredTask: ProGetSecuredTask.ViewBuild, feedGroupId: feedGroupId));
+        return BomUtil.ExportAsync(context, feedGroupId => Security.WebUserContext.ValidatePrivileges(task: ProGetSecuredTask.ViewBuild, feedGroupId: feedGroupId));
     }
 }

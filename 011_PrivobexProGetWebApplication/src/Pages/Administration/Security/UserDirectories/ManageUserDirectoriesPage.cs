@@ -31,7 +31,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
 internal sealed class ManageUserDirectoriesPage : SecurityPageBase
 {
     public const string PageTitle = "Domains / User Directories";
-    public static string BuildUrl() => HttpArgument.BuildUrl<ManageUserDirectoriesPage>();
+    public static string BuildUrl() => HttpArgumentProvider.BuildUrl<ManageUserDirectoriesPage>();
 
     protected override void AddMainContent(IList<ISimpleControl> mainContent)
     {
@@ -119,7 +119,7 @@ internal sealed class ManageUserDirectoriesPage : SecurityPageBase
                         },
                         new ActionHyperLink(ActionHandlerDirective.Create(SetUserDirectoryEnabled, d.UserDirectory_Id, !d.Enabled_Indicator), d.Enabled_Indicator ? "disable" : "enable") { RefreshOnClose = true },
                         " | ",
-                        new A(CreateOrEditUserDirectoryPage.BuildUrl(directoryId: d.UserDirectory_Id), "edit").ToModalLink(refreshOnClose: true)
+                        new A(CreateOrEditUserDirectoryPage.BuildUrl(id: d.UserDirectory_Id), "edit").ToModalLink(refreshOnClose: true)
                     )
                 )
             );

@@ -36,7 +36,7 @@ internal sealed class CreateOrEditFeedGroupPage : ProGetSimplePage
         // Save handler relies on that to create instead of update.
         var group = DB.FeedGroups_GetGroups().FirstOrDefault(g => g.FeedGroup_Id == this.FeedGroupId);
 
-        var allFeeds = DB.Feeds_GetFeeds(incomingPackagesOnly: true).OrderBy(f => f.Feed_Name).ToList();
+        var allFeeds = DB.Feeds_GetFeeds().OrderBy(f => f.Feed_Name).ToList();
         // Only a group being edited gets preselected feeds; a new group starts empty even though
         // feeds without a group also have a null FeedGroup_Id.
         var ddlFeeds = new TagTextBox(allFeeds.Select(f => f.Feed_Name), (this.FeedGroupId == null ? Array.Empty<Data.Tables.Feeds>() : allFeeds.Where(f => f.FeedGroup_Id == this.FeedGroupId)).Select(f => f.Feed_Name));
@@ -72,7 +72,7 @@ internal sealed class CreateOrEditFeedGroupPage : ProGetSimplePage
                         // one. An unchanged name on an existing group reuses its id, so group
                         // cannot be null there.
                         var feedGroupId = !string.Equals(name, group?.FeedGroup_Name)
-                            ? context.FeedGroups_CreateOrUpdateGroup(name, group?.FeedGroup_Id)!.Value
+                            ? context.FeedGroups_CreateOrUpdateGroup(name, FeedGroup_Id: group?.FeedGroup_Id)!.Value
                             : group!.FeedGroup_Id;
                         // Membership goes in as comma-separated id lists, e.g. feeds 3 and 7
                         // become "3,7"; an empty selection sends an empty string.

@@ -50,7 +50,7 @@ internal sealed class ManageFeedAndProjectGroupsPage : ProGetSimplePage
         var groups = DB.FeedGroups_GetGroups();
         // Ungrouped feeds are dropped before grouping, so the "?? 0" fallback never applies; a
         // group with no members gets an empty sequence from the lookup and a count of 0.
-        var feeds = DB.Feeds_GetFeeds(incomingPackagesOnly: true).Where(f => f.FeedGroup_Id != null).ToLookup(f => f.FeedGroup_Id ?? 0);
+        var feeds = DB.Feeds_GetFeeds().Where(f => f.FeedGroup_Id != null).ToLookup(f => f.FeedGroup_Id ?? 0);
         var projects = DB.Projects_GetProjects().Where(f => f.FeedGroup_Id != null).ToLookup(p => p.FeedGroup_Id ?? 0);
 
         foreach (var group in groups)

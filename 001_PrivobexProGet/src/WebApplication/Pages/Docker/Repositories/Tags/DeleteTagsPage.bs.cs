@@ -47,7 +47,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
             {
                 // Only local tags count; cached tags are left out, and under strict versioning
                 // virtual tags are hidden so only concrete tags can be picked.
-                tags = (await feed.GetRepositoryTagsAsync(repository.Repository_Name, remote: false))
+                tags = (await feed.GetRepositoryTagsAsync(repository.Repository_Name, queryConnectors: false))
                     .Where(t => !t.Cached_Indicator && (!feed.EnableStrictVersioning || !DockerVirtualTag.TryParse(t.Tag_Name, out var _)))
                     .ToList();
             }

@@ -55,7 +55,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
             if (!repository.IsLocal) throw new Exception($"Repository {repository.Repository_Name} is not Local.");
 
             var feed = (DockerFeed)Feed.GetFeed(this.repositoryLazy.Value.Feed_Id);
-            var image = await feed.GetImageAsync(repository.Repository_Name, this.Tag, includeLayers: false) ?? throw new Exception($"Image {this.Tag} not found.");
+            var image = await feed.GetImageAsync(repository.Repository_Name, this.Tag) ?? throw new Exception($"Image {this.Tag} not found.");
 
             this.Title = $"Promote {repository.Repository_Name} from {feed.FeedName}";
 

@@ -51,7 +51,7 @@ internal sealed class ConfigurePromoteToFeedPage : ProGetSimplePage, IScopedByFe
         // Only feeds of the same type that the user may manage are listed, and the feed itself is
         // left out.
         ddlFeed.Items.AddRange(
-            DB.Feeds_GetFeeds(includePromotion: false)
+            DB.Feeds_GetFeeds()
                 .Where(f => WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.Admin_ManageFeed, f.Feed_Id) && f.FeedType_Name == feed.Data.FeedType_Name && f.Feed_Id != feed.FeedId)
                 .OrderBy(f => f.Feed_Name)
                 .Select(f => new SelectListItem(f.Feed_Name, f.Feed_Id.ToString(), f.Feed_Id == this.FeedId))
