@@ -161,9 +161,9 @@ public sealed class AhHttpResponse
     /// Sends <paramref name="stream"/> as the response body, unbuffered, as an attachment named
     /// <paramref name="fileName"/> when one is given.
     /// </summary>
-    public async Task TransmitStreamAsync(Stream stream, string? fileName = null, string? contentType = null, long? expectedFileSize = null)
+    public async Task TransmitStreamAsync(Stream stream, string? fileName = null, string? contentType = null, long? length = null)
     {
-        this.PrepareTransmit(stream, fileName, contentType, expectedFileSize);
+        this.PrepareTransmit(stream, fileName, contentType, length);
         await stream.CopyToAsync(this.outputStream, this.context.CancellationToken).ConfigureAwait(false);
     }
     public void TransmitStream(Stream stream, string? fileName = null, string? contentType = null, long? length = null)

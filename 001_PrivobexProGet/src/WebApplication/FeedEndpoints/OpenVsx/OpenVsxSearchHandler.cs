@@ -3,7 +3,6 @@ using System.Threading;
 using Privobex.ProGet.Feeds.OpenVsx;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
-using static Privobex.ProGet.Feeds.OpenVsx.OpenVsxApi;
 using Privobex.ProGet.Feeds.OpenVsx.OpenVsxApi;
 
 #nullable enable

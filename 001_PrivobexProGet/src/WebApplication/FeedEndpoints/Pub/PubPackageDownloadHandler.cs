@@ -34,7 +34,7 @@ internal sealed partial class PubPackageDownloadHandler : EndpointSubhandler<Pub
         using var packageStream = await feed.DownloadPackageAsync(package, apiContext, OpenPackageOptions.Default, context.CancellationToken)
             ?? throw new HttpException(404, $"Package {packageName} {packageVersion} not found.");
 
-        await context.Response.TransmitStreamAsync(packageStream, package.FileName, "application/octet-stream", expectedFileSize: package.Size);
+        await context.Response.TransmitStreamAsync(packageStream, package.FileName, "application/octet-stream", length: package.Size);
         return true;
     }
 

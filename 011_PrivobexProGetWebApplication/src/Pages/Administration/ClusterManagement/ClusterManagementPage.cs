@@ -284,13 +284,31 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
 
 
     /// <summary>
-    /// Returns the ids of the given service nodes that answered a heartbeat message; empty when the
-    /// messenger is not the aggregate client.
+    /// Returns the ids of the given service nodes that answered a heartbeat message.
     /// </summary>
     private static async Task<SortedSet<int>> GetInclusedMessengerEndpointsAsync(IEnumerable<ClusterNodes2> nodes)
     {
         var inclused = new SortedSet<int>();
 
+        {
+            // All nodes are probed in parallel; any failure just leaves that node out of the set.
+            await Task.WhenAll(
+                nodes.Select(
+                    async node =>
+                    {
+                        try
+                        {
+                            await ProGetServiceMessenger.SendMessageWithResponseAsync(node.ClusterNode_Id, new HeartbeatMessage()).ConfigureAwait(false);
+                            // The continuations can run concurrently, and SortedSet is not
+                            // thread-safe, so adds are serialized.
+                            lock (inclused)
+                                inclused.Add(node.ClusterNode_Id);
+                        }
+                        catch { }
+                    }
+                )
+            ).ConfigureAwait(false);
+        }
 
         return inclused;
     }

@@ -11,7 +11,7 @@ namespace Privobex.Extensibility.FileSystems;
 /// <summary>
 /// A store of files and directories addressed by '/'-separated paths relative to its root.
 /// </summary>
-public abstract class FileSystem : IDisposable
+public abstract class FileSystem : IDisposable, IAsyncDisposable
 {
     /// <summary>
     /// By default the file system's [DisplayName], or else its class name.
@@ -135,6 +135,11 @@ public abstract class FileSystem : IDisposable
     public virtual void Dispose()
     {
         GC.SuppressFinalize(this);
+    }
+    public virtual ValueTask DisposeAsync()
+    {
+        this.Dispose();
+        return ValueTask.CompletedTask;
     }
 
     private static string GetPartName(string fileName, int part) => $"{fileName}.part{part}";
