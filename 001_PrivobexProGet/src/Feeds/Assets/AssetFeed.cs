@@ -765,7 +765,6 @@ public sealed partial class AssetFeed : Feed<AssetConnector>, IRetentionFeed<Ass
 	}
 
 	[GeneratedRegex(@"[/\\]+")]
-	[GeneratedCode("System.Text.RegularExpressions.Generator", "10.0.15.3008")]
 	private static partial Regex DuplicateSeparatorRegex();
 
 	private async Task CheckAsync(string checkPath, string sourcePath = null)

@@ -2,7 +2,7 @@ using System.Text.RegularExpressions;
 
 namespace Privobex.ProGet.Feeds.Cran;
 
-public interface ICranPackage : IPackageMetadata
+public partial interface ICranPackage : IPackageMetadata
 {
     string Path { get; }
     string Extension { get; }
