@@ -201,7 +201,7 @@ public sealed class ActivityDispatchContext : IVariableEvaluationContext, IVaria
             ArrayTextValue a => new([.. a.Items.Select(GetRuntimeValue)]),
             MapTextValue map => new(map.Map.ToDictionary(v => v.Key, v => GetRuntimeValue(v.Value))),
             LiteralTextValue lit => new(lit.Text),
-            _ => $"<{value.GetType().Name} is invalid>"
+            _ => (RuntimeValue)$"<{value.GetType().Name} is invalid>"
         };
     }
     /// <summary>

@@ -20,6 +20,12 @@ public abstract class ScheduledTaskBase : ILogSink
     /// </summary>
     public Action<IMessage>? MessageLogged { get; set; }
 
+    /// <summary>
+    /// What the task is doing now and how far along it is, shown while it runs.
+    /// </summary>
+    public string? StatusMessage { get; set; }
+    public int? PercentComplete { get; set; }
+
     public abstract Task ExecuteAsync(ScheduledTaskContext context);
 
     public void Log(IMessage message) => this.MessageLogged?.Invoke(message);

@@ -37,6 +37,8 @@ namespace Privobex.ProGet.WebApplication
             return (ActiveExecutionStatus?)await Client.Value.SendMessageWithResponseAsync(new GetExecutionStatusMessage(executionId)).ConfigureAwait(false);
         }
 
+        public static Task<object?> SendMessageWithResponseAsync(int clusterNodeId, object message) => Client.Value.SendMessageWithResponseAsync(message, clusterNodeId);
+
         public static async Task<TaskRunnerStatus[]> GetExecuterStatusAsync()
         {
             try
@@ -112,10 +114,10 @@ namespace Privobex.ProGet.WebApplication
                 }
             }
 
-            public Task<object?> SendMessageWithResponseAsync(object message, CancellationToken cancellationToken = default)
+            public Task<object?> SendMessageWithResponseAsync(object message, int? targetNodeId = null, CancellationToken cancellationToken = default)
             {
                 if (this.dbQueue is not null)
-                    return this.dbQueue.SendMessageWithResponseAsync(message, null, cancellationToken);
+                    return this.dbQueue.SendMessageWithResponseAsync(message, targetNodeId, cancellationToken);
                 return InternalMessageQueue.Instance.SendMessageToServiceAsync(message);
             }
             public async IAsyncEnumerable<object?> BroadcastMessageWithResponsesAsync(object message, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)

@@ -214,7 +214,7 @@ public abstract class AhWebHost
         }
     }
 
-    private static X509Certificate2? LoadCertificate(PrivobexProductCertificateConfiguration? config)
+    public static X509Certificate2? LoadCertificate(PrivobexProductCertificateConfiguration? config)
     {
         if (config == null)
             return null;

@@ -35,6 +35,10 @@ public sealed class DebianPackage : IEnumerable<KeyValuePair<string, string>>
     public string Architecture => this.fields.GetValueOrDefault("Architecture") ?? "all";
     public DebianVersion DebianVersion => DebianVersion.Parse(this.Version);
     public PackageVersionId PUrl => DebianFeed.CreatePUrl(this.Component, this.Name, this.Architecture, this.Version);
+    /// <summary>
+    /// When the package was published to the feed; null for a package read from a file.
+    /// </summary>
+    public DateTime? PublishDate { get; private init; }
 
     /// <summary>
     /// A stored package: the row's manifest holds the control paragraph, its group the component.
@@ -42,7 +46,7 @@ public sealed class DebianPackage : IEnumerable<KeyValuePair<string, string>>
     public static DebianPackage FromTable(FeedPackageVersions_Extended row)
     {
         var fields = DebianControlHelper.Read(row.Manifest_Bytes);
-        return new DebianPackage(row.PackageGroup_Name ?? "main", row.Package_Name, row.Package_Version, fields);
+        return new DebianPackage(row.PackageGroup_Name ?? "main", row.Package_Name, row.Package_Version, fields) { PublishDate = row.Published_Date };
     }
     /// <summary>
     /// Reads the control file of a .deb archive (an ar archive holding control.tar[.gz|.xz|.zst]).

@@ -122,36 +122,13 @@ public sealed class ParsedNuGetPackage : NuGetPackageMetadata
     }
 
     /// <summary>
-    /// MSF layout: the superblock gives the block size and the block holding the list of directory
-    /// blocks; the directory lists each stream's size and blocks; stream 1 (the PDB info stream)
-    /// starts with version, signature, age and GUID.
+    /// Stream 1 of the MSF file (the PDB info stream) starts with version, signature, age and GUID.
     /// </summary>
     private static (Guid Guid, int Age)? ReadMsfPdbSignature(ReadOnlySpan<byte> data)
     {
-        var blockSize = BinaryPrimitives.ReadInt32LittleEndian(data[32..]);
-        var directorySize = BinaryPrimitives.ReadInt32LittleEndian(data[44..]);
-        var blockMapBlock = BinaryPrimitives.ReadInt32LittleEndian(data[52..]);
-        if (blockSize <= 0 || directorySize <= 0)
+        var info = PdbFile.ReadMsfStream(data, 1);
+        if (info == null || info.Length < 28)
             return null;
-
-        var directoryBlockCount = (directorySize + blockSize - 1) / blockSize;
-        var directory = new byte[directoryBlockCount * blockSize];
-        for (int i = 0; i < directoryBlockCount; i++)
-        {
-            var block = BinaryPrimitives.ReadInt32LittleEndian(data[(blockMapBlock * blockSize + i * 4)..]);
-            data.Slice(block * blockSize, blockSize).CopyTo(directory.AsSpan(i * blockSize));
-        }
-
-        var streamCount = BinaryPrimitives.ReadInt32LittleEndian(directory);
-        if (streamCount < 2)
-            return null;
-
-        // Stream 0's blocks come first in the block list; stream 1's first block follows them.
-        var stream0Size = BinaryPrimitives.ReadInt32LittleEndian(directory.AsSpan(4));
-        var stream0Blocks = stream0Size > 0 ? (stream0Size + blockSize - 1) / blockSize : 0;
-        var stream1Block = BinaryPrimitives.ReadInt32LittleEndian(directory.AsSpan(4 + streamCount * 4 + stream0Blocks * 4));
-
-        var info = data.Slice(stream1Block * blockSize, 28);
-        return (new Guid(info.Slice(12, 16)), BinaryPrimitives.ReadInt32LittleEndian(info[8..]));
+        return (new Guid(info.AsSpan(12, 16)), BinaryPrimitives.ReadInt32LittleEndian(info.AsSpan(8)));
     }
 }

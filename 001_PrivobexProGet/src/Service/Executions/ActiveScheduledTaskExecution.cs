@@ -58,7 +58,7 @@ namespace Privobex.ProGet.Service.Executions
             }
         }
         public override void Cancel() => this.cancellationTokenSource.Cancel();
-        public override ActiveExecutionStatus GetStatus() => new ActiveExecutionStatus();
+        public override ActiveExecutionStatus GetStatus() => new ActiveExecutionStatus(this.scheduledTask.StatusMessage is { } message ? new OperationStatus(message) : null, this.scheduledTask.PercentComplete);
 
         protected override void Dispose(bool disposing)
         {

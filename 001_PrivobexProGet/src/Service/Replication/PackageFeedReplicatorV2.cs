@@ -85,8 +85,24 @@ internal sealed partial class PackageFeedReplicatorV2 : FeedReplicator
         using var stream = await response.GetPossiblyCompressedStreamAsync(cancellationToken);
         using var bufferedStream = new BufferedStream(stream);
 
+        var result = await this.ProcessRemoteFeedStateAsync(bufferedStream, cancellationToken);
+        if (!result && remoteStateNumber is not null)
+        {
+            // nothing to do, so just record the remote state as caught up
+            this.SetRemoteFeedStateNumber(remoteStateNumber.GetValueOrDefault());
+        }
+
+        return result;
+    }
+
+    /// <summary>
+    /// Reads the remote feed's state (the v3 list response) and computes the package, symbol and tag differences.
+    /// </summary>
+    /// <returns><see langword="true"/> if there is anything to do; otherwise, <see langword="false"/>.</returns>
+    protected override async ValueTask<bool> ProcessRemoteFeedStateAsync(Stream stream, CancellationToken cancellationToken)
+    {
         var packageReader = new TinyPackageReader();
-        var remoteState = this.ReadRemoteState(bufferedStream, packageReader, cancellationToken);
+        var remoteState = this.ReadRemoteState(stream, packageReader, cancellationToken);
 
         // Calculate differences in package data between the two feeds
         this.packageDiffs = await FeedDiffs.ComputeDiffsAsync<TinyPurl, TinyPackageInfo, PackageToReplicate>(
@@ -122,14 +138,7 @@ internal sealed partial class PackageFeedReplicatorV2 : FeedReplicator
         this.symbolDiffs.RemoveDisqualified(this.Config);
         this.tagDiffs.RemoveDisqualified(this.Config);
 
-        var result = this.packageDiffs.AnythingToDo() || this.symbolDiffs.AnythingToDo() || this.tagDiffs.AnythingToDo();
-        if (!result && remoteStateNumber is not null)
-        {
-            // nothing to do, so just record the remote state as caught up
-            this.SetRemoteFeedStateNumber(remoteStateNumber.GetValueOrDefault());
-        }
-
-        return result;
+        return this.packageDiffs.AnythingToDo() || this.symbolDiffs.AnythingToDo() || this.tagDiffs.AnythingToDo();
     }
 
     public override void Log(IMessage message)

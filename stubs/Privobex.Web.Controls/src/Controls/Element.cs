@@ -67,8 +67,15 @@ public class Element : SimplePageControl
         }
     }
 
+    /// <summary>
+    /// Raised just before the element is written, so handlers can still change its attributes or
+    /// hide it.
+    /// </summary>
+    public event EventHandler<AttributeMungeEventArgs>? AttributeMunge;
+
     protected override void WriteHtml(SlimHtmlTextWriter writer)
     {
+        this.AttributeMunge?.Invoke(this, new AttributeMungeEventArgs(this.Attributes));
         if (!this.Visible)
             return;
 
@@ -82,6 +89,11 @@ public class Element : SimplePageControl
         this.WriteInnerHtml(writer);
         writer.WriteEndTag();
     }
+}
+
+public sealed class AttributeMungeEventArgs(AttributeCollection attributes) : EventArgs
+{
+    public AttributeCollection Attributes { get; } = attributes;
 }
 
 /// <summary>

@@ -49,3 +49,19 @@ public class RenderJQueryDocReadyDelegator(Action<SlimHtmlTextWriter> write) : S
         writer.Write("});</script>");
     }
 }
+
+/// <summary>
+/// A script element whose code the delegate writes when the page renders.
+/// </summary>
+public class RenderClientScriptDelegator(Action<SlimHtmlTextWriter> write) : SimplePageControl
+{
+    protected override void WriteHtml(SlimHtmlTextWriter writer)
+    {
+        if (!this.Visible)
+            return;
+
+        writer.Write("<script type=\"text/javascript\">");
+        write(writer);
+        writer.Write("</script>");
+    }
+}

@@ -91,6 +91,14 @@ public class LeftAlignedButtonContainer : Div
 }
 
 /// <summary>
+/// A row of buttons laid out as a flex box, for buttons inside page content.
+/// </summary>
+public class FlexActionButtonContainer : Div
+{
+    public FlexActionButtonContainer(params object?[] content) : base(content) => this.Class = "action-button-container flex";
+}
+
+/// <summary>
 /// Buttons within a line of text; Small makes them smaller.
 /// </summary>
 public class InlineButtonContainer : Span

@@ -255,6 +255,10 @@ public abstract class SimplePageBase : IHttpAsyncHandler, Privobex.Diagnostics.I
     /// An object whose properties fill the $NAME$ fields of the page footer.
     /// </summary>
     protected virtual object? GetAdditionalFauxMasterPageReplacements() => null;
+    /// <summary>
+    /// The frame the page is drawn in (a modal page never gets the site's header and footer).
+    /// </summary>
+    protected virtual FauxMasterPage FauxMasterPage => FauxMasterPages.SitePage;
 
     private async Task ProcessPostBackAsync(List<SimplePageControl> controls)
     {
@@ -313,7 +317,7 @@ public abstract class SimplePageBase : IHttpAsyncHandler, Privobex.Diagnostics.I
 
         writer.WriteStartTag("body");
         writer.WriteAttribute("class", this.IsModal ? "modal-page" : null);
-        if (!this.IsModal)
+        if (!this.IsModal && this.FauxMasterPage.ShowChrome)
         {
             this.GetNotificationBar().WriteHtml(writer);
             writer.WriteStartTag("header");
@@ -344,7 +348,7 @@ public abstract class SimplePageBase : IHttpAsyncHandler, Privobex.Diagnostics.I
         writer.WriteEndTag();
         writer.WriteEndTag();
 
-        if (!this.IsModal)
+        if (!this.IsModal && this.FauxMasterPage.ShowChrome)
             writer.Write(this.FillFooter());
 
         writer.WriteEndTag();

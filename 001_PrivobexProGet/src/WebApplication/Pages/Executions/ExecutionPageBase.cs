@@ -31,7 +31,7 @@ internal abstract class ExecutionPageBase : ProGetSimplePage, IPrivilegesValidat
 
         // handle a weird case where when this is a feed-level execution but somehow the Feed_Id isn't populated
         int? feedId = this.ExecutionInfo.Feed_Id;
-        if (feedId is null && this.ExecutionInfo.Execution_Configuration != null && Persistence.TryDeserializeFromPersistedObjectXml<DeleteFeedExecution>(this.ExecutionInfo.Execution_Configuration, out var config))
+        if (feedId is null && this.ExecutionInfo.Execution_Configuration != null && Persistence.TryDeserializeFromPersistedObjectXml<ProGet.Executions.DeleteFeedExecution>(this.ExecutionInfo.Execution_Configuration, out var config))
             feedId = config.FeedId;
 
         WebUserContext.ValidatePrivileges(ProGetSecuredTask.ManageFeeds, feedId);

@@ -342,7 +342,7 @@ internal sealed class ImportWithImporterPage : ProGetSimplePage, IScopedByFeed
             {
                 this.MainContent.Add(
                     InfoBox.Error("An unexpected error occurred: credentials aren't configured. Close this window and try again."),
-                    new ActionButtonContainer(new CloseModalOptions())
+                    new ActionButtonContainer(new CloseModalButtonLink())
                 );
                 return;
             }

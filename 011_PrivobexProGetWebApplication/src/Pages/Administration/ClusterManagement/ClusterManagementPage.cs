@@ -353,7 +353,7 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
                     "Cannot Connect to Service Messenger", 
                     new SimplePageControl(
                         new P("The service messenger is a nonessential component that improves the user experience of ProGet by displaying real-time information from service nodes. When it's not available, information in the Web UI may be delayed by a few seconds to a minute."),
-                        new P("To get the messenger working, verify that port #", ProGetConfig.Service.MessengerPort," is accessible on the server node you clicked on. Then, restart the ProGet service",
+                        new P("To get the messenger working, restart the ProGet service on the server node you clicked on",
                         "and finally click the Reconnect button below.")
                     ),
                      iconType: "shrug.svg"

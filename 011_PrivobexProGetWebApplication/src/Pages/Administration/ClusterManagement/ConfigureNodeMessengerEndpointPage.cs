@@ -65,9 +65,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement
                     new LeftAlignedButtonContainer(
                         new PostBackButtonLink("Reconnect Service Messenger", async () =>
                         {
-                            // Reconnect only reloads the messenger client and never saves the text
-                            // box, so an edited address is discarded by this button.
-
+                            // Reconnect never saves the text box, so an edited address is
+                            // discarded by this button.
                             this.CloseModalWindow(true);
                         })
                         {
@@ -78,11 +77,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement
                     new PostBackButtonLink("Save", async () =>
                     {
                         // Trimmed input is coalesced, so whitespace-only input is stored as null
-                        // (the global setting) rather than as an empty string. The messenger is
-                        // refreshed after the write so it reads the new address.
+                        // (the global setting) rather than as an empty string.
                         DB.ClusterNodes_SetMessengerEndpoint(this.ClusterNodeId, AH.CoalesceString(txtEndpointAddress.Value.Trim()));
                         
-
                         this.CloseModalWindow(true);
                     }),
                     new CloseModalButtonLink()

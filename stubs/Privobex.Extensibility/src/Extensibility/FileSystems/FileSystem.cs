@@ -24,6 +24,12 @@ public abstract class FileSystem : IDisposable, IAsyncDisposable
     public abstract bool CaseSensitive { get; }
 
     /// <summary>
+    /// Whether downloads may be redirected to an item's <see cref="FileSystemItem.PublicUrl"/>;
+    /// false unless a file system with public URLs says otherwise.
+    /// </summary>
+    public virtual bool UsePublicUrlForDownloads => false;
+
+    /// <summary>
     /// Returns null when the file does not exist.
     /// </summary>
     public abstract Task<Stream?> OpenReadAsync(string fileName, FileAccessHints hints = FileAccessHints.None, CancellationToken cancellationToken = default);
@@ -167,6 +173,10 @@ public abstract class FileSystemItem
     /// </summary>
     public abstract long? Size { get; }
     public abstract bool IsDirectory { get; }
+    /// <summary>
+    /// A URL the item can be downloaded from directly, if the file system has one.
+    /// </summary>
+    public virtual string? PublicUrl => null;
     public abstract DateTimeOffset? LastModifyTime { get; }
 }
 

@@ -230,6 +230,29 @@ internal sealed partial class HttpSettingsPage : ProGetSimplePage
     }
 
     /// <summary>
+    /// Loads the configured certificate and builds its chain; when either fails, errors lists the
+    /// reasons.
+    /// </summary>
+    private static bool IsCertificateInvalid(out Element? errors)
+    {
+        var reasons = new List<string>();
+        try
+        {
+            using var certificate = Web.AhWebHost.LoadCertificate(SharedConfig.WebServerCertificate);
+            using var chain = new X509Chain();
+            if (certificate != null && !chain.Build(certificate))
+                reasons.AddRange(chain.ChainStatus.Select(s => s.StatusInformation.Trim()));
+        }
+        catch (Exception ex)
+        {
+            reasons.Add(ex.Message);
+        }
+
+        errors = reasons.Count > 0 ? new Ul(reasons.Select(r => new Li(r))) : null;
+        return reasons.Count > 0;
+    }
+
+    /// <summary>
     /// Only the first HTTPS binding is described. The page warns separately when more than one
     /// binding exists.
     /// </summary>

@@ -143,6 +143,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                 var imageTag = new Data.Tables.DockerRepositoryTags_Extended
                 {
                     Tag_Name = this.Tag,
+                    Feed_Name = this.Feed.FeedName,
+                    FeedType_Name = this.Feed.Data.FeedType_Name,
+                    Repository_Name = this.RepositoryName,
                     DockerImage_Id = this.Image.DockerImage_Id,
                     Cached_Indicator = this.Image.Cached_Indicator,
                     Image_Digest = this.Image.Image_Digest
@@ -156,6 +159,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                     subImageTag = new Data.Tables.DockerRepositoryTags_Extended
                     {
                         Tag_Name = this.SingleSubImage.Image_Digest,
+                        Feed_Name = this.Feed.FeedName,
+                        FeedType_Name = this.Feed.Data.FeedType_Name,
+                        Repository_Name = this.RepositoryName,
                         DockerImage_Id = this.SingleSubImage.DockerImage_Id,
                         Cached_Indicator = this.SingleSubImage.Cached_Indicator,
                         Image_Digest = this.SingleSubImage.Image_Digest
@@ -178,9 +184,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                     new ProGetBanner(
                         this.FeedId,
                         this.RepositoryName + (digest == null ? ":" : " - ") + (digest?.ToHashString(12) ?? this.Tag),
-                        new[] { new BannerSection(this.RepositoryName, RepositoryOverviewPage.BuildUrl(this.FeedId, this.RepositoryName)) },
-                        content
-                    )
+                        new[] { new BannerSection(this.RepositoryName, RepositoryOverviewPage.BuildUrl(this.FeedId, this.RepositoryName)) }
+                    ),
+                    content
                 );
             }
         }
