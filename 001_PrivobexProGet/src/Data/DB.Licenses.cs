@@ -70,6 +70,12 @@ partial class DB
     public static Outputs.Licenses_GetAllLicenseData Licenses_GetAllLicenseData()
         => Context.Default.Licenses_GetAllLicenseData();
 
+    public static Outputs.Licenses_GetLicenses Licenses_GetLicenses()
+        => Context.Default.Licenses_GetLicenses();
+
+    public static Task<Outputs.Licenses_GetLicenses> Licenses_GetLicensesAsync()
+        => Context.Default.Licenses_GetLicensesAsync();
+
     partial class Context
     {
         /// <summary>

@@ -26,6 +26,10 @@ public readonly struct YNIndicator : IEquatable<YNIndicator>
     /// Accepts Y/N (either case) and true/false; anything else throws.
     /// </summary>
     public static YNIndicator Parse(string s) => TryParse(s, out var result) ? result : throw new FormatException($"\"{s}\" is not a Y/N indicator.");
+    /// <summary>
+    /// The indicator, or null when the text is not one.
+    /// </summary>
+    public static YNIndicator? TryParse(string? s) => TryParse(s, out var result) ? result : null;
     public static bool TryParse([NotNullWhen(true)] string? s, out YNIndicator result)
     {
         switch (s?.Trim())

@@ -108,7 +108,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
 
             var symbolPath = symbol.Package_SymbolFilePath_Text + '/' + symbol.SymbolFileName_Text;
 
-            using var packageStream = await feed.OpenSymbolPackageAsync(symbol.Package_Name, NuGetVersion.Parse(symbol.Package_Version, null));
+            using var packageStream = await feed.OpenSymbolPackageAsync(symbol.Package_Name, PackageVersion<NuGetVersion>.Parse(symbol.Package_Version));
             using var zipFile = new ZipArchive(packageStream, ZipArchiveMode.Read);
 
             var pdbEntry = zipFile.GetNormalizedEntry(symbolPath);

@@ -1,4 +1,3 @@
-using Privobex.ProGetCore.Configurations;
 using Privobex.Web.Controls;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;

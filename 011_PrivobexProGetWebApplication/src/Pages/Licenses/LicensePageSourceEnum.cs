@@ -1,6 +1,5 @@
 using System.Data.SqlClient;
 using Privobex.ProGet.Licensing;
-using Privobex.Security.Licenses;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;

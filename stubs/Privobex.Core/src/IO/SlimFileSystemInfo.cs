@@ -12,6 +12,10 @@ public abstract class SlimFileSystemInfo(string fullName, DateTime lastWriteTime
     /// The last part of the path.
     /// </summary>
     public string Name => PathEx.GetFileName(this.FullName.TrimEnd('/', '\\'))!;
+    /// <summary>
+    /// The path before the last part (empty for an entry at the root).
+    /// </summary>
+    public string DirectoryName => PathEx.GetDirectoryName(this.FullName)!;
     public DateTime LastWriteTimeUtc { get; } = lastWriteTimeUtc;
     public FileAttributes Attributes { get; } = attributes;
 }

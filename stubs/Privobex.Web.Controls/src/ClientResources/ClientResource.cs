@@ -57,6 +57,10 @@ public class JavascriptResource : ClientResource
 {
     public JavascriptResource(string url, ClientResource[]? dependencies = null) : base(url, dependencies) { }
     public JavascriptResource(Assembly assembly, string path, ClientResource[]? dependencies = null) : base(assembly, path, dependencies) { }
+    /// <summary>
+    /// The script served at the given site path, next to the page or control that uses it.
+    /// </summary>
+    public static JavascriptResource FromControlPath(string path) => new(path);
 
     protected internal override void WriteHtml(SlimHtmlTextWriter writer)
     {

@@ -44,6 +44,7 @@ public class TagTextBox : ServerValidatedElement, ISimplePostControl
 {
     private readonly IEnumerable<string> availableTags;
 
+    public TagTextBox() : this([]) { }
     public TagTextBox(IEnumerable<string> availableTags, IEnumerable<string>? selectedTags = null) : base("select")
     {
         this.availableTags = availableTags;

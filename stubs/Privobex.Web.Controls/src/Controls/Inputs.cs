@@ -71,6 +71,19 @@ public class AhTextInput : AhInputBase, IControlDataProvider
     public AhTextInput() : base("text") => this.AllowBrowserAutoComplete = false;
 
     /// <summary>
+    /// The width of the box in pixels.
+    /// </summary>
+    public int? Width
+    {
+        get;
+        set
+        {
+            field = value;
+            this.Style = value == null ? null : $"width: {value}px";
+        }
+    }
+
+    /// <summary>
     /// The kind of value the browser accepts: numbers are entered in a number input (whole
     /// numbers with step 1, positive ones from 0 up).
     /// </summary>

@@ -159,6 +159,7 @@ public class A : Element
         this.hrefFromConstructor = true;
     }
     public A(object? content) : base("a", content) { }
+    public A(params object?[] content) : base("a", content) { }
     public A(string? href, params object?[] content) : base("a", content) => this.Href = href;
 
     public string? Href

@@ -17,7 +17,13 @@ public sealed record VPackContentData
 /// and the folder in it (path) to take the files from.
 /// </summary>
 [JsonConverter(typeof(VPackContentSourceConverter))]
-public abstract record VPackContentSourceData;
+public abstract record VPackContentSourceData
+{
+    /// <summary>
+    /// The expected hash of the content, when the source gives one.
+    /// </summary>
+    public string? Hash { get; set; }
+}
 
 public sealed record VPackContentPackageSourceData : VPackContentSourceData
 {
@@ -42,9 +48,9 @@ internal sealed class VPackContentSourceConverter : JsonConverter<VPackContentSo
         string? get(string name) => obj.EnumerateObject().FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)).Value is { ValueKind: JsonValueKind.String } v ? v.GetString() : null;
 
         if (get("url") is { } url)
-            return new VPackContentFileSourceData { Url = url };
+            return new VPackContentFileSourceData { Url = url, Hash = get("hash") };
 
-        return new VPackContentPackageSourceData { Name = get("name") ?? string.Empty, Group = get("group"), Version = get("version") ?? string.Empty, PackagePath = get("path") };
+        return new VPackContentPackageSourceData { Name = get("name") ?? string.Empty, Group = get("group"), Version = get("version") ?? string.Empty, PackagePath = get("path"), Hash = get("hash") };
     }
     public override void Write(Utf8JsonWriter writer, VPackContentSourceData value, JsonSerializerOptions options)
     {
@@ -62,6 +68,8 @@ internal sealed class VPackContentSourceConverter : JsonConverter<VPackContentSo
             if (package.PackagePath != null)
                 writer.WriteString("path", package.PackagePath);
         }
+        if (value.Hash != null)
+            writer.WriteString("hash", value.Hash);
         writer.WriteEndObject();
     }
 }

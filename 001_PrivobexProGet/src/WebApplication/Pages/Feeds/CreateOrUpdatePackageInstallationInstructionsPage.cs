@@ -123,9 +123,9 @@ internal sealed class CreateOrUpdatePackageInstallationInstructionsPage : ProGet
                     // when its id parses as an int.
                     var idValue = await DB.Packages_CreateOrUpdateInstallInstructionsAsync(
                         feedId: this.FeedId,
-                        name: txtName.Value,
-                        instructions: txtInstruction.Text,
-                        instructionId: this.Duplicate || !int.TryParse(this.InstructionId, out instructionId)
+                        PackageInstallInstruction_Name: txtName.Value,
+                        PackageInstallInstruction_Instructions: txtInstruction.Text,
+                        PackageInstallInstruction_Id: this.Duplicate || !int.TryParse(this.InstructionId, out instructionId)
                             ? null
                             : instructionId
                     );

@@ -382,7 +382,7 @@ internal class PackageOverviewPage : PackagePageBase
                     {
                         IRepackageFeed repackageFeed = nugetFeed;
                         await repackageFeed.RepackageAsync(this.Package.PUrl, nonQuirkyVersion, repackageFeed, WebUserContext.UserInfo?.Name, "Converted from quirky version", this.Context.CancellationToken);
-                        await nugetFeed.DeletePackageAsync(this.Package.PUrl, includeRemote: false, CancellationToken.None);
+                        await nugetFeed.DeletePackageAsync(this.Package.PUrl, cancellationToken: CancellationToken.None);
 
                         this.Context.Response.Redirect(BuildUrl(this.PackageFeed.FeedId, null, this.PackageName, nonQuirkyVersion));
                     }

@@ -106,7 +106,7 @@ internal sealed class SetPackageStatusPage : ProGetSimplePage, IScopedByFeed
                 // override is cleared instead of being left as it was.
                 status.ClearAllowed = string.IsNullOrEmpty(ddlDownloads.SelectedValue);
 
-                await feed.SetPackageStatusAsync(p.PUrl, status);
+                await feed.SetPackageStatusAsync(p.PUrl, status, true);
             }
 
             this.CloseModalWindow();

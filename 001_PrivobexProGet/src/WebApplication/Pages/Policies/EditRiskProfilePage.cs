@@ -90,7 +90,7 @@ internal sealed class EditRiskProfilePage : EditPolicyPageBase, IScopedByFeed
             SelectedValue = this.Policy.RiskProfile.Tamper?.ToString()
         };
         var save = new PostBackButtonLink("Save",
-            _ =>
+            () =>
             {
                 // An empty selection becomes null before parsing, so "Do not specify" or the
                 // default option stores null rather than a value; any unparsable value also ends
@@ -144,8 +144,7 @@ internal sealed class EditRiskProfilePage : EditPolicyPageBase, IScopedByFeed
 
         // The edition notes are mutually exclusive: Free (or an invalid licence) sees the first,
         // any non-Enterprise edition other than that sees the second, and Enterprise sees neither.
-        this.MainContent += new[]
-        {
+        this.MainContent.Add(
             new CuteInfoBox(
                 new H2("Edit Risk Profile"),
                 new SimplePageControl
@@ -205,7 +204,7 @@ internal sealed class EditRiskProfilePage : EditPolicyPageBase, IScopedByFeed
                 save,
                 new CloseModalButtonLink()
             )
-        };
+        );
     }
 
     protected override void AddSideBySideResources()

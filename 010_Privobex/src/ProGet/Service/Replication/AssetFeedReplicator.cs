@@ -354,12 +354,12 @@ internal sealed class AssetFeedReplicator : FeedReplicator
     {
         this.LogInformation("Pushing " + asset.FullPath + " to target...");
 
-        var (dbAsset, metadata, contentType, hash) = (await DB.Assets_GetItemFromPathAsync(
+        var (dbAsset, metadata, contentType, hash) = AssetFeed.GetAssetItemFromXml(await DB.Assets_GetItemFromPathAsync(
                 this.FeedId,
                 asset.FullPath,
                 includeProperties: YNIndicator.No,
                 includeMetadata: YNIndicator.No
-            )).GetAssetItemFromXml();
+            ));
 
         // Only files with ContentChanged still set send their body; folders and hash-equal files
         // send metadata only.
@@ -528,7 +528,7 @@ internal sealed class AssetFeedReplicator : FeedReplicator
             // The separate download passes the expected hash taken from the remote listing.
             await this.HandlePossiblyChunkedDownloadAsync(
                 () => this.CreateAssetRequest(asset, false),
-                (s, d, t, r) => this.Feed.CreateFileAsync(asset.FullPath, true, s, hash: (asset as RemoteAssetFile)?.Hash),
+                (s, d, t, r) => this.Feed.CreateFileAsync(asset.FullPath, true, s, sha1Hash: (asset as RemoteAssetFile)?.Hash),
                 cancellationToken);
         }
 

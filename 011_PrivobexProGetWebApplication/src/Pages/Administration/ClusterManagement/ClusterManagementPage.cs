@@ -356,7 +356,7 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
                         new P("To get the messenger working, restart the ProGet service on the server node you clicked on",
                         "and finally click the Reconnect button below.")
                     ),
-                     iconType: "shrug.svg"
+                     imageName: "shrug.svg"
                 )
                 {
                     BoxType = InfoBoxType.Warning
@@ -375,9 +375,9 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
                         "Reconnect Service Messenger",
                         async () =>
                         {
-                            // Closing with rebind reloads the list so the new connection state is
+                            // Closing with a parent refresh reloads the list so the new connection state is
                             // shown.
-                            this.CloseModalWindow(rebind: true);
+                            this.CloseModalWindow(refreshParent: true);
                         }
                     ),
                     new CloseModalButtonLink()

@@ -3,7 +3,6 @@ using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Diagnostics;
-using Privobex.ProGet.Maintenance;
 using Privobex.Serialization;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

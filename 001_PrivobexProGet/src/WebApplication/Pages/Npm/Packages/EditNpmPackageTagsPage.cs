@@ -40,7 +40,7 @@ internal sealed class EditNpmPackageTagsPage : ProGetSimplePage, IScopedByFeed
         };
 
         var packageId = NpmPackageId.Parse(this.PackageName);
-        var results = DB.FeedPackageVersions_GetPackageVersions(this.FeedId, packageId: null, feedType: "npm", packageNamespace: packageId.Scope, packageName: packageId.Name);
+        var results = DB.FeedPackageVersions_GetPackageVersions(this.FeedId, null, "npm", packageId.Scope, packageId.Name);
         if (results.Count == 0)
             throw new HttpException(404, "Package not found.");
 

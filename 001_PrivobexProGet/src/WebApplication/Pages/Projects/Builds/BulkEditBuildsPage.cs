@@ -77,13 +77,13 @@ internal sealed class BulkEditBuildsPage : ProjectPageBase
                     targetProjectId,
                     build.Release_Number,
                     build.Build_Number,
-                    stage: (!string.IsNullOrEmpty(ddlStages.SelectedValue) ? ddlStages.SelectedValue : null) ?? build.ProjectBuildStage_Name,
-                    status: (!string.IsNullOrEmpty(ddlStatus.SelectedValue) ? ddlStatus.SelectedValue : null) ?? build.BuildStatus_Code,
-                    configuration: build.ProjectBuild_Configuration,
-                    analyzed: build.LastAnalyzed_Date,
-                    analysisResult: build.LastAnalyzed_Result_Code,
-                    vulnerabilities: build.Vulnerability_Count,
-                    buildId: build.ProjectBuild_Id
+                    ProjectBuildStage_Name: (!string.IsNullOrEmpty(ddlStages.SelectedValue) ? ddlStages.SelectedValue : null) ?? build.ProjectBuildStage_Name,
+                    BuildStatus_Code: (!string.IsNullOrEmpty(ddlStatus.SelectedValue) ? ddlStatus.SelectedValue : null) ?? build.BuildStatus_Code,
+                    ProjectBuild_Configuration: build.ProjectBuild_Configuration,
+                    LastAnalyzed_Date: build.LastAnalyzed_Date,
+                    LastAnalyzed_Result_Code: build.LastAnalyzed_Result_Code,
+                    Vulnerability_Count: build.Vulnerability_Count,
+                    ProjectBuild_Id: build.ProjectBuild_Id
                 );
             }
 

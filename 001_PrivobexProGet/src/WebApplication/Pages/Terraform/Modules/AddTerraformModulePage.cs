@@ -38,7 +38,7 @@ internal sealed class AddTerraformModulePage : ProGetSimplePage, IScopedByFeed
         this.MainContent.Add(
             new P("Select how you'd like to add a chart to the local repository."),
             new PickList(
-                new(UploadModulePage.BuildUrl(this.FeedId), "Upload Terraform Module", "Create a Terraform Module Package by uploading a zip file with the module's content")
+                new PickListItem(UploadModulePage.BuildUrl(this.FeedId), "Upload Terraform Module", "Create a Terraform Module Package by uploading a zip file with the module's content")
             ),
             new ActionButtonContainer(
                 new CloseModalButtonLink()

@@ -6,7 +6,6 @@ using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.WebApplication.Controls;
-using Privobex.ProGet.WebApplication.Pages.Modal;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Serialization;

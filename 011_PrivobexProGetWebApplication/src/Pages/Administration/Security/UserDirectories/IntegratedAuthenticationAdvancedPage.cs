@@ -1,4 +1,3 @@
-using Privobex.ProGet.WebApplication.Pages.Administration.BuiltInServices;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

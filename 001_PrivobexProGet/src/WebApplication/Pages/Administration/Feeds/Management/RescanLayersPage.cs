@@ -29,7 +29,7 @@ internal sealed class RescanLayersPage : ProGetSimplePage, IScopedByFeed
     /// <summary>
     /// The argument name "FeedId" must match the FeedId property for binding to work.
     /// </summary>
-    public static string BuildUrl(int feedId) => HttpArgumentProvider.BuildUrl<RescanLayersPage>(new("FeedId", feedId));
+    public static string BuildUrl(int feedId) => HttpArgumentProvider.BuildUrl<RescanLayersPage>(Arg("FeedId", feedId));
 
     protected override void CreateChildControls()
     {

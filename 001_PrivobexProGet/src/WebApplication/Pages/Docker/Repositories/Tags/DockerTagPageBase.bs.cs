@@ -172,8 +172,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                     new RepositoryHeader(this.Repository, imageTag, this.Image.Manifest?.IsFatManifest == true, subImageTag, this.TagTab)
                 );
 
-                // Subclass content is added before the banner is built so it ends up inside the
-                // banner.
+                // Subclass content is added before the banner is built; it follows the banner on
+                // the page.
                 await this.AddContentControlsAsync(content);
 
                 // Digest tags are shortened to twelve hash characters and separated by " - "

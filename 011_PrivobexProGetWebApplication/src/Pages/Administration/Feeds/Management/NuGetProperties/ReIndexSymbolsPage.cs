@@ -2,7 +2,6 @@ using System;
 using System.Web;
 using Privobex.ProGet.Executions;
 using Privobex.ProGet.Feeds.NuGet;
-using Privobex.ProGet.WebApplication.Reports;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Serialization;
