@@ -13,7 +13,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
 [Privobex.Web.PageFree.ModalPage(Height = 450), Privobex.Web.PageFree.CanonicalUrl("/administration/security/integrated-authentication/advanced"), Privobex.Security.SecuredTaskRequired(Privobex.Security.ProGetSecuredTask.ManageUserDirectories)]
 internal sealed class IntegratedAuthenticationAdvancedPage : ProGetSimplePage
 {
-    public static string BuildUrl() => HttpArgument.BuildUrl<IntegratedAuthenticationAdvancedPage>();
+    public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<IntegratedAuthenticationAdvancedPage>();
 
     protected sealed override void CreateChildControls()
     {

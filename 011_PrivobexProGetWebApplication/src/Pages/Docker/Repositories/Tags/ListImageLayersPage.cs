@@ -12,7 +12,7 @@ using Privobex.Web.Controls.SimpleHtml;
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags;
 
 [DockerPageUrl("layers")]
-[SecuredTaskRequired(RequiredPrivileges.Repository.OpenRepository)]
+[SecuredTaskRequired(ProGetSecuredTask.ViewFeed)]
 internal sealed class ListImageLayersPage : DockerTagPageBase
 {
     protected override RepositoryHeader.TagTabs TagTab => RepositoryHeader.TagTabs.Layers;
@@ -58,7 +58,7 @@ internal sealed class ListImageLayersPage : DockerTagPageBase
 
             object src;
             if (tags is not null)
-                src = new A(BuildUrl((FeedId)tags.Feed_Id, tags.Repository_Name, tags.Tag_Name), $"{tags.Repository_Name}:{tags.Tag_Name}").ToSecuredLink(RequiredPrivileges.Repository.OpenRepository, tags.Feed_Id);
+                src = new A(BuildUrl((FeedId)tags.Feed_Id, tags.Repository_Name, tags.Tag_Name), $"{tags.Repository_Name}:{tags.Tag_Name}").ToSecuredLink(ProGetSecuredTask.ViewFeed, tags.Feed_Id);
             else if (layer.Digest is not null)
             {
                 // Shows the digest shortened to its first 12 hash characters.
