@@ -203,11 +203,11 @@ partial class DB
         }
         public int? Projects_CreateOrUpdateBuild(int? Project_Id = null, string? Release_Number = null, string? Build_Number = null, string? ProjectBuildStage_Name = null, string? BuildStatus_Code = null, string? ProjectBuild_Configuration = null, DateTime? LastAnalyzed_Date = null, string? LastAnalyzed_Result_Code = null, int? Vulnerability_Count = null, int? ProjectBuild_Id = null)
         {
-            return this.ExecuteScalar<int?>("Projects_CreateOrUpdateBuild", ArgFactory.Projects_CreateOrUpdateBuild(Project_Id, Release_Number, Build_Number, ProjectBuildStage_Name, BuildStatus_Code, ProjectBuild_Configuration, LastAnalyzed_Date, LastAnalyzed_Result_Code, Vulnerability_Count, ProjectBuild_Id), 0);
+            return this.ExecuteScalar<int?>("Projects_CreateOrUpdateBuild", ArgFactory.Projects_CreateOrUpdateBuild(Project_Id, Release_Number, Build_Number, ProjectBuildStage_Name, BuildStatus_Code, ProjectBuild_Configuration, LastAnalyzed_Date, LastAnalyzed_Result_Code, Vulnerability_Count, ProjectBuild_Id), 9);
         }
         public Task<int?> Projects_CreateOrUpdateBuildAsync(int? Project_Id = null, string? Release_Number = null, string? Build_Number = null, string? ProjectBuildStage_Name = null, string? BuildStatus_Code = null, string? ProjectBuild_Configuration = null, DateTime? LastAnalyzed_Date = null, string? LastAnalyzed_Result_Code = null, int? Vulnerability_Count = null, int? ProjectBuild_Id = null)
         {
-            return this.ExecuteScalarAsync<int?>("Projects_CreateOrUpdateBuild", ArgFactory.Projects_CreateOrUpdateBuild(Project_Id, Release_Number, Build_Number, ProjectBuildStage_Name, BuildStatus_Code, ProjectBuild_Configuration, LastAnalyzed_Date, LastAnalyzed_Result_Code, Vulnerability_Count, ProjectBuild_Id), 0);
+            return this.ExecuteScalarAsync<int?>("Projects_CreateOrUpdateBuild", ArgFactory.Projects_CreateOrUpdateBuild(Project_Id, Release_Number, Build_Number, ProjectBuildStage_Name, BuildStatus_Code, ProjectBuild_Configuration, LastAnalyzed_Date, LastAnalyzed_Result_Code, Vulnerability_Count, ProjectBuild_Id), 9);
         }
         public int? Projects_CreateOrUpdateBuildComment(int? ProjectBuild_Id, string? Comment_Text, int? Comment_Sequence = null)
         {
@@ -588,7 +588,7 @@ partial class DB
             {
                 return new GenericDbParameter[]
                 {
-                    new GenericDbParameter("@Project_Id", DbType.Int32, -1, ParameterDirection.InputOutput, Project_Id),
+                    new GenericDbParameter("@Project_Id", DbType.Int32, -1, ParameterDirection.Input, Project_Id),
                     new GenericDbParameter("@Release_Number", DbType.String, -1, ParameterDirection.Input, Release_Number),
                     new GenericDbParameter("@Build_Number", DbType.String, -1, ParameterDirection.Input, Build_Number),
                     new GenericDbParameter("@ProjectBuildStage_Name", DbType.String, -1, ParameterDirection.Input, ProjectBuildStage_Name),
@@ -597,7 +597,7 @@ partial class DB
                     new GenericDbParameter("@LastAnalyzed_Date", DbType.DateTime, -1, ParameterDirection.Input, LastAnalyzed_Date),
                     new GenericDbParameter("@LastAnalyzed_Result_Code", DbType.String, -1, ParameterDirection.Input, LastAnalyzed_Result_Code),
                     new GenericDbParameter("@Vulnerability_Count", DbType.Int32, -1, ParameterDirection.Input, Vulnerability_Count),
-                    new GenericDbParameter("@ProjectBuild_Id", DbType.Int32, -1, ParameterDirection.Input, ProjectBuild_Id),
+                    new GenericDbParameter("@ProjectBuild_Id", DbType.Int32, -1, ParameterDirection.InputOutput, ProjectBuild_Id),
                 };
             }
             public static GenericDbParameter[] Projects_CreateOrUpdateBuildComment(

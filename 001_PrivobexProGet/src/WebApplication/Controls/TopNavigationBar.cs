@@ -32,18 +32,20 @@ namespace Privobex.ProGet.WebApplication.Controls
     {
         private readonly Div div;
 
-        public TopNavigationBar(ProGetSimplePage page)
+        public TopNavigationBar(Privobex.Web.PageFree.SimplePageBase page)
         {
+            // Pages on 011's older ProGetSimplePageBase carry the same localized title.
+            var localizedTitle = (page as ProGetSimplePage)?.LocalizedTitle ?? (page as ProGetSimplePageBase)?.LocalizedTitle;
             this.div = new Div();
             this.div.Classes.Add("content");
             this.div.IsIdRequired = false;
 
             // Only in dictionary edit mode does the localized page title show as plain text, so
             // translators can see which entry the page uses.
-            if (UserConfig.DictionaryEditModeEnabled && page.LocalizedTitle != null)
+            if (UserConfig.DictionaryEditModeEnabled && localizedTitle != null)
             {
                 this.div.Controls.Add(
-                    new Div("Page Title: ", page.LocalizedTitle)
+                    new Div("Page Title: ", localizedTitle)
                 );
             }
 
