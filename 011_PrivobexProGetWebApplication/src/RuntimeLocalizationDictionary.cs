@@ -119,10 +119,18 @@ public sealed partial class RuntimeLocalizationDictionary
         using var xml = XmlReader.Create(reader, new XmlReaderSettings() { CloseInput = false });
         return Load(xml, metadataOnly);
     }
-    public static RuntimeLocalizationDictionary Load(Stream stream, bool metadataOnly = false)
+    /// <summary>
+    /// With throwExceptionOnUnknownEntry, a key the built-in English dictionary lacks makes the load fail.
+    /// </summary>
+    public static RuntimeLocalizationDictionary Load(Stream stream, bool metadataOnly = false, bool throwExceptionOnUnknownEntry = false)
     {
         using var xml = XmlReader.Create(stream, new XmlReaderSettings() { CloseInput = false });
-        return Load(xml, metadataOnly);
+        var result = Load(xml, metadataOnly);
+        var unknown = throwExceptionOnUnknownEntry ? result.values.Keys.FirstOrDefault(k => !Default.values.ContainsKey(k)) : null;
+        if (unknown != null)
+            throw new InvalidDataException($"Unknown localization entry: {unknown}");
+
+        return result;
     }
     private static RuntimeLocalizationDictionary LoadDefault()
     {

@@ -13,10 +13,10 @@ partial class DB
     public static Task<int?> Licenses_CreateLicenseAsync(string TxtNewLicense_Id, string TxtNewLicenseTitle, string Value2 = null, int? License_Id = null)
         => Context.Default.Licenses_CreateLicenseAsync(TxtNewLicense_Id, TxtNewLicenseTitle, Value2, License_Id);
 
-    public static void Licenses_CreateLicenseFile(int? licenseId, byte[] fileHash, string Value2 = null, byte[] FileContents = null, string descriptionText = null, byte[] binaryInfo = null)
+    public static void Licenses_CreateLicenseFile(int? licenseId, byte[] fileHash, string Value2 = null, VarBinaryInput FileContents = default, string descriptionText = null, byte[] binaryInfo = null)
         => Context.Default.Licenses_CreateLicenseFile(licenseId, fileHash, Value2, FileContents, descriptionText, binaryInfo);
 
-    public static Task Licenses_CreateLicenseFileAsync(int? licenseId, byte[] fileHash, string Value2 = null, byte[] FileContents = null, string descriptionText = null, byte[] binaryInfo = null)
+    public static Task Licenses_CreateLicenseFileAsync(int? licenseId, byte[] fileHash, string Value2 = null, VarBinaryInput FileContents = default, string descriptionText = null, byte[] binaryInfo = null)
         => Context.Default.Licenses_CreateLicenseFileAsync(licenseId, fileHash, Value2, FileContents, descriptionText, binaryInfo);
 
     public static void Licenses_DeleteLicense(int? License_Id)
@@ -134,11 +134,11 @@ partial class DB
         {
             return this.ExecuteScalarAsync<int?>("Licenses_CreateLicense", ArgFactory.Licenses_CreateLicense(TxtNewLicense_Id, TxtNewLicenseTitle, Value2, License_Id), 3);
         }
-        public void Licenses_CreateLicenseFile(int? licenseId, byte[] fileHash, string Value2 = null, byte[] FileContents = null, string descriptionText = null, byte[] binaryInfo = null)
+        public void Licenses_CreateLicenseFile(int? licenseId, byte[] fileHash, string Value2 = null, VarBinaryInput FileContents = default, string descriptionText = null, byte[] binaryInfo = null)
         {
             this.ExecuteNonQuery("Licenses_CreateLicenseFile", ArgFactory.Licenses_CreateLicenseFile(licenseId, fileHash, Value2, FileContents, descriptionText, binaryInfo));
         }
-        public Task Licenses_CreateLicenseFileAsync(int? licenseId, byte[] fileHash, string Value2 = null, byte[] FileContents = null, string descriptionText = null, byte[] binaryInfo = null)
+        public Task Licenses_CreateLicenseFileAsync(int? licenseId, byte[] fileHash, string Value2 = null, VarBinaryInput FileContents = default, string descriptionText = null, byte[] binaryInfo = null)
         {
             return this.ExecuteNonQueryAsync("Licenses_CreateLicenseFile", ArgFactory.Licenses_CreateLicenseFile(licenseId, fileHash, Value2, FileContents, descriptionText, binaryInfo));
         }
@@ -227,7 +227,7 @@ partial class DB
                 int? License_Id,
                 byte[] File_Hash,
                 string Value2 = null,
-                byte[] FileContents = null,
+                VarBinaryInput FileContents = default,
                 string Description_Text = null,
                 byte[] BinaryInfo = null)
             {

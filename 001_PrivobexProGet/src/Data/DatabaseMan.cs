@@ -135,6 +135,7 @@ public static class DatabaseMan
     }
 
     public static Task VacuumAndAnalyzeAsync() => ExecuteAsync("VACUUM ANALYZE");
+    public static Task VacuumAndAnalyzeAsync(string tableName) => ExecuteAsync($"VACUUM ANALYZE \"{tableName}\"");
     public static Task VacuumFreezeAsync() => ExecuteAsync("VACUUM FREEZE");
 
     private static string? Show(string setting)

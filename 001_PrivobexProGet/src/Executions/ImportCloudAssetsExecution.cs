@@ -123,9 +123,9 @@ public sealed class ImportCloudAssetsExecution : ManualExecution
                             PathEx.Combine('/', targetRoot, sourceItem.Name),
                             this.Overwrite,
                             input,
-                            modifiedTime: null,
-                            createdTime: null,
-                            progress: this.ReportCopyProgress
+                            modified: null,
+                            created: null,
+                            reportProgress: this.ReportCopyProgress
                         );
                         filesImported++;
                         // The finished file's size moves into the total and currentCopied resets,

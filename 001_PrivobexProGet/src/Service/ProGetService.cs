@@ -26,6 +26,7 @@ internal sealed class ProGetService : BackgroundService
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         var manager = ProGetTaskRunnerManager.Create();
+        ProGetServiceMessengerServer.Manager = manager;
 
         // A web application in this process sends its messages straight here; in high
         // availability mode the messages of other nodes arrive through the database queue.
@@ -44,6 +45,7 @@ internal sealed class ProGetService : BackgroundService
         finally
         {
             InternalMessageQueue.Instance.HandleServiceMessage = null;
+            ProGetServiceMessengerServer.Manager = null;
             queue?.Dispose();
         }
     }

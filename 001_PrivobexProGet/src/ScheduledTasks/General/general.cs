@@ -190,6 +190,19 @@ public sealed partial class SystemCleanupScheduledTask : ScheduledTaskBase
     }
 
     /// <summary>
+    /// Runs VACUUM ANALYZE on each table that <see cref="Filter"/> selects.
+    /// </summary>
+    private async Task PostgresCleanupAsync(ScheduledTaskContext context)
+    {
+        var info = await GetDatabaseInfoAsync(context.CancellationToken);
+        foreach (var table in info?.TableStats.Where(Filter) ?? [])
+        {
+            this.LogDebug($"Vacuuming and analyzing {table.Name}...");
+            await VacuumAndAnalyzeAsync(table.Name);
+        }
+    }
+
+    /// <summary>
     /// Selects a Postgres table for maintenance when bloat is at least 0.1, or when either analyze
     /// or vacuum, taking the later of manual and auto, is missing or at least 7 days old.
     /// </summary>

@@ -189,10 +189,9 @@ namespace Privobex.Web.Handlers.Api
     /// <paramref name="outputsType"/>; each stored procedure's description has a StoredProc_Name
     /// and an Internal_Indicator.
     /// </summary>
-    public sealed class NativeApiData(Type outputsType, Type tablesType, IEnumerable<object> storedProcs)
+    public sealed class NativeApiData(Type outputsType, IEnumerable<object> storedProcs)
     {
         public Type OutputsType { get; } = outputsType;
-        public Type TablesType { get; } = tablesType;
         public IReadOnlyList<object> StoredProcs { get; } = storedProcs.ToList();
     }
 }

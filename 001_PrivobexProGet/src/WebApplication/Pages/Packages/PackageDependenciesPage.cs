@@ -74,9 +74,9 @@ internal class PackageDependenciesPage : PackagePageBase
 
     private async Task AddAssociatedContainerImages(ContentContainer content)
     {
-        // Images are read only for released charts in a Helm feed; otherwise the section is
+        // Images are read only for charts stored locally in a Helm feed; otherwise the section is
         // omitted entirely.
-        if (this.PackageFeed is not HelmFeed helmFeed || this.Package.PackageState != PackageState.Released)
+        if (this.PackageFeed is not HelmFeed helmFeed || this.Package.PackageState != FeedPackageState.Local)
             return;
 
         var tblImages = new AhTable(new AhTableHeaderRow("Repository", "Tag"));

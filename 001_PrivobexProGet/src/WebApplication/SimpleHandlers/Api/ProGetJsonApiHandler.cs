@@ -52,7 +52,6 @@ internal sealed partial class ProGetJsonApiHandler : JsonApiHandlerBase, IPageFr
     {
         return new NativeApiData(
             typeof(DB.Outputs),
-            typeof(Tables),
             new DbContext().GetStoredProcInfo()
         );
     }

@@ -79,7 +79,7 @@ internal sealed partial class ChangeCertificatePage : ProGetSimplePage
                 // The cache key uses the current location and store choices, e.g.
                 // "LocalMachine:My", so changing either dropdown loads a separate list; the filter
                 // is applied afterward without case sensitivity and results are sorted by subject.
-                return Task.FromResult(
+                return (
                     this.certificates.GetOrAdd(
                         ddlLocation.SelectedValue + ":" + ddlStore.SelectedValue,
                         this.GetCertificatesForStore
@@ -87,7 +87,7 @@ internal sealed partial class ChangeCertificatePage : ProGetSimplePage
                     .Where(subject => string.IsNullOrWhiteSpace(filter) || subject.Contains(filter, StringComparison.OrdinalIgnoreCase))
                     .OrderBy(subject => subject)
                     .Select(subject => new Option(subject))
-                );
+                ).ToAsyncEnumerable();
             },
             SelectedValue = SharedConfig.WebServerCertificate?.Subject
         };
@@ -230,6 +230,20 @@ internal sealed partial class ChangeCertificatePage : ProGetSimplePage
                 new CloseModalButtonLink()
             )
         );
+    }
+
+    /// <summary>
+    /// Creates the "ProGetSelfSigned" certificate, with its key, in the CurrentUser\My store.
+    /// </summary>
+    private void GenerateSelfSignedCertificate()
+    {
+        using var rsa = System.Security.Cryptography.RSA.Create(2048);
+        var request = new CertificateRequest("CN=ProGetSelfSigned", rsa, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        using var created = request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(5));
+        using var certificate = X509CertificateLoader.LoadPkcs12(created.Export(X509ContentType.Pfx), null, X509KeyStorageFlags.PersistKeySet);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
     }
 
     /// <summary>

@@ -206,7 +206,7 @@ internal sealed class ConfirmHttpBindingsPage : ProGetSimplePage
                 {
                     // The certificate is loaded only when enumeration reaches this point, and it
                     // is disposed when the iterator completes or is disposed.
-                    using var certificate = SharedConfig.LoadCertificate(SharedConfig.WebServerCertificate);
+                    using var certificate = Privobex.Web.AhWebHost.LoadCertificate(SharedConfig.WebServerCertificate);
                     // A fresh appid GUID is generated each time the commands are produced, so the
                     // listed command differs on every page render.
                     yield return $"netsh http add sslcert hostnameport={this.HttpsHostname}:{this.HttpsPort} certhash={certificate.Thumbprint} certstorename={SharedConfig.WebServerCertificate.Store} appid={{{Guid.NewGuid()}}}";

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Text;
 using Privobex.ProGet.Data;
+using Privobex.ProGet.Executions.Security;
 using Privobex.ProGet.Security;
 using Privobex.ProGet.WebApplication.Pages.Executions;
 using Privobex.Security;
