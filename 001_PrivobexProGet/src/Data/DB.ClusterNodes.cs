@@ -13,6 +13,9 @@ partial class DB
     public static Task<int?> ClusterNodes_CreateOrUpdateAsync(string Node_Name, string NodeType_Code, string Node_Configuration, int? ClusterNode_Id = null)
         => Context.Default.ClusterNodes_CreateOrUpdateAsync(Node_Name, NodeType_Code, Node_Configuration, ClusterNode_Id);
 
+    public static Task<bool?> ClusterNodes_ClaimPrimaryAsync(int? ClusterNode_Id, int? Stale_Minutes)
+        => Context.Default.ClusterNodes_ClaimPrimaryAsync(ClusterNode_Id, Stale_Minutes);
+
     public static void ClusterNodes_DeleteNode(string Server_Name, string Node_Type)
         => Context.Default.ClusterNodes_DeleteNode(Server_Name, Node_Type);
 
@@ -40,6 +43,10 @@ partial class DB
         public Task<int?> ClusterNodes_CreateOrUpdateAsync(string Node_Name, string NodeType_Code, string Node_Configuration, int? ClusterNode_Id = null)
         {
             return this.ExecuteScalarAsync<int?>("ClusterNodes_CreateOrUpdate", ArgFactory.ClusterNodes_CreateOrUpdate(Node_Name, NodeType_Code, Node_Configuration, ClusterNode_Id), 3);
+        }
+        public Task<bool?> ClusterNodes_ClaimPrimaryAsync(int? ClusterNode_Id, int? Stale_Minutes)
+        {
+            return this.ExecuteScalarAsync<bool?>("ClusterNodes_ClaimPrimary", ArgFactory.ClusterNodes_ClaimPrimary(ClusterNode_Id, Stale_Minutes), 2);
         }
         public void ClusterNodes_DeleteNode(string Server_Name, string Node_Type)
         {
@@ -80,6 +87,17 @@ partial class DB
                     new GenericDbParameter("@NodeType_Code", DbType.String, -1, ParameterDirection.Input, NodeType_Code),
                     new GenericDbParameter("@Node_Configuration", DbType.String, -1, ParameterDirection.Input, Node_Configuration),
                     new GenericDbParameter("@ClusterNode_Id", DbType.Int32, -1, ParameterDirection.InputOutput, ClusterNode_Id),
+                };
+            }
+            public static GenericDbParameter[] ClusterNodes_ClaimPrimary(
+                int? ClusterNode_Id,
+                int? Stale_Minutes)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@ClusterNode_Id", DbType.Int32, -1, ParameterDirection.Input, ClusterNode_Id),
+                    new GenericDbParameter("@Stale_Minutes", DbType.Int32, -1, ParameterDirection.Input, Stale_Minutes),
+                    new GenericDbParameter("@Primary_Indicator", DbType.Boolean, -1, ParameterDirection.InputOutput, null),
                 };
             }
             public static GenericDbParameter[] ClusterNodes_DeleteNode(

@@ -7,10 +7,10 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static Tables.FeedUsageInstructions FeedUsageInstructions_CreateOrUpdateUsageInstructions(int? Feed_Id, string Txt_Name, string Text, string Value3)
+    public static Tables.FeedUsageInstructions FeedUsageInstructions_CreateOrUpdateUsageInstructions(int? Feed_Id, string Txt_Name, string Text, int? Value3)
         => Context.Default.FeedUsageInstructions_CreateOrUpdateUsageInstructions(Feed_Id, Txt_Name, Text, Value3);
 
-    public static Task<Tables.FeedUsageInstructions> FeedUsageInstructions_CreateOrUpdateUsageInstructionsAsync(int? Feed_Id, string Txt_Name, string Text, string Value3)
+    public static Task<Tables.FeedUsageInstructions> FeedUsageInstructions_CreateOrUpdateUsageInstructionsAsync(int? Feed_Id, string Txt_Name, string Text, int? Value3)
         => Context.Default.FeedUsageInstructions_CreateOrUpdateUsageInstructionsAsync(Feed_Id, Txt_Name, Text, Value3);
 
     public static void FeedUsageInstructions_DeleteUsageInstruction(int? FeedInstruction_Id)
@@ -27,11 +27,11 @@ partial class DB
 
     partial class Context
     {
-        public Tables.FeedUsageInstructions FeedUsageInstructions_CreateOrUpdateUsageInstructions(int? Feed_Id, string Txt_Name, string Text, string Value3)
+        public Tables.FeedUsageInstructions FeedUsageInstructions_CreateOrUpdateUsageInstructions(int? Feed_Id, string Txt_Name, string Text, int? Value3)
         {
             return this.ExecuteRow<Tables.FeedUsageInstructions>("FeedUsageInstructions_CreateOrUpdateUsageInstructions", ArgFactory.FeedUsageInstructions_CreateOrUpdateUsageInstructions(Feed_Id, Txt_Name, Text, Value3));
         }
-        public Task<Tables.FeedUsageInstructions> FeedUsageInstructions_CreateOrUpdateUsageInstructionsAsync(int? Feed_Id, string Txt_Name, string Text, string Value3)
+        public Task<Tables.FeedUsageInstructions> FeedUsageInstructions_CreateOrUpdateUsageInstructionsAsync(int? Feed_Id, string Txt_Name, string Text, int? Value3)
         {
             return this.ExecuteRowAsync<Tables.FeedUsageInstructions>("FeedUsageInstructions_CreateOrUpdateUsageInstructions", ArgFactory.FeedUsageInstructions_CreateOrUpdateUsageInstructions(Feed_Id, Txt_Name, Text, Value3));
         }
@@ -58,14 +58,14 @@ partial class DB
                 int? Feed_Id,
                 string Txt_Name,
                 string Text,
-                string Value3)
+                int? Value3)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
                     new GenericDbParameter("@Txt_Name", DbType.String, -1, ParameterDirection.Input, Txt_Name),
                     new GenericDbParameter("@Text", DbType.String, -1, ParameterDirection.Input, Text),
-                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
+                    new GenericDbParameter("@Value3", DbType.Int32, -1, ParameterDirection.Input, Value3),
                 };
             }
             public static GenericDbParameter[] FeedUsageInstructions_DeleteUsageInstruction(

@@ -7,11 +7,11 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static void RMetadata_CreateOrUpdateProvider(string Selected_Value, string Txt_Url, string Value2, string Value3)
-        => Context.Default.RMetadata_CreateOrUpdateProvider(Selected_Value, Txt_Url, Value2, Value3);
+    public static void RMetadata_CreateOrUpdateProvider(string PackageType_Name, string Url_Text, string RMetadataProvider_Configuration, int? RMetadataProvider_Id)
+        => Context.Default.RMetadata_CreateOrUpdateProvider(PackageType_Name, Url_Text, RMetadataProvider_Configuration, RMetadataProvider_Id);
 
-    public static Task RMetadata_CreateOrUpdateProviderAsync(string Selected_Value, string Txt_Url, string Value2, string Value3)
-        => Context.Default.RMetadata_CreateOrUpdateProviderAsync(Selected_Value, Txt_Url, Value2, Value3);
+    public static Task RMetadata_CreateOrUpdateProviderAsync(string PackageType_Name, string Url_Text, string RMetadataProvider_Configuration, int? RMetadataProvider_Id)
+        => Context.Default.RMetadata_CreateOrUpdateProviderAsync(PackageType_Name, Url_Text, RMetadataProvider_Configuration, RMetadataProvider_Id);
 
     public static void RMetadata_DeletePackageVersions(int? RMetadataProvider_Id)
         => Context.Default.RMetadata_DeletePackageVersions(RMetadataProvider_Id);
@@ -57,13 +57,13 @@ partial class DB
 
     partial class Context
     {
-        public void RMetadata_CreateOrUpdateProvider(string Selected_Value, string Txt_Url, string Value2, string Value3)
+        public void RMetadata_CreateOrUpdateProvider(string PackageType_Name, string Url_Text, string RMetadataProvider_Configuration, int? RMetadataProvider_Id)
         {
-            this.ExecuteNonQuery("RMetadata_CreateOrUpdateProvider", ArgFactory.RMetadata_CreateOrUpdateProvider(Selected_Value, Txt_Url, Value2, Value3));
+            this.ExecuteNonQuery("RMetadata_CreateOrUpdateProvider", ArgFactory.RMetadata_CreateOrUpdateProvider(PackageType_Name, Url_Text, RMetadataProvider_Configuration, RMetadataProvider_Id));
         }
-        public Task RMetadata_CreateOrUpdateProviderAsync(string Selected_Value, string Txt_Url, string Value2, string Value3)
+        public Task RMetadata_CreateOrUpdateProviderAsync(string PackageType_Name, string Url_Text, string RMetadataProvider_Configuration, int? RMetadataProvider_Id)
         {
-            return this.ExecuteNonQueryAsync("RMetadata_CreateOrUpdateProvider", ArgFactory.RMetadata_CreateOrUpdateProvider(Selected_Value, Txt_Url, Value2, Value3));
+            return this.ExecuteNonQueryAsync("RMetadata_CreateOrUpdateProvider", ArgFactory.RMetadata_CreateOrUpdateProvider(PackageType_Name, Url_Text, RMetadataProvider_Configuration, RMetadataProvider_Id));
         }
         public void RMetadata_DeletePackageVersions(int? RMetadataProvider_Id)
         {
@@ -125,17 +125,17 @@ partial class DB
         private static partial class ArgFactory
         {
             public static GenericDbParameter[] RMetadata_CreateOrUpdateProvider(
-                string Selected_Value,
-                string Txt_Url,
-                string Value2,
-                string Value3)
+                string PackageType_Name,
+                string Url_Text,
+                string RMetadataProvider_Configuration,
+                int? RMetadataProvider_Id)
             {
                 return new GenericDbParameter[]
                 {
-                    new GenericDbParameter("@Selected_Value", DbType.String, -1, ParameterDirection.Input, Selected_Value),
-                    new GenericDbParameter("@Txt_Url", DbType.String, -1, ParameterDirection.Input, Txt_Url),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
-                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
+                    new GenericDbParameter("@PackageType_Name", DbType.String, -1, ParameterDirection.Input, PackageType_Name),
+                    new GenericDbParameter("@Url_Text", DbType.String, -1, ParameterDirection.Input, Url_Text),
+                    new GenericDbParameter("@RMetadataProvider_Configuration", DbType.String, -1, ParameterDirection.Input, RMetadataProvider_Configuration),
+                    new GenericDbParameter("@RMetadataProvider_Id", DbType.Int32, -1, ParameterDirection.Input, RMetadataProvider_Id),
                 };
             }
             public static GenericDbParameter[] RMetadata_DeletePackageVersions(

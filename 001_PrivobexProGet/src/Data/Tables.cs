@@ -2698,7 +2698,7 @@ namespace Privobex.ProGet.Data
             public int? Feed_Id { get; set; }
             public required string ModifiedBy_User_Name { get; set; }
             public DateTime ModifiedOn_Date { get; set; }
-            public required string Notifier_Configuration { get; set; }
+            public required Persisted<Privobex.ProGet.Notifiers.Notifier> Notifier_Configuration { get; set; }
             public int Notifier_Id { get; set; }
         }
         #endregion

@@ -19,9 +19,9 @@ namespace Privobex.ProGet.Executions
             if (feed is not IRetentionFeed retentionFeed)
                 throw new ExecutionFailureException($"Feed {feed.FeedName} does not support retention rules.");
 
-            // Any one of these three settings forces a dry run. Rules are applied for real only
-            // when all three are false.
-            var dryRun = this.DryRun || ProGetConfig.Feeds.RetentionDryRun || feed.FeedConfig.RetentionRulesEnabled;
+            // Any one of these three forces a dry run: a requested dry run, the global setting, or
+            // retention rules not activated on the feed.
+            var dryRun = this.DryRun || ProGetConfig.Feeds.RetentionDryRun || !feed.FeedConfig.RetentionRulesEnabled;
 
             var retentionRunner = new RetentionRunner(retentionFeed, context.Log, context.ExecutionId);
             await retentionRunner.PerformRetentionAsync(dryRun, context.CancellationToken);

@@ -30,9 +30,9 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
     {
         try
         {
-            // The job's data is the backup folder; the file name is built from the local time,
+            // The backup folder is a service setting; the file name is built from the local time,
             // e.g. ProGetDatabaseBackup_20240102_040000.ahbak.
-            string backupDirectory = base.Data;
+            string backupDirectory = ProGetConfig.Service.DatabaseBackupDirectory;
             DateTime backupTime = DateTime.Now;
             string backupPath =
                 Path.Combine(
@@ -52,10 +52,8 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
                 {
                     // The stream is disposed before the move, so the file handle is closed when
                     // File.Move runs.
-                    await DB.CreateBackupAsync(
-                        fileStream,
-                        null,
-                        false);
+                    if (await Data.Embedded.EmbeddedDatabaseMan.BackupDatabaseAsync(fileStream, m => this.LogDebug(m)) != 0)
+                        throw new InvalidOperationException("pg_dump failed.");
                 }
                 Privobex.Diagnostics.LogSink.LogInformation(
                     (Privobex.Diagnostics.ILogSink)this,
@@ -78,8 +76,8 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
             }
 
             // A retention count of zero or less keeps every backup.
-            if (context.Data.RetentionCount > 0)
-                PerformRetention(backupDirectory, context.Data.RetentionCount);
+            if (ProGetConfig.Retention.KeepDatabaseBackupCount > 0)
+                PerformRetention(backupDirectory, ProGetConfig.Retention.KeepDatabaseBackupCount);
         }
         catch (SqlException sqlEx) when (sqlEx.Number == 926)
         {

@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using Privobex.ProGet.ClusterManagement;
 using Privobex.ProGet.Data;
 using Privobex.TaskRunners;
 #nullable enable
@@ -47,5 +48,16 @@ internal sealed partial class FailoverDetectionRunner : TaskRunner
             this.LogInformation("This is no longer the primary server."); // intentionally not debug
             this.IsPrimary = false;
         }
+    }
+
+    /// <summary>
+    /// Refreshes this service node's row, so a live primary never looks stale, then asks the
+    /// database whether this node is primary, taking the role over when the primary's row is older
+    /// than FailoverStaleTimer minutes.
+    /// </summary>
+    private static async Task<bool> IsPrimaryNowAsync()
+    {
+        var nodeId = await ClusterNodeConfiguration.GetOrUpdateServiceId(true);
+        return nodeId != null && await DB.ClusterNodes_ClaimPrimaryAsync(nodeId, ProGetConfig.Service.FailoverStaleTimer) == true;
     }
 }

@@ -108,7 +108,7 @@ internal sealed class RpmFeedHandler : FeedHandler<RpmFeed>
                     // Strips "<name>-" and ".<arch>.rpm" from the file, for example
                     // "foo-1.2-3.x86_64.rpm" with arch x86_64 and name foo gives "1.2-3".
                     var verString = fileVersion[prefix.Length..^suffix.Length];
-                    return feed.GetPackageAsync(fileName, FullRpmVersion.Parse(verString), fileArch);
+                    return feed.GetPackageAsync(fileName, PackageVersion<FullRpmVersion>.Parse(verString), fileArch);
                 }
             }
 

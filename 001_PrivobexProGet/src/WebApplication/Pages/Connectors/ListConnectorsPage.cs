@@ -161,7 +161,7 @@ internal sealed class ListConnectorsPage : ProGetSimplePage, IPrivilegesValidato
 
         return new I("disabled");
     }
-    private static InfoBlock GetRecentErrorsDescription(IEnumerable<Data.Tables.LogMessages_Extended> logMessages)
+    private static InfoBlock GetRecentErrorsDescription(IEnumerable<Data.Tables.LogMessages> logMessages)
     {
         var messages = logMessages.ToList();
         if (messages.Count == 0)

@@ -60,11 +60,11 @@ internal sealed class CreateOrUpdateFeedUsageInstructionsPage : ProGetSimplePage
         };
         var txtInstruction = new SimpleCodeEditor
         {
-            ID = nameof(txtInstruction),
+            ID = "txtInstruction",
             Width = 670,
             Height = 290,
             Mode = "markdown",
-            DarkMode = this.UserConfig.DarkMode,
+            DarkMode = UserConfig.DarkMode,
             Text = instruction?.Instruction,
             ReadOnly = !isCustom
         };
@@ -118,7 +118,7 @@ internal sealed class CreateOrUpdateFeedUsageInstructionsPage : ProGetSimplePage
                              txtName.Value,
                              txtInstruction.Text,
                              Duplicate ? null : int.TryParse(FeedUsageInstructionId, out var _id) ? _id : null
-                             ).ToString()!
+                             ).FeedUsageInstruction_Id.ToString()
                       : FeedUsageInstructionId!;
 
                     // save usage instructions

@@ -171,11 +171,11 @@ internal sealed class ManageFeedPoliciesPage : ManageFeedPageBase, IScopedByFeed
                             ProGetConfig.Feeds.AllowNoncompliantDownloads = (bool)YNIndicator.Parse(ddlGlobalSetting.SelectedValue);
                         }
 
-                        // TryParse yields null for the empty "Use Global Setting" value, which is
-                        // stored as an empty string.
+                        // TryParse yields null for the empty "Use Global Setting" value, which the
+                        // procedure (coalesce) treats as no change.
                         DB.Feeds_SetFeedProperty(
                             feedId: this.FeedId,
-                            allowNoncompliant: YNIndicator.TryParse(ddlFeedSetting.SelectedValue)?.ToString() ?? ""
+                            allowNoncompliant: YNIndicator.TryParse(ddlFeedSetting.SelectedValue)
                         );
 
                         // Both caches are cleared so pages read the new feed and global values

@@ -319,7 +319,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
 
                 // TryGetPrivateKey has three outcomes here: a key (configured), no key with no
                 // warning (not configured), and no key with a warning (error).
-                if (d2f.FeedConfig.TryGetPrivateKey(out var key, out var warning))
+                if (d2f.FeedConfig.TryGetPrivateKey(out var key, out _, out var warning))
                 {
                     frx(d2fTable, "Signing Key", new InfoBlock(InfoBlockType.Success, "Configured") { Solid = false }, new A(Debian2.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink(), new A(d2f.PublicKeyUrl, "public key"));
                 }

@@ -507,5 +507,5 @@ internal class ManageFeedStoragePage : ManageFeedPageBase
         }
     }
 
-    protected override void AddSideBySideResources() => this.IncludeClientResource("managefeedstoragepage.cs.css");
+    protected override void AddSideBySideResources() => this.IncludeClientResource(new StylesheetResource("/pages/feeds/manage/managefeedstoragepage.cs.css"));
 }

@@ -390,7 +390,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                     this.CloseModalWindow();
                 });
 
-                this.MainContent.AssembleAndAdd(
+                this.MainContent.Add(
                     new InfoBox(InfoBoxType.Information,
                         PrivobexDocsLink.PackageStatistics("Image Statistics"), " are not available in ProGet Free edition, but individual image downloads are still being recorded, ",
                         "and you can add manual download records. ProGet Free will, however, display statistics for downloads from all 127.0.0.x addresses (except 127.0.0.1), ",

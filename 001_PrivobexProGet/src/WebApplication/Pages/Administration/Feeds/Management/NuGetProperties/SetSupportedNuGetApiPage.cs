@@ -58,7 +58,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management.N
                 Visible = false
             };
 
-            var btnSave = new PostBackButtonLink("Save", this.Save);
+            var btnSave = new PostBackButtonLink("Save", Save);
 
             this.MainContent.Add(
                 InfoBox.Info(
