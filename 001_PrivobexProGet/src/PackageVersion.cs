@@ -13,6 +13,10 @@ public abstract class PackageVersion : IEquatable<PackageVersion>, IComparable<P
     private protected PackageVersion(string originalString) => this.OriginalString = originalString;
 
     public string OriginalString { get; }
+    /// <summary>
+    /// True when no version text was given (an empty version).
+    /// </summary>
+    public bool IsUnspecified => string.IsNullOrEmpty(this.OriginalString);
     public abstract bool IsPrerelease { get; }
 
     public abstract string ToNormalizedUniqueString();

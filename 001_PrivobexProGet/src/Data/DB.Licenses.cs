@@ -49,10 +49,10 @@ partial class DB
     public static Task<IList<Tables.Licenses_Usage>> Licenses_GetLicensesUsageAsync()
         => Context.Default.Licenses_GetLicensesUsageAsync();
 
-    public static IList<Tables.DockerImages_Slim> Licenses_GetPackageVersionsByLicense(int? License_Id, int? Count)
+    public static IList<Tables.FeedPackageVersions_Extended> Licenses_GetPackageVersionsByLicense(int? License_Id, int? Count)
         => Context.Default.Licenses_GetPackageVersionsByLicense(License_Id, Count).ToList();
 
-    public static Task<IList<Tables.DockerImages_Slim>> Licenses_GetPackageVersionsByLicenseAsync(int? License_Id, int? Count)
+    public static Task<IList<Tables.FeedPackageVersions_Extended>> Licenses_GetPackageVersionsByLicenseAsync(int? License_Id, int? Count)
         => Context.Default.Licenses_GetPackageVersionsByLicenseAsync(License_Id, Count);
 
     public static void Licenses_ImportLicense<TImportLicenseFileEntry>(string License_Id, string License_Name, string License_Urls, IEnumerable<TImportLicenseFileEntry> LicenseFiles_Table) where TImportLicenseFileEntry : TableTypes.IImportLicenseFileEntry
@@ -182,13 +182,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.Licenses_Usage>("Licenses_GetLicensesUsage", ArgFactory.Licenses_GetLicensesUsage());
         }
-        public IEnumerable<Tables.DockerImages_Slim> Licenses_GetPackageVersionsByLicense(int? License_Id, int? Count)
+        public IEnumerable<Tables.FeedPackageVersions_Extended> Licenses_GetPackageVersionsByLicense(int? License_Id, int? Count)
         {
-            return this.EnumerateTable<Tables.DockerImages_Slim>("Licenses_GetPackageVersionsByLicense", ArgFactory.Licenses_GetPackageVersionsByLicense(License_Id, Count));
+            return this.EnumerateTable<Tables.FeedPackageVersions_Extended>("Licenses_GetPackageVersionsByLicense", ArgFactory.Licenses_GetPackageVersionsByLicense(License_Id, Count));
         }
-        public Task<IList<Tables.DockerImages_Slim>> Licenses_GetPackageVersionsByLicenseAsync(int? License_Id, int? Count)
+        public Task<IList<Tables.FeedPackageVersions_Extended>> Licenses_GetPackageVersionsByLicenseAsync(int? License_Id, int? Count)
         {
-            return this.ExecuteTableAsync<Tables.DockerImages_Slim>("Licenses_GetPackageVersionsByLicense", ArgFactory.Licenses_GetPackageVersionsByLicense(License_Id, Count));
+            return this.ExecuteTableAsync<Tables.FeedPackageVersions_Extended>("Licenses_GetPackageVersionsByLicense", ArgFactory.Licenses_GetPackageVersionsByLicense(License_Id, Count));
         }
         public void Licenses_ImportLicense<TImportLicenseFileEntry>(string License_Id, string License_Name, string License_Urls, IEnumerable<TImportLicenseFileEntry> LicenseFiles_Table) where TImportLicenseFileEntry : TableTypes.IImportLicenseFileEntry
         {

@@ -79,11 +79,11 @@ partial class DB
     public static Task<IList<Tables.ProjectBuildStages>> Projects_GetBuildStagesAsync()
         => Context.Default.Projects_GetBuildStagesAsync();
 
-    public static IList<Tables.ProjectBuilds_Extended> Projects_GetBuilds(int? Project_Id = null, YNIndicator? releaseNumber = null, string Value2 = null, string Release = null, string Value4 = null, YNIndicator? shouldFilterByLastBuild = null, int? pageSize = null)
-        => Context.Default.Projects_GetBuilds(Project_Id, releaseNumber, Value2, Release, Value4, shouldFilterByLastBuild, pageSize).ToList();
+    public static IList<Tables.ProjectBuilds_Extended> Projects_GetBuilds(int? Project_Id = null, YNIndicator? includeArchived = null, string status = null, string releaseNumber = null, int? pageSize = null, YNIndicator? shouldFilterByLastBuild = null)
+        => Context.Default.Projects_GetBuilds(Project_Id, includeArchived, status, releaseNumber, pageSize, shouldFilterByLastBuild).ToList();
 
-    public static Task<IList<Tables.ProjectBuilds_Extended>> Projects_GetBuildsAsync(int? Project_Id = null, YNIndicator? releaseNumber = null, string Value2 = null, string Release = null, string Value4 = null, YNIndicator? shouldFilterByLastBuild = null, int? pageSize = null)
-        => Context.Default.Projects_GetBuildsAsync(Project_Id, releaseNumber, Value2, Release, Value4, shouldFilterByLastBuild, pageSize);
+    public static Task<IList<Tables.ProjectBuilds_Extended>> Projects_GetBuildsAsync(int? Project_Id = null, YNIndicator? includeArchived = null, string status = null, string releaseNumber = null, int? pageSize = null, YNIndicator? shouldFilterByLastBuild = null)
+        => Context.Default.Projects_GetBuildsAsync(Project_Id, includeArchived, status, releaseNumber, pageSize, shouldFilterByLastBuild);
 
     public static IList<Tables.ProjectBuilds_Extended> Projects_GetBuildsByPackage(string Value0, string PackageGroup, string Package_Name, string Package_Version, string Value4 = null, string Value5 = null)
         => Context.Default.Projects_GetBuildsByPackage(Value0, PackageGroup, Package_Name, Package_Version, Value4, Value5).ToList();
@@ -409,13 +409,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.ProjectBuildStages>("Projects_GetBuildStages", ArgFactory.Projects_GetBuildStages());
         }
-        public IEnumerable<Tables.ProjectBuilds_Extended> Projects_GetBuilds(int? Project_Id = null, YNIndicator? releaseNumber = null, string Value2 = null, string Release = null, string Value4 = null, YNIndicator? shouldFilterByLastBuild = null, int? pageSize = null)
+        public IEnumerable<Tables.ProjectBuilds_Extended> Projects_GetBuilds(int? Project_Id = null, YNIndicator? includeArchived = null, string status = null, string releaseNumber = null, int? pageSize = null, YNIndicator? shouldFilterByLastBuild = null)
         {
-            return this.EnumerateTable<Tables.ProjectBuilds_Extended>("Projects_GetBuilds", ArgFactory.Projects_GetBuilds(Project_Id, releaseNumber, Value2, Release, Value4, shouldFilterByLastBuild, pageSize));
+            return this.EnumerateTable<Tables.ProjectBuilds_Extended>("Projects_GetBuilds", ArgFactory.Projects_GetBuilds(Project_Id, includeArchived, status, releaseNumber, pageSize, shouldFilterByLastBuild));
         }
-        public Task<IList<Tables.ProjectBuilds_Extended>> Projects_GetBuildsAsync(int? Project_Id = null, YNIndicator? releaseNumber = null, string Value2 = null, string Release = null, string Value4 = null, YNIndicator? shouldFilterByLastBuild = null, int? pageSize = null)
+        public Task<IList<Tables.ProjectBuilds_Extended>> Projects_GetBuildsAsync(int? Project_Id = null, YNIndicator? includeArchived = null, string status = null, string releaseNumber = null, int? pageSize = null, YNIndicator? shouldFilterByLastBuild = null)
         {
-            return this.ExecuteTableAsync<Tables.ProjectBuilds_Extended>("Projects_GetBuilds", ArgFactory.Projects_GetBuilds(Project_Id, releaseNumber, Value2, Release, Value4, shouldFilterByLastBuild, pageSize));
+            return this.ExecuteTableAsync<Tables.ProjectBuilds_Extended>("Projects_GetBuilds", ArgFactory.Projects_GetBuilds(Project_Id, includeArchived, status, releaseNumber, pageSize, shouldFilterByLastBuild));
         }
         public IEnumerable<Tables.ProjectBuilds_Extended> Projects_GetBuildsByPackage(string Value0, string PackageGroup, string Package_Name, string Package_Version, string Value4 = null, string Value5 = null)
         {
@@ -862,22 +862,20 @@ partial class DB
             }
             public static GenericDbParameter[] Projects_GetBuilds(
                 int? Project_Id = null,
-                YNIndicator? Release_Number = null,
-                string Value2 = null,
-                string Release = null,
-                string Value4 = null,
-                YNIndicator? ShouldFilterByLastBuild_Indicator = null,
-                int? Page_Size = null)
+                YNIndicator? IncludeArchived_Indicator = null,
+                string BuildStatus_Code = null,
+                string Release_Number = null,
+                int? Page_Size = null,
+                YNIndicator? ShouldFilterByLastBuild_Indicator = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Project_Id", DbType.Int32, -1, ParameterDirection.Input, Project_Id),
-                    new GenericDbParameter("@Release_Number", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Release_Number),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
-                    new GenericDbParameter("@Release", DbType.String, -1, ParameterDirection.Input, Release),
-                    new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
-                    new GenericDbParameter("@ShouldFilterByLastBuild_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, ShouldFilterByLastBuild_Indicator),
+                    new GenericDbParameter("@IncludeArchived_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeArchived_Indicator),
+                    new GenericDbParameter("@BuildStatus_Code", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, BuildStatus_Code),
+                    new GenericDbParameter("@Release_Number", DbType.String, -1, ParameterDirection.Input, Release_Number),
                     new GenericDbParameter("@Page_Size", DbType.Int32, -1, ParameterDirection.Input, Page_Size),
+                    new GenericDbParameter("@ShouldFilterByLastBuild_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, ShouldFilterByLastBuild_Indicator),
                 };
             }
             public static GenericDbParameter[] Projects_GetBuildsByPackage(

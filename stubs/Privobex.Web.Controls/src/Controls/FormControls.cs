@@ -215,13 +215,14 @@ public class Select2 : Select, IControlDataProvider
 /// <summary>
 /// Query string filters of a list: when one of the inputs changes, the page is loaded again with
 /// the input's value as the named argument. Filters are added with a collection initializer
-/// (<c>{ { "Count", ddlCount } }</c>).
+/// (<c>{ { "Count", ddlCount } }</c>). Several controls may be given as the filtered targets.
 /// </summary>
-public class SimpleFilter(ISimpleControl target) : SimplePageControl, System.Collections.IEnumerable
+public class SimpleFilter(ISimpleControl target, params ISimpleControl[] otherTargets) : SimplePageControl, System.Collections.IEnumerable
 {
     private readonly List<(string Name, Element Input)> filters = [];
 
     public ISimpleControl Target { get; } = target;
+    public IReadOnlyList<ISimpleControl> OtherTargets { get; } = otherTargets;
 
     public void Add(string name, Element input)
     {

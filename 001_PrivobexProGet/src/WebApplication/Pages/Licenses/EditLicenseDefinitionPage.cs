@@ -83,25 +83,21 @@ internal sealed class EditLicenseDefinitionPage : ProGetSimplePage, IPrivilegesV
                 f => (f, hash: new HexString(f.File_Hash_Bytes).ToString())
             )
             .Select(
-                f => new AhTableRow
-                {
-                    ContainedItems =
+                f => new AhTableRow(
+                    new Element("code", new PopupHyperlink(ViewLicenseFilePage.BuildUrl(f.hash), f.hash[..8])),
+                    f.f.File_Description_Text,
+                    new SmallDeleteActionButton(ActionHandlerDirective.Create<string>(DeleteLicenseFile, f.hash))
                     {
-                        new Element("code", new PopupHyperlink(ViewLicenseFilePage.BuildUrl(f.hash), f.hash[..8])),
-                        f.f.File_Description_Text,
-                        new SmallDeleteActionButton(ActionHandlerDirective.Create<string>(DeleteLicenseFile, f.hash))
-                        {
-                            ConfirmationMessage = "Are you sure you want to delete this license file?",
-                            Visible = f.f.File_Description_Text != "Built-in",
-                            UpdateOnClose = tblFiles
-                        }
+                        ConfirmationMessage = "Are you sure you want to delete this license file?",
+                        Visible = f.f.File_Description_Text != "Built-in",
+                        UpdateOnClose = tblFiles
                     }
-                }
+                )
             )
         );
 
         if (tblFiles.Body.Rows.Count == 0)
-            tblFiles.AddRow("No files are associated with this license.");
+            tblFiles.AddRow(new AhTableRow("No files are associated with this license."));
 
         AhControls.Add(
             this.MainContent,

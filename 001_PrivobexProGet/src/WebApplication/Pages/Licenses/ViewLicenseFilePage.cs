@@ -62,7 +62,7 @@ internal sealed class ViewLicenseFilePage: ProGetSimplePage, Privobex.Web.IPrivi
                     "Alternate text: ", 
                     from h in definition.FileHashes
                     where h != fileHash
-                    select new A(new Element("code", h.ToString(8))
+                    select new A(new Element("code", h.ToString()[..8])
                     {
                     })
                     {

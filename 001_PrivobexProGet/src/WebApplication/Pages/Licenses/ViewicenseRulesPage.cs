@@ -46,7 +46,7 @@ internal sealed class ViewicenseRulesPage(): ProGetSimplePage
                 Target= "_blank"
             },
             " - ",
-            FormatRule(p.LicenseRules.FirstOrDefault(l => l.License.Id == this.LicenseId)?.Rule ?? p.GetUnspecifiedLicenseRule(), p.IsGlobal())
+            FormatRule(p.LicenseRules.FirstOrDefault(l => l.License.Id == this.LicenseId)?.Rule ?? p.OtherRules.UnspecifiedLicense ?? PolicyRule.Compliant, p.IsGlobal())
         );
     }
 

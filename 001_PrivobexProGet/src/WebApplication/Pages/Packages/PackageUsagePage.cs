@@ -157,7 +157,7 @@ internal sealed class PackageUsagePage : PackagePageBase
             || this.PackageFeed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.ProjectsAndBuilds))
         {
             var builds = await DB.Projects_GetBuildsByPackageAsync(
-                this.FeedData.FeedType_Name.ToPUrlPackageType(),
+                FeedTypes.ToPUrlPackageType(this.FeedData.FeedType_Name),
                 this.PackageGroup,
                 this.PackageName,
                 this.PackageVersion

@@ -112,9 +112,10 @@ internal sealed class EditPolicyPage : EditPolicyPageBase, IScopedByFeed
         }
 
         this.MainContent.Add(
-            new SimpleAdministrationBanner(this.Title).Add(
-                "Package Policies", ListPoliciesPage.BuildUrl()
-            ),
+            new SimpleAdministrationBanner(this.Title)
+            {
+                { "Package Policies", ListPoliciesPage.BuildUrl() }
+            },
             new ContentContainer(
                 infoBox,
                 new PoliciesEditor(this.Policy)

@@ -80,7 +80,7 @@ internal sealed class SetRuleScopePage : ProGetSimplePage, IScopedByFeed
                     {
                         // The policy is created only when the item is clicked, so opening the
                         // modal alone never writes to the database.
-                        int policyId = DB.Policies_CreateOrUpdatePolicy(this.FeedId.Name).Value;
+                        int policyId = DB.Policies_CreateOrUpdatePolicy(this.FeedId.Name, null, null, null).Value;
                         // The cache is cleared before the redirect, so the edit page can load the
                         // new policy.
                         Privobex.ProGet.Policies.PolicyMan.InvalidateCache();

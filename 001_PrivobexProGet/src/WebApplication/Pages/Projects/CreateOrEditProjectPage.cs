@@ -103,7 +103,7 @@ internal sealed class CreateOrEditProjectPage : ProjectPageBase
         options.AddRange(DB.FeedGroups_GetGroups()
             .OrderBy(g => g.FeedGroup_Name)
             .Select(g => new Option(g.FeedGroup_Name, g.FeedGroup_Id.ToString())));
-        var ddlFeedGroupId = new Select(CollectionsMarshal.AsSpan(options))
+        var ddlFeedGroupId = new Select(options.ToArray())
         {
             SelectedValue = project?.FeedGroup_Id.ToString()
         };

@@ -92,7 +92,7 @@ internal sealed class EdgeNodesOverviewPage : ProGetSimplePage
                             idCell,
                             statusCell,
                             new AhTableCell(new ActionButtonContainer(
-                                new SmallDeleteActionButton(() => DeleteNodeAsync(connection.IPAddress_Text))
+                                new SmallDeleteActionButton(ActionHandlerDirective.CreateAsync(DeleteNodeAsync, connection.IPAddress_Text))
                                 {
                                     RefreshOnClose = true
                                 }

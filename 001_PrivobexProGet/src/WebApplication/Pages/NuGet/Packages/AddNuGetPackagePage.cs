@@ -11,7 +11,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using System = global::System;
 
 namespace Privobex.ProGet.WebApplication.Pages.NuGet.Packages;
 
@@ -60,7 +59,7 @@ internal sealed class AddNuGetPackagePage : ProGetSimplePage, IScopedByFeed
                     "Upload from Disk",
                     "Upload a pre-packaged NuGet package (.nupkg) from disk.") { Visible = !anonCanUploadPackages },
                 new PickListItem(
-                    LogInPage.BuildUrl(true) + "?returnUrl=" + System.Uri.EscapeDataString(BuildUrl(this.FeedId)),
+                    LogInPage.BuildUrl(true) + "?returnUrl=" + Uri.EscapeDataString(BuildUrl(this.FeedId)),
                     "Upload from Disk",
                     "Upload a pre-packaged NuGet package (.nupkg) from disk.") { Visible = anonCanUploadPackages },
                 new PickListItem(
@@ -68,7 +67,7 @@ internal sealed class AddNuGetPackagePage : ProGetSimplePage, IScopedByFeed
                     "Push via " + (feedType != "Chocolatey" ? "NuGet" : "Chocolatey") + " Command Line Utility",
                     "Uses the " + (feedType != "Chocolatey" ? "nuget.exe" : "Chocolatey") + " command line to add a package to the local repository.") { Visible = feedType != "PowerShell" },
                 new PickListItem(
-                    LogInPage.BuildUrl(true) + "?returnUrl=" + System.Uri.EscapeDataString(BuildUrl(this.FeedId)),
+                    LogInPage.BuildUrl(true) + "?returnUrl=" + Uri.EscapeDataString(BuildUrl(this.FeedId)),
                     "Pull From Another Repository",
                     "Pulls a package from another NuGet feed (such as nuget.org)."){ Visible = anonCanViewFeeds }
             ),

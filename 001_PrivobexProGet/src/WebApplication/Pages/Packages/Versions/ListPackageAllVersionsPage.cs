@@ -62,7 +62,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages.Versions
                             case nameof(VersionEntry.Connector):
                                 versions = input.Descending ? versions.OrderByDescending(v => v.Connector != null ? v.Connector.ConnectorName : null) : versions.OrderBy(v => v.Connector != null ? v.Connector.ConnectorName : null);
                                 break;
-                            case nameof(VersionEntry.Published):
+                            case nameof(IPackageMetadata.Published):
                                 versions = input.Descending ? versions.OrderByDescending(v => v.Metadata?.Published ?? DateTime.Now) : versions.OrderBy(v => v.Metadata?.Published ?? DateTime.Now);
                                 break;
                             case nameof(VersionEntry.Version):

@@ -69,7 +69,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages.Versions
 
             void buildUsageContent(Div ctlUsageContainer, string title, IPackageMetadata package)
             {
-                var instructions = this.FeedWebAss!.GetInstallInstructionsForPackage(this.PackageFeed, package)?.Where(n => this.PackageFeed.FeedConfig.HiddenPackageInstallInstructionNames?.Contains(n.Id) != true).ToList();
+                var instructions = FeedWebAss.GetInstallInstructionsForPackage(this.PackageFeed, package)?.Where(n => this.PackageFeed.FeedConfig.HiddenPackageInstallInstructionNames?.Contains(n.Id) != true).ToList();
 
                 if (instructions?.Count > 0)
                 {
