@@ -26,17 +26,17 @@ partial class DB
     public static Task<int> DockerImages_CreateImageAsync(int? feedId = null, string repositoryName = null, string tag = null, string manifestDigest = null, byte[] manifestJsonBytes = null, YNIndicator? cached_Indicator = null, int? containerConfigBlob_Id = null, int? downloadCount = null, DateTime? published_Date = null, string canonicalTagName = null, int? DockerImage_Id = null)
         => Context.Default.DockerImages_CreateImageAsync(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id);
 
-    public static void DockerImages_CreateOrUpdateRepository(int? feedId, string Value1 = null, string Icon_Url = null, string Short_Description = null, string Full_Description = null, string Modified = null, string Value6 = null, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, int? repositoryId = null)
-        => Context.Default.DockerImages_CreateOrUpdateRepository(feedId, Value1, Icon_Url, Short_Description, Full_Description, Modified, Value6, repository_Name, repositoryIcon_Url, shortDescription_Text, fullDescription_Text, repositoryId);
+    public static void DockerImages_CreateOrUpdateRepository(int? feedId, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, DateTime? modified_Date = null, int? repositoryId = null)
+        => Context.Default.DockerImages_CreateOrUpdateRepository(feedId, repository_Name, repositoryIcon_Url, shortDescription_Text, fullDescription_Text, modified_Date, repositoryId);
 
-    public static Task DockerImages_CreateOrUpdateRepositoryAsync(int? feedId, string Value1 = null, string Icon_Url = null, string Short_Description = null, string Full_Description = null, string Modified = null, string Value6 = null, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, int? repositoryId = null)
-        => Context.Default.DockerImages_CreateOrUpdateRepositoryAsync(feedId, Value1, Icon_Url, Short_Description, Full_Description, Modified, Value6, repository_Name, repositoryIcon_Url, shortDescription_Text, fullDescription_Text, repositoryId);
+    public static Task DockerImages_CreateOrUpdateRepositoryAsync(int? feedId, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, DateTime? modified_Date = null, int? repositoryId = null)
+        => Context.Default.DockerImages_CreateOrUpdateRepositoryAsync(feedId, repository_Name, repositoryIcon_Url, shortDescription_Text, fullDescription_Text, modified_Date, repositoryId);
 
-    public static void DockerImages_CreateOrUpdateTag(int? Feed_Id, string Repo, string Tag_Name, string Digest, string Comments, string Created)
-        => Context.Default.DockerImages_CreateOrUpdateTag(Feed_Id, Repo, Tag_Name, Digest, Comments, Created);
+    public static void DockerImages_CreateOrUpdateTag(int? Feed_Id, string Repository_Name, string Tag_Name, string Image_Digest, string Comments_Text, DateTime? Created_Date)
+        => Context.Default.DockerImages_CreateOrUpdateTag(Feed_Id, Repository_Name, Tag_Name, Image_Digest, Comments_Text, Created_Date);
 
-    public static Task DockerImages_CreateOrUpdateTagAsync(int? Feed_Id, string Repo, string Tag_Name, string Digest, string Comments, string Created)
-        => Context.Default.DockerImages_CreateOrUpdateTagAsync(Feed_Id, Repo, Tag_Name, Digest, Comments, Created);
+    public static Task DockerImages_CreateOrUpdateTagAsync(int? Feed_Id, string Repository_Name, string Tag_Name, string Image_Digest, string Comments_Text, DateTime? Created_Date)
+        => Context.Default.DockerImages_CreateOrUpdateTagAsync(Feed_Id, Repository_Name, Tag_Name, Image_Digest, Comments_Text, Created_Date);
 
     public static void DockerImages_DeleteRepository(int? DockerRepository_Id)
         => Context.Default.DockerImages_DeleteRepository(DockerRepository_Id);
@@ -155,11 +155,11 @@ partial class DB
     public static Task DockerImages_SetCanonicalTagAsync(int? DockerImage_Id, string Tag_Name)
         => Context.Default.DockerImages_SetCanonicalTagAsync(DockerImage_Id, Tag_Name);
 
-    public static void DockerImages_SetPublishedDate(int? Feed_Id, string Repo, string Digest, string Published)
-        => Context.Default.DockerImages_SetPublishedDate(Feed_Id, Repo, Digest, Published);
+    public static void DockerImages_SetPublishedDate(int? Feed_Id, string Repository_Name, string Image_Digest, DateTime? Published_Date)
+        => Context.Default.DockerImages_SetPublishedDate(Feed_Id, Repository_Name, Image_Digest, Published_Date);
 
-    public static Task DockerImages_SetPublishedDateAsync(int? Feed_Id, string Repo, string Digest, string Published)
-        => Context.Default.DockerImages_SetPublishedDateAsync(Feed_Id, Repo, Digest, Published);
+    public static Task DockerImages_SetPublishedDateAsync(int? Feed_Id, string Repository_Name, string Image_Digest, DateTime? Published_Date)
+        => Context.Default.DockerImages_SetPublishedDateAsync(Feed_Id, Repository_Name, Image_Digest, Published_Date);
 
     public static void DockerImages_SetTag(int? DockerRepository_Id, int? DockerImage_Id, string Value2, string Value3, string Value4 = null)
         => Context.Default.DockerImages_SetTag(DockerRepository_Id, DockerImage_Id, Value2, Value3, Value4);
@@ -213,21 +213,21 @@ partial class DB
         {
             return this.ExecuteScalarAsync<int>("DockerImages_CreateImage", ArgFactory.DockerImages_CreateImage(feedId, repositoryName, tag, manifestDigest, manifestJsonBytes, cached_Indicator, containerConfigBlob_Id, downloadCount, published_Date, canonicalTagName, DockerImage_Id), 10);
         }
-        public void DockerImages_CreateOrUpdateRepository(int? feedId, string Value1 = null, string Icon_Url = null, string Short_Description = null, string Full_Description = null, string Modified = null, string Value6 = null, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, int? repositoryId = null)
+        public void DockerImages_CreateOrUpdateRepository(int? feedId, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, DateTime? modified_Date = null, int? repositoryId = null)
         {
-            this.ExecuteNonQuery("DockerImages_CreateOrUpdateRepository", ArgFactory.DockerImages_CreateOrUpdateRepository(feedId, Value1, Icon_Url, Short_Description, Full_Description, Modified, Value6, repository_Name, repositoryIcon_Url, shortDescription_Text, fullDescription_Text, repositoryId));
+            this.ExecuteNonQuery("DockerImages_CreateOrUpdateRepository", ArgFactory.DockerImages_CreateOrUpdateRepository(feedId, repository_Name, repositoryIcon_Url, shortDescription_Text, fullDescription_Text, modified_Date, repositoryId));
         }
-        public Task DockerImages_CreateOrUpdateRepositoryAsync(int? feedId, string Value1 = null, string Icon_Url = null, string Short_Description = null, string Full_Description = null, string Modified = null, string Value6 = null, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, int? repositoryId = null)
+        public Task DockerImages_CreateOrUpdateRepositoryAsync(int? feedId, string repository_Name = null, string repositoryIcon_Url = null, string shortDescription_Text = null, string fullDescription_Text = null, DateTime? modified_Date = null, int? repositoryId = null)
         {
-            return this.ExecuteNonQueryAsync("DockerImages_CreateOrUpdateRepository", ArgFactory.DockerImages_CreateOrUpdateRepository(feedId, Value1, Icon_Url, Short_Description, Full_Description, Modified, Value6, repository_Name, repositoryIcon_Url, shortDescription_Text, fullDescription_Text, repositoryId));
+            return this.ExecuteNonQueryAsync("DockerImages_CreateOrUpdateRepository", ArgFactory.DockerImages_CreateOrUpdateRepository(feedId, repository_Name, repositoryIcon_Url, shortDescription_Text, fullDescription_Text, modified_Date, repositoryId));
         }
-        public void DockerImages_CreateOrUpdateTag(int? Feed_Id, string Repo, string Tag_Name, string Digest, string Comments, string Created)
+        public void DockerImages_CreateOrUpdateTag(int? Feed_Id, string Repository_Name, string Tag_Name, string Image_Digest, string Comments_Text, DateTime? Created_Date)
         {
-            this.ExecuteNonQuery("DockerImages_CreateOrUpdateTag", ArgFactory.DockerImages_CreateOrUpdateTag(Feed_Id, Repo, Tag_Name, Digest, Comments, Created));
+            this.ExecuteNonQuery("DockerImages_CreateOrUpdateTag", ArgFactory.DockerImages_CreateOrUpdateTag(Feed_Id, Repository_Name, Tag_Name, Image_Digest, Comments_Text, Created_Date));
         }
-        public Task DockerImages_CreateOrUpdateTagAsync(int? Feed_Id, string Repo, string Tag_Name, string Digest, string Comments, string Created)
+        public Task DockerImages_CreateOrUpdateTagAsync(int? Feed_Id, string Repository_Name, string Tag_Name, string Image_Digest, string Comments_Text, DateTime? Created_Date)
         {
-            return this.ExecuteNonQueryAsync("DockerImages_CreateOrUpdateTag", ArgFactory.DockerImages_CreateOrUpdateTag(Feed_Id, Repo, Tag_Name, Digest, Comments, Created));
+            return this.ExecuteNonQueryAsync("DockerImages_CreateOrUpdateTag", ArgFactory.DockerImages_CreateOrUpdateTag(Feed_Id, Repository_Name, Tag_Name, Image_Digest, Comments_Text, Created_Date));
         }
         public void DockerImages_CreateTag(int? DockerImage_Id, string Tag_Name, string Value2)
         {
@@ -409,13 +409,13 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("DockerImages_SetData", ArgFactory.DockerImages_SetData(Image_Id, Empty, Empty2, UseCommonBlobStorage, Config_Digest, ConfigMediaType_Name, Value6));
         }
-        public void DockerImages_SetPublishedDate(int? Feed_Id, string Repo, string Digest, string Published)
+        public void DockerImages_SetPublishedDate(int? Feed_Id, string Repository_Name, string Image_Digest, DateTime? Published_Date)
         {
-            this.ExecuteNonQuery("DockerImages_SetPublishedDate", ArgFactory.DockerImages_SetPublishedDate(Feed_Id, Repo, Digest, Published));
+            this.ExecuteNonQuery("DockerImages_SetPublishedDate", ArgFactory.DockerImages_SetPublishedDate(Feed_Id, Repository_Name, Image_Digest, Published_Date));
         }
-        public Task DockerImages_SetPublishedDateAsync(int? Feed_Id, string Repo, string Digest, string Published)
+        public Task DockerImages_SetPublishedDateAsync(int? Feed_Id, string Repository_Name, string Image_Digest, DateTime? Published_Date)
         {
-            return this.ExecuteNonQueryAsync("DockerImages_SetPublishedDate", ArgFactory.DockerImages_SetPublishedDate(Feed_Id, Repo, Digest, Published));
+            return this.ExecuteNonQueryAsync("DockerImages_SetPublishedDate", ArgFactory.DockerImages_SetPublishedDate(Feed_Id, Repository_Name, Image_Digest, Published_Date));
         }
         public void DockerImages_SetTag(int? DockerRepository_Id, int? DockerImage_Id, string Value2, string Value3, string Value4 = null)
         {
@@ -478,50 +478,40 @@ partial class DB
             }
             public static GenericDbParameter[] DockerImages_CreateOrUpdateRepository(
                 int? Feed_Id,
-                string Value1 = null,
-                string Icon_Url = null,
-                string Short_Description = null,
-                string Full_Description = null,
-                string Modified = null,
-                string Value6 = null,
                 string Repository_Name = null,
                 string RepositoryIcon_Url = null,
                 string ShortDescription_Text = null,
                 string FullDescription_Text = null,
-                int? Repository_Id = null)
+                DateTime? Modified_Date = null,
+                int? DockerRepository_Id = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Value1", DbType.String, -1, ParameterDirection.Input, Value1),
-                    new GenericDbParameter("@Icon_Url", DbType.String, -1, ParameterDirection.Input, Icon_Url),
-                    new GenericDbParameter("@Short_Description", DbType.String, -1, ParameterDirection.Input, Short_Description),
-                    new GenericDbParameter("@Full_Description", DbType.String, -1, ParameterDirection.Input, Full_Description),
-                    new GenericDbParameter("@Modified", DbType.String, -1, ParameterDirection.Input, Modified),
-                    new GenericDbParameter("@Value6", DbType.String, -1, ParameterDirection.Input, Value6),
                     new GenericDbParameter("@Repository_Name", DbType.String, -1, ParameterDirection.Input, Repository_Name),
                     new GenericDbParameter("@RepositoryIcon_Url", DbType.String, -1, ParameterDirection.Input, RepositoryIcon_Url),
                     new GenericDbParameter("@ShortDescription_Text", DbType.String, -1, ParameterDirection.Input, ShortDescription_Text),
                     new GenericDbParameter("@FullDescription_Text", DbType.String, -1, ParameterDirection.Input, FullDescription_Text),
-                    new GenericDbParameter("@Repository_Id", DbType.Int32, -1, ParameterDirection.Input, Repository_Id),
+                    new GenericDbParameter("@Modified_Date", DbType.DateTime, -1, ParameterDirection.Input, Modified_Date),
+                    new GenericDbParameter("@DockerRepository_Id", DbType.Int32, -1, ParameterDirection.Input, DockerRepository_Id),
                 };
             }
             public static GenericDbParameter[] DockerImages_CreateOrUpdateTag(
                 int? Feed_Id,
-                string Repo,
+                string Repository_Name,
                 string Tag_Name,
-                string Digest,
-                string Comments,
-                string Created)
+                string Image_Digest,
+                string Comments_Text,
+                DateTime? Created_Date)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Repo", DbType.String, -1, ParameterDirection.Input, Repo),
+                    new GenericDbParameter("@Repository_Name", DbType.String, -1, ParameterDirection.Input, Repository_Name),
                     new GenericDbParameter("@Tag_Name", DbType.String, -1, ParameterDirection.Input, Tag_Name),
-                    new GenericDbParameter("@Digest", DbType.String, -1, ParameterDirection.Input, Digest),
-                    new GenericDbParameter("@Comments", DbType.String, -1, ParameterDirection.Input, Comments),
-                    new GenericDbParameter("@Created", DbType.String, -1, ParameterDirection.Input, Created),
+                    new GenericDbParameter("@Image_Digest", DbType.String, -1, ParameterDirection.Input, Image_Digest),
+                    new GenericDbParameter("@Comments_Text", DbType.String, -1, ParameterDirection.Input, Comments_Text),
+                    new GenericDbParameter("@Created_Date", DbType.DateTime, -1, ParameterDirection.Input, Created_Date),
                 };
             }
             public static GenericDbParameter[] DockerImages_CreateTag(
@@ -784,16 +774,16 @@ partial class DB
             }
             public static GenericDbParameter[] DockerImages_SetPublishedDate(
                 int? Feed_Id,
-                string Repo,
-                string Digest,
-                string Published)
+                string Repository_Name,
+                string Image_Digest,
+                DateTime? Published_Date)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Repo", DbType.String, -1, ParameterDirection.Input, Repo),
-                    new GenericDbParameter("@Digest", DbType.String, -1, ParameterDirection.Input, Digest),
-                    new GenericDbParameter("@Published", DbType.String, -1, ParameterDirection.Input, Published),
+                    new GenericDbParameter("@Repository_Name", DbType.String, -1, ParameterDirection.Input, Repository_Name),
+                    new GenericDbParameter("@Image_Digest", DbType.String, -1, ParameterDirection.Input, Image_Digest),
+                    new GenericDbParameter("@Published_Date", DbType.DateTime, -1, ParameterDirection.Input, Published_Date),
                 };
             }
             public static GenericDbParameter[] DockerImages_SetTag(

@@ -7,11 +7,11 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static void Security_AddPrivilege(int? Privilege_Id = null, string principalName = null, string PrincipalType_Code = null, int? roleId = null, int? feedId = null, int? feedGroupId = null, string PrivilegeType_Code = null)
-        => Context.Default.Security_AddPrivilege(Privilege_Id, principalName, PrincipalType_Code, roleId, feedId, feedGroupId, PrivilegeType_Code);
+    public static void Security_AddPrivilege(int? objectInstance = null, string principalName = null, string principalType = null, int? roleId = null, int? feedId = null, int? feedGroupId = null, string accessLevel = null)
+        => Context.Default.Security_AddPrivilege(objectInstance, principalName, principalType, roleId, feedId, feedGroupId, accessLevel);
 
-    public static Task Security_AddPrivilegeAsync(int? Privilege_Id = null, string principalName = null, string PrincipalType_Code = null, int? roleId = null, int? feedId = null, int? feedGroupId = null, string PrivilegeType_Code = null)
-        => Context.Default.Security_AddPrivilegeAsync(Privilege_Id, principalName, PrincipalType_Code, roleId, feedId, feedGroupId, PrivilegeType_Code);
+    public static Task Security_AddPrivilegeAsync(int? objectInstance = null, string principalName = null, string principalType = null, int? roleId = null, int? feedId = null, int? feedGroupId = null, string accessLevel = null)
+        => Context.Default.Security_AddPrivilegeAsync(objectInstance, principalName, principalType, roleId, feedId, feedGroupId, accessLevel);
 
     public static void Security_CopyPrivileges(int? Value0, string Value1)
         => Context.Default.Security_CopyPrivileges(Value0, Value1);
@@ -30,13 +30,13 @@ partial class DB
 
     partial class Context
     {
-        public void Security_AddPrivilege(int? Privilege_Id = null, string principalName = null, string PrincipalType_Code = null, int? roleId = null, int? feedId = null, int? feedGroupId = null, string PrivilegeType_Code = null)
+        public void Security_AddPrivilege(int? objectInstance = null, string principalName = null, string principalType = null, int? roleId = null, int? feedId = null, int? feedGroupId = null, string accessLevel = null)
         {
-            this.ExecuteNonQuery("Security_AddPrivilege", ArgFactory.Security_AddPrivilege(Privilege_Id, principalName, PrincipalType_Code, roleId, feedId, feedGroupId, PrivilegeType_Code));
+            this.ExecuteNonQuery("Security_AddPrivilege", ArgFactory.Security_AddPrivilege(objectInstance, principalName, principalType, roleId, feedId, feedGroupId, accessLevel));
         }
-        public Task Security_AddPrivilegeAsync(int? Privilege_Id = null, string principalName = null, string PrincipalType_Code = null, int? roleId = null, int? feedId = null, int? feedGroupId = null, string PrivilegeType_Code = null)
+        public Task Security_AddPrivilegeAsync(int? objectInstance = null, string principalName = null, string principalType = null, int? roleId = null, int? feedId = null, int? feedGroupId = null, string accessLevel = null)
         {
-            return this.ExecuteNonQueryAsync("Security_AddPrivilege", ArgFactory.Security_AddPrivilege(Privilege_Id, principalName, PrincipalType_Code, roleId, feedId, feedGroupId, PrivilegeType_Code));
+            return this.ExecuteNonQueryAsync("Security_AddPrivilege", ArgFactory.Security_AddPrivilege(objectInstance, principalName, principalType, roleId, feedId, feedGroupId, accessLevel));
         }
         public void Security_CopyPrivileges(int? Value0, string Value1)
         {

@@ -40,7 +40,7 @@ public sealed class NpmConnector : Connector<SemanticVersion2>, IConnector<INpmP
         if (pkg?.Tags != null)
         {
             foreach (var (tag, version) in pkg.Tags)
-                tags[tag] = PackageVersion<SemanticVersion2>.Parse(version, feedName: null);
+                tags[tag] = PackageVersion<SemanticVersion2>.Parse(version, null);
         }
 
         return tags;

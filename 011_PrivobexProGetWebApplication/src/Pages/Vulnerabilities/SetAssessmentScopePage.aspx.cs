@@ -17,7 +17,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Vulnerabilities;
 [ModalPage(MinimumHeight = 400, MinimumWidth = 640)]
 [PageTitle("Select Assessment Scope")]
 [CanonicalUrl("/vulnerabilities/assess-pgvd/edit-scope")]
-[SecuredTaskRequired(ProGetSecuredTask.AssessVulnerabilities)]
+[SecuredTaskRequired(ProGetSecuredTask.AssessVulnerabilitys)]
 internal sealed class SetAssessmentScopePage : ProGetSimplePage
 {
     [QueryStringArgument]
@@ -32,10 +32,11 @@ internal sealed class SetAssessmentScopePage : ProGetSimplePage
 
     protected override void CreateChildControls()
     {
-        var assessments = DB.PgvdVulnerabilities_GetVulnerability(this.PgvdVulnerabilityId).PgvdAssessments_Extended;
+        var vulnerability = DB.PgvdVulnerabilities_GetVulnerability(this.PgvdVulnerabilityId);
+        var assessments = DB.PgvdAssessments_GetAssessments(this.PgvdVulnerabilityId);
         // AssessmentId is optional; when it is null or matches nothing, assessment is null and
         // every selector falls back to its default.
-        var assessment = assessments.FirstOrDefault(ass => ass.PgvdAssessments_Id == this.AssessmentId);
+        var assessment = assessments.FirstOrDefault(ass => ass.Assessment_Id == this.AssessmentId);
 
         // Derives the initial scope from the existing assessment: project id set gives "P", only
         // policy id set gives "R", and none or no assessment gives "G".
@@ -130,7 +131,7 @@ internal sealed class SetAssessmentScopePage : ProGetSimplePage
                         || (projectId != null && a.Project_Id == projectId)
                     );
 
-                    this.Context.Response.Redirect(AssessmentVulnerabilityPage.BuildUrl(this.PgvdVulnerabilityId, intentAssessment?.PgvdAssessments_Id, policyId, projectId));
+                    this.Context.Response.Redirect(AssessmentVulnerabilityPage.BuildUrl(vulnerability.PgvdId_Text, intentAssessment?.Assessment_Id, policyId, projectId));
                 }),
                 new CloseModalButtonLink()
             )

@@ -208,7 +208,7 @@ internal sealed partial class SystemSyncHandler(string relativeUrl) : ProGetApiK
                 // endpoint sends; a name that has no match on this server gives 404 before
                 // anything is saved.
                 var typId = DB.PgvdAssessmentTypes_GetPgvdAssessmentTypes(true).FirstOrDefault(t => t.AssessmentType_Name.Equals(ass.TypeName))?.AssessmentType_Id ?? throw new HttpException(404, $"Cannot find assessment type {ass.TypeName}");
-                await DB.PgvdAssessments_AssessVulnerabilityAsync(ass.PgvdText, severityCode_id: typId, assessedBy_User_Name: ass.UserName, expiry_Date: ass.Expiry?.ToUniversalTime());
+                await DB.PgvdAssessments_AssessVulnerabilityAsync(ass.PgvdText, AssessmentType_Id: typId, AssessedBy_User_Name: ass.UserName, Expiry_Date: ass.Expiry?.ToUniversalTime());
                 // A missing comments array counts as no comments. Each comment keeps its own
                 // sequence number, so sending the same body again should update comments rather
                 // than add new ones.
