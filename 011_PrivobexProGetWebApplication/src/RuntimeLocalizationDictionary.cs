@@ -135,10 +135,12 @@ public sealed partial class RuntimeLocalizationDictionary
     private static RuntimeLocalizationDictionary LoadDefault()
     {
         var resourceName = $"{typeof(RuntimeLocalizationDictionary).Namespace}.Localization.Languages.en-US.xml.gz";
-        using var zip = new GZipStream(
-            typeof(RuntimeLocalizationDictionary).Assembly.GetManifestResourceStream(resourceName)!,
-            CompressionMode.Decompress
-        );
+        // The English dictionary is not in the repository: without it every entry reads as missing.
+        var stream = typeof(RuntimeLocalizationDictionary).Assembly.GetManifestResourceStream(resourceName);
+        if (stream is null)
+            return new("en-US", "English", new Dictionary<string, string>());
+
+        using var zip = new GZipStream(stream, CompressionMode.Decompress);
 
         return Load(zip);
     }

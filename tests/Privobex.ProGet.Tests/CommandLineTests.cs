@@ -2,6 +2,7 @@ using Privobex.ProGet.Service;
 
 namespace Privobex.ProGet.Tests;
 
+[Collection("shared configuration")]
 public class CommandLineTests
 {
     [Fact]

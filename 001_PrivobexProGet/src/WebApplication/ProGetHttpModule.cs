@@ -390,9 +390,8 @@ namespace Privobex.ProGet.WebApplication
             }
 
             // Order matters here: arguments are bound before privileges are checked, and
-            // privileges are checked before the licence. A redirect set by the privilege check can
-            // still be replaced by the licence redirect, because the licence check reads and
-            // reassigns Context.Handler afterwards.
+            // privileges are checked before the licence. The licence check reads Context.Handler
+            // afterwards, so a redirect set by the privilege check (which needs no licence) stays.
             HttpArgumentProvider.InitializeArguments(handler, app.Context);
             ValidatePrivileges(app, handler);
             await ValidateLicenseAndRedirectIfInvalidAsync(app);

@@ -132,14 +132,6 @@ public sealed class ActivationException(string message) : LicensingException(mes
 }
 
 /// <summary>
-/// A handler that decides for itself whether it needs a valid licence.
-/// </summary>
-public interface ILicenseable
-{
-    bool LicenseRequired { get; }
-}
-
-/// <summary>
 /// The page, handler or method works without a valid licence (licensing and error pages).
 /// </summary>
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]

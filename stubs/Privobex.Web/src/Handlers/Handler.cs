@@ -79,9 +79,10 @@ public abstract class SimpleAsyncHandler : IHttpAsyncHandler
 
 /// <summary>
 /// Redirects the request: 301 when permanent, otherwise 302; the request's query string is
-/// appended when <c>copyQueryString</c> is set.
+/// appended when <c>copyQueryString</c> is set. A redirect serves nothing licensed, so it needs no
+/// licence: the log-in redirect of a protected page is not turned into another licensing redirect.
 /// </summary>
-public sealed class RedirectHandler : Handler, IHttpAsyncHandler
+public sealed class RedirectHandler : Handler, IHttpAsyncHandler, Privobex.Licensing.ILicenseable
 {
     private readonly string url;
     private readonly int statusCode;
@@ -99,6 +100,7 @@ public sealed class RedirectHandler : Handler, IHttpAsyncHandler
     }
 
     public override IHttpAsyncHandler GetHttpHandler(GetHandlerParams args) => this;
+    bool Privobex.Licensing.ILicenseable.LicenseRequired => false;
 
     public Task ProcessRequestAsync(AhHttpContext context)
     {
