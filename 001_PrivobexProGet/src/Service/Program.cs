@@ -237,7 +237,7 @@ public sealed partial class Program : IConsoleCommandContainer
             var connString = csb.ToString();
             // Stored first so that SharedConfig.PostgresConnectionString, used on the next lines,
             // refers to the new database.
-            SharedConfig.AddPostgreSqlConnection(connString, false);
+            SharedConfig.AddPostgreSqlConnection(connString, true);
             await Console.Out.WriteLineAsync("Initializing database schema...").ConfigureAwait(false);
             var updateResult = await Privobex.DbUpdater.ConsoleHost.RunAsync([
                 "update",
