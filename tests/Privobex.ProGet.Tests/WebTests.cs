@@ -35,6 +35,11 @@ public sealed class WebTests : ServerDatabaseTestBase
                 catch (HttpRequestException) when (DateTime.UtcNow < deadline) { await Task.Delay(250); }
             }
             Assert.Equal(HttpStatusCode.OK, version.StatusCode);
+            // With no valid licence the health check reports it, as HealthHandler26 does.
+            Assert.Contains("license is not valid", await (await http.GetAsync("health")).Content.ReadAsStringAsync());
+            var error = await http.GetAsync("error?CachedErrorKey=unknown");
+            Assert.Equal(HttpStatusCode.NotFound, error.StatusCode);
+            Assert.Contains("<html", await error.Content.ReadAsStringAsync());
 
             var page = await http.GetAsync("log-in");
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);
