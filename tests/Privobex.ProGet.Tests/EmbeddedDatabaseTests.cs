@@ -13,6 +13,7 @@ public sealed class EmbeddedDatabaseTests : IAsyncLifetime
 {
     private static readonly string ConfigPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Privobex", "SharedConfig", "ProGet.config");
     private string? previousConfig;
+    private bool ours;
 
     public Task InitializeAsync()
     {
@@ -21,11 +22,16 @@ public sealed class EmbeddedDatabaseTests : IAsyncLifetime
 
         this.previousConfig = File.Exists(ConfigPath) ? File.ReadAllText(ConfigPath) : null;
         File.Delete(ConfigPath);
+        this.ours = true;
         return Task.CompletedTask;
     }
 
     public async Task DisposeAsync()
     {
+        // Nothing to undo when an existing database made InitializeAsync refuse to start.
+        if (!this.ours)
+            return;
+
         await EmbeddedDatabaseMan.StopDatabaseAsync();
         Directory.Delete(EmbeddedDatabaseMan.DataDirectory, true);
         if (this.previousConfig is null)
