@@ -333,6 +333,22 @@ internal abstract partial class FeedReplicator : ILogSink, IDisposable
     }
     protected virtual bool ProcessStateHeaders(HttpResponseHeaders headers) => true;
     /// <summary>
+    /// Tells the server about the execution this replication runs in (it records them against the
+    /// client): its log URL, id, and that it is running.
+    /// </summary>
+    protected void AddRunningExecutionHeaders(HttpRequestMessage request)
+    {
+        if (this.ExecutionId != null)
+        {
+            if (!string.IsNullOrEmpty(ProGetConfig.Web.BaseUrl))
+                request.Headers.Add("X-ProGet-ExecutionLogUrl", $"{ProGetConfig.Web.BaseUrl.TrimEnd('/')}/executions/execution-details?executionId={this.ExecutionId}");
+            request.Headers.Add("X-ProGet-LastExecutionId", this.ExecutionId.ToString());
+            request.Headers.Add("X-ProGet-LastExecutionStatus", "S");
+            request.Headers.Add("X-ProGet-LastExecutionState", "X");
+            request.Headers.Add("X-ProGet-LastExecutionRunDate", (this.ExecutionStartDate ?? DateTime.UtcNow).ToString("o"));
+        }
+    }
+    /// <summary>
     /// Every sync request carries the sync token, the client mode and the edge-node identity
     /// headers. Edge nodes fall back to the machine name when no node name is configured.
     /// </summary>

@@ -194,15 +194,7 @@ internal sealed class PackageFeedReplicator : FeedReplicator
 
         var request = this.NewHttpRequestMessage(HttpMethod.Get, url);
 
-        if (this.ExecutionId != null)
-        {
-            if (!string.IsNullOrEmpty(ProGetConfig.Web.BaseUrl))
-                request.Headers.Add("X-ProGet-ExecutionLogUrl", $"{ProGetConfig.Web.BaseUrl.TrimEnd('/')}/executions/execution-details?executionId={this.ExecutionId}");
-            request.Headers.Add("X-ProGet-LastExecutionId", this.ExecutionId.ToString());
-            request.Headers.Add("X-ProGet-LastExecutionStatus", "S");
-            request.Headers.Add("X-ProGet-LastExecutionState", "X");
-            request.Headers.Add("X-ProGet-LastExecutionRunDate", (this.ExecutionStartDate ?? DateTime.UtcNow).ToString("o"));
-        }
+        this.AddRunningExecutionHeaders(request);
 
         return request;
     }
