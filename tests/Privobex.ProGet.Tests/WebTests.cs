@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using Privobex.ProGet.Service;
 
 namespace Privobex.ProGet.Tests;
@@ -11,7 +10,7 @@ namespace Privobex.ProGet.Tests;
 [Collection("shared configuration")]
 public sealed class WebTests : ServerDatabaseTestBase
 {
-    private readonly int port = FreePort();
+    private readonly int port = LicensedWebApplication.FreePort();
 
     protected override string ExtraConfig => $"<WebServerUrls>http://127.0.0.1:{this.port}/</WebServerUrls>";
 
@@ -68,14 +67,5 @@ public sealed class WebTests : ServerDatabaseTestBase
             cts.Cancel();
             await host.WaitAsync(TimeSpan.FromSeconds(30));
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
