@@ -7,11 +7,11 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static int? CustomLanguages_CreateOrUpdateLanguage(string Culture, string Native_Name, YNIndicator? Yes, string Value3, int? CustomLanguage_Id = null)
-        => Context.Default.CustomLanguages_CreateOrUpdateLanguage(Culture, Native_Name, Yes, Value3, CustomLanguage_Id);
+    public static int? CustomLanguages_CreateOrUpdateLanguage(string Culture_Name, string Language_Name, YNIndicator? Active_Indicator, string CustomLanguage_Xml, int? CustomLanguage_Id = null)
+        => Context.Default.CustomLanguages_CreateOrUpdateLanguage(Culture_Name, Language_Name, Active_Indicator, CustomLanguage_Xml, CustomLanguage_Id);
 
-    public static Task<int?> CustomLanguages_CreateOrUpdateLanguageAsync(string Culture, string Native_Name, YNIndicator? Yes, string Value3, int? CustomLanguage_Id = null)
-        => Context.Default.CustomLanguages_CreateOrUpdateLanguageAsync(Culture, Native_Name, Yes, Value3, CustomLanguage_Id);
+    public static Task<int?> CustomLanguages_CreateOrUpdateLanguageAsync(string Culture_Name, string Language_Name, YNIndicator? Active_Indicator, string CustomLanguage_Xml, int? CustomLanguage_Id = null)
+        => Context.Default.CustomLanguages_CreateOrUpdateLanguageAsync(Culture_Name, Language_Name, Active_Indicator, CustomLanguage_Xml, CustomLanguage_Id);
 
     public static void CustomLanguages_DeleteLanguage(int? CustomLanguage_Id)
         => Context.Default.CustomLanguages_DeleteLanguage(CustomLanguage_Id);
@@ -33,13 +33,13 @@ partial class DB
 
     partial class Context
     {
-        public int? CustomLanguages_CreateOrUpdateLanguage(string Culture, string Native_Name, YNIndicator? Yes, string Value3, int? CustomLanguage_Id = null)
+        public int? CustomLanguages_CreateOrUpdateLanguage(string Culture_Name, string Language_Name, YNIndicator? Active_Indicator, string CustomLanguage_Xml, int? CustomLanguage_Id = null)
         {
-            return this.ExecuteScalar<int?>("CustomLanguages_CreateOrUpdateLanguage", ArgFactory.CustomLanguages_CreateOrUpdateLanguage(Culture, Native_Name, Yes, Value3, CustomLanguage_Id), 4);
+            return this.ExecuteScalar<int?>("CustomLanguages_CreateOrUpdateLanguage", ArgFactory.CustomLanguages_CreateOrUpdateLanguage(Culture_Name, Language_Name, Active_Indicator, CustomLanguage_Xml, CustomLanguage_Id), 4);
         }
-        public Task<int?> CustomLanguages_CreateOrUpdateLanguageAsync(string Culture, string Native_Name, YNIndicator? Yes, string Value3, int? CustomLanguage_Id = null)
+        public Task<int?> CustomLanguages_CreateOrUpdateLanguageAsync(string Culture_Name, string Language_Name, YNIndicator? Active_Indicator, string CustomLanguage_Xml, int? CustomLanguage_Id = null)
         {
-            return this.ExecuteScalarAsync<int?>("CustomLanguages_CreateOrUpdateLanguage", ArgFactory.CustomLanguages_CreateOrUpdateLanguage(Culture, Native_Name, Yes, Value3, CustomLanguage_Id), 4);
+            return this.ExecuteScalarAsync<int?>("CustomLanguages_CreateOrUpdateLanguage", ArgFactory.CustomLanguages_CreateOrUpdateLanguage(Culture_Name, Language_Name, Active_Indicator, CustomLanguage_Xml, CustomLanguage_Id), 4);
         }
         public void CustomLanguages_DeleteLanguage(int? CustomLanguage_Id)
         {
@@ -69,18 +69,18 @@ partial class DB
         private static partial class ArgFactory
         {
             public static GenericDbParameter[] CustomLanguages_CreateOrUpdateLanguage(
-                string Culture,
-                string Native_Name,
-                YNIndicator? Yes,
-                string Value3,
+                string Culture_Name,
+                string Language_Name,
+                YNIndicator? Active_Indicator,
+                string CustomLanguage_Xml,
                 int? CustomLanguage_Id = null)
             {
                 return new GenericDbParameter[]
                 {
-                    new GenericDbParameter("@Culture", DbType.String, -1, ParameterDirection.Input, Culture),
-                    new GenericDbParameter("@Native_Name", DbType.String, -1, ParameterDirection.Input, Native_Name),
-                    new GenericDbParameter("@Yes", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Yes),
-                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
+                    new GenericDbParameter("@Culture_Name", DbType.String, -1, ParameterDirection.Input, Culture_Name),
+                    new GenericDbParameter("@Language_Name", DbType.String, -1, ParameterDirection.Input, Language_Name),
+                    new GenericDbParameter("@Active_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Active_Indicator),
+                    new GenericDbParameter("@CustomLanguage_Xml", DbType.String, -1, ParameterDirection.Input, CustomLanguage_Xml),
                     new GenericDbParameter("@CustomLanguage_Id", DbType.Int32, -1, ParameterDirection.InputOutput, CustomLanguage_Id),
                 };
             }

@@ -59,6 +59,15 @@ namespace Privobex.Web.Handlers
             if (name == null)
                 return null;
 
+            // Callers add their own arguments with "?" (Ajax.GetUrl(M) + "?id=1"), which then sit in
+            // this value: they are split off into the query string.
+            var query = name.IndexOf('?');
+            if (query >= 0)
+            {
+                context.Request.QueryString.Add(System.Web.HttpUtility.ParseQueryString(name[(query + 1)..]));
+                name = name[..query];
+            }
+
             var separator = name.LastIndexOf("::", StringComparison.Ordinal);
             var type = separator > 0 ? Type.GetType(name[..separator], false) : null;
             var method = type?.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
