@@ -1,4 +1,5 @@
--- HTTP APIs: the licences and variables the feed management API (/api/management/feeds) reads.
+-- HTTP APIs: the licences and variables the feed management API (/api/management/feeds) reads, and
+-- the procedures the native API (/api/json) offers.
 
 -- Two result sets: the licences, then their URLs.
 CREATE OR REPLACE FUNCTION "Licenses_GetLicenses"()
@@ -31,4 +32,18 @@ AS $$
     SELECT V.*
       FROM "Variables" V
      ORDER BY V."Feed_Id" NULLS FIRST, V."Variable_Name";
+$$;
+
+-- The stored procedures the native API (/api/json/<name>) and the API reference page offer: every
+-- routine of this schema named as a procedure (Prefix_Name), with its comment as description.
+CREATE OR REPLACE FUNCTION "__GetStoredProcInfo"()
+RETURNS TABLE ("StoredProc_Name" text, "Internal_Indicator" boolean, "ReturnType_Name" text, "DataTableNames_Csv" text,
+    "OutputPropertyNames_Csv" text, "Description_Text" text, "Remarks_Text" text)
+LANGUAGE sql
+AS $$
+    SELECT P.proname::text, false, NULL::text, NULL::text, NULL::text, obj_description(P.oid, 'pg_proc'), NULL::text
+      FROM pg_proc P
+     WHERE P.pronamespace = current_schema()::regnamespace
+       AND P.proname ~ '^[A-Z][A-Za-z0-9]*_[A-Za-z0-9_]+$'
+     ORDER BY P.proname;
 $$;

@@ -28,6 +28,9 @@ public sealed class LicensedWebApplication : ServerDatabaseTestBase, IAsyncLifet
         Assert.Equal(0, (await RunAsync("upgradedb")).ExitCode);
         Assert.Equal(0, (await RunAsync("resetadminpassword")).ExitCode);
         SetValidLicence();
+        // A `database import` run earlier in this test process leaves the import mode on, which in
+        // a real process ends with that process; the web application starts as in a fresh one.
+        typeof(Privobex.ProGet.Data.DatabaseImporter).GetProperty(nameof(Privobex.ProGet.Data.DatabaseImporter.ImportInProgress))!.SetValue(null, false);
 
         this.host = Task.Run(() => WebApplication.Program.RunAsync([], this.stop.Token));
         using var http = this.CreateClient();

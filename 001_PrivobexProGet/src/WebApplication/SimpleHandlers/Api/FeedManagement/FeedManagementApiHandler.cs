@@ -369,6 +369,10 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement
                     }
                 }
 
+                // The feed endpoints and APIs read feeds from the cache, so they see the new or
+                // changed feed at once.
+                FeedCache.Invalidate();
+
                 // The feed is re-read by ID rather than by name, because the name may have just
                 // changed.
                 var updatedFeed = await db.Feeds_GetFeedAsync(existing.Feed_Id, null)
@@ -384,6 +388,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement
                     throw new HttpException(403, "The specified API key does not have the proper permissions to perform this action.");
                 }
                 await db.Feeds_DeleteFeedAsync(existing.Feed_Id);
+                FeedCache.Invalidate();
             }
 
             public static async Task GetConnectorAsync(ProGet.Data.DB.Context db, JsonWriter jsonWriter, string connectorName)
