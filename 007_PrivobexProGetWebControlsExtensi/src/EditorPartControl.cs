@@ -3,15 +3,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.ComponentModel;
 using System.Reflection;
-using Privobex.ProGet.Extensibility.Credentials;
-using Privobex.ProGet.Extensibility.PackageAccessRules;
-using Privobex.ProGet.Extensibility.PackageStores;
-using Privobex.ProGet.Extensibility.UserDirectories;
-using Privobex.ProGet.Extensibility.VulnerabilitySources;
+using Privobex.Extensibility.Credentials;
+using Privobex.Extensibility.PackageAccessRules;
+using Privobex.Extensibility.VulnerabilitySources;
 using Privobex.ProGet.Web.Controls.Extensions.PropertyEditors;
 using Privobex.Serialization;
 using Privobex.Web.Controls;
 using UntypedPropertyInfo = System.Reflection.PropertyInfo;
+// The server's package stores are file systems, and its user directories derive from UserDirectory.
+using PackageStore = Privobex.Extensibility.FileSystems.FileSystem;
+using UserDirectoryBase = Privobex.Extensibility.UserDirectories.UserDirectory;
 
 namespace Privobex.ProGet.Web.Controls.Extensions
 {

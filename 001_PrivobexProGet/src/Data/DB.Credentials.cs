@@ -7,11 +7,11 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static int? Credentials_CreateOrUpdateCredential(string Credential_Name, string configurationTypeName, string Value2, string Value3 = null, string Value4 = null, string serviceType = null, int? credentialId = null)
-        => Context.Default.Credentials_CreateOrUpdateCredential(Credential_Name, configurationTypeName, Value2, Value3, Value4, serviceType, credentialId);
+    public static int? Credentials_CreateOrUpdateCredential(string Credential_Name, string configurationTypeName, string Configuration_Xml, string Value3 = null, string Value4 = null, string serviceType = null, int? credentialId = null)
+        => Context.Default.Credentials_CreateOrUpdateCredential(Credential_Name, configurationTypeName, Configuration_Xml, Value3, Value4, serviceType, credentialId);
 
-    public static Task<int?> Credentials_CreateOrUpdateCredentialAsync(string Credential_Name, string configurationTypeName, string Value2, string Value3 = null, string Value4 = null, string serviceType = null, int? credentialId = null)
-        => Context.Default.Credentials_CreateOrUpdateCredentialAsync(Credential_Name, configurationTypeName, Value2, Value3, Value4, serviceType, credentialId);
+    public static Task<int?> Credentials_CreateOrUpdateCredentialAsync(string Credential_Name, string configurationTypeName, string Configuration_Xml, string Value3 = null, string Value4 = null, string serviceType = null, int? credentialId = null)
+        => Context.Default.Credentials_CreateOrUpdateCredentialAsync(Credential_Name, configurationTypeName, Configuration_Xml, Value3, Value4, serviceType, credentialId);
 
     public static void Credentials_DeleteCredential(int? Credential_Id)
         => Context.Default.Credentials_DeleteCredential(Credential_Id);
@@ -33,13 +33,13 @@ partial class DB
 
     partial class Context
     {
-        public int? Credentials_CreateOrUpdateCredential(string Credential_Name, string configurationTypeName, string Value2, string Value3 = null, string Value4 = null, string serviceType = null, int? credentialId = null)
+        public int? Credentials_CreateOrUpdateCredential(string Credential_Name, string configurationTypeName, string Configuration_Xml, string Value3 = null, string Value4 = null, string serviceType = null, int? credentialId = null)
         {
-            return this.ExecuteScalar<int?>("Credentials_CreateOrUpdateCredential", ArgFactory.Credentials_CreateOrUpdateCredential(Credential_Name, configurationTypeName, Value2, Value3, Value4, serviceType, credentialId), 6);
+            return this.ExecuteScalar<int?>("Credentials_CreateOrUpdateCredential", ArgFactory.Credentials_CreateOrUpdateCredential(Credential_Name, configurationTypeName, Configuration_Xml, Value3, Value4, serviceType, credentialId), 6);
         }
-        public Task<int?> Credentials_CreateOrUpdateCredentialAsync(string Credential_Name, string configurationTypeName, string Value2, string Value3 = null, string Value4 = null, string serviceType = null, int? credentialId = null)
+        public Task<int?> Credentials_CreateOrUpdateCredentialAsync(string Credential_Name, string configurationTypeName, string Configuration_Xml, string Value3 = null, string Value4 = null, string serviceType = null, int? credentialId = null)
         {
-            return this.ExecuteScalarAsync<int?>("Credentials_CreateOrUpdateCredential", ArgFactory.Credentials_CreateOrUpdateCredential(Credential_Name, configurationTypeName, Value2, Value3, Value4, serviceType, credentialId), 6);
+            return this.ExecuteScalarAsync<int?>("Credentials_CreateOrUpdateCredential", ArgFactory.Credentials_CreateOrUpdateCredential(Credential_Name, configurationTypeName, Configuration_Xml, Value3, Value4, serviceType, credentialId), 6);
         }
         public void Credentials_DeleteCredential(int? Credential_Id)
         {
@@ -71,7 +71,7 @@ partial class DB
             public static GenericDbParameter[] Credentials_CreateOrUpdateCredential(
                 string Credential_Name,
                 string ConfigurationType_Name,
-                string Value2,
+                string Configuration_Xml,
                 string Value3 = null,
                 string Value4 = null,
                 string Service_Type = null,
@@ -81,7 +81,7 @@ partial class DB
                 {
                     new GenericDbParameter("@Credential_Name", DbType.String, -1, ParameterDirection.Input, Credential_Name),
                     new GenericDbParameter("@ConfigurationType_Name", DbType.String, -1, ParameterDirection.Input, ConfigurationType_Name),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
+                    new GenericDbParameter("@Configuration_Xml", DbType.String, -1, ParameterDirection.Input, Configuration_Xml),
                     new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
                     new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
                     new GenericDbParameter("@Service_Type", DbType.String, -1, ParameterDirection.Input, Service_Type),

@@ -7,7 +7,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using System.Web.UI.WebControls;
 
 namespace Privobex.ProGet.Web.Controls.Extensions.PropertyEditors
 {
@@ -24,9 +23,9 @@ namespace Privobex.ProGet.Web.Controls.Extensions.PropertyEditors
             this.EditorControl.Text = text.TrimEnd(':');
         }
 
-        public new CheckBox EditorControl
+        public new SimpleCheckBox EditorControl
         {
-            get { return (CheckBox)base.EditorControl; }
+            get { return (SimpleCheckBox)base.EditorControl; }
         }
 
         protected internal override void BindToControl(object instance)

@@ -16,6 +16,7 @@ using Privobex.ProGet.Feeds.NuGet;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.IO;
 using Privobex.ProGet.Feeds.Debian;
+using Privobex.ProGet.Web.Controls.Extensions;
 
 namespace Privobex.ProGet.FeedImporters.Artifactory;
 

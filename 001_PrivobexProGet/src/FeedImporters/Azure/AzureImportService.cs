@@ -14,6 +14,7 @@ using Privobex.ProGet.Feeds.Maven2;
 using Privobex.ProGet.Feeds.Npm;
 using Privobex.ProGet.Feeds.NuGet;
 using Privobex.ProGet.Feeds.Pypi;
+using Privobex.ProGet.Web.Controls.Extensions;
 using Privobex.Serialization;
 using Privobex.Web;
 

@@ -17,6 +17,7 @@ using Privobex.Documentation;
 using Privobex.ProGet.Executions;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Docker;
+using Privobex.ProGet.Web.Controls.Extensions;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls.SimpleHtml;

@@ -7,6 +7,7 @@ using Privobex.Diagnostics;
 using Privobex.Documentation;
 using Privobex.IO;
 using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Web.Controls.Extensions;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls.SimpleHtml;
