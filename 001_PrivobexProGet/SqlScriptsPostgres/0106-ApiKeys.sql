@@ -27,7 +27,8 @@ BEGIN
 END
 $$;
 
--- A null ApiKey_Id creates the key (its id comes back in ApiKey_Id); otherwise the key is changed.
+-- A null ApiKey_Id creates the key (its id comes back in ApiKey_Id); otherwise the key is changed
+-- (a null Disabled_Indicator keeps its current state).
 -- Its tasks are replaced by the rows of ApiKeyTasks_Table (Feed_Id, FeedGroup_Id, Task_Id).
 CREATE OR REPLACE PROCEDURE "ApiKeys_CreateOrUpdateApiKey"("ApiKey_Text" text, "ApiKey_Description" text, "ApiKey_Configuration" text, "ApiKey_Name" text,
     "ApiKeyTasks_Table" jsonb, "Expiration_Date" timestamptz, "ApiKey_Bytes" bytea, "Disabled_Indicator" boolean, INOUT "ApiKey_Id" integer DEFAULT NULL)
@@ -47,7 +48,7 @@ BEGIN
                "ApiKey_Description" = "ApiKeys_CreateOrUpdateApiKey"."ApiKey_Description",
                "ApiKey_Name" = "ApiKeys_CreateOrUpdateApiKey"."ApiKey_Name",
                "ApiKey_Text" = "ApiKeys_CreateOrUpdateApiKey"."ApiKey_Text",
-               "Disabled_Indicator" = "ApiKeys_CreateOrUpdateApiKey"."Disabled_Indicator",
+               "Disabled_Indicator" = coalesce("ApiKeys_CreateOrUpdateApiKey"."Disabled_Indicator", K."Disabled_Indicator"),
                "Expiration_Date" = "ApiKeys_CreateOrUpdateApiKey"."Expiration_Date"
          WHERE K."ApiKey_Id" = "ApiKeys_CreateOrUpdateApiKey"."ApiKey_Id";
 
