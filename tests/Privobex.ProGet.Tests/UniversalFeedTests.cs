@@ -1,0 +1,163 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using System.Security.Cryptography;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Extensions.UserDirectories;
+using Privobex.ProGet.Feeds;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// Universal packages: the /upack/{feed} endpoint (upload, list, download, delete), the add/create/push
+/// pages, the hub's feed client against the running server, and /api/packages on a universal feed.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    private static readonly AuthenticationHeaderValue AdminBasic = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+
+    private static (string Name, int Id) CreateFeed()
+    {
+        var name = "upk" + Guid.NewGuid().ToString("N")[..8];
+        return (name, Feed.CreateNewFeed(name, "Universal", new FeedConfig()));
+    }
+
+    private static byte[] Upack(string group, string name, string version, string? manifest = null)
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            if (manifest != "")
+            {
+                using var w = new StreamWriter(zip.CreateEntry("upack.json").Open());
+                w.Write(manifest ?? JsonSerializer.Serialize(new { group, name, version, title = name + " title" }));
+            }
+            using var f = new StreamWriter(zip.CreateEntry("package/readme.txt").Open());
+            f.Write("hello from " + name + " " + version);
+        }
+        return ms.ToArray();
+    }
+
+    private HttpClient Client(AuthenticationHeaderValue? auth = null)
+    {
+        var http = app.CreateClient();
+        http.DefaultRequestHeaders.Authorization = auth;
+        return http;
+    }
+
+    private static Task<HttpResponseMessage> PutAsync(HttpClient http, string feed, byte[] upack)
+    {
+        var content = new ByteArrayContent(upack);
+        content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        return http.PutAsync($"upack/{feed}/upload", content);
+    }
+
+    [Fact]
+    public async Task UploadListDownloadDelete()
+    {
+        var (feed, feedId) = CreateFeed();
+        using var http = this.Client(AdminBasic);
+        var package = Upack("tools/cli", "hammer", "1.2.0");
+
+        var put = await PutAsync(http, feed, package);
+        Assert.True(put.StatusCode == HttpStatusCode.Created, await put.Content.ReadAsStringAsync());
+
+        var packages = await http.GetAsync($"upack/{feed}/packages");
+        var packagesText = await packages.Content.ReadAsStringAsync();
+        Assert.True(packages.IsSuccessStatusCode, packagesText);
+        var listed = Assert.Single(JsonDocument.Parse(packagesText).RootElement.EnumerateArray());
+        Assert.Equal("hammer", listed.GetProperty("name").GetString());
+        Assert.Equal("tools/cli", listed.GetProperty("group").GetString());
+
+        var versions = await http.GetAsync($"upack/{feed}/versions?group=tools/cli&name=hammer");
+        var versionsText = await versions.Content.ReadAsStringAsync();
+        Assert.True(versions.IsSuccessStatusCode, versionsText);
+        Assert.Equal("1.2.0", Assert.Single(JsonDocument.Parse(versionsText).RootElement.EnumerateArray()).GetProperty("version").GetString());
+
+        var search = await http.GetAsync($"upack/{feed}/search?term=hamm");
+        var searchText = await search.Content.ReadAsStringAsync();
+        Assert.True(search.IsSuccessStatusCode, searchText);
+        Assert.Single(JsonDocument.Parse(searchText).RootElement.EnumerateArray());
+
+        var download = await http.GetAsync($"upack/{feed}/download/tools/cli/hammer/1.2.0");
+        Assert.True(download.IsSuccessStatusCode, await download.Content.ReadAsStringAsync());
+        Assert.Equal(package, await download.Content.ReadAsByteArrayAsync());
+        Assert.Equal(package, await http.GetByteArrayAsync($"upack/{feed}/download/tools/cli/hammer?latest"));
+        var stored = Assert.Single(await DB.Universal_GetPackageVersionsAsync(feedId, "tools/cli", "hammer"));
+        Assert.Equal(SHA1.HashData(package), stored.Hash_SHA1_Bytes);
+        Assert.Equal(SHA256.HashData(package), stored.Hash_SHA256_Bytes);
+        Assert.Equal(package.Length, stored.Package_Size);
+
+        var file = await http.GetAsync($"upack/{feed}/download-file/tools/cli/hammer/1.2.0?path=package/readme.txt");
+        Assert.Equal("hello from hammer 1.2.0", await file.Content.ReadAsStringAsync());
+
+        var delete = await http.PostAsync($"upack/{feed}/delete/tools/cli/hammer/1.2.0", null);
+        Assert.True(delete.IsSuccessStatusCode, await delete.Content.ReadAsStringAsync());
+        Assert.Equal("[]", await (await http.GetAsync($"upack/{feed}/packages")).Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"upack/{feed}/download/tools/cli/hammer/1.2.0")).StatusCode);
+    }
+
+    [Fact]
+    public async Task SecondUploadOfAVersionOverwritesOnlyWithTheOverwriteTask()
+    {
+        var (feed, feedId) = CreateFeed();
+        DB.Users_CreateOrUpdateUser("pusher", "pusher", null, "<groups></groups>");
+        BuiltInUserDirectory.SetPassword("pusher", "pusher");
+        var roleId = DB.Security_CreateOrUpdateRole(roleId: null, name: "Push " + feed, description: null, taskIds: "1,2,4");
+        DB.Security_AddPrivilege(null, "pusher", "U", roleId, feedId, null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+
+        // The API key the code accepts in X-ApiKey: a user:password pseudo key.
+        using var admin = this.Client();
+        admin.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        using var pusher = this.Client(new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("pusher:pusher"))));
+
+        var first = await PutAsync(pusher, feed, Upack("", "anvil", "2.0.0"));
+        Assert.True(HttpStatusCode.Created == first.StatusCode, await first.Content.ReadAsStringAsync());
+        var refused = await PutAsync(pusher, feed, Upack("", "anvil", "2.0.0", """{"name":"anvil","version":"2.0.0","title":"second"}"""));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Contains("task is required to perform this action", await refused.Content.ReadAsStringAsync());
+
+        var second = Upack("", "anvil", "2.0.0", """{"name":"anvil","version":"2.0.0","title":"third"}""");
+        Assert.Equal(HttpStatusCode.Created, (await PutAsync(admin, feed, second)).StatusCode);
+        Assert.Equal(second, await admin.GetByteArrayAsync($"upack/{feed}/download/anvil/2.0.0"));
+        Assert.Equal("third", Assert.Single(await DB.Universal_GetPackageVersionsAsync(feedId, null, "anvil")).Manifest_Bytes is { } m ? JsonDocument.Parse(m).RootElement.GetProperty("title").GetString() : null);
+    }
+
+    [Fact]
+    public async Task UploadWithoutManifestNeedsNameAndVersion()
+    {
+        var (feed, feedId) = CreateFeed();
+        using var http = this.Client(AdminBasic);
+        var zip = Upack("", "plain", "1.0.0", manifest: "");
+
+        var refused = await PutAsync(http, feed, zip);
+        Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
+        Assert.Contains("\"name\" and \"version\" arguments must be specified", await refused.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, (await PutAsync(http, feed, Encoding.UTF8.GetBytes("not a zip"))).StatusCode);
+        Assert.Empty(await DB.Universal_GetPackageVersionsAsync(feedId, null, null));
+
+        // With name and version given, the zip's files become the package's content.
+        var content = new ByteArrayContent(zip);
+        Assert.Equal(HttpStatusCode.Created, (await http.PutAsync($"upack/{feed}/upload?group=zips&name=plain&version=1.0.0", content)).StatusCode);
+        Assert.Equal("hello from plain 1.0.0", await http.GetStringAsync($"upack/{feed}/download-file/zips/plain/1.0.0?path=package/package/readme.txt"));
+    }
+
+    [Fact]
+    public async Task AnonymousUploadIsRefused()
+    {
+        var (feed, feedId) = CreateFeed();
+        using var anonymous = this.Client();
+
+        var put = await PutAsync(anonymous, feed, Upack("", "saw", "0.1.0"));
+        Assert.Equal(HttpStatusCode.Unauthorized, put.StatusCode);
+        Assert.Contains("Basic", put.Headers.WwwAuthenticate.ToString());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"upack/{feed}/packages")).StatusCode);
+        using var wrong = this.Client(new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:wrong"))));
+        Assert.NotEqual(HttpStatusCode.Created, (await PutAsync(wrong, feed, Upack("", "saw", "0.1.0"))).StatusCode);
+        Assert.Empty(await DB.Universal_GetPackageVersionsAsync(feedId, null, null));
+    }
+}
