@@ -160,4 +160,40 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
         Assert.NotEqual(HttpStatusCode.Created, (await PutAsync(wrong, feed, Upack("", "saw", "0.1.0"))).StatusCode);
         Assert.Empty(await DB.Universal_GetPackageVersionsAsync(feedId, null, null));
     }
+
+    [Fact]
+    public async Task CreatePackagePageAndUploaderBuildAPackage()
+    {
+        var (feed, feedId) = CreateFeed();
+        using var http = await app.SignInAsync();
+
+        var add = await http.GetStringAsync($"universal-packages/add-package?FeedId={feedId}");
+        Assert.Contains($"/universal-packages/create-package?FeedId={feedId}", add);
+        Assert.Contains($"upack.exe push {app.BaseAddress}upack/{feed} ", await http.GetStringAsync($"universal-packages/push?FeedId={feedId}"));
+
+        var create = await http.PostAsync($"universal-packages/create-package?FeedId={feedId}", LicensedWebApplication.PageForm("ah5", "click", ("ah1", "tools"), ("ah2", "chisel"), ("ah3", "3.1.0"), ("ah4", "A *sharp* tool")));
+        Assert.True(HttpStatusCode.Found == create.StatusCode, await create.Content.ReadAsStringAsync());
+        var filesPage = create.Headers.Location!.OriginalString;
+        Assert.StartsWith("/universal-packages/create-package/upload-files?", filesPage);
+        var uploadPageResponse = await http.GetAsync(filesPage);
+        var uploadPage = await uploadPageResponse.Content.ReadAsStringAsync();
+        Assert.True(uploadPageResponse.IsSuccessStatusCode, filesPage + System.Text.RegularExpressions.Regex.Match(uploadPage, "error-message-container.*?</div></div>").Value);
+        Assert.Contains("/universal-packages/create-package/upload-files/upload", uploadPage);
+
+        // The uploader sends each file as its own request, then one that marks the upload complete.
+        var purl = System.Web.HttpUtility.ParseQueryString(filesPage[filesPage.IndexOf('?')..])["PUrl"]!;
+        Assert.NotNull(Assert.Single(await DB.TemporaryFiles_GetFilesAsync(purl)).Content_Bytes);
+        var uploader = $"universal-packages/create-package/upload-files/upload?FeedId={feedId}&PUrl={Uri.EscapeDataString(purl)}";
+        Assert.Contains("\"success\":true", await (await http.PostAsync(uploader + "&UploadComplete=false&qqfilename=a.txt&qqpath=docs", new StringContent("file a"))).Content.ReadAsStringAsync());
+        Assert.Contains("\"success\":true", await (await http.PostAsync(uploader + "&UploadComplete=false&qqfilename=b.txt", new StringContent("file b"))).Content.ReadAsStringAsync());
+        Assert.Contains("\"success\":true", await (await http.PostAsync(uploader + "&UploadComplete=true", null)).Content.ReadAsStringAsync());
+
+        var version = Assert.Single(await DB.Universal_GetPackageVersionsAsync(feedId, "tools", "chisel"));
+        Assert.Equal("3.1.0", version.Package_Version);
+        using var zip = new ZipArchive(new MemoryStream(await http.GetByteArrayAsync($"upack/{feed}/download/tools/chisel/3.1.0")));
+        Assert.Equal(["package/b.txt", "package/docs/a.txt", "upack.json"], zip.Entries.Select(e => e.FullName).Order());
+        Assert.Equal("file a", new StreamReader(zip.GetEntry("package/docs/a.txt")!.Open()).ReadToEnd());
+        Assert.Equal("A *sharp* tool", JsonDocument.Parse(zip.GetEntry("upack.json")!.Open()).RootElement.GetProperty("description").GetString());
+        Assert.Empty(await DB.TemporaryFiles_GetFilesAsync(purl));
+    }
 }
