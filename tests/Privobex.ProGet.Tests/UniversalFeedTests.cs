@@ -196,4 +196,38 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
         Assert.Equal("A *sharp* tool", JsonDocument.Parse(zip.GetEntry("upack.json")!.Open()).RootElement.GetProperty("description").GetString());
         Assert.Empty(await DB.TemporaryFiles_GetFilesAsync(purl));
     }
+
+    [Fact]
+    public async Task HubListsTheProductsOfTheFeed()
+    {
+        var (feed, feedId) = CreateFeed();
+        using var admin = this.Client(AdminBasic);
+        foreach (var (group, name, version) in new[] { ("PrivobexReleases", "ProGet", "24.0.9"), ("PrivobexReleases", "ProGet", "24.0.10"), ("PrivobexReleases", "ProGet", "25.0.0-rc.1"), ("PrivobexReleases", "BuildMaster", "2.0.0-rc.1"), ("other", "Otter", "1.0.0") })
+            Assert.Equal(HttpStatusCode.Created, (await PutAsync(admin, feed, Upack(group, name, version))).StatusCode);
+
+        // The hub sends no credentials: the feed is opened to everyone for viewing and downloading.
+        var roleId = DB.Security_CreateOrUpdateRole(roleId: null, name: "View " + feed, description: null, taskIds: "1,2");
+        DB.Security_AddPrivilege(null, "Everyone", "G", roleId, feedId, null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+
+        // The hub reads DesktopHub.config beside itself, once per process.
+        File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "DesktopHub.config"), $"<DesktopHubConfig><PackageSource>{app.BaseAddress}upack/{feed}</PackageSource></DesktopHubConfig>");
+        var (stdout, output) = (Console.Out, new StringWriter());
+        Console.SetOut(output);
+        int code;
+        try
+        {
+            code = await TordeLin.CLI.Program.Main(["list"]);
+        }
+        finally
+        {
+            Console.SetOut(stdout);
+        }
+
+        Assert.True(code == 0, output.ToString());
+        var available = output.ToString()[output.ToString().IndexOf("Available:")..];
+        Assert.Contains("  ProGet 24.0.10", available);
+        Assert.Contains("  BuildMaster 2.0.0-rc.1", available);
+        Assert.DoesNotContain("Otter", available);
+    }
 }
