@@ -230,4 +230,38 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
         Assert.Contains("  BuildMaster 2.0.0-rc.1", available);
         Assert.DoesNotContain("Otter", available);
     }
+
+    [Fact]
+    public async Task PackagesApiListsDownloadsAndDeletesUniversalPackages()
+    {
+        var (feed, feedId) = CreateFeed();
+        using var http = this.Client();
+        http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        var older = Upack("tools", "drill", "1.0.0");
+        var newer = Upack("tools", "drill", "1.1.0-beta");
+        Assert.Equal(HttpStatusCode.Created, (await PutAsync(http, feed, older)).StatusCode);
+        Assert.Equal(HttpStatusCode.Created, (await PutAsync(http, feed, newer)).StatusCode);
+
+        var info = await http.GetAsync($"api/packages/{feed}");
+        Assert.True(info.IsSuccessStatusCode, await info.Content.ReadAsStringAsync());
+
+        var latest = JsonDocument.Parse(await http.GetStringAsync($"api/packages/{feed}/latest")).RootElement;
+        var drill = Assert.Single(latest.EnumerateArray());
+        Assert.Equal("1.1.0-beta", drill.GetProperty("version").GetString());
+        Assert.Equal(["1.1.0-beta", "1.0.0"], drill.GetProperty("versions").EnumerateArray().Select(v => v.GetString()));
+        Assert.Equal("1.0.0", Assert.Single(JsonDocument.Parse(await http.GetStringAsync($"api/packages/{feed}/latest?stableOnly=true")).RootElement.EnumerateArray()).GetProperty("version").GetString());
+
+        var versions = JsonDocument.Parse(await http.GetStringAsync($"api/packages/{feed}/versions?group=tools&name=drill")).RootElement;
+        Assert.Equal(2, versions.GetArrayLength());
+        var v100 = versions.EnumerateArray().Single(v => v.GetProperty("version").GetString() == "1.0.0");
+        Assert.Equal(Convert.ToHexString(SHA1.HashData(older)), v100.GetProperty("sha1").GetString(), ignoreCase: true);
+
+        Assert.Equal(older, await http.GetByteArrayAsync($"api/packages/{feed}/download?group=tools&name=drill&version=1.0.0"));
+
+        var delete = await http.PostAsync($"api/packages/{feed}/delete?purl={Uri.EscapeDataString(v100.GetProperty("purl").GetString()!)}", null);
+        Assert.True(delete.IsSuccessStatusCode, await delete.Content.ReadAsStringAsync());
+        Assert.Equal("1.1.0-beta", Assert.Single(await DB.Universal_GetPackageVersionsAsync(feedId, "tools", "drill")).Package_Version);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"api/packages/{feed}/download?group=tools&name=drill&version=1.0.0")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync($"api/packages/{feed}/download?group=tools&name=drill")).StatusCode);
+    }
 }
