@@ -198,6 +198,18 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     }
 
     [Fact]
+    public async Task CreatePackagePageRefusesAVersionThatIsNotSemantic()
+    {
+        var (_, feedId) = CreateFeed();
+        using var http = await app.SignInAsync();
+
+        var create = await http.PostAsync($"universal-packages/create-package?FeedId={feedId}", LicensedWebApplication.PageForm("ah5", "click", ("ah1", ""), ("ah2", "chisel"), ("ah3", "3.1"), ("ah4", "")));
+        Assert.Equal(HttpStatusCode.OK, create.StatusCode);
+        Assert.Contains("3.1 is not a valid semantic version.", await create.Content.ReadAsStringAsync());
+        Assert.DoesNotContain(await DB.TemporaryFiles_GetFilesAsync(null), f => f.File_Name.Contains("chisel@3.1"));
+    }
+
+    [Fact]
     public async Task HubListsTheProductsOfTheFeed()
     {
         var (feed, feedId) = CreateFeed();
