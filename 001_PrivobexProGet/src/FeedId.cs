@@ -3,22 +3,25 @@
 namespace Privobex.ProGet;
 
 /// <summary>
-/// Names a feed by id, by name, or by both; an id of 0 means the feed is known by name only.
+/// Names a feed by id, by name, or by both; an id of 0 means the feed is known by name only. A feed
+/// known by id only gives its name from the feed cache.
 /// </summary>
 public readonly struct FeedId : IEquatable<FeedId>
 {
     public FeedId(int id, string? name = null)
     {
         this.Id = id;
-        this.Name = name;
+        this.name = name;
     }
     public FeedId(string name)
     {
-        this.Name = name;
+        this.name = name;
     }
 
+    private readonly string? name;
+
     public int Id { get; }
-    public string? Name { get; }
+    public string? Name => this.name ?? (this.Id > 0 ? FeedCache.GetFeed(this.Id)?.Feed_Name : null);
 
     public static implicit operator FeedId(int id) => new(id);
     public static explicit operator FeedId(int? id) => new(id ?? 0);
