@@ -403,7 +403,7 @@ AS $$
 $$;
 
 -- The versions of the feed: all, of one group, of one package (group and name without regard to
--- case, an empty group being none), or one version of it.
+-- case, an empty group being none, a null group or "*" any group), or one version of it.
 CREATE OR REPLACE FUNCTION "Universal_GetPackageVersions"("Feed_Id" integer, "Group_Name" text DEFAULT NULL, "Package_Name" text DEFAULT NULL, "Version_Text" text DEFAULT NULL)
 RETURNS SETOF "UniversalFeedPackageVersions_Extended"
 LANGUAGE sql
@@ -411,7 +411,7 @@ AS $$
     SELECT *
       FROM "UniversalFeedPackageVersions_Extended" U
      WHERE U."Feed_Id" = "Universal_GetPackageVersions"."Feed_Id"
-       AND ("Universal_GetPackageVersions"."Group_Name" IS NULL OR U."PackageGroup_Name_Lower" IS NOT DISTINCT FROM lower(nullif("Universal_GetPackageVersions"."Group_Name", '')))
+       AND ("Universal_GetPackageVersions"."Group_Name" IS NULL OR "Universal_GetPackageVersions"."Group_Name" = '*' OR U."PackageGroup_Name_Lower" IS NOT DISTINCT FROM lower(nullif("Universal_GetPackageVersions"."Group_Name", '')))
        AND ("Universal_GetPackageVersions"."Package_Name" IS NULL OR U."Package_Name_Lower" = lower("Universal_GetPackageVersions"."Package_Name"))
        AND ("Universal_GetPackageVersions"."Version_Text" IS NULL OR U."Package_Version" = "Universal_GetPackageVersions"."Version_Text")
      ORDER BY U."PackageGroup_Name_Lower" NULLS FIRST, U."Package_Name_Lower", U."Published_Date" DESC;

@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Universal;
@@ -52,6 +53,65 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         var version = await GetPageAsync(http, $"feeds/{feed}/acme/paged-app/2.0.0");
         Assert.Contains("acme/paged-app", version);
         Assert.Contains("Package is Compliant", version);
+    }
+
+    // file download
+
+    [Fact]
+    public async Task FileDownloadGivesTheFileByteForByte()
+    {
+        var feed = CreateFeed();
+        var bytes = new byte[70_000];
+        new Random(5).NextBytes(bytes);
+        await AddPackageAsync(feed, "files-app", "1.0.0", null, ("bin/data.bin", bytes));
+        using var http = await app.SignInAsync();
+
+        // The files page lists each file with its download link.
+        var files = WebUtility.HtmlDecode(await GetPageAsync(http, $"feeds/{feed}/files-app/1.0.0/files"));
+        var link = Regex.Match(files, @"""downloadUrl"": ""/(package-files/download\?[^""]*path=package%2Fbin%2Fdata.bin&download=true)""").Groups[1].Value;
+        Assert.NotEqual("", link);
+        var response = await http.GetAsync(link);
+        Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+        Assert.Equal(bytes, await response.Content.ReadAsByteArrayAsync());
+    }
+
+    // delete and status
+
+    [Fact]
+    public async Task DeleteRemovesTheVersion()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "doomed", "1.0.0");
+        await AddPackageAsync(feed, "doomed", "1.1.0");
+        using var http = await app.SignInAsync();
+
+        var url = $"packages/delete?FeedId={FeedIdOf(feed)}&PackageName=doomed&PackageVersion=1.0.0";
+        var closed = await PostButtonAsync(http, url, "Delete Package");
+        Assert.Contains($"/feeds/{feed}/doomed/versions", closed);
+        Assert.Equal(["1.1.0"], Versions(feed, "doomed"));
+    }
+
+    [Fact]
+    public async Task StatusChangeIsReadBack()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "aging", "1.0.0");
+        using var http = await app.SignInAsync();
+
+        var url = $"packages/status?FeedId={FeedIdOf(feed)}&PackageName=aging&Version=1.0.0";
+        var page = await GetPageAsync(http, url);
+        var unlisted = CheckboxId(page, "Unlisted:");
+        var deprecated = CheckboxId(page, "Deprecated:");
+        var reason = Regex.Match(page, @"<input[^>]*placeholder=""additional details about this deprecation""[^>]*>").Value;
+        await PostButtonAsync(http, url, "Set Status", page, (unlisted, "true"), (deprecated, "true"), (Attribute(reason, "name"), "use 2.0"));
+
+        var row = DB.FeedPackageVersions_GetPackageVersions(FeedIdOf(feed)).Single();
+        Assert.Equal(YNIndicator.No, row.Listed_Indicator);
+        Assert.True(row.IsDeprecated);
+        Assert.Equal("use 2.0", row.DeprecationReason_Text);
+
+        var again = await GetPageAsync(http, url);
+        Assert.Contains("use 2.0", again);
     }
 
     private static int feedCounter;
@@ -122,6 +182,34 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         Assert.NotEqual("", id);
         return await GetPageAsync(http, url + (url.Contains('?') ? "&" : "?") + "__AhPartialRender=" + id);
     }
+
+    /// <summary>
+    /// Posts a page back as its button does: the page is read first for the button's id, and the
+    /// given fields are sent with the event. Returns the answer's body.
+    /// </summary>
+    private static async Task<string> PostButtonAsync(HttpClient http, string url, string buttonText, string? page = null, params (string Name, string Value)[] fields)
+    {
+        page ??= await GetPageAsync(http, url);
+        var button = Regex.Match(page, @"<a[^>]*id=""([^""]+)""[^>]*>" + Regex.Escape(buttonText) + "</a>");
+        Assert.True(button.Success, $"No button {buttonText} on {url}: {page}");
+        var response = await http.PostAsync(url, LicensedWebApplication.PageForm(button.Groups[1].Value, "click", fields));
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {body}");
+        return body;
+    }
+
+    private static string CheckboxId(string page, string labelStart)
+    {
+        var m = Regex.Match(page, @"<input[^>]*type=""checkbox""[^>]*>\s*<label[^>]*>" + Regex.Escape(labelStart));
+        Assert.True(m.Success, "No checkbox " + labelStart);
+        return Attribute(m.Value, "name");
+    }
+
+    private static string Attribute(string tag, string name) => Regex.Match(tag, name + @"=""([^""]*)""").Groups[1].Value;
+
+    private static int FeedIdOf(string feedName) => FeedCache.GetFeed(feedName)!.Feed_Id;
+
+    private static List<string> Versions(string feedName, string name) => DB.FeedPackageVersions_GetPackageVersions(FeedIdOf(feedName)).Where(v => v.Package_Name == name).Select(v => v.Package_Version).Order().ToList();
 
     private static async Task<string> GetPageAsync(HttpClient http, string url)
     {

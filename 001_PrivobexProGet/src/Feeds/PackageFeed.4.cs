@@ -292,7 +292,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     {
         ArgumentNullException.ThrowIfNull(packageId);
 
-        var version = packageId.Version;
+        var version = PackageVersion<TVersion>.Parse(packageId.Version);
         // Versions are matched by parsing them and comparing the parsed values rather than the raw
         // strings, so different spellings of the same version still match.
         var row = this.GetPackageVersions(packageId.Name, null)
@@ -330,7 +330,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
         try
         {
-            var version = purl.Version;
+            var version = PackageVersion<TVersion>.Parse(purl.Version);
             var package = this.GetPackageVersions(purl.Name, null)
                 .Where(r => PackageVersion<TVersion>.Parse(r.Package_Version).Equals(version))
                 .FirstOrDefault() ?? throw new ArgumentOutOfRangeException(nameof(purl), "Package version not found.");
