@@ -114,6 +114,89 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         Assert.Contains("use 2.0", again);
     }
 
+    // promote and bulk promote
+
+    [Fact]
+    public async Task PromotePutsThePackageInTheSecondFeed()
+    {
+        var from = CreateFeed();
+        var to = CreateFeed();
+        await AddPackageAsync(from, "rising", "1.0.0");
+        using var http = await app.SignInAsync();
+
+        var url = $"packages/promote?PackageName=rising&Version=1.0.0&FromFeedId={FeedIdOf(from)}&ParentUrl=%2Fpackages";
+        var page = await GetPageAsync(http, url);
+        var toFeed = Attribute(Regex.Match(page, @"<select[^>]*>").Value, "name");
+        var comments = Attribute(Regex.Match(page, @"<textarea[^>]*>").Value, "name");
+        await PostButtonAsync(http, url, "Promote", page, (toFeed, FeedIdOf(to).ToString()), (comments, "tested"));
+
+        Assert.Equal(["1.0.0"], Versions(to, "rising"));
+        Assert.Equal(["1.0.0"], Versions(from, "rising"));
+        var promotion = DB.Packages_GetPackagePromotions("rising").Single();
+        Assert.Equal((from, to, "Admin", "tested"), (promotion.From_Feed_Name, promotion.To_Feed_Name, promotion.PromotedBy_User_Name, promotion.Comments_Text));
+    }
+
+    [Fact]
+    public async Task BulkPromotePutsTheSelectedPackagesInTheSecondFeed()
+    {
+        var from = CreateFeed();
+        var to = CreateFeed();
+        await AddPackageAsync(from, "first", "1.0.0");
+        await AddPackageAsync(from, "second", "2.0.0", "grp");
+        using var http = await app.SignInAsync();
+
+        var ids = string.Join(",", await SelectedIdsAsync(http, from));
+        var page = await PostIdsAsync(http, "packages/bulk-promote", ids);
+        var toFeed = Attribute(Regex.Match(page, @"<select[^>]*>").Value, "name");
+        await PostButtonAsync(http, "packages/bulk-promote", "Promote Packages", page, ("ids", ids), (toFeed, FeedIdOf(to).ToString()));
+
+        Assert.Equal(["1.0.0"], Versions(to, "first"));
+        Assert.Equal(["2.0.0"], Versions(to, "second"));
+    }
+
+    // bulk delete
+
+    [Fact]
+    public async Task BulkDeleteRemovesTheSelectedPackages()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "gone", "1.0.0");
+        await AddPackageAsync(feed, "gone-too", "1.0.0", "grp");
+        await AddPackageAsync(feed, "kept", "1.0.0");
+        using var http = await app.SignInAsync();
+
+        var ids = string.Join(",", (await SelectedIdsAsync(http, feed)).Where(id => id.Contains(":gone")));
+        var page = await PostIdsAsync(http, "packages/bulk-delete", ids);
+        Assert.Contains("Are you sure you want to delete 2?", page);
+        await PostButtonAsync(http, "packages/bulk-delete", "Delete Packages", page, ("ids", ids));
+
+        Assert.Equal(["kept"], DB.FeedPackageVersions_GetPackageVersions(FeedIdOf(feed)).Select(v => v.Package_Name));
+    }
+
+    // repackage
+
+    [Fact]
+    public async Task RepackageMakesTheNewVersion()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "pre", "1.0.0-rc.1", null, ("readme.txt", Encoding.UTF8.GetBytes("hello")));
+        using var http = await app.SignInAsync();
+
+        var url = $"packages/repackage?FeedId={FeedIdOf(feed)}&PackageName=pre&PackageVersion=1.0.0-rc.1";
+        var page = await GetPageAsync(http, url);
+        var target = Attribute(Regex.Match(page, @"<select[^>]*>").Value, "name");
+        var version = Attribute(Regex.Match(page, @"<input[^>]*required[^>]*>").Value, "name");
+        var reason = Attribute(Regex.Match(page, @"<textarea[^>]*>").Value, "name");
+        var closed = await PostButtonAsync(http, url, "Repackage", page, (target, FeedIdOf(feed).ToString()), (version, "1.0.0"), (reason, "released"));
+        Assert.Contains($"/feeds/{feed}/pre/1.0.0", closed);
+
+        Assert.Equal(["1.0.0", "1.0.0-rc.1"], Versions(feed, "pre"));
+        using var upack = (UPackFeed)Feed.GetFeed(feed);
+        using var file = await upack.GetFileWithinPackageAsync(new PackageVersionId(new PackageNameId(FeedType.Universal, "pre"), "1.0.0"), "package/readme.txt");
+        using var reader = new StreamReader(file!.Open());
+        Assert.Equal("hello", reader.ReadToEnd());
+    }
+
     private static int feedCounter;
 
     /// <summary>
@@ -193,6 +276,26 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         var button = Regex.Match(page, @"<a[^>]*id=""([^""]+)""[^>]*>" + Regex.Escape(buttonText) + "</a>");
         Assert.True(button.Success, $"No button {buttonText} on {url}: {page}");
         var response = await http.PostAsync(url, LicensedWebApplication.PageForm(button.Groups[1].Value, "click", fields));
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {body}");
+        return body;
+    }
+
+    /// <summary>
+    /// The values of the checkboxes the package list in bulk edit mode gives the feed's rows.
+    /// </summary>
+    private static async Task<List<string>> SelectedIdsAsync(HttpClient http, string feedName)
+    {
+        var rows = System.Text.Json.JsonSerializer.Deserialize<string[]>(await GetTableRowsAsync(http, $"packages?BulkEdit=true&FeedId={FeedIdOf(feedName)}", "packages"))!;
+        return rows.Select(r => WebUtility.HtmlDecode(Attribute(Regex.Match(r, @"<input[^>]*type=""checkbox""[^>]*>").Value, "value"))).ToList();
+    }
+
+    /// <summary>
+    /// A bulk page opened from the package list: its script posts the selected row ids.
+    /// </summary>
+    private static async Task<string> PostIdsAsync(HttpClient http, string url, string ids)
+    {
+        var response = await http.PostAsync(url, LicensedWebApplication.PageForm("", "", ("ids", ids)));
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {body}");
         return body;
