@@ -197,6 +197,36 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         Assert.Equal("hello", reader.ReadToEnd());
     }
 
+    // import from a folder
+
+    [Fact]
+    public async Task ImportFromFolderAddsThePackages()
+    {
+        var feed = CreateFeed();
+        var folder = Directory.CreateTempSubdirectory("upack-import-").FullName;
+        File.WriteAllBytes(Path.Combine(folder, "one-1.0.0.upack"), MakeUpack("one", "1.0.0"));
+        File.WriteAllBytes(Path.Combine(folder, "two-2.0.0.upack"), MakeUpack("two", "2.0.0", "grp"));
+        using var http = await app.SignInAsync();
+
+        // The import page offers the import from a folder on the server.
+        var choices = WebUtility.HtmlDecode(await GetPageAsync(http, $"feed/import/packages?FeedId={FeedIdOf(feed)}"));
+        var url = Regex.Match(choices, @"href=""/(feed/bulk-import-packages\?FeedId=\d+)""").Groups[1].Value;
+        Assert.Equal($"feed/bulk-import-packages?FeedId={FeedIdOf(feed)}", url);
+
+        var page = await GetPageAsync(http, url);
+        var path = Attribute(Regex.Match(page, @"<input[^>]*required[^>]*>").Value, "name");
+        var closed = WebUtility.HtmlDecode(await PostButtonAsync(http, url, "Import", page, (path, folder)));
+
+        // The page queues an execution; it runs as the service's dispatcher runs it.
+        var executionId = int.Parse(Regex.Match(closed, @"ExecutionId=(\d+)").Groups[1].Value);
+        await RunExecutionAsync(executionId);
+        Assert.Equal(("C", "S"), (DB.Executions_GetExecution(executionId).ExecutionRunState_Code, DB.Executions_GetExecution(executionId).ExecutionStatus_Code));
+
+        Assert.Equal(["1.0.0"], Versions(feed, "one"));
+        Assert.Equal(["2.0.0"], Versions(feed, "two"));
+        Assert.True(File.Exists(Path.Combine(folder, "one-1.0.0.upack")));
+    }
+
     private static int feedCounter;
 
     /// <summary>
@@ -299,6 +329,13 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {body}");
         return body;
+    }
+
+    private static async Task RunExecutionAsync(int executionId)
+    {
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using var execution = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId));
+        await execution.ExecuteAsync();
     }
 
     private static string CheckboxId(string page, string labelStart)
