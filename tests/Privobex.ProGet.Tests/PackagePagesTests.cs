@@ -197,6 +197,39 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         Assert.Equal("hello", reader.ReadToEnd());
     }
 
+    // pull from a connector
+
+    [Fact]
+    public async Task PullFromAConnectorAddsThePackage()
+    {
+        var source = CreateFeed();
+        var feed = CreateFeed();
+        await AddPackageAsync(source, "remote-app", "3.1.0", null, ("a.txt", Encoding.UTF8.GetBytes("from afar")));
+        // A connector to the other feed of this server, made as the connector pages make it.
+        var connectorId = DB.Connectors_CreateOrUpdateConnector(FeedType_Name: "Universal", Connector_Name: "other-feed", Connector_Url: new Uri(app.BaseAddress, "upack/" + source).ToString(), ConnectorConfiguration_Xml: new ConnectorConfig { UserName = "Admin", Password = "Admin" }.ToXml());
+        DB.Feeds_AddFeedConnector(FeedIdOf(feed), connectorId);
+        using var http = await app.SignInAsync();
+
+        var url = $"packages/pull?FeedId={FeedIdOf(feed)}&PackageName=remote-app&PackageVersion=3.1.0";
+        var page = await GetPageAsync(http, url);
+        Assert.Contains("upack/" + source, page);
+        var button = Regex.Match(page, @"<a[^>]*id=""([^""]+)""[^>]*>Pull Package</a>").Groups[1].Value;
+        var pull = await http.PostAsync(url, LicensedWebApplication.PageForm(button, "click"));
+        Assert.Equal(HttpStatusCode.Found, pull.StatusCode);
+        var status = pull.Headers.Location!.OriginalString.TrimStart('/');
+        Assert.StartsWith("packages/pull/status?PullId=", status);
+
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        string text;
+        while (!(text = await GetPartialContentAsync(http, status)).Contains("Pull is complete") && DateTime.UtcNow < deadline)
+        {
+            Assert.False(text.Contains("An unexpected error occurred"), text);
+            await Task.Delay(200);
+        }
+        Assert.Contains("Pull is complete", text);
+        Assert.Equal(["3.1.0"], Versions(feed, "remote-app"));
+    }
+
     // import from a folder
 
     [Fact]

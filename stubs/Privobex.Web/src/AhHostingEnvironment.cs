@@ -15,13 +15,17 @@ public static class AhHostingEnvironment
     public static void InitiateShutdown() => GetLifetime()?.StopApplication();
 
     /// <summary>
-    /// Runs the work in the background, past the end of the request; the token is cancelled when
-    /// the application stops.
+    /// Runs the work in the background, past the end of the request (so outside it: no current
+    /// request); the token is cancelled when the application stops.
     /// </summary>
     public static void QueueBackgroundWorkItem(Func<CancellationToken, Task> work)
     {
         var stopping = GetLifetime()?.ApplicationStopping ?? CancellationToken.None;
-        _ = Task.Run(() => work(stopping));
+        _ = Task.Run(() =>
+        {
+            AhHttpContext.Current = null;
+            return work(stopping);
+        });
     }
 
     private static IHostApplicationLifetime? GetLifetime() => AhHttpContext.Current?.NativeContext.RequestServices.GetService<IHostApplicationLifetime>();
