@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Feeds.Npm;
 using Privobex.ProGet.Feeds.Universal;
 
 namespace Privobex.ProGet.Tests;
@@ -258,6 +259,94 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         Assert.Equal(["1.0.0"], Versions(feed, "one"));
         Assert.Equal(["2.0.0"], Versions(feed, "two"));
         Assert.True(File.Exists(Path.Combine(folder, "one-1.0.0.upack")));
+    }
+
+    // rules and error paths
+
+    [Fact]
+    public async Task UnknownVersionOrFileIsNotFound()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "known", "1.0.0");
+        using var http = await app.SignInAsync();
+
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"feeds/{feed}/known/9.9.9")).StatusCode);
+        var file = await http.GetAsync($"package-files/download?feedName={feed}&packageId=known&version=1.0.0&path=package/missing.txt&download=true");
+        Assert.Equal(HttpStatusCode.NotFound, file.StatusCode);
+        Assert.Contains("File not found.", await file.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task DeleteAllVersionsReturnsToTheFeed()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "every", "1.0.0");
+        await AddPackageAsync(feed, "every", "2.0.0");
+        await AddPackageAsync(feed, "acme-every", "1.0.0", "every");
+        using var http = await app.SignInAsync();
+
+        var closed = await PostButtonAsync(http, $"packages/delete?FeedId={FeedIdOf(feed)}&PackageName=every&PackageVersion=1.0.0&DeleteAllVersions=true", "Delete Package");
+        Assert.Contains($"\"/feeds/{feed}\"", closed);
+        Assert.Equal(["acme-every"], DB.FeedPackageVersions_GetPackageVersions(FeedIdOf(feed)).Select(v => v.Package_Name));
+    }
+
+    [Fact]
+    public async Task RepackageToTheSameVersionIsRefused()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "same", "1.0.0");
+        using var http = await app.SignInAsync();
+
+        var url = $"packages/repackage?FeedId={FeedIdOf(feed)}&PackageName=same&PackageVersion=1.0.0";
+        var page = await GetPageAsync(http, url);
+        var target = Attribute(Regex.Match(page, @"<select[^>]*>").Value, "name");
+        var version = Attribute(Regex.Match(page, @"<input[^>]*required[^>]*>").Value, "name");
+        var answer = await PostButtonAsync(http, url, "Repackage", page, (target, FeedIdOf(feed).ToString()), (version, "1.0.0"));
+
+        Assert.Contains("Cannot repackage to the same version.", answer);
+        Assert.Equal(["1.0.0"], Versions(feed, "same"));
+    }
+
+    [Fact]
+    public async Task PromoteOffersOnlyOtherFeedsOfTheSameType()
+    {
+        var feed = CreateFeed();
+        var other = CreateFeed();
+        var npm = "npm-" + Guid.NewGuid().ToString("N")[..6];
+        Feed.CreateNewFeed(npm, "npm", new NpmFeedConfig());
+        FeedCache.Invalidate();
+        await AddPackageAsync(feed, "alone", "1.0.0");
+        using var http = await app.SignInAsync();
+
+        var page = await GetPageAsync(http, $"packages/promote?PackageName=alone&Version=1.0.0&FromFeedId={FeedIdOf(feed)}&ParentUrl=%2Fpackages");
+        var choices = Regex.Match(page, @"<select.*?</select>", RegexOptions.Singleline).Value;
+        Assert.Contains(">" + other + "<", choices);
+        Assert.DoesNotContain(">" + feed + "<", choices);
+        Assert.DoesNotContain(npm, choices);
+    }
+
+    [Fact]
+    public async Task BulkPagesWithNothingSelectedSaySo()
+    {
+        using var http = await app.SignInAsync();
+
+        Assert.Contains("No packages selected for deletion.", await PostIdsAsync(http, "packages/bulk-delete", ""));
+        Assert.Contains("No packages selected for promotion.", await PostIdsAsync(http, "packages/bulk-promote", ""));
+    }
+
+    [Fact]
+    public async Task ImportFromAMissingFolderIsRefused()
+    {
+        var feed = CreateFeed();
+        using var http = await app.SignInAsync();
+
+        var url = $"feed/bulk-import-packages?FeedId={FeedIdOf(feed)}";
+        var page = await GetPageAsync(http, url);
+        var path = Attribute(Regex.Match(page, @"<input[^>]*required[^>]*>").Value, "name");
+        var answer = await PostButtonAsync(http, url, "Import", page, (path, "/no/such/folder"));
+
+        Assert.Contains("Directory does not exist on the server", answer);
+        Assert.DoesNotContain("ExecutionId=", answer);
     }
 
     private static int feedCounter;
