@@ -101,8 +101,8 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
 
         var url = $"packages/status?FeedId={FeedIdOf(feed)}&PackageName=aging&Version=1.0.0";
         var page = await GetPageAsync(http, url);
-        var unlisted = CheckboxId(page, "Unlisted:");
-        var deprecated = CheckboxId(page, "Deprecated:");
+        var unlisted = CheckboxName(page, "Unlisted:");
+        var deprecated = CheckboxName(page, "Deprecated:");
         var reason = Regex.Match(page, @"<input[^>]*placeholder=""additional details about this deprecation""[^>]*>").Value;
         await PostButtonAsync(http, url, "Set Status", page, (unlisted, "true"), (deprecated, "true"), (Attribute(reason, "name"), "use 2.0"));
 
@@ -401,8 +401,7 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
             ["__AhEventName"] = "ahTable",
             ["__AhEventArgument"] = "{\"skip\":0,\"take\":50,\"orderBy\":null,\"descending\":false}",
         }));
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {body}");
+        var body = await ReadOkAsync(response, url);
         Assert.DoesNotContain("An error occurred while retrieving rows.", body);
         return body;
     }
@@ -427,10 +426,7 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         page ??= await GetPageAsync(http, url);
         var button = Regex.Match(page, @"<a[^>]*id=""([^""]+)""[^>]*>" + Regex.Escape(buttonText) + "</a>");
         Assert.True(button.Success, $"No button {buttonText} on {url}: {page}");
-        var response = await http.PostAsync(url, LicensedWebApplication.PageForm(button.Groups[1].Value, "click", fields));
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {body}");
-        return body;
+        return await ReadOkAsync(await http.PostAsync(url, LicensedWebApplication.PageForm(button.Groups[1].Value, "click", fields)), url);
     }
 
     /// <summary>
@@ -445,13 +441,7 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
     /// <summary>
     /// A bulk page opened from the package list: its script posts the selected row ids.
     /// </summary>
-    private static async Task<string> PostIdsAsync(HttpClient http, string url, string ids)
-    {
-        var response = await http.PostAsync(url, LicensedWebApplication.PageForm("", "", ("ids", ids)));
-        var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {body}");
-        return body;
-    }
+    private static async Task<string> PostIdsAsync(HttpClient http, string url, string ids) => await ReadOkAsync(await http.PostAsync(url, LicensedWebApplication.PageForm("", "", ("ids", ids))), url);
 
     private static async Task RunExecutionAsync(int executionId)
     {
@@ -460,7 +450,7 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         await execution.ExecuteAsync();
     }
 
-    private static string CheckboxId(string page, string labelStart)
+    private static string CheckboxName(string page, string labelStart)
     {
         var m = Regex.Match(page, @"<input[^>]*type=""checkbox""[^>]*>\s*<label[^>]*>" + Regex.Escape(labelStart));
         Assert.True(m.Success, "No checkbox " + labelStart);
@@ -473,9 +463,10 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
 
     private static List<string> Versions(string feedName, string name) => DB.FeedPackageVersions_GetPackageVersions(FeedIdOf(feedName)).Where(v => v.Package_Name == name).Select(v => v.Package_Version).Order().ToList();
 
-    private static async Task<string> GetPageAsync(HttpClient http, string url)
+    private static async Task<string> GetPageAsync(HttpClient http, string url) => await ReadOkAsync(await http.GetAsync(url), url);
+
+    private static async Task<string> ReadOkAsync(HttpResponseMessage response, string url)
     {
-        var response = await http.GetAsync(url);
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {body}");
         return body;
