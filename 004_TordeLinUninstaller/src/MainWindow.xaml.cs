@@ -21,7 +21,7 @@ public partial class MainWindow : Window
 
     private static async Task UninstallAsync()
     {
-        var package = await GetInstalledPackageAsync();
+        var package = await GetInstalledPackageAsync(unregister: true);
 
         // A missing uninstall key is not an error, so running this again still works.
         Registry.LocalMachine.DeleteSubKeyTree(
@@ -60,9 +60,9 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Finds the DesktopHub package in the PrivobexReleases group, matching case-insensitively, and
-    /// unregisters it. Returns the entry, or null if none is installed.
+    /// unregisters it when asked. Returns the entry, or null if none is installed.
     /// </summary>
-    private static async Task<RegisteredPackage?> GetInstalledPackageAsync()
+    private static async Task<RegisteredPackage?> GetInstalledPackageAsync(bool unregister)
     {
         RegisteredPackage? installed;
         using (var registry = PackageRegistry.GetRegistry(doGlobal: false))
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
             await registry.LockAsync();
             var installedPackages = await registry.GetInstalledPackagesAsync();
             installed = installedPackages.FirstOrDefault(p => string.Equals(p.Group, "PrivobexReleases", StringComparison.OrdinalIgnoreCase) && string.Equals(p.Name, "DesktopHub", StringComparison.OrdinalIgnoreCase));
-            if (installed is not null)
+            if (installed is not null && unregister)
             {
                 await registry.UnregisterPackageAsync(installed);
             }
@@ -90,7 +90,7 @@ public partial class MainWindow : Window
 
     private async void Launch_Click(object sender, RoutedEventArgs e)
     {
-        var installPath = (await GetInstalledPackageAsync())?.InstallPath;
+        var installPath = (await GetInstalledPackageAsync(unregister: false))?.InstallPath;
         if (!string.IsNullOrWhiteSpace(installPath))
         {
             Process.Start(new ProcessStartInfo

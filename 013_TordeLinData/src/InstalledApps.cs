@@ -18,6 +18,7 @@ public sealed class InstalledApps : ViewModel
 {
     private IReadOnlyList<InstalledProduct> installed = [];
     private IReadOnlyList<InstallableProduct> available = [];
+    private bool loading;
 
     private InstalledApps()
     {
@@ -30,6 +31,11 @@ public sealed class InstalledApps : ViewModel
     /// Products that are not installed and have at least one version in the feed.
     /// </summary>
     public IReadOnlyList<InstallableProduct> Available { get => this.available; private set => this.SetValueWithDependent(ref this.available, value, nameof(this.AnyAvailable)); }
+    /// <summary>
+    /// True while a refresh runs; the hub also sets it after an install, upgrade or uninstall,
+    /// before the main page refreshes the lists again.
+    /// </summary>
+    public bool Loading { get => this.loading; set => this.SetValue(ref this.loading, value); }
     public bool AnyInstalled => this.Installed.Count > 0;
     public bool AnyAvailable => this.Available.Count > 0;
 
@@ -40,6 +46,19 @@ public sealed class InstalledApps : ViewModel
     /// passes its own version; the lists do not depend on it. Feed errors are thrown.
     /// </summary>
     public async Task RefreshAsync(UniversalPackageVersion? hubVersion = null)
+    {
+        this.Loading = true;
+        try
+        {
+            await this.LoadAsync();
+        }
+        finally
+        {
+            this.Loading = false;
+        }
+    }
+
+    private async Task LoadAsync()
     {
         var feed = AlbeRel.Instance.GetFeedClient();
         var versions = new Dictionary<KnownProduct, List<UniversalPackageVersion>>();

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Threading.Tasks;
 
@@ -21,6 +22,23 @@ public abstract class InstallOperation : ViewModel
     /// Percent done, from 0 to 100.
     /// </summary>
     public int Progress { get => this.progress; protected set => this.SetValue(ref this.progress, value); }
+
+    /// <summary>
+    /// For a step that reports no progress: Progress moves on with the time elapsed, reaching 99
+    /// after the given duration, until the progress is made indeterminate again.
+    /// </summary>
+    protected void StartFakeProgress(TimeSpan duration)
+    {
+        var started = DateTime.UtcNow;
+        _ = Task.Run(async () =>
+        {
+            while (!this.IndeterminateProgress && this.Progress < 99)
+            {
+                this.Progress = (int)Math.Min(99, (DateTime.UtcNow - started) / duration * 100);
+                await Task.Delay(500);
+            }
+        });
+    }
 
     /// <summary>
     /// Copies source to destination; with a length above zero, Progress follows the bytes copied,

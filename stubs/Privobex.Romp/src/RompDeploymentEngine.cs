@@ -2,7 +2,9 @@
 // that runs a product package's install plan). This stand-in deploys nothing: an install copies
 // the package's content into the TargetDirectory variable and records the package in the machine
 // package registry; an uninstall removes that record and leaves the files. Any failure ends the
-// job with a result that is not Succeeded and carries the exception.
+// job with a result that is not Succeeded and carries the exception. Each job is an execution with
+// a number and a log kept in memory (WriteExecutionLog).
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text.Json.Nodes;
 using Privobex.UPack.Packaging;
@@ -11,12 +13,16 @@ namespace Privobex.Romp;
 
 public static class RompDeploymentEngine
 {
-    public static Task<RompJob> InstallPackageAsync(string packageFileName, IReadOnlyDictionary<string, string> variables) => Start(async () =>
+    private static readonly ConcurrentDictionary<int, StringWriter> executionLogs = new();
+    private static int lastExecutionId;
+
+    public static Task<RompJob> InstallPackageAsync(string packageFileName, IReadOnlyDictionary<string, string> variables) => Start(async log =>
     {
         if (!variables.TryGetValue("TargetDirectory", out var targetDirectory) || string.IsNullOrWhiteSpace(targetDirectory))
             throw new ArgumentException("The TargetDirectory variable is required.");
 
         var target = Path.GetFullPath(targetDirectory);
+        log("INFO: Installing " + Path.GetFileName(packageFileName) + " to " + target);
         using var zip = ZipFile.OpenRead(packageFileName);
         JsonNode manifest;
         using (var stream = zip.GetEntry("upack.json")?.Open() ?? throw new InvalidDataException("The package has no upack.json."))
@@ -41,8 +47,9 @@ public static class RompDeploymentEngine
         });
     });
 
-    public static Task<RompJob> UninstallPackageAsync(string group, string name) => Start(async () =>
+    public static Task<RompJob> UninstallPackageAsync(string group, string name) => Start(async log =>
     {
+        log("INFO: Uninstalling " + name);
         var registry = PackageRegistry.GetRegistry(true);
         var package = (await registry.GetInstalledPackagesAsync()).FirstOrDefault(
             p => string.Equals(p.Group, group, StringComparison.OrdinalIgnoreCase) && string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase)
@@ -51,18 +58,42 @@ public static class RompDeploymentEngine
         await registry.UnregisterPackageAsync(package);
     });
 
-    private static Task<RompJob> Start(Func<Task> run) => Task.FromResult(new RompJob(RunAsync(run)));
+    /// <summary>
+    /// Writes the log of an execution of this process; an unknown number writes nothing.
+    /// </summary>
+    public static void WriteExecutionLog(int executionId, TextWriter writer)
+    {
+        if (executionLogs.TryGetValue(executionId, out var log))
+        {
+            lock (log)
+                writer.Write(log.ToString());
+        }
+    }
 
-    private static async Task<RompResult> RunAsync(Func<Task> run)
+    private static Task<RompJob> Start(Func<Action<string>, Task> run)
+    {
+        var id = Interlocked.Increment(ref lastExecutionId);
+        var log = executionLogs[id] = new StringWriter();
+        void Log(string line)
+        {
+            lock (log)
+                log.WriteLine(line);
+        }
+
+        return Task.FromResult(new RompJob(RunAsync(() => run(Log), Log, id)));
+    }
+
+    private static async Task<RompResult> RunAsync(Func<Task> run, Action<string> log, int executionId)
     {
         try
         {
             await Task.Run(run);
-            return new RompResult(true);
+            return new RompResult(true, ExecutionId: executionId);
         }
         catch (Exception ex)
         {
-            return new RompResult(false, ex);
+            log("ERROR: " + ex.Message);
+            return new RompResult(false, ex, executionId);
         }
     }
 }
@@ -79,4 +110,4 @@ public sealed class RompJob
     public Task<RompResult> WaitAsync() => this.result;
 }
 
-public sealed record RompResult(bool Succeeded, Exception? Exception = null);
+public sealed record RompResult(bool Succeeded, Exception? Exception = null, int? ExecutionId = null);

@@ -1,13 +1,15 @@
 // Stands in for Privobex.UPack.Packaging.PackageRegistry from the maker's UPack library: the record
 // of installed universal packages, kept as installedPackages.json in a machine-wide folder
-// (CommonApplicationData/upack) or in the user's profile (.upack).
+// (CommonApplicationData/upack) or in the user's profile (.upack). LockAsync holds a .lock file
+// beside it until UnlockAsync or Dispose.
 using System.Text.Json;
 
 namespace Privobex.UPack.Packaging;
 
-public sealed class PackageRegistry
+public sealed class PackageRegistry : IDisposable
 {
     private readonly string fileName;
+    private FileStream? lockFile;
 
     private PackageRegistry(string root) => this.fileName = Path.Combine(root, "installedPackages.json");
 
@@ -16,6 +18,35 @@ public sealed class PackageRegistry
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "upack")
             : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".upack")
     );
+
+    /// <summary>
+    /// Waits while another process or registry object holds the lock.
+    /// </summary>
+    public async Task LockAsync()
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(this.fileName)!);
+        while (this.lockFile == null)
+        {
+            try
+            {
+                this.lockFile = new FileStream(this.fileName + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose);
+            }
+            catch (IOException)
+            {
+                await Task.Delay(100).ConfigureAwait(false);
+            }
+        }
+    }
+    public Task UnlockAsync()
+    {
+        this.Dispose();
+        return Task.CompletedTask;
+    }
+    public void Dispose()
+    {
+        this.lockFile?.Dispose();
+        this.lockFile = null;
+    }
 
     /// <summary>
     /// A registry that has never been written is empty.
