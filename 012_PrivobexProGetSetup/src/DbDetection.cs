@@ -86,7 +86,17 @@ namespace Privobex.ProGet.Setup
         private static IEnumerable<string> GetSqlInstances()
         {
             var instance = SqlDataSourceEnumerator.Instance;
-            var table = instance.GetDataSources();
+            // This runs on a thread-pool thread, where an exception would end the process: an
+            // enumeration that fails (Mono has none) lists no instance.
+            DataTable table;
+            try
+            {
+                table = instance.GetDataSources();
+            }
+            catch (Exception)
+            {
+                yield break;
+            }
 
             foreach (DataRow row in table.Rows)
             {
