@@ -40,6 +40,8 @@ public sealed class SetupFormTests
         try
         {
             var display = xvfb.StandardOutput.ReadLine();
+            if (display == null)
+                Assert.Fail("Xvfb did not start: " + xvfb.StandardError.ReadToEnd());
             var start = new ProcessStartInfo("mono", $"\"{probe}\"") { RedirectStandardOutput = true, RedirectStandardError = true };
             start.Environment["DISPLAY"] = ":" + display;
             using var mono = Process.Start(start)!;
