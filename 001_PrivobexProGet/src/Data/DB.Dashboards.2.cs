@@ -9,25 +9,25 @@ partial class DB
 {
     partial class Context
     {
-        public IEnumerable<Tables.DashboardPackages_Largest> Dashboards_GetLargestPackages(int? Feed_Id, int? Value1)
+        public IEnumerable<Tables.DashboardPackages_Largest> Dashboards_GetLargestPackages(int? Feed_Id, int? Package_Count)
         {
-            return this.EnumerateTable<Tables.DashboardPackages_Largest>("Dashboards_GetLargestPackages", ArgFactory.Dashboards_GetLargestPackages(Feed_Id, Value1));
+            return this.EnumerateTable<Tables.DashboardPackages_Largest>("Dashboards_GetLargestPackages", ArgFactory.Dashboards_GetLargestPackages(Feed_Id, Package_Count));
         }
-        public Task<IList<Tables.DashboardPackages_Largest>> Dashboards_GetLargestPackagesAsync(int? Feed_Id, int? Value1)
+        public Task<IList<Tables.DashboardPackages_Largest>> Dashboards_GetLargestPackagesAsync(int? Feed_Id, int? Package_Count)
         {
-            return this.ExecuteTableAsync<Tables.DashboardPackages_Largest>("Dashboards_GetLargestPackages", ArgFactory.Dashboards_GetLargestPackages(Feed_Id, Value1));
+            return this.ExecuteTableAsync<Tables.DashboardPackages_Largest>("Dashboards_GetLargestPackages", ArgFactory.Dashboards_GetLargestPackages(Feed_Id, Package_Count));
         }
 
         private static partial class ArgFactory
         {
             public static GenericDbParameter[] Dashboards_GetLargestPackages(
                 int? Feed_Id,
-                int? Value1)
+                int? Package_Count)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Value1", DbType.Int32, -1, ParameterDirection.Input, Value1),
+                    new GenericDbParameter("@Package_Count", DbType.Int32, -1, ParameterDirection.Input, Package_Count),
                 };
             }
         }

@@ -9,7 +9,7 @@ namespace Privobex.Data;
 /// A yes/no flag stored in the database as "Y" or "N". It converts to and from bool implicitly, so
 /// it can be tested directly in conditions and set from a bool.
 /// </summary>
-public readonly struct YNIndicator : IEquatable<YNIndicator>
+public readonly struct YNIndicator : IEquatable<YNIndicator>, IComparable<YNIndicator>
 {
     public static readonly YNIndicator Yes = new(true);
     public static readonly YNIndicator No = new(false);
@@ -53,6 +53,7 @@ public readonly struct YNIndicator : IEquatable<YNIndicator>
     }
 
     public bool Equals(YNIndicator other) => this.value == other.value;
+    public int CompareTo(YNIndicator other) => this.value.CompareTo(other.value);
     public override bool Equals(object? obj) => obj is YNIndicator other && this.Equals(other);
     public override int GetHashCode() => this.value.GetHashCode();
     public override string ToString() => this.value ? "Y" : "N";
