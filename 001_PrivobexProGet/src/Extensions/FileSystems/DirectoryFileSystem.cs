@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Privobex.Extensibility.FileSystems;
 
@@ -7,6 +8,8 @@ namespace Privobex.ProGet.Extensions.FileSystems;
 /// File system on a local or network directory: "a/b.txt" is the file b.txt in the folder a under
 /// <see cref="RootDirectory"/>.
 /// </summary>
+[DisplayName("Disk Path")]
+[Description("Stores files in a directory on this server or on a network share.")]
 public sealed class DirectoryFileSystem(string rootDirectory) : FileSystem
 {
     public string RootDirectory { get; } = rootDirectory;

@@ -44,7 +44,7 @@ public sealed class SimpleServerValidator : InfoBlock, ISimpleValidator
 
 /// <summary>
 /// A form element that checks its posted value with ServerValidate (not run on an empty value
-/// unless ServerValidateIfNullOrEmpty is set); when the check fails, the element gets class
+/// unless ServerValidateIfNullOrEmpty is set; a null result passes); when the check fails, the element gets class
 /// "invalid" and the message is written after it in a span of class "validation-message".
 /// </summary>
 public abstract class ServerValidatedElement : Element, ISimpleValidator
@@ -72,7 +72,7 @@ public abstract class ServerValidatedElement : Element, ISimpleValidator
     Task<ValidationResults> ISimpleValidator.ValidateAsync()
     {
         var value = this.ValidatedValue ?? string.Empty;
-        this.results = this.ServerValidate == null || (value.Length == 0 && !this.ServerValidateIfNullOrEmpty) ? ValidationResults.Valid : this.ServerValidate(value);
+        this.results = this.ServerValidate == null || (value.Length == 0 && !this.ServerValidateIfNullOrEmpty) ? ValidationResults.Valid : this.ServerValidate(value) ?? ValidationResults.Valid;
         return Task.FromResult(this.results);
     }
 
