@@ -42,7 +42,8 @@ public sealed class FeedsTests(LicensedWebApplication app) : IClassFixture<Licen
             Assert.True(feed.Active_Indicator);
             Assert.Equal(type + " packages", feed.Feed_Description);
         }
-        Assert.Equal(FeedUsage.PrivateOnly, Feed.GetFeed(feeds["new-nuget"].Feed_Id).FeedConfig.FeedUsage);
+        using (var nuget = Feed.GetFeed(feeds["new-nuget"].Feed_Id))
+            Assert.Equal(FeedUsage.PrivateOnly, nuget.FeedConfig.FeedUsage);
 
         // The list shows every feed but asset directories.
         var list = await http.GetStringAsync("feeds");
@@ -171,7 +172,8 @@ public sealed class FeedsTests(LicensedWebApplication app) : IClassFixture<Licen
         Assert.Equal(3, (await DB.FeedPackageVersions_GetPackageVersionsAsync(id)).Count);
 
         await activate.PostAsync(http, "Yes, Activate Retention Rules");
-        Assert.True(Feed.GetFeed(id).FeedConfig.RetentionRulesEnabled);
+        using (var feed = Feed.GetFeed(id))
+            Assert.True(feed.FeedConfig.RetentionRulesEnabled);
         // An active rule is edited only after retention is turned off again.
         Assert.StartsWith("/administration/feeds/retention/deactivate", (await http.GetAsync("administration/feeds/retention/edit?FeedId=" + id)).Headers.Location?.OriginalString);
     }
