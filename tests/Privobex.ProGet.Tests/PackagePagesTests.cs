@@ -74,6 +74,27 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         var response = await http.GetAsync(link);
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal(bytes, await response.Content.ReadAsByteArrayAsync());
+
+    }
+
+    [Fact]
+    public async Task OverridePageSetsTheVersionsMetadata()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "overridden", "1.0.0");
+        using var http = await app.SignInAsync();
+
+        var url = $"packages/override?FeedId={FeedIdOf(feed)}&PackageName=overridden&Version=1.0.0";
+        var page = await GetPageAsync(http, url);
+        string input(string label) => Attribute(Regex.Match(page, Regex.Escape(label) + @"[\s\S]*?(<input[^>]*>)").Groups[1].Value, "name");
+        await PostButtonAsync(http, url, "Override Metadata", page, (input("Download count:"), "42"), (input("Last download date:"), ""), (input("Published by:"), "someone"),
+            (input("Published date:"), "2020-01-02T03:04:05"), (input("Origin URL:"), "http://127.0.0.1/origin"));
+
+        var row = DB.FeedPackageVersions_GetPackageVersions(FeedIdOf(feed)).Single();
+        Assert.Equal(42, row.Download_Count);
+        Assert.Equal("someone", row.PublishedBy_User_Name);
+        Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5), row.Published_Date);
+        Assert.Equal("http://127.0.0.1/origin", row.Origin_Url);
     }
 
     // delete and status

@@ -269,6 +269,13 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
         Assert.Equal(Convert.ToHexString(SHA1.HashData(older)), v100.GetProperty("sha1").GetString(), ignoreCase: true);
 
         Assert.Equal(older, await http.GetByteArrayAsync($"api/packages/{feed}/download?group=tools&name=drill&version=1.0.0"));
+        // Each download through the feed's endpoint is counted; those made while an earlier count is
+        // being written go in one batch.
+        await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => http.GetByteArrayAsync($"upack/{feed}/download/tools/drill/1.0.0")));
+        long downloads() => DB.Universal_GetPackageVersions(feedId, "tools", "drill").Single(v => v.Package_Version == "1.0.0").Download_Count;
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); downloads() < 4 && DateTime.UtcNow < deadline;)
+            await Task.Delay(100);
+        Assert.Equal(4, downloads());
 
         var delete = await http.PostAsync($"api/packages/{feed}/delete?purl={Uri.EscapeDataString(v100.GetProperty("purl").GetString()!)}", null);
         Assert.True(delete.IsSuccessStatusCode, await delete.Content.ReadAsStringAsync());

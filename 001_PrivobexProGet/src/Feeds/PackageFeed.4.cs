@@ -78,22 +78,12 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
         return null;
     }
-    public async Task<Stream?> DownloadPackageAsync(TPackage package, IPackageDownloadContext context, OpenPackageOptions options = OpenPackageOptions.Default, CancellationToken cancellationToken = default) 
-    {
-        if (package.PackageState != FeedPackageState.Remote)
-        {
-            // Local and cached packages are both read from feed storage; only the Remote state
-            // goes through a connector.
-            return await this.OpenLocalPackageAsync(package.PUrl, options, cancellationToken);
-        }
-        else
-        {
-            // Only remote packages reach this branch; if the package has no connector, the await
-            // is on a null task and throws a NullReferenceException rather than returning null.
-            var remote = await ((IConnector?)package.Connector)?.DownloadPackageAsync(package, cancellationToken)!;
-            return remote;
-        }
-    }
+    /// <summary>
+    /// The endpoints' download: <see cref="OpenPackageAsync(TPackage, IPackageDownloadContext, OpenPackageOptions, CancellationToken)"/>
+    /// does it in full (download policy, connector caching, the download recorded).
+    /// </summary>
+    public Task<Stream?> DownloadPackageAsync(TPackage package, IPackageDownloadContext context, OpenPackageOptions options = OpenPackageOptions.Default, CancellationToken cancellationToken = default)
+        => this.OpenPackageAsync(package, context, options, cancellationToken);
     public async IAsyncEnumerable<TPackage> GetLatestPackageVersionsAsync(bool includePrerelease = true, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         var migrations = new List<(TPackage package, Stream packageStream)>();
