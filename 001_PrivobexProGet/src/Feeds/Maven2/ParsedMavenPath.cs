@@ -48,8 +48,8 @@ public sealed partial class ParsedMavenPath
         var parts = new Stack<string>(originalPath.Trim('/').Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(Uri.UnescapeDataString));
 
         // Only a last segment containing a dot is treated as a file name; otherwise it stays on
-        // the stack as a version or name.
-        if (parts.TryPeek(out var ourFilename) && ourFilename.Contains('.'))
+        // the stack as a version or name. A path ending in a slash names a directory.
+        if (!originalPath.EndsWith('/') && parts.TryPeek(out var ourFilename) && ourFilename.Contains('.'))
         {
             var match = HashFileRegex().Match(ourFilename);
             if (match.Success)
