@@ -20,6 +20,6 @@ AS $$
 BEGIN
     INSERT INTO "MavenFeedPackageReleaseVersions" ("Feed_Id", "PackageName_Id", "Release_Version")
     VALUES ("Maven_SetReleaseVersion"."Feed_Id", "Maven_SetReleaseVersion"."PackageName_Id", "Maven_SetReleaseVersion"."Release_Version")
-    ON CONFLICT ("Feed_Id", "PackageName_Id") DO UPDATE SET "Release_Version" = EXCLUDED."Release_Version";
+    ON CONFLICT ON CONSTRAINT "PK__MavenFeedPackageReleaseVersions" DO UPDATE SET "Release_Version" = EXCLUDED."Release_Version";
 END
 $$;

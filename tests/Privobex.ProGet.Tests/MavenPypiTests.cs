@@ -103,6 +103,149 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Contains("widget-2.0-20240501.101010-1.pom", await GetOkAsync(mvn, dir));
     }
 
+    [Fact]
+    public async Task MavenRefusesAnonymousDeployAndInvalidVersionsUntilTheSettingsPageAllowsThem()
+    {
+        await CreateFeedAsync("maven-rules", "maven");
+        var dir = "maven2/maven-rules/com/acme/widget/1.0.RELEASE/";
+        var pom = Encoding.UTF8.GetBytes(string.Format(Pom, "1.0.RELEASE"));
+
+        using var anonymous = app.CreateClient();
+        var challenge = await anonymous.PutAsync(dir + "widget-1.0.RELEASE.pom", new ByteArrayContent(pom));
+        Assert.Equal(HttpStatusCode.Unauthorized, challenge.StatusCode);
+        Assert.Equal("Basic", challenge.Headers.WwwAuthenticate.Single().Scheme);
+
+        using var mvn = BasicClient();
+        var refused = await mvn.PutAsync(dir + "widget-1.0.RELEASE.pom", new ByteArrayContent(pom));
+        Assert.False(refused.IsSuccessStatusCode);
+        Assert.Contains("An invalid Version was specified: 1.0.RELEASE", await refused.Content.ReadAsStringAsync());
+
+        var feedId = DB.Feeds_GetFeed(null, "maven-rules")!.Feed_Id;
+        await SetFeedPropertyAsync($"administration/feeds/maven2/set-invalid-versions?FeedId={feedId}");
+        Assert.Contains("<AllowInvalidVersions>True</AllowInvalidVersions>", DB.Feeds_GetFeed(feedId)!.FeedConfiguration_Xml, StringComparison.OrdinalIgnoreCase);
+        await PutAsync(mvn, dir + "widget-1.0.RELEASE.pom", pom);
+        Assert.Equal(pom, await mvn.GetByteArrayAsync(dir + "widget-1.0.RELEASE.pom"));
+    }
+
+    [Fact]
+    public async Task MavenReleaseVersionIsTheLatestReleaseUnlessTheClientManagesIt()
+    {
+        await CreateFeedAsync("maven-release", "maven");
+        using var mvn = BasicClient();
+        var dir = "maven2/maven-release/com/acme/widget/";
+        foreach (var version in new[] { "1.0.0", "2.0.0" })
+            await PutAsync(mvn, $"{dir}{version}/widget-{version}.pom", Encoding.UTF8.GetBytes(string.Format(Pom, version)));
+        var metadata = Encoding.UTF8.GetBytes("<metadata><versioning><release>1.0.0</release></versioning></metadata>");
+
+        await PutAsync(mvn, dir + "maven-metadata.xml", metadata);
+        Assert.Equal("2.0.0", XDocument.Parse(await GetOkAsync(mvn, dir + "maven-metadata.xml")).Root!.Element("versioning")!.Element("release")!.Value);
+
+        await SetFeedPropertyAsync($"administration/feeds/maven2/set-client-managed-versions?FeedId={DB.Feeds_GetFeed(null, "maven-release")!.Feed_Id}");
+        await PutAsync(mvn, dir + "maven-metadata.xml", metadata);
+        Assert.Equal("1.0.0", XDocument.Parse(await GetOkAsync(mvn, dir + "maven-metadata.xml")).Root!.Element("versioning")!.Element("release")!.Value);
+    }
+
+    /// <summary>
+    /// Ticks the one checkbox of a feed property page and saves, as an administrator does.
+    /// </summary>
+    private async Task SetFeedPropertyAsync(string url)
+    {
+        using var http = await app.SignInAsync();
+        var form = await GetOkAsync(http, url);
+        var checkbox = System.Text.RegularExpressions.Regex.Match(form, "<input[^>]*type=\"checkbox\"[^>]*").Value;
+        var checkboxName = System.Text.RegularExpressions.Regex.Match(checkbox, "name=\"([^\"]+)\"").Groups[1].Value;
+        var save = System.Text.RegularExpressions.Regex.Match(form, "<a id=\"(ah\\d+)\"[^>]*>Save</a>").Groups[1].Value;
+        var saved = await http.PostAsync(url, LicensedWebApplication.PageForm(save, "click", (checkboxName, "on")));
+        Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+    }
+
+    // ---- PyPI: upload as twine does, install as pip does
+
+    [Fact]
+    public async Task PypiTwineUploadThenPipFindsAndDownloadsWheelAndSdist()
+    {
+        await CreateFeedAsync("pypi-feed", "pypi");
+        using var twine = BasicClient();
+        var wheel = Wheel("Acme_Tool", "1.2.0");
+        var sdist = Sdist("Acme_Tool", "1.2.0");
+        await TwineUploadAsync(twine, "pypi/pypi-feed/legacy/", "acme_tool-1.2.0-py3-none-any.whl", wheel, "bdist_wheel");
+        await TwineUploadAsync(twine, "pypi/pypi-feed/legacy/", "acme_tool-1.2.0.tar.gz", sdist, "sdist");
+
+        // pip: the project list and the project page (PEP 503: normalized name, links with #sha256)
+        using var pip = app.CreateClient();
+        pip.DefaultRequestHeaders.Authorization = twine.DefaultRequestHeaders.Authorization;
+        Assert.Contains("/pypi/pypi-feed/simple/acme-tool/", await GetOkAsync(pip, "pypi/pypi-feed/simple/"));
+        var page = await GetOkAsync(pip, "pypi/pypi-feed/simple/acme-tool/");
+        var links = System.Text.RegularExpressions.Regex.Matches(page, "href=\"([^\"]+)\"").Select(m => System.Net.WebUtility.HtmlDecode(m.Groups[1].Value)).ToList();
+        Assert.Equal(2, links.Count);
+        foreach (var (file, bytes) in new[] { ("acme_tool-1.2.0-py3-none-any.whl", wheel), ("acme_tool-1.2.0.tar.gz", sdist) })
+        {
+            var link = Assert.Single(links, l => l.Contains("/" + file + "#"));
+            Assert.EndsWith("#sha256=" + Hex(SHA256.HashData(bytes)), link);
+            Assert.Equal(bytes, await pip.GetByteArrayAsync(new Uri(link).PathAndQuery.TrimStart('/')));
+        }
+
+        // the JSON API, project and release, and the JSON simple index
+        var json = Newtonsoft.Json.Linq.JObject.Parse(await GetOkAsync(pip, "pypi/pypi-feed/pypi/acme-tool/json"));
+        Assert.Equal("1.2.0", (string?)json["info"]!["version"]);
+        Assert.Equal(2, json["releases"]!["1.2.0"]!.Count());
+        Assert.Equal(2, Newtonsoft.Json.Linq.JObject.Parse(await GetOkAsync(pip, "pypi/pypi-feed/pypi/acme-tool/1.2.0/json"))["urls"]!.Count());
+        var simpleJson = new HttpRequestMessage(HttpMethod.Get, "pypi/pypi-feed/simple/acme-tool/");
+        simpleJson.Headers.Accept.ParseAdd("application/vnd.pypi.simple.v1+json");
+        var files = Newtonsoft.Json.Linq.JObject.Parse(await (await pip.SendAsync(simpleJson)).Content.ReadAsStringAsync())["files"]!;
+        Assert.Equal(Hex(SHA256.HashData(wheel)), (string?)files.Single(f => ((string?)f["filename"])!.EndsWith(".whl"))["hashes"]!["sha256"]);
+
+        Assert.Contains("<title>acme-tool 1.2.0</title>", await GetOkAsync(pip, "pypi/pypi-feed/rss/updates.xml"));
+        var feedId = DB.Feeds_GetFeed(null, "pypi-feed")!.Feed_Id;
+        Assert.Equal(2, Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "pypi").Count());
+    }
+
+    private static async Task TwineUploadAsync(HttpClient http, string url, string fileName, byte[] file, string fileType)
+    {
+        // the fields twine's legacy upload posts, then the file as "content"
+        var form = new MultipartFormDataContent();
+        foreach (var (name, value) in new[] { (":action", "file_upload"), ("protocol_version", "1"), ("metadata_version", "2.1"), ("name", "Acme_Tool"), ("version", "1.2.0"), ("filetype", fileType), ("pyversion", fileType == "sdist" ? "source" : "py3"), ("sha256_digest", Hex(SHA256.HashData(file))) })
+            form.Add(new StringContent(value), name);
+        form.Add(new ByteArrayContent(file), "content", fileName);
+        var response = await http.PostAsync(url, form);
+        Assert.True(response.IsSuccessStatusCode, $"POST {url}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+    }
+
+    private static string PkgInfo(string name, string version) => $"Metadata-Version: 2.1\nName: {name}\nVersion: {version}\nSummary: An acme tool\nRequires-Python: >=3.8\n\nLong description.\n";
+
+    /// <summary>
+    /// A wheel as bdist_wheel makes it: the module and the .dist-info folder.
+    /// </summary>
+    private static byte[] Wheel(string name, string version)
+    {
+        var zip = new MemoryStream();
+        using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
+        {
+            var distInfo = $"{name.ToLowerInvariant()}-{version}.dist-info/";
+            foreach (var (entry, text) in new[] { ("acme_tool/__init__.py", "x = 1\n"), (distInfo + "METADATA", PkgInfo(name, version)), (distInfo + "WHEEL", "Wheel-Version: 1.0\nRoot-Is-Purelib: true\nTag: py3-none-any\n"), (distInfo + "RECORD", "") })
+            {
+                using var writer = new StreamWriter(archive.CreateEntry(entry).Open());
+                writer.Write(text);
+            }
+        }
+        return zip.ToArray();
+    }
+
+    /// <summary>
+    /// A source distribution as sdist makes it: a .tar.gz with {name}-{version}/PKG-INFO.
+    /// </summary>
+    private static byte[] Sdist(string name, string version)
+    {
+        var gz = new MemoryStream();
+        using (var gzip = new System.IO.Compression.GZipStream(gz, System.IO.Compression.CompressionLevel.Optimal, true))
+        using (var tar = new System.Formats.Tar.TarWriter(gzip))
+        {
+            foreach (var (entry, text) in new[] { ($"acme_tool-{version}/PKG-INFO", PkgInfo(name, version)), ($"acme_tool-{version}/setup.py", "from setuptools import setup\nsetup()\n") })
+                tar.WriteEntry(new System.Formats.Tar.PaxTarEntry(System.Formats.Tar.TarEntryType.RegularFile, entry) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+        }
+        return gz.ToArray();
+    }
+
     private static async Task PutAsync(HttpClient http, string url, byte[] body)
     {
         var response = await http.PutAsync(url, new ByteArrayContent(body));
