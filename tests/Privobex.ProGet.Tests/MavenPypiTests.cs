@@ -200,6 +200,32 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Equal(2, Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "pypi").Count());
     }
 
+    [Fact]
+    public async Task PypiUploadsAskAnonymousCallersToLogInAndRefuseFilesThatAreNotPackages()
+    {
+        await CreateFeedAsync("pypi-rules", "pypi");
+        var wheel = Wheel("acme-lib", "2.0.0");
+
+        using var anonymous = app.CreateClient();
+        var challenge = await anonymous.PutAsync("pypi/pypi-rules/upload/acme_lib-2.0.0-py3-none-any.whl", new ByteArrayContent(wheel));
+        Assert.Equal(HttpStatusCode.Unauthorized, challenge.StatusCode);
+        Assert.Contains("anonymously. Please log in.", await challenge.Content.ReadAsStringAsync());
+
+        using var client = BasicClient();
+        var noFile = await client.PostAsync("pypi/pypi-rules/legacy/", new MultipartFormDataContent { { new StringContent("file_upload"), ":action" } });
+        Assert.Equal(HttpStatusCode.BadRequest, noFile.StatusCode);
+        Assert.Contains("Missing package file.", await noFile.Content.ReadAsStringAsync());
+        var notAPackage = await client.PutAsync("pypi/pypi-rules/upload/acme_lib-2.0.0.exe", new ByteArrayContent(wheel));
+        Assert.Equal(HttpStatusCode.BadRequest, notAPackage.StatusCode);
+        Assert.Contains("only supports wheels and source distribution packages", await notAPackage.Content.ReadAsStringAsync());
+
+        // the simple upload: the body is the file
+        var put = await client.PutAsync("pypi/pypi-rules/upload/acme_lib-2.0.0-py3-none-any.whl", new ByteArrayContent(wheel));
+        Assert.True(put.IsSuccessStatusCode, await put.Content.ReadAsStringAsync());
+        Assert.Contains("acme_lib-2.0.0-py3-none-any.whl", await GetOkAsync(client, "pypi/pypi-rules/simple/acme-lib/"));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("pypi/pypi-rules/simple/nosuch/")).StatusCode);
+    }
+
     private static async Task TwineUploadAsync(HttpClient http, string url, string fileName, byte[] file, string fileType)
     {
         // the fields twine's legacy upload posts, then the file as "content"
@@ -221,7 +247,7 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         var zip = new MemoryStream();
         using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
         {
-            var distInfo = $"{name.ToLowerInvariant()}-{version}.dist-info/";
+            var distInfo = $"{name.ToLowerInvariant().Replace('-', '_')}-{version}.dist-info/";
             foreach (var (entry, text) in new[] { ("acme_tool/__init__.py", "x = 1\n"), (distInfo + "METADATA", PkgInfo(name, version)), (distInfo + "WHEEL", "Wheel-Version: 1.0\nRoot-Is-Purelib: true\nTag: py3-none-any\n"), (distInfo + "RECORD", "") })
             {
                 using var writer = new StreamWriter(archive.CreateEntry(entry).Open());
