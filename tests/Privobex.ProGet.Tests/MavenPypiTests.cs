@@ -32,8 +32,8 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
     [Fact]
     public async Task MavenDeployThenResolveAReleaseAsMvnDoes()
     {
-        await CreateFeedAsync("maven-rel", "maven");
-        using var mvn = BasicClient();
+        await CreateFeedAsync(app, "maven-rel", "maven");
+        using var mvn = BasicClient(app);
         var dir = "maven2/maven-rel/com/acme/widget/";
         var pom = Encoding.UTF8.GetBytes(string.Format(Pom, "1.0.0"));
         var jar = Encoding.UTF8.GetBytes("PK fake jar bytes");
@@ -75,8 +75,8 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
     [Fact]
     public async Task MavenDeployASnapshotWithTimestampedFilesAndResolveItThroughVersionMetadata()
     {
-        await CreateFeedAsync("maven-snap", "maven");
-        using var mvn = BasicClient();
+        await CreateFeedAsync(app, "maven-snap", "maven");
+        using var mvn = BasicClient(app);
         var dir = "maven2/maven-snap/com/acme/widget/2.0-SNAPSHOT/";
         var pom = Encoding.UTF8.GetBytes(string.Format(Pom, "2.0-SNAPSHOT"));
         var jar = Encoding.UTF8.GetBytes("PK snapshot jar");
@@ -106,7 +106,7 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
     [Fact]
     public async Task MavenRefusesAnonymousDeployAndInvalidVersionsUntilTheSettingsPageAllowsThem()
     {
-        await CreateFeedAsync("maven-rules", "maven");
+        await CreateFeedAsync(app, "maven-rules", "maven");
         var dir = "maven2/maven-rules/com/acme/widget/1.0.RELEASE/";
         var pom = Encoding.UTF8.GetBytes(string.Format(Pom, "1.0.RELEASE"));
 
@@ -115,7 +115,7 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Equal(HttpStatusCode.Unauthorized, challenge.StatusCode);
         Assert.Equal("Basic", challenge.Headers.WwwAuthenticate.Single().Scheme);
 
-        using var mvn = BasicClient();
+        using var mvn = BasicClient(app);
         var refused = await mvn.PutAsync(dir + "widget-1.0.RELEASE.pom", new ByteArrayContent(pom));
         Assert.False(refused.IsSuccessStatusCode);
         Assert.Contains("An invalid Version was specified: 1.0.RELEASE", await refused.Content.ReadAsStringAsync());
@@ -130,8 +130,8 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
     [Fact]
     public async Task MavenReleaseVersionIsTheLatestReleaseUnlessTheClientManagesIt()
     {
-        await CreateFeedAsync("maven-release", "maven");
-        using var mvn = BasicClient();
+        await CreateFeedAsync(app, "maven-release", "maven");
+        using var mvn = BasicClient(app);
         var dir = "maven2/maven-release/com/acme/widget/";
         foreach (var version in new[] { "1.0.0", "2.0.0" })
             await PutAsync(mvn, $"{dir}{version}/widget-{version}.pom", Encoding.UTF8.GetBytes(string.Format(Pom, version)));
@@ -164,8 +164,8 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
     [Fact]
     public async Task PypiTwineUploadThenPipFindsAndDownloadsWheelAndSdist()
     {
-        await CreateFeedAsync("pypi-feed", "pypi");
-        using var twine = BasicClient();
+        await CreateFeedAsync(app, "pypi-feed", "pypi");
+        using var twine = BasicClient(app);
         var wheel = Wheel("Acme_Tool", "1.2.0");
         var sdist = Sdist("Acme_Tool", "1.2.0");
         await TwineUploadAsync(twine, "pypi/pypi-feed/legacy/", "acme_tool-1.2.0-py3-none-any.whl", wheel, "bdist_wheel");
@@ -203,7 +203,7 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
     [Fact]
     public async Task PypiUploadsAskAnonymousCallersToLogInAndRefuseFilesThatAreNotPackages()
     {
-        await CreateFeedAsync("pypi-rules", "pypi");
+        await CreateFeedAsync(app, "pypi-rules", "pypi");
         var wheel = Wheel("acme-lib", "2.0.0");
 
         using var anonymous = app.CreateClient();
@@ -211,7 +211,7 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Equal(HttpStatusCode.Unauthorized, challenge.StatusCode);
         Assert.Contains("anonymously. Please log in.", await challenge.Content.ReadAsStringAsync());
 
-        using var client = BasicClient();
+        using var client = BasicClient(app);
         var noFile = await client.PostAsync("pypi/pypi-rules/legacy/", new MultipartFormDataContent { { new StringContent("file_upload"), ":action" } });
         Assert.Equal(HttpStatusCode.BadRequest, noFile.StatusCode);
         Assert.Contains("Missing package file.", await noFile.Content.ReadAsStringAsync());
@@ -278,7 +278,7 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         Assert.True(response.StatusCode == HttpStatusCode.Created, $"PUT {url}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
     }
 
-    private static async Task<string> GetOkAsync(HttpClient http, string url)
+    internal static async Task<string> GetOkAsync(HttpClient http, string url)
     {
         var response = await http.GetAsync(url);
         var body = await response.Content.ReadAsStringAsync();
@@ -286,9 +286,9 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         return body;
     }
 
-    private static string Hex(byte[] hash) => Convert.ToHexString(hash).ToLowerInvariant();
+    internal static string Hex(byte[] hash) => Convert.ToHexString(hash).ToLowerInvariant();
 
-    private async Task CreateFeedAsync(string name, string feedType)
+    internal static async Task CreateFeedAsync(LicensedWebApplication app, string name, string feedType)
     {
         using var http = app.CreateClient();
         http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
@@ -297,9 +297,9 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
     }
 
     /// <summary>
-    /// A client sending Basic credentials, as mvn (settings.xml server) and twine do.
+    /// A client sending Basic credentials, as mvn (settings.xml server), twine and curl -u do.
     /// </summary>
-    private HttpClient BasicClient()
+    internal static HttpClient BasicClient(LicensedWebApplication app)
     {
         var http = app.CreateClient();
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes("Admin:Admin")));

@@ -13,11 +13,11 @@ partial class DB
     public static Task<IList<Tables.CondaFeedPackageVersions_Extended>> Conda_GetLatestPackagesAsync(int? Feed_Id)
         => Context.Default.Conda_GetLatestPackagesAsync(Feed_Id);
 
-    public static IList<Tables.CondaFeedPackageVersions_Extended> Conda_GetPackages(int? feedId, string Value1 = null, string Conda_Version = null)
-        => Context.Default.Conda_GetPackages(feedId, Value1, Conda_Version).ToList();
+    public static IList<Tables.CondaFeedPackageVersions_Extended> Conda_GetPackages(int? feedId, string Package_Name = null, string Conda_Version = null)
+        => Context.Default.Conda_GetPackages(feedId, Package_Name, Conda_Version).ToList();
 
-    public static Task<IList<Tables.CondaFeedPackageVersions_Extended>> Conda_GetPackagesAsync(int? feedId, string Value1 = null, string Conda_Version = null)
-        => Context.Default.Conda_GetPackagesAsync(feedId, Value1, Conda_Version);
+    public static Task<IList<Tables.CondaFeedPackageVersions_Extended>> Conda_GetPackagesAsync(int? feedId, string Package_Name = null, string Conda_Version = null)
+        => Context.Default.Conda_GetPackagesAsync(feedId, Package_Name, Conda_Version);
 
     public static int? Conda_ImportPackageVersion(int? feedId, string packageType, string packageGroup, string packageName, string packageVersion, string qualifierText, DateTime? publishDate, long? packageSize, long? downloadCount, DateTime? lastDownloadDate, YNIndicator? @cached, byte[] metadata, byte[] md5Hash, byte[] sha1Hash, byte[] sha256Hash, int? buildNumber, byte[] iconHash, int? iconSize)
         => Context.Default.Conda_ImportPackageVersion(feedId, packageType, packageGroup, packageName, packageVersion, qualifierText, publishDate, packageSize, downloadCount, lastDownloadDate, @cached, metadata, md5Hash, sha1Hash, sha256Hash, buildNumber, iconHash, iconSize);
@@ -59,13 +59,13 @@ partial class DB
         {
             return this.ExecuteRowAsync<Tables.CondaFeedPackageVersions_Extended>("Conda_GetPackageVersion", ArgFactory.Conda_GetPackageVersion(Feed_Id, Id_Id, Type, Group, Name_Name, Version, Qualifier));
         }
-        public IEnumerable<Tables.CondaFeedPackageVersions_Extended> Conda_GetPackages(int? feedId, string Value1 = null, string Conda_Version = null)
+        public IEnumerable<Tables.CondaFeedPackageVersions_Extended> Conda_GetPackages(int? feedId, string Package_Name = null, string Conda_Version = null)
         {
-            return this.EnumerateTable<Tables.CondaFeedPackageVersions_Extended>("Conda_GetPackages", ArgFactory.Conda_GetPackages(feedId, Value1, Conda_Version));
+            return this.EnumerateTable<Tables.CondaFeedPackageVersions_Extended>("Conda_GetPackages", ArgFactory.Conda_GetPackages(feedId, Package_Name, Conda_Version));
         }
-        public Task<IList<Tables.CondaFeedPackageVersions_Extended>> Conda_GetPackagesAsync(int? feedId, string Value1 = null, string Conda_Version = null)
+        public Task<IList<Tables.CondaFeedPackageVersions_Extended>> Conda_GetPackagesAsync(int? feedId, string Package_Name = null, string Conda_Version = null)
         {
-            return this.ExecuteTableAsync<Tables.CondaFeedPackageVersions_Extended>("Conda_GetPackages", ArgFactory.Conda_GetPackages(feedId, Value1, Conda_Version));
+            return this.ExecuteTableAsync<Tables.CondaFeedPackageVersions_Extended>("Conda_GetPackages", ArgFactory.Conda_GetPackages(feedId, Package_Name, Conda_Version));
         }
         public int? Conda_ImportPackageVersion(int? feedId, string packageType, string packageGroup, string packageName, string packageVersion, string qualifierText, DateTime? publishDate, long? packageSize, long? downloadCount, DateTime? lastDownloadDate, YNIndicator? @cached, byte[] metadata, byte[] md5Hash, byte[] sha1Hash, byte[] sha256Hash, int? buildNumber, byte[] iconHash, int? iconSize)
         {
@@ -136,13 +136,13 @@ partial class DB
             }
             public static GenericDbParameter[] Conda_GetPackages(
                 int? Feed_Id,
-                string Value1 = null,
+                string Package_Name = null,
                 string Conda_Version = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Value1", DbType.String, -1, ParameterDirection.Input, Value1),
+                    new GenericDbParameter("@Package_Name", DbType.String, -1, ParameterDirection.Input, Package_Name),
                     new GenericDbParameter("@Conda_Version", DbType.String, -1, ParameterDirection.Input, Conda_Version),
                 };
             }

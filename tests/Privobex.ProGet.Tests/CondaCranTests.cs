@@ -1,0 +1,116 @@
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Privobex.ProGet.Data;
+using static Privobex.ProGet.Tests.MavenPypiTests;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// The Conda (/conda/{feed}/) and CRAN (/cran/{feed}/) feed endpoints behind the licence, spoken to
+/// with the requests conda and R send, and with the uploads the feeds' push pages tell a user to
+/// make with curl (Basic credentials Admin:Admin).
+/// </summary>
+[Collection("shared configuration")]
+public sealed class CondaCranTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    // ---- Conda: upload with curl, then conda reads the channel and downloads
+
+    [Fact]
+    public async Task CondaUploadTarBz2AndCondaPackagesThenCondaReadsTheChannelAndDownloads()
+    {
+        await CreateFeedAsync(app, "conda-feed", "conda");
+        using var http = BasicClient(app);
+        var tarBz2 = TarBz2(Info("acme-lib", "1.0.0", "py_0", "noarch"));
+        var conda = CondaFile(Info("acme-lib", "1.0.0", "h1234_0", "linux-64"));
+        await UploadAsync(http, "conda/conda-feed/", tarBz2);
+        await UploadAsync(http, "conda/conda-feed/", conda);
+
+        var channel = JObject.Parse(await GetOkAsync(http, "conda/conda-feed/channeldata.json"));
+        Assert.Equal(["linux-64", "noarch"], channel["subdirs"]!.Values<string>());
+        Assert.Equal("1.0.0", (string?)channel["packages"]!["acme-lib"]!["version"]);
+        Assert.Equal("An acme library", (string?)channel["packages"]!["acme-lib"]!["summary"]);
+
+        var noarch = JObject.Parse(await GetOkAsync(http, "conda/conda-feed/noarch/repodata.json"));
+        var entry = noarch["packages"]!["acme-lib-1.0.0-py_0.tar.bz2"]!;
+        Assert.Equal(Hex(SHA256.HashData(tarBz2)), (string?)entry["sha256"]);
+        Assert.Equal(Hex(MD5.HashData(tarBz2)), (string?)entry["md5"]);
+        Assert.Empty(noarch["packages.conda"]!);
+        var linux = JObject.Parse(await GetOkAsync(http, "conda/conda-feed/linux-64/repodata.json"));
+        Assert.Equal(["acme-lib-1.0.0-h1234_0.conda"], ((JObject)linux["packages.conda"]!).Properties().Select(p => p.Name));
+        Assert.Equal(["python >=3.8"], linux["packages.conda"]!["acme-lib-1.0.0-h1234_0.conda"]!["depends"]!.Values<string>());
+        using (var bz2 = SharpCompress.Compressors.BZip2.BZip2Stream.Create(new MemoryStream(await http.GetByteArrayAsync("conda/conda-feed/linux-64/repodata.json.bz2")), SharpCompress.Compressors.CompressionMode.Decompress, false, false))
+            Assert.True(JToken.DeepEquals(linux, JObject.Parse(new StreamReader(bz2).ReadToEnd())));
+
+        Assert.Equal(tarBz2, await http.GetByteArrayAsync("conda/conda-feed/noarch/acme-lib-1.0.0-py_0.tar.bz2"));
+        Assert.Equal(conda, await http.GetByteArrayAsync("conda/conda-feed/linux-64/acme-lib-1.0.0-h1234_0.conda"));
+        var feedId = DB.Feeds_GetFeed(null, "conda-feed")!.Feed_Id;
+        Assert.Equal([0, 0], DB.Conda_GetPackages(feedId, "acme-lib").Select(r => r.Build_Number));
+    }
+
+    private static string Info(string name, string version, string build, string subdir) => new JObject
+    {
+        ["name"] = name,
+        ["version"] = version,
+        ["build"] = build,
+        ["build_number"] = 0,
+        ["subdir"] = subdir,
+        ["depends"] = new JArray("python >=3.8"),
+        ["license"] = "MIT",
+        ["timestamp"] = 1700000000000,
+    }.ToString();
+
+    private static byte[] InfoTar(string indexJson)
+    {
+        var tar = new MemoryStream();
+        using (var writer = new TarWriter(tar, TarEntryFormat.Pax, true))
+        {
+            foreach (var (name, text) in new[] { ("info/index.json", indexJson), ("info/about.json", "{\"summary\":\"An acme library\",\"home\":\"https://example.invalid/acme\"}"), ("info/files", "lib/acme.py\n") })
+                writer.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+        }
+        return tar.ToArray();
+    }
+
+    /// <summary>
+    /// A .tar.bz2 package as conda-build makes it: the info/ files in a bzip2-compressed tar.
+    /// </summary>
+    private static byte[] TarBz2(string indexJson)
+    {
+        var output = new MemoryStream();
+        using (var bzip2 = SharpCompress.Compressors.BZip2.BZip2Stream.Create(output, SharpCompress.Compressors.CompressionMode.Compress, false, true))
+            bzip2.Write(InfoTar(indexJson));
+        return output.ToArray();
+    }
+
+    /// <summary>
+    /// A .conda package: a zip holding metadata.json and the info-*.tar.zst and pkg-*.tar.zst parts.
+    /// </summary>
+    private static byte[] CondaFile(string indexJson)
+    {
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        {
+            using (var metadata = new StreamWriter(archive.CreateEntry("metadata.json", CompressionLevel.NoCompression).Open()))
+                metadata.Write("{\"conda_pkg_format_version\": 2}");
+            foreach (var part in new[] { "pkg", "info" })
+            {
+                using var entry = archive.CreateEntry($"{part}-acme-lib-1.0.0-h1234_0.tar.zst", CompressionLevel.NoCompression).Open();
+                using (var zstd = new ZstdSharp.CompressionStream(entry))
+                    zstd.Write(InfoTar(indexJson));
+            }
+        }
+        return zip.ToArray();
+    }
+
+    /// <summary>
+    /// The upload the feed's push page shows: the package file as the body of a PUT to the feed.
+    /// </summary>
+    private static async Task UploadAsync(HttpClient http, string url, byte[] body)
+    {
+        var response = await http.PutAsync(url, new ByteArrayContent(body));
+        Assert.True(response.IsSuccessStatusCode, $"PUT {url}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+    }
+}
