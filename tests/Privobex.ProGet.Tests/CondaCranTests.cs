@@ -51,6 +51,47 @@ public sealed class CondaCranTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Equal([0, 0], DB.Conda_GetPackages(feedId, "acme-lib").Select(r => r.Build_Number));
     }
 
+    // ---- CRAN: upload a source package with curl, then R's install.packages reads the index and downloads
+
+    [Fact]
+    public async Task CranUploadASourcePackageThenRReadsPackagesAndDownloads()
+    {
+        await CreateFeedAsync(app, "cran-feed", "cran");
+        using var http = BasicClient(app);
+        var package = SourcePackage("acmer", "1.0.2");
+        await UploadAsync(http, "cran/cran-feed/", package);
+
+        // install.packages: PACKAGES.rds first (not served), then PACKAGES.gz, then the tarball
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("cran/cran-feed/src/contrib/PACKAGES.rds")).StatusCode);
+        var index = await GetOkAsync(http, "cran/cran-feed/src/contrib/PACKAGES");
+        Assert.Contains("Package: acmer\n", index);
+        Assert.Contains("Version: 1.0.2\n", index);
+        Assert.Contains("Imports: stats", index);
+        using (var gz = new GZipStream(new MemoryStream(await http.GetByteArrayAsync("cran/cran-feed/src/contrib/PACKAGES.gz")), CompressionMode.Decompress))
+            Assert.Equal(index, new StreamReader(gz).ReadToEnd());
+        Assert.Equal(package, await http.GetByteArrayAsync("cran/cran-feed/src/contrib/acmer_1.0.2.tar.gz"));
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("cran/cran-feed/src/contrib/acmer_9.9.tar.gz")).StatusCode);
+
+        var feedId = DB.Feeds_GetFeed(null, "cran-feed")!.Feed_Id;
+        Assert.Equal("1.0.2", Assert.Single(Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "cran")).Package_Version);
+    }
+
+    /// <summary>
+    /// A source package as R CMD build makes it: {name}/DESCRIPTION and the R code in a .tar.gz.
+    /// </summary>
+    private static byte[] SourcePackage(string name, string version)
+    {
+        var gz = new MemoryStream();
+        using (var gzip = new GZipStream(gz, CompressionLevel.Optimal, true))
+        using (var tar = new TarWriter(gzip))
+        {
+            var description = $"Package: {name}\nType: Package\nTitle: Acme Tools\nVersion: {version}\nAuthor: Acme\nMaintainer: Acme <acme@example.invalid>\nDescription: Tools.\nLicense: MIT\nImports: stats\nNeedsCompilation: no\n";
+            foreach (var (entry, text) in new[] { ($"{name}/DESCRIPTION", description), ($"{name}/NAMESPACE", "export(hello)\n"), ($"{name}/R/hello.R", "hello <- function() 'hello'\n") })
+                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, entry) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+        }
+        return gz.ToArray();
+    }
+
     private static string Info(string name, string version, string build, string subdir) => new JObject
     {
         ["name"] = name,
