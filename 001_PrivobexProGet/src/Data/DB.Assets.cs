@@ -59,11 +59,11 @@ partial class DB
     public static Task<IList<Tables.AssetItemOldVersions>> Assets_GetItemHistoryAsync(int? AssetItem_Id)
         => Context.Default.Assets_GetItemHistoryAsync(AssetItem_Id);
 
-    public static IList<Tables.AssetItems_Extended> Assets_GetItems(int? feedId, int? Directory_Id = null, YNIndicator? Value2 = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
-        => Context.Default.Assets_GetItems(feedId, Directory_Id, Value2, IncludeDeleted, includeProperties, includeMetadata).ToList();
+    public static IList<Tables.AssetItems_Extended> Assets_GetItems(int? feedId, int? Directory_Id = null, YNIndicator? recursive = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        => Context.Default.Assets_GetItems(feedId, Directory_Id, recursive, IncludeDeleted, includeProperties, includeMetadata).ToList();
 
-    public static Task<IList<Tables.AssetItems_Extended>> Assets_GetItemsAsync(int? feedId, int? Directory_Id = null, YNIndicator? Value2 = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
-        => Context.Default.Assets_GetItemsAsync(feedId, Directory_Id, Value2, IncludeDeleted, includeProperties, includeMetadata);
+    public static Task<IList<Tables.AssetItems_Extended>> Assets_GetItemsAsync(int? feedId, int? Directory_Id = null, YNIndicator? recursive = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        => Context.Default.Assets_GetItemsAsync(feedId, Directory_Id, recursive, IncludeDeleted, includeProperties, includeMetadata);
 
     public static void Assets_IncrementDownloadCount(int? Item_Id)
         => Context.Default.Assets_IncrementDownloadCount(Item_Id);
@@ -71,27 +71,27 @@ partial class DB
     public static Task Assets_IncrementDownloadCountAsync(int? Item_Id)
         => Context.Default.Assets_IncrementDownloadCountAsync(Item_Id);
 
-    public static IList<Tables.AssetItems_SearchResults> Assets_SearchItems(int? Feed_Id, string SearchString, string Asset_Path, int? Value3)
-        => Context.Default.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, Value3).ToList();
+    public static IList<Tables.AssetItems_SearchResults> Assets_SearchItems(int? Feed_Id, string SearchString, string Asset_Path, int? maxResults)
+        => Context.Default.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, maxResults).ToList();
 
-    public static Task<IList<Tables.AssetItems_SearchResults>> Assets_SearchItemsAsync(int? Feed_Id, string SearchString, string Asset_Path, int? Value3)
-        => Context.Default.Assets_SearchItemsAsync(Feed_Id, SearchString, Asset_Path, Value3);
+    public static Task<IList<Tables.AssetItems_SearchResults>> Assets_SearchItemsAsync(int? Feed_Id, string SearchString, string Asset_Path, int? maxResults)
+        => Context.Default.Assets_SearchItemsAsync(Feed_Id, SearchString, Asset_Path, maxResults);
 
-    public static void Assets_UpdateUserMetadata(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? Value2)
-        => Context.Default.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, Value2);
+    public static void Assets_UpdateUserMetadata(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? replace)
+        => Context.Default.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, replace);
 
-    public static Task Assets_UpdateUserMetadataAsync(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? Value2)
-        => Context.Default.Assets_UpdateUserMetadataAsync(Asset_Id, UserMetadata, Value2);
+    public static Task Assets_UpdateUserMetadataAsync(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? replace)
+        => Context.Default.Assets_UpdateUserMetadataAsync(Asset_Id, UserMetadata, replace);
 
     partial class Context
     {
         public int? Assets_CreateOrUpdateItem(int? feedId, string Value1 = null, int? parentId = null, string path = null, long? size = null, string contentType = null, byte[] md5Hash = null, byte[] sha1Hash = null, byte[] sha256Hash = null, byte[] sha512Hash = null, DateTime? modified = null, DateTime? created = null, YNIndicator? deleted = null, int? id = null, DateTime? LastUpdated_Date = null, string CacheConfigurationXML_Text = null, string ContentType_Text = null, string fullName = null, string parent_AssetItemId = null, byte[] md5 = null, byte[] sha1 = null, byte[] sha256 = null, byte[] sha512 = null, string isDirectory = null, int? AssetItemId = null, string CacheConfiguration_XML = null, int? Asset_Id = null)
         {
-            return this.ExecuteScalar<int?>("Assets_CreateOrUpdateItem", ArgFactory.Assets_CreateOrUpdateItem(feedId, Value1, parentId, path, size, contentType, md5Hash, sha1Hash, sha256Hash, sha512Hash, modified, created, deleted, id, LastUpdated_Date, CacheConfigurationXML_Text, ContentType_Text, fullName, parent_AssetItemId, md5, sha1, sha256, sha512, isDirectory, AssetItemId, CacheConfiguration_XML, Asset_Id), 26);
+            return this.ExecuteScalar<int?>("Assets_CreateOrUpdateItem", ArgFactory.Assets_CreateOrUpdateItem(feedId, Value1, parentId, path, size, contentType, md5Hash, sha1Hash, sha256Hash, sha512Hash, modified, created, deleted, id, LastUpdated_Date, CacheConfigurationXML_Text, ContentType_Text, fullName, parent_AssetItemId, md5, sha1, sha256, sha512, isDirectory, AssetItemId, CacheConfiguration_XML, Asset_Id), 13);
         }
         public Task<int?> Assets_CreateOrUpdateItemAsync(int? feedId, string Value1 = null, int? parentId = null, string path = null, long? size = null, string contentType = null, byte[] md5Hash = null, byte[] sha1Hash = null, byte[] sha256Hash = null, byte[] sha512Hash = null, DateTime? modified = null, DateTime? created = null, YNIndicator? deleted = null, int? id = null, DateTime? LastUpdated_Date = null, string CacheConfigurationXML_Text = null, string ContentType_Text = null, string fullName = null, string parent_AssetItemId = null, byte[] md5 = null, byte[] sha1 = null, byte[] sha256 = null, byte[] sha512 = null, string isDirectory = null, int? AssetItemId = null, string CacheConfiguration_XML = null, int? Asset_Id = null)
         {
-            return this.ExecuteScalarAsync<int?>("Assets_CreateOrUpdateItem", ArgFactory.Assets_CreateOrUpdateItem(feedId, Value1, parentId, path, size, contentType, md5Hash, sha1Hash, sha256Hash, sha512Hash, modified, created, deleted, id, LastUpdated_Date, CacheConfigurationXML_Text, ContentType_Text, fullName, parent_AssetItemId, md5, sha1, sha256, sha512, isDirectory, AssetItemId, CacheConfiguration_XML, Asset_Id), 26);
+            return this.ExecuteScalarAsync<int?>("Assets_CreateOrUpdateItem", ArgFactory.Assets_CreateOrUpdateItem(feedId, Value1, parentId, path, size, contentType, md5Hash, sha1Hash, sha256Hash, sha512Hash, modified, created, deleted, id, LastUpdated_Date, CacheConfigurationXML_Text, ContentType_Text, fullName, parent_AssetItemId, md5, sha1, sha256, sha512, isDirectory, AssetItemId, CacheConfiguration_XML, Asset_Id), 13);
         }
         public void Assets_CreateOrUpdateUserMetadataEntry(int? assetItemId = null, string keyName = null, string valueText = null, YNIndicator? includeInResponseHeader_Boolean = null, YNIndicator? overwriteIfExists_Boolean = null)
         {
@@ -145,13 +145,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.AssetItemOldVersions>("Assets_GetItemHistory", ArgFactory.Assets_GetItemHistory(AssetItem_Id));
         }
-        public IEnumerable<Tables.AssetItems_Extended> Assets_GetItems(int? feedId, int? Directory_Id = null, YNIndicator? Value2 = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        public IEnumerable<Tables.AssetItems_Extended> Assets_GetItems(int? feedId, int? Directory_Id = null, YNIndicator? recursive = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
         {
-            return this.EnumerateTable<Tables.AssetItems_Extended>("Assets_GetItems", ArgFactory.Assets_GetItems(feedId, Directory_Id, Value2, IncludeDeleted, includeProperties, includeMetadata));
+            return this.EnumerateTable<Tables.AssetItems_Extended>("Assets_GetItems", ArgFactory.Assets_GetItems(feedId, Directory_Id, recursive, IncludeDeleted, includeProperties, includeMetadata));
         }
-        public Task<IList<Tables.AssetItems_Extended>> Assets_GetItemsAsync(int? feedId, int? Directory_Id = null, YNIndicator? Value2 = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
+        public Task<IList<Tables.AssetItems_Extended>> Assets_GetItemsAsync(int? feedId, int? Directory_Id = null, YNIndicator? recursive = null, YNIndicator? IncludeDeleted = null, YNIndicator? includeProperties = null, YNIndicator? includeMetadata = null)
         {
-            return this.ExecuteTableAsync<Tables.AssetItems_Extended>("Assets_GetItems", ArgFactory.Assets_GetItems(feedId, Directory_Id, Value2, IncludeDeleted, includeProperties, includeMetadata));
+            return this.ExecuteTableAsync<Tables.AssetItems_Extended>("Assets_GetItems", ArgFactory.Assets_GetItems(feedId, Directory_Id, recursive, IncludeDeleted, includeProperties, includeMetadata));
         }
         public void Assets_IncrementDownloadCount(int? Item_Id)
         {
@@ -161,21 +161,21 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("Assets_IncrementDownloadCount", ArgFactory.Assets_IncrementDownloadCount(Item_Id));
         }
-        public IEnumerable<Tables.AssetItems_SearchResults> Assets_SearchItems(int? Feed_Id, string SearchString, string Asset_Path, int? Value3)
+        public IEnumerable<Tables.AssetItems_SearchResults> Assets_SearchItems(int? Feed_Id, string SearchString, string Asset_Path, int? maxResults)
         {
-            return this.EnumerateTable<Tables.AssetItems_SearchResults>("Assets_SearchItems", ArgFactory.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, Value3));
+            return this.EnumerateTable<Tables.AssetItems_SearchResults>("Assets_SearchItems", ArgFactory.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, maxResults));
         }
-        public Task<IList<Tables.AssetItems_SearchResults>> Assets_SearchItemsAsync(int? Feed_Id, string SearchString, string Asset_Path, int? Value3)
+        public Task<IList<Tables.AssetItems_SearchResults>> Assets_SearchItemsAsync(int? Feed_Id, string SearchString, string Asset_Path, int? maxResults)
         {
-            return this.ExecuteTableAsync<Tables.AssetItems_SearchResults>("Assets_SearchItems", ArgFactory.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, Value3));
+            return this.ExecuteTableAsync<Tables.AssetItems_SearchResults>("Assets_SearchItems", ArgFactory.Assets_SearchItems(Feed_Id, SearchString, Asset_Path, maxResults));
         }
-        public void Assets_UpdateUserMetadata(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? Value2)
+        public void Assets_UpdateUserMetadata(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? replace)
         {
-            this.ExecuteNonQuery("Assets_UpdateUserMetadata", ArgFactory.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, Value2));
+            this.ExecuteNonQuery("Assets_UpdateUserMetadata", ArgFactory.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, replace));
         }
-        public Task Assets_UpdateUserMetadataAsync(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? Value2)
+        public Task Assets_UpdateUserMetadataAsync(int? Asset_Id, System.Collections.IEnumerable UserMetadata, YNIndicator? replace)
         {
-            return this.ExecuteNonQueryAsync("Assets_UpdateUserMetadata", ArgFactory.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, Value2));
+            return this.ExecuteNonQueryAsync("Assets_UpdateUserMetadata", ArgFactory.Assets_UpdateUserMetadata(Asset_Id, UserMetadata, replace));
         }
 
         private static partial class ArgFactory
@@ -209,35 +209,25 @@ partial class DB
                 string CacheConfiguration_XML = null,
                 int? Asset_Id = null)
             {
+                // Callers name the same column in several ways (the name as Value1, path or
+                // fullName; the id as id, AssetItemId or Asset_Id; the directory flag as deleted or
+                // isDirectory; ...): each column is sent once, from whichever form was given.
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Value1", DbType.String, -1, ParameterDirection.Input, Value1),
-                    new GenericDbParameter("@Parent_Id", DbType.Int32, -1, ParameterDirection.Input, Parent_Id),
-                    new GenericDbParameter("@Path", DbType.String, -1, ParameterDirection.Input, Path),
-                    new GenericDbParameter("@Size", DbType.Int64, -1, ParameterDirection.Input, Size),
-                    new GenericDbParameter("@Content_Type", DbType.String, -1, ParameterDirection.Input, Content_Type),
-                    new GenericDbParameter("@Md5_Hash", DbType.Binary, -1, ParameterDirection.Input, Md5_Hash),
-                    new GenericDbParameter("@Sha1_Hash", DbType.Binary, -1, ParameterDirection.Input, Sha1_Hash),
-                    new GenericDbParameter("@Sha256_Hash", DbType.Binary, -1, ParameterDirection.Input, Sha256_Hash),
-                    new GenericDbParameter("@Sha512_Hash", DbType.Binary, -1, ParameterDirection.Input, Sha512_Hash),
-                    new GenericDbParameter("@Modified", DbType.DateTime, -1, ParameterDirection.Input, Modified),
-                    new GenericDbParameter("@Created", DbType.DateTime, -1, ParameterDirection.Input, Created),
-                    new GenericDbParameter("@Deleted_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Deleted_Indicator),
-                    new GenericDbParameter("@Id", DbType.Int32, -1, ParameterDirection.Input, Id),
-                    new GenericDbParameter("@LastUpdated_Date", DbType.DateTime, -1, ParameterDirection.Input, LastUpdated_Date),
-                    new GenericDbParameter("@CacheConfigurationXML_Text", DbType.String, -1, ParameterDirection.Input, CacheConfigurationXML_Text),
-                    new GenericDbParameter("@ContentType_Text", DbType.String, -1, ParameterDirection.Input, ContentType_Text),
-                    new GenericDbParameter("@Full_Name", DbType.String, -1, ParameterDirection.Input, Full_Name),
-                    new GenericDbParameter("@Parent_AssetItemId", DbType.String, -1, ParameterDirection.Input, Parent_AssetItemId),
-                    new GenericDbParameter("@Md5", DbType.Binary, -1, ParameterDirection.Input, Md5),
-                    new GenericDbParameter("@Sha1", DbType.Binary, -1, ParameterDirection.Input, Sha1),
-                    new GenericDbParameter("@Sha256", DbType.Binary, -1, ParameterDirection.Input, Sha256),
-                    new GenericDbParameter("@Sha512", DbType.Binary, -1, ParameterDirection.Input, Sha512),
-                    new GenericDbParameter("@IsDirectory", DbType.String, -1, ParameterDirection.Input, IsDirectory),
-                    new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, AssetItem_Id),
-                    new GenericDbParameter("@CacheConfiguration_XML", DbType.String, -1, ParameterDirection.Input, CacheConfiguration_XML),
-                    new GenericDbParameter("@Asset_Id", DbType.Int32, -1, ParameterDirection.InputOutput, Asset_Id),
+                    new GenericDbParameter("@AssetItem_Name", DbType.String, -1, ParameterDirection.Input, Value1 ?? Path ?? Full_Name),
+                    new GenericDbParameter("@Parent_AssetItem_Id", DbType.Int32, -1, ParameterDirection.Input, Parent_Id ?? (Parent_AssetItemId is null ? null : int.Parse(Parent_AssetItemId))),
+                    new GenericDbParameter("@AssetItem_Size", DbType.Int64, -1, ParameterDirection.Input, Size),
+                    new GenericDbParameter("@ContentType_Text", DbType.String, -1, ParameterDirection.Input, Content_Type ?? ContentType_Text),
+                    new GenericDbParameter("@MD5Hash_Bytes", DbType.Binary, -1, ParameterDirection.Input, Md5_Hash ?? Md5),
+                    new GenericDbParameter("@SHA1Hash_Bytes", DbType.Binary, -1, ParameterDirection.Input, Sha1_Hash ?? Sha1),
+                    new GenericDbParameter("@SHA256Hash_Bytes", DbType.Binary, -1, ParameterDirection.Input, Sha256_Hash ?? Sha256),
+                    new GenericDbParameter("@SHA512Hash_Bytes", DbType.Binary, -1, ParameterDirection.Input, Sha512_Hash ?? Sha512),
+                    new GenericDbParameter("@Modified_Date", DbType.DateTime, -1, ParameterDirection.Input, Modified ?? LastUpdated_Date),
+                    new GenericDbParameter("@Created_Date", DbType.DateTime, -1, ParameterDirection.Input, Created),
+                    new GenericDbParameter("@Directory_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Deleted_Indicator ?? YNIndicator.TryParse(IsDirectory)),
+                    new GenericDbParameter("@CacheConfiguration_XML", DbType.String, -1, ParameterDirection.Input, CacheConfigurationXML_Text ?? CacheConfiguration_XML),
+                    new GenericDbParameter("@AssetItem_Id", DbType.Int32, -1, ParameterDirection.InputOutput, Id ?? AssetItem_Id ?? Asset_Id),
                 };
             }
             public static GenericDbParameter[] Assets_CreateOrUpdateUserMetadataEntry(
@@ -325,7 +315,7 @@ partial class DB
             public static GenericDbParameter[] Assets_GetItems(
                 int? Feed_Id,
                 int? Directory_Id = null,
-                YNIndicator? Value2 = null,
+                YNIndicator? Recursive_Indicator = null,
                 YNIndicator? IncludeDeleted = null,
                 YNIndicator? IncludeProperties_Indicator = null,
                 YNIndicator? IncludeMetadata_Indicator = null)
@@ -334,7 +324,7 @@ partial class DB
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
                     new GenericDbParameter("@Directory_Id", DbType.Int32, -1, ParameterDirection.Input, Directory_Id),
-                    new GenericDbParameter("@Value2", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Value2),
+                    new GenericDbParameter("@Recursive_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Recursive_Indicator),
                     new GenericDbParameter("@IncludeDeleted", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeDeleted),
                     new GenericDbParameter("@IncludeProperties_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeProperties_Indicator),
                     new GenericDbParameter("@IncludeMetadata_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, IncludeMetadata_Indicator),
@@ -352,26 +342,26 @@ partial class DB
                 int? Feed_Id,
                 string SearchString,
                 string Asset_Path,
-                int? Value3)
+                int? Max_Results)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
                     new GenericDbParameter("@SearchString", DbType.String, -1, ParameterDirection.Input, SearchString),
                     new GenericDbParameter("@Asset_Path", DbType.String, -1, ParameterDirection.Input, Asset_Path),
-                    new GenericDbParameter("@Value3", DbType.Int32, -1, ParameterDirection.Input, Value3),
+                    new GenericDbParameter("@Max_Results", DbType.Int32, -1, ParameterDirection.Input, Max_Results),
                 };
             }
             public static GenericDbParameter[] Assets_UpdateUserMetadata(
                 int? Asset_Id,
                 System.Collections.IEnumerable UserMetadata,
-                YNIndicator? Value2)
+                YNIndicator? Replace_Indicator)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Asset_Id", DbType.Int32, -1, ParameterDirection.Input, Asset_Id),
                     new GenericDbParameter("@UserMetadata", UserMetadata),
-                    new GenericDbParameter("@Value2", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Value2),
+                    new GenericDbParameter("@Replace_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Replace_Indicator),
                 };
             }
         }

@@ -84,9 +84,6 @@ public sealed class DirectoryFileSystem(string rootDirectory) : FileSystem
 
     private string GetFullPath(string name, FileAccessHints hints = FileAccessHints.None)
     {
-        if (hints.HasFlag(FileAccessHints.FullNameIsPhysicalPath))
-            return name;
-
         return Path.Combine(this.RootDirectory, (name ?? string.Empty).TrimStart('/', '\\').Replace('/', Path.DirectorySeparatorChar));
     }
 

@@ -197,7 +197,8 @@ public enum FileAccessHints
     /// </summary>
     CanUseMemory = 4,
     /// <summary>
-    /// The name given is a full physical path rather than a path relative to the root.
+    /// The name given (relative to the root) is the item's full name as stored, in the file system's
+    /// own case.
     /// </summary>
     FullNameIsPhysicalPath = 8
 }
