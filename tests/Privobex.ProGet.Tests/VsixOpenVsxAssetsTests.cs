@@ -55,6 +55,133 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("endpoints/assets-content/content/docs/a%20b.bin")).StatusCode);
     }
 
+    [Fact]
+    public async Task FineUploaderSendsAFileInPartsAndCompletesIt()
+    {
+        CreateFeed("assets-parts", "Asset", new AssetFeedConfig());
+        using var http = AdminClient();
+        var bytes = Encoding.ASCII.GetBytes("0123456789");
+
+        var first = await http.PostAsync("endpoints/assets-parts/fine-uploader/sub?qqfilename=big.txt&multipart=upload&id=u1&index=0&offset=0&totalSize=10&partSize=6&totalParts=2", new ByteArrayContent(bytes[..6]));
+        Assert.Equal("{\"success\":true}", await first.Content.ReadAsStringAsync());
+        var second = await http.PostAsync("endpoints/assets-parts/fine-uploader/sub?qqfilename=big.txt&multipart=upload&id=u1&index=1&offset=6&totalSize=10&partSize=4&totalParts=2", new ByteArrayContent(bytes[6..]));
+        Assert.Equal("{\"success\":true}", await second.Content.ReadAsStringAsync());
+        var complete = await http.PostAsync("endpoints/assets-parts/fine-uploader/sub?qqfilename=big.txt&multipart=complete&id=u1", null);
+        Assert.Equal("{\"success\":true}", await complete.Content.ReadAsStringAsync());
+
+        Assert.Equal(bytes, await http.GetByteArrayAsync("endpoints/assets-parts/content/sub/big.txt"));
+    }
+
+    [Fact]
+    public async Task FineUploaderReportsAPartOutOfOrderInItsAnswer()
+    {
+        CreateFeed("assets-badpart", "Asset", new AssetFeedConfig());
+        using var http = AdminClient();
+
+        await http.PostAsync("endpoints/assets-badpart/fine-uploader?qqfilename=x.txt&multipart=upload&id=u2&index=0&offset=0&totalSize=4&partSize=2&totalParts=2", new ByteArrayContent([1, 2]));
+        var skipped = JObject.Parse(await (await http.PostAsync("endpoints/assets-badpart/fine-uploader?qqfilename=x.txt&multipart=upload&id=u2&index=2&offset=2&totalSize=4&partSize=2&totalParts=2", new ByteArrayContent([3, 4]))).Content.ReadAsStringAsync());
+        Assert.False((bool?)skipped["success"]);
+        Assert.Equal("Expected part 1 next (2 received).", (string?)skipped["error"]);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("endpoints/assets-badpart/content/x.txt")).StatusCode);
+    }
+
+    [Fact]
+    public async Task MetadataSetsContentTypeCacheHeaderAndUserMetadataThatDownloadsCarry()
+    {
+        CreateFeed("assets-meta", "Asset", new AssetFeedConfig());
+        using var http = AdminClient();
+        await http.PutAsync("endpoints/assets-meta/content/readme.md", new StringContent("# hi"));
+
+        var update = await http.PostAsync("endpoints/assets-meta/metadata/readme.md", new StringContent("""
+            { "type": "text/x-test", "cacheHeader": { "type": "TTL", "value": "60" },
+              "userMetadata": { "owner": { "value": "me", "includeInResponseHeader": true }, "note": "plain" } }
+            """));
+        Assert.True(update.IsSuccessStatusCode, await update.Content.ReadAsStringAsync());
+
+        var metadata = JObject.Parse(await http.GetStringAsync("endpoints/assets-meta/metadata/readme.md"));
+        Assert.Equal("text/x-test", (string?)metadata["type"]);
+        Assert.Equal("TTL", (string?)metadata["cacheHeader"]!["type"]);
+        Assert.Equal("me", (string?)metadata["userMetadata"]!["owner"]!["value"]);
+        Assert.Equal("plain", (string?)metadata["userMetadata"]!["note"]);
+
+        var get = await http.GetAsync("endpoints/assets-meta/content/readme.md");
+        Assert.Equal("text/x-test", get.Content.Headers.ContentType?.MediaType);
+        Assert.Equal("me", get.Headers.GetValues("owner").Single());
+        Assert.Equal(TimeSpan.FromSeconds(60), get.Headers.CacheControl?.MaxAge);
+
+        await http.PostAsync("endpoints/assets-meta/metadata/readme.md", new StringContent("""{ "userMetadata": { "only": "this" }, "userMetadataUpdateMode": "replace" }"""));
+        var replaced = JObject.Parse(await http.GetStringAsync("endpoints/assets-meta/metadata/readme.md"));
+        Assert.Equal(["only"], ((JObject)replaced["userMetadata"]!).Properties().Select(p => p.Name));
+    }
+
+    [Fact]
+    public async Task FolderIsExportedAsZipAndTgzAndImportedElsewhere()
+    {
+        CreateFeed("assets-archive", "Asset", new AssetFeedConfig());
+        using var http = AdminClient();
+        await http.PutAsync("endpoints/assets-archive/content/src/a.txt", new StringContent("alpha"));
+        await http.PutAsync("endpoints/assets-archive/content/src/sub/b.txt", new StringContent("beta"));
+
+        var zip = await http.GetByteArrayAsync("endpoints/assets-archive/export/src");
+        using (var archive = new ZipArchive(new MemoryStream(zip)))
+            Assert.Equal(["sub/", "sub/b.txt", "a.txt"], archive.Entries.Select(e => e.FullName));
+        var import = await http.PostAsync("endpoints/assets-archive/import/copy", new ByteArrayContent(zip));
+        Assert.True(import.IsSuccessStatusCode, await import.Content.ReadAsStringAsync());
+        Assert.Equal("beta", await http.GetStringAsync("endpoints/assets-archive/content/copy/sub/b.txt"));
+
+        var tgz = await http.GetByteArrayAsync("endpoints/assets-archive/export/src?format=tgz");
+        Assert.True((await http.PostAsync("endpoints/assets-archive/import/tar?format=tgz", new ByteArrayContent(tgz))).IsSuccessStatusCode);
+        var listing = JArray.Parse(await http.GetStringAsync("endpoints/assets-archive/dir/tar?recursive=true"));
+        Assert.Equal(["sub", "b.txt", "a.txt"], listing.Select(i => (string?)i["name"]));
+        Assert.Equal("alpha", await http.GetStringAsync("endpoints/assets-archive/content/tar/a.txt"));
+
+        var notAFolder = await http.GetAsync("endpoints/assets-archive/export/src/a.txt");
+        Assert.Equal(HttpStatusCode.BadRequest, notAFolder.StatusCode);
+    }
+
+    [Fact]
+    public async Task ContentRulesRefuseAnExistingFileABadRangeAFullFolderAndADisabledFeed()
+    {
+        var feedId = CreateFeed("assets-rules", "Asset", new AssetFeedConfig());
+        using var http = AdminClient();
+        await http.PutAsync("endpoints/assets-rules/content/Dir/File.txt", new StringContent("one"));
+
+        var again = await http.PutAsync("endpoints/assets-rules/content/Dir/File.txt", new StringContent("two"));
+        Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
+        Assert.Equal("The specified asset already exists.", await again.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.Created, (await http.PostAsync("endpoints/assets-rules/content/Dir/File.txt", new StringContent("two"))).StatusCode);
+        Assert.Equal("two", await http.GetStringAsync("endpoints/assets-rules/content/dir/file.TXT"));
+
+        using var badRange = new HttpRequestMessage(HttpMethod.Get, "endpoints/assets-rules/content/Dir/File.txt");
+        badRange.Headers.TryAddWithoutValidation("Range", "bytes=2-1");
+        Assert.Equal(HttpStatusCode.RequestedRangeNotSatisfiable, (await http.SendAsync(badRange)).StatusCode);
+
+        var notEmpty = await http.PostAsync("endpoints/assets-rules/delete/Dir", null);
+        Assert.Equal(HttpStatusCode.BadRequest, notEmpty.StatusCode);
+        Assert.Equal("The directory is not empty.", await notEmpty.Content.ReadAsStringAsync());
+
+        DB.Feeds_SetFeedProperty(feedId, enabled_Indicator: false);
+        FeedCache.Invalidate();
+        var disabled = await http.GetAsync("endpoints/assets-rules/content/Dir/File.txt");
+        Assert.Equal(HttpStatusCode.Conflict, disabled.StatusCode);
+    }
+
+    [Fact]
+    public async Task VersionedFeedKeepsTheReplacedFileAsAnOldVersion()
+    {
+        var feedId = CreateFeed("assets-versions", "Asset", new AssetFeedConfig { VersioningEnabled = true, CaseSensitiveMode = true });
+        using var http = AdminClient();
+        await http.PutAsync("endpoints/assets-versions/content/v.txt", new StringContent("first"));
+        await http.PostAsync("endpoints/assets-versions/content/v.txt", new StringContent("second!"));
+
+        Assert.Equal("second!", await http.GetStringAsync("endpoints/assets-versions/content/v.txt"));
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("endpoints/assets-versions/content/V.txt")).StatusCode);
+        var item = Assert.Single(DB.Assets_GetItems(feedId));
+        var old = Assert.Single(DB.Assets_GetItemHistory(item.AssetItem_Id));
+        Assert.Equal(5, old.AssetItem_Size);
+        Assert.Equal(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("first")), old.SHA256Hash_Bytes);
+    }
+
     private static int CreateFeed(string name, string feedType, FeedConfig config)
     {
         var feedId = Feed.CreateNewFeed(name, feedType, config);
