@@ -182,11 +182,72 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         Assert.Equal(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("first")), old.SHA256Hash_Bytes);
     }
 
+    // ---- VSIX ----
+
+    [Fact]
+    public async Task VsixIsUploadedListedInTheGalleryFeedAndDownloaded()
+    {
+        var feedId = CreateFeed("vsix-feed", Data.Domains.FeedTypes.Vsix, new FeedConfig());
+        using var http = AdminClient();
+        var vsix = Vsix("Privobex.Sample.abc123", "1.2.3", "Privobex", "Sample Extension");
+
+        var upload = await http.PutAsync("vsix/vsix-feed/", new ByteArrayContent(vsix));
+        Assert.True(upload.IsSuccessStatusCode, await upload.Content.ReadAsStringAsync());
+
+        var atom = System.Xml.Linq.XDocument.Parse(await OkText(http.GetAsync("vsix/vsix-feed/atom.xml")));
+        System.Xml.Linq.XNamespace a = "http://www.w3.org/2005/Atom", v = "http://schemas.microsoft.com/developer/vsx-syndication-schema/2010";
+        var entry = Assert.Single(atom.Root!.Elements(a + "entry"));
+        Assert.Equal("Sample Extension", (string?)entry.Element(a + "title"));
+        Assert.Equal("Privobex", (string?)entry.Element(a + "author")!.Element(a + "name"));
+        Assert.Equal("1.2.3", (string?)entry.Element(v + "Vsix")!.Element(v + "Version"));
+        var src = (string)entry.Element(a + "content")!.Attribute("src")!;
+
+        var download = await http.GetAsync(new Uri(src).PathAndQuery.TrimStart('/'));
+        Assert.Equal(HttpStatusCode.OK, download.StatusCode);
+        Assert.Equal(vsix, await download.Content.ReadAsByteArrayAsync());
+        Assert.Contains(DB.FeedPackageVersions_GetPackageVersions(feedId), p => p.Package_Name == "Privobex.Sample.abc123" && p.Package_Version == "1.2.3");
+    }
+
+    private static byte[] Vsix(string id, string version, string publisher, string displayName)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry("extension.vsixmanifest").Open()))
+            {
+                writer.Write($"""
+                    <PackageManifest Version="2.0.0" xmlns="http://schemas.microsoft.com/developer/vsx-schema/2011">
+                      <Metadata>
+                        <Identity Id="{id}" Version="{version}" Language="en-US" Publisher="{publisher}" />
+                        <DisplayName>{displayName}</DisplayName>
+                        <Description>Made by the test.</Description>
+                        <Tags>one, two</Tags>
+                      </Metadata>
+                    </PackageManifest>
+                    """);
+            }
+            using (var writer = new StreamWriter(zip.CreateEntry("extension/readme.txt").Open()))
+                writer.Write("hello");
+        }
+        return buffer.ToArray();
+    }
+
     private static int CreateFeed(string name, string feedType, FeedConfig config)
     {
         var feedId = Feed.CreateNewFeed(name, feedType, config);
         FeedCache.Invalidate();
         return feedId;
+    }
+
+    /// <summary>
+    /// The body of a successful answer; a failed one fails the test with its body (the error).
+    /// </summary>
+    private static async Task<string> OkText(Task<HttpResponseMessage> request)
+    {
+        using var response = await request;
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, $"{(int)response.StatusCode}: {text}");
+        return text;
     }
 
     private HttpClient AdminClient()

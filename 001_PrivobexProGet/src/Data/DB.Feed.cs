@@ -7,25 +7,25 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static Task<IList<Tables.PackageVersionIds_Extended>> Feed_Packages_GetFeedPackageStatistics2Async(int? Feed_Id, int? Value1)
-        => Context.Default.Feed_Packages_GetFeedPackageStatistics2Async(Feed_Id, Value1);
+    public static Task<IList<Tables.PackageVersionIds_Extended>> Feed_Packages_GetFeedPackageStatistics2Async(int? Feed_Id, int? packageCount)
+        => Context.Default.Feed_Packages_GetFeedPackageStatistics2Async(Feed_Id, packageCount);
 
     partial class Context
     {
-        public Task<IList<Tables.PackageVersionIds_Extended>> Feed_Packages_GetFeedPackageStatistics2Async(int? Feed_Id, int? Value1)
+        public Task<IList<Tables.PackageVersionIds_Extended>> Feed_Packages_GetFeedPackageStatistics2Async(int? Feed_Id, int? packageCount)
         {
-            return this.ExecuteTableAsync<Tables.PackageVersionIds_Extended>("Feed_Packages_GetFeedPackageStatistics2", ArgFactory.Feed_Packages_GetFeedPackageStatistics2(Feed_Id, Value1));
+            return this.ExecuteTableAsync<Tables.PackageVersionIds_Extended>("Feed_Packages_GetFeedPackageStatistics2", ArgFactory.Feed_Packages_GetFeedPackageStatistics2(Feed_Id, packageCount));
         }
         private static partial class ArgFactory
         {
             public static GenericDbParameter[] Feed_Packages_GetFeedPackageStatistics2(
                 int? Feed_Id,
-                int? Value1)
+                int? Package_Count)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Value1", DbType.Int32, -1, ParameterDirection.Input, Value1),
+                    new GenericDbParameter("@Package_Count", DbType.Int32, -1, ParameterDirection.Input, Package_Count),
                 };
             }
         }

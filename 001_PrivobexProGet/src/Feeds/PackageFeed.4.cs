@@ -114,7 +114,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
             // The whole package list is materialized before grouping, because grouping by name
             // needs every version of a package before anything can be yielded.
-            foreach (var package in (await this.GetPackagesAsync(null, null, includePrerelease, cancellationToken).ToListAsync(cancellationToken))
+            foreach (var package in (await this.SearchLatestPackagesAsync(null, null, includePrerelease, cancellationToken)).Results.SelectMany(g => g)
                 .GroupBy(p => p.PUrl.Name, PackageNameId.Comparer.Ordinal)
                 .SelectMany(g =>
                 {
