@@ -232,6 +232,71 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         return buffer.ToArray();
     }
 
+    // ---- OpenVSX ----
+
+    [Fact]
+    public async Task OpenVsxExtensionIsPublishedQueriedSearchedAndItsAssetsDownloaded()
+    {
+        var feedId = CreateFeed("openvsx-feed", Data.Domains.FeedTypes.OpenVsx, new Feeds.OpenVsx.OpenVsxFeedConfig());
+        using var http = AdminClient();
+        var vsix = OpenVsxExtension("privobex", "sample-ext", "0.4.1");
+
+        await OkText(http.PostAsync("api/packages/openvsx-feed/upload", new ByteArrayContent(vsix)));
+        var row = Assert.Single(DB.Context.Default.OpenVsx_GetPackageVersions(feedId));
+        Assert.Equal(("privobex", "sample-ext", "platform=universal"), (row.PackageGroup_Name, row.Package_Name, row.Qualifier_Text));
+        Assert.NotNull(row.ExtensionId_Text);
+
+        var query = JObject.Parse(await OkText(http.GetAsync("endpoints/openvsx-feed/api/-/query?namespaceName=privobex&extensionName=sample-ext")));
+        var extension = Assert.Single((JArray)query["extensions"]!);
+        Assert.Equal("0.4.1", (string?)extension["version"]);
+        Assert.Equal("Sample Extension", (string?)extension["displayName"]);
+
+        var search = JObject.Parse(await OkText(http.GetAsync("endpoints/openvsx-feed/api/-/search?query=sample")));
+        Assert.Equal("sample-ext", (string?)Assert.Single((JArray)search["extensions"]!)["name"]);
+
+        var info = JObject.Parse(await OkText(http.GetAsync("endpoints/openvsx-feed/vscode/gallery/privobex/sample-ext/latest")));
+        Assert.Equal(row.ExtensionId_Text.ToString(), (string?)info["extensionId"]);
+
+        Assert.Equal(vsix, await http.GetByteArrayAsync("endpoints/openvsx-feed/asset/privobex/sample-ext/0.4.1/Microsoft.VisualStudio.Services.VSIXPackage"));
+        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], await http.GetByteArrayAsync("endpoints/openvsx-feed/asset/privobex/sample-ext/0.4.1/Microsoft.VisualStudio.Services.Icons.Default"));
+        Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], await http.GetByteArrayAsync("endpoints/openvsx-feed/api/-/icons/privobex/sample-ext/0.4.1/universal"));
+    }
+
+    private static byte[] OpenVsxExtension(string publisher, string name, string version)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+        {
+            using (var writer = new StreamWriter(zip.CreateEntry("extension.vsixmanifest").Open()))
+            {
+                writer.Write($"""
+                    <PackageManifest Version="2.0.0" xmlns="http://schemas.microsoft.com/developer/vsx-schema/2011">
+                      <Metadata>
+                        <Identity Language="en-US" Id="{name}" Version="{version}" Publisher="{publisher}" />
+                        <DisplayName>Sample Extension</DisplayName>
+                      </Metadata>
+                      <Assets>
+                        <Asset Type="Microsoft.VisualStudio.Code.Manifest" Path="extension/package.json" />
+                        <Asset Type="Microsoft.VisualStudio.Services.Content.Details" Path="extension/README.md" />
+                      </Assets>
+                    </PackageManifest>
+                    """);
+            }
+            using (var writer = new StreamWriter(zip.CreateEntry("extension/package.json").Open()))
+            {
+                writer.Write($$"""
+                    { "name": "{{name}}", "version": "{{version}}", "publisher": "{{publisher}}", "displayName": "Sample Extension",
+                      "description": "Made by the test.", "icon": "icon.png", "categories": ["Other"], "engines": { "vscode": "^1.80.0" } }
+                    """);
+            }
+            using (var writer = new StreamWriter(zip.CreateEntry("extension/README.md").Open()))
+                writer.Write("# Sample");
+            using (var icon = zip.CreateEntry("extension/icon.png").Open())
+                icon.Write([0x89, (byte)'P', (byte)'N', (byte)'G']);
+        }
+        return buffer.ToArray();
+    }
+
     private static int CreateFeed(string name, string feedType, FeedConfig config)
     {
         var feedId = Feed.CreateNewFeed(name, feedType, config);

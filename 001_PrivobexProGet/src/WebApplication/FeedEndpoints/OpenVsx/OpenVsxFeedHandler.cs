@@ -26,9 +26,8 @@ internal sealed class OpenVsxFeedHandler : FeedHandler<OpenVsxFeed>
 
     public override async Task ProcessRequestAsync(AhHttpContext context, WebApiContext apiContext, OpenVsxFeed feed, string relativeUrl)
     {
-        // Every request to this feed first needs the ManageFeeds privilege, before any route
-        // matching.
-        apiContext.ValidatePrivileges(ProGetSecuredTask.ManageFeeds, feed.FeedId);
+        // Every request to this feed first needs the view privilege, before any route matching.
+        apiContext.ValidatePrivileges(ProGetSecuredTask.FeedsView, feed.FeedId);
 
         foreach (var sub in this.subhandlers)
         {
