@@ -262,6 +262,53 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], await http.GetByteArrayAsync("endpoints/openvsx-feed/api/-/icons/privobex/sample-ext/0.4.1/universal"));
     }
 
+    [Fact]
+    public async Task MarketplaceQueryFindsAnExtensionByNameAndIdAfterTheEditorsCorsPreflight()
+    {
+        var feedId = CreateFeed("openvsx-market", Data.Domains.FeedTypes.OpenVsx, new Feeds.OpenVsx.OpenVsxFeedConfig());
+        using var http = AdminClient();
+        await OkText(http.PostAsync("api/packages/openvsx-market/upload", new ByteArrayContent(OpenVsxExtension("privobex", "market-ext", "1.0.0"))));
+        var extensionId = DB.Context.Default.OpenVsx_GetPackageVersions(feedId).Single().ExtensionId_Text;
+
+        using var preflight = new HttpRequestMessage(HttpMethod.Options, "endpoints/openvsx-market/vscode/gallery/extensionquery");
+        preflight.Headers.Add("Access-Control-Request-Method", "POST");
+        var cors = await http.SendAsync(preflight);
+        Assert.Equal(HttpStatusCode.NoContent, cors.StatusCode);
+        Assert.Equal("*", cors.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+        foreach (var (filterType, value) in new[] { (7, "privobex.market-ext"), (4, extensionId.ToString()!) })
+        {
+            var answer = await OkText(http.PostAsync("endpoints/openvsx-market/vscode/gallery/extensionquery", new StringContent($$"""
+                { "filters": [ { "criteria": [ { "filterType": 8, "value": "Microsoft.VisualStudio.Code" }, { "filterType": {{filterType}}, "value": "{{value}}" } ],
+                                 "pageNumber": 1, "pageSize": 1, "sortBy": 0, "sortOrder": 0 } ],
+                  "assetTypes": [], "flags": 950 }
+                """, Encoding.UTF8, "application/json")));
+            var extension = Assert.Single((JArray)JObject.Parse(answer)["results"]![0]!["extensions"]!);
+            Assert.Equal("market-ext", (string?)extension["extensionName"]);
+            Assert.Equal(extensionId.ToString(), (string?)extension["extensionId"]);
+            Assert.Equal("1.0.0", (string?)extension["versions"]![0]!["version"]);
+        }
+    }
+
+    [Fact]
+    public async Task MarketplaceAnswersItsErrorsAsJson()
+    {
+        CreateFeed("openvsx-errors", Data.Domains.FeedTypes.OpenVsx, new Feeds.OpenVsx.OpenVsxFeedConfig());
+        using var http = AdminClient();
+        await OkText(http.PostAsync("api/packages/openvsx-errors/upload", new ByteArrayContent(OpenVsxExtension("privobex", "err-ext", "2.0.0"))));
+
+        var get = await http.GetAsync("endpoints/openvsx-errors/vscode/gallery/extensionquery");
+        var error = JObject.Parse(await get.Content.ReadAsStringAsync());
+        Assert.Equal(("This endpoint requires a POST.", 405), ((string?)error["error"], (int?)error["status"]));
+        var unknownAsset = await http.GetAsync("endpoints/openvsx-errors/asset/privobex/err-ext/2.0.0/Microsoft.Unknown");
+        Assert.Equal("Asset not found.", (string?)JObject.Parse(await unknownAsset.Content.ReadAsStringAsync())["error"]);
+        var missing = await http.GetAsync("endpoints/openvsx-errors/vscode/gallery/privobex/no-such/latest");
+        Assert.Equal(404, (int?)JObject.Parse(await missing.Content.ReadAsStringAsync())["status"]);
+
+        using var anonymous = app.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync("endpoints/openvsx-errors/api/-/query")).StatusCode);
+    }
+
     private static byte[] OpenVsxExtension(string publisher, string name, string version)
     {
         using var buffer = new MemoryStream();
