@@ -48,7 +48,7 @@ public class BulkEditButtonLink : ButtonLink
         {
             actionData.Add("redirectToOnClose", RedirectToOnClose);
         }
-        else if (UpdateOnClose.HasTargets)
+        else if (UpdateOnClose?.HasTargets == true)
         {
             actionData.Add("updateOnClose", new JArray(UpdateOnClose.GetTargetIds()));
         }
