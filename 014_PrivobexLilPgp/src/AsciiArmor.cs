@@ -259,7 +259,9 @@ public static class AsciiArmor
         // Ends the text with a newline so the signature armor starts on its own line.
         output.WriteByte(0x0A);
 
-        var sig = PgpSignaturePacket.Sign(buffer.Data, privateKey, digestAlgorithm, signingTime: creationTime);
+        // 0x01: a canonical text document, so a verifier that splits the message (as apt does)
+        // and checks the text with LF line endings gets the same CRLF-hashed bytes.
+        var sig = PgpSignaturePacket.Sign(buffer.Data, privateKey, digestAlgorithm, 0x01, signingTime: creationTime);
         AsciiArmor.Encode(PgpMessage.Create(sig).RawBytes.Span, output, ArmoredDataType.Signature);
     }
 
