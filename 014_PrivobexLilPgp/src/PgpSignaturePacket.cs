@@ -85,8 +85,10 @@ namespace Privobex.LilPgp
                 if (diff <= TimeSpan.Zero)
                     throw new ArgumentException("Invalid expiration date; signature would be initially expired.");
 
+                // A key's expiration counts from the key's creation (RFC 4880 5.2.3.6), a
+                // signature's from the signature's.
                 if (signatureClass == 0x13)
-                    keyExpiresAfter = diff;
+                    keyExpiresAfter = expirationDate.Value - privateKey.CreationTime;
                 else
                     signatureExpiresAfter = diff;
             }

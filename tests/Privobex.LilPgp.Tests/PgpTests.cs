@@ -73,7 +73,8 @@ public class PgpTests
     public void SelfSignedPublicKey_CarriesExpiryAndNoSecret()
     {
         var uid = new PgpUserIdPacket { UserId = "feed@proget (ProGet)" };
-        var selfSig = PgpSignaturePacket.SelfSignPublicKey(Key, uid, PgpHashAlgorithm.SHA256, DateTimeOffset.UtcNow.AddDays(30));
+        var expires = DateTimeOffset.UtcNow.AddDays(30);
+        var selfSig = PgpSignaturePacket.SelfSignPublicKey(Key, uid, PgpHashAlgorithm.SHA256, expires);
         var message = new PgpMessage(PgpMessage.Create(Key.GetPublicKeyPacket(), uid, selfSig).RawBytes.ToArray());
 
         Assert.True(message.TryGetPublicKeyPacket(out var pub, Key.Fingerprint));
@@ -83,7 +84,8 @@ public class PgpTests
 
         Assert.True(message.TryGetPacket<PgpSignaturePacket>(out var sig));
         Assert.Equal(0x13, sig.SignatureClass);
-        Assert.InRange(sig.KeyExpiresAfter!.Value, TimeSpan.FromDays(30) - TimeSpan.FromSeconds(2), TimeSpan.FromDays(30));
+        // counted from the key's creation
+        Assert.InRange(Key.CreationTime + sig.KeyExpiresAfter!.Value, expires - TimeSpan.FromSeconds(1), expires);
         Assert.Null(sig.SignatureExpiresAfter);
 
         Assert.False(new PgpMessage(null!).TryGetPacket<PgpRsaPrivateKeyPacket>(out _));

@@ -75,6 +75,45 @@ public sealed class DebianRpmApkTests(LicensedWebApplication app) : IClassFixtur
         Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=amd64&distro=stable"));
     }
 
+    [Fact]
+    public async Task DebianKeyPagesDeleteGenerateAndSetTheKeyExpiration()
+    {
+        var feedId = Feed.CreateNewFeed("deb-keys", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+        using var api = AdminClient();
+        var firstKey = ReadPublicKey(await api.GetStringAsync("debian/deb-keys/keys/deb-keys.asc"));
+        Assert.Contains(Convert.ToHexString(firstKey.GetFingerprint()), await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/configure-key?FeedId={feedId}"));
+
+        var delete = await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/delete-key?FeedId={feedId}");
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"debian2-feeds/delete-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(delete, "Yes, Delete Key"), "click"))).StatusCode);
+        Assert.Null(Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.FeedSigningKeyRing);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("debian/deb-keys/keys/deb-keys.asc")).StatusCode);
+
+        var configure = await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/configure-key?FeedId={feedId}");
+        Assert.Contains("Feed does not have a signing key", configure);
+        var generate = await http.PostAsync($"debian2-feeds/configure-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(configure, "Generate Key"), "click"));
+        Assert.Equal(HttpStatusCode.Found, generate.StatusCode);
+        var secondKey = ReadPublicKey(await api.GetStringAsync("debian/deb-keys/keys/deb-keys.asc"));
+        Assert.NotEqual(firstKey.GetFingerprint(), secondKey.GetFingerprint());
+        Assert.Equal(4096, secondKey.BitStrength);
+        Assert.Equal(0, secondKey.GetValidSeconds());
+
+        // A date not after today is refused; a later one re-signs the served key with it.
+        var expiration = await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/set-key-expiration?FeedId={feedId}");
+        var save = HomeAndAccountTests.ButtonId(expiration, "Save and Update Public Key");
+        var dateField = HomeAndAccountTests.FieldNames(expiration).Single();
+        var refused = await http.PostAsync($"debian2-feeds/set-key-expiration?FeedId={feedId}", LicensedWebApplication.PageForm(save, "click", (dateField, DateTime.UtcNow.ToString("yyyy-MM-dd"))));
+        Assert.Contains("Invalid expiration date", await refused.Content.ReadAsStringAsync());
+        var expires = DateTime.UtcNow.Date.AddDays(30);
+        var saved = await http.PostAsync($"debian2-feeds/set-key-expiration?FeedId={feedId}", LicensedWebApplication.PageForm(save, "click", (dateField, expires.ToString("yyyy-MM-dd"))));
+        Assert.Equal(HttpStatusCode.Found, saved.StatusCode);
+        Assert.Equal(expires, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.SigningKeyExpiration);
+        var renewed = ReadPublicKey(await api.GetStringAsync("debian/deb-keys/keys/deb-keys.asc"));
+        Assert.Equal(secondKey.GetFingerprint(), renewed.GetFingerprint());
+        Assert.Equal(expires, renewed.CreationTime.AddSeconds(renewed.GetValidSeconds()));
+    }
+
     // ---- helpers
 
     private HttpClient AdminClient()

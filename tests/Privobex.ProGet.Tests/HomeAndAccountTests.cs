@@ -230,7 +230,7 @@ public sealed partial class HomeAndAccountTests(LicensedWebApplication app) : IC
         return await PostPageAsync(http, "change-password", ButtonId(page, "Change Password"), (fields[0], current), (fields[1], password), (fields[2], confirm));
     }
 
-    private static async Task<string> GetPageAsync(HttpClient http, string url)
+    internal static async Task<string> GetPageAsync(HttpClient http, string url)
     {
         var response = await http.GetAsync(url);
         var body = await response.Content.ReadAsStringAsync();
@@ -249,10 +249,10 @@ public sealed partial class HomeAndAccountTests(LicensedWebApplication app) : IC
     /// <summary>
     /// The names of the page's form fields in document order, less the postback fields.
     /// </summary>
-    private static List<string> FieldNames(string html) =>
+    internal static List<string> FieldNames(string html) =>
         FieldRegex().Matches(html).Select(m => m.Groups[1].Value).Where(n => !n.StartsWith("__Ah")).ToList();
 
-    private static string ButtonId(string html, string text)
+    internal static string ButtonId(string html, string text)
     {
         var id = Regex.Match(html, @"<a\b[^>]*\bid=""([^""]+)""[^>]*>(?:<[^>]+>)*" + Regex.Escape(text) + "<").Groups[1].Value;
         Assert.False(string.IsNullOrEmpty(id), "No button " + text);

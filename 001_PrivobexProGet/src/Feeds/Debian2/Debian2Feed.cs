@@ -109,13 +109,13 @@ public sealed partial class Debian2Feed : PackageFeed<FeedPackageVersions_Extend
             _ = container.TryGetPacket<PgpUserIdPacket>(out var userIdPacket);
 
             DateTime? signingKeyExpiration = null;
-            // Expiration is the self-signature's creation time plus its key lifetime; for example,
-            // created Jan 1 with a 365-day lifetime expires the next Jan 1. With no lifetime the
-            // key never expires.
+            // Expiration is the key's creation time plus its key lifetime; for example, created
+            // Jan 1 with a 365-day lifetime expires the next Jan 1. With no lifetime the key never
+            // expires.
             if (container.TryGetPacket<PgpSignaturePacket>(out var selfSig)
                 && selfSig.KeyExpiresAfter is TimeSpan keyExpiresAfter)
             {
-                signingKeyExpiration = selfSig.CreationTime.UtcDateTime + keyExpiresAfter;
+                signingKeyExpiration = privateKey.CreationTime.UtcDateTime + keyExpiresAfter;
             }
 
             this.FeedConfig.SigningKeyExpiration = signingKeyExpiration;
