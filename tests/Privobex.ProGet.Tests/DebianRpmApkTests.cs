@@ -114,6 +114,36 @@ public sealed class DebianRpmApkTests(LicensedWebApplication app) : IClassFixtur
         Assert.Equal(expires, renewed.CreationTime.AddSeconds(renewed.GetValidSeconds()));
     }
 
+    [Fact]
+    public async Task DebianUploadNeedsDistroComponentAndAControlFileAndUnknownFilesAre404()
+    {
+        Feed.CreateNewFeed("deb-errors", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = AdminClient();
+
+        var noComponent = await http.PutAsync("debian/deb-errors/upload/stable", new ByteArrayContent(Deb("p", "1", "all")));
+        Assert.Equal(HttpStatusCode.NotFound, noComponent.StatusCode);
+        Assert.Contains("upload/<distro>/<component>", await noComponent.Content.ReadAsStringAsync());
+
+        var notAr = await http.PutAsync("debian/deb-errors/upload/stable/main", new ByteArrayContent("PK\x03\x04 not a deb"u8.ToArray()));
+        // The upload handler passes the reader's refusal on as a server error with its message.
+        Assert.Equal(HttpStatusCode.InternalServerError, notAr.StatusCode);
+        Assert.Contains("ar archive expected", await notAr.Content.ReadAsStringAsync());
+        var noControl = await http.PutAsync("debian/deb-errors/upload/stable/main", new ByteArrayContent([.. "!<arch>\n"u8, .. Encoding.ASCII.GetBytes($"{"debian-binary",-16}{"0",-12}{"0",-6}{"0",-6}{"100644",-8}{4,-10}`\n2.0\n")]));
+        Assert.Equal(HttpStatusCode.InternalServerError, noControl.StatusCode);
+        Assert.Contains("no control archive", await noControl.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/dists/stable/Release")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.Created, (await http.PostAsync("debian/deb-errors/upload/stable/main", new ByteArrayContent(Deb("p", "1", "all")))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("debian/deb-errors/pool/stable/main/all/p/p_1_all.deb")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/pool/stable/main/all/p/p_2_all.deb")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/dists/stable/main/binary-all/Packages.xz")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/dists/stable/main/binary-amd64/Packages")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/dists/testing/Release")).StatusCode);
+        // Anonymous users have no view right on a new installation: apt is asked for credentials.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("debian/deb-errors/dists/stable/Release")).StatusCode);
+    }
+
     // ---- helpers
 
     private HttpClient AdminClient()
