@@ -4,6 +4,7 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Xml.Linq;
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
 using Privobex.ProGet.Data;
@@ -144,6 +145,81 @@ public sealed class DebianRpmApkTests(LicensedWebApplication app) : IClassFixtur
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("debian/deb-errors/dists/stable/Release")).StatusCode);
     }
 
+    // ---- RPM
+
+    [Fact]
+    public async Task RpmFeedTakesAnRpmAndServesRepodataAndThePackage()
+    {
+        var feedId = Feed.CreateNewFeed("rpm-feed", "RPM", new FeedConfig());
+        FeedCache.Invalidate();
+        using var http = AdminClient();
+
+        var rpm = Rpm("hello-rpm", "1.2", "3", "x86_64");
+        var upload = await http.PutAsync("rpm/rpm-feed/", new ByteArrayContent(rpm));
+        Assert.True(upload.IsSuccessStatusCode, await upload.Content.ReadAsStringAsync());
+
+        var repomd = XDocument.Parse(await http.GetStringAsync("rpm/rpm-feed/repodata/repomd.xml"));
+        XNamespace repo = "http://linux.duke.edu/metadata/repo";
+        var data = repomd.Root!.Elements(repo + "data").ToDictionary(d => (string)d.Attribute("type")!);
+        Assert.Equal(["filelists", "other", "primary"], data.Keys.Order());
+        var files = new Dictionary<string, XDocument>();
+        foreach (var (type, entry) in data)
+        {
+            // Each file is fetched where repomd.xml points, and its digests and sizes are the
+            // ones repomd.xml gives.
+            var gz = await GetBytesAsync(http, "rpm/rpm-feed/" + (string)entry.Element(repo + "location")!.Attribute("href")!);
+            var xml = Gunzip(gz);
+            Assert.Equal((string)entry.Element(repo + "checksum")!, Convert.ToHexStringLower(SHA256.HashData(gz)));
+            Assert.Equal((string)entry.Element(repo + "open-checksum")!, Convert.ToHexStringLower(SHA256.HashData(xml)));
+            Assert.Equal((long)entry.Element(repo + "size")!, gz.Length);
+            Assert.Equal((long)entry.Element(repo + "open-size")!, xml.Length);
+            files[type] = XDocument.Load(new MemoryStream(xml));
+        }
+
+        XNamespace common = "http://linux.duke.edu/metadata/common", rpmNs = "http://linux.duke.edu/metadata/rpm";
+        var package = files["primary"].Root!.Element(common + "package")!;
+        Assert.Equal("hello-rpm", (string)package.Element(common + "name")!);
+        Assert.Equal(("1.2", "3"), ((string)package.Element(common + "version")!.Attribute("ver")!, (string)package.Element(common + "version")!.Attribute("rel")!));
+        Assert.Equal("a package made by a test", (string)package.Element(common + "summary")!);
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(rpm)), (string)package.Element(common + "checksum")!);
+        Assert.Equal("/usr/bin/hello-rpm", (string)package.Element(common + "format")!.Element(common + "file")!);
+        Assert.Equal("MIT", (string)package.Element(common + "format")!.Element(rpmNs + "license")!);
+        Assert.Contains("/usr/bin/hello-rpm", files["filelists"].ToString());
+
+        var href = (string)package.Element(common + "location")!.Attribute("href")!;
+        Assert.Equal("packages/x86_64/hello-rpm/hello-rpm-1.2-3.x86_64.rpm", href);
+        Assert.Equal(rpm, await GetBytesAsync(http, "rpm/rpm-feed/" + href));
+        Assert.Equal(rpm, await GetBytesAsync(http, "rpm/rpm-feed/packages/hello-rpm-1.2-3.x86_64.rpm"));
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=x86_64"));
+    }
+
+    [Fact]
+    public async Task RpmFeedRefusesAnInvalidRpmKeepsAFreshIndexAndHasNoSignature()
+    {
+        Feed.CreateNewFeed("rpm-rules", "RPM", new FeedConfig());
+        FeedCache.Invalidate();
+        using var http = AdminClient();
+
+        var invalid = await http.PostAsync("rpm/rpm-rules/", new ByteArrayContent(Deb("not-rpm", "1", "all")));
+        Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
+        Assert.Contains("invalid RPM file", await invalid.Content.ReadAsStringAsync());
+
+        Assert.True((await http.PutAsync("rpm/rpm-rules/", new ByteArrayContent(Rpm("first", "1.0", "1", "noarch")))).IsSuccessStatusCode);
+        var repomd = await http.GetStringAsync("rpm/rpm-rules/repodata/repomd.xml");
+        // Uploads mark the index dirty; it is rebuilt once it has been dirty for 30 seconds, so
+        // a burst of uploads shares one rebuild and the index read meanwhile is the last one built.
+        Assert.True((await http.PutAsync("rpm/rpm-rules/", new ByteArrayContent(Rpm("second", "1.0", "1", "noarch")))).IsSuccessStatusCode);
+        Assert.Equal(repomd, await http.GetStringAsync("rpm/rpm-rules/repodata/repomd.xml"));
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("rpm/rpm-rules/packages/noarch/second/second-1.0-1.noarch.rpm")).StatusCode);
+
+        // The feed signs nothing: neither repomd.xml.asc nor a public key is served.
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("rpm/rpm-rules/repodata/repomd.xml.asc")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("rpm/rpm-rules/repodata/repo.pub")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("rpm/rpm-rules/repodata/..%2F..%2Fpackages%2Ffirst-1.0-1.noarch.rpm")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("rpm/rpm-rules/packages/noarch/first/first-2.0-1.noarch.rpm")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("rpm/rpm-rules/repodata/repomd.xml")).StatusCode);
+    }
+
     // ---- helpers
 
     private HttpClient AdminClient()
@@ -236,6 +312,99 @@ public sealed class DebianRpmApkTests(LicensedWebApplication app) : IClassFixtur
                 tar.WriteEntry(entry);
             }
         }
+        return output.ToArray();
+    }
+
+    /// <summary>
+    /// An .rpm as rpmbuild lays it out: the 96-byte lead, the signature header padded to 8 bytes,
+    /// the header of the package's tags and a gzipped cpio payload with one file.
+    /// </summary>
+    internal static byte[] Rpm(string name, string version, string release, string arch)
+    {
+        var content = "#!/bin/sh\necho hello\n"u8.ToArray();
+        var payload = Gzip(Cpio(($"./usr/bin/{name}", content, 0x81ED), ("TRAILER!!!", [], 0)));
+        var header = RpmHeader(
+            (1000, 6, name), (1001, 6, version), (1002, 6, release), (1004, 9, "a package made by a test"),
+            (1005, 9, "A longer description."), (1006, 4, new[] { 1704067200 }), (1009, 4, new[] { content.Length }),
+            (1014, 6, "MIT"), (1016, 9, "Applications/System"), (1021, 6, "linux"), (1022, 6, arch),
+            (1028, 4, new[] { content.Length }), (1030, 3, new short[] { unchecked((short)0x81ED) }), (1037, 4, new[] { 0 }),
+            (1044, 6, $"{name}-{version}-{release}.src.rpm"), (1047, 8, new[] { name }), (1112, 4, new[] { 8 }), (1113, 8, new[] { $"{version}-{release}" }),
+            (1116, 4, new[] { 0 }), (1117, 8, new[] { name }), (1118, 8, new[] { "/usr/bin/" }),
+            (1124, 6, "cpio"), (1125, 6, "gzip"));
+        var signature = RpmHeader((1000, 4, new[] { header.Length + payload.Length }), (273, 6, Convert.ToHexStringLower(SHA256.HashData(header))));
+
+        using var rpm = new MemoryStream();
+        var lead = new byte[96];
+        (lead[0], lead[1], lead[2], lead[3], lead[4], lead[5], lead[9], lead[77], lead[79]) = (0xED, 0xAB, 0xEE, 0xDB, 3, 0, 1, 1, 5);
+        Encoding.ASCII.GetBytes($"{name}-{version}-{release}").CopyTo(lead, 10);
+        rpm.Write(lead);
+        rpm.Write(signature);
+        rpm.Write(new byte[(8 - rpm.Length % 8) % 8]);
+        rpm.Write(header);
+        rpm.Write(payload);
+        return rpm.ToArray();
+    }
+
+    /// <summary>
+    /// An rpm header: magic, index entries (tag, type, offset, count) and the store, each value
+    /// aligned to its type's size.
+    /// </summary>
+    private static byte[] RpmHeader(params (int Tag, int Type, object Value)[] tags)
+    {
+        var index = new MemoryStream();
+        var store = new MemoryStream();
+        foreach (var (tag, type, value) in tags.OrderBy(t => t.Tag))
+        {
+            var align = type switch { 3 => 2, 4 => 4, _ => 1 };
+            store.Write(new byte[(align - store.Length % align) % align]);
+            var (count, bytes) = value switch
+            {
+                string text => (1, Encoding.UTF8.GetBytes(text + "\0")),
+                string[] texts => (texts.Length, Encoding.UTF8.GetBytes(string.Concat(texts.Select(t => t + "\0")))),
+                int[] numbers => (numbers.Length, numbers.SelectMany(n => BigEndian(n, 4)).ToArray()),
+                short[] numbers => (numbers.Length, numbers.SelectMany(n => BigEndian(n, 2)).ToArray()),
+                _ => throw new ArgumentException(null, nameof(tags))
+            };
+            foreach (var field in new[] { tag, type, (int)store.Length, count })
+                index.Write(BigEndian(field, 4));
+            store.Write(bytes);
+        }
+
+        var output = new MemoryStream();
+        output.Write([0x8E, 0xAD, 0xE8, 0x01, 0, 0, 0, 0]);
+        output.Write(BigEndian(tags.Length, 4));
+        output.Write(BigEndian((int)store.Length, 4));
+        output.Write(index.ToArray());
+        output.Write(store.ToArray());
+        return output.ToArray();
+
+        static byte[] BigEndian(int value, int size) => BitConverter.GetBytes(System.Buffers.Binary.BinaryPrimitives.ReverseEndianness(value))[(4 - size)..];
+    }
+
+    /// <summary>
+    /// A cpio archive in the "newc" format rpm payloads use.
+    /// </summary>
+    private static byte[] Cpio(params (string Name, byte[] Content, int Mode)[] entries)
+    {
+        var output = new MemoryStream();
+        var ino = 1;
+        foreach (var (entryName, content, mode) in entries)
+        {
+            var fields = new[] { ino++, mode, 0, 0, 1, 1704067200, content.Length, 0, 0, 0, 0, Encoding.UTF8.GetByteCount(entryName) + 1, 0 };
+            output.Write(Encoding.ASCII.GetBytes("070701" + string.Concat(fields.Select(f => f.ToString("X8")))));
+            output.Write(Encoding.UTF8.GetBytes(entryName + "\0"));
+            output.Write(new byte[(4 - output.Length % 4) % 4]);
+            output.Write(content);
+            output.Write(new byte[(4 - output.Length % 4) % 4]);
+        }
+        return output.ToArray();
+    }
+
+    private static byte[] Gzip(byte[] data)
+    {
+        using var output = new MemoryStream();
+        using (var gz = new GZipStream(output, CompressionLevel.Optimal, leaveOpen: true))
+            gz.Write(data);
         return output.ToArray();
     }
 }

@@ -373,6 +373,7 @@ public sealed class RpmFeed : PackageFeed<FeedPackageVersions_Extended, FullRpmV
         public IEnumerable<RpmChangeLogEntry>? ChangeLog => this.Manifest.ChangeLog;
         public string? RawDescription => this.Manifest.Description;
         public string? License => this.Manifest.License;
+        public override string? Summary => this.Manifest.Summary;
 
         /// <summary>
         /// Epoch is cast to uint when building the full version, together with version and release.
