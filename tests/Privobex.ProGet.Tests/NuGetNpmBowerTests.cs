@@ -1,0 +1,177 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using Privobex.ProGet.Data.Domains;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Feeds.Npm;
+using Privobex.ProGet.Feeds.NuGet;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// The NuGet, npm and Bower feed endpoints, tried with the requests their clients send, behind the licence.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    // ---- NuGet: push ----
+
+    [Fact]
+    public async Task NuGetPushStoresThePackage()
+    {
+        CreateFeed("nuget-push", FeedTypes.NuGet);
+        using var http = app.CreateClient();
+
+        var push = await PushAsync(http, "nuget-push/", Nupkg("Push.Me", "1.0.0"), "Admin:Admin");
+
+        await AssertStatusAsync(HttpStatusCode.Created, push);
+    }
+
+    // ---- NuGet: v3 ----
+
+    [Fact]
+    public async Task NuGetV3ServesIndexRegistrationsFlatContainerAndSearch()
+    {
+        CreateFeed("nuget-v3", FeedTypes.NuGet);
+        using var http = BasicClient();
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-v3/", Nupkg("Restore.Me", "1.0.0"), "Admin:Admin"));
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-v3/package", Nupkg("Restore.Me", "1.1.0-beta"), "Admin:Admin"));
+
+        var index = await GetJsonAsync(http, "nuget/nuget-v3/v3/index.json");
+        var types = index.GetProperty("resources").EnumerateArray().ToDictionary(r => r.GetProperty("@type").GetString()!, r => r.GetProperty("@id").GetString()!);
+        Assert.Equal(app.BaseAddress + "nuget/nuget-v3/v3/flatcontainer", types["PackageBaseAddress/3.0.0"]);
+        Assert.Equal(app.BaseAddress + "nuget/nuget-v3/package", types["PackagePublish/2.0.0"]);
+
+        var versions = await GetJsonAsync(http, "nuget/nuget-v3/v3/flatcontainer/restore.me/index.json");
+        Assert.Equal(["1.0.0", "1.1.0-beta"], versions.GetProperty("versions").EnumerateArray().Select(v => v.GetString()));
+        var nupkg = await http.GetAsync("nuget/nuget-v3/v3/flatcontainer/restore.me/1.0.0/restore.me.1.0.0.nupkg");
+        await AssertStatusAsync(HttpStatusCode.OK, nupkg);
+        using (var zip = new ZipArchive(await nupkg.Content.ReadAsStreamAsync()))
+            Assert.NotNull(zip.GetEntry("Restore.Me.nuspec"));
+        Assert.Contains("<id>Restore.Me</id>", await http.GetStringAsync("nuget/nuget-v3/v3/flatcontainer/restore.me/1.0.0/restore.me.nuspec"));
+
+        var registration = await GetJsonAsync(http, "nuget/nuget-v3/v3/registrations/restore.me/index.json");
+        var leaves = registration.GetProperty("items")[0].GetProperty("items").EnumerateArray().Select(i => i.GetProperty("catalogEntry").GetProperty("version").GetString());
+        Assert.Equal(["1.0.0", "1.1.0-beta"], leaves);
+
+        var search = await GetJsonAsync(http, "nuget/nuget-v3/v3/search?q=restore&prerelease=true&semVerLevel=2.0.0");
+        Assert.Equal("Restore.Me", search.GetProperty("data")[0].GetProperty("id").GetString());
+        Assert.Equal("1.1.0-beta", search.GetProperty("data")[0].GetProperty("version").GetString());
+        var autocomplete = await GetJsonAsync(http, "nuget/nuget-v3/v3/autocomplete?q=rest");
+        Assert.Equal(["Restore.Me"], autocomplete.GetProperty("data").EnumerateArray().Select(v => v.GetString()));
+    }
+
+    // ---- NuGet: v2 OData ----
+
+    [Fact]
+    public async Task NuGetV2ServesODataQueriesAndDownload()
+    {
+        CreateFeed("nuget-v2", FeedTypes.NuGet);
+        using var http = BasicClient();
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-v2/", Nupkg("Old.Client", "1.0.0"), "Admin:Admin"));
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-v2/", Nupkg("Old.Client", "2.0.0"), "Admin:Admin"));
+
+        Assert.Contains("<collection href=\"Packages\"", await GetTextAsync(http, "nuget/nuget-v2/"));
+        Assert.Contains("EntitySet=\"Packages\"", await GetTextAsync(http, "nuget/nuget-v2/$metadata"));
+        Assert.Contains("<d:Version>2.0.0</d:Version>", await GetTextAsync(http, "nuget/nuget-v2/Packages(Id='Old.Client',Version='2.0.0')"));
+        var all = await GetTextAsync(http, "nuget/nuget-v2/Packages()?$filter=IsLatestVersion&$top=30");
+        Assert.Contains("<d:Version>2.0.0</d:Version>", all);
+        Assert.DoesNotContain("<d:Version>1.0.0</d:Version>", all);
+        var byId = await GetTextAsync(http, "nuget/nuget-v2/FindPackagesById()?id='Old.Client'&semVerLevel=2.0.0");
+        Assert.Contains("<d:Version>1.0.0</d:Version>", byId);
+        Assert.Contains("<d:Version>2.0.0</d:Version>", byId);
+        Assert.Contains("Old.Client", await GetTextAsync(http, "nuget/nuget-v2/Search()?$filter=IsLatestVersion&searchTerm='old'&targetFramework=''&includePrerelease=false&$skip=0&$top=30"));
+        Assert.Contains("<d:Version>2.0.0</d:Version>", await GetTextAsync(http, "nuget/nuget-v2/GetUpdates()?packageIds='Old.Client'&versions='1.0.0'&includePrerelease=false&includeAllVersions=false&targetFrameworks=''&versionConstraints=''"));
+
+        var download = await http.GetAsync("nuget/nuget-v2/package/Old.Client/1.0.0");
+        await AssertStatusAsync(HttpStatusCode.OK, download);
+        using var zip = new ZipArchive(await download.Content.ReadAsStreamAsync());
+        Assert.Contains("<version>1.0.0</version>", new StreamReader(zip.GetEntry("Old.Client.nuspec")!.Open()).ReadToEnd());
+    }
+
+    /// <summary>
+    /// A private feed with the settings the create-feed page gives its type.
+    /// </summary>
+    private static void CreateFeed(string name, string feedType)
+    {
+        FeedConfig config = feedType switch
+        {
+            FeedTypes.NuGet or FeedTypes.Chocolatey => new NuGetFeedConfig { UseApiV3 = true },
+            FeedTypes.PowerShell => new NuGetFeedConfig(),
+            FeedTypes.Npm => new NpmFeedConfig(),
+            _ => new FeedConfig()
+        };
+        config.FeedUsage = FeedUsage.PrivateOnly;
+        config.FeedFeatures = 0;
+        Feed.CreateNewFeed(name, feedType, config);
+    }
+
+    /// <summary>
+    /// A client that sends the feed's credentials as a nuget.config or .npmrc with a user name and password makes it.
+    /// </summary>
+    private HttpClient BasicClient(string user = "Admin", string password = "Admin")
+    {
+        var http = app.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + password)));
+        return http;
+    }
+
+    private static async Task<JsonElement> GetJsonAsync(HttpClient http, string url)
+    {
+        var response = await http.GetAsync(url);
+        await AssertStatusAsync(HttpStatusCode.OK, response);
+        return JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement;
+    }
+
+    private static async Task<string> GetTextAsync(HttpClient http, string url)
+    {
+        var response = await http.GetAsync(url);
+        await AssertStatusAsync(HttpStatusCode.OK, response);
+        return await response.Content.ReadAsStringAsync();
+    }
+
+    private static async Task AssertStatusAsync(HttpStatusCode expected, HttpResponseMessage response)
+    {
+        if (response.StatusCode != expected)
+            Assert.Fail($"{response.RequestMessage?.Method} {response.RequestMessage?.RequestUri}: {(int)response.StatusCode} {await response.Content.ReadAsStringAsync()}");
+    }
+
+    private static async Task<HttpResponseMessage> PushAsync(HttpClient http, string url, byte[] nupkg, string apiKey)
+    {
+        // As the NuGet client sends it: a multipart form with the package file, the key in X-NuGet-ApiKey.
+        var form = new MultipartFormDataContent { { new ByteArrayContent(nupkg) { Headers = { ContentType = new MediaTypeHeaderValue("application/octet-stream") } }, "package", "package.nupkg" } };
+        using var request = new HttpRequestMessage(HttpMethod.Put, "nuget/" + url) { Content = form };
+        request.Headers.Add("X-NuGet-ApiKey", apiKey);
+        return await http.SendAsync(request);
+    }
+
+    private static byte[] Nupkg(string id, string version, string description = "A test package.")
+    {
+        var output = new MemoryStream();
+        using (var zip = new ZipArchive(output, ZipArchiveMode.Create, true))
+        {
+            void Add(string name, string text)
+            {
+                using var writer = new StreamWriter(zip.CreateEntry(name).Open(), new UTF8Encoding(false));
+                writer.Write(text);
+            }
+            Add(id + ".nuspec", $"""
+                <?xml version="1.0" encoding="utf-8"?>
+                <package xmlns="http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd">
+                  <metadata>
+                    <id>{id}</id>
+                    <version>{version}</version>
+                    <authors>Tester</authors>
+                    <description>{description}</description>
+                    <dependencies><group targetFramework="net8.0" /></dependencies>
+                  </metadata>
+                </package>
+                """);
+            Add("lib/net8.0/_._", "");
+            Add("[Content_Types].xml", """<?xml version="1.0" encoding="utf-8"?><Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types"><Default Extension="nuspec" ContentType="application/octet" /></Types>""");
+        }
+        return output.ToArray();
+    }
+}
