@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
+using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Npm;
@@ -21,12 +22,50 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task NuGetPushStoresThePackage()
     {
-        CreateFeed("nuget-push", FeedTypes.NuGet);
+        var feedId = CreateFeed("nuget-push", FeedTypes.NuGet);
         using var http = app.CreateClient();
 
-        var push = await PushAsync(http, "nuget-push/", Nupkg("Push.Me", "1.0.0"), "Admin:Admin");
+        var push = await PushAsync(http, "nuget-push/", Nupkg("Push.Me", "1.0.0"), FeedKey(feedId, overwriteAndDelete: false));
 
         await AssertStatusAsync(HttpStatusCode.Created, push);
+        var feed = (NuGetFeed)Feed.GetFeed("nuget-push");
+        Assert.Equal(["1.0.0"], (await feed.GetPackageVersionsAsync("Push.Me")).Select(v => v.ToString()));
+    }
+
+    [Fact]
+    public async Task NuGetSecondPushOfAVersionNeedsTheOverwriteTask()
+    {
+        var feedId = CreateFeed("nuget-overwrite", FeedTypes.NuGet);
+        using var http = app.CreateClient();
+        var addOnly = FeedKey(feedId, overwriteAndDelete: false);
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-overwrite/", Nupkg("Twice", "1.0.0"), addOnly));
+
+        var again = await PushAsync(http, "nuget-overwrite/", Nupkg("Twice", "1.0.0", "changed"), addOnly);
+        await AssertStatusAsync(HttpStatusCode.Conflict, again);
+        Assert.Contains("The package Twice.1.0.0 already exists and the user", await again.Content.ReadAsStringAsync());
+
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-overwrite/", Nupkg("Twice", "1.0.0", "changed"), FeedKey(feedId, overwriteAndDelete: true)));
+        var anonymous = await PushAsync(http, "nuget-overwrite/", Nupkg("Twice", "2.0.0"), "");
+        await AssertStatusAsync(HttpStatusCode.Unauthorized, anonymous);
+        Assert.Equal("Basic", anonymous.Headers.WwwAuthenticate.Single().Scheme);
+    }
+
+    [Fact]
+    public async Task NuGetDeleteRemovesAVersion()
+    {
+        var feedId = CreateFeed("nuget-delete", FeedTypes.NuGet);
+        using var http = BasicClient();
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-delete/", Nupkg("Gone", "1.0.0"), "Admin:Admin"));
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-delete/", Nupkg("Gone", "1.1.0"), "Admin:Admin"));
+
+        // As dotnet nuget delete sends it: DELETE {PackagePublish}/{id}/{version} with the key.
+        using var refused = new HttpRequestMessage(HttpMethod.Delete, "nuget/nuget-delete/package/Gone/1.0.0") { Headers = { { "X-NuGet-ApiKey", FeedKey(feedId, overwriteAndDelete: false) } } };
+        await AssertStatusAsync(HttpStatusCode.Forbidden, await app.CreateClient().SendAsync(refused));
+        using var delete = new HttpRequestMessage(HttpMethod.Delete, "nuget/nuget-delete/package/Gone/1.0.0") { Headers = { { "X-NuGet-ApiKey", FeedKey(feedId, overwriteAndDelete: true) } } };
+        await AssertStatusAsync(HttpStatusCode.OK, await app.CreateClient().SendAsync(delete));
+
+        var versions = await GetJsonAsync(http, "nuget/nuget-delete/v3/flatcontainer/gone/index.json");
+        Assert.Equal(["1.1.0"], versions.GetProperty("versions").EnumerateArray().Select(v => v.GetString()));
     }
 
     // ---- NuGet: v3 ----
@@ -94,7 +133,7 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
     /// <summary>
     /// A private feed with the settings the create-feed page gives its type.
     /// </summary>
-    private static void CreateFeed(string name, string feedType)
+    private static int CreateFeed(string name, string feedType)
     {
         FeedConfig config = feedType switch
         {
@@ -105,7 +144,17 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
         };
         config.FeedUsage = FeedUsage.PrivateOnly;
         config.FeedFeatures = 0;
-        Feed.CreateNewFeed(name, feedType, config);
+        return Feed.CreateNewFeed(name, feedType, config);
+    }
+
+    /// <summary>
+    /// A feed API key that views, downloads and adds, and overwrites and deletes when asked.
+    /// </summary>
+    private static string FeedKey(int feedId, bool overwriteAndDelete)
+    {
+        var key = ProGetApiKey.GenerateKey();
+        ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "feed key", null, null, new FeedApiKeyOptions([feedId], [], true, true, false, overwriteAndDelete), null);
+        return key;
     }
 
     /// <summary>

@@ -501,7 +501,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
             var purl = manifest.PUrl ?? installMetadata.PUrl ?? throw new InvalidPackageException("The package does not identify its name and version.");
             var existing = this.GetPackageVersion(purl);
             if (existing != null && options.HasFlag(InstallPackageOptions.CreateOnly))
-                throw new PackageAlreadyExistsException(purl.Name.ToString(), purl.Version);
+                throw new PackageAlreadyExistsException(purl.Name.ToReadableName(), purl.Version);
 
             this.EnsureQuotaMet(source.Length - (existing?.Package_Size ?? 0));
 
