@@ -1,9 +1,11 @@
+using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using Privobex.ProGet.ApiKeys;
+using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Npm;
@@ -128,6 +130,123 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
         await AssertStatusAsync(HttpStatusCode.OK, download);
         using var zip = new ZipArchive(await download.Content.ReadAsStreamAsync());
         Assert.Contains("<version>1.0.0</version>", new StreamReader(zip.GetEntry("Old.Client.nuspec")!.Open()).ReadToEnd());
+    }
+
+    // ---- Chocolatey and PowerShell feeds ----
+
+    [Theory]
+    [InlineData(FeedTypes.Chocolatey, "choco-feed")]
+    [InlineData(FeedTypes.PowerShell, "psgallery-feed")]
+    public async Task ChocolateyAndPowerShellFeedsServeTheNuGetProtocol(string feedType, string feedName)
+    {
+        CreateFeed(feedName, feedType);
+        using var http = BasicClient();
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, feedName + "/", Nupkg("Some.Module", "1.2.0"), "Admin:Admin"));
+
+        // choco list and Find-Module ask the v2 API.
+        Assert.Contains("<d:Version>1.2.0</d:Version>", await GetTextAsync(http, $"nuget/{feedName}/FindPackagesById()?id='Some.Module'"));
+        Assert.Contains("Some.Module", await GetTextAsync(http, $"nuget/{feedName}/Search()?$filter=IsLatestVersion&searchTerm='module'&includePrerelease=false"));
+    }
+
+    // ---- npm ----
+
+    [Fact]
+    public async Task NpmPublishThenMetadataAndTarball()
+    {
+        CreateFeed("npm-publish", FeedTypes.Npm);
+        using var http = BasicClient();
+
+        var tgz = Tarball("left-pad", "1.0.0");
+        await AssertStatusAsync(HttpStatusCode.Created, await http.PutAsync("npm/npm-publish/left-pad", PublishDocument("left-pad", "1.0.0", tgz)));
+
+        var document = await GetJsonAsync(http, "npm/npm-publish/left-pad");
+        Assert.Equal("left-pad", document.GetProperty("name").GetString());
+        Assert.Equal("1.0.0", document.GetProperty("dist-tags").GetProperty("latest").GetString());
+        var tarballUrl = document.GetProperty("versions").GetProperty("1.0.0").GetProperty("dist").GetProperty("tarball").GetString()!;
+        Assert.Equal(app.BaseAddress + "npm/npm-publish/left-pad/-/left-pad-1.0.0.tgz", tarballUrl);
+        // The abbreviated document npm install asks for.
+        using var abbreviated = new HttpRequestMessage(HttpMethod.Get, "npm/npm-publish/left-pad") { Headers = { Accept = { new("application/vnd.npm.install-v1+json") } } };
+        var install = await http.SendAsync(abbreviated);
+        await AssertStatusAsync(HttpStatusCode.OK, install);
+        Assert.Contains("\"1.0.0\"", await install.Content.ReadAsStringAsync());
+
+        Assert.Equal(tgz, await http.GetByteArrayAsync(tarballUrl));
+        Assert.Equal("1.0.0", (await GetJsonAsync(http, "npm/npm-publish/left-pad/1.0.0")).GetProperty("version").GetString());
+    }
+
+    [Fact]
+    public async Task NpmScopedPackageWithLoginDistTagsDeprecateSearchAndUnpublish()
+    {
+        var feedId = CreateFeed("npm-scoped", FeedTypes.Npm);
+        using var http = app.CreateClient();
+
+        // npm login (legacy): the token it answers goes in the .npmrc and comes back as a bearer token.
+        var login = await http.PutAsync("npm/npm-scoped/-/user/org.couchdb.user:Admin", new StringContent("""{"_id":"org.couchdb.user:Admin","name":"Admin","password":"Admin","type":"user","roles":[]}""", Encoding.UTF8, "application/json"));
+        await AssertStatusAsync(HttpStatusCode.Created, login);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", JsonDocument.Parse(await login.Content.ReadAsStringAsync()).RootElement.GetProperty("token").GetString());
+        await AssertStatusAsync(HttpStatusCode.OK, await http.GetAsync("npm/npm-scoped/-/ping?write=true"));
+
+        var tgz = Tarball("@acme/widget", "1.0.0");
+        await AssertStatusAsync(HttpStatusCode.Created, await http.PutAsync("npm/npm-scoped/@acme%2fwidget", PublishDocument("@acme/widget", "1.0.0", tgz)));
+        await AssertStatusAsync(HttpStatusCode.Created, await http.PutAsync("npm/npm-scoped/@acme%2fwidget", PublishDocument("@acme/widget", "2.0.0-beta.1", Tarball("@acme/widget", "2.0.0-beta.1"), "beta")));
+        Assert.Equal(tgz, await http.GetByteArrayAsync("npm/npm-scoped/@acme/widget/-/widget-1.0.0.tgz"));
+
+        var tags = await GetJsonAsync(http, "npm/npm-scoped/-/package/@acme%2fwidget/dist-tags");
+        Assert.Equal("1.0.0", tags.GetProperty("latest").GetString());
+        Assert.Equal("2.0.0-beta.1", tags.GetProperty("beta").GetString());
+        await AssertStatusAsync(HttpStatusCode.OK, await http.PutAsync("npm/npm-scoped/-/package/@acme%2fwidget/dist-tags/stable", new StringContent("\"1.0.0\"", Encoding.UTF8, "application/json")));
+        await AssertStatusAsync(HttpStatusCode.OK, await http.DeleteAsync("npm/npm-scoped/-/package/@acme%2fwidget/dist-tags/beta"));
+        tags = await GetJsonAsync(http, "npm/npm-scoped/-/package/@acme%2fwidget/dist-tags");
+        Assert.Equal(["latest", "stable"], tags.EnumerateObject().Select(t => t.Name).Order());
+
+        // npm deprecate PUTs the package document with the message on the version.
+        using var deprecate = new HttpRequestMessage(HttpMethod.Put, "npm/npm-scoped/@acme%2fwidget")
+        {
+            Headers = { { "npm-command", "deprecate" } },
+            Content = new StringContent("""{"name":"@acme/widget","versions":{"1.0.0":{"name":"@acme/widget","version":"1.0.0","deprecated":"use 2.x"}}}""", Encoding.UTF8, "application/json"),
+        };
+        await AssertStatusAsync(HttpStatusCode.OK, await http.SendAsync(deprecate));
+        var deprecated = Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId, null, "npm"), v => v.Package_Version == "1.0.0");
+        Assert.Equal("use 2.x", deprecated.DeprecationReason_Text);
+
+        var search = await GetJsonAsync(http, "npm/npm-scoped/-/v1/search?text=widget&size=20");
+        Assert.Equal("@acme/widget", search.GetProperty("objects")[0].GetProperty("package").GetProperty("name").GetString());
+
+        // npm unpublish @acme/widget@2.0.0-beta.1 PUTs the document without that version to its -rev URL.
+        var unpublish = await http.PutAsync("npm/npm-scoped/@acme%2fwidget/-rev/1", new StringContent("""{"_id":"@acme/widget","name":"@acme/widget","versions":{"1.0.0":{}}}""", Encoding.UTF8, "application/json"));
+        await AssertStatusAsync(HttpStatusCode.OK, unpublish);
+        var document = await GetJsonAsync(http, "npm/npm-scoped/@acme%2fwidget");
+        Assert.Equal(["1.0.0"], document.GetProperty("versions").EnumerateObject().Select(v => v.Name));
+    }
+
+    private static StringContent PublishDocument(string name, string version, byte[] tgz, string tag = "latest")
+    {
+        // As npm publish sends it: the package document with the tarball attached in base64.
+        var fileName = name.Split('/')[^1] + "-" + version + ".tgz";
+        var body = new Dictionary<string, object>
+        {
+            ["_id"] = name,
+            ["name"] = name,
+            ["description"] = "A test package.",
+            ["dist-tags"] = new Dictionary<string, string> { [tag] = version },
+            ["versions"] = new Dictionary<string, object> { [version] = new Dictionary<string, object> { ["name"] = name, ["version"] = version, ["_id"] = name + "@" + version, ["dist"] = new { tarball = "http://localhost/" + fileName } } },
+            ["access"] = null!,
+            ["_attachments"] = new Dictionary<string, object> { [fileName] = new { content_type = "application/octet-stream", data = Convert.ToBase64String(tgz), length = tgz.Length } },
+        };
+        return new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+    }
+
+    private static byte[] Tarball(string name, string version)
+    {
+        var output = new MemoryStream();
+        using (var gzip = new GZipStream(output, CompressionLevel.Fastest, true))
+        using (var tar = new TarWriter(gzip))
+        {
+            var json = JsonSerializer.Serialize(new { name, version, description = "A test package.", main = "index.js", license = "MIT" });
+            tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "package/package.json") { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(json)) });
+            tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "package/index.js") { DataStream = new MemoryStream("module.exports = 1;\n"u8.ToArray()) });
+        }
+        return output.ToArray();
     }
 
     /// <summary>
