@@ -249,6 +249,34 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
         return output.ToArray();
     }
 
+    // ---- Bower ----
+
+    [Fact]
+    public async Task BowerRegisterListSearchAndLookup()
+    {
+        var feedId = CreateFeed("bower-feed", FeedTypes.Bower);
+        using var http = BasicClient();
+
+        // As bower register sends it.
+        var register = await http.PostAsync("bower/bower-feed/packages", new FormUrlEncodedContent(new Dictionary<string, string> { ["name"] = "jquery-lite", ["url"] = "git://git.example/jquery-lite.git" }));
+        await AssertStatusAsync(HttpStatusCode.Created, register);
+        await AssertStatusAsync(HttpStatusCode.Created, await http.PostAsync("bower/bower-feed/packages", new FormUrlEncodedContent(new Dictionary<string, string> { ["name"] = "moment-lite", ["url"] = "https://git.example/moment-lite.git" })));
+        Assert.Equal("git://git.example/jquery-lite.git", DB.BowerPackages_GetPackage(feedId, "jquery-lite").Repository_Url);
+
+        var list = await GetJsonAsync(http, "bower/bower-feed/packages");
+        Assert.Equal(["jquery-lite", "moment-lite"], list.EnumerateArray().Select(p => p.GetProperty("name").GetString()).Order());
+        var search = await GetJsonAsync(http, "bower/bower-feed/packages/search/jquery");
+        Assert.Equal(["jquery-lite"], search.EnumerateArray().Select(p => p.GetProperty("name").GetString()));
+        // bower install asks for the package by name and clones the URL it gets.
+        var lookup = await GetJsonAsync(http, "bower/bower-feed/packages/moment-lite");
+        Assert.Equal("https://git.example/moment-lite.git", lookup.GetProperty("url").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("bower/bower-feed/packages/unknown")).StatusCode);
+
+        var missing = await http.PostAsync("bower/bower-feed/packages", new FormUrlEncodedContent(new Dictionary<string, string> { ["name"] = "no-url" }));
+        await AssertStatusAsync(HttpStatusCode.BadRequest, missing);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("bower/bower-feed/packages")).StatusCode);
+    }
+
     /// <summary>
     /// A private feed with the settings the create-feed page gives its type.
     /// </summary>

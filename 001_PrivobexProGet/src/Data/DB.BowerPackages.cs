@@ -7,11 +7,11 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static void BowerPackages_CreateOrUpdatePackage(int? Feed_Id, string Package_Name, string TxtRepository_Url)
-        => Context.Default.BowerPackages_CreateOrUpdatePackage(Feed_Id, Package_Name, TxtRepository_Url);
+    public static void BowerPackages_CreateOrUpdatePackage(int? Feed_Id, string Package_Name, string Repository_Url)
+        => Context.Default.BowerPackages_CreateOrUpdatePackage(Feed_Id, Package_Name, Repository_Url);
 
-    public static Task BowerPackages_CreateOrUpdatePackageAsync(int? Feed_Id, string Package_Name, string TxtRepository_Url)
-        => Context.Default.BowerPackages_CreateOrUpdatePackageAsync(Feed_Id, Package_Name, TxtRepository_Url);
+    public static Task BowerPackages_CreateOrUpdatePackageAsync(int? Feed_Id, string Package_Name, string Repository_Url)
+        => Context.Default.BowerPackages_CreateOrUpdatePackageAsync(Feed_Id, Package_Name, Repository_Url);
 
     public static void BowerPackages_DeletePackage(int? Feed_Id, string Package_Name)
         => Context.Default.BowerPackages_DeletePackage(Feed_Id, Package_Name);
@@ -33,13 +33,13 @@ partial class DB
 
     partial class Context
     {
-        public void BowerPackages_CreateOrUpdatePackage(int? Feed_Id, string Package_Name, string TxtRepository_Url)
+        public void BowerPackages_CreateOrUpdatePackage(int? Feed_Id, string Package_Name, string Repository_Url)
         {
-            this.ExecuteNonQuery("BowerPackages_CreateOrUpdatePackage", ArgFactory.BowerPackages_CreateOrUpdatePackage(Feed_Id, Package_Name, TxtRepository_Url));
+            this.ExecuteNonQuery("BowerPackages_CreateOrUpdatePackage", ArgFactory.BowerPackages_CreateOrUpdatePackage(Feed_Id, Package_Name, Repository_Url));
         }
-        public Task BowerPackages_CreateOrUpdatePackageAsync(int? Feed_Id, string Package_Name, string TxtRepository_Url)
+        public Task BowerPackages_CreateOrUpdatePackageAsync(int? Feed_Id, string Package_Name, string Repository_Url)
         {
-            return this.ExecuteNonQueryAsync("BowerPackages_CreateOrUpdatePackage", ArgFactory.BowerPackages_CreateOrUpdatePackage(Feed_Id, Package_Name, TxtRepository_Url));
+            return this.ExecuteNonQueryAsync("BowerPackages_CreateOrUpdatePackage", ArgFactory.BowerPackages_CreateOrUpdatePackage(Feed_Id, Package_Name, Repository_Url));
         }
         public void BowerPackages_DeletePackage(int? Feed_Id, string Package_Name)
         {
@@ -71,13 +71,13 @@ partial class DB
             public static GenericDbParameter[] BowerPackages_CreateOrUpdatePackage(
                 int? Feed_Id,
                 string Package_Name,
-                string TxtRepository_Url)
+                string Repository_Url)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
                     new GenericDbParameter("@Package_Name", DbType.String, -1, ParameterDirection.Input, Package_Name),
-                    new GenericDbParameter("@TxtRepository_Url", DbType.String, -1, ParameterDirection.Input, TxtRepository_Url),
+                    new GenericDbParameter("@Repository_Url", DbType.String, -1, ParameterDirection.Input, Repository_Url),
                 };
             }
             public static GenericDbParameter[] BowerPackages_DeletePackage(
