@@ -1,7 +1,9 @@
+using System.Collections.Immutable;
 using System.Formats.Tar;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
+using System.Reflection.Metadata;
 using System.Text;
 using System.Text.Json;
 using Privobex.ProGet.ApiKeys;
@@ -130,6 +132,68 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
         await AssertStatusAsync(HttpStatusCode.OK, download);
         using var zip = new ZipArchive(await download.Content.ReadAsStreamAsync());
         Assert.Contains("<version>1.0.0</version>", new StreamReader(zip.GetEntry("Old.Client.nuspec")!.Open()).ReadToEnd());
+    }
+
+    // ---- NuGet: symbol server ----
+
+    [Fact]
+    public async Task NuGetSymbolPackageServesItsPdb()
+    {
+        CreateFeed("nuget-symbols", FeedTypes.NuGet, SymbolServerSupport.Snupkg);
+        using var http = BasicClient();
+        var index = await GetJsonAsync(http, "nuget/nuget-symbols/v3/index.json");
+        Assert.Contains(index.GetProperty("resources").EnumerateArray(), r => r.GetProperty("@type").GetString() == "SymbolPackagePublish/4.9.0" && r.GetProperty("@id").GetString() == app.BaseAddress + "nuget/nuget-symbols/symbolpackage");
+
+        // A portable PDB: this test assembly's own.
+        var pdb = await File.ReadAllBytesAsync(Path.ChangeExtension(typeof(NuGetNpmBowerTests).Assembly.Location, ".pdb"));
+        using var provider = MetadataReaderProvider.FromPortablePdbImage(ImmutableArray.Create(pdb));
+        var guid = new Guid(provider.GetMetadataReader().DebugMetadataHeader!.Id.AsSpan(0, 16)).ToString("N");
+
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-symbols/", Nupkg("Sym.Lib", "1.0.0"), "Admin:Admin"));
+        var symbols = Nupkg("Sym.Lib", "1.0.0", packageType: "SymbolsPackage", files: [("lib/net8.0/Sym.Lib.pdb", pdb)]);
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-symbols/symbolpackage", symbols, "Admin:Admin"));
+
+        // As a debugger asks a symbol server: {file}/{GUID}{age}/{file}, age FFFFFFFF for a portable PDB.
+        var served = await http.GetAsync($"symbols/nuget-symbols/Sym.Lib.pdb/{guid}FFFFFFFF/Sym.Lib.pdb");
+        await AssertStatusAsync(HttpStatusCode.OK, served);
+        Assert.Equal(pdb, await served.Content.ReadAsByteArrayAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"symbols/nuget-symbols/Sym.Lib.pdb/{Guid.NewGuid():N}FFFFFFFF/Sym.Lib.pdb")).StatusCode);
+    }
+
+    [Fact]
+    public async Task NuGetLegacySymbolsServeThePdbAndItsSourceFiles()
+    {
+        CreateFeed("nuget-legacy-symbols", FeedTypes.NuGet, SymbolServerSupport.Legacy);
+        using var http = BasicClient();
+        var pdb = await File.ReadAllBytesAsync(Path.ChangeExtension(typeof(NuGetNpmBowerTests).Assembly.Location, ".pdb"));
+        using var provider = MetadataReaderProvider.FromPortablePdbImage(ImmutableArray.Create(pdb));
+        var guid = new Guid(provider.GetMetadataReader().DebugMetadataHeader!.Id.AsSpan(0, 16)).ToString("N");
+
+        // A .symbols.nupkg: the PDB beside the library and the sources under src/.
+        var package = Nupkg("Src.Lib", "2.0.0", files: [("lib/net8.0/Src.Lib.pdb", pdb), ("src/Lib/Class1.cs", "class Class1 { }"u8.ToArray())]);
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-legacy-symbols/", package, "Admin:Admin"));
+
+        var served = await http.GetAsync($"symbols/nuget-legacy-symbols/Src.Lib.pdb/{guid}FFFFFFFF/Src.Lib.pdb");
+        await AssertStatusAsync(HttpStatusCode.OK, served);
+        Assert.Equal(pdb, await served.Content.ReadAsByteArrayAsync());
+
+        // The source server answers the path the srcsrv stream names: {feed}/{id}/{version}/{path under src/}.
+        using var signedIn = await app.SignInAsync();
+        Assert.Equal("class Class1 { }", await GetTextAsync(signedIn, "source-files/nuget-legacy-symbols/Src.Lib/2.0.0/Lib/Class1.cs"));
+        Assert.Equal(HttpStatusCode.NotFound, (await signedIn.GetAsync("source-files/nuget-legacy-symbols/Src.Lib/2.0.0/Lib/Missing.cs")).StatusCode);
+    }
+
+    [Fact]
+    public async Task NuGetSymbolPackageRefusedWithoutTheSymbolServer()
+    {
+        CreateFeed("nuget-nosymbols", FeedTypes.NuGet);
+        using var http = BasicClient();
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-nosymbols/", Nupkg("NoSym", "1.0.0"), "Admin:Admin"));
+
+        var push = await PushAsync(http, "nuget-nosymbols/symbolpackage", Nupkg("NoSym", "1.0.0", packageType: "SymbolsPackage"), "Admin:Admin");
+
+        await AssertStatusAsync(HttpStatusCode.BadRequest, push);
+        Assert.Contains("cannot be uploaded unless this feed's Symbol Server", await push.Content.ReadAsStringAsync());
     }
 
     // ---- Chocolatey and PowerShell feeds ----
@@ -280,11 +344,11 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
     /// <summary>
     /// A private feed with the settings the create-feed page gives its type.
     /// </summary>
-    private static int CreateFeed(string name, string feedType)
+    private static int CreateFeed(string name, string feedType, SymbolServerSupport symbolServer = SymbolServerSupport.Disabled)
     {
         FeedConfig config = feedType switch
         {
-            FeedTypes.NuGet or FeedTypes.Chocolatey => new NuGetFeedConfig { UseApiV3 = true },
+            FeedTypes.NuGet or FeedTypes.Chocolatey => new NuGetFeedConfig { UseApiV3 = true, SymbolServerSupport = symbolServer },
             FeedTypes.PowerShell => new NuGetFeedConfig(),
             FeedTypes.Npm => new NpmFeedConfig(),
             _ => new FeedConfig()
@@ -343,7 +407,7 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
         return await http.SendAsync(request);
     }
 
-    private static byte[] Nupkg(string id, string version, string description = "A test package.")
+    private static byte[] Nupkg(string id, string version, string description = "A test package.", string? packageType = null, (string Name, byte[] Data)[]? files = null)
     {
         var output = new MemoryStream();
         using (var zip = new ZipArchive(output, ZipArchiveMode.Create, true))
@@ -361,11 +425,17 @@ public sealed class NuGetNpmBowerTests(LicensedWebApplication app) : IClassFixtu
                     <version>{version}</version>
                     <authors>Tester</authors>
                     <description>{description}</description>
+                    {(packageType is null ? "" : $"<packageTypes><packageType name=\"{packageType}\" /></packageTypes>")}
                     <dependencies><group targetFramework="net8.0" /></dependencies>
                   </metadata>
                 </package>
                 """);
             Add("lib/net8.0/_._", "");
+            foreach (var (name, data) in files ?? [])
+            {
+                using var entry = zip.CreateEntry(name).Open();
+                entry.Write(data);
+            }
             Add("[Content_Types].xml", """<?xml version="1.0" encoding="utf-8"?><Types xmlns="http://schemas.openxmlformats.org/package/2006/content-types"><Default Extension="nuspec" ContentType="application/octet" /></Types>""");
         }
         return output.ToArray();
