@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Reflection.Metadata;
+using System.Runtime.Caching;
 using System.Text;
 using System.Text.Json;
 using Privobex.ProGet.ApiKeys;
@@ -71,6 +72,27 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
 
         var versions = await GetJsonAsync(http, "nuget/nuget-delete/v3/flatcontainer/gone/index.json");
         Assert.Equal(["1.1.0"], versions.GetProperty("versions").EnumerateArray().Select(v => v.GetString()));
+    }
+
+    [Fact]
+    public async Task NuGetFeedAnswers503WithoutAValidLicence()
+    {
+        CreateFeed("nuget-unlicensed", FeedTypes.NuGet);
+        using var http = app.BasicClient();
+        MemoryCache.Default.Remove("ProGetLicenseKeyInfo");
+        try
+        {
+            // The client gets the feed's own refusal, not the licensing page a browser is sent to.
+            var push = await PushAsync(http, "nuget-unlicensed/", Nupkg("Refused", "1.0.0"), "Admin:Admin");
+            await AssertStatusAsync(HttpStatusCode.ServiceUnavailable, push);
+            Assert.Equal("The license key is invalid.", await push.Content.ReadAsStringAsync());
+            await AssertStatusAsync(HttpStatusCode.ServiceUnavailable, await http.GetAsync("nuget/nuget-unlicensed/v3/index.json"));
+        }
+        finally
+        {
+            LicensedWebApplication.SetValidLicence();
+        }
+        Assert.Empty(await ((NuGetFeed)Feed.GetFeed("nuget-unlicensed")).GetPackageVersionsAsync("Refused"));
     }
 
     // ---- NuGet: v3 ----

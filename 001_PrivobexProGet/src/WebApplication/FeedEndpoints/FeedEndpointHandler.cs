@@ -195,7 +195,11 @@ internal sealed class FeedEndpointHandler : Handler
         };
     }
 
-    [WriteExceptionsAsText]
+    /// <summary>
+    /// Left out of the request pipeline's licence redirect: each feed's handler answers an invalid
+    /// licence itself with a 503 its client can read.
+    /// </summary>
+    [WriteExceptionsAsText, Privobex.Licensing.LicenseNotRequired]
     private sealed class FeedRequestHandler : IHttpAsyncHandler, IPrivilegesValidator
     {
         /// <summary>
