@@ -87,6 +87,24 @@ public sealed class NpmBowerFeedTests(LicensedWebApplication app) : IClassFixtur
         Assert.Equal(["1.0.0"], document.GetProperty("versions").EnumerateObject().Select(v => v.Name));
     }
 
+    [Fact]
+    public async Task NpmAuditAnswersNoAdvisoriesForAPackageWithNoKnownVulnerabilities()
+    {
+        CreateFeed("npm-audit", FeedTypes.Npm, vulnerabilityScanning: true);
+        CreateFeed("npm-noaudit", FeedTypes.Npm);
+        using var http = app.BasicClient();
+        var request = """{"left-pad":["1.0.0","1.1.0"]}""";
+
+        // npm audit posts the installed versions to the bulk advisory endpoint.
+        var audit = await http.PostAsync("npm/npm-audit/-/npm/v1/security/advisories/bulk", new StringContent(request, Encoding.UTF8, "application/json"));
+        await AssertStatusAsync(HttpStatusCode.OK, audit);
+        Assert.Equal("""{"left-pad":[]}""", await audit.Content.ReadAsStringAsync());
+
+        var refused = await http.PostAsync("npm/npm-noaudit/-/npm/v1/security/advisories/bulk", new StringContent(request, Encoding.UTF8, "application/json"));
+        await AssertStatusAsync(HttpStatusCode.NotImplemented, refused);
+        Assert.Equal("ENOAUDIT", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
+    }
+
     private static StringContent PublishDocument(string name, string version, byte[] tgz, string tag = "latest")
     {
         // As npm publish sends it: the package document with the tarball attached in base64.

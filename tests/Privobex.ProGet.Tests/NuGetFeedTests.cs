@@ -298,7 +298,7 @@ internal static class FeedRequests
     /// <summary>
     /// A private feed with the settings the create-feed page gives its type.
     /// </summary>
-    public static int CreateFeed(string name, string feedType, SymbolServerSupport symbolServer = SymbolServerSupport.Disabled)
+    public static int CreateFeed(string name, string feedType, SymbolServerSupport symbolServer = SymbolServerSupport.Disabled, bool vulnerabilityScanning = false)
     {
         FeedConfig config = feedType switch
         {
@@ -308,7 +308,7 @@ internal static class FeedRequests
             _ => new FeedConfig()
         };
         config.FeedUsage = FeedUsage.PrivateOnly;
-        config.FeedFeatures = 0;
+        config.FeedFeatures = vulnerabilityScanning ? FeedFeatures.VulnerabilityScanning : 0;
         return Feed.CreateNewFeed(name, feedType, config);
     }
 
