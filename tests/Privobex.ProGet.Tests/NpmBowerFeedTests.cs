@@ -105,6 +105,44 @@ public sealed class NpmBowerFeedTests(LicensedWebApplication app) : IClassFixtur
         Assert.Equal("ENOAUDIT", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
     }
 
+    [Fact]
+    public async Task BowerPackagePagesCreateEditAndDelete()
+    {
+        var feedId = CreateFeed("bower-edit", FeedTypes.Bower);
+        using var http = await app.SignInAsync();
+        var create = "bower-packages/add-packages/edit?FeedId=" + feedId;
+        var form = await GetTextAsync(http, create);
+        var (name, url) = (FieldNames(form, "text")[0], FieldNames(form, "text")[1]);
+
+        await http.PostAsync(create, LicensedWebApplication.PageForm(ButtonId(form, "Save"), "click", (name, "underscore-lite"), (url, "git://git.example/u.git")));
+        Assert.Equal("git://git.example/u.git", DB.BowerPackages_GetPackage(feedId, "underscore-lite").Repository_Url);
+        // The same name again is refused on the create page.
+        var again = await http.PostAsync(create, LicensedWebApplication.PageForm(ButtonId(form, "Save"), "click", (name, "underscore-lite"), (url, "git://git.example/other.git")));
+        Assert.Contains("is already in this feed", await again.Content.ReadAsStringAsync());
+
+        var edit = $"bower-packages/add-packages/edit?FeedId={feedId}&PackageName=underscore-lite";
+        var editForm = await GetTextAsync(http, edit);
+        await http.PostAsync(edit, LicensedWebApplication.PageForm(ButtonId(editForm, "Save"), "click", (url, "https://git.example/u.git")));
+        Assert.Equal("https://git.example/u.git", DB.BowerPackages_GetPackage(feedId, "underscore-lite").Repository_Url);
+
+        var delete = $"bower-packages/delete-package?FeedId={feedId}&PackageName=underscore-lite";
+        await http.PostAsync(delete, LicensedWebApplication.PageForm(ButtonId(await GetTextAsync(http, delete), "Yes, Delete underscore-lite"), "click"));
+        Assert.Null(DB.BowerPackages_GetPackage(feedId, "underscore-lite"));
+    }
+
+    [Fact]
+    public async Task NpmAndBowerPagesRender()
+    {
+        var npmFeedId = CreateFeed("npm-pages", FeedTypes.Npm);
+        var bowerFeedId = CreateFeed("bower-pages", FeedTypes.Bower);
+        using var http = await app.SignInAsync();
+
+        foreach (var page in new[] { "packages/add-npm-package", "npm-packages/add-package/publish", "npm-packages/add-package/upload", "administration/feeds/npm/set-audit-settings" })
+            await AssertStatusAsync(HttpStatusCode.OK, await http.GetAsync(page + "?FeedId=" + npmFeedId));
+        foreach (var page in new[] { "packages/add-bower-package", "bower-packages/add-package/register", "bower-packages/add-packages/edit" })
+            await AssertStatusAsync(HttpStatusCode.OK, await http.GetAsync(page + "?FeedId=" + bowerFeedId));
+    }
+
     private static StringContent PublishDocument(string name, string version, byte[] tgz, string tag = "latest")
     {
         // As npm publish sends it: the package document with the tarball attached in base64.

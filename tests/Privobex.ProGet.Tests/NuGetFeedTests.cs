@@ -6,6 +6,7 @@ using System.Reflection.Metadata;
 using System.Runtime.Caching;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
@@ -162,7 +163,15 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
     [Fact]
     public async Task NuGetSymbolPackageServesItsPdb()
     {
-        CreateFeed("nuget-symbols", FeedTypes.NuGet, SymbolServerSupport.Snupkg);
+        var feedId = CreateFeed("nuget-symbols", FeedTypes.NuGet);
+        using (var admin = await app.SignInAsync())
+        {
+            // The symbol server is turned on as the feed's settings page does it.
+            var url = "administration/feeds/nuget/configure-symbol-server?FeedId=" + feedId;
+            var form = await GetTextAsync(admin, url);
+            await admin.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(form, "Save"), "click", (FieldNames(form, "select")[0], "Snupkg")));
+        }
+        Assert.Equal(SymbolServerSupport.Snupkg, ((NuGetFeed)Feed.GetFeed(feedId)).SymbolServerSupport);
         using var http = app.BasicClient();
         var index = await GetJsonAsync(http, "nuget/nuget-symbols/v3/index.json");
         Assert.Contains(index.GetProperty("resources").EnumerateArray(), r => r.GetProperty("@type").GetString() == "SymbolPackagePublish/4.9.0" && r.GetProperty("@id").GetString() == app.BaseAddress + "nuget/nuget-symbols/symbolpackage");
@@ -217,6 +226,45 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
 
         await AssertStatusAsync(HttpStatusCode.BadRequest, push);
         Assert.Contains("cannot be uploaded unless this feed's Symbol Server", await push.Content.ReadAsStringAsync());
+    }
+
+    // ---- NuGet pages ----
+
+    [Fact]
+    public async Task NuGetAddPackageAndSettingsPagesRender()
+    {
+        var feedId = CreateFeed("nuget-pages", FeedTypes.NuGet);
+        using var http = await app.SignInAsync();
+
+        foreach (var page in new[] { "packages/nuget/add-package", "packages/add-package/push", "packages/add-package/upload", "administration/feeds/nuget/configure-symbol-server", "administration/feeds/nuget/set-delisted", "administration/feeds/nuget/set-feed-type", "administration/feeds/nuget/set-invalid-api-keys", "administration/feeds/nuget/set-proxy", "administration/feeds/nuget/set-api-support", "administration/feeds/nuget/set-path" })
+            await AssertStatusAsync(HttpStatusCode.OK, await http.GetAsync(page + "?FeedId=" + feedId));
+    }
+
+    [Fact]
+    public async Task NuGetUploadPageAddsThePackage()
+    {
+        var feedId = CreateFeed("nuget-upload", FeedTypes.NuGet);
+        using var http = await app.SignInAsync();
+        var url = "packages/add-package/upload?FeedId=" + feedId;
+        var form = await GetTextAsync(http, url);
+
+        // The browser posts the page's form with the chosen file.
+        var upload = new MultipartFormDataContent
+        {
+            { new StringContent(ButtonId(form, "Upload")), "__AhEventTarget" },
+            { new StringContent("click"), "__AhEventName" },
+            { new ByteArrayContent(Nupkg("Uploaded.Lib", "3.0.0")), FieldNames(form, "file")[0], "Uploaded.Lib.3.0.0.nupkg" },
+        };
+        await AssertStatusAsync(HttpStatusCode.OK, await http.PostAsync(url, upload));
+
+        Assert.Equal(["3.0.0"], (await ((NuGetFeed)Feed.GetFeed(feedId)).GetPackageVersionsAsync("Uploaded.Lib")).Select(v => v.ToString()));
+        var notAPackage = new MultipartFormDataContent
+        {
+            { new StringContent(ButtonId(form, "Upload")), "__AhEventTarget" },
+            { new StringContent("click"), "__AhEventName" },
+            { new ByteArrayContent(Encoding.UTF8.GetBytes("This text file was picked by mistake instead of a package.")), FieldNames(form, "file")[0], "broken.nupkg" },
+        };
+        Assert.Contains("The file you uploaded is not a valid NuGet package.", await (await http.PostAsync(url, notAPackage)).Content.ReadAsStringAsync());
     }
 
     // ---- Chocolatey and PowerShell feeds ----
@@ -335,6 +383,16 @@ internal static class FeedRequests
         await AssertStatusAsync(HttpStatusCode.OK, response);
         return await response.Content.ReadAsStringAsync();
     }
+
+    /// <summary>
+    /// The id of a page's post-back button, by its text.
+    /// </summary>
+    public static string ButtonId(string html, string text) => Regex.Match(html, $"<a id=\"(ah\\d+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
+
+    /// <summary>
+    /// The names of a page's select lists ("select") or of its inputs of one type ("text", "file"), in order.
+    /// </summary>
+    public static string[] FieldNames(string html, string kind) => [.. Regex.Matches(html, kind == "select" ? "<select id=\"(ah\\d+)\"" : $"<input id=\"(ah\\d+)\" type=\"{kind}\"").Select(m => m.Groups[1].Value)];
 
     public static async Task AssertStatusAsync(HttpStatusCode expected, HttpResponseMessage response)
     {
