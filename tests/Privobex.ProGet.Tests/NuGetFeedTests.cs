@@ -249,22 +249,17 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         var form = await GetTextAsync(http, url);
 
         // The browser posts the page's form with the chosen file.
-        var upload = new MultipartFormDataContent
+        Task<HttpResponseMessage> UploadAsync(byte[] file, string fileName) => http.PostAsync(url, new MultipartFormDataContent
         {
             { new StringContent(ButtonId(form, "Upload")), "__AhEventTarget" },
             { new StringContent("click"), "__AhEventName" },
-            { new ByteArrayContent(Nupkg("Uploaded.Lib", "3.0.0")), FieldNames(form, "file")[0], "Uploaded.Lib.3.0.0.nupkg" },
-        };
-        await AssertStatusAsync(HttpStatusCode.OK, await http.PostAsync(url, upload));
+            { new ByteArrayContent(file), FieldNames(form, "file")[0], fileName },
+        });
+        await AssertStatusAsync(HttpStatusCode.OK, await UploadAsync(Nupkg("Uploaded.Lib", "3.0.0"), "Uploaded.Lib.3.0.0.nupkg"));
 
         Assert.Equal(["3.0.0"], (await ((NuGetFeed)Feed.GetFeed(feedId)).GetPackageVersionsAsync("Uploaded.Lib")).Select(v => v.ToString()));
-        var notAPackage = new MultipartFormDataContent
-        {
-            { new StringContent(ButtonId(form, "Upload")), "__AhEventTarget" },
-            { new StringContent("click"), "__AhEventName" },
-            { new ByteArrayContent(Encoding.UTF8.GetBytes("This text file was picked by mistake instead of a package.")), FieldNames(form, "file")[0], "broken.nupkg" },
-        };
-        Assert.Contains("The file you uploaded is not a valid NuGet package.", await (await http.PostAsync(url, notAPackage)).Content.ReadAsStringAsync());
+        var notAPackage = await UploadAsync(Encoding.UTF8.GetBytes("This text file was picked by mistake instead of a package."), "notes.nupkg");
+        Assert.Contains("The file you uploaded is not a valid NuGet package.", await notAPackage.Content.ReadAsStringAsync());
     }
 
     // ---- Chocolatey and PowerShell feeds ----
