@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
+using Privobex.ProGet.Feeds;
 using static Privobex.ProGet.Tests.FeedRequests;
 
 namespace Privobex.ProGet.Tests;
@@ -103,6 +104,25 @@ public sealed class NpmBowerFeedTests(LicensedWebApplication app) : IClassFixtur
         var refused = await http.PostAsync("npm/npm-noaudit/-/npm/v1/security/advisories/bulk", new StringContent(request, Encoding.UTF8, "application/json"));
         await AssertStatusAsync(HttpStatusCode.NotImplemented, refused);
         Assert.Equal("ENOAUDIT", JsonDocument.Parse(await refused.Content.ReadAsStringAsync()).RootElement.GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task NpmEditPackagePageSetsTheVersionsTags()
+    {
+        CreateFeed("npm-edit", FeedTypes.Npm);
+        using var npm = app.BasicClient();
+        await AssertStatusAsync(HttpStatusCode.Created, await npm.PutAsync("npm/npm-edit/tagged", PublishDocument("tagged", "1.0.0", Tarball("tagged", "1.0.0"))));
+        await AssertStatusAsync(HttpStatusCode.Created, await npm.PutAsync("npm/npm-edit/tagged", PublishDocument("tagged", "2.0.0", Tarball("tagged", "2.0.0"))));
+        using var http = await app.SignInAsync();
+        var url = $"npm-packages/edit-package?FeedId={Feed.GetFeed("npm-edit").FeedId}&PackageName=tagged&PackageVersion=1.0.0";
+        var form = await GetTextAsync(http, url);
+
+        // The tags box posts every chosen tag under its name.
+        var tags = FieldNames(form, "select")[0];
+        await http.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(form, "Save"), "click", (tags, "lts"), (tags, "stable")));
+
+        var distTags = await GetJsonAsync(npm, "npm/npm-edit/-/package/tagged/dist-tags");
+        Assert.Equal(["latest=2.0.0", "lts=1.0.0", "stable=1.0.0"], distTags.EnumerateObject().Select(t => t.Name + "=" + t.Value.GetString()).Order());
     }
 
     [Fact]
