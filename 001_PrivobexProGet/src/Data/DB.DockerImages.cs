@@ -71,11 +71,11 @@ partial class DB
     public static Task<Tables.DockerImages_Extended> DockerImages_GetImageByIdAsync(int? DockerImage_Id)
         => Context.Default.DockerImages_GetImageByIdAsync(DockerImage_Id);
 
-    public static IList<Tables.DockerImages_Extended> DockerImages_GetImageFromDigest(int? Feed_Id, string Value1)
-        => Context.Default.DockerImages_GetImageFromDigest(Feed_Id, Value1).ToList();
+    public static IList<Tables.DockerImages_Extended> DockerImages_GetImageFromDigest(int? Feed_Id, string Image_Digest)
+        => Context.Default.DockerImages_GetImageFromDigest(Feed_Id, Image_Digest).ToList();
 
-    public static Task<IList<Tables.DockerImages_Extended>> DockerImages_GetImageFromDigestAsync(int? Feed_Id, string Value1)
-        => Context.Default.DockerImages_GetImageFromDigestAsync(Feed_Id, Value1);
+    public static Task<IList<Tables.DockerImages_Extended>> DockerImages_GetImageFromDigestAsync(int? Feed_Id, string Image_Digest)
+        => Context.Default.DockerImages_GetImageFromDigestAsync(Feed_Id, Image_Digest);
 
     public static IList<Tables.DockerImageLayers_Extended> DockerImages_GetImageLayers(int? DockerImage_Id)
         => Context.Default.DockerImages_GetImageLayers(DockerImage_Id).ToList();
@@ -143,11 +143,11 @@ partial class DB
     public static Task<IList<Tables.DockerRepositoryTags_Extended>> DockerImages_GetTagsForImageAsync(int? DockerImage_Id)
         => Context.Default.DockerImages_GetTagsForImageAsync(DockerImage_Id);
 
-    public static void DockerImages_IncrementDownloadCount(int? Feed_Id, string Repository_Name, string Value2)
-        => Context.Default.DockerImages_IncrementDownloadCount(Feed_Id, Repository_Name, Value2);
+    public static void DockerImages_IncrementDownloadCount(int? Feed_Id, string Repository_Name, string Image_Digest)
+        => Context.Default.DockerImages_IncrementDownloadCount(Feed_Id, Repository_Name, Image_Digest);
 
-    public static Task DockerImages_IncrementDownloadCountAsync(int? Feed_Id, string Repository_Name, string Value2)
-        => Context.Default.DockerImages_IncrementDownloadCountAsync(Feed_Id, Repository_Name, Value2);
+    public static Task DockerImages_IncrementDownloadCountAsync(int? Feed_Id, string Repository_Name, string Image_Digest)
+        => Context.Default.DockerImages_IncrementDownloadCountAsync(Feed_Id, Repository_Name, Image_Digest);
 
     public static void DockerImages_SetCanonicalTag(int? DockerImage_Id, string Tag_Name)
         => Context.Default.DockerImages_SetCanonicalTag(DockerImage_Id, Tag_Name);
@@ -161,11 +161,11 @@ partial class DB
     public static Task DockerImages_SetPublishedDateAsync(int? Feed_Id, string Repository_Name, string Image_Digest, DateTime? Published_Date)
         => Context.Default.DockerImages_SetPublishedDateAsync(Feed_Id, Repository_Name, Image_Digest, Published_Date);
 
-    public static void DockerImages_SetTag(int? DockerRepository_Id, int? DockerImage_Id, string Value2, string Value3, string Value4 = null)
-        => Context.Default.DockerImages_SetTag(DockerRepository_Id, DockerImage_Id, Value2, Value3, Value4);
+    public static void DockerImages_SetTag(int? DockerRepository_Id, int? DockerImage_Id, string Tag_Name, string Comments_Text, string CreatedBy_User_Name = null)
+        => Context.Default.DockerImages_SetTag(DockerRepository_Id, DockerImage_Id, Tag_Name, Comments_Text, CreatedBy_User_Name);
 
-    public static Task DockerImages_SetTagAsync(int? DockerRepository_Id, int? DockerImage_Id, string Value2, string Value3, string Value4 = null)
-        => Context.Default.DockerImages_SetTagAsync(DockerRepository_Id, DockerImage_Id, Value2, Value3, Value4);
+    public static Task DockerImages_SetTagAsync(int? DockerRepository_Id, int? DockerImage_Id, string Tag_Name, string Comments_Text, string CreatedBy_User_Name = null)
+        => Context.Default.DockerImages_SetTagAsync(DockerRepository_Id, DockerImage_Id, Tag_Name, Comments_Text, CreatedBy_User_Name);
 
     partial class Context
     {
@@ -229,13 +229,13 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("DockerImages_CreateOrUpdateTag", ArgFactory.DockerImages_CreateOrUpdateTag(Feed_Id, Repository_Name, Tag_Name, Image_Digest, Comments_Text, Created_Date));
         }
-        public void DockerImages_CreateTag(int? DockerImage_Id, string Tag_Name, string Value2)
+        public void DockerImages_CreateTag(int? DockerImage_Id, string Tag_Name, string Comments_Text)
         {
-            this.ExecuteNonQuery("DockerImages_CreateTag", ArgFactory.DockerImages_CreateTag(DockerImage_Id, Tag_Name, Value2));
+            this.ExecuteNonQuery("DockerImages_CreateTag", ArgFactory.DockerImages_CreateTag(DockerImage_Id, Tag_Name, Comments_Text));
         }
-        public Task DockerImages_CreateTagAsync(int? DockerImage_Id, string Tag_Name, string Value2)
+        public Task DockerImages_CreateTagAsync(int? DockerImage_Id, string Tag_Name, string Comments_Text)
         {
-            return this.ExecuteNonQueryAsync("DockerImages_CreateTag", ArgFactory.DockerImages_CreateTag(DockerImage_Id, Tag_Name, Value2));
+            return this.ExecuteNonQueryAsync("DockerImages_CreateTag", ArgFactory.DockerImages_CreateTag(DockerImage_Id, Tag_Name, Comments_Text));
         }
         public Task DockerImages_DeleteImageAsync(int? Feed_Id, string Repository_Name, string DockerImage_Digest)
         {
@@ -281,13 +281,13 @@ partial class DB
         {
             return this.ExecuteRowAsync<Tables.DockerImages_Extended>("DockerImages_GetImageById", ArgFactory.DockerImages_GetImageById(DockerImage_Id));
         }
-        public IEnumerable<Tables.DockerImages_Extended> DockerImages_GetImageFromDigest(int? Feed_Id, string Value1)
+        public IEnumerable<Tables.DockerImages_Extended> DockerImages_GetImageFromDigest(int? Feed_Id, string Image_Digest)
         {
-            return this.EnumerateTable<Tables.DockerImages_Extended>("DockerImages_GetImageFromDigest", ArgFactory.DockerImages_GetImageFromDigest(Feed_Id, Value1));
+            return this.EnumerateTable<Tables.DockerImages_Extended>("DockerImages_GetImageFromDigest", ArgFactory.DockerImages_GetImageFromDigest(Feed_Id, Image_Digest));
         }
-        public Task<IList<Tables.DockerImages_Extended>> DockerImages_GetImageFromDigestAsync(int? Feed_Id, string Value1)
+        public Task<IList<Tables.DockerImages_Extended>> DockerImages_GetImageFromDigestAsync(int? Feed_Id, string Image_Digest)
         {
-            return this.ExecuteTableAsync<Tables.DockerImages_Extended>("DockerImages_GetImageFromDigest", ArgFactory.DockerImages_GetImageFromDigest(Feed_Id, Value1));
+            return this.ExecuteTableAsync<Tables.DockerImages_Extended>("DockerImages_GetImageFromDigest", ArgFactory.DockerImages_GetImageFromDigest(Feed_Id, Image_Digest));
         }
         public IEnumerable<Tables.DockerImageLayers_Extended> DockerImages_GetImageLayers(int? DockerImage_Id)
         {
@@ -377,13 +377,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.DockerRepositoryTags_Extended>("DockerImages_GetTagsForImage", ArgFactory.DockerImages_GetTagsForImage(DockerImage_Id));
         }
-        public void DockerImages_IncrementDownloadCount(int? Feed_Id, string Repository_Name, string Value2)
+        public void DockerImages_IncrementDownloadCount(int? Feed_Id, string Repository_Name, string Image_Digest)
         {
-            this.ExecuteNonQuery("DockerImages_IncrementDownloadCount", ArgFactory.DockerImages_IncrementDownloadCount(Feed_Id, Repository_Name, Value2));
+            this.ExecuteNonQuery("DockerImages_IncrementDownloadCount", ArgFactory.DockerImages_IncrementDownloadCount(Feed_Id, Repository_Name, Image_Digest));
         }
-        public Task DockerImages_IncrementDownloadCountAsync(int? Feed_Id, string Repository_Name, string Value2)
+        public Task DockerImages_IncrementDownloadCountAsync(int? Feed_Id, string Repository_Name, string Image_Digest)
         {
-            return this.ExecuteNonQueryAsync("DockerImages_IncrementDownloadCount", ArgFactory.DockerImages_IncrementDownloadCount(Feed_Id, Repository_Name, Value2));
+            return this.ExecuteNonQueryAsync("DockerImages_IncrementDownloadCount", ArgFactory.DockerImages_IncrementDownloadCount(Feed_Id, Repository_Name, Image_Digest));
         }
         public void DockerImages_PullCached(int? DockerImage_Id)
         {
@@ -401,13 +401,13 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("DockerImages_SetCanonicalTag", ArgFactory.DockerImages_SetCanonicalTag(DockerImage_Id, Tag_Name));
         }
-        public void DockerImages_SetData(int? Image_Id, string Empty, string Empty2, YNIndicator? UseCommonBlobStorage, string Config_Digest, string ConfigMediaType_Name, string Value6)
+        public void DockerImages_SetData(int? Image_Id, string LayerDigests_Csv, string LayerMediaTypes_Csv, YNIndicator? UseCommonBlobStorage, string Config_Digest, string ConfigMediaType_Name, string ImageType_Code)
         {
-            this.ExecuteNonQuery("DockerImages_SetData", ArgFactory.DockerImages_SetData(Image_Id, Empty, Empty2, UseCommonBlobStorage, Config_Digest, ConfigMediaType_Name, Value6));
+            this.ExecuteNonQuery("DockerImages_SetData", ArgFactory.DockerImages_SetData(Image_Id, LayerDigests_Csv, LayerMediaTypes_Csv, UseCommonBlobStorage, Config_Digest, ConfigMediaType_Name, ImageType_Code));
         }
-        public Task DockerImages_SetDataAsync(int? Image_Id, string Empty, string Empty2, YNIndicator? UseCommonBlobStorage, string Config_Digest, string ConfigMediaType_Name, string Value6)
+        public Task DockerImages_SetDataAsync(int? Image_Id, string LayerDigests_Csv, string LayerMediaTypes_Csv, YNIndicator? UseCommonBlobStorage, string Config_Digest, string ConfigMediaType_Name, string ImageType_Code)
         {
-            return this.ExecuteNonQueryAsync("DockerImages_SetData", ArgFactory.DockerImages_SetData(Image_Id, Empty, Empty2, UseCommonBlobStorage, Config_Digest, ConfigMediaType_Name, Value6));
+            return this.ExecuteNonQueryAsync("DockerImages_SetData", ArgFactory.DockerImages_SetData(Image_Id, LayerDigests_Csv, LayerMediaTypes_Csv, UseCommonBlobStorage, Config_Digest, ConfigMediaType_Name, ImageType_Code));
         }
         public void DockerImages_SetPublishedDate(int? Feed_Id, string Repository_Name, string Image_Digest, DateTime? Published_Date)
         {
@@ -417,13 +417,13 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("DockerImages_SetPublishedDate", ArgFactory.DockerImages_SetPublishedDate(Feed_Id, Repository_Name, Image_Digest, Published_Date));
         }
-        public void DockerImages_SetTag(int? DockerRepository_Id, int? DockerImage_Id, string Value2, string Value3, string Value4 = null)
+        public void DockerImages_SetTag(int? DockerRepository_Id, int? DockerImage_Id, string Tag_Name, string Comments_Text, string CreatedBy_User_Name = null)
         {
-            this.ExecuteNonQuery("DockerImages_SetTag", ArgFactory.DockerImages_SetTag(DockerRepository_Id, DockerImage_Id, Value2, Value3, Value4));
+            this.ExecuteNonQuery("DockerImages_SetTag", ArgFactory.DockerImages_SetTag(DockerRepository_Id, DockerImage_Id, Tag_Name, Comments_Text, CreatedBy_User_Name));
         }
-        public Task DockerImages_SetTagAsync(int? DockerRepository_Id, int? DockerImage_Id, string Value2, string Value3, string Value4 = null)
+        public Task DockerImages_SetTagAsync(int? DockerRepository_Id, int? DockerImage_Id, string Tag_Name, string Comments_Text, string CreatedBy_User_Name = null)
         {
-            return this.ExecuteNonQueryAsync("DockerImages_SetTag", ArgFactory.DockerImages_SetTag(DockerRepository_Id, DockerImage_Id, Value2, Value3, Value4));
+            return this.ExecuteNonQueryAsync("DockerImages_SetTag", ArgFactory.DockerImages_SetTag(DockerRepository_Id, DockerImage_Id, Tag_Name, Comments_Text, CreatedBy_User_Name));
         }
 
         private static partial class ArgFactory
@@ -517,13 +517,13 @@ partial class DB
             public static GenericDbParameter[] DockerImages_CreateTag(
                 int? DockerImage_Id,
                 string Tag_Name,
-                string Value2)
+                string Comments_Text)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@DockerImage_Id", DbType.Int32, -1, ParameterDirection.Input, DockerImage_Id),
                     new GenericDbParameter("@Tag_Name", DbType.String, -1, ParameterDirection.Input, Tag_Name),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
+                    new GenericDbParameter("@Comments_Text", DbType.String, -1, ParameterDirection.Input, Comments_Text),
                 };
             }
             public static GenericDbParameter[] DockerImages_DeleteImage(
@@ -596,12 +596,12 @@ partial class DB
             }
             public static GenericDbParameter[] DockerImages_GetImageFromDigest(
                 int? Feed_Id,
-                string Value1)
+                string Image_Digest)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
-                    new GenericDbParameter("@Value1", DbType.String, -1, ParameterDirection.Input, Value1),
+                    new GenericDbParameter("@Image_Digest", DbType.String, -1, ParameterDirection.Input, Image_Digest),
                 };
             }
             public static GenericDbParameter[] DockerImages_GetImageLayers(
@@ -725,13 +725,13 @@ partial class DB
             public static GenericDbParameter[] DockerImages_IncrementDownloadCount(
                 int? Feed_Id,
                 string Repository_Name,
-                string Value2)
+                string Image_Digest)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
                     new GenericDbParameter("@Repository_Name", DbType.String, -1, ParameterDirection.Input, Repository_Name),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
+                    new GenericDbParameter("@Image_Digest", DbType.String, -1, ParameterDirection.Input, Image_Digest),
                 };
             }
             public static GenericDbParameter[] DockerImages_PullCached(
@@ -754,22 +754,22 @@ partial class DB
             }
             public static GenericDbParameter[] DockerImages_SetData(
                 int? Image_Id,
-                string Empty,
-                string Empty2,
+                string LayerDigests_Csv,
+                string LayerMediaTypes_Csv,
                 YNIndicator? UseCommonBlobStorage,
                 string Config_Digest,
                 string ConfigMediaType_Name,
-                string Value6)
+                string ImageType_Code)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Image_Id", DbType.Int32, -1, ParameterDirection.Input, Image_Id),
-                    new GenericDbParameter("@Empty", DbType.String, -1, ParameterDirection.Input, Empty),
-                    new GenericDbParameter("@Empty2", DbType.String, -1, ParameterDirection.Input, Empty2),
+                    new GenericDbParameter("@LayerDigests_Csv", DbType.String, -1, ParameterDirection.Input, LayerDigests_Csv),
+                    new GenericDbParameter("@LayerMediaTypes_Csv", DbType.String, -1, ParameterDirection.Input, LayerMediaTypes_Csv),
                     new GenericDbParameter("@UseCommonBlobStorage", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, UseCommonBlobStorage),
                     new GenericDbParameter("@Config_Digest", DbType.String, -1, ParameterDirection.Input, Config_Digest),
                     new GenericDbParameter("@ConfigMediaType_Name", DbType.String, -1, ParameterDirection.Input, ConfigMediaType_Name),
-                    new GenericDbParameter("@Value6", DbType.String, -1, ParameterDirection.Input, Value6),
+                    new GenericDbParameter("@ImageType_Code", DbType.String, -1, ParameterDirection.Input, ImageType_Code),
                 };
             }
             public static GenericDbParameter[] DockerImages_SetPublishedDate(
@@ -789,17 +789,17 @@ partial class DB
             public static GenericDbParameter[] DockerImages_SetTag(
                 int? DockerRepository_Id,
                 int? DockerImage_Id,
-                string Value2,
-                string Value3,
-                string Value4 = null)
+                string Tag_Name,
+                string Comments_Text,
+                string CreatedBy_User_Name = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@DockerRepository_Id", DbType.Int32, -1, ParameterDirection.Input, DockerRepository_Id),
                     new GenericDbParameter("@DockerImage_Id", DbType.Int32, -1, ParameterDirection.Input, DockerImage_Id),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.Input, Value2),
-                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
-                    new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
+                    new GenericDbParameter("@Tag_Name", DbType.String, -1, ParameterDirection.Input, Tag_Name),
+                    new GenericDbParameter("@Comments_Text", DbType.String, -1, ParameterDirection.Input, Comments_Text),
+                    new GenericDbParameter("@CreatedBy_User_Name", DbType.String, -1, ParameterDirection.Input, CreatedBy_User_Name),
                 };
             }
         }

@@ -177,6 +177,9 @@ public sealed class WebApiContext : IPackageDownloadContext
             return;
         if (task == ProGetSecuredTask.PackagePromoteTo && this.CanPromoteTo(feedId))
             return;
+        // Any other task (the registry's Feeds_Pull and Feeds_Admin) is checked as the privilege it names.
+        if (this.IsAuthorizedForTaskInternal(task, feedId))
+            return;
         // The denial names "Anonymous" rather than the anonymous user's own name.
         throw new SecuredTaskDeniedException(task, this.IsAnonymous ? "Anonymous" : this.UsernameForDownloafRecords);
     }
@@ -196,7 +199,7 @@ public sealed class WebApiContext : IPackageDownloadContext
             return true;
         if (task == ProGetSecuredTask.PackagePromoteTo && this.CanPromoteTo(feedId))
             return true;
-        return false;
+        return this.IsAuthorizedForTaskInternal(task, feedId);
     }
 
     /// <summary>
