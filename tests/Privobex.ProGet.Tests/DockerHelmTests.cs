@@ -32,27 +32,28 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
     private static string Digest(byte[] data) => "sha256:" + Convert.ToHexStringLower(SHA256.HashData(data));
 
     /// <summary>
-    /// A gzipped tar of one file, as an image layer is.
+    /// A gzipped tar of files, as an image layer and a Helm chart are.
     /// </summary>
-    private static byte[] Layer(string fileName, string text)
+    private static byte[] Tgz(params (string Name, string Text)[] files)
     {
-        var content = Encoding.UTF8.GetBytes(text);
-        var tar = new byte[512 + ((content.Length + 511) / 512 * 512) + 1024];
-        Encoding.ASCII.GetBytes(fileName).CopyTo(tar, 0);
-        Encoding.ASCII.GetBytes("0000644\0").CopyTo(tar, 100);
-        Encoding.ASCII.GetBytes("0000000\0").CopyTo(tar, 108);
-        Encoding.ASCII.GetBytes("0000000\0").CopyTo(tar, 116);
-        Encoding.ASCII.GetBytes(Convert.ToString(content.Length, 8).PadLeft(11, '0') + "\0").CopyTo(tar, 124);
-        Encoding.ASCII.GetBytes("00000000000\0").CopyTo(tar, 136);
-        tar[156] = (byte)'0';
-        Encoding.ASCII.GetBytes("ustar\0" + "00").CopyTo(tar, 257);
-        Encoding.ASCII.GetBytes("        ").CopyTo(tar, 148);
-        Encoding.ASCII.GetBytes(Convert.ToString(tar.Take(512).Sum(b => b), 8).PadLeft(6, '0') + "\0 ").CopyTo(tar, 148);
-        content.CopyTo(tar, 512);
+        using var tar = new MemoryStream();
+        foreach (var (name, text) in files)
+        {
+            var content = Encoding.UTF8.GetBytes(text);
+            var header = new byte[512];
+            Encoding.ASCII.GetBytes(name).CopyTo(header, 0);
+            Encoding.ASCII.GetBytes("0000644\0" + "0000000\0" + "0000000\0" + Convert.ToString(content.Length, 8).PadLeft(11, '0') + "\0" + "00000000000\0" + "        0").CopyTo(header, 100);
+            Encoding.ASCII.GetBytes("ustar\0" + "00").CopyTo(header, 257);
+            Encoding.ASCII.GetBytes(Convert.ToString(header.Sum(b => b), 8).PadLeft(6, '0') + "\0 ").CopyTo(header, 148);
+            tar.Write(header);
+            tar.Write(content);
+            tar.Write(new byte[(512 - (content.Length % 512)) % 512]);
+        }
+        tar.Write(new byte[1024]);
 
         using var ms = new MemoryStream();
         using (var gz = new GZipStream(ms, CompressionLevel.Optimal, true))
-            gz.Write(tar);
+            gz.Write(tar.ToArray());
         return ms.ToArray();
     }
 
@@ -172,7 +173,7 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
         var repository = feed + "/tools/hello";
         using var http = await this.RegistryClientAsync($"repository:{repository}:pull,push");
 
-        var layer = Layer("hello", "hello from a layer\n");
+        var layer = Tgz(("hello", "hello from a layer\n"));
         var config = Config("linux");
         await PushBlobChunkedAsync(http, repository, layer);
         await PushBlobMonolithicAsync(http, repository, config);
@@ -221,5 +222,39 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
         await ReadAsync(await http.DeleteAsync($"v2/{repository}/manifests/{dockerDigest}"), HttpStatusCode.Accepted);
         Assert.Contains("MANIFEST_UNKNOWN", await ReadAsync(await GetManifestAsync(http, repository, "1.0.0"), HttpStatusCode.NotFound));
         Assert.Equal(["multi"], JsonDocument.Parse(await ReadAsync(await http.GetAsync($"v2/{repository}/tags/list"), HttpStatusCode.OK)).RootElement.GetProperty("tags").EnumerateArray().Select(t => t.GetString()!));
+    }
+
+    private static byte[] Chart(string name, string version, string values = "") => Tgz(
+        ($"{name}/Chart.yaml", $"apiVersion: v2\nname: {name}\nversion: {version}\nappVersion: \"2.0\"\ndescription: The {name} chart\n"),
+        ($"{name}/values.yaml", values),
+        ($"{name}/templates/deployment.yaml", "kind: Deployment\n"));
+
+    [Fact]
+    public async Task UploadListDownloadAndDeleteAChart()
+    {
+        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        using var http = this.Client(AdminBasic);
+        var chart = Chart("hello", "0.1.0");
+
+        // curl --upload-file hello-0.1.0.tgz, as the feed's push page says.
+        await ReadAsync(await http.PutAsync($"helm/{feed}/hello-0.1.0.tgz", new ByteArrayContent(chart)), HttpStatusCode.Created);
+        await ReadAsync(await http.PutAsync($"helm/{feed}/hello-0.2.0.tgz", new ByteArrayContent(Chart("hello", "0.2.0"))), HttpStatusCode.Created);
+
+        var index = new YamlDotNet.RepresentationModel.YamlStream();
+        index.Load(new StringReader(await ReadAsync(await http.GetAsync($"helm/{feed}/index.yaml"), HttpStatusCode.OK)));
+        var entries = (YamlDotNet.RepresentationModel.YamlSequenceNode)index.Documents[0].RootNode["entries"]["hello"];
+        Assert.Equal(["0.2.0", "0.1.0"], entries.Select(e => e["version"].ToString()));
+        var entry = entries[1];
+        Assert.Equal("The hello chart", entry["description"].ToString());
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(chart)), entry["digest"].ToString());
+        var url = ((YamlDotNet.RepresentationModel.YamlSequenceNode)entry["urls"])[0].ToString();
+
+        Assert.Equal(chart, await (await http.GetAsync($"helm/{feed}/{url}")).Content.ReadAsByteArrayAsync());
+        Assert.Equal(chart.Length, Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId, null, "helm", null, "hello"), v => v.Package_Version == "0.1.0").Package_Size);
+
+        await ReadAsync(await http.DeleteAsync($"helm/{feed}/package/hello/0.1.0"), HttpStatusCode.OK);
+        Assert.DoesNotContain("0.1.0", await ReadAsync(await http.GetAsync($"helm/{feed}/index.yaml"), HttpStatusCode.OK));
+        await ReadAsync(await http.GetAsync($"helm/{feed}/{url}"), HttpStatusCode.NotFound);
+        Assert.Equal("0.2.0", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId, null, "helm", null, "hello")).Package_Version);
     }
 }
