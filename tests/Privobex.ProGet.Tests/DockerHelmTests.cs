@@ -257,4 +257,23 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
         await ReadAsync(await http.GetAsync($"helm/{feed}/{url}"), HttpStatusCode.NotFound);
         Assert.Equal("0.2.0", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId, null, "helm", null, "hello")).Package_Version);
     }
+
+    [Fact]
+    public async Task TheImagesAChartNamesAreRecorded()
+    {
+        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        using var http = this.Client(AdminBasic);
+        var values = "image:\n  repository: nginx\n  tag: \"1.25\"\nsidecar:\n  image: registry.example:5000/tools/busybox:1.36\nworker:\n  image: alpine\n";
+        await ReadAsync(await http.PutAsync($"helm/{feed}/web-0.3.0.tgz", new ByteArrayContent(Chart("web", "0.3.0", values))), HttpStatusCode.Created);
+
+        // What the metadata rebuild does for each chart; a second scan replaces the first one's rows.
+        using var helm = new Feeds.Helm.HelmFeed(DB.Feeds_GetFeed(feedId));
+        var chart = Assert.Single(helm.EnumerateAllLocalCharts());
+        await Executions.RebuildHelmChartMetadataExecution.ScanChartContainerImagesAsync(helm, chart, default);
+        await Executions.RebuildHelmChartMetadataExecution.ScanChartContainerImagesAsync(helm, chart, default);
+
+        var images = DB.HelmChartDockerImages_GetImages(feedId, chart.PUrl.Id);
+        Assert.Equal(["nginx:1.25", "registry.example:5000/tools/busybox:1.36", "alpine:2.0"], images.Select(i => i.Repository_Name + ":" + i.Tag_Name));
+        Assert.All(images, i => Assert.Equal(("web", "0.3.0", (int?)null), (i.Chart_Name, i.Chart_Version_Text, i.DockerFeed_Id)));
+    }
 }

@@ -7,11 +7,11 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static void HelmChartDockerImages_CreateImage(string Value0, string Value1, int? Value2, int? Value3, int? Feed_Id, int? PUrl_Id)
-        => Context.Default.HelmChartDockerImages_CreateImage(Value0, Value1, Value2, Value3, Feed_Id, PUrl_Id);
+    public static void HelmChartDockerImages_CreateImage(string Repository_Name, string Tag_Name, int? DockerFeed_Id, int? DockerRepository_Id, int? Feed_Id, int? PUrl_Id)
+        => Context.Default.HelmChartDockerImages_CreateImage(Repository_Name, Tag_Name, DockerFeed_Id, DockerRepository_Id, Feed_Id, PUrl_Id);
 
-    public static Task HelmChartDockerImages_CreateImageAsync(string Value0, string Value1, int? Value2, int? Value3, int? Feed_Id, int? PUrl_Id)
-        => Context.Default.HelmChartDockerImages_CreateImageAsync(Value0, Value1, Value2, Value3, Feed_Id, PUrl_Id);
+    public static Task HelmChartDockerImages_CreateImageAsync(string Repository_Name, string Tag_Name, int? DockerFeed_Id, int? DockerRepository_Id, int? Feed_Id, int? PUrl_Id)
+        => Context.Default.HelmChartDockerImages_CreateImageAsync(Repository_Name, Tag_Name, DockerFeed_Id, DockerRepository_Id, Feed_Id, PUrl_Id);
 
     public static void HelmChartDockerImages_DeleteImage(int? HelmChartDockerImages_Id)
         => Context.Default.HelmChartDockerImages_DeleteImage(HelmChartDockerImages_Id);
@@ -33,13 +33,13 @@ partial class DB
 
     partial class Context
     {
-        public void HelmChartDockerImages_CreateImage(string Value0, string Value1, int? Value2, int? Value3, int? Feed_Id, int? PUrl_Id)
+        public void HelmChartDockerImages_CreateImage(string Repository_Name, string Tag_Name, int? DockerFeed_Id, int? DockerRepository_Id, int? Feed_Id, int? PUrl_Id)
         {
-            this.ExecuteNonQuery("HelmChartDockerImages_CreateImage", ArgFactory.HelmChartDockerImages_CreateImage(Value0, Value1, Value2, Value3, Feed_Id, PUrl_Id));
+            this.ExecuteNonQuery("HelmChartDockerImages_CreateImage", ArgFactory.HelmChartDockerImages_CreateImage(Repository_Name, Tag_Name, DockerFeed_Id, DockerRepository_Id, Feed_Id, PUrl_Id));
         }
-        public Task HelmChartDockerImages_CreateImageAsync(string Value0, string Value1, int? Value2, int? Value3, int? Feed_Id, int? PUrl_Id)
+        public Task HelmChartDockerImages_CreateImageAsync(string Repository_Name, string Tag_Name, int? DockerFeed_Id, int? DockerRepository_Id, int? Feed_Id, int? PUrl_Id)
         {
-            return this.ExecuteNonQueryAsync("HelmChartDockerImages_CreateImage", ArgFactory.HelmChartDockerImages_CreateImage(Value0, Value1, Value2, Value3, Feed_Id, PUrl_Id));
+            return this.ExecuteNonQueryAsync("HelmChartDockerImages_CreateImage", ArgFactory.HelmChartDockerImages_CreateImage(Repository_Name, Tag_Name, DockerFeed_Id, DockerRepository_Id, Feed_Id, PUrl_Id));
         }
         public void HelmChartDockerImages_DeleteImage(int? HelmChartDockerImages_Id)
         {
@@ -69,19 +69,19 @@ partial class DB
         private static partial class ArgFactory
         {
             public static GenericDbParameter[] HelmChartDockerImages_CreateImage(
-                string Value0,
-                string Value1,
-                int? Value2,
-                int? Value3,
+                string Repository_Name,
+                string Tag_Name,
+                int? DockerFeed_Id,
+                int? DockerRepository_Id,
                 int? Feed_Id,
                 int? PUrl_Id)
             {
                 return new GenericDbParameter[]
                 {
-                    new GenericDbParameter("@Value0", DbType.String, -1, ParameterDirection.Input, Value0),
-                    new GenericDbParameter("@Value1", DbType.String, -1, ParameterDirection.Input, Value1),
-                    new GenericDbParameter("@Value2", DbType.Int32, -1, ParameterDirection.Input, Value2),
-                    new GenericDbParameter("@Value3", DbType.Int32, -1, ParameterDirection.Input, Value3),
+                    new GenericDbParameter("@Repository_Name", DbType.String, -1, ParameterDirection.Input, Repository_Name),
+                    new GenericDbParameter("@Tag_Name", DbType.String, -1, ParameterDirection.Input, Tag_Name),
+                    new GenericDbParameter("@DockerFeed_Id", DbType.Int32, -1, ParameterDirection.Input, DockerFeed_Id),
+                    new GenericDbParameter("@DockerRepository_Id", DbType.Int32, -1, ParameterDirection.Input, DockerRepository_Id),
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
                     new GenericDbParameter("@PUrl_Id", DbType.Int32, -1, ParameterDirection.Input, PUrl_Id),
                 };
