@@ -446,3 +446,92 @@ AS $$
        AND lower(R."Repository_Name") = lower("DockerImages_IncrementDownloadCount"."Repository_Name")
        AND I."Image_Digest" = "DockerImages_IncrementDownloadCount"."Image_Digest";
 $$;
+
+-- The tagged images of the feeds of Feed_Ids_Csv (the containers page): local, cached or (a null
+-- Cached_Indicator) both, whose repository name holds Search_Text; ordered by OrderBy_Name
+-- (Repository, ImageSize, Date, Downloads; else the newest first), one page of them.
+CREATE OR REPLACE FUNCTION "DockerImages_GetLocalImages"("Feed_Ids_Csv" text, "Search_Text" text, "Cached_Indicator" boolean, "OrderBy_Name" text,
+    "Descending_Indicator" boolean, "Skip_Count" integer, "Take_Count" integer)
+RETURNS SETOF "DockerRepositoryTags_Extended"
+LANGUAGE sql
+AS $$
+    SELECT *
+      FROM "DockerRepositoryTags_Extended" T
+     WHERE T."Feed_Id" = ANY (string_to_array(nullif("DockerImages_GetLocalImages"."Feed_Ids_Csv", ''), ',')::integer[])
+       AND ("DockerImages_GetLocalImages"."Search_Text" IS NULL OR strpos(lower(T."Repository_Name"), lower("DockerImages_GetLocalImages"."Search_Text")) > 0)
+       AND ("DockerImages_GetLocalImages"."Cached_Indicator" IS NULL OR T."Cached_Indicator" = "DockerImages_GetLocalImages"."Cached_Indicator")
+     ORDER BY CASE WHEN coalesce("DockerImages_GetLocalImages"."Descending_Indicator", false) THEN NULL
+                   WHEN "DockerImages_GetLocalImages"."OrderBy_Name" = 'Repository' THEN T."Repository_Name" || ':' || T."Tag_Name" END,
+              CASE WHEN coalesce("DockerImages_GetLocalImages"."Descending_Indicator", false)
+                    AND "DockerImages_GetLocalImages"."OrderBy_Name" = 'Repository' THEN T."Repository_Name" || ':' || T."Tag_Name" END DESC,
+              CASE WHEN coalesce("DockerImages_GetLocalImages"."Descending_Indicator", false) THEN NULL
+                   WHEN "DockerImages_GetLocalImages"."OrderBy_Name" = 'ImageSize' THEN T."DockerImage_Size"
+                   WHEN "DockerImages_GetLocalImages"."OrderBy_Name" = 'Downloads' THEN T."Download_Count" END,
+              CASE WHEN coalesce("DockerImages_GetLocalImages"."Descending_Indicator", false) THEN
+                   CASE "DockerImages_GetLocalImages"."OrderBy_Name" WHEN 'ImageSize' THEN T."DockerImage_Size" WHEN 'Downloads' THEN T."Download_Count" END END DESC,
+              CASE WHEN "DockerImages_GetLocalImages"."OrderBy_Name" = 'Date' AND NOT coalesce("DockerImages_GetLocalImages"."Descending_Indicator", false) THEN T."Published_Date" END,
+              T."Published_Date" DESC, T."Repository_Name", T."Tag_Name"
+    OFFSET coalesce("DockerImages_GetLocalImages"."Skip_Count", 0)
+     LIMIT "DockerImages_GetLocalImages"."Take_Count";
+$$;
+
+-- The images whose layers are the first layers of an image (its potential base images), with the
+-- number of layers they share.
+CREATE OR REPLACE FUNCTION "DockerImages_GetBaseImagesOf"("DockerImage_Id" integer)
+RETURNS TABLE ("Base_DockerImage_Id" integer, "Base_Feed_Id" integer, "Base_Image_Digest" text, "Base_Repository_Name" text,
+    "DockerImage_Id" integer, "Image_Digest" text, "Max_LayerMatch_Sequence" integer, "Repository_Name" text)
+LANGUAGE sql
+AS $$
+    SELECT I."DockerImage_Id", I."Feed_Id", I."Image_Digest", I."Repository_Name", X."DockerImage_Id", X."Image_Digest", M."Max_LayerMatch_Sequence", X."Repository_Name"
+      FROM "DockerImages_Extended" X
+           CROSS JOIN LATERAL (SELECT L."DockerImage_Id", max(L."Layer_Sequence") AS "Max_LayerMatch_Sequence"
+                                 FROM "DockerImageLayers" L
+                                      INNER JOIN "DockerBlobs" B ON B."DockerBlob_Id" = L."DockerBlob_Id"
+                                      LEFT JOIN ("DockerImageLayers" XL INNER JOIN "DockerBlobs" XB ON XB."DockerBlob_Id" = XL."DockerBlob_Id")
+                                             ON XL."DockerImage_Id" = X."DockerImage_Id" AND XL."Layer_Sequence" = L."Layer_Sequence"
+                                WHERE L."DockerImage_Id" <> X."DockerImage_Id"
+                                GROUP BY L."DockerImage_Id"
+                               HAVING bool_and(XB."Blob_Digest" IS NOT DISTINCT FROM B."Blob_Digest")
+                                  AND count(*) < (SELECT count(*) FROM "DockerImageLayers" C WHERE C."DockerImage_Id" = X."DockerImage_Id")) M
+           INNER JOIN "DockerImages_Extended" I ON I."DockerImage_Id" = M."DockerImage_Id"
+     WHERE X."DockerImage_Id" = "DockerImages_GetBaseImagesOf"."DockerImage_Id";
+$$;
+
+-- Two result sets: the potential base images of an image, then their tags.
+CREATE OR REPLACE FUNCTION "DockerImages_GetPotentialBaseImages"("DockerImage_Id" integer)
+RETURNS SETOF refcursor
+LANGUAGE plpgsql
+AS $$
+DECLARE
+    bases refcursor;
+    tags refcursor;
+BEGIN
+    OPEN bases FOR
+    SELECT * FROM "DockerImages_GetBaseImagesOf"("DockerImages_GetPotentialBaseImages"."DockerImage_Id") B ORDER BY B."Max_LayerMatch_Sequence" DESC, B."Base_DockerImage_Id";
+    RETURN NEXT bases;
+
+    OPEN tags FOR
+    SELECT T.*
+      FROM "DockerRepositoryTags_Extended" T
+     WHERE T."DockerImage_Id" IN (SELECT B."Base_DockerImage_Id" FROM "DockerImages_GetBaseImagesOf"("DockerImages_GetPotentialBaseImages"."DockerImage_Id") B)
+     ORDER BY T."DockerImage_Id", T."Tag_Name";
+    RETURN NEXT tags;
+END
+$$;
+
+-- The package versions the layer scans of an image found.
+CREATE OR REPLACE FUNCTION "DockerImages_GetImagePackages"("Image_Id" integer)
+RETURNS TABLE ("DatabasePath_Text" text, "DockerImage_Id" integer, "Package_Name" text, "Package_Version" text, "PackageGroup_Name" text, "PackageName_Id" integer,
+    "PackageType_Name" text, "PackageVersion_Id" integer, "Qualifier_Text" text, "Vulnerability_Count" integer)
+LANGUAGE sql
+AS $$
+    SELECT DISTINCT ON (P."PackageVersion_Id")
+           P."DatabasePath_Text", L."DockerImage_Id", N."Package_Name", V."Package_Version", N."PackageGroup_Name", N."PackageName_Id",
+           N."PackageType_Name", V."PackageVersion_Id", V."Qualifier_Text", NULL::integer
+      FROM "DockerImageLayers" L
+           INNER JOIN "DockerBlobPackages" P ON P."DockerBlob_Id" = L."DockerBlob_Id"
+           INNER JOIN "PackageVersionIds" V ON V."PackageVersion_Id" = P."PackageVersion_Id"
+           INNER JOIN "PackageNameIds" N ON N."PackageName_Id" = V."PackageName_Id"
+     WHERE L."DockerImage_Id" = "DockerImages_GetImagePackages"."Image_Id"
+     ORDER BY P."PackageVersion_Id", L."Layer_Sequence" DESC;
+$$;

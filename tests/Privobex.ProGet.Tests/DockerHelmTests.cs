@@ -26,7 +26,9 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
     private static (string Name, int Id) CreateFeed(string type, FeedConfig config)
     {
         var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        return (name, Feed.CreateNewFeed(name, type, config));
+        var id = Feed.CreateNewFeed(name, type, config);
+        FeedCache.Invalidate();
+        return (name, id);
     }
 
     private static string Digest(byte[] data) => "sha256:" + Convert.ToHexStringLower(SHA256.HashData(data));
@@ -275,5 +277,71 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
         var images = DB.HelmChartDockerImages_GetImages(feedId, chart.PUrl.Id);
         Assert.Equal(["nginx:1.25", "registry.example:5000/tools/busybox:1.36", "alpine:2.0"], images.Select(i => i.Repository_Name + ":" + i.Tag_Name));
         Assert.All(images, i => Assert.Equal(("web", "0.3.0", (int?)null), (i.Chart_Name, i.Chart_Version_Text, i.DockerFeed_Id)));
+    }
+
+    private async Task<string> PushImageAsync(string repository, string tag)
+    {
+        using var http = await this.RegistryClientAsync($"repository:{repository}:pull,push");
+        var layer = Tgz(("hello", "layer of " + tag));
+        var config = Config("linux");
+        await PushBlobMonolithicAsync(http, repository, layer);
+        await PushBlobMonolithicAsync(http, repository, config);
+        return await PutManifestAsync(http, repository, tag, DockerManifestType, Manifest(DockerManifestType, "application/vnd.docker.container.image.v1+json", config, "application/vnd.docker.image.rootfs.diff.tar.gzip", layer));
+    }
+
+    [Fact]
+    public async Task ContainersPagesShowRepositoriesImagesAndTags()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var digest = await PushImageAsync(feed + "/web/app", "1.0.0");
+        using var browser = await app.SignInAsync();
+
+        string[] pages =
+        [
+            .. new[] { "overview", "images", "tags" }.Select(p => $"containers/repositories/{feed}/web/app/{p}"),
+            .. new[] { "overview", "layers", "metadata", "history", "packages" }.Select(p => $"containers/tags/{feed}/web/app/1.0.0/{p}"),
+        ];
+        var failed = new List<string>();
+        foreach (var page in pages)
+        {
+            var response = await browser.GetAsync(page);
+            var text = await response.Content.ReadAsStringAsync();
+            if (response.StatusCode != HttpStatusCode.OK || !text.Contains("web/app"))
+                failed.Add($"{page}: {(int)response.StatusCode} {System.Text.RegularExpressions.Regex.Match(text, "(?s)<h2>\\(500.{0,1500}").Value}");
+        }
+        Assert.True(failed.Count == 0, string.Join("\n\n", failed));
+
+        // The containers list loads its rows as the browser's table does; the registry page renders
+        // its repository list in a second request.
+        var rows = await browser.PostAsync($"containers?FeedId={feedId}&__AhCallback=containers",
+            LicensedWebApplication.PageForm("", "ahTable", ("__AhEventArgument", """{"skip":0,"take":25,"orderBy":"Date","descending":true}""")));
+        Assert.Contains("web/app:1.0.0", await ReadAsync(rows, HttpStatusCode.OK));
+        var registry = await ReadAsync(await browser.GetAsync($"containers/registry?FeedId={feedId}"), HttpStatusCode.OK);
+        var list = System.Text.RegularExpressions.Regex.Match(registry, @"AhWeb\.PartialRender\('([^']+)'\)").Groups[1].Value;
+        Assert.Contains("web/app", await ReadAsync(await browser.GetAsync($"containers/registry?FeedId={feedId}&__AhPartialRender={list}"), HttpStatusCode.OK));
+    }
+
+    [Fact]
+    public async Task ContainersApiListsAddsAndDeletesTags()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var digest = await PushImageAsync(feed + "/api/app", "1.0.0");
+        var other = await PushImageAsync(feed + "/api/app", "2.0.0");
+        using var http = this.Client();
+        http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+
+        await ReadAsync(await http.PostAsync($"api/containers/tags/add?feed={feed}&repo=api/app&tag=stable&target=1.0.0", null), HttpStatusCode.Created);
+        // The same tag again is redundant; pointing it elsewhere needs force.
+        Assert.Equal("Exists", await ReadAsync(await http.PostAsync($"api/containers/tags/add?feed={feed}&repo=api/app&tag=stable&target={digest}", null), HttpStatusCode.OK));
+        await ReadAsync(await http.PostAsync($"api/containers/tags/add?feed={feed}&repo=api/app&tag=stable&target=2.0.0", null), HttpStatusCode.Conflict);
+
+        var tags = JsonDocument.Parse(await ReadAsync(await http.GetAsync($"api/containers/tags/list?feed={feed}&repo=api/app"), HttpStatusCode.OK)).RootElement.EnumerateArray().ToList();
+        Assert.Equal([("1.0.0", digest), ("2.0.0", other), ("stable", digest)], tags.Select(t => (t.GetProperty("tag").GetString(), t.GetProperty("digest").GetString())));
+
+        await ReadAsync(await http.PostAsync($"api/containers/tags/delete?feed={feed}&repo=api/app&tag=stable", null), HttpStatusCode.OK);
+        await ReadAsync(await http.PostAsync($"api/containers/tags/delete?feed={feed}&repo=api/app&tag=stable", null), HttpStatusCode.NotFound);
+        await ReadAsync(await http.PostAsync($"api/containers/images/delete?feed={feed}&repo=api/app&digest={other}", null), HttpStatusCode.OK);
+        Assert.Equal(["1.0.0"], DB.DockerImages_GetTags(feedId, "api/app").Select(t => t.Tag_Name));
+        Assert.Equal(digest, Assert.Single(DB.DockerImages_GetImages(feedId, "api/app")).Image_Digest);
     }
 }
