@@ -226,6 +226,41 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
         Assert.Equal(["multi"], JsonDocument.Parse(await ReadAsync(await http.GetAsync($"v2/{repository}/tags/list"), HttpStatusCode.OK)).RootElement.GetProperty("tags").EnumerateArray().Select(t => t.GetString()!));
     }
 
+    [Fact]
+    public async Task RegistryRefusesWhatTheFeedDoesNotAllow()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { EnableStrictVersioning = true, BlockExternalLayers = true });
+        var repository = feed + "/rules";
+        using var http = await this.RegistryClientAsync($"repository:{repository}:pull,push");
+
+        // A blob whose bytes do not hash to the digest given is not stored.
+        var start = await http.PostAsync($"v2/{repository}/blobs/uploads/", new ByteArrayContent([]));
+        var wrong = await http.PutAsync(start.Headers.Location + "?digest=" + Digest([1, 2, 3]), new ByteArrayContent([4, 5, 6]));
+        Assert.Contains("DIGEST_INVALID", await ReadAsync(wrong, HttpStatusCode.BadRequest));
+        Assert.Contains("BLOB_UNKNOWN", await ReadAsync(await http.GetAsync($"v2/{repository}/blobs/{Digest([4, 5, 6])}"), HttpStatusCode.NotFound));
+        Assert.Contains("UNKNOWN", await ReadAsync(await http.GetAsync("v2/nosuchfeed/rules/tags/list"), HttpStatusCode.BadRequest));
+
+        var layer = Tgz(("rules", "rules"));
+        var config = Config("linux");
+        await PushBlobMonolithicAsync(http, repository, layer);
+        await PushBlobMonolithicAsync(http, repository, config);
+        var manifest = Manifest(DockerManifestType, "application/vnd.docker.container.image.v1+json", config, "application/vnd.docker.image.rootfs.diff.tar.gzip", layer);
+
+        // Strict versioning takes semantic versions only, and keeps the alias tags of the newest.
+        var content = new ByteArrayContent(manifest);
+        content.Headers.ContentType = new MediaTypeHeaderValue(DockerManifestType);
+        Assert.Contains("TAG_INVALID", await ReadAsync(await http.PutAsync($"v2/{repository}/manifests/latest", content), HttpStatusCode.BadRequest));
+        var digest = await PutManifestAsync(http, repository, "1.2.0", DockerManifestType, manifest);
+        Assert.All(DB.DockerImages_GetTags(feedId, "rules"), t => Assert.Equal(digest, t.Image_Digest));
+        Assert.Equal(["1", "1.2", "1.2.0", "latest", "latest-unstable"], DB.DockerImages_GetTags(feedId, "rules").Select(t => t.Tag_Name));
+        Assert.Equal("1.2.0", DB.DockerImages_GetImage(feedId, "rules", digest).Canonical_Tag_Name);
+
+        // Layers kept elsewhere (with URLs) are refused.
+        var external = Encoding.UTF8.GetString(manifest).Replace("\"layers\":[{", "\"layers\":[{\"urls\":[\"https://example.invalid/layer\"],");
+        content = new ByteArrayContent(Encoding.UTF8.GetBytes(external));
+        Assert.Contains("external layers", await ReadAsync(await http.PutAsync($"v2/{repository}/manifests/1.3.0", content), HttpStatusCode.BadRequest));
+    }
+
     private static byte[] Chart(string name, string version, string values = "") => Tgz(
         ($"{name}/Chart.yaml", $"apiVersion: v2\nname: {name}\nversion: {version}\nappVersion: \"2.0\"\ndescription: The {name} chart\n"),
         ($"{name}/values.yaml", values),
