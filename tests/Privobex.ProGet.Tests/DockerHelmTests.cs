@@ -379,4 +379,32 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
         Assert.Equal(["1.0.0"], DB.DockerImages_GetTags(feedId, "api/app").Select(t => t.Tag_Name));
         Assert.Equal(digest, Assert.Single(DB.DockerImages_GetImages(feedId, "api/app")).Image_Digest);
     }
+
+    private static string Name(string html, string tagPattern) => System.Text.RegularExpressions.Regex.Match(System.Text.RegularExpressions.Regex.Match(html, tagPattern).Value, "name=\"([^\"]+)\"").Groups[1].Value;
+    private static string ButtonId(string html, string text) => System.Text.RegularExpressions.Regex.Match(html, $"<a id=\"(ah\\d+)\"[^>]*>{text}</a>").Groups[1].Value;
+
+    [Fact]
+    public async Task TagAndRepositoryDeletePages()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        await PushImageAsync(feed + "/page/app", "1.0.0");
+        var kept = await PushImageAsync(feed + "/page/app", "2.0.0");
+        var repositoryId = DB.DockerImages_GetRepositoryByName(feedId, "page/app").DockerRepository_Id;
+        using var browser = await app.SignInAsync();
+
+        // Delete tag 1.0.0 and its image, as the modal's form posts it.
+        var url = $"docker-pages/tags/delete?RepositoryId={repositoryId}&InitialTags=1.0.0";
+        var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        var delete = await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Delete Tags"), "click",
+            (Name(html, "<select [^>]*multiple[^>]*>"), "1.0.0"), (Name(html, "<input [^>]*type=\"checkbox\"[^>]*>"), "on")));
+        await ReadAsync(delete, HttpStatusCode.OK);
+        Assert.Equal(["2.0.0"], DB.DockerImages_GetTags(feedId, "page/app").Select(t => t.Tag_Name));
+        Assert.Equal(kept, Assert.Single(DB.DockerImages_GetImages(feedId, "page/app")).Image_Digest);
+
+        url = $"docker-pages/repositories/delete?RepositoryId={repositoryId}";
+        html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Delete Repository"), "click")), HttpStatusCode.OK);
+        Assert.Null(DB.DockerImages_GetRepositoryByName(feedId, "page/app"));
+        Assert.Empty(DB.DockerImages_GetImages(feedId, "page/app"));
+    }
 }
