@@ -407,4 +407,22 @@ public sealed class DockerHelmTests(LicensedWebApplication app) : IClassFixture<
         Assert.Null(DB.DockerImages_GetRepositoryByName(feedId, "page/app"));
         Assert.Empty(DB.DockerImages_GetImages(feedId, "page/app"));
     }
+
+    [Fact]
+    public async Task GarbageCollectionDeletesOnlyUnreferencedBlobs()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        await PushImageAsync(feed + "/gc/app", "1.0.0");
+        using (var http = await this.RegistryClientAsync($"repository:{feed}/gc/app:push"))
+            await PushBlobMonolithicAsync(http, feed + "/gc/app", [7, 7, 7]);
+        Assert.Equal(3, DB.DockerBlobs_GetBlobs(feedId).Count);
+
+        await DockerFeed.GarbageCollectAsync(feedId, Privobex.Diagnostics.LogSink.Null);
+
+        var image = DB.DockerImages_GetImage(feedId, "gc/app", "1.0.0");
+        Assert.Equal(new[] { image.ContainerConfigBlob_Digest, Assert.Single(DB.DockerImages_GetImageLayers(image.DockerImage_Id)).Blob_Digest }.Order(), DB.DockerBlobs_GetBlobs(feedId).Select(b => b.Blob_Digest).Order());
+        using var dockerFeed = DockerFeed.GetDockerFeed(feedId)!;
+        Assert.False(await dockerFeed.HasBlobAsync(DockerDigest.Parse(Digest([7, 7, 7]))));
+        Assert.Equal(image.DockerImage_Size, await ((Feeds.IRetentionFeed)dockerFeed).GetFeedSizeAsync(default));
+    }
 }
