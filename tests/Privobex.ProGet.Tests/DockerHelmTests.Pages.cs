@@ -1,0 +1,182 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Feeds.Docker;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// Helm charts, the containers pages and /api/containers, and garbage collection of blobs.
+/// </summary>
+public sealed partial class DockerHelmTests
+{
+    private static byte[] Chart(string name, string version, string values = "") => Tgz(
+        ($"{name}/Chart.yaml", $"apiVersion: v2\nname: {name}\nversion: {version}\nappVersion: \"2.0\"\ndescription: The {name} chart\n"),
+        ($"{name}/values.yaml", values),
+        ($"{name}/templates/deployment.yaml", "kind: Deployment\n"));
+
+    [Fact]
+    public async Task UploadListDownloadAndDeleteAChart()
+    {
+        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        using var http = this.Client(AdminBasic);
+        var chart = Chart("hello", "0.1.0");
+
+        // curl --upload-file hello-0.1.0.tgz, as the feed's push page says.
+        await ReadAsync(await http.PutAsync($"helm/{feed}/hello-0.1.0.tgz", new ByteArrayContent(chart)), HttpStatusCode.Created);
+        await ReadAsync(await http.PutAsync($"helm/{feed}/hello-0.2.0.tgz", new ByteArrayContent(Chart("hello", "0.2.0"))), HttpStatusCode.Created);
+
+        var index = new YamlDotNet.RepresentationModel.YamlStream();
+        index.Load(new StringReader(await ReadAsync(await http.GetAsync($"helm/{feed}/index.yaml"), HttpStatusCode.OK)));
+        var entries = (YamlDotNet.RepresentationModel.YamlSequenceNode)index.Documents[0].RootNode["entries"]["hello"];
+        Assert.Equal(["0.2.0", "0.1.0"], entries.Select(e => e["version"].ToString()));
+        var entry = entries[1];
+        Assert.Equal("The hello chart", entry["description"].ToString());
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(chart)), entry["digest"].ToString());
+        var url = ((YamlDotNet.RepresentationModel.YamlSequenceNode)entry["urls"])[0].ToString();
+
+        Assert.Equal(chart, await (await http.GetAsync($"helm/{feed}/{url}")).Content.ReadAsByteArrayAsync());
+        Assert.Equal(chart.Length, Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId, null, "helm", null, "hello"), v => v.Package_Version == "0.1.0").Package_Size);
+
+        await ReadAsync(await http.DeleteAsync($"helm/{feed}/package/hello/0.1.0"), HttpStatusCode.OK);
+        Assert.DoesNotContain("0.1.0", await ReadAsync(await http.GetAsync($"helm/{feed}/index.yaml"), HttpStatusCode.OK));
+        await ReadAsync(await http.GetAsync($"helm/{feed}/{url}"), HttpStatusCode.NotFound);
+        Assert.Equal("0.2.0", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId, null, "helm", null, "hello")).Package_Version);
+    }
+
+    [Fact]
+    public async Task TheImagesAChartNamesAreRecorded()
+    {
+        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        using var http = this.Client(AdminBasic);
+        var values = "image:\n  repository: nginx\n  tag: \"1.25\"\nsidecar:\n  image: registry.example:5000/tools/busybox:1.36\nworker:\n  image: alpine\n";
+        await ReadAsync(await http.PutAsync($"helm/{feed}/web-0.3.0.tgz", new ByteArrayContent(Chart("web", "0.3.0", values))), HttpStatusCode.Created);
+
+        // What the metadata rebuild does for each chart; a second scan replaces the first one's rows.
+        using var helm = new Feeds.Helm.HelmFeed(DB.Feeds_GetFeed(feedId));
+        var chart = Assert.Single(helm.EnumerateAllLocalCharts());
+        await Executions.RebuildHelmChartMetadataExecution.ScanChartContainerImagesAsync(helm, chart, default);
+        await Executions.RebuildHelmChartMetadataExecution.ScanChartContainerImagesAsync(helm, chart, default);
+
+        var images = DB.HelmChartDockerImages_GetImages(feedId, chart.PUrl.Id);
+        Assert.Equal(["nginx:1.25", "registry.example:5000/tools/busybox:1.36", "alpine:2.0"], images.Select(i => i.Repository_Name + ":" + i.Tag_Name));
+        Assert.All(images, i => Assert.Equal(("web", "0.3.0", (int?)null), (i.Chart_Name, i.Chart_Version_Text, i.DockerFeed_Id)));
+    }
+
+    private async Task<string> PushImageAsync(string repository, string tag)
+    {
+        using var http = await this.RegistryClientAsync($"repository:{repository}:pull,push");
+        var layer = Tgz(("hello", "layer of " + tag));
+        var config = Config("linux");
+        await PushBlobMonolithicAsync(http, repository, layer);
+        await PushBlobMonolithicAsync(http, repository, config);
+        return await PutManifestAsync(http, repository, tag, DockerManifestType, Manifest(DockerManifestType, "application/vnd.docker.container.image.v1+json", config, "application/vnd.docker.image.rootfs.diff.tar.gzip", layer));
+    }
+
+    [Fact]
+    public async Task ContainersPagesShowRepositoriesImagesAndTags()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var digest = await PushImageAsync(feed + "/web/app", "1.0.0");
+        using var browser = await app.SignInAsync();
+
+        string[] pages =
+        [
+            .. new[] { "overview", "images", "tags" }.Select(p => $"containers/repositories/{feed}/web/app/{p}"),
+            .. new[] { "overview", "layers", "metadata", "history", "packages" }.Select(p => $"containers/tags/{feed}/web/app/1.0.0/{p}"),
+        ];
+        var failed = new List<string>();
+        foreach (var page in pages)
+        {
+            var response = await browser.GetAsync(page);
+            var text = await response.Content.ReadAsStringAsync();
+            if (response.StatusCode != HttpStatusCode.OK || !text.Contains("web/app"))
+                failed.Add($"{page}: {(int)response.StatusCode} {System.Text.RegularExpressions.Regex.Match(text, "(?s)<h2>\\(500.{0,1500}").Value}");
+        }
+        Assert.True(failed.Count == 0, string.Join("\n\n", failed));
+
+        // The containers list loads its rows as the browser's table does; the registry page renders
+        // its repository list in a second request.
+        var rows = await browser.PostAsync($"containers?FeedId={feedId}&__AhCallback=containers",
+            LicensedWebApplication.PageForm("", "ahTable", ("__AhEventArgument", """{"skip":0,"take":25,"orderBy":"Date","descending":true}""")));
+        Assert.Contains("web/app:1.0.0", await ReadAsync(rows, HttpStatusCode.OK));
+        var registry = await ReadAsync(await browser.GetAsync($"containers/registry?FeedId={feedId}"), HttpStatusCode.OK);
+        var list = System.Text.RegularExpressions.Regex.Match(registry, @"AhWeb\.PartialRender\('([^']+)'\)").Groups[1].Value;
+        Assert.Contains("web/app", await ReadAsync(await browser.GetAsync($"containers/registry?FeedId={feedId}&__AhPartialRender={list}"), HttpStatusCode.OK));
+    }
+
+    [Fact]
+    public async Task ContainersApiListsAddsAndDeletesTags()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var digest = await PushImageAsync(feed + "/api/app", "1.0.0");
+        var other = await PushImageAsync(feed + "/api/app", "2.0.0");
+        using var http = this.Client();
+        http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+
+        await ReadAsync(await http.PostAsync($"api/containers/tags/add?feed={feed}&repo=api/app&tag=stable&target=1.0.0", null), HttpStatusCode.Created);
+        // The same tag again is redundant; pointing it elsewhere needs force.
+        Assert.Equal("Exists", await ReadAsync(await http.PostAsync($"api/containers/tags/add?feed={feed}&repo=api/app&tag=stable&target={digest}", null), HttpStatusCode.OK));
+        await ReadAsync(await http.PostAsync($"api/containers/tags/add?feed={feed}&repo=api/app&tag=stable&target=2.0.0", null), HttpStatusCode.Conflict);
+
+        var tags = JsonDocument.Parse(await ReadAsync(await http.GetAsync($"api/containers/tags/list?feed={feed}&repo=api/app"), HttpStatusCode.OK)).RootElement.EnumerateArray().ToList();
+        Assert.Equal([("1.0.0", digest), ("2.0.0", other), ("stable", digest)], tags.Select(t => (t.GetProperty("tag").GetString(), t.GetProperty("digest").GetString())));
+
+        await ReadAsync(await http.PostAsync($"api/containers/tags/delete?feed={feed}&repo=api/app&tag=stable", null), HttpStatusCode.OK);
+        await ReadAsync(await http.PostAsync($"api/containers/tags/delete?feed={feed}&repo=api/app&tag=stable", null), HttpStatusCode.NotFound);
+        await ReadAsync(await http.PostAsync($"api/containers/images/delete?feed={feed}&repo=api/app&digest={other}", null), HttpStatusCode.OK);
+        Assert.Equal(["1.0.0"], DB.DockerImages_GetTags(feedId, "api/app").Select(t => t.Tag_Name));
+        Assert.Equal(digest, Assert.Single(DB.DockerImages_GetImages(feedId, "api/app")).Image_Digest);
+    }
+
+    private static string Name(string html, string tagPattern) => System.Text.RegularExpressions.Regex.Match(System.Text.RegularExpressions.Regex.Match(html, tagPattern).Value, "name=\"([^\"]+)\"").Groups[1].Value;
+    private static string ButtonId(string html, string text) => System.Text.RegularExpressions.Regex.Match(html, $"<a id=\"(ah\\d+)\"[^>]*>{text}</a>").Groups[1].Value;
+
+    [Fact]
+    public async Task TagAndRepositoryDeletePages()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        await PushImageAsync(feed + "/page/app", "1.0.0");
+        var kept = await PushImageAsync(feed + "/page/app", "2.0.0");
+        var repositoryId = DB.DockerImages_GetRepositoryByName(feedId, "page/app").DockerRepository_Id;
+        using var browser = await app.SignInAsync();
+
+        // Delete tag 1.0.0 and its image, as the modal's form posts it.
+        var url = $"docker-pages/tags/delete?RepositoryId={repositoryId}&InitialTags=1.0.0";
+        var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        var delete = await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Delete Tags"), "click",
+            (Name(html, "<select [^>]*multiple[^>]*>"), "1.0.0"), (Name(html, "<input [^>]*type=\"checkbox\"[^>]*>"), "on")));
+        await ReadAsync(delete, HttpStatusCode.OK);
+        Assert.Equal(["2.0.0"], DB.DockerImages_GetTags(feedId, "page/app").Select(t => t.Tag_Name));
+        Assert.Equal(kept, Assert.Single(DB.DockerImages_GetImages(feedId, "page/app")).Image_Digest);
+
+        url = $"docker-pages/repositories/delete?RepositoryId={repositoryId}";
+        html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Delete Repository"), "click")), HttpStatusCode.OK);
+        Assert.Null(DB.DockerImages_GetRepositoryByName(feedId, "page/app"));
+        Assert.Empty(DB.DockerImages_GetImages(feedId, "page/app"));
+    }
+
+    [Fact]
+    public async Task GarbageCollectionDeletesOnlyUnreferencedBlobs()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        await PushImageAsync(feed + "/gc/app", "1.0.0");
+        using (var http = await this.RegistryClientAsync($"repository:{feed}/gc/app:push"))
+            await PushBlobMonolithicAsync(http, feed + "/gc/app", [7, 7, 7]);
+        Assert.Equal(3, DB.DockerBlobs_GetBlobs(feedId).Count);
+
+        await DockerFeed.GarbageCollectAsync(feedId, Privobex.Diagnostics.LogSink.Null);
+
+        var image = DB.DockerImages_GetImage(feedId, "gc/app", "1.0.0");
+        Assert.Equal(new[] { image.ContainerConfigBlob_Digest, Assert.Single(DB.DockerImages_GetImageLayers(image.DockerImage_Id)).Blob_Digest }.Order(), DB.DockerBlobs_GetBlobs(feedId).Select(b => b.Blob_Digest).Order());
+        using var dockerFeed = DockerFeed.GetDockerFeed(feedId)!;
+        Assert.False(await dockerFeed.HasBlobAsync(DockerDigest.Parse(Digest([7, 7, 7]))));
+        Assert.Equal(image.DockerImage_Size, await ((Feeds.IRetentionFeed)dockerFeed).GetFeedSizeAsync(default));
+    }
+}
