@@ -98,6 +98,20 @@ public sealed partial class DockerHelmTests
             if (response.StatusCode != HttpStatusCode.OK || !text.Contains("web/app"))
                 failed.Add($"{page}: {(int)response.StatusCode} {System.Text.RegularExpressions.Regex.Match(text, "(?s)<h2>\\(500.{0,1500}").Value}");
         }
+        var repositoryId = DB.DockerImages_GetRepositoryByName(feedId, "web/app").DockerRepository_Id;
+        string[] forms =
+        [
+            $"docker-pages/push-image?FeedId={feedId}", $"docker-pages/pull-tag?FeedId={feedId}&Repository=web/app&Tag=1.0.0",
+            $"docker-pages/tags/promote?RepositoryId={repositoryId}&Tag=1.0.0",
+            .. new[] { "blob-storage", "external-layers", "layer-scanning", "versioning" }.Select(p => $"administration/feeds/docker/configure-{p}?FeedId={feedId}"),
+        ];
+        foreach (var page in forms)
+        {
+            var response = await browser.GetAsync(page);
+            var text = await response.Content.ReadAsStringAsync();
+            if (response.StatusCode != HttpStatusCode.OK)
+                failed.Add($"{page}: {(int)response.StatusCode} {response.Headers.Location} {System.Text.RegularExpressions.Regex.Match(text, "(?s)<h2>\\(500.{0,1500}").Value}");
+        }
         Assert.True(failed.Count == 0, string.Join("\n\n", failed));
 
         // The containers list loads its rows as the browser's table does; the registry page renders
