@@ -200,6 +200,9 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
         Assert.Equal(repository, tags.GetProperty("name").GetString());
         Assert.Equal(["1.0.0", "multi"], tags.GetProperty("tags").EnumerateArray().Select(t => t.GetString()!));
 
+        var catalog = JsonDocument.Parse(await ReadAsync(await http.GetAsync("v2/_catalog"), HttpStatusCode.OK)).RootElement;
+        Assert.Contains(repository, catalog.GetProperty("repositories").EnumerateArray().Select(r => r.GetString()));
+
         foreach (var (reference, bytes, type, digest) in new[] { ("1.0.0", dockerManifest, DockerManifestType, dockerDigest), (ociDigest, ociManifest, OciManifestType, ociDigest), ("multi", index, OciIndexType, indexDigest) })
         {
             var get = await GetManifestAsync(http, repository, reference);
