@@ -78,6 +78,23 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
     }
 
     [Fact]
+    public async Task ManualDownloadRecordShowsOnTheUsagePage()
+    {
+        var feed = CreateFeed(FeedFeatures.PackageDownloadStatistics);
+        await AddPackageAsync(feed, "counted", "1.0.0");
+        using var http = await app.SignInAsync();
+
+        var url = $"packages/add-download?FeedId={FeedIdOf(feed)}&PackageId=counted&Version=1.0.0";
+        var page = await GetPageAsync(http, url);
+        var inputs = Regex.Matches(page, @"<input[^>]*type=""text""[^>]*>").Select(m => Attribute(m.Value, "name")).ToList();
+        await PostButtonAsync(http, url, "Add Manual Download", page, (inputs[0], "tester"), (inputs[1], "127.0.0.5"), (inputs[2], "curl"));
+
+        var usage = await GetPageAsync(http, $"feeds/{feed}/counted/1.0.0/usage");
+        Assert.Contains("tester", usage);
+        Assert.Contains("127.0.0.5", usage);
+    }
+
+    [Fact]
     public async Task OverridePageSetsTheVersionsMetadata()
     {
         var feed = CreateFeed();
@@ -375,10 +392,10 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
     /// <summary>
     /// A Universal feed made as the create-feed page makes it.
     /// </summary>
-    private static string CreateFeed()
+    private static string CreateFeed(FeedFeatures features = 0)
     {
         var name = "upack-" + Interlocked.Increment(ref feedCounter) + "-" + Guid.NewGuid().ToString("N")[..6];
-        Feed.CreateNewFeed(name, "Universal", new FeedConfig { FeedUsage = FeedUsage.PrivateOnly });
+        Feed.CreateNewFeed(name, "Universal", new FeedConfig { FeedUsage = FeedUsage.PrivateOnly, FeedFeatures = features });
         FeedCache.Invalidate();
         return name;
     }
