@@ -61,7 +61,7 @@ public sealed class VsixOpenVsxAssetsPagesTests(LicensedWebApplication app) : IC
         => System.Text.RegularExpressions.Regex.Match(html, "<input[^>]*type=\"text\"[^>]*id=\"(ah\\d+)\"|<input[^>]*id=\"(ah\\d+)\"[^>]*type=\"text\"").Groups.Values.Skip(1).First(g => g.Success).Value;
 
     /// <summary>
-    /// The other pages of these feeds open (the upload-large-asset page lacks its client template).
+    /// The other pages of these feeds open.
     /// </summary>
     [Fact]
     public async Task PagesOpen()
@@ -86,7 +86,7 @@ public sealed class VsixOpenVsxAssetsPagesTests(LicensedWebApplication app) : IC
             $"asset-properties/edit-metadata?FeedId={assetFeedId}&AssetItemId={fileId}", $"asset-properties/import-archive?FeedId={assetFeedId}&Path=docs",
             $"asset-properties/move-asset?FeedId={assetFeedId}&Path=docs/a.txt", $"asset-properties/rename?FeedId={assetFeedId}&Path=docs/a.txt",
             $"asset-properties/cache-header?FeedId={assetFeedId}&AssetItemId={fileId}", $"asset-properties/content-type?FeedId={assetFeedId}&AssetItemId={fileId}",
-            $"asset-properties/upload-using-api?FeedId={assetFeedId}&Path=docs",
+            $"asset-properties/upload-using-api?FeedId={assetFeedId}&Path=docs", $"asset-properties/upload-large-asset?FeedId={assetFeedId}&Path=docs",
             $"asset-properties/bulk-move-asset?FeedId={assetFeedId}&Values={fileId}",
             $"administration/feeds/asset/configure-versioning?FeedId={assetFeedId}", $"administration/feeds/asset/set-case-sensitivity?FeedId={assetFeedId}",
             $"vsix-packages/add-package?FeedId={vsixFeedId}", $"vsix-packages/add-package/upload?FeedId={vsixFeedId}", $"vsix-packages/add-package/powershell?FeedId={vsixFeedId}",
