@@ -1,5 +1,6 @@
 -- The secured tasks (Tasks), one row per value of the ProGetSecuredTask enum
--- (001 src/Privobex/Security/ProGetSecuredTask.cs), Task_Id being the enum value; the feed tasks
+-- (001 src/Privobex/Security/ProGetSecuredTask.cs), Task_Id being the enum value, named Heading_Name
+-- as the task editor (roles/edit) groups them under their heading; the feed tasks
 -- (1-9 and 28) can be granted for one feed or feed group. `proget resetadminpassword` gives all of
 -- them to the Administer role.
 
@@ -10,23 +11,23 @@ VALUES
     (true, 3, 'Feeds_DeletePackage'),
     (true, 4, 'Feeds_AddPackage'),
     (true, 5, 'Feeds_Pull'),
-    (true, 6, 'UnlistPackages'),
+    (true, 6, 'Feeds_UnlistPackages'),
     (true, 7, 'Feeds_ManageFeed'),
-    (true, 8, 'RepackagePackages'),
+    (true, 8, 'Feeds_RepackagePackages'),
     (true, 9, 'Feeds_OverwritePackage'),
     (false, 10, 'Feeds_Admin'),
-    (false, 11, 'ManageConnectors'),
+    (false, 11, 'Feeds_ManageConnectors'),
     (false, 12, 'Admin_ConfigureProGet'),
-    (false, 13, 'ManageSecurity'),
-    (false, 14, 'ManageCredentials'),
-    (false, 15, 'ManageReplication'),
-    (false, 16, 'ViewProjects'),
-    (false, 17, 'ManageProjects'),
-    (false, 18, 'ManageLicenses'),
-    (false, 19, 'ManagePolicies'),
-    (false, 20, 'ViewVulnerabilities'),
-    (false, 21, 'VulnerabilityAssess'),
-    (true, 28, 'PromotePackage')
+    (false, 13, 'Admin_ManageSecurity'),
+    (false, 14, 'Admin_ManageCredentials'),
+    (false, 15, 'Admin_ManageReplication'),
+    (false, 16, 'Projects_ViewProjects'),
+    (false, 17, 'Projects_ManageProjects'),
+    (false, 18, 'Policies_ManageLicenses'),
+    (false, 19, 'Policies_ManagePolicies'),
+    (false, 20, 'Vulnerabilities_ViewVulnerabilities'),
+    (false, 21, 'Vulnerabilities_AssessVulnerabilities'),
+    (true, 28, 'Feeds_PromotePackage')
 ON CONFLICT ON CONSTRAINT "PK__Tasks"
 DO UPDATE SET "Task_Name" = EXCLUDED."Task_Name",
               "Feed_Scopeable_Indicator" = EXCLUDED."Feed_Scopeable_Indicator";

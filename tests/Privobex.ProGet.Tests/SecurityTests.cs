@@ -1,6 +1,10 @@
+using System.IO.Compression;
 using System.Net;
 using System.Text.RegularExpressions;
 using Privobex.ProGet.Data;
+using Privobex.ProGet.Extensions.UserDirectories;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Feeds.Universal;
 
 namespace Privobex.ProGet.Tests;
 
@@ -41,6 +45,88 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
         var login = await gone.PostAsync("log-in", LicensedWebApplication.PageForm("proget-login-button", "click", ("proget-login-user", "jdoe"), ("proget-login-password", "s3cret!")));
         Assert.NotEqual(HttpStatusCode.Found, login.StatusCode);
     }
+
+    [Fact]
+    public async Task ViewAndDownloadOnOneFeedLetsTheUserDownloadThereOnly()
+    {
+        using var admin = await app.SignInAsync();
+        var roleId = await CreateRoleAsync(admin, "View & Download Packages", "View Feed", "Download Package");
+        var (allowed, other) = (await CreateFeedWithPackageAsync(), await CreateFeedWithPackageAsync());
+        await CreateUserAsync("viewer");
+
+        var page = await GetPageAsync(admin, "administration/security/privileges/add?GrantDeny=G");
+        var fields = FieldNames(page);
+        // Type, user, group, feed or group, tasks.
+        await PostButtonAsync(admin, "administration/security/privileges/add?GrantDeny=G", page, "Save Privilege", (fields[0], "U"), (fields[1], "viewer"), (fields[3], allowed.Id.ToString()), (fields[4], "View & Download Packages"));
+        var privilege = DB.Security_GetPrivileges().Single(p => p.Principal_Name == "viewer");
+        Assert.Equal((roleId, allowed.Id, "U", "G"), (privilege.Role_Id, privilege.Feed_Id, privilege.PrincipalType_Code, privilege.PrivilegeType_Code));
+        Assert.Contains("viewer", await GetPageAsync(admin, "administration/security/tasks"));
+
+        using var viewer = await app.SignInAsync("viewer", "pw");
+        Assert.Equal(HttpStatusCode.OK, (await viewer.GetAsync(DownloadUrl(allowed))).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await viewer.GetAsync(DownloadUrl(other))).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await viewer.GetAsync("administration/security/users")).StatusCode);
+        page = await GetPageAsync(admin, "administration/security/privileges/view-effective");
+        fields = FieldNames(page);
+        // Type, user, group, feed.
+        var effective = await PostButtonAsync(admin, "administration/security/privileges/view-effective", page, "View Privileges", (fields[0], "U"), (fields[1], "viewer"), (fields[3], allowed.Id.ToString()));
+        // The two tasks of the role, listed under the enum's names.
+        Assert.Equal(2, Regex.Match(effective, @"<ul class=""block-list"">(.*?)</ul>").Groups[1].Value.Split("<li>").Length - 1);
+
+        // The badge's delete button on the tasks page removes the privilege.
+        await RemovePrivilegeAsync(admin, privilege.Privilege_Id);
+        Assert.DoesNotContain(DB.Security_GetPrivileges(), p => p.Principal_Name == "viewer");
+        Assert.NotEqual(HttpStatusCode.OK, (await viewer.GetAsync(DownloadUrl(allowed))).StatusCode);
+
+        await PostButtonAsync(admin, $"administration/security/roles/delete?RoleId={roleId}", null, "Delete Task");
+        Assert.DoesNotContain(DB.Security_GetRoles(), r => r.Role_Id == roleId);
+    }
+
+    /// <summary>
+    /// Creates a task (a role) on roles/edit with the tasks whose boxes carry the given labels.
+    /// </summary>
+    private static async Task<int> CreateRoleAsync(HttpClient admin, string name, params string[] taskLabels)
+    {
+        var page = await GetPageAsync(admin, "administration/security/privileges/roles/edit");
+        var fields = FieldNames(page);
+        var boxes = taskLabels.Select(l => (Regex.Match(page, @"<input[^>]*\bname=""([^""]+)""[^>]*>\s*<label[^>]*>" + Regex.Escape(l) + "<").Groups[1].Value, "true"));
+        await PostButtonAsync(admin, "administration/security/privileges/roles/edit", page, "Create Task", [(fields[0], name), (fields[1], ""), .. boxes]);
+        return DB.Security_GetRoles().Single(r => r.Role_Name == name).Role_Id;
+    }
+
+    private static async Task<(string Name, int Id)> CreateFeedWithPackageAsync()
+    {
+        var name = "sec" + Guid.NewGuid().ToString("N")[..8];
+        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
+        var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+        using (var manifest = new StreamWriter(archive.CreateEntry("upack.json").Open()))
+            manifest.Write("{\"group\":\"acme\",\"name\":\"tool\",\"version\":\"1.0.0\"}");
+        zip.Position = 0;
+        using var feed = (UPackFeed)Feed.GetFeed(DB.Feeds_GetFeed(null, name)!);
+        await feed.AddPackageAsync(zip);
+        return (name, id);
+    }
+
+    private static async Task CreateUserAsync(string name, string password = "pw", string? groupsXml = null)
+    {
+        DB.Users_CreateOrUpdateUser(name, name, null, groupsXml);
+        BuiltInUserDirectory.SetPassword(name, password);
+        await Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The delete button of a principal's badge on the tasks page (an ajax call).
+    /// </summary>
+    private static async Task RemovePrivilegeAsync(HttpClient admin, int privilegeId)
+    {
+        var page = await GetPageAsync(admin, "administration/security/tasks");
+        var url = Regex.Matches(page, @"onclick=""([^""]*)""").Select(m => Regex.Match(WebUtility.HtmlDecode(m.Groups[1].Value), @"fetch\((""(?:[^""\\]|\\.)*"")")).Where(m => m.Success)
+            .Select(m => System.Text.Json.JsonSerializer.Deserialize<string>(m.Groups[1].Value)!).Single(u => u.EndsWith("=" + privilegeId));
+        await ReadOkAsync(await admin.PostAsync(url.TrimStart('/'), null), "POST " + url);
+    }
+
+    private static string DownloadUrl((string Name, int Id) feed) => $"upack/{feed.Name}/download/acme/tool/1.0.0";
 
     private static async Task<string> GetPageAsync(HttpClient http, string url) => await ReadOkAsync(await http.GetAsync(url), "GET " + url);
 
