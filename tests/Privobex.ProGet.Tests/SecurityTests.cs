@@ -5,6 +5,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Extensions.UserDirectories;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Universal;
+using Privobex.ProGet.Web.Security;
 
 namespace Privobex.ProGet.Tests;
 
@@ -80,6 +81,45 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
 
         await PostButtonAsync(admin, $"administration/security/roles/delete?RoleId={roleId}", null, "Delete Task");
         Assert.DoesNotContain(DB.Security_GetRoles(), r => r.Role_Id == roleId);
+    }
+
+    [Fact]
+    public async Task GrantOnAFeedGroupReachesItsFeedsAndADenyOnTheFeedOverridesIt()
+    {
+        var roleId = DB.Security_CreateOrUpdateRole(null, "Download (group test)", null, "1,2")!.Value;
+        var (grouped, ungrouped) = (await CreateFeedWithPackageAsync(), await CreateFeedWithPackageAsync());
+        var groupId = DB.FeedGroups_CreateOrUpdateGroup("group" + grouped.Name)!.Value;
+        DB.Feeds_SetFeedGroup(grouped.Id, groupId);
+        FeedCache.Invalidate();
+        await CreateUserAsync("member", groupsXml: "<groups><group>devs</group></groups>");
+        DB.Security_AddPrivilege(null, "devs", "G", roleId, null, groupId, "G");
+        WebSecurity.ClearCache();
+
+        using var member = await app.SignInAsync("member", "pw");
+        Assert.Equal(HttpStatusCode.OK, (await member.GetAsync(DownloadUrl(grouped))).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await member.GetAsync(DownloadUrl(ungrouped))).StatusCode);
+
+        DB.Security_AddPrivilege(null, "member", "U", roleId, grouped.Id, null, "D");
+        WebSecurity.ClearCache();
+        Assert.NotEqual(HttpStatusCode.OK, (await member.GetAsync(DownloadUrl(grouped))).StatusCode);
+    }
+
+    [Fact]
+    public async Task AnonymousAccessGrantedAndRevoked()
+    {
+        using var admin = await app.SignInAsync();
+        var roleId = DB.Security_CreateOrUpdateRole(null, "Download (anonymous test)", null, "1,2")!.Value;
+        var feed = await CreateFeedWithPackageAsync();
+        using var anonymous = app.CreateClient();
+        Assert.NotEqual(HttpStatusCode.OK, (await anonymous.GetAsync(DownloadUrl(feed))).StatusCode);
+
+        var page = await GetPageAsync(admin, "administration/security/privileges/add?GrantDeny=G");
+        var fields = FieldNames(page);
+        await PostButtonAsync(admin, "administration/security/privileges/add?GrantDeny=G", page, "Save Privilege", (fields[0], "Anonymous"), (fields[3], feed.Id.ToString()), (fields[4], "Download (anonymous test)"));
+        Assert.Equal(HttpStatusCode.OK, (await anonymous.GetAsync(DownloadUrl(feed))).StatusCode);
+
+        await RemovePrivilegeAsync(admin, DB.Security_GetPrivileges().Single(p => p.Role_Id == roleId).Privilege_Id);
+        Assert.NotEqual(HttpStatusCode.OK, (await anonymous.GetAsync(DownloadUrl(feed))).StatusCode);
     }
 
     /// <summary>
