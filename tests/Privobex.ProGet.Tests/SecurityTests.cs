@@ -129,7 +129,7 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
     {
         var page = await GetPageAsync(admin, "administration/security/privileges/roles/edit");
         var fields = FieldNames(page);
-        var boxes = taskLabels.Select(l => (Regex.Match(page, @"<input[^>]*\bname=""([^""]+)""[^>]*>\s*<label[^>]*>" + Regex.Escape(l) + "<").Groups[1].Value, "true"));
+        var boxes = taskLabels.Select(l => (CheckboxName(page, l), "true"));
         await PostButtonAsync(admin, "administration/security/privileges/roles/edit", page, "Create Task", [(fields[0], name), (fields[1], ""), .. boxes]);
         return DB.Security_GetRoles().Single(r => r.Role_Name == name).Role_Id;
     }

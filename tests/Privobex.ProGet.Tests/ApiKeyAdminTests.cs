@@ -1,0 +1,96 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.RegularExpressions;
+using Privobex.ProGet.Data;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// The API keys administration pages (/administration/api-keys/*) and the keys they make, used on
+/// a feed endpoint and on the HTTP APIs.
+/// </summary>
+public sealed partial class SecurityTests
+{
+    [Fact]
+    public async Task FeedKeyWorksOnItsFeedOnlyAndNotOnceDisabled()
+    {
+        using var admin = await app.SignInAsync();
+        var (inScope, outOfScope) = (await CreateFeedWithPackageAsync(), await CreateFeedWithPackageAsync());
+
+        var key = await CreateKeyAsync(admin, "Feed", "feed key", ("scope", "F" + inScope.Id), ("View/Download", "true"));
+        var keyId = DB.ApiKeys_GetApiKeys().ApiKeys.Single(k => k.ApiKey_Name == "feed key").ApiKey_Id;
+        Assert.Contains(key, await GetPageAsync(admin, "administration/api-keys/display?ApiKey=" + key));
+        // The list's rows, as its table asks for them.
+        var tableId = Regex.Match(await GetPageAsync(admin, "administration/api-keys"), @"<div id=""([^""]+)"" class=""ah-table""").Groups[1].Value;
+        var rows = await admin.PostAsync("administration/api-keys?__AhCallback=" + tableId, LicensedWebApplication.PageForm("", "ahTable", ("__AhEventArgument", @"{""skip"":0,""take"":50,""orderBy"":null,""descending"":false}")));
+        Assert.Contains("feed key", await ReadOkAsync(rows, "rows of " + tableId));
+
+        using var withHeader = app.CreateClient();
+        withHeader.DefaultRequestHeaders.Add("X-ApiKey", key);
+        Assert.Equal(HttpStatusCode.OK, (await withHeader.GetAsync(DownloadUrl(inScope))).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await withHeader.GetAsync(DownloadUrl(outOfScope))).StatusCode);
+        using var withBasic = app.CreateClient();
+        withBasic.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("api:" + key)));
+        Assert.Equal(HttpStatusCode.OK, (await withBasic.GetAsync(DownloadUrl(inScope))).StatusCode);
+        Assert.NotEqual(HttpStatusCode.OK, (await withBasic.GetAsync(DownloadUrl(outOfScope))).StatusCode);
+
+        // Saved again with "Key is enabled" left unchecked.
+        var page = await GetPageAsync(admin, $"administration/api-keys/edit?ApiKeyId={keyId}");
+        await PostButtonAsync(admin, $"administration/api-keys/edit?ApiKeyId={keyId}", page, "Save API Key", KeyFields(page, "Feed", "feed key", ("scope", "F" + inScope.Id), ("View/Download", "true")).Where(f => f.Name != CheckboxName(page, "Key is enabled")).ToArray());
+        Assert.True(DB.ApiKeys_GetApiKey(keyId).Disabled_Indicator);
+        Assert.NotEqual(HttpStatusCode.OK, (await withHeader.GetAsync(DownloadUrl(inScope))).StatusCode);
+
+        await PostButtonAsync(admin, $"administration/api-keys/delete?ApiKeyId={keyId}", null, "Delete API Key");
+        Assert.Null(DB.ApiKeys_GetApiKey(keyId));
+    }
+
+    [Fact]
+    public async Task SystemKeyUseIsLogged()
+    {
+        using var admin = await app.SignInAsync();
+        var key = await CreateKeyAsync(admin, "System", "system key", ("Full Control (Including Native API)", "true"));
+        var keyId = DB.ApiKeys_GetApiKeys().ApiKeys.Single(k => k.ApiKey_Name == "system key").ApiKey_Id;
+
+        using var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", key);
+        Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("api/api-keys/list")).StatusCode);
+        var log = DB.ApiKeys_GetAccessLogs(keyId, 25).Single();
+        Assert.Equal(("/api/api-keys/list", 200), (log.Request_Url, log.Response_StatusCode));
+        Assert.Contains("/api/api-keys/list", await GetPageAsync(admin, $"administration/api-keys/access-logs?ApiKeyId={keyId}"));
+        Assert.Contains("/api/api-keys/list", await GetPageAsync(admin, $"administration/api-keys/access-logs/details?AccessLogId={log.ApiKeyAccessLog25_Id}"));
+    }
+
+    /// <summary>
+    /// Creates a key on /administration/api-keys/edit with the key left blank, and returns the key
+    /// the page then shows. Checkboxes are named by their labels (see <see cref="KeyFields"/>).
+    /// </summary>
+    private static async Task<string> CreateKeyAsync(HttpClient admin, string type, string name, params (string Label, string Value)[] fields)
+    {
+        var page = await GetPageAsync(admin, "administration/api-keys/edit");
+        var id = Regex.Match(page, @"<a\b[^>]*\bid=""([^""]+)""[^>]*>(?:<[^>]+>)*Create API Key<").Groups[1].Value;
+        var created = await admin.PostAsync("administration/api-keys/edit", LicensedWebApplication.PageForm(id, "click", KeyFields(page, type, name, fields)));
+        Assert.True(created.StatusCode == HttpStatusCode.Found, await created.Content.ReadAsStringAsync());
+        return Uri.UnescapeDataString(Regex.Match(created.Headers.Location!.OriginalString, @"[?&]ApiKey=([^&]+)").Groups[1].Value);
+    }
+
+    /// <summary>
+    /// The edit page's form: key type, user, feed scope ("scope"), key, name, then the checkboxes
+    /// named by their labels; the key is enabled.
+    /// </summary>
+    private static (string Name, string Value)[] KeyFields(string page, string type, string name, params (string Label, string Value)[] fields)
+    {
+        var names = FieldNames(page);
+        // A browser posts the empty text boxes too (key and description).
+        var values = new List<(string, string)> { (names[0], type), (names[3], ""), (names[4], name), (names[5], ""), (CheckboxName(page, "Key is enabled"), "true") };
+        values.AddRange(fields.Select(f => f.Label == "scope" ? (names[2], f.Value) : (CheckboxName(page, f.Label), f.Value)));
+        return [.. values];
+    }
+
+    private static string CheckboxName(string page, string label)
+    {
+        var name = Regex.Match(page, @"<input[^>]*\bname=""([^""]+)""[^>]*>\s*<label[^>]*>" + Regex.Escape(WebUtility.HtmlEncode(label)) + "<").Groups[1].Value;
+        Assert.False(name == "", "No checkbox " + label);
+        return name;
+    }
+}
