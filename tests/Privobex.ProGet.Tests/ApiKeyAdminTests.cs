@@ -1,7 +1,10 @@
 using System.Net;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.Tests;
@@ -60,6 +63,52 @@ public sealed partial class SecurityTests
         Assert.Contains("/api/api-keys/list", await GetPageAsync(admin, $"administration/api-keys/access-logs?ApiKeyId={keyId}"));
         Assert.Contains("/api/api-keys/list", await GetPageAsync(admin, $"administration/api-keys/access-logs/details?AccessLogId={log.ApiKeyAccessLog25_Id}"));
     }
+
+    [Fact]
+    public async Task ApiKeysAndSecurityApisNeedAKeyThatMayUseThem()
+    {
+        var feed = await CreateFeedWithPackageAsync();
+        using var anonymous = app.CreateClient();
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.GetAsync("api/api-keys/list")).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.GetAsync("api/security/users/list")).StatusCode);
+
+        var key = ProGetApiKey.GenerateKey();
+        ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "security api key", null, null, new SystemApiKeyOptions(true, false, false, false), null);
+        using var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", key);
+
+        var created = await api.PostAsync("api/api-keys/create", Json(new { type = "feed", feed = feed.Name, packagePermissions = new[] { "view" }, displayName = "made by api" }));
+        var made = JsonNode.Parse(await ReadOkAsync(created, "create key"))!;
+        Assert.Equal(HttpStatusCode.Created, created.StatusCode);
+        using (var feedKey = app.CreateClient())
+        {
+            feedKey.DefaultRequestHeaders.Add("X-ApiKey", (string)made["key"]!);
+            Assert.Equal(HttpStatusCode.OK, (await feedKey.GetAsync(DownloadUrl(feed))).StatusCode);
+        }
+        Assert.Contains("made by api", await ReadOkAsync(await api.GetAsync("api/api-keys/list"), "list keys"));
+        await ReadOkAsync(await api.PostAsync($"api/api-keys/delete?id={made["id"]}", null), "delete key");
+        Assert.Null(DB.ApiKeys_GetApiKey((int)made["id"]!));
+
+        await ReadOkAsync(await api.PostAsync("api/security/users/add", Json(new { name = "apiuser", displayName = "Api User", password = "pw" })), "add user");
+        await ReadOkAsync(await api.PostAsync("api/security/groups/add", Json(new { name = "apigroup", users = new[] { "apiuser" } })), "add group");
+        await ReadOkAsync(await api.PostAsync("api/security/tasks/add", Json(new { name = "Api Viewers", attributes = new[] { "Feeds_ViewFeed", "Feeds_DownloadPackage" } })), "add task");
+        await ReadOkAsync(await api.PostAsync("api/security/permissions/add", Json(new { group = "apigroup", task = "Api Viewers", feed = feed.Name })), "add permission");
+        var privileges = JsonNode.Parse(await ReadOkAsync(await api.GetAsync("api/security/permissions/list"), "list permissions"))!.AsArray();
+        var privilege = privileges.Single(p => (string?)p!["group"] == "apigroup")!;
+        Assert.Equal(("Api Viewers", feed.Name), ((string?)privilege["task"], (string?)privilege["feed"]));
+        using (var user = await app.SignInAsync("apiuser", "pw"))
+            Assert.Equal(HttpStatusCode.OK, (await user.GetAsync(DownloadUrl(feed))).StatusCode);
+        Assert.Contains("apiuser", await ReadOkAsync(await api.GetAsync("api/security/groups/list"), "list groups"));
+
+        await ReadOkAsync(await api.PostAsync($"api/security/permissions/delete?permissionId={privilege["id"]}", null), "delete permission");
+        await ReadOkAsync(await api.PostAsync("api/security/tasks/delete?task=Api%20Viewers", null), "delete task");
+        await ReadOkAsync(await api.PostAsync("api/security/groups/delete?group=apigroup", null), "delete group");
+        await ReadOkAsync(await api.PostAsync("api/security/users/delete?user=apiuser", null), "delete user");
+        Assert.Empty(DB.Users_GetUsers("apiuser"));
+        Assert.DoesNotContain(DB.Security_GetPrivileges(), p => p.Principal_Name == "apigroup");
+    }
+
+    private static StringContent Json(object body) => new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
 
     /// <summary>
     /// Creates a key on /administration/api-keys/edit with the key left blank, and returns the key

@@ -184,7 +184,7 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
     private static async Task<string> ReadOkAsync(HttpResponseMessage response, string request)
     {
         var body = await response.Content.ReadAsStringAsync();
-        Assert.True(response.StatusCode is HttpStatusCode.OK or HttpStatusCode.Found, $"{request}: {(int)response.StatusCode} {body}");
+        Assert.True(response.IsSuccessStatusCode || response.StatusCode == HttpStatusCode.Found, $"{request}: {(int)response.StatusCode} {body}");
         return body;
     }
 
