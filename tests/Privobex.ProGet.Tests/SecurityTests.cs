@@ -48,6 +48,40 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
     }
 
     [Fact]
+    public async Task UsersExportedToAFileAreImportedBack()
+    {
+        using var admin = await app.SignInAsync();
+        await CreateUserAsync("exported", "pw2", "<groups><group>exporters</group></groups>");
+        var file = await DownloadExportAsync(admin, "administration/security/users/export");
+        Assert.Contains("exporters", file);
+
+        DB.Users_DeleteUser("exported");
+        DB.Users_DeleteGroup("exporters");
+        await ImportAsync(admin, "administration/security/users/import", file);
+
+        Assert.Equal(["exported"], DB.Users_GetUsersInGroup("exporters").Select(u => u.User_Name));
+        using var again = await app.SignInAsync("exported", "pw2");
+    }
+
+    [Fact]
+    public async Task PrivilegesExportedToAFileAreImportedBack()
+    {
+        using var admin = await app.SignInAsync();
+        var roleId = DB.Security_CreateOrUpdateRole(null, "Exported Task", null, "1,2")!.Value;
+        var feed = await CreateFeedWithPackageAsync();
+        DB.Security_AddPrivilege(null, "exportees", "G", roleId, feed.Id, null, "D");
+        var file = await DownloadExportAsync(admin, "administration/security/privileges/export");
+        Assert.Contains("Exported Task", file);
+
+        DB.Security_DeleteRole(roleId);
+        await ImportAsync(admin, "administration/security/privileges/import", file);
+
+        var privilege = DB.Security_GetPrivileges().Single(p => p.Principal_Name == "exportees");
+        Assert.Equal(("Exported Task", feed.Id, "G", "D"), (privilege.Role_Name, privilege.Feed_Id, privilege.PrincipalType_Code, privilege.PrivilegeType_Code));
+        Assert.Equal([1, 2], DB.Security_GetRoleTasks(privilege.Role_Id).Select(t => t.Task_Id).Order());
+    }
+
+    [Fact]
     public async Task ViewAndDownloadOnOneFeedLetsTheUserDownloadThereOnly()
     {
         using var admin = await app.SignInAsync();
@@ -164,6 +198,30 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
         var url = Regex.Matches(page, @"onclick=""([^""]*)""").Select(m => Regex.Match(WebUtility.HtmlDecode(m.Groups[1].Value), @"fetch\((""(?:[^""\\]|\\.)*"")")).Where(m => m.Success)
             .Select(m => System.Text.Json.JsonSerializer.Deserialize<string>(m.Groups[1].Value)!).Single(u => u.EndsWith("=" + privilegeId));
         await ReadOkAsync(await admin.PostAsync(url.TrimStart('/'), null), "POST " + url);
+    }
+
+    /// <summary>
+    /// The file an export page's Download button gives.
+    /// </summary>
+    private static async Task<string> DownloadExportAsync(HttpClient admin, string url)
+    {
+        var download = WebUtility.HtmlDecode(Regex.Match(await GetPageAsync(admin, url), @"<a\b[^>]*href=""([^""]+)""[^>]*>Download<").Groups[1].Value);
+        return await ReadOkAsync(await admin.GetAsync(download.TrimStart('/')), "GET " + download);
+    }
+
+    /// <summary>
+    /// Imports the file on an import page (dry run and "delete missing" left unchecked) and runs
+    /// the execution the page queues, as the service's dispatcher does.
+    /// </summary>
+    private static async Task ImportAsync(HttpClient admin, string url, string file)
+    {
+        var page = await GetPageAsync(admin, url);
+        var json = FieldNames(page).Single(n => Regex.IsMatch(page, @"<textarea\b[^>]*\bname=""" + n + @""""));
+        var closed = WebUtility.HtmlDecode(await PostButtonAsync(admin, url, page, "Import", (json, file)));
+        var executionId = int.Parse(Regex.Match(closed, @"ExecutionId=(\d+)").Groups[1].Value);
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using var execution = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId));
+        await execution.ExecuteAsync();
     }
 
     private static string DownloadUrl((string Name, int Id) feed) => $"upack/{feed.Name}/download/acme/tool/1.0.0";
