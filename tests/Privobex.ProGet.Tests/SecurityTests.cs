@@ -1,5 +1,10 @@
 using System.IO.Compression;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Text;
+using System.Xml;
 using System.Text.RegularExpressions;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Extensions.UserDirectories;
@@ -156,6 +161,48 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
         Assert.NotEqual(HttpStatusCode.OK, (await anonymous.GetAsync(DownloadUrl(feed))).StatusCode);
     }
 
+    [Fact]
+    public async Task SamlResponseSignedWithTheConfiguredCertificateIsAcceptedAndAnotherKeyRefused()
+    {
+        using var admin = await app.SignInAsync();
+        using var idpKey = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=test idp", idpKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        Assert.Contains("SAML", await GetPageAsync(admin, "administration/security/select-saml-provider"));
+        var page = await GetPageAsync(admin, "administration/security/external/configure-saml-authentication");
+        var fields = FieldNames(page);
+        var metadata = $"""<md:EntityDescriptor xmlns:md="urn:oasis:names:tc:SAML:2.0:metadata" xmlns:ds="http://www.w3.org/2000/09/xmldsig#" entityID="test-idp"><md:IDPSSODescriptor><md:KeyDescriptor use="signing"><ds:KeyInfo><ds:X509Data><ds:X509Certificate>{Convert.ToBase64String(certificate.RawData)}</ds:X509Certificate></ds:X509Data></ds:KeyInfo></md:KeyDescriptor><md:SingleSignOnService Binding="urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect" Location="http://idp.invalid/sso"/></md:IDPSSODescriptor></md:EntityDescriptor>""";
+        // Issuer, metadata, display name, email and groups attributes.
+        await PostButtonAsync(admin, "administration/security/external/configure-saml-authentication", page, "Save", (fields[0], "proget-test"), (fields[1], metadata), (fields[2], ""), (fields[3], ""), (fields[4], ""));
+
+        using var browser = app.CreateClient();
+        var accepted = await browser.PostAsync("saml-acs-callback", new FormUrlEncodedContent([new("SAMLResponse", SignedSamlResponse("samluser", idpKey))]));
+        Assert.Contains("Authentication was Successful", await ReadOkAsync(accepted, "POST saml-acs-callback"));
+        Assert.Equal("Saml User samluser", DB.Users_GetUsers("samluser").Single().Display_Name);
+
+        using var otherKey = RSA.Create(2048);
+        var refused = await browser.PostAsync("saml-acs-callback", new FormUrlEncodedContent([new("SAMLResponse", SignedSamlResponse("intruder", otherKey))]));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Empty(DB.Users_GetUsers("intruder"));
+    }
+
+    /// <summary>
+    /// A SAML response for the user (display name "Saml User {name}"), base64, signed as an identity
+    /// provider signs it: an enveloped signature over the whole response.
+    /// </summary>
+    private static string SignedSamlResponse(string name, RSA key)
+    {
+        var xml = new XmlDocument { PreserveWhitespace = true };
+        xml.LoadXml($"""<samlp:Response xmlns:samlp="urn:oasis:names:tc:SAML:2.0:protocol" xmlns:saml="urn:oasis:names:tc:SAML:2.0:assertion" ID="_r{Guid.NewGuid():N}" Version="2.0"><saml:Issuer>test-idp</saml:Issuer><samlp:Status><samlp:StatusCode Value="urn:oasis:names:tc:SAML:2.0:status:Success"/></samlp:Status><saml:Assertion ID="_a1"><saml:Subject><saml:NameID>{name}</saml:NameID></saml:Subject><saml:AttributeStatement><saml:Attribute Name="DisplayName"><saml:AttributeValue>Saml User {name}</saml:AttributeValue></saml:Attribute></saml:AttributeStatement></saml:Assertion></samlp:Response>""");
+        var signed = new SignedXml(xml) { SigningKey = key };
+        var reference = new Reference("#" + xml.DocumentElement!.GetAttribute("ID"));
+        reference.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+        reference.AddTransform(new XmlDsigExcC14NTransform());
+        signed.AddReference(reference);
+        signed.ComputeSignature();
+        xml.DocumentElement.AppendChild(xml.ImportNode(signed.GetXml(), true));
+        return Convert.ToBase64String(Encoding.UTF8.GetBytes(xml.OuterXml));
+    }
+
     /// <summary>
     /// Creates a task (a role) on roles/edit with the tasks whose boxes carry the given labels.
     /// </summary>
@@ -172,6 +219,7 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
     {
         var name = "sec" + Guid.NewGuid().ToString("N")[..8];
         var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
+        FeedCache.Invalidate();
         var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
         using (var manifest = new StreamWriter(archive.CreateEntry("upack.json").Open()))
