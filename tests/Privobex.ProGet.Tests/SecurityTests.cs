@@ -162,6 +162,23 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
     }
 
     [Fact]
+    public async Task BuiltInDirectoryIsListedAndTestedOnTheUserDirectoriesPages()
+    {
+        using var admin = await app.SignInAsync();
+        Assert.Contains("Built-in User Sign-on is Enabled", await GetPageAsync(admin, "administration/security/manage-directories"));
+        var builtIn = DB.UserDirectories_GetDirectories().Single();
+        Assert.Contains("Built-In", await GetPageAsync(admin, $"administration/security/directories/edit?UserDirectoryId={builtIn.UserDirectory_Id}"));
+
+        var page = await GetPageAsync(admin, "administration/security/test-user-directories");
+        var fields = FieldNames(page);
+        // Directory, test type, user name, password.
+        var found = await PostButtonAsync(admin, "administration/security/test-user-directories", page, "Test Login", (fields[0], builtIn.UserDirectory_Id.ToString()), (fields[1], "login"), (fields[2], "Admin"), (fields[3], "Admin"));
+        Assert.Contains("<code>Admin</code> found", found);
+        var failed = await PostButtonAsync(admin, "administration/security/test-user-directories", page, "Test Login", (fields[0], builtIn.UserDirectory_Id.ToString()), (fields[1], "login"), (fields[2], "Admin"), (fields[3], "wrong"));
+        Assert.Contains("<code>Admin</code> login failed", failed);
+    }
+
+    [Fact]
     public async Task SamlResponseSignedWithTheConfiguredCertificateIsAcceptedAndAnotherKeyRefused()
     {
         using var admin = await app.SignInAsync();
