@@ -35,6 +35,11 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
 
         using (var jane = await app.SignInAsync("jdoe", "s3cret!"))
             Assert.Equal(HttpStatusCode.OK, (await jane.GetAsync("")).StatusCode);
+        using (var client = app.CreateClient())
+        {
+            Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("api/validate-user", new FormUrlEncodedContent([new("userName", "jdoe"), new("password", "s3cret!")]))).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("api/validate-user?userName=jdoe&password=wrong")).StatusCode);
+        }
 
         page = await GetPageAsync(admin, "administration/security/users/group");
         fields = FieldNames(page);

@@ -669,6 +669,7 @@ namespace Privobex.ProGet.WebApplication
                 ["/debug/integrated-auth"] = new HandlerFactory<IntegratedAuthHandler>(),
                 ["/executions/logs"] = new HandlerFactory<ExecutionLogHandler>(),
                 ["/api/version"] = new HandlerFactory<ProGetVersionHandler>(),
+                ["/api/validate-user"] = new HandlerFactory<UserValidatorHandler>(),
                 ["/project/status/badge.svg"] = new HandlerFactory<ProjectComplianceStatusHandler>(),
                 ["/robots.txt"] = new HandlerFactory<RobotsHandler>(),
                 ["/saml-acs-callback-debug"] = new HandlerFactory<SamlAcsCallbackDebugHandler>(),
