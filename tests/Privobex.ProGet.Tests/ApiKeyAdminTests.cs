@@ -108,6 +108,23 @@ public sealed partial class SecurityTests
         Assert.DoesNotContain(DB.Security_GetPrivileges(), p => p.Principal_Name == "apigroup");
     }
 
+    [Fact]
+    public async Task ExceededApiRateLimitIsShownAndTemporarilyReset()
+    {
+        using var admin = await app.SignInAsync();
+        var limiter = WebApplication.SimpleHandlers.Api.Bom.ScaApiHandler.ScaLimiter;
+        Assert.DoesNotContain("has been exceed", await GetPageAsync(admin, "administration/licensing/rate-limit"));
+        while (!limiter.IsExceeded(increment: true))
+        {
+        }
+
+        Assert.Contains("Your API Rate Limit has been exceed", await GetPageAsync(admin, "administration/licensing/rate-limit"));
+        var page = await GetPageAsync(admin, "administration/licensing/rate-limit/reset");
+        await PostButtonAsync(admin, "administration/licensing/rate-limit/reset", page, "Temporarily Reset Limit",
+            (CheckboxName(page, "I understand that resetting the rate limit is for testing purposes"), "true"), (CheckboxName(page, "I agree that automating a reset is a violation of the license agreement"), "true"));
+        Assert.False(limiter.IsExceeded());
+    }
+
     private static StringContent Json(object body) => new(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
 
     /// <summary>
