@@ -5,6 +5,7 @@ using System.Net;
 using System.Text;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Net.Http.Headers;
 
 namespace Privobex.Web;
@@ -17,6 +18,7 @@ public sealed class AhHttpRequest
     private NameValueCollection? headers;
     private AhHttpFileCollection? files;
     private AhHttpCookieCollection? cookies;
+    private bool bodyBuffered;
 
     internal AhHttpRequest(AhHttpContext context) => this.context = context;
 
@@ -36,13 +38,22 @@ public sealed class AhHttpRequest
     public long? ContentLength => this.NativeRequest.ContentLength;
     public Encoding ContentEncoding => MediaTypeHeaderValue.TryParse(this.NativeRequest.ContentType, out var type) && type.Encoding != null ? type.Encoding : Encoding.UTF8;
     /// <summary>
-    /// The request body, buffered so that it can be rewound (Position = 0) and read again.
+    /// The request body, buffered so that it can be rewound (Position = 0) and read again. As in the
+    /// classic request, the whole body is read in at first use, so its Length is known and seeks
+    /// (a tar reader's) land in it.
     /// </summary>
     public Stream InputStream
     {
         get
         {
-            this.NativeRequest.EnableBuffering();
+            if (!this.bodyBuffered)
+            {
+                this.NativeRequest.EnableBuffering();
+                var position = this.NativeRequest.Body.Position;
+                this.NativeRequest.Body.DrainAsync(CancellationToken.None).GetAwaiter().GetResult();
+                this.NativeRequest.Body.Position = position;
+                this.bodyBuffered = true;
+            }
             return this.NativeRequest.Body;
         }
     }

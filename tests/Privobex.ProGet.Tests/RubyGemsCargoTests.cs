@@ -1,0 +1,152 @@
+using System.Formats.Tar;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Feeds;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// RubyGems (/rubygems/{feed}/) and Cargo (/cargo/{feed}/) feed endpoints, with the requests gem and
+/// cargo send; the packages are made in the test.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    private static (string Name, int Id) CreateFeed(string type, FeedConfig? config = null)
+    {
+        var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
+        return (name, Feed.CreateNewFeed(name, type, config ?? new FeedConfig()));
+    }
+
+    private HttpClient Client(string? apiKey = "Admin:Admin")
+    {
+        var http = app.CreateClient();
+        if (apiKey != null)
+            http.DefaultRequestHeaders.Add("X-ApiKey", apiKey);
+        return http;
+    }
+
+    private static byte[] Gzip(byte[] data)
+    {
+        using var ms = new MemoryStream();
+        using (var gz = new GZipStream(ms, CompressionLevel.Optimal, true))
+            gz.Write(data);
+        return ms.ToArray();
+    }
+
+    private static byte[] Gunzip(byte[] data)
+    {
+        using var gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress);
+        using var ms = new MemoryStream();
+        gz.CopyTo(ms);
+        return ms.ToArray();
+    }
+
+    private static byte[] Tar(params (string Name, byte[] Data)[] files)
+    {
+        using var ms = new MemoryStream();
+        using (var tar = new TarWriter(ms, TarEntryFormat.Ustar, true))
+        {
+            foreach (var (name, data) in files)
+                tar.WriteEntry(new UstarTarEntry(TarEntryType.RegularFile, name) { DataStream = new MemoryStream(data) });
+        }
+        return ms.ToArray();
+    }
+
+    #region RubyGems
+
+    /// <summary>
+    /// A .gem as `gem build` makes it: a tar of metadata.gz (the gzipped YAML specification) and
+    /// data.tar.gz (the files).
+    /// </summary>
+    private static byte[] Gem(string name, string version, string platform = "ruby", string dependencies = "[]")
+    {
+        var spec = $"""
+            --- !ruby/object:Gem::Specification
+            name: {name}
+            version: !ruby/object:Gem::Version
+              version: {version}
+            platform: {platform}
+            authors:
+            - Ann Author
+            bindir: bin
+            date: 2024-01-02 00:00:00.000000000 Z
+            dependencies: {dependencies}
+            email: ann@example.org
+            files:
+            - lib/{name}.rb
+            homepage: https://example.org/{name}
+            licenses:
+            - MIT
+            metadata: {"{}"}
+            require_paths:
+            - lib
+            required_ruby_version: !ruby/object:Gem::Requirement
+              requirements:
+              - - ">="
+                - !ruby/object:Gem::Version
+                  version: '0'
+            required_rubygems_version: !ruby/object:Gem::Requirement
+              requirements:
+              - - ">="
+                - !ruby/object:Gem::Version
+                  version: '0'
+            rubygems_version: 3.4.20
+            specification_version: 4
+            summary: The {name} gem
+            test_files: []
+
+            """;
+        var data = Gzip(Tar(($"lib/{name}.rb", Encoding.UTF8.GetBytes($"puts '{name} {version}'\n"))));
+        return Tar(("metadata.gz", Gzip(Encoding.UTF8.GetBytes(spec))), ("data.tar.gz", data));
+    }
+
+    private static Task<HttpResponseMessage> PushGemAsync(HttpClient http, string feed, byte[] gem)
+    {
+        var content = new ByteArrayContent(gem);
+        content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        return http.PostAsync($"rubygems/{feed}/api/v1/gems", content);
+    }
+
+    [Fact]
+    public async Task GemPushIndexesDownloadAndYank()
+    {
+        var (feed, feedId) = CreateFeed("RubyGems");
+        using var http = this.Client();
+        var gem = Gem("sparkle", "1.2.0");
+
+        var push = await PushGemAsync(http, feed, gem);
+        Assert.True(push.IsSuccessStatusCode, await push.Content.ReadAsStringAsync());
+
+        Assert.Equal("---\nsparkle\n", await http.GetStringAsync($"rubygems/{feed}/names"));
+        var versions = await http.GetStringAsync($"rubygems/{feed}/versions");
+        Assert.Matches("^created_at: .*\n---\nsparkle 1.2.0 [0-9a-f]{32}\n$", versions);
+        var info = await http.GetStringAsync($"rubygems/{feed}/info/sparkle");
+        Assert.StartsWith("---\n1.2.0 |checksum:" + Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(gem)).ToLowerInvariant(), info);
+
+        // The Marshal indexes: gzipped (specs) or zlib-compressed (gemspec.rz) Ruby Marshal 4.8 dumps.
+        var specs = Gunzip(await http.GetByteArrayAsync($"rubygems/{feed}/specs.4.8.gz"));
+        Assert.Equal(new byte[] { 4, 8 }, specs[..2]);
+        Assert.Contains("sparkle", Encoding.UTF8.GetString(specs));
+        Assert.Contains("sparkle", Encoding.UTF8.GetString(Gunzip(await http.GetByteArrayAsync($"rubygems/{feed}/latest_specs.4.8.gz"))));
+        Assert.DoesNotContain("sparkle", Encoding.UTF8.GetString(Gunzip(await http.GetByteArrayAsync($"rubygems/{feed}/prerelease_specs.4.8.gz"))));
+        using (var zlib = new ZLibStream(new MemoryStream(await http.GetByteArrayAsync($"rubygems/{feed}/quick/Marshal.4.8/sparkle-1.2.0.gemspec.rz")), CompressionMode.Decompress))
+        {
+            var spec = new MemoryStream();
+            zlib.CopyTo(spec);
+            Assert.Equal(new byte[] { 4, 8 }, spec.ToArray()[..2]);
+            Assert.Contains("Gem::Specification", Encoding.UTF8.GetString(spec.ToArray()));
+        }
+
+        Assert.Equal(gem, await http.GetByteArrayAsync($"rubygems/{feed}/gems/sparkle-1.2.0.gem"));
+
+        var yank = await http.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"rubygems/{feed}/api/v1/gems/yank") { Content = new FormUrlEncodedContent([new("gem_name", "sparkle"), new("version", "1.2.0")]) });
+        Assert.True(yank.IsSuccessStatusCode, await yank.Content.ReadAsStringAsync());
+        Assert.False(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Listed_Indicator);
+    }
+
+    #endregion
+}
