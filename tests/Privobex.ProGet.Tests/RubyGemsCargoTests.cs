@@ -148,5 +148,75 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
         Assert.False(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Listed_Indicator);
     }
 
+    [Fact]
+    public async Task AnonymousPushIsRefusedAndYankNeedsDeleteWithNameAndVersion()
+    {
+        var (feed, feedId) = CreateFeed("RubyGems");
+        using var anonymous = this.Client(null);
+        var refused = await PushGemAsync(anonymous, feed, Gem("shy", "0.1.0"));
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+        Assert.Empty(DB.FeedPackageVersions_GetPackageVersions(feedId));
+
+        using var http = this.Client();
+        Assert.True((await PushGemAsync(http, feed, Gem("shy", "0.1.0"))).IsSuccessStatusCode);
+        HttpRequestMessage Yank(HttpMethod method, params (string, string)[] fields) => new(method, $"rubygems/{feed}/api/v1/gems/yank") { Content = new FormUrlEncodedContent(fields.Select(f => new KeyValuePair<string, string>(f.Item1, f.Item2))) };
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await http.SendAsync(Yank(HttpMethod.Post, ("gem_name", "shy"), ("version", "0.1.0")))).StatusCode);
+        var noVersion = await http.SendAsync(Yank(HttpMethod.Delete, ("gem_name", "shy")));
+        Assert.Equal(HttpStatusCode.BadRequest, noVersion.StatusCode);
+        Assert.Equal("Missing \"version\" form field.", await noVersion.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.SendAsync(Yank(HttpMethod.Delete, ("gem_name", "shy"), ("version", "9.9.9")))).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.SendAsync(Yank(HttpMethod.Delete, ("gem_name", "shy"), ("version", "0.1.0")))).StatusCode);
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Listed_Indicator);
+    }
+
+    [Fact]
+    public async Task PlatformGemIsKeptBesideTheRubyGemOfTheSameVersion()
+    {
+        var (feed, _) = CreateFeed("RubyGems");
+        using var http = this.Client();
+        var plain = Gem("native", "2.0.0");
+        var linux = Gem("native", "2.0.0", platform: "x86_64-linux");
+        Assert.True((await PushGemAsync(http, feed, plain)).IsSuccessStatusCode);
+        Assert.True((await PushGemAsync(http, feed, linux)).IsSuccessStatusCode);
+
+        Assert.Equal(plain, await http.GetByteArrayAsync($"rubygems/{feed}/gems/native-2.0.0.gem"));
+        Assert.Equal(linux, await http.GetByteArrayAsync($"rubygems/{feed}/gems/native-2.0.0-x86_64-linux.gem"));
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"rubygems/{feed}/gems/native-2.0.0-java.gem")).StatusCode);
+        var info = (await http.GetStringAsync($"rubygems/{feed}/info/native")).Split('\n');
+        Assert.Contains(info, l => l.StartsWith("2.0.0 |"));
+        Assert.Contains(info, l => l.StartsWith("2.0.0-x86_64-linux |"));
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"rubygems/{feed}/info/missing")).StatusCode);
+    }
+
+    [Fact]
+    public async Task DependenciesApiAnswersOnlyWhenTheFeedTurnsItOn()
+    {
+        var (off, _) = CreateFeed("RubyGems");
+        var (on, _) = CreateFeed("RubyGems", new Feeds.RubyGems.RubyGemsFeedConfig { EnableDependenciesApi = true });
+        using var http = this.Client();
+        var gem = Gem("needy", "1.0.0", dependencies: """
+
+            - !ruby/object:Gem::Dependency
+              name: helper
+              requirement: !ruby/object:Gem::Requirement
+                requirements:
+                - - "~>"
+                  - !ruby/object:Gem::Version
+                    version: '1.2'
+              type: :runtime
+              prerelease: false
+            """.Replace("\n", "\n            "));
+        Assert.True((await PushGemAsync(http, off, gem)).IsSuccessStatusCode);
+        Assert.True((await PushGemAsync(http, on, gem)).IsSuccessStatusCode);
+
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"rubygems/{off}/api/v1/dependencies?gems=needy")).StatusCode);
+        var dependencies = await http.GetByteArrayAsync($"rubygems/{on}/api/v1/dependencies?gems=needy");
+        Assert.Equal(new byte[] { 4, 8 }, dependencies[..2]);
+        var text = Encoding.UTF8.GetString(dependencies);
+        Assert.Contains("needy", text);
+        Assert.Contains("helper", text);
+        Assert.Contains("~> 1.2", text);
+    }
+
     #endregion
 }
