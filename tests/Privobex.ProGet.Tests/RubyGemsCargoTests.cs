@@ -219,4 +219,96 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     }
 
     #endregion
+    #region Cargo
+
+    /// <summary>
+    /// A .crate as `cargo package` makes it: a .tar.gz of name-version/ with Cargo.toml and the sources.
+    /// </summary>
+    private static byte[] Crate(string name, string version, string extraToml = "")
+    {
+        var toml = $"""
+            [package]
+            name = "{name}"
+            version = "{version}"
+            edition = "2021"
+            description = "The {name} crate"
+            license = "MIT"
+            {extraToml}
+            """;
+        return Gzip(Tar(($"{name}-{version}/Cargo.toml", Encoding.UTF8.GetBytes(toml)), ($"{name}-{version}/src/lib.rs", Encoding.UTF8.GetBytes("pub fn answer() -> u32 { 42 }\n"))));
+    }
+
+    /// <summary>
+    /// The body of `cargo publish`: the JSON metadata and the crate, each after its length (32-bit, little-endian).
+    /// </summary>
+    private static ByteArrayContent PublishBody(string name, string version, byte[] crate)
+    {
+        var json = Encoding.UTF8.GetBytes($$"""{"name":"{{name}}","vers":"{{version}}","deps":[],"features":{},"authors":[],"description":"The {{name}} crate","license":"MIT","badges":{},"links":null}""");
+        using var ms = new MemoryStream();
+        ms.Write(BitConverter.GetBytes((uint)json.Length));
+        ms.Write(json);
+        ms.Write(BitConverter.GetBytes((uint)crate.Length));
+        ms.Write(crate);
+        return new ByteArrayContent(ms.ToArray());
+    }
+
+    /// <summary>
+    /// Cargo sends its registry token as the whole Authorization header.
+    /// </summary>
+    private HttpClient CargoClient(string? token = "Admin:Admin")
+    {
+        var http = app.CreateClient();
+        if (token != null)
+            http.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", token);
+        return http;
+    }
+
+    [Fact]
+    public async Task CargoPublishIndexDownloadYankAndUnyank()
+    {
+        var (feed, feedId) = CreateFeed("Cargo");
+        using var http = this.CargoClient();
+        var crate = Crate("sprocket", "0.3.1", "\n[dependencies]\nserde = { version = \"1.0\", features = [\"derive\"] }");
+
+        using var config = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync($"cargo/{feed}/config.json"));
+        Assert.Equal($"{app.BaseAddress}cargo/{feed}/crates", config.RootElement.GetProperty("dl").GetString());
+        Assert.Equal($"{app.BaseAddress}cargo/{feed}", config.RootElement.GetProperty("api").GetString());
+
+        var publish = await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("sprocket", "0.3.1", crate));
+        Assert.True(publish.IsSuccessStatusCode, await publish.Content.ReadAsStringAsync());
+        Assert.Equal("""{"ok":true}""", await publish.Content.ReadAsStringAsync());
+
+        async Task<System.Text.Json.JsonElement> IndexEntry()
+        {
+            var index = await http.GetAsync($"cargo/{feed}/sp/ro/sprocket");
+            var text = await index.Content.ReadAsStringAsync();
+            Assert.True(index.IsSuccessStatusCode, text);
+            return System.Text.Json.JsonDocument.Parse(Assert.Single(text.Split("\r\n", StringSplitOptions.RemoveEmptyEntries))).RootElement;
+        }
+        var entry = await IndexEntry();
+        Assert.Equal("sprocket", entry.GetProperty("name").GetString());
+        Assert.Equal("0.3.1", entry.GetProperty("vers").GetString());
+        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(crate)), entry.GetProperty("cksum").GetString(), ignoreCase: true);
+        var dep = Assert.Single(entry.GetProperty("deps").EnumerateArray());
+        Assert.Equal("serde", dep.GetProperty("name").GetString());
+        Assert.Equal("1.0", dep.GetProperty("req").GetString());
+        Assert.Equal("normal", dep.GetProperty("kind").GetString());
+        Assert.Equal("derive", Assert.Single(dep.GetProperty("features").EnumerateArray()).GetString());
+        Assert.False(entry.GetProperty("yanked").GetBoolean());
+
+        Assert.Equal(crate, await http.GetByteArrayAsync($"cargo/{feed}/crates/sprocket/0.3.1/download"));
+        Assert.Equal(crate.Length, Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Package_Size);
+
+        var yank = await http.DeleteAsync($"cargo/{feed}/api/v1/crates/sprocket/0.3.1/yank");
+        Assert.True(yank.IsSuccessStatusCode, await yank.Content.ReadAsStringAsync());
+        Assert.True((await IndexEntry()).GetProperty("yanked").GetBoolean());
+        Assert.False(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Listed_Indicator);
+        var unyank = await http.PutAsync($"cargo/{feed}/api/v1/crates/sprocket/0.3.1/unyank", null);
+        Assert.True(unyank.IsSuccessStatusCode, await unyank.Content.ReadAsStringAsync());
+        Assert.False((await IndexEntry()).GetProperty("yanked").GetBoolean());
+
+        Assert.Equal(HttpStatusCode.NoContent, (await http.PutAsync($"cargo/{feed}/api/v1/crates/sprocket/owners", new StringContent("""{"users":["ann"]}"""))).StatusCode);
+    }
+
+    #endregion
 }

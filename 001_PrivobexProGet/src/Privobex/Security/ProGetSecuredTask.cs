@@ -114,6 +114,8 @@ public enum ProGetSecuredTask
     UploadPackages = Feeds_AddPackage, UploadPackagesToAnyFeed = Feeds_AddPackage,
     UploadPackageToFeed = Feeds_AddPackage, V1AddPackage = Feeds_AddPackage,
     WriteToFeed = Feeds_AddPackage,
+    // Cargo's yank and unyank: the API context checks unlisting as it does saving a package.
+    FeedUnlist = Feeds_AddPackage,
     AddFromUpstream = Feeds_Pull, DownloadContentFromUpstream = Feeds_Pull,
     Feed_PullPackage = Feeds_Pull, Feed_PullPackages = Feeds_Pull, FeedFeedPull = Feeds_Pull,
     FeedPull = Feeds_Pull, PackageRetrieveAndCache = Feeds_Pull, PullDockerImage = Feeds_Pull,
@@ -122,7 +124,7 @@ public enum ProGetSecuredTask
     EditPackageExtendedData = UnlistPackages, Feed_AlterPackageProperties = UnlistPackages,
     FeedManage_SetStatus = UnlistPackages, FeedPackage_ChangeStatus = UnlistPackages,
     FeedPackageEdit = UnlistPackages, Feeds_Management_ValidatePackages = UnlistPackages,
-    Feeds_OverridePackageMetadata = UnlistPackages, FeedUnlist = UnlistPackages,
+    Feeds_OverridePackageMetadata = UnlistPackages,
     ListOrUnlistPackages = UnlistPackages, ListUnlistPackage = UnlistPackages,
     ManageOverrideMetadata = UnlistPackages, ManagePackageStatuses = UnlistPackages,
     PackageChange_ListingStatus = UnlistPackages, Packages_ModifyTags = UnlistPackages,
