@@ -310,5 +310,58 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
         Assert.Equal(HttpStatusCode.NoContent, (await http.PutAsync($"cargo/{feed}/api/v1/crates/sprocket/owners", new StringContent("""{"users":["ann"]}"""))).StatusCode);
     }
 
+    [Fact]
+    public async Task CargoAnonymousPublishIsAskedToLogInAndUnknownCratesAreNotFound()
+    {
+        var (feed, feedId) = CreateFeed("Cargo");
+        using var anonymous = this.CargoClient(null);
+
+        using var config = System.Text.Json.JsonDocument.Parse(await anonymous.GetStringAsync($"cargo/{feed}/config.json"));
+        Assert.True(config.RootElement.GetProperty("auth-required").GetBoolean());
+
+        var refused = await anonymous.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("gadget", "1.0.0", Crate("gadget", "1.0.0")));
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+        Assert.StartsWith("Cargo login_url=\"", string.Join(",", refused.Headers.GetValues("www-authenticate")));
+        using var error = System.Text.Json.JsonDocument.Parse(await refused.Content.ReadAsStringAsync());
+        Assert.NotEmpty(error.RootElement.GetProperty("errors")[0].GetProperty("detail").GetString()!);
+        Assert.Empty(DB.FeedPackageVersions_GetPackageVersions(feedId));
+
+        using var http = this.CargoClient();
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await http.PostAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("gadget", "1.0.0", Crate("gadget", "1.0.0")))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"cargo/{feed}/ga/dg/gadget")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"cargo/{feed}/crates/gadget/1.0.0/download")).StatusCode);
+    }
+
+    [Fact]
+    public async Task CargoDependencyResolutionSettingSendsDependenciesToTheFeed()
+    {
+        var (feed, feedId) = CreateFeed("Cargo");
+        using var http = this.CargoClient();
+        Assert.True((await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("abc", "0.1.0", Crate("abc", "0.1.0")))).IsSuccessStatusCode);
+        Assert.True((await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("user", "0.2.0", Crate("user", "0.2.0", "\n[dependencies]\nabc = \"0.1\"\nrand = \"0.8\"")))).IsSuccessStatusCode);
+
+        // Index paths by name length: 1/{n}, 2/{n}, 3/{first letter}/{n}, {2}/{2}/{n}.
+        Assert.Contains("\"abc\"", await http.GetStringAsync($"cargo/{feed}/3/a/abc"));
+        async Task<Dictionary<string, string?>> Registries()
+        {
+            using var entry = System.Text.Json.JsonDocument.Parse((await http.GetStringAsync($"cargo/{feed}/us/er/user")).Trim());
+            return entry.RootElement.GetProperty("deps").EnumerateArray().ToDictionary(d => d.GetProperty("name").GetString()!, d => d.GetProperty("registry").GetString());
+        }
+        // By default a dependency the feed holds resolves through the feed; any other goes to crates.io.
+        var registries = await Registries();
+        Assert.Null(registries["abc"]);
+        Assert.Equal("https://github.com/rust-lang/crates.io-index", registries["rand"]);
+
+        using var browser = await app.SignInAsync();
+        var url = $"administration/feeds/cargo/set-dependency-resolution?FeedId={feedId}";
+        Assert.Contains("<option value=\"A\">Override the registry", await browser.GetStringAsync(url));
+        var save = await browser.PostAsync(url, LicensedWebApplication.PageForm("ah2", "click", ("ah1", "A")));
+        Assert.True(save.IsSuccessStatusCode, await save.Content.ReadAsStringAsync());
+        var saved = (Feeds.Cargo.CargoFeedConfig)Feed.GetFeedOrNull(feed)!.FeedConfig;
+        Assert.True(saved.OverrideAllDependencyResolutionThroughFeed);
+        Assert.True(saved.ForceUnspecifiedDependencyResolutionThroughFeed);
+        Assert.All((await Registries()).Values, Assert.Null);
+    }
+
     #endregion
 }
