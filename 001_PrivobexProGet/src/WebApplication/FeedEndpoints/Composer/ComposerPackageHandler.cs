@@ -330,6 +330,7 @@ internal sealed partial class ComposerPackageHandler : EndpointSubhandler<Compos
 
             context.Response.Cache.SetLastModified(lastModified);
             await context.Response.TransmitStreamAsync(stream, package.FileName, "application/octet-stream", package.Size).ConfigureAwait(false);
+            return true;
         }
 
         m = ProvidersRegex().Match(relativeUrl);
