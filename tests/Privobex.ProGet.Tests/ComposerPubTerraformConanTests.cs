@@ -126,4 +126,107 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     }
 
     #endregion
+    #region Pub
+
+    private static byte[] TarGz(params (string Name, string Text)[] files)
+    {
+        using var ms = new MemoryStream();
+        using (var gz = new GZipStream(ms, CompressionLevel.Optimal, true))
+        using (var tar = new System.Formats.Tar.TarWriter(gz, System.Formats.Tar.TarEntryFormat.Ustar, true))
+        {
+            foreach (var (name, text) in files)
+                tar.WriteEntry(new System.Formats.Tar.UstarTarEntry(System.Formats.Tar.TarEntryType.RegularFile, name) { DataStream = new MemoryStream(Encoding.UTF8.GetBytes(text)) });
+        }
+        return ms.ToArray();
+    }
+
+    /// <summary>
+    /// A package archive as `dart pub publish` makes it: a .tar.gz with pubspec.yaml at its root.
+    /// </summary>
+    private static byte[] PubArchive(string name, string version) => TarGz(
+        ("pubspec.yaml", $"name: {name}\nversion: {version}\ndescription: The {name} package for testing.\nenvironment:\n  sdk: '>=3.0.0 <4.0.0'\ndependencies:\n  path: ^1.8.0\n"),
+        ($"lib/{name}.dart", "int answer() => 42;\n"));
+
+    /// <summary>
+    /// dart pub sends its token as a bearer token.
+    /// </summary>
+    private HttpClient PubClient(string? token = "Admin:Admin")
+    {
+        var http = app.CreateClient();
+        if (token != null)
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        http.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/vnd.pub.v2+json"));
+        return http;
+    }
+
+    private static MultipartFormDataContent PubUpload(byte[] archive)
+    {
+        var form = new MultipartFormDataContent();
+        var file = new ByteArrayContent(archive);
+        file.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        form.Add(file, "file", "package.tar.gz");
+        return form;
+    }
+
+    [Fact]
+    public async Task PubPublishInfoAndDownload()
+    {
+        var (feed, feedId) = CreateFeed("Pub");
+        using var http = this.PubClient();
+        var archive = PubArchive("widgets", "1.0.2");
+
+        // dart pub publish: ask where to upload, upload the archive there, follow the answer to finalize.
+        using var newVersion = JsonDocument.Parse(await http.GetStringAsync($"pub/{feed}/api/packages/versions/new"));
+        var uploadUrl = newVersion.RootElement.GetProperty("url").GetString()!;
+        Assert.Equal($"{app.BaseAddress}pub/{feed}/api/packages/upload", uploadUrl);
+        Assert.Empty(newVersion.RootElement.GetProperty("fields").EnumerateObject());
+        var upload = await http.PostAsync(uploadUrl, PubUpload(archive));
+        Assert.True(HttpStatusCode.NoContent == upload.StatusCode, await upload.Content.ReadAsStringAsync());
+        var finalize = upload.Headers.Location!;
+        Assert.Equal($"{app.BaseAddress}pub/{feed}/api/packages/upload/finalize", finalize.ToString());
+        Assert.Contains("Package has been published.", await http.GetStringAsync(finalize));
+
+        using var list = JsonDocument.Parse(await PageAsync(await http.GetAsync($"pub/{feed}/api/packages")));
+        var listed = Assert.Single(list.RootElement.GetProperty("packages").EnumerateArray());
+        Assert.Equal("widgets", listed.GetProperty("name").GetString());
+        Assert.Equal($"{app.BaseAddress}pub/{feed}/api/packages/widgets/versions/1.0.2", listed.GetProperty("latest").GetProperty("url").GetString());
+
+        using var info = JsonDocument.Parse(await http.GetStringAsync($"pub/{feed}/api/packages/widgets"));
+        var latest = info.RootElement.GetProperty("latest");
+        Assert.Equal("1.0.2", latest.GetProperty("version").GetString());
+        Assert.Equal("^1.8.0", latest.GetProperty("pubspec").GetProperty("dependencies").GetProperty("path").GetString());
+        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(archive)), latest.GetProperty("archive_sha256").GetString(), ignoreCase: true);
+        Assert.Single(info.RootElement.GetProperty("versions").EnumerateArray());
+        using var version = JsonDocument.Parse(await http.GetStringAsync($"pub/{feed}/api/packages/widgets/versions/1.0.2"));
+        var archiveUrl = version.RootElement.GetProperty("archive_url").GetString()!;
+
+        Assert.Equal(archive, await http.GetByteArrayAsync(archiveUrl));
+        Assert.Equal("1.0.2", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Package_Version);
+    }
+
+    [Fact]
+    public async Task PubRefusesAnonymousPublishAnUploadWithoutOneFileAndUnknownVersions()
+    {
+        var (feed, feedId) = CreateFeed("Pub");
+        using var anonymous = this.PubClient(null);
+        var refused = await anonymous.GetAsync($"pub/{feed}/api/packages/versions/new");
+        Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
+        Assert.StartsWith("Bearer realm=\"pub\"", refused.Headers.WwwAuthenticate.ToString());
+        using (var error = JsonDocument.Parse(await refused.Content.ReadAsStringAsync()))
+            Assert.Equal("Unauthorized", error.RootElement.GetProperty("error").GetProperty("code").GetString());
+
+        using var http = this.PubClient();
+        var noFile = await http.PostAsync($"pub/{feed}/api/packages/upload", new MultipartFormDataContent { { new StringContent("x"), "other" } });
+        Assert.Equal(HttpStatusCode.BadRequest, noFile.StatusCode);
+        Assert.Contains("Expected file form field.", await noFile.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NoContent, (await http.PostAsync($"pub/{feed}/api/packages/upload", PubUpload(PubArchive("gears", "0.1.0")))).StatusCode);
+        var missing = await http.GetAsync($"pub/{feed}/api/packages/gears/versions/9.9.9");
+        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        using (var error = JsonDocument.Parse(await missing.Content.ReadAsStringAsync()))
+            Assert.Equal("Could not find `version \"9.9.9\"`.", error.RootElement.GetProperty("message").GetString());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"pub/{feed}/api/packages/nothing")).StatusCode);
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId));
+    }
+
+    #endregion
 }
