@@ -32,5 +32,5 @@ public readonly struct FeedId : IEquatable<FeedId>
     public bool Equals(FeedId other) => this.Id > 0 || other.Id > 0 ? this.Id == other.Id : string.Equals(this.Name, other.Name, StringComparison.OrdinalIgnoreCase);
     public override bool Equals(object? obj) => obj is FeedId other && this.Equals(other);
     public override int GetHashCode() => this.Id > 0 ? this.Id : StringComparer.OrdinalIgnoreCase.GetHashCode(this.Name ?? string.Empty);
-    public override string ToString() => this.Name ?? this.Id.ToString();
+    public override string ToString() => this.name ?? this.Id.ToString();
 }

@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Privobex.Extensibility.FileSystems;
 
@@ -7,6 +8,8 @@ namespace Privobex.ProGet.Extensions.FileSystems;
 /// File system on a local or network directory: "a/b.txt" is the file b.txt in the folder a under
 /// <see cref="RootDirectory"/>.
 /// </summary>
+[DisplayName("Disk Path")]
+[Description("Stores files in a directory on this server or on a network share.")]
 public sealed class DirectoryFileSystem(string rootDirectory) : FileSystem
 {
     public string RootDirectory { get; } = rootDirectory;
@@ -84,9 +87,6 @@ public sealed class DirectoryFileSystem(string rootDirectory) : FileSystem
 
     private string GetFullPath(string name, FileAccessHints hints = FileAccessHints.None)
     {
-        if (hints.HasFlag(FileAccessHints.FullNameIsPhysicalPath))
-            return name;
-
         return Path.Combine(this.RootDirectory, (name ?? string.Empty).TrimStart('/', '\\').Replace('/', Path.DirectorySeparatorChar));
     }
 

@@ -1,0 +1,313 @@
+using System.IO.Compression;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Linq;
+using Org.BouncyCastle.Bcpg;
+using Org.BouncyCastle.Bcpg.OpenPgp;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Feeds.Debian2;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// The Debian, RPM and APK feed endpoints behind the licence, with their signing keys: packages
+/// built here in their formats' own layouts, sent and fetched with the requests apt, dnf and apk
+/// send; the index signatures checked against the public key each feed serves.
+/// </summary>
+[Collection("shared configuration")]
+public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    // ---- Debian
+
+    [Fact]
+    public async Task DebianFeedTakesADebAndServesSignedIndexesAndThePool()
+    {
+        // As the feed-create page and the management API do; a new Debian feed makes its own key.
+        var feedId = Feed.CreateNewFeed("deb-feed", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = AdminClient();
+
+        var deb = Deb("hello-test", "1.0-1", "amd64");
+        var upload = await http.PutAsync("debian/deb-feed/upload/stable/main", new ByteArrayContent(deb));
+        Assert.True(upload.StatusCode == HttpStatusCode.Created, await upload.Content.ReadAsStringAsync());
+
+        var key = await http.GetStringAsync("debian/deb-feed/keys/deb-feed.asc");
+        Assert.StartsWith("-----BEGIN PGP PUBLIC KEY BLOCK-----", key);
+
+        var release = await GetBytesAsync(http, "debian/deb-feed/dists/stable/Release");
+        var releaseText = Encoding.UTF8.GetString(release);
+        Assert.Contains("Components: main", releaseText);
+        Assert.Contains("Architectures: amd64", releaseText);
+
+        var packages = await GetBytesAsync(http, "debian/deb-feed/dists/stable/main/binary-amd64/Packages");
+        var packagesGz = await GetBytesAsync(http, "debian/deb-feed/dists/stable/main/binary-amd64/Packages.gz");
+        Assert.Equal(packages, Gunzip(packagesGz));
+        // The Release file names both index files with their sizes and SHA-256 digests.
+        Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packages))} +{packages.Length} main/binary-amd64/Packages\n", releaseText);
+        Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packagesGz))} +{packagesGz.Length} main/binary-amd64/Packages.gz\n", releaseText);
+
+        var stanza = Encoding.UTF8.GetString(packages);
+        Assert.Contains("Package: hello-test\nVersion: 1.0-1\nArchitecture: amd64\n", stanza);
+        Assert.Contains($"SHA256: {Convert.ToHexStringLower(SHA256.HashData(deb))}\n", stanza);
+        var fileName = Regex.Match(stanza, "^Filename: (.+)$", RegexOptions.Multiline).Groups[1].Value;
+        Assert.Equal("pool/stable/main/amd64/hello-test/hello-test_1.0-1_amd64.deb", fileName);
+        Assert.Equal(deb, await GetBytesAsync(http, "debian/deb-feed/" + fileName));
+
+        // Release.gpg signs the Release bytes; InRelease holds them clear-signed.
+        var publicKey = ReadPublicKey(key);
+        var detached = ReadSignature(await GetBytesAsync(http, "debian/deb-feed/dists/stable/Release.gpg"));
+        detached.InitVerify(publicKey);
+        detached.Update(release);
+        Assert.True(detached.Verify());
+
+        var (clearText, inline) = ReadClearSigned(await http.GetStringAsync("debian/deb-feed/dists/stable/InRelease"));
+        Assert.Equal(releaseText, clearText);
+        // apt splits the message and gives gpgv the text with LF line endings: a text signature
+        // (canonical CRLF hashing) verifies it.
+        Assert.Equal(PgpSignature.CanonicalTextDocument, inline.SignatureType);
+        inline.InitVerify(publicKey);
+        inline.Update(Encoding.UTF8.GetBytes(clearText));
+        Assert.True(inline.Verify());
+
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=amd64&distro=stable"));
+    }
+
+    [Fact]
+    public async Task DebianKeyPagesDeleteGenerateAndSetTheKeyExpiration()
+    {
+        var feedId = Feed.CreateNewFeed("deb-keys", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+        using var api = AdminClient();
+        var firstKey = ReadPublicKey(await api.GetStringAsync("debian/deb-keys/keys/deb-keys.asc"));
+        Assert.Contains(Convert.ToHexString(firstKey.GetFingerprint()), await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/configure-key?FeedId={feedId}"));
+
+        var delete = await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/delete-key?FeedId={feedId}");
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"debian2-feeds/delete-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(delete, "Yes, Delete Key"), "click"))).StatusCode);
+        Assert.Null(Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.FeedSigningKeyRing);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("debian/deb-keys/keys/deb-keys.asc")).StatusCode);
+
+        var configure = await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/configure-key?FeedId={feedId}");
+        Assert.Contains("Feed does not have a signing key", configure);
+        var generate = await http.PostAsync($"debian2-feeds/configure-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(configure, "Generate Key"), "click"));
+        Assert.Equal(HttpStatusCode.Found, generate.StatusCode);
+        var secondKey = ReadPublicKey(await api.GetStringAsync("debian/deb-keys/keys/deb-keys.asc"));
+        Assert.NotEqual(firstKey.GetFingerprint(), secondKey.GetFingerprint());
+        Assert.Equal(4096, secondKey.BitStrength);
+        Assert.Equal(0, secondKey.GetValidSeconds());
+
+        // A date not after today is refused; a later one re-signs the served key with it.
+        var expiration = await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/set-key-expiration?FeedId={feedId}");
+        var save = HomeAndAccountTests.ButtonId(expiration, "Save and Update Public Key");
+        var dateField = HomeAndAccountTests.FieldNames(expiration).Single();
+        var refused = await http.PostAsync($"debian2-feeds/set-key-expiration?FeedId={feedId}", LicensedWebApplication.PageForm(save, "click", (dateField, DateTime.UtcNow.ToString("yyyy-MM-dd"))));
+        Assert.Contains("Invalid expiration date", await refused.Content.ReadAsStringAsync());
+        var expires = DateTime.UtcNow.Date.AddDays(30);
+        var saved = await http.PostAsync($"debian2-feeds/set-key-expiration?FeedId={feedId}", LicensedWebApplication.PageForm(save, "click", (dateField, expires.ToString("yyyy-MM-dd"))));
+        Assert.Equal(HttpStatusCode.Found, saved.StatusCode);
+        Assert.Equal(expires, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.SigningKeyExpiration);
+        var renewed = ReadPublicKey(await api.GetStringAsync("debian/deb-keys/keys/deb-keys.asc"));
+        Assert.Equal(secondKey.GetFingerprint(), renewed.GetFingerprint());
+        Assert.Equal(expires, renewed.CreationTime.AddSeconds(renewed.GetValidSeconds()));
+    }
+
+    [Fact]
+    public async Task DebianUploadNeedsDistroComponentAndAControlFileAndUnknownFilesAre404()
+    {
+        Feed.CreateNewFeed("deb-errors", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = AdminClient();
+
+        var noComponent = await http.PutAsync("debian/deb-errors/upload/stable", new ByteArrayContent(Deb("p", "1", "all")));
+        Assert.Equal(HttpStatusCode.NotFound, noComponent.StatusCode);
+        Assert.Contains("upload/<distro>/<component>", await noComponent.Content.ReadAsStringAsync());
+
+        var notAr = await http.PutAsync("debian/deb-errors/upload/stable/main", new ByteArrayContent("PK\x03\x04 not a deb"u8.ToArray()));
+        // The upload handler passes the reader's refusal on as a server error with its message.
+        Assert.Equal(HttpStatusCode.InternalServerError, notAr.StatusCode);
+        Assert.Contains("ar archive expected", await notAr.Content.ReadAsStringAsync());
+        var noControl = await http.PutAsync("debian/deb-errors/upload/stable/main", new ByteArrayContent([.. "!<arch>\n"u8, .. Encoding.ASCII.GetBytes($"{"debian-binary",-16}{"0",-12}{"0",-6}{"0",-6}{"100644",-8}{4,-10}`\n2.0\n")]));
+        Assert.Equal(HttpStatusCode.InternalServerError, noControl.StatusCode);
+        Assert.Contains("no control archive", await noControl.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/dists/stable/Release")).StatusCode);
+
+        Assert.Equal(HttpStatusCode.Created, (await http.PostAsync("debian/deb-errors/upload/stable/main", new ByteArrayContent(Deb("p", "1", "all")))).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("debian/deb-errors/pool/stable/main/all/p/p_1_all.deb")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/pool/stable/main/all/p/p_2_all.deb")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/dists/stable/main/binary-all/Packages.xz")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/dists/stable/main/binary-amd64/Packages")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("debian/deb-errors/dists/testing/Release")).StatusCode);
+        // Anonymous users have no view right on a new installation: apt is asked for credentials.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("debian/deb-errors/dists/stable/Release")).StatusCode);
+    }
+
+    // ---- RPM
+
+    [Fact]
+    public async Task RpmFeedTakesAnRpmAndServesRepodataAndThePackage()
+    {
+        var feedId = Feed.CreateNewFeed("rpm-feed", "RPM", new FeedConfig());
+        FeedCache.Invalidate();
+        using var http = AdminClient();
+
+        var rpm = Rpm("hello-rpm", "1.2", "3", "x86_64");
+        var upload = await http.PutAsync("rpm/rpm-feed/", new ByteArrayContent(rpm));
+        Assert.True(upload.IsSuccessStatusCode, await upload.Content.ReadAsStringAsync());
+
+        var repomd = XDocument.Parse(await http.GetStringAsync("rpm/rpm-feed/repodata/repomd.xml"));
+        XNamespace repo = "http://linux.duke.edu/metadata/repo";
+        var data = repomd.Root!.Elements(repo + "data").ToDictionary(d => (string)d.Attribute("type")!);
+        Assert.Equal(["filelists", "other", "primary"], data.Keys.Order());
+        var files = new Dictionary<string, XDocument>();
+        foreach (var (type, entry) in data)
+        {
+            // Each file is fetched where repomd.xml points, and its digests and sizes are the
+            // ones repomd.xml gives.
+            var gz = await GetBytesAsync(http, "rpm/rpm-feed/" + (string)entry.Element(repo + "location")!.Attribute("href")!);
+            var xml = Gunzip(gz);
+            Assert.Equal((string)entry.Element(repo + "checksum")!, Convert.ToHexStringLower(SHA256.HashData(gz)));
+            Assert.Equal((string)entry.Element(repo + "open-checksum")!, Convert.ToHexStringLower(SHA256.HashData(xml)));
+            Assert.Equal((long)entry.Element(repo + "size")!, gz.Length);
+            Assert.Equal((long)entry.Element(repo + "open-size")!, xml.Length);
+            files[type] = XDocument.Load(new MemoryStream(xml));
+        }
+
+        XNamespace common = "http://linux.duke.edu/metadata/common", rpmNs = "http://linux.duke.edu/metadata/rpm";
+        var package = files["primary"].Root!.Element(common + "package")!;
+        Assert.Equal("hello-rpm", (string)package.Element(common + "name")!);
+        Assert.Equal(("1.2", "3"), ((string)package.Element(common + "version")!.Attribute("ver")!, (string)package.Element(common + "version")!.Attribute("rel")!));
+        Assert.Equal("a package made by a test", (string)package.Element(common + "summary")!);
+        Assert.Equal(Convert.ToHexStringLower(SHA256.HashData(rpm)), (string)package.Element(common + "checksum")!);
+        Assert.Equal("/usr/bin/hello-rpm", (string)package.Element(common + "format")!.Element(common + "file")!);
+        Assert.Equal("MIT", (string)package.Element(common + "format")!.Element(rpmNs + "license")!);
+        Assert.Contains("/usr/bin/hello-rpm", files["filelists"].ToString());
+
+        var href = (string)package.Element(common + "location")!.Attribute("href")!;
+        Assert.Equal("packages/x86_64/hello-rpm/hello-rpm-1.2-3.x86_64.rpm", href);
+        Assert.Equal(rpm, await GetBytesAsync(http, "rpm/rpm-feed/" + href));
+        Assert.Equal(rpm, await GetBytesAsync(http, "rpm/rpm-feed/packages/hello-rpm-1.2-3.x86_64.rpm"));
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=x86_64"));
+    }
+
+    [Fact]
+    public async Task RpmFeedRefusesAnInvalidRpmKeepsAFreshIndexAndHasNoSignature()
+    {
+        Feed.CreateNewFeed("rpm-rules", "RPM", new FeedConfig());
+        FeedCache.Invalidate();
+        using var http = AdminClient();
+
+        var invalid = await http.PostAsync("rpm/rpm-rules/", new ByteArrayContent(Deb("not-rpm", "1", "all")));
+        Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
+        Assert.Contains("invalid RPM file", await invalid.Content.ReadAsStringAsync());
+
+        Assert.True((await http.PutAsync("rpm/rpm-rules/", new ByteArrayContent(Rpm("first", "1.0", "1", "noarch")))).IsSuccessStatusCode);
+        var repomd = await http.GetStringAsync("rpm/rpm-rules/repodata/repomd.xml");
+        // Uploads mark the index dirty; it is rebuilt once it has been dirty for 30 seconds, so
+        // a burst of uploads shares one rebuild and the index read meanwhile is the last one built.
+        Assert.True((await http.PutAsync("rpm/rpm-rules/", new ByteArrayContent(Rpm("second", "1.0", "1", "noarch")))).IsSuccessStatusCode);
+        Assert.Equal(repomd, await http.GetStringAsync("rpm/rpm-rules/repodata/repomd.xml"));
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("rpm/rpm-rules/packages/noarch/second/second-1.0-1.noarch.rpm")).StatusCode);
+
+        // The feed signs nothing: neither repomd.xml.asc nor a public key is served.
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("rpm/rpm-rules/repodata/repomd.xml.asc")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("rpm/rpm-rules/repodata/repo.pub")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("rpm/rpm-rules/repodata/..%2F..%2Fpackages%2Ffirst-1.0-1.noarch.rpm")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("rpm/rpm-rules/packages/noarch/first/first-2.0-1.noarch.rpm")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("rpm/rpm-rules/repodata/repomd.xml")).StatusCode);
+    }
+
+    // ---- APK
+
+    [Fact]
+    public async Task ApkFeedKeyPageUploadAndSignedIndex()
+    {
+        // A feed row with no key yet: its index goes out unsigned until the key page makes one.
+        var feedId = DB.Feeds_CreateFeed("apk-feed", "APK", null)!.Value;
+        FeedCache.Invalidate();
+        using var api = AdminClient();
+        var apk = Apk("hello-apk", "1.0-r0", "x86_64");
+        var upload = await api.PutAsync("apk/apk-feed/", new ByteArrayContent(apk));
+        Assert.True(upload.StatusCode == HttpStatusCode.Created, await upload.Content.ReadAsStringAsync());
+        Assert.Null(ReadApkIndex(await GetBytesAsync(api, "apk/apk-feed/x86_64/APKINDEX.tar.gz")).Signature);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("apk/apk-feed/keys/apk-feed@proget.rsa.pub")).StatusCode);
+
+        using var http = await app.SignInAsync();
+        var page = await HomeAndAccountTests.GetPageAsync(http, $"apk-feeds/configure-key?FeedId={feedId}");
+        Assert.Contains("Feed does not have a signing key", page);
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"apk-feeds/configure-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(page, "Generate Key"), "click"))).StatusCode);
+        page = await HomeAndAccountTests.GetPageAsync(http, $"apk-feeds/configure-key?FeedId={feedId}");
+        Assert.Contains("keys/apk-feed%40proget.rsa.pub", page);
+        var saved = await http.PostAsync($"apk-feeds/configure-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(page, "Save"), "click", (HomeAndAccountTests.FieldNames(page).Single(), "builder@example.org")));
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+
+        // The index is signed (RSA, SHA-1 of its data member) with the key served under the name
+        // the signature entry gives.
+        var index = ReadApkIndex(await GetBytesAsync(api, "apk/apk-feed/x86_64/APKINDEX.tar.gz"));
+        Assert.Equal(".SIGN.RSA.builder@example.org.rsa.pub", index.Signature!.Value.Name);
+        using var rsa = RSA.Create();
+        rsa.ImportFromPem(await api.GetStringAsync("apk/apk-feed/keys/builder@example.org.rsa.pub"));
+        Assert.True(rsa.VerifyData(index.Data, index.Signature.Value.Value, HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+
+        Assert.Equal("apk-feed", index.Files["DESCRIPTION"]);
+        var entry = index.Files["APKINDEX"];
+        Assert.Contains($"C:Q1{Convert.ToBase64String(SHA1.HashData(apk.AsSpan(0, ControlLength(apk))))}\n", entry);
+        Assert.Contains($"P:hello-apk\nV:1.0-r0\nA:x86_64\nS:{apk.Length}\nI:15\nT:a package made by a test\n", entry);
+        Assert.Contains("D:musl so:libc.musl-x86_64.so.1\n", entry);
+
+        Assert.Equal(apk, await GetBytesAsync(api, "apk/apk-feed/x86_64/hello-apk-1.0-r0.apk"));
+        Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("apk/apk-feed/aarch64/hello-apk-1.0-r0.apk")).StatusCode);
+        Assert.DoesNotContain("hello-apk", ReadApkIndex(await GetBytesAsync(api, "apk/apk-feed/aarch64/APKINDEX.tar.gz")).Files["APKINDEX"]);
+    }
+
+    // ---- helpers
+
+    private HttpClient AdminClient()
+    {
+        var http = app.CreateClient();
+        http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        return http;
+    }
+
+    private static async Task<byte[]> GetBytesAsync(HttpClient http, string url)
+    {
+        var response = await http.GetAsync(url);
+        var body = await response.Content.ReadAsByteArrayAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"GET {url}: {(int)response.StatusCode} {Encoding.UTF8.GetString(body)}");
+        return body;
+    }
+
+    private static byte[] Gunzip(byte[] data)
+    {
+        using var output = new MemoryStream();
+        using (var gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
+            gz.CopyTo(output);
+        return output.ToArray();
+    }
+
+    private static PgpPublicKey ReadPublicKey(string armored)
+    {
+        using var input = PgpUtilities.GetDecoderStream(new MemoryStream(Encoding.ASCII.GetBytes(armored)));
+        return new PgpPublicKeyRingBundle(input).GetKeyRings().Single().GetPublicKey();
+    }
+
+    private static PgpSignature ReadSignature(byte[] armored)
+    {
+        using var input = PgpUtilities.GetDecoderStream(new MemoryStream(armored));
+        return ((PgpSignatureList)new PgpObjectFactory(input).NextPgpObject())[0];
+    }
+
+    /// <summary>
+    /// The signed text of a clear-signed message (dash-escaping undone, lines joined by '\n') and
+    /// its signature.
+    /// </summary>
+    private static (string Text, PgpSignature Signature) ReadClearSigned(string message)
+    {
+        var match = Regex.Match(message, @"\A-----BEGIN PGP SIGNED MESSAGE-----\r?\nHash: SHA256\r?\n\r?\n(?<text>.*?)\r?\n(?<sig>-----BEGIN PGP SIGNATURE-----.*)\z", RegexOptions.Singleline);
+        Assert.True(match.Success, message);
+        var text = string.Join('\n', match.Groups["text"].Value.Split('\n').Select(l => l.TrimEnd('\r')).Select(l => l.StartsWith("- ") ? l[2..] : l));
+        return (text, ReadSignature(Encoding.ASCII.GetBytes(match.Groups["sig"].Value)));
+    }
+}
