@@ -229,4 +229,72 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     }
 
     #endregion
+    #region Terraform
+
+    /// <summary>
+    /// The upload page's postback: namespace, module name, provider, version, summary and the zip
+    /// of the module's files.
+    /// </summary>
+    private static MultipartFormDataContent TerraformUploadForm(string ns, string name, string provider, string version, byte[] zip)
+    {
+        var form = UploadForm("ah7", "ah6", "module.zip", zip);
+        foreach (var (field, value) in new[] { ("ah1", ns), ("ah2", name), ("ah3", provider), ("ah4", version), ("ah5", "The " + name + " module") })
+            form.Add(new StringContent(value), field);
+        return form;
+    }
+
+    [Fact]
+    public async Task TerraformUploadVersionsAndDownload()
+    {
+        var (feed, feedId) = CreateFeed("Terraform");
+        using var browser = await app.SignInAsync();
+        var url = $"terraform-packages/add-package/upload?FeedId={feedId}";
+        Assert.Contains("placeholder=\"e.g. my-company\" name=\"ah1\"", await PageAsync(await browser.GetAsync(url)));
+        var module = Zip(("main.tf", "variable \"cidr\" {}\n"), ("modules/sub/outputs.tf", "output \"id\" { value = 1 }\n"));
+        var upload = await PageAsync(await browser.PostAsync(url, TerraformUploadForm("acme", "network", "aws", "1.3.0", module)));
+        Assert.DoesNotContain("There was an error processing the file.", upload);
+        var stored = Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId));
+        Assert.Equal(("acme", "network.aws", "1.3.0"), (stored.PackageGroup_Name, stored.Package_Name, stored.Package_Version));
+
+        // terraform init: service discovery, the module's versions, the download answer, then the archive it points to.
+        using var http = app.CreateClient();
+        Assert.Equal("/terraform", JsonDocument.Parse(await http.GetStringAsync(".well-known/terraform.json")).RootElement.GetProperty("modules.v1").GetString());
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "Admin:Admin");
+        var moduleUrl = $"terraform/{feed}__acme/network/aws/";
+        using var versions = JsonDocument.Parse(await PageAsync(await http.GetAsync(moduleUrl + "versions")));
+        Assert.Equal("1.3.0", Assert.Single(Assert.Single(versions.RootElement.GetProperty("modules").EnumerateArray()).GetProperty("versions").EnumerateArray()).GetProperty("version").GetString());
+        var download = await http.GetAsync(moduleUrl + "1.3.0/download");
+        Assert.Equal(HttpStatusCode.NoContent, download.StatusCode);
+        var get = download.Headers.GetValues("X-Terraform-Get").Single();
+        Assert.StartsWith("./content.zip?ticket=", get);
+
+        // The archive is fetched without the token: the ticket in its URL stands for it.
+        using var anonymous = app.CreateClient();
+        var content = await anonymous.GetAsync(new Uri(new Uri(app.BaseAddress, moduleUrl + "1.3.0/download"), get));
+        using var zip = new ZipArchive(new MemoryStream(Assert.IsType<byte[]>(await content.Content.ReadAsByteArrayAsync())));
+        Assert.True(content.IsSuccessStatusCode);
+        Assert.Equal(["main.tf", "modules/sub/outputs.tf"], zip.Entries.Select(e => e.FullName).Order());
+        Assert.Equal("variable \"cidr\" {}\n", new StreamReader(zip.GetEntry("main.tf")!.Open()).ReadToEnd());
+    }
+
+    [Fact]
+    public async Task TerraformRefusesAnonymousCallersUnknownModulesAndBadNames()
+    {
+        var (feed, feedId) = CreateFeed("Terraform");
+        using var anonymous = app.CreateClient();
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"terraform/{feed}__acme/network/aws/versions")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"terraform/{feed}__acme/network/aws/1.0.0/content.zip?ticket=forged")).StatusCode);
+
+        using var http = app.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "Admin:Admin");
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"terraform/{feed}__acme/network/aws/1.0.0/download")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"terraform/nofeed{feedId}__acme/network/aws/versions")).StatusCode);
+
+        using var browser = await app.SignInAsync();
+        var refused = await PageAsync(await browser.PostAsync($"terraform-packages/add-package/upload?FeedId={feedId}", TerraformUploadForm("acme", "net.work", "aws", "1.0.0", Zip(("main.tf", "")))));
+        Assert.Contains("May only contain numbers (0-9), upper- and lower-case letters (a-Z), dashes (-), underscores (_).", refused);
+        Assert.Empty(DB.FeedPackageVersions_GetPackageVersions(feedId));
+    }
+
+    #endregion
 }
