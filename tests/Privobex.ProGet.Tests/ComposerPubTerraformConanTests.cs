@@ -297,4 +297,60 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     }
 
     #endregion
+    #region Conan
+
+    [Fact]
+    public async Task ConanUploadRevisionsAndDownload()
+    {
+        var (feed, feedId) = CreateFeed("Conan");
+        using var http = app.CreateClient();
+        var api = $"conan/{feed}/";
+
+        // conan remote login: basic credentials traded for a bearer token; the feed is closed to anonymous callers.
+        Assert.Equal(HttpStatusCode.Unauthorized, (await http.GetAsync(api + "v1/ping")).StatusCode);
+        var authenticate = new HttpRequestMessage(HttpMethod.Get, api + "v2/users/authenticate");
+        authenticate.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+        var token = await PageAsync(await http.SendAsync(authenticate));
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        Assert.True((await http.GetAsync(api + "v2/users/check_credentials")).IsSuccessStatusCode);
+        var ping = await http.GetAsync(api + "v1/ping");
+        Assert.True(ping.IsSuccessStatusCode, await ping.Content.ReadAsStringAsync());
+        Assert.Equal("complex_search,revisions", ping.Headers.GetValues("X-Conan-Server-Capabilities").Single());
+
+        // conan upload: the recipe's files under its revision, then the binary package's files under its own.
+        const string rrev = "0a1b2c3d4e5f60718293a4b5c6d7e8f9";
+        const string pid = "aaa512d39cdcc429568ecc7d142b91605ed40640";
+        const string prev = "f9e8d7c6b5a4938271605f4e3d2c1b0a";
+        var recipe = $"{api}v2/conans/zlibx/1.3.1/_/_/revisions/{rrev}/";
+        var package = $"{recipe}packages/{pid}/revisions/{prev}/";
+        var conanfile = "from conan import ConanFile\nclass Zlib(ConanFile):\n    name = \"zlibx\"\n    license = \"Zlib\"\n    description = \"A compression library\"\n";
+        var binary = Encoding.UTF8.GetBytes("binary package bytes");
+        foreach (var (url, body) in new[] { (recipe + "files/conanfile.py", Encoding.UTF8.GetBytes(conanfile)), (recipe + "files/conanmanifest.txt", Encoding.UTF8.GetBytes("1700000000\nconanfile.py: 0123\n")), (package + "files/conaninfo.txt", Encoding.UTF8.GetBytes("[settings]\nos=Linux\n")), (package + "files/conan_package.tgz", binary) })
+        {
+            var put = await http.PutAsync(url, new ByteArrayContent(body));
+            Assert.True(HttpStatusCode.Created == put.StatusCode, url + ": " + await put.Content.ReadAsStringAsync());
+        }
+
+        // conan install: the latest recipe revision, its files, the package's latest revision, its files.
+        using (var latest = JsonDocument.Parse(await PageAsync(await http.GetAsync(api + "v2/conans/zlibx/1.3.1/_/_/latest"))))
+            Assert.Equal(rrev, latest.RootElement.GetProperty("revision").GetString());
+        using (var revisions = JsonDocument.Parse(await PageAsync(await http.GetAsync(api + "v2/conans/zlibx/1.3.1/_/_/revisions"))))
+            Assert.Equal(rrev, Assert.Single(revisions.RootElement.GetProperty("revisions").EnumerateArray()).GetProperty("revision").GetString());
+        using (var files = JsonDocument.Parse(await PageAsync(await http.GetAsync(recipe + "files"))))
+            Assert.Equal(["conanfile.py", "conanmanifest.txt"], files.RootElement.GetProperty("files").EnumerateObject().Select(f => f.Name).Order());
+        Assert.Equal(conanfile, await PageAsync(await http.GetAsync(recipe + "files/conanfile.py")));
+        using (var latestPackage = JsonDocument.Parse(await PageAsync(await http.GetAsync($"{recipe}packages/{pid}/latest"))))
+            Assert.Equal(prev, latestPackage.RootElement.GetProperty("revision").GetString());
+        using (var files = JsonDocument.Parse(await PageAsync(await http.GetAsync(package + "files"))))
+            Assert.Equal(["conan_package.tgz", "conaninfo.txt"], files.RootElement.GetProperty("files").EnumerateObject().Select(f => f.Name).Order());
+        var download = await http.GetAsync(package + "files/conan_package.tgz");
+        Assert.Equal(binary, await download.Content.ReadAsByteArrayAsync());
+        Assert.Equal(Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(binary)), download.Headers.GetValues("X-Checksum-Sha1").Single(), ignoreCase: true);
+
+        using (var search = JsonDocument.Parse(await PageAsync(await http.GetAsync(api + "v2/conans/search?q=zlib*"))))
+            Assert.Contains("zlibx/1.3.1", Assert.Single(search.RootElement.GetProperty("results").EnumerateArray()).GetString());
+        Assert.Equal(4, DB.FeedPackageVersions_GetPackageVersions(feedId).Count);
+    }
+
+    #endregion
 }
