@@ -19,7 +19,9 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     private static (string Name, int Id) CreateFeed(string type)
     {
         var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        return (name, Feed.CreateNewFeed(name, type, new FeedConfig()));
+        var id = Feed.CreateNewFeed(name, type, new FeedConfig());
+        FeedCache.Invalidate();
+        return (name, id);
     }
 
     private HttpClient Client(string? apiKey = "Admin:Admin")
@@ -50,7 +52,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     private static async Task<string> PageAsync(HttpResponseMessage response)
     {
         var text = await response.Content.ReadAsStringAsync();
-        Assert.True(response.IsSuccessStatusCode, text);
+        Assert.True(response.IsSuccessStatusCode, System.Text.RegularExpressions.Regex.Match(text, "<main>.*", System.Text.RegularExpressions.RegexOptions.Singleline) is { Success: true } main ? main.Value : text);
         return text;
     }
 
@@ -350,6 +352,36 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
         using (var search = JsonDocument.Parse(await PageAsync(await http.GetAsync(api + "v2/conans/search?q=zlib*"))))
             Assert.Contains("zlibx/1.3.1", Assert.Single(search.RootElement.GetProperty("results").EnumerateArray()).GetString());
         Assert.Equal(4, DB.FeedPackageVersions_GetPackageVersions(feedId).Count);
+    }
+
+    [Fact]
+    public async Task ConanDeleteRevisionPageRemovesOneRecipeRevisionAndMalformedUrlsAreRefused()
+    {
+        var (feed, feedId) = CreateFeed("Conan");
+        using var http = app.CreateClient();
+        http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        var reference = $"conan/{feed}/v2/conans/tiny/0.1/acme/stable/";
+        Assert.Equal(HttpStatusCode.Created, (await http.PutAsync(reference + "revisions/abc123/files/conanfile.py", new StringContent("class Tiny: pass\n"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Created, (await http.PutAsync(reference + "revisions/abc123/packages/def456/revisions/789abc/files/conaninfo.txt", new StringContent("[settings]\n"))).StatusCode);
+        Assert.Equal(HttpStatusCode.Created, (await http.PutAsync(reference + "revisions/abc124/files/conanfile.py", new StringContent("class Tiny: version = 2\n"))).StatusCode);
+
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync(reference + "revisions/abc123/packages/def456/other")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync(reference + "revisions/abc123/manifest")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(reference + "revisions/abc123/files/missing.txt")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"conan/{feed}/v2/conans/other/1.0/_/_/latest")).StatusCode);
+
+        using var browser = await app.SignInAsync();
+        var url = $"conan-packages/delete-revision?FeedId={feedId}&Name=tiny&User=acme&Channel=stable&Version=0.1&Revision=abc123";
+        var page = await PageAsync(await browser.GetAsync(url));
+        Assert.DoesNotContain("latest revision", page);
+        var button = System.Text.RegularExpressions.Regex.Match(page, "<a id=\"(ah[0-9]+)\"[^>]*>Delete Revision").Groups[1].Value;
+        var delete = await browser.PostAsync(url, LicensedWebApplication.PageForm(button, "click"));
+        Assert.True(delete.IsSuccessStatusCode, await delete.Content.ReadAsStringAsync());
+
+        var left = Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId));
+        Assert.Equal("abc124", new PUrlQualifier(left.Qualifier_Text)["rrev"]);
+        using var latest = JsonDocument.Parse(await PageAsync(await http.GetAsync(reference + "latest")));
+        Assert.Equal("abc124", latest.RootElement.GetProperty("revision").GetString());
     }
 
     #endregion

@@ -18,7 +18,9 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     private static (string Name, int Id) CreateFeed(string type, FeedConfig? config = null)
     {
         var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        return (name, Feed.CreateNewFeed(name, type, config ?? new FeedConfig()));
+        var id = Feed.CreateNewFeed(name, type, config ?? new FeedConfig());
+        FeedCache.Invalidate();
+        return (name, id);
     }
 
     private HttpClient Client(string? apiKey = "Admin:Admin")
