@@ -58,6 +58,23 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
         return ms.ToArray();
     }
 
+    /// <summary>
+    /// A page's multipart postback carrying one file (control ah1, button ah2), as a browser sends it.
+    /// </summary>
+    private static MultipartFormDataContent UploadForm(string fileName, byte[] file)
+    {
+        var form = new MultipartFormDataContent { { new StringContent("ah2"), "__AhEventTarget" }, { new StringContent("click"), "__AhEventName" } };
+        form.Add(new ByteArrayContent(file), "ah1", fileName);
+        return form;
+    }
+
+    private static async Task<string> PageAsync(HttpResponseMessage response)
+    {
+        var text = await response.Content.ReadAsStringAsync();
+        Assert.True(response.IsSuccessStatusCode, System.Text.RegularExpressions.Regex.Match(text, "<main>.*", System.Text.RegularExpressions.RegexOptions.Singleline) is { Success: true } main ? main.Value : text);
+        return text;
+    }
+
     #region RubyGems
 
     /// <summary>
@@ -220,6 +237,23 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
         Assert.Contains("~> 1.2", text);
     }
 
+    [Fact]
+    public async Task GemPagesShowPushAndUploadAddsTheGem()
+    {
+        var (feed, feedId) = CreateFeed("RubyGems");
+        using var browser = await app.SignInAsync();
+        Assert.Contains($"gems/add-gem/push?FeedId={feedId}", await PageAsync(await browser.GetAsync($"gems/add-gem?FeedId={feedId}")));
+        Assert.Contains($"rubygems/{feed}", await PageAsync(await browser.GetAsync($"gems/add-gem/push?FeedId={feedId}")));
+        var url = $"gems/add-gem/upload?FeedId={feedId}";
+        Assert.Contains("type=\"file\" name=\"ah1\"", await PageAsync(await browser.GetAsync(url)));
+        var gem = Gem("uploaded", "0.9.0");
+        await PageAsync(await browser.PostAsync(url, UploadForm("uploaded-0.9.0.gem", gem)));
+        Assert.Equal("uploaded", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Package_Name);
+        using var http = this.Client();
+        Assert.Equal(gem, await http.GetByteArrayAsync($"rubygems/{feed}/gems/uploaded-0.9.0.gem"));
+        Assert.Contains("uploaded", await PageAsync(await browser.GetAsync($"gems/edit?FeedId={feedId}&GemName=uploaded")));
+    }
+
     #endregion
     #region Cargo
 
@@ -363,6 +397,22 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
         Assert.True(saved.OverrideAllDependencyResolutionThroughFeed);
         Assert.True(saved.ForceUnspecifiedDependencyResolutionThroughFeed);
         Assert.All((await Registries()).Values, Assert.Null);
+    }
+
+    [Fact]
+    public async Task CargoPagesShowPublishAndUploadAddsTheCrate()
+    {
+        var (feed, feedId) = CreateFeed("Cargo");
+        using var browser = await app.SignInAsync();
+        Assert.Contains($"cargo-packages/add-package/publish?FeedId={feedId}", await PageAsync(await browser.GetAsync($"cargo-packages/add-package?FeedId={feedId}")));
+        Assert.Contains($"cargo/{feed}", await PageAsync(await browser.GetAsync($"cargo-packages/add-package/publish?FeedId={feedId}")));
+        var url = $"cargo-packages/add-package/upload?FeedId={feedId}";
+        Assert.Contains("type=\"file\" name=\"ah1\"", await PageAsync(await browser.GetAsync(url)));
+        var crate = Crate("uploaded", "0.9.0");
+        await PageAsync(await browser.PostAsync(url, UploadForm("uploaded-0.9.0.crate", crate)));
+        Assert.Equal("uploaded", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Package_Name);
+        using var http = this.CargoClient();
+        Assert.Equal(crate, await http.GetByteArrayAsync($"cargo/{feed}/crates/uploaded/0.9.0/download"));
     }
 
     #endregion
