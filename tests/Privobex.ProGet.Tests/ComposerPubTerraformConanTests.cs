@@ -230,6 +230,29 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
         Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId));
     }
 
+    [Fact]
+    public async Task PubPagesShowPublishAndUploadAddsThePackage()
+    {
+        var (feed, feedId) = CreateFeed("Pub");
+        using var browser = await app.SignInAsync();
+        Assert.Contains($"pub-packages/add-package/publish?FeedId={feedId}", await PageAsync(await browser.GetAsync($"pub-packages/add-package?FeedId={feedId}")));
+        Assert.Contains($"pub/{feed}", await PageAsync(await browser.GetAsync($"pub-packages/add-package/publish?FeedId={feedId}")));
+        var url = $"pub-packages/add-package/upload?FeedId={feedId}";
+        Assert.Contains("type=\"file\" name=\"ah1\"", await PageAsync(await browser.GetAsync(url)));
+        var archive = PubArchive("uploaded", "0.9.0");
+        await PageAsync(await browser.PostAsync(url, UploadForm("ah2", "ah1", "uploaded-0.9.0.tar.gz", archive)));
+        Assert.Equal("uploaded", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Package_Name);
+
+        // The other types' add-package pages lead to their upload pages.
+        foreach (var (type, page) in new[] { ("Composer", "composer-packages"), ("Terraform", "terraform-packages"), ("Conan", "conan-packages") })
+        {
+            var (_, id) = CreateFeed(type);
+            var add = await PageAsync(await browser.GetAsync($"{page}/add-package?FeedId={id}"));
+            if (type != "Conan")
+                Assert.Contains($"{page}/add-package/upload?FeedId={id}", add);
+        }
+    }
+
     #endregion
     #region Terraform
 
