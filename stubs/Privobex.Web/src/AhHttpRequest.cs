@@ -46,9 +46,9 @@ public sealed class AhHttpRequest
     {
         get
         {
+            this.NativeRequest.EnableBuffering();
             if (!this.bodyBuffered)
             {
-                this.NativeRequest.EnableBuffering();
                 var position = this.NativeRequest.Body.Position;
                 this.NativeRequest.Body.DrainAsync(CancellationToken.None).GetAwaiter().GetResult();
                 this.NativeRequest.Body.Position = position;
