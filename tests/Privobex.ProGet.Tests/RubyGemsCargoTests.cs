@@ -400,6 +400,25 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     }
 
     [Fact]
+    public async Task CargoFeedKeyPublishesDownloadsButDoesNotOverwrite()
+    {
+        var (feed, feedId) = CreateFeed("Cargo");
+        var key = Privobex.ProGet.ApiKeys.ProGetApiKey.GenerateKey();
+        Privobex.ProGet.ApiKeys.ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "cargo key", null, null, new Privobex.ProGet.ApiKeys.FeedApiKeyOptions([feedId], [], true, true, false, false), null);
+        using var http = this.CargoClient(key);
+        var crate = Crate("keyed", "1.0.0");
+
+        Assert.True((await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("keyed", "1.0.0", crate))).IsSuccessStatusCode);
+        Assert.Equal(crate, await http.GetByteArrayAsync($"cargo/{feed}/crates/keyed/1.0.0/download"));
+        var again = await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("keyed", "1.0.0", Crate("keyed", "1.0.0", "# changed")));
+        Assert.False(again.IsSuccessStatusCode);
+        using (var error = System.Text.Json.JsonDocument.Parse(await again.Content.ReadAsStringAsync()))
+            Assert.Equal("The package keyed.1.0.0 already exists and the current user or service does not have the Feeds_OverwritePackage privilege.", error.RootElement.GetProperty("errors")[0].GetProperty("detail").GetString());
+        Assert.Equal(crate, await http.GetByteArrayAsync($"cargo/{feed}/crates/keyed/1.0.0/download"));
+        Assert.Equal(crate.Length, Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Package_Size);
+    }
+
+    [Fact]
     public async Task CargoPagesShowPublishAndUploadAddsTheCrate()
     {
         var (feed, feedId) = CreateFeed("Cargo");
