@@ -20,10 +20,11 @@ partial class DB
         => Context.Default.ConnectorIndexFiles_GetConnectorIndexFilesAsync();
 
     /// <summary>
-    /// Whether the machine holds the lock on the connector's index file; given back in Value2.
+    /// Whether the machine holds the lock on the connector's index file; given back in
+    /// Locked_Indicator.
     /// </summary>
-    public static YNIndicator? ConnectorIndexFiles_IsLockTaken(int? Connector_Id, string Machine_Name, string Value2 = null)
-        => Context.Default.ConnectorIndexFiles_IsLockTaken(Connector_Id, Machine_Name, Value2);
+    public static YNIndicator? ConnectorIndexFiles_IsLockTaken(int? Connector_Id, string Machine_Name, YNIndicator? Locked_Indicator = null)
+        => Context.Default.ConnectorIndexFiles_IsLockTaken(Connector_Id, Machine_Name, Locked_Indicator);
 
     public static void ConnectorIndexFiles_PurgeUnknownNodes()
         => Context.Default.ConnectorIndexFiles_PurgeUnknownNodes();
@@ -49,9 +50,9 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.ConnectorIndexFiles>("ConnectorIndexFiles_GetConnectorIndexFiles", ArgFactory.ConnectorIndexFiles_GetConnectorIndexFiles());
         }
-        public YNIndicator? ConnectorIndexFiles_IsLockTaken(int? Connector_Id, string Machine_Name, string Value2 = null)
+        public YNIndicator? ConnectorIndexFiles_IsLockTaken(int? Connector_Id, string Machine_Name, YNIndicator? Locked_Indicator = null)
         {
-            return this.ExecuteScalar<YNIndicator?>("ConnectorIndexFiles_IsLockTaken", ArgFactory.ConnectorIndexFiles_IsLockTaken(Connector_Id, Machine_Name, Value2), 2);
+            return this.ExecuteScalar<YNIndicator?>("ConnectorIndexFiles_IsLockTaken", ArgFactory.ConnectorIndexFiles_IsLockTaken(Connector_Id, Machine_Name, Locked_Indicator), 2);
         }
         public void ConnectorIndexFiles_PurgeUnknownNodes()
         {
@@ -81,13 +82,13 @@ partial class DB
             public static GenericDbParameter[] ConnectorIndexFiles_IsLockTaken(
                 int? Connector_Id,
                 string Machine_Name,
-                string Value2)
+                YNIndicator? Locked_Indicator)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Connector_Id", DbType.Int32, -1, ParameterDirection.Input, Connector_Id),
                     new GenericDbParameter("@Machine_Name", DbType.String, -1, ParameterDirection.Input, Machine_Name),
-                    new GenericDbParameter("@Value2", DbType.String, -1, ParameterDirection.InputOutput, Value2),
+                    new GenericDbParameter("@Locked_Indicator", DbType.Boolean, -1, ParameterDirection.InputOutput, Locked_Indicator),
                 };
             }
             public static GenericDbParameter[] ConnectorIndexFiles_PurgeUnknownNodes()

@@ -13,10 +13,14 @@ public static class AH
     public static string? CoalesceString(this string? value, params string?[] values) => !string.IsNullOrEmpty(value) ? value : values.FirstOrDefault(v => !string.IsNullOrEmpty(v));
 
     /// <summary>
-    /// The returned string is read-only.
+    /// The returned string is read-only; null gives null.
     /// </summary>
-    public static SecureString CreateSecureString(string value)
+    [return: System.Diagnostics.CodeAnalysis.NotNullIfNotNull(nameof(value))]
+    public static SecureString? CreateSecureString(string? value)
     {
+        if (value is null)
+            return null;
+
         var s = new SecureString();
         foreach (var c in value)
             s.AppendChar(c);

@@ -11,9 +11,12 @@ public abstract class AhInputBase : ServerValidatedElement, ISimplePostControl
 {
     protected AhInputBase(string type) : base("input") => this.Attributes["type"] = type;
 
+    /// <summary>
+    /// Empty, not null, while unset (an input not shown is not posted).
+    /// </summary>
     public string? Value
     {
-        get => this.Attributes["value"];
+        get => this.Attributes["value"] ?? string.Empty;
         set => this.Attributes["value"] = value;
     }
     public string? Placeholder

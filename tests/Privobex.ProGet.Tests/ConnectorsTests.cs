@@ -1,0 +1,274 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Privobex.Diagnostics;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Diagnostics;
+using Privobex.ProGet.Feeds;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// Connectors between two Universal feeds of the running server, signed in as Admin behind the
+/// licence: the connector pages (create, list, view, delete, attach and detach, filter rules),
+/// the feed's endpoint through a connector (list, download and cache, filters, credentials, a
+/// remote that is down) and the cache check runner.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
+{
+    private static readonly AuthenticationHeaderValue AdminBasic = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+    private readonly LicensedWebApplication app;
+
+    public ConnectorsTests(LicensedWebApplication app)
+    {
+        this.app = app;
+        // As `proget run` does at its start: log messages go to the LogMessages table.
+        Logger.TryAddMessenger<DatabaseErrorMessenger>();
+    }
+
+    // connector pages
+
+    [Fact]
+    public async Task CreateListViewAndDeleteAConnector()
+    {
+        var (source, _) = await CreateFeedWithPackageAsync("remote-pkg", "1.0.0");
+        var (feed, feedId) = CreateFeed();
+        using var http = await this.app.SignInAsync();
+
+        Assert.Contains("/connectors/create?FeedType=Universal", await GetPageAsync(http, "connectors/select"));
+        var url = "connectors/create?FeedType=Universal";
+        var page = await GetPageAsync(http, url);
+        var name = "conn-" + Guid.NewGuid().ToString("N")[..6];
+        await PostButtonAsync(http, url, "Save", page,
+            (InputName(page, @"maxlength=""100"""), name),
+            (InputName(page, @"maxlength=""250"""), this.RemoteUrl(source)),
+            (Regex.Match(page, @"<select id=""(\w+)""[^>]*>\s*<option value=""anonymous""").Groups[1].Value, "basic"),
+            (InputName(page, @"type=""text""[^>]*placeholder=""not required"""), "Admin"),
+            (InputName(page, @"type=""password"""), "Admin"),
+            (InputName(page, @"type=""number"""), "10"),
+            (Regex.Match(page, @"<select id=""(\w+)"" class=""select2""").Groups[1].Value, feedId.ToString()));
+
+        var connector = Assert.Single(DB.Connectors_GetConnectors(), c => c.Connector_Name == name);
+        Assert.Equal(("Universal", this.RemoteUrl(source)), (connector.FeedType_Name, connector.Connector_Url));
+        Assert.Equal([connector.Connector_Id], DB.Feeds_GetFeedConnectors(feedId).Select(c => c.Connector_Id));
+        Assert.Equal("Admin", ConnectorConfig.FromXml(connector.ConnectorConfiguration_Xml).UserName);
+
+        Assert.Contains(name, await GetPageAsync(http, "connectors"));
+        var view = await GetPageAsync(http, $"connector/connector?ConnectorId={connector.Connector_Id}");
+        Assert.Contains(this.RemoteUrl(source), view);
+        Assert.Contains(feed, view);
+
+        await PostButtonAsync(http, $"connectors/delete?ConnectorId={connector.Connector_Id}", "Delete Connector");
+        Assert.Null(DB.Connectors_GetConnector(connector.Connector_Id));
+        Assert.Empty(DB.Feeds_GetFeedConnectors(feedId));
+    }
+
+    [Fact]
+    public async Task AttachAndDetachAConnector()
+    {
+        var (source, _) = CreateFeed();
+        var (_, feedId) = CreateFeed();
+        var (_, otherFeedId) = CreateFeed();
+        var connectorId = this.CreateConnector(source);
+        using var http = await this.app.SignInAsync();
+
+        // The feed's page offers the connectors of its type; the connector's page offers the feeds.
+        var url = $"connectors/add-feed-connector?FeedId={feedId}";
+        var page = await GetPageAsync(http, url);
+        await PostButtonAsync(http, url, "Save", page, (SelectName(page), connectorId.ToString()));
+        url = $"connectors/add-additional-feed-connector?ConnectorId={connectorId}";
+        page = await GetPageAsync(http, url);
+        await PostButtonAsync(http, url, "Save", page, (SelectName(page), otherFeedId.ToString()));
+        Assert.Equal([connectorId], DB.Feeds_GetFeedConnectors(feedId).Select(c => c.Connector_Id));
+        Assert.Equal([connectorId], DB.Feeds_GetFeedConnectors(otherFeedId).Select(c => c.Connector_Id));
+
+        await PostButtonAsync(http, $"connectors/delete-feed-connector?FeedId={feedId}&ConnectorId={connectorId}", "Delete Connector");
+        Assert.Empty(DB.Feeds_GetFeedConnectors(feedId));
+        Assert.Single(DB.Feeds_GetFeedConnectors(otherFeedId));
+    }
+
+    [Fact]
+    public async Task FilterRulesAllowAndBlockByNameAndWildcard()
+    {
+        var (source, _) = await CreateFeedWithPackageAsync("lib-core", "1.0.0");
+        await AddPackageAsync(source, "lib-secret", "1.0.0");
+        await AddPackageAsync(source, "app-other", "1.0.0");
+        var (feed, feedId) = CreateFeed();
+        var connectorId = this.CreateConnector(source, feedId);
+        using var http = await this.app.SignInAsync();
+
+        var url = $"connectors/add-filter-rule?ConnectorId={connectorId}";
+        foreach (var (filter, behavior) in new[] { ("lib-*", "allow"), ("lib-secret", "block") })
+        {
+            var page = await GetPageAsync(http, url);
+            await PostButtonAsync(http, url, "Save", page, (InputName(page, @"maxlength=""200"""), filter), (SelectName(page), behavior));
+        }
+        var config = ConnectorConfig.FromXml(DB.Connectors_GetConnector(connectorId).ConnectorConfiguration_Xml);
+        Assert.Equal(["lib-*"], config.AllowFilter);
+        Assert.Equal(["lib-secret"], config.DenyFilter);
+        Assert.Contains("!lib-secret", await GetPageAsync(http, "connectors"));
+
+        using var client = this.Client();
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"upack/{feed}/download/lib-core/1.0.0")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"upack/{feed}/download/lib-secret/1.0.0")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"upack/{feed}/download/app-other/1.0.0")).StatusCode);
+    }
+
+    // through a connector
+
+    [Fact]
+    public async Task FeedListsTheRemotePackagesAndCachesADownload()
+    {
+        var (source, _) = await CreateFeedWithPackageAsync("remote-tool", "2.0.0");
+        var (feed, feedId) = await CreateFeedWithPackageAsync("own-tool", "1.0.0");
+        this.CreateConnector(source, feedId);
+        using var client = this.Client();
+
+        var listed = JsonDocument.Parse(await client.GetStringAsync($"upack/{feed}/packages")).RootElement.EnumerateArray()
+            .Select(p => (p.GetProperty("name").GetString(), p.GetProperty("version").GetString())).Order().ToList();
+        Assert.Equal([("own-tool", "1.0.0"), ("remote-tool", "2.0.0")], listed);
+
+        var download = await client.GetAsync($"upack/{feed}/download/remote-tool/2.0.0");
+        Assert.Equal(HttpStatusCode.OK, download.StatusCode);
+        using (var zip = new ZipArchive(await download.Content.ReadAsStreamAsync()))
+            Assert.Contains(zip.Entries, e => e.FullName == "upack.json");
+        var cached = Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "remote-tool");
+        Assert.True(cached.Cached_Indicator);
+    }
+
+    [Fact]
+    public async Task ConnectorSendsItsCredentials()
+    {
+        var (source, _) = await CreateFeedWithPackageAsync("guarded", "1.0.0");
+        var (feed, feedId) = CreateFeed();
+        var connectorId = this.CreateConnector(source, feedId, password: "wrong");
+        using var client = this.Client();
+
+        // The remote refuses the wrong password: the feed has only its own (no) packages.
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"upack/{feed}/download/guarded/1.0.0")).StatusCode);
+
+        var connector = DB.Connectors_GetConnector(connectorId);
+        DB.Connectors_CreateOrUpdateConnector(connector.FeedType_Name, connector.Connector_Name, connector.Connector_Url, new ConnectorConfig { UserName = "Admin", Password = "Admin" }.ToXml(), connectorId);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"upack/{feed}/download/guarded/1.0.0")).StatusCode);
+    }
+
+    [Fact]
+    public async Task RemoteDownLogsTheErrorAndTheFeedServesItsOwn()
+    {
+        var (feed, feedId) = await CreateFeedWithPackageAsync("own-only", "1.0.0");
+        var down = $"http://127.0.0.1:{LicensedWebApplication.FreePort()}/upack/nowhere";
+        var connectorId = DB.Connectors_CreateOrUpdateConnector("Universal", "down-" + Guid.NewGuid().ToString("N")[..6], down, new ConnectorConfig().ToXml());
+        DB.Feeds_AddFeedConnector(feedId, connectorId);
+        using var http = await this.app.SignInAsync();
+
+        // The feed's package list, as its page loads it after the page.
+        var page = await GetPageAsync(http, $"feeds/{feed}");
+        var list = await GetPageAsync(http, $"feeds/{feed}?__AhPartialRender=" + Regex.Match(page, @"AhWeb\.PartialRender\('(\w+)'\)").Groups[1].Value);
+        Assert.Contains("own-only", list);
+        Assert.Contains("One or more connectors could not be searched: Connection refused", list);
+    }
+
+    // health and cache
+
+    [Fact]
+    public async Task CacheCheckRunnerPurgesStaleResponses()
+    {
+        var (source, _) = await CreateFeedWithPackageAsync("cached-meta", "1.0.0");
+        var (feed, feedId) = CreateFeed();
+        var connectorId = this.CreateConnector(source, feedId, metadataCache: true);
+        using var client = this.Client();
+        Assert.Contains("cached-meta", await client.GetStringAsync($"upack/{feed}/packages"));
+        Assert.NotEmpty(DB.Connectors_GetCachedResponses(connectorId));
+
+        // With the cache turned off the runner purges every cached response.
+        var connector = DB.Connectors_GetConnector(connectorId);
+        DB.Connectors_CreateOrUpdateConnector(connector.FeedType_Name, connector.Connector_Name, connector.Connector_Url, new ConnectorConfig { UserName = "Admin", Password = "Admin" }.ToXml(), connectorId);
+        // One run as the service's task runner manager makes it; the runner's subtasks end on their own.
+        var runner = new Service.TaskRunners.ConnectorCacheCheckRunner();
+        await (Task)typeof(Privobex.TaskRunner).GetMethod("RunAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(runner, [null, CancellationToken.None])!;
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (DB.Connectors_GetCachedResponses(connectorId).Count > 0 && DateTime.UtcNow < deadline)
+            await Task.Delay(100);
+        Assert.Empty(DB.Connectors_GetCachedResponses(connectorId));
+    }
+
+    private HttpClient Client()
+    {
+        var http = this.app.CreateClient();
+        http.DefaultRequestHeaders.Authorization = AdminBasic;
+        return http;
+    }
+
+    private string RemoteUrl(string feedName) => new Uri(this.app.BaseAddress, "upack/" + feedName).ToString();
+
+    /// <summary>
+    /// A connector to another feed of this server, made as the connector pages make it, and attached
+    /// to the feed when one is given.
+    /// </summary>
+    private int CreateConnector(string sourceFeed, int? feedId = null, string password = "Admin", bool metadataCache = false)
+    {
+        var config = new ConnectorConfig { UserName = "Admin", Password = password, MetadataCacheEnabled = metadataCache };
+        var connectorId = DB.Connectors_CreateOrUpdateConnector("Universal", "to-" + sourceFeed, this.RemoteUrl(sourceFeed), config.ToXml()).GetValueOrDefault();
+        if (feedId != null)
+            DB.Feeds_AddFeedConnector(feedId, connectorId);
+        return connectorId;
+    }
+
+    private static (string Name, int Id) CreateFeed()
+    {
+        var name = "cn" + Guid.NewGuid().ToString("N")[..8];
+        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
+        FeedCache.Invalidate();
+        return (name, id);
+    }
+
+    private static async Task<(string Name, int Id)> CreateFeedWithPackageAsync(string package, string version)
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed.Name, package, version);
+        return feed;
+    }
+
+    private static async Task AddPackageAsync(string feedName, string name, string version)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(zip.CreateEntry("upack.json").Open()))
+            w.Write(JsonSerializer.Serialize(new { name, version }));
+        using var feed = (Feeds.Universal.UPackFeed)Feed.GetFeed(feedName);
+        buffer.Position = 0;
+        await feed.AddPackageAsync(buffer);
+    }
+
+    private static string InputName(string page, string attributes)
+    {
+        var m = Regex.Match(page, @"<input id=""(\w+)""[^>]*" + attributes);
+        Assert.True(m.Success, "No input " + attributes);
+        return m.Groups[1].Value;
+    }
+
+    private static string SelectName(string page) => Regex.Match(page, @"<select id=""(\w+)""").Groups[1].Value;
+
+    private static async Task<string> PostButtonAsync(HttpClient http, string url, string buttonText, string? page = null, params (string Name, string Value)[] fields)
+    {
+        page ??= await GetPageAsync(http, url);
+        var button = Regex.Match(page, @"<a id=""(\w+)""[^>]*>" + Regex.Escape(buttonText) + "</a>");
+        Assert.True(button.Success, $"No button {buttonText} on {url}: {page}");
+        var answer = await ReadOkAsync(await http.PostAsync(url, LicensedWebApplication.PageForm(button.Groups[1].Value, "click", fields)), url);
+        Assert.DoesNotContain("validation-error", answer);
+        return answer;
+    }
+
+    private static async Task<string> GetPageAsync(HttpClient http, string url) => await ReadOkAsync(await http.GetAsync(url), url);
+
+    private static async Task<string> ReadOkAsync(HttpResponseMessage response, string url)
+    {
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {Regex.Replace(body, "<[^>]*>", " ")}");
+        return body;
+    }
+}
