@@ -102,20 +102,26 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         using var http = await this.app.SignInAsync();
 
         var url = $"connectors/add-filter-rule?ConnectorId={connectorId}";
-        foreach (var (filter, behavior) in new[] { ("lib-*", "allow"), ("lib-secret", "block") })
+        foreach (var (filter, behavior) in new[] { ("lib-core", "allow"), ("lib-*", "block") })
         {
             var page = await GetPageAsync(http, url);
             await PostButtonAsync(http, url, "Save", page, (InputName(page, @"maxlength=""200"""), filter), (SelectName(page), behavior));
         }
+        // Filtered packages are kept from downloads and lists alike.
+        url = $"connectors/configure-filtering?ConnectorId={connectorId}";
+        var filtering = await GetPageAsync(http, url);
+        await PostButtonAsync(http, url, "Save", filtering, (SelectName(filtering), nameof(ConnectorFilterMode.FullyExcluded)));
         var config = ConnectorConfig.FromXml(DB.Connectors_GetConnector(connectorId).ConnectorConfiguration_Xml);
-        Assert.Equal(["lib-*"], config.AllowFilter);
-        Assert.Equal(["lib-secret"], config.DenyFilter);
-        Assert.Contains("!lib-secret", await GetPageAsync(http, "connectors"));
+        Assert.Equal(["lib-core"], config.AllowFilter);
+        Assert.Equal(["lib-*"], config.DenyFilter);
+        Assert.Equal(ConnectorFilterMode.FullyExcluded, config.FilterMode);
+        Assert.Contains("!lib-*", await GetPageAsync(http, "connectors"));
 
         using var client = this.Client();
+        // The name allowed by itself outranks the blocking wildcard; a name no rule names is allowed.
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"upack/{feed}/download/lib-core/1.0.0")).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"upack/{feed}/download/lib-secret/1.0.0")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"upack/{feed}/download/app-other/1.0.0")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"upack/{feed}/download/app-other/1.0.0")).StatusCode);
     }
 
     // through a connector
@@ -169,7 +175,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         var page = await GetPageAsync(http, $"feeds/{feed}");
         var list = await GetPageAsync(http, $"feeds/{feed}?__AhPartialRender=" + Regex.Match(page, @"AhWeb\.PartialRender\('(\w+)'\)").Groups[1].Value);
         Assert.Contains("own-only", list);
-        Assert.Contains("One or more connectors could not be searched: Connection refused", list);
+        Assert.Contains("One or more connectors could not be searched: Connection refused", Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(list, "<[^>]*>", " ")), @"\s+", " "));
     }
 
     // health and cache

@@ -88,10 +88,9 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         }
         else
         {
-            // Only remote packages reach this branch; if the package has no connector, the await
-            // is on a null task and throws a NullReferenceException rather than returning null.
-            var remote = await ((IConnector?)package.Connector)?.DownloadPackageAsync(package, cancellationToken)!;
-            return remote;
+            // Only remote packages reach this branch: they are opened through their connector,
+            // and cached in the feed when the feed caches connector packages.
+            return await this.OpenPackageAsync(package, context, options, cancellationToken);
         }
     }
     public async IAsyncEnumerable<TPackage> GetLatestPackageVersionsAsync(bool includePrerelease = true, [EnumeratorCancellation] CancellationToken cancellationToken = default)
