@@ -175,31 +175,69 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         var page = await GetPageAsync(http, $"feeds/{feed}");
         var list = await GetPageAsync(http, $"feeds/{feed}?__AhPartialRender=" + Regex.Match(page, @"AhWeb\.PartialRender\('(\w+)'\)").Groups[1].Value);
         Assert.Contains("own-only", list);
-        Assert.Contains("One or more connectors could not be searched: Connection refused", Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(list, "<[^>]*>", " ")), @"\s+", " "));
+        Assert.Contains("One or more connectors could not be searched: Connection refused", Text(list));
     }
 
     // health and cache
 
     [Fact]
-    public async Task CacheCheckRunnerPurgesStaleResponses()
+    public async Task MetadataCacheAndTheCacheCheckRunner()
     {
         var (source, _) = await CreateFeedWithPackageAsync("cached-meta", "1.0.0");
         var (feed, feedId) = CreateFeed();
-        var connectorId = this.CreateConnector(source, feedId, metadataCache: true);
+        var connectorId = this.CreateConnector(source, feedId);
+        using var http = await this.app.SignInAsync();
         using var client = this.Client();
-        Assert.Contains("cached-meta", await client.GetStringAsync($"upack/{feed}/packages"));
-        Assert.NotEmpty(DB.Connectors_GetCachedResponses(connectorId));
 
-        // With the cache turned off the runner purges every cached response.
-        var connector = DB.Connectors_GetConnector(connectorId);
-        DB.Connectors_CreateOrUpdateConnector(connector.FeedType_Name, connector.Connector_Name, connector.Connector_Url, new ConnectorConfig { UserName = "Admin", Password = "Admin" }.ToXml(), connectorId);
-        // One run as the service's task runner manager makes it; the runner's subtasks end on their own.
-        var runner = new Service.TaskRunners.ConnectorCacheCheckRunner();
-        await (Task)typeof(Privobex.TaskRunner).GetMethod("RunAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(runner, [null, CancellationToken.None])!;
+        var url = $"connectors/configure-metadata-cache?ConnectorId={connectorId}";
+        var page = await GetPageAsync(http, url);
+        var numbers = Regex.Matches(page, @"<input id=""(\w+)"" type=""number""").Select(m => m.Groups[1].Value).ToList();
+        await PostButtonAsync(http, url, "Save", page, ("chkMetadataCacheEnabled", "true"), (numbers[0], "5"), (numbers[1], "100"));
+        Assert.Contains("cached-meta", await client.GetStringAsync($"upack/{feed}/packages"));
+        var cached = Assert.Single(DB.Connectors_GetCachedResponses(connectorId));
+        Assert.Contains("100 requests for", await GetPageAsync(http, "connectors"));
+
+        // A fresh response stays; once the cache is turned off the runner purges every response.
+        await RunCacheCheckAsync();
+        Assert.Single(DB.Connectors_GetCachedResponses(connectorId));
+        await PostButtonAsync(http, url, "Save", page);
+        Assert.False(ConnectorConfig.FromXml(DB.Connectors_GetConnector(connectorId).ConnectorConfiguration_Xml).MetadataCacheEnabled);
+        await RunCacheCheckAsync();
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (DB.Connectors_GetCachedResponses(connectorId).Count > 0 && DateTime.UtcNow < deadline)
             await Task.Delay(100);
         Assert.Empty(DB.Connectors_GetCachedResponses(connectorId));
+    }
+
+    [Fact]
+    public async Task ConnectorWarningIsLoggedAndShownOnTheConnectorsPage()
+    {
+        var (source, _) = await CreateFeedWithPackageAsync("stale-meta", "1.0.0");
+        var (feed, feedId) = CreateFeed();
+        var config = new ConnectorConfig { UserName = "Admin", Password = "Admin", MetadataCacheEnabled = true, MetadataCacheMinutes = 0 };
+        var connectorId = DB.Connectors_CreateOrUpdateConnector("Universal", "stale-" + feed, this.RemoteUrl(source), config.ToXml()).GetValueOrDefault();
+        DB.Feeds_AddFeedConnector(feedId, connectorId);
+        using var client = this.Client();
+        Assert.Contains("stale-meta", await client.GetStringAsync($"upack/{feed}/packages"));
+
+        // The remote goes away (same path, another port): the stale cached copy is served, with a warning.
+        DB.Connectors_CreateOrUpdateConnector("Universal", "stale-" + feed, $"http://127.0.0.1:{LicensedWebApplication.FreePort()}/upack/{source}", null, connectorId);
+        Assert.Contains("stale-meta", await client.GetStringAsync($"upack/{feed}/packages"));
+
+        var message = Assert.Single(DB.LogMessages_GetMessages(top: 10, connectorId: connectorId));
+        Assert.Equal(($"Unable to GET from connector \"stale-{feed}\"; using cached copy.", (int)MessageLevel.Warning), (message.Message_Text, message.Message_Level));
+        using var http = await this.app.SignInAsync();
+        Assert.Matches($"stale-{feed} [^|]* 1 message \\(last ", Text(await GetPageAsync(http, "connectors")));
+        Assert.Contains("1 message (last ", await GetPageAsync(http, $"connector/connector?ConnectorId={connectorId}"));
+    }
+
+    /// <summary>
+    /// One run of the runner as the service's task runner manager makes it; its subtasks run on.
+    /// </summary>
+    private static Task RunCacheCheckAsync()
+    {
+        var runner = new Service.TaskRunners.ConnectorCacheCheckRunner();
+        return (Task)typeof(Privobex.TaskRunner).GetMethod("RunAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(runner, [null, CancellationToken.None])!;
     }
 
     private HttpClient Client()
@@ -215,9 +253,9 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     /// A connector to another feed of this server, made as the connector pages make it, and attached
     /// to the feed when one is given.
     /// </summary>
-    private int CreateConnector(string sourceFeed, int? feedId = null, string password = "Admin", bool metadataCache = false)
+    private int CreateConnector(string sourceFeed, int? feedId = null, string password = "Admin")
     {
-        var config = new ConnectorConfig { UserName = "Admin", Password = password, MetadataCacheEnabled = metadataCache };
+        var config = new ConnectorConfig { UserName = "Admin", Password = password };
         var connectorId = DB.Connectors_CreateOrUpdateConnector("Universal", "to-" + sourceFeed, this.RemoteUrl(sourceFeed), config.ToXml()).GetValueOrDefault();
         if (feedId != null)
             DB.Feeds_AddFeedConnector(feedId, connectorId);
@@ -256,6 +294,11 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.True(m.Success, "No input " + attributes);
         return m.Groups[1].Value;
     }
+
+    /// <summary>
+    /// A page's text as a browser shows it.
+    /// </summary>
+    private static string Text(string html) => Regex.Replace(WebUtility.HtmlDecode(Regex.Replace(html, "<[^>]*>", " ")), @"\s+", " ");
 
     private static string SelectName(string page) => Regex.Match(page, @"<select id=""(\w+)""").Groups[1].Value;
 
