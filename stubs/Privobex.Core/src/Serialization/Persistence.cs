@@ -68,7 +68,7 @@ public static class Persistence
     public static IEnumerable<PropertyInfo> GetPersistentProperties(Type type, bool declaredOnly)
     {
         var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | (declaredOnly ? BindingFlags.DeclaredOnly : 0);
-        return type.GetProperties(flags).Where(p => p.IsDefined(typeof(PersistentAttribute), true) && p.GetIndexParameters().Length == 0);
+        return type.GetProperties(flags).Where(p => Attribute.IsDefined(p, typeof(PersistentAttribute), true) && p.GetIndexParameters().Length == 0);
     }
 
     private static Type? GetPersistedType(string? xml, bool throwIfInvalid)

@@ -1,0 +1,76 @@
+using System.IO.Compression;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Text.Json;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.FeedImporters;
+using Privobex.ProGet.FeedImporters.ProGet;
+using Privobex.ProGet.Feeds;
+using Privobex.Serialization;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// Feed importers: the importer from another server of this product imports a feed's packages
+/// from a second feed of the running server.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    [Fact]
+    public async Task ProGetImporterImportsTheFeedsPackages()
+    {
+        var source = CreateFeed();
+        await AddPackageAsync(source.Name, "imported-one", "1.0.0");
+        await AddPackageAsync(source.Name, "imported-one", "1.1.0");
+        var target = CreateFeed();
+
+        // The connection and the execution as the importer page's last step saves them.
+        var service = new ProGetImportService { ServiceUrl = app.BaseAddress.ToString(), APIKey = "Admin:Admin" };
+        // The page's validation step asks the server's version: this build's assembly version
+        // (3.4.5) is below what the importer accepts, so only the import itself is tried.
+        Assert.Equal("ProGet version 3.4.5 is not supported. The common packages API is only supported in ProGet 2023 or later.", (await service.ValidateAsync()).Message);
+        var credentialsId = DB.Credentials_CreateOrUpdateCredential("import-" + source.Name, null, Persistence.SerializeToPersistedObjectXml(service), null, null).GetValueOrDefault();
+        var execution = new FeedImportExecution { CredentialsId = credentialsId, FeedId = target.Id, ImportOptions = new ProGetImportOptions { FeedName = source.Name } };
+        var executionId = DB.Executions_CreateExecution(DateTime.UtcNow, "O", null, "ProGet Feed Import", Persistence.SerializeToPersistedObjectXml(execution)).GetValueOrDefault();
+
+        await RunExecutionAsync(executionId);
+        var run = DB.Executions_GetExecution(executionId);
+        Assert.True(run.ExecutionStatus_Code == "S", string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => System.Text.Encoding.UTF8.GetString(e.LogEntry_Text))));
+        Assert.Equal(["1.0.0", "1.1.0"], DB.FeedPackageVersions_GetPackageVersions(target.Id).Where(v => v.Package_Name == "imported-one").Select(v => v.Package_Version).Order());
+
+        // The saved connection is listed with the credentials and deleted from there.
+        using var http = await app.SignInAsync();
+        var url = $"administration/credentials/delete?CredentialId={credentialsId}";
+        var page = await http.GetStringAsync(url);
+        var button = Regex.Match(page, @"<a id=""(\w+)""[^>]*>Delete Credential</a>").Groups[1].Value;
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync(url, LicensedWebApplication.PageForm(button, "click"))).StatusCode);
+        Assert.Null(DB.Credentials_GetCredential(credentialsId));
+    }
+
+    private static async Task RunExecutionAsync(int executionId)
+    {
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using var execution = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId));
+        await execution.ExecuteAsync();
+    }
+
+    private static (string Name, int Id) CreateFeed()
+    {
+        var name = "im" + Guid.NewGuid().ToString("N")[..8];
+        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
+        FeedCache.Invalidate();
+        return (name, id);
+    }
+
+    private static async Task AddPackageAsync(string feedName, string name, string version)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(zip.CreateEntry("upack.json").Open()))
+            w.Write(JsonSerializer.Serialize(new { name, version }));
+        using var feed = (Feeds.Universal.UPackFeed)Feed.GetFeed(feedName);
+        buffer.Position = 0;
+        await feed.AddPackageAsync(buffer);
+    }
+}
