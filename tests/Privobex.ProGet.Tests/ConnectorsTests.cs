@@ -196,6 +196,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Contains("cached-meta", await client.GetStringAsync($"upack/{feed}/packages"));
         var cached = Assert.Single(DB.Connectors_GetCachedResponses(connectorId));
         Assert.Contains("100 requests for", await GetPageAsync(http, "connectors"));
+        Assert.Contains($"upack/{source}/packages", await GetPageAsync(http, $"connectors/metadata-cache?ConnectorId={connectorId}"));
 
         // A fresh response stays; once the cache is turned off the runner purges every response.
         await RunCacheCheckAsync();
@@ -262,7 +263,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         return connectorId;
     }
 
-    private static (string Name, int Id) CreateFeed()
+    internal static (string Name, int Id) CreateFeed()
     {
         var name = "cn" + Guid.NewGuid().ToString("N")[..8];
         var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
@@ -277,7 +278,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         return feed;
     }
 
-    private static async Task AddPackageAsync(string feedName, string name, string version)
+    internal static async Task AddPackageAsync(string feedName, string name, string version)
     {
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))

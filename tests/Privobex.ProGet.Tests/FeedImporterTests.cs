@@ -1,11 +1,8 @@
-using System.IO.Compression;
 using System.Net;
 using System.Text.RegularExpressions;
-using System.Text.Json;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.FeedImporters;
 using Privobex.ProGet.FeedImporters.ProGet;
-using Privobex.ProGet.Feeds;
 using Privobex.Serialization;
 
 namespace Privobex.ProGet.Tests;
@@ -20,10 +17,10 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
     [Fact]
     public async Task ProGetImporterImportsTheFeedsPackages()
     {
-        var source = CreateFeed();
-        await AddPackageAsync(source.Name, "imported-one", "1.0.0");
-        await AddPackageAsync(source.Name, "imported-one", "1.1.0");
-        var target = CreateFeed();
+        var source = ConnectorsTests.CreateFeed();
+        await ConnectorsTests.AddPackageAsync(source.Name, "imported-one", "1.0.0");
+        await ConnectorsTests.AddPackageAsync(source.Name, "imported-one", "1.1.0");
+        var target = ConnectorsTests.CreateFeed();
 
         // The connection and the execution as the importer page's last step saves them.
         var service = new ProGetImportService { ServiceUrl = app.BaseAddress.ToString(), APIKey = "Admin:Admin" };
@@ -53,24 +50,5 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         await DB.Executions_BeginExecutionAsync(executionId);
         using var execution = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId));
         await execution.ExecuteAsync();
-    }
-
-    private static (string Name, int Id) CreateFeed()
-    {
-        var name = "im" + Guid.NewGuid().ToString("N")[..8];
-        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
-        FeedCache.Invalidate();
-        return (name, id);
-    }
-
-    private static async Task AddPackageAsync(string feedName, string name, string version)
-    {
-        using var buffer = new MemoryStream();
-        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
-        using (var w = new StreamWriter(zip.CreateEntry("upack.json").Open()))
-            w.Write(JsonSerializer.Serialize(new { name, version }));
-        using var feed = (Feeds.Universal.UPackFeed)Feed.GetFeed(feedName);
-        buffer.Position = 0;
-        await feed.AddPackageAsync(buffer);
     }
 }
