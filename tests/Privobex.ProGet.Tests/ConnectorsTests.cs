@@ -124,6 +124,25 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"upack/{feed}/download/app-other/1.0.0")).StatusCode);
     }
 
+    [Fact]
+    public async Task BulkEditReplacesTheFilterRules()
+    {
+        var (source, _) = CreateFeed();
+        var (_, feedId) = CreateFeed();
+        var connectorId = this.CreateConnector(source, feedId);
+        using var http = await this.app.SignInAsync();
+
+        // One rule a line, block rules marked with "!"; a lone "!" is skipped.
+        var url = $"connectors/edit-filter-rules?ConnectorId={connectorId}";
+        var page = await GetPageAsync(http, url);
+        var area = Regex.Match(page, @"<textarea id=""(\w+)""").Groups[1].Value;
+        await PostButtonAsync(http, url, "Save", page, (area, "lib-core\n!lib-*\n!\n  app-*  "));
+        var config = ConnectorConfig.FromXml(DB.Connectors_GetConnector(connectorId).ConnectorConfiguration_Xml);
+        Assert.Equal(["lib-core", "app-*"], config.AllowFilter);
+        Assert.Equal(["lib-*"], config.DenyFilter);
+        Assert.Contains("!lib-*\nlib-core\napp-*", WebUtility.HtmlDecode(await GetPageAsync(http, url)));
+    }
+
     // through a connector
 
     [Fact]
