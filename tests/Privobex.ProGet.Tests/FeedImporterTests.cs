@@ -2,7 +2,9 @@ using System.Net;
 using System.Text.RegularExpressions;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.FeedImporters;
+using Privobex.ProGet.FeedImporters.Artifactory;
 using Privobex.ProGet.FeedImporters.ProGet;
+using Privobex.ProGet.Feeds;
 using Privobex.Serialization;
 
 namespace Privobex.ProGet.Tests;
@@ -43,6 +45,41 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         var button = Regex.Match(page, @"<a id=""(\w+)""[^>]*>Delete Credential</a>").Groups[1].Value;
         Assert.Equal(HttpStatusCode.OK, (await http.PostAsync(url, LicensedWebApplication.PageForm(button, "click"))).StatusCode);
         Assert.Null(DB.Credentials_GetCredential(credentialsId));
+    }
+
+    [Fact]
+    public async Task ArtifactoryImporterImportsTheRepositorysFiles()
+    {
+        // A stand-in Artifactory server with one local repository holding a NuGet package and a
+        // file of no package type.
+        using var artifactory = new ArtifactoryStandIn.ArtifactoryServer(new() { ["nuget-local"] = new() { ["Art.Pkg/Art.Pkg.1.2.0.nupkg"] = Nupkg("Art.Pkg", "1.2.0"), ["notes.txt"] = [1] } }, "reader", "secret");
+        var name = "ima" + Guid.NewGuid().ToString("N")[..8];
+        var feedId = Feed.CreateNewFeed(name, "NuGet", new FeedConfig());
+        FeedCache.Invalidate();
+
+        var service = new ArtifactoryImportService { ServiceUrl = artifactory.Url, UserName = "reader", Password = "secret" };
+        var valid = await service.ValidateAsync();
+        Assert.True(valid.IsValid, valid.Message);
+        Assert.False((await new ArtifactoryImportService { ServiceUrl = artifactory.Url, UserName = "reader", Password = "wrong" }.ValidateAsync()).IsValid);
+        var credentialsId = DB.Credentials_CreateOrUpdateCredential("artifactory-" + name, null, Persistence.SerializeToPersistedObjectXml(service), null, null).GetValueOrDefault();
+        var execution = new FeedImportExecution { CredentialsId = credentialsId, FeedId = feedId, ImportOptions = new ArtifactoryImportOptions { FeedName = "nuget-local" } };
+        var executionId = DB.Executions_CreateExecution(DateTime.UtcNow, "O", null, "JFrog Artifactory Feed Import", Persistence.SerializeToPersistedObjectXml(execution)).GetValueOrDefault();
+
+        await RunExecutionAsync(executionId);
+        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => System.Text.Encoding.UTF8.GetString(e.LogEntry_Text)));
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
+        Assert.Contains("Cannot import /notes.txt, file type not supported...", log);
+        Assert.Equal(["1.2.0"], DB.FeedPackageVersions_GetPackageVersions(feedId).Where(v => v.Package_Name == "Art.Pkg").Select(v => v.Package_Version));
+        Assert.Contains("/artifactory/nuget-local//Art.Pkg/Art.Pkg.1.2.0.nupkg?skipUpdateStats=true", artifactory.Requests);
+    }
+
+    private static byte[] Nupkg(string id, string version)
+    {
+        using var buffer = new MemoryStream();
+        using (var zip = new System.IO.Compression.ZipArchive(buffer, System.IO.Compression.ZipArchiveMode.Create, true))
+        using (var w = new StreamWriter(zip.CreateEntry(id + ".nuspec").Open()))
+            w.Write($"<?xml version=\"1.0\"?><package xmlns=\"http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd\"><metadata><id>{id}</id><version>{version}</version><authors>test</authors><description>d</description></metadata></package>");
+        return buffer.ToArray();
     }
 
     private static async Task RunExecutionAsync(int executionId)
