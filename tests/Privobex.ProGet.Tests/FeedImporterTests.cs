@@ -4,6 +4,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.FeedImporters;
 using Privobex.ProGet.FeedImporters.Artifactory;
 using Privobex.ProGet.FeedImporters.ProGet;
+using Privobex.ProGet.FeedImporters.Sona;
 using Privobex.ProGet.Feeds;
 using Privobex.Serialization;
 
@@ -11,7 +12,8 @@ namespace Privobex.ProGet.Tests;
 
 /// <summary>
 /// Feed importers: the importer from another server of this product imports a feed's packages
-/// from a second feed of the running server.
+/// from a second feed of the running server; the Artifactory and Sonatype importers import from
+/// stand-in servers (stubs/FeedImportServers) into a NuGet feed.
 /// </summary>
 [Collection("shared configuration")]
 public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
@@ -24,18 +26,11 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         await ConnectorsTests.AddPackageAsync(source.Name, "imported-one", "1.1.0");
         var target = ConnectorsTests.CreateFeed();
 
-        // The connection and the execution as the importer page's last step saves them.
         var service = new ProGetImportService { ServiceUrl = app.BaseAddress.ToString(), APIKey = "Admin:Admin" };
         // The page's validation step asks the server's version: this build's assembly version
         // (3.4.5) is below what the importer accepts, so only the import itself is tried.
         Assert.Equal("ProGet version 3.4.5 is not supported. The common packages API is only supported in ProGet 2023 or later.", (await service.ValidateAsync()).Message);
-        var credentialsId = DB.Credentials_CreateOrUpdateCredential("import-" + source.Name, null, Persistence.SerializeToPersistedObjectXml(service), null, null).GetValueOrDefault();
-        var execution = new FeedImportExecution { CredentialsId = credentialsId, FeedId = target.Id, ImportOptions = new ProGetImportOptions { FeedName = source.Name } };
-        var executionId = DB.Executions_CreateExecution(DateTime.UtcNow, "O", null, "ProGet Feed Import", Persistence.SerializeToPersistedObjectXml(execution)).GetValueOrDefault();
-
-        await RunExecutionAsync(executionId);
-        var run = DB.Executions_GetExecution(executionId);
-        Assert.True(run.ExecutionStatus_Code == "S", string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => System.Text.Encoding.UTF8.GetString(e.LogEntry_Text))));
+        var (credentialsId, _) = await ImportAsync(service, target.Id, new ProGetImportOptions { FeedName = source.Name }, "ProGet Feed Import");
         Assert.Equal(["1.0.0", "1.1.0"], DB.FeedPackageVersions_GetPackageVersions(target.Id).Where(v => v.Package_Name == "imported-one").Select(v => v.Package_Version).Order());
 
         // The saved connection is listed with the credentials and deleted from there.
@@ -52,7 +47,7 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
     {
         // A stand-in Artifactory server with one local repository holding a NuGet package and a
         // file of no package type.
-        using var artifactory = new ArtifactoryStandIn.ArtifactoryServer(new() { ["nuget-local"] = new() { ["Art.Pkg/Art.Pkg.1.2.0.nupkg"] = Nupkg("Art.Pkg", "1.2.0"), ["notes.txt"] = [1] } }, "reader", "secret");
+        using var artifactory = new FeedImportServers.ArtifactoryServer(new() { ["nuget-local"] = new() { ["Art.Pkg/Art.Pkg.1.2.0.nupkg"] = Nupkg("Art.Pkg", "1.2.0"), ["notes.txt"] = [1] } }, "reader", "secret");
         var name = "ima" + Guid.NewGuid().ToString("N")[..8];
         var feedId = Feed.CreateNewFeed(name, "NuGet", new FeedConfig());
         FeedCache.Invalidate();
@@ -61,16 +56,30 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         var valid = await service.ValidateAsync();
         Assert.True(valid.IsValid, valid.Message);
         Assert.False((await new ArtifactoryImportService { ServiceUrl = artifactory.Url, UserName = "reader", Password = "wrong" }.ValidateAsync()).IsValid);
-        var credentialsId = DB.Credentials_CreateOrUpdateCredential("artifactory-" + name, null, Persistence.SerializeToPersistedObjectXml(service), null, null).GetValueOrDefault();
-        var execution = new FeedImportExecution { CredentialsId = credentialsId, FeedId = feedId, ImportOptions = new ArtifactoryImportOptions { FeedName = "nuget-local" } };
-        var executionId = DB.Executions_CreateExecution(DateTime.UtcNow, "O", null, "JFrog Artifactory Feed Import", Persistence.SerializeToPersistedObjectXml(execution)).GetValueOrDefault();
-
-        await RunExecutionAsync(executionId);
-        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => System.Text.Encoding.UTF8.GetString(e.LogEntry_Text)));
-        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
+        var (_, log) = await ImportAsync(service, feedId, new ArtifactoryImportOptions { FeedName = "nuget-local" }, "JFrog Artifactory Feed Import");
         Assert.Contains("Cannot import /notes.txt, file type not supported...", log);
         Assert.Equal(["1.2.0"], DB.FeedPackageVersions_GetPackageVersions(feedId).Where(v => v.Package_Name == "Art.Pkg").Select(v => v.Package_Version));
         Assert.Contains("/artifactory/nuget-local//Art.Pkg/Art.Pkg.1.2.0.nupkg?skipUpdateStats=true", artifactory.Requests);
+    }
+
+    [Fact]
+    public async Task SonatypeImporterImportsTheRepositorysComponents()
+    {
+        // A stand-in Nexus server with one hosted repository of two components, one a page.
+        using var nexus = new FeedImportServers.NexusServer(new()
+        {
+            ["nuget-hosted"] = [("Nx.One", "1.0.0", new() { ["Nx.One/1.0.0"] = Nupkg("Nx.One", "1.0.0") }), ("Nx.Two", "2.0.0", new() { ["Nx.Two/2.0.0"] = Nupkg("Nx.Two", "2.0.0") })]
+        }, "reader", "secret");
+        var name = "imn" + Guid.NewGuid().ToString("N")[..8];
+        var feedId = Feed.CreateNewFeed(name, "NuGet", new FeedConfig());
+        FeedCache.Invalidate();
+
+        var service = new SonaImportService { ServiceUrl = nexus.Url, UserName = "reader", Password = "secret" };
+        Assert.True((await service.ValidateAsync())!.IsValid);
+        Assert.StartsWith("Failed to connect to", (await new SonaImportService { ServiceUrl = nexus.Url, UserName = "reader", Password = "wrong" }.ValidateAsync())!.Message);
+        await ImportAsync(service, feedId, new SonaImportOptions { RepositoryName = "nuget-hosted" }, "Sonatype Nexus Feed Import");
+        Assert.Equal(["Nx.One 1.0.0", "Nx.Two 2.0.0"], DB.FeedPackageVersions_GetPackageVersions(feedId).Select(v => v.Package_Name + " " + v.Package_Version).Order());
+        Assert.Contains("/service/rest/v1/components?repository=nuget-hosted&continuationToken=1", nexus.Requests);
     }
 
     private static byte[] Nupkg(string id, string version)
@@ -82,10 +91,22 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         return buffer.ToArray();
     }
 
-    private static async Task RunExecutionAsync(int executionId)
+    /// <summary>
+    /// The connection and the execution as the importer page's last step saves them, and the
+    /// execution run as the service's dispatcher runs it; it must succeed. Returns the connection's
+    /// credential id and the execution's log.
+    /// </summary>
+    private static async Task<(int CredentialsId, string Log)> ImportAsync(FeedImportService service, int feedId, object options, string executionName)
     {
+        var credentialsId = DB.Credentials_CreateOrUpdateCredential("import-" + Guid.NewGuid().ToString("N")[..8], null, Persistence.SerializeToPersistedObjectXml(service), null, null).GetValueOrDefault();
+        var execution = new FeedImportExecution { CredentialsId = credentialsId, FeedId = feedId, ImportOptions = options };
+        var executionId = DB.Executions_CreateExecution(DateTime.UtcNow, "O", null, executionName, Persistence.SerializeToPersistedObjectXml(execution)).GetValueOrDefault();
+
         await DB.Executions_BeginExecutionAsync(executionId);
-        using var execution = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId));
-        await execution.ExecuteAsync();
+        using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
+            await active.ExecuteAsync();
+        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => System.Text.Encoding.UTF8.GetString(e.LogEntry_Text)));
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
+        return (credentialsId, log);
     }
 }
