@@ -345,7 +345,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                 {
                     try
                     {
-                        await FileSystem.DeleteFileAsync(fileName);
+                        File.Delete(fileName);
                     }
                     catch
                     {
@@ -353,7 +353,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                         // this write also throws, the outer catch logs it as an import error, even
                         // though the package was already added.
                         this.LogWarning($"Unable to delete import file {fileName}, attempting to overwrite with zero bytes...");
-                        await FileSystem.WriteAllBytesAsync(fileName, Array.Empty<byte>());
+                        await File.WriteAllBytesAsync(fileName, Array.Empty<byte>());
                     }
                 }
 

@@ -993,6 +993,7 @@ public sealed partial class Program : IConsoleCommandContainer
             }
 
             Logger.TryAddMessenger<SubscriptionMessenger>();
+            Logger.TryAddMessenger<Diagnostics.DatabaseErrorMessenger>();
 
             if (importMode)
             {

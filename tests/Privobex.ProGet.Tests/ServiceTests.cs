@@ -1,0 +1,180 @@
+using System.IO.Compression;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Npgsql;
+using Privobex.Diagnostics;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Diagnostics;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Service;
+using Privobex.ProGet.WebApplication;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// The background service as `proget run` runs it beside the web application: its task runners,
+/// the scheduled jobs and the executions they leave, and the notifiers.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    // --- Task runners: started in the service, run now as the service status page asks ---
+
+    [Fact]
+    public async Task HeartbeatRunnerRecordsTheServiceNodeShownOnTheStatusPage()
+    {
+        var http = await app.SignInAsync();
+        JsonElement status = default;
+        await RunServiceAsync(async () =>
+        {
+            // What the status page polls: the service's state and its runners.
+            status = JsonDocument.Parse(await GetPageAsync(http, "administration/service-status?__AhAjax=" + Uri.EscapeDataString(typeof(WebApplication.Pages.Administration.ServiceMonitorPage).FullName + ", proget::GetServiceStatus") + "&sessionId=" + Guid.NewGuid())).RootElement;
+            return (await DB.ClusterNodes_GetNodesAsync("S")).Count > 0 && status.GetProperty("executers").EnumerateArray().Any(e => e.GetProperty("name").GetString() == "Service Heartbeat" && e.GetProperty("lastStartTime").GetString() != "never");
+        }, "Service Heartbeat");
+
+        var node = Assert.Single(await DB.ClusterNodes_GetNodesAsync("S"));
+        Assert.Equal(Environment.MachineName, node.Node_Name);
+        Assert.True(DateTime.UtcNow - node.LastUpdated_Date < TimeSpan.FromMinutes(5));
+        Assert.Equal("Running", status.GetProperty("processState").GetString());
+    }
+
+    [Fact]
+    public async Task ScheduledJobDispatchCreatesTheMissingJobs()
+    {
+        var (_, feedId) = CreateFeed();
+        await RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.Feed_Id == feedId), "Scheduled Job Dispatch");
+
+        var tasks = await DB.ScheduledTasks_GetScheduledTasksAsync();
+        // One per feed for the feed jobs, one for the instance for the global ones.
+        Assert.Single(tasks, t => t.Feed_Id == feedId && t.ScheduledTaskType_Code == "FeedCleanup");
+        Assert.Single(tasks, t => t.ScheduledTaskType_Code == "DatabaseBackup");
+        // Off until turned on.
+        Assert.False(tasks.Single(t => t.ScheduledTaskType_Code == "DatabaseBackup").Active_Indicator);
+    }
+
+    [Fact]
+    public async Task DropPathMonitorImportsADroppedPackage()
+    {
+        var (feed, feedId) = CreateFeed();
+        var drop = Directory.CreateTempSubdirectory("drop").FullName;
+        await DB.Feeds_SetFeedPropertyAsync(feedId, dropPath: drop);
+        await File.WriteAllBytesAsync(Path.Combine(drop, "anvil-1.0.0.upack"), Upack("tools", "anvil", "1.0.0"));
+
+        using var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+        await RunServiceAsync(async () => !File.Exists(Path.Combine(drop, "anvil-1.0.0.upack")), "Drop Path Monitor");
+
+        var listed = Assert.Single(JsonDocument.Parse(await client.GetStringAsync($"upack/{feed}/packages")).RootElement.EnumerateArray());
+        Assert.Equal("anvil", listed.GetProperty("name").GetString());
+    }
+
+    // --- Scheduled jobs: /administration/scheduled-tasks, run now, the execution and its log ---
+
+    [Fact]
+    public async Task StartPageRunsFeedCleanupLeavingItsExecutionAndLog()
+    {
+        var http = await app.SignInAsync();
+        var (feed, feedId) = CreateFeed();
+        await RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.Feed_Id == feedId), "Scheduled Job Dispatch");
+        var task = (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.Feed_Id == feedId && t.ScheduledTaskType_Code == "FeedCleanup");
+
+        var list = await GetPageAsync(http, "administration/scheduled-tasks");
+        Assert.Contains($"{feed} Feed Cleanup", list);
+        Assert.Contains("/administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id, list);
+
+        var started = await http.PostAsync("administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id, LicensedWebApplication.PageForm(ButtonId(await GetPageAsync(http, "administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id), "Yes, Run Task"), "click"));
+        var executionId = int.Parse(Regex.Match(await started.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+
+        await RunServiceAsync(async () => (await DB.Executions_GetExecutionAsync(executionId)).ExecutionRunState_Code == "C", "Execution Dispatch");
+        var execution = await DB.Executions_GetExecutionAsync(executionId);
+        Assert.Equal("S", execution.ExecutionStatus_Code);
+        Assert.Equal(task.ScheduledTask_Id, execution.ScheduledTask_Id);
+
+        // The list of executions and the log as the execution pages fetch it.
+        Assert.Contains("/executions/execution-details?ExecutionId=" + executionId, await GetPageAsync(http, "executions"));
+        var log = await GetPageAsync(http, $"executions/logs?executionId={executionId}&level=0");
+        Assert.Matches(@"(?m)^(DEBUG|INFO ): \d{4}-\d\d-\d\d .*", log);
+        Assert.Equal(execution.ExecutionStatus_Code, (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.ScheduledTask_Id == task.ScheduledTask_Id).LastExecution_Status_Code);
+    }
+
+    // --- Helpers ---
+
+    /// <summary>
+    /// The id of the postback button with this text, as a browser posts it.
+    /// </summary>
+    private static string ButtonId(string html, string text) => Regex.Match(html, $"<a[^>]*id=\"([^\"]+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
+
+    private static readonly int UpdatesPort = LicensedWebApplication.FreePort();
+
+    private static (string Name, int Id) CreateFeed()
+    {
+        var name = "svc" + Guid.NewGuid().ToString("N")[..8];
+        return (name, Feed.CreateNewFeed(name, "Universal", new FeedConfig()));
+    }
+
+    private static byte[] Upack(string group, string name, string version)
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("upack.json").Open()))
+                w.Write(JsonSerializer.Serialize(new { group, name, version }));
+            using var f = new StreamWriter(zip.CreateEntry("package/readme.txt").Open());
+            f.Write("hello");
+        }
+        return ms.ToArray();
+    }
+
+    /// <summary>
+    /// Runs the service in this process, as `proget run` runs it beside the web application, asks
+    /// it to run the named task runners now, again every half second, until the condition holds.
+    /// </summary>
+    private static async Task RunServiceAsync(Func<Task<bool>> done, params string[] runners)
+    {
+        // `proget run` adds these messengers before it starts the service.
+        Logger.TryAddMessenger<SubscriptionMessenger>();
+        Logger.TryAddMessenger<DatabaseErrorMessenger>();
+        // No update check leaves this machine: the updates address is a port here.
+        ProGetConfig.ServiceUrls.ProductUpdates = "http://127.0.0.1:" + UpdatesPort + "/updates";
+        using var service = new ProGetService();
+        await service.StartAsync(CancellationToken.None);
+        try
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (true)
+            {
+                foreach (var runner in runners)
+                    ProGetServiceMessenger.RunExecuter(runner);
+                await Task.Delay(500);
+                if (await done())
+                    return;
+                Assert.True(DateTime.UtcNow < deadline, "The runners did not do their work in time: " + await LastErrorsAsync() + string.Join("\n", Directory.GetFiles("/var/proget", "*.log", SearchOption.AllDirectories).Select(f => f + File.ReadAllText(f)[^Math.Min(3000, File.ReadAllText(f).Length)..])));
+            }
+        }
+        finally
+        {
+            await service.StopAsync(CancellationToken.None);
+        }
+    }
+
+    /// <summary>
+    /// A page that must answer 200; a failure shows the page's error text.
+    /// </summary>
+    internal static async Task<string> GetPageAsync(HttpClient http, string url)
+    {
+        var response = await http.GetAsync(url);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == System.Net.HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {Regex.Replace(Regex.Replace(body, "<script.*?</script>|<style.*?</style>", "", RegexOptions.Singleline), "<[^>]+>|\\s+", " ")}");
+        return body;
+    }
+
+    private static async Task<string> LastErrorsAsync()
+    {
+        await using var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand("SELECT string_agg(\"Message_Text\", E'\\n') FROM (SELECT \"Message_Text\" FROM \"LogMessages\" WHERE \"Message_Text\" NOT LIKE 'Importing%' ORDER BY \"LogMessage_Id\" DESC LIMIT 40) m", connection);
+        return (await command.ExecuteScalarAsync())?.ToString() ?? "";
+    }
+}
