@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Npgsql;
+using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Diagnostics;
@@ -68,6 +69,53 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
 
         var listed = Assert.Single(JsonDocument.Parse(await client.GetStringAsync($"upack/{feed}/packages")).RootElement.EnumerateArray());
         Assert.Equal("anvil", listed.GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task UpdateCheckerRaisesOneNotificationForANewVersion()
+    {
+        // The updates address the settings give, on this machine.
+        using var listener = new System.Net.HttpListener { Prefixes = { $"http://127.0.0.1:{UpdatesPort}/updates/" } };
+        listener.Start();
+        var requests = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                lock (requests)
+                    requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.PathAndQuery);
+                var body = Encoding.UTF8.GetBytes("<proget currentVersion=\"99.0.7\" />");
+                context.Response.ContentType = "text/xml";
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+
+        await RunServiceAsync(() => Task.FromResult(ProGetConfig.Updates.LatestVersion == "99.0.7"), "Update Checker");
+        // A second check of the same version raises nothing more.
+        await RunServiceAsync(() => Task.FromResult(requests.Count >= 2), "Update Checker");
+        listener.Stop();
+
+        Assert.StartsWith("POST /updates?key=", requests[0]);
+        Assert.Single(await DB.Notifications_GetNotificationsAsync(100, YNIndicator.Yes), n => n.Subject_Text == "ProGet 2099.7 is available");
+    }
+
+    [Fact]
+    public async Task NodeMessageCleanupPurgesOldAndProcessedMessages()
+    {
+        await using (var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var insert = new NpgsqlCommand("""
+                INSERT INTO "NodeMessages" ("Created_Date", "Message_Bytes", "Processed_Indicator", "ResponseExpected_Indicator", "Source_ClusterNode_Id", "Target_ClusterNode_Id")
+                VALUES (now() - interval '1 hour', '\x01', false, false, 1, 2), (now(), '\x02', true, false, 1, 2), (now(), '\x03', false, false, 1, 2)
+                """, connection);
+            await insert.ExecuteNonQueryAsync();
+        }
+
+        await RunServiceAsync(async () => await CountAsync("SELECT count(*) FROM \"NodeMessages\"") == 1, "Node Message Cleanup");
+        Assert.Equal(1, await CountAsync("SELECT count(*) FROM \"NodeMessages\" WHERE \"Message_Bytes\" = '\\x03'"));
     }
 
     // --- Scheduled jobs: /administration/scheduled-tasks, run now, the execution and its log ---
@@ -168,6 +216,14 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == System.Net.HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {Regex.Replace(Regex.Replace(body, "<script.*?</script>|<style.*?</style>", "", RegexOptions.Singleline), "<[^>]+>|\\s+", " ")}");
         return body;
+    }
+
+    private static async Task<long> CountAsync(string sql)
+    {
+        await using var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand(sql, connection);
+        return (long)(await command.ExecuteScalarAsync())!;
     }
 
     private static async Task<string> LastErrorsAsync()
