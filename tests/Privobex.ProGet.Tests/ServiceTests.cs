@@ -147,11 +147,65 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         Assert.Equal(execution.ExecutionStatus_Code, (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.ScheduledTask_Id == task.ScheduledTask_Id).LastExecution_Status_Code);
     }
 
+    // --- Notifiers: /administration/notifiers/edit, raised by a package event ---
+
+    [Fact]
+    public async Task WebhookNotifierPostsOnPackageAddedAndRecordsItsDispatch()
+    {
+        var http = await app.SignInAsync();
+        var (feed, feedId) = CreateFeed();
+        var port = LicensedWebApplication.FreePort();
+        using var listener = new System.Net.HttpListener { Prefixes = { $"http://127.0.0.1:{port}/hook/" } };
+        listener.Start();
+        var received = ReceiveOneAsync(listener);
+
+        var edit = await GetPageAsync(http, "administration/notifiers/edit");
+        var saved = await http.PostAsync("administration/notifiers/edit", LicensedWebApplication.PageForm(ButtonId(edit, "Save"), "click",
+            (IdAfter(edit, "Event type:"), "PKGADD"),
+            (IdAfter(edit, "Action:"), "webhook"),
+            (IdAfter(edit, "Run on feed:"), feedId.ToString()),
+            (IdAfter(edit, "Run conditionally:"), ""),
+            (IdAfter(edit, "Webhook Url:"), $"http://127.0.0.1:{port}/hook/"),
+            (IdAfter(edit, "Method:"), "POST"),
+            (IdAfter(edit, "Content:"), "$PackageId $PackageVersion $PackageEvent(true) to $FeedName by $UserName")));
+        Assert.Contains("location.href", await saved.Content.ReadAsStringAsync());
+        var notifier = Assert.Single(await DB.Notifiers_GetNotifiersAsync(), n => n.Feed_Id == feedId);
+        Assert.True(notifier.Active_Indicator);
+
+        using var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+        var put = await client.PutAsync($"upack/{feed}/upload", new ByteArrayContent(Upack("tools", "hook-me", "2.0.0")));
+        Assert.True(put.IsSuccessStatusCode, await put.Content.ReadAsStringAsync());
+
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!(await DB.Notifiers_GetDispatchesAsync(null)).Any(d => d.Notifier_Id == notifier.Notifier_Id) && DateTime.UtcNow < deadline)
+            await Task.Delay(200);
+        var dispatch = Assert.Single(await DB.Notifiers_GetDispatchesAsync(null), d => d.Notifier_Id == notifier.Notifier_Id);
+        Assert.True(dispatch.Result_Code == "S", Encoding.UTF8.GetString(dispatch.Details_Bytes ?? []));
+        Assert.StartsWith($"POST tools/hook-me 2.0.0 added to {feed} by Admin", await received.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Contains("/administration/notifiers/dispatches/results?DispatchId=" + dispatch.NotifierDispatch_Id, await GetPageAsync(http, "administration/notifiers/dispatches"));
+    }
+
+    private static async Task<string> ReceiveOneAsync(System.Net.HttpListener listener)
+    {
+        var context = await listener.GetContextAsync();
+        using var reader = new StreamReader(context.Request.InputStream);
+        var text = context.Request.HttpMethod + " " + await reader.ReadToEndAsync();
+        context.Response.StatusCode = 200;
+        context.Response.Close();
+        return text;
+    }
+
     // --- Helpers ---
 
     /// <summary>
     /// The id of the postback button with this text, as a browser posts it.
     /// </summary>
+    /// <summary>
+    /// The name of the first form field after the label text.
+    /// </summary>
+    private static string IdAfter(string html, string label) => Regex.Match(html[html.IndexOf(label, StringComparison.Ordinal)..], "<(?:input|select|textarea)[^>]*\\bname=\"([^\"]+)\"").Groups[1].Value;
+
     private static string ButtonId(string html, string text) => Regex.Match(html, $"<a[^>]*id=\"([^\"]+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
 
     private static readonly int UpdatesPort = LicensedWebApplication.FreePort();
@@ -159,7 +213,10 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     private static (string Name, int Id) CreateFeed()
     {
         var name = "svc" + Guid.NewGuid().ToString("N")[..8];
-        return (name, Feed.CreateNewFeed(name, "Universal", new FeedConfig()));
+        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
+        // As the create page does.
+        FeedCache.Invalidate();
+        return (name, id);
     }
 
     private static byte[] Upack(string group, string name, string version)
