@@ -13,12 +13,12 @@ public static class AH
     public static string? CoalesceString(this string? value, params string?[] values) => !string.IsNullOrEmpty(value) ? value : values.FirstOrDefault(v => !string.IsNullOrEmpty(v));
 
     /// <summary>
-    /// The returned string is read-only.
+    /// The returned string is read-only; a null value gives an empty one.
     /// </summary>
-    public static SecureString CreateSecureString(string value)
+    public static SecureString CreateSecureString(string? value)
     {
         var s = new SecureString();
-        foreach (var c in value)
+        foreach (var c in value ?? string.Empty)
             s.AppendChar(c);
 
         s.MakeReadOnly();

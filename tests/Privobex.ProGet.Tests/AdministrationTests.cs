@@ -1,0 +1,92 @@
+using System.Net;
+using Npgsql;
+using Privobex.Diagnostics;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Diagnostics;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// The administration pages, signed in as Admin behind the licence: overview and software
+/// information, advanced settings, the diagnostic center, the event log, and the other settings,
+/// storage, database, cluster, extensions and reference pages.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    [Fact]
+    public async Task InfoPageDescribesTheDatabase()
+    {
+        var http = await app.SignInAsync();
+        var info = WebUtility.HtmlDecode(await ServiceTests.GetPageAsync(http, "administration/info"));
+
+        Assert.Contains($"Database Name: {new NpgsqlConnectionStringBuilder(SharedConfig.PostgresConnectionString).Database}", info);
+        Assert.Contains("SQL Server Version: PostgreSQL 15", info);
+        // The test role made the database, so it owns it.
+        Assert.Contains("db_owner: True", info);
+    }
+
+    [Fact]
+    public async Task AdvancedSettingChangedIsReadBackByProGetConfig()
+    {
+        var http = await app.SignInAsync();
+        var request = new HttpRequestMessage(HttpMethod.Post, "administration/advanced-settings?__AhAjax=" + Uri.EscapeDataString("Privobex.ProGet.WebApplication.Pages.Administration.AdvancedSettingsPage, proget::ChangeSetting"))
+        {
+            Content = new FormUrlEncodedContent([new("name", "retention.keeplogmessagecount"), new("newValue", "1234")]),
+        };
+        // The page's own script calls it from the same site.
+        request.Headers.Add("Origin", app.BaseAddress.GetLeftPart(UriPartial.Authority));
+        var response = await http.SendAsync(request);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+
+        ProGetConfig.InvalidateCache();
+        Assert.Equal(1234, ProGetConfig.Retention.KeepLogMessageCount);
+    }
+
+    [Fact]
+    public async Task DiagnosticCenterListsALoggedError()
+    {
+        var http = await app.SignInAsync();
+        // `proget run` adds this messenger; an error logged anywhere then reaches the database.
+        Logger.TryAddMessenger<DatabaseErrorMessenger>();
+        Logger.Log(MessageLevel.Error, "Disk full while writing a package", "Feed Storage", "details of the failure");
+
+        var message = Assert.Single(await DB.LogMessages_GetMessagesAsync(Value2: "Feed Storage"));
+        Assert.Equal((int)MessageLevel.Error, message.Message_Level);
+
+        Assert.Equal("/administration/logs", (await http.GetAsync("administration/error-log")).Headers.Location?.OriginalString);
+        Assert.Contains("/administration/error-log/entry?MessageId=" + message.LogMessage_Id, await ServiceTests.GetPageAsync(http, "administration/logs?Category=Feed+Storage"));
+        var entry = await ServiceTests.GetPageAsync(http, "administration/error-log/entry?MessageId=" + message.LogMessage_Id);
+        Assert.Contains("Disk full while writing a package", entry);
+        Assert.Contains("details of the failure", entry);
+    }
+
+    [Fact]
+    public async Task EventLogListsAnEventAndItsDetails()
+    {
+        var http = await app.SignInAsync();
+        int id;
+        await using (var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var insert = new NpgsqlCommand("""
+                INSERT INTO "EventTypes" ("Event_Code", "Event_Description") VALUES ('TSTEVT', 'Test Event') ON CONFLICT DO NOTHING;
+                INSERT INTO "EventOccurrences" ("Details_Xml", "Event_Code", "Occurrence_Date", "User_Name") VALUES ('<Details />', 'TSTEVT', now(), 'event-user') RETURNING "EventOccurrence_Id";
+                """, connection);
+            id = (int)(await insert.ExecuteScalarAsync())!;
+        }
+
+        var list = await ServiceTests.GetPageAsync(http, "administration/event-log");
+        Assert.Contains("event-user", list);
+        Assert.Contains("/administration/event-log/event?EventOccurrenceId=" + id, list);
+        Assert.Contains("Test Event", await ServiceTests.GetPageAsync(http, "administration/event-log/event?EventOccurrenceId=" + id));
+    }
+
+    [Fact]
+    public async Task SettingsStorageDatabaseClusterAndReferencePagesOpen()
+    {
+        var http = await app.SignInAsync();
+        foreach (var url in new[] { "administration", "administration/storage", "administration/storage/config-quota", "administration/storage/feed-root-path", "administration/storage/feed-type-paths", "administration/database", "administration/database/tables", "administration/database/logging", "administration/cluster", "administration/cluster/configure", "administration/extensions", "administration/smtp", "administration/updates", "administration/whitelabel", "administration/log-collection", "administration/announcement-banner", "administration/proxy-configuration", "administration/web-server/http-settings", "reference/api", "reference/function" })
+            await ServiceTests.GetPageAsync(http, url);
+    }
+}
