@@ -186,6 +186,21 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         Assert.Contains("/administration/notifiers/dispatches/results?DispatchId=" + dispatch.NotifierDispatch_Id, await GetPageAsync(http, "administration/notifiers/dispatches"));
     }
 
+    [Fact]
+    public async Task VariableEditPageSavesACustomVariable()
+    {
+        var http = await app.SignInAsync();
+        var edit = await GetPageAsync(http, "administration/notifiers/variables/edit");
+        await http.PostAsync("administration/notifiers/variables/edit", LicensedWebApplication.PageForm(ButtonId(edit, "Save Custom Variable"), "click",
+            (IdAfter(edit, "Feed scope:"), ""), (IdAfter(edit, "Name:"), "$TeamChannel"), (IdAfter(edit, "Value:"), " builds ")));
+
+        var variable = Assert.Single(DB.Variables_GetVariables(), v => v.Variable_Name == "TeamChannel");
+        Assert.Null(variable.Feed_Id);
+        Assert.Equal("S", variable.ValueType_Code);
+        Assert.Equal("builds", Encoding.UTF8.GetString(variable.Variable_Value));
+        Assert.Contains("TeamChannel", await GetPageAsync(http, "administration/notifiers/variables?Display=custom"));
+    }
+
     private static async Task<string> ReceiveOneAsync(System.Net.HttpListener listener)
     {
         var context = await listener.GetContextAsync();
