@@ -24,7 +24,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     // --- Task runners: started in the service, run now as the service status page asks ---
 
     [Fact]
-    public async Task HeartbeatRunnerRecordsTheServiceNodeShownOnTheStatusPage()
+    public async Task HeartbeatRunnerRecordsTheServiceNodeAndTheStatusPollShowsItsRun()
     {
         var http = await app.SignInAsync();
         JsonElement status = default;
@@ -270,7 +270,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
                 await Task.Delay(500);
                 if (await done())
                     return;
-                Assert.True(DateTime.UtcNow < deadline, "The runners did not do their work in time: " + await LastErrorsAsync() + string.Join("\n", Directory.GetFiles("/var/proget", "*.log", SearchOption.AllDirectories).Select(f => f + File.ReadAllText(f)[^Math.Min(3000, File.ReadAllText(f).Length)..])));
+                Assert.True(DateTime.UtcNow < deadline, "The runners did not do their work in time: " + await LastErrorsAsync());
             }
         }
         finally
@@ -290,19 +290,18 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         return body;
     }
 
-    private static async Task<long> CountAsync(string sql)
+    private static async Task<long> CountAsync(string sql) => (long)(await ScalarAsync(sql))!;
+
+    /// <summary>
+    /// The newest messages of the diagnostic center, to tell why a runner did not do its work.
+    /// </summary>
+    private static async Task<string> LastErrorsAsync() => (await ScalarAsync("SELECT string_agg(\"Message_Text\", E'\\n') FROM (SELECT \"Message_Text\" FROM \"LogMessages\" ORDER BY \"LogMessage_Id\" DESC LIMIT 40) m"))?.ToString() ?? "";
+
+    private static async Task<object?> ScalarAsync(string sql)
     {
         await using var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
         await connection.OpenAsync();
         await using var command = new NpgsqlCommand(sql, connection);
-        return (long)(await command.ExecuteScalarAsync())!;
-    }
-
-    private static async Task<string> LastErrorsAsync()
-    {
-        await using var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
-        await connection.OpenAsync();
-        await using var command = new NpgsqlCommand("SELECT string_agg(\"Message_Text\", E'\\n') FROM (SELECT \"Message_Text\" FROM \"LogMessages\" WHERE \"Message_Text\" NOT LIKE 'Importing%' ORDER BY \"LogMessage_Id\" DESC LIMIT 40) m", connection);
-        return (await command.ExecuteScalarAsync())?.ToString() ?? "";
+        return await command.ExecuteScalarAsync();
     }
 }
