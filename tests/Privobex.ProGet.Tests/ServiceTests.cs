@@ -1,0 +1,307 @@
+using System.IO.Compression;
+using System.Net.Http.Headers;
+using System.Text;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Npgsql;
+using Privobex.Data;
+using Privobex.Diagnostics;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Diagnostics;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Service;
+using Privobex.ProGet.WebApplication;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// The background service as `proget run` runs it beside the web application: its task runners,
+/// the scheduled jobs and the executions they leave, and the notifiers.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    // --- Task runners: started in the service, run now as the service status page asks ---
+
+    [Fact]
+    public async Task HeartbeatRunnerRecordsTheServiceNodeAndTheStatusPollShowsItsRun()
+    {
+        var http = await app.SignInAsync();
+        JsonElement status = default;
+        await RunServiceAsync(async () =>
+        {
+            // What the status page polls: the service's state and its runners.
+            status = JsonDocument.Parse(await GetPageAsync(http, "administration/service-status?__AhAjax=" + Uri.EscapeDataString(typeof(WebApplication.Pages.Administration.ServiceMonitorPage).FullName + ", proget::GetServiceStatus") + "&sessionId=" + Guid.NewGuid())).RootElement;
+            return (await DB.ClusterNodes_GetNodesAsync("S")).Count > 0 && status.GetProperty("executers").EnumerateArray().Any(e => e.GetProperty("name").GetString() == "Service Heartbeat" && e.GetProperty("lastStartTime").GetString() != "never");
+        }, "Service Heartbeat");
+
+        var node = Assert.Single(await DB.ClusterNodes_GetNodesAsync("S"));
+        Assert.Equal(Environment.MachineName, node.Node_Name);
+        Assert.True(DateTime.UtcNow - node.LastUpdated_Date < TimeSpan.FromMinutes(5));
+        Assert.Equal("Running", status.GetProperty("processState").GetString());
+    }
+
+    [Fact]
+    public async Task ScheduledJobDispatchCreatesTheMissingJobs()
+    {
+        var (_, feedId) = CreateFeed();
+        await RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.Feed_Id == feedId), "Scheduled Job Dispatch");
+
+        var tasks = await DB.ScheduledTasks_GetScheduledTasksAsync();
+        // One per feed for the feed jobs, one for the instance for the global ones.
+        Assert.Single(tasks, t => t.Feed_Id == feedId && t.ScheduledTaskType_Code == "FeedCleanup");
+        Assert.Single(tasks, t => t.ScheduledTaskType_Code == "DatabaseBackup");
+        // Off until turned on.
+        Assert.False(tasks.Single(t => t.ScheduledTaskType_Code == "DatabaseBackup").Active_Indicator);
+    }
+
+    [Fact]
+    public async Task DropPathMonitorImportsADroppedPackage()
+    {
+        var (feed, feedId) = CreateFeed();
+        var drop = Directory.CreateTempSubdirectory("drop").FullName;
+        await DB.Feeds_SetFeedPropertyAsync(feedId, dropPath: drop);
+        await File.WriteAllBytesAsync(Path.Combine(drop, "anvil-1.0.0.upack"), Upack("tools", "anvil", "1.0.0"));
+
+        using var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+        await RunServiceAsync(async () => !File.Exists(Path.Combine(drop, "anvil-1.0.0.upack")), "Drop Path Monitor");
+
+        var listed = Assert.Single(JsonDocument.Parse(await client.GetStringAsync($"upack/{feed}/packages")).RootElement.EnumerateArray());
+        Assert.Equal("anvil", listed.GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task UpdateCheckerRaisesOneNotificationForANewVersion()
+    {
+        // The updates address the settings give, on this machine.
+        using var listener = new System.Net.HttpListener { Prefixes = { $"http://127.0.0.1:{UpdatesPort}/updates/" } };
+        listener.Start();
+        var requests = new List<string>();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                var context = await listener.GetContextAsync();
+                lock (requests)
+                    requests.Add(context.Request.HttpMethod + " " + context.Request.Url!.PathAndQuery);
+                var body = Encoding.UTF8.GetBytes("<proget currentVersion=\"99.0.7\" />");
+                context.Response.ContentType = "text/xml";
+                await context.Response.OutputStream.WriteAsync(body);
+                context.Response.Close();
+            }
+        });
+
+        await RunServiceAsync(() => Task.FromResult(ProGetConfig.Updates.LatestVersion == "99.0.7"), "Update Checker");
+        // A second check of the same version raises nothing more.
+        await RunServiceAsync(() => Task.FromResult(requests.Count >= 2), "Update Checker");
+        listener.Stop();
+
+        Assert.StartsWith("POST /updates?key=", requests[0]);
+        Assert.Single(await DB.Notifications_GetNotificationsAsync(100, YNIndicator.Yes), n => n.Subject_Text == "ProGet 2099.7 is available");
+    }
+
+    [Fact]
+    public async Task NodeMessageCleanupPurgesOldAndProcessedMessages()
+    {
+        await using (var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var insert = new NpgsqlCommand("""
+                INSERT INTO "NodeMessages" ("Created_Date", "Message_Bytes", "Processed_Indicator", "ResponseExpected_Indicator", "Source_ClusterNode_Id", "Target_ClusterNode_Id")
+                VALUES (now() - interval '1 hour', '\x01', false, false, 1, 2), (now(), '\x02', true, false, 1, 2), (now(), '\x03', false, false, 1, 2)
+                """, connection);
+            await insert.ExecuteNonQueryAsync();
+        }
+
+        await RunServiceAsync(async () => await CountAsync("SELECT count(*) FROM \"NodeMessages\"") == 1, "Node Message Cleanup");
+        Assert.Equal(1, await CountAsync("SELECT count(*) FROM \"NodeMessages\" WHERE \"Message_Bytes\" = '\\x03'"));
+    }
+
+    // --- Scheduled jobs: /administration/scheduled-tasks, run now, the execution and its log ---
+
+    [Fact]
+    public async Task StartPageRunsFeedCleanupLeavingItsExecutionAndLog()
+    {
+        var http = await app.SignInAsync();
+        var (feed, feedId) = CreateFeed();
+        await RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.Feed_Id == feedId), "Scheduled Job Dispatch");
+        var task = (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.Feed_Id == feedId && t.ScheduledTaskType_Code == "FeedCleanup");
+
+        var list = await GetPageAsync(http, "administration/scheduled-tasks");
+        Assert.Contains($"{feed} Feed Cleanup", list);
+        Assert.Contains("/administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id, list);
+
+        var started = await http.PostAsync("administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id, LicensedWebApplication.PageForm(ButtonId(await GetPageAsync(http, "administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id), "Yes, Run Task"), "click"));
+        var executionId = int.Parse(Regex.Match(await started.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+
+        await RunServiceAsync(async () => (await DB.Executions_GetExecutionAsync(executionId)).ExecutionRunState_Code == "C", "Execution Dispatch");
+        var execution = await DB.Executions_GetExecutionAsync(executionId);
+        Assert.Equal("S", execution.ExecutionStatus_Code);
+        Assert.Equal(task.ScheduledTask_Id, execution.ScheduledTask_Id);
+
+        // The list of executions and the log as the execution pages fetch it.
+        Assert.Contains("/executions/execution-details?ExecutionId=" + executionId, await GetPageAsync(http, "executions"));
+        var log = await GetPageAsync(http, $"executions/logs?executionId={executionId}&level=0");
+        Assert.Matches(@"(?m)^(DEBUG|INFO ): \d{4}-\d\d-\d\d .*", log);
+        Assert.Equal(execution.ExecutionStatus_Code, (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.ScheduledTask_Id == task.ScheduledTask_Id).LastExecution_Status_Code);
+    }
+
+    // --- Notifiers: /administration/notifiers/edit, raised by a package event ---
+
+    [Fact]
+    public async Task WebhookNotifierPostsOnPackageAddedAndRecordsItsDispatch()
+    {
+        var http = await app.SignInAsync();
+        var (feed, feedId) = CreateFeed();
+        var port = LicensedWebApplication.FreePort();
+        using var listener = new System.Net.HttpListener { Prefixes = { $"http://127.0.0.1:{port}/hook/" } };
+        listener.Start();
+        var received = ReceiveOneAsync(listener);
+
+        var edit = await GetPageAsync(http, "administration/notifiers/edit");
+        var saved = await http.PostAsync("administration/notifiers/edit", LicensedWebApplication.PageForm(ButtonId(edit, "Save"), "click",
+            (IdAfter(edit, "Event type:"), "PKGADD"),
+            (IdAfter(edit, "Action:"), "webhook"),
+            (IdAfter(edit, "Run on feed:"), feedId.ToString()),
+            (IdAfter(edit, "Run conditionally:"), ""),
+            (IdAfter(edit, "Webhook Url:"), $"http://127.0.0.1:{port}/hook/"),
+            (IdAfter(edit, "Method:"), "POST"),
+            (IdAfter(edit, "Content:"), "$PackageId $PackageVersion $PackageEvent(true) to $FeedName by $UserName")));
+        Assert.Contains("location.href", await saved.Content.ReadAsStringAsync());
+        var notifier = Assert.Single(await DB.Notifiers_GetNotifiersAsync(), n => n.Feed_Id == feedId);
+        Assert.True(notifier.Active_Indicator);
+
+        using var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+        var put = await client.PutAsync($"upack/{feed}/upload", new ByteArrayContent(Upack("tools", "hook-me", "2.0.0")));
+        Assert.True(put.IsSuccessStatusCode, await put.Content.ReadAsStringAsync());
+
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!(await DB.Notifiers_GetDispatchesAsync(null)).Any(d => d.Notifier_Id == notifier.Notifier_Id) && DateTime.UtcNow < deadline)
+            await Task.Delay(200);
+        var dispatch = Assert.Single(await DB.Notifiers_GetDispatchesAsync(null), d => d.Notifier_Id == notifier.Notifier_Id);
+        Assert.True(dispatch.Result_Code == "S", Encoding.UTF8.GetString(dispatch.Details_Bytes ?? []));
+        Assert.StartsWith($"POST tools/hook-me 2.0.0 added to {feed} by Admin", await received.WaitAsync(TimeSpan.FromSeconds(5)));
+        Assert.Contains("/administration/notifiers/dispatches/results?DispatchId=" + dispatch.NotifierDispatch_Id, await GetPageAsync(http, "administration/notifiers/dispatches"));
+    }
+
+    [Fact]
+    public async Task VariableEditPageSavesACustomVariable()
+    {
+        var http = await app.SignInAsync();
+        var edit = await GetPageAsync(http, "administration/notifiers/variables/edit");
+        await http.PostAsync("administration/notifiers/variables/edit", LicensedWebApplication.PageForm(ButtonId(edit, "Save Custom Variable"), "click",
+            (IdAfter(edit, "Feed scope:"), ""), (IdAfter(edit, "Name:"), "$TeamChannel"), (IdAfter(edit, "Value:"), " builds ")));
+
+        var variable = Assert.Single(DB.Variables_GetVariables(), v => v.Variable_Name == "TeamChannel");
+        Assert.Null(variable.Feed_Id);
+        Assert.Equal("S", variable.ValueType_Code);
+        Assert.Equal("builds", Encoding.UTF8.GetString(variable.Variable_Value));
+        Assert.Contains("TeamChannel", await GetPageAsync(http, "administration/notifiers/variables?Display=custom"));
+    }
+
+    private static async Task<string> ReceiveOneAsync(System.Net.HttpListener listener)
+    {
+        var context = await listener.GetContextAsync();
+        using var reader = new StreamReader(context.Request.InputStream);
+        var text = context.Request.HttpMethod + " " + await reader.ReadToEndAsync();
+        context.Response.StatusCode = 200;
+        context.Response.Close();
+        return text;
+    }
+
+    // --- Helpers ---
+
+    /// <summary>
+    /// The id of the postback button with this text, as a browser posts it.
+    /// </summary>
+    /// <summary>
+    /// The name of the first form field after the label text.
+    /// </summary>
+    private static string IdAfter(string html, string label) => Regex.Match(html[html.IndexOf(label, StringComparison.Ordinal)..], "<(?:input|select|textarea)[^>]*\\bname=\"([^\"]+)\"").Groups[1].Value;
+
+    private static string ButtonId(string html, string text) => Regex.Match(html, $"<a[^>]*id=\"([^\"]+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
+
+    private static readonly int UpdatesPort = LicensedWebApplication.FreePort();
+
+    private static (string Name, int Id) CreateFeed()
+    {
+        var name = "svc" + Guid.NewGuid().ToString("N")[..8];
+        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
+        // As the create page does.
+        FeedCache.Invalidate();
+        return (name, id);
+    }
+
+    private static byte[] Upack(string group, string name, string version)
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("upack.json").Open()))
+                w.Write(JsonSerializer.Serialize(new { group, name, version }));
+            using var f = new StreamWriter(zip.CreateEntry("package/readme.txt").Open());
+            f.Write("hello");
+        }
+        return ms.ToArray();
+    }
+
+    /// <summary>
+    /// Runs the service in this process, as `proget run` runs it beside the web application, asks
+    /// it to run the named task runners now, again every half second, until the condition holds.
+    /// </summary>
+    private static async Task RunServiceAsync(Func<Task<bool>> done, params string[] runners)
+    {
+        // `proget run` adds these messengers before it starts the service.
+        Logger.TryAddMessenger<SubscriptionMessenger>();
+        Logger.TryAddMessenger<DatabaseErrorMessenger>();
+        // No update check leaves this machine: the updates address is a port here.
+        ProGetConfig.ServiceUrls.ProductUpdates = "http://127.0.0.1:" + UpdatesPort + "/updates";
+        using var service = new ProGetService();
+        await service.StartAsync(CancellationToken.None);
+        try
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(60);
+            while (true)
+            {
+                foreach (var runner in runners)
+                    ProGetServiceMessenger.RunExecuter(runner);
+                await Task.Delay(500);
+                if (await done())
+                    return;
+                Assert.True(DateTime.UtcNow < deadline, "The runners did not do their work in time: " + await LastErrorsAsync());
+            }
+        }
+        finally
+        {
+            await service.StopAsync(CancellationToken.None);
+        }
+    }
+
+    /// <summary>
+    /// A page that must answer 200; a failure shows the page's error text.
+    /// </summary>
+    internal static async Task<string> GetPageAsync(HttpClient http, string url)
+    {
+        var response = await http.GetAsync(url);
+        var body = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == System.Net.HttpStatusCode.OK, $"{url}: {(int)response.StatusCode} {Regex.Replace(Regex.Replace(body, "<script.*?</script>|<style.*?</style>", "", RegexOptions.Singleline), "<[^>]+>|\\s+", " ")}");
+        return body;
+    }
+
+    private static async Task<long> CountAsync(string sql) => (long)(await ScalarAsync(sql))!;
+
+    /// <summary>
+    /// The newest messages of the diagnostic center, to tell why a runner did not do its work.
+    /// </summary>
+    private static async Task<string> LastErrorsAsync() => (await ScalarAsync("SELECT string_agg(\"Message_Text\", E'\\n') FROM (SELECT \"Message_Text\" FROM \"LogMessages\" ORDER BY \"LogMessage_Id\" DESC LIMIT 40) m"))?.ToString() ?? "";
+
+    private static async Task<object?> ScalarAsync(string sql)
+    {
+        await using var connection = new NpgsqlConnection(SharedConfig.PostgresConnectionString);
+        await connection.OpenAsync();
+        await using var command = new NpgsqlCommand(sql, connection);
+        return await command.ExecuteScalarAsync();
+    }
+}
