@@ -51,7 +51,7 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
         Logger.TryAddMessenger<DatabaseErrorMessenger>();
         Logger.Log(MessageLevel.Error, "Disk full while writing a package", "Feed Storage", "details of the failure");
 
-        var message = Assert.Single(await DB.LogMessages_GetMessagesAsync(Value2: "Feed Storage"));
+        var message = Assert.Single(await DB.LogMessages_GetMessagesAsync(ErrorType: "Feed Storage"));
         Assert.Equal((int)MessageLevel.Error, message.Message_Level);
 
         Assert.Equal("/administration/logs", (await http.GetAsync("administration/error-log")).Headers.Location?.OriginalString);
