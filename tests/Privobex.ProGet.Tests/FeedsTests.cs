@@ -270,7 +270,7 @@ public sealed class FeedsTests(LicensedWebApplication app) : IClassFixture<Licen
     /// A page as a browser has it: its form fields with their current values (checked boxes only,
     /// the selected option of each list) and its postback buttons by text.
     /// </summary>
-    private sealed record PageForm(string Url, string Html, List<KeyValuePair<string, string>> Fields, Dictionary<string, string> Buttons)
+    internal sealed record PageForm(string Url, string Html, List<KeyValuePair<string, string>> Fields, Dictionary<string, string> Buttons)
     {
         /// <summary>
         /// The id of the first form element after <paramref name="text"/> in the page.
@@ -295,7 +295,7 @@ public sealed class FeedsTests(LicensedWebApplication app) : IClassFixture<Licen
         }
     }
 
-    private static async Task<PageForm> GetFormAsync(HttpClient http, string url)
+    internal static async Task<PageForm> GetFormAsync(HttpClient http, string url)
     {
         var response = await http.GetAsync(url);
         var html = await response.Content.ReadAsStringAsync();
