@@ -1,5 +1,8 @@
 using System.Net;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.Tests;
@@ -54,5 +57,52 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         info = DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!;
         Assert.NotNull(info.ProjectIssues_Extended.Single().ResolvedOn_Date);
         Assert.Equal($"Resolved issues (#{issue.Issue_Sequence}): accepted", info.ProjectBuildComments.Single().Comment_Text);
+    }
+
+    // --- SBOMs: import through the page (JSON) and the API (XML), export lists the same components ---
+
+    [Fact]
+    public async Task SbomImportedByPageAndApiAndExportedBack()
+    {
+        var http = await app.SignInAsync();
+        var json = """
+            {"bomFormat":"CycloneDX","specVersion":"1.4","version":1,
+             "metadata":{"component":{"type":"application","name":"sbom-app","version":"2.0.0"}},
+             "components":[{"type":"library","name":"Newtonsoft.Json","version":"13.0.1","purl":"pkg:nuget/Newtonsoft.Json@13.0.1"},
+                           {"type":"library","name":"lodash","version":"4.17.21","purl":"pkg:npm/lodash@4.17.21"}]}
+            """;
+        var form = await FeedsTests.GetFormAsync(http, "projects/import-sbom");
+        var imported = await form.PostAsync(http, "Import", (form.IdAfter("SBOM file:"), json));
+        Assert.True(imported.StatusCode == HttpStatusCode.OK, await imported.Content.ReadAsStringAsync());
+        var project = (await DB.Projects_GetProjectAsync(null, "sbom-app"))!;
+        var build = DB.Projects_GetBuildByProject(project.Project_Id, "2.0.0")!;
+        Assert.Equal(["Newtonsoft.Json", "lodash"], DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!.ProjectBuildPackages_Extended.Select(p => p.Package_Name).Order(StringComparer.Ordinal));
+        Assert.Equal("J", DB.Projects_GetBuildSboms(build.ProjectBuild_Id).Single().Format_Code);
+
+        var api = this.KeyClient(sbomApi: true);
+        var xml = """
+            <?xml version="1.0" encoding="utf-8"?>
+            <bom xmlns="http://cyclonedx.org/schema/bom/1.4" version="1">
+              <metadata><component type="application"><name>sbom-app</name><version>2.0.1</version></component></metadata>
+              <components><component type="library"><name>lodash</name><version>4.17.21</version><purl>pkg:npm/lodash@4.17.21</purl></component></components>
+            </bom>
+            """;
+        var response = await api.PostAsync("api/sca/import", new StringContent(xml, Encoding.UTF8, "application/xml"));
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        var build2 = DB.Projects_GetBuildByProject(project.Project_Id, "2.0.1")!;
+        Assert.Equal("lodash", DB.Projects_GetBuildInfo(build2.ProjectBuild_Id)!.ProjectBuildPackages_Extended.Single().Package_Name);
+
+        var exported = JsonNode.Parse(await api.GetStringAsync("api/sca/export?project=sbom-app&version=2.0.0&format=json"))!;
+        Assert.Equal(["pkg:npm/lodash@4.17.21", "pkg:nuget/Newtonsoft.Json@13.0.1"], exported["components"]!.AsArray().Select(c => (string)c!["purl"]!).Order(StringComparer.Ordinal));
+        Assert.Equal("sbom-app", (string)exported["metadata"]!["component"]!["name"]!);
+    }
+
+    private HttpClient KeyClient(bool sbomApi = false, bool sbomUpload = false)
+    {
+        var key = ProGetApiKey.GenerateKey();
+        ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "sca key", null, null, new OtherApiKeyOptions(null, false, false, false, false, sbomApi, sbomUpload), null);
+        var http = app.CreateClient();
+        http.DefaultRequestHeaders.Add("X-ApiKey", key);
+        return http;
     }
 }
