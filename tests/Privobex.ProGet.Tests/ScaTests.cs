@@ -1,9 +1,13 @@
 using System.Net;
+using Privobex.Data;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Policies;
+using Privobex.ProGet.WebApplication;
 
 namespace Privobex.ProGet.Tests;
 
@@ -96,6 +100,93 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal(["pkg:npm/lodash@4.17.21", "pkg:nuget/Newtonsoft.Json@13.0.1"], exported["components"]!.AsArray().Select(c => (string)c!["purl"]!).Order(StringComparer.Ordinal));
         Assert.Equal("sbom-app", (string)exported["metadata"]!["component"]!["name"]!);
     }
+
+    // --- Policies: a feed's policy blocks a forbidden licence, an exception lets the package through ---
+
+    [Fact]
+    public async Task FeedPolicyBlocksForbiddenLicenceUntilAnException()
+    {
+        var http = await app.SignInAsync();
+        var (feedName, download) = await PypiPackageWithLicenceAsync("GPL-3.0-only");
+        var feedId = DB.Feeds_GetFeed(null, feedName)!.Feed_Id;
+        var pypi = MavenPypiTests.BasicClient(app);
+        Assert.Equal(HttpStatusCode.OK, (await pypi.GetAsync(download)).StatusCode);
+
+        // The feed blocks noncompliant packages (Manage Feed, Policies & Blocking).
+        var form = await FeedsTests.GetFormAsync(http, $"feed/manage/policies/blocking?FeedId={feedId}");
+        await form.PostAsync(http, "Save Changes", (form.IdAfter("Feed setting:"), "N"));
+        Assert.False((bool)DB.Feeds_GetFeed(feedId, null)!.AllowNoncompliant_Indicator!);
+
+        // The feed's own policy (named as the feed) with GPL-3.0-only noncompliant, through the licence rule page.
+        var policyId = DB.Policies_CreateOrUpdatePolicy(feedName, null, null, null)!.Value;
+        PolicyMan.InvalidateCache();
+        form = await FeedsTests.GetFormAsync(http, $"policies/edit-policy/license?PolicyId={policyId}&FeedId={feedId}");
+        await form.PostAsync(http, "Save", (form.IdAfter("Noncompliant licenses:"), "GPL-3.0-only"));
+        Assert.Equal("N", DB.Policies_GetAllPolicyData().PolicyLicenseRules.Single(r => r.Policy_Id == policyId).Rule_Code);
+
+        var blocked = await pypi.GetAsync(download);
+        Assert.Equal(HttpStatusCode.BadRequest, blocked.StatusCode);
+        Assert.Contains("GPL-3.0-only", await blocked.Content.ReadAsStringAsync());
+        // The package page shows the result and the licence found.
+        var packagePage = (await FeedsTests.GetFormAsync(http, $"feeds/{feedName}/acme-tool/1.2.0")).Html;
+        Assert.Contains("Package is Noncompliant", packagePage);
+        Assert.Contains("GPL-3.0-only", packagePage);
+        Assert.Equal("N", DB.FeedPackageVersions_GetAnalysis(feedId, Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "pypi").Single().PackageVersion_Id)!.Result_Code);
+
+        // An exception for the package's licence rules, through the exception page.
+        form = await FeedsTests.GetFormAsync(http, $"policies/edit-policy/exception?PolicyId={policyId}&PolicyIds={policyId}&FeedId={feedId}");
+        await form.PostAsync(http, "Save", (form.IdAfter("Package name"), "acme-tool"), (CheckboxOf(form, "License Rules"), "on"));
+        var exception = Assert.Single(DB.Policies_GetAllPolicyData().PolicyExceptions, e => e.Policy_Id == policyId).PolicyException_Configuration.Value!;
+        Assert.Equal(("acme-tool", PolicyRuleExemptions.Licenses), (exception.PackageNameFilter, exception.Exemptions));
+        Assert.Equal(HttpStatusCode.OK, (await pypi.GetAsync(download)).StatusCode);
+    }
+
+    [Fact]
+    public async Task LicenceRuleOfAPolicyOnAnotherFeedDoesNotBlock()
+    {
+        var (feedName, download) = await PypiPackageWithLicenceAsync("AGPL-3.0-only");
+        DB.Feeds_SetFeedProperty(DB.Feeds_GetFeed(null, feedName)!.Feed_Id, allowNoncompliant: YNIndicator.No);
+        FeedCache.Invalidate();
+        var (otherFeed, _) = await PypiPackageWithLicenceAsync("AGPL-3.0-only");
+        var policyId = DB.Policies_CreateOrUpdatePolicy(otherFeed, null, null, null)!.Value;
+        var licenseId = DB.Licenses_GetLicense(null, "AGPL-3.0-only")!.License_Id;
+        DB.Policies_UpdatePolicyLicenseRules(policyId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyLicenseRuleEntry { License_Id = licenseId, Rule_Code = "N" } });
+        PolicyMan.InvalidateCache();
+
+        var pypi = MavenPypiTests.BasicClient(app);
+        Assert.Equal(HttpStatusCode.OK, (await pypi.GetAsync(download)).StatusCode);
+    }
+
+    /// <summary>
+    /// A PyPI feed with licence detection holding acme-tool 1.2.0, whose name the licence (added
+    /// through /api/licenses) is assigned to; gives the feed and the wheel's download path.
+    /// </summary>
+    private async Task<(string Feed, string Download)> PypiPackageWithLicenceAsync(string licence)
+    {
+        var feedName = "sca" + Guid.NewGuid().ToString("N")[..8];
+        Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.LicenseDetection });
+        using var pypi = MavenPypiTests.BasicClient(app);
+        await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
+
+        var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        if (DB.Licenses_GetLicense(null, licence) is null)
+        {
+            var added = await api.PostAsync("api/licenses/add", new StringContent($$"""{"code":"{{licence}}","title":"{{licence}} licence"}""", Encoding.UTF8, "application/json"));
+            Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync());
+        }
+        var updated = await api.PostAsync("api/licenses/update", new StringContent($$"""{"code":"{{licence}}","packageNames":["pkg:pypi/acme-tool"]}""", Encoding.UTF8, "application/json"));
+        Assert.True(updated.IsSuccessStatusCode, await updated.Content.ReadAsStringAsync());
+
+        var page = await MavenPypiTests.GetOkAsync(pypi, $"pypi/{feedName}/simple/acme-tool/");
+        return (feedName, new Uri(app.BaseAddress, WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"#]+)").Groups[1].Value)).PathAndQuery.TrimStart('/'));
+    }
+
+    /// <summary>
+    /// The name of the check box a label follows.
+    /// </summary>
+    private static string CheckboxOf(FeedsTests.PageForm form, string label)
+        => Regex.Matches(form.Html[..form.Html.IndexOf(label, StringComparison.Ordinal)], "type=\"checkbox\"[^>]*name=\"([^\"]+)\"|name=\"([^\"]+)\"[^>]*type=\"checkbox\"").Last().Groups.Values.Skip(1).First(g => g.Success).Value;
 
     private HttpClient KeyClient(bool sbomApi = false, bool sbomUpload = false)
     {

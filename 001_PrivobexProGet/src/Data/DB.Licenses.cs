@@ -61,11 +61,11 @@ partial class DB
     public static Task Licenses_ImportLicenseAsync<TImportLicenseFileEntry>(string License_Id, string License_Name, string License_Urls, IEnumerable<TImportLicenseFileEntry> LicenseFiles_Table) where TImportLicenseFileEntry : TableTypes.IImportLicenseFileEntry
         => Context.Default.Licenses_ImportLicenseAsync(License_Id, License_Name, License_Urls, LicenseFiles_Table);
 
-    public static void Licenses_UpdateLicenseData(int? License_Id, string App_PackageVersion_Ids = null, string TxtTitle = null, string Value3 = null, string NameIdList = null, string SpdxIdList = null, string Value6 = null, string SPDX_Ids = null, string License_Urls = null)
-        => Context.Default.Licenses_UpdateLicenseData(License_Id, App_PackageVersion_Ids, TxtTitle, Value3, NameIdList, SpdxIdList, Value6, SPDX_Ids, License_Urls);
+    public static void Licenses_UpdateLicenseData(int? License_Id, string External_Id = null, string Title_Text = null, string PackageVersionIds_Csv = null, string PackageNameIds_Csv = null, string SpdxIds_Csv = null, string LicenseUrls_Csv = null)
+        => Context.Default.Licenses_UpdateLicenseData(License_Id, External_Id, Title_Text, PackageVersionIds_Csv, PackageNameIds_Csv, SpdxIds_Csv, LicenseUrls_Csv);
 
-    public static Task Licenses_UpdateLicenseDataAsync(int? License_Id, string App_PackageVersion_Ids = null, string TxtTitle = null, string Value3 = null, string NameIdList = null, string SpdxIdList = null, string Value6 = null, string SPDX_Ids = null, string License_Urls = null)
-        => Context.Default.Licenses_UpdateLicenseDataAsync(License_Id, App_PackageVersion_Ids, TxtTitle, Value3, NameIdList, SpdxIdList, Value6, SPDX_Ids, License_Urls);
+    public static Task Licenses_UpdateLicenseDataAsync(int? License_Id, string External_Id = null, string Title_Text = null, string PackageVersionIds_Csv = null, string PackageNameIds_Csv = null, string SpdxIds_Csv = null, string LicenseUrls_Csv = null)
+        => Context.Default.Licenses_UpdateLicenseDataAsync(License_Id, External_Id, Title_Text, PackageVersionIds_Csv, PackageNameIds_Csv, SpdxIds_Csv, LicenseUrls_Csv);
 
     public static Outputs.Licenses_GetAllLicenseData Licenses_GetAllLicenseData()
         => Context.Default.Licenses_GetAllLicenseData();
@@ -198,13 +198,13 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("Licenses_ImportLicense", ArgFactory.Licenses_ImportLicense(License_Id, License_Name, License_Urls, LicenseFiles_Table));
         }
-        public void Licenses_UpdateLicenseData(int? License_Id, string App_PackageVersion_Ids = null, string TxtTitle = null, string Value3 = null, string NameIdList = null, string SpdxIdList = null, string Value6 = null, string SPDX_Ids = null, string License_Urls = null)
+        public void Licenses_UpdateLicenseData(int? License_Id, string External_Id = null, string Title_Text = null, string PackageVersionIds_Csv = null, string PackageNameIds_Csv = null, string SpdxIds_Csv = null, string LicenseUrls_Csv = null)
         {
-            this.ExecuteNonQuery("Licenses_UpdateLicenseData", ArgFactory.Licenses_UpdateLicenseData(License_Id, App_PackageVersion_Ids, TxtTitle, Value3, NameIdList, SpdxIdList, Value6, SPDX_Ids, License_Urls));
+            this.ExecuteNonQuery("Licenses_UpdateLicenseData", ArgFactory.Licenses_UpdateLicenseData(License_Id, External_Id, Title_Text, PackageVersionIds_Csv, PackageNameIds_Csv, SpdxIds_Csv, LicenseUrls_Csv));
         }
-        public Task Licenses_UpdateLicenseDataAsync(int? License_Id, string App_PackageVersion_Ids = null, string TxtTitle = null, string Value3 = null, string NameIdList = null, string SpdxIdList = null, string Value6 = null, string SPDX_Ids = null, string License_Urls = null)
+        public Task Licenses_UpdateLicenseDataAsync(int? License_Id, string External_Id = null, string Title_Text = null, string PackageVersionIds_Csv = null, string PackageNameIds_Csv = null, string SpdxIds_Csv = null, string LicenseUrls_Csv = null)
         {
-            return this.ExecuteNonQueryAsync("Licenses_UpdateLicenseData", ArgFactory.Licenses_UpdateLicenseData(License_Id, App_PackageVersion_Ids, TxtTitle, Value3, NameIdList, SpdxIdList, Value6, SPDX_Ids, License_Urls));
+            return this.ExecuteNonQueryAsync("Licenses_UpdateLicenseData", ArgFactory.Licenses_UpdateLicenseData(License_Id, External_Id, Title_Text, PackageVersionIds_Csv, PackageNameIds_Csv, SpdxIds_Csv, LicenseUrls_Csv));
         }
 
         private static partial class ArgFactory
@@ -315,26 +315,22 @@ partial class DB
             }
             public static GenericDbParameter[] Licenses_UpdateLicenseData(
                 int? License_Id,
-                string App_PackageVersion_Ids = null,
-                string TxtTitle = null,
-                string Value3 = null,
-                string NameIdList = null,
-                string SpdxIdList = null,
-                string Value6 = null,
-                string SPDX_Ids = null,
-                string License_Urls = null)
+                string External_Id = null,
+                string Title_Text = null,
+                string PackageVersionIds_Csv = null,
+                string PackageNameIds_Csv = null,
+                string SpdxIds_Csv = null,
+                string LicenseUrls_Csv = null)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@License_Id", DbType.Int32, -1, ParameterDirection.Input, License_Id),
-                    new GenericDbParameter("@App_PackageVersion_Ids", DbType.String, -1, ParameterDirection.Input, App_PackageVersion_Ids),
-                    new GenericDbParameter("@TxtTitle", DbType.String, -1, ParameterDirection.Input, TxtTitle),
-                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
-                    new GenericDbParameter("@NameIdList", DbType.String, -1, ParameterDirection.Input, NameIdList),
-                    new GenericDbParameter("@SpdxIdList", DbType.String, -1, ParameterDirection.Input, SpdxIdList),
-                    new GenericDbParameter("@Value6", DbType.String, -1, ParameterDirection.Input, Value6),
-                    new GenericDbParameter("@SPDX_Ids", DbType.String, -1, ParameterDirection.Input, SPDX_Ids),
-                    new GenericDbParameter("@License_Urls", DbType.String, -1, ParameterDirection.Input, License_Urls),
+                    new GenericDbParameter("@External_Id", DbType.String, -1, ParameterDirection.Input, External_Id),
+                    new GenericDbParameter("@Title_Text", DbType.String, -1, ParameterDirection.Input, Title_Text),
+                    new GenericDbParameter("@PackageVersionIds_Csv", DbType.String, -1, ParameterDirection.Input, PackageVersionIds_Csv),
+                    new GenericDbParameter("@PackageNameIds_Csv", DbType.String, -1, ParameterDirection.Input, PackageNameIds_Csv),
+                    new GenericDbParameter("@SpdxIds_Csv", DbType.String, -1, ParameterDirection.Input, SpdxIds_Csv),
+                    new GenericDbParameter("@LicenseUrls_Csv", DbType.String, -1, ParameterDirection.Input, LicenseUrls_Csv),
                 };
             }
         }

@@ -79,7 +79,7 @@ internal sealed class AddLicensePurlPage : ProGetSimplePage
                     // The database id is created here if the version does not have one yet.
                     // Assigning the same version twice puts its id in the list twice.
                     var pvIds = existing.Concat([packageVersion.EnsureDatabaseId().Id!.Value]);
-                    DB.Licenses_UpdateLicenseData(licenseId, App_PackageVersion_Ids: string.Join(',', pvIds));
+                    DB.Licenses_UpdateLicenseData(licenseId, PackageVersionIds_Csv: string.Join(',', pvIds));
                     // The cached license data must be cleared after the write, or other pages keep
                     // showing the old links.
                     LicenseMan.InvalidateCache();

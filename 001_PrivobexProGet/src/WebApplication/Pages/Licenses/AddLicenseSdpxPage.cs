@@ -73,7 +73,7 @@ internal sealed class AddLicenseSdpxPage : ProGetSimplePage
 
                     // Entries are joined with commas, so an expression that contains a comma would
                     // be split into separate entries when stored.
-                    DB.Licenses_UpdateLicenseData(licenseId, SPDX_Ids: string.Join(',', purls));
+                    DB.Licenses_UpdateLicenseData(licenseId, SpdxIds_Csv: string.Join(',', purls));
                     // Clears the cached license data so the new expression is used when packages
                     // are next checked.
                     LicenseMan.InvalidateCache();

@@ -75,7 +75,7 @@ internal sealed class AddLicenseUrlPage : ProGetSimplePage
                     // Adding a URL that is already on the license leaves a duplicate entry.
                     var urls = existing.Concat([LicenseMan.TrimLicenseUrl(Url)]);
 
-                    DB.Licenses_UpdateLicenseData(licenseId, License_Urls: string.Join(',', urls));
+                    DB.Licenses_UpdateLicenseData(licenseId, LicenseUrls_Csv: string.Join(',', urls));
                     // Without clearing the cache, the new URL would not be used until the cached
                     // license data is reloaded.
                     LicenseMan.InvalidateCache();
