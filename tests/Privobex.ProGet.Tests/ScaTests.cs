@@ -157,6 +157,53 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal(HttpStatusCode.OK, (await pypi.GetAsync(download)).StatusCode);
     }
 
+    // --- Licences: /api/licenses and the licence pages ---
+
+    [Fact]
+    public async Task LicencesAddedThroughApiAndPagesAndListed()
+    {
+        var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        var added = await api.PostAsync("api/licenses/add", new StringContent("""{"code":"Zlib","title":"zlib License","urls":["opensource.org/licenses/Zlib"]}""", Encoding.UTF8, "application/json"));
+        Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync());
+        var license = DB.Licenses_GetLicense(null, "Zlib")!;
+
+        // A second SPDX id for it through /licenses/add-spdx, as the package page links to it.
+        var http = await app.SignInAsync();
+        var feedId = Feed.CreateNewFeed("lic-feed", FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig());
+        var form = await FeedsTests.GetFormAsync(http, $"licenses/add-spdx?FeedId={feedId}&Purl=pkg:pypi/zz@1.0&Spdx=Zlib-Acknowledgement");
+        await form.PostAsync(http, "Add to License", (form.IdAfter("Add to license:"), license.License_Id.ToString()));
+        var all = DB.Licenses_GetAllLicenseData();
+        Assert.Equal(["Zlib", "Zlib-Acknowledgement"], all.LicenseSpdxIds.Where(l => l.License_Id == license.License_Id).Select(l => l.SpdxId_Text).Order(StringComparer.Ordinal));
+        Assert.Equal("opensource.org/licenses/Zlib", all.LicenseUrls.Single(u => u.License_Id == license.License_Id).License_Url);
+
+        var list = JsonNode.Parse(await api.GetStringAsync("api/licenses/list"))!.AsArray();
+        Assert.Contains(list, l => (string?)l!["code"] == "Zlib");
+        Assert.Contains("Zlib", (await FeedsTests.GetFormAsync(http, $"licenses/edit-license?LicenseId={license.License_Id}")).Html);
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("licenses")).StatusCode);
+
+        var deleted = await api.PostAsync($"api/licenses/delete?id={license.License_Id}", null);
+        Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+        Assert.Null(DB.Licenses_GetLicense(null, "Zlib"));
+    }
+
+    // --- /api/sca with an API key ---
+
+    [Fact]
+    public async Task ScaApiCreatesAndListsProjectsForAKeyThatMayUseIt()
+    {
+        var sca = this.KeyClient(sbomApi: true);
+        var created = await sca.PostAsync("api/sca/projects", new StringContent("""{"name":"api-app","description":"made by the API"}""", Encoding.UTF8, "application/json"));
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+        Assert.Equal("made by the API", (await DB.Projects_GetProjectAsync(null, "api-app"))!.Project_Description);
+        Assert.Equal("api-app", (string?)JsonNode.Parse(await sca.GetStringAsync("api/sca/projects?name=api-app"))!["name"]);
+        Assert.Equal("[]", await sca.GetStringAsync("api/sca/builds?project=api-app"));
+
+        // A key with no SBOM rights may not see the project.
+        var other = this.KeyClient();
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("api/sca/projects?name=api-app")).StatusCode);
+    }
+
     /// <summary>
     /// A PyPI feed with licence detection holding acme-tool 1.2.0, whose name the licence (added
     /// through /api/licenses) is assigned to; gives the feed and the wheel's download path.
