@@ -131,6 +131,7 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         var packagePage = (await FeedsTests.GetFormAsync(http, $"feeds/{feedName}/acme-tool/1.2.0")).Html;
         Assert.Contains("Package is Noncompliant", packagePage);
         Assert.Contains("GPL-3.0-only", packagePage);
+        Assert.Contains("acme-tool", (await FeedsTests.GetFormAsync(http, "sca/compliance-report")).Html);
         Assert.Equal("N", DB.FeedPackageVersions_GetAnalysis(feedId, Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "pypi").Single().PackageVersion_Id)!.Result_Code);
 
         // An exception for the package's licence rules, through the exception page.
