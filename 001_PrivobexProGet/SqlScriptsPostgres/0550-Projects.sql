@@ -511,3 +511,31 @@ LANGUAGE sql
 AS $$
     DELETE FROM "ProjectBuildSboms" S WHERE S."ProjectBuildSbom_Id" = "Projects_DeleteBuildSbom"."ProjectBuildSbom_Id";
 $$;
+
+-- ---- Builds of a package, builds of a vulnerability ----
+
+-- The builds that hold a package (any of its versions when none is given); Value4 and Value5 are
+-- not used.
+CREATE OR REPLACE FUNCTION "Projects_GetBuildsByPackage"("PackageType_Name" text, "PackageGroup_Name" text, "Package_Name" text, "Package_Version" text DEFAULT NULL,
+    "Value4" text DEFAULT NULL, "Value5" text DEFAULT NULL)
+RETURNS SETOF "ProjectBuilds_Extended"
+LANGUAGE sql
+AS $$
+    SELECT B.* FROM "ProjectBuilds_Extended" B
+     WHERE B."ProjectBuild_Id" IN (
+           SELECT BP."ProjectBuild_Id" FROM "ProjectBuildPackages_Extended" BP
+            WHERE BP."PackageType_Name" = "Projects_GetBuildsByPackage"."PackageType_Name"
+              AND lower(BP."Package_Name") = lower("Projects_GetBuildsByPackage"."Package_Name")
+              AND lower(coalesce(BP."PackageGroup_Name", '')) = lower(coalesce("Projects_GetBuildsByPackage"."PackageGroup_Name", ''))
+              AND ("Projects_GetBuildsByPackage"."Package_Version" IS NULL OR BP."Package_Version" = "Projects_GetBuildsByPackage"."Package_Version"))
+     ORDER BY B."Created_Date" DESC;
+$$;
+
+CREATE OR REPLACE FUNCTION "Projects_GetBuildPackagesByVulnerability"("VulnerabilityId" integer)
+RETURNS SETOF "ProjectBuildPackages_Extended"
+LANGUAGE sql
+AS $$
+    SELECT BP.* FROM "ProjectBuildPackages_Extended" BP
+     WHERE BP."PackageVersion_Id" IN (SELECT V."PackageVersion_Id" FROM "PgvdPackageVersionIds" V WHERE V."Vulnerability_Id" = "Projects_GetBuildPackagesByVulnerability"."VulnerabilityId")
+     ORDER BY BP."Created_Date" DESC;
+$$;

@@ -879,8 +879,8 @@ partial class DB
                 };
             }
             public static GenericDbParameter[] Projects_GetBuildsByPackage(
-                string Value0,
-                string PackageGroup,
+                string PackageType_Name,
+                string PackageGroup_Name,
                 string Package_Name,
                 string Package_Version,
                 string Value4 = null,
@@ -888,8 +888,8 @@ partial class DB
             {
                 return new GenericDbParameter[]
                 {
-                    new GenericDbParameter("@Value0", DbType.String, -1, ParameterDirection.Input, Value0),
-                    new GenericDbParameter("@PackageGroup", DbType.String, -1, ParameterDirection.Input, PackageGroup),
+                    new GenericDbParameter("@PackageType_Name", DbType.String, -1, ParameterDirection.Input, PackageType_Name),
+                    new GenericDbParameter("@PackageGroup_Name", DbType.String, -1, ParameterDirection.Input, PackageGroup_Name),
                     new GenericDbParameter("@Package_Name", DbType.String, -1, ParameterDirection.Input, Package_Name),
                     new GenericDbParameter("@Package_Version", DbType.String, -1, ParameterDirection.Input, Package_Version),
                     new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
