@@ -205,6 +205,51 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("api/sca/projects?name=api-app")).StatusCode);
     }
 
+    // --- Vulnerabilities: a database file made with the LilDb writer, taken as a downloaded one ---
+
+    [Fact]
+    public async Task VulnerabilityDatabaseFileShowsOnThePackagePage()
+    {
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-1", "Remote code execution in acme-tool", "details", "CVE-2026-0001", DateTime.UtcNow, DateTime.UtcNow, null, null, [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-1", "pkg:pypi/acme-tool", ["[1.0,2.0)"]));
+        try
+        {
+            var feedName = "vuln" + Guid.NewGuid().ToString("N")[..8];
+            Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.VulnerabilityScanning });
+            FeedCache.Invalidate();
+            using var pypi = MavenPypiTests.BasicClient(app);
+            await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
+
+            var http = await app.SignInAsync();
+            var page = (await FeedsTests.GetFormAsync(http, $"feeds/{feedName}/acme-tool/1.2.0/vulnerabilities")).Html;
+            Assert.Contains("PGV-TEST-1", page);
+        }
+        finally
+        {
+            // Later tests in this process find an empty database.
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
+    /// <summary>
+    /// Writes the vulnerability database with 006's writer where the downloader leaves it and has it taken in.
+    /// </summary>
+    private static async Task GiveVulnerabilityDatabaseAsync(Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
+    {
+        var temp = Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.DownloadedDatabasePath + ".tmp";
+        Directory.CreateDirectory(Path.GetDirectoryName(temp)!);
+        using (var db = Privobex.LilDb.DataMan.Create(temp))
+        {
+            var vulnerabilities = db.AddIndexedTable<Privobex.ProGet.Vulnerabilities.LilDbVulnerability, Privobex.ProGet.Vulnerabilities.PgvdIdKey>("vulnerabilities", Privobex.LilDb.IndexType.SortedXxHash3);
+            if (vulnerability != null)
+                vulnerabilities.WriteRow(vulnerability);
+            var packages = db.AddTable<Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage>("packages");
+            if (package != null)
+                packages.WriteRow(package);
+        }
+        await Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.UpdateWithRetryAsync(CancellationToken.None);
+    }
+
     /// <summary>
     /// A PyPI feed with licence detection holding acme-tool 1.2.0, whose name the licence (added
     /// through /api/licenses) is assigned to; gives the feed and the wheel's download path.
@@ -213,6 +258,7 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
     {
         var feedName = "sca" + Guid.NewGuid().ToString("N")[..8];
         Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.LicenseDetection });
+        FeedCache.Invalidate();
         using var pypi = MavenPypiTests.BasicClient(app);
         await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
 
