@@ -231,6 +231,38 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         }
     }
 
+    [Fact]
+    public async Task VulnerabilityInAnAssessmentTypeThePolicyForbidsBlocks()
+    {
+        // A 9.8 CVSS vulnerability of acme-tool 1.x; "Critical" takes scores from 7 up, and the feed's policy forbids it.
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-2", "Critical flaw", null, null, null, DateTime.UtcNow, null, "CVSS:3.1/AV:N/AC:L/PR:N/UI:N/S:U/C:H/I:H/A:H", [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-2", "pkg:pypi/acme-tool", ["[1.0,2.0)"]));
+        try
+        {
+            var feedName = "vsev" + Guid.NewGuid().ToString("N")[..8];
+            var feedId = Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.VulnerabilityScanning });
+            DB.Feeds_SetFeedProperty(feedId, allowNoncompliant: YNIndicator.No);
+            FeedCache.Invalidate();
+            using var pypi = MavenPypiTests.BasicClient(app);
+            await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
+            var download = await DownloadPathAsync(pypi, feedName);
+
+            var typeId = DB.PgvdAssessmentTypes_CreateOrUpdateAssessmentType("Critical", null, "C", null, "7-10", YNIndicator.Yes, null, null)!.Value;
+            Privobex.ProGet.Vulnerabilities.VulnerabilityMan.InvalidateCachedAssessmentTypes();
+            var policyId = DB.Policies_CreateOrUpdatePolicy(feedName, null, null, null)!.Value;
+            DB.Policies_UpdatePolicyAssessmentRules(policyId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyAssessmentRuleEntry { AssessmentType_Id = typeId, Rule_Code = "N" } });
+            PolicyMan.InvalidateCache();
+
+            var blocked = await pypi.GetAsync(download);
+            Assert.Equal(HttpStatusCode.BadRequest, blocked.StatusCode);
+            Assert.Contains("PGV-TEST-2", await blocked.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
     /// <summary>
     /// Writes the vulnerability database with 006's writer where the downloader leaves it and has it taken in.
     /// </summary>
@@ -272,8 +304,16 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         var updated = await api.PostAsync("api/licenses/update", new StringContent($$"""{"code":"{{licence}}","packageNames":["pkg:pypi/acme-tool"]}""", Encoding.UTF8, "application/json"));
         Assert.True(updated.IsSuccessStatusCode, await updated.Content.ReadAsStringAsync());
 
+        return (feedName, await DownloadPathAsync(pypi, feedName));
+    }
+
+    /// <summary>
+    /// The path of acme-tool's wheel as pip finds it on the feed's simple page.
+    /// </summary>
+    private async Task<string> DownloadPathAsync(HttpClient pypi, string feedName)
+    {
         var page = await MavenPypiTests.GetOkAsync(pypi, $"pypi/{feedName}/simple/acme-tool/");
-        return (feedName, new Uri(app.BaseAddress, WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"#]+)").Groups[1].Value)).PathAndQuery.TrimStart('/'));
+        return new Uri(app.BaseAddress, WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"#]+)").Groups[1].Value)).PathAndQuery.TrimStart('/');
     }
 
     /// <summary>
