@@ -1,0 +1,333 @@
+using System.Net;
+using Privobex.Data;
+using System.Text;
+using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
+using Privobex.ProGet.ApiKeys;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Policies;
+using Privobex.ProGet.WebApplication;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// Software composition analysis, signed in as Admin behind the licence: projects and builds,
+/// SBOM import and export, licences, policies on feeds, and /api/sca.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
+{
+    // --- Projects and builds: create a project, a build and its packages, promote it, resolve an issue ---
+
+    [Fact]
+    public async Task ProjectBuildPackagesPromotionAndIssue()
+    {
+        var http = await app.SignInAsync();
+
+        var form = await FeedsTests.GetFormAsync(http, "projects/edit");
+        var saved = await form.PostAsync(http, "Save", (form.IdAfter("Name:"), "my-app"), (form.IdAfter("Description:"), "My application"));
+        Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
+        var project = (await DB.Projects_GetProjectsAsync()).Single(p => p.Project_Name == "my-app");
+        Assert.Equal("My application", project.Project_Description);
+        // The list rows come by ajax; with a project the onboarding text gives way to the table.
+        Assert.DoesNotContain("What is Reporting", await http.GetStringAsync("projects"));
+
+        form = await FeedsTests.GetFormAsync(http, $"projects/builds/edit?ProjectId={project.Project_Id}");
+        await form.PostAsync(http, "Save", (form.IdAfter("Build number:"), "1.0.0"), (form.IdAfter("Release number:"), "1.0"));
+        var build = DB.Projects_GetBuilds(project.Project_Id).Single();
+        Assert.Equal(("1.0.0", "1.0", "Build", "A"), (build.Build_Number, build.Release_Number, build.ProjectBuildStage_Name, build.BuildStatus_Code));
+
+        form = await FeedsTests.GetFormAsync(http, $"projects/builds/packages/edit?ProjectBuildId={build.ProjectBuild_Id}");
+        await form.PostAsync(http, "Save", (form.IdAfter("Package URLs:"), "pkg:nuget/Newtonsoft.Json@13.0.1\npkg:npm/%40types/node@20.1.0"));
+        var info = DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!;
+        Assert.Equal(["@types/node 20.1.0", "Newtonsoft.Json 13.0.1"], info.ProjectBuildPackages_Extended.Select(p => (p.PackageGroup_Name is null ? "" : p.PackageGroup_Name + "/") + p.Package_Name + " " + p.Package_Version).Order());
+        Assert.Contains("1.0.0", (await FeedsTests.GetFormAsync(http, $"projects2/builds/build?BuildId={build.ProjectBuild_Id}")).Html);
+
+        // A second stage, then the build promoted to it.
+        form = await FeedsTests.GetFormAsync(http, "administration/projects/build-stages/edit");
+        await form.PostAsync(http, "Save", (form.IdAfter("Stage name:"), "Production"));
+        form = await FeedsTests.GetFormAsync(http, $"projects2/builds/promote?ProjectBuildId={build.ProjectBuild_Id}");
+        var production = DB.Projects_GetBuildStages().Single(s => s.ProjectBuildStage_Name == "Production");
+        await form.PostAsync(http, "Promote Build", (form.IdAfter("Target stage:"), production.ProjectBuildStage_Id.ToString()));
+        Assert.Equal("Production", DB.Projects_GetBuild(build.ProjectBuild_Id)!.ProjectBuildStage_Name);
+
+        // A noncompliant package gives an issue, which the resolve page resolves with a comment.
+        DB.Projects_SetPackageAnalysis(build.ProjectBuild_Id, info.ProjectBuildPackages_Extended[0].PackageVersion_Id, "N", "licence forbidden");
+        var issue = DB.Projects_UpdateIssuesForBuild(build.ProjectBuild_Id).Single();
+        form = await FeedsTests.GetFormAsync(http, $"projects/issues/resolve?ProjectId={project.Project_Id}&ProjectBuildId={build.ProjectBuild_Id}&IssueSequence={issue.Issue_Sequence}");
+        Assert.Contains("licence forbidden", form.Html);
+        await form.PostAsync(http, "Resolve", (form.IdAfter("Comment:"), "accepted"));
+        info = DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!;
+        Assert.NotNull(info.ProjectIssues_Extended.Single().ResolvedOn_Date);
+        Assert.Equal($"Resolved issues (#{issue.Issue_Sequence}): accepted", info.ProjectBuildComments.Single().Comment_Text);
+    }
+
+    // --- SBOMs: import through the page (JSON) and the API (XML), export lists the same components ---
+
+    [Fact]
+    public async Task SbomImportedByPageAndApiAndExportedBack()
+    {
+        var http = await app.SignInAsync();
+        var json = """
+            {"bomFormat":"CycloneDX","specVersion":"1.4","version":1,
+             "metadata":{"component":{"type":"application","name":"sbom-app","version":"2.0.0"}},
+             "components":[{"type":"library","name":"Newtonsoft.Json","version":"13.0.1","purl":"pkg:nuget/Newtonsoft.Json@13.0.1"},
+                           {"type":"library","name":"lodash","version":"4.17.21","purl":"pkg:npm/lodash@4.17.21"}]}
+            """;
+        var form = await FeedsTests.GetFormAsync(http, "projects/import-sbom");
+        var imported = await form.PostAsync(http, "Import", (form.IdAfter("SBOM file:"), json));
+        Assert.True(imported.StatusCode == HttpStatusCode.OK, await imported.Content.ReadAsStringAsync());
+        var project = (await DB.Projects_GetProjectAsync(null, "sbom-app"))!;
+        var build = DB.Projects_GetBuildByProject(project.Project_Id, "2.0.0")!;
+        Assert.Equal(["Newtonsoft.Json", "lodash"], DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!.ProjectBuildPackages_Extended.Select(p => p.Package_Name).Order(StringComparer.Ordinal));
+        Assert.Equal("J", DB.Projects_GetBuildSboms(build.ProjectBuild_Id).Single().Format_Code);
+
+        var api = this.KeyClient(sbomApi: true);
+        var xml = """
+            <?xml version="1.0" encoding="utf-8"?>
+            <bom xmlns="http://cyclonedx.org/schema/bom/1.4" version="1">
+              <metadata><component type="application"><name>sbom-app</name><version>2.0.1</version></component></metadata>
+              <components><component type="library"><name>lodash</name><version>4.17.21</version><purl>pkg:npm/lodash@4.17.21</purl></component></components>
+            </bom>
+            """;
+        var response = await api.PostAsync("api/sca/import", new StringContent(xml, Encoding.UTF8, "application/xml"));
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        var build2 = DB.Projects_GetBuildByProject(project.Project_Id, "2.0.1")!;
+        Assert.Equal("lodash", DB.Projects_GetBuildInfo(build2.ProjectBuild_Id)!.ProjectBuildPackages_Extended.Single().Package_Name);
+
+        var exported = JsonNode.Parse(await api.GetStringAsync("api/sca/export?project=sbom-app&version=2.0.0&format=json"))!;
+        Assert.Equal(["pkg:npm/lodash@4.17.21", "pkg:nuget/Newtonsoft.Json@13.0.1"], exported["components"]!.AsArray().Select(c => (string)c!["purl"]!).Order(StringComparer.Ordinal));
+        Assert.Equal("sbom-app", (string)exported["metadata"]!["component"]!["name"]!);
+    }
+
+    // --- Policies: a feed's policy blocks a forbidden licence, an exception lets the package through ---
+
+    [Fact]
+    public async Task FeedPolicyBlocksForbiddenLicenceUntilAnException()
+    {
+        var http = await app.SignInAsync();
+        var (feedName, download) = await PypiPackageWithLicenceAsync("GPL-3.0-only");
+        var feedId = DB.Feeds_GetFeed(null, feedName)!.Feed_Id;
+        var pypi = MavenPypiTests.BasicClient(app);
+        Assert.Equal(HttpStatusCode.OK, (await pypi.GetAsync(download)).StatusCode);
+
+        // The feed blocks noncompliant packages (Manage Feed, Policies & Blocking).
+        var form = await FeedsTests.GetFormAsync(http, $"feed/manage/policies/blocking?FeedId={feedId}");
+        await form.PostAsync(http, "Save Changes", (form.IdAfter("Feed setting:"), "N"));
+        Assert.False((bool)DB.Feeds_GetFeed(feedId, null)!.AllowNoncompliant_Indicator!);
+
+        // The feed's own policy (named as the feed) with GPL-3.0-only noncompliant, through the licence rule page.
+        var policyId = DB.Policies_CreateOrUpdatePolicy(feedName, null, null, null)!.Value;
+        PolicyMan.InvalidateCache();
+        form = await FeedsTests.GetFormAsync(http, $"policies/edit-policy/license?PolicyId={policyId}&FeedId={feedId}");
+        await form.PostAsync(http, "Save", (form.IdAfter("Noncompliant licenses:"), "GPL-3.0-only"));
+        Assert.Equal("N", DB.Policies_GetAllPolicyData().PolicyLicenseRules.Single(r => r.Policy_Id == policyId).Rule_Code);
+
+        var blocked = await pypi.GetAsync(download);
+        Assert.Equal(HttpStatusCode.BadRequest, blocked.StatusCode);
+        Assert.Contains("GPL-3.0-only", await blocked.Content.ReadAsStringAsync());
+        // The package page shows the result and the licence found.
+        var packagePage = (await FeedsTests.GetFormAsync(http, $"feeds/{feedName}/acme-tool/1.2.0")).Html;
+        Assert.Contains("Package is Noncompliant", packagePage);
+        Assert.Contains("GPL-3.0-only", packagePage);
+        Assert.Contains("acme-tool", (await FeedsTests.GetFormAsync(http, "sca/compliance-report")).Html);
+        Assert.Equal("N", DB.FeedPackageVersions_GetAnalysis(feedId, Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "pypi").Single().PackageVersion_Id)!.Result_Code);
+
+        // An exception for the package's licence rules, through the exception page.
+        form = await FeedsTests.GetFormAsync(http, $"policies/edit-policy/exception?PolicyId={policyId}&PolicyIds={policyId}&FeedId={feedId}");
+        await form.PostAsync(http, "Save", (form.IdAfter("Package name"), "acme-tool"), (CheckboxOf(form, "License Rules"), "on"));
+        var exception = Assert.Single(DB.Policies_GetAllPolicyData().PolicyExceptions, e => e.Policy_Id == policyId).PolicyException_Configuration.Value!;
+        Assert.Equal(("acme-tool", PolicyRuleExemptions.Licenses), (exception.PackageNameFilter, exception.Exemptions));
+        Assert.Equal(HttpStatusCode.OK, (await pypi.GetAsync(download)).StatusCode);
+    }
+
+    [Fact]
+    public async Task LicenceRuleOfAPolicyOnAnotherFeedDoesNotBlock()
+    {
+        var (feedName, download) = await PypiPackageWithLicenceAsync("AGPL-3.0-only");
+        DB.Feeds_SetFeedProperty(DB.Feeds_GetFeed(null, feedName)!.Feed_Id, allowNoncompliant: YNIndicator.No);
+        FeedCache.Invalidate();
+        var (otherFeed, _) = await PypiPackageWithLicenceAsync("AGPL-3.0-only");
+        var policyId = DB.Policies_CreateOrUpdatePolicy(otherFeed, null, null, null)!.Value;
+        var licenseId = DB.Licenses_GetLicense(null, "AGPL-3.0-only")!.License_Id;
+        DB.Policies_UpdatePolicyLicenseRules(policyId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyLicenseRuleEntry { License_Id = licenseId, Rule_Code = "N" } });
+        PolicyMan.InvalidateCache();
+
+        var pypi = MavenPypiTests.BasicClient(app);
+        Assert.Equal(HttpStatusCode.OK, (await pypi.GetAsync(download)).StatusCode);
+    }
+
+    // --- Licences: /api/licenses and the licence pages ---
+
+    [Fact]
+    public async Task LicencesAddedThroughApiAndPagesAndListed()
+    {
+        var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        var added = await api.PostAsync("api/licenses/add", new StringContent("""{"code":"Zlib","title":"zlib License","urls":["opensource.org/licenses/Zlib"]}""", Encoding.UTF8, "application/json"));
+        Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync());
+        var license = DB.Licenses_GetLicense(null, "Zlib")!;
+
+        // A second SPDX id for it through /licenses/add-spdx, as the package page links to it.
+        var http = await app.SignInAsync();
+        var feedId = Feed.CreateNewFeed("lic-feed", FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig());
+        var form = await FeedsTests.GetFormAsync(http, $"licenses/add-spdx?FeedId={feedId}&Purl=pkg:pypi/zz@1.0&Spdx=Zlib-Acknowledgement");
+        await form.PostAsync(http, "Add to License", (form.IdAfter("Add to license:"), license.License_Id.ToString()));
+        var all = DB.Licenses_GetAllLicenseData();
+        Assert.Equal(["Zlib", "Zlib-Acknowledgement"], all.LicenseSpdxIds.Where(l => l.License_Id == license.License_Id).Select(l => l.SpdxId_Text).Order(StringComparer.Ordinal));
+        Assert.Equal("opensource.org/licenses/Zlib", all.LicenseUrls.Single(u => u.License_Id == license.License_Id).License_Url);
+
+        var list = JsonNode.Parse(await api.GetStringAsync("api/licenses/list"))!.AsArray();
+        Assert.Contains(list, l => (string?)l!["code"] == "Zlib");
+        Assert.Contains("Zlib", (await FeedsTests.GetFormAsync(http, $"licenses/edit-license?LicenseId={license.License_Id}")).Html);
+        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("licenses")).StatusCode);
+
+        var deleted = await api.PostAsync($"api/licenses/delete?id={license.License_Id}", null);
+        Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+        Assert.Null(DB.Licenses_GetLicense(null, "Zlib"));
+    }
+
+    // --- /api/sca with an API key ---
+
+    [Fact]
+    public async Task ScaApiCreatesAndListsProjectsForAKeyThatMayUseIt()
+    {
+        var sca = this.KeyClient(sbomApi: true);
+        var created = await sca.PostAsync("api/sca/projects", new StringContent("""{"name":"api-app","description":"made by the API"}""", Encoding.UTF8, "application/json"));
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+        Assert.Equal("made by the API", (await DB.Projects_GetProjectAsync(null, "api-app"))!.Project_Description);
+        Assert.Equal("api-app", (string?)JsonNode.Parse(await sca.GetStringAsync("api/sca/projects?name=api-app"))!["name"]);
+        Assert.Equal("[]", await sca.GetStringAsync("api/sca/builds?project=api-app"));
+
+        // A key with no SBOM rights may not see the project.
+        var other = this.KeyClient();
+        Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("api/sca/projects?name=api-app")).StatusCode);
+    }
+
+    // --- Vulnerabilities: a database file made with the LilDb writer, taken as a downloaded one ---
+
+    [Fact]
+    public async Task VulnerabilityDatabaseFileShowsOnThePackagePage()
+    {
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-1", "Remote code execution in acme-tool", "details", "CVE-2026-0001", DateTime.UtcNow, DateTime.UtcNow, null, null, [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-1", "pkg:pypi/acme-tool", ["[1.0,2.0)"]));
+        try
+        {
+            var feedName = "vuln" + Guid.NewGuid().ToString("N")[..8];
+            Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.VulnerabilityScanning });
+            FeedCache.Invalidate();
+            using var pypi = MavenPypiTests.BasicClient(app);
+            await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
+
+            var http = await app.SignInAsync();
+            var page = (await FeedsTests.GetFormAsync(http, $"feeds/{feedName}/acme-tool/1.2.0/vulnerabilities")).Html;
+            Assert.Contains("PGV-TEST-1", page);
+        }
+        finally
+        {
+            // Later tests in this process find an empty database.
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
+    [Fact]
+    public async Task VulnerabilityInAnAssessmentTypeThePolicyForbidsBlocks()
+    {
+        // A 9.8 CVSS vulnerability of acme-tool 1.x; "Critical" takes scores from 7 up, and the feed's policy forbids it.
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-2", "Critical flaw", null, null, null, DateTime.UtcNow, null, "CVSS:3.1/AV:N/AC:L/PR:N/UI:N/S:U/C:H/I:H/A:H", [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-2", "pkg:pypi/acme-tool", ["[1.0,2.0)"]));
+        try
+        {
+            var feedName = "vsev" + Guid.NewGuid().ToString("N")[..8];
+            var feedId = Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.VulnerabilityScanning });
+            DB.Feeds_SetFeedProperty(feedId, allowNoncompliant: YNIndicator.No);
+            FeedCache.Invalidate();
+            using var pypi = MavenPypiTests.BasicClient(app);
+            await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
+            var download = await DownloadPathAsync(pypi, feedName);
+
+            var typeId = DB.PgvdAssessmentTypes_CreateOrUpdateAssessmentType("Critical", null, "C", null, "7-10", YNIndicator.Yes, null, null)!.Value;
+            Privobex.ProGet.Vulnerabilities.VulnerabilityMan.InvalidateCachedAssessmentTypes();
+            var policyId = DB.Policies_CreateOrUpdatePolicy(feedName, null, null, null)!.Value;
+            DB.Policies_UpdatePolicyAssessmentRules(policyId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyAssessmentRuleEntry { AssessmentType_Id = typeId, Rule_Code = "N" } });
+            PolicyMan.InvalidateCache();
+
+            var blocked = await pypi.GetAsync(download);
+            Assert.Equal(HttpStatusCode.BadRequest, blocked.StatusCode);
+            Assert.Contains("PGV-TEST-2", await blocked.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
+    /// <summary>
+    /// Writes the vulnerability database with 006's writer where the downloader leaves it and has it taken in.
+    /// </summary>
+    private static async Task GiveVulnerabilityDatabaseAsync(Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
+    {
+        var temp = Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.DownloadedDatabasePath + ".tmp";
+        Directory.CreateDirectory(Path.GetDirectoryName(temp)!);
+        using (var db = Privobex.LilDb.DataMan.Create(temp))
+        {
+            var vulnerabilities = db.AddIndexedTable<Privobex.ProGet.Vulnerabilities.LilDbVulnerability, Privobex.ProGet.Vulnerabilities.PgvdIdKey>("vulnerabilities", Privobex.LilDb.IndexType.SortedXxHash3);
+            if (vulnerability != null)
+                vulnerabilities.WriteRow(vulnerability);
+            var packages = db.AddTable<Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage>("packages");
+            if (package != null)
+                packages.WriteRow(package);
+        }
+        await Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.UpdateWithRetryAsync(CancellationToken.None);
+    }
+
+    /// <summary>
+    /// A PyPI feed with licence detection holding acme-tool 1.2.0, whose name the licence (added
+    /// through /api/licenses) is assigned to; gives the feed and the wheel's download path.
+    /// </summary>
+    private async Task<(string Feed, string Download)> PypiPackageWithLicenceAsync(string licence)
+    {
+        var feedName = "sca" + Guid.NewGuid().ToString("N")[..8];
+        Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.LicenseDetection });
+        FeedCache.Invalidate();
+        using var pypi = MavenPypiTests.BasicClient(app);
+        await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
+
+        var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        if (DB.Licenses_GetLicense(null, licence) is null)
+        {
+            var added = await api.PostAsync("api/licenses/add", new StringContent($$"""{"code":"{{licence}}","title":"{{licence}} licence"}""", Encoding.UTF8, "application/json"));
+            Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync());
+        }
+        var updated = await api.PostAsync("api/licenses/update", new StringContent($$"""{"code":"{{licence}}","packageNames":["pkg:pypi/acme-tool"]}""", Encoding.UTF8, "application/json"));
+        Assert.True(updated.IsSuccessStatusCode, await updated.Content.ReadAsStringAsync());
+
+        return (feedName, await DownloadPathAsync(pypi, feedName));
+    }
+
+    /// <summary>
+    /// The path of acme-tool's wheel as pip finds it on the feed's simple page.
+    /// </summary>
+    private async Task<string> DownloadPathAsync(HttpClient pypi, string feedName)
+    {
+        var page = await MavenPypiTests.GetOkAsync(pypi, $"pypi/{feedName}/simple/acme-tool/");
+        return new Uri(app.BaseAddress, WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"#]+)").Groups[1].Value)).PathAndQuery.TrimStart('/');
+    }
+
+    /// <summary>
+    /// The name of the check box a label follows.
+    /// </summary>
+    private static string CheckboxOf(FeedsTests.PageForm form, string label)
+        => Regex.Matches(form.Html[..form.Html.IndexOf(label, StringComparison.Ordinal)], "type=\"checkbox\"[^>]*name=\"([^\"]+)\"|name=\"([^\"]+)\"[^>]*type=\"checkbox\"").Last().Groups.Values.Skip(1).First(g => g.Success).Value;
+
+    private HttpClient KeyClient(bool sbomApi = false, bool sbomUpload = false)
+    {
+        var key = ProGetApiKey.GenerateKey();
+        ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "sca key", null, null, new OtherApiKeyOptions(null, false, false, false, false, sbomApi, sbomUpload), null);
+        var http = app.CreateClient();
+        http.DefaultRequestHeaders.Add("X-ApiKey", key);
+        return http;
+    }
+}
