@@ -461,9 +461,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
     }
     public virtual IAsyncEnumerable<FeedReplicationPackage25> GetReplicationPackageDeletes25Async(CancellationToken cancellationToken)
     {
-        // By default the delete set is the same as the full package set, enumerated synchronously
-        // and then sorted by group and name.
-        var initialPackages = GetReplicationPackages25Async(cancellationToken).ToBlockingEnumerable();
+        var initialPackages = this.GetDeletedPackagesForReplication();
 
         return initialPackages.OrderBy(p => p.Purl.PackageGroupName).ThenBy(p => p.Purl.PackageName).ToAsyncEnumerable();
     }
@@ -496,7 +494,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
 
     public virtual IAsyncEnumerable<Packages_FeedSync> GetReplicationPackageDeletesAsync(FeedSyncContext context, CancellationToken cancellationToken)
     {
-        var initialPackages = this.GetReplicationPackagesAsync(context, cancellationToken).ToBlockingEnumerable();
+        var initialPackages = this.GetPackagesForSync();
 
         return initialPackages.OrderBy(p => p.Group_Name).ThenBy(p => p.Package_Name).ToAsyncEnumerable();
     }

@@ -127,18 +127,17 @@ internal sealed class AddManualIncomingPage : ProGetSimplePage
                     // duplicated.
                     DB.ReplicationClients_CreateOrUpdateEntry(
                         feedId: AH.ParseInt(ddlFeed.SelectedValue),
-                        ipAddress: AH.CoalesceString(txtIPAddress.Value.Trim(), txtIPAddress.Placeholder),
-                        clientName: AH.CoalesceString(txtInstanceName.Value.Trim(), txtInstanceName.Placeholder),
-                        userAgent: AH.CoalesceString(txtUserAgent.Value.Trim(), txtUserAgent.Placeholder),
-                        isEdge: ddlConnectionType.SelectedValue == "edge" || chkEdge.Checked ? YNIndicator.Yes : YNIndicator.No,
-                        instanceCategory: AH.NullIf(txtCategory.Value.Trim(), string.Empty),
-                        instanceSubcategory: AH.NullIf(txtSubcategory.Value.Trim(), string.Empty),
-                        error: chkError.Checked ? YNIndicator.Yes : YNIndicator.No,
-                        errorText: AH.NullIf(txtErrorText.Value.Trim(), string.Empty),
-                        lastEvent: AH.NullIf(txtLastEvent.Value.Trim(), string.Empty),
-                        executionId: AH.NullIf(txtErrorText.Value.Trim(), string.Empty),
-                        complete: chkComplete.Checked ? YNIndicator.Yes : YNIndicator.No,
-                        executionUrl: null
+                        clientAddress: AH.CoalesceString(txtIPAddress.Value.Trim(), txtIPAddress.Placeholder),
+                        instanceName: AH.CoalesceString(txtInstanceName.Value.Trim(), txtInstanceName.Placeholder),
+                        clientUserAgent: AH.CoalesceString(txtUserAgent.Value.Trim(), txtUserAgent.Placeholder),
+                        edgeNode_ind: ddlConnectionType.SelectedValue == "edge" || chkEdge.Checked ? YNIndicator.Yes : YNIndicator.No,
+                        instanceCategoryName: AH.NullIf(txtCategory.Value.Trim(), string.Empty),
+                        instanceSubcategoryName: AH.NullIf(txtSubcategory.Value.Trim(), string.Empty),
+                        isError: chkError.Checked ? YNIndicator.Yes : YNIndicator.No,
+                        lastError: AH.NullIf(txtErrorText.Value.Trim(), string.Empty),
+                        eventText: AH.NullIf(txtLastEvent.Value.Trim(), string.Empty),
+                        Complete: chkComplete.Checked ? YNIndicator.Yes : YNIndicator.No,
+                        executionLogUrl: null
                     );
                     // Closes the modal only after a record has been written.
                     this.CloseModalWindow(true, null, null);

@@ -353,15 +353,15 @@ internal sealed class EdgeNodesOverviewPage : ProGetSimplePage
                     {
                         DB.ReplicationClients_CreateOrUpdateEntry(
                             ddlFeed.SelectedValue.ParseInt(),
-                            ipAddress_text: txtIPAddress.Value,
-                            instanceName_text: txtInstanceName.Value,
-                            userAgent_text: txtUserAgent.Value?[..Math.Min(50, txtUserAgent.Value.Length)],
+                            clientAddress: txtIPAddress.Value,
+                            instanceName: txtInstanceName.Value,
+                            clientUserAgent: txtUserAgent.Value?[..Math.Min(50, txtUserAgent.Value.Length)],
                             edgeNode_ind: chkEdge.Checked,
-                            instanceCategory_text: txtCategory.Value.Trim().NullIf(string.Empty),
-                            instanceSubcategory_text: txtSubcategory.Value.Trim().NullIf(string.Empty),
-                            error_ind: chkError.Checked,
-                            errorText: txtErrorText.Value.Trim().NullIf(string.Empty),
-                            lastEvent_text: txtLastEvent.Value.Trim().NullIf(string.Empty)
+                            instanceCategoryName: txtCategory.Value.Trim().NullIf(string.Empty),
+                            instanceSubcategoryName: txtSubcategory.Value.Trim().NullIf(string.Empty),
+                            isError: chkError.Checked,
+                            lastError: txtErrorText.Value.Trim().NullIf(string.Empty),
+                            eventText: txtLastEvent.Value.Trim().NullIf(string.Empty)
                         );
 
                         CloseModalWindow();

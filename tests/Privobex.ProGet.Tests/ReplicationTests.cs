@@ -1,0 +1,182 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Reflection;
+using System.Runtime.Caching;
+using System.Runtime.CompilerServices;
+using System.Text;
+using System.Text.Json;
+using Privobex.ProGet.Data;
+using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Licensing;
+using Privobex.ProGet.Service.TaskRunners;
+using Privobex.Serialization;
+
+namespace Privobex.ProGet.Tests;
+
+/// <summary>
+/// Feed replication, its pages and its health report. Both ends of a replication need the licence
+/// (the replication endpoints and the runner check it), and a second `proget` process refuses every
+/// licence, so both ends are the one licensed server: its FeedReplicationRunner replicates, through
+/// its own /api/feed-replication-v3/ endpoint over HTTP, from an incoming feed to another feed.
+/// </summary>
+[Collection("shared configuration")]
+public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
+{
+    private readonly LicensedWebApplication app;
+
+    public ReplicationTests(LicensedWebApplication app)
+    {
+        this.app = app;
+        SetEnterpriseLicence();
+    }
+
+    /// <summary>
+    /// Replication needs an enterprise key (IsReplicationInclused): tests only, the licence status
+    /// holds a key whose edition is Basic with high availability, as such a key would decode to,
+    /// and the once-a-minute cached key is read again.
+    /// </summary>
+    private static void SetEnterpriseLicence()
+    {
+        var key = (ProGetLicenseKey)RuntimeHelpers.GetUninitializedObject(typeof(ProGetLicenseKey));
+        typeof(ProGetLicenseKey).GetField($"<{nameof(ProGetLicenseKey.LicenseType)}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(key, ProGetLicenseType.Basic);
+        typeof(ProGetLicenseKey).GetField($"<{nameof(ProGetLicenseKey.HighAvailability)}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(key, true);
+        MemoryCache.Default.Set("ProGetLicenseKeyInfo", new ProGetLicenseKeyDetailsFacade { IsValid = true, IsLicenseKeyValid = true, IsActivationCodeValid = true, LicenseKey = key }, ObjectCache.InfiniteAbsoluteExpiration);
+        ((LazyCached<ProGetLicenseKey>)typeof(LicensingInformation).GetField("currentKey", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!).Invalidate();
+        Assert.True(LicensingInformation.IsReplicationInclused);
+    }
+    private static readonly AuthenticationHeaderValue AdminBasic = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+
+    private static (string Name, int Id) CreateFeed(string prefix)
+    {
+        var name = prefix + Guid.NewGuid().ToString("N")[..8];
+        return (name, Feed.CreateNewFeed(name, "Universal", new FeedConfig()));
+    }
+
+    private static byte[] Upack(string name, string version)
+    {
+        using var ms = new MemoryStream();
+        using (var zip = new ZipArchive(ms, ZipArchiveMode.Create, true))
+        {
+            using (var w = new StreamWriter(zip.CreateEntry("upack.json").Open()))
+                w.Write(JsonSerializer.Serialize(new { name, version }));
+            using var f = new StreamWriter(zip.CreateEntry("package/readme.txt").Open());
+            f.Write(name + " " + version);
+        }
+        return ms.ToArray();
+    }
+
+    private HttpClient Client()
+    {
+        var http = app.CreateClient();
+        http.DefaultRequestHeaders.Authorization = AdminBasic;
+        return http;
+    }
+
+    private static async Task UploadAsync(HttpClient http, string feed, string name, string version)
+    {
+        var content = new ByteArrayContent(Upack(name, version));
+        content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
+        var put = await http.PutAsync($"upack/{feed}/upload", content);
+        Assert.True(put.IsSuccessStatusCode, await put.Content.ReadAsStringAsync());
+    }
+
+    private static int SaveReplication(ReplicationConfiguration config) => DB.FeedReplications_CreateOrUpdateReplication(Persistence.SerializeToPersistedObjectXml(config), false)!.Value;
+
+    /// <summary>
+    /// The source feed replicates incoming (serving content and deletes under the token); the
+    /// target feed replicates outgoing from this server's own URL, pulling content and deletes.
+    /// </summary>
+    private (string Source, int SourceId, string Target, int TargetId, int OutgoingId) CreateReplication(string token)
+    {
+        var (source, sourceId) = CreateFeed("rsrc");
+        var (target, targetId) = CreateFeed("rdst");
+        SaveReplication(new ReplicationConfiguration { FeedIds = [sourceId], Direction = ReplicationDirection.Incoming, SyncToken = token, PushContent = true, PushDeletes = true });
+        var outgoingId = SaveReplication(new ReplicationConfiguration
+        {
+            FeedIds = [targetId],
+            Direction = ReplicationDirection.Outgoing,
+            RemoteUrl = app.BaseAddress.ToString(),
+            RemoteFeedNames = [source],
+            SyncToken = token,
+            PullContent = true,
+            PullDeletes = true,
+            UseNewPackageReplication = true
+        });
+        return (source, sourceId, target, targetId, outgoingId);
+    }
+
+    private static async Task<string[]> PackageNamesAsync(HttpClient http, string feed)
+    {
+        var list = await http.GetAsync($"upack/{feed}/packages");
+        var text = await list.Content.ReadAsStringAsync();
+        Assert.True(list.IsSuccessStatusCode, text);
+        return [.. JsonDocument.Parse(text).RootElement.EnumerateArray().Select(p => p.GetProperty("name").GetString()!).Order()];
+    }
+
+    /// <summary>
+    /// Runs the service's feed replication for one replication, as "Run Replication Now" asks the
+    /// service to, until the target feed holds the expected packages (or a minute has passed).
+    /// </summary>
+    private static async Task<string[]> ReplicateAsync(HttpClient http, int replicationId, string target, params string[] expected)
+    {
+        using var stop = new CancellationTokenSource();
+        var manager = new TaskRunnerManager(new ExecutionDispatcherRunner(), new FeedReplicationRunner());
+        var running = manager.RunAsync(stop.Token);
+        try
+        {
+            var names = Array.Empty<string>();
+            for (var i = 0; i < 60 && !names.SequenceEqual(expected); i++)
+            {
+                if (i % 10 == 0)
+                    manager.RunNow("Feed Replication", replicationId);
+                await Task.Delay(1000);
+                names = await PackageNamesAsync(http, target);
+            }
+            return names;
+        }
+        finally
+        {
+            stop.Cancel();
+            await running;
+        }
+    }
+
+    // Feed replication
+
+    [Fact]
+    public async Task FeedReplicationCopiesPackagesAndDeletes()
+    {
+        var (source, _, target, targetId, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"));
+        using var http = this.Client();
+        await UploadAsync(http, source, "anvil", "1.0.0");
+        await UploadAsync(http, source, "bellows", "2.0.0");
+
+        Assert.Equal(["anvil", "bellows"], await ReplicateAsync(http, outgoingId, target, "anvil", "bellows"));
+
+        var delete = await http.PostAsync($"upack/{source}/delete/bellows/2.0.0", null);
+        Assert.True(delete.IsSuccessStatusCode, await delete.Content.ReadAsStringAsync());
+        Assert.Equal(["anvil"], await ReplicateAsync(http, outgoingId, target, "anvil"));
+
+        // The runner stamped its last run, and the incoming side recorded the client's connection.
+        Assert.NotNull(DB.FeedReplications_GetReplication(outgoingId).LastRun_Date);
+        var overview = await (await app.SignInAsync()).GetAsync("replication");
+        var page = await overview.Content.ReadAsStringAsync();
+        Assert.True(overview.StatusCode == HttpStatusCode.OK, page);
+        Assert.Contains(target, page);
+        Assert.Contains(source, page);
+    }
+
+    [Fact]
+    public async Task FeedReplicationRefusesAWrongToken()
+    {
+        var (source, _, _, _, _) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"));
+        using var http = app.CreateClient();
+
+        var request = new HttpRequestMessage(HttpMethod.Get, $"api/feed-replication-v3/list?feedName={source}");
+        request.Headers.Add("X-ProGet-SyncToken", "not-the-token");
+        var answer = await http.SendAsync(request);
+
+        Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
+    }
+}
