@@ -6,6 +6,8 @@ using System.Runtime.Caching;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
+using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Licensing;
@@ -178,5 +180,60 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
         var answer = await http.SendAsync(request);
 
         Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
+    }
+
+    // Replication pages
+
+    /// <summary>
+    /// The id the page gave a control: a select offering the value, or a link with the text.
+    /// </summary>
+    private static string SelectOffering(string html, string value) => Regex.Match(html, $@"<select id=""(\w+)""(?:(?!</select>).)*value=""{value}""", RegexOptions.Singleline).Groups[1].Value;
+    private static string LinkWithText(string html, string text) => Regex.Match(html, $@"<a id=""(\w+)""[^>]*>\s*{Regex.Escape(text)}").Groups[1].Value;
+
+    /// <summary>
+    /// The form a browser posts when the link is clicked: every text box (empty ones too) and
+    /// checked box of the page, with the given fields set.
+    /// </summary>
+    private static FormUrlEncodedContent BrowserForm(string html, string linkText, params (string Name, string Value)[] fields)
+    {
+        var inputs = Regex.Matches(html, @"<input id=""\w+"" type=""(?<type>text|checkbox)""[^>]*?(?<checked>checked=""checked"")?[^>]*name=""(?<name>\w+)""")
+            .Where(m => m.Groups["type"].Value == "text" || m.Groups["checked"].Success)
+            .Select(m => (m.Groups["name"].Value, m.Groups["type"].Value == "text" ? "" : "true"))
+            .Where(i => !fields.Any(f => f.Name == i.Item1));
+        return LicensedWebApplication.PageForm(LinkWithText(html, linkText), "click", [.. inputs, .. fields]);
+    }
+
+    [Fact]
+    public async Task WizardAddsAnIncomingReplication()
+    {
+        var (feed, feedId) = CreateFeed("rwiz");
+        var http = await app.SignInAsync();
+
+        var html = await http.GetStringAsync("replication/configure/edit");
+        var step = await http.PostAsync("replication/configure/edit", BrowserForm(html, "Communication Mode", (SelectOffering(html, feed), feed)));
+        Assert.True(step.StatusCode == HttpStatusCode.Found, await step.Content.ReadAsStringAsync());
+
+        var url = step.Headers.Location!.ToString();
+        html = await http.GetStringAsync(url);
+        step = await http.PostAsync(url, BrowserForm(html, "Replication Mode",
+            (SelectOffering(html, "incoming"), "incoming"), (SelectOffering(html, "token"), "token"), ("txtSyncToken", "wizard-token")));
+        Assert.True(step.StatusCode == HttpStatusCode.Found, await step.Content.ReadAsStringAsync());
+
+        url = step.Headers.Location!.ToString();
+        html = await http.GetStringAsync(url);
+        step = await http.PostAsync(url, BrowserForm(html, "Summary", (SelectOffering(html, "PushContent"), "PushContent")));
+        Assert.True(step.StatusCode == HttpStatusCode.Found, await step.Content.ReadAsStringAsync());
+
+        url = step.Headers.Location!.ToString();
+        html = await http.GetStringAsync(url);
+        step = await http.PostAsync(url, BrowserForm(html, "Add New Replication"));
+        Assert.True(step.StatusCode is HttpStatusCode.OK or HttpStatusCode.Found, await step.Content.ReadAsStringAsync());
+
+        var saved = Assert.Single(DB.FeedReplications_GetReplications(), r => r.Configuration.FeedIds?.Contains(feedId) == true);
+        Assert.Equal(YNIndicator.No, saved.Draft_Indicator);
+        Assert.Equal(ReplicationDirection.Incoming, saved.Configuration.Direction);
+        Assert.Equal("wizard-token", saved.Configuration.SyncToken);
+        Assert.Equal(ReplicationMode.PushContent, saved.Configuration.GetMode());
+        Assert.Contains(feed, await http.GetStringAsync("replication"));
     }
 }
