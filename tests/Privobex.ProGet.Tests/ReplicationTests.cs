@@ -52,7 +52,10 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
     private static (string Name, int Id) CreateFeed(string prefix)
     {
         var name = prefix + Guid.NewGuid().ToString("N")[..8];
-        return (name, Feed.CreateNewFeed(name, "Universal", new FeedConfig()));
+        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
+        // as the create-feed page does, so the pages list the new feed
+        FeedCache.Invalidate();
+        return (name, id);
     }
 
     private static byte[] Upack(string name, string version)
@@ -190,15 +193,18 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
     private static string SelectOffering(string html, string value) => Regex.Match(html, $@"<select id=""(\w+)""(?:(?!</select>).)*value=""{value}""", RegexOptions.Singleline).Groups[1].Value;
     private static string LinkWithText(string html, string text) => Regex.Match(html, $@"<a id=""(\w+)""[^>]*>\s*{Regex.Escape(text)}").Groups[1].Value;
 
+    private static string FieldLabelled(string html, string label) => Regex.Match(html, $@"{Regex.Escape(label)}</label>.*?<(?:input|select) id=""(\w+)""", RegexOptions.Singleline).Groups[1].Value;
+
     /// <summary>
-    /// The form a browser posts when the link is clicked: every text box (empty ones too) and
+    /// The form a browser posts when the link is clicked: every text box (with its value) and
     /// checked box of the page, with the given fields set.
     /// </summary>
     private static FormUrlEncodedContent BrowserForm(string html, string linkText, params (string Name, string Value)[] fields)
     {
-        var inputs = Regex.Matches(html, @"<input id=""\w+"" type=""(?<type>text|checkbox)""[^>]*?(?<checked>checked=""checked"")?[^>]*name=""(?<name>\w+)""")
-            .Where(m => m.Groups["type"].Value == "text" || m.Groups["checked"].Success)
-            .Select(m => (m.Groups["name"].Value, m.Groups["type"].Value == "text" ? "" : "true"))
+        static string Attribute(string tag, string name) => WebUtility.HtmlDecode(Regex.Match(tag, $@"\b{name}=""([^""]*)""").Groups[1].Value);
+        var inputs = Regex.Matches(html, @"<input\b[^>]*>").Select(m => m.Value)
+            .Where(tag => Attribute(tag, "type") == "text" || tag.Contains("checked=\"checked\""))
+            .Select(tag => (Attribute(tag, "name"), Attribute(tag, "type") == "text" ? Attribute(tag, "value") : "true"))
             .Where(i => !fields.Any(f => f.Name == i.Item1));
         return LicensedWebApplication.PageForm(LinkWithText(html, linkText), "click", [.. inputs, .. fields]);
     }
@@ -235,5 +241,26 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
         Assert.Equal("wizard-token", saved.Configuration.SyncToken);
         Assert.Equal(ReplicationMode.PushContent, saved.Configuration.GetMode());
         Assert.Contains(feed, await http.GetStringAsync("replication"));
+    }
+
+    // Edge nodes
+
+    [Fact]
+    public async Task ManualEdgeNodeRecordIsListed()
+    {
+        var (feed, feedId) = CreateFeed("redge");
+        var http = await app.SignInAsync();
+        var name = "edge-" + feed;
+
+        var html = await http.GetStringAsync("administration/edge-nodes/add/manual");
+        var add = await http.PostAsync("administration/edge-nodes/add/manual", BrowserForm(html, "Add Manual Record",
+            (SelectOffering(html, feedId.ToString()), feedId.ToString()), (FieldLabelled(html, "Instance name:"), name),
+            (FieldLabelled(html, "Incoming IP Address:"), "10.1.2.3"), (FieldLabelled(html, "Instance category:"), "east"),
+            (Regex.Match(html, @"id=""(\w+)"" type=""checkbox""[^>]*/><label for=""\w+"">Incoming instance is an Edge Node").Groups[1].Value, "true")));
+        Assert.True(add.IsSuccessStatusCode || add.StatusCode == HttpStatusCode.Found, await add.Content.ReadAsStringAsync());
+
+        var client = Assert.Single(DB.ReplicationClients_GetClients(), c => c.Feed_Id == feedId);
+        Assert.Equal((name, "10.1.2.3", "east", true), (client.Client_Name, client.IPAddress_Text, client.InstanceCategory_Name, (bool)client.EdgeNode_Indicator));
+        Assert.Contains(name, await http.GetStringAsync("replication/edge-nodes"));
     }
 }
