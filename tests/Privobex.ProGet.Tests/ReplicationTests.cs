@@ -263,4 +263,19 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
         Assert.Equal((name, "10.1.2.3", "east", true), (client.Client_Name, client.IPAddress_Text, client.InstanceCategory_Name, (bool)client.EdgeNode_Indicator));
         Assert.Contains(name, await http.GetStringAsync("replication/edge-nodes"));
     }
+
+    // System replication
+
+    [Fact]
+    public async Task SystemReplicationIsRefusedWhereNotConfiguredIncoming()
+    {
+        using var http = app.CreateClient();
+        var request = new HttpRequestMessage(HttpMethod.Get, "api/system-replication/vulnerability/list");
+        request.Headers.Add("X-ApiKey", "Admin:Admin");
+        request.Headers.Add("X-ProGet-Version", typeof(ProGetConfig).Assembly.GetName().Version!.ToString());
+        var answer = await http.SendAsync(request);
+
+        Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
+        Assert.Contains("System replication is not configured in this instance.", await answer.Content.ReadAsStringAsync());
+    }
 }
