@@ -152,7 +152,7 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
     [Fact]
     public async Task FeedReplicationCopiesPackagesAndDeletes()
     {
-        var (source, _, target, targetId, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"));
+        var (source, sourceId, target, targetId, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"));
         using var http = this.Client();
         await UploadAsync(http, source, "anvil", "1.0.0");
         await UploadAsync(http, source, "bellows", "2.0.0");
@@ -163,12 +163,16 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
         Assert.True(delete.IsSuccessStatusCode, await delete.Content.ReadAsStringAsync());
         Assert.Equal(["anvil"], await ReplicateAsync(http, outgoingId, target, "anvil"));
 
-        // The runner stamped its last run, and the incoming side recorded the client's connection.
+        // The runner stamped its last run and ran it as an execution that succeeded, which the
+        // overview links; the incoming side recorded the client's connection.
         Assert.NotNull(DB.FeedReplications_GetReplication(outgoingId).LastRun_Date);
+        var execution = DB.Executions_GetExecutions(1, FeedReplication_Id: outgoingId, ThisFeed_Id: targetId).First();
+        Assert.Equal("S", execution.ExecutionStatus_Code);
+        Assert.Contains(DB.ReplicationClients_GetClients(), c => c.Feed_Id == sourceId && c.Error_Indicator == false);
         var overview = await (await app.SignInAsync()).GetAsync("replication");
         var page = await overview.Content.ReadAsStringAsync();
         Assert.True(overview.StatusCode == HttpStatusCode.OK, page);
-        Assert.Contains(target, page);
+        Assert.Contains($"/executions/execution-details?ExecutionId={execution.Execution_Id}", page);
         Assert.Contains(source, page);
     }
 
