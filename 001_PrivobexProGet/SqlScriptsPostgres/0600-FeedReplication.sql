@@ -127,3 +127,27 @@ BEGIN
     DELETE FROM "ReplicationClients" RC WHERE RC."ReplicationClient_Id" = "ReplicationClients_DeleteClient"."ReplicationClient_Id";
 END
 $$;
+
+-- The downloads of one package version that the feed's edge nodes reported (the package page's
+-- "Edge Node Downloads"), one row a client; the version is found as PackageVersionIds_GetPackageVersionId finds it.
+CREATE OR REPLACE FUNCTION "ReplicationClients_GetEdgeNodePackageData"("Feed_Id" integer, "PUrlPackage_Type" text, "PackageGroup_Name" text, "Package_Name" text, "Package_Version" text)
+RETURNS TABLE ("Client_Name" text, "Download_Count" bigint, "Feed_Id" integer, "InstanceCategory_Name" text, "InstanceSubcategory_Name" text, "IPAddress_Text" text,
+               "LastDownloaded_Date" timestamptz, "PackageVersion_Id" integer, "ReplicationClient_Id" integer)
+LANGUAGE sql
+AS $$
+    SELECT RC."Client_Name", S."Download_Count", RC."Feed_Id", RC."InstanceCategory_Name", RC."InstanceSubcategory_Name", RC."IPAddress_Text",
+           S."LastDownloaded_Date", S."PackageVersion_Id", RC."ReplicationClient_Id"
+      FROM "EdgeNodePackageVersionStats" S
+           INNER JOIN "ReplicationClients" RC
+                   ON RC."ReplicationClient_Id" = S."ReplicationClient_Id"
+           INNER JOIN "PackageVersionIds" V
+                   ON V."PackageVersion_Id" = S."PackageVersion_Id"
+           INNER JOIN "PackageNameIds" N
+                   ON N."PackageName_Id" = V."PackageName_Id"
+     WHERE RC."Feed_Id" = "ReplicationClients_GetEdgeNodePackageData"."Feed_Id"
+       AND N."PackageType_Name" = "ReplicationClients_GetEdgeNodePackageData"."PUrlPackage_Type"
+       AND N."PackageGroup_Name_Lower" IS NOT DISTINCT FROM lower(nullif("ReplicationClients_GetEdgeNodePackageData"."PackageGroup_Name", ''))
+       AND N."Package_Name_Lower" = lower("ReplicationClients_GetEdgeNodePackageData"."Package_Name")
+       AND V."Package_Version" = "ReplicationClients_GetEdgeNodePackageData"."Package_Version"
+     ORDER BY coalesce(RC."Client_Name", RC."IPAddress_Text");
+$$;

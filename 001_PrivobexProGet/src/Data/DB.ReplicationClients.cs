@@ -31,11 +31,11 @@ partial class DB
     public static Task<Tables.ReplicationClients> ReplicationClients_GetEdgeNodeAsync(string Instance_Name, string IpAddress, string Feed_Name)
         => Context.Default.ReplicationClients_GetEdgeNodeAsync(Instance_Name, IpAddress, Feed_Name);
 
-    public static IList<Tables.EdgeNodePackageVersionStats_Extended> ReplicationClients_GetEdgeNodePackageData(int? Value0, string Value1, string Group, string Name_Name, string Value4)
-        => Context.Default.ReplicationClients_GetEdgeNodePackageData(Value0, Value1, Group, Name_Name, Value4).ToList();
+    public static IList<Tables.EdgeNodePackageVersionStats_Extended> ReplicationClients_GetEdgeNodePackageData(int? Feed_Id, string PUrlPackage_Type, string PackageGroup_Name, string Package_Name, string Package_Version)
+        => Context.Default.ReplicationClients_GetEdgeNodePackageData(Feed_Id, PUrlPackage_Type, PackageGroup_Name, Package_Name, Package_Version).ToList();
 
-    public static Task<IList<Tables.EdgeNodePackageVersionStats_Extended>> ReplicationClients_GetEdgeNodePackageDataAsync(int? Value0, string Value1, string Group, string Name_Name, string Value4)
-        => Context.Default.ReplicationClients_GetEdgeNodePackageDataAsync(Value0, Value1, Group, Name_Name, Value4);
+    public static Task<IList<Tables.EdgeNodePackageVersionStats_Extended>> ReplicationClients_GetEdgeNodePackageDataAsync(int? Feed_Id, string PUrlPackage_Type, string PackageGroup_Name, string Package_Name, string Package_Version)
+        => Context.Default.ReplicationClients_GetEdgeNodePackageDataAsync(Feed_Id, PUrlPackage_Type, PackageGroup_Name, Package_Name, Package_Version);
 
     public static void ReplicationClients_RecordEdgeNodeDockerStats(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Value2)
         => Context.Default.ReplicationClients_RecordEdgeNodeDockerStats(Feed_Id, ReplicationClient_Id, Value2);
@@ -83,13 +83,13 @@ partial class DB
         {
             return this.ExecuteRowAsync<Tables.ReplicationClients>("ReplicationClients_GetEdgeNode", ArgFactory.ReplicationClients_GetEdgeNode(Instance_Name, IpAddress, Feed_Name));
         }
-        public IEnumerable<Tables.EdgeNodePackageVersionStats_Extended> ReplicationClients_GetEdgeNodePackageData(int? Value0, string Value1, string Group, string Name_Name, string Value4)
+        public IEnumerable<Tables.EdgeNodePackageVersionStats_Extended> ReplicationClients_GetEdgeNodePackageData(int? Feed_Id, string PUrlPackage_Type, string PackageGroup_Name, string Package_Name, string Package_Version)
         {
-            return this.EnumerateTable<Tables.EdgeNodePackageVersionStats_Extended>("ReplicationClients_GetEdgeNodePackageData", ArgFactory.ReplicationClients_GetEdgeNodePackageData(Value0, Value1, Group, Name_Name, Value4));
+            return this.EnumerateTable<Tables.EdgeNodePackageVersionStats_Extended>("ReplicationClients_GetEdgeNodePackageData", ArgFactory.ReplicationClients_GetEdgeNodePackageData(Feed_Id, PUrlPackage_Type, PackageGroup_Name, Package_Name, Package_Version));
         }
-        public Task<IList<Tables.EdgeNodePackageVersionStats_Extended>> ReplicationClients_GetEdgeNodePackageDataAsync(int? Value0, string Value1, string Group, string Name_Name, string Value4)
+        public Task<IList<Tables.EdgeNodePackageVersionStats_Extended>> ReplicationClients_GetEdgeNodePackageDataAsync(int? Feed_Id, string PUrlPackage_Type, string PackageGroup_Name, string Package_Name, string Package_Version)
         {
-            return this.ExecuteTableAsync<Tables.EdgeNodePackageVersionStats_Extended>("ReplicationClients_GetEdgeNodePackageData", ArgFactory.ReplicationClients_GetEdgeNodePackageData(Value0, Value1, Group, Name_Name, Value4));
+            return this.ExecuteTableAsync<Tables.EdgeNodePackageVersionStats_Extended>("ReplicationClients_GetEdgeNodePackageData", ArgFactory.ReplicationClients_GetEdgeNodePackageData(Feed_Id, PUrlPackage_Type, PackageGroup_Name, Package_Name, Package_Version));
         }
         public void ReplicationClients_RecordEdgeNodeDockerStats(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Value2)
         {
@@ -167,19 +167,19 @@ partial class DB
                 };
             }
             public static GenericDbParameter[] ReplicationClients_GetEdgeNodePackageData(
-                int? Value0,
-                string Value1,
-                string Group,
-                string Name_Name,
-                string Value4)
+                int? Feed_Id,
+                string PUrlPackage_Type,
+                string PackageGroup_Name,
+                string Package_Name,
+                string Package_Version)
             {
                 return new GenericDbParameter[]
                 {
-                    new GenericDbParameter("@Value0", DbType.Int32, -1, ParameterDirection.Input, Value0),
-                    new GenericDbParameter("@Value1", DbType.String, -1, ParameterDirection.Input, Value1),
-                    new GenericDbParameter("@Group", DbType.String, -1, ParameterDirection.Input, Group),
-                    new GenericDbParameter("@Name_Name", DbType.String, -1, ParameterDirection.Input, Name_Name),
-                    new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
+                    new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
+                    new GenericDbParameter("@PUrlPackage_Type", DbType.String, -1, ParameterDirection.Input, PUrlPackage_Type),
+                    new GenericDbParameter("@PackageGroup_Name", DbType.String, -1, ParameterDirection.Input, PackageGroup_Name),
+                    new GenericDbParameter("@Package_Name", DbType.String, -1, ParameterDirection.Input, Package_Name),
+                    new GenericDbParameter("@Package_Version", DbType.String, -1, ParameterDirection.Input, Package_Version),
                 };
             }
             public static GenericDbParameter[] ReplicationClients_RecordEdgeNodeDockerStats(
