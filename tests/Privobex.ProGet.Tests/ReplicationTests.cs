@@ -23,7 +23,7 @@ namespace Privobex.ProGet.Tests;
 /// its own /api/feed-replication-v3/ endpoint over HTTP, from an incoming feed to another feed.
 /// </summary>
 [Collection("shared configuration")]
-public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
+public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, IDisposable
 {
     private readonly LicensedWebApplication app;
 
@@ -44,8 +44,19 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>
         typeof(ProGetLicenseKey).GetField($"<{nameof(ProGetLicenseKey.LicenseType)}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(key, ProGetLicenseType.Basic);
         typeof(ProGetLicenseKey).GetField($"<{nameof(ProGetLicenseKey.HighAvailability)}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(key, true);
         MemoryCache.Default.Set("ProGetLicenseKeyInfo", new ProGetLicenseKeyDetailsFacade { IsValid = true, IsLicenseKeyValid = true, IsActivationCodeValid = true, LicenseKey = key }, ObjectCache.InfiniteAbsoluteExpiration);
-        ((LazyCached<ProGetLicenseKey>)typeof(LicensingInformation).GetField("currentKey", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!).Invalidate();
+        InvalidateCachedKey();
         Assert.True(LicensingInformation.IsReplicationInclused);
+    }
+
+    private static void InvalidateCachedKey() => ((LazyCached<ProGetLicenseKey>)typeof(LicensingInformation).GetField("currentKey", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!).Invalidate();
+
+    /// <summary>
+    /// The other test classes find the fixture's licence status again.
+    /// </summary>
+    public void Dispose()
+    {
+        LicensedWebApplication.SetValidLicence();
+        InvalidateCachedKey();
     }
     private static readonly AuthenticationHeaderValue AdminBasic = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
 
