@@ -270,12 +270,14 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
 
         Assert.Equal(older, await http.GetByteArrayAsync($"api/packages/{feed}/download?group=tools&name=drill&version=1.0.0"));
         // Each download through the feed's endpoint is counted; those made while an earlier count is
-        // being written go in one batch.
+        // being written wait for the next write, which the last download (after a pause) starts.
         await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => http.GetByteArrayAsync($"upack/{feed}/download/tools/drill/1.0.0")));
+        await Task.Delay(1000);
+        await http.GetByteArrayAsync($"upack/{feed}/download/tools/drill/1.0.0");
         long downloads() => DB.Universal_GetPackageVersions(feedId, "tools", "drill").Single(v => v.Package_Version == "1.0.0").Download_Count;
-        for (var deadline = DateTime.UtcNow.AddSeconds(10); downloads() < 4 && DateTime.UtcNow < deadline;)
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); downloads() < 5 && DateTime.UtcNow < deadline;)
             await Task.Delay(100);
-        Assert.Equal(4, downloads());
+        Assert.Equal(5, downloads());
 
         var delete = await http.PostAsync($"api/packages/{feed}/delete?purl={Uri.EscapeDataString(v100.GetProperty("purl").GetString()!)}", null);
         Assert.True(delete.IsSuccessStatusCode, await delete.Content.ReadAsStringAsync());
