@@ -76,6 +76,24 @@ public sealed class CondaCranTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Equal("1.0.2", Assert.Single(Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "cran")).Package_Version);
     }
 
+    // ---- the add-package pages of Conda and CRAN feeds open signed in; their upload pages add a package
+
+    [Fact]
+    public async Task CondaAndCranAddPackagePagesOpenSignedIn()
+    {
+        var conda = await CreateFeedAsync(app, "conda-pages", "conda");
+        var cran = await CreateFeedAsync(app, "cran-pages", "cran");
+        using var http = await app.SignInAsync();
+        foreach (var url in new[] { $"packages/add-conda-package?FeedId={conda}", $"conda-packages/add-package/upload?FeedId={conda}", $"conda-packages/push-curl?FeedId={conda}",
+            $"cran-packages/add-package?FeedId={cran}", $"cran-packages/add-package/upload?FeedId={cran}", $"cran-packages/push-r?FeedId={cran}" })
+            await GetOkAsync(http, url);
+
+        await UploadOnPageAsync(http, $"conda-packages/add-package/upload?FeedId={conda}", "acme-lib-1.1.0-py_0.tar.bz2", TarBz2(Info("acme-lib", "1.1.0", "py_0", "noarch")));
+        Assert.Equal("1.1.0", Assert.Single(DB.Conda_GetPackages(conda, "acme-lib")).Package_Version);
+        await UploadOnPageAsync(http, $"cran-packages/add-package/upload?FeedId={cran}", "acmer_1.1.0.tar.gz", SourcePackage("acmer", "1.1.0"));
+        Assert.Equal("1.1.0", Assert.Single(Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(cran, "cran")).Package_Version);
+    }
+
     /// <summary>
     /// A source package as R CMD build makes it: {name}/DESCRIPTION and the R code in a .tar.gz.
     /// </summary>

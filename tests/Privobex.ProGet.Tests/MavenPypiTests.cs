@@ -145,6 +145,41 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Equal("1.0.0", XDocument.Parse(await GetOkAsync(mvn, dir + "maven-metadata.xml")).Root!.Element("versioning")!.Element("release")!.Value);
     }
 
+    // ---- the legacy Maven artifacts a migrated feed keeps: the revert page sees them, the delete page removes them
+
+    [Fact]
+    public async Task LegacyMavenArtifactsAreDeletedByVersionThenAllAndTheRevertPageSeesThem()
+    {
+        var feedId = await CreateFeedAsync(app, "maven-legacy", "maven");
+        using var http = await app.SignInAsync();
+        Assert.Contains("there are no legacy artifacts", await GetOkAsync(http, $"feed/manage/migrate-maven-legacy?FeedId={feedId}"));
+
+        await using (var connection = new Npgsql.NpgsqlConnection(SharedConfig.PostgresConnectionString))
+        {
+            await connection.OpenAsync();
+            await using var command = new Npgsql.NpgsqlCommand("""
+                WITH A AS (INSERT INTO "MavenArtifacts" ("ArtifactId_Text", "Feed_Id", "GroupId_Text", "LatestVersion_Text") VALUES ('widget', $1, 'com.acme', '2.0') RETURNING "MavenArtifact_Id")
+                INSERT INTO "MavenArtifactFiles" ("Cached_Indicator", "Download_Count", "File_MD5_Bytes", "File_SHA1_Bytes", "File_Size", "File_Type", "MavenArtifact_Id", "Updated_Date", "Version_Text")
+                SELECT false, 0, '\x00', '\x00', 1, T, A."MavenArtifact_Id", now(), V FROM A, (VALUES ('1.0', 'jar'), ('1.0', 'pom'), ('2.0', 'jar')) F(V, T)
+                """, connection) { Parameters = { new() { Value = feedId } } };
+            await command.ExecuteNonQueryAsync();
+        }
+        Assert.Contains("Are you sure you want to revert to a Maven (Legacy) Feed?", await GetOkAsync(http, $"feed/manage/migrate-maven-legacy?FeedId={feedId}"));
+
+        var url = $"legacy-maven-artifacts/delete?FeedId={feedId}&GroupId=com.acme&ArtifactId=widget";
+        foreach (var (choice, left, latest) in new[] { ("2.0", new[] { "1.0" }, "1.0"), ("(all versions)", [], null) })
+        {
+            var page = await GetOkAsync(http, url);
+            Assert.Contains($"<option value=\"{choice}\">", page);
+            var select = System.Text.RegularExpressions.Regex.Match(page, "<select[^>]*name=\"([^\"]+)\"").Groups[1].Value;
+            var delete = System.Text.RegularExpressions.Regex.Match(page, "<a id=\"(ah\\d+)\"[^>]*>Delete Artifact</a>").Groups[1].Value;
+            var deleted = await http.PostAsync(url, LicensedWebApplication.PageForm(delete, "click", (select, choice)));
+            Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+            Assert.Equal(left, DB.MavenArtifacts_GetArtifactVersions(feedId, "com.acme", "widget").Select(v => v.Version_Text));
+            Assert.Equal(latest, DB.MavenArtifacts_GetArtifacts(feedId).SingleOrDefault()?.LatestVersion_Text);
+        }
+    }
+
     /// <summary>
     /// Ticks the one checkbox of a feed property page and saves, as an administrator does.
     /// </summary>
@@ -157,6 +192,40 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         var save = System.Text.RegularExpressions.Regex.Match(form, "<a id=\"(ah\\d+)\"[^>]*>Save</a>").Groups[1].Value;
         var saved = await http.PostAsync(url, LicensedWebApplication.PageForm(save, "click", (checkboxName, "on")));
         Assert.True(saved.IsSuccessStatusCode, await saved.Content.ReadAsStringAsync());
+    }
+
+    // ---- the add-package pages of Maven and PyPI feeds open signed in
+
+    [Fact]
+    public async Task MavenAndPypiAddPackagePagesOpenSignedIn()
+    {
+        var maven = await CreateFeedAsync(app, "maven-pages", "maven");
+        var pypi = await CreateFeedAsync(app, "pypi-pages", "pypi");
+        using var http = await app.SignInAsync();
+        foreach (var url in new[] { $"maven2-artifacts/add?FeedId={maven}", $"maven2-artifacts/upload?FeedId={maven}", $"maven2-artifacts/upload-package?FeedId={maven}&GroupId=com.acme&ArtifactId=widget&Version=1.0.0",
+            $"pypi-packages/add-package?FeedId={pypi}", $"pypi-packages/add-package/push?FeedId={pypi}", $"pypi-packages/add-package/pgutil?FeedId={pypi}", $"pypi-packages/add-package/upload?FeedId={pypi}" })
+            await GetOkAsync(http, url);
+
+        await UploadOnPageAsync(http, $"maven2-artifacts/upload?FeedId={maven}", "pom.xml", Encoding.UTF8.GetBytes(string.Format(Pom, "3.0.0")));
+        Assert.Equal(Encoding.UTF8.GetBytes(string.Format(Pom, "3.0.0")), await BasicClient(app).GetByteArrayAsync("maven2/maven-pages/com/acme/widget/3.0.0/widget-3.0.0.pom"));
+        await UploadOnPageAsync(http, $"pypi-packages/add-package/upload?FeedId={pypi}", "acme_tool-1.3.0-py3-none-any.whl", Wheel("Acme_Tool", "1.3.0"));
+        Assert.Equal("1.3.0", Assert.Single(Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(pypi, "pypi")).Package_Version);
+    }
+
+    /// <summary>
+    /// Posts a file through an upload page as a browser does: its file input and its Upload File button.
+    /// </summary>
+    internal static async Task UploadOnPageAsync(HttpClient http, string url, string fileName, byte[] file)
+    {
+        var page = await GetOkAsync(http, url);
+        var form = new MultipartFormDataContent
+        {
+            { new StringContent(System.Text.RegularExpressions.Regex.Match(page, "<a id=\"(ah\\d+)\"[^>]*>Upload File</a>").Groups[1].Value), "__AhEventTarget" },
+            { new StringContent("click"), "__AhEventName" },
+        };
+        form.Add(new ByteArrayContent(file), System.Text.RegularExpressions.Regex.Match(page, "type=\"file\" name=\"([^\"]+)\"").Groups[1].Value, fileName);
+        var posted = await http.PostAsync(url, form);
+        Assert.True(posted.IsSuccessStatusCode, await posted.Content.ReadAsStringAsync());
     }
 
     // ---- PyPI: upload as twine does, install as pip does
@@ -288,12 +357,13 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
 
     internal static string Hex(byte[] hash) => Convert.ToHexString(hash).ToLowerInvariant();
 
-    internal static async Task CreateFeedAsync(LicensedWebApplication app, string name, string feedType)
+    internal static async Task<int> CreateFeedAsync(LicensedWebApplication app, string name, string feedType)
     {
         using var http = app.CreateClient();
         http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
         var create = await http.PostAsync("api/management/feeds/create", new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(new { name, feedType }), Encoding.UTF8, "application/json"));
         Assert.True(create.StatusCode == HttpStatusCode.Created, await create.Content.ReadAsStringAsync());
+        return DB.Feeds_GetFeed(null, name)!.Feed_Id;
     }
 
     /// <summary>
