@@ -164,7 +164,13 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
                 """, connection) { Parameters = { new() { Value = feedId } } };
             await command.ExecuteNonQueryAsync();
         }
-        Assert.Contains("Are you sure you want to revert to a Maven (Legacy) Feed?", await GetOkAsync(http, $"feed/manage/migrate-maven-legacy?FeedId={feedId}"));
+        var migrate = await GetOkAsync(http, $"feed/manage/migrate-maven-legacy?FeedId={feedId}");
+        Assert.Contains("Are you sure you want to revert to a Maven (Legacy) Feed?", migrate);
+        var revert = System.Text.RegularExpressions.Regex.Match(migrate, "<a id=\"(ah\\d+)\"[^>]*>Revert to Maven \\(Legacy\\) Feed</a>").Groups[1].Value;
+        var reverted = await http.PostAsync($"feed/manage/migrate-maven-legacy?FeedId={feedId}", LicensedWebApplication.PageForm(revert, "click"));
+        Assert.True(reverted.IsSuccessStatusCode, await reverted.Content.ReadAsStringAsync());
+        Assert.Equal("Maven", DB.Feeds_GetFeed(feedId)!.FeedType_Name);
+        Assert.Contains("Migrate to Maven Feed", await GetOkAsync(http, $"feed/manage/migrate-maven-legacy?FeedId={feedId}"));
 
         var url = $"legacy-maven-artifacts/delete?FeedId={feedId}&GroupId=com.acme&ArtifactId=widget";
         foreach (var (choice, left, latest) in new[] { ("2.0", new[] { "1.0" }, "1.0"), ("(all versions)", [], null) })
