@@ -94,6 +94,42 @@ public sealed class CondaCranTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Equal("1.1.0", Assert.Single(Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(cran, "cran")).Package_Version);
     }
 
+    // ---- the OSS metadata cache pages: a provider made on the edit page, its cached entries listed, then deleted
+
+    [Fact]
+    public async Task MetadataProviderIsCreatedListedWithItsCachedPackagesAndDeleted()
+    {
+        using var http = await app.SignInAsync();
+        Assert.Contains("https://cran.r-project.org/", await GetOkAsync(http, "administration/ossmetadatacache"));
+
+        var edit = await GetOkAsync(http, "administration/ossmetadatacache/edit");
+        string Name(string tag) => System.Text.RegularExpressions.Regex.Match(edit, $"<{tag} id=[^>]*name=\"([^\"]+)\"").Groups[1].Value;
+        var create = System.Text.RegularExpressions.Regex.Match(edit, "<a id=\"(ah\\d+)\"[^>]*>Create</a>").Groups[1].Value;
+        var created = await http.PostAsync("administration/ossmetadatacache/edit", LicensedWebApplication.PageForm(create, "click", (Name("select"), "npm"), (Name("input"), "http://localhost:1/npm/"), (Name("textarea"), "acme-*")));
+        Assert.True(created.IsSuccessStatusCode, await created.Content.ReadAsStringAsync());
+        var provider = Assert.Single(DB.RMetadata_GetProviders());
+        Assert.Equal(("npm", "http://localhost:1/npm/"), (provider.PackageType_Name, provider.Url_Text));
+        Assert.Equal(["acme-*"], provider.RMetadataProvider_Configuration.Value.SearchPatterns!);
+
+        var nameId = DB.PackageNameIds_GetOrCreatePackageNameId("npm", null, "acme-widget", null);
+        await ExecuteSqlAsync("""
+            WITH P AS (INSERT INTO "RMetadataPackages" ("LastSearch_Date", "LastSearchResult_Code", "Latest_Version", "PackageName_Id", "RMetadataProvider_Id") VALUES (now(), 'F', '1.1.0', $1, $2))
+            INSERT INTO "RMetadataPackageVersions" ("Package_Version", "PackageName_Id", "RMetadataProvider_Id") VALUES ('1.0.0', $1, $2), ('1.1.0', $1, $2);
+            """, nameId!.Value, provider.RMetadataProvider_Id);
+        Assert.Equal(1, Assert.Single(DB.RMetadata_GetProviders()).Result_Count);
+        Assert.Contains("acme-widget", await GetOkAsync(http, $"administration/ossmetadatacache/list?Id={provider.RMetadataProvider_Id}"));
+
+        var delete = new HttpRequestMessage(HttpMethod.Post, "administration/ossmetadatacache?__AhAjax=" + Uri.EscapeDataString(typeof(Privobex.ProGet.WebApplication.Pages.Administration.RMetadata.OssMetadataCachePage).AssemblyQualifiedName!.Split(", Version")[0] + "::DeleteProvider"))
+        {
+            Content = new FormUrlEncodedContent([new("rMetadataProviderId", provider.RMetadataProvider_Id.ToString())]),
+        };
+        delete.Headers.Add("Origin", app.BaseAddress.GetLeftPart(UriPartial.Authority));
+        var deleted = await http.SendAsync(delete);
+        Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());
+        Assert.Empty(DB.RMetadata_GetProviders());
+        Assert.Empty(DB.RMetadata_GetPackageVersions(provider.RMetadataProvider_Id));
+    }
+
     /// <summary>
     /// A source package as R CMD build makes it: {name}/DESCRIPTION and the R code in a .tar.gz.
     /// </summary>

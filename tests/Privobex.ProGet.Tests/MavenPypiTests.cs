@@ -154,16 +154,11 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         using var http = await app.SignInAsync();
         Assert.Contains("there are no legacy artifacts", await GetOkAsync(http, $"feed/manage/migrate-maven-legacy?FeedId={feedId}"));
 
-        await using (var connection = new Npgsql.NpgsqlConnection(SharedConfig.PostgresConnectionString))
-        {
-            await connection.OpenAsync();
-            await using var command = new Npgsql.NpgsqlCommand("""
+        await ExecuteSqlAsync("""
                 WITH A AS (INSERT INTO "MavenArtifacts" ("ArtifactId_Text", "Feed_Id", "GroupId_Text", "LatestVersion_Text") VALUES ('widget', $1, 'com.acme', '2.0') RETURNING "MavenArtifact_Id")
                 INSERT INTO "MavenArtifactFiles" ("Cached_Indicator", "Download_Count", "File_MD5_Bytes", "File_SHA1_Bytes", "File_Size", "File_Type", "MavenArtifact_Id", "Updated_Date", "Version_Text")
                 SELECT false, 0, '\x00', '\x00', 1, T, A."MavenArtifact_Id", now(), V FROM A, (VALUES ('1.0', 'jar'), ('1.0', 'pom'), ('2.0', 'jar')) F(V, T)
-                """, connection) { Parameters = { new() { Value = feedId } } };
-            await command.ExecuteNonQueryAsync();
-        }
+                """, feedId);
         var migrate = await GetOkAsync(http, $"feed/manage/migrate-maven-legacy?FeedId={feedId}");
         Assert.Contains("Are you sure you want to revert to a Maven (Legacy) Feed?", migrate);
         var revert = System.Text.RegularExpressions.Regex.Match(migrate, "<a id=\"(ah\\d+)\"[^>]*>Revert to Maven \\(Legacy\\) Feed</a>").Groups[1].Value;
@@ -359,6 +354,19 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         var body = await response.Content.ReadAsStringAsync();
         Assert.True(response.StatusCode == HttpStatusCode.OK, $"GET {url}: {(int)response.StatusCode} {body}");
         return body;
+    }
+
+    /// <summary>
+    /// Runs SQL against the application's database, for rows no page or endpoint of these tests writes.
+    /// </summary>
+    internal static async Task ExecuteSqlAsync(string sql, params object[] args)
+    {
+        await using var connection = new Npgsql.NpgsqlConnection(SharedConfig.PostgresConnectionString);
+        await connection.OpenAsync();
+        await using var command = new Npgsql.NpgsqlCommand(sql, connection);
+        foreach (var arg in args)
+            command.Parameters.Add(new() { Value = arg });
+        await command.ExecuteNonQueryAsync();
     }
 
     internal static string Hex(byte[] hash) => Convert.ToHexString(hash).ToLowerInvariant();
