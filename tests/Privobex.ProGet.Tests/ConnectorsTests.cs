@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
+using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Diagnostics;
 using Privobex.ProGet.Feeds;
 
@@ -197,6 +198,24 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Contains("One or more connectors could not be searched: Connection refused", Text(list));
     }
 
+    [Fact]
+    public async Task NuGetFeedSearchesTheRemoteAndCachesADownload()
+    {
+        var (source, feed) = ("ns" + Guid.NewGuid().ToString("N")[..8], "nf" + Guid.NewGuid().ToString("N")[..8]);
+        FeedRequests.CreateFeed(source, FeedTypes.NuGet);
+        var feedId = FeedRequests.CreateFeed(feed, FeedTypes.NuGet);
+        using var client = this.Client();
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, source + "/", NuGetFeedTests.Nupkg("Remote.Lib", "2.0.0"), "Admin:Admin"));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, feed + "/", NuGetFeedTests.Nupkg("Own.Lib", "1.0.0"), "Admin:Admin"));
+        this.CreateConnector(FeedTypes.NuGet, $"nuget/{source}/v3/index.json", feedId);
+
+        var search = await FeedRequests.GetJsonAsync(client, $"nuget/{feed}/v3/search?q=lib");
+        Assert.Equal(["Own.Lib", "Remote.Lib"], search.GetProperty("data").EnumerateArray().Select(p => p.GetProperty("id").GetString()).Order());
+        var download = await client.GetAsync($"nuget/{feed}/v3/flatcontainer/remote.lib/2.0.0/remote.lib.2.0.0.nupkg");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, download);
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "Remote.Lib").Cached_Indicator);
+    }
+
     // health and cache
 
     [Fact]
@@ -268,6 +287,16 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     }
 
     private string RemoteUrl(string feedName) => new Uri(this.app.BaseAddress, "upack/" + feedName).ToString();
+
+    /// <summary>
+    /// A connector of a feed type to a path of this server, attached to the feed.
+    /// </summary>
+    private void CreateConnector(string feedType, string path, int feedId)
+    {
+        var config = new ConnectorConfig { UserName = "Admin", Password = "Admin" };
+        var connectorId = DB.Connectors_CreateOrUpdateConnector(feedType, "to-" + Guid.NewGuid().ToString("N")[..8], new Uri(this.app.BaseAddress, path).ToString(), config.ToXml());
+        DB.Feeds_AddFeedConnector(feedId, connectorId);
+    }
 
     /// <summary>
     /// A connector to another feed of this server, made as the connector pages make it, and attached

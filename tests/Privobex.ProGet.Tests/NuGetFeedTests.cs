@@ -288,7 +288,7 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         return key;
     }
 
-    private static async Task<HttpResponseMessage> PushAsync(HttpClient http, string url, byte[] nupkg, string apiKey)
+    internal static async Task<HttpResponseMessage> PushAsync(HttpClient http, string url, byte[] nupkg, string apiKey)
     {
         // As the NuGet client sends it: a multipart form with the package file, the key in X-NuGet-ApiKey.
         var form = new MultipartFormDataContent { { new ByteArrayContent(nupkg) { Headers = { ContentType = new MediaTypeHeaderValue("application/octet-stream") } }, "package", "package.nupkg" } };
@@ -297,7 +297,7 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         return await http.SendAsync(request);
     }
 
-    private static byte[] Nupkg(string id, string version, string description = "A test package.", string? packageType = null, (string Name, byte[] Data)[]? files = null)
+    internal static byte[] Nupkg(string id, string version, string description = "A test package.", string? packageType = null, (string Name, byte[] Data)[]? files = null)
     {
         var output = new MemoryStream();
         using (var zip = new ZipArchive(output, ZipArchiveMode.Create, true))
