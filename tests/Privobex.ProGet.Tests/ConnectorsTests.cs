@@ -216,6 +216,26 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "Remote.Lib").Cached_Indicator);
     }
 
+    [Fact]
+    public async Task NpmFeedSearchesTheRemoteAndCachesADownload()
+    {
+        var (source, feed) = ("ps" + Guid.NewGuid().ToString("N")[..8], "pf" + Guid.NewGuid().ToString("N")[..8]);
+        FeedRequests.CreateFeed(source, FeedTypes.Npm);
+        var feedId = FeedRequests.CreateFeed(feed, FeedTypes.Npm);
+        using var client = this.Client();
+        var tgz = NpmBowerFeedTests.Tarball("remote-pad", "2.0.0");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"npm/{source}/remote-pad", NpmBowerFeedTests.PublishDocument("remote-pad", "2.0.0", tgz)));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"npm/{feed}/own-pad", NpmBowerFeedTests.PublishDocument("own-pad", "1.0.0", NpmBowerFeedTests.Tarball("own-pad", "1.0.0"))));
+        this.CreateConnector(FeedTypes.Npm, $"npm/{source}", feedId);
+
+        var search = await FeedRequests.GetJsonAsync(client, $"npm/{feed}/-/v1/search?text=pad");
+        Assert.Equal(["own-pad", "remote-pad"], search.GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("package").GetProperty("name").GetString()).Order());
+        var document = await FeedRequests.GetJsonAsync(client, $"npm/{feed}/remote-pad");
+        Assert.Equal(this.app.BaseAddress + $"npm/{feed}/remote-pad/-/remote-pad-2.0.0.tgz", document.GetProperty("versions").GetProperty("2.0.0").GetProperty("dist").GetProperty("tarball").GetString());
+        Assert.Equal(tgz, await client.GetByteArrayAsync($"npm/{feed}/remote-pad/-/remote-pad-2.0.0.tgz"));
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "remote-pad").Cached_Indicator);
+    }
+
     // health and cache
 
     [Fact]

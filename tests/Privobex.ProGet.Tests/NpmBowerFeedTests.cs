@@ -163,7 +163,7 @@ public sealed class NpmBowerFeedTests(LicensedWebApplication app) : IClassFixtur
             await AssertStatusAsync(HttpStatusCode.OK, await http.GetAsync(page + "?FeedId=" + bowerFeedId));
     }
 
-    private static StringContent PublishDocument(string name, string version, byte[] tgz, string tag = "latest")
+    internal static StringContent PublishDocument(string name, string version, byte[] tgz, string tag = "latest")
     {
         // As npm publish sends it: the package document with the tarball attached in base64.
         var fileName = name.Split('/')[^1] + "-" + version + ".tgz";
@@ -180,7 +180,7 @@ public sealed class NpmBowerFeedTests(LicensedWebApplication app) : IClassFixtur
         return new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
     }
 
-    private static byte[] Tarball(string name, string version)
+    internal static byte[] Tarball(string name, string version)
     {
         var output = new MemoryStream();
         using (var gzip = new GZipStream(output, CompressionLevel.Fastest, true))
