@@ -236,6 +236,26 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "remote-pad").Cached_Indicator);
     }
 
+    [Fact]
+    public async Task PypiFeedListsTheRemoteAndCachesADownload()
+    {
+        var (source, feed) = ("ys" + Guid.NewGuid().ToString("N")[..8], "yf" + Guid.NewGuid().ToString("N")[..8]);
+        FeedRequests.CreateFeed(source, FeedTypes.Pypi);
+        var feedId = FeedRequests.CreateFeed(feed, FeedTypes.Pypi);
+        using var client = this.Client();
+        var wheel = MavenPypiTests.Wheel("remote-lib", "2.0.0");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, await client.PutAsync($"pypi/{source}/upload/remote_lib-2.0.0-py3-none-any.whl", new ByteArrayContent(wheel)));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, await client.PutAsync($"pypi/{feed}/upload/own_lib-1.0.0-py3-none-any.whl", new ByteArrayContent(MavenPypiTests.Wheel("own-lib", "1.0.0"))));
+        this.CreateConnector(FeedTypes.Pypi, $"pypi/{source}/", feedId);
+
+        var index = await FeedRequests.GetTextAsync(client, $"pypi/{feed}/simple/");
+        Assert.Contains($"/pypi/{feed}/simple/own-lib/", index);
+        Assert.Contains($"/pypi/{feed}/simple/remote-lib/", index);
+        var link = Regex.Match(await FeedRequests.GetTextAsync(client, $"pypi/{feed}/simple/remote-lib/"), "href=\"([^\"#]+)").Groups[1].Value;
+        Assert.Equal(wheel, await client.GetByteArrayAsync(new Uri(WebUtility.HtmlDecode(link)).PathAndQuery.TrimStart('/')));
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "remote-lib").Cached_Indicator);
+    }
+
     // health and cache
 
     [Fact]

@@ -242,7 +242,7 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
     /// <summary>
     /// A wheel as bdist_wheel makes it: the module and the .dist-info folder.
     /// </summary>
-    private static byte[] Wheel(string name, string version)
+    internal static byte[] Wheel(string name, string version)
     {
         var zip = new MemoryStream();
         using (var archive = new System.IO.Compression.ZipArchive(zip, System.IO.Compression.ZipArchiveMode.Create, true))
