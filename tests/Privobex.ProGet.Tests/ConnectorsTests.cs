@@ -256,6 +256,28 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "remote-lib").Cached_Indicator);
     }
 
+    [Fact]
+    public async Task MavenFeedMergesTheRemoteVersionsAndCachesADownload()
+    {
+        var (source, feed) = ("ms" + Guid.NewGuid().ToString("N")[..8], "mf" + Guid.NewGuid().ToString("N")[..8]);
+        FeedRequests.CreateFeed(source, FeedTypes.Maven2);
+        var feedId = FeedRequests.CreateFeed(feed, FeedTypes.Maven2);
+        using var client = this.Client();
+        var jar = Encoding.UTF8.GetBytes("PK remote jar");
+        foreach (var (f, version, file) in new[] { (source, "1.0.0", jar), (feed, "2.0.0", "PK own jar"u8.ToArray()) })
+        {
+            await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"maven2/{f}/com/acme/widget/{version}/widget-{version}.jar", new ByteArrayContent(file)));
+            await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"maven2/{f}/com/acme/widget/{version}/widget-{version}.pom", new StringContent($"<project><groupId>com.acme</groupId><artifactId>widget</artifactId><version>{version}</version></project>")));
+        }
+        this.CreateConnector(FeedTypes.Maven2, $"maven2/{source}", feedId);
+
+        var metadata = await FeedRequests.GetTextAsync(client, $"maven2/{feed}/com/acme/widget/maven-metadata.xml");
+        Assert.Equal(["1.0.0", "2.0.0"], Regex.Matches(metadata, "<version>([^<]+)</version>").Select(m => m.Groups[1].Value).Order());
+        Assert.Equal(jar, await client.GetByteArrayAsync($"maven2/{feed}/com/acme/widget/1.0.0/widget-1.0.0.jar"));
+        var cached = Data.Tables.MavenFeedPackageVersions_Extended.EnumerateRows(feedId).Where(v => v.Cached_Indicator).Select(v => (v.Package_Version, v.FileName_Text));
+        Assert.Equal([("1.0.0", "widget-1.0.0.jar")], cached);
+    }
+
     // health and cache
 
     [Fact]
