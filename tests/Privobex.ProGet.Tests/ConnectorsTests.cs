@@ -201,9 +201,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     [Fact]
     public async Task NuGetFeedSearchesTheRemoteAndCachesADownload()
     {
-        var (source, feed) = ("ns" + Guid.NewGuid().ToString("N")[..8], "nf" + Guid.NewGuid().ToString("N")[..8]);
-        FeedRequests.CreateFeed(source, FeedTypes.NuGet);
-        var feedId = FeedRequests.CreateFeed(feed, FeedTypes.NuGet);
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.NuGet);
         using var client = this.Client();
         await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, source + "/", NuGetFeedTests.Nupkg("Remote.Lib", "2.0.0"), "Admin:Admin"));
         await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, feed + "/", NuGetFeedTests.Nupkg("Own.Lib", "1.0.0"), "Admin:Admin"));
@@ -219,9 +217,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     [Fact]
     public async Task NpmFeedSearchesTheRemoteAndCachesADownload()
     {
-        var (source, feed) = ("ps" + Guid.NewGuid().ToString("N")[..8], "pf" + Guid.NewGuid().ToString("N")[..8]);
-        FeedRequests.CreateFeed(source, FeedTypes.Npm);
-        var feedId = FeedRequests.CreateFeed(feed, FeedTypes.Npm);
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Npm);
         using var client = this.Client();
         var tgz = NpmBowerFeedTests.Tarball("remote-pad", "2.0.0");
         await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"npm/{source}/remote-pad", NpmBowerFeedTests.PublishDocument("remote-pad", "2.0.0", tgz)));
@@ -239,9 +235,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     [Fact]
     public async Task PypiFeedListsTheRemoteAndCachesADownload()
     {
-        var (source, feed) = ("ys" + Guid.NewGuid().ToString("N")[..8], "yf" + Guid.NewGuid().ToString("N")[..8]);
-        FeedRequests.CreateFeed(source, FeedTypes.Pypi);
-        var feedId = FeedRequests.CreateFeed(feed, FeedTypes.Pypi);
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Pypi);
         using var client = this.Client();
         var wheel = MavenPypiTests.Wheel("remote-lib", "2.0.0");
         await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, await client.PutAsync($"pypi/{source}/upload/remote_lib-2.0.0-py3-none-any.whl", new ByteArrayContent(wheel)));
@@ -259,9 +253,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     [Fact]
     public async Task MavenFeedMergesTheRemoteVersionsAndCachesADownload()
     {
-        var (source, feed) = ("ms" + Guid.NewGuid().ToString("N")[..8], "mf" + Guid.NewGuid().ToString("N")[..8]);
-        FeedRequests.CreateFeed(source, FeedTypes.Maven2);
-        var feedId = FeedRequests.CreateFeed(feed, FeedTypes.Maven2);
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Maven2);
         using var client = this.Client();
         var jar = Encoding.UTF8.GetBytes("PK remote jar");
         foreach (var (f, version, file) in new[] { (source, "1.0.0", jar), (feed, "2.0.0", "PK own jar"u8.ToArray()) })
@@ -371,6 +363,16 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         if (feedId != null)
             DB.Feeds_AddFeedConnector(feedId, connectorId);
         return connectorId;
+    }
+
+    /// <summary>
+    /// A remote feed and a feed of the same type, as the create-feed page makes them.
+    /// </summary>
+    private static (string Source, string Feed, int FeedId) CreateFeedPair(string feedType)
+    {
+        var (source, feed) = ("cs" + Guid.NewGuid().ToString("N")[..8], "cf" + Guid.NewGuid().ToString("N")[..8]);
+        FeedRequests.CreateFeed(source, feedType);
+        return (source, feed, FeedRequests.CreateFeed(feed, feedType));
     }
 
     internal static (string Name, int Id) CreateFeed()
