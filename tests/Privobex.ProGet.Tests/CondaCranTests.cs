@@ -79,7 +79,7 @@ public sealed class CondaCranTests(LicensedWebApplication app) : IClassFixture<L
     /// <summary>
     /// A source package as R CMD build makes it: {name}/DESCRIPTION and the R code in a .tar.gz.
     /// </summary>
-    private static byte[] SourcePackage(string name, string version)
+    internal static byte[] SourcePackage(string name, string version)
     {
         var gz = new MemoryStream();
         using (var gzip = new GZipStream(gz, CompressionLevel.Optimal, true))

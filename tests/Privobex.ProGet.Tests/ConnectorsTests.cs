@@ -270,6 +270,20 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Equal([("1.0.0", "widget-1.0.0.jar")], cached);
     }
 
+    [Fact]
+    public async Task CranConnectorStoresTheRemoteIndexFile()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Cran);
+        using var client = this.Client();
+        var package = CondaCranTests.SourcePackage("acmer", "1.0.2");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"cran/{source}/", new ByteArrayContent(package)));
+        var connectorId = this.CreateConnector(FeedTypes.Cran, $"cran/{source}", feedId);
+
+        Assert.Contains("Package: acmer", await FeedRequests.GetTextAsync(client, $"cran/{feed}/src/contrib/PACKAGES"));
+        Assert.Equal(package, await client.GetByteArrayAsync($"cran/{feed}/src/contrib/acmer_1.0.2.tar.gz"));
+        Assert.True(File.Exists(CachedIndexFileMan.GetIndexFilePath(connectorId)));
+    }
+
     // health and cache
 
     [Fact]
@@ -345,11 +359,12 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     /// <summary>
     /// A connector of a feed type to a path of this server, attached to the feed.
     /// </summary>
-    private void CreateConnector(string feedType, string path, int feedId)
+    private int CreateConnector(string feedType, string path, int feedId)
     {
         var config = new ConnectorConfig { UserName = "Admin", Password = "Admin" };
-        var connectorId = DB.Connectors_CreateOrUpdateConnector(feedType, "to-" + Guid.NewGuid().ToString("N")[..8], new Uri(this.app.BaseAddress, path).ToString(), config.ToXml());
+        var connectorId = DB.Connectors_CreateOrUpdateConnector(feedType, "to-" + Guid.NewGuid().ToString("N")[..8], new Uri(this.app.BaseAddress, path).ToString(), config.ToXml()).GetValueOrDefault();
         DB.Feeds_AddFeedConnector(feedId, connectorId);
+        return connectorId;
     }
 
     /// <summary>
