@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
+using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Diagnostics;
 using Privobex.ProGet.Feeds;
 
@@ -197,6 +198,92 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Contains("One or more connectors could not be searched: Connection refused", Text(list));
     }
 
+    [Fact]
+    public async Task NuGetFeedSearchesTheRemoteAndCachesADownload()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.NuGet);
+        using var client = this.Client();
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, source + "/", NuGetFeedTests.Nupkg("Remote.Lib", "2.0.0"), "Admin:Admin"));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, feed + "/", NuGetFeedTests.Nupkg("Own.Lib", "1.0.0"), "Admin:Admin"));
+        this.CreateConnector(FeedTypes.NuGet, $"nuget/{source}/v3/index.json", feedId);
+
+        var search = await FeedRequests.GetJsonAsync(client, $"nuget/{feed}/v3/search?q=lib");
+        Assert.Equal(["Own.Lib", "Remote.Lib"], search.GetProperty("data").EnumerateArray().Select(p => p.GetProperty("id").GetString()).Order());
+        var download = await client.GetAsync($"nuget/{feed}/v3/flatcontainer/remote.lib/2.0.0/remote.lib.2.0.0.nupkg");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, download);
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "Remote.Lib").Cached_Indicator);
+    }
+
+    [Fact]
+    public async Task NpmFeedSearchesTheRemoteAndCachesADownload()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Npm);
+        using var client = this.Client();
+        var tgz = NpmBowerFeedTests.Tarball("remote-pad", "2.0.0");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"npm/{source}/remote-pad", NpmBowerFeedTests.PublishDocument("remote-pad", "2.0.0", tgz)));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"npm/{feed}/own-pad", NpmBowerFeedTests.PublishDocument("own-pad", "1.0.0", NpmBowerFeedTests.Tarball("own-pad", "1.0.0"))));
+        this.CreateConnector(FeedTypes.Npm, $"npm/{source}", feedId);
+
+        var search = await FeedRequests.GetJsonAsync(client, $"npm/{feed}/-/v1/search?text=pad");
+        Assert.Equal(["own-pad", "remote-pad"], search.GetProperty("objects").EnumerateArray().Select(o => o.GetProperty("package").GetProperty("name").GetString()).Order());
+        var document = await FeedRequests.GetJsonAsync(client, $"npm/{feed}/remote-pad");
+        Assert.Equal(this.app.BaseAddress + $"npm/{feed}/remote-pad/-/remote-pad-2.0.0.tgz", document.GetProperty("versions").GetProperty("2.0.0").GetProperty("dist").GetProperty("tarball").GetString());
+        Assert.Equal(tgz, await client.GetByteArrayAsync($"npm/{feed}/remote-pad/-/remote-pad-2.0.0.tgz"));
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "remote-pad").Cached_Indicator);
+    }
+
+    [Fact]
+    public async Task PypiFeedListsTheRemoteAndCachesADownload()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Pypi);
+        using var client = this.Client();
+        var wheel = MavenPypiTests.Wheel("remote-lib", "2.0.0");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, await client.PutAsync($"pypi/{source}/upload/remote_lib-2.0.0-py3-none-any.whl", new ByteArrayContent(wheel)));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, await client.PutAsync($"pypi/{feed}/upload/own_lib-1.0.0-py3-none-any.whl", new ByteArrayContent(MavenPypiTests.Wheel("own-lib", "1.0.0"))));
+        this.CreateConnector(FeedTypes.Pypi, $"pypi/{source}/", feedId);
+
+        var index = await FeedRequests.GetTextAsync(client, $"pypi/{feed}/simple/");
+        Assert.Contains($"/pypi/{feed}/simple/own-lib/", index);
+        Assert.Contains($"/pypi/{feed}/simple/remote-lib/", index);
+        var link = Regex.Match(await FeedRequests.GetTextAsync(client, $"pypi/{feed}/simple/remote-lib/"), "href=\"([^\"#]+)").Groups[1].Value;
+        Assert.Equal(wheel, await client.GetByteArrayAsync(new Uri(WebUtility.HtmlDecode(link)).PathAndQuery.TrimStart('/')));
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "remote-lib").Cached_Indicator);
+    }
+
+    [Fact]
+    public async Task MavenFeedMergesTheRemoteVersionsAndCachesADownload()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Maven2);
+        using var client = this.Client();
+        var jar = Encoding.UTF8.GetBytes("PK remote jar");
+        foreach (var (f, version, file) in new[] { (source, "1.0.0", jar), (feed, "2.0.0", "PK own jar"u8.ToArray()) })
+        {
+            await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"maven2/{f}/com/acme/widget/{version}/widget-{version}.jar", new ByteArrayContent(file)));
+            await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"maven2/{f}/com/acme/widget/{version}/widget-{version}.pom", new StringContent($"<project><groupId>com.acme</groupId><artifactId>widget</artifactId><version>{version}</version></project>")));
+        }
+        this.CreateConnector(FeedTypes.Maven2, $"maven2/{source}", feedId);
+
+        var metadata = await FeedRequests.GetTextAsync(client, $"maven2/{feed}/com/acme/widget/maven-metadata.xml");
+        Assert.Equal(["1.0.0", "2.0.0"], Regex.Matches(metadata, "<version>([^<]+)</version>").Select(m => m.Groups[1].Value).Order());
+        Assert.Equal(jar, await client.GetByteArrayAsync($"maven2/{feed}/com/acme/widget/1.0.0/widget-1.0.0.jar"));
+        var cached = Data.Tables.MavenFeedPackageVersions_Extended.EnumerateRows(feedId).Where(v => v.Cached_Indicator).Select(v => (v.Package_Version, v.FileName_Text));
+        Assert.Equal([("1.0.0", "widget-1.0.0.jar")], cached);
+    }
+
+    [Fact]
+    public async Task CranConnectorStoresTheRemoteIndexFile()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Cran);
+        using var client = this.Client();
+        var package = CondaCranTests.SourcePackage("acmer", "1.0.2");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"cran/{source}/", new ByteArrayContent(package)));
+        var connectorId = this.CreateConnector(FeedTypes.Cran, $"cran/{source}", feedId);
+
+        Assert.Contains("Package: acmer", await FeedRequests.GetTextAsync(client, $"cran/{feed}/src/contrib/PACKAGES"));
+        Assert.Equal(package, await client.GetByteArrayAsync($"cran/{feed}/src/contrib/acmer_1.0.2.tar.gz"));
+        Assert.True(File.Exists(CachedIndexFileMan.GetIndexFilePath(connectorId)));
+    }
+
     // health and cache
 
     [Fact]
@@ -270,6 +357,17 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     private string RemoteUrl(string feedName) => new Uri(this.app.BaseAddress, "upack/" + feedName).ToString();
 
     /// <summary>
+    /// A connector of a feed type to a path of this server, attached to the feed.
+    /// </summary>
+    private int CreateConnector(string feedType, string path, int feedId)
+    {
+        var config = new ConnectorConfig { UserName = "Admin", Password = "Admin" };
+        var connectorId = DB.Connectors_CreateOrUpdateConnector(feedType, "to-" + Guid.NewGuid().ToString("N")[..8], new Uri(this.app.BaseAddress, path).ToString(), config.ToXml()).GetValueOrDefault();
+        DB.Feeds_AddFeedConnector(feedId, connectorId);
+        return connectorId;
+    }
+
+    /// <summary>
     /// A connector to another feed of this server, made as the connector pages make it, and attached
     /// to the feed when one is given.
     /// </summary>
@@ -280,6 +378,16 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         if (feedId != null)
             DB.Feeds_AddFeedConnector(feedId, connectorId);
         return connectorId;
+    }
+
+    /// <summary>
+    /// A remote feed and a feed of the same type, as the create-feed page makes them.
+    /// </summary>
+    private static (string Source, string Feed, int FeedId) CreateFeedPair(string feedType)
+    {
+        var (source, feed) = ("cs" + Guid.NewGuid().ToString("N")[..8], "cf" + Guid.NewGuid().ToString("N")[..8]);
+        FeedRequests.CreateFeed(source, feedType);
+        return (source, feed, FeedRequests.CreateFeed(feed, feedType));
     }
 
     internal static (string Name, int Id) CreateFeed()
