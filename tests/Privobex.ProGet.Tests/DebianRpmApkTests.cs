@@ -262,6 +262,43 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.DoesNotContain("hello-apk", ReadApkIndex(await GetBytesAsync(api, "apk/apk-feed/aarch64/APKINDEX.tar.gz")).Files["APKINDEX"]);
     }
 
+    // ---- package pages
+
+    [Fact]
+    public async Task PackagePagesOpenSignedInAndUploadPagesAddThePackage()
+    {
+        var debId = Feed.CreateNewFeed("deb-pages", "Debian2", new DebianFeedConfig());
+        var rpmId = Feed.CreateNewFeed("rpm-pages", "RPM", new FeedConfig());
+        var apkId = DB.Feeds_CreateFeed("apk-pages", "APK", null)!.Value;
+        var legacyId = DB.Feeds_CreateFeed("deb-legacy-pages", "Debian", null)!.Value;
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+
+        foreach (var page in new[] { $"debian2-packages/add-package?FeedId={debId}", $"debian2-packages/push-curl?FeedId={debId}", $"rpm-packages/add-package?FeedId={rpmId}", $"rpm-packages/push-curl?FeedId={rpmId}", $"rpm-packages/repo-import?FeedId={rpmId}", $"apk-packages/add-package?FeedId={apkId}", $"apk-packages/push-curl?FeedId={apkId}", $"packages/debian/delete?FeedId={legacyId}&PackageComponent=main&PackageName=p&PackageVersion=1&PackageArchitecture=amd64" })
+            await HomeAndAccountTests.GetPageAsync(http, page);
+        Assert.Contains("/debian/deb-pages/upload/&lt;distribution&gt;/&lt;component&gt;", await HomeAndAccountTests.GetPageAsync(http, $"debian2-packages/push-curl?FeedId={debId}"));
+
+        // Each upload page posts the chosen file with the page's other fields, as a browser does.
+        async Task UploadAsync(string url, string fileName, byte[] file, params (string Name, string Value)[] fields)
+        {
+            var form = await HomeAndAccountTests.GetPageAsync(http, url);
+            var content = new MultipartFormDataContent { { new StringContent(HomeAndAccountTests.ButtonId(form, "Upload File")), "__AhEventTarget" }, { new StringContent("click"), "__AhEventName" } };
+            var names = HomeAndAccountTests.FieldNames(form);
+            foreach (var (name, value) in fields)
+                content.Add(new StringContent(value), names[int.Parse(name)]);
+            content.Add(new ByteArrayContent(file), names[^1], fileName);
+            var response = await http.PostAsync(url, content);
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode && !body.Contains("not a valid"), body);
+        }
+        await UploadAsync($"debian2-packages/add-package/upload?FeedId={debId}", "paged.deb", Deb("paged", "2.0", "all"), ("0", "stable"), ("1", "main"));
+        await UploadAsync($"rpm-packages/add-package/upload?FeedId={rpmId}", "paged.rpm", Rpm("paged", "2.0", "1", "noarch"));
+        await UploadAsync($"apk-packages/add-package/upload?FeedId={apkId}", "paged.apk", Apk("paged", "2.0-r0", "x86_64"));
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(debId, "arch=all&distro=stable"));
+        foreach (var feedId in new[] { rpmId, apkId })
+            Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(feedId, null, null, null, "paged"));
+    }
+
     // ---- helpers
 
     private HttpClient AdminClient()
