@@ -144,6 +144,43 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("debian/deb-errors/dists/stable/Release")).StatusCode);
     }
 
+    [Fact]
+    public async Task DebianHeadersPageAddsReleaseHeadersAndBackgroundModeServesTheBuiltIndex()
+    {
+        var feedId = Feed.CreateNewFeed("deb-modes", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+        using var api = AdminClient();
+        Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("debian/deb-modes/upload/stable/main", new ByteArrayContent(Deb("moded", "1", "all")))).StatusCode);
+
+        // Not Automatic checked, and one header of the free text box.
+        var headers = await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/configure-headers?FeedId={feedId}");
+        var headerFields = HomeAndAccountTests.FieldNames(headers);
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"debian2-feeds/configure-headers?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(headers, "Save"), "click", (headerFields[0], "true"), (headerFields[2], "Origin: Acme Repo\r\n\r\n")))).StatusCode);
+        Assert.Equal(new Dictionary<string, string> { ["NotAutomatic"] = "yes", ["Origin"] = "Acme Repo" }, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.AdditionalHeaders);
+
+        // In background mode a request finds only what the background build made.
+        var mode = await HomeAndAccountTests.GetPageAsync(http, $"administration/feeds/debian2/set-index-build-mode?FeedId={feedId}");
+        var modeFields = HomeAndAccountTests.FieldNames(mode);
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"administration/feeds/debian2/set-index-build-mode?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(mode, "Save"), "click", (modeFields[0], "true"), (modeFields[1], "")))).StatusCode);
+        Assert.Equal(5, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.IndexPollRate);
+        var missing = await api.GetAsync("debian/deb-modes/dists/stable/Release");
+        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        Assert.Contains("Distro stable not found.", await missing.Content.ReadAsStringAsync());
+
+        // What the index file update task runner does for a feed whose poll time has come.
+        await DebianIndexMan.UpdateAsync(feedId, Privobex.Diagnostics.LogSink.Null);
+        var release = Encoding.UTF8.GetString(await GetBytesAsync(api, "debian/deb-modes/dists/stable/Release"));
+        Assert.Contains("NotAutomatic: yes\n", release);
+        Assert.Contains("Origin: Acme Repo\n", release);
+        var packages = await GetBytesAsync(api, "debian/deb-modes/dists/stable/main/binary-all/Packages");
+        Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packages))} +{packages.Length} main/binary-all/Packages\n", release);
+
+        // Unchecked, the box's number is not kept: indexes are built on request again.
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"administration/feeds/debian2/set-index-build-mode?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(mode, "Save"), "click", (modeFields[1], "15")))).StatusCode);
+        Assert.Equal(0, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.IndexPollRate);
+    }
+
     // ---- RPM
 
     [Fact]

@@ -32,7 +32,8 @@ internal static class DebianIndexMan
 
     private sealed class OpenReleaseFile(DebianReleaseFile releaseFile) : IReleaseHandle
     {
-        private volatile int acquiredCount;
+        // The cache's own reference, dropped when a newer index replaces this one.
+        private volatile int acquiredCount = 1;
         private bool disposed;
 
         public DebianReleaseFile ReleaseFile { get; } = releaseFile;

@@ -18,6 +18,7 @@ namespace Privobex.Serialization;
 /// &lt;PersistedObject Type="Namespace.ConnectorConfig,assembly"&gt;
 ///   &lt;Timeout&gt;10&lt;/Timeout&gt;
 ///   &lt;Tags&gt;&lt;Item&gt;a&lt;/Item&gt;&lt;Item&gt;b&lt;/Item&gt;&lt;/Tags&gt;
+///   &lt;Headers&gt;&lt;Item Key="Origin"&gt;Acme&lt;/Item&gt;&lt;/Headers&gt;
 ///   &lt;Rule&gt;&lt;PersistedObject Type="..."&gt;...&lt;/PersistedObject&gt;&lt;/Rule&gt;
 /// &lt;/PersistedObject&gt;
 /// </code>
@@ -140,6 +141,8 @@ public static class Persistence
     {
         if (IsScalar(value.GetType()))
             element.Value = FormatScalar(value);
+        else if (value is IDictionary entries)
+            element.Add(entries.Keys.Cast<object>().Select(k => new XElement(ItemName, new XAttribute("Key", k), WriteItem(entries[k] ?? string.Empty).Nodes())));
         else if (value is IEnumerable items)
             element.Add(items.Cast<object?>().Select(i => i is null ? new XElement(ItemName, new XAttribute("Null", "true")) : WriteItem(i)));
         else
@@ -201,6 +204,14 @@ public static class Persistence
 
         if (element.Element(RootName) is { } nested && !element.Elements(ItemName).Any())
             return ReadObject(nested, throwIfUnknownElement);
+
+        if (typeof(IDictionary).IsAssignableFrom(type))
+        {
+            var dictionary = (IDictionary)Activator.CreateInstance(type)!;
+            foreach (var item in element.Elements(ItemName))
+                dictionary[ParseScalar((string)item.Attribute("Key")!, type.GetGenericArguments()[0])!] = ReadValue(item, type.GetGenericArguments()[1], throwIfUnknownElement);
+            return dictionary;
+        }
 
         var itemType = type.IsArray ? type.GetElementType()! : type.IsGenericType ? type.GetGenericArguments()[0] : typeof(object);
         var items = element.Elements(ItemName).Select(i => ReadValue(i, itemType, throwIfUnknownElement)).ToList();
