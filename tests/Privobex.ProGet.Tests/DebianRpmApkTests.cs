@@ -144,6 +144,43 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("debian/deb-errors/dists/stable/Release")).StatusCode);
     }
 
+    [Fact]
+    public async Task DebianHeadersPageAddsReleaseHeadersAndBackgroundModeServesTheBuiltIndex()
+    {
+        var feedId = Feed.CreateNewFeed("deb-modes", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+        using var api = AdminClient();
+        Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("debian/deb-modes/upload/stable/main", new ByteArrayContent(Deb("moded", "1", "all")))).StatusCode);
+
+        // Not Automatic checked, and one header of the free text box.
+        var headers = await HomeAndAccountTests.GetPageAsync(http, $"debian2-feeds/configure-headers?FeedId={feedId}");
+        var headerFields = HomeAndAccountTests.FieldNames(headers);
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"debian2-feeds/configure-headers?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(headers, "Save"), "click", (headerFields[0], "true"), (headerFields[2], "Origin: Acme Repo\r\n\r\n")))).StatusCode);
+        Assert.Equal(new Dictionary<string, string> { ["NotAutomatic"] = "yes", ["Origin"] = "Acme Repo" }, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.AdditionalHeaders);
+
+        // In background mode a request finds only what the background build made.
+        var mode = await HomeAndAccountTests.GetPageAsync(http, $"administration/feeds/debian2/set-index-build-mode?FeedId={feedId}");
+        var modeFields = HomeAndAccountTests.FieldNames(mode);
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"administration/feeds/debian2/set-index-build-mode?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(mode, "Save"), "click", (modeFields[0], "true"), (modeFields[1], "")))).StatusCode);
+        Assert.Equal(5, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.IndexPollRate);
+        var missing = await api.GetAsync("debian/deb-modes/dists/stable/Release");
+        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        Assert.Contains("Distro stable not found.", await missing.Content.ReadAsStringAsync());
+
+        // What the index file update task runner does for a feed whose poll time has come.
+        await DebianIndexMan.UpdateAsync(feedId, Privobex.Diagnostics.LogSink.Null);
+        var release = Encoding.UTF8.GetString(await GetBytesAsync(api, "debian/deb-modes/dists/stable/Release"));
+        Assert.Contains("NotAutomatic: yes\n", release);
+        Assert.Contains("Origin: Acme Repo\n", release);
+        var packages = await GetBytesAsync(api, "debian/deb-modes/dists/stable/main/binary-all/Packages");
+        Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packages))} +{packages.Length} main/binary-all/Packages\n", release);
+
+        // Unchecked, the box's number is not kept: indexes are built on request again.
+        Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"administration/feeds/debian2/set-index-build-mode?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(mode, "Save"), "click", (modeFields[1], "15")))).StatusCode);
+        Assert.Equal(0, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.IndexPollRate);
+    }
+
     // ---- RPM
 
     [Fact]
@@ -260,6 +297,43 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal(apk, await GetBytesAsync(api, "apk/apk-feed/x86_64/hello-apk-1.0-r0.apk"));
         Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("apk/apk-feed/aarch64/hello-apk-1.0-r0.apk")).StatusCode);
         Assert.DoesNotContain("hello-apk", ReadApkIndex(await GetBytesAsync(api, "apk/apk-feed/aarch64/APKINDEX.tar.gz")).Files["APKINDEX"]);
+    }
+
+    // ---- package pages
+
+    [Fact]
+    public async Task PackagePagesOpenSignedInAndUploadPagesAddThePackage()
+    {
+        var debId = Feed.CreateNewFeed("deb-pages", "Debian2", new DebianFeedConfig());
+        var rpmId = Feed.CreateNewFeed("rpm-pages", "RPM", new FeedConfig());
+        var apkId = DB.Feeds_CreateFeed("apk-pages", "APK", null)!.Value;
+        var legacyId = DB.Feeds_CreateFeed("deb-legacy-pages", "Debian", null)!.Value;
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+
+        foreach (var page in new[] { $"debian2-packages/add-package?FeedId={debId}", $"debian2-packages/push-curl?FeedId={debId}", $"rpm-packages/add-package?FeedId={rpmId}", $"rpm-packages/push-curl?FeedId={rpmId}", $"rpm-packages/repo-import?FeedId={rpmId}", $"apk-packages/add-package?FeedId={apkId}", $"apk-packages/push-curl?FeedId={apkId}", $"packages/debian/delete?FeedId={legacyId}&PackageComponent=main&PackageName=p&PackageVersion=1&PackageArchitecture=amd64" })
+            await HomeAndAccountTests.GetPageAsync(http, page);
+        Assert.Contains("/debian/deb-pages/upload/&lt;distribution&gt;/&lt;component&gt;", await HomeAndAccountTests.GetPageAsync(http, $"debian2-packages/push-curl?FeedId={debId}"));
+
+        // Each upload page posts the chosen file with the page's other fields, as a browser does.
+        async Task UploadAsync(string url, string fileName, byte[] file, params (string Name, string Value)[] fields)
+        {
+            var form = await HomeAndAccountTests.GetPageAsync(http, url);
+            var content = new MultipartFormDataContent { { new StringContent(HomeAndAccountTests.ButtonId(form, "Upload File")), "__AhEventTarget" }, { new StringContent("click"), "__AhEventName" } };
+            var names = HomeAndAccountTests.FieldNames(form);
+            foreach (var (name, value) in fields)
+                content.Add(new StringContent(value), names[int.Parse(name)]);
+            content.Add(new ByteArrayContent(file), names[^1], fileName);
+            var response = await http.PostAsync(url, content);
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode && !body.Contains("not a valid"), body);
+        }
+        await UploadAsync($"debian2-packages/add-package/upload?FeedId={debId}", "paged.deb", Deb("paged", "2.0", "all"), ("0", "stable"), ("1", "main"));
+        await UploadAsync($"rpm-packages/add-package/upload?FeedId={rpmId}", "paged.rpm", Rpm("paged", "2.0", "1", "noarch"));
+        await UploadAsync($"apk-packages/add-package/upload?FeedId={apkId}", "paged.apk", Apk("paged", "2.0-r0", "x86_64"));
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(debId, "arch=all&distro=stable"));
+        foreach (var feedId in new[] { rpmId, apkId })
+            Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(feedId, null, null, null, "paged"));
     }
 
     // ---- helpers
