@@ -193,4 +193,27 @@ public sealed partial class DockerHelmTests
         Assert.False(await dockerFeed.HasBlobAsync(DockerDigest.Parse(Digest([7, 7, 7]))));
         Assert.Equal(image.DockerImage_Size, await ((Feeds.IRetentionFeed)dockerFeed).GetFeedSizeAsync(default));
     }
+
+    [Fact]
+    public async Task UsagePagesShowPullsAndDockerSettingsFormsSave()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { FeedFeatures = FeedFeatures.PackageDownloadStatistics });
+        await PushImageAsync(feed + "/use/app", "1.0.0");
+        using (var http = await this.RegistryClientAsync($"repository:{feed}/use/app:pull"))
+            await ReadAsync(await GetManifestAsync(http, feed + "/use/app", "1.0.0"), HttpStatusCode.OK);
+        using var browser = await app.SignInAsync();
+
+        foreach (var page in new[] { $"containers/repositories/{feed}/use/app/usage", $"containers/tags/{feed}/use/app/1.0.0/usage" })
+            Assert.Contains("Admin (API) at 127.0.0.1", await ReadAsync(await browser.GetAsync(page), HttpStatusCode.OK));
+
+        // Each settings dialog saved with its checkbox ticked; the storage mode stays, as the feed holds images.
+        foreach (var page in new[] { "blob-storage", "external-layers", "layer-scanning", "versioning" })
+        {
+            var url = $"administration/feeds/docker/configure-{page}?FeedId={feedId}";
+            var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+            await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Save"), "click", (Name(html, "<input [^>]*type=\"checkbox\"[^>]*>"), "on"))), HttpStatusCode.OK);
+        }
+        using var saved = DockerFeed.GetDockerFeed(feedId)!;
+        Assert.Equal((false, true, true, true), (saved.FeedConfig.UseCommonBlobStorage, saved.FeedConfig.BlockExternalLayers, saved.FeedConfig.EnableLayerScanning, saved.FeedConfig.EnableStrictVersioning));
+    }
 }

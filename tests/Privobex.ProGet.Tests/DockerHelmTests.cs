@@ -263,4 +263,19 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
         content = new ByteArrayContent(Encoding.UTF8.GetBytes(external));
         Assert.Contains("external layers", await ReadAsync(await http.PutAsync($"v2/{repository}/manifests/1.3.0", content), HttpStatusCode.BadRequest));
     }
+
+    [Fact]
+    public async Task CrossMountStartsAnUploadAndTheFeedsBlobsServeEveryRepository()
+    {
+        var (feed, _) = CreateFeed("Docker", new DockerFeedConfig());
+        using var http = await this.RegistryClientAsync($"repository:{feed}/mount/b:pull,push");
+        var blob = new byte[] { 4, 2 };
+        await PushBlobMonolithicAsync(http, feed + "/mount/a", blob);
+
+        // The registry mounts nothing: it answers 202 with an upload, which the client then fills.
+        var start = await http.PostAsync($"v2/{feed}/mount/b/blobs/uploads/?mount={Uri.EscapeDataString(Digest(blob))}&from={feed}/mount/a", new ByteArrayContent([]));
+        await ReadAsync(start, HttpStatusCode.Accepted);
+        Assert.StartsWith($"/v2/{feed}/mount/b/blobs/uploads/", start.Headers.Location!.ToString());
+        await ReadAsync(await http.SendAsync(new HttpRequestMessage(HttpMethod.Head, $"v2/{feed}/mount/b/blobs/{Digest(blob)}")), HttpStatusCode.OK);
+    }
 }
