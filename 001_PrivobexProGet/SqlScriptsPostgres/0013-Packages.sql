@@ -248,38 +248,6 @@ BEGIN
 END
 $$;
 
--- Removes the version from the feed; the name's FeedPackages row goes with its last version.
-CREATE OR REPLACE PROCEDURE "FeedPackageVersions_DeletePackageVersion"("Feed_Id" integer, "PackageVersion_Id" integer)
-LANGUAGE plpgsql
-AS $$
-DECLARE
-    name_id integer;
-BEGIN
-    SELECT V."PackageName_Id" INTO name_id
-      FROM "PackageVersionIds" V
-     WHERE V."PackageVersion_Id" = "FeedPackageVersions_DeletePackageVersion"."PackageVersion_Id";
-
-    DELETE FROM "FeedPackageVersionAnalyses" T
-     WHERE T."Feed_Id" = "FeedPackageVersions_DeletePackageVersion"."Feed_Id" AND T."PackageVersion_Id" = "FeedPackageVersions_DeletePackageVersion"."PackageVersion_Id";
-    DELETE FROM "FeedPackageVersionStats" T
-     WHERE T."Feed_Id" = "FeedPackageVersions_DeletePackageVersion"."Feed_Id" AND T."PackageVersion_Id" = "FeedPackageVersions_DeletePackageVersion"."PackageVersion_Id";
-    DELETE FROM "FeedPackageVersions" T
-     WHERE T."Feed_Id" = "FeedPackageVersions_DeletePackageVersion"."Feed_Id" AND T."PackageVersion_Id" = "FeedPackageVersions_DeletePackageVersion"."PackageVersion_Id";
-
-    DELETE FROM "FeedPackages" FP
-     WHERE FP."Feed_Id" = "FeedPackageVersions_DeletePackageVersion"."Feed_Id"
-       AND FP."PackageName_Id" = name_id
-       AND NOT EXISTS (SELECT 1
-                         FROM "FeedPackageVersions" FPV
-                              INNER JOIN "PackageVersionIds" V
-                                      ON V."PackageVersion_Id" = FPV."PackageVersion_Id"
-                        WHERE FPV."Feed_Id" = FP."Feed_Id"
-                          AND V."PackageName_Id" = FP."PackageName_Id");
-
-    UPDATE "Feeds" F SET "LastPackageUpdate_Date" = now() WHERE F."Feed_Id" = "FeedPackageVersions_DeletePackageVersion"."Feed_Id";
-END
-$$;
-
 -- One download: the version's count and date, and the name's total.
 CREATE OR REPLACE PROCEDURE "FeedPackageVersions_RecordDownload"("Feed_Id" integer, "PackageVersion_Id" integer, "PackageName_Id" integer)
 LANGUAGE plpgsql

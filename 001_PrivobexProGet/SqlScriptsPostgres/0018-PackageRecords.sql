@@ -4,7 +4,8 @@
 -- package licenses, install instructions, the per-name summary (FeedPackages), chunked (multipart)
 -- uploads of asset feeds and feed usage instructions.
 
--- As in 0013, and the deleted version is recorded for replication.
+-- Removes the version from the feed (the name's FeedPackages row goes with its last version) and
+-- records the deleted version for replication.
 CREATE OR REPLACE PROCEDURE "FeedPackageVersions_DeletePackageVersion"("Feed_Id" integer, "PackageVersion_Id" integer)
 LANGUAGE plpgsql
 AS $$

@@ -16,13 +16,7 @@ namespace Privobex.ProGet.Tests;
 [Collection("shared configuration")]
 public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
 {
-    private static (string Name, int Id) CreateFeed(string type)
-    {
-        var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        var id = Feed.CreateNewFeed(name, type, new FeedConfig());
-        FeedCache.Invalidate();
-        return (name, id);
-    }
+    private static (string Name, int Id) CreateFeed(string type) => RubyGemsCargoTests.CreateFeed(type);
 
     private HttpClient Client(string? apiKey = "Admin:Admin")
     {

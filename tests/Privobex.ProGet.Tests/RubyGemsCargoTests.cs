@@ -15,7 +15,7 @@ namespace Privobex.ProGet.Tests;
 [Collection("shared configuration")]
 public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
 {
-    private static (string Name, int Id) CreateFeed(string type, FeedConfig? config = null)
+    internal static (string Name, int Id) CreateFeed(string type, FeedConfig? config = null)
     {
         var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
         var id = Feed.CreateNewFeed(name, type, config ?? new FeedConfig());
