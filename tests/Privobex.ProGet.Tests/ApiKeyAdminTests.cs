@@ -65,6 +65,49 @@ public sealed partial class SecurityTests
     }
 
     [Fact]
+    public async Task ExpiredKeyIsRefusedOnAnEnterpriseLicenceOnly()
+    {
+        var key = ProGetApiKey.GenerateKey();
+        ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "expired key", null, DateTime.UtcNow.AddDays(-1), new SystemApiKeyOptions(true, false, false, false), null);
+        using var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", key);
+        Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("api/api-keys/list")).StatusCode);
+
+        using var enterprise = EnterpriseLicence();
+        var refused = await api.GetAsync("api/api-keys/list");
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        Assert.Contains("The API key has expired.", await refused.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task ApiAccessSettingsAreSavedAndKeysHashed()
+    {
+        using var enterprise = EnterpriseLicence();
+        using var admin = await app.SignInAsync();
+        var key = ProGetApiKey.GenerateKey();
+        var keyId = ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "plain key", null, null, new SystemApiKeyOptions(true, false, false, false), null);
+        try
+        {
+            var page = await GetPageAsync(admin, "administration/api-keys/config-security");
+            // A browser posts the checked boxes: hashing on, personal keys off, the convenience options kept.
+            await PostButtonAsync(admin, "administration/api-keys/config-security", page, "Save",
+                (CheckboxName(page, "Use cryptographic hashing instead of plain text"), "true"), (CheckboxName(page, "Allow pseudo-keys (i.e. «username»:«password»)"), "true"),
+                (CheckboxName(page, "Allow non-expiring keys"), "true"), (CheckboxName(page, "Allow creation of custom (insecure) API Keys"), "true"));
+            Assert.Equal(("True", "False"), (DB.Configuration_GetValue("Api.UseHashedStorage").Value_Text, DB.Configuration_GetValue("Web.PersonalApiKeysEnabled").Value_Text));
+            Assert.Null(DB.ApiKeys_GetApiKey(keyId).ApiKey_Text);
+
+            using var api = app.CreateClient();
+            api.DefaultRequestHeaders.Add("X-ApiKey", key);
+            Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("api/api-keys/list")).StatusCode);
+        }
+        finally
+        {
+            ProGetConfig.Api.UseHashedStorage = false;
+            ProGetConfig.Api.PersonalKeysEnabled = true;
+        }
+    }
+
+    [Fact]
     public async Task ApiKeysAndSecurityApisNeedAKeyThatMayUseThem()
     {
         var feed = await CreateFeedWithPackageAsync();

@@ -11,6 +11,7 @@ using Privobex.ProGet.Extensions.UserDirectories;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Universal;
 using Privobex.ProGet.Web.Security;
+using Privobex.Extensibility.UserDirectories;
 
 namespace Privobex.ProGet.Tests;
 
@@ -190,11 +191,7 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
         using var idpKey = RSA.Create(2048);
         using var certificate = new CertificateRequest("CN=test idp", idpKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
         Assert.Contains("SAML", await GetPageAsync(admin, "administration/security/select-saml-provider"));
-        var page = await GetPageAsync(admin, "administration/security/external/configure-saml-authentication");
-        var fields = FieldNames(page);
-        var metadata = $"""<md:EntityDescriptor xmlns:md="urn:oasis:names:tc:SAML:2.0:metadata" xmlns:ds="http://www.w3.org/2000/09/xmldsig#" entityID="test-idp"><md:IDPSSODescriptor><md:KeyDescriptor use="signing"><ds:KeyInfo><ds:X509Data><ds:X509Certificate>{Convert.ToBase64String(certificate.RawData)}</ds:X509Certificate></ds:X509Data></ds:KeyInfo></md:KeyDescriptor><md:SingleSignOnService Binding="urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect" Location="http://idp.invalid/sso"/></md:IDPSSODescriptor></md:EntityDescriptor>""";
-        // Issuer, metadata, display name, email and groups attributes.
-        await PostButtonAsync(admin, "administration/security/external/configure-saml-authentication", page, "Save", (fields[0], "proget-test"), (fields[1], metadata), (fields[2], ""), (fields[3], ""), (fields[4], ""));
+        await ConfigureSamlAsync(admin, certificate);
 
         using var browser = app.CreateClient();
         var accepted = await browser.PostAsync("saml-acs-callback", new FormUrlEncodedContent([new("SAMLResponse", SignedSamlResponse("samluser", idpKey))]));
@@ -205,6 +202,91 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
         var refused = await browser.PostAsync("saml-acs-callback", new FormUrlEncodedContent([new("SAMLResponse", SignedSamlResponse("intruder", otherKey))]));
         Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
         Assert.Empty(DB.Users_GetUsers("intruder"));
+    }
+
+    [Fact]
+    public async Task SamlUserIsSignedInOnAnEnterpriseLicence()
+    {
+        using var enterprise = EnterpriseLicence();
+        using var admin = await app.SignInAsync();
+        using var idpKey = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=test idp", idpKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        await ConfigureSamlAsync(admin, certificate);
+
+        using var browser = app.CreateClient();
+        var signedIn = await browser.PostAsync("saml-acs-callback", new FormUrlEncodedContent([new("SAMLResponse", SignedSamlResponse("ssouser", idpKey))]));
+        Assert.Equal(HttpStatusCode.Found, signedIn.StatusCode);
+        Assert.Contains("Saml User ssouser", await GetPageAsync(browser, ""));
+    }
+
+    [Fact]
+    public async Task LoginOptionsAreSwitchedOnTheirTogglePages()
+    {
+        using var enterprise = EnterpriseLicence();
+        using var admin = await app.SignInAsync();
+        using var certificate = new CertificateRequest("CN=test idp", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        await ConfigureSamlAsync(admin, certificate);
+        Assert.Contains("Windows Server Hosting is Required", await GetPageAsync(admin, "administration/security/toggle-integrated-authentication"));
+
+        await PostButtonAsync(admin, "administration/security/toggle-saml-authentication", null, "Disable");
+        Assert.Equal("False", DB.Configuration_GetValue("Web.SAMLAuthenticationEnabled").Value_Text);
+        await PostButtonAsync(admin, "administration/security/toggle-saml-authentication", null, "Enable");
+        Assert.Equal("True", DB.Configuration_GetValue("Web.SAMLAuthenticationEnabled").Value_Text);
+
+        // With SAML left the only way in, the log-in page sends the browser to the identity provider.
+        await PostButtonAsync(admin, "administration/security/toggle-username-password-authentication", null, "Disable");
+        Assert.Equal("False", DB.Configuration_GetValue("Web.UsernamePasswordAuthenticationEnabled").Value_Text);
+        using (var browser = app.CreateClient())
+            Assert.StartsWith("http://idp.invalid/sso", (await browser.PostAsync("log-in", LicensedWebApplication.PageForm("proget-login-button", "click", ("proget-login-user", "Admin"), ("proget-login-password", "Admin")))).Headers.Location?.OriginalString);
+        await PostButtonAsync(admin, "administration/security/toggle-username-password-authentication", null, "Enable");
+        Assert.Equal("True", DB.Configuration_GetValue("Web.UsernamePasswordAuthenticationEnabled").Value_Text);
+        using var again = await app.SignInAsync();
+    }
+
+    [Fact]
+    public async Task DirectoryTypeIsCreatedListedAndTakesOverFromBuiltInSignOn()
+    {
+        using var enterprise = EnterpriseLicence();
+        using var admin = await app.SignInAsync();
+        var types = await GetPageAsync(admin, "administration/security/create-new-directory");
+        var edit = WebUtility.HtmlDecode(Regex.Match(types, @"href=""/([^""]+)""[^>]*>(?:<[^>]+>)*Test Directory<").Groups[1].Value);
+        var page = await GetPageAsync(admin, edit);
+        await PostButtonAsync(admin, edit, page, "Save", (FieldNames(page)[0], "elsewhere"));
+        var directory = DB.UserDirectories_GetDirectories().Single(d => d.UserDirectory_Name == "elsewhere");
+        Assert.IsType<TestUserDirectory>(Factory.CreateUserDirectory(directory));
+        Assert.Contains("elsewhere", await GetPageAsync(admin, "administration/security/manage-directories"));
+        try
+        {
+            page = await GetPageAsync(admin, "administration/security/disable-builtin-users");
+            var fields = FieldNames(page);
+            // The outsider, signed in through the other directory, is given the Administer task.
+            await PostButtonAsync(admin, "administration/security/disable-builtin-users", page, "Disable Built-in User Sign-on", (fields[0], TestUserDirectory.UserName), (fields[1], TestUserDirectory.Password));
+            Assert.False(DB.UserDirectories_GetDirectories().Single(d => d.UserDirectory_Id == WebSecurity.BuiltInDirectoryId).Enabled_Indicator);
+            Assert.Contains(DB.Security_GetPrivileges(), p => p.Principal_Name == TestUserDirectory.UserName && p.Role_Name == "Administer");
+
+            // The browser is now the outsider's, who turns built-in sign-on back on.
+            await PostButtonAsync(admin, "administration/security/manage-directories", null, "Enable Built-in User Sign-on");
+            Assert.True(DB.UserDirectories_GetDirectories().Single(d => d.UserDirectory_Id == WebSecurity.BuiltInDirectoryId).Enabled_Indicator);
+        }
+        finally
+        {
+            DB.UserDirectories_SetEnabled(WebSecurity.BuiltInDirectoryId, true);
+            DB.UserDirectories_DeleteDirectory(directory.UserDirectory_Id);
+            WebSecurity.ClearCache();
+        }
+    }
+
+    /// <summary>
+    /// Configures SAML on its page from an identity provider's metadata holding the certificate
+    /// (saving it turns SAML sign-in on).
+    /// </summary>
+    private static async Task ConfigureSamlAsync(HttpClient admin, X509Certificate2 certificate)
+    {
+        var page = await GetPageAsync(admin, "administration/security/external/configure-saml-authentication");
+        var fields = FieldNames(page);
+        var metadata = $"""<md:EntityDescriptor xmlns:md="urn:oasis:names:tc:SAML:2.0:metadata" xmlns:ds="http://www.w3.org/2000/09/xmldsig#" entityID="test-idp"><md:IDPSSODescriptor><md:KeyDescriptor use="signing"><ds:KeyInfo><ds:X509Data><ds:X509Certificate>{Convert.ToBase64String(certificate.RawData)}</ds:X509Certificate></ds:X509Data></ds:KeyInfo></md:KeyDescriptor><md:SingleSignOnService Binding="urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect" Location="http://idp.invalid/sso"/></md:IDPSSODescriptor></md:EntityDescriptor>""";
+        // Issuer, metadata, display name, email and groups attributes.
+        await PostButtonAsync(admin, "administration/security/external/configure-saml-authentication", page, "Save", (fields[0], "proget-test"), (fields[1], metadata), (fields[2], ""), (fields[3], ""), (fields[4], ""));
     }
 
     /// <summary>
@@ -294,6 +376,12 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
         await execution.ExecuteAsync();
     }
 
+    /// <summary>
+    /// An Enterprise licence status for one test (tests only), as <see cref="ReplicationTests"/>
+    /// sets it (its constructor); disposing it gives the fixture's status back.
+    /// </summary>
+    private IDisposable EnterpriseLicence() => new ReplicationTests(app);
+
     private static string DownloadUrl((string Name, int Id) feed) => $"upack/{feed.Name}/download/acme/tool/1.0.0";
 
     private static async Task<string> GetPageAsync(HttpClient http, string url) => await ReadOkAsync(await http.GetAsync(url), "GET " + url);
@@ -324,4 +412,23 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
 
     [GeneratedRegex(@"<(?:input|select|textarea)\b[^>]*\bname=""([^""]+)""")]
     private static partial Regex FieldRegex();
+}
+
+/// <summary>
+/// A user directory as an extension adds one (the directory pages offer every directory class of
+/// the loaded assemblies): one user, who signs in with a password.
+/// </summary>
+[System.ComponentModel.DisplayName("Test Directory")]
+public sealed class TestUserDirectory : Privobex.Extensibility.UserDirectories.UserDirectory
+{
+    public const string UserName = "outsider";
+    public const string Password = "from-elsewhere";
+
+    public override IUserDirectoryUser? TryGetUser(string userName) => userName == UserName ? new BasicUserInfo(UserName, "Out Sider") : null;
+    public override IUserDirectoryGroup? TryGetGroup(string groupName) => null;
+    public override IUserDirectoryUser? TryGetAndValidateUser(string userName, string password) => password == Password ? this.TryGetUser(userName) : null;
+    public override IEnumerable<IUserDirectoryUser> FindUsers(string searchTerm) => UserName.StartsWith(searchTerm, StringComparison.OrdinalIgnoreCase) ? [this.TryGetUser(UserName)!] : [];
+    public override IEnumerable<IUserDirectoryGroup> FindGroups(string searchTerm) => [];
+    public override IEnumerable<IUserDirectoryPrincipal> FindPrincipals(string searchTerm) => this.FindUsers(searchTerm);
+    public override IEnumerable<IUserDirectoryUser>? GetGroupMembers(string groupName) => [];
 }

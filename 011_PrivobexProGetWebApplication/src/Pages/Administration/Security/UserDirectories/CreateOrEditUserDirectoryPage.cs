@@ -224,7 +224,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
 
                 // Cached security data is cleared so the new or changed directory takes effect
                 // without waiting for the cache to expire.
-                WebUserContext.ClearCache();
+                Privobex.ProGet.Web.Security.WebSecurity.ClearCache();
 
                 if (this.ReturnUrl != null)
                 {
