@@ -224,7 +224,8 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
     {
         using var enterprise = EnterpriseLicence();
         using var admin = await app.SignInAsync();
-        using var certificate = new CertificateRequest("CN=test idp", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+        using var idpKey = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=test idp", idpKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1).CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
         await ConfigureSamlAsync(admin, certificate);
         Assert.Contains("Windows Server Hosting is Required", await GetPageAsync(admin, "administration/security/toggle-integrated-authentication"));
 
