@@ -181,6 +181,115 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal(0, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.IndexPollRate);
     }
 
+    // ---- Debian (legacy): /debian-feeds/, /debian-packages/, /dists/
+
+    [Fact]
+    public async Task LegacyDebianFeedKeyPagesUploadSignedDistsAndPool()
+    {
+        var feedId = Feed.CreateNewFeed("deb-legacy", "Debian", new Feeds.Debian.DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+        using var api = BasicClient();
+        Assert.Contains("This feed does not have a signing key.", await HomeAndAccountTests.GetPageAsync(http, $"debian-feeds/configure?FeedId={feedId}"));
+        var generate = await HomeAndAccountTests.GetPageAsync(http, $"debian-feeds/generate-signing-key?FeedId={feedId}");
+        var generated = await http.PostAsync($"debian-feeds/generate-signing-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(generate, "Generate Key"), "click"));
+        Assert.Equal(HttpStatusCode.Found, generated.StatusCode);
+        Assert.Contains("This feed has a signing key.", await HomeAndAccountTests.GetPageAsync(http, $"debian-feeds/configure?FeedId={feedId}"));
+
+        var deb = Deb("hello-legacy", "1.0-1", "amd64");
+        var upload = await api.PutAsync("debian-packages/upload/deb-legacy/main/hello-legacy_1.0-1_amd64.deb", new ByteArrayContent(deb));
+        Assert.True(upload.StatusCode == HttpStatusCode.Created, await upload.Content.ReadAsStringAsync());
+
+        var release = await GetBytesAsync(api, "dists/deb-legacy/Release");
+        var releaseText = Encoding.UTF8.GetString(release);
+        Assert.Contains("Components: main\nArchitectures: amd64\nSuite: stable\nCodename: deb-legacy\n", releaseText);
+        var packages = await GetBytesAsync(api, "dists/deb-legacy/main/binary-amd64/Packages");
+        Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packages))} {packages.Length} main/binary-amd64/Packages\n", releaseText);
+        var stanza = Encoding.UTF8.GetString(packages);
+        Assert.Contains("Package: hello-legacy\nVersion: 1.0-1\nArchitecture: amd64\n", stanza);
+        var fileName = Regex.Match(stanza, "^Filename: (.+)$", RegexOptions.Multiline).Groups[1].Value;
+        Assert.Equal("debian-feeds/deb-legacy/main/hello-legacy/amd64/hello-legacy_amd64_1.0-1.deb", fileName);
+        Assert.Equal(deb, await GetBytesAsync(api, fileName));
+
+        // Both signatures verify against the key the feed serves (binary, with its user id).
+        var publicKey = new PgpPublicKeyRing(await GetBytesAsync(api, "debian-feeds/deb-legacy.pub")).GetPublicKey();
+        var detached = ReadSignature(await GetBytesAsync(api, "dists/deb-legacy/Release.gpg"));
+        detached.InitVerify(publicKey);
+        detached.Update(release);
+        Assert.True(detached.Verify());
+        var (clearText, inline) = ReadClearSigned(await api.GetStringAsync("dists/deb-legacy/InRelease"));
+        Assert.Equal(releaseText, clearText);
+        inline.InitVerify(publicKey);
+        inline.Update(Encoding.UTF8.GetBytes(clearText));
+        Assert.True(inline.Verify());
+
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=amd64"));
+    }
+
+    [Fact]
+    public async Task LegacyDebianUploadPageAddsAPackageAndMigrationCopiesItToADebianFeed()
+    {
+        var legacyId = Feed.CreateNewFeed("deb-old", "Debian", new Feeds.Debian.DebianFeedConfig());
+        var newId = Feed.CreateNewFeed("deb-new", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+        using var api = BasicClient();
+        await HomeAndAccountTests.GetPageAsync(http, $"debian-packages/add-package?FeedId={legacyId}");
+
+        var deb = Deb("moved", "2.0", "all");
+        var form = await HomeAndAccountTests.GetPageAsync(http, $"debian-packages/add-package/upload?FeedId={legacyId}");
+        var names = HomeAndAccountTests.FieldNames(form);
+        var content = new MultipartFormDataContent { { new StringContent(HomeAndAccountTests.ButtonId(form, "Upload File")), "__AhEventTarget" }, { new StringContent("click"), "__AhEventName" }, { new StringContent("contrib"), names[0] }, { new ByteArrayContent(deb), names[^1], "moved.deb" } };
+        var uploaded = await http.PostAsync($"debian-packages/add-package/upload?FeedId={legacyId}", content);
+        var body = await uploaded.Content.ReadAsStringAsync();
+        Assert.True(uploaded.IsSuccessStatusCode && !body.Contains("not a valid"), body);
+        Assert.Equal(deb, await GetBytesAsync(api, "debian-feeds/deb-old/contrib/moved/all/moved_all_2.0.deb"));
+
+        // The migration page queues the execution the service runs: each source feed's name
+        // becomes the distribution of its packages in the Debian feed.
+        var migrate = await HomeAndAccountTests.GetPageAsync(http, $"feed/manage/migrate-debian-legacy?FeedId={legacyId}");
+        var fields = HomeAndAccountTests.FieldNames(migrate);
+        var queued = await http.PostAsync($"feed/manage/migrate-debian-legacy?FeedId={legacyId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(migrate, "Save"), "click", (fields[0], "deb-old"), (fields[1], newId.ToString())));
+        var executionId = int.Parse(Regex.Match(await queued.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
+            await active.ExecuteAsync();
+        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text)));
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
+        Assert.Contains("Import completed (1 packages imported).", log);
+
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(newId, "arch=all&component=contrib&distro=deb-old"));
+        Assert.Equal(deb, await GetBytesAsync(AdminClient(), "debian/deb-new/pool/deb-old/contrib/all/moved/moved_2.0_all.deb"));
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(legacyId, "arch=all"));
+    }
+
+    [Fact]
+    public async Task LegacyDebianEndpointsRefuseBadPackagesOtherFeedsUnknownVersionsAndUnsignedFeeds()
+    {
+        Feed.CreateNewFeed("deb-legacy-rules", "Debian", new Feeds.Debian.DebianFeedConfig());
+        Feed.CreateNewFeed("deb-current-rules", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var api = BasicClient();
+
+        var invalid = await api.PutAsync("debian-packages/upload/deb-legacy-rules/main/x.deb", new ByteArrayContent("not a deb"u8.ToArray()));
+        Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
+        Assert.Contains("Invalid Debian package.", await invalid.Content.ReadAsStringAsync());
+        var current = await api.PostAsync("debian-packages/upload/deb-current-rules/main/x.deb", new ByteArrayContent(Deb("x", "1", "all")));
+        Assert.Equal(HttpStatusCode.NotFound, current.StatusCode);
+        Assert.Contains("is not a Debian feed", await current.Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("debian-packages/upload/deb-legacy-rules/main/x.deb", new ByteArrayContent(Deb("x", "1", "all")))).StatusCode);
+        // An administrator may replace a version: the second upload overwrites the first.
+        Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("debian-packages/upload/deb-legacy-rules/main/x.deb", new ByteArrayContent(Deb("x", "1", "all")))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("debian-feeds/deb-legacy-rules/main/x/all/x_all_2.deb")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await api.GetAsync("debian-feeds/deb-legacy-rules/main/x/all/x_all_a:b:c.deb")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("dists/deb-legacy-rules/Release")).StatusCode);
+        // With no key the signed forms and the public key are refused.
+        foreach (var url in new[] { "dists/deb-legacy-rules/InRelease", "dists/deb-legacy-rules/Release.gpg", "debian-feeds/deb-legacy-rules.pub" })
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.GetAsync(url)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("dists/deb-legacy-rules/main/binary-all/Packages")).StatusCode);
+    }
+
     // ---- RPM
 
     [Fact]
@@ -342,6 +451,17 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
     {
         var http = app.CreateClient();
         http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        return http;
+    }
+
+    /// <summary>
+    /// A client that signs in as apt and curl do, with basic credentials: the legacy Debian
+    /// endpoints read only those.
+    /// </summary>
+    private HttpClient BasicClient()
+    {
+        var http = app.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("Admin:Admin"u8));
         return http;
     }
 

@@ -75,9 +75,9 @@ public sealed class DebianFeed : LegacyFeed, ILegacyImportableFeed
         if (!keys.TryGetPacket<PgpRsaPrivateKeyPacket>(out var sk))
             throw new InvalidOperationException("No signing key is associated with this feed.");
 
-        // When detached is true, the data is returned clear-text signed. When it is false, only a
+        // When detached is false, the data is returned clear-text signed. When it is true, only a
         // signature packet is armored as a message.
-        if (detached)
+        if (!detached)
         {
             return AsciiArmor.ClearTextSign(data, sk, PgpHashAlgorithm.SHA256);
         }

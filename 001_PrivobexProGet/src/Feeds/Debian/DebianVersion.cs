@@ -17,7 +17,7 @@ public sealed partial class DebianVersion : IEquatable<DebianVersion>, IComparab
 
     bool IPackageVersion.IsPrerelease => false;
 
-    public static DebianVersion Parse(string s) => TryParse(s, out var v) ? v : throw new FormatException($"Invalid Debian version: {s}");
+    public static DebianVersion Parse(string s) => TryParse(s, out var v) ? v : throw new ArgumentException($"Invalid Debian version: {s}", nameof(s));
     public static bool TryParse([NotNullWhen(true)] string? s, [MaybeNullWhen(false)] out DebianVersion value)
     {
         if (Debian2Version.TryParse(s, out var v))
