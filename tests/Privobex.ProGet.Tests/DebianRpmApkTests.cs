@@ -56,21 +56,7 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal("pool/stable/main/amd64/hello-test/hello-test_1.0-1_amd64.deb", fileName);
         Assert.Equal(deb, await GetBytesAsync(http, "debian/deb-feed/" + fileName));
 
-        // Release.gpg signs the Release bytes; InRelease holds them clear-signed.
-        var publicKey = ReadPublicKey(key);
-        var detached = ReadSignature(await GetBytesAsync(http, "debian/deb-feed/dists/stable/Release.gpg"));
-        detached.InitVerify(publicKey);
-        detached.Update(release);
-        Assert.True(detached.Verify());
-
-        var (clearText, inline) = ReadClearSigned(await http.GetStringAsync("debian/deb-feed/dists/stable/InRelease"));
-        Assert.Equal(releaseText, clearText);
-        // apt splits the message and gives gpgv the text with LF line endings: a text signature
-        // (canonical CRLF hashing) verifies it.
-        Assert.Equal(PgpSignature.CanonicalTextDocument, inline.SignatureType);
-        inline.InitVerify(publicKey);
-        inline.Update(Encoding.UTF8.GetBytes(clearText));
-        Assert.True(inline.Verify());
+        await VerifyReleaseSignaturesAsync(http, "debian/deb-feed/dists/stable/", release, ReadPublicKey(key));
 
         Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=amd64&distro=stable"));
     }
@@ -212,16 +198,7 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal(deb, await GetBytesAsync(api, fileName));
 
         // Both signatures verify against the key the feed serves (binary, with its user id).
-        var publicKey = new PgpPublicKeyRing(await GetBytesAsync(api, "debian-feeds/deb-legacy.pub")).GetPublicKey();
-        var detached = ReadSignature(await GetBytesAsync(api, "dists/deb-legacy/Release.gpg"));
-        detached.InitVerify(publicKey);
-        detached.Update(release);
-        Assert.True(detached.Verify());
-        var (clearText, inline) = ReadClearSigned(await api.GetStringAsync("dists/deb-legacy/InRelease"));
-        Assert.Equal(releaseText, clearText);
-        inline.InitVerify(publicKey);
-        inline.Update(Encoding.UTF8.GetBytes(clearText));
-        Assert.True(inline.Verify());
+        await VerifyReleaseSignaturesAsync(api, "dists/deb-legacy/", release, new PgpPublicKeyRing(await GetBytesAsync(api, "debian-feeds/deb-legacy.pub")).GetPublicKey());
 
         Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=amd64"));
     }
@@ -288,6 +265,45 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         foreach (var url in new[] { "dists/deb-legacy-rules/InRelease", "dists/deb-legacy-rules/Release.gpg", "debian-feeds/deb-legacy-rules.pub" })
             Assert.Equal(HttpStatusCode.BadRequest, (await api.GetAsync(url)).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("dists/deb-legacy-rules/main/binary-all/Packages")).StatusCode);
+    }
+
+    [Fact]
+    public async Task RetriedFeedDataMigrationImportsLegacyDebianAndRpmRows()
+    {
+        var debId = Feed.CreateNewFeed("deb-2022", "Debian", new Feeds.Debian.DebianFeedConfig());
+        var rpmId = Feed.CreateNewFeed("rpm-2022", "RPM", new FeedConfig());
+        FeedCache.Invalidate();
+        // Rows as a 2022 installation left them in the legacy tables.
+        await MavenPypiTests.ExecuteSqlAsync("""
+            INSERT INTO "DebianPackages" ("Architecture_Name", "Cached_Indicator", "Component_Name", "Download_Count", "Feed_Id", "Package_Name", "Package_Size", "PackageMetadata_Bytes", "Published_Date", "Version_Text")
+            VALUES ('amd64', false, 'main', 3, $1, 'old-deb', 10, $2, now(), '1.0'), ('amd64', false, 'main', 4, $1, 'old-deb', 10, $3, now(), '1.1')
+            """, debId, Encoding.UTF8.GetBytes("Package: old-deb\nVersion: 1.0\nArchitecture: amd64\n"), Encoding.UTF8.GetBytes("Package: old-deb\nVersion: 1.1\nArchitecture: amd64\n"));
+        await MavenPypiTests.ExecuteSqlAsync("""
+            WITH P AS (INSERT INTO "RpmPackages" ("Architecture_Name", "Feed_Id", "Package_Name") VALUES ('x86_64', $1, 'old-rpm') RETURNING "RpmPackage_Id")
+            INSERT INTO "RpmPackageVersions" ("Download_Count", "Local_FileName_Text", "Metadata_Bytes", "Package_Size", "Published_Date", "RpmPackage_Id", "SHA1_Bytes", "SHA256_Bytes", "UniqueVersion_Text")
+            SELECT 2, 'old-rpm-2.0-1.x86_64.rpm', '\x00', 20, now(), P."RpmPackage_Id", '\x00', '\x00', '2.0-1' FROM P
+            """, rpmId);
+
+        using var http = await app.SignInAsync();
+        var page = await HomeAndAccountTests.GetPageAsync(http, "retry-migration");
+        var fields = HomeAndAccountTests.FieldNames(page);
+        var queued = await http.PostAsync("retry-migration", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(page, "Migrate Package Data"), "click", (fields[^1], "deb-2022"), (fields[^1], "rpm-2022")));
+        var executionId = int.Parse(Regex.Match(await queued.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
+            await active.ExecuteAsync();
+        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text)));
+        Assert.True(log.Contains("Import complete for deb-2022 feed."), log);
+        Assert.Contains("Import complete for rpm-2022 feed.", log);
+
+        var debs = await DB.FeedPackageVersions_GetPackageVersionsAsync(debId);
+        Assert.Equal(["1.0", "1.1"], debs.Select(v => v.Package_Version).Order());
+        Assert.Equal(7, debs.Sum(v => v.Download_Count));
+        Assert.Equal("1.1", Assert.Single(Data.Tables.FeedPackageVersions_Extended.EnumerateLatestVersionRows(debId)).Package_Version);
+        Assert.Contains("Package: old-deb\nVersion: 1.1\n", Encoding.UTF8.GetString(await GetBytesAsync(BasicClient(), "dists/deb-2022/main/binary-amd64/Packages")));
+        var rpm = Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(rpmId));
+        Assert.Equal(("old-rpm", "2.0-1", "arch=x86_64", "old-rpm-2.0-1.x86_64.rpm"), (rpm.Package_Name, rpm.Package_Version, rpm.Qualifier_Text, rpm.FileName_Text));
+        Assert.True(DB.Feeds_GetFeed(debId)!.Active_Indicator);
     }
 
     // ---- RPM
@@ -479,6 +495,26 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         using (var gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
             gz.CopyTo(output);
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// Release.gpg signs the Release bytes; InRelease holds them clear-signed.
+    /// </summary>
+    private static async Task VerifyReleaseSignaturesAsync(HttpClient http, string dist, byte[] release, PgpPublicKey publicKey)
+    {
+        var detached = ReadSignature(await GetBytesAsync(http, dist + "Release.gpg"));
+        detached.InitVerify(publicKey);
+        detached.Update(release);
+        Assert.True(detached.Verify());
+
+        var (clearText, inline) = ReadClearSigned(await http.GetStringAsync(dist + "InRelease"));
+        Assert.Equal(Encoding.UTF8.GetString(release), clearText);
+        // apt splits the message and gives gpgv the text with LF line endings: a text signature
+        // (canonical CRLF hashing) verifies it.
+        Assert.Equal(PgpSignature.CanonicalTextDocument, inline.SignatureType);
+        inline.InitVerify(publicKey);
+        inline.Update(Encoding.UTF8.GetBytes(clearText));
+        Assert.True(inline.Verify());
     }
 
     private static PgpPublicKey ReadPublicKey(string armored)
