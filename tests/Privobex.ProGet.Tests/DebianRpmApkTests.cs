@@ -172,10 +172,13 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
     [Fact]
     public async Task LegacyDebianFeedKeyPagesUploadSignedDistsAndPool()
     {
-        var feedId = Feed.CreateNewFeed("deb-legacy", "Debian", new Feeds.Debian.DebianFeedConfig());
-        FeedCache.Invalidate();
         using var http = await app.SignInAsync();
         using var api = BasicClient();
+        // The create page makes a Debian (Legacy) feed when its URL names that type.
+        var create = await FeedsTests.GetFormAsync(http, "feed/new/create?Type=Debian&Usage=PrivateOnly");
+        Assert.True((await create.PostAsync(http, create.Buttons.Keys.First(), (create.IdAfter("<input"), "deb-legacy"))).IsSuccessStatusCode);
+        var feedId = DB.Feeds_GetFeed(null, "deb-legacy")!.Feed_Id;
+        Assert.Equal("Debian", DB.Feeds_GetFeed(feedId)!.FeedType_Name);
         Assert.Contains("This feed does not have a signing key.", await HomeAndAccountTests.GetPageAsync(http, $"debian-feeds/configure?FeedId={feedId}"));
         var generate = await HomeAndAccountTests.GetPageAsync(http, $"debian-feeds/generate-signing-key?FeedId={feedId}");
         var generated = await http.PostAsync($"debian-feeds/generate-signing-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(generate, "Generate Key"), "click"));
