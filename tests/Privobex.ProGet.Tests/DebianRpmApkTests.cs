@@ -56,21 +56,7 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal("pool/stable/main/amd64/hello-test/hello-test_1.0-1_amd64.deb", fileName);
         Assert.Equal(deb, await GetBytesAsync(http, "debian/deb-feed/" + fileName));
 
-        // Release.gpg signs the Release bytes; InRelease holds them clear-signed.
-        var publicKey = ReadPublicKey(key);
-        var detached = ReadSignature(await GetBytesAsync(http, "debian/deb-feed/dists/stable/Release.gpg"));
-        detached.InitVerify(publicKey);
-        detached.Update(release);
-        Assert.True(detached.Verify());
-
-        var (clearText, inline) = ReadClearSigned(await http.GetStringAsync("debian/deb-feed/dists/stable/InRelease"));
-        Assert.Equal(releaseText, clearText);
-        // apt splits the message and gives gpgv the text with LF line endings: a text signature
-        // (canonical CRLF hashing) verifies it.
-        Assert.Equal(PgpSignature.CanonicalTextDocument, inline.SignatureType);
-        inline.InitVerify(publicKey);
-        inline.Update(Encoding.UTF8.GetBytes(clearText));
-        Assert.True(inline.Verify());
+        await VerifyReleaseSignaturesAsync(http, "debian/deb-feed/dists/stable/", release, ReadPublicKey(key));
 
         Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=amd64&distro=stable"));
     }
@@ -179,6 +165,148 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         // Unchecked, the box's number is not kept: indexes are built on request again.
         Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"administration/feeds/debian2/set-index-build-mode?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(mode, "Save"), "click", (modeFields[1], "15")))).StatusCode);
         Assert.Equal(0, Debian2Feed.GetDebianFeed(feedId)!.FeedConfig.IndexPollRate);
+    }
+
+    // ---- Debian (legacy): /debian-feeds/, /debian-packages/, /dists/
+
+    [Fact]
+    public async Task LegacyDebianFeedKeyPagesUploadSignedDistsAndPool()
+    {
+        using var http = await app.SignInAsync();
+        using var api = BasicClient();
+        // The create page makes a Debian (Legacy) feed when its URL names that type.
+        var create = await FeedsTests.GetFormAsync(http, "feed/new/create?Type=Debian&Usage=PrivateOnly");
+        Assert.True((await create.PostAsync(http, create.Buttons.Keys.First(), (create.IdAfter("<input"), "deb-legacy"))).IsSuccessStatusCode);
+        var feedId = DB.Feeds_GetFeed(null, "deb-legacy")!.Feed_Id;
+        Assert.Equal("Debian", DB.Feeds_GetFeed(feedId)!.FeedType_Name);
+        Assert.Contains("This feed does not have a signing key.", await HomeAndAccountTests.GetPageAsync(http, $"debian-feeds/configure?FeedId={feedId}"));
+        var generate = await HomeAndAccountTests.GetPageAsync(http, $"debian-feeds/generate-signing-key?FeedId={feedId}");
+        var generated = await http.PostAsync($"debian-feeds/generate-signing-key?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(generate, "Generate Key"), "click"));
+        Assert.Equal(HttpStatusCode.Found, generated.StatusCode);
+        Assert.Contains("This feed has a signing key.", await HomeAndAccountTests.GetPageAsync(http, $"debian-feeds/configure?FeedId={feedId}"));
+
+        var deb = Deb("hello-legacy", "1.0-1", "amd64");
+        var upload = await api.PutAsync("debian-packages/upload/deb-legacy/main/hello-legacy_1.0-1_amd64.deb", new ByteArrayContent(deb));
+        Assert.True(upload.StatusCode == HttpStatusCode.Created, await upload.Content.ReadAsStringAsync());
+
+        var release = await GetBytesAsync(api, "dists/deb-legacy/Release");
+        var releaseText = Encoding.UTF8.GetString(release);
+        Assert.Contains("Components: main\nArchitectures: amd64\nSuite: stable\nCodename: deb-legacy\n", releaseText);
+        var packages = await GetBytesAsync(api, "dists/deb-legacy/main/binary-amd64/Packages");
+        Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packages))} {packages.Length} main/binary-amd64/Packages\n", releaseText);
+        var stanza = Encoding.UTF8.GetString(packages);
+        Assert.Contains("Package: hello-legacy\nVersion: 1.0-1\nArchitecture: amd64\n", stanza);
+        var fileName = Regex.Match(stanza, "^Filename: (.+)$", RegexOptions.Multiline).Groups[1].Value;
+        Assert.Equal("debian-feeds/deb-legacy/main/hello-legacy/amd64/hello-legacy_amd64_1.0-1.deb", fileName);
+        Assert.Equal(deb, await GetBytesAsync(api, fileName));
+
+        // Both signatures verify against the key the feed serves (binary, with its user id).
+        await VerifyReleaseSignaturesAsync(api, "dists/deb-legacy/", release, new PgpPublicKeyRing(await GetBytesAsync(api, "debian-feeds/deb-legacy.pub")).GetPublicKey());
+
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=amd64"));
+    }
+
+    [Fact]
+    public async Task LegacyDebianUploadPageAddsAPackageAndMigrationCopiesItToADebianFeed()
+    {
+        var legacyId = Feed.CreateNewFeed("deb-old", "Debian", new Feeds.Debian.DebianFeedConfig());
+        var newId = Feed.CreateNewFeed("deb-new", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var http = await app.SignInAsync();
+        using var api = BasicClient();
+        await HomeAndAccountTests.GetPageAsync(http, $"debian-packages/add-package?FeedId={legacyId}");
+
+        var deb = Deb("moved", "2.0", "all");
+        var form = await HomeAndAccountTests.GetPageAsync(http, $"debian-packages/add-package/upload?FeedId={legacyId}");
+        var names = HomeAndAccountTests.FieldNames(form);
+        var content = new MultipartFormDataContent { { new StringContent(HomeAndAccountTests.ButtonId(form, "Upload File")), "__AhEventTarget" }, { new StringContent("click"), "__AhEventName" }, { new StringContent("contrib"), names[0] }, { new ByteArrayContent(deb), names[^1], "moved.deb" } };
+        var uploaded = await http.PostAsync($"debian-packages/add-package/upload?FeedId={legacyId}", content);
+        var body = await uploaded.Content.ReadAsStringAsync();
+        Assert.True(uploaded.IsSuccessStatusCode && !body.Contains("not a valid"), body);
+        Assert.Equal(deb, await GetBytesAsync(api, "debian-feeds/deb-old/contrib/moved/all/moved_all_2.0.deb"));
+
+        // The migration page queues the execution the service runs: each source feed's name
+        // becomes the distribution of its packages in the Debian feed.
+        var migrate = await HomeAndAccountTests.GetPageAsync(http, $"feed/manage/migrate-debian-legacy?FeedId={legacyId}");
+        var fields = HomeAndAccountTests.FieldNames(migrate);
+        var queued = await http.PostAsync($"feed/manage/migrate-debian-legacy?FeedId={legacyId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(migrate, "Save"), "click", (fields[0], "deb-old"), (fields[1], newId.ToString())));
+        var executionId = int.Parse(Regex.Match(await queued.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
+            await active.ExecuteAsync();
+        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text)));
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
+        Assert.Contains("Import completed (1 packages imported).", log);
+
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(newId, "arch=all&component=contrib&distro=deb-old"));
+        Assert.Equal(deb, await GetBytesAsync(AdminClient(), "debian/deb-new/pool/deb-old/contrib/all/moved/moved_2.0_all.deb"));
+        Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(legacyId, "arch=all"));
+    }
+
+    [Fact]
+    public async Task LegacyDebianEndpointsRefuseBadPackagesOtherFeedsUnknownVersionsAndUnsignedFeeds()
+    {
+        Feed.CreateNewFeed("deb-legacy-rules", "Debian", new Feeds.Debian.DebianFeedConfig());
+        Feed.CreateNewFeed("deb-current-rules", "Debian2", new DebianFeedConfig());
+        FeedCache.Invalidate();
+        using var api = BasicClient();
+
+        var invalid = await api.PutAsync("debian-packages/upload/deb-legacy-rules/main/x.deb", new ByteArrayContent("not a deb"u8.ToArray()));
+        Assert.Equal(HttpStatusCode.BadRequest, invalid.StatusCode);
+        Assert.Contains("Invalid Debian package.", await invalid.Content.ReadAsStringAsync());
+        var current = await api.PostAsync("debian-packages/upload/deb-current-rules/main/x.deb", new ByteArrayContent(Deb("x", "1", "all")));
+        Assert.Equal(HttpStatusCode.NotFound, current.StatusCode);
+        Assert.Contains("is not a Debian feed", await current.Content.ReadAsStringAsync());
+
+        Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("debian-packages/upload/deb-legacy-rules/main/x.deb", new ByteArrayContent(Deb("x", "1", "all")))).StatusCode);
+        // An administrator may replace a version: the second upload overwrites the first.
+        Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("debian-packages/upload/deb-legacy-rules/main/x.deb", new ByteArrayContent(Deb("x", "1", "all")))).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("debian-feeds/deb-legacy-rules/main/x/all/x_all_2.deb")).StatusCode);
+        Assert.Equal(HttpStatusCode.BadRequest, (await api.GetAsync("debian-feeds/deb-legacy-rules/main/x/all/x_all_a:b:c.deb")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("dists/deb-legacy-rules/Release")).StatusCode);
+        // With no key the signed forms and the public key are refused.
+        foreach (var url in new[] { "dists/deb-legacy-rules/InRelease", "dists/deb-legacy-rules/Release.gpg", "debian-feeds/deb-legacy-rules.pub" })
+            Assert.Equal(HttpStatusCode.BadRequest, (await api.GetAsync(url)).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await app.CreateClient().GetAsync("dists/deb-legacy-rules/main/binary-all/Packages")).StatusCode);
+    }
+
+    [Fact]
+    public async Task RetriedFeedDataMigrationImportsLegacyDebianAndRpmRows()
+    {
+        var debId = Feed.CreateNewFeed("deb-2022", "Debian", new Feeds.Debian.DebianFeedConfig());
+        var rpmId = Feed.CreateNewFeed("rpm-2022", "RPM", new FeedConfig());
+        FeedCache.Invalidate();
+        // Rows as a 2022 installation left them in the legacy tables.
+        await MavenPypiTests.ExecuteSqlAsync("""
+            INSERT INTO "DebianPackages" ("Architecture_Name", "Cached_Indicator", "Component_Name", "Download_Count", "Feed_Id", "Package_Name", "Package_Size", "PackageMetadata_Bytes", "Published_Date", "Version_Text")
+            VALUES ('amd64', false, 'main', 3, $1, 'old-deb', 10, $2, now(), '1.0'), ('amd64', false, 'main', 4, $1, 'old-deb', 10, $3, now(), '1.1')
+            """, debId, Encoding.UTF8.GetBytes("Package: old-deb\nVersion: 1.0\nArchitecture: amd64\n"), Encoding.UTF8.GetBytes("Package: old-deb\nVersion: 1.1\nArchitecture: amd64\n"));
+        await MavenPypiTests.ExecuteSqlAsync("""
+            WITH P AS (INSERT INTO "RpmPackages" ("Architecture_Name", "Feed_Id", "Package_Name") VALUES ('x86_64', $1, 'old-rpm') RETURNING "RpmPackage_Id")
+            INSERT INTO "RpmPackageVersions" ("Download_Count", "Local_FileName_Text", "Metadata_Bytes", "Package_Size", "Published_Date", "RpmPackage_Id", "SHA1_Bytes", "SHA256_Bytes", "UniqueVersion_Text")
+            SELECT 2, 'old-rpm-2.0-1.x86_64.rpm', '\x00', 20, now(), P."RpmPackage_Id", '\x00', '\x00', '2.0-1' FROM P
+            """, rpmId);
+
+        using var http = await app.SignInAsync();
+        var page = await HomeAndAccountTests.GetPageAsync(http, "retry-migration");
+        var fields = HomeAndAccountTests.FieldNames(page);
+        var queued = await http.PostAsync("retry-migration", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(page, "Migrate Package Data"), "click", (fields[^1], "deb-2022"), (fields[^1], "rpm-2022")));
+        var executionId = int.Parse(Regex.Match(await queued.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
+            await active.ExecuteAsync();
+        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text)));
+        Assert.True(log.Contains("Import complete for deb-2022 feed."), log);
+        Assert.Contains("Import complete for rpm-2022 feed.", log);
+
+        var debs = await DB.FeedPackageVersions_GetPackageVersionsAsync(debId);
+        Assert.Equal(["1.0", "1.1"], debs.Select(v => v.Package_Version).Order());
+        Assert.Equal(7, debs.Sum(v => v.Download_Count));
+        Assert.Equal("1.1", Assert.Single(Data.Tables.FeedPackageVersions_Extended.EnumerateLatestVersionRows(debId)).Package_Version);
+        Assert.Contains("Package: old-deb\nVersion: 1.1\n", Encoding.UTF8.GetString(await GetBytesAsync(BasicClient(), "dists/deb-2022/main/binary-amd64/Packages")));
+        var rpm = Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(rpmId));
+        Assert.Equal(("old-rpm", "2.0-1", "arch=x86_64", "old-rpm-2.0-1.x86_64.rpm"), (rpm.Package_Name, rpm.Package_Version, rpm.Qualifier_Text, rpm.FileName_Text));
+        Assert.True(DB.Feeds_GetFeed(debId)!.Active_Indicator);
     }
 
     // ---- RPM
@@ -345,6 +473,17 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         return http;
     }
 
+    /// <summary>
+    /// A client that signs in as apt and curl do, with basic credentials: the legacy Debian
+    /// endpoints read only those.
+    /// </summary>
+    private HttpClient BasicClient()
+    {
+        var http = app.CreateClient();
+        http.DefaultRequestHeaders.Authorization = new("Basic", Convert.ToBase64String("Admin:Admin"u8));
+        return http;
+    }
+
     private static async Task<byte[]> GetBytesAsync(HttpClient http, string url)
     {
         var response = await http.GetAsync(url);
@@ -359,6 +498,26 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         using (var gz = new GZipStream(new MemoryStream(data), CompressionMode.Decompress))
             gz.CopyTo(output);
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// Release.gpg signs the Release bytes; InRelease holds them clear-signed.
+    /// </summary>
+    private static async Task VerifyReleaseSignaturesAsync(HttpClient http, string dist, byte[] release, PgpPublicKey publicKey)
+    {
+        var detached = ReadSignature(await GetBytesAsync(http, dist + "Release.gpg"));
+        detached.InitVerify(publicKey);
+        detached.Update(release);
+        Assert.True(detached.Verify());
+
+        var (clearText, inline) = ReadClearSigned(await http.GetStringAsync(dist + "InRelease"));
+        Assert.Equal(Encoding.UTF8.GetString(release), clearText);
+        // apt splits the message and gives gpgv the text with LF line endings: a text signature
+        // (canonical CRLF hashing) verifies it.
+        Assert.Equal(PgpSignature.CanonicalTextDocument, inline.SignatureType);
+        inline.InitVerify(publicKey);
+        inline.Update(Encoding.UTF8.GetBytes(clearText));
+        Assert.True(inline.Verify());
     }
 
     private static PgpPublicKey ReadPublicKey(string armored)
