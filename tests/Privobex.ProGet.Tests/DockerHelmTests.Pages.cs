@@ -216,4 +216,64 @@ public sealed partial class DockerHelmTests
         using var saved = DockerFeed.GetDockerFeed(feedId)!;
         Assert.Equal((false, true, true, true), (saved.FeedConfig.UseCommonBlobStorage, saved.FeedConfig.BlockExternalLayers, saved.FeedConfig.EnableLayerScanning, saved.FeedConfig.EnableStrictVersioning));
     }
+
+    // --- Background: upload clean-up runner and the garbage collection scheduled task ---
+
+    private static async Task ExecuteAsync(string sql, params object[] values)
+    {
+        await using var connection = new Npgsql.NpgsqlConnection(SharedConfig.PostgresConnectionString);
+        await connection.OpenAsync();
+        await using var command = new Npgsql.NpgsqlCommand(sql, connection);
+        foreach (var value in values)
+            command.Parameters.Add(new Npgsql.NpgsqlParameter { Value = value });
+        await command.ExecuteNonQueryAsync();
+    }
+
+    [Fact]
+    public async Task UploadCleanupRunnerDeletesOnlyStaleUploads()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        using var http = await this.RegistryClientAsync($"repository:{feed}/up/app:push");
+        var stale = (await http.PostAsync($"v2/{feed}/up/app/blobs/uploads/", new ByteArrayContent([1, 2]))).Headers.Location!.ToString();
+        var fresh = (await http.PostAsync($"v2/{feed}/up/app/blobs/uploads/", new ByteArrayContent([3, 4]))).Headers.Location!.ToString();
+        var staleId = stale[(stale.LastIndexOf('/') + 1)..];
+        // Its last chunk came three hours ago.
+        await ExecuteAsync("UPDATE \"DockerBlobUploads\" SET \"LatestChunkReceived_Date\" = now() - interval '3 hours' WHERE \"Upload_Id\" = $1", staleId);
+
+        await ServiceTests.RunServiceAsync(async () => (await DB.DockerBlobs_GetUploadsAsync(feedId)).All(u => u.Upload_Id != staleId), "Docker Upload Cleanup");
+
+        Assert.Equal(fresh[(fresh.LastIndexOf('/') + 1)..], Assert.Single(DB.DockerBlobs_GetUploads(feedId)).Upload_Id);
+        // The client's next chunk of the stale upload is refused; the fresh one goes on.
+        Assert.Contains("BLOB_UPLOAD_UNKNOWN", await ReadAsync(await http.PatchAsync(stale, new ByteArrayContent([5])), HttpStatusCode.BadRequest));
+        await ReadAsync(await http.PatchAsync(fresh, new ByteArrayContent([5])), HttpStatusCode.Accepted);
+    }
+
+    [Fact]
+    public async Task GarbageCollectionTaskRunsFromTheScheduledTasksPage()
+    {
+        // The system-wide task collects the common blob storage, which every feed's images root.
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { UseCommonBlobStorage = true });
+        await PushImageAsync(feed + "/gct/app", "1.0.0");
+        using (var http = await this.RegistryClientAsync($"repository:{feed}/gct/app:push"))
+            await PushBlobMonolithicAsync(http, feed + "/gct/app", [8, 8, 8]);
+        using var browser = await app.SignInAsync();
+
+        await ServiceTests.RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.ScheduledTaskType_Code == "DockerGarbageCollection"), "Scheduled Job Dispatch");
+        var task = Assert.Single(await DB.ScheduledTasks_GetScheduledTasksAsync(), t => t.ScheduledTaskType_Code == "DockerGarbageCollection");
+        Assert.Null(task.Feed_Id);
+        var url = "administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id;
+        var started = await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK), "Yes, Run Task"), "click")), HttpStatusCode.OK);
+        var executionId = int.Parse(System.Text.RegularExpressions.Regex.Match(started, @"ExecutionId=(\d+)").Groups[1].Value);
+
+        await ServiceTests.RunServiceAsync(async () => (await DB.Executions_GetExecutionAsync(executionId)).ExecutionRunState_Code == "C", "Execution Dispatch");
+
+        var execution = await DB.Executions_GetExecutionAsync(executionId);
+        Assert.Equal(("S", (int?)task.ScheduledTask_Id), (execution.ExecutionStatus_Code, execution.ScheduledTask_Id));
+        var log = await ServiceTests.GetPageAsync(browser, $"executions/logs?executionId={executionId}&level=0");
+        Assert.True(log.Contains($"Deleting blob {Digest([8, 8, 8])}"), log);
+        var image = DB.DockerImages_GetImage(feedId, "gct/app", "1.0.0");
+        Assert.Equal(new[] { image.ContainerConfigBlob_Digest, Assert.Single(DB.DockerImages_GetImageLayers(image.DockerImage_Id)).Blob_Digest }.Order(), DB.DockerBlobs_GetBlobs(null).Where(b => b.Feed_Id == null).Select(b => b.Blob_Digest).Order());
+        using var dockerFeed = DockerFeed.GetDockerFeed(feedId)!;
+        Assert.False(await dockerFeed.HasBlobAsync(DockerDigest.Parse(Digest([8, 8, 8]))));
+    }
 }

@@ -251,7 +251,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     /// Runs the service in this process, as `proget run` runs it beside the web application, asks
     /// it to run the named task runners now, again every half second, until the condition holds.
     /// </summary>
-    private static async Task RunServiceAsync(Func<Task<bool>> done, params string[] runners)
+    internal static async Task RunServiceAsync(Func<Task<bool>> done, params string[] runners)
     {
         // `proget run` adds these messengers before it starts the service.
         Logger.TryAddMessenger<SubscriptionMessenger>();
