@@ -276,4 +276,57 @@ public sealed partial class DockerHelmTests
         using var dockerFeed = DockerFeed.GetDockerFeed(feedId)!;
         Assert.False(await dockerFeed.HasBlobAsync(DockerDigest.Parse(Digest([8, 8, 8]))));
     }
+
+    // --- Page postbacks: bulk edit of the containers list, manual download records, tag promotion ---
+
+    [Fact]
+    public async Task BulkEditPromotesAndDeletesTheSelectedImages()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (_, targetId) = CreateFeed("Docker", new DockerFeedConfig());
+        var first = await PushImageAsync(feed + "/bulk/app", "1.0.0");
+        var second = await PushImageAsync(feed + "/bulk/app", "2.0.0");
+        using var browser = await app.SignInAsync();
+
+        // In bulk edit mode each row of the list carries a checkbox whose value is what the dialogs get.
+        var rows = string.Concat(JsonSerializer.Deserialize<string[]>(await ReadAsync(await browser.PostAsync($"containers?FeedId={feedId}&BulkEdit=True&__AhCallback=containers",
+            LicensedWebApplication.PageForm("", "ahTable", ("__AhEventArgument", """{"skip":0,"take":25,"orderBy":"Date","descending":true}"""))), HttpStatusCode.OK))!);
+        string Selected(string tag) => System.Text.RegularExpressions.Regex.Match(rows, $"<input [^>]*value=\"([^\"]*:{tag})\"").Groups[1].Value;
+
+        // The promote dialog first posts the selection itself, then the chosen feed.
+        var dialog = await ReadAsync(await browser.PostAsync("containers/bulk-promote", LicensedWebApplication.PageForm("", "", ("ids", Selected("1.0.0")))), HttpStatusCode.OK);
+        Assert.Contains("1 Docker images", dialog);
+        await ReadAsync(await browser.PostAsync("containers/bulk-promote", LicensedWebApplication.PageForm(ButtonId(dialog, "Promote Images"), "click",
+            ("ids", Selected("1.0.0")), (Name(dialog, "<select[^>]*>"), targetId.ToString()))), HttpStatusCode.OK);
+        Assert.Equal(first, DB.DockerImages_GetImage(targetId, "bulk/app", "1.0.0").Image_Digest);
+
+        var delete = await ReadAsync(await browser.GetAsync("containers/bulk-delete"), HttpStatusCode.OK);
+        await ReadAsync(await browser.PostAsync("containers/bulk-delete", LicensedWebApplication.PageForm(ButtonId(delete, "Delete Images"), "click", ("ids", Selected("2.0.0") + ","))), HttpStatusCode.OK);
+        Assert.Equal([first], DB.DockerImages_GetImages(feedId, "bulk/app").Select(i => i.Image_Digest));
+        Assert.Equal(["1.0.0"], DB.DockerImages_GetTags(feedId, "bulk/app").Select(t => t.Tag_Name));
+    }
+
+    [Fact]
+    public async Task ManualDownloadRecordAndTagPromotionPages()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { FeedFeatures = FeedFeatures.PackageDownloadStatistics });
+        var (target, targetId) = CreateFeed("Docker", new DockerFeedConfig());
+        var digest = await PushImageAsync(feed + "/manual/app", "1.0.0");
+        var repositoryId = DB.DockerImages_GetRepositoryByName(feedId, "manual/app").DockerRepository_Id;
+        using var browser = await app.SignInAsync();
+
+        var url = $"containers/add-download?FeedId={feedId}&RepositoryName=manual/app&Tag=1.0.0";
+        var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Add Manual Download"), "click",
+            ("ah1", "tester"), ("ah2", "127.0.0.5"), ("ah3", "curl/8.0"))), HttpStatusCode.OK);
+        Assert.Contains("tester at 127.0.0.5", await ReadAsync(await browser.GetAsync($"containers/tags/{feed}/manual/app/1.0.0/usage"), HttpStatusCode.OK));
+
+        url = $"docker-pages/tags/promote?RepositoryId={repositoryId}&Tag=1.0.0";
+        html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        var promoted = await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Promote"), "click",
+            (Name(html, "<select[^>]*>"), targetId.ToString()), (Name(html, "<textarea[^>]*>"), "release"))), HttpStatusCode.OK);
+        Assert.DoesNotContain("An error occurred", promoted);
+        Assert.Equal(digest, DB.DockerImages_GetImage(targetId, "manual/app", "1.0.0").Image_Digest);
+        Assert.Equal(digest, DB.DockerImages_GetImage(feedId, "manual/app", "1.0.0").Image_Digest);
+    }
 }
