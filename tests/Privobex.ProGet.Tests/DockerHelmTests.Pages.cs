@@ -68,6 +68,60 @@ public sealed partial class DockerHelmTests
         Assert.All(images, i => Assert.Equal(("web", "0.3.0", (int?)null), (i.Chart_Name, i.Chart_Version_Text, i.DockerFeed_Id)));
     }
 
+    [Fact]
+    public async Task HelmPagesAddAChartAndShowItWithItsImages()
+    {
+        var (docker, _) = CreateFeed("Docker", new DockerFeedConfig());
+        await PushImageAsync(docker + "/web/app", "1.0.0");
+        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        using var browser = await app.SignInAsync();
+
+        // The add dialog leads to the three ways; the two commands name the feed's endpoint.
+        var add = await ReadAsync(await browser.GetAsync($"helm-charts/add?FeedId={feedId}"), HttpStatusCode.OK);
+        foreach (var page in new[] { "add-chart/upload", "push-curl", "push-powershell" })
+            Assert.Contains($"/helm-charts/{page}?FeedId={feedId}", add);
+        Assert.Contains($"curl {app.BaseAddress}helm/{feed} --user", await ReadAsync(await browser.GetAsync($"helm-charts/push-curl?FeedId={feedId}"), HttpStatusCode.OK));
+        Assert.Contains($"Invoke-WebRequest {app.BaseAddress}helm/{feed} -Headers", await ReadAsync(await browser.GetAsync($"helm-charts/push-powershell?FeedId={feedId}"), HttpStatusCode.OK));
+
+        // The chart's values name an image of this server, as the registry shows its address, and one elsewhere.
+        var values = $"image:\n  repository: 127.0.0.1:{app.Port}/{docker}/web/app\n  tag: \"1.0.0\"\nproxy:\n  image: nginx:1.25\n";
+        var url = $"helm-charts/add-chart/upload?FeedId={feedId}";
+        var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        using var form = new MultipartFormDataContent
+        {
+            { new StringContent(ButtonId(html, "Upload File")), "__AhEventTarget" },
+            { new StringContent("click"), "__AhEventName" },
+            { new ByteArrayContent(Chart("web", "0.3.0", values)), Name(html, "<input [^>]*type=\"file\"[^>]*>"), "web-0.3.0.tgz" },
+        };
+        Assert.DoesNotContain("is not a Helm chart", await ReadAsync(await browser.PostAsync(url, form), HttpStatusCode.OK));
+
+        var overview = await ReadAsync(await browser.GetAsync($"feeds/{feed}/web/0.3.0"), HttpStatusCode.OK);
+        Assert.Contains("The web chart", overview);
+        Assert.Contains($"/feeds/{feed}/web/0.3.0/dependencies", overview);
+        // The feed's chart list renders in a second request.
+        var list = System.Text.RegularExpressions.Regex.Match(await ReadAsync(await browser.GetAsync($"feeds/{feed}"), HttpStatusCode.OK), @"AhWeb\.PartialRender\('([^']+)'\)").Groups[1].Value;
+        Assert.Contains($"/feeds/{feed}/web/0.3.0", await ReadAsync(await browser.GetAsync($"feeds/{feed}?__AhPartialRender={list}"), HttpStatusCode.OK));
+
+        // With the server's address set, the image of this server links to its tag page.
+        var baseUrl = ProGetConfig.Web.BaseUrl;
+        ProGetConfig.Web.BaseUrl = app.BaseAddress.ToString();
+        try
+        {
+            var images = await ReadAsync(await browser.GetAsync($"feeds/{feed}/web/0.3.0/dependencies"), HttpStatusCode.OK);
+            Assert.Contains("Associated Container Images", images);
+            Assert.Matches($"<a href=\"/containers/tags/{docker}/web/app/1.0.0/overview\">127.0.0.1:{app.Port}/{docker}/web/app</a></td><td>1.0.0</td>", images);
+            Assert.Contains("<td>nginx</td><td>1.25</td>", images);
+            // The vulnerabilities tab lists the same images: the feed's one is known but not scanned.
+            var vulnerabilities = await ReadAsync(await browser.GetAsync($"feeds/{feed}/web/0.3.0/vulnerabilities"), HttpStatusCode.OK);
+            Assert.Contains($"Layer scanning not enabled on {docker} feed", vulnerabilities);
+            Assert.Contains("Images Unknown", vulnerabilities);
+        }
+        finally
+        {
+            ProGetConfig.Web.BaseUrl = baseUrl;
+        }
+    }
+
     private async Task<string> PushImageAsync(string repository, string tag)
     {
         using var http = await this.RegistryClientAsync($"repository:{repository}:pull,push");
@@ -88,7 +142,7 @@ public sealed partial class DockerHelmTests
         string[] pages =
         [
             .. new[] { "overview", "images", "tags" }.Select(p => $"containers/repositories/{feed}/web/app/{p}"),
-            .. new[] { "overview", "layers", "metadata", "history", "packages" }.Select(p => $"containers/tags/{feed}/web/app/1.0.0/{p}"),
+            .. new[] { "overview", "layers", "metadata", "history", "packages", "vulnerabilities" }.Select(p => $"containers/tags/{feed}/web/app/1.0.0/{p}"),
         ];
         var failed = new List<string>();
         foreach (var page in pages)

@@ -120,11 +120,13 @@ public sealed class HelmFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageVersi
 
         static HelmChartContainerImage Resolve(HelmChartContainerImage image, string? host)
         {
-            // "host/feed/repository" names a repository of one of this server's container feeds.
-            if (host == null || !image.RepositoryName.StartsWith(host + "/", StringComparison.OrdinalIgnoreCase))
+            // "host/feed/repository" or "host:port/feed/repository" (as the registry's address is
+            // shown) names a repository of one of this server's container feeds.
+            var slash = image.RepositoryName.IndexOf('/');
+            if (host == null || slash < 0 || !string.Equals(image.RepositoryName[..slash].Split(':')[0], host, StringComparison.OrdinalIgnoreCase))
                 return image;
 
-            var segments = image.RepositoryName[(host.Length + 1)..].Split('/', 2);
+            var segments = image.RepositoryName[(slash + 1)..].Split('/', 2);
             if (segments.Length < 2 || !Feed.TryGetFeed(segments[0], out var feed))
                 return image;
 
