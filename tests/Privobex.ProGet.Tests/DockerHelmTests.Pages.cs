@@ -383,4 +383,28 @@ public sealed partial class DockerHelmTests
         Assert.Equal(digest, DB.DockerImages_GetImage(targetId, "manual/app", "1.0.0").Image_Digest);
         Assert.Equal(digest, DB.DockerImages_GetImage(feedId, "manual/app", "1.0.0").Image_Digest);
     }
+
+    [Fact]
+    public async Task PromotionFollowsTheFeedsPipelineAndStopsWhereItIsTurnedOff()
+    {
+        var (_, otherId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (_, pipelineId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { PromoteToFeedId = pipelineId });
+        var (closed, closedId) = CreateFeed("Docker", new DockerFeedConfig { PromoteToFeedId = -1 });
+        var digest = await PushImageAsync(feed + "/pipe/app", "1.0.0");
+        await PushImageAsync(closed + "/pipe/app", "1.0.0");
+        using var browser = await app.SignInAsync();
+
+        // The feed's pipeline target wins over a feed posted in the (hidden) list.
+        var url = $"docker-pages/tags/promote?RepositoryId={DB.DockerImages_GetRepositoryByName(feedId, "pipe/app").DockerRepository_Id}&Tag=1.0.0";
+        var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Promote"), "click", (Name(html, "<select[^>]*>"), otherId.ToString()))), HttpStatusCode.OK);
+        Assert.Equal(digest, DB.DockerImages_GetImage(pipelineId, "pipe/app", "1.0.0").Image_Digest);
+        Assert.Null(DB.DockerImages_GetImage(otherId, "pipe/app", "1.0.0"));
+
+        // A feed that turned promotion off refuses the bulk dialog.
+        var image = DB.DockerImages_GetImage(closedId, "pipe/app", "1.0.0");
+        var dialog = await ReadAsync(await browser.PostAsync("containers/bulk-promote", LicensedWebApplication.PageForm("", "", ("ids", $"{closedId}:{image.DockerImage_Id}:1.0.0"))), HttpStatusCode.OK);
+        Assert.Contains("This image registry has disabled package promotion.", dialog);
+    }
 }
