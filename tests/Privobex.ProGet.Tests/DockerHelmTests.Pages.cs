@@ -68,6 +68,60 @@ public sealed partial class DockerHelmTests
         Assert.All(images, i => Assert.Equal(("web", "0.3.0", (int?)null), (i.Chart_Name, i.Chart_Version_Text, i.DockerFeed_Id)));
     }
 
+    [Fact]
+    public async Task HelmPagesAddAChartAndShowItWithItsImages()
+    {
+        var (docker, _) = CreateFeed("Docker", new DockerFeedConfig());
+        await PushImageAsync(docker + "/web/app", "1.0.0");
+        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        using var browser = await app.SignInAsync();
+
+        // The add dialog leads to the three ways; the two commands name the feed's endpoint.
+        var add = await ReadAsync(await browser.GetAsync($"helm-charts/add?FeedId={feedId}"), HttpStatusCode.OK);
+        foreach (var page in new[] { "add-chart/upload", "push-curl", "push-powershell" })
+            Assert.Contains($"/helm-charts/{page}?FeedId={feedId}", add);
+        Assert.Contains($"curl {app.BaseAddress}helm/{feed} --user", await ReadAsync(await browser.GetAsync($"helm-charts/push-curl?FeedId={feedId}"), HttpStatusCode.OK));
+        Assert.Contains($"Invoke-WebRequest {app.BaseAddress}helm/{feed} -Headers", await ReadAsync(await browser.GetAsync($"helm-charts/push-powershell?FeedId={feedId}"), HttpStatusCode.OK));
+
+        // The chart's values name an image of this server, as the registry shows its address, and one elsewhere.
+        var values = $"image:\n  repository: 127.0.0.1:{app.Port}/{docker}/web/app\n  tag: \"1.0.0\"\nproxy:\n  image: nginx:1.25\n";
+        var url = $"helm-charts/add-chart/upload?FeedId={feedId}";
+        var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        using var form = new MultipartFormDataContent
+        {
+            { new StringContent(ButtonId(html, "Upload File")), "__AhEventTarget" },
+            { new StringContent("click"), "__AhEventName" },
+            { new ByteArrayContent(Chart("web", "0.3.0", values)), Name(html, "<input [^>]*type=\"file\"[^>]*>"), "web-0.3.0.tgz" },
+        };
+        Assert.DoesNotContain("is not a Helm chart", await ReadAsync(await browser.PostAsync(url, form), HttpStatusCode.OK));
+
+        var overview = await ReadAsync(await browser.GetAsync($"feeds/{feed}/web/0.3.0"), HttpStatusCode.OK);
+        Assert.Contains("The web chart", overview);
+        Assert.Contains($"/feeds/{feed}/web/0.3.0/dependencies", overview);
+        // The feed's chart list renders in a second request.
+        var list = System.Text.RegularExpressions.Regex.Match(await ReadAsync(await browser.GetAsync($"feeds/{feed}"), HttpStatusCode.OK), @"AhWeb\.PartialRender\('([^']+)'\)").Groups[1].Value;
+        Assert.Contains($"/feeds/{feed}/web/0.3.0", await ReadAsync(await browser.GetAsync($"feeds/{feed}?__AhPartialRender={list}"), HttpStatusCode.OK));
+
+        // With the server's address set, the image of this server links to its tag page.
+        var baseUrl = ProGetConfig.Web.BaseUrl;
+        ProGetConfig.Web.BaseUrl = app.BaseAddress.ToString();
+        try
+        {
+            var images = await ReadAsync(await browser.GetAsync($"feeds/{feed}/web/0.3.0/dependencies"), HttpStatusCode.OK);
+            Assert.Contains("Associated Container Images", images);
+            Assert.Matches($"<a href=\"/containers/tags/{docker}/web/app/1.0.0/overview\">127.0.0.1:{app.Port}/{docker}/web/app</a></td><td>1.0.0</td>", images);
+            Assert.Contains("<td>nginx</td><td>1.25</td>", images);
+            // The vulnerabilities tab lists the same images: the feed's one is known but not scanned.
+            var vulnerabilities = await ReadAsync(await browser.GetAsync($"feeds/{feed}/web/0.3.0/vulnerabilities"), HttpStatusCode.OK);
+            Assert.Contains($"Layer scanning not enabled on {docker} feed", vulnerabilities);
+            Assert.Contains("Images Unknown", vulnerabilities);
+        }
+        finally
+        {
+            ProGetConfig.Web.BaseUrl = baseUrl;
+        }
+    }
+
     private async Task<string> PushImageAsync(string repository, string tag)
     {
         using var http = await this.RegistryClientAsync($"repository:{repository}:pull,push");
@@ -88,7 +142,7 @@ public sealed partial class DockerHelmTests
         string[] pages =
         [
             .. new[] { "overview", "images", "tags" }.Select(p => $"containers/repositories/{feed}/web/app/{p}"),
-            .. new[] { "overview", "layers", "metadata", "history", "packages" }.Select(p => $"containers/tags/{feed}/web/app/1.0.0/{p}"),
+            .. new[] { "overview", "layers", "metadata", "history", "packages", "vulnerabilities" }.Select(p => $"containers/tags/{feed}/web/app/1.0.0/{p}"),
         ];
         var failed = new List<string>();
         foreach (var page in pages)
@@ -215,5 +269,142 @@ public sealed partial class DockerHelmTests
         }
         using var saved = DockerFeed.GetDockerFeed(feedId)!;
         Assert.Equal((false, true, true, true), (saved.FeedConfig.UseCommonBlobStorage, saved.FeedConfig.BlockExternalLayers, saved.FeedConfig.EnableLayerScanning, saved.FeedConfig.EnableStrictVersioning));
+    }
+
+    // --- Background: upload clean-up runner and the garbage collection scheduled task ---
+
+    private static async Task ExecuteAsync(string sql, params object[] values)
+    {
+        await using var connection = new Npgsql.NpgsqlConnection(SharedConfig.PostgresConnectionString);
+        await connection.OpenAsync();
+        await using var command = new Npgsql.NpgsqlCommand(sql, connection);
+        foreach (var value in values)
+            command.Parameters.Add(new Npgsql.NpgsqlParameter { Value = value });
+        await command.ExecuteNonQueryAsync();
+    }
+
+    [Fact]
+    public async Task UploadCleanupRunnerDeletesOnlyStaleUploads()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        using var http = await this.RegistryClientAsync($"repository:{feed}/up/app:push");
+        var stale = (await http.PostAsync($"v2/{feed}/up/app/blobs/uploads/", new ByteArrayContent([1, 2]))).Headers.Location!.ToString();
+        var fresh = (await http.PostAsync($"v2/{feed}/up/app/blobs/uploads/", new ByteArrayContent([3, 4]))).Headers.Location!.ToString();
+        var staleId = stale[(stale.LastIndexOf('/') + 1)..];
+        // Its last chunk came three hours ago.
+        await ExecuteAsync("UPDATE \"DockerBlobUploads\" SET \"LatestChunkReceived_Date\" = now() - interval '3 hours' WHERE \"Upload_Id\" = $1", staleId);
+
+        await ServiceTests.RunServiceAsync(async () => (await DB.DockerBlobs_GetUploadsAsync(feedId)).All(u => u.Upload_Id != staleId), "Docker Upload Cleanup");
+
+        Assert.Equal(fresh[(fresh.LastIndexOf('/') + 1)..], Assert.Single(DB.DockerBlobs_GetUploads(feedId)).Upload_Id);
+        // The client's next chunk of the stale upload is refused; the fresh one goes on.
+        Assert.Contains("BLOB_UPLOAD_UNKNOWN", await ReadAsync(await http.PatchAsync(stale, new ByteArrayContent([5])), HttpStatusCode.BadRequest));
+        await ReadAsync(await http.PatchAsync(fresh, new ByteArrayContent([5])), HttpStatusCode.Accepted);
+    }
+
+    [Fact]
+    public async Task GarbageCollectionTaskRunsFromTheScheduledTasksPage()
+    {
+        // The system-wide task collects the common blob storage, which every feed's images root.
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { UseCommonBlobStorage = true });
+        await PushImageAsync(feed + "/gct/app", "1.0.0");
+        using (var http = await this.RegistryClientAsync($"repository:{feed}/gct/app:push"))
+            await PushBlobMonolithicAsync(http, feed + "/gct/app", [8, 8, 8]);
+        using var browser = await app.SignInAsync();
+
+        await ServiceTests.RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.ScheduledTaskType_Code == "DockerGarbageCollection"), "Scheduled Job Dispatch");
+        var task = Assert.Single(await DB.ScheduledTasks_GetScheduledTasksAsync(), t => t.ScheduledTaskType_Code == "DockerGarbageCollection");
+        Assert.Null(task.Feed_Id);
+        var url = "administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id;
+        var started = await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK), "Yes, Run Task"), "click")), HttpStatusCode.OK);
+        var executionId = int.Parse(System.Text.RegularExpressions.Regex.Match(started, @"ExecutionId=(\d+)").Groups[1].Value);
+
+        await ServiceTests.RunServiceAsync(async () => (await DB.Executions_GetExecutionAsync(executionId)).ExecutionRunState_Code == "C", "Execution Dispatch");
+
+        var execution = await DB.Executions_GetExecutionAsync(executionId);
+        Assert.Equal(("S", (int?)task.ScheduledTask_Id), (execution.ExecutionStatus_Code, execution.ScheduledTask_Id));
+        var log = await ServiceTests.GetPageAsync(browser, $"executions/logs?executionId={executionId}&level=0");
+        Assert.True(log.Contains($"Deleting blob {Digest([8, 8, 8])}"), log);
+        var image = DB.DockerImages_GetImage(feedId, "gct/app", "1.0.0");
+        Assert.Equal(new[] { image.ContainerConfigBlob_Digest, Assert.Single(DB.DockerImages_GetImageLayers(image.DockerImage_Id)).Blob_Digest }.Order(), DB.DockerBlobs_GetBlobs(null).Where(b => b.Feed_Id == null).Select(b => b.Blob_Digest).Order());
+        using var dockerFeed = DockerFeed.GetDockerFeed(feedId)!;
+        Assert.False(await dockerFeed.HasBlobAsync(DockerDigest.Parse(Digest([8, 8, 8]))));
+    }
+
+    // --- Page postbacks: bulk edit of the containers list, manual download records, tag promotion ---
+
+    [Fact]
+    public async Task BulkEditPromotesAndDeletesTheSelectedImages()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (_, targetId) = CreateFeed("Docker", new DockerFeedConfig());
+        var first = await PushImageAsync(feed + "/bulk/app", "1.0.0");
+        var second = await PushImageAsync(feed + "/bulk/app", "2.0.0");
+        using var browser = await app.SignInAsync();
+
+        // In bulk edit mode each row of the list carries a checkbox whose value is what the dialogs get.
+        var rows = string.Concat(JsonSerializer.Deserialize<string[]>(await ReadAsync(await browser.PostAsync($"containers?FeedId={feedId}&BulkEdit=True&__AhCallback=containers",
+            LicensedWebApplication.PageForm("", "ahTable", ("__AhEventArgument", """{"skip":0,"take":25,"orderBy":"Date","descending":true}"""))), HttpStatusCode.OK))!);
+        string Selected(string tag) => System.Text.RegularExpressions.Regex.Match(rows, $"<input [^>]*value=\"([^\"]*:{tag})\"").Groups[1].Value;
+
+        // The promote dialog first posts the selection itself, then the chosen feed.
+        var dialog = await ReadAsync(await browser.PostAsync("containers/bulk-promote", LicensedWebApplication.PageForm("", "", ("ids", Selected("1.0.0")))), HttpStatusCode.OK);
+        Assert.Contains("1 Docker images", dialog);
+        await ReadAsync(await browser.PostAsync("containers/bulk-promote", LicensedWebApplication.PageForm(ButtonId(dialog, "Promote Images"), "click",
+            ("ids", Selected("1.0.0")), (Name(dialog, "<select[^>]*>"), targetId.ToString()))), HttpStatusCode.OK);
+        Assert.Equal(first, DB.DockerImages_GetImage(targetId, "bulk/app", "1.0.0").Image_Digest);
+
+        var delete = await ReadAsync(await browser.GetAsync("containers/bulk-delete"), HttpStatusCode.OK);
+        await ReadAsync(await browser.PostAsync("containers/bulk-delete", LicensedWebApplication.PageForm(ButtonId(delete, "Delete Images"), "click", ("ids", Selected("2.0.0") + ","))), HttpStatusCode.OK);
+        Assert.Equal([first], DB.DockerImages_GetImages(feedId, "bulk/app").Select(i => i.Image_Digest));
+        Assert.Equal(["1.0.0"], DB.DockerImages_GetTags(feedId, "bulk/app").Select(t => t.Tag_Name));
+    }
+
+    [Fact]
+    public async Task ManualDownloadRecordAndTagPromotionPages()
+    {
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { FeedFeatures = FeedFeatures.PackageDownloadStatistics });
+        var (target, targetId) = CreateFeed("Docker", new DockerFeedConfig());
+        var digest = await PushImageAsync(feed + "/manual/app", "1.0.0");
+        var repositoryId = DB.DockerImages_GetRepositoryByName(feedId, "manual/app").DockerRepository_Id;
+        using var browser = await app.SignInAsync();
+
+        var url = $"containers/add-download?FeedId={feedId}&RepositoryName=manual/app&Tag=1.0.0";
+        var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Add Manual Download"), "click",
+            ("ah1", "tester"), ("ah2", "127.0.0.5"), ("ah3", "curl/8.0"))), HttpStatusCode.OK);
+        Assert.Contains("tester at 127.0.0.5", await ReadAsync(await browser.GetAsync($"containers/tags/{feed}/manual/app/1.0.0/usage"), HttpStatusCode.OK));
+
+        url = $"docker-pages/tags/promote?RepositoryId={repositoryId}&Tag=1.0.0";
+        html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        var promoted = await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Promote"), "click",
+            (Name(html, "<select[^>]*>"), targetId.ToString()), (Name(html, "<textarea[^>]*>"), "release"))), HttpStatusCode.OK);
+        Assert.DoesNotContain("An error occurred", promoted);
+        Assert.Equal(digest, DB.DockerImages_GetImage(targetId, "manual/app", "1.0.0").Image_Digest);
+        Assert.Equal(digest, DB.DockerImages_GetImage(feedId, "manual/app", "1.0.0").Image_Digest);
+    }
+
+    [Fact]
+    public async Task PromotionFollowsTheFeedsPipelineAndStopsWhereItIsTurnedOff()
+    {
+        var (_, otherId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (_, pipelineId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { PromoteToFeedId = pipelineId });
+        var (closed, closedId) = CreateFeed("Docker", new DockerFeedConfig { PromoteToFeedId = -1 });
+        var digest = await PushImageAsync(feed + "/pipe/app", "1.0.0");
+        await PushImageAsync(closed + "/pipe/app", "1.0.0");
+        using var browser = await app.SignInAsync();
+
+        // The feed's pipeline target wins over a feed posted in the (hidden) list.
+        var url = $"docker-pages/tags/promote?RepositoryId={DB.DockerImages_GetRepositoryByName(feedId, "pipe/app").DockerRepository_Id}&Tag=1.0.0";
+        var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
+        await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Promote"), "click", (Name(html, "<select[^>]*>"), otherId.ToString()))), HttpStatusCode.OK);
+        Assert.Equal(digest, DB.DockerImages_GetImage(pipelineId, "pipe/app", "1.0.0").Image_Digest);
+        Assert.Null(DB.DockerImages_GetImage(otherId, "pipe/app", "1.0.0"));
+
+        // A feed that turned promotion off refuses the bulk dialog.
+        var image = DB.DockerImages_GetImage(closedId, "pipe/app", "1.0.0");
+        var dialog = await ReadAsync(await browser.PostAsync("containers/bulk-promote", LicensedWebApplication.PageForm("", "", ("ids", $"{closedId}:{image.DockerImage_Id}:1.0.0"))), HttpStatusCode.OK);
+        Assert.Contains("This image registry has disabled package promotion.", dialog);
     }
 }
