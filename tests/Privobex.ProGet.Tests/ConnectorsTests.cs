@@ -126,6 +126,21 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     }
 
     [Fact]
+    public async Task BlockDownloadsOnlyShowsTheFilteredPackageButRefusesItsDownload()
+    {
+        var (source, _) = await CreateFeedWithPackageAsync("lib-secret", "1.0.0");
+        var (feed, feedId) = CreateFeed();
+        var config = new ConnectorConfig { UserName = "Admin", Password = "Admin", DenyFilter = ["lib-*"], FilterMode = ConnectorFilterMode.PreventDownloadsOnly };
+        DB.Feeds_AddFeedConnector(feedId, DB.Connectors_CreateOrUpdateConnector("Universal", "to-" + source, this.RemoteUrl(source), config.ToXml()).GetValueOrDefault());
+        using var http = await this.app.SignInAsync();
+        using var client = this.Client();
+
+        var page = await GetPageAsync(http, $"feeds/{feed}");
+        Assert.Contains("lib-secret", await GetPageAsync(http, $"feeds/{feed}?__AhPartialRender=" + Regex.Match(page, @"AhWeb\.PartialRender\('(\w+)'\)").Groups[1].Value));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"upack/{feed}/download/lib-secret/1.0.0")).StatusCode);
+    }
+
+    [Fact]
     public async Task BulkEditReplacesTheFilterRules()
     {
         var (source, _) = CreateFeed();
@@ -212,6 +227,30 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         var download = await client.GetAsync($"nuget/{feed}/v3/flatcontainer/remote.lib/2.0.0/remote.lib.2.0.0.nupkg");
         await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, download);
         Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "Remote.Lib").Cached_Indicator);
+    }
+
+    [Fact]
+    public async Task NuGetV2ConnectorListsSearchesAndDownloads()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.NuGet);
+        using var client = this.Client();
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, source + "/", NuGetFeedTests.Nupkg("Remote.Old", "1.0.0"), "Admin:Admin"));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, source + "/", NuGetFeedTests.Nupkg("Remote.Old", "2.0.0"), "Admin:Admin"));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, feed + "/", NuGetFeedTests.Nupkg("Own.Old", "1.0.0"), "Admin:Admin"));
+        this.CreateConnector(FeedTypes.NuGet, $"nuget/{source}/", feedId);
+
+        var all = await FeedRequests.GetTextAsync(client, $"nuget/{feed}/Packages()?$filter=IsLatestVersion&$top=30");
+        Assert.Equal(["Own.Old", "Remote.Old"], Regex.Matches(all, "<title type=\"text\">([^<]+)</title><summary").Select(m => m.Groups[1].Value).Order());
+        var search = await FeedRequests.GetTextAsync(client, $"nuget/{feed}/Search()?$filter=IsLatestVersion&searchTerm='remote'&targetFramework=''&includePrerelease=false&$skip=0&$top=30");
+        Assert.Equal(["2.0.0"], Regex.Matches(search, "<d:Version>([^<]+)</d:Version>").Select(m => m.Groups[1].Value));
+        var byId = await FeedRequests.GetTextAsync(client, $"nuget/{feed}/FindPackagesById()?id='Remote.Old'&semVerLevel=2.0.0");
+        Assert.Equal(["1.0.0", "2.0.0"], Regex.Matches(byId, "<d:Version>([^<]+)</d:Version>").Select(m => m.Groups[1].Value).Order());
+
+        var download = await client.GetAsync($"nuget/{feed}/package/Remote.Old/1.0.0");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, download);
+        using (var zip = new ZipArchive(await download.Content.ReadAsStreamAsync()))
+            Assert.Contains("<version>1.0.0</version>", new StreamReader(zip.GetEntry("Remote.Old.nuspec")!.Open()).ReadToEnd());
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "Remote.Old").Cached_Indicator);
     }
 
     [Fact]

@@ -374,10 +374,10 @@ public abstract class Connector : ILogSink, IProGetLogContext
         var usage = this.feed?.ConnectorFilterUsage ?? ConnectorFilterUsage.ApiRequest;
         var mode = this.Config.FilterMode;
 
-        // Filtering is skipped for API requests when the connector only prevents downloads, and on
+        // Filtering is skipped on the browse page when the connector only prevents downloads, and on
         // the package details page for both of these modes. The filters apply in every other
         // combination.
-        if (usage == ConnectorFilterUsage.ApiRequest && mode == ConnectorFilterMode.PreventDownloadsOnly)
+        if (usage == ConnectorFilterUsage.BrowseFeedPage && mode == ConnectorFilterMode.PreventDownloadsOnly)
             return true;
             
         if (usage == ConnectorFilterUsage.PackageDetailsPage && mode == ConnectorFilterMode.PreventDownloadsOnly)
