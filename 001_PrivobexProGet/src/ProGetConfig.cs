@@ -394,6 +394,20 @@ public static partial class ProGetConfig
             set => WriteValue(value);
         }
 
+        [Undisclosed, DefaultValue("https://feeds.dev.azure.com/")]
+        public static string? AzureDevOpsFeeds
+        {
+            get => AH.CoalesceString(ReadValue(), "https://feeds.dev.azure.com/");
+            set => WriteValue(value);
+        }
+
+        [Undisclosed, DefaultValue("https://pkgs.dev.azure.com/")]
+        public static string? AzureDevOpsPackages
+        {
+            get => AH.CoalesceString(ReadValue(), "https://pkgs.dev.azure.com/");
+            set => WriteValue(value);
+        }
+
         private static string? ReadValue([CallerMemberName] string? key = null)
         {
             ArgumentNullException.ThrowIfNull(key);

@@ -3,6 +3,7 @@ using System.Text.RegularExpressions;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.FeedImporters;
 using Privobex.ProGet.FeedImporters.Artifactory;
+using Privobex.ProGet.FeedImporters.Azure;
 using Privobex.ProGet.FeedImporters.ProGet;
 using Privobex.ProGet.FeedImporters.Sona;
 using Privobex.ProGet.Feeds;
@@ -12,7 +13,7 @@ namespace Privobex.ProGet.Tests;
 
 /// <summary>
 /// Feed importers: the importer from another server of this product imports a feed's packages
-/// from a second feed of the running server; the Artifactory and Sonatype importers import from
+/// from a second feed of the running server; the Artifactory, Azure DevOps and Sonatype importers import from
 /// stand-in servers (stubs/FeedImportServers) into a NuGet feed.
 /// </summary>
 [Collection("shared configuration")]
@@ -80,6 +81,31 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         await ImportAsync(service, feedId, new SonaImportOptions { RepositoryName = "nuget-hosted" }, "Sonatype Nexus Feed Import");
         Assert.Equal(["Nx.One 1.0.0", "Nx.Two 2.0.0"], DB.FeedPackageVersions_GetPackageVersions(feedId).Select(v => v.Package_Name + " " + v.Package_Version).Order());
         Assert.Contains("/service/rest/v1/components?repository=nuget-hosted&continuationToken=1", nexus.Requests);
+    }
+
+    [Fact]
+    public async Task AzureDevOpsImporterImportsTheFeedsPackages()
+    {
+        // A stand-in Azure DevOps organization with one project feed: a package with a version of
+        // its own and one cached from an upstream source, and a package only cached from upstream.
+        using var azure = new FeedImportServers.AzureDevOpsServer("acme", "token", new FeedImportServers.AzureDevOpsServer.Feed("nuget-feed", "Tools",
+            [("Az.Pkg", "1.0.0", false, Nupkg("Az.Pkg", "1.0.0")), ("Az.Pkg", "1.1.0", true, Nupkg("Az.Pkg", "1.1.0")), ("Az.Upstream", "3.0.0", true, Nupkg("Az.Upstream", "3.0.0"))]));
+        ProGetConfig.ServiceUrls.AzureDevOpsFeeds = azure.FeedsUrl;
+        ProGetConfig.ServiceUrls.AzureDevOpsPackages = azure.PackagesUrl;
+        var name = "imz" + Guid.NewGuid().ToString("N")[..8];
+        var feedId = Feed.CreateNewFeed(name, "NuGet", new FeedConfig());
+        FeedCache.Invalidate();
+
+        var service = new AzureImportService { ServiceUrl = "acme", APIKey = "token" };
+        Assert.True((await service.ValidateAsync()).IsValid);
+        Assert.False((await new AzureImportService { ServiceUrl = "acme", APIKey = "wrong" }.ValidateAsync()).IsValid);
+        // The feed as the importer page's feed list offers it.
+        var remote = Assert.Single(await service.GetFeedsAsync().ToListAsync());
+        Assert.Equal(new AzureImportService.AzureArtifactFeed("nuget-feed", "id-nuget-feed", "Tools", "id-Tools"), remote);
+        await ImportAsync(service, feedId, new AzureImportOptions { FeedId = remote.AzureFeedId, FeedName = remote.AzureFeedName, Project = remote.AzureProjectName, ProjectId = remote.AzureProjectId }, "Azure Artifacts Feed Import");
+        // A package with a version of its own comes with all its versions; one only cached from upstream is left.
+        Assert.Equal(["Az.Pkg 1.0.0", "Az.Pkg 1.1.0"], DB.FeedPackageVersions_GetPackageVersions(feedId).Select(v => v.Package_Name + " " + v.Package_Version).Order());
+        Assert.Contains("/pkgs/acme/Tools/_apis/packaging/feeds/id-nuget-feed/nuget/packages/Az.Pkg/versions/1.1.0/content?api-version=6.0-preview.1", azure.Requests);
     }
 
     private static byte[] Nupkg(string id, string version)

@@ -43,10 +43,11 @@ public sealed class AzureImportService : FeedImportService
     public override string FeedTypeName => "feed";
 
     /// <summary>
-    /// ServiceUrl holds only the organization name, which is added after the host.
+    /// ServiceUrl holds only the organization name, which is added after the host (the
+    /// ServiceUrls settings, Azure DevOps's hosts by default).
     /// </summary>
-    private string BaseUrl => "https://feeds.dev.azure.com/" + this.ServiceUrl;
-    private string PackagesBaseUrl => "https://pkgs.dev.azure.com/" + this.ServiceUrl;
+    private string BaseUrl => ProGetConfig.ServiceUrls.AzureDevOpsFeeds + this.ServiceUrl;
+    private string PackagesBaseUrl => ProGetConfig.ServiceUrls.AzureDevOpsPackages + this.ServiceUrl;
 
     public override RichDescription GetServiceDescription() =>
         new RichDescription("Azure Artifacts (", new Hilite(this.ServiceUrl), ")");
