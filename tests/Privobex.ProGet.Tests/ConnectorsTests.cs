@@ -310,7 +310,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     }
 
     [Fact]
-    public async Task CranConnectorStoresTheRemoteIndexFile()
+    public async Task CranConnectorStoresAndRecordsTheRemoteIndexFile()
     {
         var (source, feed, feedId) = CreateFeedPair(FeedTypes.Cran);
         using var client = this.Client();
@@ -321,6 +321,14 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Contains("Package: acmer", await FeedRequests.GetTextAsync(client, $"cran/{feed}/src/contrib/PACKAGES"));
         Assert.Equal(package, await client.GetByteArrayAsync($"cran/{feed}/src/contrib/acmer_1.0.2.tar.gz"));
         Assert.True(File.Exists(CachedIndexFileMan.GetIndexFilePath(connectorId)));
+
+        // The update recorded this server's index file, unlocked once done, with its last status.
+        var row = Assert.Single(DB.ConnectorIndexFiles_GetConnectorIndexFiles(), r => r.Connector_Id == connectorId);
+        Assert.Equal((false, "Updating src/contrib index"), ((bool)row.Locked_Indicator, row.LastStatus_Text));
+        using var http = await this.app.SignInAsync();
+        var name = DB.Connectors_GetConnector(connectorId).Connector_Name;
+        Assert.Contains($"{name} ({Environment.MachineName}) Updating src/contrib index", Text(await GetPageAsync(http, "connectors/index-files")));
+        Assert.Contains("The local index was last updated", await GetPageAsync(http, $"connector/connector?ConnectorId={connectorId}"));
     }
 
     // health and cache

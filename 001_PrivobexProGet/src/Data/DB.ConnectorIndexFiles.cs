@@ -29,6 +29,13 @@ partial class DB
     public static void ConnectorIndexFiles_PurgeUnknownNodes()
         => Context.Default.ConnectorIndexFiles_PurgeUnknownNodes();
 
+    /// <summary>
+    /// Records the machine's index file of the connector as updated now, locked or not; a null
+    /// status text keeps the last one.
+    /// </summary>
+    public static void ConnectorIndexFiles_UpdateStatus(int? Connector_Id, string Machine_Name, string? LastStatus_Text, YNIndicator Locked_Indicator)
+        => Context.Default.ConnectorIndexFiles_UpdateStatus(Connector_Id, Machine_Name, LastStatus_Text, Locked_Indicator);
+
     public static Task ConnectorIndexFiles_PurgeUnknownNodesAsync()
         => Context.Default.ConnectorIndexFiles_PurgeUnknownNodesAsync();
 
@@ -62,6 +69,10 @@ partial class DB
         {
             return this.ExecuteNonQueryAsync("ConnectorIndexFiles_PurgeUnknownNodes", ArgFactory.ConnectorIndexFiles_PurgeUnknownNodes());
         }
+        public void ConnectorIndexFiles_UpdateStatus(int? Connector_Id, string Machine_Name, string? LastStatus_Text, YNIndicator Locked_Indicator)
+        {
+            this.ExecuteNonQuery("ConnectorIndexFiles_UpdateStatus", ArgFactory.ConnectorIndexFiles_UpdateStatus(Connector_Id, Machine_Name, LastStatus_Text, Locked_Indicator));
+        }
 
         private static partial class ArgFactory
         {
@@ -94,6 +105,20 @@ partial class DB
             public static GenericDbParameter[] ConnectorIndexFiles_PurgeUnknownNodes()
             {
                 return System.Array.Empty<GenericDbParameter>();
+            }
+            public static GenericDbParameter[] ConnectorIndexFiles_UpdateStatus(
+                int? Connector_Id,
+                string Machine_Name,
+                string? LastStatus_Text,
+                YNIndicator Locked_Indicator)
+            {
+                return new GenericDbParameter[]
+                {
+                    new GenericDbParameter("@Connector_Id", DbType.Int32, -1, ParameterDirection.Input, Connector_Id),
+                    new GenericDbParameter("@Machine_Name", DbType.String, -1, ParameterDirection.Input, Machine_Name),
+                    new GenericDbParameter("@LastStatus_Text", DbType.String, -1, ParameterDirection.Input, LastStatus_Text),
+                    new GenericDbParameter("@Locked_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, Locked_Indicator),
+                };
             }
         }
     }

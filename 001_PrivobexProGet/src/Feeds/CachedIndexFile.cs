@@ -1,6 +1,6 @@
 using System.Data;
 using System.Data.SQLite;
-using Privobex.Diagnostics;
+using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.Feeds;
 
@@ -78,8 +78,9 @@ public abstract class CachedIndexFile : IDisposable
             transaction.Rollback();
 
         transaction.Dispose();
+        this.WriteStatus(null);
     }
-    public void UpdateStatus(string statusText) => this.Connector.LogDebug(statusText);
+    public void UpdateStatus(string statusText) => this.WriteStatus(statusText);
     /// <summary>
     /// Compacts the file; runs outside an update.
     /// </summary>
@@ -91,8 +92,16 @@ public abstract class CachedIndexFile : IDisposable
 
     public void Dispose()
     {
-        this.updateTransaction?.Dispose();
+        // An update left unfinished (one that threw) ends without its changes.
+        if (this.LockTaken)
+            this.ReleaseExclusiveLock(false);
         this.Connection.Dispose();
         GC.SuppressFinalize(this);
     }
+
+    /// <summary>
+    /// This server's ConnectorIndexFiles row of the connector: locked while an update holds the
+    /// lock, updated now; a null status text keeps the last one.
+    /// </summary>
+    private void WriteStatus(string? statusText) => DB.ConnectorIndexFiles_UpdateStatus(this.Connector.ConnectorId, Environment.MachineName, statusText, this.LockTaken);
 }
