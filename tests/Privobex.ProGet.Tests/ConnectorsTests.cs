@@ -331,6 +331,32 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Contains("The local index was last updated", await GetPageAsync(http, $"connector/connector?ConnectorId={connectorId}"));
     }
 
+    [Fact]
+    public async Task IndexFileRunnerUpdatesEachConnectorByItsOwnLastUpdate()
+    {
+        using var client = this.Client();
+        var connectorIds = new List<int>();
+        foreach (var name in new[] { "first", "second" })
+        {
+            var (source, _, feedId) = CreateFeedPair(FeedTypes.Cran);
+            await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"cran/{source}/", new ByteArrayContent(CondaCranTests.SourcePackage(name, "1.0.0"))));
+            var config = new ConnectorConfig { UserName = "Admin", Password = "Admin", IndexPollRate = 60 };
+            var connectorId = DB.Connectors_CreateOrUpdateConnector(FeedTypes.Cran, "to-" + source, new Uri(this.app.BaseAddress, $"cran/{source}").ToString(), config.ToXml()).GetValueOrDefault();
+            DB.Feeds_AddFeedConnector(feedId, connectorId);
+            connectorIds.Add(connectorId);
+        }
+        // The first connector's index was just updated; the second's never was, and the runner updates it.
+        await ((ILocalIndexFileConnector)Connector.GetConnector(DB.Connectors_GetConnector(connectorIds[0]))).UpdateIndexAsync(CancellationToken.None);
+        var first = Assert.Single(DB.ConnectorIndexFiles_GetConnectorIndexFiles(), r => r.Connector_Id == connectorIds[0]).Updated_Date;
+
+        await RunAsync(new Service.TaskRunners.IndexFileUpdateTaskRunner());
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!DB.ConnectorIndexFiles_GetConnectorIndexFiles().Any(r => r.Connector_Id == connectorIds[1] && !r.Locked_Indicator) && DateTime.UtcNow < deadline)
+            await Task.Delay(100);
+        Assert.True(File.Exists(CachedIndexFileMan.GetIndexFilePath(connectorIds[1])));
+        Assert.Equal(first, Assert.Single(DB.ConnectorIndexFiles_GetConnectorIndexFiles(), r => r.Connector_Id == connectorIds[0]).Updated_Date);
+    }
+
     // health and cache
 
     [Fact]
@@ -352,11 +378,11 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Contains($"upack/{source}/packages", await GetPageAsync(http, $"connectors/metadata-cache?ConnectorId={connectorId}"));
 
         // A fresh response stays; once the cache is turned off the runner purges every response.
-        await RunCacheCheckAsync();
+        await RunAsync(new Service.TaskRunners.ConnectorCacheCheckRunner());
         Assert.Single(DB.Connectors_GetCachedResponses(connectorId));
         await PostButtonAsync(http, url, "Save", page);
         Assert.False(ConnectorConfig.FromXml(DB.Connectors_GetConnector(connectorId).ConnectorConfiguration_Xml).MetadataCacheEnabled);
-        await RunCacheCheckAsync();
+        await RunAsync(new Service.TaskRunners.ConnectorCacheCheckRunner());
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (DB.Connectors_GetCachedResponses(connectorId).Count > 0 && DateTime.UtcNow < deadline)
             await Task.Delay(100);
@@ -388,9 +414,8 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     /// <summary>
     /// One run of the runner as the service's task runner manager makes it; its subtasks run on.
     /// </summary>
-    private static Task RunCacheCheckAsync()
+    private static Task RunAsync(Privobex.TaskRunner runner)
     {
-        var runner = new Service.TaskRunners.ConnectorCacheCheckRunner();
         return (Task)typeof(Privobex.TaskRunner).GetMethod("RunAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(runner, [null, CancellationToken.None])!;
     }
 

@@ -33,9 +33,9 @@ internal sealed class IndexFileUpdateTaskRunner : TaskRunnerWithSubtasks<string>
 
             // IndexPollRate is in minutes; for example 90 becomes a wait of 1 hour 30 minutes.
             var waitForUpdate = new TimeSpan(0, connector.Config.IndexPollRate, 0);
-            // Uses the first index-file row for this machine, regardless of connector; with no row
-            // the connector is treated as never checked and updates now.
-            var lastChecked = DB.ConnectorIndexFiles_GetConnectorIndexFiles().FirstOrDefault(f => string.Equals(f.Machine_Name, Environment.MachineName, StringComparison.OrdinalIgnoreCase))?.Updated_Date;
+            // Uses the connector's index-file row for this machine; with no row the connector is
+            // treated as never checked and updates now.
+            var lastChecked = DB.ConnectorIndexFiles_GetConnectorIndexFiles().FirstOrDefault(f => f.Connector_Id == c.Connector_Id && string.Equals(f.Machine_Name, Environment.MachineName, StringComparison.OrdinalIgnoreCase))?.Updated_Date;
             if (lastChecked != null && DateTime.UtcNow.Subtract(lastChecked.Value) < waitForUpdate)
                 continue;
 
