@@ -9,6 +9,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Diagnostics;
 using Privobex.ProGet.Feeds;
+using Privobex.ProGet.ScheduledTasks.Maven;
 
 namespace Privobex.ProGet.Tests;
 
@@ -355,6 +356,44 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
             await Task.Delay(100);
         Assert.True(File.Exists(CachedIndexFileMan.GetIndexFilePath(connectorIds[1])));
         Assert.Equal(first, Assert.Single(DB.ConnectorIndexFiles_GetConnectorIndexFiles(), r => r.Connector_Id == connectorIds[0]).Updated_Date);
+    }
+
+    [Fact]
+    public async Task MavenConnectorDownloadsTheRemoteMavenIndex()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Maven2);
+        using var client = this.Client();
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"maven2/{source}/com/acme/indexed/1.0.0/indexed-1.0.0.jar", new ByteArrayContent("PK jar"u8.ToArray())));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"maven2/{source}/com/acme/indexed/1.0.0/indexed-1.0.0.pom", new StringContent("<project><groupId>com.acme</groupId><artifactId>indexed</artifactId><version>1.0.0</version></project>")));
+        // The remote feed's index, as its scheduled task builds it.
+        var sourceId = Feed.GetFeed(source).FeedId;
+        DB.Context.Default.ScheduledTasks_CreateScheduledTask(typeCode: "BuildMavenFeedIndex", cron: "0 0 2 * * ?", enabled: true, Feed_Id: sourceId);
+        var build = Assert.Single(DB.ScheduledTasks_GetScheduledTasks(), t => t.Feed_Id == sourceId && t.ScheduledTaskType_Code == "BuildMavenFeedIndex");
+        await RunExecutionAsync(DB.Executions_CreateExecution(DateTime.UtcNow, "T", scheduledTask_Id: build.ScheduledTask_Id, feedId: sourceId).GetValueOrDefault());
+        var connectorId = this.CreateConnector(FeedTypes.Maven2, $"maven2/{source}", feedId);
+        using var http = await this.app.SignInAsync();
+
+        var url = $"connectors/maven-index-download?ConnectorId={connectorId}";
+        var page = await GetPageAsync(http, url);
+        Assert.Contains("No local index file", page);
+        var download = Regex.Match(page, @"<a id=""(\w+)""[^>]*>\[download\]</a>").Groups[1].Value;
+        await http.PostAsync(url, LicensedWebApplication.PageForm(download, "click"));
+        var task = FullMavenConnectorIndexScheduledTask.GetOrCreateTask(DB.Connectors_GetConnector(connectorId));
+        await RunExecutionAsync(Assert.Single(DB.Executions_GetExecutions(scheduledTaskId: task.ScheduledTask_Id, executionStatuses: "P")).Execution_Id);
+        Assert.Contains("Local index file created", await GetPageAsync(http, url));
+    }
+
+    /// <summary>
+    /// An execution run as the service's dispatcher runs it; it must succeed. Returns its log.
+    /// </summary>
+    internal static async Task<string> RunExecutionAsync(int executionId)
+    {
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
+            await active.ExecuteAsync();
+        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text)));
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
+        return log;
     }
 
     // health and cache

@@ -127,12 +127,6 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         var credentialsId = DB.Credentials_CreateOrUpdateCredential("import-" + Guid.NewGuid().ToString("N")[..8], null, Persistence.SerializeToPersistedObjectXml(service), null, null).GetValueOrDefault();
         var execution = new FeedImportExecution { CredentialsId = credentialsId, FeedId = feedId, ImportOptions = options };
         var executionId = DB.Executions_CreateExecution(DateTime.UtcNow, "O", null, executionName, Persistence.SerializeToPersistedObjectXml(execution)).GetValueOrDefault();
-
-        await DB.Executions_BeginExecutionAsync(executionId);
-        using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
-            await active.ExecuteAsync();
-        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => System.Text.Encoding.UTF8.GetString(e.LogEntry_Text)));
-        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
-        return (credentialsId, log);
+        return (credentialsId, await ConnectorsTests.RunExecutionAsync(executionId));
     }
 }
