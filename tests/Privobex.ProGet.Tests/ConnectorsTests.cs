@@ -9,6 +9,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Diagnostics;
 using Privobex.ProGet.Feeds;
+using Privobex.ProGet.ScheduledTasks.Maven;
 
 namespace Privobex.ProGet.Tests;
 
@@ -126,6 +127,21 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     }
 
     [Fact]
+    public async Task BlockDownloadsOnlyShowsTheFilteredPackageButRefusesItsDownload()
+    {
+        var (source, _) = await CreateFeedWithPackageAsync("lib-secret", "1.0.0");
+        var (feed, feedId) = CreateFeed();
+        var config = new ConnectorConfig { UserName = "Admin", Password = "Admin", DenyFilter = ["lib-*"], FilterMode = ConnectorFilterMode.PreventDownloadsOnly };
+        DB.Feeds_AddFeedConnector(feedId, DB.Connectors_CreateOrUpdateConnector("Universal", "to-" + source, this.RemoteUrl(source), config.ToXml()).GetValueOrDefault());
+        using var http = await this.app.SignInAsync();
+        using var client = this.Client();
+
+        var page = await GetPageAsync(http, $"feeds/{feed}");
+        Assert.Contains("lib-secret", await GetPageAsync(http, $"feeds/{feed}?__AhPartialRender=" + Regex.Match(page, @"AhWeb\.PartialRender\('(\w+)'\)").Groups[1].Value));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"upack/{feed}/download/lib-secret/1.0.0")).StatusCode);
+    }
+
+    [Fact]
     public async Task BulkEditReplacesTheFilterRules()
     {
         var (source, _) = CreateFeed();
@@ -215,6 +231,30 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     }
 
     [Fact]
+    public async Task NuGetV2ConnectorListsSearchesAndDownloads()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.NuGet);
+        using var client = this.Client();
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, source + "/", NuGetFeedTests.Nupkg("Remote.Old", "1.0.0"), "Admin:Admin"));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, source + "/", NuGetFeedTests.Nupkg("Remote.Old", "2.0.0"), "Admin:Admin"));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await NuGetFeedTests.PushAsync(client, feed + "/", NuGetFeedTests.Nupkg("Own.Old", "1.0.0"), "Admin:Admin"));
+        this.CreateConnector(FeedTypes.NuGet, $"nuget/{source}/", feedId);
+
+        var all = await FeedRequests.GetTextAsync(client, $"nuget/{feed}/Packages()?$filter=IsLatestVersion&$top=30");
+        Assert.Equal(["Own.Old", "Remote.Old"], Regex.Matches(all, "<title type=\"text\">([^<]+)</title><summary").Select(m => m.Groups[1].Value).Order());
+        var search = await FeedRequests.GetTextAsync(client, $"nuget/{feed}/Search()?$filter=IsLatestVersion&searchTerm='remote'&targetFramework=''&includePrerelease=false&$skip=0&$top=30");
+        Assert.Equal(["2.0.0"], Regex.Matches(search, "<d:Version>([^<]+)</d:Version>").Select(m => m.Groups[1].Value));
+        var byId = await FeedRequests.GetTextAsync(client, $"nuget/{feed}/FindPackagesById()?id='Remote.Old'&semVerLevel=2.0.0");
+        Assert.Equal(["1.0.0", "2.0.0"], Regex.Matches(byId, "<d:Version>([^<]+)</d:Version>").Select(m => m.Groups[1].Value).Order());
+
+        var download = await client.GetAsync($"nuget/{feed}/package/Remote.Old/1.0.0");
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.OK, download);
+        using (var zip = new ZipArchive(await download.Content.ReadAsStreamAsync()))
+            Assert.Contains("<version>1.0.0</version>", new StreamReader(zip.GetEntry("Remote.Old.nuspec")!.Open()).ReadToEnd());
+        Assert.True(Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId), v => v.Package_Name == "Remote.Old").Cached_Indicator);
+    }
+
+    [Fact]
     public async Task NpmFeedSearchesTheRemoteAndCachesADownload()
     {
         var (source, feed, feedId) = CreateFeedPair(FeedTypes.Npm);
@@ -271,7 +311,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     }
 
     [Fact]
-    public async Task CranConnectorStoresTheRemoteIndexFile()
+    public async Task CranConnectorStoresAndRecordsTheRemoteIndexFile()
     {
         var (source, feed, feedId) = CreateFeedPair(FeedTypes.Cran);
         using var client = this.Client();
@@ -282,6 +322,78 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Contains("Package: acmer", await FeedRequests.GetTextAsync(client, $"cran/{feed}/src/contrib/PACKAGES"));
         Assert.Equal(package, await client.GetByteArrayAsync($"cran/{feed}/src/contrib/acmer_1.0.2.tar.gz"));
         Assert.True(File.Exists(CachedIndexFileMan.GetIndexFilePath(connectorId)));
+
+        // The update recorded this server's index file, unlocked once done, with its last status.
+        var row = Assert.Single(DB.ConnectorIndexFiles_GetConnectorIndexFiles(), r => r.Connector_Id == connectorId);
+        Assert.Equal((false, "Updating src/contrib index"), ((bool)row.Locked_Indicator, row.LastStatus_Text));
+        using var http = await this.app.SignInAsync();
+        var name = DB.Connectors_GetConnector(connectorId).Connector_Name;
+        Assert.Contains($"{name} ({Environment.MachineName}) Updating src/contrib index", Text(await GetPageAsync(http, "connectors/index-files")));
+        Assert.Contains("The local index was last updated", await GetPageAsync(http, $"connector/connector?ConnectorId={connectorId}"));
+    }
+
+    [Fact]
+    public async Task IndexFileRunnerUpdatesEachConnectorByItsOwnLastUpdate()
+    {
+        using var client = this.Client();
+        var connectorIds = new List<int>();
+        foreach (var name in new[] { "first", "second" })
+        {
+            var (source, _, feedId) = CreateFeedPair(FeedTypes.Cran);
+            await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"cran/{source}/", new ByteArrayContent(CondaCranTests.SourcePackage(name, "1.0.0"))));
+            var config = new ConnectorConfig { UserName = "Admin", Password = "Admin", IndexPollRate = 60 };
+            var connectorId = DB.Connectors_CreateOrUpdateConnector(FeedTypes.Cran, "to-" + source, new Uri(this.app.BaseAddress, $"cran/{source}").ToString(), config.ToXml()).GetValueOrDefault();
+            DB.Feeds_AddFeedConnector(feedId, connectorId);
+            connectorIds.Add(connectorId);
+        }
+        // The first connector's index was just updated; the second's never was, and the runner updates it.
+        await ((ILocalIndexFileConnector)Connector.GetConnector(DB.Connectors_GetConnector(connectorIds[0]))).UpdateIndexAsync(CancellationToken.None);
+        var first = Assert.Single(DB.ConnectorIndexFiles_GetConnectorIndexFiles(), r => r.Connector_Id == connectorIds[0]).Updated_Date;
+
+        await RunAsync(new Service.TaskRunners.IndexFileUpdateTaskRunner());
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!DB.ConnectorIndexFiles_GetConnectorIndexFiles().Any(r => r.Connector_Id == connectorIds[1] && !r.Locked_Indicator) && DateTime.UtcNow < deadline)
+            await Task.Delay(100);
+        Assert.True(File.Exists(CachedIndexFileMan.GetIndexFilePath(connectorIds[1])));
+        Assert.Equal(first, Assert.Single(DB.ConnectorIndexFiles_GetConnectorIndexFiles(), r => r.Connector_Id == connectorIds[0]).Updated_Date);
+    }
+
+    [Fact]
+    public async Task MavenConnectorDownloadsTheRemoteMavenIndex()
+    {
+        var (source, feed, feedId) = CreateFeedPair(FeedTypes.Maven2);
+        using var client = this.Client();
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"maven2/{source}/com/acme/indexed/1.0.0/indexed-1.0.0.jar", new ByteArrayContent("PK jar"u8.ToArray())));
+        await FeedRequests.AssertStatusAsync(HttpStatusCode.Created, await client.PutAsync($"maven2/{source}/com/acme/indexed/1.0.0/indexed-1.0.0.pom", new StringContent("<project><groupId>com.acme</groupId><artifactId>indexed</artifactId><version>1.0.0</version></project>")));
+        // The remote feed's index, as its scheduled task builds it.
+        var sourceId = Feed.GetFeed(source).FeedId;
+        DB.Context.Default.ScheduledTasks_CreateScheduledTask(typeCode: "BuildMavenFeedIndex", cron: "0 0 2 * * ?", enabled: true, Feed_Id: sourceId);
+        var build = Assert.Single(DB.ScheduledTasks_GetScheduledTasks(), t => t.Feed_Id == sourceId && t.ScheduledTaskType_Code == "BuildMavenFeedIndex");
+        await RunExecutionAsync(DB.Executions_CreateExecution(DateTime.UtcNow, "T", scheduledTask_Id: build.ScheduledTask_Id, feedId: sourceId).GetValueOrDefault());
+        var connectorId = this.CreateConnector(FeedTypes.Maven2, $"maven2/{source}", feedId);
+        using var http = await this.app.SignInAsync();
+
+        var url = $"connectors/maven-index-download?ConnectorId={connectorId}";
+        var page = await GetPageAsync(http, url);
+        Assert.Contains("No local index file", page);
+        var download = Regex.Match(page, @"<a id=""(\w+)""[^>]*>\[download\]</a>").Groups[1].Value;
+        await http.PostAsync(url, LicensedWebApplication.PageForm(download, "click"));
+        var task = FullMavenConnectorIndexScheduledTask.GetOrCreateTask(DB.Connectors_GetConnector(connectorId));
+        await RunExecutionAsync(Assert.Single(DB.Executions_GetExecutions(scheduledTaskId: task.ScheduledTask_Id, executionStatuses: "P")).Execution_Id);
+        Assert.Contains("Local index file created", await GetPageAsync(http, url));
+    }
+
+    /// <summary>
+    /// An execution run as the service's dispatcher runs it; it must succeed. Returns its log.
+    /// </summary>
+    internal static async Task<string> RunExecutionAsync(int executionId)
+    {
+        await DB.Executions_BeginExecutionAsync(executionId);
+        using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
+            await active.ExecuteAsync();
+        var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text)));
+        Assert.True(DB.Executions_GetExecution(executionId).ExecutionStatus_Code == "S", log);
+        return log;
     }
 
     // health and cache
@@ -305,11 +417,11 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         Assert.Contains($"upack/{source}/packages", await GetPageAsync(http, $"connectors/metadata-cache?ConnectorId={connectorId}"));
 
         // A fresh response stays; once the cache is turned off the runner purges every response.
-        await RunCacheCheckAsync();
+        await RunAsync(new Service.TaskRunners.ConnectorCacheCheckRunner());
         Assert.Single(DB.Connectors_GetCachedResponses(connectorId));
         await PostButtonAsync(http, url, "Save", page);
         Assert.False(ConnectorConfig.FromXml(DB.Connectors_GetConnector(connectorId).ConnectorConfiguration_Xml).MetadataCacheEnabled);
-        await RunCacheCheckAsync();
+        await RunAsync(new Service.TaskRunners.ConnectorCacheCheckRunner());
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (DB.Connectors_GetCachedResponses(connectorId).Count > 0 && DateTime.UtcNow < deadline)
             await Task.Delay(100);
@@ -341,9 +453,8 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     /// <summary>
     /// One run of the runner as the service's task runner manager makes it; its subtasks run on.
     /// </summary>
-    private static Task RunCacheCheckAsync()
+    private static Task RunAsync(Privobex.TaskRunner runner)
     {
-        var runner = new Service.TaskRunners.ConnectorCacheCheckRunner();
         return (Task)typeof(Privobex.TaskRunner).GetMethod("RunAsync", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.Invoke(runner, [null, CancellationToken.None])!;
     }
 
