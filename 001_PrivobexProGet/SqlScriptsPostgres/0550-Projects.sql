@@ -213,7 +213,8 @@ CREATE OR REPLACE PROCEDURE "Projects_CreateOrUpdateBuild"("Project_Id" integer 
 LANGUAGE plpgsql
 AS $$
 BEGIN
-    IF "Projects_CreateOrUpdateBuild"."ProjectBuild_Id" IS NULL THEN
+    -- A new build comes with no id, or with 0 from /api/sca/builds (an id no build has).
+    IF NOT EXISTS (SELECT 1 FROM "ProjectBuilds" B WHERE B."ProjectBuild_Id" = "Projects_CreateOrUpdateBuild"."ProjectBuild_Id") THEN
         INSERT INTO "ProjectBuilds" ("Build_Number", "BuildStatus_Code", "Created_Date", "LastAnalyzed_Date", "LastAnalyzed_Result_Code", "Project_Id",
                                      "ProjectBuild_Configuration", "ProjectBuildStage_Name", "Release_Number", "Updated_Date", "Vulnerability_Count")
         VALUES ("Projects_CreateOrUpdateBuild"."Build_Number", coalesce("Projects_CreateOrUpdateBuild"."BuildStatus_Code", 'A'), now(),

@@ -205,6 +205,47 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("api/sca/projects?name=api-app")).StatusCode);
     }
 
+    // --- /api/sca releases (the older API's name for builds): create, list, get, its SBOM, analysis ---
+
+    [Fact]
+    public async Task OlderApiReleaseIsCreatedListedAnalyzedAndItsSbomExported()
+    {
+        var sca = this.KeyClient(sbomApi: true, sbomUpload: true);
+        Assert.True((await sca.PostAsync("api/sca/projects", new StringContent("""{"name":"rel-app"}""", Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+        var created = await sca.PostAsync("api/sca/releases", new StringContent("""{"project":"rel-app","version":"3.0.0","url":"https://ci.invalid/3","active":true}""", Encoding.UTF8, "application/json"));
+        Assert.True(created.StatusCode == HttpStatusCode.Created, await created.Content.ReadAsStringAsync());
+        Assert.Equal("3.0.0", (string?)JsonNode.Parse(await created.Content.ReadAsStringAsync())!["version"]);
+
+        var listed = Assert.Single(JsonNode.Parse(await sca.GetStringAsync("api/sca/releases?project=rel-app"))!.AsArray())!;
+        Assert.Equal(("3.0.0", true, "https://ci.invalid/3"), ((string?)listed["version"], (bool)listed["active"]!, (string?)listed["url"]));
+
+        // Its SBOM, imported for the same project and version.
+        var sbom = """{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"rel-app","version":"3.0.0"}},"components":[{"type":"library","name":"left-pad","version":"1.3.0","purl":"pkg:npm/left-pad@1.3.0"}]}""";
+        var imported = await sca.PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"));
+        Assert.True(imported.IsSuccessStatusCode, await imported.Content.ReadAsStringAsync());
+        var release = JsonNode.Parse(await sca.GetStringAsync("api/sca/releases?project=rel-app&version=3.0.0"))!;
+        Assert.Equal("pkg:npm/left-pad@1.3.0", (string?)Assert.Single(release["packages"]!.AsArray())!["purl"]);
+
+        var analyzed = await sca.PostAsync("api/sca/analyze-release?project=rel-app&version=3.0.0", null);
+        Assert.True(analyzed.IsSuccessStatusCode, await analyzed.Content.ReadAsStringAsync());
+        var project = (await DB.Projects_GetProjectAsync(null, "rel-app"))!;
+        Assert.NotNull(DB.Projects_GetBuildByProject(project.Project_Id, "3.0.0")!.LastAnalyzed_Date);
+
+        var exported = JsonNode.Parse(await sca.GetStringAsync("api/sca/export?project=rel-app&version=3.0.0&format=json"))!;
+        Assert.Equal("pkg:npm/left-pad@1.3.0", (string?)Assert.Single(exported["components"]!.AsArray())!["purl"]);
+    }
+
+    [Fact]
+    public async Task OlderApiReleaseOfAnUnknownProjectOrWithoutOneIsRefused()
+    {
+        var sca = this.KeyClient(sbomApi: true);
+        var unknown = await sca.PostAsync("api/sca/releases", new StringContent("""{"project":"no-such-app","version":"1.0"}""", Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        Assert.Contains("Invalid project name.", await unknown.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, (await sca.GetAsync("api/sca/releases")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await sca.GetAsync("api/sca/releases?project=no-such-app")).StatusCode);
+    }
+
     // --- Vulnerabilities: a database file made with the LilDb writer, taken as a downloaded one ---
 
     [Fact]

@@ -6,10 +6,22 @@ public static class SDK
 {
     public static string ProductName => PrivobexLib.ApplicationName;
     public static Version ProductVersion => PrivobexLib.ApplicationVersion;
+    private static string? baseUrl;
+
     /// <summary>
-    /// The product's public URL, set by the host; null until it is.
+    /// The product's public URL, set by the host; while it is not, the root URL of the request
+    /// being served (null outside a request).
     /// </summary>
-    public static string? BaseUrl { get; set; }
+    public static string? BaseUrl
+    {
+        get => baseUrl ?? RequestBaseUrl?.Invoke();
+        set => baseUrl = value;
+    }
+
+    /// <summary>
+    /// The root URL of the request being served, or null outside one; given by the web stand-in.
+    /// </summary>
+    public static Func<string?>? RequestBaseUrl { get; set; }
 
     /// <summary>
     /// A client that names the product in its User-Agent header and uses the default proxy.

@@ -11,6 +11,8 @@ public sealed class AhHttpContext
 {
     private static readonly AsyncLocal<AhHttpContext?> current = new();
 
+    static AhHttpContext() => SDK.RequestBaseUrl = () => current.Value is { } c ? c.Request.Url.GetLeftPart(UriPartial.Authority) + c.NativeContext.Request.PathBase + "/" : null;
+
     public AhHttpContext(HttpContext nativeContext, AhHttpApplication? application = null)
     {
         this.NativeContext = nativeContext;
