@@ -19,7 +19,7 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
 {
     private static readonly AuthenticationHeaderValue AdminBasic = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
 
-    private const string DockerManifestType = "application/vnd.docker.distribution.manifest.v2+json";
+    internal const string DockerManifestType = "application/vnd.docker.distribution.manifest.v2+json";
     private const string OciManifestType = "application/vnd.oci.image.manifest.v1+json";
     private const string OciIndexType = "application/vnd.oci.image.index.v1+json";
 
@@ -31,12 +31,12 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
         return (name, id);
     }
 
-    private static string Digest(byte[] data) => "sha256:" + Convert.ToHexStringLower(SHA256.HashData(data));
+    internal static string Digest(byte[] data) => "sha256:" + Convert.ToHexStringLower(SHA256.HashData(data));
 
     /// <summary>
     /// A gzipped tar of files, as an image layer and a Helm chart are.
     /// </summary>
-    private static byte[] Tgz(params (string Name, string Text)[] files)
+    internal static byte[] Tgz(params (string Name, string Text)[] files)
     {
         using var tar = new MemoryStream();
         foreach (var (name, text) in files)
@@ -59,9 +59,9 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
         return ms.ToArray();
     }
 
-    private static byte[] Config(string os) => Encoding.UTF8.GetBytes($$$"""{"architecture":"amd64","os":"{{{os}}}","rootfs":{"type":"layers","diff_ids":[]},"config":{"Cmd":["/hello"]}}""");
+    internal static byte[] Config(string os) => Encoding.UTF8.GetBytes($$$"""{"architecture":"amd64","os":"{{{os}}}","rootfs":{"type":"layers","diff_ids":[]},"config":{"Cmd":["/hello"]}}""");
 
-    private static byte[] Manifest(string mediaType, string configType, byte[] config, string layerType, byte[] layer) => Encoding.UTF8.GetBytes(
+    internal static byte[] Manifest(string mediaType, string configType, byte[] config, string layerType, byte[] layer) => Encoding.UTF8.GetBytes(
         $$$"""{"schemaVersion":2,"mediaType":"{{{mediaType}}}","config":{"mediaType":"{{{configType}}}","size":{{{config.Length}}},"digest":"{{{Digest(config)}}}"},"layers":[{"mediaType":"{{{layerType}}}","size":{{{layer.Length}}},"digest":"{{{Digest(layer)}}}"}]}""");
 
     private HttpClient Client(AuthenticationHeaderValue? auth = null)
@@ -121,7 +121,7 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
     /// <summary>
     /// Uploads a blob in one PUT after the POST, as skopeo does.
     /// </summary>
-    private static async Task PushBlobMonolithicAsync(HttpClient http, string repository, byte[] blob)
+    internal static async Task PushBlobMonolithicAsync(HttpClient http, string repository, byte[] blob)
     {
         var start = await http.PostAsync($"v2/{repository}/blobs/uploads/", new ByteArrayContent([]));
         await ReadAsync(start, HttpStatusCode.Accepted);
@@ -129,7 +129,7 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
         await ReadAsync(put, HttpStatusCode.Created);
     }
 
-    private static async Task<string> PutManifestAsync(HttpClient http, string repository, string reference, string mediaType, byte[] manifest)
+    internal static async Task<string> PutManifestAsync(HttpClient http, string repository, string reference, string mediaType, byte[] manifest)
     {
         var content = new ByteArrayContent(manifest);
         content.Headers.ContentType = new MediaTypeHeaderValue(mediaType);

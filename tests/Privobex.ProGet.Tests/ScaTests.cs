@@ -304,6 +304,46 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         }
     }
 
+    // --- Container images: a pushed image's layer is scanned, and the API audits its packages ---
+
+    [Fact]
+    public async Task ContainerImageAuditListsTheScannedPackagesAndTheirVulnerabilities()
+    {
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-3", "Overflow in musl", null, "CVE-2026-0003", DateTime.UtcNow, DateTime.UtcNow, null, null, [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-3", "pkg:apk/musl", ["[1.0,2.0)"]));
+        try
+        {
+            var feed = "img" + Guid.NewGuid().ToString("N")[..8];
+            Feed.CreateNewFeed(feed, "Docker", new Privobex.ProGet.Feeds.Docker.DockerFeedConfig { EnableLayerScanning = true });
+            FeedCache.Invalidate();
+            using var registry = MavenPypiTests.BasicClient(app);
+            var layer = DockerHelmTests.Tgz(("lib/apk/db/installed", "P:musl\nV:1.2.3-r0\nA:x86_64\n\nP:zlib\nV:1.3.1-r0\nA:x86_64\n\n"));
+            var config = DockerHelmTests.Config("linux");
+            await DockerHelmTests.PushBlobMonolithicAsync(registry, $"{feed}/app", layer);
+            await DockerHelmTests.PushBlobMonolithicAsync(registry, $"{feed}/app", config);
+            var digest = await DockerHelmTests.PutManifestAsync(registry, $"{feed}/app", "1.0", DockerHelmTests.DockerManifestType,
+                DockerHelmTests.Manifest(DockerHelmTests.DockerManifestType, "application/vnd.docker.container.image.v1+json", config, "application/vnd.docker.image.rootfs.diff.tar.gzip", layer));
+
+            var api = app.CreateClient();
+            api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+            var audit = JsonNode.Parse(await api.GetStringAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:1.0"))!;
+            Assert.Equal((digest, "1.0"), ((string?)audit["digest"], (string?)Assert.Single(audit["tags"]!.AsArray())));
+            Assert.Equal(["pkg:apk/musl@1.2.3-r0?arch=x86_64", "pkg:apk/zlib@1.3.1-r0?arch=x86_64"], audit["packages"]!.AsArray().Select(p => (string)p!));
+            var vulnerability = Assert.Single(audit["vulnerabilities"]!.AsArray())!;
+            Assert.Equal(("PGV-TEST-3", 0), ((string?)vulnerability["id"], (int)Assert.Single(vulnerability["affectedPackages"]!.AsArray())!));
+
+            // The same image by its digest; a tag the repository lacks is refused.
+            Assert.Equal(digest, (string?)JsonNode.Parse(await api.GetStringAsync($"api/containers/images/audit?feed={feed}&tagOrDigest={digest}"))!["digest"]);
+            var missing = await api.GetAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:2.0");
+            Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+            Assert.Contains("Tag not found.", await missing.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
     /// <summary>
     /// Writes the vulnerability database with 006's writer where the downloader leaves it and has it taken in.
     /// </summary>
