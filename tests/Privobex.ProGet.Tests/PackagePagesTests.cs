@@ -448,7 +448,7 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
     /// A page's content that its script loads after the page: the part the page names in
     /// AhWeb.PartialRender, asked for again with that id.
     /// </summary>
-    private static async Task<string> GetPartialContentAsync(HttpClient http, string url)
+    internal static async Task<string> GetPartialContentAsync(HttpClient http, string url)
     {
         var id = Regex.Match(await GetPageAsync(http, url), @"AhWeb\.PartialRender\('([^']+)'\)").Groups[1].Value;
         Assert.NotEqual("", id);

@@ -344,6 +344,116 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         }
     }
 
+    // --- The ComplianceAnalyzer scheduled job, run by the service, analyses the builds ---
+
+    [Fact]
+    public async Task ComplianceAnalyzerJobRecordsTheBuildsResultAndOpensIssues()
+    {
+        // sched-tool's licence is noncompliant under the Global policy (taken away at the end).
+        await PypiPackageWithLicenceAsync("SSPL-1.0", "sched-tool");
+        var globalId = DB.Policies_CreateOrUpdatePolicy("Global", null, null, null)!.Value;
+        try
+        {
+            DB.Policies_UpdatePolicyLicenseRules(globalId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyLicenseRuleEntry { License_Id = DB.Licenses_GetLicense(null, "SSPL-1.0")!.License_Id, Rule_Code = "N" } });
+            PolicyMan.InvalidateCache();
+
+            // A build of sched-tool, in a stage whose builds get issues.
+            var sbom = """{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"sched-app","version":"1.0.0"}},"components":[{"type":"library","name":"sched-tool","version":"1.2.0","purl":"pkg:pypi/sched-tool@1.2.0"}]}""";
+            Assert.True((await this.KeyClient(sbomUpload: true).PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            DB.Projects_CreateOrUpdateBuildStage("Gate", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Projects.BuildStageConfiguration { CreateIssues = true }));
+            var project = (await DB.Projects_GetProjectAsync(null, "sched-app"))!;
+            var build = DB.Projects_GetBuildByProject(project.Project_Id, "1.0.0")!;
+            DB.Projects_PromoteBuild(build.ProjectBuild_Id, "Gate");
+            // The import analysed it already, without issues.
+            Assert.Empty(DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!.ProjectIssues_Extended);
+
+            // The job's run started as /administration/scheduled-tasks/start does, then run by the service.
+            var http = await app.SignInAsync();
+            await ServiceTests.RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.ScheduledTaskType_Code == "PackageAnalyzer"), "Scheduled Job Dispatch");
+            var task = (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.ScheduledTaskType_Code == "PackageAnalyzer");
+            var start = "administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id;
+            var started = await http.PostAsync(start, LicensedWebApplication.PageForm(ServiceTests.ButtonId(await ServiceTests.GetPageAsync(http, start), "Yes, Run Task"), "click"));
+            var executionId = int.Parse(Regex.Match(await started.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+            await ServiceTests.RunServiceAsync(async () => (await DB.Executions_GetExecutionAsync(executionId)).ExecutionRunState_Code == "C", "Execution Dispatch");
+            Assert.Equal("S", (await DB.Executions_GetExecutionAsync(executionId)).ExecutionStatus_Code);
+
+            var info = DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!;
+            Assert.Equal("N", info.ProjectBuilds_Extended.LastAnalyzed_Result_Code);
+            Assert.True(info.ProjectBuilds_Extended.LastAnalyzed_Date > build.LastAnalyzed_Date);
+            var package = Assert.Single(info.ProjectBuildPackages_Extended);
+            Assert.Equal("N", package.Result_Code);
+            Assert.Contains("SSPL-1.0", package.Detail_Text);
+            Assert.Equal(package.PackageVersion_Id, Assert.Single(info.ProjectIssues_Extended).PackageVersion_Id);
+        }
+        finally
+        {
+            DB.Policies_DeletePolicy(globalId);
+            PolicyMan.InvalidateCache();
+        }
+    }
+
+    // --- /packages/reanalyze: the package's analysis redone, with its log ---
+
+    [Fact]
+    public async Task ReanalyzePageRedoesThePackagesAnalysisAndShowsItsLog()
+    {
+        var (feedName, _) = await PypiPackageWithLicenceAsync("EUPL-1.2", "reanalyze-tool");
+        var feedId = DB.Feeds_GetFeed(null, feedName)!.Feed_Id;
+        var policyId = DB.Policies_CreateOrUpdatePolicy(feedName, null, null, null)!.Value;
+        DB.Policies_UpdatePolicyLicenseRules(policyId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyLicenseRuleEntry { License_Id = DB.Licenses_GetLicense(null, "EUPL-1.2")!.License_Id, Rule_Code = "N" } });
+
+        // The page's log comes by its script's partial render, as a browser asks for it.
+        var http = await app.SignInAsync();
+        var log = await PackagePagesTests.GetPartialContentAsync(http, $"packages/reanalyze?FeedId={feedId}&PackageName=reanalyze-tool&Version=1.2.0");
+        Assert.Contains("Found 1 licenses: EUPL-1.2", log);
+        var packageVersionId = Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "pypi").Single().PackageVersion_Id;
+        var analysis = DB.FeedPackageVersions_GetAnalysis(feedId, packageVersionId)!;
+        Assert.Equal("N", analysis.Result_Code);
+        Assert.Contains("EUPL-1.2", analysis.Detail_Text);
+    }
+
+    // --- The new-vulnerability and noncompliant-package notifiers, raised when a package is added ---
+
+    [Fact]
+    public async Task AddedVulnerablePackageRaisesTheNewVulnerabilityAndNoncompliantNotifiers()
+    {
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-4", "Critical flaw in notify-tool", null, null, null, DateTime.UtcNow, null, "CVSS:3.1/AV:N/AC:L/PR:N/UI:N/S:U/C:H/I:H/A:H", [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-4", "pkg:pypi/notify-tool", ["[1.0,2.0)"]));
+        var port = LicensedWebApplication.FreePort();
+        using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/hook/" } };
+        listener.Start();
+        var received = Task.Run(async () => new[] { await ServiceTests.ReceiveOneAsync(listener), await ServiceTests.ReceiveOneAsync(listener) });
+        try
+        {
+            // A feed whose policy forbids critical vulnerabilities, with both notifiers on it.
+            var feedName = "ntf" + Guid.NewGuid().ToString("N")[..8];
+            var feedId = Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.VulnerabilityScanning });
+            FeedCache.Invalidate();
+            var typeId = DB.PgvdAssessmentTypes_CreateOrUpdateAssessmentType("Critical", null, "C", null, "7-10", YNIndicator.Yes, null, null)!.Value;
+            Privobex.ProGet.Vulnerabilities.VulnerabilityMan.InvalidateCachedAssessmentTypes();
+            var policyId = DB.Policies_CreateOrUpdatePolicy(feedName, null, null, null)!.Value;
+            DB.Policies_UpdatePolicyAssessmentRules(policyId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyAssessmentRuleEntry { AssessmentType_Id = typeId, Rule_Code = "N" } });
+            PolicyMan.InvalidateCache();
+            var vulnerabilityNotifier = DB.Notifiers_CreateOrUpdateNotifier(Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Notifiers.NewVulnerabilityNotifier { WebhookUrl = $"http://127.0.0.1:{port}/hook/", WebhookMethod = "POST" }), feedId, YNIndicator.Yes)!.Value;
+            var noncompliantNotifier = DB.Notifiers_CreateOrUpdateNotifier(Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Notifiers.NonCompliantPackageNotifier { WebhookUrl = $"http://127.0.0.1:{port}/hook/", WebhookMethod = "POST" }), feedId, YNIndicator.Yes)!.Value;
+            Privobex.ProGet.Notifiers.NotifierMan.InvalidateCache();
+
+            using var pypi = MavenPypiTests.BasicClient(app);
+            await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "notify_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("notify_tool", "1.2.0"), "bdist_wheel");
+
+            Assert.All(await received.WaitAsync(TimeSpan.FromSeconds(30)), body => Assert.Contains("notify-tool", body));
+            var deadline = DateTime.UtcNow.AddSeconds(10);
+            while ((await DB.Notifiers_GetDispatchesAsync(null)).Count(d => d.Notifier_Id == vulnerabilityNotifier || d.Notifier_Id == noncompliantNotifier) < 2 && DateTime.UtcNow < deadline)
+                await Task.Delay(200);
+            var dispatches = (await DB.Notifiers_GetDispatchesAsync(null)).Where(d => d.Notifier_Id == vulnerabilityNotifier || d.Notifier_Id == noncompliantNotifier).ToList();
+            Assert.Equal([("S", vulnerabilityNotifier), ("S", noncompliantNotifier)], dispatches.Select(d => (d.Result_Code, d.Notifier_Id)).OrderBy(d => d.Notifier_Id));
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
     /// <summary>
     /// Writes the vulnerability database with 006's writer where the downloader leaves it and has it taken in.
     /// </summary>
@@ -364,16 +474,16 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
     }
 
     /// <summary>
-    /// A PyPI feed with licence detection holding acme-tool 1.2.0, whose name the licence (added
-    /// through /api/licenses) is assigned to; gives the feed and the wheel's download path.
+    /// A PyPI feed with licence detection holding the package (acme-tool) 1.2.0, whose name the
+    /// licence (added through /api/licenses) is assigned to; gives the feed and the wheel's download path.
     /// </summary>
-    private async Task<(string Feed, string Download)> PypiPackageWithLicenceAsync(string licence)
+    private async Task<(string Feed, string Download)> PypiPackageWithLicenceAsync(string licence, string package = "acme-tool")
     {
         var feedName = "sca" + Guid.NewGuid().ToString("N")[..8];
         Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.LicenseDetection });
         FeedCache.Invalidate();
         using var pypi = MavenPypiTests.BasicClient(app);
-        await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
+        await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", package.Replace('-', '_') + "-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel(package.Replace('-', '_'), "1.2.0"), "bdist_wheel");
 
         var api = app.CreateClient();
         api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
@@ -382,18 +492,18 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             var added = await api.PostAsync("api/licenses/add", new StringContent($$"""{"code":"{{licence}}","title":"{{licence}} licence"}""", Encoding.UTF8, "application/json"));
             Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync());
         }
-        var updated = await api.PostAsync("api/licenses/update", new StringContent($$"""{"code":"{{licence}}","packageNames":["pkg:pypi/acme-tool"]}""", Encoding.UTF8, "application/json"));
+        var updated = await api.PostAsync("api/licenses/update", new StringContent($$"""{"code":"{{licence}}","packageNames":["pkg:pypi/{{package}}"]}""", Encoding.UTF8, "application/json"));
         Assert.True(updated.IsSuccessStatusCode, await updated.Content.ReadAsStringAsync());
 
-        return (feedName, await DownloadPathAsync(pypi, feedName));
+        return (feedName, await DownloadPathAsync(pypi, feedName, package));
     }
 
     /// <summary>
-    /// The path of acme-tool's wheel as pip finds it on the feed's simple page.
+    /// The path of the package's (acme-tool's) wheel as pip finds it on the feed's simple page.
     /// </summary>
-    private async Task<string> DownloadPathAsync(HttpClient pypi, string feedName)
+    private async Task<string> DownloadPathAsync(HttpClient pypi, string feedName, string package = "acme-tool")
     {
-        var page = await MavenPypiTests.GetOkAsync(pypi, $"pypi/{feedName}/simple/acme-tool/");
+        var page = await MavenPypiTests.GetOkAsync(pypi, $"pypi/{feedName}/simple/{package}/");
         return new Uri(app.BaseAddress, WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"#]+)").Groups[1].Value)).PathAndQuery.TrimStart('/');
     }
 

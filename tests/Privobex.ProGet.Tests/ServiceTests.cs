@@ -201,7 +201,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         Assert.Contains("TeamChannel", await GetPageAsync(http, "administration/notifiers/variables?Display=custom"));
     }
 
-    private static async Task<string> ReceiveOneAsync(System.Net.HttpListener listener)
+    internal static async Task<string> ReceiveOneAsync(System.Net.HttpListener listener)
     {
         var context = await listener.GetContextAsync();
         using var reader = new StreamReader(context.Request.InputStream);
@@ -221,7 +221,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     /// </summary>
     private static string IdAfter(string html, string label) => Regex.Match(html[html.IndexOf(label, StringComparison.Ordinal)..], "<(?:input|select|textarea)[^>]*\\bname=\"([^\"]+)\"").Groups[1].Value;
 
-    private static string ButtonId(string html, string text) => Regex.Match(html, $"<a[^>]*id=\"([^\"]+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
+    internal static string ButtonId(string html, string text) => Regex.Match(html, $"<a[^>]*id=\"([^\"]+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
 
     private static readonly int UpdatesPort = LicensedWebApplication.FreePort();
 
@@ -251,7 +251,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     /// Runs the service in this process, as `proget run` runs it beside the web application, asks
     /// it to run the named task runners now, again every half second, until the condition holds.
     /// </summary>
-    private static async Task RunServiceAsync(Func<Task<bool>> done, params string[] runners)
+    internal static async Task RunServiceAsync(Func<Task<bool>> done, params string[] runners)
     {
         // `proget run` adds these messengers before it starts the service.
         Logger.TryAddMessenger<SubscriptionMessenger>();
