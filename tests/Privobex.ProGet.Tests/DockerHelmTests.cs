@@ -20,8 +20,8 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
     private static readonly AuthenticationHeaderValue AdminBasic = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
 
     internal const string DockerManifestType = "application/vnd.docker.distribution.manifest.v2+json";
-    private const string OciManifestType = "application/vnd.oci.image.manifest.v1+json";
-    private const string OciIndexType = "application/vnd.oci.image.index.v1+json";
+    internal const string OciManifestType = "application/vnd.oci.image.manifest.v1+json";
+    internal const string OciIndexType = "application/vnd.oci.image.index.v1+json";
 
     private static (string Name, int Id) CreateFeed(string type, FeedConfig config)
     {

@@ -317,10 +317,7 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             Feed.CreateNewFeed(feed, "Docker", new Privobex.ProGet.Feeds.Docker.DockerFeedConfig { EnableLayerScanning = true });
             FeedCache.Invalidate();
             using var registry = MavenPypiTests.BasicClient(app);
-            var layer = DockerHelmTests.Tgz(("lib/apk/db/installed", "P:musl\nV:1.2.3-r0\nA:x86_64\n\nP:zlib\nV:1.3.1-r0\nA:x86_64\n\n"));
-            var config = DockerHelmTests.Config("linux");
-            await DockerHelmTests.PushBlobMonolithicAsync(registry, $"{feed}/app", layer);
-            await DockerHelmTests.PushBlobMonolithicAsync(registry, $"{feed}/app", config);
+            var (layer, config) = await PushApkLayerAsync(registry, $"{feed}/app");
             var digest = await DockerHelmTests.PutManifestAsync(registry, $"{feed}/app", "1.0", DockerHelmTests.DockerManifestType,
                 DockerHelmTests.Manifest(DockerHelmTests.DockerManifestType, "application/vnd.docker.container.image.v1+json", config, "application/vnd.docker.image.rootfs.diff.tar.gzip", layer));
 
@@ -342,6 +339,47 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         {
             await GiveVulnerabilityDatabaseAsync(null, null);
         }
+    }
+
+    [Fact]
+    public async Task MultiPlatformImageAuditListsItsPlatformsOrAuditsTheOneAsked()
+    {
+        var feed = "img" + Guid.NewGuid().ToString("N")[..8];
+        Feed.CreateNewFeed(feed, "Docker", new Privobex.ProGet.Feeds.Docker.DockerFeedConfig { EnableLayerScanning = true });
+        FeedCache.Invalidate();
+        using var registry = MavenPypiTests.BasicClient(app);
+        var (layer, config) = await PushApkLayerAsync(registry, $"{feed}/app");
+        var manifest = DockerHelmTests.Manifest(DockerHelmTests.OciManifestType, "application/vnd.oci.image.config.v1+json", config, "application/vnd.oci.image.layer.v1.tar+gzip", layer);
+        var image = await DockerHelmTests.PutManifestAsync(registry, $"{feed}/app", "amd64", DockerHelmTests.OciManifestType, manifest);
+        var index = Encoding.UTF8.GetBytes($$$"""{"schemaVersion":2,"mediaType":"{{{DockerHelmTests.OciIndexType}}}","manifests":[{"mediaType":"{{{DockerHelmTests.OciManifestType}}}","size":{{{manifest.Length}}},"digest":"{{{image}}}","platform":{"architecture":"amd64","os":"linux"}}]}""");
+        var indexDigest = await DockerHelmTests.PutManifestAsync(registry, $"{feed}/app", "multi", DockerHelmTests.OciIndexType, index);
+
+        // Without an architecture: the index, its platforms, and the packages of its only platform.
+        var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        var audit = JsonNode.Parse(await api.GetStringAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:multi"))!;
+        Assert.Equal(indexDigest, (string?)audit["digest"]);
+        var platform = Assert.Single(audit["manifestList"]!.AsArray())!;
+        Assert.Equal((image, "amd64"), ((string?)platform["digest"], (string?)platform["architecture"]));
+        Assert.Equal(2, audit["packages"]!.AsArray().Count);
+
+        // With one: that platform's image; a platform the index lacks is not found.
+        Assert.Equal(image, (string?)JsonNode.Parse(await api.GetStringAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:multi&arch=AMD64"))!["digest"]);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:multi&arch=arm64")).StatusCode);
+    }
+
+    /// <summary>
+    /// Pushes an image layer holding an Alpine package database (musl, zlib) and an image config.
+    /// The layer is the repository's own: the scan records a layer's packages on the first blob of
+    /// its digest, which another feed's image may hold.
+    /// </summary>
+    private static async Task<(byte[] Layer, byte[] Config)> PushApkLayerAsync(HttpClient registry, string repository)
+    {
+        var layer = DockerHelmTests.Tgz(("lib/apk/db/installed", "P:musl\nV:1.2.3-r0\nA:x86_64\n\nP:zlib\nV:1.3.1-r0\nA:x86_64\n\n"), ("etc/hostname", repository));
+        var config = DockerHelmTests.Config("linux");
+        await DockerHelmTests.PushBlobMonolithicAsync(registry, repository, layer);
+        await DockerHelmTests.PushBlobMonolithicAsync(registry, repository, config);
+        return (layer, config);
     }
 
     // --- The ComplianceAnalyzer scheduled job, run by the service, analyses the builds ---
@@ -422,7 +460,8 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         var port = LicensedWebApplication.FreePort();
         using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/hook/" } };
         listener.Start();
-        var received = Task.Run(async () => new[] { await ServiceTests.ReceiveOneAsync(listener), await ServiceTests.ReceiveOneAsync(listener) });
+        var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        _ = Task.Run(async () => { while (true) received.Enqueue(await ServiceTests.ReceiveOneAsync(listener)); });
         try
         {
             // A feed whose policy forbids critical vulnerabilities, with both notifiers on it.
@@ -441,12 +480,16 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             using var pypi = MavenPypiTests.BasicClient(app);
             await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "notify_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("notify_tool", "1.2.0"), "bdist_wheel");
 
-            Assert.All(await received.WaitAsync(TimeSpan.FromSeconds(30)), body => Assert.Contains("notify-tool", body));
-            var deadline = DateTime.UtcNow.AddSeconds(10);
-            while ((await DB.Notifiers_GetDispatchesAsync(null)).Count(d => d.Notifier_Id == vulnerabilityNotifier || d.Notifier_Id == noncompliantNotifier) < 2 && DateTime.UtcNow < deadline)
+            // The noncompliant one may come twice: from the analysis (newly noncompliant) and from the added package's event.
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            List<Privobex.ProGet.Data.Tables.NotifierDispatches> dispatches;
+            while (!((dispatches = (await DB.Notifiers_GetDispatchesAsync(null)).Where(d => d.Notifier_Id == vulnerabilityNotifier || d.Notifier_Id == noncompliantNotifier).ToList()).Any(d => d.Notifier_Id == noncompliantNotifier)
+                && dispatches.Any(d => d.Notifier_Id == vulnerabilityNotifier)) && DateTime.UtcNow < deadline)
                 await Task.Delay(200);
-            var dispatches = (await DB.Notifiers_GetDispatchesAsync(null)).Where(d => d.Notifier_Id == vulnerabilityNotifier || d.Notifier_Id == noncompliantNotifier).ToList();
-            Assert.Equal([("S", vulnerabilityNotifier), ("S", noncompliantNotifier)], dispatches.Select(d => (d.Result_Code, d.Notifier_Id)).OrderBy(d => d.Notifier_Id));
+            Assert.Single(dispatches, d => d.Notifier_Id == vulnerabilityNotifier);
+            Assert.Contains(dispatches, d => d.Notifier_Id == noncompliantNotifier);
+            Assert.All(dispatches, d => Assert.Equal("S", d.Result_Code));
+            Assert.All(received, body => Assert.Contains("notify-tool", body));
         }
         finally
         {
