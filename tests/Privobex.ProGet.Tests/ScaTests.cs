@@ -395,9 +395,12 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             DB.Policies_UpdatePolicyLicenseRules(globalId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyLicenseRuleEntry { License_Id = DB.Licenses_GetLicense(null, "SSPL-1.0")!.License_Id, Rule_Code = "N" } });
             PolicyMan.InvalidateCache();
 
-            // A build of sched-tool, in a stage whose builds get issues.
-            var sbom = """{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"sched-app","version":"1.0.0"}},"components":[{"type":"library","name":"sched-tool","version":"1.2.0","purl":"pkg:pypi/sched-tool@1.2.0"}]}""";
-            Assert.True((await this.KeyClient(sbomUpload: true).PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            // Two builds of sched-tool: 1.0.0 in a stage whose builds get issues, 1.0.1 left in "Build", whose builds get none.
+            foreach (var version in new[] { "1.0.0", "1.0.1" })
+            {
+                var sbom = $$$"""{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"sched-app","version":"{{{version}}}"}},"components":[{"type":"library","name":"sched-tool","version":"1.2.0","purl":"pkg:pypi/sched-tool@1.2.0"}]}""";
+                Assert.True((await this.KeyClient(sbomUpload: true).PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            }
             DB.Projects_CreateOrUpdateBuildStage("Gate", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Projects.BuildStageConfiguration { CreateIssues = true }));
             var project = (await DB.Projects_GetProjectAsync(null, "sched-app"))!;
             var build = DB.Projects_GetBuildByProject(project.Project_Id, "1.0.0")!;
@@ -422,6 +425,9 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             Assert.Equal("N", package.Result_Code);
             Assert.Contains("SSPL-1.0", package.Detail_Text);
             Assert.Equal(package.PackageVersion_Id, Assert.Single(info.ProjectIssues_Extended).PackageVersion_Id);
+            var other = DB.Projects_GetBuildInfo(DB.Projects_GetBuildByProject(project.Project_Id, "1.0.1")!.ProjectBuild_Id)!;
+            Assert.Equal("N", other.ProjectBuilds_Extended.LastAnalyzed_Result_Code);
+            Assert.Empty(other.ProjectIssues_Extended);
         }
         finally
         {
