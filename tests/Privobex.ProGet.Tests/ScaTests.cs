@@ -482,6 +482,8 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             var vulnerabilityNotifier = DB.Notifiers_CreateOrUpdateNotifier(Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Notifiers.NewVulnerabilityNotifier { WebhookUrl = $"http://127.0.0.1:{port}/hook/", WebhookMethod = "POST" }), feedId, YNIndicator.Yes)!.Value;
             var noncompliantNotifier = DB.Notifiers_CreateOrUpdateNotifier(Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Notifiers.NonCompliantPackageNotifier { WebhookUrl = $"http://127.0.0.1:{port}/hook/", WebhookMethod = "POST" }), feedId, YNIndicator.Yes)!.Value;
             Privobex.ProGet.Notifiers.NotifierMan.InvalidateCache();
+            // Dispatches written before (by notifiers of other tests cached under the same ids) are left out.
+            var before = (await DB.Notifiers_GetDispatchesAsync(null)).Select(d => d.NotifierDispatch_Id).DefaultIfEmpty().Max();
 
             using var pypi = MavenPypiTests.BasicClient(app);
             await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "notify_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("notify_tool", "1.2.0"), "bdist_wheel");
@@ -489,7 +491,7 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             // The noncompliant one may come twice: from the analysis (newly noncompliant) and from the added package's event.
             var deadline = DateTime.UtcNow.AddSeconds(30);
             List<Privobex.ProGet.Data.Tables.NotifierDispatches> dispatches;
-            while (!((dispatches = (await DB.Notifiers_GetDispatchesAsync(null)).Where(d => d.Notifier_Id == vulnerabilityNotifier || d.Notifier_Id == noncompliantNotifier).ToList()).Any(d => d.Notifier_Id == noncompliantNotifier)
+            while (!((dispatches = (await DB.Notifiers_GetDispatchesAsync(null)).Where(d => d.NotifierDispatch_Id > before && (d.Notifier_Id == vulnerabilityNotifier || d.Notifier_Id == noncompliantNotifier)).ToList()).Any(d => d.Notifier_Id == noncompliantNotifier)
                 && dispatches.Any(d => d.Notifier_Id == vulnerabilityNotifier)) && DateTime.UtcNow < deadline)
                 await Task.Delay(200);
             Assert.Single(dispatches, d => d.Notifier_Id == vulnerabilityNotifier);
