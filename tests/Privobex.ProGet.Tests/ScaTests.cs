@@ -205,6 +205,47 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal(HttpStatusCode.Forbidden, (await other.GetAsync("api/sca/projects?name=api-app")).StatusCode);
     }
 
+    // --- /api/sca releases (the older API's name for builds): create, list, get, its SBOM, analysis ---
+
+    [Fact]
+    public async Task OlderApiReleaseIsCreatedListedAnalyzedAndItsSbomExported()
+    {
+        var sca = this.KeyClient(sbomApi: true, sbomUpload: true);
+        Assert.True((await sca.PostAsync("api/sca/projects", new StringContent("""{"name":"rel-app"}""", Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+        var created = await sca.PostAsync("api/sca/releases", new StringContent("""{"project":"rel-app","version":"3.0.0","url":"https://ci.invalid/3","active":true}""", Encoding.UTF8, "application/json"));
+        Assert.True(created.StatusCode == HttpStatusCode.Created, await created.Content.ReadAsStringAsync());
+        Assert.Equal("3.0.0", (string?)JsonNode.Parse(await created.Content.ReadAsStringAsync())!["version"]);
+
+        var listed = Assert.Single(JsonNode.Parse(await sca.GetStringAsync("api/sca/releases?project=rel-app"))!.AsArray())!;
+        Assert.Equal(("3.0.0", true, "https://ci.invalid/3"), ((string?)listed["version"], (bool)listed["active"]!, (string?)listed["url"]));
+
+        // Its SBOM, imported for the same project and version.
+        var sbom = """{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"rel-app","version":"3.0.0"}},"components":[{"type":"library","name":"left-pad","version":"1.3.0","purl":"pkg:npm/left-pad@1.3.0"}]}""";
+        var imported = await sca.PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"));
+        Assert.True(imported.IsSuccessStatusCode, await imported.Content.ReadAsStringAsync());
+        var release = JsonNode.Parse(await sca.GetStringAsync("api/sca/releases?project=rel-app&version=3.0.0"))!;
+        Assert.Equal("pkg:npm/left-pad@1.3.0", (string?)Assert.Single(release["packages"]!.AsArray())!["purl"]);
+
+        var analyzed = await sca.PostAsync("api/sca/analyze-release?project=rel-app&version=3.0.0", null);
+        Assert.True(analyzed.IsSuccessStatusCode, await analyzed.Content.ReadAsStringAsync());
+        var project = (await DB.Projects_GetProjectAsync(null, "rel-app"))!;
+        Assert.NotNull(DB.Projects_GetBuildByProject(project.Project_Id, "3.0.0")!.LastAnalyzed_Date);
+
+        var exported = JsonNode.Parse(await sca.GetStringAsync("api/sca/export?project=rel-app&version=3.0.0&format=json"))!;
+        Assert.Equal("pkg:npm/left-pad@1.3.0", (string?)Assert.Single(exported["components"]!.AsArray())!["purl"]);
+    }
+
+    [Fact]
+    public async Task OlderApiReleaseOfAnUnknownProjectOrWithoutOneIsRefused()
+    {
+        var sca = this.KeyClient(sbomApi: true);
+        var unknown = await sca.PostAsync("api/sca/releases", new StringContent("""{"project":"no-such-app","version":"1.0"}""", Encoding.UTF8, "application/json"));
+        Assert.Equal(HttpStatusCode.BadRequest, unknown.StatusCode);
+        Assert.Contains("Invalid project name.", await unknown.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.BadRequest, (await sca.GetAsync("api/sca/releases")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await sca.GetAsync("api/sca/releases?project=no-such-app")).StatusCode);
+    }
+
     // --- Vulnerabilities: a database file made with the LilDb writer, taken as a downloaded one ---
 
     [Fact]
@@ -263,6 +304,207 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         }
     }
 
+    // --- Container images: a pushed image's layer is scanned, and the API audits its packages ---
+
+    [Fact]
+    public async Task ContainerImageAuditListsTheScannedPackagesAndTheirVulnerabilities()
+    {
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-3", "Overflow in musl", null, "CVE-2026-0003", DateTime.UtcNow, DateTime.UtcNow, null, null, [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-3", "pkg:apk/musl", ["[1.0,2.0)"]));
+        try
+        {
+            var feed = "img" + Guid.NewGuid().ToString("N")[..8];
+            Feed.CreateNewFeed(feed, "Docker", new Privobex.ProGet.Feeds.Docker.DockerFeedConfig { EnableLayerScanning = true });
+            FeedCache.Invalidate();
+            using var registry = MavenPypiTests.BasicClient(app);
+            var (layer, config) = await PushApkLayerAsync(registry, $"{feed}/app");
+            var digest = await DockerHelmTests.PutManifestAsync(registry, $"{feed}/app", "1.0", DockerHelmTests.DockerManifestType,
+                DockerHelmTests.Manifest(DockerHelmTests.DockerManifestType, "application/vnd.docker.container.image.v1+json", config, "application/vnd.docker.image.rootfs.diff.tar.gzip", layer));
+
+            var api = app.CreateClient();
+            api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+            var audit = JsonNode.Parse(await api.GetStringAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:1.0"))!;
+            Assert.Equal((digest, "1.0"), ((string?)audit["digest"], (string?)Assert.Single(audit["tags"]!.AsArray())));
+            Assert.Equal(["pkg:apk/musl@1.2.3-r0?arch=x86_64", "pkg:apk/zlib@1.3.1-r0?arch=x86_64"], audit["packages"]!.AsArray().Select(p => (string)p!));
+            var vulnerability = Assert.Single(audit["vulnerabilities"]!.AsArray())!;
+            Assert.Equal(("PGV-TEST-3", 0), ((string?)vulnerability["id"], (int)Assert.Single(vulnerability["affectedPackages"]!.AsArray())!));
+
+            // The same image by its digest; a tag the repository lacks is refused.
+            Assert.Equal(digest, (string?)JsonNode.Parse(await api.GetStringAsync($"api/containers/images/audit?feed={feed}&tagOrDigest={digest}"))!["digest"]);
+            var missing = await api.GetAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:2.0");
+            Assert.Equal(HttpStatusCode.BadRequest, missing.StatusCode);
+            Assert.Contains("Tag not found.", await missing.Content.ReadAsStringAsync());
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
+    [Fact]
+    public async Task MultiPlatformImageAuditListsItsPlatformsOrAuditsTheOneAsked()
+    {
+        var feed = "img" + Guid.NewGuid().ToString("N")[..8];
+        Feed.CreateNewFeed(feed, "Docker", new Privobex.ProGet.Feeds.Docker.DockerFeedConfig { EnableLayerScanning = true });
+        FeedCache.Invalidate();
+        using var registry = MavenPypiTests.BasicClient(app);
+        var (layer, config) = await PushApkLayerAsync(registry, $"{feed}/app");
+        var manifest = DockerHelmTests.Manifest(DockerHelmTests.OciManifestType, "application/vnd.oci.image.config.v1+json", config, "application/vnd.oci.image.layer.v1.tar+gzip", layer);
+        var image = await DockerHelmTests.PutManifestAsync(registry, $"{feed}/app", "amd64", DockerHelmTests.OciManifestType, manifest);
+        var index = Encoding.UTF8.GetBytes($$$"""{"schemaVersion":2,"mediaType":"{{{DockerHelmTests.OciIndexType}}}","manifests":[{"mediaType":"{{{DockerHelmTests.OciManifestType}}}","size":{{{manifest.Length}}},"digest":"{{{image}}}","platform":{"architecture":"amd64","os":"linux"}}]}""");
+        var indexDigest = await DockerHelmTests.PutManifestAsync(registry, $"{feed}/app", "multi", DockerHelmTests.OciIndexType, index);
+
+        // Without an architecture: the index, its platforms, and the packages of its only platform.
+        var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        var audit = JsonNode.Parse(await api.GetStringAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:multi"))!;
+        Assert.Equal(indexDigest, (string?)audit["digest"]);
+        var platform = Assert.Single(audit["manifestList"]!.AsArray())!;
+        Assert.Equal((image, "amd64"), ((string?)platform["digest"], (string?)platform["architecture"]));
+        Assert.Equal(2, audit["packages"]!.AsArray().Count);
+
+        // With one: that platform's image; a platform the index lacks is not found.
+        Assert.Equal(image, (string?)JsonNode.Parse(await api.GetStringAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:multi&arch=AMD64"))!["digest"]);
+        Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync($"api/containers/images/audit?feed={feed}&tagOrDigest=app:multi&arch=arm64")).StatusCode);
+    }
+
+    /// <summary>
+    /// Pushes an image layer holding an Alpine package database (musl, zlib) and an image config.
+    /// The layer is the repository's own: the scan records a layer's packages on the first blob of
+    /// its digest, which another feed's image may hold.
+    /// </summary>
+    private static async Task<(byte[] Layer, byte[] Config)> PushApkLayerAsync(HttpClient registry, string repository)
+    {
+        var layer = DockerHelmTests.Tgz(("lib/apk/db/installed", "P:musl\nV:1.2.3-r0\nA:x86_64\n\nP:zlib\nV:1.3.1-r0\nA:x86_64\n\n"), ("etc/hostname", repository));
+        var config = DockerHelmTests.Config("linux");
+        await DockerHelmTests.PushBlobMonolithicAsync(registry, repository, layer);
+        await DockerHelmTests.PushBlobMonolithicAsync(registry, repository, config);
+        return (layer, config);
+    }
+
+    // --- The ComplianceAnalyzer scheduled job, run by the service, analyses the builds ---
+
+    [Fact]
+    public async Task ComplianceAnalyzerJobRecordsTheBuildsResultAndOpensIssues()
+    {
+        // sched-tool's licence is noncompliant under the Global policy (taken away at the end).
+        await PypiPackageWithLicenceAsync("SSPL-1.0", "sched-tool");
+        var globalId = DB.Policies_CreateOrUpdatePolicy("Global", null, null, null)!.Value;
+        try
+        {
+            DB.Policies_UpdatePolicyLicenseRules(globalId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyLicenseRuleEntry { License_Id = DB.Licenses_GetLicense(null, "SSPL-1.0")!.License_Id, Rule_Code = "N" } });
+            PolicyMan.InvalidateCache();
+
+            // Two builds of sched-tool: 1.0.0 in a stage whose builds get issues, 1.0.1 left in "Build", whose builds get none.
+            foreach (var version in new[] { "1.0.0", "1.0.1" })
+            {
+                var sbom = $$$"""{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"sched-app","version":"{{{version}}}"}},"components":[{"type":"library","name":"sched-tool","version":"1.2.0","purl":"pkg:pypi/sched-tool@1.2.0"}]}""";
+                Assert.True((await this.KeyClient(sbomUpload: true).PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            }
+            DB.Projects_CreateOrUpdateBuildStage("Gate", Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Projects.BuildStageConfiguration { CreateIssues = true }));
+            var project = (await DB.Projects_GetProjectAsync(null, "sched-app"))!;
+            var build = DB.Projects_GetBuildByProject(project.Project_Id, "1.0.0")!;
+            DB.Projects_PromoteBuild(build.ProjectBuild_Id, "Gate");
+            // The import analysed it already, without issues.
+            Assert.Empty(DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!.ProjectIssues_Extended);
+
+            // The job's run started as /administration/scheduled-tasks/start does, then run by the service.
+            var http = await app.SignInAsync();
+            await ServiceTests.RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.ScheduledTaskType_Code == "PackageAnalyzer"), "Scheduled Job Dispatch");
+            var task = (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.ScheduledTaskType_Code == "PackageAnalyzer");
+            var start = "administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id;
+            var started = await http.PostAsync(start, LicensedWebApplication.PageForm(ServiceTests.ButtonId(await ServiceTests.GetPageAsync(http, start), "Yes, Run Task"), "click"));
+            var executionId = int.Parse(Regex.Match(await started.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+            await ServiceTests.RunServiceAsync(async () => (await DB.Executions_GetExecutionAsync(executionId)).ExecutionRunState_Code == "C", "Execution Dispatch");
+            Assert.Equal("S", (await DB.Executions_GetExecutionAsync(executionId)).ExecutionStatus_Code);
+
+            var info = DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!;
+            Assert.Equal("N", info.ProjectBuilds_Extended.LastAnalyzed_Result_Code);
+            Assert.True(info.ProjectBuilds_Extended.LastAnalyzed_Date > build.LastAnalyzed_Date);
+            var package = Assert.Single(info.ProjectBuildPackages_Extended);
+            Assert.Equal("N", package.Result_Code);
+            Assert.Contains("SSPL-1.0", package.Detail_Text);
+            Assert.Equal(package.PackageVersion_Id, Assert.Single(info.ProjectIssues_Extended).PackageVersion_Id);
+            var other = DB.Projects_GetBuildInfo(DB.Projects_GetBuildByProject(project.Project_Id, "1.0.1")!.ProjectBuild_Id)!;
+            Assert.Equal("N", other.ProjectBuilds_Extended.LastAnalyzed_Result_Code);
+            Assert.Empty(other.ProjectIssues_Extended);
+        }
+        finally
+        {
+            DB.Policies_DeletePolicy(globalId);
+            PolicyMan.InvalidateCache();
+        }
+    }
+
+    // --- /packages/reanalyze: the package's analysis redone, with its log ---
+
+    [Fact]
+    public async Task ReanalyzePageRedoesThePackagesAnalysisAndShowsItsLog()
+    {
+        var (feedName, _) = await PypiPackageWithLicenceAsync("EUPL-1.2", "reanalyze-tool");
+        var feedId = DB.Feeds_GetFeed(null, feedName)!.Feed_Id;
+        var policyId = DB.Policies_CreateOrUpdatePolicy(feedName, null, null, null)!.Value;
+        DB.Policies_UpdatePolicyLicenseRules(policyId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyLicenseRuleEntry { License_Id = DB.Licenses_GetLicense(null, "EUPL-1.2")!.License_Id, Rule_Code = "N" } });
+
+        // The page's log comes by its script's partial render, as a browser asks for it.
+        var http = await app.SignInAsync();
+        var log = await PackagePagesTests.GetPartialContentAsync(http, $"packages/reanalyze?FeedId={feedId}&PackageName=reanalyze-tool&Version=1.2.0");
+        Assert.Contains("Found 1 licenses: EUPL-1.2", log);
+        var packageVersionId = Privobex.ProGet.Data.Tables.FeedPackageVersions_Extended.EnumerateRows(feedId, "pypi").Single().PackageVersion_Id;
+        var analysis = DB.FeedPackageVersions_GetAnalysis(feedId, packageVersionId)!;
+        Assert.Equal("N", analysis.Result_Code);
+        Assert.Contains("EUPL-1.2", analysis.Detail_Text);
+    }
+
+    // --- The new-vulnerability and noncompliant-package notifiers, raised when a package is added ---
+
+    [Fact]
+    public async Task AddedVulnerablePackageRaisesTheNewVulnerabilityAndNoncompliantNotifiers()
+    {
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-4", "Critical flaw in notify-tool", null, null, null, DateTime.UtcNow, null, "CVSS:3.1/AV:N/AC:L/PR:N/UI:N/S:U/C:H/I:H/A:H", [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-4", "pkg:pypi/notify-tool", ["[1.0,2.0)"]));
+        var port = LicensedWebApplication.FreePort();
+        using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/hook/" } };
+        listener.Start();
+        var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        _ = Task.Run(async () => { while (true) received.Enqueue(await ServiceTests.ReceiveOneAsync(listener)); });
+        try
+        {
+            // A feed whose policy forbids critical vulnerabilities, with both notifiers on it.
+            var feedName = "ntf" + Guid.NewGuid().ToString("N")[..8];
+            var feedId = Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.VulnerabilityScanning });
+            FeedCache.Invalidate();
+            var typeId = DB.PgvdAssessmentTypes_CreateOrUpdateAssessmentType("Critical", null, "C", null, "7-10", YNIndicator.Yes, null, null)!.Value;
+            Privobex.ProGet.Vulnerabilities.VulnerabilityMan.InvalidateCachedAssessmentTypes();
+            var policyId = DB.Policies_CreateOrUpdatePolicy(feedName, null, null, null)!.Value;
+            DB.Policies_UpdatePolicyAssessmentRules(policyId, new[] { new Privobex.ProGet.Data.TableTypes.PolicyAssessmentRuleEntry { AssessmentType_Id = typeId, Rule_Code = "N" } });
+            PolicyMan.InvalidateCache();
+            var vulnerabilityNotifier = DB.Notifiers_CreateOrUpdateNotifier(Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Notifiers.NewVulnerabilityNotifier { WebhookUrl = $"http://127.0.0.1:{port}/hook/", WebhookMethod = "POST" }), feedId, YNIndicator.Yes)!.Value;
+            var noncompliantNotifier = DB.Notifiers_CreateOrUpdateNotifier(Privobex.Serialization.Persistence.SerializeToPersistedObjectXml(new Privobex.ProGet.Notifiers.NonCompliantPackageNotifier { WebhookUrl = $"http://127.0.0.1:{port}/hook/", WebhookMethod = "POST" }), feedId, YNIndicator.Yes)!.Value;
+            Privobex.ProGet.Notifiers.NotifierMan.InvalidateCache();
+            // Dispatches written before (by notifiers of other tests cached under the same ids) are left out.
+            var before = (await DB.Notifiers_GetDispatchesAsync(null)).Select(d => d.NotifierDispatch_Id).DefaultIfEmpty().Max();
+
+            using var pypi = MavenPypiTests.BasicClient(app);
+            await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "notify_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("notify_tool", "1.2.0"), "bdist_wheel");
+
+            // The noncompliant one may come twice: from the analysis (newly noncompliant) and from the added package's event.
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            List<Privobex.ProGet.Data.Tables.NotifierDispatches> dispatches;
+            while (!((dispatches = (await DB.Notifiers_GetDispatchesAsync(null)).Where(d => d.NotifierDispatch_Id > before && (d.Notifier_Id == vulnerabilityNotifier || d.Notifier_Id == noncompliantNotifier)).ToList()).Any(d => d.Notifier_Id == noncompliantNotifier)
+                && dispatches.Any(d => d.Notifier_Id == vulnerabilityNotifier)) && DateTime.UtcNow < deadline)
+                await Task.Delay(200);
+            Assert.Single(dispatches, d => d.Notifier_Id == vulnerabilityNotifier);
+            Assert.Contains(dispatches, d => d.Notifier_Id == noncompliantNotifier);
+            Assert.All(dispatches, d => Assert.Equal("S", d.Result_Code));
+            Assert.All(received, body => Assert.Contains("notify-tool", body));
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
     /// <summary>
     /// Writes the vulnerability database with 006's writer where the downloader leaves it and has it taken in.
     /// </summary>
@@ -283,16 +525,16 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
     }
 
     /// <summary>
-    /// A PyPI feed with licence detection holding acme-tool 1.2.0, whose name the licence (added
-    /// through /api/licenses) is assigned to; gives the feed and the wheel's download path.
+    /// A PyPI feed with licence detection holding the package (acme-tool) 1.2.0, whose name the
+    /// licence (added through /api/licenses) is assigned to; gives the feed and the wheel's download path.
     /// </summary>
-    private async Task<(string Feed, string Download)> PypiPackageWithLicenceAsync(string licence)
+    private async Task<(string Feed, string Download)> PypiPackageWithLicenceAsync(string licence, string package = "acme-tool")
     {
         var feedName = "sca" + Guid.NewGuid().ToString("N")[..8];
         Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig { FeedFeatures = FeedFeatures.LicenseDetection });
         FeedCache.Invalidate();
         using var pypi = MavenPypiTests.BasicClient(app);
-        await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
+        await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", package.Replace('-', '_') + "-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel(package.Replace('-', '_'), "1.2.0"), "bdist_wheel");
 
         var api = app.CreateClient();
         api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
@@ -301,18 +543,18 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             var added = await api.PostAsync("api/licenses/add", new StringContent($$"""{"code":"{{licence}}","title":"{{licence}} licence"}""", Encoding.UTF8, "application/json"));
             Assert.True(added.IsSuccessStatusCode, await added.Content.ReadAsStringAsync());
         }
-        var updated = await api.PostAsync("api/licenses/update", new StringContent($$"""{"code":"{{licence}}","packageNames":["pkg:pypi/acme-tool"]}""", Encoding.UTF8, "application/json"));
+        var updated = await api.PostAsync("api/licenses/update", new StringContent($$"""{"code":"{{licence}}","packageNames":["pkg:pypi/{{package}}"]}""", Encoding.UTF8, "application/json"));
         Assert.True(updated.IsSuccessStatusCode, await updated.Content.ReadAsStringAsync());
 
-        return (feedName, await DownloadPathAsync(pypi, feedName));
+        return (feedName, await DownloadPathAsync(pypi, feedName, package));
     }
 
     /// <summary>
-    /// The path of acme-tool's wheel as pip finds it on the feed's simple page.
+    /// The path of the package's (acme-tool's) wheel as pip finds it on the feed's simple page.
     /// </summary>
-    private async Task<string> DownloadPathAsync(HttpClient pypi, string feedName)
+    private async Task<string> DownloadPathAsync(HttpClient pypi, string feedName, string package = "acme-tool")
     {
-        var page = await MavenPypiTests.GetOkAsync(pypi, $"pypi/{feedName}/simple/acme-tool/");
+        var page = await MavenPypiTests.GetOkAsync(pypi, $"pypi/{feedName}/simple/{package}/");
         return new Uri(app.BaseAddress, WebUtility.HtmlDecode(Regex.Match(page, "href=\"([^\"#]+)").Groups[1].Value)).PathAndQuery.TrimStart('/');
     }
 
