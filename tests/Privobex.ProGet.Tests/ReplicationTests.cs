@@ -60,10 +60,10 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
     }
     private static readonly AuthenticationHeaderValue AdminBasic = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
 
-    private static (string Name, int Id) CreateFeed(string prefix)
+    private static (string Name, int Id) CreateFeed(string prefix, string type = "Universal")
     {
         var name = prefix + Guid.NewGuid().ToString("N")[..8];
-        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
+        var id = Feed.CreateNewFeed(name, type, type switch { "Docker" => new Feeds.Docker.DockerFeedConfig(), "Asset" => new Feeds.Assets.AssetFeedConfig(), _ => new FeedConfig() });
         // as the create-feed page does, so the pages list the new feed
         FeedCache.Invalidate();
         return (name, id);
@@ -103,10 +103,10 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
     /// The source feed replicates incoming (serving content and deletes under the token); the
     /// target feed replicates outgoing from this server's own URL, pulling content and deletes.
     /// </summary>
-    private (string Source, int SourceId, string Target, int TargetId, int OutgoingId) CreateReplication(string token)
+    private (string Source, int SourceId, string Target, int TargetId, int OutgoingId) CreateReplication(string token, string type = "Universal", string? contentFilter = null)
     {
-        var (source, sourceId) = CreateFeed("rsrc");
-        var (target, targetId) = CreateFeed("rdst");
+        var (source, sourceId) = CreateFeed("rsrc", type);
+        var (target, targetId) = CreateFeed("rdst", type);
         SaveReplication(new ReplicationConfiguration { FeedIds = [sourceId], Direction = ReplicationDirection.Incoming, SyncToken = token, PushContent = true, PushDeletes = true });
         var outgoingId = SaveReplication(new ReplicationConfiguration
         {
@@ -117,7 +117,9 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
             SyncToken = token,
             PullContent = true,
             PullDeletes = true,
-            UseNewPackageReplication = true
+            UseNewPackageReplication = true,
+            ContentFilter = contentFilter,
+            ContentFilterExclude = true
         });
         return (source, sourceId, target, targetId, outgoingId);
     }
@@ -132,9 +134,9 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
 
     /// <summary>
     /// Runs the service's feed replication for one replication, as "Run Replication Now" asks the
-    /// service to, until the target feed holds the expected packages (or a minute has passed).
+    /// service to, until the target feed holds the expected items (or a minute has passed).
     /// </summary>
-    private static async Task<string[]> ReplicateAsync(HttpClient http, int replicationId, string target, params string[] expected)
+    private static async Task<string[]> ReplicateAsync(int replicationId, Func<Task<string[]>> read, params string[] expected)
     {
         using var stop = new CancellationTokenSource();
         var manager = new TaskRunnerManager(new ExecutionDispatcherRunner(), new FeedReplicationRunner());
@@ -147,7 +149,7 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
                 if (i % 10 == 0)
                     manager.RunNow("Feed Replication", replicationId);
                 await Task.Delay(1000);
-                names = await PackageNamesAsync(http, target);
+                names = await read();
             }
             return names;
         }
@@ -157,6 +159,8 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
             await running;
         }
     }
+
+    private static Task<string[]> ReplicateAsync(HttpClient http, int replicationId, string target, params string[] expected) => ReplicateAsync(replicationId, () => PackageNamesAsync(http, target), expected);
 
     // Feed replication
 
@@ -198,6 +202,80 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         var answer = await http.SendAsync(request);
 
         Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
+    }
+
+    [Fact]
+    public async Task ContentFilterKeepsExcludedPackagesOut()
+    {
+        var (source, _, target, _, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"), contentFilter: "bell*");
+        using var http = this.Client();
+        await UploadAsync(http, source, "anvil", "1.0.0");
+        await UploadAsync(http, source, "bellows", "2.0.0");
+
+        // The run goes on until the excluded package would have come too.
+        Assert.Equal(["anvil"], await ReplicateAsync(http, outgoingId, target, "anvil", "bellows"));
+    }
+
+    /// <summary>
+    /// Docker and asset feeds replicate through the older protocol (/api/feed-replication/), whose
+    /// both ends refuse a version before 24.0.20 (X-ProGet-Version); this build's assembly version,
+    /// from 011's AssemblyVersion.cs, is 3.4.5.6. Built as 26.0.0.0, both tests pass.
+    /// </summary>
+    private const string OlderProtocolRefusesThisVersion = "The older replication protocol refuses this build's version 3.4.5.6 (see the README).";
+
+    private async Task<HttpClient> RegistryClientAsync(string repository)
+    {
+        using var http = this.Client();
+        var token = JsonDocument.Parse(await http.GetStringAsync("v2/_auth?service=127.0.0.1&scope=" + Uri.EscapeDataString($"repository:{repository}:pull,push"))).RootElement.GetProperty("token").GetString();
+        var registry = app.CreateClient();
+        registry.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        return registry;
+    }
+
+    [Fact(Skip = OlderProtocolRefusesThisVersion)]
+    public async Task DockerFeedReplicationCopiesImagesAndTags()
+    {
+        var (source, _, target, _, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"), "Docker");
+        using (var push = await this.RegistryClientAsync(source + "/web"))
+        {
+            byte[] layer = Encoding.UTF8.GetBytes("layer"), config = Encoding.UTF8.GetBytes("""{"architecture":"amd64","os":"linux","rootfs":{"type":"layers","diff_ids":[]}}""");
+            string Digest(byte[] data) => "sha256:" + Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(data));
+            foreach (var blob in new[] { layer, config })
+            {
+                var start = await push.PostAsync($"v2/{source}/web/blobs/uploads/", new ByteArrayContent([]));
+                var put = await push.PutAsync(start.Headers.Location + "?digest=" + Uri.EscapeDataString(Digest(blob)), new ByteArrayContent(blob));
+                Assert.True(put.StatusCode == HttpStatusCode.Created, await put.Content.ReadAsStringAsync());
+            }
+            var manifest = new ByteArrayContent(Encoding.UTF8.GetBytes($$"""{"schemaVersion":2,"mediaType":"application/vnd.docker.distribution.manifest.v2+json","config":{"mediaType":"application/vnd.docker.container.image.v1+json","size":{{config.Length}},"digest":"{{Digest(config)}}"},"layers":[{"mediaType":"application/vnd.docker.image.rootfs.diff.tar.gzip","size":{{layer.Length}},"digest":"{{Digest(layer)}}"}]}"""));
+            manifest.Headers.ContentType = new MediaTypeHeaderValue("application/vnd.docker.distribution.manifest.v2+json");
+            var tagged = await push.PutAsync($"v2/{source}/web/manifests/1.0", manifest);
+            Assert.True(tagged.StatusCode == HttpStatusCode.Created, await tagged.Content.ReadAsStringAsync());
+        }
+
+        using var pull = await this.RegistryClientAsync(target + "/web");
+        async Task<string[]> Tags()
+        {
+            var list = await pull.GetAsync($"v2/{target}/web/tags/list");
+            return list.IsSuccessStatusCode ? [.. JsonDocument.Parse(await list.Content.ReadAsStringAsync()).RootElement.GetProperty("tags").EnumerateArray().Select(t => t.GetString()!)] : [];
+        }
+        Assert.Equal(["1.0"], await ReplicateAsync(outgoingId, Tags, "1.0"));
+        Assert.Equal(HttpStatusCode.OK, (await pull.GetAsync($"v2/{target}/web/blobs/sha256:{Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("layer")))}")).StatusCode);
+    }
+
+    [Fact(Skip = OlderProtocolRefusesThisVersion)]
+    public async Task AssetFeedReplicationCopiesFiles()
+    {
+        var (source, _, target, _, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"), "Asset");
+        using var http = this.Client();
+        var put = await http.PutAsync($"endpoints/{source}/content/docs/readme.txt", new ByteArrayContent(Encoding.UTF8.GetBytes("asset text")));
+        Assert.True(put.IsSuccessStatusCode, await put.Content.ReadAsStringAsync());
+
+        async Task<string[]> Files()
+        {
+            var get = await http.GetAsync($"endpoints/{target}/content/docs/readme.txt");
+            return get.IsSuccessStatusCode ? [await get.Content.ReadAsStringAsync()] : [];
+        }
+        Assert.Equal(["asset text"], await ReplicateAsync(outgoingId, Files, "asset text"));
     }
 
     // Replication pages
@@ -279,6 +357,53 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         Assert.Contains(name, await http.GetStringAsync("replication/edge-nodes"));
     }
 
+    /// <summary>
+    /// This server as its own edge node (tests only: the edge-node licence state is seeded): its
+    /// replication registers it with the hub's incoming feed, and its publish task sends the
+    /// downloads of its copy to the hub, which shows them on the package's metadata page.
+    /// </summary>
+    [Fact]
+    public async Task EdgeNodePublishesDownloadsToTheHub()
+    {
+        var (source, sourceId, target, _, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"));
+        var edgeName = "edge-" + target;
+        ProGetConfig.Licensing.EdgeNode = true;
+        ProGetConfig.Licensing.EdgeNodeName = edgeName;
+        try
+        {
+            using var http = this.Client();
+            await UploadAsync(http, source, "anvil", "1.0.0");
+            Assert.Equal(["anvil"], await ReplicateAsync(http, outgoingId, target, "anvil"));
+            Assert.Contains(DB.ReplicationClients_GetClients(), c => c.Feed_Id == sourceId && c.Client_Name == edgeName && c.EdgeNode_Indicator == true);
+            Assert.True((await http.GetAsync($"upack/{target}/download/anvil/1.0.0")).IsSuccessStatusCode);
+
+            using var stop = new CancellationTokenSource();
+            var manager = new TaskRunnerManager(new PublishEdgeNodeDataTaskRunner());
+            var running = manager.RunAsync(stop.Token);
+            var published = Array.Empty<Privobex.ProGet.Data.Tables.EdgeNodePackageVersionStats_Extended>();
+            for (var i = 0; i < 30 && published.Length == 0; i++)
+            {
+                // the download is recorded in the background before it can be published
+                if (i % 5 == 0)
+                    manager.RunNow("Publish Edge Node Data", null);
+                await Task.Delay(1000);
+                published = [.. DB.ReplicationClients_GetEdgeNodePackageData(sourceId, "upack", null, "anvil", "1.0.0")];
+            }
+            stop.Cancel();
+            await running;
+
+            var stats = Assert.Single(published);
+            Assert.Equal((edgeName, 1L), (stats.Client_Name, stats.Download_Count));
+            var page = await (await app.SignInAsync()).GetStringAsync($"feeds/{source}/anvil/1.0.0/metadata");
+            Assert.Matches($"Edge Node Downloads.*{edgeName}", page.ReplaceLineEndings(""));
+        }
+        finally
+        {
+            ProGetConfig.Licensing.EdgeNode = false;
+            ProGetConfig.Licensing.EdgeNodeName = null;
+        }
+    }
+
     // System replication
 
     [Fact]
@@ -292,5 +417,64 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
 
         Assert.Equal(HttpStatusCode.Forbidden, answer.StatusCode);
         Assert.Contains("System replication is not configured in this instance.", await answer.Content.ReadAsStringAsync());
+    }
+
+    /// <summary>
+    /// Both ends are this server: what a pushing server sends for an assessment type is stored,
+    /// the state list a pulling server's replicator reads then matches its own, so it finds
+    /// nothing to copy, and a type the pushing server no longer has is deleted.
+    /// </summary>
+    [Fact]
+    public async Task SystemReplicationImportsAndListsAssessmentTypes()
+    {
+        ProGetConfig.Replication.IncomingReplication = true;
+        ProGetConfig.Replication.VulnAssessmentReplicationEnabled = true;
+        ProGetConfig.Replication.RemoteUrl = app.BaseAddress.ToString();
+        ProGetConfig.Replication.ApiKey = "Admin:Admin";
+        try
+        {
+            using var http = app.CreateClient();
+            http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+            http.DefaultRequestHeaders.Add("X-ProGet-Version", typeof(ProGetConfig).Assembly.GetName().Version!.ToString());
+            var name = "rtype-" + Guid.NewGuid().ToString("N")[..8];
+            var type = new WebApplication.SimpleHandlers.SystemSync.AssessmentTypeMetadata { Name = name, SeverityCode = "W", ExpirationDays = 30, AutoAssessRange = "7.0-10.0" };
+            var put = await http.PutAsync("api/system-replication/vulnerability/type", System.Net.Http.Json.JsonContent.Create(type, WebApplication.SimpleHandlers.SystemSync.SystemSyncJsonContext.Default.AssessmentTypeMetadata));
+            Assert.True(put.IsSuccessStatusCode, await put.Content.ReadAsStringAsync());
+
+            var stored = Assert.Single(DB.PgvdAssessmentTypes_GetPgvdAssessmentTypes(true), t => t.AssessmentType_Name == name);
+            Assert.Equal(("W", (int?)30, "7.0-10.0", true), (stored.Severity_Code, stored.Expiration_Days, stored.AutoAssess_CVSS_Range, (bool)stored.Active_Indicator));
+            Assert.Contains(name, await http.GetStringAsync("api/system-replication/vulnerability/list"));
+            Assert.False(await new Service.Replication.SystemReplicator().GetSyncStateAsync(default));
+
+            var delete = await http.DeleteAsync("api/system-replication/vulnerability/type?name=" + name);
+            Assert.True(delete.IsSuccessStatusCode, await delete.Content.ReadAsStringAsync());
+            Assert.DoesNotContain(DB.PgvdAssessmentTypes_GetPgvdAssessmentTypes(true), t => t.AssessmentType_Name == name);
+        }
+        finally
+        {
+            ProGetConfig.Replication.IncomingReplication = null;
+            ProGetConfig.Replication.VulnAssessmentReplicationEnabled = false;
+        }
+    }
+
+    // Health
+
+    [Fact]
+    public async Task HealthReportsEachReplicationsState()
+    {
+        var (source, _, target, _, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"));
+        using var http = this.Client();
+        await UploadAsync(http, source, "anvil", "1.0.0");
+        Assert.Equal(["anvil"], await ReplicateAsync(http, outgoingId, target, "anvil"));
+
+        // the report is cached for a minute
+        ((LazyCached<WebApplication.SimpleHandlers.Api.ReplicationHealthHandler.ReplicationHealth>)typeof(WebApplication.SimpleHandlers.Api.ReplicationHealthHandler).GetField("replicationStatus", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!).Invalidate();
+        using var anonymous = app.CreateClient();
+        var text = await (await anonymous.GetAsync("health/replication?dbcache=false")).Content.ReadAsStringAsync();
+        var status = JsonDocument.Parse(text).RootElement.GetProperty("replicationStatus");
+
+        var outgoing = status.GetProperty("outgoing").EnumerateArray().SelectMany(r => r.GetProperty("feeds").EnumerateArray()).Single(f => f.GetProperty("feed").GetString() == target);
+        Assert.Equal((source, app.BaseAddress.ToString(), "Success"), (outgoing.GetProperty("destinationFeed").GetString(), outgoing.GetProperty("destinationUrl").GetString(), outgoing.GetProperty("status").GetString()));
+        Assert.Contains(status.GetProperty("incoming").EnumerateArray(), r => r.GetProperty("mode").GetString() == "PushContent" && r.GetProperty("feeds").EnumerateArray().Any(f => f.GetProperty("feed").GetString() == source));
     }
 }

@@ -37,17 +37,17 @@ partial class DB
     public static Task<IList<Tables.EdgeNodePackageVersionStats_Extended>> ReplicationClients_GetEdgeNodePackageDataAsync(int? Feed_Id, string PUrlPackage_Type, string PackageGroup_Name, string Package_Name, string Package_Version)
         => Context.Default.ReplicationClients_GetEdgeNodePackageDataAsync(Feed_Id, PUrlPackage_Type, PackageGroup_Name, Package_Name, Package_Version);
 
-    public static void ReplicationClients_RecordEdgeNodeDockerStats(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Value2)
-        => Context.Default.ReplicationClients_RecordEdgeNodeDockerStats(Feed_Id, ReplicationClient_Id, Value2);
+    public static void ReplicationClients_RecordEdgeNodeDockerStats(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Stats_Table)
+        => Context.Default.ReplicationClients_RecordEdgeNodeDockerStats(Feed_Id, ReplicationClient_Id, Stats_Table);
 
-    public static Task ReplicationClients_RecordEdgeNodeDockerStatsAsync(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Value2)
-        => Context.Default.ReplicationClients_RecordEdgeNodeDockerStatsAsync(Feed_Id, ReplicationClient_Id, Value2);
+    public static Task ReplicationClients_RecordEdgeNodeDockerStatsAsync(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Stats_Table)
+        => Context.Default.ReplicationClients_RecordEdgeNodeDockerStatsAsync(Feed_Id, ReplicationClient_Id, Stats_Table);
 
-    public static void ReplicationClients_RecordEdgeNodePackageStats(int? ReplicationClient_Id, string PUrlPackage_Type, System.Collections.IEnumerable Value2)
-        => Context.Default.ReplicationClients_RecordEdgeNodePackageStats(ReplicationClient_Id, PUrlPackage_Type, Value2);
+    public static void ReplicationClients_RecordEdgeNodePackageStats(int? ReplicationClient_Id, string PUrlPackage_Type, System.Collections.IEnumerable Stats_Table)
+        => Context.Default.ReplicationClients_RecordEdgeNodePackageStats(ReplicationClient_Id, PUrlPackage_Type, Stats_Table);
 
-    public static Task ReplicationClients_RecordEdgeNodePackageStatsAsync(int? ReplicationClient_Id, string PUrlPackage_Type, System.Collections.IEnumerable Value2)
-        => Context.Default.ReplicationClients_RecordEdgeNodePackageStatsAsync(ReplicationClient_Id, PUrlPackage_Type, Value2);
+    public static Task ReplicationClients_RecordEdgeNodePackageStatsAsync(int? ReplicationClient_Id, string PUrlPackage_Type, System.Collections.IEnumerable Stats_Table)
+        => Context.Default.ReplicationClients_RecordEdgeNodePackageStatsAsync(ReplicationClient_Id, PUrlPackage_Type, Stats_Table);
 
     partial class Context
     {
@@ -91,21 +91,21 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.EdgeNodePackageVersionStats_Extended>("ReplicationClients_GetEdgeNodePackageData", ArgFactory.ReplicationClients_GetEdgeNodePackageData(Feed_Id, PUrlPackage_Type, PackageGroup_Name, Package_Name, Package_Version));
         }
-        public void ReplicationClients_RecordEdgeNodeDockerStats(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Value2)
+        public void ReplicationClients_RecordEdgeNodeDockerStats(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Stats_Table)
         {
-            this.ExecuteNonQuery("ReplicationClients_RecordEdgeNodeDockerStats", ArgFactory.ReplicationClients_RecordEdgeNodeDockerStats(Feed_Id, ReplicationClient_Id, Value2));
+            this.ExecuteNonQuery("ReplicationClients_RecordEdgeNodeDockerStats", ArgFactory.ReplicationClients_RecordEdgeNodeDockerStats(Feed_Id, ReplicationClient_Id, Stats_Table));
         }
-        public Task ReplicationClients_RecordEdgeNodeDockerStatsAsync(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Value2)
+        public Task ReplicationClients_RecordEdgeNodeDockerStatsAsync(int? Feed_Id, int? ReplicationClient_Id, System.Collections.IEnumerable Stats_Table)
         {
-            return this.ExecuteNonQueryAsync("ReplicationClients_RecordEdgeNodeDockerStats", ArgFactory.ReplicationClients_RecordEdgeNodeDockerStats(Feed_Id, ReplicationClient_Id, Value2));
+            return this.ExecuteNonQueryAsync("ReplicationClients_RecordEdgeNodeDockerStats", ArgFactory.ReplicationClients_RecordEdgeNodeDockerStats(Feed_Id, ReplicationClient_Id, Stats_Table));
         }
-        public void ReplicationClients_RecordEdgeNodePackageStats(int? ReplicationClient_Id, string PUrlPackage_Type, System.Collections.IEnumerable Value2)
+        public void ReplicationClients_RecordEdgeNodePackageStats(int? ReplicationClient_Id, string PUrlPackage_Type, System.Collections.IEnumerable Stats_Table)
         {
-            this.ExecuteNonQuery("ReplicationClients_RecordEdgeNodePackageStats", ArgFactory.ReplicationClients_RecordEdgeNodePackageStats(ReplicationClient_Id, PUrlPackage_Type, Value2));
+            this.ExecuteNonQuery("ReplicationClients_RecordEdgeNodePackageStats", ArgFactory.ReplicationClients_RecordEdgeNodePackageStats(ReplicationClient_Id, PUrlPackage_Type, Stats_Table));
         }
-        public Task ReplicationClients_RecordEdgeNodePackageStatsAsync(int? ReplicationClient_Id, string PUrlPackage_Type, System.Collections.IEnumerable Value2)
+        public Task ReplicationClients_RecordEdgeNodePackageStatsAsync(int? ReplicationClient_Id, string PUrlPackage_Type, System.Collections.IEnumerable Stats_Table)
         {
-            return this.ExecuteNonQueryAsync("ReplicationClients_RecordEdgeNodePackageStats", ArgFactory.ReplicationClients_RecordEdgeNodePackageStats(ReplicationClient_Id, PUrlPackage_Type, Value2));
+            return this.ExecuteNonQueryAsync("ReplicationClients_RecordEdgeNodePackageStats", ArgFactory.ReplicationClients_RecordEdgeNodePackageStats(ReplicationClient_Id, PUrlPackage_Type, Stats_Table));
         }
 
         private static partial class ArgFactory
@@ -185,25 +185,25 @@ partial class DB
             public static GenericDbParameter[] ReplicationClients_RecordEdgeNodeDockerStats(
                 int? Feed_Id,
                 int? ReplicationClient_Id,
-                System.Collections.IEnumerable Value2)
+                System.Collections.IEnumerable Stats_Table)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@Feed_Id", DbType.Int32, -1, ParameterDirection.Input, Feed_Id),
                     new GenericDbParameter("@ReplicationClient_Id", DbType.Int32, -1, ParameterDirection.Input, ReplicationClient_Id),
-                    new GenericDbParameter("@Value2", Value2),
+                    new GenericDbParameter("@Stats_Table", Stats_Table),
                 };
             }
             public static GenericDbParameter[] ReplicationClients_RecordEdgeNodePackageStats(
                 int? ReplicationClient_Id,
                 string PUrlPackage_Type,
-                System.Collections.IEnumerable Value2)
+                System.Collections.IEnumerable Stats_Table)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@ReplicationClient_Id", DbType.Int32, -1, ParameterDirection.Input, ReplicationClient_Id),
                     new GenericDbParameter("@PUrlPackage_Type", DbType.String, -1, ParameterDirection.Input, PUrlPackage_Type),
-                    new GenericDbParameter("@Value2", Value2),
+                    new GenericDbParameter("@Stats_Table", Stats_Table),
                 };
             }
         }

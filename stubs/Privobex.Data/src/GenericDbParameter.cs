@@ -60,8 +60,8 @@ public sealed class GenericDbParameter
 
     /// <summary>
     /// The columns of a table-valued argument: the readable public properties of the row type the
-    /// sequence declares (IEnumerable&lt;T&gt;, including the interfaces T extends), or else of its
-    /// first row.
+    /// sequence declares (IEnumerable&lt;T&gt;, including the interfaces T extends, or the interfaces
+    /// T implements explicitly), or else of its first row.
     /// </summary>
     internal static PropertyInfo[] GetColumns(IEnumerable rows)
     {
@@ -70,7 +70,9 @@ public sealed class GenericDbParameter
         if (rowType == null || rowType == typeof(object))
             rowType = rows.Cast<object>().FirstOrDefault()?.GetType() ?? typeof(object);
 
-        var types = rowType.IsInterface ? rowType.GetInterfaces().Prepend(rowType) : [rowType];
+        // A row class that implements its table type's interface explicitly gives that interface's columns.
+        var explicitTypes = rowType.IsInterface ? [] : rowType.GetInterfaces().Where(i => i.GetProperties().Length > 0 && rowType.GetInterfaceMap(i).TargetMethods.Any(m => m.IsPrivate && m.Name.Contains('.'))).ToArray();
+        var types = rowType.IsInterface ? rowType.GetInterfaces().Prepend(rowType) : explicitTypes.Length > 0 ? explicitTypes : [rowType];
         return [.. types.SelectMany(t => t.GetProperties(BindingFlags.Public | BindingFlags.Instance)).Where(p => p.CanRead && p.GetIndexParameters().Length == 0).DistinctBy(p => p.Name)];
     }
 }
