@@ -420,6 +420,19 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
     }
 
     /// <summary>
+    /// Vulnerability assessments replicated from this server's own URL, the server configured
+    /// incoming or not (null: no system replication).
+    /// </summary>
+    private void SetSystemReplication(bool? incoming)
+    {
+        ProGetConfig.Replication.IncomingReplication = incoming;
+        ProGetConfig.Replication.VulnAssessmentReplicationEnabled = incoming != null;
+        ProGetConfig.Replication.RemoteUrl = incoming == null ? null : app.BaseAddress.ToString();
+        ProGetConfig.Replication.ApiKey = incoming == null ? null : "Admin:Admin";
+        ProGetConfig.Replication.LastSyncStatus = null;
+    }
+
+    /// <summary>
     /// Both ends are this server: what a pushing server sends for an assessment type is stored,
     /// the state list a pulling server's replicator reads then matches its own, so it finds
     /// nothing to copy, and a type the pushing server no longer has is deleted.
@@ -427,10 +440,7 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
     [Fact]
     public async Task SystemReplicationImportsAndListsAssessmentTypes()
     {
-        ProGetConfig.Replication.IncomingReplication = true;
-        ProGetConfig.Replication.VulnAssessmentReplicationEnabled = true;
-        ProGetConfig.Replication.RemoteUrl = app.BaseAddress.ToString();
-        ProGetConfig.Replication.ApiKey = "Admin:Admin";
+        this.SetSystemReplication(true);
         try
         {
             using var http = app.CreateClient();
@@ -452,8 +462,7 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         }
         finally
         {
-            ProGetConfig.Replication.IncomingReplication = null;
-            ProGetConfig.Replication.VulnAssessmentReplicationEnabled = false;
+            this.SetSystemReplication(null);
         }
     }
 
@@ -476,5 +485,36 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         var outgoing = status.GetProperty("outgoing").EnumerateArray().SelectMany(r => r.GetProperty("feeds").EnumerateArray()).Single(f => f.GetProperty("feed").GetString() == target);
         Assert.Equal((source, app.BaseAddress.ToString(), "Success"), (outgoing.GetProperty("destinationFeed").GetString(), outgoing.GetProperty("destinationUrl").GetString(), outgoing.GetProperty("status").GetString()));
         Assert.Contains(status.GetProperty("incoming").EnumerateArray(), r => r.GetProperty("mode").GetString() == "PushContent" && r.GetProperty("feeds").EnumerateArray().Any(f => f.GetProperty("feed").GetString() == source));
+    }
+
+    /// <summary>
+    /// This server replicates its system settings from itself, which (not configured incoming)
+    /// refuses: the runner keeps the remote's error as the last status, and the health report
+    /// fails with it.
+    /// </summary>
+    [Fact]
+    public async Task HealthReportsASystemReplicationError()
+    {
+        this.SetSystemReplication(false);
+        try
+        {
+            using var stop = new CancellationTokenSource();
+            var manager = new TaskRunnerManager(new SystemReplicationRunner());
+            var running = manager.RunAsync(stop.Token);
+            manager.RunNow("System Replication");
+            for (var i = 0; i < 30 && ProGetConfig.Replication.LastSyncStatus?.StartsWith("Error") != true; i++)
+                await Task.Delay(1000);
+            stop.Cancel();
+            await running;
+
+            using var anonymous = app.CreateClient();
+            var health = await anonymous.GetAsync("health/replication");
+            var status = JsonDocument.Parse(await health.Content.ReadAsStringAsync()).RootElement.GetProperty("systemReplicationStatus").GetProperty("status").GetString();
+            Assert.Equal((HttpStatusCode.InternalServerError, "Error: System replication is not configured in this instance."), (health.StatusCode, status));
+        }
+        finally
+        {
+            this.SetSystemReplication(null);
+        }
     }
 }

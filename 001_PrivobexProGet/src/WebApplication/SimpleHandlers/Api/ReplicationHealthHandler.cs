@@ -54,7 +54,7 @@ public class ReplicationHealthHandler : SimpleAsyncHandler
 
         systemError = !string.IsNullOrWhiteSpace(overallStatus.ServerError) || !string.IsNullOrWhiteSpace(overallStatus.ClientError);
 
-        if (ProGetConfig.Replication.IncomingReplication == false && ProGetConfig.Replication.LastSyncStatus == "Error")
+        if (ProGetConfig.Replication.IncomingReplication == false && ProGetConfig.Replication.LastSyncStatus?.StartsWith("Error") == true)
         {
             systemError = true;
         }
