@@ -44,6 +44,19 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
     }
 
     [Fact]
+    public async Task StatusAndSettingsPagesRenderTheirTemplateAndData()
+    {
+        var http = await app.SignInAsync();
+        var status = await ServiceTests.GetPageAsync(http, "administration/service-status");
+        Assert.Contains("data-bind=\"foreach: executers\"", status);
+        Assert.Matches(@"BmServiceMonitorPage\({""Item1"":""[^""]*GetServiceStatus\?sessionId=[0-9a-f-]{36}""", status);
+
+        var settings = await ServiceTests.GetPageAsync(http, "administration/advanced-settings");
+        Assert.Contains("data-bind=\"foreach: items\"", settings);
+        Assert.Contains("\"Name\":\"Retention.KeepLogMessageCount\"", settings);
+    }
+
+    [Fact]
     public async Task DiagnosticCenterListsALoggedError()
     {
         var http = await app.SignInAsync();

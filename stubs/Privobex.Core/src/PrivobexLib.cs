@@ -72,11 +72,13 @@ public static class PrivobexLib
         }
 
         /// <summary>
-        /// Values written as JSON for scripts in pages.
+        /// Values written as JSON for scripts in pages; public fields too (a tuple's items).
         /// </summary>
         public static class JavaScript
         {
-            public static string ToJson(object? value) => JsonSerializer.Serialize(value);
+            private static readonly JsonSerializerOptions Options = new() { IncludeFields = true };
+
+            public static string ToJson(object? value) => JsonSerializer.Serialize(value, Options);
             public static void WriteJson(TextWriter writer, object? value) => writer.Write(ToJson(value));
         }
     }
