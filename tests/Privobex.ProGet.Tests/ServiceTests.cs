@@ -132,19 +132,135 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         Assert.Contains($"{feed} Feed Cleanup", list);
         Assert.Contains("/administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id, list);
 
-        var started = await http.PostAsync("administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id, LicensedWebApplication.PageForm(ButtonId(await GetPageAsync(http, "administration/scheduled-tasks/start?ScheduledTaskId=" + task.ScheduledTask_Id), "Yes, Run Task"), "click"));
-        var executionId = int.Parse(Regex.Match(await started.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
-
-        await RunServiceAsync(async () => (await DB.Executions_GetExecutionAsync(executionId)).ExecutionRunState_Code == "C", "Execution Dispatch");
-        var execution = await DB.Executions_GetExecutionAsync(executionId);
+        var (execution, log) = await RunScheduledTaskAsync(http, task.ScheduledTask_Id);
         Assert.Equal("S", execution.ExecutionStatus_Code);
         Assert.Equal(task.ScheduledTask_Id, execution.ScheduledTask_Id);
 
         // The list of executions and the log as the execution pages fetch it.
-        Assert.Contains("/executions/execution-details?ExecutionId=" + executionId, await GetPageAsync(http, "executions"));
-        var log = await GetPageAsync(http, $"executions/logs?executionId={executionId}&level=0");
+        Assert.Contains("/executions/execution-details?ExecutionId=" + execution.Execution_Id, await GetPageAsync(http, "executions"));
         Assert.Matches(@"(?m)^(DEBUG|INFO ): \d{4}-\d\d-\d\d .*", log);
         Assert.Equal(execution.ExecutionStatus_Code, (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.ScheduledTask_Id == task.ScheduledTask_Id).LastExecution_Status_Code);
+    }
+
+    [Fact]
+    public async Task DatabaseBackupWithoutTheEmbeddedDatabaseLogsTheFailureAndTurnsItselfOff()
+    {
+        var http = await app.SignInAsync();
+        var task = await ScheduledTaskAsync("DatabaseBackup");
+        await DB.ScheduledTasks_UpdateScheduledTaskAsync(task.ScheduledTask_Id, task.CronExpression_Text, true);
+
+        // The folder a container mounts there. The test database is a server's, not the embedded one
+        // the backup dumps (127.0.0.1:5728).
+        Directory.CreateDirectory("/var/proget/backups");
+        var (_, log) = await RunScheduledTaskAsync(http, task.ScheduledTask_Id);
+        Assert.Contains("Saving a backup of the ProGet database to file /var/proget/backups/ProGetDatabaseBackup_", log);
+        Assert.True(log.Contains("Script execution failed. pg_dump failed."), log);
+        Assert.False((await ScheduledTaskAsync("DatabaseBackup")).Active_Indicator);
+        Assert.Empty(Directory.GetFiles("/var/proget/backups", "*.ahbak"));
+    }
+
+    [Fact]
+    public async Task FeedIntegrityRecordsTheFeedsHealth()
+    {
+        var http = await app.SignInAsync();
+        var (feed, feedId) = CreateFeed();
+        using (var client = app.CreateClient())
+        {
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+            Assert.True((await client.PutAsync($"upack/{feed}/upload", new ByteArrayContent(Upack("tools", "sound", "1.0.0")))).IsSuccessStatusCode);
+        }
+
+        var (execution, log) = await RunScheduledTaskAsync(http, (await ScheduledTaskAsync("FeedIntegrity", feedId)).ScheduledTask_Id);
+        Assert.True(execution.ExecutionStatus_Code == "S", log);
+        Assert.Contains($"Feed \"{feed}\" integrity check complete", log);
+        var health = Assert.Single(DB.Feeds_GetHealth(feedId));
+        Assert.False(health.ErrorsDetected_Indicator);
+    }
+
+    [Fact]
+    public async Task ExecutionLogRetentionPurgesOldExecutionsAndMessages()
+    {
+        var http = await app.SignInAsync();
+        var task = await ScheduledTaskAsync("ExecutionLogRetention");
+        // A run of this job older than the executions are kept, beyond the latest one kept.
+        var oldId = (int)(await ScalarAsync($"""
+            INSERT INTO "Executions" ("CreatedBy_User_Name", "CreatedOn_Date", "End_Date", "ExecutionMode_Code", "ExecutionRunState_Code", "ExecutionStatus_Code", "ScheduledTask_Id", "Start_Date")
+            VALUES ('SYSTEM', now() - interval '40 days', now() - interval '40 days', 'T', 'C', 'S', {task.ScheduledTask_Id}, now() - interval '40 days') RETURNING "Execution_Id"
+            """))!;
+        var (keptExecutions, keptMessages) = (ProGetConfig.Retention.KeepLatestExecutionCount, ProGetConfig.Retention.KeepLogMessageCount);
+        ProGetConfig.Retention.KeepLatestExecutionCount = 1;
+        ProGetConfig.Retention.KeepLogMessageCount = 2;
+        try
+        {
+            Logger.TryAddMessenger<DatabaseErrorMessenger>();
+            for (int i = 0; i < 3; i++)
+                Logger.Log(MessageLevel.Error, "retention test message " + i, "Retention Test");
+
+            var (execution, log) = await RunScheduledTaskAsync(http, task.ScheduledTask_Id);
+            // A warning without SMTP settings, of the API keys it cannot mail.
+            Assert.True(execution.ExecutionStatus_Code is "S" or "W", log);
+            Assert.Contains($"Deleting execution #{oldId}...", log);
+            Assert.Null(await DB.Executions_GetExecutionAsync(oldId));
+            Assert.True(await CountAsync("SELECT count(*) FROM \"LogMessages\"") <= 2);
+        }
+        finally
+        {
+            ProGetConfig.Retention.KeepLatestExecutionCount = keptExecutions;
+            ProGetConfig.Retention.KeepLogMessageCount = keptMessages;
+        }
+    }
+
+    [Fact]
+    public async Task MavenFeedIndexIsBuiltAndAConnectorIndexesIt()
+    {
+        var http = await app.SignInAsync();
+        var feed = "mvn" + Guid.NewGuid().ToString("N")[..8];
+        var feedId = FeedRequests.CreateFeed(feed, "Maven2");
+        using var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+        Assert.True((await client.PutAsync($"maven2/{feed}/com/acme/anvil/1.2.0/anvil-1.2.0.jar", new ByteArrayContent("PK jar"u8.ToArray()))).IsSuccessStatusCode);
+        Assert.True((await client.PutAsync($"maven2/{feed}/com/acme/anvil/1.2.0/anvil-1.2.0.pom", new StringContent("<project><groupId>com.acme</groupId><artifactId>anvil</artifactId><version>1.2.0</version><name>Anvil</name></project>"))).IsSuccessStatusCode);
+
+        var (built, buildLog) = await RunScheduledTaskAsync(http, (await ScheduledTaskAsync("BuildMavenFeedIndex", feedId)).ScheduledTask_Id);
+        Assert.True(built.ExecutionStatus_Code == "S", buildLog);
+        Assert.Contains("nexus.index.id=" + feed, await client.GetStringAsync($"maven2/{feed}/.index/nexus-maven-repository-index.properties"));
+
+        // A connector to the feed; its page makes its index job.
+        var connectorId = DB.Connectors_CreateOrUpdateConnector("Maven2", "to-" + feed, new Uri(app.BaseAddress, $"maven2/{feed}").ToString(), new Feeds.ConnectorConfig { UserName = "Admin", Password = "Admin" }.ToXml()).GetValueOrDefault();
+        await GetPageAsync(http, "connector/connector?ConnectorId=" + connectorId);
+        var task = Assert.Single(await DB.ScheduledTasks_GetScheduledTasksAsync(), t => t.Connector_Id == connectorId && t.ScheduledTaskType_Code == "FullMavenConnectorIndex");
+        var (indexed, indexLog) = await RunScheduledTaskAsync(http, task.ScheduledTask_Id);
+        Assert.True(indexed.ExecutionStatus_Code == "S", indexLog);
+        Assert.Contains("Connector index created.", indexLog);
+        Assert.True(File.Exists(Path.Combine(ProGetConfig.Storage.MavenArtifactLibrary, "C" + connectorId, "index.sqlite3")));
+    }
+
+    /// <summary>
+    /// The scheduled job of this type (of this feed), made by the service's scheduled job dispatch.
+    /// </summary>
+    private static async Task<Data.Tables.ScheduledTasks_Extended> ScheduledTaskAsync(string typeCode, int? feedId = null)
+    {
+        Func<Data.Tables.ScheduledTasks_Extended, bool> match = t => t.ScheduledTaskType_Code == typeCode && t.Feed_Id == feedId;
+        await RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(match), "Scheduled Job Dispatch");
+        return (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(match);
+    }
+
+    /// <summary>
+    /// Runs the scheduled job from its start page as a browser does, lets the service's dispatcher
+    /// run it to its end, and reads its log as the execution page fetches it.
+    /// </summary>
+    private static async Task<(Data.Tables.Executions_Extended Execution, string Log)> RunScheduledTaskAsync(HttpClient http, int scheduledTaskId)
+    {
+        var url = "administration/scheduled-tasks/start?ScheduledTaskId=" + scheduledTaskId;
+        var started = await http.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(await GetPageAsync(http, url), "Yes, Run Task"), "click"));
+        var executionId = int.Parse(Regex.Match(await started.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+        return await RunExecutionAsync(http, executionId);
+    }
+
+    private static async Task<(Data.Tables.Executions_Extended Execution, string Log)> RunExecutionAsync(HttpClient http, int executionId)
+    {
+        await RunServiceAsync(async () => (await DB.Executions_GetExecutionAsync(executionId)).ExecutionRunState_Code == "C", "Execution Dispatch");
+        return (await DB.Executions_GetExecutionAsync(executionId), await GetPageAsync(http, $"executions/logs?executionId={executionId}&level=0"));
     }
 
     // --- Notifiers: /administration/notifiers/edit, raised by a package event ---

@@ -96,7 +96,7 @@ public static class DatabaseMan
         var age = Convert.ToInt64(await ageCmd.ExecuteScalarAsync(cancellationToken));
 
         var tables = new List<PostgresTableStats>();
-        await using var cmd = new NpgsqlCommand("SELECT relname, pg_total_relation_size(relid), n_live_tup, n_dead_tup, last_vacuum, last_autovacuum, last_analyze, last_autoanalyze FROM pg_stat_user_tables", conn);
+        await using var cmd = new NpgsqlCommand("SELECT relname, pg_total_relation_size(relid), n_live_tup, n_dead_tup, last_vacuum, last_autovacuum, last_analyze, last_autoanalyze FROM pg_stat_user_tables WHERE schemaname = current_schema()", conn);
         await using var reader = await cmd.ExecuteReaderAsync(cancellationToken);
         while (await reader.ReadAsync(cancellationToken))
         {
