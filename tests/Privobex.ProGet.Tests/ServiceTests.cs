@@ -235,6 +235,66 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         Assert.True(File.Exists(Path.Combine(ProGetConfig.Storage.MavenArtifactLibrary, "C" + connectorId, "index.sqlite3")));
     }
 
+    // --- Manual executions: started by their pages, run by the service's dispatcher ---
+
+    [Fact]
+    public async Task FeedManagementPagesStartExecutionsThatRunToTheirEnd()
+    {
+        var http = await app.SignInAsync();
+        var (feed, feedId) = CreateFeed();
+        using (var client = app.CreateClient())
+        {
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+            Assert.True((await client.PutAsync($"upack/{feed}/upload", new ByteArrayContent(Upack("tools", "kept", "1.0.0")))).IsSuccessStatusCode);
+        }
+        var dockerId = FeedRequests.CreateFeed("dk" + Guid.NewGuid().ToString("N")[..8], "Docker");
+
+        foreach (var (url, button) in new[]
+        {
+            ($"administration/feeds/reindex-feed?FeedId={feedId}", "Reindex Feed"),
+            ($"administration/feeds/test-package-store?FeedId={feedId}", "Test Storage"),
+            ($"administration/feeds/rescan-layers?FeedId={dockerId}", "Rescan"),
+            ("retry-migration", "Migrate Package Data"),
+        })
+        {
+            var closed = await http.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(await GetPageAsync(http, url), button), "click"));
+            var progress = Regex.Match(await closed.Content.ReadAsStringAsync(), @"/(executions/execution-in-progress\?ExecutionId=(\d+))");
+            Assert.True(progress.Success, url);
+            // The progress page the modal opens, with its template.
+            Assert.Contains("data-bind=\"foreach: newEntries\"", await GetPageAsync(http, progress.Groups[1].Value));
+
+            var (execution, log) = await RunExecutionAsync(http, int.Parse(progress.Groups[2].Value));
+            Assert.True(execution.ExecutionStatus_Code == "S", url + "\n" + log);
+        }
+        // The reindexed package is still there.
+        Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(feedId));
+    }
+
+    [Fact]
+    public async Task DispatcherRunsTheMetadataRebuildsTheSettingsAsk()
+    {
+        var http = await app.SignInAsync();
+        var baseUrl = ProGetConfig.Web.BaseUrl;
+        ProGetConfig.Web.BaseUrl = app.BaseAddress.ToString();
+        ProGetConfig.Feeds.TriggerDockerMetadataRebuild = true;
+        ProGetConfig.Feeds.TriggerHelmChartMetadataRebuild = true;
+        ProGetConfig.Feeds.TriggerApkChecksumRebuild = true;
+        string[] names = ["Rebuild Docker Metadata", "Rebuild Helm Chart Metadata", "Rebuild APK Checksums"];
+        try
+        {
+            await RunServiceAsync(async () => (await DB.Executions_GetExecutionsAsync()).Count(e => names.Contains(e.ExecutionType_Name) && e.ExecutionRunState_Code == "C") == 3, "Execution Dispatch");
+        }
+        finally
+        {
+            ProGetConfig.Web.BaseUrl = baseUrl;
+        }
+
+        foreach (var execution in (await DB.Executions_GetExecutionsAsync()).Where(e => names.Contains(e.ExecutionType_Name)))
+            Assert.True(execution.ExecutionStatus_Code == "S", await GetPageAsync(http, $"executions/logs?executionId={execution.Execution_Id}&level=0"));
+        // Each asked once.
+        Assert.False(ProGetConfig.Feeds.TriggerDockerMetadataRebuild || ProGetConfig.Feeds.TriggerHelmChartMetadataRebuild || ProGetConfig.Feeds.TriggerApkChecksumRebuild);
+    }
+
     /// <summary>
     /// The scheduled job of this type (of this feed), made by the service's scheduled job dispatch.
     /// </summary>
