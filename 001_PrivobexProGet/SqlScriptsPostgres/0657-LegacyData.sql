@@ -23,74 +23,52 @@ AS $$
     SELECT NULL::integer WHERE false;
 $$;
 
--- Packages, versions and tags.
-CREATE OR REPLACE FUNCTION "Legacy_GetNpmPackages"("Feed_Id" integer)
+-- The given number of empty result sets.
+CREATE OR REPLACE FUNCTION "Legacy_EmptyResultSets"("Count" integer)
 RETURNS SETOF refcursor
 LANGUAGE plpgsql
 AS $$
 DECLARE
-    packages refcursor;
-    versions refcursor;
-    tags refcursor;
+    results refcursor;
 BEGIN
-    OPEN packages FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT packages;
-    OPEN versions FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT versions;
-    OPEN tags FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT tags;
+    FOR i IN 1.."Count" LOOP
+        results := NULL;
+        OPEN results FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
+        RETURN NEXT results;
+    END LOOP;
 END
+$$;
+
+-- Packages, versions and tags.
+CREATE OR REPLACE FUNCTION "Legacy_GetNpmPackages"("Feed_Id" integer)
+RETURNS SETOF refcursor
+LANGUAGE sql
+AS $$
+    SELECT "Legacy_EmptyResultSets"(3);
 $$;
 
 -- Packages, versions and symbol packages.
 CREATE OR REPLACE FUNCTION "Legacy_GetNuGetPackages"("Feed_Id" integer)
 RETURNS SETOF refcursor
-LANGUAGE plpgsql
+LANGUAGE sql
 AS $$
-DECLARE
-    packages refcursor;
-    versions refcursor;
-    symbols refcursor;
-BEGIN
-    OPEN packages FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT packages;
-    OPEN versions FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT versions;
-    OPEN symbols FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT symbols;
-END
+    SELECT "Legacy_EmptyResultSets"(3);
 $$;
 
 -- Packages, then versions.
 CREATE OR REPLACE FUNCTION "Legacy_GetRpmPackages"("Feed_Id" integer)
 RETURNS SETOF refcursor
-LANGUAGE plpgsql
+LANGUAGE sql
 AS $$
-DECLARE
-    packages refcursor;
-    versions refcursor;
-BEGIN
-    OPEN packages FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT packages;
-    OPEN versions FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT versions;
-END
+    SELECT "Legacy_EmptyResultSets"(2);
 $$;
 
 -- Packages, then versions.
 CREATE OR REPLACE FUNCTION "Legacy_GetUniversalPackages"("Feed_Id" integer)
 RETURNS SETOF refcursor
-LANGUAGE plpgsql
+LANGUAGE sql
 AS $$
-DECLARE
-    packages refcursor;
-    versions refcursor;
-BEGIN
-    OPEN packages FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT packages;
-    OPEN versions FOR SELECT NULL::integer AS "Feed_Id" WHERE false;
-    RETURN NEXT versions;
-END
+    SELECT "Legacy_EmptyResultSets"(2);
 $$;
 
 CREATE OR REPLACE PROCEDURE "Legacy_MigrateNuGetSymbolPackages"("Feed_Id" integer)

@@ -164,11 +164,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     {
         var http = await app.SignInAsync();
         var (feed, feedId) = CreateFeed();
-        using (var client = app.CreateClient())
-        {
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
-            Assert.True((await client.PutAsync($"upack/{feed}/upload", new ByteArrayContent(Upack("tools", "sound", "1.0.0")))).IsSuccessStatusCode);
-        }
+        await this.UploadAsync(feed, "sound");
 
         var (execution, log) = await RunScheduledTaskAsync(http, (await ScheduledTaskAsync("FeedIntegrity", feedId)).ScheduledTask_Id);
         Assert.True(execution.ExecutionStatus_Code == "S", log);
@@ -242,11 +238,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     {
         var http = await app.SignInAsync();
         var (feed, feedId) = CreateFeed();
-        using (var client = app.CreateClient())
-        {
-            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
-            Assert.True((await client.PutAsync($"upack/{feed}/upload", new ByteArrayContent(Upack("tools", "kept", "1.0.0")))).IsSuccessStatusCode);
-        }
+        await this.UploadAsync(feed, "kept");
         var dockerId = FeedRequests.CreateFeed("dk" + Guid.NewGuid().ToString("N")[..8], "Docker");
 
         foreach (var (url, button) in new[]
@@ -293,6 +285,13 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
             Assert.True(execution.ExecutionStatus_Code == "S", await GetPageAsync(http, $"executions/logs?executionId={execution.Execution_Id}&level=0"));
         // Each asked once.
         Assert.False(ProGetConfig.Feeds.TriggerDockerMetadataRebuild || ProGetConfig.Feeds.TriggerHelmChartMetadataRebuild || ProGetConfig.Feeds.TriggerApkChecksumRebuild);
+    }
+
+    private async Task UploadAsync(string feed, string name)
+    {
+        using var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+        Assert.True((await client.PutAsync($"upack/{feed}/upload", new ByteArrayContent(Upack("tools", name, "1.0.0")))).IsSuccessStatusCode);
     }
 
     /// <summary>
