@@ -1,8 +1,11 @@
 using System.Net;
+using System.Text.RegularExpressions;
 using Npgsql;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Diagnostics;
+using Privobex.ProGet.Messaging;
+using Privobex.ProGet.Service;
 
 namespace Privobex.ProGet.Tests;
 
@@ -101,5 +104,54 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
         var http = await app.SignInAsync();
         foreach (var url in new[] { "administration", "administration/storage", "administration/storage/config-quota", "administration/storage/feed-root-path", "administration/storage/feed-type-paths", "administration/database", "administration/database/tables", "administration/database/logging", "administration/cluster", "administration/cluster/configure", "administration/extensions", "administration/smtp", "administration/updates", "administration/whitelabel", "administration/log-collection", "administration/announcement-banner", "administration/proxy-configuration", "administration/web-server/http-settings", "reference/api", "reference/function" })
             await ServiceTests.GetPageAsync(http, url);
+    }
+
+    [Fact]
+    public async Task ClusterPagesTurnOnHighAvailabilityAndTheNodesExchangeMessagesThroughTheDatabase()
+    {
+        // High availability is an enterprise feature: tests only, an enterprise licence status.
+        ReplicationTests.SetEnterpriseLicence();
+        try
+        {
+            var http = await app.SignInAsync();
+            var configure = await ServiceTests.GetPageAsync(http, "administration/cluster/configure");
+            var ha = Regex.Match(configure, "<input[^>]*name=\"([^\"]+)\"[^>]*>\\s*<label[^>]*>Enable High-Availability").Groups[1].Value;
+            Assert.Contains("location", await (await http.PostAsync("administration/cluster/configure", LicensedWebApplication.PageForm(ServiceTests.ButtonId(configure, "Save Configuration"), "click", (ha, "on")))).Content.ReadAsStringAsync());
+            Assert.True(ProGetConfig.Service.HighAvailabilityMode);
+
+            var failover = await ServiceTests.GetPageAsync(http, "administration/cluster/configure-failover");
+            await http.PostAsync("administration/cluster/configure-failover", LicensedWebApplication.PageForm(ServiceTests.ButtonId(failover, "Save Configuration"), "click",
+                (ServiceTests.IdAfter(failover, "Heartbeat (seconds):"), "45"), (ServiceTests.IdAfter(failover, "Stale timer (minutes):"), "")));
+            // An empty entry is the default.
+            Assert.Equal((45, 5), (ProGetConfig.Service.FailoverHeartbeat, ProGetConfig.Service.FailoverStaleTimer));
+
+            var add = await ServiceTests.GetPageAsync(http, "administration/cluster/add-node");
+            await http.PostAsync("administration/cluster/add-node", LicensedWebApplication.PageForm(ServiceTests.ButtonId(add, "Register Node"), "click",
+                (ServiceTests.IdAfter(add, "Server name:"), "FAKESV1"), (ServiceTests.IdAfter(add, "Node type:"), "W")));
+            Assert.Single(await DB.ClusterNodes_GetNodesAsync("W"), n => n.Node_Name == "FAKESV1");
+            Assert.Contains("FAKESV1", await ServiceTests.GetPageAsync(http, "administration/cluster"));
+
+            // In high availability the service listens on the database queue of its node; a web
+            // node asks it for its task runners' status there, as the web messenger does.
+            object? status = null;
+            await ServiceTests.RunServiceAsync(async () =>
+            {
+                if ((await DB.ClusterNodes_GetNodesAsync("S")).Count == 0)
+                    return false;
+                using var web = new DatabaseMessageQueue((await ClusterManagement.ClusterNodeConfiguration.GetOrUpdateWebId(true)).GetValueOrDefault(), _ => Task.FromResult<object?>(null));
+                web.StartListening();
+                status = await web.SendMessageWithResponseAsync(new GetExecuterStatusMessage());
+                return true;
+            });
+            Assert.Contains(Assert.IsType<TaskRunnerStatus[]>(status), r => r.TaskRunnerName == "Execution Dispatch");
+            // Each message taken once.
+            Assert.Equal(0, await ServiceTests.CountAsync("SELECT count(*) FROM \"NodeMessages\" WHERE NOT \"Processed_Indicator\""));
+        }
+        finally
+        {
+            ProGetConfig.Service.HighAvailabilityMode = false;
+            LicensedWebApplication.SetValidLicence();
+            ReplicationTests.InvalidateCachedKey();
+        }
     }
 }

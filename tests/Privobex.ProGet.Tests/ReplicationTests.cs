@@ -38,7 +38,7 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
     /// holds a key whose edition is Basic with high availability, as such a key would decode to,
     /// and the once-a-minute cached key is read again.
     /// </summary>
-    private static void SetEnterpriseLicence()
+    internal static void SetEnterpriseLicence()
     {
         var key = (ProGetLicenseKey)RuntimeHelpers.GetUninitializedObject(typeof(ProGetLicenseKey));
         typeof(ProGetLicenseKey).GetField($"<{nameof(ProGetLicenseKey.LicenseType)}>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(key, ProGetLicenseType.Basic);
@@ -48,7 +48,7 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         Assert.True(LicensingInformation.IsReplicationInclused);
     }
 
-    private static void InvalidateCachedKey() => ((LazyCached<ProGetLicenseKey>)typeof(LicensingInformation).GetField("currentKey", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!).Invalidate();
+    internal static void InvalidateCachedKey() => ((LazyCached<ProGetLicenseKey>)typeof(LicensingInformation).GetField("currentKey", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!).Invalidate();
 
     /// <summary>
     /// The other test classes find the fixture's licence status again.

@@ -394,9 +394,9 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     /// <summary>
     /// The name of the first form field after the label text.
     /// </summary>
-    private static string IdAfter(string html, string label) => Regex.Match(html[html.IndexOf(label, StringComparison.Ordinal)..], "<(?:input|select|textarea)[^>]*\\bname=\"([^\"]+)\"").Groups[1].Value;
+    internal static string IdAfter(string html, string label) => Regex.Match(html[html.IndexOf(label, StringComparison.Ordinal)..], "<(?:input|select|textarea)[^>]*\\bname=\"([^\"]+)\"").Groups[1].Value;
 
-    private static string ButtonId(string html, string text) => Regex.Match(html, $"<a[^>]*id=\"([^\"]+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
+    internal static string ButtonId(string html, string text) => Regex.Match(html, $"<a[^>]*id=\"([^\"]+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
 
     private static readonly int UpdatesPort = LicensedWebApplication.FreePort();
 
@@ -426,7 +426,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     /// Runs the service in this process, as `proget run` runs it beside the web application, asks
     /// it to run the named task runners now, again every half second, until the condition holds.
     /// </summary>
-    private static async Task RunServiceAsync(Func<Task<bool>> done, params string[] runners)
+    internal static async Task RunServiceAsync(Func<Task<bool>> done, params string[] runners)
     {
         // `proget run` adds these messengers before it starts the service.
         Logger.TryAddMessenger<SubscriptionMessenger>();
@@ -465,7 +465,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         return body;
     }
 
-    private static async Task<long> CountAsync(string sql) => (long)(await ScalarAsync(sql))!;
+    internal static async Task<long> CountAsync(string sql) => (long)(await ScalarAsync(sql))!;
 
     /// <summary>
     /// The newest messages of the diagnostic center, to tell why a runner did not do its work.
