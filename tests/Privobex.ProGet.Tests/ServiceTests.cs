@@ -362,6 +362,82 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     }
 
     [Fact]
+    public async Task EmailNotifierSendsThroughTheSmtpPagesServerOnEnterprise()
+    {
+        // E-mail notifiers are an enterprise feature: tests only, an enterprise licence status.
+        ReplicationTests.SetEnterpriseLicence();
+        var smtp = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        smtp.Start();
+        try
+        {
+            var http = await app.SignInAsync();
+            var (feed, feedId) = CreateFeed();
+            var received = ReceiveMailAsync(smtp);
+
+            var settings = await GetPageAsync(http, "administration/smtp");
+            await http.PostAsync("administration/smtp", LicensedWebApplication.PageForm(ButtonId(settings, "Save Changes"), "click",
+                (IdAfter(settings, "From address:"), "proget@example.org"),
+                (IdAfter(settings, "Host:"), "127.0.0.1"),
+                (IdAfter(settings, "Port:"), ((System.Net.IPEndPoint)smtp.LocalEndpoint).Port.ToString())));
+            Assert.True(ProGetConfig.Smtp.IsConfigured());
+
+            var edit = await GetPageAsync(http, "administration/notifiers/edit");
+            await http.PostAsync("administration/notifiers/edit", LicensedWebApplication.PageForm(ButtonId(edit, "Save"), "click",
+                (IdAfter(edit, "Event type:"), "PKGADD"),
+                (IdAfter(edit, "Action:"), "email"),
+                (IdAfter(edit, "Run on feed:"), feedId.ToString()),
+                (IdAfter(edit, "Run conditionally:"), ""),
+                (IdAfter(edit, "To addresses:"), "team@example.org"),
+                (IdAfter(edit, "Subject:"), "$PackageId $PackageVersion is in $FeedName")));
+            var notifier = Assert.Single(await DB.Notifiers_GetNotifiersAsync(), n => n.Feed_Id == feedId);
+
+            await this.UploadAsync(feed, "mailed");
+
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!(await DB.Notifiers_GetDispatchesAsync(null)).Any(d => d.Notifier_Id == notifier.Notifier_Id) && DateTime.UtcNow < deadline)
+                await Task.Delay(200);
+            var dispatch = Assert.Single(await DB.Notifiers_GetDispatchesAsync(null), d => d.Notifier_Id == notifier.Notifier_Id);
+            Assert.True(dispatch.Result_Code == "S", Encoding.UTF8.GetString(dispatch.Details_Bytes ?? []));
+            var mail = await received.WaitAsync(TimeSpan.FromSeconds(5));
+            Assert.Contains("To: team@example.org", mail);
+            Assert.Contains($"Subject: tools/mailed 1.0.0 is in {feed}", mail);
+            Assert.Contains("From: proget@example.org", mail);
+        }
+        finally
+        {
+            smtp.Stop();
+            ProGetConfig.Smtp.Host = null;
+            LicensedWebApplication.SetValidLicence();
+            ReplicationTests.InvalidateCachedKey();
+        }
+    }
+
+    /// <summary>
+    /// One mail as a small SMTP server takes it: every command accepted, the message text kept.
+    /// </summary>
+    private static async Task<string> ReceiveMailAsync(System.Net.Sockets.TcpListener listener)
+    {
+        using var client = await listener.AcceptTcpClientAsync();
+        using var stream = client.GetStream();
+        using var reader = new StreamReader(stream, Encoding.ASCII);
+        using var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" };
+        await writer.WriteLineAsync("220 localhost");
+        var data = new StringBuilder();
+        while (await reader.ReadLineAsync() is { } line && !line.StartsWith("QUIT", StringComparison.OrdinalIgnoreCase))
+        {
+            if (line.StartsWith("DATA", StringComparison.OrdinalIgnoreCase))
+            {
+                await writer.WriteLineAsync("354 go ahead");
+                while (await reader.ReadLineAsync() is { } text && text != ".")
+                    data.AppendLine(text);
+            }
+            await writer.WriteLineAsync("250 ok");
+        }
+        await writer.WriteLineAsync("221 bye");
+        return data.ToString();
+    }
+
+    [Fact]
     public async Task VariableEditPageSavesACustomVariable()
     {
         var http = await app.SignInAsync();

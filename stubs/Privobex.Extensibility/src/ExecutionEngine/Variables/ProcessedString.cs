@@ -55,7 +55,8 @@ public sealed class ProcessedString
                 literal.Append(text[pos + 1]);
                 pos += 2;
             }
-            else if ((c == '$' || c == '@' || c == '%') && TryParseExpression(text, ref pos, out var expression))
+            // An @ or % right after a letter or digit is text (an e-mail address, "50%off").
+            else if ((c == '$' || ((c == '@' || c == '%') && (pos == 0 || !char.IsLetterOrDigit(text[pos - 1])))) && TryParseExpression(text, ref pos, out var expression))
             {
                 if (literal.Length > 0)
                     parts.Add(new LiteralTextValue(literal.ToString()));
