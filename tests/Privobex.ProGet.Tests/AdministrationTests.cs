@@ -154,4 +154,46 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
             ReplicationTests.InvalidateCachedKey();
         }
     }
+
+    [Fact]
+    public async Task UploadedExtensionGoesToTheExtensionsFolderAndAFailedInstallSaysWhy()
+    {
+        var http = await app.SignInAsync();
+        // Install from an uploaded package: the file goes into the extensions folder (which an
+        // installation provides).
+        Directory.CreateDirectory(ProGetConfig.Extensions.ExtensionsPath!);
+        var upload = await ServiceTests.GetPageAsync(http, "administration/security/extensions/upload");
+        var form = new MultipartFormDataContent { { new StringContent(ServiceTests.ButtonId(upload, "Upload")), "__AhEventTarget" }, { new StringContent("click"), "__AhEventName" } };
+        form.Add(new ByteArrayContent("PK extension"u8.ToArray()), ServiceTests.IdAfter(upload, "Extension File:"), "Anvil.upack");
+        await http.PostAsync("administration/security/extensions/upload", form);
+        Assert.Equal("PK extension", File.ReadAllText(Path.Combine(ProGetConfig.Extensions.ExtensionsPath!, "Anvil.upack")));
+
+        // Install from the extensions feed the settings name, here a port nothing listens on: the
+        // status page reports the failure, and nothing restarts.
+        var feedUrl = ProGetConfig.Extensions.UpdateFeedUrl;
+        ProGetConfig.Extensions.UpdateFeedUrl = $"http://127.0.0.1:{LicensedWebApplication.FreePort()}/upack/Extensions/";
+        try
+        {
+            var install = await ServiceTests.GetPageAsync(http, "administration/extensions/install?Extensions=Anvil");
+            var started = await http.PostAsync("administration/extensions/install?Extensions=Anvil", LicensedWebApplication.PageForm(ServiceTests.ButtonId(install, "Install"), "click"));
+            Assert.Contains("/administration/extensions/install/status", started.Headers.Location?.OriginalString ?? await started.Content.ReadAsStringAsync());
+            Assert.Contains("data-bind=\"text: message", await ServiceTests.GetPageAsync(http, "administration/extensions/install/status"));
+
+            var statusUrl = "administration/extensions/install/status?__AhAjax=" + Uri.EscapeDataString("Privobex.ProGet.WebApplication.Pages.Administration.Extensions.InstallExtensionsStatusPage, proget::GetUpdateStatus");
+            System.Text.Json.JsonElement status;
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            do
+            {
+                await Task.Delay(200);
+                status = System.Text.Json.JsonDocument.Parse(await ServiceTests.GetPageAsync(http, statusUrl)).RootElement;
+            }
+            while (!status.GetProperty("isDone").GetBoolean() && DateTime.UtcNow < deadline);
+            Assert.True(status.GetProperty("status").GetProperty("isError").GetBoolean());
+            Assert.StartsWith("Unhandled exception: ", status.GetProperty("message").GetString());
+        }
+        finally
+        {
+            ProGetConfig.Extensions.UpdateFeedUrl = feedUrl;
+        }
+    }
 }
