@@ -2,6 +2,7 @@
 -- never held it (its schema starts with the 2023 package tables), so each feed's legacy packages
 -- are empty result sets and there are no legacy symbol packages to move.
 
+-- Conda packages.
 CREATE OR REPLACE FUNCTION "Legacy_GetCondaPackages"("Feed_Id" integer)
 RETURNS TABLE ("Feed_Id" integer)
 LANGUAGE sql
@@ -9,6 +10,7 @@ AS $$
     SELECT NULL::integer WHERE false;
 $$;
 
+-- Debian packages.
 CREATE OR REPLACE FUNCTION "Legacy_GetDebianPackages"("Feed_Id" integer)
 RETURNS TABLE ("Feed_Id" integer)
 LANGUAGE sql
@@ -16,6 +18,7 @@ AS $$
     SELECT NULL::integer WHERE false;
 $$;
 
+-- PyPI packages.
 CREATE OR REPLACE FUNCTION "Legacy_GetPypiPackages"("Feed_Id" integer)
 RETURNS TABLE ("Feed_Id" integer)
 LANGUAGE sql
