@@ -1,17 +1,10 @@
 -- The ProGet 2022 package data the feed migration (retry-migration) imports. A PostgreSQL database
 -- never held it (its schema starts with the 2023 package tables), so each feed's legacy packages
--- are empty result sets and there are no legacy symbol packages to move.
+-- are empty result sets and there are no legacy symbol packages to move. (Debian and RPM read
+-- their legacy tables: 0301.)
 
 -- Conda packages.
 CREATE OR REPLACE FUNCTION "Legacy_GetCondaPackages"("Feed_Id" integer)
-RETURNS TABLE ("Feed_Id" integer)
-LANGUAGE sql
-AS $$
-    SELECT NULL::integer WHERE false;
-$$;
-
--- Debian packages.
-CREATE OR REPLACE FUNCTION "Legacy_GetDebianPackages"("Feed_Id" integer)
 RETURNS TABLE ("Feed_Id" integer)
 LANGUAGE sql
 AS $$
@@ -56,14 +49,6 @@ RETURNS SETOF refcursor
 LANGUAGE sql
 AS $$
     SELECT "Legacy_EmptyResultSets"(3);
-$$;
-
--- Packages, then versions.
-CREATE OR REPLACE FUNCTION "Legacy_GetRpmPackages"("Feed_Id" integer)
-RETURNS SETOF refcursor
-LANGUAGE sql
-AS $$
-    SELECT "Legacy_EmptyResultSets"(2);
 $$;
 
 -- Packages, then versions.
