@@ -16,7 +16,6 @@ namespace Privobex.ProGet.Tests;
 [Collection("shared configuration")]
 public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
 {
-    private static (string Name, int Id) CreateFeed(string type) => RubyGemsCargoTests.CreateFeed(type);
 
     private HttpClient Client(string? apiKey = "Admin:Admin")
     {
@@ -71,7 +70,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task ComposerUploadMetadataAndDownload()
     {
-        var (feed, feedId) = CreateFeed("Composer");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Composer");
         using var browser = await app.SignInAsync();
         var zip = ComposerZip("acme", "toolkit", "1.4.0");
 
@@ -105,7 +104,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task ComposerUploadWithoutManifestIsRefusedAndUnknownPackagesAreNotFound()
     {
-        var (feed, feedId) = CreateFeed("Composer");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Composer");
         using var browser = await app.SignInAsync();
         var url = $"composer-packages/add-package/upload?FeedId={feedId}";
         var refused = await PageAsync(await browser.PostAsync(url, UploadForm("ah2", "ah1", "plain.zip", Zip(("readme.txt", "no manifest")))));
@@ -167,7 +166,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task PubPublishInfoAndDownload()
     {
-        var (feed, feedId) = CreateFeed("Pub");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Pub");
         using var http = this.PubClient();
         var archive = PubArchive("widgets", "1.0.2");
 
@@ -203,7 +202,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task PubRefusesAnonymousPublishAnUploadWithoutOneFileAndUnknownVersions()
     {
-        var (feed, feedId) = CreateFeed("Pub");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Pub");
         using var anonymous = this.PubClient(null);
         var refused = await anonymous.GetAsync($"pub/{feed}/api/packages/versions/new");
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
@@ -227,7 +226,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task PubPagesShowPublishAndUploadAddsThePackage()
     {
-        var (feed, feedId) = CreateFeed("Pub");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Pub");
         using var browser = await app.SignInAsync();
         Assert.Contains($"pub-packages/add-package/publish?FeedId={feedId}", await PageAsync(await browser.GetAsync($"pub-packages/add-package?FeedId={feedId}")));
         Assert.Contains($"pub/{feed}", await PageAsync(await browser.GetAsync($"pub-packages/add-package/publish?FeedId={feedId}")));
@@ -240,7 +239,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
         // The other types' add-package pages lead to their upload pages.
         foreach (var (type, page) in new[] { ("Composer", "composer-packages"), ("Terraform", "terraform-packages"), ("Conan", "conan-packages") })
         {
-            var (_, id) = CreateFeed(type);
+            var (_, id) = LicensedWebApplication.CreateFeed(type);
             var add = await PageAsync(await browser.GetAsync($"{page}/add-package?FeedId={id}"));
             if (type != "Conan")
                 Assert.Contains($"{page}/add-package/upload?FeedId={id}", add);
@@ -265,7 +264,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task TerraformUploadVersionsAndDownload()
     {
-        var (feed, feedId) = CreateFeed("Terraform");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Terraform");
         using var browser = await app.SignInAsync();
         var url = $"terraform-packages/add-package/upload?FeedId={feedId}";
         Assert.Contains("placeholder=\"e.g. my-company\" name=\"ah1\"", await PageAsync(await browser.GetAsync(url)));
@@ -299,7 +298,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task TerraformRefusesAnonymousCallersUnknownModulesAndBadNames()
     {
-        var (feed, feedId) = CreateFeed("Terraform");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Terraform");
         using var anonymous = app.CreateClient();
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"terraform/{feed}__acme/network/aws/versions")).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"terraform/{feed}__acme/network/aws/1.0.0/content.zip?ticket=forged")).StatusCode);
@@ -321,7 +320,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task ConanUploadRevisionsAndDownload()
     {
-        var (feed, feedId) = CreateFeed("Conan");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Conan");
         using var http = app.CreateClient();
         var api = $"conan/{feed}/";
 
@@ -374,7 +373,7 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
     [Fact]
     public async Task ConanDeleteRevisionPageRemovesOneRecipeRevisionAndMalformedUrlsAreRefused()
     {
-        var (feed, feedId) = CreateFeed("Conan");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Conan");
         using var http = app.CreateClient();
         http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
         var reference = $"conan/{feed}/v2/conans/tiny/0.1/acme/stable/";

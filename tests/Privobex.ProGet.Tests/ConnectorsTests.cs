@@ -38,7 +38,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     public async Task CreateListViewAndDeleteAConnector()
     {
         var (source, _) = await CreateFeedWithPackageAsync("remote-pkg", "1.0.0");
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         using var http = await this.app.SignInAsync();
 
         Assert.Contains("/connectors/create?FeedType=Universal", await GetPageAsync(http, "connectors/select"));
@@ -72,9 +72,9 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     [Fact]
     public async Task AttachAndDetachAConnector()
     {
-        var (source, _) = CreateFeed();
-        var (_, feedId) = CreateFeed();
-        var (_, otherFeedId) = CreateFeed();
+        var (source, _) = LicensedWebApplication.CreateFeed();
+        var (_, feedId) = LicensedWebApplication.CreateFeed();
+        var (_, otherFeedId) = LicensedWebApplication.CreateFeed();
         var connectorId = this.CreateConnector(source);
         using var http = await this.app.SignInAsync();
 
@@ -99,7 +99,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         var (source, _) = await CreateFeedWithPackageAsync("lib-core", "1.0.0");
         await AddPackageAsync(source, "lib-secret", "1.0.0");
         await AddPackageAsync(source, "app-other", "1.0.0");
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         var connectorId = this.CreateConnector(source, feedId);
         using var http = await this.app.SignInAsync();
 
@@ -130,7 +130,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     public async Task BlockDownloadsOnlyShowsTheFilteredPackageButRefusesItsDownload()
     {
         var (source, _) = await CreateFeedWithPackageAsync("lib-secret", "1.0.0");
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         var config = new ConnectorConfig { UserName = "Admin", Password = "Admin", DenyFilter = ["lib-*"], FilterMode = ConnectorFilterMode.PreventDownloadsOnly };
         DB.Feeds_AddFeedConnector(feedId, DB.Connectors_CreateOrUpdateConnector("Universal", "to-" + source, this.RemoteUrl(source), config.ToXml()).GetValueOrDefault());
         using var http = await this.app.SignInAsync();
@@ -144,8 +144,8 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     [Fact]
     public async Task BulkEditReplacesTheFilterRules()
     {
-        var (source, _) = CreateFeed();
-        var (_, feedId) = CreateFeed();
+        var (source, _) = LicensedWebApplication.CreateFeed();
+        var (_, feedId) = LicensedWebApplication.CreateFeed();
         var connectorId = this.CreateConnector(source, feedId);
         using var http = await this.app.SignInAsync();
 
@@ -186,7 +186,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     public async Task ConnectorSendsItsCredentials()
     {
         var (source, _) = await CreateFeedWithPackageAsync("guarded", "1.0.0");
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         var connectorId = this.CreateConnector(source, feedId, password: "wrong");
         using var client = this.Client();
 
@@ -402,7 +402,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     public async Task MetadataCacheAndTheCacheCheckRunner()
     {
         var (source, _) = await CreateFeedWithPackageAsync("cached-meta", "1.0.0");
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         var connectorId = this.CreateConnector(source, feedId);
         using var http = await this.app.SignInAsync();
         using var client = this.Client();
@@ -432,7 +432,7 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     public async Task ConnectorWarningIsLoggedAndShownOnTheConnectorsPage()
     {
         var (source, _) = await CreateFeedWithPackageAsync("stale-meta", "1.0.0");
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         var config = new ConnectorConfig { UserName = "Admin", Password = "Admin", MetadataCacheEnabled = true, MetadataCacheMinutes = 0 };
         var connectorId = DB.Connectors_CreateOrUpdateConnector("Universal", "stale-" + feed, this.RemoteUrl(source), config.ToXml()).GetValueOrDefault();
         DB.Feeds_AddFeedConnector(feedId, connectorId);
@@ -501,17 +501,9 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
         return (source, feed, FeedRequests.CreateFeed(feed, feedType));
     }
 
-    internal static (string Name, int Id) CreateFeed()
-    {
-        var name = "cn" + Guid.NewGuid().ToString("N")[..8];
-        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
-        FeedCache.Invalidate();
-        return (name, id);
-    }
-
     private static async Task<(string Name, int Id)> CreateFeedWithPackageAsync(string package, string version)
     {
-        var feed = CreateFeed();
+        var feed = LicensedWebApplication.CreateFeed();
         await AddPackageAsync(feed.Name, package, version);
         return feed;
     }

@@ -23,7 +23,7 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task UploadListDownloadAndDeleteAChart()
     {
-        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Helm", new FeedConfig());
         using var http = this.Client(AdminBasic);
         var chart = Chart("hello", "0.1.0");
 
@@ -52,7 +52,7 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task TheImagesAChartNamesAreRecorded()
     {
-        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Helm", new FeedConfig());
         using var http = this.Client(AdminBasic);
         var values = "image:\n  repository: nginx\n  tag: \"1.25\"\nsidecar:\n  image: registry.example:5000/tools/busybox:1.36\nworker:\n  image: alpine\n";
         await ReadAsync(await http.PutAsync($"helm/{feed}/web-0.3.0.tgz", new ByteArrayContent(Chart("web", "0.3.0", values))), HttpStatusCode.Created);
@@ -71,9 +71,9 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task HelmPagesAddAChartAndShowItWithItsImages()
     {
-        var (docker, _) = CreateFeed("Docker", new DockerFeedConfig());
+        var (docker, _) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         await PushImageAsync(docker + "/web/app", "1.0.0");
-        var (feed, feedId) = CreateFeed("Helm", new FeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Helm", new FeedConfig());
         using var browser = await app.SignInAsync();
 
         // The add dialog leads to the three ways; the two commands name the feed's endpoint.
@@ -135,7 +135,7 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task ContainersPagesShowRepositoriesImagesAndTags()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         var digest = await PushImageAsync(feed + "/web/app", "1.0.0");
         using var browser = await app.SignInAsync();
 
@@ -181,7 +181,7 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task ContainersApiListsAddsAndDeletesTags()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         var digest = await PushImageAsync(feed + "/api/app", "1.0.0");
         var other = await PushImageAsync(feed + "/api/app", "2.0.0");
         using var http = this.Client();
@@ -208,7 +208,7 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task TagAndRepositoryDeletePages()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         await PushImageAsync(feed + "/page/app", "1.0.0");
         var kept = await PushImageAsync(feed + "/page/app", "2.0.0");
         var repositoryId = DB.DockerImages_GetRepositoryByName(feedId, "page/app").DockerRepository_Id;
@@ -233,7 +233,7 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task GarbageCollectionDeletesOnlyUnreferencedBlobs()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         await PushImageAsync(feed + "/gc/app", "1.0.0");
         using (var http = await this.RegistryClientAsync($"repository:{feed}/gc/app:push"))
             await PushBlobMonolithicAsync(http, feed + "/gc/app", [7, 7, 7]);
@@ -251,7 +251,7 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task UsagePagesShowPullsAndDockerSettingsFormsSave()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { FeedFeatures = FeedFeatures.PackageDownloadStatistics });
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig { FeedFeatures = FeedFeatures.PackageDownloadStatistics });
         await PushImageAsync(feed + "/use/app", "1.0.0");
         using (var http = await this.RegistryClientAsync($"repository:{feed}/use/app:pull"))
             await ReadAsync(await GetManifestAsync(http, feed + "/use/app", "1.0.0"), HttpStatusCode.OK);
@@ -286,7 +286,7 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task UploadCleanupRunnerDeletesOnlyStaleUploads()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         using var http = await this.RegistryClientAsync($"repository:{feed}/up/app:push");
         var stale = (await http.PostAsync($"v2/{feed}/up/app/blobs/uploads/", new ByteArrayContent([1, 2]))).Headers.Location!.ToString();
         var fresh = (await http.PostAsync($"v2/{feed}/up/app/blobs/uploads/", new ByteArrayContent([3, 4]))).Headers.Location!.ToString();
@@ -306,7 +306,7 @@ public sealed partial class DockerHelmTests
     public async Task GarbageCollectionTaskRunsFromTheScheduledTasksPage()
     {
         // The system-wide task collects the common blob storage, which every feed's images root.
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { UseCommonBlobStorage = true });
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig { UseCommonBlobStorage = true });
         await PushImageAsync(feed + "/gct/app", "1.0.0");
         using (var http = await this.RegistryClientAsync($"repository:{feed}/gct/app:push"))
             await PushBlobMonolithicAsync(http, feed + "/gct/app", [8, 8, 8]);
@@ -336,8 +336,8 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task BulkEditPromotesAndDeletesTheSelectedImages()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
-        var (_, targetId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
+        var (_, targetId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         var first = await PushImageAsync(feed + "/bulk/app", "1.0.0");
         var second = await PushImageAsync(feed + "/bulk/app", "2.0.0");
         using var browser = await app.SignInAsync();
@@ -363,8 +363,8 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task ManualDownloadRecordAndTagPromotionPages()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { FeedFeatures = FeedFeatures.PackageDownloadStatistics });
-        var (target, targetId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig { FeedFeatures = FeedFeatures.PackageDownloadStatistics });
+        var (target, targetId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         var digest = await PushImageAsync(feed + "/manual/app", "1.0.0");
         var repositoryId = DB.DockerImages_GetRepositoryByName(feedId, "manual/app").DockerRepository_Id;
         using var browser = await app.SignInAsync();
@@ -387,10 +387,10 @@ public sealed partial class DockerHelmTests
     [Fact]
     public async Task PromotionFollowsTheFeedsPipelineAndStopsWhereItIsTurnedOff()
     {
-        var (_, otherId) = CreateFeed("Docker", new DockerFeedConfig());
-        var (_, pipelineId) = CreateFeed("Docker", new DockerFeedConfig());
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { PromoteToFeedId = pipelineId });
-        var (closed, closedId) = CreateFeed("Docker", new DockerFeedConfig { PromoteToFeedId = -1 });
+        var (_, otherId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
+        var (_, pipelineId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig { PromoteToFeedId = pipelineId });
+        var (closed, closedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig { PromoteToFeedId = -1 });
         var digest = await PushImageAsync(feed + "/pipe/app", "1.0.0");
         await PushImageAsync(closed + "/pipe/app", "1.0.0");
         using var browser = await app.SignInAsync();

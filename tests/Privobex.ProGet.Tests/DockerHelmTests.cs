@@ -23,14 +23,6 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
     internal const string OciManifestType = "application/vnd.oci.image.manifest.v1+json";
     internal const string OciIndexType = "application/vnd.oci.image.index.v1+json";
 
-    private static (string Name, int Id) CreateFeed(string type, FeedConfig config)
-    {
-        var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        var id = Feed.CreateNewFeed(name, type, config);
-        FeedCache.Invalidate();
-        return (name, id);
-    }
-
     internal static string Digest(byte[] data) => "sha256:" + Convert.ToHexStringLower(SHA256.HashData(data));
 
     /// <summary>
@@ -171,7 +163,7 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
     [Fact]
     public async Task PushAndPullAnImage()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         var repository = feed + "/tools/hello";
         using var http = await this.RegistryClientAsync($"repository:{repository}:pull,push");
 
@@ -232,7 +224,7 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
     [Fact]
     public async Task RegistryRefusesWhatTheFeedDoesNotAllow()
     {
-        var (feed, feedId) = CreateFeed("Docker", new DockerFeedConfig { EnableStrictVersioning = true, BlockExternalLayers = true });
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig { EnableStrictVersioning = true, BlockExternalLayers = true });
         var repository = feed + "/rules";
         using var http = await this.RegistryClientAsync($"repository:{repository}:pull,push");
 
@@ -267,7 +259,7 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
     [Fact]
     public async Task CrossMountStartsAnUploadAndTheFeedsBlobsServeEveryRepository()
     {
-        var (feed, _) = CreateFeed("Docker", new DockerFeedConfig());
+        var (feed, _) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
         using var http = await this.RegistryClientAsync($"repository:{feed}/mount/b:pull,push");
         var blob = new byte[] { 4, 2 };
         await PushBlobMonolithicAsync(http, feed + "/mount/a", blob);

@@ -22,10 +22,10 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
     [Fact]
     public async Task ProGetImporterImportsTheFeedsPackages()
     {
-        var source = ConnectorsTests.CreateFeed();
+        var source = LicensedWebApplication.CreateFeed();
         await ConnectorsTests.AddPackageAsync(source.Name, "imported-one", "1.0.0");
         await ConnectorsTests.AddPackageAsync(source.Name, "imported-one", "1.1.0");
-        var target = ConnectorsTests.CreateFeed();
+        var target = LicensedWebApplication.CreateFeed();
 
         var service = new ProGetImportService { ServiceUrl = app.BaseAddress.ToString(), APIKey = "Admin:Admin" };
         // The page's validation step asks the server's version: this build's assembly version

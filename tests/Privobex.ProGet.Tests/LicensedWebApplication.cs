@@ -28,6 +28,10 @@ public sealed class LicensedWebApplication : ServerDatabaseTestBase, IAsyncLifet
         Assert.Equal(0, (await RunAsync("upgradedb")).ExitCode);
         Assert.Equal(0, (await RunAsync("resetadminpassword")).ExitCode);
         SetValidLicence();
+        // The privileges and feeds an earlier fixture's database left in this process's caches are
+        // not this database's (its feed ids start again at 1).
+        WebApplication.Security.WebUserContext.ClearCache();
+        FeedCache.Invalidate();
         // A `database import` run earlier in this test process leaves the import mode on, which in
         // a real process ends with that process; the web application starts as in a fresh one.
         typeof(Privobex.ProGet.Data.DatabaseImporter).GetProperty(nameof(Privobex.ProGet.Data.DatabaseImporter.ImportInProgress))!.SetValue(null, false);
@@ -91,6 +95,18 @@ public sealed class LicensedWebApplication : ServerDatabaseTestBase, IAsyncLifet
         var values = new List<KeyValuePair<string, string>> { new("__AhEventTarget", eventTarget), new("__AhEventName", eventName) };
         values.AddRange(fields.Select(f => new KeyValuePair<string, string>(f.Name, f.Value)));
         return new FormUrlEncodedContent(values);
+    }
+
+    /// <summary>
+    /// A new feed of the type, with a name of its own, created as the create-feed page does (which
+    /// also clears the feed cache, so pages and endpoints find it).
+    /// </summary>
+    internal static (string Name, int Id) CreateFeed(string type = "Universal", Feeds.FeedConfig? config = null)
+    {
+        var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
+        var id = Feeds.Feed.CreateNewFeed(name, type, config ?? new Feeds.FeedConfig());
+        FeedCache.Invalidate();
+        return (name, id);
     }
 
     internal static int FreePort()

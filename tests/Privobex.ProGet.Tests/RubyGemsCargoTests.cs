@@ -15,14 +15,6 @@ namespace Privobex.ProGet.Tests;
 [Collection("shared configuration")]
 public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
 {
-    internal static (string Name, int Id) CreateFeed(string type, FeedConfig? config = null)
-    {
-        var name = type.ToLowerInvariant() + Guid.NewGuid().ToString("N")[..8];
-        var id = Feed.CreateNewFeed(name, type, config ?? new FeedConfig());
-        FeedCache.Invalidate();
-        return (name, id);
-    }
-
     private HttpClient Client(string? apiKey = "Admin:Admin")
     {
         var http = app.CreateClient();
@@ -133,7 +125,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task GemPushIndexesDownloadAndYank()
     {
-        var (feed, feedId) = CreateFeed("RubyGems");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("RubyGems");
         using var http = this.Client();
         var gem = Gem("sparkle", "1.2.0");
 
@@ -170,7 +162,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task AnonymousPushIsRefusedAndYankNeedsDeleteWithNameAndVersion()
     {
-        var (feed, feedId) = CreateFeed("RubyGems");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("RubyGems");
         using var anonymous = this.Client(null);
         var refused = await PushGemAsync(anonymous, feed, Gem("shy", "0.1.0"));
         Assert.Equal(HttpStatusCode.Unauthorized, refused.StatusCode);
@@ -191,7 +183,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task PlatformGemIsKeptBesideTheRubyGemOfTheSameVersion()
     {
-        var (feed, _) = CreateFeed("RubyGems");
+        var (feed, _) = LicensedWebApplication.CreateFeed("RubyGems");
         using var http = this.Client();
         var plain = Gem("native", "2.0.0");
         var linux = Gem("native", "2.0.0", platform: "x86_64-linux");
@@ -210,8 +202,8 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task DependenciesApiAnswersOnlyWhenTheFeedTurnsItOn()
     {
-        var (off, _) = CreateFeed("RubyGems");
-        var (on, _) = CreateFeed("RubyGems", new Feeds.RubyGems.RubyGemsFeedConfig { EnableDependenciesApi = true });
+        var (off, _) = LicensedWebApplication.CreateFeed("RubyGems");
+        var (on, _) = LicensedWebApplication.CreateFeed("RubyGems", new Feeds.RubyGems.RubyGemsFeedConfig { EnableDependenciesApi = true });
         using var http = this.Client();
         var gem = Gem("needy", "1.0.0", dependencies: """
 
@@ -240,7 +232,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task GemPagesShowPushAndUploadAddsTheGem()
     {
-        var (feed, feedId) = CreateFeed("RubyGems");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("RubyGems");
         using var browser = await app.SignInAsync();
         Assert.Contains($"gems/add-gem/push?FeedId={feedId}", await PageAsync(await browser.GetAsync($"gems/add-gem?FeedId={feedId}")));
         Assert.Contains($"rubygems/{feed}", await PageAsync(await browser.GetAsync($"gems/add-gem/push?FeedId={feedId}")));
@@ -302,7 +294,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task CargoPublishIndexDownloadYankAndUnyank()
     {
-        var (feed, feedId) = CreateFeed("Cargo");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Cargo");
         using var http = this.CargoClient();
         var crate = Crate("sprocket", "0.3.1", "\n[dependencies]\nserde = { version = \"1.0\", features = [\"derive\"] }");
 
@@ -349,7 +341,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task CargoAnonymousPublishIsAskedToLogInAndUnknownCratesAreNotFound()
     {
-        var (feed, feedId) = CreateFeed("Cargo");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Cargo");
         using var anonymous = this.CargoClient(null);
 
         using var config = System.Text.Json.JsonDocument.Parse(await anonymous.GetStringAsync($"cargo/{feed}/config.json"));
@@ -371,7 +363,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task CargoDependencyResolutionSettingSendsDependenciesToTheFeed()
     {
-        var (feed, feedId) = CreateFeed("Cargo");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Cargo");
         using var http = this.CargoClient();
         Assert.True((await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("abc", "0.1.0", Crate("abc", "0.1.0")))).IsSuccessStatusCode);
         Assert.True((await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("user", "0.2.0", Crate("user", "0.2.0", "\n[dependencies]\nabc = \"0.1\"\nrand = \"0.8\"")))).IsSuccessStatusCode);
@@ -402,7 +394,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task CargoFeedKeyPublishesDownloadsButDoesNotOverwrite()
     {
-        var (feed, feedId) = CreateFeed("Cargo");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Cargo");
         var key = Privobex.ProGet.ApiKeys.ProGetApiKey.GenerateKey();
         Privobex.ProGet.ApiKeys.ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "cargo key", null, null, new Privobex.ProGet.ApiKeys.FeedApiKeyOptions([feedId], [], true, true, false, false), null);
         using var http = this.CargoClient(key);
@@ -421,7 +413,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task CargoPagesShowPublishAndUploadAddsTheCrate()
     {
-        var (feed, feedId) = CreateFeed("Cargo");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("Cargo");
         using var browser = await app.SignInAsync();
         Assert.Contains($"cargo-packages/add-package/publish?FeedId={feedId}", await PageAsync(await browser.GetAsync($"cargo-packages/add-package?FeedId={feedId}")));
         Assert.Contains($"cargo/{feed}", await PageAsync(await browser.GetAsync($"cargo-packages/add-package/publish?FeedId={feedId}")));

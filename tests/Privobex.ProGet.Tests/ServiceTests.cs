@@ -44,7 +44,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     [Fact]
     public async Task ScheduledJobDispatchCreatesTheMissingJobs()
     {
-        var (_, feedId) = CreateFeed();
+        var (_, feedId) = LicensedWebApplication.CreateFeed();
         await RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.Feed_Id == feedId), "Scheduled Job Dispatch");
 
         var tasks = await DB.ScheduledTasks_GetScheduledTasksAsync();
@@ -58,7 +58,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     [Fact]
     public async Task DropPathMonitorImportsADroppedPackage()
     {
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         var drop = Directory.CreateTempSubdirectory("drop").FullName;
         await DB.Feeds_SetFeedPropertyAsync(feedId, dropPath: drop);
         await File.WriteAllBytesAsync(Path.Combine(drop, "anvil-1.0.0.upack"), Upack("tools", "anvil", "1.0.0"));
@@ -124,7 +124,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     public async Task StartPageRunsFeedCleanupLeavingItsExecutionAndLog()
     {
         var http = await app.SignInAsync();
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         await RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(t => t.Feed_Id == feedId), "Scheduled Job Dispatch");
         var task = (await DB.ScheduledTasks_GetScheduledTasksAsync()).Single(t => t.Feed_Id == feedId && t.ScheduledTaskType_Code == "FeedCleanup");
 
@@ -163,7 +163,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     public async Task FeedIntegrityRecordsTheFeedsHealth()
     {
         var http = await app.SignInAsync();
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         await this.UploadAsync(feed, "sound");
 
         var (execution, log) = await RunScheduledTaskAsync(http, (await ScheduledTaskAsync("FeedIntegrity", feedId)).ScheduledTask_Id);
@@ -237,7 +237,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     public async Task FeedManagementPagesStartExecutionsThatRunToTheirEnd()
     {
         var http = await app.SignInAsync();
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         await this.UploadAsync(feed, "kept");
         var dockerId = FeedRequests.CreateFeed("dk" + Guid.NewGuid().ToString("N")[..8], "Docker");
 
@@ -328,7 +328,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     public async Task WebhookNotifierPostsOnPackageAddedAndRecordsItsDispatch()
     {
         var http = await app.SignInAsync();
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         var port = LicensedWebApplication.FreePort();
         using var listener = new System.Net.HttpListener { Prefixes = { $"http://127.0.0.1:{port}/hook/" } };
         listener.Start();
@@ -371,7 +371,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
         try
         {
             var http = await app.SignInAsync();
-            var (feed, feedId) = CreateFeed();
+            var (feed, feedId) = LicensedWebApplication.CreateFeed();
             var received = ReceiveMailAsync(smtp);
 
             var settings = await GetPageAsync(http, "administration/smtp");
@@ -475,15 +475,6 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     internal static string ButtonId(string html, string text) => Regex.Match(html, $"<a[^>]*id=\"([^\"]+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
 
     private static readonly int UpdatesPort = LicensedWebApplication.FreePort();
-
-    private static (string Name, int Id) CreateFeed()
-    {
-        var name = "svc" + Guid.NewGuid().ToString("N")[..8];
-        var id = Feed.CreateNewFeed(name, "Universal", new FeedConfig());
-        // As the create page does.
-        FeedCache.Invalidate();
-        return (name, id);
-    }
 
     private static byte[] Upack(string group, string name, string version)
     {

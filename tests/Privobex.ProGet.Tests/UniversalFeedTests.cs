@@ -19,12 +19,6 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
 {
     private static readonly AuthenticationHeaderValue AdminBasic = new("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
 
-    private static (string Name, int Id) CreateFeed()
-    {
-        var name = "upk" + Guid.NewGuid().ToString("N")[..8];
-        return (name, Feed.CreateNewFeed(name, "Universal", new FeedConfig()));
-    }
-
     private static byte[] Upack(string group, string name, string version, string? manifest = null)
     {
         using var ms = new MemoryStream();
@@ -58,7 +52,7 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task UploadListDownloadDelete()
     {
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         using var http = this.Client(AdminBasic);
         var package = Upack("tools/cli", "hammer", "1.2.0");
 
@@ -103,7 +97,7 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task SecondUploadOfAVersionOverwritesOnlyWithTheOverwriteTask()
     {
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         DB.Users_CreateOrUpdateUser("pusher", "pusher", null, "<groups></groups>");
         BuiltInUserDirectory.SetPassword("pusher", "pusher");
         var roleId = DB.Security_CreateOrUpdateRole(roleId: null, name: "Push " + feed, description: null, taskIds: "1,2,4");
@@ -130,7 +124,7 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task UploadWithoutManifestNeedsNameAndVersion()
     {
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         using var http = this.Client(AdminBasic);
         var zip = Upack("", "plain", "1.0.0", manifest: "");
 
@@ -149,7 +143,7 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task AnonymousUploadIsRefused()
     {
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         using var anonymous = this.Client();
 
         var put = await PutAsync(anonymous, feed, Upack("", "saw", "0.1.0"));
@@ -164,7 +158,7 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task CreatePackagePageAndUploaderBuildAPackage()
     {
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         using var http = await app.SignInAsync();
 
         var add = await http.GetStringAsync($"universal-packages/add-package?FeedId={feedId}");
@@ -200,7 +194,7 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task CreatePackagePageRefusesAVersionThatIsNotSemantic()
     {
-        var (_, feedId) = CreateFeed();
+        var (_, feedId) = LicensedWebApplication.CreateFeed();
         using var http = await app.SignInAsync();
 
         var create = await http.PostAsync($"universal-packages/create-package?FeedId={feedId}", LicensedWebApplication.PageForm("ah5", "click", ("ah1", ""), ("ah2", "chisel"), ("ah3", "3.1"), ("ah4", "")));
@@ -212,7 +206,7 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task HubListsTheProductsOfTheFeed()
     {
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         using var admin = this.Client(AdminBasic);
         foreach (var (group, name, version) in new[] { ("PrivobexReleases", "ProGet", "24.0.9"), ("PrivobexReleases", "ProGet", "24.0.10"), ("PrivobexReleases", "ProGet", "25.0.0-rc.1"), ("PrivobexReleases", "BuildMaster", "2.0.0-rc.1"), ("other", "Otter", "1.0.0") })
             Assert.Equal(HttpStatusCode.Created, (await PutAsync(admin, feed, Upack(group, name, version))).StatusCode);
@@ -246,7 +240,7 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     [Fact]
     public async Task PackagesApiListsDownloadsAndDeletesUniversalPackages()
     {
-        var (feed, feedId) = CreateFeed();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
         using var http = this.Client();
         http.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
         var older = Upack("tools", "drill", "1.0.0");
