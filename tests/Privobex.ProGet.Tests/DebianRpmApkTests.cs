@@ -275,6 +275,7 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
     {
         var debId = Feed.CreateNewFeed("deb-2022", "Debian", new Feeds.Debian.DebianFeedConfig());
         var rpmId = Feed.CreateNewFeed("rpm-2022", "RPM", new FeedConfig());
+        var nugetId = Feed.CreateNewFeed("nuget-2022", "NuGet", new FeedConfig());
         FeedCache.Invalidate();
         // Rows as a 2022 installation left them in the legacy tables.
         await MavenPypiTests.ExecuteSqlAsync("""
@@ -286,11 +287,18 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
             INSERT INTO "RpmPackageVersions" ("Download_Count", "Local_FileName_Text", "Metadata_Bytes", "Package_Size", "Published_Date", "RpmPackage_Id", "SHA1_Bytes", "SHA256_Bytes", "UniqueVersion_Text")
             SELECT 2, 'old-rpm-2.0-1.x86_64.rpm', '\x00', 20, now(), P."RpmPackage_Id", '\x00', '\x00', '2.0-1' FROM P
             """, rpmId);
+        await MavenPypiTests.ExecuteSqlAsync("""
+            WITH P AS (INSERT INTO "NuGetPackagesV2" ("Feed_Id", "Package_Id") VALUES ($1, 'Old.NuGet') RETURNING "NuGetPackageV2_Id"),
+            V AS (INSERT INTO "NuGetPackageVersionsV2" ("Cached_Indicator", "Download_Count", "FullVersion_Text", "Listed_Indicator", "NuGetPackageV2_Id", "Nuspec_Bytes", "Package_Size",
+                                                      "PackageHash_SHA1_Bytes", "PackageHash_SHA512_Bytes", "Published_Date", "Source_Indicator", "Symbols_Indicator", "Version_Text")
+                  SELECT false, 5, '3.0.0', true, P."NuGetPackageV2_Id", $2, 30, '\x00', '\x00', now(), false, true, '3.0.0' FROM P)
+            INSERT INTO "NuGetSymbolPackages" ("NuGetPackageV2_Id", "Package_Size", "Published_Date", "Version_Text") SELECT P."NuGetPackageV2_Id", 7, now(), '3.0.0' FROM P
+            """, nugetId, Encoding.UTF8.GetBytes("<package><metadata><id>Old.NuGet</id><version>3.0.0</version><authors>a</authors><description>d</description></metadata></package>"));
 
         using var http = await app.SignInAsync();
         var page = await HomeAndAccountTests.GetPageAsync(http, "retry-migration");
         var fields = HomeAndAccountTests.FieldNames(page);
-        var queued = await http.PostAsync("retry-migration", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(page, "Migrate Package Data"), "click", (fields[^1], "deb-2022"), (fields[^1], "rpm-2022")));
+        var queued = await http.PostAsync("retry-migration", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(page, "Migrate Package Data"), "click", (fields[^1], "deb-2022"), (fields[^1], "rpm-2022"), (fields[^1], "nuget-2022")));
         var executionId = int.Parse(Regex.Match(await queued.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
         await DB.Executions_BeginExecutionAsync(executionId);
         using (var active = await Service.Executions.ActiveExecution.CreateAsync(DB.Executions_GetExecution(executionId)))
@@ -298,6 +306,7 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         var log = string.Join("\n", DB.Context.Default.Executions_GetPartialExecutionLog(executionId).Select(e => Encoding.UTF8.GetString(e.LogEntry_Text)));
         Assert.True(log.Contains("Import complete for deb-2022 feed."), log);
         Assert.Contains("Import complete for rpm-2022 feed.", log);
+        Assert.Contains("Import complete for nuget-2022 feed.", log);
 
         var debs = await DB.FeedPackageVersions_GetPackageVersionsAsync(debId);
         Assert.Equal(["1.0", "1.1"], debs.Select(v => v.Package_Version).Order());
@@ -306,6 +315,11 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Contains("Package: old-deb\nVersion: 1.1\n", Encoding.UTF8.GetString(await GetBytesAsync(BasicClient(), "dists/deb-2022/main/binary-amd64/Packages")));
         var rpm = Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(rpmId));
         Assert.Equal(("old-rpm", "2.0-1", "arch=x86_64", "old-rpm-2.0-1.x86_64.rpm"), (rpm.Package_Name, rpm.Package_Version, rpm.Qualifier_Text, rpm.FileName_Text));
+        var nuget = Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(nugetId));
+        Assert.Equal(("Old.NuGet", "3.0.0", 5L), (nuget.Package_Name, nuget.Package_Version, (long)nuget.Download_Count));
+        // The legacy .snupkg row is moved onto the imported version.
+        var snupkg = Assert.Single(await DB.NuGet_GetSymbolPackageVersionsAsync(nugetId));
+        Assert.Equal((nuget.PackageVersion_Id, 7L), (snupkg.PackageVersion_Id, snupkg.Package_Size));
         Assert.True(DB.Feeds_GetFeed(debId)!.Active_Indicator);
     }
 
