@@ -157,12 +157,6 @@ CREATE TABLE IF NOT EXISTS "ProGetPackageVersions"
     "Virtual_Indicator" boolean NOT NULL
 );
 
--- The first shipped forms of these two returned a one-column table, and the empty result sets
--- the others returned came from Legacy_EmptyResultSets.
-DROP FUNCTION IF EXISTS "Legacy_GetCondaPackages"(integer);
-DROP FUNCTION IF EXISTS "Legacy_GetPypiPackages"(integer);
-DROP FUNCTION IF EXISTS "Legacy_EmptyResultSets"(integer);
-
 -- The legacy package rows of a Conda feed.
 CREATE OR REPLACE FUNCTION "Legacy_GetCondaPackages"("Feed_Id" integer)
 RETURNS SETOF "CondaPackages"
