@@ -196,7 +196,7 @@ public sealed partial class SecurityTests
         return [.. values];
     }
 
-    private static string CheckboxName(string page, string label)
+    internal static string CheckboxName(string page, string label)
     {
         var name = Regex.Match(page, @"<input[^>]*\bname=""([^""]+)""[^>]*>\s*<label[^>]*>" + Regex.Escape(WebUtility.HtmlEncode(label)) + "<").Groups[1].Value;
         Assert.False(name == "", "No checkbox " + label);

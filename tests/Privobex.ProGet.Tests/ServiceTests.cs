@@ -263,6 +263,52 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     }
 
     [Fact]
+    public async Task ReindexWithDeduplicationFoldsDuplicateIdsIntoOne()
+    {
+        var http = await app.SignInAsync();
+        var feeds = new[] { LicensedWebApplication.CreateFeed(), LicensedWebApplication.CreateFeed() };
+        var name = "dd" + Guid.NewGuid().ToString("N")[..8];
+        foreach (var (feed, _) in feeds)
+            await this.UploadAsync(feed, name);
+        // The second feed's package moves to a second id of its name, differing only in case, with
+        // its own id of the version; the first name gets a second id of its version.
+        string NameId(string n) => $"(SELECT \"PackageName_Id\" FROM \"PackageNameIds\" WHERE \"Package_Name\" = '{n}')";
+        string AddVersion(string n) => $"INSERT INTO \"PackageVersionIds\" (\"PackageName_Id\", \"Package_Version\", \"Qualifier_Text\") SELECT {NameId(n)}, \"Package_Version\", \"Qualifier_Text\" FROM \"PackageVersionIds\" WHERE \"PackageName_Id\" = {NameId(name)};";
+        var upper = name.ToUpperInvariant();
+        var duplicateVersion = $"(SELECT \"PackageVersion_Id\" FROM \"PackageVersionIds\" WHERE \"PackageName_Id\" = {NameId(upper)})";
+        await ScalarAsync($"""
+            INSERT INTO "PackageNameIds" ("PackageType_Name", "PackageGroup_Name", "PackageGroup_Name_Lower", "Package_Name", "Package_Name_Lower")
+                SELECT "PackageType_Name", "PackageGroup_Name", "PackageGroup_Name_Lower", '{upper}', "Package_Name_Lower" FROM "PackageNameIds" WHERE "Package_Name" = '{name}';
+            {AddVersion(upper)}
+            UPDATE "FeedPackages" SET "PackageName_Id" = {NameId(upper)} WHERE "Feed_Id" = {feeds[1].Id};
+            UPDATE "FeedPackageVersions" SET "PackageVersion_Id" = {duplicateVersion} WHERE "Feed_Id" = {feeds[1].Id};
+            UPDATE "UniversalFeedPackageVersions" SET "PackageVersion_Id" = {duplicateVersion} WHERE "Feed_Id" = {feeds[1].Id};
+            {AddVersion(name)}
+            """);
+        Assert.Equal(2, (await DB.PackageNameIds_GetDuplicatesAsync()).Count);
+        Assert.Equal(2, (await DB.PackageVersionIds_GetDuplicatesAsync()).Count);
+
+        var url = $"administration/feeds/reindex-feed?FeedId={feeds[0].Id}";
+        var page = await GetPageAsync(http, url);
+        var closed = await http.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(page, "Reindex Feed"), "click",
+            (SecurityTests.CheckboxName(page, "Deduplicate name/version index entries (may impact multiple feeds)"), "true")));
+        var (execution, log) = await RunExecutionAsync(http, int.Parse(Regex.Match(await closed.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value));
+        Assert.True(execution.ExecutionStatus_Code == "S", log);
+
+        Assert.Empty(await DB.PackageNameIds_GetDuplicatesAsync());
+        Assert.Empty(await DB.PackageVersionIds_GetDuplicatesAsync());
+        Assert.Equal(1, await CountAsync($"SELECT count(*) FROM \"PackageNameIds\" WHERE \"Package_Name_Lower\" = '{name}'"));
+        Assert.Equal(1, await CountAsync($"SELECT count(*) FROM \"PackageVersionIds\" WHERE \"PackageName_Id\" = {NameId(name)}"));
+        using var client = app.CreateClient();
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes("Admin:Admin")));
+        foreach (var (feed, feedId) in feeds)
+        {
+            Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(feedId));
+            Assert.True((await client.GetAsync($"upack/{feed}/download/tools/{name}/1.0.0")).IsSuccessStatusCode, feed);
+        }
+    }
+
+    [Fact]
     public async Task DispatcherRunsTheMetadataRebuildsTheSettingsAsk()
     {
         var http = await app.SignInAsync();
