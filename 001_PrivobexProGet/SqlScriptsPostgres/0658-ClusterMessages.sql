@@ -12,25 +12,22 @@ BEGIN
 END
 $$;
 
--- Value1 is the node's messenger endpoint address (null clears it).
-CREATE OR REPLACE PROCEDURE "ClusterNodes_SetMessengerEndpoint"("ClusterNode_Id" integer, "Value1" text)
+-- The node's messenger endpoint address (null clears it).
+CREATE OR REPLACE PROCEDURE "ClusterNodes_SetMessengerEndpoint"("ClusterNode_Id" integer, "MessengerEndpointAddress_Text" text)
 LANGUAGE plpgsql
 AS $$
 BEGIN
     UPDATE "ClusterNodes2" N
-       SET "MessengerEndpointAddress_Text" = "ClusterNodes_SetMessengerEndpoint"."Value1"
+       SET "MessengerEndpointAddress_Text" = "ClusterNodes_SetMessengerEndpoint"."MessengerEndpointAddress_Text"
      WHERE N."ClusterNode_Id" = "ClusterNodes_SetMessengerEndpoint"."ClusterNode_Id";
 END
 $$;
 
--- A message from SourceNode_Id (or ListenNode_Id) to TargetNode_Id, Message_Bytes (or Value2) its
--- body; a reply names the message it answers. With no target it goes to the service's primary node
--- (else the service node heard from last). The target's queue is woken; the id comes back in
--- NodeMessage_Id.
-CREATE OR REPLACE PROCEDURE "NodeMessages_CreateMessage"("ListenNode_Id" integer DEFAULT NULL, "TargetNode_Id" integer DEFAULT NULL, "Value2" bytea DEFAULT NULL,
-    "Value3" text DEFAULT NULL, "Value4" text DEFAULT NULL, "Value5" text DEFAULT NULL, "SourceNode_Id" integer DEFAULT NULL, "Message_Bytes" bytea DEFAULT NULL,
-    "ResponseTo_NodeMessage_Id" integer DEFAULT NULL, "ResponseExpected_Indicator" boolean DEFAULT NULL, "SentViaPostgreSQL_NodeId" text DEFAULT NULL,
-    "ResponseExpected" text DEFAULT NULL, INOUT "NodeMessage_Id" integer DEFAULT NULL)
+-- A message from SourceNode_Id to TargetNode_Id, Message_Bytes its body; a reply names the message
+-- it answers. With no target it goes to the service's primary node (else the service node heard
+-- from last). The target's queue is woken; the id comes back in NodeMessage_Id.
+CREATE OR REPLACE PROCEDURE "NodeMessages_CreateMessage"("SourceNode_Id" integer, "TargetNode_Id" integer, "Message_Bytes" bytea,
+    "ResponseTo_NodeMessage_Id" integer, "ResponseExpected_Indicator" boolean, "SentViaPostgreSQL_NodeId" text, INOUT "NodeMessage_Id" integer DEFAULT NULL)
 LANGUAGE plpgsql
 AS $$
 DECLARE
@@ -38,25 +35,23 @@ DECLARE
         (SELECT N."ClusterNode_Id" FROM "ClusterNodes2" N WHERE N."NodeType_Code" = 'S' ORDER BY N."Primary_Indicator" DESC, N."LastUpdated_Date" DESC LIMIT 1));
 BEGIN
     INSERT INTO "NodeMessages" ("Created_Date", "Message_Bytes", "Processed_Indicator", "ResponseExpected_Indicator", "ResponseTo_NodeMessage_Id", "Source_ClusterNode_Id", "Target_ClusterNode_Id")
-    VALUES (now(), coalesce("NodeMessages_CreateMessage"."Message_Bytes", "NodeMessages_CreateMessage"."Value2"), false,
-            coalesce("NodeMessages_CreateMessage"."ResponseExpected_Indicator", "NodeMessages_CreateMessage"."ResponseExpected" = 'Y', false),
-            "NodeMessages_CreateMessage"."ResponseTo_NodeMessage_Id",
-            coalesce("NodeMessages_CreateMessage"."SourceNode_Id", "NodeMessages_CreateMessage"."ListenNode_Id"), target)
+    VALUES (now(), "NodeMessages_CreateMessage"."Message_Bytes", false, coalesce("NodeMessages_CreateMessage"."ResponseExpected_Indicator", false),
+            "NodeMessages_CreateMessage"."ResponseTo_NodeMessage_Id", "NodeMessages_CreateMessage"."SourceNode_Id", target)
     RETURNING "NodeMessages"."NodeMessage_Id" INTO "NodeMessages_CreateMessage"."NodeMessage_Id";
     PERFORM pg_notify('node_message_added', target::text);
 END
 $$;
 
--- One message (Value1) from ListenNode_Id to every other node, of Node_Type when given; the
+-- One message (Message_Bytes) from ListenNode_Id to every other node, of Node_Type when given; the
 -- messages made come back, and every queue is woken.
-CREATE OR REPLACE FUNCTION "NodeMessages_BroadcastMessage"("ListenNode_Id" integer, "Value1" bytea, "ResponseExpected_Indicator" boolean, "Node_Type" text)
+CREATE OR REPLACE FUNCTION "NodeMessages_BroadcastMessage"("ListenNode_Id" integer, "Message_Bytes" bytea, "ResponseExpected_Indicator" boolean, "Node_Type" text)
 RETURNS SETOF "NodeMessages"
 LANGUAGE plpgsql
 AS $$
 BEGIN
     RETURN QUERY
     INSERT INTO "NodeMessages" ("Created_Date", "Message_Bytes", "Processed_Indicator", "ResponseExpected_Indicator", "Source_ClusterNode_Id", "Target_ClusterNode_Id")
-    SELECT now(), "NodeMessages_BroadcastMessage"."Value1", false, coalesce("NodeMessages_BroadcastMessage"."ResponseExpected_Indicator", false),
+    SELECT now(), "NodeMessages_BroadcastMessage"."Message_Bytes", false, coalesce("NodeMessages_BroadcastMessage"."ResponseExpected_Indicator", false),
            "NodeMessages_BroadcastMessage"."ListenNode_Id", N."ClusterNode_Id"
       FROM "ClusterNodes2" N
      WHERE N."ClusterNode_Id" <> "NodeMessages_BroadcastMessage"."ListenNode_Id"

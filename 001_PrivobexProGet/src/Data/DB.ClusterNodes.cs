@@ -28,11 +28,11 @@ partial class DB
     public static Task<IList<Tables.ClusterNodes2>> ClusterNodes_GetNodesAsync(string NodeType_Code = null)
         => Context.Default.ClusterNodes_GetNodesAsync(NodeType_Code);
 
-    public static void ClusterNodes_SetMessengerEndpoint(int? ClusterNode_Id, string Value1)
-        => Context.Default.ClusterNodes_SetMessengerEndpoint(ClusterNode_Id, Value1);
+    public static void ClusterNodes_SetMessengerEndpoint(int? ClusterNode_Id, string MessengerEndpointAddress_Text)
+        => Context.Default.ClusterNodes_SetMessengerEndpoint(ClusterNode_Id, MessengerEndpointAddress_Text);
 
-    public static Task ClusterNodes_SetMessengerEndpointAsync(int? ClusterNode_Id, string Value1)
-        => Context.Default.ClusterNodes_SetMessengerEndpointAsync(ClusterNode_Id, Value1);
+    public static Task ClusterNodes_SetMessengerEndpointAsync(int? ClusterNode_Id, string MessengerEndpointAddress_Text)
+        => Context.Default.ClusterNodes_SetMessengerEndpointAsync(ClusterNode_Id, MessengerEndpointAddress_Text);
 
     partial class Context
     {
@@ -64,13 +64,13 @@ partial class DB
         {
             return this.ExecuteTableAsync<Tables.ClusterNodes2>("ClusterNodes_GetNodes", ArgFactory.ClusterNodes_GetNodes(NodeType_Code));
         }
-        public void ClusterNodes_SetMessengerEndpoint(int? ClusterNode_Id, string Value1)
+        public void ClusterNodes_SetMessengerEndpoint(int? ClusterNode_Id, string MessengerEndpointAddress_Text)
         {
-            this.ExecuteNonQuery("ClusterNodes_SetMessengerEndpoint", ArgFactory.ClusterNodes_SetMessengerEndpoint(ClusterNode_Id, Value1));
+            this.ExecuteNonQuery("ClusterNodes_SetMessengerEndpoint", ArgFactory.ClusterNodes_SetMessengerEndpoint(ClusterNode_Id, MessengerEndpointAddress_Text));
         }
-        public Task ClusterNodes_SetMessengerEndpointAsync(int? ClusterNode_Id, string Value1)
+        public Task ClusterNodes_SetMessengerEndpointAsync(int? ClusterNode_Id, string MessengerEndpointAddress_Text)
         {
-            return this.ExecuteNonQueryAsync("ClusterNodes_SetMessengerEndpoint", ArgFactory.ClusterNodes_SetMessengerEndpoint(ClusterNode_Id, Value1));
+            return this.ExecuteNonQueryAsync("ClusterNodes_SetMessengerEndpoint", ArgFactory.ClusterNodes_SetMessengerEndpoint(ClusterNode_Id, MessengerEndpointAddress_Text));
         }
 
         private static partial class ArgFactory
@@ -120,12 +120,12 @@ partial class DB
             }
             public static GenericDbParameter[] ClusterNodes_SetMessengerEndpoint(
                 int? ClusterNode_Id,
-                string Value1)
+                string MessengerEndpointAddress_Text)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@ClusterNode_Id", DbType.Int32, -1, ParameterDirection.Input, ClusterNode_Id),
-                    new GenericDbParameter("@Value1", DbType.String, -1, ParameterDirection.Input, Value1),
+                    new GenericDbParameter("@MessengerEndpointAddress_Text", DbType.String, -1, ParameterDirection.Input, MessengerEndpointAddress_Text),
                 };
             }
         }

@@ -7,17 +7,17 @@ namespace Privobex.ProGet.Data;
 
 partial class DB
 {
-    public static IList<Tables.NodeMessages> NodeMessages_BroadcastMessage(int? ListenNode_Id, byte[] Value1, YNIndicator? responseExpected, string Node_Type)
-        => Context.Default.NodeMessages_BroadcastMessage(ListenNode_Id, Value1, responseExpected, Node_Type).ToList();
+    public static IList<Tables.NodeMessages> NodeMessages_BroadcastMessage(int? ListenNode_Id, byte[] Message_Bytes, YNIndicator? responseExpected, string Node_Type)
+        => Context.Default.NodeMessages_BroadcastMessage(ListenNode_Id, Message_Bytes, responseExpected, Node_Type).ToList();
 
-    public static Task<IList<Tables.NodeMessages>> NodeMessages_BroadcastMessageAsync(int? ListenNode_Id, byte[] Value1, YNIndicator? responseExpected, string Node_Type)
-        => Context.Default.NodeMessages_BroadcastMessageAsync(ListenNode_Id, Value1, responseExpected, Node_Type);
+    public static Task<IList<Tables.NodeMessages>> NodeMessages_BroadcastMessageAsync(int? ListenNode_Id, byte[] Message_Bytes, YNIndicator? responseExpected, string Node_Type)
+        => Context.Default.NodeMessages_BroadcastMessageAsync(ListenNode_Id, Message_Bytes, responseExpected, Node_Type);
 
-    public static int? NodeMessages_CreateMessage(int? ListenNode_Id = null, int? targetNodeId = null, byte[] Value2 = null, string Value3 = null, string Value4 = null, string Value5 = null, int? sourceNodeId = null, byte[] messageBytes = null, int? responseTo_NodeMessage_Id = null, YNIndicator? responseExpected = null, string sentViaPostgreSQL_NodeId = null, string ResponseExpected = null, int? NodeMessage_Id = null)
-        => Context.Default.NodeMessages_CreateMessage(ListenNode_Id, targetNodeId, Value2, Value3, Value4, Value5, sourceNodeId, messageBytes, responseTo_NodeMessage_Id, responseExpected, sentViaPostgreSQL_NodeId, ResponseExpected, NodeMessage_Id);
+    public static int? NodeMessages_CreateMessage(int? sourceNodeId = null, int? targetNodeId = null, byte[] messageBytes = null, int? responseTo_NodeMessage_Id = null, YNIndicator? responseExpected = null, string sentViaPostgreSQL_NodeId = null, YNIndicator? ResponseExpected = null, int? NodeMessage_Id = null)
+        => Context.Default.NodeMessages_CreateMessage(sourceNodeId, targetNodeId, messageBytes, responseTo_NodeMessage_Id, responseExpected, sentViaPostgreSQL_NodeId, ResponseExpected, NodeMessage_Id);
 
-    public static Task<int?> NodeMessages_CreateMessageAsync(int? ListenNode_Id = null, int? targetNodeId = null, byte[] Value2 = null, string Value3 = null, string Value4 = null, string Value5 = null, int? sourceNodeId = null, byte[] messageBytes = null, int? responseTo_NodeMessage_Id = null, YNIndicator? responseExpected = null, string sentViaPostgreSQL_NodeId = null, string ResponseExpected = null, int? NodeMessage_Id = null)
-        => Context.Default.NodeMessages_CreateMessageAsync(ListenNode_Id, targetNodeId, Value2, Value3, Value4, Value5, sourceNodeId, messageBytes, responseTo_NodeMessage_Id, responseExpected, sentViaPostgreSQL_NodeId, ResponseExpected, NodeMessage_Id);
+    public static Task<int?> NodeMessages_CreateMessageAsync(int? sourceNodeId = null, int? targetNodeId = null, byte[] messageBytes = null, int? responseTo_NodeMessage_Id = null, YNIndicator? responseExpected = null, string sentViaPostgreSQL_NodeId = null, YNIndicator? ResponseExpected = null, int? NodeMessage_Id = null)
+        => Context.Default.NodeMessages_CreateMessageAsync(sourceNodeId, targetNodeId, messageBytes, responseTo_NodeMessage_Id, responseExpected, sentViaPostgreSQL_NodeId, ResponseExpected, NodeMessage_Id);
 
     public static IList<Tables.NodeMessages> NodeMessages_GetMessagesForNode(int? ListenNode_Id)
         => Context.Default.NodeMessages_GetMessagesForNode(ListenNode_Id).ToList();
@@ -33,21 +33,21 @@ partial class DB
 
     partial class Context
     {
-        public IEnumerable<Tables.NodeMessages> NodeMessages_BroadcastMessage(int? ListenNode_Id, byte[] Value1, YNIndicator? responseExpected, string Node_Type)
+        public IEnumerable<Tables.NodeMessages> NodeMessages_BroadcastMessage(int? ListenNode_Id, byte[] Message_Bytes, YNIndicator? responseExpected, string Node_Type)
         {
-            return this.EnumerateTable<Tables.NodeMessages>("NodeMessages_BroadcastMessage", ArgFactory.NodeMessages_BroadcastMessage(ListenNode_Id, Value1, responseExpected, Node_Type));
+            return this.EnumerateTable<Tables.NodeMessages>("NodeMessages_BroadcastMessage", ArgFactory.NodeMessages_BroadcastMessage(ListenNode_Id, Message_Bytes, responseExpected, Node_Type));
         }
-        public Task<IList<Tables.NodeMessages>> NodeMessages_BroadcastMessageAsync(int? ListenNode_Id, byte[] Value1, YNIndicator? responseExpected, string Node_Type)
+        public Task<IList<Tables.NodeMessages>> NodeMessages_BroadcastMessageAsync(int? ListenNode_Id, byte[] Message_Bytes, YNIndicator? responseExpected, string Node_Type)
         {
-            return this.ExecuteTableAsync<Tables.NodeMessages>("NodeMessages_BroadcastMessage", ArgFactory.NodeMessages_BroadcastMessage(ListenNode_Id, Value1, responseExpected, Node_Type));
+            return this.ExecuteTableAsync<Tables.NodeMessages>("NodeMessages_BroadcastMessage", ArgFactory.NodeMessages_BroadcastMessage(ListenNode_Id, Message_Bytes, responseExpected, Node_Type));
         }
-        public int? NodeMessages_CreateMessage(int? ListenNode_Id = null, int? targetNodeId = null, byte[] Value2 = null, string Value3 = null, string Value4 = null, string Value5 = null, int? sourceNodeId = null, byte[] messageBytes = null, int? responseTo_NodeMessage_Id = null, YNIndicator? responseExpected = null, string sentViaPostgreSQL_NodeId = null, string ResponseExpected = null, int? NodeMessage_Id = null)
+        public int? NodeMessages_CreateMessage(int? sourceNodeId = null, int? targetNodeId = null, byte[] messageBytes = null, int? responseTo_NodeMessage_Id = null, YNIndicator? responseExpected = null, string sentViaPostgreSQL_NodeId = null, YNIndicator? ResponseExpected = null, int? NodeMessage_Id = null)
         {
-            return this.ExecuteScalar<int?>("NodeMessages_CreateMessage", ArgFactory.NodeMessages_CreateMessage(ListenNode_Id, targetNodeId, Value2, Value3, Value4, Value5, sourceNodeId, messageBytes, responseTo_NodeMessage_Id, responseExpected, sentViaPostgreSQL_NodeId, ResponseExpected, NodeMessage_Id), 12);
+            return this.ExecuteScalar<int?>("NodeMessages_CreateMessage", ArgFactory.NodeMessages_CreateMessage(sourceNodeId, targetNodeId, messageBytes, responseTo_NodeMessage_Id, responseExpected ?? ResponseExpected, sentViaPostgreSQL_NodeId, NodeMessage_Id), 6);
         }
-        public Task<int?> NodeMessages_CreateMessageAsync(int? ListenNode_Id = null, int? targetNodeId = null, byte[] Value2 = null, string Value3 = null, string Value4 = null, string Value5 = null, int? sourceNodeId = null, byte[] messageBytes = null, int? responseTo_NodeMessage_Id = null, YNIndicator? responseExpected = null, string sentViaPostgreSQL_NodeId = null, string ResponseExpected = null, int? NodeMessage_Id = null)
+        public Task<int?> NodeMessages_CreateMessageAsync(int? sourceNodeId = null, int? targetNodeId = null, byte[] messageBytes = null, int? responseTo_NodeMessage_Id = null, YNIndicator? responseExpected = null, string sentViaPostgreSQL_NodeId = null, YNIndicator? ResponseExpected = null, int? NodeMessage_Id = null)
         {
-            return this.ExecuteScalarAsync<int?>("NodeMessages_CreateMessage", ArgFactory.NodeMessages_CreateMessage(ListenNode_Id, targetNodeId, Value2, Value3, Value4, Value5, sourceNodeId, messageBytes, responseTo_NodeMessage_Id, responseExpected, sentViaPostgreSQL_NodeId, ResponseExpected, NodeMessage_Id), 12);
+            return this.ExecuteScalarAsync<int?>("NodeMessages_CreateMessage", ArgFactory.NodeMessages_CreateMessage(sourceNodeId, targetNodeId, messageBytes, responseTo_NodeMessage_Id, responseExpected ?? ResponseExpected, sentViaPostgreSQL_NodeId, NodeMessage_Id), 6);
         }
         public IEnumerable<Tables.NodeMessages> NodeMessages_GetMessagesForNode(int? ListenNode_Id)
         {
@@ -70,47 +70,35 @@ partial class DB
         {
             public static GenericDbParameter[] NodeMessages_BroadcastMessage(
                 int? ListenNode_Id,
-                byte[] Value1,
+                byte[] Message_Bytes,
                 YNIndicator? ResponseExpected_Indicator,
                 string Node_Type)
             {
                 return new GenericDbParameter[]
                 {
                     new GenericDbParameter("@ListenNode_Id", DbType.Int32, -1, ParameterDirection.Input, ListenNode_Id),
-                    new GenericDbParameter("@Value1", DbType.Binary, -1, ParameterDirection.Input, Value1),
+                    new GenericDbParameter("@Message_Bytes", DbType.Binary, -1, ParameterDirection.Input, Message_Bytes),
                     new GenericDbParameter("@ResponseExpected_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, ResponseExpected_Indicator),
                     new GenericDbParameter("@Node_Type", DbType.String, -1, ParameterDirection.Input, Node_Type),
                 };
             }
             public static GenericDbParameter[] NodeMessages_CreateMessage(
-                int? ListenNode_Id = null,
-                int? TargetNode_Id = null,
-                byte[] Value2 = null,
-                string Value3 = null,
-                string Value4 = null,
-                string Value5 = null,
-                int? SourceNode_Id = null,
-                byte[] Message_Bytes = null,
-                int? ResponseTo_NodeMessage_Id = null,
-                YNIndicator? ResponseExpected_Indicator = null,
-                string SentViaPostgreSQL_NodeId = null,
-                string ResponseExpected = null,
-                int? NodeMessage_Id = null)
+                int? SourceNode_Id,
+                int? TargetNode_Id,
+                byte[] Message_Bytes,
+                int? ResponseTo_NodeMessage_Id,
+                YNIndicator? ResponseExpected_Indicator,
+                string SentViaPostgreSQL_NodeId,
+                int? NodeMessage_Id)
             {
                 return new GenericDbParameter[]
                 {
-                    new GenericDbParameter("@ListenNode_Id", DbType.Int32, -1, ParameterDirection.Input, ListenNode_Id),
-                    new GenericDbParameter("@TargetNode_Id", DbType.Int32, -1, ParameterDirection.Input, TargetNode_Id),
-                    new GenericDbParameter("@Value2", DbType.Binary, -1, ParameterDirection.Input, Value2),
-                    new GenericDbParameter("@Value3", DbType.String, -1, ParameterDirection.Input, Value3),
-                    new GenericDbParameter("@Value4", DbType.String, -1, ParameterDirection.Input, Value4),
-                    new GenericDbParameter("@Value5", DbType.String, -1, ParameterDirection.Input, Value5),
                     new GenericDbParameter("@SourceNode_Id", DbType.Int32, -1, ParameterDirection.Input, SourceNode_Id),
+                    new GenericDbParameter("@TargetNode_Id", DbType.Int32, -1, ParameterDirection.Input, TargetNode_Id),
                     new GenericDbParameter("@Message_Bytes", DbType.Binary, -1, ParameterDirection.Input, Message_Bytes),
                     new GenericDbParameter("@ResponseTo_NodeMessage_Id", DbType.Int32, -1, ParameterDirection.Input, ResponseTo_NodeMessage_Id),
                     new GenericDbParameter("@ResponseExpected_Indicator", DbType.AnsiStringFixedLength, -1, ParameterDirection.Input, ResponseExpected_Indicator),
                     new GenericDbParameter("@SentViaPostgreSQL_NodeId", DbType.String, -1, ParameterDirection.Input, SentViaPostgreSQL_NodeId),
-                    new GenericDbParameter("@ResponseExpected", DbType.String, -1, ParameterDirection.Input, ResponseExpected),
                     new GenericDbParameter("@NodeMessage_Id", DbType.Int32, -1, ParameterDirection.InputOutput, NodeMessage_Id),
                 };
             }
