@@ -1,5 +1,6 @@
 using System.Data;
 using System.Data.SQLite;
+using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 
 namespace Privobex.ProGet.Feeds;
@@ -80,7 +81,11 @@ public abstract class CachedIndexFile : IDisposable
         transaction.Dispose();
         this.WriteStatus(null);
     }
-    public void UpdateStatus(string statusText) => this.WriteStatus(statusText);
+    public void UpdateStatus(string statusText)
+    {
+        this.Connector.LogDebug(statusText);
+        this.WriteStatus(statusText);
+    }
     /// <summary>
     /// Compacts the file; runs outside an update.
     /// </summary>
