@@ -15,6 +15,7 @@ namespace Privobex.ProGet.Tests;
 public sealed class LicensedWebApplication : ServerDatabaseTestBase, IAsyncLifetime
 {
     private readonly CancellationTokenSource stop = new();
+    private readonly DirectoryInfo storage = Directory.CreateTempSubdirectory("proget-test-");
     private Task? host;
 
     public int Port { get; } = FreePort();
@@ -27,6 +28,12 @@ public sealed class LicensedWebApplication : ServerDatabaseTestBase, IAsyncLifet
         await base.InitializeAsync();
         Assert.Equal(0, (await RunAsync("upgradedb")).ExitCode);
         Assert.Equal(0, (await RunAsync("resetadminpassword")).ExitCode);
+        // This database's files in folders of its own: its feed and connector ids start again at 1,
+        // so the default folders would hold what an earlier database (or test run) left for the same ids.
+        ProGetConfig.Storage.PackagesRootPath = Path.Combine(this.storage.FullName, "packages");
+        ProGetConfig.Storage.LocalStoragePath = Path.Combine(this.storage.FullName, "LocalStorage");
+        ProGetConfig.Extensions.ExtensionsPath = Path.Combine(this.storage.FullName, "extensions");
+        ProGetConfig.Service.DatabaseBackupDirectory = Path.Combine(this.storage.FullName, "backups");
         SetValidLicence();
         // The privileges and feeds an earlier fixture's database left in this process's caches are
         // not this database's (its feed ids start again at 1).
@@ -61,6 +68,7 @@ public sealed class LicensedWebApplication : ServerDatabaseTestBase, IAsyncLifet
             await this.host.WaitAsync(TimeSpan.FromSeconds(30));
         MemoryCache.Default.Remove("ProGetLicenseKeyInfo");
         await base.DisposeAsync();
+        this.storage.Delete(true);
     }
 
     /// <summary>

@@ -151,12 +151,13 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
 
         // The folder a container mounts there. The test database is a server's, not the embedded one
         // the backup dumps (127.0.0.1:5728).
-        Directory.CreateDirectory("/var/proget/backups");
+        var backups = ProGetConfig.Service.DatabaseBackupDirectory!;
+        Directory.CreateDirectory(backups);
         var (_, log) = await RunScheduledTaskAsync(http, task.ScheduledTask_Id);
-        Assert.Contains("Saving a backup of the ProGet database to file /var/proget/backups/ProGetDatabaseBackup_", log);
+        Assert.Contains($"Saving a backup of the ProGet database to file {backups}/ProGetDatabaseBackup_", log);
         Assert.True(log.Contains("Script execution failed. pg_dump failed."), log);
         Assert.False((await ScheduledTaskAsync("DatabaseBackup")).Active_Indicator);
-        Assert.Empty(Directory.GetFiles("/var/proget/backups", "*.ahbak"));
+        Assert.Empty(Directory.GetFiles(backups, "*.ahbak"));
     }
 
     [Fact]
