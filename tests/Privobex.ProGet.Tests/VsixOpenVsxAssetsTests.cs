@@ -205,7 +205,11 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         var download = await http.GetAsync(new Uri(src).PathAndQuery.TrimStart('/'));
         Assert.Equal(HttpStatusCode.OK, download.StatusCode);
         Assert.Equal(vsix, await download.Content.ReadAsByteArrayAsync());
-        Assert.Contains(DB.FeedPackageVersions_GetPackageVersions(feedId), p => p.Package_Name == "Privobex.Sample.abc123" && p.Package_Version == "1.2.3");
+
+        var second = await http.PutAsync("vsix/vsix-feed/", new ByteArrayContent(Vsix("Privobex.Sample.abc123", "1.2.4", "Privobex", "Sample Extension")));
+        Assert.True(second.IsSuccessStatusCode, await second.Content.ReadAsStringAsync());
+        Assert.Contains("<Version>1.2.4</Version>", await OkText(http.GetAsync("vsix/vsix-feed/atom.xml")));
+        Assert.Equal(["1.2.3", "1.2.4"], DB.FeedPackageVersions_GetPackageVersions(feedId).Where(p => p.Package_Name == "Privobex.Sample.abc123").Select(p => p.Package_Version).Order());
     }
 
     private static byte[] Vsix(string id, string version, string publisher, string displayName)

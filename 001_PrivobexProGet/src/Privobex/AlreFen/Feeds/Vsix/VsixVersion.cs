@@ -79,10 +79,10 @@ public sealed class VsixVersion : IEquatable<VsixVersion>, IComparable<VsixVersi
         if (ReferenceEquals(v1, v2))
             return 0;
 
-        if (v1 == null)
+        if (v1 is null)
             return -1;
 
-        if (v2 == null)
+        if (v2 is null)
             return 1;
 
         return v1.v.CompareTo(v2.v);
@@ -93,7 +93,7 @@ public sealed class VsixVersion : IEquatable<VsixVersion>, IComparable<VsixVersi
         if (ReferenceEquals(v1, v2))
             return true;
 
-        if (v1 == null || v2 == null)
+        if (v1 is null || v2 is null)
             return false;
 
         return v1.v.Equals(v2.v);
