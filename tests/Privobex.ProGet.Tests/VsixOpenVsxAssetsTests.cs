@@ -267,6 +267,21 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
     }
 
     [Fact]
+    public async Task OpenVsxQueryListsEveryExtensionOfANamespaceAndEveryVersionOfAnExtension()
+    {
+        CreateFeed("openvsx-query", Data.Domains.FeedTypes.OpenVsx, new Feeds.OpenVsx.OpenVsxFeedConfig());
+        using var http = AdminClient();
+        foreach (var (name, version) in new[] { ("one-ext", "1.0.0"), ("one-ext", "1.1.0"), ("two-ext", "2.0.0") })
+            await OkText(http.PostAsync("api/packages/openvsx-query/upload", new ByteArrayContent(OpenVsxExtension("querypub", name, version))));
+
+        var byNamespace = JObject.Parse(await OkText(http.GetAsync("endpoints/openvsx-query/api/-/query?namespaceName=querypub")));
+        Assert.Equal(2, (int?)byNamespace["totalSize"]);
+        Assert.Equal(["one-ext 1.1.0", "two-ext 2.0.0"], ((JArray)byNamespace["extensions"]!).Select(e => $"{e["name"]} {e["version"]}").Order());
+        var allVersions = JObject.Parse(await OkText(http.GetAsync("endpoints/openvsx-query/api/-/query?namespaceName=querypub&extensionName=one-ext&includeAllVersions=true")));
+        Assert.Equal(["1.0.0", "1.1.0"], ((JArray)allVersions["extensions"]!).Select(e => (string?)e["version"]).Order());
+    }
+
+    [Fact]
     public async Task MarketplaceQueryFindsAnExtensionByNameAndIdAfterTheEditorsCorsPreflight()
     {
         var feedId = CreateFeed("openvsx-market", Data.Domains.FeedTypes.OpenVsx, new Feeds.OpenVsx.OpenVsxFeedConfig());

@@ -83,9 +83,9 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
             var row = this.GetPackageVersion(packagePUrl);
             if (row is not null)
             {
-                // Only rows up to the offset are kept locally, while every match is counted toward
-                // the total. With offset 0 this keeps at most the first match.
-                if (totalSize <= offset)
+                // Rows from the offset on are kept locally, while every match is counted toward the
+                // total.
+                if (totalSize >= offset)
                 {
                     localPackages.Add(this.GetLocalPackage(row));
                 }
@@ -120,7 +120,7 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
                 if (qualifier is not null && !string.Equals(row.Qualifier_Text, qualifier, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                if (totalSize <= offset)
+                if (totalSize >= offset)
                 {
                     localPackages.Add(this.GetLocalPackage(row));
                 }
@@ -129,7 +129,7 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
             }
         }
 
-        var localCount = localPackages.Count;
+        var localCount = totalSize;
 
         foreach (var connector in this.Connectors)
         {
