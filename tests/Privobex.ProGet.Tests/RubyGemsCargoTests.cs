@@ -392,7 +392,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     }
 
     [Fact]
-    public async Task CargoFeedKeyPublishesDownloadsButDoesNotOverwrite()
+    public async Task CargoFeedKeyPublishesReadsTheIndexDownloadsButDoesNotOverwrite()
     {
         var (feed, feedId) = LicensedWebApplication.CreateFeed("Cargo");
         var key = Privobex.ProGet.ApiKeys.ProGetApiKey.GenerateKey();
@@ -401,6 +401,7 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
         var crate = Crate("keyed", "1.0.0");
 
         Assert.True((await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("keyed", "1.0.0", crate))).IsSuccessStatusCode);
+        Assert.Contains("\"vers\":\"1.0.0\"", await http.GetStringAsync($"cargo/{feed}/ke/ye/keyed"));
         Assert.Equal(crate, await http.GetByteArrayAsync($"cargo/{feed}/crates/keyed/1.0.0/download"));
         var again = await http.PutAsync($"cargo/{feed}/api/v1/crates/new", PublishBody("keyed", "1.0.0", Crate("keyed", "1.0.0", "# changed")));
         Assert.False(again.IsSuccessStatusCode);

@@ -68,7 +68,7 @@ internal sealed partial class CargoIndexHandler : EndpointSubhandler<CargoFeed>
         var indexMatch = PackageIndexRegex().Match(relativeUrl);
         if (indexMatch.Success)
         {
-            apiContext.ValidatePrivileges(ProGetSecuredTask.FeedAdmin, feed.FeedId);
+            apiContext.ValidatePrivileges(ProGetSecuredTask.FeedView, feed.FeedId);
 
             var name = indexMatch.Groups[1].Value;
             var packagesAsync = feed.GetPackagesAsync(new PackageNameId(FeedType.Cargo, name, null, null), null, true, context.CancellationToken);
