@@ -205,7 +205,11 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         var download = await http.GetAsync(new Uri(src).PathAndQuery.TrimStart('/'));
         Assert.Equal(HttpStatusCode.OK, download.StatusCode);
         Assert.Equal(vsix, await download.Content.ReadAsByteArrayAsync());
-        Assert.Contains(DB.FeedPackageVersions_GetPackageVersions(feedId), p => p.Package_Name == "Privobex.Sample.abc123" && p.Package_Version == "1.2.3");
+
+        var second = await http.PutAsync("vsix/vsix-feed/", new ByteArrayContent(Vsix("Privobex.Sample.abc123", "1.2.4", "Privobex", "Sample Extension")));
+        Assert.True(second.IsSuccessStatusCode, await second.Content.ReadAsStringAsync());
+        Assert.Contains("<Version>1.2.4</Version>", await OkText(http.GetAsync("vsix/vsix-feed/atom.xml")));
+        Assert.Equal(["1.2.3", "1.2.4"], DB.FeedPackageVersions_GetPackageVersions(feedId).Where(p => p.Package_Name == "Privobex.Sample.abc123").Select(p => p.Package_Version).Order());
     }
 
     private static byte[] Vsix(string id, string version, string publisher, string displayName)
@@ -260,6 +264,21 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         Assert.Equal(vsix, await http.GetByteArrayAsync("endpoints/openvsx-feed/asset/privobex/sample-ext/0.4.1/Microsoft.VisualStudio.Services.VSIXPackage"));
         Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], await http.GetByteArrayAsync("endpoints/openvsx-feed/asset/privobex/sample-ext/0.4.1/Microsoft.VisualStudio.Services.Icons.Default"));
         Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], await http.GetByteArrayAsync("endpoints/openvsx-feed/api/-/icons/privobex/sample-ext/0.4.1/universal"));
+    }
+
+    [Fact]
+    public async Task OpenVsxQueryListsEveryExtensionOfANamespaceAndEveryVersionOfAnExtension()
+    {
+        CreateFeed("openvsx-query", Data.Domains.FeedTypes.OpenVsx, new Feeds.OpenVsx.OpenVsxFeedConfig());
+        using var http = AdminClient();
+        foreach (var (name, version) in new[] { ("one-ext", "1.0.0"), ("one-ext", "1.1.0"), ("two-ext", "2.0.0") })
+            await OkText(http.PostAsync("api/packages/openvsx-query/upload", new ByteArrayContent(OpenVsxExtension("querypub", name, version))));
+
+        var byNamespace = JObject.Parse(await OkText(http.GetAsync("endpoints/openvsx-query/api/-/query?namespaceName=querypub")));
+        Assert.Equal(2, (int?)byNamespace["totalSize"]);
+        Assert.Equal(["one-ext 1.1.0", "two-ext 2.0.0"], ((JArray)byNamespace["extensions"]!).Select(e => $"{e["name"]} {e["version"]}").Order());
+        var allVersions = JObject.Parse(await OkText(http.GetAsync("endpoints/openvsx-query/api/-/query?namespaceName=querypub&extensionName=one-ext&includeAllVersions=true")));
+        Assert.Equal(["1.0.0", "1.1.0"], ((JArray)allVersions["extensions"]!).Select(e => (string?)e["version"]).Order());
     }
 
     [Fact]
