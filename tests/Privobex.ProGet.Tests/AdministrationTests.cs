@@ -60,6 +60,20 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
     }
 
     [Fact]
+    public async Task ExecutionDetailsPageOpensFromTheExecutionsListWithTheLog()
+    {
+        var http = await app.SignInAsync();
+        var id = await DeleteFeedExecutionAsync(http);
+        await ConnectorsTests.RunExecutionAsync(id);
+
+        Assert.Contains("/executions/execution-details?ExecutionId=" + id, await ServiceTests.GetPageAsync(http, "executions"));
+        var details = await ServiceTests.GetPageAsync(http, "executions/execution-details?ExecutionId=" + id);
+        Assert.Contains("data-bind=\"text: execution.status\"", details);
+        Assert.Contains("\"status\":\"Normal\"", details);
+        Assert.Contains("\"text\":\"Deleting feed ", details);
+    }
+
+    [Fact]
     public async Task DiagnosticCenterListsALoggedError()
     {
         var http = await app.SignInAsync();
