@@ -74,6 +74,18 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
     }
 
     [Fact]
+    public async Task CancelLinkOfTheExecutionInProgressPageCancelsIt()
+    {
+        var http = await app.SignInAsync();
+        var id = await DeleteFeedExecutionAsync(http);
+        var progress = await ServiceTests.GetPageAsync(http, "executions/execution-in-progress?ExecutionId=" + id);
+
+        var cancel = await http.GetAsync(Regex.Match(progress, "\"CancelUrl\":\"([^\"]+)\"").Groups[1].Value);
+        Assert.EndsWith("/executions/execution-in-progress?ExecutionId=" + id, cancel.Headers.Location?.OriginalString ?? await cancel.Content.ReadAsStringAsync());
+        Assert.NotNull((await DB.Executions_GetExecutionAsync(id)).CanceledOn_Date);
+    }
+
+    [Fact]
     public async Task DiagnosticCenterListsALoggedError()
     {
         var http = await app.SignInAsync();

@@ -10,7 +10,8 @@ public static class HttpArgumentProvider
     /// <summary>
     /// Sets each property of <paramref name="handler"/> marked with an
     /// <see cref="HttpArgumentAttribute"/> from the request. A missing required argument, or a
-    /// value that does not convert, is answered with 400.
+    /// value that does not convert, is answered with 400; a call of an [AjaxMethod] (named in
+    /// __AhAjax), served at its page's path, takes its own arguments and needs none of the page's.
     /// </summary>
     public static void InitializeArguments(object handler, AhHttpContext context)
     {
@@ -19,7 +20,7 @@ public static class HttpArgumentProvider
             var value = attribute.Decode(property.Name, property.PropertyType, context);
             if (value != null)
                 property.SetValue(handler, value);
-            else if (!attribute.IsOptional)
+            else if (!attribute.IsOptional && context.Request.QueryString["__AhAjax"] == null)
                 throw new HttpException(400, $"The {property.Name} argument is required.");
         }
     }
