@@ -86,6 +86,29 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
     }
 
     [Fact]
+    public async Task EmptyRequiredNamesAreRefusedWithTheFieldsMessage()
+    {
+        var http = await app.SignInAsync();
+        var feeds = (await DB.Feeds_GetFeedsAsync()).Count;
+        var feed = await FeedsTests.GetFormAsync(http, "feed/new/create?Type=Universal&Usage=PrivateOnly");
+        var refused = await (await feed.PostAsync(http, feed.Buttons.Keys.First(), (feed.IdAfter("<input"), ""))).Content.ReadAsStringAsync();
+        Assert.Contains("<span class=\"validation-message\">A value is required.</span>", refused);
+        Assert.Equal(feeds, (await DB.Feeds_GetFeedsAsync()).Count);
+
+        var credential = await FeedsTests.GetFormAsync(http, "administration/credentials/edit");
+        refused = await (await credential.PostAsync(http, "Save Credential", (credential.IdAfter("Credential name:"), ""))).Content.ReadAsStringAsync();
+        Assert.Contains("Credential names must be at least 1 character in length.", refused);
+        Assert.DoesNotContain(DB.Credentials_GetCredentials(), c => string.IsNullOrEmpty(c.Credential_Name));
+    }
+
+    private static async Task<int> DeleteFeedExecutionAsync(HttpClient http)
+    {
+        var url = "administration/feeds/delete-feed?FeedId=" + LicensedWebApplication.CreateFeed().Id;
+        var closed = await http.PostAsync(url, LicensedWebApplication.PageForm(ServiceTests.ButtonId(await ServiceTests.GetPageAsync(http, url), "Yes, Delete Feed"), "click"));
+        return int.Parse(Regex.Match(await closed.Content.ReadAsStringAsync(), @"ExecutionId=(\d+)").Groups[1].Value);
+    }
+
+    [Fact]
     public async Task DiagnosticCenterListsALoggedError()
     {
         var http = await app.SignInAsync();

@@ -44,8 +44,10 @@ public sealed class SimpleServerValidator : InfoBlock, ISimpleValidator
 
 /// <summary>
 /// A form element that checks its posted value with ServerValidate (not run on an empty value
-/// unless ServerValidateIfNullOrEmpty is set; a null result passes); when the check fails, the element gets class
-/// "invalid" and the message is written after it in a span of class "validation-message".
+/// unless ServerValidateIfNullOrEmpty is set or the element is required; a null result passes); a
+/// required element (its "required" attribute set) refuses an empty value that ServerValidate
+/// passes. When the check fails, the element gets class "invalid" and the message is written after
+/// it in a span of class "validation-message".
 /// </summary>
 public abstract class ServerValidatedElement : Element, ISimpleValidator
 {
@@ -72,7 +74,10 @@ public abstract class ServerValidatedElement : Element, ISimpleValidator
     Task<ValidationResults> ISimpleValidator.ValidateAsync()
     {
         var value = this.ValidatedValue ?? string.Empty;
-        this.results = this.ServerValidate == null || (value.Length == 0 && !this.ServerValidateIfNullOrEmpty) ? ValidationResults.Valid : this.ServerValidate(value) ?? ValidationResults.Valid;
+        var required = this.Attributes["required"] != null;
+        this.results = this.ServerValidate == null || (value.Length == 0 && !this.ServerValidateIfNullOrEmpty && !required) ? ValidationResults.Valid : this.ServerValidate(value) ?? ValidationResults.Valid;
+        if (this.results.IsValid && required && value.Length == 0)
+            this.results = new ValidationResults(false, "A value is required.");
         return Task.FromResult(this.results);
     }
 
