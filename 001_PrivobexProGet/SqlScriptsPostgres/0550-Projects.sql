@@ -25,7 +25,8 @@ SELECT B.*,
 
 CREATE OR REPLACE VIEW "ProjectBuildPackages_Extended" AS
 SELECT BP."Analysis_Date", BP."Detail_Text", BP."PackageVersion_Id", BP."ProjectBuild_Id", BP."Result_Code",
-       B."Build_Number", B."Created_Date", B."LastAnalyzed_Date", B."Project_Id", B."ProjectBuildStage_Name", B."Release_Number", B."Vulnerability_Count",
+       B."Build_Number", B."Created_Date", B."LastAnalyzed_Date", B."Project_Id", B."ProjectBuildStage_Name", B."Release_Number",
+       (SELECT count(*)::integer FROM "PgvdPackageVersionIds" PV WHERE PV."PackageVersion_Id" = BP."PackageVersion_Id") AS "Vulnerability_Count",
        P."Project_Name",
        V."Package_Version", V."Qualifier_Text", V."PackageName_Id",
        N."Package_Name", N."PackageGroup_Name", N."PackageType_Name"

@@ -432,7 +432,7 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
     /// The rows of a page's table as the table's script asks for them: a callback to the table
     /// with its paging state.
     /// </summary>
-    private static async Task<string> GetTableRowsAsync(HttpClient http, string url, string tableId)
+    internal static async Task<string> GetTableRowsAsync(HttpClient http, string url, string tableId)
     {
         var response = await http.PostAsync(url + (url.Contains('?') ? "&" : "?") + "__AhCallback=" + tableId, new FormUrlEncodedContent(new Dictionary<string, string>
         {

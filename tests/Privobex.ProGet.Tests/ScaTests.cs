@@ -63,6 +63,29 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal($"Resolved issues (#{issue.Issue_Sequence}): accepted", info.ProjectBuildComments.Single().Comment_Text);
     }
 
+    // --- Build packages page: each row counts its own package's vulnerabilities ---
+
+    [Fact]
+    public async Task BuildPackageRowsCountTheirOwnPackagesVulnerabilities()
+    {
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-5", "Flaw in row-vuln", null, null, null, DateTime.UtcNow, null, null, [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-5", "pkg:pypi/row-vuln", ["[1.0,2.0)"]));
+        try
+        {
+            // The import analyses the build: one vulnerable package and one clean one.
+            var sbom = """{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"rows-app","version":"1.0.0"}},"components":[{"type":"library","name":"row-vuln","version":"1.2.0","purl":"pkg:pypi/row-vuln@1.2.0"},{"type":"library","name":"row-clean","version":"1.0.0","purl":"pkg:pypi/row-clean@1.0.0"}]}""";
+            Assert.True((await this.KeyClient(sbomUpload: true).PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            var build = DB.Projects_GetBuildByProject((await DB.Projects_GetProjectAsync(null, "rows-app"))!.Project_Id, "1.0.0")!;
+
+            var rows = System.Text.Json.JsonSerializer.Deserialize<string[]>(await PackagePagesTests.GetTableRowsAsync(await app.SignInAsync(), $"projects2/packages?BuildId={build.ProjectBuild_Id}", "packages"))!;
+            Assert.Equal(["row-clean 0", "row-vuln 1"], rows.Select(r => Regex.Match(r, @">(row-\w+)</a>.*<td[^>]*>(\d+)</td>", RegexOptions.Singleline)).Where(m => m.Success).Select(m => m.Groups[1].Value + " " + m.Groups[2].Value).Order(StringComparer.Ordinal));
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
     // --- SBOMs: import through the page (JSON) and the API (XML), export lists the same components ---
 
     [Fact]
