@@ -269,13 +269,19 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal(HttpStatusCode.NotFound, (await sca.GetAsync("api/sca/releases?project=no-such-app")).StatusCode);
     }
 
-    // --- Vulnerabilities: a database file made with the LilDb writer, taken as a downloaded one ---
+    // --- Vulnerabilities: a database file made with the LilDb writer, downloaded by its task from a 127.0.0.1 listener ---
 
     [Fact]
-    public async Task VulnerabilityDatabaseFileShowsOnThePackagePage()
+    public async Task VulnerabilityDatabaseDownloadedByItsTaskShowsOnThePackagePage()
     {
-        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-1", "Remote code execution in acme-tool", "details", "CVE-2026-0001", DateTime.UtcNow, DateTime.UtcNow, null, null, [], false),
+        var file = Path.GetTempFileName();
+        WriteVulnerabilityDatabase(file, new("PGV-TEST-1", "Remote code execution in acme-tool", "details", "CVE-2026-0001", DateTime.UtcNow, DateTime.UtcNow, null, null, [], false),
             new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-1", "pkg:pypi/acme-tool", ["[1.0,2.0)"]));
+        var port = LicensedWebApplication.FreePort();
+        using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/pgdb/" } };
+        listener.Start();
+        _ = Task.Run(async () => { while (true) { var c = await listener.GetContextAsync(); await c.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file)); c.Response.Close(); } });
+        ProGetConfig.ServiceUrls.VulnerabilityDatabase = $"http://127.0.0.1:{port}/pgdb/pgvd.ah";
         try
         {
             var feedName = "vuln" + Guid.NewGuid().ToString("N")[..8];
@@ -284,12 +290,16 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             using var pypi = MavenPypiTests.BasicClient(app);
             await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
 
+            // The VulnerabilityDownloader task, started from its page as a browser does and run by the service.
             var http = await app.SignInAsync();
+            var (_, log) = await ServiceTests.RunScheduledTaskAsync(http, (await ServiceTests.ScheduledTaskAsync("VulnerabilityDownloader")).ScheduledTask_Id);
+            Assert.Contains("Vulnerabilities datafile update complete.", log);
             var page = (await FeedsTests.GetFormAsync(http, $"feeds/{feedName}/acme-tool/1.2.0/vulnerabilities")).Html;
             Assert.Contains("PGV-TEST-1", page);
         }
         finally
         {
+            File.Delete(file);
             // Later tests in this process find an empty database.
             await GiveVulnerabilityDatabaseAsync(null, null);
         }
@@ -533,9 +543,14 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
     /// </summary>
     private static async Task GiveVulnerabilityDatabaseAsync(Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
     {
-        var temp = Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.DownloadedDatabasePath + ".tmp";
-        Directory.CreateDirectory(Path.GetDirectoryName(temp)!);
-        using (var db = Privobex.LilDb.DataMan.Create(temp))
+        WriteVulnerabilityDatabase(Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.DownloadedDatabasePath + ".tmp", vulnerability, package);
+        await Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.UpdateWithRetryAsync(CancellationToken.None);
+    }
+
+    private static void WriteVulnerabilityDatabase(string fileName, Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(fileName)!);
+        using (var db = Privobex.LilDb.DataMan.Create(fileName))
         {
             var vulnerabilities = db.AddIndexedTable<Privobex.ProGet.Vulnerabilities.LilDbVulnerability, Privobex.ProGet.Vulnerabilities.PgvdIdKey>("vulnerabilities", Privobex.LilDb.IndexType.SortedXxHash3);
             if (vulnerability != null)
@@ -544,7 +559,6 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             if (package != null)
                 packages.WriteRow(package);
         }
-        await Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.UpdateWithRetryAsync(CancellationToken.None);
     }
 
     /// <summary>

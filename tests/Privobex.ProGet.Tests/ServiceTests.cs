@@ -343,7 +343,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     /// <summary>
     /// The scheduled job of this type (of this feed), made by the service's scheduled job dispatch.
     /// </summary>
-    private static async Task<Data.Tables.ScheduledTasks_Extended> ScheduledTaskAsync(string typeCode, int? feedId = null)
+    internal static async Task<Data.Tables.ScheduledTasks_Extended> ScheduledTaskAsync(string typeCode, int? feedId = null)
     {
         Func<Data.Tables.ScheduledTasks_Extended, bool> match = t => t.ScheduledTaskType_Code == typeCode && t.Feed_Id == feedId;
         await RunServiceAsync(async () => (await DB.ScheduledTasks_GetScheduledTasksAsync()).Any(match), "Scheduled Job Dispatch");
@@ -354,7 +354,7 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     /// Runs the scheduled job from its start page as a browser does, lets the service's dispatcher
     /// run it to its end, and reads its log as the execution page fetches it.
     /// </summary>
-    private static async Task<(Data.Tables.Executions_Extended Execution, string Log)> RunScheduledTaskAsync(HttpClient http, int scheduledTaskId)
+    internal static async Task<(Data.Tables.Executions_Extended Execution, string Log)> RunScheduledTaskAsync(HttpClient http, int scheduledTaskId)
     {
         var url = "administration/scheduled-tasks/start?ScheduledTaskId=" + scheduledTaskId;
         var started = await http.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(await GetPageAsync(http, url), "Yes, Run Task"), "click"));
