@@ -63,6 +63,29 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal($"Resolved issues (#{issue.Issue_Sequence}): accepted", info.ProjectBuildComments.Single().Comment_Text);
     }
 
+    // --- Build packages page: each row counts its own package's vulnerabilities ---
+
+    [Fact]
+    public async Task BuildPackageRowsCountTheirOwnPackagesVulnerabilities()
+    {
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-5", "Flaw in row-vuln", null, null, null, DateTime.UtcNow, null, null, [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-5", "pkg:pypi/row-vuln", ["[1.0,2.0)"]));
+        try
+        {
+            // The import analyses the build: one vulnerable package and one clean one.
+            var sbom = """{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"rows-app","version":"1.0.0"}},"components":[{"type":"library","name":"row-vuln","version":"1.2.0","purl":"pkg:pypi/row-vuln@1.2.0"},{"type":"library","name":"row-clean","version":"1.0.0","purl":"pkg:pypi/row-clean@1.0.0"}]}""";
+            Assert.True((await this.KeyClient(sbomUpload: true).PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            var build = DB.Projects_GetBuildByProject((await DB.Projects_GetProjectAsync(null, "rows-app"))!.Project_Id, "1.0.0")!;
+
+            var rows = System.Text.Json.JsonSerializer.Deserialize<string[]>(await PackagePagesTests.GetTableRowsAsync(await app.SignInAsync(), $"projects2/packages?BuildId={build.ProjectBuild_Id}", "packages"))!;
+            Assert.Equal(["row-clean 0", "row-vuln 1"], rows.Select(r => Regex.Match(r, @">(row-\w+)</a>.*<td[^>]*>(\d+)</td>", RegexOptions.Singleline)).Where(m => m.Success).Select(m => m.Groups[1].Value + " " + m.Groups[2].Value).Order(StringComparer.Ordinal));
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
     // --- SBOMs: import through the page (JSON) and the API (XML), export lists the same components ---
 
     [Fact]
@@ -246,13 +269,19 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal(HttpStatusCode.NotFound, (await sca.GetAsync("api/sca/releases?project=no-such-app")).StatusCode);
     }
 
-    // --- Vulnerabilities: a database file made with the LilDb writer, taken as a downloaded one ---
+    // --- Vulnerabilities: a database file made with the LilDb writer, downloaded by its task from a 127.0.0.1 listener ---
 
     [Fact]
-    public async Task VulnerabilityDatabaseFileShowsOnThePackagePage()
+    public async Task VulnerabilityDatabaseDownloadedByItsTaskShowsOnThePackagePage()
     {
-        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-1", "Remote code execution in acme-tool", "details", "CVE-2026-0001", DateTime.UtcNow, DateTime.UtcNow, null, null, [], false),
+        var file = Path.GetTempFileName();
+        WriteVulnerabilityDatabase(file, new("PGV-TEST-1", "Remote code execution in acme-tool", "details", "CVE-2026-0001", DateTime.UtcNow, DateTime.UtcNow, null, null, [], false),
             new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-1", "pkg:pypi/acme-tool", ["[1.0,2.0)"]));
+        var port = LicensedWebApplication.FreePort();
+        using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/pgdb/" } };
+        listener.Start();
+        _ = Task.Run(async () => { while (true) { var c = await listener.GetContextAsync(); await c.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file)); c.Response.Close(); } });
+        ProGetConfig.ServiceUrls.VulnerabilityDatabase = $"http://127.0.0.1:{port}/pgdb/pgvd.ah";
         try
         {
             var feedName = "vuln" + Guid.NewGuid().ToString("N")[..8];
@@ -261,12 +290,16 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             using var pypi = MavenPypiTests.BasicClient(app);
             await MavenPypiTests.TwineUploadAsync(pypi, $"pypi/{feedName}/legacy/", "acme_tool-1.2.0-py3-none-any.whl", MavenPypiTests.Wheel("Acme_Tool", "1.2.0"), "bdist_wheel");
 
+            // The VulnerabilityDownloader task, started from its page as a browser does and run by the service.
             var http = await app.SignInAsync();
+            var (_, log) = await ServiceTests.RunScheduledTaskAsync(http, (await ServiceTests.ScheduledTaskAsync("VulnerabilityDownloader")).ScheduledTask_Id);
+            Assert.Contains("Vulnerabilities datafile update complete.", log);
             var page = (await FeedsTests.GetFormAsync(http, $"feeds/{feedName}/acme-tool/1.2.0/vulnerabilities")).Html;
             Assert.Contains("PGV-TEST-1", page);
         }
         finally
         {
+            File.Delete(file);
             // Later tests in this process find an empty database.
             await GiveVulnerabilityDatabaseAsync(null, null);
         }
@@ -510,9 +543,14 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
     /// </summary>
     private static async Task GiveVulnerabilityDatabaseAsync(Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
     {
-        var temp = Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.DownloadedDatabasePath + ".tmp";
-        Directory.CreateDirectory(Path.GetDirectoryName(temp)!);
-        using (var db = Privobex.LilDb.DataMan.Create(temp))
+        WriteVulnerabilityDatabase(Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.DownloadedDatabasePath + ".tmp", vulnerability, package);
+        await Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.UpdateWithRetryAsync(CancellationToken.None);
+    }
+
+    private static void WriteVulnerabilityDatabase(string fileName, Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(fileName)!);
+        using (var db = Privobex.LilDb.DataMan.Create(fileName))
         {
             var vulnerabilities = db.AddIndexedTable<Privobex.ProGet.Vulnerabilities.LilDbVulnerability, Privobex.ProGet.Vulnerabilities.PgvdIdKey>("vulnerabilities", Privobex.LilDb.IndexType.SortedXxHash3);
             if (vulnerability != null)
@@ -521,7 +559,6 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             if (package != null)
                 packages.WriteRow(package);
         }
-        await Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.UpdateWithRetryAsync(CancellationToken.None);
     }
 
     /// <summary>
