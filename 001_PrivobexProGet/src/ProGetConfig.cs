@@ -394,13 +394,6 @@ public static partial class ProGetConfig
             set => WriteValue(value);
         }
 
-        [Undisclosed, DefaultValue("https://cdn.pkgvendor.example/pgdb/pgvd.ah")]
-        public static string? VulnerabilityDatabase
-        {
-            get => AH.CoalesceString(ReadValue(), "https://cdn.pkgvendor.example/pgdb/pgvd.ah");
-            set => WriteValue(value);
-        }
-
         [Undisclosed, DefaultValue("https://feeds.dev.azure.com/")]
         public static string? AzureDevOpsFeeds
         {

@@ -281,7 +281,7 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         using var listener = new HttpListener { Prefixes = { $"http://127.0.0.1:{port}/pgdb/" } };
         listener.Start();
         _ = Task.Run(async () => { while (true) { var c = await listener.GetContextAsync(); await c.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(file)); c.Response.Close(); } });
-        ProGetConfig.ServiceUrls.VulnerabilityDatabase = $"http://127.0.0.1:{port}/pgdb/pgvd.ah";
+        ProGetConfig.ServiceUrls.VulnerabilitiesDatafileUrl = $"http://127.0.0.1:{port}/pgdb/pgvd.ah";
         try
         {
             var feedName = "vuln" + Guid.NewGuid().ToString("N")[..8];
