@@ -19,4 +19,4 @@ AS $$
 $$;
 
 -- As 0010 says: a later set of scripts ends by setting the schema version again.
-CALL "Configuration_SetValue"('Diagnostics.DbVersion', '3.4.5.6');
+CALL "Configuration_SetValue"('Diagnostics.DbVersion', '24.0.20.0');

@@ -1,2 +1,2 @@
 using System.Reflection;
-[assembly: AssemblyVersion("3.4.5.6")]
+[assembly: AssemblyVersion("24.0.20.0")]
