@@ -28,9 +28,8 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         var target = LicensedWebApplication.CreateFeed();
 
         var service = new ProGetImportService { ServiceUrl = app.BaseAddress.ToString(), APIKey = "Admin:Admin" };
-        // The page's validation step asks the server's version: this build's assembly version
-        // (3.4.5) is below what the importer accepts, so only the import itself is tried.
-        Assert.Equal("ProGet version 3.4.5 is not supported. The common packages API is only supported in ProGet 2023 or later.", (await service.ValidateAsync()).Message);
+        var valid = await service.ValidateAsync();
+        Assert.True(valid.IsValid, valid.Message);
         var (credentialsId, _) = await ImportAsync(service, target.Id, new ProGetImportOptions { FeedName = source.Name }, "ProGet Feed Import");
         Assert.Equal(["1.0.0", "1.1.0"], DB.FeedPackageVersions_GetPackageVersions(target.Id).Where(v => v.Package_Name == "imported-one").Select(v => v.Package_Version).Order());
 

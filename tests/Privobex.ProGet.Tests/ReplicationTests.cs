@@ -216,13 +216,6 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         Assert.Equal(["anvil"], await ReplicateAsync(http, outgoingId, target, "anvil", "bellows"));
     }
 
-    /// <summary>
-    /// Docker and asset feeds replicate through the older protocol (/api/feed-replication/), whose
-    /// both ends refuse a version before 24.0.20 (X-ProGet-Version); this build's assembly version,
-    /// from 011's AssemblyVersion.cs, is 3.4.5.6. Built as 26.0.0.0, both tests pass.
-    /// </summary>
-    private const string OlderProtocolRefusesThisVersion = "The older replication protocol refuses this build's version 3.4.5.6 (see the README).";
-
     private async Task<HttpClient> RegistryClientAsync(string repository)
     {
         using var http = this.Client();
@@ -232,7 +225,7 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         return registry;
     }
 
-    [Fact(Skip = OlderProtocolRefusesThisVersion)]
+    [Fact]
     public async Task DockerFeedReplicationCopiesImagesAndTags()
     {
         var (source, _, target, _, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"), "Docker");
@@ -262,7 +255,7 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         Assert.Equal(HttpStatusCode.OK, (await pull.GetAsync($"v2/{target}/web/blobs/sha256:{Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("layer")))}")).StatusCode);
     }
 
-    [Fact(Skip = OlderProtocolRefusesThisVersion)]
+    [Fact]
     public async Task AssetFeedReplicationCopiesFiles()
     {
         var (source, _, target, _, outgoingId) = CreateReplication("sync-" + Guid.NewGuid().ToString("N"), "Asset");
