@@ -59,6 +59,13 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         await VerifyReleaseSignaturesAsync(http, "debian/deb-feed/dists/stable/", release, ReadPublicKey(key));
 
         Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(feedId, "arch=amd64&distro=stable"));
+
+        // A later version uploaded to the served distribution is in its Release and Packages next.
+        Assert.Equal(HttpStatusCode.Created, (await http.PutAsync("debian/deb-feed/upload/stable/main", new ByteArrayContent(Deb("hello-test", "1.1-1", "amd64")))).StatusCode);
+        releaseText = Encoding.UTF8.GetString(await GetBytesAsync(http, "debian/deb-feed/dists/stable/Release"));
+        packages = await GetBytesAsync(http, "debian/deb-feed/dists/stable/main/binary-amd64/Packages");
+        Assert.Contains("Package: hello-test\nVersion: 1.1-1\n", Encoding.UTF8.GetString(packages));
+        Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packages))} +{packages.Length} main/binary-amd64/Packages\n", releaseText);
     }
 
     [Fact]
