@@ -203,6 +203,7 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packages))} {packages.Length} main/binary-amd64/Packages\n", releaseText);
         var stanza = Encoding.UTF8.GetString(packages);
         Assert.Contains("Package: hello-legacy\nVersion: 1.0-1\nArchitecture: amd64\n", stanza);
+        Assert.Contains($"Size: {deb.Length}\nMD5sum: {Convert.ToHexStringLower(MD5.HashData(deb))}\nSHA1: {Convert.ToHexStringLower(SHA1.HashData(deb))}\nSHA256: {Convert.ToHexStringLower(SHA256.HashData(deb))}\n", stanza);
         var fileName = Regex.Match(stanza, "^Filename: (.+)$", RegexOptions.Multiline).Groups[1].Value;
         Assert.Equal("debian-feeds/deb-legacy/main/hello-legacy/amd64/hello-legacy_amd64_1.0-1.deb", fileName);
         Assert.Equal(deb, await GetBytesAsync(api, fileName));

@@ -41,11 +41,16 @@ public sealed class DebianPackage : IEnumerable<KeyValuePair<string, string>>
     public DateTime? PublishDate { get; private init; }
 
     /// <summary>
-    /// A stored package: the row's manifest holds the control paragraph, its group the component.
+    /// A stored package: the row's manifest holds the control paragraph, its group the component;
+    /// the file's size and hashes, which the Packages index gives, come from the row.
     /// </summary>
     public static DebianPackage FromTable(FeedPackageVersions_Extended row)
     {
         var fields = DebianControlHelper.Read(row.Manifest_Bytes);
+        fields["Size"] = row.Package_Size.ToString();
+        fields["MD5sum"] = row.Hash_MD5_Bytes.FormatHex();
+        fields["SHA1"] = row.Hash_SHA1_Bytes.FormatHex();
+        fields["SHA256"] = row.Hash_SHA256_Bytes.FormatHex();
         return new DebianPackage(row.PackageGroup_Name ?? "main", row.Package_Name, row.Package_Version, fields) { PublishDate = row.Published_Date };
     }
     /// <summary>
