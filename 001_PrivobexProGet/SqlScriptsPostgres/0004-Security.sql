@@ -256,15 +256,17 @@ BEGIN
 END
 $$;
 
--- API key sign-in (WebApiContext): the key is found by its text or by the hash of its text.
+-- API key sign-in (WebApiContext): the key is found by its text or by the hash of its text; a
+-- disabled key is not found, so it is refused as an unknown one is.
 CREATE OR REPLACE FUNCTION "ApiKeys_GetApiKeyByKey"("ApiKey_Text" text DEFAULT NULL, "ApiKey_Bytes" bytea DEFAULT NULL)
 RETURNS SETOF "ApiKeys"
 LANGUAGE sql
 AS $$
     SELECT *
       FROM "ApiKeys" K
-     WHERE ("ApiKeys_GetApiKeyByKey"."ApiKey_Text" IS NOT NULL AND K."ApiKey_Text" = "ApiKeys_GetApiKeyByKey"."ApiKey_Text")
-        OR ("ApiKeys_GetApiKeyByKey"."ApiKey_Bytes" IS NOT NULL AND K."ApiKey_Bytes" = "ApiKeys_GetApiKeyByKey"."ApiKey_Bytes")
+     WHERE (("ApiKeys_GetApiKeyByKey"."ApiKey_Text" IS NOT NULL AND K."ApiKey_Text" = "ApiKeys_GetApiKeyByKey"."ApiKey_Text")
+        OR ("ApiKeys_GetApiKeyByKey"."ApiKey_Bytes" IS NOT NULL AND K."ApiKey_Bytes" = "ApiKeys_GetApiKeyByKey"."ApiKey_Bytes"))
+       AND K."Disabled_Indicator" IS NOT TRUE
      LIMIT 1;
 $$;
 

@@ -38,11 +38,18 @@ public sealed partial class SecurityTests
         Assert.Equal(HttpStatusCode.OK, (await withBasic.GetAsync(DownloadUrl(inScope))).StatusCode);
         Assert.NotEqual(HttpStatusCode.OK, (await withBasic.GetAsync(DownloadUrl(outOfScope))).StatusCode);
 
-        // Saved again with "Key is enabled" left unchecked.
+        Assert.Contains(inScope.Name, await withHeader.GetStringAsync("api/management/feeds/list"));
+
+        // Saved again as a browser posts it (the key box still holds the key) with "Key is enabled" left unchecked.
         var page = await GetPageAsync(admin, $"administration/api-keys/edit?ApiKeyId={keyId}");
-        await PostButtonAsync(admin, $"administration/api-keys/edit?ApiKeyId={keyId}", page, "Save API Key", KeyFields(page, "Feed", "feed key", ("scope", "F" + inScope.Id), ("View/Download", "true")).Where(f => f.Name != CheckboxName(page, "Key is enabled")).ToArray());
+        await PostButtonAsync(admin, $"administration/api-keys/edit?ApiKeyId={keyId}", page, "Save API Key", KeyFields(page, "Feed", "feed key", ("scope", "F" + inScope.Id), ("View/Download", "true"))
+            .Select(f => f.Name == FieldNames(page)[3] ? (f.Name, key) : f).Where(f => f.Name != CheckboxName(page, "Key is enabled")).ToArray());
         Assert.True(DB.ApiKeys_GetApiKey(keyId).Disabled_Indicator);
-        Assert.NotEqual(HttpStatusCode.OK, (await withHeader.GetAsync(DownloadUrl(inScope))).StatusCode);
+        Assert.Equal(key, DB.ApiKeys_GetApiKey(keyId).ApiKey_Text);
+        // Refused as an unknown key is: 403 on the feed, and the API answers as to anyone without a key.
+        Assert.Equal(HttpStatusCode.Forbidden, (await withHeader.GetAsync(DownloadUrl(inScope))).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await withBasic.GetAsync(DownloadUrl(inScope))).StatusCode);
+        Assert.DoesNotContain(inScope.Name, await withHeader.GetStringAsync("api/management/feeds/list"));
 
         await PostButtonAsync(admin, $"administration/api-keys/delete?ApiKeyId={keyId}", null, "Delete API Key");
         Assert.Null(DB.ApiKeys_GetApiKey(keyId));
