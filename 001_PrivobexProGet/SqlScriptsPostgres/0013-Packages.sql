@@ -182,6 +182,8 @@ DECLARE
     name_id integer;
     version_text text;
     is_new boolean;
+    old_row "FeedPackageVersions";
+    new_row "FeedPackageVersions";
 BEGIN
     IF version_id IS NULL THEN
         CALL "PackageNameIds_GetOrCreatePackageNameId"("FeedPackageVersions_CreateOrUpdatePackageVersion"."Package",
@@ -218,6 +220,7 @@ BEGIN
                 coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Publish_Date", "FeedPackageVersions_CreateOrUpdatePackageVersion"."FeedPackageVersion_Date", now()),
                 "FeedPackageVersions_CreateOrUpdatePackageVersion"."PublishedBy");
     ELSE
+        SELECT * INTO old_row FROM "FeedPackageVersions" FPV WHERE FPV."Feed_Id" = feed_id AND FPV."PackageVersion_Id" = version_id;
         UPDATE "FeedPackageVersions" FPV
            SET "Allow_Indicator" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Allow_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Allow_Indicator2", FPV."Allow_Indicator"),
                "Cached_Indicator" = coalesce("FeedPackageVersions_CreateOrUpdatePackageVersion"."Cached_Indicator", "FeedPackageVersions_CreateOrUpdatePackageVersion"."Cached_Indicator2", FPV."Cached_Indicator"),
@@ -244,6 +247,19 @@ BEGIN
 
     IF is_new THEN
         UPDATE "Feeds" F SET "LastPackageUpdate_Date" = now() WHERE F."Feed_Id" = feed_id;
+    END IF;
+
+    -- The event log (0670): a version added, or stored again with its file (Package_Size), unless
+    -- cached from a connector; otherwise a change of its listed, allowed or deprecated status.
+    SELECT * INTO new_row FROM "FeedPackageVersions" FPV WHERE FPV."Feed_Id" = feed_id AND FPV."PackageVersion_Id" = version_id;
+    IF is_new OR "FeedPackageVersions_CreateOrUpdatePackageVersion"."Package_Size" IS NOT NULL THEN
+        IF NOT new_row."Cached_Indicator" THEN
+            CALL "EventOccurrences_RecordPackageEvent"(CASE WHEN is_new THEN 'PKGADD' ELSE 'PKGMDF' END, feed_id, version_id, "FeedPackageVersions_CreateOrUpdatePackageVersion"."PublishedBy");
+        END IF;
+    ELSIF (new_row."Listed_Indicator", new_row."Allow_Indicator", new_row."Deprecated_Indicator", new_row."DeprecationReason_Text")
+          IS DISTINCT FROM (old_row."Listed_Indicator", old_row."Allow_Indicator", old_row."Deprecated_Indicator", old_row."DeprecationReason_Text") THEN
+        CALL "EventOccurrences_RecordPackageEvent"('PKGSTA', feed_id, version_id, "FeedPackageVersions_CreateOrUpdatePackageVersion"."PublishedBy",
+                                                   new_row."Listed_Indicator", new_row."Allow_Indicator", new_row."Deprecated_Indicator", new_row."DeprecationReason_Text");
     END IF;
 END
 $$;

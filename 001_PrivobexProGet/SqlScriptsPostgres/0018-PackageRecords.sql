@@ -22,6 +22,12 @@ BEGIN
         VALUES (now(), "FeedPackageVersions_DeletePackageVersion"."Feed_Id", "FeedPackageVersions_DeletePackageVersion"."PackageVersion_Id");
     END IF;
 
+    -- The event log (0670), unless the version was cached from a connector.
+    IF EXISTS (SELECT 1 FROM "FeedPackageVersions" T
+                WHERE T."Feed_Id" = "FeedPackageVersions_DeletePackageVersion"."Feed_Id" AND T."PackageVersion_Id" = "FeedPackageVersions_DeletePackageVersion"."PackageVersion_Id" AND NOT T."Cached_Indicator") THEN
+        CALL "EventOccurrences_RecordPackageEvent"('PKGDEL', "FeedPackageVersions_DeletePackageVersion"."Feed_Id", "FeedPackageVersions_DeletePackageVersion"."PackageVersion_Id", NULL);
+    END IF;
+
     DELETE FROM "FeedPackageVersionAnalyses" T
      WHERE T."Feed_Id" = "FeedPackageVersions_DeletePackageVersion"."Feed_Id" AND T."PackageVersion_Id" = "FeedPackageVersions_DeletePackageVersion"."PackageVersion_Id";
     DELETE FROM "FeedPackageVersionStats" T
@@ -208,6 +214,14 @@ BEGIN
             (SELECT F."Feed_Id" FROM "Feeds" F WHERE lower(F."Feed_Name") = lower("Packages_RecordPackagePromotion"."To_Feed_Name")),
             "Packages_RecordPackagePromotion"."Version_Text")
     RETURNING "PackagePromotions"."PackagePromotion_Id" INTO "Packages_RecordPackagePromotion"."PackagePromotion_Id";
+
+    -- The event log (0670): the promotion, on the feed it was promoted from.
+    INSERT INTO "EventOccurrences" ("Details_Xml", "Event_Code", "Feed_Id", "Occurrence_Date", "User_Name")
+    SELECT xmlelement(name "Details", xmlattributes(P."Group_Name" AS "Group", P."Package_Name" AS "Name", P."Version_Text" AS "Version", P."New_Version_Text" AS "NewVersion",
+                                                    "Packages_RecordPackagePromotion"."From_Feed_Name" AS "FromFeed", "Packages_RecordPackagePromotion"."To_Feed_Name" AS "ToFeed", P."Comments_Text" AS "Comments"))::text,
+           'PKGPMT', P."From_Feed_Id", P."Promoted_Date", P."PromotedBy_User_Name"
+      FROM "PackagePromotions" P
+     WHERE P."PackagePromotion_Id" = "Packages_RecordPackagePromotion"."PackagePromotion_Id";
 END
 $$;
 

@@ -176,6 +176,25 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
     }
 
     [Fact]
+    public async Task UploadPromotionAndDeleteAreOnTheEventLog()
+    {
+        var (from, to) = (CreateFeed(), CreateFeed());
+        using var http = await app.SignInAsync();
+        Assert.Equal(HttpStatusCode.Created, (await http.PutAsync($"upack/{from}/upload", new ByteArrayContent(MakeUpack("logged", "1.0.0")))).StatusCode);
+        var url = $"packages/promote?PackageName=logged&Version=1.0.0&FromFeedId={FeedIdOf(from)}&ParentUrl=%2Fpackages";
+        var page = await GetPageAsync(http, url);
+        await PostButtonAsync(http, url, "Promote", page, (Attribute(Regex.Match(page, @"<select[^>]*>").Value, "name"), FeedIdOf(to).ToString()), (Attribute(Regex.Match(page, @"<textarea[^>]*>").Value, "name"), "tested"));
+        await PostButtonAsync(http, $"packages/delete?FeedId={FeedIdOf(from)}&PackageName=logged&PackageVersion=1.0.0", "Delete Package");
+
+        // The feed's events, newest first, each opening its details.
+        var events = Regex.Matches(await GetPageAsync(http, $"administration/event-log?FeedId={FeedIdOf(from)}"), @"EventOccurrenceId=(\d+)[^>]*>([^<]+)<");
+        Assert.Equal(["Package Deleted (from User or API)", "Package Promoted", "Package Added"], events.Select(e => e.Groups[2].Value));
+        var details = await Task.WhenAll(events.Select(e => GetPageAsync(http, "administration/event-log/event?EventOccurrenceId=" + e.Groups[1].Value)));
+        Assert.All(details, d => Assert.Matches("logged[\\s\\S]*1\\.0\\.0", d));
+        Assert.All(new[] { to, "tested", "Admin" }, text => Assert.Contains(text, details[1]));
+    }
+
+    [Fact]
     public async Task BulkPromotePutsTheSelectedPackagesInTheSecondFeed()
     {
         var from = CreateFeed();
