@@ -27,9 +27,10 @@ public sealed class FeedImporterTests(LicensedWebApplication app) : IClassFixtur
         await ConnectorsTests.AddPackageAsync(source.Name, "imported-one", "1.1.0");
         var target = LicensedWebApplication.CreateFeed();
 
-        var service = new ProGetImportService { ServiceUrl = app.BaseAddress.ToString(), APIKey = "Admin:Admin" };
+        var service = new ProGetImportService { ServiceUrl = app.BaseAddress.ToString(), UserName = "Admin", Password = "Admin" };
         var valid = await service.ValidateAsync();
         Assert.True(valid.IsValid, valid.Message);
+        Assert.Contains(source.Name, await service.GetFeedsNamesAsync(null).ToListAsync());
         var (credentialsId, _) = await ImportAsync(service, target.Id, new ProGetImportOptions { FeedName = source.Name }, "ProGet Feed Import");
         Assert.Equal(["1.0.0", "1.1.0"], DB.FeedPackageVersions_GetPackageVersions(target.Id).Where(v => v.Package_Name == "imported-one").Select(v => v.Package_Version).Order());
 

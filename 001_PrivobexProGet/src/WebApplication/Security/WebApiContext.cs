@@ -249,7 +249,7 @@ public sealed class WebApiContext : IPackageDownloadContext
         var authorization = context.Request.Headers["Authorization"] ?? string.Empty;
         // Basic credentials are only read for anonymous requests; a signed-in browser session
         // takes precedence and the header is ignored.
-        if (WebUserContext.IsAnonymous && authorization.StartsWith("Basic "))
+        if (WebUserContext.IsAnonymous && authorization.StartsWith("Basic ", StringComparison.OrdinalIgnoreCase))
         {
             string authHeader;
             try

@@ -80,7 +80,8 @@ internal abstract partial class ProGetApiKeySecuredHandler : StandardApiHandler,
             }
         }
 
-        return WebApiContext.CreateWithoutKey(context);
+        // Without a key, Basic credentials are read as the feed endpoints read them.
+        return WebApiContext.CreateFromBasicAuth(context);
     }
 
     /// <summary>
