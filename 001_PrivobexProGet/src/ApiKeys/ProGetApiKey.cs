@@ -172,7 +172,7 @@ public sealed class ProGetApiKey (Tables.ApiKeys key, IList<Tables.ApiKeyTasks> 
                 // CreateOrUpdateApiKey stores full control.
                 return new SystemApiKeyOptions(key.AllowNativeApi, key.AllowNativeApi || key.AllowFeedsApi, key.AllowNativeApi || key.AllowSbomApi, key.AllowNativeApi || key.AllowSbomUpload);
             default:
-                return new OtherApiKeyOptions(key.ImpersonateUser, key.AllowNativeApi, key.AllowFeedManagementApi, key.AllowPackagePromotionApi, key.AllowRepackagingApi, key.AllowSbomUpload, key.AllowSbomUpload);
+                return new OtherApiKeyOptions(key.ImpersonateUser, key.AllowNativeApi, key.AllowFeedManagementApi, key.AllowPackagePromotionApi, key.AllowRepackagingApi, key.AllowSbomApi, key.AllowSbomUpload);
         }
     }
     public static byte[] HashApiKey(string keyText)
