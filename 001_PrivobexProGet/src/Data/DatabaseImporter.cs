@@ -304,20 +304,21 @@ public static class DatabaseImporter
         foreach (var (table, column) in identityColumns)
         {
             // grab the next largest id value from the table
-            if (GetMaxIdentityValue(table, column) is int next)
+            if (GetMaxIdentityValue(table, column) is long next)
                 SetIdentity(table, column, next + 1);
         }
 
-        void SetIdentity(string table, string column, int next)
+        void SetIdentity(string table, string column, long next)
         {
             using var cmd = new NpgsqlCommand($"ALTER TABLE {QuoteIdentifier(table)}\nALTER COLUMN {QuoteIdentifier(column)}\nRESTART WITH {next}", nconn, transaction);
             cmd.ExecuteNonQuery();
         }
 
-        int? GetMaxIdentityValue(string table, string column)
+        long? GetMaxIdentityValue(string table, string column)
         {
             using var cmd = new NpgsqlCommand($"SELECT MAX({QuoteIdentifier(column)}) FROM {QuoteIdentifier(table)} ", nconn, transaction);
-            return cmd.ExecuteScalar() as int?;
+            var value = cmd.ExecuteScalar();
+            return value is null or DBNull ? null : Convert.ToInt64(value);
         }
 
         IEnumerable<(string, string)> GetIdentityColumns()
