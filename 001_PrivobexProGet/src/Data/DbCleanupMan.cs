@@ -474,7 +474,7 @@ SELECT COUNT(T.""{name}_Id"")
             // Pages are 8 KB, so 100 pages gives 819,200 bytes. Tables with the same name in
             // different schemas come back as separate rows.
             await using var cmd = new SqlCommand(@"SELECT t.Name AS name,
-       SUM(p.rows) AS rows, 
+       SUM(CASE WHEN i.index_id < 2 AND a.type = 1 THEN p.rows ELSE 0 END) AS rows, 
        SUM(a.total_pages) * 8192 AS total
   FROM sys.tables t
        JOIN sys.indexes i ON t.OBJECT_ID = i.object_id
