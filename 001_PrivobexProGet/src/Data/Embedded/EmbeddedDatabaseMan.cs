@@ -50,9 +50,10 @@ public static partial class EmbeddedDatabaseMan
             File.WriteAllText(pwFile, password, PrivobexLib.UTF8Encoding);
             if (OperatingSystem.IsLinux())
             {
-                // Group and other read are granted so the postgres account, which initdb runs as
-                // through gosu, can read a file created by this process's user.
-                File.SetUnixFileMode(pwFile, UnixFileMode.OtherRead | UnixFileMode.GroupRead | UnixFileMode.UserWrite | UnixFileMode.UserRead);
+                // The file is handed to the postgres account, which initdb runs as through gosu,
+                // and only its owner may read it.
+                File.SetUnixFileMode(pwFile, UnixFileMode.UserWrite | UnixFileMode.UserRead);
+                new Mono.Unix.UnixFileInfo(pwFile).SetOwner("postgres");
             }
 
             Directory.CreateDirectory(DataDirectory);
@@ -265,6 +266,7 @@ public static partial class EmbeddedDatabaseMan
             cts.CancelAfter(250);
 
         await readErrorTask;
+        await readOutputTask;
 
         return process.ExitCode;
     }
