@@ -18,6 +18,25 @@ namespace Privobex.ProGet.Tests;
 [Collection("shared configuration")]
 public sealed class FeedsTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>
 {
+    // --- Storage quota: "1.5 GB" as the quota pages store it, on a server with a comma culture ---
+
+    [Fact]
+    public void StorageQuotaWithAFractionIsReadTheSameInACommaCulture()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = System.Globalization.CultureInfo.GetCultureInfo("de-DE");
+        try
+        {
+            var quota = StorageQuotaSize.Parse("1.5 GB");
+            Assert.Equal(1610612736L, quota.ToByteSize());
+            Assert.Equal(quota, StorageQuotaSize.Parse(quota.ToString()));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
+    }
+
     // --- Create feeds: /feed/new offers the types, /feed/new/create makes one, /feeds lists it ---
 
     [Fact]

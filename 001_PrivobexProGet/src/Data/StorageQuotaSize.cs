@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 #nullable enable
@@ -22,7 +23,7 @@ public readonly partial record struct StorageQuotaSize(double Amount, StorageQuo
         StorageQuotaUnit.TB => 1024L * 1024 * 1024 * 1024,
         _ => 0L
     });
-    public override string ToString() => $"{Amount} {Unit}";
+    public override string ToString() => FormattableString.Invariant($"{Amount} {Unit}");
 
     static StorageQuotaSize IParsable<StorageQuotaSize>.Parse(string s, IFormatProvider? provider) => StorageQuotaSize.Parse(s);
     public static StorageQuotaSize Parse(string s)
@@ -47,9 +48,9 @@ public readonly partial record struct StorageQuotaSize(double Amount, StorageQuo
         if (!match.Success)
             return false;
 
-        // A digit string like "1.2.3" matches the pattern but fails here. Parsing uses the current
+        // A digit string like "1.2.3" matches the pattern but fails here. Parsing uses the invariant
         // culture.
-        if (!double.TryParse(match.Groups[1].ValueSpan, out var number))
+        if (!double.TryParse(match.Groups[1].ValueSpan, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var number))
             return false;
 
         // The pattern allows only m, g or t, so the fallback arm is never taken.
