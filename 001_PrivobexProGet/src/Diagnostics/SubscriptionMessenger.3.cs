@@ -49,7 +49,7 @@ public sealed partial class SubscriptionMessenger : IMessenger
             // Expired entries are removed only after the scan, so the dictionary is not changed
             // while it is being walked.
             foreach (var id in expired)
-                subscriptions.Remove(id);
+                subscriptions.TryRemove(id, out _);
         }
     }
 
