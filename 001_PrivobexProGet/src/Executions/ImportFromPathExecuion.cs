@@ -59,9 +59,8 @@ public sealed class ImportFromPathExecuion : ManualExecution
 
         if (feed is AssetFeed assetFeed)
         {
-            // Asset feeds read from the feed's drop path and the global overwrite setting;
-            // ImportPath and this job's flags are only checked for existence here.
-            await assetFeed.ImportAssetsAsync(feed.Data.DropPath_Text, true, ProGetConfig.Feeds.AllowDropPathImportOverwrite, context.CancellationToken);
+            // Asset feeds read from ImportPath using this job's delete and overwrite flags.
+            await assetFeed.ImportAssetsAsync(this.ImportPath, this.DeleteFiles, this.Overwrite, context.CancellationToken);
         }
         else if (feed is IPackageFeed packageFeed)
         {
