@@ -244,7 +244,7 @@ internal sealed partial class DataMigrator : IAsyncDisposable, IDisposable
         using var cmd = new NpgsqlCommand(query, this.nconn);
         await cmd.ExecuteNonQueryAsync();
     }
-    private async Task SetIdentityColumnAsync(string table, string column, int next)
+    private async Task SetIdentityColumnAsync(string table, string column, long next)
     {
         using var cmd = new NpgsqlCommand($"""
             ALTER TABLE "{EscapePgName(table)}"
@@ -253,12 +253,13 @@ internal sealed partial class DataMigrator : IAsyncDisposable, IDisposable
             """, this.nconn);
         await cmd.ExecuteNonQueryAsync();
     }
-    private async Task<int?> GetMaxIdAsync(string table, string column)
+    private async Task<long?> GetMaxIdAsync(string table, string column)
     {
         using var cmd = new NpgsqlCommand($"SELECT MAX(\"{EscapePgName(column)}\") FROM \"{EscapePgName(table)}\" ", this.nconn);
-        // A non-int maximum, such as one from a bigint column, also comes back as null and that
-        // column is skipped.
-        return await cmd.ExecuteScalarAsync() as int?;
+        // An empty table gives a null maximum; an integer maximum of any width, such as one from a
+        // bigint column, is converted to long.
+        var result = await cmd.ExecuteScalarAsync();
+        return result is null or DBNull ? null : Convert.ToInt64(result);
     }
     private async IAsyncEnumerable<(string TableName, string ColumnName)> ListIdentityColumnsAsync()
     {
