@@ -61,6 +61,8 @@ public sealed class MigrateToPostgresExecution : ManualExecution
         // API and jobs are turned off before waiting, so no new executions start while running
         // ("X") or pending ("P") ones drain; this execution is excluded from the running check.
         ProGetConfig.Service.DisableApiAndJobs = true;
+        try
+        {
         this.otherProgress = 1;
 
         while (DB.Executions_GetExecutions(null, null, "X", null, null, null, null).Where(e => e.Execution_Id != context.ExecutionId).Any()
@@ -189,6 +191,12 @@ public sealed class MigrateToPostgresExecution : ManualExecution
         RestartMan.RestartProcess();
 
         Log(MessageLevel.Debug, "Execution complete. Service will self-restart shortly. Please wait up to 30 seconds.");
+        }
+        catch
+        {
+            ProGetConfig.Service.DisableApiAndJobs = false;
+            throw;
+        }
     }
 
     /// <summary>
