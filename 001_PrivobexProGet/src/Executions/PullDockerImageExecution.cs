@@ -141,8 +141,7 @@ namespace Privobex.ProGet.Executions
 
             if (blobInfo == null)
             {
-                LogSink.LogInformation(log, $"Blob {digest.ToHashString(12)} not found.");
-                return;
+                throw new ExecutionFailureException($"Blob {digest.ToHashString(12)} not found.");
             }
 
             var (stream, contentType) = blobInfo.Value;
