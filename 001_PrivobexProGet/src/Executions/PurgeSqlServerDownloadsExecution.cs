@@ -71,7 +71,7 @@ namespace Privobex.ProGet.Executions
                 """, conn);
             // The timeout is in seconds and applies to each batch separately.
             cmd.CommandTimeout = 100;
-            cmd.Parameters.Add(new SqlParameter("BeforeDate", System.Data.SqlDbType.DateTime) { Value = DateTime.UtcNow.AddYears(-1) });
+            cmd.Parameters.Add(new SqlParameter("BeforeDate", System.Data.SqlDbType.DateTime) { Value = this.BeforeDate });
 
             // The command is prepared once and reused for every batch.
             await cmd.PrepareAsync(cancellationToken);
