@@ -284,12 +284,20 @@ public sealed class AzureImportService : FeedImportService
                             // CreateOnly causes an existing package to throw
                             // PackageAlreadyExistsException. That exception is caught below and
                             // logged as a warning, so duplicates are skipped, not overwritten.
-                            await standardFeed.AddPackageAsync(packageStream, InstallPackageOptions.CreateOnly, new PackageInstallMetadata
+                            try
                             {
-                                PUrl = purl,
-                                FileName = file.name,
-                                Published = pubDate
-                            }, context.CancellationToken);
+                                await standardFeed.AddPackageAsync(packageStream, InstallPackageOptions.CreateOnly, new PackageInstallMetadata
+                                {
+                                    PUrl = purl,
+                                    FileName = file.name,
+                                    Published = pubDate
+                                }, context.CancellationToken);
+                            }
+                            catch (PackageAlreadyExistsException)
+                            {
+                                context.Log.LogWarning($"File {file.name} of {package.name} {version.version} already exists, skipping import.");
+                                continue;
+                            }
                             count++;
                         }
 
