@@ -95,7 +95,7 @@ public sealed class ApkConnector : Connector<ApkVersion>, IConnector<IApkPackage
         if (!string.IsNullOrEmpty(localIndex.ETag))
             request.Headers.Add(HttpRequestHeader.IfNoneMatch, localIndex.ETag);
         if (!string.IsNullOrEmpty(localIndex.LastModified))
-            request.Headers.Add(HttpRequestHeader.LastModified, localIndex.LastModified);
+            request.Headers.Add(HttpRequestHeader.IfModifiedSince, localIndex.LastModified);
 
         try
         {
