@@ -447,6 +447,9 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal(apk, await GetBytesAsync(api, "apk/apk-feed/x86_64/hello-apk-1.0-r0.apk"));
         Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("apk/apk-feed/aarch64/hello-apk-1.0-r0.apk")).StatusCode);
         Assert.DoesNotContain("hello-apk", ReadApkIndex(await GetBytesAsync(api, "apk/apk-feed/aarch64/APKINDEX.tar.gz")).Files["APKINDEX"]);
+
+        // A release candidate comes before its release.
+        Assert.True(Feeds.Apk.ApkVersion.Parse("1.0_rc1-r0") < Feeds.Apk.ApkVersion.Parse("1.0-r0"));
     }
 
     // ---- package pages

@@ -101,7 +101,7 @@ public sealed partial class ApkVersion : IComparable<ApkVersion>, IEquatable<Apk
         return v1.OriginalString == v2.OriginalString;
     }
     /// <summary>
-    /// Order: numeric dot parts, then a version with no '_' suffix before one that has it, then
+    /// Order: numeric dot parts, then a version with a '_' suffix before one that has none, then
     /// letters, then suffix text, then the -r number.
     /// </summary>
     public static int Compare(ApkVersion v1, ApkVersion v2) // 0.23.5_p2_pre2-r3
@@ -137,7 +137,7 @@ public sealed partial class ApkVersion : IComparable<ApkVersion>, IEquatable<Apk
         // Only one side has a suffix: the one without it sorts after, so 1.0_rc1 < 1.0 even though
         // "rc" is a pre-release and "p" is not.
         if (v1.Suffix.IsEmpty != v2.Suffix.IsEmpty)
-            return -(v1.Suffix.IsEmpty.CompareTo(v2.Suffix.IsEmpty));
+            return v1.Suffix.IsEmpty.CompareTo(v2.Suffix.IsEmpty);
 
         // if it's both blank
         if (s1.IsEmpty && s2.IsEmpty)
