@@ -34,7 +34,7 @@ public interface IApkPackage : IPackageMetadata
     }
 
     /// <summary>
-    /// Select is called directly, so a manifest without "depend" or "provides" would throw here.
+    /// A manifest without "depend" or "provides" yields an empty group for it.
     /// </summary>
     IReadOnlyCollection<DisplayableDependencyGroup> IPackageMetadata.DependencyGroups =>
     [
