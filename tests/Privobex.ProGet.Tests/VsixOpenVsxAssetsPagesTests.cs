@@ -40,6 +40,22 @@ public sealed class VsixOpenVsxAssetsPagesTests(LicensedWebApplication app) : IC
     }
 
     [Fact]
+    public async Task RenamePageRenamesAFolderInsideAnother()
+    {
+        var feedId = Feed.CreateNewFeed("pages-rename", "Asset", new AssetFeedConfig());
+        FeedCache.Invalidate();
+        using var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        await api.PutAsync("endpoints/pages-rename/content/docs/old/a.txt", new StringContent("alpha"));
+        using var http = await app.SignInAsync();
+
+        var rename = $"asset-properties/rename?FeedId={feedId}&Path=docs/old";
+        var form = await http.GetStringAsync(rename);
+        await http.PostAsync(rename, LicensedWebApplication.PageForm(ButtonId(form, "Rename Directory"), "click", (InputId(form), "new")));
+        Assert.Equal("alpha", await api.GetStringAsync("endpoints/pages-rename/content/docs/new/a.txt"));
+    }
+
+    [Fact]
     public async Task OpenVsxSigningKeyIsMadeWithTheFeedAndDeletedOnItsPage()
     {
         var feedId = Feed.CreateNewFeed("pages-key", Data.Domains.FeedTypes.OpenVsx, new Feeds.OpenVsx.OpenVsxFeedConfig());

@@ -328,8 +328,8 @@ public sealed partial class AssetFeed : Feed<AssetConnector>, IRetentionFeed<Ass
 			if (this.RawFileSystem is not DirectoryFileSystem dirfs)
 				throw new NotSupportedException("Directory rename is not supported when using cloud storage.");
 
-			var oldPath = PathEx.Combine(Path.DirectorySeparatorChar, dirfs.RootDirectory, item.Name);
-			var newPath = PathEx.Combine(Path.DirectorySeparatorChar, dirfs.RootDirectory, newName);
+			var oldPath = PathEx.Combine(Path.DirectorySeparatorChar, dirfs.RootDirectory, item.FullName);
+			var newPath = PathEx.Combine(Path.DirectorySeparatorChar, dirfs.RootDirectory, PathEx.Combine('/', PathEx.GetDirectoryName(item.FullName), newName));
 
 			DirectoryEx.Move(oldPath, newPath);
 		}
