@@ -31,22 +31,22 @@ public sealed class CustomCacheConfiguration : CacheConfiguration
         // The leading keyword sets cacheability, and the rest of the value (minus a leading comma)
         // becomes extra directives. For example, "public, max-age=600" gives Public with
         // "max-age=600" appended. The prefix match ignores case.
-        if (this.CacheControl.StartsWith("public", StringComparison.CurrentCultureIgnoreCase))
+        if (this.CacheControl?.StartsWith("public", StringComparison.CurrentCultureIgnoreCase) == true)
         {
             response.Cache.SetCacheability(HttpCacheability.Public);
             directives = this.CacheControl?.Substring(6)?.TrimStart(',') ?? string.Empty;
         }
-        else if (this.CacheControl.StartsWith("private", StringComparison.CurrentCultureIgnoreCase))
+        else if (this.CacheControl?.StartsWith("private", StringComparison.CurrentCultureIgnoreCase) == true)
         {
             response.Cache.SetCacheability(HttpCacheability.Private);
             directives = this.CacheControl?.Substring(7)?.TrimStart(',') ?? string.Empty;
         }
-        else if (this.CacheControl.StartsWith("no-cache", StringComparison.CurrentCultureIgnoreCase))
+        else if (this.CacheControl?.StartsWith("no-cache", StringComparison.CurrentCultureIgnoreCase) == true)
         {
             response.Cache.SetCacheability(HttpCacheability.NoCache);
             directives = this.CacheControl?.Substring(8)?.TrimStart(',') ?? string.Empty;
         }
-        else if (this.CacheControl.StartsWith("no-store", StringComparison.CurrentCultureIgnoreCase))
+        else if (this.CacheControl?.StartsWith("no-store", StringComparison.CurrentCultureIgnoreCase) == true)
         {
             // no-store is mapped to the same cacheability as no-cache.
             response.Cache.SetCacheability(HttpCacheability.NoCache);
