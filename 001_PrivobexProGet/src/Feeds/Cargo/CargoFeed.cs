@@ -168,6 +168,8 @@ public sealed class CargoFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageVers
         // crate-length field. The caller owns the returned stream.
         var result = new TemporaryStream();
         await wrappedStream.CopyToAsync(result, cancellationToken).ConfigureAwait(false);
+        if (!ReferenceEquals(wrappedStream, stream))
+            wrappedStream.Dispose();
         result.Position = 0;
         return result;
     }
@@ -194,7 +196,7 @@ public sealed class CargoFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageVers
 
     public override async IAsyncEnumerable<SlimFileSystemInfo> ListFilesWithinPackageAsync(PackageVersionId purl, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
-        var localPath = await this.OpenLocalPackageAsync(purl, OpenPackageOptions.NoVirtual, cancellationToken).ConfigureAwait(false);
+        using var localPath = await this.OpenLocalPackageAsync(purl, OpenPackageOptions.NoVirtual, cancellationToken).ConfigureAwait(false);
         using var stream = await this.PrepareLocalPackageAsync(localPath, cancellationToken).ConfigureAwait(false);
         if (stream == null)
             yield break;
@@ -206,7 +208,7 @@ public sealed class CargoFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageVers
 
     public override async Task<PackageFileInfo?> GetFileWithinPackageAsync(PackageVersionId purl, string filePath, CancellationToken cancellationToken = default)
     {
-        Stream localPath = await this.OpenLocalPackageAsync(purl, OpenPackageOptions.NoVirtual, cancellationToken).ConfigureAwait(false);
+        using Stream localPath = await this.OpenLocalPackageAsync(purl, OpenPackageOptions.NoVirtual, cancellationToken).ConfigureAwait(false);
         var stream = await this.PrepareLocalPackageAsync(localPath, cancellationToken).ConfigureAwait(false);
         if (stream == null)
             return null;
@@ -231,7 +233,7 @@ public sealed class CargoFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageVers
 	/// Headers are stripped before storage, so stored crates start with the gzip signature.
 	/// </summary>
 	public override async Task<ICargoPackage> AddPackageAsync(Stream stream, InstallPackageOptions options = InstallPackageOptions.Default, PackageInstallMetadata? context = null, CancellationToken cancellationToken = default) {
-		Stream? preparedStream = await this.PrepareLocalPackageAsync(stream, cancellationToken);
+		using Stream? preparedStream = await this.PrepareLocalPackageAsync(stream, cancellationToken);
 		return await base.AddPackageAsync(preparedStream, options, context, cancellationToken);
 	}
 }
