@@ -154,7 +154,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
                             {
                                 result.Add(new CargoDependency(
                                     name: inner.GetNullableProperty<string>("rename") ?? key,
-                                    version: inner.GetProperty<string>("version"),
+                                    version: inner.GetNullableProperty<string>("version"),
                                     optional: inner.GetBoolProperty("optional"),
                                     package: (inner.GetNullableProperty<string>("package") ?? (inner.ContainsKey("rename") ? key : null)),
                                     target: dependency.Key,
@@ -190,7 +190,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
                             {
                                 result.Add(new CargoDependency(
                                     name: inner.GetNullableProperty<string>("rename") ?? key,
-                                    version: inner.GetProperty<string>("version"),
+                                    version: inner.GetNullableProperty<string>("version"),
                                     optional: inner.GetBoolProperty("optional"),
                                     package: (inner.GetNullableProperty<string>("package") ?? (inner.ContainsKey("rename") ? key : null)),
                                     target: dependency.Key,
@@ -224,7 +224,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
                             {
                                 result.Add(new CargoDependency(
                                     name: inner.GetNullableProperty<string>("rename") ?? key,
-                                    version: inner.GetProperty<string>("version"),
+                                    version: inner.GetNullableProperty<string>("version"),
                                     optional: inner.GetBoolProperty("optional"),
                                     package: (inner.GetNullableProperty<string>("package") ?? (inner.ContainsKey("rename") ? key : null)),
                                     target: dependency.Key,
@@ -494,7 +494,7 @@ public sealed class CargoMetadata : IPackageManifest<CargoMetadata>
             JsonValueKind.Number => prop.GetDouble(),
             JsonValueKind.True => true,
             JsonValueKind.False => false,
-            JsonValueKind.Array => prop.EnumerateArray().Select(p => p.GetString()).ToArray(),
+            JsonValueKind.Array => prop.EnumerateArray().Select(p => p.ValueKind == JsonValueKind.String ? p.GetString() : null).ToArray(),
 
             _ => null
         };
