@@ -35,6 +35,12 @@ namespace Privobex.ProGet.Feeds.Cargo
             {
                 static TitledItem<FormattedText> url(string name, string value)
                 {
+                    if (!System.Uri.TryCreate(value, System.UriKind.Absolute, out var uri)
+                        || (uri.Scheme != System.Uri.UriSchemeHttp && uri.Scheme != System.Uri.UriSchemeHttps))
+                    {
+                        return new TitledItem<FormattedText>(name, new FormattedText(value, TextFormat.Text));
+                    }
+
                     var encoded = System.Text.Encodings.Web.HtmlEncoder.Default.Encode(value);
                     return new TitledItem<FormattedText>(
                         name,
