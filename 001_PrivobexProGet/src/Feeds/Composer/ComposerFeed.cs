@@ -101,7 +101,10 @@ public sealed partial class ComposerFeed : PackageFeed<FeedPackageVersions_Exten
                 ).ConfigureAwait(false);
 
                 if (deleteAfterImport)
+                {
+                    fileStream.Dispose();
                     System.IO.File.Delete(artifactFile.FullName);
+                }
             }
             catch (Exception ex)
             {
@@ -123,8 +126,8 @@ public sealed partial class ComposerFeed : PackageFeed<FeedPackageVersions_Exten
 
                     // Walks up while each parent is empty, stopping at the drop folder itself so
                     // it is never deleted; the comparison is an exact string match on the full
-                    // path.
-                    while (parentDir != null && parentDir.FullName != dropPath)
+                    // paths with any trailing separator removed.
+                    while (parentDir != null && Path.TrimEndingDirectorySeparator(parentDir.FullName) != Path.TrimEndingDirectorySeparator(Path.GetFullPath(dropPath)))
                     {
                         if (parentDir.EnumerateFiles().Any() || parentDir.EnumerateDirectories().Any())
                             break; // directory has files or folders in it; stop going back to parents

@@ -195,8 +195,7 @@ namespace Privobex.ProGet.Feeds.Maven2
             }
 
             // Empty directories are pruned from the bottom up, stopping at the drop root. The root
-            // is compared by FullName, so a dropPath with a different form or a trailing slash may
-            // not match.
+            // is compared by full path with any trailing separator removed.
             if (deleteAfterImport)
             {
                 foreach (var childDir in Directory.EnumerateDirectories(dropPath, "*", SearchOption.AllDirectories))
@@ -206,7 +205,7 @@ namespace Privobex.ProGet.Feeds.Maven2
                         continue;
 
                     Directory.Delete(childDir);
-                    for (var parentDir = childDirInfo.Parent; parentDir != null && parentDir.FullName != dropPath; parentDir = parentDir.Parent)
+                    for (var parentDir = childDirInfo.Parent; parentDir != null && Path.TrimEndingDirectorySeparator(parentDir.FullName) != Path.TrimEndingDirectorySeparator(Path.GetFullPath(dropPath)); parentDir = parentDir.Parent)
                     {
                         if (parentDir.EnumerateFiles().Any() || parentDir.EnumerateDirectories().Any())
                             break;
