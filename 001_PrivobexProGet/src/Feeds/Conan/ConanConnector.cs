@@ -272,7 +272,7 @@ public sealed class ConanConnector : Connector<ConanVersion>, IConnector<IConanP
     public async IAsyncEnumerable<KeyValuePair<string, JsonElement>> GetRecipeSearchAsync(ConanPackageId id, string? recipeRev, [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
     {
         using var response = await this.GetCachedResponseWith404Async(
-            this.ResolveUrl($"v2/conans/{id:U}/revisions/{recipeRev}/search"),
+            this.ResolveUrl(recipeRev == null ? $"v2/conans/{id:U}/search" : $"v2/conans/{id:U}/revisions/{recipeRev}/search"),
             cancellationToken
         ).ConfigureAwait(false);
         if (response == null)
