@@ -53,9 +53,9 @@ public sealed partial class ConanFeed(Privobex.ProGet.Data.Tables.Feeds f)
     /// merged with connector results and deduplicated by exact name.
     /// </summary>
     public IAsyncEnumerable<string> ListRecipeFilesAsync(ConanPackageId id, string recipeRev, CancellationToken cancellationToken)
-        => AggregateFilesAsync(id, q => string.IsNullOrEmpty(q["pid"]), c => c.ListRecipeFilesAsync(id, recipeRev, cancellationToken));
+        => AggregateFilesAsync(id, q => string.IsNullOrEmpty(q["pid"]) && q["rrev"] == recipeRev, c => c.ListRecipeFilesAsync(id, recipeRev, cancellationToken));
     public IAsyncEnumerable<string> ListPackageFilesAsync(ConanPackageId id, string recipeRev, string packageId, string packageRev, CancellationToken cancellationToken)
-        => AggregateFilesAsync(id, q => !string.IsNullOrEmpty(q["pid"]), c => c.ListPackageFilesAsync(id, recipeRev, packageId, packageRev, cancellationToken));
+        => AggregateFilesAsync(id, q => !string.IsNullOrEmpty(q["pid"]) && q["rrev"] == recipeRev && q["pid"] == packageId && q["prev"] == packageRev, c => c.ListPackageFilesAsync(id, recipeRev, packageId, packageRev, cancellationToken));
 
     public async IAsyncEnumerable<ConanPackageId> SearchRecipesAsync(string query, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
@@ -433,6 +433,9 @@ public sealed partial class ConanFeed(Privobex.ProGet.Data.Tables.Feeds f)
                 // On a failed import the source file is kept so it can be retried on a later pass.
                 return;
             }
+
+            if (!deleteAfterImport)
+                return;
 
             try
             {
