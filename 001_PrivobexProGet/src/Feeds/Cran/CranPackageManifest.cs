@@ -59,7 +59,7 @@ public sealed partial class CranPackageManifest : IPackageManifest<CranPackageMa
         ["GPL (<= 2.0)"] = "GPL-2.0-or-later",
         ["GPL (== 2)"] = "GPL-2.0",
         ["GPL (== 3.0)"] = "GPL-3.0",
-        ["GPL (> 2)"] = "LGPL-2.1",
+        ["GPL (> 2)"] = "GPL-3.0-or-later",
         ["GPL (> 3)"] = "GPL-3.0-or-later",
         ["GPL (>= 2)"] = "GPL-2.0-or-later",
         ["GPL (>= 2.0)"] = "GPL-2.0-or-later",
