@@ -119,7 +119,7 @@ public sealed partial class Debian2Feed : PackageFeed<FeedPackageVersions_Extend
             }
 
             this.FeedConfig.SigningKeyExpiration = signingKeyExpiration;
-            this.FeedConfig.SignedPublicKey = this.BuildPublicKey(privateKey, userIdPacket).ToArray();
+            this.FeedConfig.SignedPublicKey = this.BuildPublicKey(privateKey, userIdPacket, signingKeyExpiration).ToArray();
         }
 
         db ??= DB.Context.Default;
