@@ -345,19 +345,19 @@ public sealed class Debian2Version : IEquatable<Debian2Version>, IComparable<Deb
 
             // Non-letters sort after letters; the end of the string, '\0', is neither, so it lands
             // after letters here.
-            return IsLetter(b) ? -1 : 1;
+            return IsLetter(b) ? -1 : b == '~' ? 1 : a.CompareTo(b);
         }
 
         private static int CompareText(ReadOnlySpan<char> a, ReadOnlySpan<char> b)
         {
             if (!a.IsEmpty)
             {
-                for (int i = 0; i < a.Length; i++)
+                for (int i = 0; i < Math.Max(a.Length, b.Length); i++)
                 {
                     // A shorter side is padded with '\0' so that characters are compared up to the
                     // longer length.
                     var c = i < b.Length ? b[i] : '\0';
-                    var comp = Compare(a[i], c);
+                    var comp = Compare(i < a.Length ? a[i] : '\0', c);
                     if (comp != 0)
                         return comp;
                 }
