@@ -59,6 +59,7 @@ public sealed class DebianReleaseFile
         if ((feed.Data.FeedState_Number ?? 0) != this.feedStateNumber)
             return false;
 
+        var matched = 0;
         foreach (var connector in feed.Connectors)
         {
             // Only connectors for this distro matter; a matching connector added after the build
@@ -68,6 +69,8 @@ public sealed class DebianReleaseFile
                 if (!this.connectorStates.TryGetValue(connector.ConnectorId, out var storedState))
                     return false;
 
+                matched++;
+
                 var curState = await connector.GetStateAsync().ConfigureAwait(false);
                 // States are compared byte by byte, so any change in an upstream connector's state
                 // forces a rebuild.
@@ -76,7 +79,8 @@ public sealed class DebianReleaseFile
             }
         }
 
-        return true;
+        // A connector removed after the build leaves a stored state with no match.
+        return matched == this.connectorStates.Count;
     }
 
     public bool TryGetPackageIndex(string component, string architecture, [MaybeNullWhen(false)] out PackageIndex index)
