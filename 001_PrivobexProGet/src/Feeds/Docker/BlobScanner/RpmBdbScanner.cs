@@ -125,7 +125,7 @@ internal sealed class RpmBdbScanner : RpmScanner
                             // note the next pages are what change how much we should read
                             // this doesn't always occur in order, but we just dump everything into the memory
                             // stream anyway
-                            Span<byte> fragment = rentedBuffer.AsSpan(0, (int)(fragmentHeader.NextPageNumber == 0 ? pageSize : pageSize - 26));
+                            Span<byte> fragment = rentedBuffer.AsSpan(0, (int)(fragmentHeader.NextPageNumber == 0 ? Math.Clamp(dataEntry.Length - model.Length, 0, pageSize - 26) : pageSize - 26));
                             ReadBlock(source, fragment);
 
                             model.Write(fragment);
