@@ -93,7 +93,7 @@ public sealed class ContainerConfigFile // https://github.com/opencontainers/ima
     {
         public HistoryEntry(JObject obj)
         {
-            this.CreatedDate = (DateTimeOffset)obj.Property("created");
+            this.CreatedDate = (DateTimeOffset?)obj.Property("created") ?? default;
             this.Command = (string)obj.Property("created_by");
             // A missing empty_layer flag counts as a layer with content.
             this.EmptyLayer = (bool?)obj.Property("empty_layer") ?? false;
