@@ -45,7 +45,7 @@ public sealed class DockerConnector : Connector
     {
         try
         {
-            if (this.AllowDockerRepositoryListing || (string.IsNullOrWhiteSpace(ProGetConfig.Web.BaseUrl) && this.ConnectorUrl.ToLower().StartsWith(GetProGetBaseUrl())))
+            if (this.AllowDockerRepositoryListing || this.ConnectorUrl.StartsWith(GetProGetBaseUrl(), StringComparison.OrdinalIgnoreCase))
             {
                 var catalog = await this.GetCatalogAsync().ConfigureAwait(false);
 
