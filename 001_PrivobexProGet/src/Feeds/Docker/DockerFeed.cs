@@ -1586,13 +1586,13 @@ namespace Privobex.ProGet.Feeds.Docker
                 }
 
                 var manifestFileName = GetManifestPath(image.ImageDigest);
-                var manifestExists = await fs.FileExistsAsync(manifestFileName, cancellationToken).ConfigureAwait(false);
+                var manifestExists = await this.FileSystem.FileExistsAsync(manifestFileName, cancellationToken).ConfigureAwait(false);
                 if (!manifestExists)
                 {
                     this.LogWarning($"Manifest file missing for {image.ImageDigest} ({image.Repository_Name}:{image.Canonical_Tag_Name}); attempting to recreate...");
                     try
                     {
-                        using var stream = await fs.CreateDockerManifestAsync(image.ImageDigest).ConfigureAwait(false);
+                        using var stream = await this.FileSystem.CreateDockerManifestAsync(image.ImageDigest).ConfigureAwait(false);
                         await stream.WriteAsync(image.ManifestJson_Bytes!, cancellationToken).ConfigureAwait(false);
                     }
                     catch (Exception ex)
