@@ -386,6 +386,8 @@ namespace Privobex.ProGet.Feeds
                 protocolName = "nuget";
             else if (this.FeedType == FeedType.Maven)
                 protocolName = "maven2";
+            else if (this.FeedType == FeedType.Debian)
+                protocolName = "debian-feeds";
             else if (this.FeedType == FeedType.Debian2)
                 protocolName = "debian";
             else
