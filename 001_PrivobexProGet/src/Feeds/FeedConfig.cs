@@ -67,7 +67,7 @@ namespace Privobex.ProGet.Feeds
 
         /// <summary>
         /// Returns this when already the requested type; otherwise copies only base FeedConfig
-        /// properties whose runtime type exactly equals the declared type, so null values and
+        /// properties whose runtime type exactly equals the declared (or underlying nullable) type, so null values and
         /// subclass-typed values are not carried over.
         /// </summary>
         public TConfig EnsureType<TConfig>() where TConfig : FeedConfig, new()
@@ -81,7 +81,7 @@ namespace Privobex.ProGet.Feeds
             foreach (var p in typeof(FeedConfig).GetProperties()!)
             {
                 var value = p.GetValue(this);
-                if (value != null && value.GetType() == p.PropertyType)
+                if (value != null && value.GetType() == (Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType))
                     p.SetValue(newConfig, p.GetValue(this));
             }
 
