@@ -41,7 +41,7 @@ internal sealed class FeedDownloadRecorder
 			{
 				// no updates are in progress, start a new one
 				this.updateTask = CreateRecordDownloadAsync(feedId, version)
-					.ContinueWith(this.SubmitPendingBatchAsync);
+					.ContinueWith(this.SubmitPendingBatchAsync).Unwrap();
 			}
 			else
 			{
