@@ -130,9 +130,9 @@ internal class FeedTipsEvaluator
 			if (ExpectedTips.HasFlag(FeedTips.Retention))
 			{
 				DateTime? lastDownloaded_Date = row.LastDownloaded_Date;
-				// Only rows whose last download date is more than 14 days past the current UTC
+				// Only rows whose last download date is more than 14 days before the current UTC
 				// time qualify; a null date never does.
-				if (lastDownloaded_Date.HasValue && lastDownloaded_Date.GetValueOrDefault() > DateTime.UtcNow.AddDays(14.0))
+				if (lastDownloaded_Date.HasValue && lastDownloaded_Date.GetValueOrDefault() < DateTime.UtcNow.AddDays(-14.0))
 				{
 					if (!EligibleTips.HasFlag(FeedTips.Retention) && (package.Version.IsPrerelease || row.Cached_Indicator))
 						EligibleTips = EligibleTips | FeedTips.Retention;
