@@ -41,9 +41,9 @@ namespace Privobex.ProGet.Feeds.Helm
         /// <returns>An integer hash code.</returns>
         public int GetHashCode([System.Diagnostics.CodeAnalysis.DisallowNull] IHelmChart obj)
         {
-            // Hashes the full PUrl, so charts with equal Ids but differing PUrls are equal yet may
-            // hash differently.
-            return obj.PUrl.GetHashCode();
+            // Hashes the Id when present, matching Equals; otherwise hashes the full PUrl.
+            var id = obj.PUrl.Id;
+            return id != null ? id.GetHashCode() : obj.PUrl.GetHashCode();
         }
     }
 }
