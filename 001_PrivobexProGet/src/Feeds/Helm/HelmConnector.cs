@@ -442,7 +442,14 @@ public sealed class HelmConnector : Connector<SemanticVersion2>, IConnector<IHel
                 // name appears. Further versions of names already seen are never counted. For
                 // example, with maxCount 2 the third distinct name stops the loop, while extra
                 // versions of the first two still pass.
-                if (maxCount != null && seen.Add(chart.Name) && ++count > maxCount)
+                var isNewName = seen.Add(chart.Name);
+                if (isNewName)
+                    count++;
+
+                if (count <= (skip ?? 0))
+                    continue;
+
+                if (maxCount != null && isNewName && count > (skip ?? 0) + maxCount)
                     break;
 
                 yield return chart;
