@@ -72,7 +72,7 @@ internal interface IRetentionFeed<TRetentionItem, TVersion> : IRetentionFeed, IP
     Task IRetentionFeed.DeleteItemAsync(IRetentionItem item, CancellationToken cancellationToken)
     {
         // Throws InvalidCastException if the item was not produced by this feed's own enumeration.
-        return this.DeleteItemAsync((TRetentionItem)item, cancellationToken);
+        return this.DeleteItemAsync((StandardRetentionPackage<TVersion>)item, cancellationToken);
     }
     async Task DeleteItemAsync(StandardRetentionPackage<TVersion> item, CancellationToken cancellationToken)
     {
