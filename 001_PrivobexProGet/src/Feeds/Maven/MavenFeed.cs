@@ -491,12 +491,13 @@ namespace Privobex.ProGet.Feeds.Maven
             var existingVersions = await db.MavenArtifacts_GetArtifactVersionsAsync(this.FeedId, groupId, artifactId).ConfigureAwait(false);
             // The latest version is taken from the versions already in the database. This read
             // happens before the upsert, so on the first upload of an artifact the list is empty
-            // and the version being installed becomes the latest. Note that a newly uploaded
-            // higher version is not compared against the existing maximum.
+            // and the version being installed becomes the latest. The version being installed is
+            // compared against the existing versions, so a higher upload becomes the latest.
             var latestVersion = existingVersions
                 .Select(v => MavenVersion.Parse(v.Version_Text))
+                .Append(MavenVersion.Parse(version))
                 .OrderByDescending(v => v)
-                .FirstOrDefault() ?? MavenVersion.Parse(version);
+                .First();
 
             await db.MavenArtifacts_CreateOrUpdateArtifactAsync(
                 this.FeedId,
@@ -602,15 +603,14 @@ namespace Privobex.ProGet.Feeds.Maven
                 var matches = await db.MavenArtifacts_GetArtifactFilesAsync(this.FeedId, null, null, null, null, null).ConfigureAwait(false);
 
                 // Rows are grouped per group and artifact so that each cached row carries the
-                // latest version of its own artifact. The second OrderByDescending replaces the
-                // cached-first OrderBy rather than refining it, so the result is simply the
-                // highest version in the group, cached rows included.
+                // latest version of its own artifact. Only non-cached rows are considered, so the
+                // result is the highest version that remains after the cached rows are deleted.
                 cachedPackages = matches
                     .GroupBy(v => (v.GroupId_Text, v.ArtifactId_Text))
                     .SelectMany(p => p.Where(pv => pv.Cached_Indicator == true), (p, pv) => (p, pv))
                     .Select(a => (
                         a.pv,
-                        newLatestVersion: a.p.OrderBy(lv => lv.Cached_Indicator == true ? 0 : 1)
+                        newLatestVersion: a.p.Where(lv => lv.Cached_Indicator != true)
                             .OrderByDescending(lv => MavenVersion.Parse(lv.Version_Text))
                             .Select(lv => lv.Version_Text)
                             .FirstOrDefault()
