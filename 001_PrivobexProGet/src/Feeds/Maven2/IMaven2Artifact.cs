@@ -21,9 +21,10 @@ public interface IMaven2Artifact : IPackageMetadata
         // type.
         if (purl.Qualifier.TryGetValue("file", out var filename))
             return filename;
-        // The "type" qualifier is appended as is, so it must carry its own leading dot; without it
-        // the file name defaults to the POM, e.g. name "core", version "1.2" gives "core-1.2.pom".
-        string type = purl.Qualifier.TryGetValue("type", out var t) ? t : ".pom";
+        // The "type" qualifier is appended with a leading dot added when it starts with neither a
+        // dot nor a classifier's hyphen (as in "-sources.jar"); without it the file name defaults
+        // to the POM, e.g. name "core", version "1.2" gives "core-1.2.pom".
+        string type = purl.Qualifier.TryGetValue("type", out var t) ? (t == "" || t[0] is '.' or '-' ? t : "." + t) : ".pom";
         return $"{purl.Name.Name}-{purl.Version}{type}";
 
     }
