@@ -186,6 +186,11 @@ namespace Privobex.ProGet.Feeds.Maven2
                             Published = importModifiedDate ? pomFile.LastWriteTimeUtc : null
                         }, cancellationToken);
                     }
+
+                    if (deleteAfterImport)
+                    {
+                        pomFile.Delete();
+                    }
                 }
                 catch (InvalidPackageException ex)
                 {
@@ -342,7 +347,7 @@ namespace Privobex.ProGet.Feeds.Maven2
                 versionsElement.Add(
                     from ver in versions.OrderBy(v => v.Valid).ThenBy(v => v)
                     group ver by ver.ParsedVersion?.GetUnresolvedSnapshot() ?? ver.OriginalString into distinctVers
-                    from ver in distinctVers
+                    let ver = distinctVers.First()
                     select new XElement("version", ver)
                 );
             }
