@@ -68,7 +68,7 @@ public sealed partial class Maven2Version : IEquatable<Maven2Version>, IComparab
     public string? GetUnresolvedSnapshot()
     {
         if (this.snapsHitMatch.Value.Success)
-            return this.OriginalString.Replace(this.snapsHitMatch.Value.Value, "SNAPSHOT");
+            return this.OriginalString[..^(this.snapsHitMatch.Value.Length - this.snapsHitMatch.Value.Groups[2].Index)] + "SNAPSHOT";
 
         return null;
     }
