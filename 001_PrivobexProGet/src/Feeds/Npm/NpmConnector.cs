@@ -104,6 +104,7 @@ public sealed class NpmConnector : Connector<SemanticVersion2>, IConnector<INpmP
         req.Referer = context.Request.Headers["Referer"];
         req.Accept = context.Request.Headers["Accept"];
         req.Headers["Accept-Encoding"] = context.Request.Headers["Accept-Encoding"];
+        req.AutomaticDecompression = DecompressionMethods.All;
         req.Headers["Content-Encoding"] = context.Request.Headers["Content-Encoding"];
 
         // Headers starting with "npm-" are copied as well; every other header not set above is
