@@ -323,9 +323,9 @@ public sealed class NpmFeed(Privobex.ProGet.Data.Tables.Feeds f) : PackageFeed<F
         // "latest" on the repackaged build.
         if (currentTags.TryGetValue("latest", out var ver) && ver == PackageVersion<SemanticVersion2>.Parse(purl.Version))
         {
-            // Written to this feed's id even when toFeed is a different feed, using the name id
-            // and version of the package just added there.
-            await DB.Npm_SetTagVersionAsync(this.FeedId, newPackage.PUrl.Name.Id, "latest", newPackage.PUrl.Version, DateTime.UtcNow).ConfigureAwait(false);
+            // Written to the target feed's id, using the name id and version of the package just
+            // added there.
+            await DB.Npm_SetTagVersionAsync(toFeed.FeedId, newPackage.PUrl.Name.Id, "latest", newPackage.PUrl.Version, DateTime.UtcNow).ConfigureAwait(false);
         }
     }
 
