@@ -130,6 +130,18 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Equal(["Restore.Me"], autocomplete.GetProperty("data").EnumerateArray().Select(v => v.GetString()));
     }
 
+    [Fact]
+    public async Task NuGetV3RegistrationKeepsAnExclusiveMinimumDependencyRange()
+    {
+        CreateFeed("nuget-ranges", FeedTypes.NuGet);
+        using var http = app.BasicClient();
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(http, "nuget-ranges/", Nupkg("Needs.Newer", "1.0.0", dependencies: """<dependency id="Restore.Me" version="(1.0.0,)" />"""), "Admin:Admin"));
+
+        var registration = await GetJsonAsync(http, "nuget/nuget-ranges/v3/registrations/needs.newer/index.json");
+        var entry = registration.GetProperty("items")[0].GetProperty("items")[0].GetProperty("catalogEntry");
+        Assert.Equal("(1.0.0,)", entry.GetProperty("dependencyGroups")[0].GetProperty("dependencies")[0].GetProperty("range").GetString());
+    }
+
     // ---- NuGet: v2 OData ----
 
     [Fact]
@@ -297,7 +309,7 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         return await http.SendAsync(request);
     }
 
-    internal static byte[] Nupkg(string id, string version, string description = "A test package.", string? packageType = null, (string Name, byte[] Data)[]? files = null)
+    internal static byte[] Nupkg(string id, string version, string description = "A test package.", string? packageType = null, (string Name, byte[] Data)[]? files = null, string dependencies = "")
     {
         var output = new MemoryStream();
         using (var zip = new ZipArchive(output, ZipArchiveMode.Create, true))
@@ -316,7 +328,7 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
                     <authors>Tester</authors>
                     <description>{description}</description>
                     {(packageType is null ? "" : $"<packageTypes><packageType name=\"{packageType}\" /></packageTypes>")}
-                    <dependencies><group targetFramework="net8.0" /></dependencies>
+                    <dependencies><group targetFramework="net8.0">{dependencies}</group></dependencies>
                   </metadata>
                 </package>
                 """);

@@ -147,7 +147,7 @@ public sealed class NuGetDependencyVersionRange : IFormattable
             return $"[{this.MinVersion}]";
 
         if (this.MaxVersion == null)
-            return this.MinVersion!;
+            return this.IsMinVersionExclusive ? $"({this.MinVersion},)" : this.MinVersion!;
 
         if (this.MinVersion == null)
             return $"(,{this.MaxVersion}{(this.IsMaxVersionExclusive ? ')' : ']')}";
@@ -164,7 +164,7 @@ public sealed class NuGetDependencyVersionRange : IFormattable
             return $"x = {this.MinVersion}";
 
         if (this.MaxVersion == null)
-            return $"{this.MinVersion} ≤ x";
+            return $"{this.MinVersion} {(this.IsMinVersionExclusive ? '<' : '≤')} x";
 
         if (this.MinVersion == null)
             return $"x {(this.IsMaxVersionExclusive ? '<' : '≤')} {this.MaxVersion}";
