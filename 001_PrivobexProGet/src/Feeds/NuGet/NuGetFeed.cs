@@ -680,12 +680,11 @@ public sealed class NuGetFeed : PackageFeed<NuGetFeedPackageVersions_Extended, N
 
                 // Remove any signature to avoid false-positives when verifying packages
                 zip.GetEntry(".signature.p7s")?.Delete();
-
-                // Position is reset inside the zip block; disposing the archive afterwards writes
-                // the central directory, so the position at the point AddPackageAsync reads the
-                // stream depends on how the archive leaves it.
-                output.Position = 0;
             }
+
+            // Position is reset after the zip block, since disposing the archive writes
+            // the central directory and leaves the position at the end of the stream.
+            output.Position = 0;
         }
         catch
         {
