@@ -6,6 +6,8 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using System.Globalization;
+using System.Xml;
 using System.Xml.Linq;
 using Privobex.IO;
 
@@ -269,7 +271,8 @@ internal sealed partial class NuGetFeedClient
                         // Skips the part headers of the first batch part, up to the blank line
                         // before the embedded HTTP response.
                         s = await responseReader.ReadLineAsync().ConfigureAwait(false);
-                        while (s != string.Empty) s = await responseReader.ReadLineAsync().ConfigureAwait(false);
+                        while (s != string.Empty && s != null) s = await responseReader.ReadLineAsync().ConfigureAwait(false);
+                        if (s == null) throw new InvalidOperationException();
 
                         // The first line of the embedded response is its status line, e.g.
                         // "HTTP/1.1 200 OK", giving status 200 and description "OK".
@@ -283,7 +286,8 @@ internal sealed partial class NuGetFeedClient
                         // Skips the embedded response's headers; the body starts after the blank
                         // line.
                         do { s = await responseReader.ReadLineAsync().ConfigureAwait(false); }
-                        while (s != string.Empty);
+                        while (s != string.Empty && s != null);
+                        if (s == null) throw new InvalidOperationException();
 
                         var subwriter = new StringWriter();
                         var endBoundary = "--" + responseBoundary + "--";
@@ -297,10 +301,10 @@ internal sealed partial class NuGetFeedClient
                         subwriter.Flush();
                         var subbuffer = subwriter.GetStringBuilder();
                         // A non-null line means the end boundary was reached; the two trimmed
-                        // chars are the newline written after the last body line, assuming
-                        // WriteLine emits "\r\n". If the stream ended before the boundary, nothing
+                        // chars are the newline written after the last body line, as emitted by
+                        // the writer's WriteLine. If the stream ended before the boundary, nothing
                         // is trimmed.
-                        if (s != null) subbuffer.Length -= 2;
+                        if (s != null && subbuffer.Length > 0) subbuffer.Length -= subwriter.NewLine.Length;
 
                         if (statusCode >= 200 && statusCode < 300)
                             return new StringBuilderReader(subbuffer);
@@ -545,8 +549,19 @@ internal sealed partial class NuGetFeedClient
             if (property.Attribute(M("null")) != null)
                 yield return new NuGetPackagePropertyInfo(property.Name.LocalName, type, null);
             else
-                yield return new NuGetPackagePropertyInfo(property.Name.LocalName, type, Convert.ChangeType(property.Value, type));
+                yield return new NuGetPackagePropertyInfo(property.Name.LocalName, type, ConvertValue(property.Value, type));
         }
+    }
+
+    private static object ConvertValue(string value, Type type)
+    {
+        if (type == typeof(Guid))
+            return Guid.Parse(value);
+        if (type == typeof(TimeSpan))
+            return XmlConvert.ToTimeSpan(value);
+        if (type == typeof(DateTimeOffset))
+            return DateTimeOffset.Parse(value, CultureInfo.InvariantCulture);
+        return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
     }
 
     [GeneratedRegex(@"\bboundary=(?<1>[^;]+)", RegexOptions.Compiled | RegexOptions.CultureInvariant | RegexOptions.ExplicitCapture | RegexOptions.IgnoreCase)]
