@@ -256,7 +256,7 @@ namespace Privobex.ProGet.Feeds.NuGet.V3
             {
                 "id" => this.Id,
                 "authors" => string.Join(", ", this.Authors!),
-                "owners" => string.Join(", ", this.Owners!),
+                "owners" => string.Join(", ", this.Owners ?? Array.Empty<string>()),
                 "description" => this.Description!,
                 "icon" => this.Icon!,
                 "iconurl" => this.IconUrl!,
@@ -270,7 +270,7 @@ namespace Privobex.ProGet.Feeds.NuGet.V3
                 "published" => this.Published!,
                 "requirelicenseacceptance" => this.RequireLicenseAcceptance,
                 "summary" => this.Summary!,
-                "tags" => string.Join(" ", this.Tags!),
+                "tags" => string.Join(" ", this.Tags ?? Array.Empty<string>()),
                 "title" => this.Title!,
                 "version" => this.Version!.ToString(),
                 "downloads" => this.Downloads!,
