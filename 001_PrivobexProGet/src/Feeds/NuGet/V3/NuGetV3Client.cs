@@ -234,10 +234,10 @@ internal sealed class NuGetV3Client
     {
         await this.ConnectAsync().ConfigureAwait(false);
 
-        // Unlike search, q is always present, so a null query cannot be escaped here.
+        // Unlike search, q is always present, so a null query is sent as an empty one.
         List<string> args = new(5)
         {
-            "q=" + Uri.EscapeDataString(query)
+            "q=" + Uri.EscapeDataString(query ?? string.Empty)
         };
         if (skip > 0)
             args.Add($"skip={skip}");
