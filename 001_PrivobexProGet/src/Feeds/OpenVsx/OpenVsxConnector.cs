@@ -177,6 +177,8 @@ public sealed class OpenVsxConnector : Connector<OpenVsxVersion>, IConnector<IOp
 
                     yield return new RemoteVsxPackage(this, ext);
                     count++;
+                    if (size is int limit && count >= limit)
+                        yield break;
                 }
 
                 offset += obj.Extensions.Length;
