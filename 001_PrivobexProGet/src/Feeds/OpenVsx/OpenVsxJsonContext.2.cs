@@ -388,6 +388,12 @@ namespace Privobex.ProGet.Feeds.OpenVsx
         #nullable disable annotations // Marking the parameter type as nullable-oblivious, but the method body is null-sensitive.
         private void MarketplaceExtensionFileSerializeHandler(global::System.Text.Json.Utf8JsonWriter writer, global::Privobex.ProGet.Feeds.OpenVsx.MarketplaceApi.MarketplaceExtensionFile? value)
         {
+            if (value is null)
+            {
+                writer.WriteNullValue();
+                return;
+            }
+
             writer.WriteStartObject();
 
             // A null AssetType or Source leaves that property out, so a file with neither set is
