@@ -58,8 +58,8 @@ public sealed class SemanticVersion2Rc1 : IEquatable<SemanticVersion2Rc1?>, ICom
     if (ReferenceEquals(this, other))
       return true;
 
-    // Prerelease and build labels compare case-insensitively here, while GetHashCode hashes them
-    // ordinally, so versions differing only in label case are equal but may hash differently.
+    // Prerelease and build labels compare case-insensitively here, and GetHashCode hashes them
+    // the same way, so versions differing only in label case are equal and hash alike.
     return Major == other.Major
         && Minor == other.Minor
         && Patch == other.Patch
@@ -67,7 +67,7 @@ public sealed class SemanticVersion2Rc1 : IEquatable<SemanticVersion2Rc1?>, ICom
         && string.Equals(Build, other.Build, StringComparison.OrdinalIgnoreCase);
   }
   public override bool Equals([NotNullWhen(true)] object? obj) => this.Equals(obj as SemanticVersion2Rc1);
-  public override int GetHashCode() => HashCode.Combine(Major, Minor, Patch, StringComparer.Ordinal.GetHashCode(Prerelease ?? string.Empty), StringComparer.Ordinal.GetHashCode(Build ?? string.Empty));
+  public override int GetHashCode() => HashCode.Combine(Major, Minor, Patch, StringComparer.OrdinalIgnoreCase.GetHashCode(Prerelease ?? string.Empty), StringComparer.OrdinalIgnoreCase.GetHashCode(Build ?? string.Empty));
   public override string ToString() => this.v.ToString("G");
   int IComparable.CompareTo(object? obj) => this.CompareTo(obj as SemanticVersion2Rc1);
   string IPackageVersion.ToNormalizedUniqueString() => ToString();
