@@ -69,7 +69,7 @@ public sealed partial class PypiConnector : Connector<PypiVersion>, IConnector<I
             {
                 foreach (var projectElement in projectsProperty.EnumerateArray())
                 {
-                    if (projectElement.ValueKind == JsonValueKind.Object && projectElement.TryGetProperty(NameProperty, out var nameProperty) && nameProperty.ValueKind == JsonValueKind.String)
+                    if (projectElement.ValueKind == JsonValueKind.Object && projectElement.TryGetProperty(NameProperty, out var nameProperty) && nameProperty.ValueKind == JsonValueKind.String && this.IsPackageIncluded(nameProperty.GetString()))
                         yield return nameProperty.GetString();
                 }
             }
