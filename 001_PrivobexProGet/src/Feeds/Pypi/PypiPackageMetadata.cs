@@ -97,7 +97,7 @@ public sealed partial class PypiPackageMetadata : IPackageManifest<PypiPackageMe
     public IReadOnlyList<string> Dependencies => this["Requires-Dist"];
     public string? RequiresPython => this["Requires-Python"].FirstOrDefault();
     public IReadOnlyList<string> RequiresExternal => this["Requires-External"];
-    public IReadOnlyList<(string URL, string Notes)> ProjectUrl => [.. this["Project-URL"].Select(u => u.Split(',', 2)).Select(u => (URL: u[0].Trim(), Notes: u[1].Trim()))];
+    public IReadOnlyList<(string URL, string Notes)> ProjectUrl => [.. this["Project-URL"].Select(u => u.Split(',', 2)).Select(u => u.Length > 1 ? (URL: u[1].Trim(), Notes: u[0].Trim()) : (URL: u[0].Trim(), Notes: string.Empty))];
     public IReadOnlyList<string> ProvidesExtra => this["Provides-Extra"];
 
     public string? FileName { get; set; }
