@@ -49,7 +49,7 @@ public sealed partial class FullRpmVersion : IComparable<FullRpmVersion>, IEquat
     }
 
     /// <summary>
-    /// Epoch is not part of the ordering, so "1:1.0" equals "1.0".
+    /// Epoch is compared first, so "1:1.0" is newer than "2.0".
     /// </summary>
     public static int Compare(FullRpmVersion? a, FullRpmVersion? b)
     {
@@ -57,7 +57,11 @@ public sealed partial class FullRpmVersion : IComparable<FullRpmVersion>, IEquat
         if (a is null) return -1;
         if (b is null) return 1;
 
-        var c = a.Version.CompareTo(b.Version);
+        var c = a.Epoch.CompareTo(b.Epoch);
+        if (c != 0)
+            return c;
+
+        c = a.Version.CompareTo(b.Version);
         if (c != 0)
             return c;
 
