@@ -85,7 +85,7 @@ public sealed class RpmHeader : IPackageManifest<RpmHeader>
             var dirNames = this.metadataHeader.ReadStringArray(1118); // DIRNAMES
             var dirIndexes = this.metadataHeader.ReadUInt32Array(1116); // DIRINDEXES
             var baseNames = this.metadataHeader.ReadStringArray(1117); // BASENAMES
-            var sizes = this.metadataHeader.ReadUInt32Array(1037);
+            var sizes = this.metadataHeader.ReadUInt32Array(1028); // FILESIZES
             var modes = this.metadataHeader.ReadUInt32Array(1030); // FILEMODES
 
             if (dirIndexes == null || baseNames == null || sizes == null || modes == null)
