@@ -143,9 +143,9 @@ public sealed class RpmConnector : Connector<FullRpmVersion>, IConnector<IRpmPac
 
                 FullRpmVersion? verIndex = null;
 
-                // A version constraint is kept only when both ver and rel are non-empty. The entry
-                // epoch is ignored and set to 0, so "ver=2.0" with no rel has no version.
-                if (!string.IsNullOrEmpty(ver) && !string.IsNullOrEmpty(rel))
+                // A version constraint is kept whenever ver is non-empty; rel may be absent. The entry
+                // epoch is ignored and set to 0.
+                if (!string.IsNullOrEmpty(ver))
                     verIndex = new FullRpmVersion(ver, rel, 0);
                 yield return new RpmItemInfo((string?)e.Attribute("name"), flags, false, verIndex);
             }
@@ -373,8 +373,10 @@ public sealed class RpmConnector : Connector<FullRpmVersion>, IConnector<IRpmPac
     {
         using var index = await this.GetAndUpdateIndexAsync().ConfigureAwait(false);
 
-        // A null maxCount means no limit. The skip argument is not passed to the index.
-        foreach (var result in index.SearchPackages(query, maxCount ?? int.MaxValue))
+        // A null maxCount means no limit. The skip argument is applied to the index results.
+        int skipCount = Math.Max(skip ?? 0, 0);
+        int limit = maxCount.HasValue ? (int)Math.Min((long)maxCount.Value + skipCount, int.MaxValue) : int.MaxValue;
+        foreach (var result in index.SearchPackages(query, limit).Skip(skipCount))
             yield return new XmlPackageData(result, this);
     }
 
