@@ -63,10 +63,10 @@ public sealed class RubyGemInfo : IEquatable<RubyGemInfo>, IComparable<RubyGemIn
         }
 
         var unparsedVersion = s.AsSpan(0, space);
-        // The last dash separates the platform, so "1.2.3-x86_64-linux" yields version "1.2.3" and
+        // The first dash separates the platform, so "1.2.3-x86_64-linux" yields version "1.2.3" and
         // platform "x86_64-linux". A malformed version still throws from Parse instead of
         // returning false.
-        var dash = unparsedVersion.LastIndexOf('-');
+        var dash = unparsedVersion.IndexOf('-');
         if (dash >= 0)
         {
             int platformStart = dash + 1;
