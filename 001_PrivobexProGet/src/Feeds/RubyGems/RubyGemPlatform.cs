@@ -33,6 +33,13 @@ public sealed partial class RubyGemPlatform (string cpu, string os, string versi
         var cpu = tokens[0];
         tokens.RemoveAt(0);
 
+        // A single-token input like "ruby" is taken as the OS with no CPU.
+        if (tokens.Count == 0)
+        {
+            tokens.Add(cpu);
+            cpu = string.Empty;
+        }
+
         // Any name containing i386 to i986 is folded to "x86" before the OS is examined, so
         // "i686-linux" yields CPU "x86".
         if (IsX86().IsMatch(cpu))
@@ -47,8 +54,7 @@ public sealed partial class RubyGemPlatform (string cpu, string os, string versi
             return new RubyGemPlatform(cpu, tokens[0], tokens[1]);
         }
 
-        // A single-token input like "ruby" leaves the token list empty here, so indexing it
-        // throws.
+        // A single-token input like "ruby" has its one token here as the OS.
         var os = tokens[0];
         string? version = null;
 
