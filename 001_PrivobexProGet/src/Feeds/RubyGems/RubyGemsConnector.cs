@@ -32,7 +32,7 @@ public sealed class RubyGemsConnector : Connector<RubyGemVersion>, IConnector<IR
     {
     }
     public RubyGemsConnector(string url)
-        : base(url, FeedType.Pub)
+        : base(url, FeedType.RubyGems)
     {
     }
 
