@@ -160,6 +160,22 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     }
 
     [Fact]
+    public async Task PrereleaseSpecsTakeOnlyPrereleasesFromAConnector()
+    {
+        var (source, _) = LicensedWebApplication.CreateFeed("RubyGems");
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("RubyGems");
+        using var http = this.Client();
+        Assert.True((await PushGemAsync(http, source, Gem("steady", "3.0.0"))).IsSuccessStatusCode);
+        Assert.True((await PushGemAsync(http, source, Gem("edgy", "3.1.0.pre"))).IsSuccessStatusCode);
+        var connectorId = DB.Connectors_CreateOrUpdateConnector("RubyGems", "to-" + source, new Uri(app.BaseAddress, $"rubygems/{source}/").ToString(), new ConnectorConfig { UserName = "Admin", Password = "Admin" }.ToXml()).GetValueOrDefault();
+        DB.Feeds_AddFeedConnector(feedId, connectorId);
+
+        var prerelease = Encoding.UTF8.GetString(Gunzip(await http.GetByteArrayAsync($"rubygems/{feed}/prerelease_specs.4.8.gz")));
+        Assert.Contains("edgy", prerelease);
+        Assert.DoesNotContain("steady", prerelease);
+    }
+
+    [Fact]
     public async Task AnonymousPushIsRefusedAndYankNeedsDeleteWithNameAndVersion()
     {
         var (feed, feedId) = LicensedWebApplication.CreateFeed("RubyGems");

@@ -279,7 +279,7 @@ public sealed class RubyGemsFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageV
                 {
                     try
                     {
-                        await connector.FetchAllSpecsAsync((name, version, platform) => list.Add(new(name, version.ParsedVersion, platformPool.Intern(platform)))).ConfigureAwait(false);
+                        await connector.FetchPrereleaseSpecsAsync((name, version, platform) => list.Add(new(name, version.ParsedVersion, platformPool.Intern(platform)))).ConfigureAwait(false);
                     }
                     catch
                     {
