@@ -258,9 +258,8 @@ internal static class RubyMarshal
             }
             else if (b0 == 255)
             {
-                int i = -reader.ReadByte();
-                // For byte 0x38, i is -56, and -(i & 255) is -200.
-                return -(i & 255);
+                // The byte is the low byte of the negative value, so 0x38 is -200 and 0x00 is -256.
+                return reader.ReadByte() - 256;
             }
             else if (b0 == 2)
             {
@@ -268,7 +267,7 @@ internal static class RubyMarshal
             }
             else if (b0 == 254)
             {
-                return reader.ReadInt16();
+                return reader.ReadUInt16() - 65536;
             }
             else if (b0 == 3)
             {
@@ -284,7 +283,7 @@ internal static class RubyMarshal
                 var b2 = reader.ReadByte();
                 var d = b2 << 16 | b1 << 8 | b0;
                 // The three bytes hold a complement, so all-0xFF bytes read back as -1.
-                return -(d + 1);
+                return d - 16777216;
             }
             else if (b0 == 4)
             {
@@ -292,7 +291,7 @@ internal static class RubyMarshal
             }
             else if (b0 == 252)
             {
-                return -(reader.ReadInt32() + 1);
+                return reader.ReadInt32();
             }
             else
             {
@@ -647,7 +646,7 @@ internal static class RubyMarshal
                 this.writer.Write(data);
             }
 
-            if (variables.Count > 0)
+            if (variables.Count > 0 || format == 'o')
             {
                 this.WriteLong(variables.Count);
 
@@ -733,10 +732,10 @@ internal static class RubyMarshal
             {
                 this.symbols.Add(symbol, this.symbols.Count);
                 this.WriteByte(':');
-                // The length is the number of characters, which matches the UTF-8 byte count only
-                // for ASCII symbols.
-                this.WriteLong(symbol.Length);
-                this.writer.Write(PrivobexLib.UTF8Encoding.GetBytes(symbol));
+                // The length is the UTF-8 byte count.
+                var bytes = PrivobexLib.UTF8Encoding.GetBytes(symbol);
+                this.WriteLong(bytes.Length);
+                this.writer.Write(bytes);
             }
         }
 
@@ -799,6 +798,7 @@ internal static class RubyMarshal
             }
             else
             {
+                this.WriteByte(-4);
                 this.writer.Write(value);
             }
         }
