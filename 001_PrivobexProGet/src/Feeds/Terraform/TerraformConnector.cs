@@ -127,7 +127,7 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
                 if (string.IsNullOrEmpty(nextUrlvalue) || !nextUrlvalue.StartsWith(this.ConnectorUrl))
                     yield break;
 
-                url = nextUrlvalue[this.ConnectorUrl.Length..].TrimStart('/');
+                url = "/" + nextUrlvalue[this.ConnectorUrl.Length..].TrimStart('/');
             }
         }
     }
