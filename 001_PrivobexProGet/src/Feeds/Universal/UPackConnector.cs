@@ -255,15 +255,26 @@ public sealed class UPackConnector : Connector<SemanticVersion2>, IConnector<IUn
             path.Append($"group={Uri.EscapeDataString(name.Group)}&");
         path.Append($"name={Uri.EscapeDataString(name.Name)}");
 
-        // Unlike GetVersionsDataAsync, a 404 here is not caught and reaches the caller as an
-        // exception.
-        using var response = await this.GetCachedResponseAsync(this.ResolveUrl(path.ToString()), cancellationToken).ConfigureAwait(false);
-        using var stream = response.GetContentStream();
-        using var json = JsonDocument.Parse(stream);
-
-        foreach (var package in json.RootElement.EnumerateArray())
+        // As in GetVersionsDataAsync, a 404 here means the package is unknown and is reported as an
+        // empty sequence.
+        Connector.Response response;
+        try
         {
-            yield return new RemoteUniversalPackage(this, UpackVersionData.Deserialize(package));
+            response = await this.GetCachedResponseAsync(this.ResolveUrl(path.ToString()), cancellationToken).ConfigureAwait(false);
+        }
+        catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
+        {
+            yield break;
+        }
+
+        using (response)
+        using (var stream = response.GetContentStream())
+        using (var json = JsonDocument.Parse(stream))
+        {
+            foreach (var package in json.RootElement.EnumerateArray())
+            {
+                yield return new RemoteUniversalPackage(this, UpackVersionData.Deserialize(package));
+            }
         }
     }
 
