@@ -457,7 +457,7 @@ public sealed class UPackFeed : PackageFeed<UniversalFeedPackageVersions_Extende
                     if (string.IsNullOrEmpty(filename))
                         throw new InvalidOperationException($"Expected a filename in the url argument \"{url}\".");
 
-                    var entryPath = targetPath + "/" + filename;
+                    var entryPath = string.IsNullOrEmpty(targetPath) ? filename : targetPath + "/" + filename;
                     if (addedContent.Add(entryPath))
                     {
                         using (var remoteData = await openRemoteStreamAsync(fileSource).ConfigureAwait(false))
