@@ -156,9 +156,8 @@ internal readonly partial struct ValueSemanticVersion2 : IEquatable<ValueSemanti
     }
     public override int GetHashCode()
     {
-        // Ordinal hashing of Prerelease can differ for values that Equals treats as equal because
-        // they differ only in case.
-        return HashCode.Combine(this.Major, this.Minor, this.Patch, StringComparer.Ordinal.GetHashCode(this.Prerelease ?? string.Empty));
+        // Prerelease is hashed ignoring case, in the same way that Equals compares it.
+        return HashCode.Combine(this.Major, this.Minor, this.Patch, StringComparer.OrdinalIgnoreCase.GetHashCode(this.Prerelease ?? string.Empty));
     }
     public override string ToString()
     {
