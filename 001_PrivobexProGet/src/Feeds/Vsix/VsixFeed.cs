@@ -49,7 +49,7 @@ public sealed class VsixFeed(Data.Tables.Feeds f) : PackageFeed<FeedPackageVersi
             if (
                 query != null
                 && !string.Equals(p.Name, query, StringComparison.OrdinalIgnoreCase)
-                && !p.DisplayName.Replace(" ", null).Contains(query, StringComparison.OrdinalIgnoreCase)
+                && !(p.DisplayName?.Replace(" ", null).Contains(query, StringComparison.OrdinalIgnoreCase) ?? false)
             ) continue;
 
             yield return p;
