@@ -86,10 +86,10 @@ namespace Privobex.ProGet.Notifiers
                 try
                 {
                     var result = await notifier.DispatchNotificationAsync(new ActivityDispatchContext(notification, activity));
-                    // NotDispatched stops the loop, so no later notifier is tried for this
-                    // activity.
+                    // NotDispatched records nothing for this notifier; later notifiers are still
+                    // tried for this activity.
                     if (result == NotificationDispatchResults.NotDispatched)
-                        break;
+                        continue;
 
                     // Success is stored as code "S"; other results are stored only when they carry
                     // their own ResultCode, otherwise nothing is recorded.
