@@ -44,11 +44,11 @@ public sealed class PolicyException
                     {
                         this.range = AffectedVersionRange.Parse(info.VersionRange);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // A range that fails to parse falls back to all versions, so the exception
-                        // still applies rather than matching nothing.
-                        this.range = AffectedVersionRange.All;
+                        // A range that fails to parse is reported as a load error and matches no
+                        // version.
+                        this.LoadError = ex.Message;
                     }
                 }
             }
@@ -108,6 +108,6 @@ public sealed class PolicyException
         if (this.versionWildcard != null)
             return this.versionWildcard.IsMatch(version.OriginalString);
         else
-            return this.range!.IsVersionAffected(version);
+            return this.range?.IsVersionAffected(version) ?? false;
     }
 }
