@@ -606,10 +606,10 @@ public static class PolicyMan
 
         // v26.0 - RETIRED DEPRECATION & UNLISTED FROM BASIC
 
-        bool? deprecated = package is null ? rMeatdata?.Deprecated == true : package.Deprecated;
-        // Without a package, missing remote metadata makes both values false rather than null.
-        // Null occurs only when a package's own Deprecated or Listed value is null.
-        bool? unlisted = package is null ? rMeatdata?.Listed == false : !package.Listed;
+        bool? deprecated = package is null ? (rMeatdata is null ? (bool?)null : rMeatdata.Deprecated == true) : package.Deprecated;
+        // Without a package, missing remote metadata makes both values null (unknown).
+        // Null also occurs when a package's own Deprecated or Listed value is null.
+        bool? unlisted = package is null ? (rMeatdata is null ? (bool?)null : rMeatdata.Listed == false) : !package.Listed;
 
         // Deprecation Analysis
         if (!exemptions.HasFlag(PolicyRuleExemptions.Deprecation))
