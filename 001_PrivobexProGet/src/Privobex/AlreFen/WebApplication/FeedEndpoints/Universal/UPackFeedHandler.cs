@@ -1037,7 +1037,9 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
                     return null;
                 }
 
-                if (nupkg.Version.OriginalString.Length - nupkg.Version.OriginalString.Replace(".", "").Length >= 4)
+                // Only the numeric part counts; dots in a prerelease label such as 1.0.0-beta.1 do not.
+                var numericVersion = nupkg.Version.OriginalString.Split('-', '+')[0];
+                if (numericVersion.Length - numericVersion.Replace(".", "").Length >= 3)
                     throw new HttpException(400, "NuGet Package has a 4-part version (only 3-part versions can be imported).");
 
                 var manifest = request.metadata;
