@@ -169,13 +169,12 @@ public static class BomUtil
 
         // validate permissions first
         var project = context.Projects_GetProject(null, projectName);
-        // A new project has no feed group to check, so permission is only validated when the
-        // project already exists.
-        if (project != null)
+        // A new project has no feed group, so permission is validated with null when the project
+        // does not exist yet.
         {
             try
             {
-                validateImportPermission(project.FeedGroup_Id);
+                validateImportPermission(project?.FeedGroup_Id);
             }
             catch
             {
