@@ -352,11 +352,14 @@ namespace Privobex.ProGet.RMetadata
             if (metadata == null)
                 yield break;
 
-            // The requested version also appears in this list and is yielded a second time with no
-            // details, which is written after the POM entry.
+            // The requested version also appears in this list; it is skipped when the POM entry was
+            // already yielded, so its detailed row is not replaced by a version-only one.
             IEnumerable<PackageVersion<Maven2Version>> versions = (from v in metadata?.Root?.Element("versioning")?.Element("versions")?.Elements("version") ?? [] where !string.IsNullOrEmpty(v?.Value) select PackageVersion<Maven2Version>.Parse(v.Value, null));
             foreach (var v in versions)
-                yield return new(v, null);
+            {
+                if (pom == null || v != pom.Version)
+                    yield return new(v, null);
+            }
         }
 
         private static async IAsyncEnumerable<KeyValuePair<PackageVersion, RemotePackageMetadata?>> FetchNpmRemoteMetadataAsync(RMetadataProviders_Extended provider, PackageNameId packageName, ILogSink log)
