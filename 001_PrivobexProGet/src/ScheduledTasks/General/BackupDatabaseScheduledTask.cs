@@ -40,14 +40,14 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
                     $"ProGetDatabaseBackup_{backupTime:yyyyMMdd_HHmmss}.ahbak"
                 );
 
+            // The backup is written under a random .tmp name first, so a partly written file
+            // never matches the retention pattern or the final name.
+            string tempPath = Path.Combine(backupDirectory, Guid.NewGuid().ToString() + ".tmp");
             try
             {
                 Privobex.Diagnostics.LogSink.LogInformation(
                     (Privobex.Diagnostics.ILogSink)this,
                     "Saving a backup of the ProGet database to file " + backupPath + "...");
-                // The backup is written under a random .tmp name first, so a partly written file
-                // never matches the retention pattern or the final name.
-                string tempPath = Path.Combine(backupDirectory, Guid.NewGuid().ToString() + ".tmp");
                 using (FileStream fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
                 {
                     // The stream is disposed before the move, so the file handle is closed when
@@ -67,7 +67,7 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
                 // Cleanup errors are swallowed so that the original exception is the one rethrown.
                 try
                 {
-                    System.IO.File.Delete(backupPath);
+                    System.IO.File.Delete(tempPath);
                 }
                 catch
                 {
@@ -143,7 +143,7 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
             filenames.Sort();
             // Removes the newest entries from the list, leaving only older files to delete. The
             // start index is at least zero, because Count > keepCount.
-            filenames.RemoveRange(filenames.Count - keepCount - 1, keepCount + 1);
+            filenames.RemoveRange(filenames.Count - keepCount, keepCount);
             foreach (string filename in filenames)
             {
                 string backupPath = Path.Combine(backupDirectory, filename);
