@@ -165,9 +165,8 @@ namespace Privobex.ProGet.Security
                     throw new InvalidOperationException($"Unknown group \"{invalidGroupName}\" specified in user {user.UserName}.");
             }
 
-            // Every reserved name is already in allValidGroupNames, so this check always passes
-            // and never throws.
-            string invalidGroup = GetFirstInvalidName(ReservedGroupNames, allValidGroupNames);
+            // A group listed in Groups must not share a name with a reserved group.
+            string invalidGroup = this.Groups.FirstOrDefault(g => ReservedGroupNames.Contains(g, StringComparer.OrdinalIgnoreCase));
             if (invalidGroup != null)
                 throw new InvalidOperationException("Cannot import group \"" + invalidGroup + "\" because it has the same name as a reserved group name");
         }
