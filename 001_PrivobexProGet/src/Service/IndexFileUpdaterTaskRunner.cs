@@ -33,11 +33,11 @@ namespace Privobex.ProGet.Service
                 {
                     var pollRate = TimeSpan.FromMinutes(connector.Config.IndexPollRate);
 
-                    // The lookup is matched on this machine's name only, so each node tracks its
+                    // The lookup is matched on this connector and this machine's name, so each node tracks its
                     // own last update time for the index file.
                     var lastUpdate = ConnectorIndexFiles_GetConnectorIndexFiles()
                         .FirstOrDefault(
-                            f => string.Equals(f.Machine_Name, Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+                            f => f.Connector_Id == c.Connector_Id && string.Equals(f.Machine_Name, Environment.MachineName, StringComparison.OrdinalIgnoreCase)
                         )
                         ?.Updated_Date;
 
