@@ -617,6 +617,7 @@ internal abstract partial class FeedReplicator : ILogSink, IDisposable
             // prevent the runtime from acquiring resources we don't actually need for this
             using var response3 = await this.Http.SendAsync(request2, cancellationToken);
             this.SetHeartbeat();
+            response3.EnsureSuccessStatusCode();
         }
         else
         {
