@@ -918,10 +918,10 @@ internal sealed partial class PackageFeedReplicatorV2 : FeedReplicator
                     || ReadProperty(ref reader, "deprecationReason"u8, ref deprecationReason)
                     || ReadProperty(ref reader, "originUrl"u8, ref originUrl);
 
-                if (wasProcessed)
-                    reader.ReadAndEnsure();
-                else
+                if (!wasProcessed)
                     reader.Skip();
+
+                reader.ReadAndEnsure();
             }
 
             if (purl == null) ThrowMissingPurlException();
@@ -952,10 +952,10 @@ internal sealed partial class PackageFeedReplicatorV2 : FeedReplicator
                     || ReadProperty(ref reader, "publishedDate"u8, ref published)
                     || ReadProperty(ref reader, "tag"u8, ref tag);
 
-                if (wasProcessed)
-                    reader.ReadAndEnsure();
-                else
+                if (!wasProcessed)
                     reader.Skip();
+
+                reader.ReadAndEnsure();
             }
 
             if (purl == null) ThrowMissingPurlException();
