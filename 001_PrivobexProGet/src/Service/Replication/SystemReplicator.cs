@@ -456,13 +456,13 @@ public sealed class SystemReplicator: ILogSink
             foreach (var (key, type) in this.RemoteAssessmentTypes)
             {
                 // In pull mode the remote record is queued unchanged. This change test compares
-                // fewer fields than the push path does; a difference only in the PVRS range,
-                // description or inactive flag is not detected.
+                // the same fields as the push path does.
                 if (!this.LocalAssessmentTypes.TryGetValue(key, out var match))
                 {
                     this.AssessmentTypeAdds.Enqueue(type);
                 }
-                else if (!type.Name.Equals(match.AssessmentType_Name) || type.SeverityCode != match.Severity_Code || type.ExpirationDays != match.Expiration_Days || type.CustomColor != match.Color_Value || type.AutoAssessRange != match.AutoAssess_CVSS_Range)
+                else if (!type.Name.Equals(match.AssessmentType_Name) || type.SeverityCode != match.Severity_Code || type.ExpirationDays != match.Expiration_Days || type.CustomColor != match.Color_Value || type.AutoAssessRange != match.AutoAssess_CVSS_Range ||
+                         type.AutoAssessPvrsRange != match.AutoAssess_Pvrs_Csv || type.Description != match.Description_Text || type.Inactive != !match.Active_Indicator)
                 {
                     this.AssessmentTypeAdds.Enqueue(type);
                 }
@@ -913,6 +913,7 @@ public sealed class SystemReplicator: ILogSink
                 {
                     // Unknown properties are skipped so that newer senders can add fields.
                     reader.Skip();
+                    reader.ReadAndEnsure();
                     continue;
                 }
             }
@@ -976,6 +977,7 @@ public sealed class SystemReplicator: ILogSink
                 else
                 {
                     reader.Skip();
+                    reader.ReadAndEnsure();
                     continue;
                 }
             }
@@ -1021,6 +1023,7 @@ public sealed class SystemReplicator: ILogSink
                 else
                 {
                     reader.Skip();
+                    reader.ReadAndEnsure();
                     continue;
                 }
             }
