@@ -107,8 +107,7 @@ internal sealed class LocalDatabaseUpdateTaskRunner : TaskRunner
                 HttpClient client = SDK.CreateHttpClient();
                 using (HttpResponseMessage response = await client.GetAsync("https://cdn.pkgvendor.example/pgdb/pgmpdb.ah", HttpCompletionOption.ResponseHeadersRead, cancellationToken))
                 {
-                    // A failed status is not logged; the update still runs against the empty temp
-                    // file.
+                    // A failed status is logged and the update is skipped.
                     if (response.IsSuccessStatusCode)
                     {
                         LogSink.LogDebug(log, "Processing stream...");
@@ -116,6 +115,12 @@ internal sealed class LocalDatabaseUpdateTaskRunner : TaskRunner
                         // The response body is Brotli-compressed and is stored decompressed.
                         using var brotli = new System.IO.Compression.BrotliStream(stream, System.IO.Compression.CompressionMode.Decompress);
                         await brotli.CopyToAsync(mpdbTempFileStream, cancellationToken);
+                    }
+                    else
+                    {
+                        string responseText = await response.Content.ReadAsStringAsync(cancellationToken);
+                        LogSink.LogError(log, $"Malicious Packages datafile download failed {response.StatusCode}: {responseText}");
+                        return;
                     }
                 }
             }
