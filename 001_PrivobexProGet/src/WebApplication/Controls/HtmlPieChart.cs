@@ -119,8 +119,7 @@ internal sealed class HtmlPieChart : Div
                 }}
             ");
 
-        // The sum of all sizes; if every size is 0, the divisions below give NaN and
-        // Convert.ToInt32 throws.
+        // The sum of all sizes; if every size is 0, every slice angle below is taken as 0.
         var fullSize = sortedSplices.Sum(s => s.Size);
         var maxSize = sortedSplices.Max(s => s.Size);
         var degrees = 0;
@@ -151,7 +150,7 @@ internal sealed class HtmlPieChart : Div
 
             // The slice angle is rounded to whole degrees, for example size 1 of total 3 gives
             // 120.
-            var sliceDegrees = System.Convert.ToInt32(((slice.Size * 1.0) / fullSize) * 360.0);
+            var sliceDegrees = fullSize == 0 ? 0 : System.Convert.ToInt32(((slice.Size * 1.0) / fullSize) * 360.0);
 
             var pieSliceContainer = new Div { Class = "pie", ID = "pie-" + Guid.NewGuid().ToString("N") };
 
@@ -188,7 +187,7 @@ internal sealed class HtmlPieChart : Div
 
                 // The same rounding as sliceDegrees, so the start angles add up the same rounded
                 // values.
-                var prevSliceDegrees = System.Convert.ToInt32(((prevSlice.Size * 1.0) / fullSize) * 360.0);
+                var prevSliceDegrees = fullSize == 0 ? 0 : System.Convert.ToInt32(((prevSlice.Size * 1.0) / fullSize) * 360.0);
 
                 degrees += prevSliceDegrees;
 
