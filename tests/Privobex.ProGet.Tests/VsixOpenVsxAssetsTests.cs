@@ -49,6 +49,14 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         Assert.Equal(["docs", "a b.bin"], rows.Select(r => r.AssetItem_Name));
         Assert.Equal(2, rows.Single(r => r.AssetItem_Name == "a b.bin").Download_Count);
 
+        // A range with both ends names the last byte it wants: bytes 100-199 are 100 bytes.
+        using var boundedRequest = new HttpRequestMessage(HttpMethod.Get, "endpoints/assets-content/content/docs/a%20b.bin");
+        boundedRequest.Headers.Range = new RangeHeaderValue(100, 199);
+        var bounded = await http.SendAsync(boundedRequest);
+        Assert.Equal(HttpStatusCode.PartialContent, bounded.StatusCode);
+        Assert.Equal(bytes[100..200], await bounded.Content.ReadAsByteArrayAsync());
+        Assert.Equal("bytes 100-199/1000", bounded.Content.Headers.ContentRange?.ToString());
+
         var delete = await http.PostAsync("endpoints/assets-content/delete/docs?recursive=true", null);
         Assert.Equal(HttpStatusCode.OK, delete.StatusCode);
         Assert.Empty(DB.Assets_GetItems(feedId, null, true));

@@ -89,7 +89,7 @@ internal partial class AssetContentHandler : AssetSubHandler
         {
             var (rangeStart, rangeCount) = rangeHeader.Value;
             context.Response.StatusCode = 206;
-            context.Response.AppendHeader("Content-Range", $"bytes: {rangeStart}-{rangeStart + rangeCount - 1}/{item.Size}");
+            context.Response.AppendHeader("Content-Range", $"bytes {rangeStart}-{rangeStart + rangeCount - 1}/{item.Size}");
         }
 
         // Modified must be set here or this throws; the SHA1 serves as the entity tag when known.
@@ -442,6 +442,11 @@ internal partial class AssetContentHandler : AssetSubHandler
         {
             byteStart = item.Size - byteEnd;
             byteEnd = item.Size;
+        }
+        else if (byteStart != null && byteEnd != null)
+        {
+            // A given end bound is inclusive in HTTP, so it is moved one past the last byte.
+            byteEnd = Math.Min(byteEnd.Value + 1, item.Size.GetValueOrDefault(long.MaxValue));
         }
 
         // Also rejects an empty range, such as a start equal to the file size.
