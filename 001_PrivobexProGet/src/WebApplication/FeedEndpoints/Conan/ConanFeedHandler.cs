@@ -59,16 +59,17 @@ internal sealed partial class ConanFeedHandler : FeedHandler<ConanFeed>
                         // latest package revision instead.
                         await WriteLatestRevisionAsync(context, feed, id, AH.NullIf(args.Recipe, "latest"), args.Package);
                         break;
-                    // A recipe revision with no file and no search flag lists files. If a package
+                    // A recipe revision with no file and no search flag lists files, except a
+                    // DELETE naming a package revision, which goes on to the branch below. If a package
                     // id is present, ParseUrl has already required a package revision, so
                     // WriteFileListAsync can rely on one.
-                    case { Recipe: not null, File: null, Search: false }:
+                    case { Recipe: not null, File: null, Search: false } when context.Request.HttpMethod != "DELETE" || args.PackageRev is null:
                         await WriteFileListAsync(context, feed, id, args.Recipe, args.Package, args.PackageRev);
                         break;
                     case { Recipe: not null, File: null, Search: true }:
                         await WriteRevisionSearchListAsync(context, feed, id, args.Recipe);
                         break;
-                    // Only file URLs reach this branch. DELETE is accepted only when no file is
+                    // File URLs and package-revision DELETEs reach this branch. DELETE is accepted only when no file is
                     // named, which removes a whole package revision. Any other method falls
                     // through and the request ends with no body.
                     default:
