@@ -210,6 +210,7 @@ internal sealed class FeedEndpointHandler : Handler
         {
             [FeedType.NuGet] = NuGetFeedHandler.Instance,
             [FeedType.Chocolatey] = NuGetFeedHandler.Instance,
+            [FeedType.Default] = NuGetFeedHandler.Instance,
             [FeedType.Npm] = NpmHandler.Instance,
             [FeedType.Bower] = BowerFeedHandler.Instance,
             [FeedType.Maven] = MavenFeedHandler.Instance,
