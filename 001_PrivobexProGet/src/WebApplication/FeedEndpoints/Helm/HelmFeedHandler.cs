@@ -84,14 +84,12 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Helm
                 context.Response.AppendHeader("Vary", "Accept-Encoding, Authorization");
                 apiContext.ValidatePrivileges(ProGetSecuredTask.FeedDownload, feed.FeedId);
 
-                var chart = await feed.GetPackageAsync(new PackageVersionId(new PackageNameId(FeedType.Helm, downloadMatch.Groups["name"].Value, downloadMatch.Groups["repository"].Value), downloadMatch.Groups["version"].Value), true)
+                var chart = await feed.GetPackageAsync(new PackageVersionId(new PackageNameId(FeedType.Helm, downloadMatch.Groups["name"].Value, NullIf(downloadMatch.Groups["repository"].Value, string.Empty)), downloadMatch.Groups["version"].Value), true)
                     ?? throw new HttpException(404, "Chart not found.");
 
                 using var artifactStream = await feed.DownloadPackageAsync(chart, apiContext, OpenPackageOptions.Default, context.CancellationToken) ?? throw new HttpException(404, "Chart file not found.");
-                // TransmitStreamAsync is given the stream first; the copy that follows only writes
-                // whatever it leaves unread.
+                // TransmitStreamAsync writes the stream to the response.
                 await context.Response.TransmitStreamAsync(artifactStream, chart.FileName, "application/octet-stream", chart.Size).ConfigureAwait(false);
-                await artifactStream.CopyToAsync(context.Response.OutputStream);
             }
             else
             {
