@@ -220,7 +220,9 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
 
         var (built, buildLog) = await RunScheduledTaskAsync(http, (await ScheduledTaskAsync("BuildMavenFeedIndex", feedId)).ScheduledTask_Id);
         Assert.True(built.ExecutionStatus_Code == "S", buildLog);
-        Assert.Contains("nexus.index.id=" + feed, await client.GetStringAsync($"maven2/{feed}/.index/nexus-maven-repository-index.properties"));
+        var properties = await client.GetStringAsync($"maven2/{feed}/.index/nexus-maven-repository-index.properties");
+        Assert.Contains("nexus.index.id=" + feed, properties);
+        Assert.Contains("nexus.index.timestamp=", properties);
 
         // A connector to the feed; its page makes its index job.
         var connectorId = DB.Connectors_CreateOrUpdateConnector("Maven2", "to-" + feed, new Uri(app.BaseAddress, $"maven2/{feed}").ToString(), new Feeds.ConnectorConfig { UserName = "Admin", Password = "Admin" }.ToXml()).GetValueOrDefault();

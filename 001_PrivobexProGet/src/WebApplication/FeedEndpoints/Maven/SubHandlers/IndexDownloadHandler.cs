@@ -44,7 +44,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
                     // Using the file's ticks as the chain id means the id changes only when the
                     // index file is rewritten.
                     context.Response.Output.WriteLine($"nexus.index.chain-id={lastModified.Ticks}");
-                    context.Response.Output.WriteLine($"nexes.index.timestamp={lastModified:yyyyMMddHHmmss'.'fff} +0000");
+                    context.Response.Output.WriteLine($"nexus.index.timestamp={lastModified:yyyyMMddHHmmss'.'fff} +0000");
                 }
             }
             else if (string.Equals(parsedUrl.OriginalPath, ".index/nexus-maven-repository-index.gz", StringComparison.OrdinalIgnoreCase))
