@@ -88,8 +88,11 @@ internal sealed class NpmPackageMetadataHandler : NpmFeedHandlerBase
                 writer.WriteString(item.Key.ToNormalizedUniqueString(), item.Value);
             // "created" and "modified" are chosen by version order, not by date. They are the
             // publish times of the lowest and highest dated versions.
-            writer.WriteString("created", versionTimes.MinBy(t => t.Key).Value);
-            writer.WriteString("modified", versionTimes.MaxBy(t => t.Key).Value);
+            if (versionTimes.Count > 0)
+            {
+                writer.WriteString("created", versionTimes.MinBy(t => t.Key).Value);
+                writer.WriteString("modified", versionTimes.MaxBy(t => t.Key).Value);
+            }
             writer.WriteEndObject();
 
             writer.WriteStartObject("dist-tags");
