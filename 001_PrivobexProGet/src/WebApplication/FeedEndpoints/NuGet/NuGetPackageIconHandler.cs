@@ -126,6 +126,8 @@ internal static class NuGetPackageIconHandler
                 }
             }
 
+            response.EnsureSuccessStatusCode();
+
             using var contentStream = await response.Content.ReadAsStreamAsync(cancellationToken);
             return new PackageIcon(
                 response.Content.Headers.LastModified.GetValueOrDefault().UtcDateTime,
