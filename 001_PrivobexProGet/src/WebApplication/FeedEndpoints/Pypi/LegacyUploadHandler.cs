@@ -18,9 +18,9 @@ internal sealed class LegacyUploadHandler : EndpointSubhandler<PypiFeed>
         if (!string.Equals(relativeUrl, "legacy", StringComparison.OrdinalIgnoreCase) && !string.Equals(relativeUrl, "legacy/", StringComparison.OrdinalIgnoreCase))
             return false;
 
-        // Manage rights are checked before the body is read, so unauthorised callers never reach
+        // Add-package rights are checked before the body is read, so unauthorised callers never reach
         // the file parsing.
-        ValidatePrivileges(apiContext, feed, ProGetSecuredTask.FeedManage);
+        ValidatePrivileges(apiContext, feed, ProGetSecuredTask.Feeds_AddPackage);
 
         // Exactly one file is accepted; zero or several uploads are both rejected.
         if (context.Request.Files.Count != 1)
