@@ -276,7 +276,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         }
 
         using var sourceZip = new ZipArchive(packageStream, ZipArchiveMode.Read);
-        using var tempStream = Privobex.IO.TemporaryStream.Create(packageStream.Length);
+        using var tempStream = Privobex.IO.TemporaryStream.Create(packageStream.CanSeek ? packageStream.Length : null);
 
         var contentOnly = AH.CoalesceString(context.Request.QueryString["contentOnly"], "zip");
         if (string.Equals(contentOnly, "zip", StringComparison.OrdinalIgnoreCase))

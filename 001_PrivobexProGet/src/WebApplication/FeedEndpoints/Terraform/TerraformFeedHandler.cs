@@ -118,7 +118,7 @@ internal sealed partial class TerraformFeedHandler : CanonicalFeedHandler<Terraf
             using var sourceZip = new ZipArchive(sourceStream, ZipArchiveMode.Read);
             // The rebuilt zip is buffered in a temporary stream so that its length is known before
             // it is sent.
-            using var tempStream = TemporaryStream.Create(sourceStream.Length);
+            using var tempStream = TemporaryStream.Create(sourceStream.CanSeek ? sourceStream.Length : null);
             // leaveOpen is true, so disposing the archive writes the central directory without
             // closing tempStream, which is still to be sent.
             using (var targetZip = new ZipArchive(tempStream, ZipArchiveMode.Create, true))
