@@ -153,9 +153,8 @@ internal sealed class ConfigurePackageStorePage : ProGetSimplePage, IScopedByFee
             }
             else
             {
-                // Raw XML is saved exactly as it was loaded; the text area's edits are not read
-                // back here.
-                DB.Feeds_SetFeedProperty(this.FeedId, packageStoreConfiguration_Xml: rawConfig);
+                // Raw XML is saved as entered in the text area.
+                DB.Feeds_SetFeedProperty(this.FeedId, packageStoreConfiguration_Xml: ctlRawConfig.Value);
                 this.CloseModalWindow();
             }
         });
