@@ -28,9 +28,9 @@ internal sealed class ActivateRetentionRulesPage : ProGetSimplePage, IScopedByFe
 
 	protected override void CreateChildControls()
 	{
-		// The feed is disposed when rendering ends. The button handlers capture it, so they assume
-		// postback handlers run before that point.
-		using var feed = Feed.GetFeed(this.FeedId);
+		// The feed is not disposed here. The button handlers capture it, and postback handlers run
+		// after this method returns.
+		var feed = Feed.GetFeed(this.FeedId);
 
 		this.MainContent.Add(
 			InfoBox.Warning(
