@@ -26,8 +26,8 @@ internal sealed class CreateLanguagePage : ProGetSimplePage
     {
         var languages = LanguageInfo.GetLanguages().ToList();
         // The source language is chosen by custom id first, then by a case-insensitive culture
-        // match, then en-US. A null CustomLanguageId matches any language whose CustomId is null.
-        var language = languages.FirstOrDefault(l => l.CustomId == CustomLanguageId)
+        // match, then en-US. A null CustomLanguageId skips the custom id match.
+        var language = (CustomLanguageId.HasValue ? languages.FirstOrDefault(l => l.CustomId == CustomLanguageId) : null)
             ?? languages.FirstOrDefault(l => l.Culture.Equals(this.Culture, StringComparison.OrdinalIgnoreCase))
             ?? languages.FirstOrDefault(l => l.Culture.Equals("en-US", StringComparison.OrdinalIgnoreCase));
 
