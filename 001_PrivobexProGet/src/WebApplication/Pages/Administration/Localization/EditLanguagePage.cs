@@ -137,8 +137,8 @@ internal sealed class EditLanguagePage : ProGetSimplePage
 
         if (ProGetConfig.Web.CustomLanguageId != null)
         {
-            // First throws if the configured ID matches no listed language.
-            var lang = customLanguages.First(l => l.CustomId == ProGetConfig.Web.CustomLanguageId);
+            // Yields null if the configured ID matches no listed language.
+            var lang = customLanguages.FirstOrDefault(l => l.CustomId == ProGetConfig.Web.CustomLanguageId);
             return lang;
         }
 

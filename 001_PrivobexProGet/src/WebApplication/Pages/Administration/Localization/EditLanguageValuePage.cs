@@ -128,8 +128,8 @@ internal sealed class EditLanguageValuePage : ProGetSimplePage
 
         if (ProGetConfig.Web.CustomLanguageId != null)
         {
-            // First throws if the configured ID is not among the custom languages.
-            var lang = customLanguages.First(l => l.CustomId == ProGetConfig.Web.CustomLanguageId);
+            // Yields null if the configured ID is not among the custom languages.
+            var lang = customLanguages.FirstOrDefault(l => l.CustomId == ProGetConfig.Web.CustomLanguageId);
             return lang;
         }
 
