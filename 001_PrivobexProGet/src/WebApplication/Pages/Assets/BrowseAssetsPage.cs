@@ -63,7 +63,7 @@ internal sealed partial class BrowseAssetsPage : ProGetSimplePage, IScopedByFeed
         // Trimming the slashes and then appending one keeps a single trailing slash, which the URL
         // regex needs. For example, feed "docs" with path "/a/b" gives "/assets/docs/a/b/", and a
         // null path gives "/assets/docs/".
-        string url = "/assets/" + Uri.EscapeDataString(feedName) + "/" + Uri.EscapeUriString(path?.Trim('/') ?? string.Empty);
+        string url = "/assets/" + Uri.EscapeDataString(feedName) + "/" + string.Join("/", (path?.Trim('/') ?? string.Empty).Split('/').Select(s => Uri.EscapeDataString(s)));
         if (!url.EndsWith('/')) url += '/';
         if (bulkEdit) url += "?BulkEdit=true";
         return url;

@@ -46,7 +46,7 @@ internal sealed class ViewAssetFolderPropertiesPage : ProGetSimplePage, IScopedB
     {
         // The feed name is escaped as one segment, while the path keeps its "/" separators;
         // leading and trailing slashes are dropped so "/a/b/" becomes "a/b".
-        return "/asset-folder-properties/" + Uri.EscapeDataString(feedName) + "/" + Uri.EscapeUriString(path?.Trim('/') ?? string.Empty);
+        return "/asset-folder-properties/" + Uri.EscapeDataString(feedName) + "/" + string.Join("/", (path?.Trim('/') ?? string.Empty).Split('/').Select(s => Uri.EscapeDataString(s)));
     }
 
     protected override async Task CreateChildControlsAsync()

@@ -43,7 +43,7 @@ internal sealed class ViewAssetHistoryPage : ProGetSimplePage, IScopedByFeed
     {
         // The feed name is escaped as one segment, while the path keeps its slashes so each folder
         // stays a URL segment.
-        return "/asset-history/" + Uri.EscapeDataString(feedName) + "/" + Uri.EscapeUriString(path?.Trim('/') ?? string.Empty);
+        return "/asset-history/" + Uri.EscapeDataString(feedName) + "/" + string.Join("/", (path?.Trim('/') ?? string.Empty).Split('/').Select(s => Uri.EscapeDataString(s)));
     }
 
     protected override async Task CreateChildControlsAsync()

@@ -62,7 +62,7 @@ internal sealed partial class ViewAssetPage : ProGetSimplePage, IScopedByFeed, I
     /// The feed name is fully escaped and the path keeps its slashes, so segments stay separate in
     /// the URL and are unescaped by the constructor.
     /// </summary>
-    public static string BuildUrl(string feedName, string? path = null) => "/assets/" + Uri.EscapeDataString(feedName) + "/" + Uri.EscapeUriString(path?.Trim('/') ?? "");
+    public static string BuildUrl(string feedName, string? path = null) => "/assets/" + Uri.EscapeDataString(feedName) + "/" + string.Join("/", (path?.Trim('/') ?? "").Split('/').Select(s => Uri.EscapeDataString(s)));
     public static IHttpAsyncHandler Create(Match match) => new ViewAssetPage(match);
 
     protected override async Task CreateChildControlsAsync()
