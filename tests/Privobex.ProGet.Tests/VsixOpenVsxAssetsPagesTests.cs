@@ -56,6 +56,23 @@ public sealed class VsixOpenVsxAssetsPagesTests(LicensedWebApplication app) : IC
     }
 
     [Fact]
+    public async Task BulkMoveMovesTheSelectedFile()
+    {
+        var feedId = Feed.CreateNewFeed("pages-bulk", "Asset", new AssetFeedConfig());
+        FeedCache.Invalidate();
+        using var api = app.CreateClient();
+        api.DefaultRequestHeaders.Add("X-ApiKey", "Admin:Admin");
+        await api.PutAsync("endpoints/pages-bulk/content/b.dat", new StringContent("x"));
+        var fileId = DB.Assets_GetItems(feedId).Single().AssetItem_Id;
+        using var http = await app.SignInAsync();
+
+        var move = $"asset-properties/bulk-move-asset?FeedId={feedId}&Values={fileId}";
+        var form = await http.GetStringAsync(move);
+        await http.PostAsync(move, LicensedWebApplication.PageForm(ButtonId(form, "Move Items"), "click", (InputId(form), "moved")));
+        Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("endpoints/pages-bulk/content/moved/b.dat")).StatusCode);
+    }
+
+    [Fact]
     public async Task OpenVsxSigningKeyIsMadeWithTheFeedAndDeletedOnItsPage()
     {
         var feedId = Feed.CreateNewFeed("pages-key", Data.Domains.FeedTypes.OpenVsx, new Feeds.OpenVsx.OpenVsxFeedConfig());

@@ -56,9 +56,9 @@ internal sealed class BulkMoveAssetPage : ProGetSimplePage, IScopedByFeed
         PostBackButtonLink btn = new("Move Items", async () =>
         {
             List<string> existingItems = [];
-            // In the first pass, each item goes to MoveItemAsync with the flag set to true, and
-            // the paths of items that throw AssetAlreadyExistsException are collected. Items that
-            // do not throw are moved during this pass.
+            // In the first pass, each item goes to MoveItemAsync as a dry run, and the paths of
+            // items that throw AssetAlreadyExistsException are collected. Nothing is moved during
+            // this pass.
             foreach (var id in this.Values)
             {
                 var item = await feed.GetItemAsync(id);
@@ -82,11 +82,11 @@ internal sealed class BulkMoveAssetPage : ProGetSimplePage, IScopedByFeed
             }
 
             // A second pass runs only when no item clashed. It looks up and moves every selected
-            // id again before the modal is closed.
+            // id before the modal is closed.
             foreach (var id in this.Values)
             {
                 var item = await feed.GetItemAsync(id);
-                await feed.MoveItemAsync(item, txtDestinationPath.Value, true);
+                await feed.MoveItemAsync(item, txtDestinationPath.Value, false);
             }
 
             this.CloseModalWindow(true, null, null);
