@@ -19,7 +19,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Assets;
 using Web = Privobex.Web;
 
 [CanonicalRegexUrl]
-[SecuredTaskRequired(ProGetSecuredTask.Feed_Connect)]
+[SecuredTaskRequired(ProGetSecuredTask.ViewFeed)]
 internal sealed partial class BrowseAssetsPage : ProGetSimplePage, IScopedByFeed, IPageFreeRegexHandler
 {
     private readonly Lazy<Privobex.ProGet.Data.Tables.Feeds?> getFeed;

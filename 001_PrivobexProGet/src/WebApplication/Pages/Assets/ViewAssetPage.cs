@@ -29,7 +29,7 @@ using Privobex.Security;
 namespace Privobex.ProGet.WebApplication.Pages.Assets;
 
 [CanonicalRegexUrl(@"^/assets/(?<1>[^/]+)/(?<2>.*[^/]*)$")]
-[SecuredTaskRequired(ProGetSecuredTask.CreateFiles)]
+[SecuredTaskRequired(ProGetSecuredTask.ViewFeed)]
 internal sealed partial class ViewAssetPage : ProGetSimplePage, IScopedByFeed, IPageFreeRegexHandler
 {
     /// <summary>
