@@ -107,13 +107,14 @@ internal sealed class ConanDeleteRevisionPage : ProGetSimplePage
                             {
                                 // Only entries whose rrev matches the requested revision are
                                 // deleted; entries for other revisions of the same version remain.
+                                using var deleteFeed = (ConanFeed)Feed.GetFeed(this.FeedId);
                                 foreach (var package in packages)
                                 {
                                     var qualifier = package.PUrl.Qualifier;
                                     if (qualifier["rrev"] != this.Revision)
                                         continue;
 
-                                    await feed.DeletePackageAsync(package.PUrl, true);
+                                    await deleteFeed.DeletePackageAsync(package.PUrl, true);
                                 }
 
                                 var p = packageId.ToPackageNameId();
