@@ -330,7 +330,7 @@ internal sealed class EditConnectorPage : ProGetSimplePage, IPrivilegesValidator
                     // against the posted selection.
                     foreach (var feed in connectorFeeds)
                     {
-                        if (!newSelectedFeeds.Any(f => f == feed.Feed_Id))
+                        if (!newSelectedFeeds.Any(f => f == feed.Feed_Id) && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ConnectorsManage, feed.Feed_Id))
                             context.Feeds_DeleteFeedConnector(feed.Feed_Id, newConnectorId);
                     }
                 }
