@@ -79,14 +79,20 @@ internal sealed class UploadPrivateKeyPage : ProGetSimplePage, IScopedByFeed
                         // Any parse or decryption failure, including a wrong passphrase, is caught
                         // below and its message is shown in the error box.
                         var pgp = PgpMessage.Load(ctlUploadKey.UploadedFile);
-                        // When no RSA private key packet is found and nothing throws, nothing is
-                        // stored but the page still redirects as if it succeeded.
+                        // When no RSA private key packet is found, nothing is stored and an error
+                        // is shown instead of redirecting.
                         if (pgp.TryGetPacket<PgpRsaPrivateKeyPacket>(out var key, txtPassphrase.PasswordValue))
                         {
                             // The feed is loaded again because the outer instance is disposed once
                             // rendering finishes.
                             using var innerFeed = Debian2Feed.GetDebianFeed(this.FeedId);
                             innerFeed.SetSigningKey(pgp, txtPassphrase.PasswordValue);
+                        }
+                        else
+                        {
+                            ctlError.Controls.Add(new P("Error processing the uploaded key: no RSA private key was found in the file."));
+                            ctlError.Visible = true;
+                            return;
                         }
                     }
                     catch (Exception ex)
