@@ -48,7 +48,7 @@ internal sealed class ListLocalRepositoriesPage : ProGetSimplePage, IPrivilegesV
             .ToList();
 
         string? feedIdCsv = null;
-        if (this.FeedId == null)
+        if (this.FeedId == null || !feeds.Any(f => f.Feed_Id == this.FeedId))
         {
             feedIdCsv = string.Join(",", feeds.Select(f => f.Feed_Id));
         }
