@@ -155,7 +155,7 @@ internal sealed class ListRepositoriesPage : ProGetSimplePage, IScopedByFeed
             // example a search of "web" gets the search wording, an empty search the plain one.
             if (resultItors.Any())
             {
-                this.Controls.Add(resultItors.Select(BuildContainerDivAsync));
+                this.Controls.Add((this.page.Count > 0 ? resultItors.Take(this.page.Count) : resultItors).Select(BuildContainerDivAsync));
             }
             else if (!string.IsNullOrEmpty(this.page.Search))
             {
