@@ -111,6 +111,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags
                     // Access is checked again at postback because the target ID comes from config
                     // or posted form data.
                     WebUserContext.ValidatePrivileges(ProGetSecuredTask.AccessFeeds, toFeedId);
+                    WebUserContext.ValidatePrivileges(ProGetSecuredTask.PromoteBuilds, toFeedId);
                     using var targetFeed = (DockerFeed)Feed.GetFeed(toFeedId);
 
                     await fromFeed.PromoteImageAsync(repository.Repository_Name, this.Tag, targetFeed, txtComments.Value, cancellationToken: this.Context.CancellationToken);
