@@ -259,7 +259,7 @@ internal sealed class RepositoryHeader : Div
         {
             // The privilege is checked against the image's own feed, since the client sends only
             // the image id.
-            WebUserContext.ValidatePrivileges(ProGetSecuredTask.PullDockerImage, image.Feed_Id);
+            WebUserContext.ValidatePrivileges(ProGetSecuredTask.CreateEditDockerImage, image.Feed_Id);
             await db.DockerImages_PullCachedAsync(dockerImageId);
 
             db.CommitTransaction();
