@@ -39,6 +39,7 @@ public sealed class WebTests : ServerDatabaseTestBase
             var error = await http.GetAsync("error?CachedErrorKey=unknown");
             Assert.Equal(HttpStatusCode.NotFound, error.StatusCode);
             Assert.Contains("<html", await error.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("error")).StatusCode);
 
             var page = await http.GetAsync("log-in");
             Assert.Equal(HttpStatusCode.OK, page.StatusCode);

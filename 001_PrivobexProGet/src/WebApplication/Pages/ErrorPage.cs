@@ -43,6 +43,20 @@ internal sealed class ErrorPage : ProGetSimplePage, IPrivilegesValidator
     protected override void CreateChildControls()
     {
         var error = this.GetErrorInfo();
+        if (error == null)
+        {
+            this.Title = "Unexpected Error";
+            this.MainContent.Add(
+                new Banner("Unexpected Error"),
+                new ContentContainer(
+                    new Div(
+                        new Div("-")
+                    ) { Class = "error-message-container" }
+                )
+            );
+            return;
+        }
+
         this.Context.Response.StatusCode = (int)error.StatusCode;
         this.Title = error.Title;
 
