@@ -86,7 +86,7 @@ internal sealed class ExecutionInProgressPage : ExecutionPageBase
             operation = status.CurrentOperation,
             executionStatus = execution.ExecutionStatus_Code,
             executionRun = execution.ExecutionRunState_Code,
-            canCancel = execution.CanceledOn_Date != null,
+            canCancel = execution.CanceledOn_Date == null,
             started = WUtil.FormatUtcDateTime(execution.Start_Date, DateTimeFormat.Full),
             runTime = time.ToString("hh\\:mm\\:ss"),
             runTimeRelative = (string)null,
