@@ -25,7 +25,7 @@ internal sealed class ExecutionInProgressPage : ExecutionPageBase
 
         bool showDebug = this.Context.Request.Cookies["ShowLiveDebug"] is null or { Value: "Y" };
 
-        if (this.ExecutionInfo.ExecutionRunState_Code == "P" && (this.ExecutionInfo.Start_Date - DateTime.UtcNow).Duration() > TimeSpan.FromSeconds(10))
+        if (this.ExecutionInfo.ExecutionRunState_Code == "P" && (this.ExecutionInfo.Start_Date - DateTime.UtcNow) > TimeSpan.FromSeconds(10))
         {
             this.Context.Response.Redirect(ExecutionDetailsPage.BuildUrl(this.ExecutionInfo.Execution_Id));
             return;

@@ -64,10 +64,10 @@ internal abstract class ExecutionPageBase : ProGetSimplePage, IPrivilegesValidat
             this.runTime = FormatTimeSpan((execution.End_Date ?? DateTime.UtcNow) - execution.Start_Date);
             this.relativeRunTime = AH.RelativeDate(execution.Start_Date, DateTime.UtcNow);
             this.status = GetConflatedStatus(execution.ExecutionRunState_Code, execution.ExecutionStatus_Code);
-            this.futureExecution = execution.ExecutionRunState_Code == "P" && (execution.Start_Date - DateTime.UtcNow).Duration() > TimeSpan.FromSeconds(1);
+            this.futureExecution = execution.ExecutionRunState_Code == "P" && (execution.Start_Date - DateTime.UtcNow) > TimeSpan.FromSeconds(1);
             this.possiblyFrozenExecution = execution.ExecutionRunState_Code == "P" && execution.Start_Date.AddSeconds(20) < DateTime.UtcNow;
             this.createdBy = string.IsNullOrEmpty(execution.CreatedBy_User_Name) ? null : WUtil.FormatFriendlyUserActionTime(execution.CreatedBy_User_Name, execution.CreatedOn_Date, DateTimeFormat.Full);
-            this.pendingCancellation = execution.ExecutionStatus_Code != "C" && execution.CanceledOn_Date != null;
+            this.pendingCancellation = execution.ExecutionRunState_Code != "C" && execution.CanceledOn_Date != null;
         }
     }
 
