@@ -106,6 +106,14 @@ public sealed class FeedsTests(LicensedWebApplication app) : IClassFixture<Licen
         var rename = await GetFormAsync(http, "administration/feeds/rename-feed?FeedId=" + id);
         await rename.PostAsync(http, "Rename Feed", (rename.IdAfter("New feed name:"), "web-npm"));
 
+        // The deletion records period stays when its dialog is saved again unchanged.
+        var records = await GetFormAsync(http, "feed/manage/configure-deletion-records?FeedId=" + id);
+        await records.PostAsync(http, "Save", (records.IdAfter("Retention period"), "30"));
+        records = await GetFormAsync(http, "feed/manage/configure-deletion-records?FeedId=" + id);
+        await records.PostAsync(http, "Save");
+        using (var managed = Feed.GetFeed(id))
+            Assert.Equal(30, managed.FeedConfig.DeletionRecordRetentionPeriod);
+
         var feed = await DB.Feeds_GetFeedAsync(id);
         Assert.Equal("web-npm", feed.Feed_Name);
         Assert.Equal("Packages of the **web** team", feed.Feed_Description);

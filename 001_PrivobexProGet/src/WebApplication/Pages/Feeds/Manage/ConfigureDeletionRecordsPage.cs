@@ -32,14 +32,19 @@ internal sealed class ConfigureDeletionRecordsPage : ProGetSimplePage, IScopedBy
 
     protected override void CreateChildControls()
     {
+        int? storedRetentionPeriod;
+        using (var storedFeed = Feed.GetFeed(this.FeedId))
+            storedRetentionPeriod = storedFeed.FeedConfig.DeletionRecordRetentionPeriod;
+
         var txtDaysToRetain = new AhTextInput
         {
             Type = ValidationType.Integer,
-            Placeholder = "always retain"
+            Placeholder = "always retain",
+            Value = storedRetentionPeriod?.ToString()
         };
 
-        // The text box starts empty, so saving without typing a number clears any retention period
-        // already stored.
+        // The text box starts with the stored retention period, so saving without typing a number
+        // keeps any retention period already stored.
         this.MainContent.Add(
             new SlimFormField("Retention period (days):", txtDaysToRetain)
             {
