@@ -570,7 +570,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
             f.FeedConfig.FeedTipsCleared ^= Enum.Parse<FeedTips>(checklistItem);
             // Only the serialized config argument is supplied; the nulls are passed for every
             // other feed property.
-            DB.Feeds_SetFeedPropertyAsync(feedId, null, null, null, null, null, null, null, null, null, null, Persistence.SerializeToPersistedObjectXml(f.FeedConfig));
+            DB.Feeds_SetFeedProperty(feedId, null, null, null, null, null, null, null, null, null, null, Persistence.SerializeToPersistedObjectXml(f.FeedConfig));
             // The cache is invalidated after the write so that later reads of the feed pick up the
             // new config.
             FeedCache.Invalidate();
