@@ -33,8 +33,26 @@ internal sealed class ConfigureFeedSigningKeyPage : ProGetSimplePage, IScopedByF
     {
         using (var feed = (OpenVsxFeed)Feed.GetFeed(this.FeedId))
         {
+            long keyLength;
+            bool keyUnreadable = false;
+            try
+            {
+                keyLength = feed.FeedConfig.FeedSigningKey?.Length ?? 0;
+            }
+            catch
+            {
+                keyLength = 0;
+                keyUnreadable = true;
+            }
+
             // A null or empty key array counts as no key, so both cases show the warning.
-            if (feed.FeedConfig.FeedSigningKey?.Length is not null and > 0)
+            if (keyUnreadable)
+            {
+                this.MainContent.Add(
+                    InfoBox.Warning(new H2("Signing key cannot be read"), new P("The stored signing key for this feed could not be read. Delete it and generate a new one."))
+                );
+            }
+            else if (keyLength > 0)
             {
                 this.MainContent.Add(
                     InfoBox.Success(new H2("Signing key available"), new P("This feed has a signing key configured. "))
@@ -48,7 +66,7 @@ internal sealed class ConfigureFeedSigningKeyPage : ProGetSimplePage, IScopedByF
             }
             this.MainContent.Add(
                 new ActionButtonContainer(
-                    new ButtonLink($"{DeleteSigningKeyPage.BuildUrl(this.FeedId)}", "Delete Key") { Color = ButtonColor.Red, Hollow = true, Visible = feed.FeedConfig.FeedSigningKey?.Length is not null and > 0 },
+                    new ButtonLink($"{DeleteSigningKeyPage.BuildUrl(this.FeedId)}", "Delete Key") { Color = ButtonColor.Red, Hollow = true, Visible = keyUnreadable || keyLength > 0 },
                     new PostBackButtonLink("Generate Key", () =>
                       {
                           // Reloads the feed inside the postback instead of reusing the outer
@@ -62,7 +80,7 @@ internal sealed class ConfigureFeedSigningKeyPage : ProGetSimplePage, IScopedByF
                               this.Context.Response.Redirect(this.Context.Request.RawUrl);
                           }
                       })
-                    { Visible = (feed.FeedConfig.FeedSigningKey?.Length ?? 0) == 0 },
+                    { Visible = !keyUnreadable && keyLength == 0 },
                     new CloseModalButtonLink()
                 )
             );
