@@ -45,8 +45,15 @@ internal sealed class ConanPackagesPage : PackagePageBase
             )
             .MaxBy(p => p.Published);
 
-        // If no recipe entry matches, revision is null here and this line throws.
-        var conanId = new ConanPackageId(revision!.PUrl);
+        // If no recipe entry matches, there is nothing to show.
+        if (revision == null)
+        {
+            this.Title = "Not Found";
+            content.Add(new TitledContainer("Not Found", new LiteralHtml("No matching recipe revision was found.", false)));
+            return;
+        }
+
+        var conanId = new ConanPackageId(revision.PUrl);
 
         this.Title = $"{conanId} Packages";
 
