@@ -529,6 +529,12 @@ internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
             }
         }
 
+        /// <summary>
+        /// Percent-encodes characters that could end a quoted CSS url() value or its declaration.
+        /// </summary>
+        private static string EncodeCssUrl(string url) =>
+            string.Concat(url.Select(c => c < 0x20 || c == 0x7F || "'\"\\()<>;{} ".Contains(c) ? $"%{(int)c:X2}" : c.ToString()));
+
         private async Task InitializeAsyncInternal()
         {
             using var db = new Data.DB.Context();
@@ -793,10 +799,11 @@ internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
             };
 
             iconContainer.Classes.Add(feed.FeedType.ToString().ToLower());
-            // The icon URL is placed inside a single-quoted CSS url() as it is. Without an icon
+            // The icon URL is placed inside a single-quoted CSS url() after percent-encoding
+            // characters that could end it. Without an icon
             // URL the feed-type class alone styles the container.
             if (!string.IsNullOrEmpty(r.IconUrl))
-                iconContainer.Style = $"background-image: url('{r.IconUrl}')";
+                iconContainer.Style = $"background-image: url('{EncodeCssUrl(r.IconUrl)}')";
 
             // Virtual packages get their own badge. Every other state except Local is marked
             // as coming from a connector.
