@@ -162,7 +162,7 @@ internal sealed class ListPackagesTilePage : ProGetSimplePage, IScopedByFeed
             TitledContainer CreateContainer(IGrouping<string, IPackageMetadata> g) => new(g.Key ?? "Default", new LinkBoxCollection(g.Select(this.page.CreateResult).ToArray<ILinkBoxItem>()));
             if (packagesToDisplay.Count > 0)
             {
-                if ((feed.FeedConfig.LayoutConfig?.GroupFilter?.Length ?? 0) <= 0)
+                if ((feed.FeedConfig?.LayoutConfig?.GroupFilter?.Length ?? 0) <= 0)
                     this.Controls.Add(packagesToDisplay.GroupBy(p => p.PUrl.Name.Group, p => p).Select(g => CreateContainer(g)));
                 else if (feed.FeedConfig.LayoutConfig.GroupFilter.Length == 1)
                 {
