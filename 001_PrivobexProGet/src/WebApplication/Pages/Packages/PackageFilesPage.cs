@@ -291,9 +291,10 @@ internal sealed partial class PackageFilesPage : PackagePageBase
         private static string GetNaivePreviewableContentType(string name)
         {
             var type = Privobex.Web.MimeMapping.GetMimeMapping(name);
-            // Image types keep their real MIME type so the browser renders them. Text and XML
-            // types are narrowed to plain text or XML so they display instead of running as other
-            // content.
+            // Scriptable SVG and XHTML types are shown as plain text. Other image types keep their
+            // real MIME type so the browser renders them. Text and XML types are narrowed to plain
+            // text or XML so they display instead of running as other content.
+            if (type.IndexOf("svg", StringComparison.OrdinalIgnoreCase) > -1 || type.IndexOf("xhtml", StringComparison.OrdinalIgnoreCase) > -1) return MediaTypeNames.Text.Plain;
             if (type.IndexOf("image", StringComparison.OrdinalIgnoreCase) > -1) return type;
             if (type.IndexOf("text", StringComparison.OrdinalIgnoreCase) > -1) return MediaTypeNames.Text.Plain;
             if (type.IndexOf("xml", StringComparison.OrdinalIgnoreCase) > -1) return MediaTypeNames.Text.Xml;
