@@ -52,11 +52,11 @@ internal sealed class PackageHeader : Div
             Class = "icon-container " + this.feed.Data.FeedType_Name.ToLower()
         };
 
-        // The icon URL is placed inside a single-quoted CSS url(), so it is written into the style
-        // attribute as given.
+        // The icon URL is placed inside a single-quoted CSS url(), so characters that could end
+        // the CSS string are percent-encoded before it is written into the style attribute.
         if (!string.IsNullOrEmpty(this.package.IconUrl))
         {
-            divLogo.Style = $"background-image: url('{this.package.IconUrl}');";
+            divLogo.Style = $"background-image: url('{EncodeCssUrl(this.package.IconUrl)}');";
         }
 
         string? subtitle = this.package.Summary;
@@ -75,6 +75,13 @@ internal sealed class PackageHeader : Div
                 this.divSubtitle
             ) { Class = "heading-container" }
         );
+    }
+
+    internal static string EncodeCssUrl(string url)
+    {
+        return url.Replace("\\", "%5C").Replace("'", "%27").Replace("\"", "%22")
+            .Replace("(", "%28").Replace(")", "%29").Replace("\r", "%0D").Replace("\n", "%0A")
+            .Replace("\f", "%0C").Replace("<", "%3C").Replace(">", "%3E");
     }
 
     protected override async Task InitializeAsync()
@@ -173,9 +180,9 @@ internal sealed class PackageHeader : Div
             tabs.Add("History", PackageHistoryPage.BuildUrl(feed.FeedId, this.package.PUrl), this.Page is PackageHistoryPage);
         }
 
-        // Vulnerabilities need both type support and the feature flag on the feed config; this
-        // reads FeedConfig without a null check, unlike the promote check.
-        if (feed.TypeInfo.SupportsVulnerabilities && feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.VulnerabilityScanning))
+        // Vulnerabilities need both type support and the feature flag on the feed config; an
+        // absent feed config hides the tab.
+        if (feed.TypeInfo.SupportsVulnerabilities && feed.FeedConfig != null && feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.VulnerabilityScanning))
         {
             tabs.Add("Vulnerabilities", PackageVulnerabilitiesPage.BuildUrl(feed.FeedId, this.package.PUrl), this.Page is PackageVulnerabilitiesPage);
         }

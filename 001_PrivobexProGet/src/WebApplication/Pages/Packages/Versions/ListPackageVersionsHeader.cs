@@ -33,7 +33,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages.Versions
 
             var divIcon = new Div(this.imgConnectorIcon, this.imgVirtualIcon) { Class = "icon-container " + feedType.ToLower() };
             if (!string.IsNullOrEmpty(iconUrl))
-                divIcon.Style = "background-image: url('" + iconUrl + "');";
+                divIcon.Style = "background-image: url('" + PackageHeader.EncodeCssUrl(iconUrl) + "');";
 
             this.divSubtitle = new Div(subtitle) { Class = "sub-title" };
             if (subtitle?.Length > 100)
