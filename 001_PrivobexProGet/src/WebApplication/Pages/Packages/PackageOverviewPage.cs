@@ -446,7 +446,7 @@ internal class PackageOverviewPage : PackagePageBase
         if (description.Format == TextFormat.Markdown)
             return new TitledContainer("Description", new P(new MarkdownTextElement(description.Text)));
         else if (description.Format == TextFormat.Html)
-            return new TitledContainer("Description", new P(new LiteralHtml(description.Text)));
+            return new TitledContainer("Description", new P(description.Text));
         else if (description.Format == TextFormat.PreserveLinebreaks)
             return new TitledContainer("Description", new P(description.Text) { Style = "white-space: pre-line" });
         

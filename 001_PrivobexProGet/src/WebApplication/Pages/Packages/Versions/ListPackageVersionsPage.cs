@@ -100,7 +100,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages.Versions
                 if (package.Description.Format == TextFormat.Markdown)
                     content.Controls.Add(new TitledContainer("Description", new P(new MarkdownTextElement(package.Description.Text!))));
                 else if (package.Description.Format == TextFormat.Html)
-                    content.Controls.Add(new TitledContainer("Description", new P(new LiteralHtml(package.Description.Text!))));
+                    content.Controls.Add(new TitledContainer("Description", new P(package.Description.Text)));
                 else if (package.Description.Format == TextFormat.PreserveLinebreaks)
                     content.Controls.Add(new TitledContainer("Description", new P(package.Description.Text) { Style = "white-space: pre-line" }));
                 else
