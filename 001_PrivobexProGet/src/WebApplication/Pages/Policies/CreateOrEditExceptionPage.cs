@@ -95,8 +95,8 @@ internal sealed class CreateOrEditExceptionPage : EditPolicyPageBase, IScopedByF
         var chkAgedPackageRule = new AhCheckboxInput("Aged Package Rule") { Checked = exception?.Exemptions.HasFlag(PolicyRuleExemptions.AgedPackage) == true };
         var chkRecentlyPublishedRules = new AhCheckboxInput("Recently Published Rule") { Checked = exception?.Exemptions.HasFlag(PolicyRuleExemptions.RecentlyPublished) == true };
 
-        // The expiry input is never prefilled, so it starts blank even when editing an exception.
-        var txtExpiry = new AhDateInput() { Placeholder = @"exception does not expire (optional)" };
+        // The expiry input is prefilled from the edited exception, and starts blank when creating one.
+        var txtExpiry = new AhDateInput() { Placeholder = @"exception does not expire (optional)", Value = exception?.ExpirationDate is DateTime expiry ? DateOnly.FromDateTime(expiry) : null };
 
         var btnSave = new PostBackButtonLink("Save", () =>
         {
