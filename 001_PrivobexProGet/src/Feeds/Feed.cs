@@ -262,7 +262,7 @@ namespace Privobex.ProGet.Feeds
                     var builder = new UriBuilder(
                         AH.CoalesceString(scheme, requestUrl.Scheme),
                         AH.CoalesceString(host, requestUrl.Host),
-                        port ?? requestUrl.Port
+                        port ?? (string.IsNullOrEmpty(host) && string.IsNullOrEmpty(scheme) ? requestUrl.Port : -1)
                     );
 
                     // Setting the port to -1 drops a default port from the text, so https on 443
@@ -321,7 +321,7 @@ namespace Privobex.ProGet.Feeds
                     var builder = new UriBuilder(
                         AH.CoalesceString(scheme, requestUrl.Scheme),
                         AH.CoalesceString(host, requestUrl.Host),
-                        port ?? requestUrl.Port
+                        port ?? (string.IsNullOrEmpty(host) && string.IsNullOrEmpty(scheme) ? requestUrl.Port : -1)
                     );
 
                     if (builder.Uri.IsDefaultPort)

@@ -294,7 +294,7 @@ public sealed class DockerConnector : Connector
                 var protoHeader = request.Headers["X-Forwarded-Proto"];
                 var host = AH.CoalesceString(hostHeader, currentUrl.Host);
                 var scheme = AH.CoalesceString(protoHeader, currentUrl.Scheme);
-                var uriParts = new UriBuilder(scheme, host, portHeader ?? currentUrl.Port);
+                var uriParts = new UriBuilder(scheme, host, portHeader ?? (string.IsNullOrEmpty(hostHeader) && string.IsNullOrEmpty(protoHeader) ? currentUrl.Port : -1));
                 // Drops default ports such as 443 for https so the URL matches connector URLs that
                 // leave the port out.
                 if (uriParts.Uri.IsDefaultPort)

@@ -90,13 +90,14 @@ internal sealed class ProjectOverviewPage : ProjectPageBase
                 var url = request.Url;
 
                 var forwardedHost = request.Headers["X-Forwarded-Host"];
-                // An absent or unparsable port header falls back to the request's own port.
+                // An absent or unparsable port header falls back to the request's own port, or to the
+                // scheme's default port when a forwarded host or scheme is present.
                 var forwardedPort = AH.ParseInt(request.Headers["X-Forwarded-Port"]);
                 var forwardedProto = request.Headers["X-Forwarded-Proto"];
 
                 var host = AH.CoalesceString(forwardedHost, url.Host);
                 var scheme = AH.CoalesceString(forwardedProto, url.Scheme);
-                var port = forwardedPort ?? url.Port;
+                var port = forwardedPort ?? (string.IsNullOrEmpty(forwardedHost) && string.IsNullOrEmpty(forwardedProto) ? url.Port : -1);
 
                 var builder = new UriBuilder(scheme, host, port);
 
