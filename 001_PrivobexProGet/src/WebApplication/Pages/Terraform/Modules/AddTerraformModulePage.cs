@@ -202,8 +202,9 @@ internal sealed class AddTerraformModulePage : ProGetSimplePage, IScopedByFeed
                     }
                 }
 
-                // Returned without rewinding; its position is left at the end of what the builder
+                // Rewound before returning so the caller reads from the start of what the builder
                 // wrote.
+                packed.Position = 0;
                 return packed;
             }
         }
