@@ -159,6 +159,7 @@ internal sealed class CreateUniversalPackagePage : ProGetSimplePage, IScopedByFe
     }
 
     [CanonicalUrl("/universal-packages/create-package/upload-files/upload")]
+    [SecuredTaskRequired(ProGetSecuredTask.ManageFeeds)]
     internal class UpackFileUploadHandler : AhFileUploader.AhUploadHandlerBase, IScopedByFeed
     {
         [QueryStringArgument]
