@@ -69,7 +69,7 @@ internal sealed class UploadPackagePage : ProGetSimplePage, IScopedByFeed
                 {
                     // The leading space keeps this text apart from the sentence that comes before
                     // it in the warning.
-                    ctlErrorText.Text = " The exact error is: " + ex.Message;
+                    ctlErrorText.Text = " The exact error is: " + System.Net.WebUtility.HtmlEncode(ex.Message);
                     Logger.Log(Privobex.Diagnostics.MessageLevel.Error, "Invalid package uploaded.", "Web", ex.ToString(), ex);
                     ctlFileUploadError.Visible = true;
                     return;
