@@ -203,7 +203,7 @@ internal sealed class SamlAuthnResponse
             if (!ProGetConfig.Saml.MapGroups)
                 return Array.Empty<string>();
 
-            return this.Attributes.GetValueOrDefault(this.AttributeConfig.Groups)!;
+            return this.Attributes.GetValueOrDefault(this.AttributeConfig.Groups) ?? Array.Empty<string>();
         }
     }
 }
