@@ -88,7 +88,7 @@ namespace Privobex.ProGet.WebApplication.Security
         public static void ValidatePrivileges(ProGetSecuredTask task, int? feedId = null, int? feedGroupId = null)
         {
             if (!IsAuthorizedForTask(task, feedId, feedGroupId))
-                throw new SecuredTaskDeniedException(task, UserInfo.Name);
+                throw new SecuredTaskDeniedException(task, UserInfo?.Name);
         }
         /// <summary>
         /// Validates whether the current user can view at least one feed (or, when there are no feeds, can view feeds in general).
@@ -111,7 +111,7 @@ namespace Privobex.ProGet.WebApplication.Security
                     if (IsAnonymous)
                         throw new SecuredTaskValidationException(LogInPage.BuildUrl(true));
                     else
-                        throw new SecuredTaskDeniedException(ProGetSecuredTask.FeedsView, UserInfo.Name);
+                        throw new SecuredTaskDeniedException(ProGetSecuredTask.FeedsView, UserInfo?.Name);
                 }
             }
             else if (feeds.All(f => !IsAuthorizedForTask(ProGetSecuredTask.FeedsView, feedId: f.Feed_Id)))
@@ -119,7 +119,7 @@ namespace Privobex.ProGet.WebApplication.Security
                 if (IsAnonymous)
                     throw new SecuredTaskValidationException(LogInPage.BuildUrl(true));
                 else
-                    throw new SecuredTaskDeniedException(ProGetSecuredTask.FeedsView, UserInfo.Name);
+                    throw new SecuredTaskDeniedException(ProGetSecuredTask.FeedsView, UserInfo?.Name);
             }
         }
 
