@@ -771,7 +771,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, Web.IP
                             writer.WriteNumber("score", pvrs.CvssScore.BaseScore);
                         writer.WriteNumber("category", pvrs.Category);
 
-                        var assessment = curVuln.GetAssessment((FeedId)(int?)rel.Project_Id);
+                        var assessment = curVuln.GetAssessment(null, rel.Project_Id);
                         if (assessment != null)
                             writer.WriteString("assessment", assessment.Name);
 
@@ -971,7 +971,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, Web.IP
                 NumericCvss = pvrs.CvssScore?.BaseScore,
                 Severity = pgvuln?.GlobalSeverityCode,
                 Pvrs = pvrs.Category,
-                Assessment = pgvuln.GlobalAssessmentType
+                Assessment = pgvuln?.GlobalAssessmentType
             },
             ScaApiJsonContext.Default.IEnumerableAuditVulnerabilityInfo,
             cancellationToken: context.CancellationToken
@@ -985,7 +985,8 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, Web.IP
         var comment = context.Request.QueryString["comment"];
         string policy = context.Request.QueryString["policy"];
 
-        var pgvuln = VulnerabilityMan.GetVulnerability(vulnId) as ProGetVulnerability;
+        var pgvuln = VulnerabilityMan.GetVulnerability(vulnId) as ProGetVulnerability
+            ?? throw new Privobex.Web.HttpException(404, $"Vulnerability {vulnId} not found.");
 
         // Only active assessment types match, ignoring case. An inactive type is reported as not
         // defined.
