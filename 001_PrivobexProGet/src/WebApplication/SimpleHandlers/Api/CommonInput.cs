@@ -67,7 +67,7 @@ internal abstract class CommonInput
         if (propertyType == typeof(string[]))
         {
             // "a,b" gives ["a", "b"].
-            return value.Split(',');
+            return value?.Split(',');
         }
         else if (propertyType == typeof(int))
         {
