@@ -42,6 +42,18 @@ public sealed class ApiTests(LicensedWebApplication app) : IClassFixture<License
     }
 
     [Fact]
+    public async Task ManagementApiKeepsFeedConnectorsWhenAnUpdateNamesAnUnknownConnector()
+    {
+        var feedId = DB.Feeds_CreateFeed("conn-feed", "Universal", null);
+        DB.Feeds_AddFeedConnector(feedId, DB.Connectors_CreateOrUpdateConnector("Universal", "conn-kept", "https://example.org/upack/kept", new ConnectorConfig().ToXml()));
+
+        using var http = AdminClient();
+        var update = await http.PostAsync("api/management/feeds/update/conn-feed", Json(new { connectors = new[] { "no-such-connector" } }));
+        Assert.Equal((HttpStatusCode)422, update.StatusCode);
+        Assert.Equal(["conn-kept"], DB.Feeds_GetFeedConnectors(feedId).Select(c => c.Connector_Name));
+    }
+
+    [Fact]
     public async Task ManagementApiRefusesKeyWithoutManagementRightAndUnknownFeedType()
     {
         using var promoter = KeyClient(CreateKey(promotion: true));

@@ -154,6 +154,10 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement
                         throw new HttpException(400, "Invalid action-type.");
                 }
             }
+            else
+            {
+                throw new HttpException(400, "Invalid entry-type.");
+            }
         }
 
         private static (string entryType, string actionType, string entryName) ParseUrl(string url, WebApiContext apiContext)
@@ -243,9 +247,13 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement
                 // case would make this throw.
                 Dictionary<string, int?> allConnectors = connectors
                     .ToDictionary(c => c.Connector_Name, c => (int?)c.Connector_Id, StringComparer.OrdinalIgnoreCase);
-                // Every existing link is removed before any new one is added. If a later name does
-                // not exist, the links removed here stay removed, and only the names before it
-                // have been re-added.
+                // Every existing link is removed before any new one is added. All names are
+                // checked first, so an unknown name leaves the existing links in place.
+                foreach (var newConnector in newConnectors)
+                {
+                    if (allConnectors.GetValueOrDefault(newConnector) == null)
+                        throw new HttpException(422, $"Connector \"{newConnector}\" does not exist.");
+                }
                 foreach (var currentConnector in currentConnectors)
                 {
                     await db.Feeds_DeleteFeedConnectorAsync(feedId, currentConnector.Connector_Id);
