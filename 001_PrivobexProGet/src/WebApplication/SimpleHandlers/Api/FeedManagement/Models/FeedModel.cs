@@ -40,9 +40,9 @@ internal sealed class FeedModel
         this.Active = f.Active_Indicator;
         this.CacheConnectors = f.Cache_Connectors_Indicator;
         this.Connectors = db.Feeds_GetFeedConnectors(Feed_Id: f.Feed_Id).Select(s => s.Connector_Name).ToArray();
-        // Global variables (null Feed_Id) are included with the feed's own; ToDictionary throws if
-        // a global and a feed variable share a name.
-        this.VariableDictionary = db.Variables_GetVariables().Where(v => v.Feed_Id == f.Feed_Id || (v.Feed_Id == null)).ToDictionary(mc => mc.Variable_Name.ToString(), mc => PrivobexLib.UTF8Encoding.GetString(mc.Variable_Value));
+        // Global variables (null Feed_Id) are included with the feed's own; when a global and a
+        // feed variable share a name, the feed variable's value is used.
+        this.VariableDictionary = db.Variables_GetVariables().Where(v => v.Feed_Id == f.Feed_Id || (v.Feed_Id == null)).GroupBy(mc => mc.Variable_Name.ToString()).ToDictionary(g => g.Key, g => PrivobexLib.UTF8Encoding.GetString(g.OrderBy(mc => mc.Feed_Id == null).First().Variable_Value));
         this.DropPath = f.DropPath_Text;
         this.PackageStoreConfigurationXML = f.PackageStoreConfiguration_Xml;
         this.FeedPathOverride = f.FeedPathOverride_Text;
