@@ -584,6 +584,7 @@ internal sealed partial class CommonPackagesApiHandler : ProGetApiKeySecuredHand
         writer.WriteEndArray();
 
         var bestAnalReport = analReports
+            .Where(r => r is not null)
             .OrderBy(r => r.Result) //orders Fail before Warning before Pass so that we get the worst case scenario
             .FirstOrDefault();
         // When no analysis reports were collected, "complianceReport" is left out entirely.
