@@ -30,9 +30,9 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
             using var feed = DebianFeed.GetDebianFeed(feedName);
 
             context.Response.ContentType = "text/plain";
-            // Serving the key requires Contribute on an existing Debian feed; anything else falls
+            // Serving the key requires ViewPackage on an existing Debian feed; anything else falls
             // through to the error responses below and returns.
-            if (feed is null || feed.FeedType != FeedType.Debian || !apiContext.IsAuthorizedForTask(ProGetSecuredTask.Contribute, feed.FeedId))
+            if (feed is null || feed.FeedType != FeedType.Debian || !apiContext.IsAuthorizedForTask(ProGetSecuredTask.ViewPackage, feed.FeedId))
             {
                 // Users who can view packages get a specific 403 or 404; everyone else gets a 401
                 // that does not reveal whether the feed exists.
