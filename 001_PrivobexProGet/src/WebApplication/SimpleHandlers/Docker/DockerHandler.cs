@@ -270,7 +270,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
                     length = stream.Length;
                 }
 
-                context.Response.AppendHeader("Range", "0-" + length);
+                context.Response.AppendHeader("Range", "0-" + (length - 1));
                 context.Response.AppendHeader("Location", $"/v2/{Uri.EscapeDataString(feed.FeedName)}/{repositoryName}/blobs/uploads/{uploadId}");
                 context.Response.AppendHeader("Docker-Upload-UUID", uploadId);
                 context.Response.StatusCode = 204;
@@ -840,7 +840,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
 
                 // The full "api:KEY" string becomes the token user, which Authenticate recognizes
                 // by its prefix.
-                tokenUser = userPassword;
+                tokenUser = "api:" + userParts[1];
             }
             else
             {
