@@ -405,10 +405,11 @@ internal sealed class FeedSyncHandler : ApiHandlerBase
                         WriteAssetFeedState(writer, feed);
                     else if (feed is DockerFeed)
                     {
-                        // Docker state is written as UTF-8 bytes straight to the response
-                        // OutputStream by Utf8JsonWriter.
+                        // Docker state is written as UTF-8 bytes by Utf8JsonWriter to the same
+                        // (possibly compressed) stream that the StreamWriter wraps.
                         context.Response.AppendHeader("X-ProGet-DockerSyncVersion", "2");
-                        WriteDockerFeedState(context.Response.OutputStream, feed);
+                        writer.Flush();
+                        WriteDockerFeedState(writer.BaseStream, feed);
                     }
                     else
                         await WriteMetadata(writer, feed, feedSyncContext, context.CancellationToken);
