@@ -119,6 +119,11 @@ internal sealed partial class FeedSyncV3Handler : ApiHandlerBase, IPageFreeRegex
                     throw new HttpException(403, "API key does not have permission to delete packages.");
             }
 
+            if (endpoint == "package/metadata" && !current.Configuration.PullContent)
+                throw new HttpException(403, "This replication endpoint does not support pushing package metadata.");
+            if (endpoint == "tag" && ((context.Request.HttpMethod == "POST" && !current.Configuration.PullContent) || (context.Request.HttpMethod == "DELETE" && !current.Configuration.PullDeletes)))
+                throw new HttpException(403, "This replication endpoint does not support pushing or deleting tags.");
+
             await (endpoint switch
             {
                 "set-status" => SetFeedStatusAsync(context, packageFeed),
