@@ -80,10 +80,9 @@ internal readonly partial struct PackageDeploymentData : IPackageDeploymentData
     /// </summary>
     public static PackageDeploymentData? FromRequest(AhHttpRequest request)
     {
-        // MediaTypeHeaderValue.Parse throws on a missing or malformed Content-Type, so such
-        // requests fail here instead of taking the form branch.
-        var mediaType = MediaTypeHeaderValue.Parse(request.ContentType);
-        if (string.Equals(mediaType.MediaType, "application/json", StringComparison.OrdinalIgnoreCase))
+        // A missing or malformed Content-Type is not treated as JSON, so such
+        // requests take the form branch.
+        if (MediaTypeHeaderValue.TryParse(request.ContentType, out var mediaType) && string.Equals(mediaType.MediaType, "application/json", StringComparison.OrdinalIgnoreCase))
         {
             using var reader = new JsonTextReader(new StreamReader(request.InputStream, PrivobexLib.UTF8Encoding));
             var serializer = new JsonSerializer();
