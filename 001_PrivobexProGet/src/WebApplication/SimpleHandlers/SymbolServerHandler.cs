@@ -164,7 +164,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
                             {
                                 a.streamName,
                                 bestSourceName = packageSourceFileNames
-                                    .Where(p => a.streamName.EndsWith(p, StringComparison.OrdinalIgnoreCase))
+                                    .Where(p => a.normalizedName.EndsWith(p, StringComparison.OrdinalIgnoreCase))
                                     .OrderByDescending(p => p.Length)
                                     .FirstOrDefault()
                             })
