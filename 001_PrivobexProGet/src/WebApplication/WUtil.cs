@@ -95,9 +95,11 @@ internal static class WUtil
         var value = dateTime.Value;
         var timeZone = UserConfig.TimeZone;
 
-        // Non-UTC input is normalised first, so Local or Unspecified values are converted before
-        // the user's zone is applied.
-        if (value.Kind != DateTimeKind.Utc)
+        // Non-UTC input is normalised first: Unspecified values are taken as UTC, and Local values
+        // are converted before the user's zone is applied.
+        if (value.Kind == DateTimeKind.Unspecified)
+            value = DateTime.SpecifyKind(value, DateTimeKind.Utc);
+        else if (value.Kind != DateTimeKind.Utc)
             value = value.ToUniversalTime();
 
         // With no saved user time zone, the server's local time zone is used.
