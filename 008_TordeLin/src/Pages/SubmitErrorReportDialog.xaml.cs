@@ -38,7 +38,15 @@ public partial class SubmitErrorReportDialog : Window
             }
         );
         // The response status is not checked. The dialog closes once the request completes.
-        using var response = await client.PostAsync("https://reports.example/bm/submit-error-report", content);
+        try
+        {
+            using var response = await client.PostAsync("https://reports.example/bm/submit-error-report", content);
+        }
+        catch (Exception ex) when (ex is HttpRequestException || ex is OperationCanceledException)
+        {
+            MessageBox.Show(this, "The error report could not be sent: " + ex.Message, this.Title, MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         this.Close();
     }
     private void Cancel_Click(object sender, RoutedEventArgs e)
