@@ -111,7 +111,7 @@ internal sealed class PackageContainerScannerRunner : ProGetTaskRunner
                             null
                         ),
                         package.Version,
-                        "arch=" + Uri.EscapeDataString(package.GroupId)
+                        "arch=" + Uri.EscapeDataString(package.GroupId ?? string.Empty)
                     ),
                 FeedType.RPM =>
                     new PackageVersionId(
