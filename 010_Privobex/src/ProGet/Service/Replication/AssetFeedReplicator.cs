@@ -246,8 +246,9 @@ internal sealed class AssetFeedReplicator : FeedReplicator
         this.localDeletes = null;
 
         this.remoteDeletes.Sort(RemoteAsset.CompareLevelDescending);
-        foreach (var item in this.remoteDeletes)
+        foreach (var item in this.remoteDeletes.ToList())
         {
+            this.remoteDeletes.Remove(item);
             await this.DeleteRemoteAssetAsync(item);
         }
 
@@ -256,16 +257,18 @@ internal sealed class AssetFeedReplicator : FeedReplicator
         // Pulls and pushes run shallowest first so a folder exists before its contents are
         // written.
         this.assetsToPull.Sort(RemoteAsset.CompareLevelAscending);
-        foreach (var item in this.assetsToPull)
+        foreach (var item in this.assetsToPull.ToList())
         {
+            this.assetsToPull.Remove(item);
             await this.PullRemoteAssetAsync(item);
         }
 
         this.assetsToPull = null;
 
         this.assetsToPush.Sort(RemoteAsset.CompareLevelAscending);
-        foreach (var item in this.assetsToPush)
+        foreach (var item in this.assetsToPush.ToList())
         {
+            this.assetsToPush.Remove(item);
             await this.PushRemoteAssetAsync(item);
         }
 
