@@ -207,29 +207,38 @@ namespace Privobex.ProGet.Service.Replication
                 else
                     await this.Feed.DeleteDirectoryAsync(item.FullPath, true);
             }
-            // Nulling each finished list makes AnythingLeft ignore it. Requests are built only
-            // after the lists are cleared, so the requests for the last items carry the
+            // Nulling each finished list makes AnythingLeft ignore it. Each list is nulled just
+            // before its last item is handled, so the requests for the last items carry the
             // replication-complete header.
             this.localDeletes = null;
 
 
             this.remoteDeletes.Sort(RemoteAsset.CompareLevelDescending);
+            var remainingDeletes = this.remoteDeletes.Count;
             foreach (var item in this.remoteDeletes)
             {
+                if (--remainingDeletes == 0)
+                    this.remoteDeletes = null;
                 await this.DeleteRemoteAssetAsync(item);
             }
             this.remoteDeletes = null;
 
             this.assetsToPull.Sort(RemoteAsset.CompareLevelAscending);
+            var remainingPulls = this.assetsToPull.Count;
             foreach (var item in this.assetsToPull)
             {
+                if (--remainingPulls == 0)
+                    this.assetsToPull = null;
                 await this.PullRemoteAssetAsync(item);
             }
             this.assetsToPull = null;
 
             this.assetsToPush.Sort(RemoteAsset.CompareLevelAscending);
+            var remainingPushes = this.assetsToPush.Count;
             foreach (var item in this.assetsToPush)
             {
+                if (--remainingPushes == 0)
+                    this.assetsToPush = null;
                 await this.PushRemoteAssetAsync(item);
             }
             this.assetsToPush = null;
