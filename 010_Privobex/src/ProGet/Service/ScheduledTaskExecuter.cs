@@ -322,7 +322,9 @@ namespace Privobex.ProGet.Service
         /// </summary>
         private static Dictionary<string, Type> GetScheduledTasks()
         {
-            var tasks = typeof(ScheduledTaskBase).Assembly.GetExportedTypes()
+            var tasks = AppDomain.CurrentDomain.GetAssemblies()
+                .Where(asm => !asm.IsDynamic)
+                .SelectMany(asm => asm.GetExportedTypes())
                 .Where(t => !t.IsAbstract && t.IsSubclassOf(typeof(ScheduledTaskBase)))
                 .Select(t => new { Type = t, Props = t.GetCustomAttribute<ScheduledTaskPropertiesAttribute>() })
                 .Where(a => a.Props != null && !string.IsNullOrWhiteSpace(a.Props.ScheduledTaskTypeCode))
