@@ -40,8 +40,9 @@ namespace Privobex.ProGet.Service
             get
             {
                 bool val;
-                // Same rule as UseFileSystemWatcher: anything but a parsable "false" yields true.
-                return !bool.TryParse(instance.ReadValue("HighAvailabilityMode"), out val) || val;
+                // Defaults to false: only a value that parses as "true" turns it on; missing or
+                // garbage text yields false.
+                return bool.TryParse(instance.ReadValue("HighAvailabilityMode"), out val) && val;
             }
             set { instance.WriteValue("HighAvailabilityMode", value.ToString()); }
         }
