@@ -48,7 +48,14 @@ internal sealed partial class SupervisorService : BackgroundService
             }
             else if (++stopCount > 1)
             {
-                await Task.Delay(stopCount <= 5 ? 5000 : stopCount <= 10 ? 15000 : 30_000, stoppingToken);
+                try
+                {
+                    await Task.Delay(stopCount <= 5 ? 5000 : stopCount <= 10 ? 15000 : 30_000, stoppingToken);
+                }
+                catch (OperationCanceledException)
+                {
+                    break;
+                }
             }
         }
 

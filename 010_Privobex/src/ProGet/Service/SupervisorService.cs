@@ -57,7 +57,14 @@ internal sealed partial class SupervisorService : BackgroundService
                     // Example: failures 2 to 5 wait 5 s, 6 to 10 wait 15 s, and 11 or more wait 30
                     // s each.
                     var restartDelay = stopCount <= 5 ? 5000 : stopCount <= 10 ? 15000 : 30000;
-                    await Task.Delay(restartDelay, stoppingToken);
+                    try
+                    {
+                        await Task.Delay(restartDelay, stoppingToken);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
                 }
             }
         }
