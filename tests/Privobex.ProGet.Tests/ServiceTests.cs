@@ -143,6 +143,17 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
     }
 
     [Fact]
+    public async Task ScheduledJobsPageShowsAJobWhoseNextRunIsQueued()
+    {
+        var http = await app.SignInAsync();
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
+        var task = await ScheduledTaskAsync("FeedCleanup", feedId);
+        // As the dispatch queues a job due within its interval: pending, stamped with the fire time.
+        await DB.Executions_CreateExecutionAsync(DateTime.UtcNow.AddMinutes(5), "T", scheduledTask_Id: task.ScheduledTask_Id, feedId: feedId);
+        Assert.Contains($"{feed} Feed Cleanup", await GetPageAsync(http, "administration/scheduled-tasks"));
+    }
+
+    [Fact]
     public async Task DatabaseBackupWithoutTheEmbeddedDatabaseLogsTheFailureAndTurnsItselfOff()
     {
         var http = await app.SignInAsync();

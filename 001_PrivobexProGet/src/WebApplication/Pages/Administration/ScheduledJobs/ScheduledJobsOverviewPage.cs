@@ -95,10 +95,10 @@ internal sealed class ScheduledJobsOverviewPage : ProGetSimplePage
                         lastExecution = new InfoBlock(InfoBlockType.Running, lastExecution) { Title = "Currently executing" };
                     }
                 }
-                else if (task.LastExecution_Status_Code is not "S")
+                else if (task.LastExecution_RunState_Code == "C" && task.LastExecution_Status_Code is not "S")
                 {
                     // Any finished status other than "S" is a warning; only "E" is shown as an
-                    // error block.
+                    // error block. A queued (pending) run has no result yet.
                     warnings++;
                     lastExecution = new InfoBlock(lastExecution) { Title = $"Execution resulted in {Data.Domains.ExecutionStatus.GetName(task.LastExecution_Status_Code)}", BlockType = task.LastExecution_Status_Code == "E" ? InfoBlockType.Error : InfoBlockType.Warning };
                 }
