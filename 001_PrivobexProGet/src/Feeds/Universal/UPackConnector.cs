@@ -250,32 +250,10 @@ public sealed class UPackConnector : Connector<SemanticVersion2>, IConnector<IUn
             yield break;
         }
 
-        var path = new StringBuilder("versions?");
-        if (!string.IsNullOrEmpty(name.Group))
-            path.Append($"group={Uri.EscapeDataString(name.Group)}&");
-        path.Append($"name={Uri.EscapeDataString(name.Name)}");
-
-        // As in GetVersionsDataAsync, a 404 here means the package is unknown and is reported as an
-        // empty sequence.
-        Connector.Response response;
-        try
-        {
-            response = await this.GetCachedResponseAsync(this.ResolveUrl(path.ToString()), cancellationToken).ConfigureAwait(false);
-        }
-        catch (WebException ex) when ((ex.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
-        {
-            yield break;
-        }
-
-        using (response)
-        using (var stream = response.GetContentStream())
-        using (var json = JsonDocument.Parse(stream))
-        {
-            foreach (var package in json.RootElement.EnumerateArray())
-            {
-                yield return new RemoteUniversalPackage(this, UpackVersionData.Deserialize(package));
-            }
-        }
+        // The same versions request as GetVersionsDataAsync, so a 404 means the package is unknown
+        // and is reported as an empty sequence.
+        await foreach (var data in this.GetVersionsDataAsync(name.Group, name.Name, false, cancellationToken).ConfigureAwait(false))
+            yield return new RemoteUniversalPackage(this, data);
     }
 
     async IAsyncEnumerable<IUniversalPackage> IConnector<IUniversalPackage, UPackConnector>.SearchPackagesAsync(string? query, int? maxCount, int? skip, [EnumeratorCancellation] CancellationToken cancellationToken)
