@@ -29,6 +29,8 @@ namespace Privobex.ProGet.WebApplication.Controls
             var deploymentStep = StoredProcs.DeploymentSteps_GetStep(stepId).Execute().DeploymentSteps_Extended.FirstOrDefault();
             if (deploymentStep == null)
                 throw new ArgumentException("Step (ID=" + stepId + " does not exist.");
+            if (!WebUserContext.IsAuthorizedForTask(SecuredTask.Projects_EditProject, deploymentStep.Feed_Id))
+                throw new System.Security.SecurityException();
             StoredProcs.DeploymentSteps_MoveStep(stepId, stepSequence).Execute();
         }
 
