@@ -8,7 +8,7 @@ namespace Privobex.ProGet.WebApplication.Controls
         protected override void RenderChildren(HtmlTextWriter writer)
         {
             writer.Write("<div class=\"live-help-container\">");
-            base.Render(writer);
+            base.RenderChildren(writer);
             writer.Write("</div>");
 
             writer.Write("<script type=\"text/javascript\">");
