@@ -99,7 +99,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Assets
             if (range != null)
             {
                 context.Response.StatusCode = 206;
-                context.Response.AppendHeader("Content-Range", $"bytes: {range.Value.Start}-{range.Value.Start + range.Value.Count}/{item.Size}");
+                context.Response.AppendHeader("Content-Range", $"bytes {range.Value.Start}-{range.Value.Start + range.Value.Count - 1}/{item.Size}");
             }
 
             // When EnableCaching returns true, the client copy is current; only the cache headers
@@ -432,7 +432,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Assets
 
         /// <summary>
         /// Returns null when no header is present. Otherwise it returns Start and Count, where
-        /// Count = end - start. Example: "bytes=100-" on a 1000-byte file gives start 100, count
+        /// Count = end - start + 1 for an explicit end. Example: "bytes=100-" on a 1000-byte file gives start 100, count
         /// 900; "bytes=-200" gives start 800, count 200.
         /// </summary>
         private static ByteRange? ParseRangeHeader(string header, AssetItem item)
@@ -480,6 +480,10 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Assets
             {
                 start = item.Size - end;
                 end = item.Size;
+            }
+            else if (start != null && end != null)
+            {
+                end = Math.Min(end.Value + 1, item.Size);
             }
 
             return new ByteRange(start.GetValueOrDefault(), end.GetValueOrDefault() - start.GetValueOrDefault());
