@@ -195,7 +195,7 @@ internal sealed partial class CargoIndexHandler : EndpointSubhandler<CargoFeed>
         writer.WriteBoolean("optional", dependency.Optional);//Whether or not this is an optional dependency
         // Target dependencies take their kind from the Dependency text: null or "Dependencies" is
         // normal, "Dev Dependencies" is dev, anything else is build.
-        writer.WriteString("kind", kind != CargoFeed.CargoDependencyKind.Target ? kind.ToString() :
+        writer.WriteString("kind", kind != CargoFeed.CargoDependencyKind.Target ? kind.ToString().ToLowerInvariant() :
             dependency.Dependency == "Dependencies" || dependency.Dependency == null ? "normal"
             : dependency.Dependency == "Dev Dependencies" ? "dev" : "build");
 
