@@ -193,6 +193,8 @@ internal sealed partial class CargoWebApiHandler : EndpointSubhandler<CargoFeed>
 
             writer.WriteEndArray();
             writer.WriteEndObject();
+
+            return true;
         }
 
 
