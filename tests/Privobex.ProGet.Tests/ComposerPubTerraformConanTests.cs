@@ -114,7 +114,10 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
         Assert.Empty(DB.FeedPackageVersions_GetPackageVersions(feedId));
 
         using var http = this.Client();
-        Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"composer/{feed}/p2/acme/missing.json")).StatusCode);
+        var missing = await http.GetAsync($"composer/{feed}/p2/acme/missing.json");
+        Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
+        using (var error = JsonDocument.Parse(await missing.Content.ReadAsStringAsync()))
+            Assert.Equal("Package not found", error.RootElement.GetProperty("message").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync($"composer/{feed}/download/acme/missing/1.0.0.zip")).StatusCode);
         using var anonymous = this.Client(null);
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"composer/{feed}/packages.json")).StatusCode);

@@ -74,7 +74,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Composer
             using var json = new Utf8JsonWriter(context.Response.OutputStream);
             json.WriteStartObject();
             json.WriteString("status", "error");
-            json.WriteString("message", ex.Message + "\r\n" + ex.ToString());
+            json.WriteString("message", ex.Message);
             json.WriteEndObject();
         }
     }
