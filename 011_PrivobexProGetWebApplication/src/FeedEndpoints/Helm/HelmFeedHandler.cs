@@ -80,7 +80,6 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Helm
                 // DownloadPackageAsync receives the caller's context along with the chart.
                 using var artifactStream = await feed.DownloadPackageAsync(chart, apiContext, cancellationToken: context.CancellationToken) ?? throw new HttpException(404, "Chart file not found.");
                 await context.Response.TransmitStreamAsync(artifactStream, chart.FileName, "application/octet-stream", chart.Size).ConfigureAwait(false);
-                await artifactStream.CopyToAsync(context.Response.OutputStream);
             }
             else
             {
