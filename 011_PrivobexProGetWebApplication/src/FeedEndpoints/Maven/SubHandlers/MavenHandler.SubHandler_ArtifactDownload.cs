@@ -64,7 +64,7 @@ internal sealed class ArtifactDownloadHandler : MavenRequestSubHandler
 
                     context.Response.ContentType = "text/plain";
                     context.Response.Output.Write(hashString);
-                    context.Response.StatusCode = 201;
+                    context.Response.StatusCode = 200;
                 }
 
                 return true;
