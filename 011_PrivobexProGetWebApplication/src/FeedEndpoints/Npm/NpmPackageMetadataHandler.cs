@@ -87,9 +87,12 @@ internal sealed class NpmPackageMetadataHandler : NpmFeedHandlerBase
                 foreach (var t in versionTimes)
                     writer.WriteString(t.Key.ToNormalizedUniqueString(), t.Value);
                 // Created and modified use the lowest and highest version, not the earliest and
-                // latest time. If no version had a publish time these calls have nothing to pick.
-                writer.WriteString("created", versionTimes.MinBy(t => t.Key).Value);
-                writer.WriteString("modified", versionTimes.MaxBy(t => t.Key).Value);
+                // latest time. If no version had a publish time both are omitted.
+                if (versionTimes.Count > 0)
+                {
+                    writer.WriteString("created", versionTimes.MinBy(t => t.Key).Value);
+                    writer.WriteString("modified", versionTimes.MaxBy(t => t.Key).Value);
+                }
                 writer.WriteEndObject();
 
                 writer.WriteStartObject("dist-tags");
