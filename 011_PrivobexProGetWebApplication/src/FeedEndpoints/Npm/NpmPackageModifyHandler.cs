@@ -24,7 +24,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Npm;
 /// </summary>
 internal sealed class NpmPackageModifyHandler : NpmPackageHandlerBase
 {
-    protected override async Task<bool> TryProcessRequestAsync(AhHttpContext context, WebApiContext apiContext, NpmFeed feed, string relativeUrl)
+    protected override async ValueTask<bool> TryProcessRequestAsync(AhHttpContext context, WebApiContext apiContext, NpmFeed feed, string relativeUrl)
     {
         if (!relativeUrl.EndsWith("/-rev/-"))
             return false;

@@ -29,7 +29,7 @@ internal sealed class NpmTagHandler : NpmFeedHandlerBase
         RegexOptions.ExplicitCapture | RegexOptions.Compiled
     );
 
-    protected override async Task<bool> TryProcessRequestAsync(AhHttpContext context, WebApiContext apiContext, NpmFeed feed, string relativeUrl)
+    protected override async ValueTask<bool> TryProcessRequestAsync(AhHttpContext context, WebApiContext apiContext, NpmFeed feed, string relativeUrl)
     {
         if (context.Request.HttpMethod != "PUT")
             return false;
