@@ -102,6 +102,8 @@ internal sealed class NpmV1SecurityAuditsHandler : NpmFeedHandlerBase
         context.Response.StatusCode = (int)response.StatusCode;
         context.Response.StatusDescription = response.StatusDescription;
         context.Response.ContentType = response.ContentType;
+        if (!string.IsNullOrEmpty(response.ContentEncoding))
+            context.Response.AppendHeader("Content-Encoding", response.ContentEncoding);
 
         using (var responseStream = response.GetResponseStream())
             await responseStream.CopyToAsync(context.Response.OutputStream);
