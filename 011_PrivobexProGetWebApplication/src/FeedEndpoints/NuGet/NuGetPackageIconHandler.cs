@@ -107,6 +107,7 @@ internal static class NuGetPackageIconHandler
                     return null; // early return null to indicate we're done already
                 }
             }
+            response.EnsureSuccessStatusCode();
             using var stream = await response.Content.ReadAsStreamAsync(cancellationToken);
             return new PackageIcon(response.Content.Headers.LastModified.GetValueOrDefault().UtcDateTime, response.Content.Headers.ContentType.ToString(), stream);
         }
