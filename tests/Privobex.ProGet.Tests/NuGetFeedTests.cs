@@ -164,6 +164,14 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Contains("Old.Client", await GetTextAsync(http, "nuget/nuget-v2/Search()?$filter=IsLatestVersion&searchTerm='old'&targetFramework=''&includePrerelease=false&$skip=0&$top=30"));
         Assert.Contains("<d:Version>2.0.0</d:Version>", await GetTextAsync(http, "nuget/nuget-v2/GetUpdates()?packageIds='Old.Client'&versions='1.0.0'&includePrerelease=false&includeAllVersions=false&targetFrameworks=''&versionConstraints=''"));
 
+        // A $batch part answers its own query, and the signed-in answer is not shared-cacheable.
+        var batch = new StringContent("--b1\r\nContent-Type: application/http\r\nContent-Transfer-Encoding: binary\r\n\r\nGET Packages(Id='Old.Client',Version='1.0.0') HTTP/1.1\r\n\r\n--b1--\r\n");
+        batch.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/mixed; boundary=b1");
+        var batched = await http.PostAsync("nuget/nuget-v2/$batch", batch);
+        await AssertStatusAsync(HttpStatusCode.OK, batched);
+        Assert.Contains("<d:Version>1.0.0</d:Version>", await batched.Content.ReadAsStringAsync());
+        Assert.True(batched.Headers.CacheControl?.Private);
+
         var download = await http.GetAsync("nuget/nuget-v2/package/Old.Client/1.0.0");
         await AssertStatusAsync(HttpStatusCode.OK, download);
         using var zip = new ZipArchive(await download.Content.ReadAsStreamAsync());

@@ -47,7 +47,7 @@ internal static partial class ODataHandler
         }
 
         var odataContext = ODataResponseContext.FromContext(context);
-        context.Response.AddCacheResponseHeaders(HttpCacheability.Public);
+        context.Response.AddCacheResponseHeaders(HttpCacheability.Private);
 
         if (odataContext.AbsolutePath.EndsWith("$batch", StringComparison.OrdinalIgnoreCase))
         {
@@ -134,7 +134,11 @@ internal static partial class ODataHandler
                 // Each part is handled as its own request against a BatchedResponse. Complete then
                 // appends the part to the shared output, so parts come out in request order.
                 var batchContext = ODataResponseContext.ForBatch(odataContext, match.Groups[1].Value, responseBoundary);
-                await ProcessVirtualRequestAsync(batchContext, feed, relativeUrl);
+                var batchBasePath = odataContext.AbsolutePath[..^"$batch".Length];
+                var batchRelativeUrl = batchContext.AbsolutePath.StartsWith(batchBasePath, StringComparison.OrdinalIgnoreCase)
+                    ? relativeUrl[..^"$batch".Length] + batchContext.AbsolutePath[batchBasePath.Length..]
+                    : batchContext.AbsolutePath;
+                await ProcessVirtualRequestAsync(batchContext, feed, batchRelativeUrl);
                 batchContext.Complete();
             }
 
@@ -725,7 +729,7 @@ internal static partial class ODataHandler
 
         public static ODataResponseContext ForBatch(ODataResponseContext parent, string url, string boundary)
         {
-            return new BatchedResponse(new Uri(url), parent, boundary);
+            return new BatchedResponse(new Uri(parent.Url, url), parent, boundary);
         }
 
         /// <summary>
