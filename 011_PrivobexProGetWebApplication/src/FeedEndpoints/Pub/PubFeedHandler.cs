@@ -48,11 +48,13 @@ internal sealed class PubFeedHandler : FeedHandler<Feeds.Pub.PubFeed>
     }
     public override void HandleError(AhHttpContext context, Exception ex)
     {
+        var statusCode = context.Response.StatusCode;
         context.Response.Clear();
+        context.Response.StatusCode = statusCode;
         context.Response.ContentType = "application/json";
 
-        // Read before Clear so the status already set for the failure becomes the code text, for
-        // example 404 gives "NotFound".
+        // The status is read before Clear and restored after it, so the status already set for the
+        // failure becomes the code text, for example 404 gives "NotFound".
         var code = ((HttpStatusCode)context.Response.StatusCode).ToString();
 
         // Only authentication and authorization failures get a challenge header, so the pub client
