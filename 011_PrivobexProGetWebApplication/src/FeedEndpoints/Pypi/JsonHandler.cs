@@ -84,7 +84,7 @@ internal sealed partial class JsonHandler : EndpointSubhandler<PypiFeed>
             Version = packages[0].Version.OriginalString,
             Description = packages[0].Description?.Text,
             RequiresPython = packages[0].RequiresPython,
-            Yanked = string.IsNullOrEmpty(packages[0].Yanked) || !string.Equals(packages[0].Yanked, "false", StringComparison.OrdinalIgnoreCase),
+            Yanked = !string.IsNullOrEmpty(packages[0].Yanked) && !string.Equals(packages[0].Yanked, "false", StringComparison.OrdinalIgnoreCase),
         };
     }
     private static WarehouseFileInfo GetFileInfo(PypiFeed feed, IPypiPackage package)
@@ -95,7 +95,7 @@ internal sealed partial class JsonHandler : EndpointSubhandler<PypiFeed>
             Url = feed.ProGetBaseUrl + package.DownloadUrl,
             Size = package.Size,
             RequiresPython = package.RequiresPython,
-            Yanked = string.IsNullOrEmpty(package.Yanked) || !string.Equals(package.Yanked, "false", StringComparison.OrdinalIgnoreCase),
+            Yanked = !string.IsNullOrEmpty(package.Yanked) && !string.Equals(package.Yanked, "false", StringComparison.OrdinalIgnoreCase),
             YankedReason = !string.Equals(package.Yanked, "false", StringComparison.OrdinalIgnoreCase) ? package.Yanked : null,
             UploadTime = package.Published,
             Hashes = package.Hashes,
