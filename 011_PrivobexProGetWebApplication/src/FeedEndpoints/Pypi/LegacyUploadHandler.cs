@@ -24,9 +24,9 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Pypi
                 return false;
             }
 
-            // Uploading needs PromotePackage; PublishPackage is checked separately below and only
+            // Uploading needs AddPackage; PublishPackage is checked separately below and only
             // decides whether an existing package may be replaced.
-            ValidatePrivileges(apiContext, feed, ProGetSecuredTask.PromotePackage);
+            ValidatePrivileges(apiContext, feed, ProGetSecuredTask.AddPackage);
 
             if (context.Request.Files.Count != 1)
                 throw new HttpException(400, "Missing package file.");

@@ -29,7 +29,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Pypi
             if (string.IsNullOrEmpty(fileName))
                 throw new HttpException(400, "Expected filename in url.");
 
-            ValidatePrivileges(apiContext, feed, ProGetSecuredTask.PromotePackage);
+            ValidatePrivileges(apiContext, feed, ProGetSecuredTask.AddPackage);
 
             // As in the legacy form, overwriting is allowed only with PublishPackage.
             var canOverwrite = apiContext.IsAuthorizedForTask(ProGetSecuredTask.PublishPackage, feed.FeedId);
