@@ -113,9 +113,9 @@ internal sealed partial class TerraformFeedHandler : CanonicalFeedHandler<Terraf
                 // e.g. "package/main.tf" becomes "main.tf". Backslashes are normalized first; the
                 // folder entry "package/" itself is skipped.
                 using var sourceZip = new ZipArchive(content, ZipArchiveMode.Read);
-                // The source length is used as the size hint, since the output is never larger
-                // than the source apart from overhead.
-                using var tempStream = TemporaryStream.Create(content.Length);
+                // The source length, when known, is used as the size hint, since the output is never
+                // larger than the source apart from overhead.
+                using var tempStream = TemporaryStream.Create(content.CanSeek ? content.Length : 0);
                 // leaveOpen keeps tempStream usable after the archive is disposed, which is what
                 // writes the central directory.
                 using (var targetZip = new ZipArchive(tempStream, ZipArchiveMode.Create, true))
