@@ -27,7 +27,7 @@ public static class LanguageCache
             }
 
             dict = language.LoadDictionary();
-            cache = cache.Add(key, dict);
+            dict = ImmutableInterlocked.GetOrAdd(ref cache, key, dict);
             return dict;
         }
 
@@ -48,7 +48,7 @@ public static class LanguageCache
         if (language != null)
         {
             dict = language.LoadDictionary();
-            cache = cache.Add(key, dict);
+            dict = ImmutableInterlocked.GetOrAdd(ref cache, key, dict);
             return dict;
         }
 
