@@ -78,10 +78,9 @@ namespace Privobex.ProGet.WebApplication.OData
         }
         private static string FormatProperty(string name, DateTime value)
         {
-            // The value is built from DateTime.Ticks, counted from year 1, not milliseconds since
-            // 1970 as the \/Date()\/ convention expects. JavaScriptStringEncode escapes the
-            // slashes, so the output holds \\/ sequences.
-            return HttpUtility.JavaScriptStringEncode(name, true) + ":" + HttpUtility.JavaScriptStringEncode(string.Format(@"\/Date({0}+0)\/", value.Ticks), true);
+            // The value is milliseconds since 1970, as the \/Date()\/ convention expects. The
+            // string is written directly so that the \/ sequences stay single-escaped.
+            return HttpUtility.JavaScriptStringEncode(name, true) + ":\"" + string.Format(@"\/Date({0}+0)\/", (value.Ticks - new DateTime(1970, 1, 1).Ticks) / TimeSpan.TicksPerMillisecond) + "\"";
         }
 
     }
