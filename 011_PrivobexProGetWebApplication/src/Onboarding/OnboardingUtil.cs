@@ -49,7 +49,8 @@ namespace Privobex.ProGet.WebApplication.Onboarding
             ),     
             actionText: "click the \"Add Script\" button",                                   
             guidanceText: "navigate to Reporting & SCA > Licenses to create a script",      
-            imageName: "connect-proget.svg")                                                
+            imageName: "connect-proget.svg",
+            complete: true)
             : new OnboardingInfoBox(                                                         
             "Configure License Blocking Rules",                                             
                 null,                                                                       
@@ -82,8 +83,8 @@ namespace Privobex.ProGet.WebApplication.Onboarding
             public bool ShowGuidanceInsteadOfActionText
             {
                 // The setter makes exactly one of the action and guidance wrappers visible. The
-                // getter reads the action wrapper's visibility.
-                get { return ctlAction.Visible; }
+                // getter reads the guidance wrapper's visibility.
+                get { return ctlGuidance.Visible; }
                 set {
                     // Setting true shows the guidance and hides the action; setting false does the
                     // reverse.
@@ -108,8 +109,8 @@ namespace Privobex.ProGet.WebApplication.Onboarding
 
             public OnboardingInfoBox(string headingText, string bodyText = null, SimplePageControl bodyContent = null, string actionText = null, string guidanceText = null, string imageName = null, bool complete = false)
             {
-                ctlActionHtml = actionText;
-                ctlGuidanceHtml = guidanceText;
+                ctlActionHtml.Text = actionText;
+                ctlGuidanceHtml.Text = guidanceText;
 
                 // Each line is hidden when the step is complete or its text is null or empty, even
                 // if its wrapper is visible.
