@@ -217,12 +217,13 @@ namespace Privobex.ProGet.WebApplication.Packages
         {
             // A target framework string may list several frameworks joined by '|', and each one is
             // parsed separately. Duplicates are removed so each framework is checked only once per
-            // package.
-            var targetFrameworkVersions = targetFramework.Split('|').Select(ParseFrameworkName).Distinct();
+            // package. Entries that do not parse are ignored, and with none left every package passes.
+            var targetFrameworkVersions = targetFramework.Split('|').Where(s => FrameworkNameRegex.IsMatch(s)).Select(ParseFrameworkName).Distinct();
 
             IEnumerable<LocalPackage> results = from p in this.Packages
+                                                where includePrerelease || !p.Version.Contains('-')
                                                 where SearchTerm(p, searchTerm)
-                                                where IsAnythingCompatible(p.TargetFrameworks, targetFrameworkVersions)
+                                                where !targetFrameworkVersions.Any() || IsAnythingCompatible(p.TargetFrameworks, targetFrameworkVersions)
                                                 select p;
     
             if (!string.IsNullOrEmpty(options.Filter))
@@ -268,10 +269,13 @@ namespace Privobex.ProGet.WebApplication.Packages
 
         /// <summary>
         /// Matches when the term appears in the title or the tags, ignoring case. The description
-        /// is not searched. A null title or null tags simply don't match.
+        /// is not searched. An empty or null term matches every package; otherwise a null title or
+        /// null tags simply don't match.
         /// </summary>
         private static bool SearchTerm(IPackage p, string searchTerm)
         {
+            if (string.IsNullOrEmpty(searchTerm))
+                return true;
             if (p.Title != null && p.Title.IndexOf(searchTerm, StringComparison.OrdinalIgnoreCase) >= 0)
                 return true;
             else if (p.Tags != null && p.Tags.IndexOf(searchTerm, StringComparison.OrdinalIgnoreCase) >= 0)
@@ -291,6 +295,8 @@ namespace Privobex.ProGet.WebApplication.Packages
 
             foreach (var fileName in files)
             {
+                try
+                {
                 var nuspec = ReadPackageMetadata(fileName);
                 XElement package = nuspec.Element("package");
                 XElement metadata = package.Element("metadata");
@@ -320,6 +326,11 @@ namespace Privobex.ProGet.WebApplication.Packages
                         DownloadUrl = string.Format("/api/v2/package/{0}/{1}", metadata.Element("id").Value, metadata.Element("version").Value)
                     }
                 );
+                }
+                catch (Exception)
+                {
+                    // A file that cannot be read, for example one still being copied in, is skipped.
+                }
             }
 
             return results;
@@ -348,7 +359,7 @@ namespace Privobex.ProGet.WebApplication.Packages
             {
                 return zip.Cast<ZipEntry>()
                     .Select(e => FrameworkPathRegex.Match(e.Name))
-                    .Where(m => m.Success)
+                    .Where(m => m.Success && FrameworkNameRegex.IsMatch(m.Groups["n"].Value))
                     .Select(m => ParseFrameworkName(m.Groups["n"].Value))
                     .Distinct()
                     .ToArray();
@@ -356,13 +367,13 @@ namespace Privobex.ProGet.WebApplication.Packages
         }
         /// <summary>
         /// Turns a short folder name into a FrameworkName. "40-client" gives version 4.0 with
-        /// profile "client", and "4" gives 4.0 with no profile. The identifier used is "net" unless
-        /// the match has a group named "id".
+        /// profile "client", and "4" gives 4.0 with no profile. The identifier used is the
+        /// lower-cased non-digit prefix, or "net" when there is none.
         /// </summary>
         private static FrameworkName ParseFrameworkName(string s)
         {
             var f = FrameworkNameRegex.Match(s);
-            string identifier = f.Groups["id"].Success ? f.Groups["id"].Value : "net";
+            string identifier = f.Groups["fw"].Success ? f.Groups["fw"].Value.ToLowerInvariant() : "net";
             Version v;
             // When only one digit is present, the minor version is 0, so "4" and "40" both map to
             // 4.0.
@@ -375,6 +386,15 @@ namespace Privobex.ProGet.WebApplication.Packages
                 return new FrameworkName(identifier, v, f.Groups["p"].Value);
             else
                 return new FrameworkName(identifier, v);
+        }
+
+        private static Version ParseVersion(string s)
+        {
+            string core = (s ?? string.Empty).Split('-', '+')[0];
+            Version v;
+            if (!Version.TryParse(core, out v) && !Version.TryParse(core + ".0", out v))
+                v = new Version(0, 0);
+            return v;
         }
 
         /// <summary>
@@ -486,8 +506,9 @@ namespace Privobex.ProGet.WebApplication.Packages
             public bool IsAbsoluteLatestVersion { get { return this.IsLatestVersion; } }
             /// <summary>
             /// True only when this exact instance is the highest version among packages in the same
-            /// container with the same id. The versions are compared as System.Version, for example
-            /// 1.10 ranks above 1.9. A package built with the parameterless constructor has an
+            /// container with the same id. The numeric parts of the versions are compared as
+            /// System.Version, for example 1.10 ranks above 1.9, and a release ranks above a
+            /// prerelease of the same number. A package built with the parameterless constructor has an
             /// empty container and is never the latest.
             /// </summary>
             public bool IsLatestVersion
@@ -496,7 +517,8 @@ namespace Privobex.ProGet.WebApplication.Packages
                 {
                     var latest = this.container
                         .Where(p => p.Id == this.Id)
-                        .OrderByDescending(p => new Version(p.Version))
+                        .OrderByDescending(p => ParseVersion(p.Version))
+                        .ThenBy(p => p.Version != null && p.Version.Contains('-'))
                         .FirstOrDefault();
 
                     return ReferenceEquals(this, latest);
