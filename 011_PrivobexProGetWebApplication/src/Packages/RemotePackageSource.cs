@@ -42,8 +42,8 @@ namespace Privobex.ProGet.WebApplication.Packages
             this.actualBaseUrl = new Lazy<string>(
                 delegate()
                 {
-                    WebResponse response = WebRequest.Create(connector.Connector_Url).GetResponse();
-                    return VirtualPathUtility.AppendTrailingSlash(response.ResponseUri.ToString());
+                    using (WebResponse response = WebRequest.Create(connector.Connector_Url).GetResponse())
+                        return VirtualPathUtility.AppendTrailingSlash(response.ResponseUri.ToString());
                 }
             );
         }
@@ -58,8 +58,8 @@ namespace Privobex.ProGet.WebApplication.Packages
             this.actualBaseUrl = new Lazy<string>(
                 delegate()
                 {
-                    WebResponse response = WebRequest.Create(baseUrl).GetResponse();
-                    return VirtualPathUtility.AppendTrailingSlash(response.ResponseUri.ToString());
+                    using (WebResponse response = WebRequest.Create(baseUrl).GetResponse())
+                        return VirtualPathUtility.AppendTrailingSlash(response.ResponseUri.ToString());
                 }
             );
         }
@@ -190,6 +190,7 @@ namespace Privobex.ProGet.WebApplication.Packages
                 ProjectUrl = (string)properties.Element(D("ProjectUrl")),
                 LicenseUrl = (string)properties.Element(D("LicenseUrl")),
                 IsLatestVersion = ((bool?)properties.Element(D("IsLatestVersion"))).GetValueOrDefault(),
+                Listed = ((bool?)properties.Element(D("Listed"))).GetValueOrDefault(true),
                 PackageSize = ((long?)properties.Element(D("PackageSize"))).GetValueOrDefault(),
                 PackageHash = (string)properties.Element(D("PackageHash")),
                 ReleaseNotes = (string)properties.Element(D("ReleaseNotes")),
