@@ -44,6 +44,15 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
 
         ProGetConfig.InvalidateCache();
         Assert.Equal(1234, ProGetConfig.Retention.KeepLogMessageCount);
+
+        // A cleared field sends no value: a nullable setting then holds nothing, not 0.
+        ProGetConfig.Web.CustomLanguageId = 7;
+        var clear = new HttpRequestMessage(HttpMethod.Post, request.RequestUri) { Content = new FormUrlEncodedContent([new("name", "web.customlanguageid")]) };
+        clear.Headers.Add("Origin", app.BaseAddress.GetLeftPart(UriPartial.Authority));
+        response = await http.SendAsync(clear);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        ProGetConfig.InvalidateCache();
+        Assert.Null(ProGetConfig.Web.CustomLanguageId);
     }
 
     [Fact]

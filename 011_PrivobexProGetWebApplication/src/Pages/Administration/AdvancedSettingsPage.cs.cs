@@ -64,9 +64,9 @@ internal sealed class AdvancedSettingsPage : ProGetSimplePage
         {
             newValue = setting.Value is string
                 ? ""
-                : setting.Value is int
+                : setting.Type == typeof(int)
                     ? 0
-                    : setting.Value is bool ? false
+                    : setting.Type == typeof(bool) ? false
                     : newValue;
         }
 
@@ -172,6 +172,8 @@ internal sealed class AdvancedSettingsPage : ProGetSimplePage
             // converted to the element type.
             if (target.IsArray)
             {
+                if (val == null)
+                    return null;
                 var items = Regex.Split(val, @"\r?\n");
                 var eType = target.GetElementType();
                 var converted = Array.CreateInstance(eType, items.Length);
@@ -186,7 +188,7 @@ internal sealed class AdvancedSettingsPage : ProGetSimplePage
             // with int.Parse.
             var underlyingType = Nullable.GetUnderlyingType(target);
             if (underlyingType != null)
-                return ConvertType(obj, underlyingType);
+                return obj == null ? null : ConvertType(obj, underlyingType);
 
             if (target == typeof(bool))
                 return bool.Parse(val);
