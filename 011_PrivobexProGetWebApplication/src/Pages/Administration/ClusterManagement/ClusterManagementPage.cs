@@ -64,8 +64,8 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
                 WebNodeInWarn = g.Any(s => s.data.NodeType_Code == "W" && s.data.LastUpdated_Date < DateTime.UtcNow.AddDays(-1)),
 
                 ServiceNode = g.FirstOrDefault(s => s.data.NodeType_Code == "S"),
-                ServiceNodeInWarn = g.Where(s => s.data.NodeType_Code == "S").All(s => s.data.LastUpdated_Date < DateTime.UtcNow.AddMinutes(-ProGetConfig.Service.FailoverStaleTimer * 3)),
-                ServiceNodeInError = g.Any(s => s.data.NodeType_Code == "S" && s.data.LastUpdated_Date < DateTime.UtcNow.AddMinutes(-ProGetConfig.Service.FailoverStaleTimer))
+                ServiceNodeInWarn = g.Where(s => s.data.NodeType_Code == "S").All(s => s.data.LastUpdated_Date < DateTime.UtcNow.AddMinutes(-ProGetConfig.Service.FailoverStaleTimer)),
+                ServiceNodeInError = g.Any(s => s.data.NodeType_Code == "S" && s.data.LastUpdated_Date < DateTime.UtcNow.AddMinutes(-ProGetConfig.Service.FailoverStaleTimer * 3))
             }
         )
         .ToList();
@@ -91,7 +91,7 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
             // part; a server with neither readable shows "Unknown configuration".
             var nodeConfig = node.WebNode?.config ?? node.ServiceNode?.config;
 
-            // With automatic deletion on, a server whose service heartbeat is past the failover
+            // With automatic deletion on, a server whose service heartbeat is past 3x the failover
             // timer and whose web part is stale or unreadable is removed from the database and not
             // shown; both records are deleted so no half-entry survives to the next load.
             if (ProGetConfig.Service.AutomaticallyDeleteStaleServerRecords && node.ServiceNodeInError && (node.WebNodeInWarn || node.WebNode?.config is null))
