@@ -171,11 +171,13 @@ internal sealed class InitializeEmbeddedDatabasePage : ProGetSimplePage
                                 SharedConfig.AddPostgreSqlConnection(connectionString);
                                 
                                 {
-                                    // The exit code of the change scripts is not checked. Only an
-                                    // exception reaches the error box here, while the output is
-                                    // still appended to the error text.
+                                    // A nonzero exit code of the change scripts reaches the error
+                                    // box like an exception, while the output is still appended
+                                    // to the error text.
                                     var output = await EmbeddedDatabaseMan.ExecuteChangeScriptsAsync(connectionString);
                                     LogOutput(output);
+                                    if (output.ExitCode != 0)
+                                        throw new HttpException(500, "Could not execute change scripts.");
                                 }
 
                                 // An empty ReturnUrl is treated like none. The modal closes and

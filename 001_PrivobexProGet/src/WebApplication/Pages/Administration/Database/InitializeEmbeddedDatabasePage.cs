@@ -124,10 +124,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
                                 // process can use it for the upgrade; this call alone does not
                                 // write it to the configuration file.
                                 SharedConfig.AddPostgreSqlConnection(proGetConnString, persist: false);
-                                // Its output is recorded without checking an exit code, so only an
-                                // exception from this call takes the error path.
+                                // Its output is recorded before the exit code is checked, so a
+                                // failed upgrade still leaves its process lines in the error text.
                                 var upgradeOutput = await EmbeddedDatabaseMan.ExecuteChangeScriptsAsync(proGetConnString);
                                 RecordOutput(upgradeOutput);
+                                if (upgradeOutput.ExitCode != 0)
+                                {
+                                    throw new HttpException(500, "Could not execute change scripts.");
+                                }
 
                                 // An empty or null ReturnUrl is treated as absent, and the modal
                                 // closes instead.
