@@ -38,6 +38,17 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ErrorLogs
         protected override void CreateChildControls()
         {
             var eventEntry = DB.LogMessages_GetMessage(this.MessageId);
+            if (eventEntry == null)
+            {
+                this.MainContent.Add
+                (
+                    new InfoBlock("The log message could not be found.") { BlockType = InfoBlockType.Error, Solid = false },
+                    new ActionButtonContainer(
+                        new CloseModalButtonLink()
+                    )
+                );
+                return;
+            }
 
             ISimpleControl detailsHtml;
             if (eventEntry.Details_Bytes != null)
