@@ -155,9 +155,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management
                 }
                 else
                 {
-                    // Saves the XML captured when the page was built, not the text area's current
-                    // value, so edits typed into the legacy box are not what this stores.
-                    configXml = rawConfig;
+                    // Saves the text area's current value, so edits typed into the legacy box
+                    // are what this stores.
+                    configXml = txtRawConfig.Value;
                     DB.Feeds_SetFeedProperty(
                         Feed_Id: this.FeedId,
                         PackageStoreConfiguration_Xml: configXml
