@@ -73,8 +73,10 @@ internal sealed class ManageKeysPage : ProGetSimplePage, IScopedByFeed
                 new StyledTableHeaderRow("Fingerprint", "Description", "Expiration", "")
             ) { ID = "tblSigningKeys" };
 
+            var hasKeys = false;
             foreach (PgpKey key in signingFeed.Keys)
             {
+                hasKeys = true;
                 var pk = key.PublicKey;
 
                 // A valid-seconds value of zero means no expiration; otherwise expiry is creation
@@ -100,14 +102,17 @@ internal sealed class ManageKeysPage : ProGetSimplePage, IScopedByFeed
                 );
             }
 
-            // This warning row is added no matter how many keys are listed.
-            table.Rows.Add(
-                new StyledTableRow(
-                    new StyledTableCell(
-                        InfoBox.Warning("This feed does not sign its manifest. Generate a signing key to enable signing.")
-                    ) { ColumnSpan = 4 }
-                )
-            );
+            // This warning row is added only when no keys are listed.
+            if (!hasKeys)
+            {
+                table.Rows.Add(
+                    new StyledTableRow(
+                        new StyledTableCell(
+                            InfoBox.Warning("This feed does not sign its manifest. Generate a signing key to enable signing.")
+                        ) { ColumnSpan = 4 }
+                    )
+                );
+            }
 
             this.MainContent.AddRange(
                 new H2("Signing Keys"),
