@@ -72,7 +72,8 @@ internal sealed class ConfigureSymbolServerPage : ProGetSimplePage, IScopedByFee
         var btnSave = new PostBackButtonLink("Save", () =>
         {
             // Enum.Parse throws when no option is selected or the value is not an enum name.
-            config!.SymbolServerSupport = Enum.Parse<SymbolServerSupport>(ddlSupport.SelectedValue!);
+            config ??= new();
+            config.SymbolServerSupport = Enum.Parse<SymbolServerSupport>(ddlSupport.SelectedValue!);
             config.StripSymbolFiles = chkStripSymbols.Checked;
             // The source-code checkbox is stored relative to the symbols checkbox: the flag is set
             // only when the two differ. With symbols checked and source unchecked, true is stored;
