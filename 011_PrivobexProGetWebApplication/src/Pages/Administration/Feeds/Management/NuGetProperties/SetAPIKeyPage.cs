@@ -57,7 +57,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management.N
                     using (var db = new DB.Context())
                     {
                         db.BeginTransaction();
-                        var c = NuGetFeedConfig.FromTable(db.Feeds_GetFeed(this.FeedId, null));
+                        var c = NuGetFeedConfig.FromTable(db.Feeds_GetFeed(this.FeedId, null)) ?? new NuGetFeedConfig();
                         // Trimmed text is stored as is, so an empty box saves an empty key rather
                         // than null; the deprecated-features page treats both as no key.
                         c.LegacyAPIKey = txtAPIKey.Text.Trim();
