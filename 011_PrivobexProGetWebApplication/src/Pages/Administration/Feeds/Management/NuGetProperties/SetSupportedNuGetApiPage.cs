@@ -80,8 +80,8 @@ internal sealed class SetSupportedNuGetApiPage : ProGetSimplePage, IScopedByFeed
             nuget.FeedConfig.DisableApiV2 = !chkApiV2.Checked;
 
             DB.Feeds_SetFeedProperty(
-                FeedId: this.FeedId,
-                FeedConfig: nuget.FeedConfig.SerializeToPersistedObjectXml()
+                feedId: this.FeedId,
+                feedConfig: nuget.FeedConfig.SerializeToPersistedObjectXml()
             );
 
             this.CloseModalWindow(false);
