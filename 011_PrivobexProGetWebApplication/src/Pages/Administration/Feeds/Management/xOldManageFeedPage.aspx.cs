@@ -77,9 +77,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Management
 
                 if ( feed.FeedType is ProGetFeedType.NuGet or ProGetFeedType.ProGet or ProGetFeedType.Maven or ProGetFeedType.Universal )
                 {
-                    enablePackageFilters = false;
-                    enableAccessRules = ExtensionsManager.GetComponentsByBaseClass<PackageFilter>().Any();
-                    enableVirtualFeedEditing = ExtensionsManager.GetComponentsByBaseClass<PackageAccessRule>().Any();
+                    enablePackageFilters = ExtensionsManager.GetComponentsByBaseClass<PackageFilter>().Any();
+                    enableAccessRules = ExtensionsManager.GetComponentsByBaseClass<PackageAccessRule>().Any();
+                    enableVirtualFeedEditing = true;
                     enablePackageContainerScanners = true;
                 }
                 else
