@@ -301,6 +301,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Replication
 
         void IPrivilegesValidator.ValidatePrivileges()
         {
+            if (!WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeeds) && !WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ConfigureProGet))
+                throw new SecuredTaskDeniedException(ProGetSecuredTask.ManageFeeds, WebUserContext.UserInfo?.Name);
         }
     }
 }
