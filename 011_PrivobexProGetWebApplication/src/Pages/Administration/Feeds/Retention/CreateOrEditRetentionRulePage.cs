@@ -235,15 +235,15 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Retention
             var keepPackageUsageRemovedDays = NullParseInt((string)data.Property(nameof(FeedRetentionRules_Extended.KeepPackageUsageRemoved_Days)));
             // With no delete flag, no keep limit and no filter, the rule would remove every
             // package, so it is not saved and the warning is shown instead.
-            if(deletePrereleaseVersions == YNIndicator.No
-                && deleteCached == YNIndicator.No
-                && keepVersionsCount == null
+            if((deletePrereleaseVersions == YNIndicator.No || isAssetFeed)
+                && (deleteCached == YNIndicator.No || isAssetFeed)
+                && (keepVersionsCount == null || isDockerFeed || isAssetFeed)
                 && keepUsedWithinDays == null
                 && sizeTrigger == null
                 && String.IsNullOrWhiteSpace(deletePackageIds)
                 && String.IsNullOrWhiteSpace(keepPackageIds)
-                && String.IsNullOrWhiteSpace(deleteVersions)
-                && String.IsNullOrWhiteSpace(keepVersions)
+                && (String.IsNullOrWhiteSpace(deleteVersions) || isAssetFeed)
+                && (String.IsNullOrWhiteSpace(keepVersions) || isAssetFeed)
                 && triggerDownloadCount == null
                 && keepDownloadedWithinDays == null
                 && keepIfActivelyDownloaded != (YNIndicator)true
