@@ -53,8 +53,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Retention
             var deleteButton = new PostBackButtonLink("Delete Rule", () =>
             {
                 DB.FeedRetentionRules_DeleteRule(this.FeedId, this.SequenceNumber);
-                // The parent is not refreshed after deletion.
-                CloseModalWindow(refreshParent: false);
+                // The parent is refreshed after deletion.
+                CloseModalWindow(refreshParent: true);
             });
 
             this.MainContent.Add(

@@ -162,8 +162,8 @@ internal sealed class DeleteRetentionRulePage : ProGetSimplePage, IScopedByFeed
 		var deleteButton = new PostBackButtonLink("Delete Rule", () =>
 		{
 			DB.FeedRetentionRules_DeleteRule(this.FeedId, this.SequenceNumber);
-			// The close passes false, unlike the other dialogs here, which pass true.
-			this.CloseModalWindow(false);
+			// The parent is refreshed, so its list no longer shows the deleted rule.
+			this.CloseModalWindow(true);
 		});
 
 		this.MainContent.Add(
