@@ -234,8 +234,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Retention
             }
 
             // The prerelease filter is shown only for feeds whose versions can be prerelease,
-            // which excludes container and asset feeds.
-            if (feed.FeedType != FeedType.Container && feed.FeedType != FeedType.Asset)
+            // which excludes container, Docker and asset feeds.
+            if (feed.FeedType != FeedType.Container && feed.FeedType != FeedType.Asset && !(feed is DockerFeed))
                 AddPrereleaseVersionSelector();
             void AddPrereleaseVersionSelector()
             {
