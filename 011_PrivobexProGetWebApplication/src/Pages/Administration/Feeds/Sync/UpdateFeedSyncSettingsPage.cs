@@ -36,8 +36,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Sync
 
             var txtRemoteFeedName = new ValidatingTextBox { MaxLength = 250, DefaultText = feed.Feed_Name };
             var txtRemoteFeedAPIKey = new ValidatingTextBox { MaxLength = 200, Required = true };
-            // This box is never filled from saved settings, so saving without re-entering a URL
-            // stores null for it.
+            // This box is filled from saved settings below; left blank, the URL is stored as null.
             var txtRemoteFeedUrl = new ValidatingTextBox { MaxLength = 500, DefaultText = "infer from feed name" };
             var txtSyncFrequency = new ValidatingTextBox { Required = true, Type = System.Web.UI.WebControls.ValidationDataType.Integer, Text = "5", Width = 100 };
             var chkActive = new SimpleCheckBox { Checked = true, Text = "Enabled" };
@@ -47,6 +46,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Sync
             if (settings != null)
             {
                 txtRemoteFeedName.Text = settings.RemoteFeed_Name;
+                txtRemoteFeedUrl.Text = settings.Sync_Url;
                 // The stored key bytes are decoded as UTF-8, the reverse of the encoding used when
                 // saving.
                 txtRemoteFeedAPIKey.Text = PrivobexLib.UTF8Encoding.GetString(settings.RemoteFeed_APIKey_Bytes);
