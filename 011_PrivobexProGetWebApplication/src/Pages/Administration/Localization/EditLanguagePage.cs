@@ -128,7 +128,7 @@ internal sealed class EditLanguagePage : ProGetSimplePage
             return LanguageInfo.GetCustomLanguage(this.CustomLanguageId.Value);
         }
 
-        var customLanguages = LanguageInfo.GetLanguages().ToList();
+        var customLanguages = LanguageInfo.GetLanguages().Where(l => l.CustomId != null).ToList();
         if (!string.IsNullOrWhiteSpace(UserConfig.CurrentCulture))
         {
             var match = customLanguages.FirstOrDefault(l => l.Culture.Equals(UserConfig.CurrentCulture, System.StringComparison.OrdinalIgnoreCase));

@@ -126,7 +126,7 @@ internal sealed class EditLanguagePage : ProGetSimplePage
         if (this.CustomLanguageId != null)
             return LanguageInfo.GetCustomLanguage(this.CustomLanguageId.Value);
 
-        List<LanguageInfo> customLanguages = LanguageInfo.GetLanguages().ToList();
+        List<LanguageInfo> customLanguages = LanguageInfo.GetLanguages().Where(l => !l.System).ToList();
 
         if (!string.IsNullOrWhiteSpace(UserConfig.CurrentCulture))
         {
