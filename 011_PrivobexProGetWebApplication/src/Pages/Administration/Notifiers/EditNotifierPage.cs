@@ -247,8 +247,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Notifiers
             );
 
             //conditional
+            Select ddlConditionType = null;
             var ctlConditional = (
-                type: new Select([
+                type: ddlConditionType = new Select([
                     new Option("Always run", ""),
                     new Option("Never run (Disabled)", "disabled"),
                     new Option("Package name matches", "package"),
@@ -269,14 +270,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Notifiers
                     Value = notifier?.ConditionPackage,
                     Placeholder = "e.g. Microsoft.*",
                     ServerValidateIfNullOrEmpty = true,
-                    ServerValidate = v => ddlActionType.SelectedValue is "package" or "version" && string.IsNullOrEmpty(v) ? new(false, "Required") : true
+                    ServerValidate = v => ddlConditionType.SelectedValue is "package" or "version" && string.IsNullOrEmpty(v) ? new(false, "Required") : true
                 },
                 version: new AhTextInput
                 {
                     Value = notifier?.ConditionVersion,
                     Placeholder = "e.g. 3.2.*",
                     ServerValidateIfNullOrEmpty = true,
-                    ServerValidate = v => ddlActionType.SelectedValue is "version" && string.IsNullOrEmpty(v) ? new(false, "Required") : true
+                    ServerValidate = v => ddlConditionType.SelectedValue is "version" && string.IsNullOrEmpty(v) ? new(false, "Required") : true
                 },
                 vuln_score: new AhTextInput
                 {
@@ -285,14 +286,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Notifiers
                     Pattern = @"\d\d?(\.\d)",
                     ValueValidationMessage = "invalid value (enter from 0 to 10.0)",
                     ServerValidateIfNullOrEmpty = true,
-                    ServerValidate = v => ddlActionType.SelectedValue is "vulnscore" && string.IsNullOrEmpty(v) ? new(false, "Required") : true
+                    ServerValidate = v => ddlConditionType.SelectedValue is "vulnscore" && string.IsNullOrEmpty(v) ? new(false, "Required") : true
                 },
                 advanced: new AhTextArea
                 {
                     Value = notifier?.ConditionAdvanced,
                     Placeholder = "e.g. $FeedType == NuGet",
                     ServerValidateIfNullOrEmpty = true,
-                    ServerValidate = v => ddlActionType.SelectedValue is "advanced" && string.IsNullOrEmpty(v) ? new(false, "Required") : true
+                    ServerValidate = v => ddlConditionType.SelectedValue is "advanced" && string.IsNullOrEmpty(v) ? new(false, "Required") : true
                 }
             );
 
