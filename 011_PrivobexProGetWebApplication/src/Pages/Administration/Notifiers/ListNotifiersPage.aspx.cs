@@ -82,7 +82,7 @@ internal sealed class ListNotifiersPage : ProGetSimplePage
             object? cond = config == null
                 ? null
                 : (config.ConditionAdvanced != null
-                    ? new LiteralHtml(config.ConditionAdvanced)
+                    ? config.ConditionAdvanced
                     : (config.ConditionVersion != null
                         ? $"Version \"{config.ConditionPackage} {config.ConditionVersion}\""
                         : (config.ConditionPackage != null
