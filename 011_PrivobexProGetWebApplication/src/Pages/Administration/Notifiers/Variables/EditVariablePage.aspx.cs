@@ -100,5 +100,21 @@ internal sealed class EditVariablePage : ProGetSimplePage, IPrivilegesValidator
 
     void IPrivilegesValidator.ValidatePrivileges()
     {
+        if (this.VariableId == null)
+            return;
+
+        var variable = DB.Variables_GetVariable(this.VariableId);
+        if (variable == null)
+            return;
+
+        if (variable.Feed_Id == null)
+        {
+            if (!WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageSystem))
+                throw new SecuredTaskDeniedException(ProGetSecuredTask.ManageSystem, WebUserContext.UserInfo?.Name);
+        }
+        else if (!FeedCache.GetAuthorizedFeeds(ProGetSecuredTask.ManageNotifiers).Any(f => f.Feed_Id == variable.Feed_Id))
+        {
+            throw new SecuredTaskDeniedException(ProGetSecuredTask.ManageNotifiers, WebUserContext.UserInfo?.Name);
+        }
     }
 }
