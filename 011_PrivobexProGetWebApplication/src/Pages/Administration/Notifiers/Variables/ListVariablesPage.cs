@@ -71,7 +71,7 @@ internal sealed class ListVariablesPage : ProGetSimplePage, IPrivilegesValidator
                     var prefix = component.ComponentType.IsSubclassOf(typeof(VectorVariableFunction)) ? "@" : "$";
                     // Variadic functions always show the generic "(... [, ...])" form; a function
                     // with no parameters shows its bare name, e.g. "$Name".
-                    var parmHtml = component.ComponentBaseType.GetCustomAttribute<VariadicVariableFunctionAttribute>() != null
+                    var parmHtml = component.ComponentType.GetCustomAttribute<VariadicVariableFunctionAttribute>() != null
                         ? "(... [, ...])"
                         : string.IsNullOrEmpty(parameters) ? null : $"({parameters})";
 

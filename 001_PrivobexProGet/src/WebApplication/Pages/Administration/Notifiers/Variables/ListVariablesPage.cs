@@ -65,7 +65,7 @@ internal sealed class ListVariablesPage : ProGetSimplePage, IPrivilegesValidator
 
             // Variadic functions show a generic argument hint. Functions with no parameters show
             // no parentheses.
-            var suffix = expr.ComponentBaseType.GetCustomAttribute<VariadicVariableFunctionAttribute>() != null
+            var suffix = expr.ComponentType.GetCustomAttribute<VariadicVariableFunctionAttribute>() != null
                 ? "(... [, ...])"
                 : string.IsNullOrEmpty(parameters) ? null : $"({parameters})";
 
