@@ -34,9 +34,9 @@ internal sealed class CreateOrEditBuildStagePage : ProGetSimplePage
         var buildStage = DB.Projects_GetBuildStages().FirstOrDefault(s => s.ProjectBuildStage_Id == this.BuildStageId);
 
         var txtStageName = new AhTextInput { Placeholder = "enter stage name", Value = buildStage?.ProjectBuildStage_Name };
-        // This field is never filled from the stored DisplaySequence, so saving an existing stage
-        // without retyping it passes an empty value to AH.ParseInt.
-        var txtDisplaySequence = new AhTextInput { Placeholder = "(optional) sort order" };
+        // This field is filled from the stored DisplaySequence, so saving an existing stage
+        // without retyping it keeps the stored value.
+        var txtDisplaySequence = new AhTextInput { Placeholder = "(optional) sort order", Value = buildStage?.Configuration.DisplaySequence?.ToString() };
 
         var chkCreateIssues = new AhCheckboxInput("Create issues for packages that do not meet compliance") { Checked = buildStage?.Configuration.CreateIssues == true };
 
@@ -44,10 +44,10 @@ internal sealed class CreateOrEditBuildStagePage : ProGetSimplePage
         // dropdown offers.
         var chkArchiveBuild = new AhCheckboxInput("Archive builds") { Checked = buildStage?.Configuration.ArchiveBehavior == BuildStageArchiveBehavior.Remove };
         var ddlBuildArchiving = new Select([BuildStageArchiveBehavior.Remove], itemTextSelector: i => EnumClass.Create(typeof(BuildStageArchiveBehavior)).GetDisplayName(i)) { SelectedValue = buildStage?.Configuration.ArchiveBehavior?.ToString() };
-        // The "N0" format inserts group separators, so 12345 shows as "12,345". MaxLength 5 also
+        // The values are shown without group separators, so 12345 shows as "12345". MaxLength 5 also
         // limits the text that can be typed.
-        var txtArchiveBuildCount = new AhTextInput { MaxLength = 5, Value = buildStage?.Configuration.ArchiveKeepCount?.ToString("N0") };
-        var txtArchiveAfterDays = new AhTextInput { Placeholder = "days", MaxLength = 5, Value = buildStage?.Configuration.ArchiveBuildDays?.ToString("N0") };
+        var txtArchiveBuildCount = new AhTextInput { MaxLength = 5, Value = buildStage?.Configuration.ArchiveKeepCount?.ToString() };
+        var txtArchiveAfterDays = new AhTextInput { Placeholder = "days", MaxLength = 5, Value = buildStage?.Configuration.ArchiveBuildDays?.ToString() };
         var chkReleaseBuild = new AhCheckboxInput("Mark build as released") { Checked = buildStage?.Configuration.ReleaseBuild == true };
 
         this.MainContent.Add(
