@@ -165,6 +165,17 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
     }
 
     [Fact]
+    public async Task ProxyTestOfAUrlWithoutSchemeSaysItFailed()
+    {
+        var http = await app.SignInAsync();
+        var page = await ServiceTests.GetPageAsync(http, "administration/proxy-configuration");
+        var tested = await http.PostAsync("administration/proxy-configuration", LicensedWebApplication.PageForm(ServiceTests.ButtonId(page, "Test"), "click",
+            (ServiceTests.IdAfter(page, "Proxy usage:"), "0"), (ServiceTests.IdAfter(page, "Test configuration:"), "proxy-check.example")));
+        Assert.Equal(HttpStatusCode.OK, tested.StatusCode);
+        Assert.Contains("Test failed: ", await tested.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
     public async Task ClusterPagesTurnOnHighAvailabilityAndTheNodesExchangeMessagesThroughTheDatabase()
     {
         // High availability is an enterprise feature: tests only, an enterprise licence status.

@@ -114,7 +114,7 @@ internal sealed class ProxyConfigurationPage : ProGetSimplePage
                         ctlConnectionMessage.BlockType = InfoBlockType.Warning;
                     }
                 }
-                catch (HttpRequestException ex)
+                catch (Exception ex) when (ex is HttpRequestException or FormatException or InvalidOperationException or OperationCanceledException)
                 {
                     ctlConnectionMessage.Controls.AddLiteral("Test failed: " + ex.Message);
                     ctlConnectionMessage.Visible = true;
@@ -161,12 +161,12 @@ internal sealed class ProxyConfigurationPage : ProGetSimplePage
 
                 ProxySettingsChanged = true;
 
-                // When system settings are selected, the process-wide default proxy is set to
-                // null. When settings are manual, a proxy is built from the stored values, and it
-                // is null when the proxy is disabled.
+                // When system settings are selected, the process-wide default proxy is set to the
+                // system proxy. When settings are manual, a proxy is built from the stored values.
+                // In both cases it is null when the proxy is disabled.
                 if (ProGetConfig.Proxy.UseDefault)
                 {
-                    System.Net.WebRequest.DefaultWebProxy = null;
+                    System.Net.WebRequest.DefaultWebProxy = ProGetConfig.Proxy.Enabled ? System.Net.WebRequest.GetSystemWebProxy() : null;
                 }
                 else
                 {
