@@ -101,6 +101,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ScheduledTasks
         [AjaxMethod]
         private static async Task<object> GetData(int executionId, int lastLogSequence)
         {
+            if (!WebUserContext.IsAuthorizedForTask(SecuredTask.ManageExecutionJobs))
+                throw new SecurityException();
+
             Executions execData;
             IList<ExecutionLogEntries> allLogData;
             using (var db = new DB.Context())
