@@ -63,7 +63,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.External
                 var nameCell = new StyledTableCell(
                     new ModalHyperLink(
                         EditExternalUserPage.BuildUrl(userDirectoryId, user.Name),
-                        user.DisplayName
+                        user.Name
                     )
                     {
                         UpdateOnClose = table
