@@ -139,8 +139,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security
             var isLicenseFreeEdition = new ProGetLicenseKey(ProGetConfig.LicenseKey).LicenseType == ProGetLicenseType.Free;
 
             // Outside the integrated web server, an empty LOGON_USER means IIS Windows
-            // Authentication is off, and the switch is blocked in both directions.
-            bool isWindowsAuthBlocked = !ProGetConfig.UseIntegratedWebServer && string.IsNullOrEmpty(this.Request.ServerVariables["LOGON_USER"]);
+            // Authentication is off, and switching to LDAP is blocked.
+            bool isWindowsAuthBlocked = this.EnableLDAP && !ProGetConfig.UseIntegratedWebServer && string.IsNullOrEmpty(this.Request.ServerVariables["LOGON_USER"]);
 
             // Privileges are read for the target scheme: "N" when enabling LDAP, "Y" when
             // reverting to built-in. Only type "G" counts, so the switch needs at least one such
