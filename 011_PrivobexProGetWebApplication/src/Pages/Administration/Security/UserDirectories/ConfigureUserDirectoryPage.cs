@@ -53,7 +53,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
             // Only properties marked Persistent are editable, gathered from the concrete type and
             // its base types and sorted by name so the field order stays stable. A null value
             // shows as an empty text box.
-            var properties = from a in userDirectory.GetType().GetBaseTypes().SelectMany(t => t.GetProperties(), (t, p) => new { t, p })
+            var properties = from a in userDirectory.GetType().GetBaseTypes().SelectMany(t => t.GetProperties(System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.DeclaredOnly), (t, p) => new { t, p })
                              where a.p.GetCustomAttribute<PersistentAttribute>() != null
                              orderby a.p.Name
                              select new { a.p, Value = a.p.GetValue(userDirectory, null) } into t
