@@ -173,7 +173,11 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
         using var admin = await app.SignInAsync();
         Assert.Contains("Built-in User Sign-on is Enabled", await GetPageAsync(admin, "administration/security/manage-directories"));
         var builtIn = DB.UserDirectories_GetDirectories().Single();
-        Assert.Contains("Built-In", await GetPageAsync(admin, $"administration/security/directories/edit?UserDirectoryId={builtIn.UserDirectory_Id}"));
+        var edit = $"administration/security/directories/edit?UserDirectoryId={builtIn.UserDirectory_Id}";
+        var editPage = await GetPageAsync(admin, edit);
+        Assert.Contains("Built-In", editPage);
+        // The editor tests a search before anything is saved.
+        Assert.Contains("The following principals were found", await PostButtonAsync(admin, edit, editPage, "Test", (ServiceTests.IdAfter(editPage, "Test search:"), "Adm")));
 
         var page = await GetPageAsync(admin, "administration/security/test-user-directories");
         var fields = FieldNames(page);

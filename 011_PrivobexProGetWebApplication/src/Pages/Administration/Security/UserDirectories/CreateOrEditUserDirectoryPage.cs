@@ -226,7 +226,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
                 // without waiting for the cache to expire.
                 Privobex.ProGet.Web.Security.WebSecurity.ClearCache();
 
-                if (this.ReturnUrl != null)
+                if (this.ReturnUrl != null && this.ReturnUrl.StartsWith("/") && !this.ReturnUrl.StartsWith("//") && !this.ReturnUrl.StartsWith("/\\"))
                 {
                     // ReturnUrl, when given, replaces closing the modal, so a caller can carry on
                     // to its own page after saving.
@@ -240,7 +240,13 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
             AhControls.Add(this.MainContent,
                 new SlimFormField("Type:", txtName.Placeholder),
                 new SlimFormField("Directory name:", txtName),
-                editor.EditorControl
+                editor.EditorControl,
+                new SlimFormField("Test search:", txtTestSearch),
+                btnTestSearch,
+                new SlimFormField("Test user:", txtTestUser),
+                new SlimFormField("Test group:", txtTestUserGroup),
+                btnTestUser,
+                divSearchResults
             );
 
             this.MainContent.Add(new Layout.ActionButtonContainer(
