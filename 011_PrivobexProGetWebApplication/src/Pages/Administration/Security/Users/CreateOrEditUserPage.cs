@@ -104,9 +104,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Users
                     var password = AH.Unprotect(txtPassword.Password);
                     if (!string.IsNullOrEmpty(password))
                     {
-                        // txtUserName is disabled in edit mode but had its value set on load, so
-                        // it still names the user being edited.
-                        BuiltInUserDirectory.SetPassword(txtUserName.Value, password);
+                        // txtUserName is disabled in edit mode and not posted back, so the
+                        // query string names the user being edited.
+                        BuiltInUserDirectory.SetPassword(AH.CoalesceString(this.UserName, txtUserName.Value), password);
                     }
 
                     WebUserContext.ClearCache();
