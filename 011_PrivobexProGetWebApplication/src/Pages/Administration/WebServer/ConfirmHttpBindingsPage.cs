@@ -137,12 +137,12 @@ internal sealed class ConfirmHttpBindingsPage : ProGetSimplePage
                         var urls = new List<string>();
                         if (this.HttpEnabled)
                         {
-                            urls.Add($"http://{HttpHostname}:{HttpPort}");
+                            urls.Add($"http://{(string.IsNullOrEmpty(HttpHostname) ? "*" : HttpHostname)}:{HttpPort.GetValueOrDefault(8624)}");
                         }
 
                         if (this.HttpsEnabled)
                         {
-                            urls.Add($"https://{HttpsHostname}:{HttpsPort}");
+                            urls.Add($"https://{(string.IsNullOrEmpty(HttpsHostname) ? "*" : HttpsHostname)}:{HttpsPort.GetValueOrDefault(8625)}");
                         }
 
                         try
