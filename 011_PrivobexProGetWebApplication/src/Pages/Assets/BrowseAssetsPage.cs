@@ -57,7 +57,7 @@ internal sealed partial class BrowseAssetsPage : ProGetSimplePage, IScopedByFeed
     {
         // The path is trimmed of slashes and one "/" is put after the feed name; for feed "docs"
         // and path "/a/b/" this gives "/assets/docs/a/b", and the step below adds the last slash.
-        var url = "/assets/" + Uri.EscapeDataString(feedName) + "/" + Uri.EscapeUriString(path?.Trim('/') ?? string.Empty);
+        var url = "/assets/" + Uri.EscapeDataString(feedName) + "/" + string.Join("/", (path?.Trim('/') ?? string.Empty).Split('/').Select(s => Uri.EscapeDataString(s)));
 
         // Folder URLs always end in "/" so they match group 2 of UrlRegex; a root URL would
         // otherwise end at "/assets/docs/".
