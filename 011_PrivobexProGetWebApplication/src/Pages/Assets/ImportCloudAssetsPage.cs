@@ -80,6 +80,17 @@ namespace Privobex.ProGet.WebApplication.Pages.Assets
                 return;
             }
 
+            if (!fileSystems.Any(c => c.ComponentType == this.FileSystemType))
+            {
+                this.MainContent.Add(
+                    InfoBox.Error(
+                        new P("The selected cloud storage provider is not available.")
+                    ),
+                    new ActionButtonContainer(new CloseModalButtonLink())
+                );
+                return;
+            }
+
             // FileSystemType is assumed present; the editor is built for that type and renders its
             // configurable properties.
             var editor = CloudImportEditor.GetEditor(this.FileSystemType!);

@@ -74,6 +74,15 @@ internal sealed class ImportCloudAssetsPage : ProGetSimplePage, IScopedByFeed
             return;
         }
 
+        if (!supportedFileSystems.Any(c => c.ComponentType == this.FileSystemType))
+        {
+            this.MainContent.Add(
+                InfoBox.Error(new P("The selected cloud storage provider is not available.")),
+                new ActionButtonContainer(new CloseModalButtonLink())
+            );
+            return;
+        }
+
         // FileSystemType is assumed to be present here; the editor exposes only properties without
         // HideFromImporterAttribute.
         var editor = CloudImportEditor.GetEditor(this.FileSystemType!);
