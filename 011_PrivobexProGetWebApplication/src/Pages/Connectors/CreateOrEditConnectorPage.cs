@@ -246,7 +246,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
                 HelpText = "The minimum number of minutes to wait before ProGet checks the remote server to see if the local cache needs to be updated. When set to default, this will currently be 60 minutes for the public repository and 10 minutes for any other repository."
             };
 
-            var chkOmitInvalidPackages = new AhCheckboxInput { LabelText = "Skip packages that have invalid metadata instead of displaying an error", Checked = config.OmitInvalidVersions };
+            var chkOmitInvalidPackages = new AhCheckboxInput { LabelText = "Skip packages that have invalid metadata instead of displaying an error", Checked = config.OmitInvalidPackages == true };
             
             var chkSkipHealthCheck = new AhCheckboxInput { LabelText = "Do not perform health check (not recommended).", Checked = config.SkipHealthCheck };
 
@@ -350,9 +350,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
                     cfg.AllowDockerRepositoryListing = chkAllowDockerRepositoryListing.Checked;
                     cfg.NoLibraryPrefix = chkNoLibraryPrefix.Checked;
                     // One stored flag backs three checkboxes, one each for npm, PyPI and Maven.
-                    // All three are read whether shown or not, so a checked hidden box also sets
-                    // it.
-                    cfg.ExactMatchOnly = (chkExactMatchOnly.Checked || chkPypiExactMatchOnly.Checked || chkMavenExactMatchOnly.Checked);
+                    // Only the box in the visible panel is read.
+                    cfg.ExactMatchOnly = ((npmAdvancedOptions.Visible && chkExactMatchOnly.Checked) || (pypiAdvancedOptions.Visible && chkPypiExactMatchOnly.Checked) || (mavenAdvancedOptions.Visible && chkMavenExactMatchOnly.Checked));
                     cfg.CondaMinCachePeriod = AH.ParseInt(txtCondaCachePeriod.Value);
                     cfg.SkipHealthCheck = chkSkipHealthCheck.Checked;
 
