@@ -70,6 +70,25 @@ public sealed class ConnectorsTests : IClassFixture<LicensedWebApplication>
     }
 
     [Fact]
+    public async Task EditingAMavenConnectorClearsItsExactMatchOption()
+    {
+        var name = "to-" + Guid.NewGuid().ToString("N")[..8];
+        var remote = new Uri(this.app.BaseAddress, "maven2/remote").ToString();
+        var connectorId = DB.Connectors_CreateOrUpdateConnector("Maven", name, remote, new ConnectorConfig { ExactMatchOnly = true }.ToXml()).GetValueOrDefault();
+        using var http = await this.app.SignInAsync();
+
+        // The Maven box is left unchecked, so the browser does not post it.
+        var url = $"connectors/create?ConnectorId={connectorId}&FeedType=Maven";
+        var page = await GetPageAsync(http, url);
+        await PostButtonAsync(http, url, "Save", page,
+            (InputName(page, @"maxlength=""100"""), name),
+            (InputName(page, @"maxlength=""250"""), remote),
+            (InputName(page, @"type=""number"""), "10"));
+
+        Assert.Null(ConnectorConfig.FromXml(DB.Connectors_GetConnector(connectorId).ConnectorConfiguration_Xml).ExactMatchOnly);
+    }
+
+    [Fact]
     public async Task AttachAndDetachAConnector()
     {
         var (source, _) = LicensedWebApplication.CreateFeed();

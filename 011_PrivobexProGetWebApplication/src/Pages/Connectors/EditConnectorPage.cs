@@ -207,7 +207,7 @@ internal sealed class EditConnectorPage : ProGetSimplePage, IPrivilegesValidator
         var chkOmitInvalidPackages = new AhCheckboxInput
         {
             LabelText = "Skip packages that have invalid metadata instead of displaying an error",
-            Checked = config.OmitInvalidVersions
+            Checked = config.OmitInvalidPackages == true
         };
 
         var txtDistro = new AhTextInput
@@ -264,9 +264,8 @@ internal sealed class EditConnectorPage : ProGetSimplePage, IPrivilegesValidator
                 config.Timeout = int.Parse(txtTimeout.Value);
                 config.StripSymbols = chkStripSymbolsFromConnectorPackages.Checked;
                 config.OmitInvalidVersions = chkOmitInvalidVersions.Checked;
-                // Both the Helm checkbox and the NuGet checkbox load from OmitInvalidVersions, but
-                // this one saves to OmitInvalidPackages, so what is saved here is not what the
-                // Helm checkbox shows on the next load.
+                // The Helm checkbox loads from and saves to OmitInvalidPackages, separately from
+                // the NuGet OmitInvalidVersions setting.
                 config.OmitInvalidPackages = chkOmitInvalidPackages.Checked;
                 // Only true is stored; false collapses to null, which reads back as unchecked
                 // through ?? false.
@@ -276,9 +275,8 @@ internal sealed class EditConnectorPage : ProGetSimplePage, IPrivilegesValidator
                 // restores the same state.
                 config.NoLibraryPrefix = chkNoLibraryPrefix.Checked.NullIf(true);
                 // The npm and Maven checkboxes share one ExactMatchOnly setting; only the checkbox
-                // for the current feed type is visible, so the hidden one keeps its loaded value
-                // and is folded in with OR.
-                config.ExactMatchOnly = (chkExactMatchOnly.Checked || chkMavenExactMatchOnly.Checked).NullIf(false);
+                // for the current feed type is visible, so only that one is read.
+                config.ExactMatchOnly = (this.FeedType == MavenConnectorProvider.FeedType ? chkMavenExactMatchOnly.Checked : chkExactMatchOnly.Checked).NullIf(false);
                 // An empty box parses to null, which the help text describes as the default
                 // period.
                 config.CondaMinCachePeriod = txtCondaCachePeriod.Value.ParseInt();
@@ -314,10 +312,10 @@ internal sealed class EditConnectorPage : ProGetSimplePage, IPrivilegesValidator
                     }
 
                     // associatedFeeds may include feeds the user cannot manage and so cannot see
-                    // in the picker; those are absent from the selection and get unlinked here.
+                    // in the picker; those are absent from the selection and are left linked.
                     foreach (var feed in associatedFeeds)
                     {
-                        if (!feedIds.Any(f => f == feed.Feed_Id))
+                        if (!feedIds.Any(f => f == feed.Feed_Id) && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageConnectors, feed.Feed_Id))
                             context.Feeds_DeleteFeedConnector(feed.Feed_Id, newConnectorId);
                     }
                 }
@@ -365,10 +363,10 @@ internal sealed class EditConnectorPage : ProGetSimplePage, IPrivilegesValidator
                 new Div(new Div(chkMavenExactMatchOnly)) { Visible = this.FeedType == MavenConnectorProvider.FeedType}
             )
             {
-                // Maven is absent from this list, so its exact-match checkbox is never shown even
-                // though its Div is visible for Maven.
+                // The field is shown only for feed types that have an options Div above.
                 Category = "Advanced",
                 Visible = this.FeedType == NuGetConnectorProvider.FeedType ||
+                    this.FeedType == MavenConnectorProvider.FeedType ||
                     this.FeedType == DockerConnectorProvider.FeedType ||
                     this.FeedType == NpmConnectorProvider.FeedType ||
                     this.FeedType == PyPIConnectorProvider.FeedType ||

@@ -287,8 +287,8 @@ internal sealed class EditConnectorPage : ProGetSimplePage, IPrivilegesValidator
                 config.AllowDockerRepositoryListing = chkAllowDockerRepositoryListing.Checked.NullIf(false);
                 config.NoLibraryPrefix = chkNoLibraryPrefix.Checked.NullIf(true);
                 // npm and Maven share the ExactMatchOnly setting. Only one of the two boxes is
-                // visible for a given feed type.
-                config.ExactMatchOnly = (chkExactMatchOnly.Checked || chkMavenExactMatchOnly.Checked).NullIf(false);
+                // visible for a given feed type, and only that one is read.
+                config.ExactMatchOnly = (this.FeedType == "Maven" ? chkMavenExactMatchOnly.Checked : chkExactMatchOnly.Checked).NullIf(false);
                 // Blank input gives null, which the page labels as the default cache period.
                 config.CondaMinCachePeriod = AH.ParseInt(txtCondaCachePeriod.Value);
                 // Trimmed blanks are stored as null rather than as empty strings.
