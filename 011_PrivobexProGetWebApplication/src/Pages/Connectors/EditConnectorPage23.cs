@@ -145,9 +145,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
             {
                 // Probing the remote with a throwaway connector built from the values currently in
                 // the form lets the address check reflect whatever credentials were just entered,
-                // not the saved ones. An empty user name or password is sent as null, so a blank
-                // field means no credential at all.
-                var connector = Connector.CreateConnector(FeedTypes.ToFeedType(this.FeedType).Value, txtConnectorUrl.Value, AH.NullIf(txtUserName.Value, ""), AH.NullIf(txtPassword.PasswordValue, ""));
+                // not the saved ones. An empty user name is sent as null; a blank password field
+                // keeps the stored password, as it does on save.
+                var connector = Connector.CreateConnector(FeedTypes.ToFeedType(this.FeedType).Value, txtConnectorUrl.Value, AH.NullIf(txtUserName.Value, ""), AH.NullIf(AH.Unprotect(txtPassword.Password), ""));
                 var logger = new CreateNewFeedModalPage23.ErrorCatcherLogSink();
                 var status = await connector.GetHealthInfoAsync(logger);
 
@@ -292,11 +292,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
                             cLink.OmitInvalidPackages = chkOmitInvalidPackages.Checked;
                             cLink.AllowDockerRepositoryListing = chkAllowDockerRepositoryListing.Checked;
                             cLink.NoLibraryPrefix = chkNoLibraryPrefix.Checked;
-                            // Only the checkbox matching the feed type is shown, but all three
-                            // feed this one setting. A hidden PyPI box starts checked when the
-                            // stored value is unset, so a new non-PyPI connector could still save
-                            // with exact-match on.
-                            cLink.ExactMatchOnly = chkExactMatchOnly.Checked || chkPypiExactMatchOnly.Checked || chkMavenExactMatchOnly.Checked;
+                            // Only the checkbox matching the feed type is shown, and only that
+                            // one feeds this setting.
+                            cLink.ExactMatchOnly = this.FeedType == "PyPI" ? chkPypiExactMatchOnly.Checked : this.FeedType == "Maven" ? chkMavenExactMatchOnly.Checked : chkExactMatchOnly.Checked;
                             // A blank cache period gives no value, which the help text describes
                             // as "default".
                             cLink.CondaMinCachePeriod = AH.ParseInt(txtCondaCachePeriod.Value);
