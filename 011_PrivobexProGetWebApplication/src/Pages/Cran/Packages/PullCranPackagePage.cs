@@ -89,11 +89,16 @@ namespace Privobex.ProGet.WebApplication.Pages.Cran.Packages
                             // builds.
                             var pkg = await feed.GetPackageAsync(txtPackageName.Value, txtPackageVersion.Value, "src/contrib", "tar.gz");
                             // An unknown name or version gives a null package. Nothing is pulled,
-                            // but the modal still closes as if the pull succeeded.
-                            if (pkg is not null)
+                            // and the modal stays open with an error message.
+                            if (pkg is null)
                             {
-                                await feed.PullPackageAsync(pkg, this.Context.CancellationToken);
+                                ctlInfo.Controls.Clear();
+                                ctlInfo.Controls.Add(new P("The package name or version was not found in the feed's upstream."));
+                                ctlInfo.Visible = true;
+                                return;
                             }
+
+                            await feed.PullPackageAsync(pkg, this.Context.CancellationToken);
 
                             this.CloseModalWindow(updateParent: true);
                         }
