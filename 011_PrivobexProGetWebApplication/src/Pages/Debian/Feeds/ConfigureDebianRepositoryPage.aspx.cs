@@ -170,10 +170,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Debian.Feeds
                     ));
                 }
 
-                // Only the signing-key table and its actions are added to the page. tblTrustedKeys
-                // is built above but not added here.
+                // Both key tables and the signing-key actions are added to the page.
                 AhControls.Add(
                     this.MainContent,
+                    new H2("Trusted Keys"),
+                    tblTrustedKeys,
                     new H2("Signing Keys"),
                     tblSigningKeys,
                     new ActionButtonContainer(
