@@ -82,7 +82,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Environments
             {
                 // Environments typed in but not yet known are created first, so the name-to-id
                 // join below can find their ids.
-                foreach (var newEnv in txtEnvironments.SelectedTags.Except(txtEnvironments.Tags))
+                foreach (var newEnv in txtEnvironments.SelectedTags.Except(txtEnvironments.Tags, StringComparer.OrdinalIgnoreCase))
                     StoredProcs.Environments_CreateOrUpdateEnvironment(null, newEnv).Execute();
 
                 int serverId;
