@@ -60,9 +60,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Projects.DeployablePackage
 
 
             var btn = new PostBackButtonLink { InnerText = "Add" };
-            btn.Click += (s, e) => this.RedirectAndCompleteRequest(
-                EditDeploymentStepPage.BuildUrl(this.FeedId, this.ProjectId, this.PackageName, this.DeploymentStepType, int.Parse(ddlScript.SelectedValue))
-            );
+            btn.Click += (s, e) =>
+            {
+                if (string.IsNullOrEmpty(ddlScript.SelectedValue))
+                    return;
+                this.RedirectAndCompleteRequest(
+                    EditDeploymentStepPage.BuildUrl(this.FeedId, this.ProjectId, this.PackageName, this.DeploymentStepType, int.Parse(ddlScript.SelectedValue))
+                );
+            };
 
             this.MainContent.Add(
                 new SlimFormField(
