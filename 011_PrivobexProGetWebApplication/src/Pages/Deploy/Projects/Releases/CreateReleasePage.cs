@@ -43,8 +43,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Projects.Releases
 
             var btnSave = new PostBackButtonLink { InnerText = "Save" };
             btnSave.Click += (s, e) => {
-                // The typed text is stored as entered; the textbox checks only that it is present
-                // and at most 50 characters.
+                // The typed text is stored as entered once it parses as a semantic version; the textbox
+                // checks only that it is present and at most 50 characters.
+                new SemanticVersion(txtNumber.Text);
                 StoredProcs.Releases_CreateOrUpdateRelease(this.ProjectId, txtNumber.Text, null).Execute();
                 // After saving, the modal closes onto the new release's details page.
                 this.CloseModalWindow(DetailsPageBase.BuildUrl(project.Feed_Name, project.Project_Name, txtNumber.Text));
