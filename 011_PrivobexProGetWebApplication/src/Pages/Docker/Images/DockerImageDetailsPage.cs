@@ -81,7 +81,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Images
                         try
                         {
                             manifest = await connector.GetManifestAsync(repoName, this.ImageDigest);
-                            break;
+                            if (manifest != null)
+                                break;
                         }
                         catch (DockerException ex)
                         {
