@@ -221,7 +221,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker
                 using (var feed = DockerFeed.GetDockerFeed(this.page.FeedId))
                 {
                     var resultSet = await feed.GetRepositoriesAsync(this.page.Search);
-                    var repos = resultSet.Results;
+                    var repos = resultSet.Results.Take(this.page.Count > 0 ? this.page.Count : int.MaxValue);
                     var errors = resultSet.Errors;
 
                     // Errors from connectors are listed, but the repositories that did load are
