@@ -27,10 +27,18 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories
 
         protected override void CreateChildControls()
         {
-            // If the repository is missing or the user lacks ManageFeed, the modal closes and
-            // shows no delete button.
+            // If the repository is missing, a notice and a close button are shown; if the user
+            // lacks ManageFeed, the modal closes. Neither case shows a delete button.
             var repository = DB.DockerImages_GetRepository(this.RepositoryId);
-            if (repository is null || !UserContext.Current.CanPerformTask(PrivilegeName.ManageFeed, repository.Feed_Id))
+            if (repository is null)
+            {
+                this.MainContent.Add(
+                    InfoBox.Warning(new P("The repository was not found.")),
+                    new ActionButtonContainer(new CloseModalButtonLink())
+                );
+                return;
+            }
+            if (!UserContext.Current.CanPerformTask(PrivilegeName.ManageFeed, repository.Feed_Id))
             {
                 this.CloseModalWindow(ListRepositoriesPage.BuildUrl(repository.Feed_Id));
                 return;
