@@ -13,12 +13,12 @@ using Privobex.Web.Handlers;
 
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories
 {
-    internal sealed class DockerPageHandler : Handler
+    internal sealed partial class DockerPageHandler : Handler
     {
         /// <summary>
         /// Writes a fixed status and plain-text message given at construction.
         /// </summary>
-        private sealed class SimpleErrorHandler : IHttpHandler, IHttpAsyncHandler
+        private sealed partial class SimpleErrorHandler : IHttpHandler, IHttpAsyncHandler
         {
             private int StatusCode { get; }
             private string Message { get; }
