@@ -92,9 +92,9 @@ internal sealed class ListImageUsagePage : DockerRepositoryPageBase
 
         var table = new StyledTable(new StyledTableHeaderRow("Recent Downloads", "Tag", "User"));
 
-        // Only the first ten records as returned are kept, and only then sorted by date, so this
-        // shows the newest of those ten rather than the ten newest overall.
-        foreach (var item in downloads.Take(10).OrderByDescending(d => d.Download_Date))
+        // Records are sorted by date first and then the first ten are kept, so this shows the ten
+        // newest overall.
+        foreach (var item in downloads.OrderByDescending(d => d.Download_Date).Take(10))
         {
             if (LicensingInformation.IsFreeEditionOrInvalid)
             {

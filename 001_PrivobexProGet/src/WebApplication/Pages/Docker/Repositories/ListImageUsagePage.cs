@@ -93,9 +93,9 @@ internal sealed class ListImageUsagePage : DockerRepositoryPageBase
         {
             var table = new StyledTable(new StyledTableHeaderRow("Recent Downloads", "Tag", "User"));
 
-            // Take(10) runs before the sort, so the table shows the first ten rows in the order
-            // the query returned them, then reorders only those ten newest first.
-            foreach (var download in downloads.Take(10).OrderByDescending(d => d.Download_Date))
+            // The rows are sorted newest first before Take(10), so the table shows the ten newest
+            // downloads.
+            foreach (var download in downloads.OrderByDescending(d => d.Download_Date).Take(10))
             {
                 if (LicensingInformation.IsFreeEditionOrInvalid && (!download.IP_Address.StartsWith("127.0.0.") || download.IP_Address == "127.0.0.1"))
                 {
