@@ -38,7 +38,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories
                 new AhTableHeaderCell("Digest") { OrderByKey = "Image_Digest" },
                 new AhTableHeaderCell("Tag") { OrderByKey = "Tag_Name" },
                 new AhTableHeaderCell("Published") { OrderByKey = "Published_Date" },
-                new AhTableHeaderCell("Vulnerabilities") { Visible = this.Feed.FeedConfig.VulnerabilitiesEnabled },
+                new AhTableHeaderCell("Vulnerabilities") { Visible = this.Feed.SupportsVulnerabilities && this.Feed.FeedConfig.VulnerabilitiesEnabled && this.Feed.FeedConfig.EnableLayerScanning },
                 new AhTableHeaderCell("# Downloads") { OrderByKey = "Download_Count" }
             );
 
@@ -118,7 +118,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories
                     {
                         // The column is hidden unless the feed supports vulnerabilities and both
                         // vulnerability reporting and layer scanning are enabled; the header cell
-                        // only checks VulnerabilitiesEnabled, so a hidden cell keeps the row
+                        // checks the same conditions, so a hidden cell keeps the row
                         // aligned with that header.
                         if (!this.Feed.SupportsVulnerabilities || !this.Feed.FeedConfig.VulnerabilitiesEnabled || !this.Feed.FeedConfig.EnableLayerScanning)
                         {
