@@ -37,7 +37,7 @@ internal sealed class DeleteTagsPage : ProGetSimplePage, IPrivilegesValidator
 
         // Missing, non-local, or unauthorized repositories close the modal instead of showing an
         // error, so a stale link never renders the form.
-        if (repo == null || !repo.IsLocal || !UserContext.Current.CanPerformTask((ProGetSecuredTask.Create, repo.Feed_Id)))
+        if (repo == null || !repo.IsLocal || !UserContext.Current.CanPerformTask((ProGetSecuredTask.Delete, repo.Feed_Id)))
         {
             this.CloseModalWindow(true);
             return;
