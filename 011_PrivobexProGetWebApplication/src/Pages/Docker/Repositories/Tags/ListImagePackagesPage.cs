@@ -99,7 +99,7 @@ internal sealed class ListImagePackagesPage : DockerTagPageBase
                 title = "Unassessed";
                 tooltip = "This package has unassessed security vulnerabilities.";
             }
-            else if (vulnPackages.All(l => l.Vulnerabilities.Any(v => v.Severity_Code == "N")))
+            else if (vulnPackages.All(l => l.Vulnerabilities.All(v => v.Severity_Code == "N")))
             {
                 type = InfoBlockType.Promotion;
                 title = "Assessed";
