@@ -260,9 +260,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Docker
             var image = await db.DockerImages_GetImageByIdAsync(dockerImageId);
             if (image is not null)
             {
-                // This checks CreateFeed, which is a different privilege from the one the delete
+                // This checks AddPackage, which is a different privilege from the one the delete
                 // action checks.
-                WebUserContext.ValidatePrivileges(Security.PrivilegeName.CreateFeed, image.Feed_Id);
+                WebUserContext.ValidatePrivileges(Security.PrivilegeName.AddPackage, image.Feed_Id);
                 await db.DockerImages_PullCachedAsync(dockerImageId);
                 db.CommitTransaction();
             }
