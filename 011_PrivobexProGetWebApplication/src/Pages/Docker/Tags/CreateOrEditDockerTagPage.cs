@@ -189,10 +189,10 @@ internal sealed class CreateOrEditDockerTagPage : ProGetSimplePageBase, IScopedB
 
     void IPrivilegesValidator.ValidatePrivileges()
     {
-        // Creating a tag needs ManageContainers, while moving an existing one needs only
-        // DeployContainers.
+        // Creating a tag needs ManageContainers, while moving an existing one needs
+        // OverwriteImages, the right the tag list asks for before it offers editing.
         WebUserContext.ValidatePrivileges(
-            string.IsNullOrEmpty(this.Tag) ? ProGetSecuredTask.ManageContainers : ProGetSecuredTask.DeployContainers,
+            string.IsNullOrEmpty(this.Tag) ? ProGetSecuredTask.ManageContainers : ProGetSecuredTask.OverwriteImages,
             this.FeedId
         );
     }
