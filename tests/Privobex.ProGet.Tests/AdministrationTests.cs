@@ -74,12 +74,17 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
         var http = await app.SignInAsync();
         var id = await DeleteFeedExecutionAsync(http);
         await ConnectorsTests.RunExecutionAsync(id);
+        // A warning in a scope under the root, whose entries are then shown once.
+        var root = (await DB.Context.Default.Executions_GetExecutionLogScopesAsync(id)).Where(s => s.Parent_Scope_Sequence == null).Min(s => s.Scope_Sequence);
+        var child = await DB.Executions_CreateLogScopeAsync(id, "child"u8.ToArray(), root, DateTime.UtcNow);
+        await DB.Executions_AddLogEntryAsync(id, child, (int)MessageLevel.Warning, "look here"u8.ToArray(), DateTime.UtcNow);
 
         Assert.Contains("/executions/execution-details?ExecutionId=" + id, await ServiceTests.GetPageAsync(http, "executions"));
         var details = await ServiceTests.GetPageAsync(http, "executions/execution-details?ExecutionId=" + id);
         Assert.Contains("data-bind=\"text: execution.status\"", details);
         Assert.Contains("\"status\":\"Normal\"", details);
         Assert.Contains("\"text\":\"Deleting feed ", details);
+        Assert.Single(Regex.Matches(details, "\"text\":\"Deleting feed "));
     }
 
     [Fact]

@@ -122,20 +122,22 @@ namespace Privobex.ProGet.WebApplication.Pages.Executions
                     .Where(e => e.Scope_Sequence != rootScope.Scope_Sequence)
                 );
 
+                forcedExpandedScopes.Add(rootScope.Scope_Sequence);
+
                 // For every scope whose highest level is Warning or above, each ancestor up to the
                 // root gets its full entry list loaded and is marked for expansion, so the warning
                 // can be reached in the initial tree without extra requests.
                 foreach (var scope in allScopes.Where(s => s.HighestLogEntry_Level >= (int)MessageLevel.Warning))
                 {
                     int? currentId = scope.Parent_Scope_Sequence;
-                    while (currentId != null)
+                    while (currentId != null && forcedExpandedScopes.Add(currentId.Value))
                     {
                         var parent = allScopes.First(s => s.Scope_Sequence == currentId);
+                        logEntries.RemoveAll(e => e.Scope_Sequence == currentId);
                         logEntries.AddRange(await db.Executions_GetLogEntriesAsync(this.ExecutionId, currentId, logLevel: null, excludeDebug: true));
-                        forcedExpandedScopes.Add(currentId.Value);
 
-                        // The walk stops at a scope whose Parent_Scope_Sequence is null, which is
-                        // the root.
+                        // The walk stops at a scope whose Parent_Scope_Sequence is null, or at a
+                        // scope that is already loaded (such as the root).
                         currentId = parent.Parent_Scope_Sequence;
                     }
                 }
