@@ -17,6 +17,7 @@ using Privobex.ProGet.Executions;
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Pages.Administration;
 using Privobex.ProGet.WebApplication.Pages.Feeds;
+using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.ProGet.WebApplication;
 
@@ -99,6 +100,8 @@ internal sealed class ExecutionInProgressPage : ExecutionPageBase
     internal static async Task CancelExecution(AhHttpContext context)
     {
         var executionId = int.Parse(context.Request.QueryString["executionId"]);
+        var feedId = (await DB.Executions_GetExecutionAsync(executionId))?.Feed_Id;
+        WebUserContext.ValidatePrivileges(feedId is not null ? ProGetSecuredTask.DeployPackage_UserFeed : ProGetSecuredTask.ViewAdministration, feedId);
         await DB.Executions_CancelExecutionAsync(executionId);
         context.Response.Redirect(ExecutionInProgressPage.BuildUrl(executionId));
     }
