@@ -538,11 +538,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds
                                         db.Feeds_SetFeedGroup(promoteCreateFeedId, groupId);
 
                                     // This is set after the second feed's config has already been
-                                    // serialized, so only the in-memory config carries
-                                    // PromoteToFeedId; the approved feed's stored config is
-                                    // written without it and the first feed's stored config is
-                                    // already written.
+                                    // serialized, so the approved feed's stored config is written
+                                    // without it; the first feed's stored config is rewritten with
+                                    // it below.
                                     config.PromoteToFeedId = promoteCreateFeedId;
+                                    db.Feeds_SetFeedProperty(createFeedId, configXml: Persistence.SerializeToPersistedObjectXml(config));
                                 }
 
                                 var (defaultUrl, defaultName) = Connector.GetConnectorDefaults(feedInfo.Type);
