@@ -365,7 +365,7 @@ internal sealed class ImportPackagesForTheNewPage : ProGetSimplePage, IScopedByF
                         // filter keeps those whose concrete type this feed type supports.
                         var existingCredentials = Data.DB.Credentials_GetCredentials()
                             .Where(c => Persistence.IsTypeOrSubclass<SecureCredentials>(c.Configuration_Xml))
-                            .Select(c => (c.Credential_Id, c.Credential_Name, Credential: (FeedImportService)Persistence.DeserializeFromPersistedObjectXml(c.Configuration_Xml)))
+                            .Select(c => (c.Credential_Id, c.Credential_Name, Credential: (Persistence.DeserializeFromPersistedObjectXml(c.Configuration_Xml) as FeedImportService)!))
                             .Where(c => c.Credential != null && supportedCredentialTypes.Contains(c.Credential.GetType()))
                             .ToList();
                         AhControls.Add(
@@ -430,7 +430,7 @@ internal sealed class ImportPackagesForTheNewPage : ProGetSimplePage, IScopedByF
                         // agree on which credentials count as usable for this feed type.
                         var existingCredentials = Data.DB.Credentials_GetCredentials()
                             .Where(c => Persistence.IsTypeOrSubclass<SecureCredentials>(c.Configuration_Xml))
-                            .Select(c => (c.Credential_Id, c.Credential_Name, Credential: (FeedImportService)Persistence.DeserializeFromPersistedObjectXml(c.Configuration_Xml)))
+                            .Select(c => (c.Credential_Id, c.Credential_Name, Credential: (Persistence.DeserializeFromPersistedObjectXml(c.Configuration_Xml) as FeedImportService)!))
                             .Where(c => c.Credential != null && supportedCredentialTypes.Contains(c.Credential.GetType()))
                             .ToList();
                         // With no matching saved credentials, the list would be empty, so the user
