@@ -25,6 +25,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
         protected override void CreateChildControls()
         {
             var txtDaysToRetain = new AhTextInput { Type = Privobex.Web.ValidationType.Integer, Placeholder = "always retain" };
+            using (var existingFeed = Privobex.ProGet.Feeds.Feed.GetFeed(this.FeedId))
+                txtDaysToRetain.Value = existingFeed.FeedConfig.DeletionRecordRetentionPeriod?.ToString();
             
             this.MainContent.Add(
                 new SlimFormField("Retention period (days):", txtDaysToRetain) { HelpText = "Deletion records will be retained for this many days. If no period is specified, records will be retained indefinitely."},
@@ -35,7 +37,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                         {
                             // Any text that cannot be parsed, including an empty box, is stored as
                             // no period, which means records are kept indefinitely. The box starts
-                            // empty, so saving without typing clears any existing period.
+                            // with the stored period, so saving without typing keeps it.
                             feed.FeedConfig.DeletionRecordRetentionPeriod = AH.ParseInt(txtDaysToRetain.Value);
                             // The whole feed configuration is serialized and written back, so
                             // other settings loaded with the feed are stored along with the new
