@@ -94,7 +94,7 @@ internal class ManageFeedScanningAndBlockingPage : ManageFeedPageBase
             var combinedRules = from id in feedLicenseRules.Concat(allLicenseRules)
                 group id by id.License_External_Id
                 into combinedIds
-                let sortedIds = combinedIds.OrderBy(id => id.Feed_Id.HasValue).ThenBy(id => id.Allow_Indicator)
+                let sortedIds = combinedIds.OrderByDescending(id => id.Feed_Id.HasValue).ThenBy(id => id.Allow_Indicator)
                 select (rule: sortedIds.First(), sortedIds)
                 into a
                 orderby a.rule.License_External_Id
