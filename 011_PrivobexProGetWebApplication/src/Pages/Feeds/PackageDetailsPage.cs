@@ -437,7 +437,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds
             }
             Privobex.NuGet.SemanticVersion currentParsedVersion = new Privobex.NuGet.SemanticVersion(packageVersion);
             Privobex.NuGet.Packages.PackageQueryOptions queryOptions = new Privobex.NuGet.Packages.PackageQueryOptions();
-            queryOptions.Filter = string.Format("(Id eq '{0}') and IsLatestVersion", EscapeFilterValue(packageId));
+            queryOptions.Filter = string.Format("(Id eq '{0}') and IsAbsoluteLatestVersion", EscapeFilterValue(packageId));
             // Only versions strictly greater than the one being viewed count. Sorting descending
             // makes the first element the highest.
             var newerVersions = from p in feedPackageContext.Query(queryOptions)
