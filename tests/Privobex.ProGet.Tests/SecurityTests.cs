@@ -243,6 +243,11 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
         Assert.Equal("False", DB.Configuration_GetValue("Web.UsernamePasswordAuthenticationEnabled").Value_Text);
         using (var browser = app.CreateClient())
             Assert.StartsWith("http://idp.invalid/sso", (await browser.PostAsync("log-in", LicensedWebApplication.PageForm("proget-login-button", "click", ("proget-login-user", "Admin"), ("proget-login-password", "Admin")))).Headers.Location?.OriginalString);
+        // Without an SSO endpoint the log-in page stays and says why SAML cannot start.
+        ProGetConfig.Saml.SSOEndpoint = "";
+        using (var browser = app.CreateClient())
+            Assert.Contains("There was an error generating", await GetPageAsync(browser, "log-in"));
+        ProGetConfig.Saml.SSOEndpoint = "http://idp.invalid/sso";
         await PostButtonAsync(admin, "administration/security/toggle-username-password-authentication", null, "Enable");
         Assert.Equal("True", DB.Configuration_GetValue("Web.UsernamePasswordAuthenticationEnabled").Value_Text);
         using var again = await app.SignInAsync();

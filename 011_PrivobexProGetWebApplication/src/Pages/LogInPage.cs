@@ -83,9 +83,12 @@ internal sealed class LogInPage : ProGetSimplePage, IPrivilegesValidator
                 {
                     // With SAML as the only licensed method, the page renders nothing and goes
                     // straight to the identity provider. If URL generation failed, url is null
-                    // here.
-                    this.Context.Response.Redirect(this.samlUrl.Value.url);
-                    return;
+                    // here and the page renders so the SAML error can be shown.
+                    if (!string.IsNullOrEmpty(this.samlUrl.Value.url))
+                    {
+                        this.Context.Response.Redirect(this.samlUrl.Value.url);
+                        return;
+                    }
                 }
             }
             else
