@@ -51,7 +51,18 @@ internal sealed class PullMavenArtifactStatusPage : ProGetSimplePage
         AhHttpContext.Current.Cache.Add(taskId, status, DateTime.UtcNow.AddHours(1));
         // Not awaited, so the caller returns before any download; every outcome, including
         // failure, has to be recorded on the status object rather than thrown.
-        _ = Task.Run(() => PullArtifactAsync(status));
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await PullArtifactAsync(status).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                status.ErrorMessage = ex.Message;
+                status.OverallStatus = InfoBlockType.Error;
+            }
+        });
 
         return taskId;
     }
@@ -110,8 +121,8 @@ internal sealed class PullMavenArtifactStatusPage : ProGetSimplePage
     }
 
     /// <summary>
-    /// Runs detached from any request; it reports only through the shared status object and never
-    /// throws to a caller.
+    /// Runs detached from any request; it reports only through the shared status object, and any
+    /// exception it throws is recorded there by BeginPull.
     /// </summary>
     private static async Task PullArtifactAsync(PullArtifactStatus status)
     {
