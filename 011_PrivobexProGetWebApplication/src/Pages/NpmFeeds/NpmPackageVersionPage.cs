@@ -31,7 +31,7 @@ namespace Privobex.ProGet.WebApplication.Pages.NpmFeeds
         /// </summary>
         public static string BuildUrl(string feedName, string packageName, string packageVersion)
         {
-            return "/npm-feeds/" + Uri.EscapeUriString(feedName) + "/" + Uri.EscapeUriString(packageName) + "/" + Uri.EscapeUriString(packageVersion);
+            return "/npm-feeds/" + Uri.EscapeDataString(feedName) + "/" + Uri.EscapeDataString(packageName) + "/" + Uri.EscapeDataString(packageVersion);
         }
 
         protected override void CreateChildControls()
