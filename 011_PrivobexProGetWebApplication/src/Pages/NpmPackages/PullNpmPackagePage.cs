@@ -90,6 +90,7 @@ namespace Privobex.ProGet.WebApplication.Pages.NpmPackages
             });
 
             this.MainContent.Add(
+                ctlError,
                 new SlimFormField("Feed:", feed.FeedName),
                 new SlimFormField("Remote registry:", txtRegistry),
                 new SlimFormField("Package name:", txtPackageName),
