@@ -387,7 +387,7 @@ namespace Privobex.ProGet.WebApplication.Pages.NuGet.Packages.Details
                 throw new System.Security.SecurityException();
 
             var currentParsedVersion = new SemanticVersion(packageVersion);
-            var filter = string.Format("IsLatestVersion", packageId);
+            var filter = string.Format("IsAbsoluteLatestVersion", packageId);
             var pkg = packageContext.FindPackagesById(
                 new Privobex.NuGet.Packages.PackageQueryOptions
                 {
