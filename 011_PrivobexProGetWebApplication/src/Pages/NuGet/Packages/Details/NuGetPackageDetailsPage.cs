@@ -72,11 +72,19 @@ namespace Privobex.ProGet.WebApplication.Pages.NuGet.Packages.Details
                 new P(this.Package.Description),
                 new InstallationInfo { Package = this.Package, Feed = this.Feed },
                 new H2("Project URL") { Visible = !string.IsNullOrEmpty(this.Package.ProjectUrl) },
-                new P(new A(this.Package.ProjectUrl ?? "") { Href = this.Package.ProjectUrl, Target = "_blank" }) { Visible = !string.IsNullOrEmpty(this.Package.ProjectUrl) },
+                new P(new A(this.Package.ProjectUrl ?? "") { Href = GetWebUrlOrNull(this.Package.ProjectUrl), Target = "_blank" }) { Visible = !string.IsNullOrEmpty(this.Package.ProjectUrl) },
                 new ReleaseNotes { Package = this.Package },
                 new Dependencies { Package = this.Package, FeedName = this.FeedName },
                 new OtherVersions(this.Package, this.FeedName)
             );
+        }
+
+        private static string GetWebUrlOrNull(string url)
+        {
+            Uri uri;
+            if (Uri.TryCreate(url, UriKind.Absolute, out uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+                return url;
+            return null;
         }
 
         /// <summary>
