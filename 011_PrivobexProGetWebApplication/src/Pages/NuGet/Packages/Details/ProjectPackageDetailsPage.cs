@@ -23,9 +23,11 @@ namespace Privobex.ProGet.WebApplication.Pages.NuGet.Packages.Details
     {
         protected override void CreateChildControls()
         {
-            // Subclass content is added after the base call even when the package was not found,
+            // Subclass content is added after the base call only when the package was found,
             // so the lookups below assume a found package.
             base.CreateChildControls();
+            if (this.Package == null)
+                return;
 
             var project = StoredProcs.Projects_GetProject(null, this.FeedName, this.PackageId).Execute();
 
