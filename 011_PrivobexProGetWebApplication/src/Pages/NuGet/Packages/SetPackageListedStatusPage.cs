@@ -68,11 +68,15 @@ internal sealed class SetPackageListedStatusPage : ProGetSimplePageBase, IScoped
                             .Select(p => p.Version_Text)
                             .ToList();
 
+                        // With all versions unlisted there is no latest version, so both maximums
+                        // are null; with all listed they come from every non-cached version.
+                        var allListed = this.Listed ? packageVersions.Select(v => NuGetVersion.Parse(v)).ToList() : new List<NuGetVersion>();
+                        var allMax = allListed.DefaultIfEmpty().Max();
+                        var allMaxTrue = allListed.Where(v => !v.IsPrerelease).DefaultIfEmpty().Max();
+
                         foreach (var version in packageVersions)
                         {
-                            // With all versions changed there is no single latest version to find,
-                            // so both maximums are passed as null.
-                            db.NuGetPackagesV2_SetListed(feedId: nugetFeed.FeedId, packageName: this.PackageId, packageVersion: version, listed: this.Listed, maxAll: null, maxTrue: null);
+                            db.NuGetPackagesV2_SetListed(feedId: nugetFeed.FeedId, packageName: this.PackageId, packageVersion: version, listed: this.Listed, maxAll: allMax?.UniquePart, maxTrue: allMaxTrue?.UniquePart);
                         }
                     }
                     else
