@@ -181,6 +181,20 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         }
     }
 
+    [Fact]
+    public async Task PurlLinkFindsTheArtifactInAFeedAfterALegacyOne()
+    {
+        // The legacy feed's name sorts first among the Maven feeds.
+        Feeds.Feed.CreateNewFeed("maven-a-legacy", "Maven", new Feeds.FeedConfig());
+        await CreateFeedAsync(app, "maven-purl", "maven");
+        using var mvn = BasicClient(app);
+        await PutAsync(mvn, "maven2/maven-purl/com/acme/widget/4.2.0/widget-4.2.0.pom", Encoding.UTF8.GetBytes(string.Format(Pom, "4.2.0")));
+        using var http = await app.SignInAsync();
+
+        var found = await http.GetAsync("packages/from-purl?PUrl=" + Uri.EscapeDataString("pkg:maven/com.acme/widget@4.2.0"));
+        Assert.Equal(HttpStatusCode.Found, found.StatusCode);
+    }
+
     /// <summary>
     /// Ticks the one checkbox of a feed property page and saves, as an administrator does.
     /// </summary>

@@ -42,10 +42,10 @@ internal sealed class BrowsePurlPage : ProGetSimplePage, IPrivilegesValidator
             foreach (var feedEntity in viewableFeeds)
             {
                 using var feed = Feed.GetFeed(feedEntity);
-                // The loop ends at the first feed that cannot be browsed, so later feeds in the
-                // list are not tried.
+                // A feed that cannot be browsed is skipped, and later feeds in the list are still
+                // tried.
                 if(feed is not IBrowsablePackageFeed cpf)
-                    break;
+                    continue;
 
                 var id = cpf.FromPUrl(purl);
                 var details = await cpf.GetPackageDetailsAsync(id);

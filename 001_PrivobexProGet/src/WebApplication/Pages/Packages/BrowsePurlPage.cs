@@ -46,10 +46,9 @@ internal sealed class BrowsePurlPage : ProGetSimplePage, IPrivilegesValidator
             foreach (var feedInfo in compatibleFeeds)
             {
                 using var feed = Feed.GetFeed(feedInfo);
-                // The loop stops at the first non-package feed, and feeds after it are not
-                // searched.
+                // A non-package feed is skipped, and feeds after it are still searched.
                 if (feed is not IPackageFeed packageFeed)
-                    break;
+                    continue;
 
                 var versionId = PackageVersionId.FromPUrl(purl);
                 var package = packageFeed.GetPackagesAsync(versionId.Name, versionId.Version, false);
