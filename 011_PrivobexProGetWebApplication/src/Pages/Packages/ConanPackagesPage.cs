@@ -32,10 +32,12 @@ internal sealed class ConanPackagesPage : PackagePageBase
     protected override async Task AddContentControlsAsync(ContentContainer content)
     {
         // Recipe entries have no "pid" qualifier; of those matching the requested revision, the
-        // most recently published is taken. The result is assumed non-null.
+        // most recently published is taken. When none match, no content is added.
         var revision = this.Package.StandardCanonicalPackages
             .Where(p => string.IsNullOrEmpty(p.PUrl.Qualifier["pid"]) && (this.Revision == null || p.PUrl.Qualifier["rrev"] == this.Revision))
-            .MaxBy(p => p.Published)!;
+            .MaxBy(p => p.Published);
+        if (revision == null)
+            return;
 
         var conanPackageId = new ConanPackageId(revision.PUrl);
         this.Title = $"{conanPackageId} Packages";
