@@ -25,6 +25,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages.Details
         protected override void CreateChildControls()
         {
             base.CreateChildControls();
+            if (this.Package == null)
+                return;
 
             // The delete button appears only for local packages and only for users allowed to
             // delete on this feed; for a cached package it reads as removing from the cache.
