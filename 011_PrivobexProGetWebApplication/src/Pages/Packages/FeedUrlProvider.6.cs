@@ -177,9 +177,9 @@ See our {FeedDocsExtensions.DocsUrl(feed)}  documentation for more information.
                     yield return new ModalHyperLink(SetPackageStatusPage.BuildUrl(package), Localization.FeedUrlProvider.NuGet.SetStatus) { ID = "btnUnlistPackage" };
 
                 var canPull = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedConnectors_Connect, package.Feed.FeedId);
-                // On NuGet the pull link is offered when the package is local or not cached, which
-                // is a different condition from the npm factory.
-                if (WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage_CreatePackage, package.Feed.FeedId) && (package.IsLocal || !package.IsCached))
+                // On NuGet the pull link is offered when the package is not local or is cached,
+                // the same condition as the npm factory.
+                if (WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedManage_CreatePackage, package.Feed.FeedId) && (!package.IsLocal || package.IsCached))
                     yield return new ModalHyperLink(PullPackagePage.BuildUrl(package), Localization.FeedUrlProvider.NuGet.PullToProGet) { ID = "btnPullToProGet" };
 
                 if (canPull && package.IsLocal && !package.IsCached)
