@@ -78,13 +78,16 @@ internal static partial class FeedUrlProvider
 
             // Delete uses the same normalized version string as the download path, so both address
             // the same package file.
-            yield return new ModalHyperLink(
-                DeleteDebianPackagePage.BuildUrl(package.Feed.FeedId, package.Component, package.RawName, package.Version.ToNormalizedUniqueString(), package.Architecture, null),
-                Localization.FeedUrlProvider.Debian.DeletePackage
-            )
+            if (WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.Feeds_DeletePackage, package.Feed.FeedId))
             {
-                ID = "btnDelete"
-            };
+                yield return new ModalHyperLink(
+                    DeleteDebianPackagePage.BuildUrl(package.Feed.FeedId, package.Component, package.RawName, package.Version.ToNormalizedUniqueString(), package.Architecture, null),
+                    Localization.FeedUrlProvider.Debian.DeletePackage
+                )
+                {
+                    ID = "btnDelete"
+                };
+            }
 
             // Only local packages get a status link, and only when the user may manage statuses on
             // this feed.

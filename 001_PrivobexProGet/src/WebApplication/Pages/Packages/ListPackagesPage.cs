@@ -372,7 +372,7 @@ internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
                             description.Controls.Add(
                                 new Ul(
                                     new Li(package.Version),
-                                    new Li(new A(DeleteDebianPackagePage.BuildUrl(feed.FeedId, package.Component, package.Name, package.Version, package.Architecture, null), "delete").ToModalLink(true))
+                                    new Li(new A(DeleteDebianPackagePage.BuildUrl(feed.FeedId, package.Component, package.Name, package.Version, package.Architecture, null), "delete").ToModalLink(true)) { Visible = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedDelete, feed.FeedId) }
                                 )
                             );
                         }
