@@ -100,7 +100,7 @@ internal sealed class ListLocalPackagesPage : ProGetSimplePage, IPrivilegesValid
                         order_by: input.sortColumn,
                         order_dir: input.descending,
                         from_rnum: input.skip,
-                        to_rnum: input.take
+                        to_rnum: input.skip + input.take
                     ))
                     {
                         var n = new AhTableCell(new PackageLink(p));
