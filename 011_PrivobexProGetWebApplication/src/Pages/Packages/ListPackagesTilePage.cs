@@ -54,9 +54,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
 
         protected override async Task CreateChildControlsAsync()
         {
-            // The feed is disposed when this method returns, yet the package list renders it later
+            // The feed stays open when this method returns, since the package list renders it later
             // through AJAX from the same Feed property.
-            using var feed = this.Feed;
+            var feed = this.Feed;
 
             if (feed == null)
                 throw new HttpException(404, "Feed not found.");
