@@ -204,8 +204,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                 }
 
                 object detail;
-                // With a URL, the whole detail text becomes a link opened in a new window.
-                if (!string.IsNullOrEmpty(deploy.Url_Text))
+                // With an http or https URL, the whole detail text becomes a link opened in a new window.
+                if (Uri.TryCreate(deploy.Url_Text, UriKind.Absolute, out var deployUri) && (deployUri.Scheme == Uri.UriSchemeHttp || deployUri.Scheme == Uri.UriSchemeHttps))
                     detail = new SimpleHtml.A(builder) { Href = deploy.Url_Text, Target = "_blank" };
                 else
                     detail = builder;
