@@ -105,9 +105,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                     if (version == null)
                         throw new HttpException(404, this.PackageName + " " + this.PackageVersion + " not found.");
 
-                    // Redirect does not stop this method, so the details lookup below still runs
-                    // with the "latest-stable" id.
+                    // Redirect does not stop this method, so it returns straight after.
                     base.Context.Response.Redirect(BuildPackageUrl<PackageOverviewPage>(this.Feed.FeedId, new BrowsablePackageId(this.PackageGroup, this.PackageName, version.Version)));
+                    return;
                 }
 
                 BrowsablePackageInfo browseResult = null;
@@ -128,8 +128,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                 {
                     if (!string.IsNullOrWhiteSpace(this.PackageVersion))
                     {
-                        // The old name is appended to the group without a '/' between them.
-                        this.PackageGroup += this.PackageName;
+                        // The old name is appended to the group with a '/' between them.
+                        this.PackageGroup = string.IsNullOrEmpty(this.PackageGroup) ? this.PackageName : this.PackageGroup + "/" + this.PackageName;
                         this.PackageName = this.PackageVersion;
                         this.PackageVersion = null;
                     }
@@ -140,9 +140,10 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                         throw new HttpException(404, this.PackageName + " " + this.PackageVersion + " not found.");
 
                     base.Context.Response.Redirect(BuildPackageUrl<PackageOverviewPage>(this.Feed.FeedId, new BrowsablePackageId(this.PackageGroup, this.PackageName, version.Version)));
+                    return;
                 }
 
-                // Reached after a redirect as well; with no details it still throws a 404.
+                // With no details it throws a 404.
                 this.Package = browseResult ?? throw new HttpException(404, this.PackageName + " " + this.PackageVersion + " not found.");
 
                 var content = new ContentContainer(new PackageHeader(this))
