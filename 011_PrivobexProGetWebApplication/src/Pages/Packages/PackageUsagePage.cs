@@ -171,8 +171,8 @@ internal sealed partial class PackageUsagePage : PackagePageBase
             .GroupBy(r => r.Project_Name)
             .Select(
                 g => g
-                    .OrderBy(r => r.ProjectBuild_Id)
-                    .First() // projects could technically have more than one build using a package, so display just the first one
+                    .OrderByDescending(r => r.ProjectBuild_Id)
+                    .First() // projects could technically have more than one build using a package, so display just the latest one
             )
             .OrderByDescending(r => r.Project_Name);
 
