@@ -99,7 +99,10 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                     var feed = StoredProcs.Feeds_GetFeed(this.FeedId).Execute().Feeds.First();
 
                     if(StoredProcs.Packages_PullCached(this.FeedId, txtPackageId.Text, txtPackageVersion.Text, null).Execute() == Data.Domains.YN.Yes)
+                    {
                         this.CloseModalWindow();
+                        return;
+                    }
 
                     var pkgQueryOptions = $"(Id eq '{txtPackageId.Text.Replace("'", "''")}')";
                     if (!string.IsNullOrWhiteSpace(txtPackageVersion.Text))
