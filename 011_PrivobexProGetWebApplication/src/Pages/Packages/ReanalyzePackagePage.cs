@@ -93,7 +93,7 @@ internal sealed class ReanalyzePackagePage : ProGetSimplePage, IScopedByFeed
 			package.Feed.SetLogger(this);
 			// The control passes itself as the sink, so the log lines are rendered inside the AJAX
 			// content.
-			await package.GetComplianceAnalysisAsync(skipIfUpToDate: true, this, this.Page.Context.CancellationToken);
+			await package.GetComplianceAnalysisAsync(skipIfUpToDate: false, this, this.Page.Context.CancellationToken);
 		}
 
 		void ILogSink.Log(IMessage message)
