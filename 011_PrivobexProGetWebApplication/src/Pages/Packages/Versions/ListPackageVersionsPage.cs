@@ -108,7 +108,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages.Versions
                         {
                             content.Controls.AddRange(
                                 new TitledContainer("Description"),
-                                new P(new LiteralHtml(metadata.Description.Text))
+                                new P(metadata.Description.Text)
                             );
                         }
                         else if (metadata.Description.Format == TextFormat.PlainTextPreserveWhitespace)
