@@ -83,7 +83,11 @@ internal sealed class CreateOrEditExceptionPage : EditPolicyPageBase, IScopedByF
         var chkDeprecationRule = new AhCheckboxInput("Deprecation Rule") { Checked = (exception?.Exemptions.HasFlag(PolicyRuleExemptions.DeprecationRule) ?? false) };
         var chkUnlistedRule = new AhCheckboxInput("Unlisted Rule") { Checked = (exception?.Exemptions.HasFlag(PolicyRuleExemptions.InvalidPackageDisplayRule) ?? false) };
 
-        var txtExpiry = new AhDateInput { Placeholder = "exception does not expire (optional)" };
+        var txtExpiry = new AhDateInput
+        {
+            Placeholder = "exception does not expire (optional)",
+            Value = exception?.ExpirationDate is DateTime expiry ? DateOnly.FromDateTime(expiry) : null
+        };
 
         var btnSave = new PostBackButtonLink(
             "Save",
