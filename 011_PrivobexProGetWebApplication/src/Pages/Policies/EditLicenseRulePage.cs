@@ -64,9 +64,8 @@ internal sealed class EditLicenseRulePage : EditPolicyPageBase, IScopedByFeed
             this.FeedId.HasValue
                 ? new SlimFormField("Scope:", this.Policy.Name + " [", new A(SetRuleScopePage.BuildUrl(nameof(EditLicenseRulePage), this.FeedId.Value), "change"), "]", new Div(new SimpleServerValidator(() =>
                 {
-                    // Global policies need the extra ManageGlobalPolicies task. This validator
-                    // exists only when FeedId is set, so the check runs only for feed-scoped
-                    // edits.
+                    // Global policies need the extra ManageGlobalPolicies task. The same check
+                    // also runs when no FeedId is set.
                     if (this.Policy.IsGlobal() && !UserContext.Current.CanPerformTask(ProGetSecuredTask.ManageGlobalPolicies))
                     {
                         // A missing user context or name is reported as "Anonymous" rather than
@@ -76,7 +75,15 @@ internal sealed class EditLicenseRulePage : EditPolicyPageBase, IScopedByFeed
 
                     return true;
                 }) { Solid = false })) 
-                : null,
+                : new Div(new SimpleServerValidator(() =>
+                {
+                    if (this.Policy.IsGlobal() && !UserContext.Current.CanPerformTask(ProGetSecuredTask.ManageGlobalPolicies))
+                    {
+                        return new ValidationResults(false, (UserContext.Current?.UserInfo?.Name ?? "Anonymous") + " is not permitted to update Global policies.");
+                    }
+
+                    return true;
+                }) { Solid = false }),
             new SlimFormField("Default rule:", ddlUnspecifiedLicense = new Select(
                     new Option("Do not specify rule"),
                     new Option("Compliant (unless explicitly specified as noncompliant or warn)", nameof(PolicyRule.Compliant)),
@@ -174,7 +181,7 @@ internal sealed class EditLicenseRulePage : EditPolicyPageBase, IScopedByFeed
                                     License_Id = lic.License_Id,
                                     Rule_Code = rule
                                 }
-                            );
+                            ).GetAwaiter().GetResult();
                             // Cached policies are cleared only after both writes, so the next read
                             // reflects the saved rules.
                             PolicyMan.InvalidateCache();
