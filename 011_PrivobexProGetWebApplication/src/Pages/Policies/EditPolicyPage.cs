@@ -23,10 +23,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Policies;
 internal sealed class EditPolicyPage : EditPolicyPageBase, IScopedByFeed
 {
     /// <summary>
-    /// The policy id, not a feed id, is reported as the feed scope, so scoping rests on the two
-    /// sharing a value.
+    /// The feed named by a feed policy is reported as the feed scope; global and shared policies
+    /// have no feed scope. The policy is looked up here, as the scope may be read before
+    /// InitializeAsync sets Policy.
     /// </summary>
-    int? IScopedByFeed.FeedId => this.PolicyId;
+    int? IScopedByFeed.FeedId => PolicyMan.AllPolicies.FirstOrDefault(p => p.Id == this.PolicyId) is { } policy && policy.IsFeed() ? new Data.FeedId(policy.Name).Id : null;
 
     public static string BuildUrl(int policyId) => HttpArgumentProvider.BuildUrl<EditPolicyPage>(Arg(nameof(PolicyId), policyId));
 
