@@ -57,9 +57,11 @@ namespace Privobex.ProGet.WebApplication.Pages.ProGetRepository.Feeds
         protected override void CreateChildControls()
         {
             var feed = this.feed.Value;
-            // The package is used below without a null check, so a path naming a missing version
-            // fails here rather than rendering an empty page.
+            // A path naming a missing version fails here with a not-found response rather than
+            // rendering an empty page.
             var package = feed.TryGetPackageVersion(this.package.Value.Group, this.package.Value.Name, this.package.Value.Version);
+            if (package == null)
+                throw new HttpException(404, "Package not found.");
 
             this.Title = package.Name + " " + package.Version;
 
