@@ -142,7 +142,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects
                     return;
 
                 var projectId = this.ProjectId;
-                var feedId = this.FeedId ?? Util.Int.ParseN(ddlFeed.SelectedValue) ?? deployFeeds.Select(f => f.Feed_Id).FirstOrDefault();
+                var feedId = project?.Feed_Id ?? this.FeedId ?? Util.Int.ParseN(ddlFeed.SelectedValue) ?? deployFeeds.Select(f => f.Feed_Id).FirstOrDefault();
                 var id = StoredProcs.Projects_CreateOrUpdateProject(
                     projectId,
                     feedId,
