@@ -53,8 +53,10 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects
             btnAdd.Click += (s, e) =>
             {
                 // A null step sequence tells EditStepPage to start a new step from the chosen
-                // script's parameters. int.Parse throws if the list is empty, since SelectedValue
-                // is then an empty string.
+                // script's parameters. If the list is empty, SelectedValue is an empty string and
+                // the page stays as it is, leaving the Add Script link for the user.
+                if (string.IsNullOrEmpty(ddlScript.SelectedValue))
+                    return;
                 Response.Redirect(EditStepPage.BuildUrl(this.FeedId, this.PackageName, null, int.Parse(ddlScript.SelectedValue)));
             };
 
