@@ -163,7 +163,7 @@ internal sealed class ListProjectReleasesPage : ProGetSimplePage
 
                 return options;
             },
-            SelectedValue = project?.Project_Name ?? "All",
+            SelectedValue = project?.Project_Id.ToString() ?? "",
             Width = 200,
             Style = "width: 200px;"
         };
