@@ -102,7 +102,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects.Releases
                         await DB.Projects_ResolveReleaseIssueAsync(
                             this.ProjectReleaseId,
                             this.IssueSequence,
-                            resolvedByUserName: null,
+                            resolvedByUserName: WebUserContext.UserInfo?.Name,
                             resolutionComment: $"Resolved issues (#{this.IssueSequence})" + AH.NullIf(": " + txtComment.Value, ": ")
                         );
 
