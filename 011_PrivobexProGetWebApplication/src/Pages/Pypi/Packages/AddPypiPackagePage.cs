@@ -184,7 +184,7 @@ internal sealed class UploadPypiPackagePage : ProGetSimplePage, IScopedByFeed
                     ctlFileUploadError.Visible = true;
                     // Any failure while loading the feed or adding the package is shown to the
                     // user as the exception message, and the modal stays open.
-                    error.Text = ex.Message;
+                    error.Text = System.Net.WebUtility.HtmlEncode(ex.Message);
                     return;
                 }
                 

@@ -183,7 +183,7 @@ internal sealed class UploadPypiPackagePage : ProGetSimplePage, IScopedByFeed
                     // Any failure, including a cancelled request, is shown as the exception
                     // message and keeps the modal open for another try.
                     ctlFileUploadError.Visible = true;
-                    error.Text = ex.Message;
+                    error.Text = System.Net.WebUtility.HtmlEncode(ex.Message);
                     return;
                 }
 
