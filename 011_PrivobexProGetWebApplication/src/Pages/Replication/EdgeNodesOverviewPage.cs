@@ -198,7 +198,7 @@ internal sealed class EdgeNodesOverviewPage : ProGetSimplePage
             // never connected
             status = InfoBlockType.Pending;
         }
-        else if (connection.LastConnection_Date.Value.ToUniversalTime().AddHours(nearTimeThreshold) < DateTime.Now)
+        else if (connection.LastConnection_Date.Value.ToUniversalTime().AddHours(nearTimeThreshold) < DateTime.UtcNow)
         {
             slow = true;
             status = InfoBlockType.Warning;
