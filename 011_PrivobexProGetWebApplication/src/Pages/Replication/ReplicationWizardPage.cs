@@ -461,7 +461,13 @@ namespace Privobex.ProGet.WebApplication.Pages.Replication
                 new Option("Custom / Advanced", value: "Custom")
             )
             {
-                SelectedValue = page.WorkingConfiguration!.GetMode().ToString()
+                SelectedValue = page.WorkingConfiguration!.GetMode() switch
+                {
+                    ReplicationMode.Mirror => "MirrorContent",
+                    ReplicationMode.Pull => "PullContent",
+                    ReplicationMode.Push => "PushContent",
+                    var m => m.ToString()
+                }
             };
 
             var repMode = page.WorkingConfiguration!.GetMode();
