@@ -55,7 +55,7 @@ namespace Privobex.ProGet.WebApplication.Pages.RubyGems.Feeds
                 {
                     // Both the exact version and the gem-level info must exist; either missing
                     // ends in the "Gem not found." error message.
-                    var gem = await feed.TryGetGemVersionAsync(packageId.Name, packageId.Version);
+                    var gem = await feed.TryGetGemVersionAsync(packageId.Name, packageId.Version, packageId.Platform);
                     if (gem == null)
                         throw new InvalidOperationException("Gem not found.");
 
