@@ -152,6 +152,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Universal.Packages
         }
 
         [CanonicalUrl("/universal-packages/create-package/upload-files/upload")]
+        [SecuredTaskRequired(ProGetSecuredTask.ManagePackages)]
         internal class UpackFileUploadHandler : AhFileUploader.AhUploadHandlerBase, IScopedByFeed
         {
             [QueryStringArgument]
