@@ -75,7 +75,7 @@ internal sealed class UploadPackagePage : ProGetSimplePage, IScopedByFeed
                 }
                 catch (Exception ex)
                 {
-                    ctlErrorText.Text = " The exact error is: " + ex.Message;
+                    ctlErrorText.Text = " The exact error is: " + System.Net.WebUtility.HtmlEncode(ex.Message);
                     Logger.Log(MessageLevel.Error, "Invalid package uploaded.", "Web", ex.ToString(), ex);
                     ctlFileUploadError.Visible = true;
                     return;
