@@ -42,6 +42,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Vulnerabilities
         {
             var db = DB.Context.Default;
             var vulnerability = (await db.Vulnerabilities_GetVulnerabilityAsync(this.VulnerabilityId)).Vulnerabilities_Extended;
+
+            // Nothing is shown unless the user manages the vulnerability's feed, a linked feed, or a feed with an affected image.
+            if (!(vulnerability.Feed_Id != null && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeeds, vulnerability.Feed_Id.Value))
+                && !(await db.Feeds_GetFeedVulnerabilitySourcesAsync(VulnerabilitySource_Id: vulnerability.VulnerabilitySource_Id)).Any(fvs => WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeeds, fvs.Feed_Id))
+                && !(await db.DockerImages_GetImagesFromBlobDigestAsync(vulnerability.Blob_Digest)).Any(i => WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeeds, i.Feed_Id)))
+                return;
            
             // The title shows the blob digest shortened to 12 hash characters.
             LocalizedTitle = Localization.VulnerableTagsPage.Title(DockerDigest.Parse(vulnerability.Blob_Digest).ToHashString(12));
@@ -102,8 +108,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Vulnerabilities
         }
 
         /// <summary>
-        /// Access is limited by the per-feed filters on the images and sources instead of a
-        /// page-level check.
+        /// Access is limited by a per-feed check when content is created and by the per-feed
+        /// filters on the images and sources instead of a page-level check.
         /// </summary>
         void IPrivilegesValidator.ValidatePrivileges() { }
 
