@@ -205,6 +205,10 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Contains(list, l => (string?)l!["code"] == "Zlib");
         Assert.Contains("Zlib", (await FeedsTests.GetFormAsync(http, $"licenses/edit-license?LicenseId={license.License_Id}")).Html);
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync("licenses")).StatusCode);
+        // In bulk edit a row's checkbox carries the table's name, so the selected rows are posted.
+        var types = await http.GetStringAsync("licenses/types?BulkEdit=true");
+        var table = Regex.Match(types, "<div [^>]*class=\"ah-table[^>]* name=\"([^\"]+)\"").Groups[1].Value;
+        Assert.Matches($"<input [^>]*type=\"checkbox\" name=\"{table}\" value=\"{license.License_Id}\"", types);
 
         var deleted = await api.PostAsync($"api/licenses/delete?id={license.License_Id}", null);
         Assert.True(deleted.IsSuccessStatusCode, await deleted.Content.ReadAsStringAsync());

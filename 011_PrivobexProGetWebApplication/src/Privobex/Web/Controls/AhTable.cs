@@ -381,7 +381,7 @@ namespace Privobex.Web.Controls
                     IsIdRequired = true
                 };
                 cellInput.Attributes.Add("type", "checkbox");
-                cellInput.Attributes.Add("name", this.Attributes["name"]);
+                cellInput.Attributes.Add("name", this.ParentTable.Key);
                 cellInput.Attributes.Add("value", this.DataId);
 
                 if (this.ParentTable?.SelectedValues?.Contains(this.DataId) ?? this.Selected)
