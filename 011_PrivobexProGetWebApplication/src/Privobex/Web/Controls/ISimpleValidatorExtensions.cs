@@ -61,7 +61,7 @@ namespace Privobex.Web.Controls
 
                 // The pattern is anchored at both ends, so it must match the whole value, not a
                 // substring.
-                if (!string.IsNullOrEmpty(validator.Pattern) && !Regex.IsMatch(value, string.Format("^{0}$", validator.Pattern)))
+                if (!string.IsNullOrEmpty(validator.Pattern) && !Regex.IsMatch(value, string.Format("^(?:{0})$", validator.Pattern)))
                     return new ValidationResults(false, validator.Message ?? fieldName + " has an invalid format.");
 
                 if (validator.ServerValidate != null)
