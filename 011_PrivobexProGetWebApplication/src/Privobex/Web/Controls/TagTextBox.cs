@@ -72,7 +72,8 @@ namespace Privobex.Web.Controls
             {
                 methodWithArgs.MethodArgs = new
                 {
-                    Tags = this.Tags ?? Enumerable.Empty<string>(),
+                    multiple = true,
+                    tags = this.Tags ?? Enumerable.Empty<string>(),
                     tokenSeparators = new[] { ",", " " },
                     placeholder = this.DefaultText
                 };
