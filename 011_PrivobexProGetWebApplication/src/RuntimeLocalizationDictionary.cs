@@ -184,7 +184,8 @@ public sealed partial class RuntimeLocalizationDictionary
                 {
                     // Self-closing elements produce no EndElement, so an empty element would leave
                     // its name on the stack and misnest later keys.
-                    keyStack.Add(reader.Name);
+                    if (!reader.IsEmptyElement)
+                        keyStack.Add(reader.Name);
                 }
                 else if (nodeType == XmlNodeType.Text)
                 {

@@ -95,6 +95,18 @@ public sealed class LocalizationTests(LicensedWebApplication app) : IClassFixtur
         Assert.Equal(before, DB.CustomLanguages_GetLanguages().Count);
     }
 
+    [Fact]
+    public async Task ImportReadsTheEntriesAfterAnEmptyOne()
+    {
+        using var http = await app.SignInAsync();
+        var file = Encoding.UTF8.GetBytes("<Localization Culture=\"it-IT\" Language=\"Italiano\"><RootPage><FeedDiskUsage /><Welcome>Benvenuto</Welcome></RootPage></Localization>");
+
+        var imported = await ImportAsync(http, file, "ah4");
+
+        var id = int.Parse(Regex.Match(imported, @"edit-language\?CustomLanguageId=(\d+)").Groups[1].Value);
+        Assert.Contains("<Welcome>Benvenuto</Welcome>", DB.CustomLanguages_GetLanguage(id).CustomLanguage_Xml);
+    }
+
     private static string ButtonId(string html, string text) => Regex.Match(html, $"<a id=\"(ah\\d+)\"[^>]*>{Regex.Escape(text)}</a>").Groups[1].Value;
 
     /// <summary>
