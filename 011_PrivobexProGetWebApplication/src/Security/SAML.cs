@@ -70,7 +70,7 @@ internal static class SAML
             .GroupBy(a => a.Attribute("Name").Value)
             .ToDictionary(a => a.Key, a => a.Elements(Saml + "AttributeValue").Select(v => v.Value).ToArray(), StringComparer.OrdinalIgnoreCase);
 
-        return new SamlAuthnResponse(xmlResponse, xml.Root.Element(Saml + "Issuer").Value, xml.Root.Attribute("ID").Value, nameId.Value, config, attributes);
+        return new SamlAuthnResponse(xmlResponse, xml.Root.Element(Saml + "Issuer").Value, (string)xml.Root.Attribute("InResponseTo"), nameId.Value, config, attributes);
     }
 
     public static SamlMetadata ParseXmlMetadata(string metadataXml)

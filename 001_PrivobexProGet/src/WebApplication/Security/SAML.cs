@@ -74,7 +74,7 @@ internal static class SAML
         return new(
             rawXml,
             xdoc.Root.Element(Saml + "Issuer")!.Value,
-            xdoc.Root.Attribute("ID")!.Value,
+            (string)xdoc.Root.Attribute("InResponseTo"),
             nameId.Value,
             config,
             attributes
