@@ -68,7 +68,8 @@ namespace Privobex.ProGet.WebApplication.Security.UserDirectory
 
                 // Materialised with ToList before the searcher is disposed; a lazy sequence would
                 // enumerate a disposed searcher.
-                return searcher.FindAll()
+                using (var results = searcher.FindAll())
+                    return results
                     .Cast<SearchResult>()
                     .Select(sr => this.CreateUserFromSearchResult(sr))
                     .ToList();
@@ -85,7 +86,8 @@ namespace Privobex.ProGet.WebApplication.Security.UserDirectory
                 var filterTxt = string.Format("(&{0}(CN={1}*))", this.GroupFilterBase, EscapeFilterValue(searchText));
                 searcher.Filter = filterTxt;
                 
-                return searcher.FindAll()
+                using (var results = searcher.FindAll())
+                    return results
                     .Cast<SearchResult>()
                     .Select(sr => this.CreateGroupFromSearchResult(sr))
                     .Where(g => g != null)
