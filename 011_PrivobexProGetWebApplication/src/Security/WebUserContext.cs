@@ -107,8 +107,8 @@ static class WebUserContext
         if (userContext == null)
             return false;
 
-        // Holders of global ManageApiKeys may create a feed in any group.
-        if (userContext.CanPerformTask(new ScopedTask(ProGetSecuredTask.ManageApiKeys, null, null)))
+        // Holders of global ManageFeedConfiguration may create a feed in any group.
+        if (userContext.CanPerformTask(new ScopedTask(ProGetSecuredTask.ManageFeedConfiguration, null, null)))
             return true;
 
         // The per-group check is possible only when the task checker is the built-in TaskChecker.
