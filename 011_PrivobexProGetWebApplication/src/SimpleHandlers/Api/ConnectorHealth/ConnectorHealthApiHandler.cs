@@ -45,7 +45,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.ConnectorHealth
 
             // The path after "/api/connector-health" is parsed; e.g. "/5" gives 5, while an empty
             // or non-numeric suffix gives null and lists all.
-            var connectorId = AH.ParseInt(context.Request.Url.AbsolutePath.Substring(RegexPattern.Length));
+            var connectorId = AH.ParseInt(context.Request.Url.AbsolutePath.Substring(RegexPattern.Length).TrimStart('/'));
             // Only "true" in any case turns on indentation.
             var indent = string.Equals(context.Request.QueryString["indent"], "true", StringComparison.OrdinalIgnoreCase);
 
