@@ -35,7 +35,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.Dependencies
                 {
                     context.Request.EnsureMethod("POST");
 
-                    if (!string.Equals(context.Request.ContentType, "application/json", StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(context.Request.ContentType?.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
                         throw new HttpException(400, "Expected application/json Content-Type.");
 
                     var dependents = new List<PackageDependent>();

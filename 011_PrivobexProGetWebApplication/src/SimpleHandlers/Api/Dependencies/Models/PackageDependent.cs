@@ -70,9 +70,9 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.Dependencies.Models
 
         public static PackageDependent? FromRequest(AhHttpRequest request)
         {
-            // Matches the whole header exactly, so a content type carrying a charset parameter
-            // such as "application/json; charset=utf-8" takes the 400 branch.
-            if (string.Equals(request.ContentType, "application/json", StringComparison.OrdinalIgnoreCase))
+            // Matches only the media type, so a content type carrying a charset parameter
+            // such as "application/json; charset=utf-8" is accepted.
+            if (string.Equals(request.ContentType?.Split(';')[0].Trim(), "application/json", StringComparison.OrdinalIgnoreCase))
             {
                 using var body = new StreamReader(request.InputStream, PrivobexLib.UTF8Encoding);
 
