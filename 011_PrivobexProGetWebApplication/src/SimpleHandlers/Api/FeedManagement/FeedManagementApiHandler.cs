@@ -198,9 +198,14 @@ internal sealed class FeedManagementApiHandler : ProGetApiKeySecuredHandler
             var allConnectors = (await db.Connectors_GetConnectorsAsync())
                 .ToDictionary(c => c.Connector_Name, c => (int?)c.Connector_Id, StringComparer.OrdinalIgnoreCase);
 
-            // All current connector links are removed before the new names are checked. A 422 for
-            // an unknown name therefore leaves the feed linked only to the names processed before
-            // it.
+            // Every new name is checked before any current connector link is removed, so a 422
+            // for an unknown name leaves the feed's connector links as they were.
+            foreach (var newConnector in newConnectors)
+            {
+                if (allConnectors.GetValueOrDefault(newConnector) == null)
+                    throw new HttpException(422, $"Connector \"{newConnector}\" does not exist.");
+            }
+
             foreach (var connector in currentConnectors)
                 await db.Feeds_DeleteFeedConnectorAsync(feedId, connector.Connector_Id);
 
