@@ -48,9 +48,8 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement.Model
             this.CacheConnectors = f.Cache_Connectors_Indicator;
             this.Connectors = db.Feeds_GetFeedConnectors(f.Feed_Id).Select(s => s.Connector_Name).ToArray();
             // Global variables (null Feed_Id) are included together with the feed's own.
-            // ToDictionary throws if two entries share a name, so a feed variable with the same
-            // name as a global one causes an exception here.
-            this.VariableDictionary = db.Variables_GetVariables().Where(v => v.Feed_Id == f.Feed_Id || v.Feed_Id == null).ToDictionary(mc => mc.Variable_Name.ToString(), mc => PrivobexLib.UTF8Encoding.GetString(mc.Variable_Value));
+            // When a feed variable has the same name as a global one, the feed's value is used.
+            this.VariableDictionary = db.Variables_GetVariables().Where(v => v.Feed_Id == f.Feed_Id || v.Feed_Id == null).GroupBy(mc => mc.Variable_Name.ToString()).ToDictionary(g => g.Key, g => PrivobexLib.UTF8Encoding.GetString(g.OrderBy(mc => mc.Feed_Id == null).First().Variable_Value));
             this.DropPath = f.DropPath_Text;
             this.PackageStoreConfigurationXML = f.PackageStoreConfiguration_Xml;
             this.FeedPathOverride = f.FeedPathOverride_Text;
