@@ -47,10 +47,10 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement.Model
         public string GetReplicationXml()
         {
             // The TryParse results are ignored: an unrecognised or null mode leaves the enum at
-            // its default value. This overload is case-sensitive, so lower-cased names such as
-            // "mirror" also fail to parse and fall back to the default.
-            Enum.TryParse<ClientReplicationMode>(this.ClientMode, out var clientMode);
-            Enum.TryParse<ServerReplicationMode>(this.ServerMode, out var serverMode);
+            // its default value. Parsing ignores case, so lower-cased names such as
+            // "mirror" parse to their enum values.
+            Enum.TryParse<ClientReplicationMode>(this.ClientMode, true, out var clientMode);
+            Enum.TryParse<ServerReplicationMode>(this.ServerMode, true, out var serverMode);
             var config = new FeedReplicationConfiguration
             {
                 ClientMode = clientMode,
