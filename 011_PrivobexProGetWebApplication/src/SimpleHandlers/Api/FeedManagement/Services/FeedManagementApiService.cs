@@ -24,7 +24,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.FeedManagement.Servi
         {
             var feeds = await db.Feeds_GetFeedsAsync(false);
 
-            var res = feeds.Where(f => WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeeds));
+            var res = feeds.Where(f => WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeeds, f.Feed_Id));
 
             var licenseRules = await db.LicenseRules_GetLicenseRulesAsync();
 
