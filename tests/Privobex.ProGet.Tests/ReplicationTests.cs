@@ -478,6 +478,14 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         var outgoing = status.GetProperty("outgoing").EnumerateArray().SelectMany(r => r.GetProperty("feeds").EnumerateArray()).Single(f => f.GetProperty("feed").GetString() == target);
         Assert.Equal((source, app.BaseAddress.ToString(), "Success"), (outgoing.GetProperty("destinationFeed").GetString(), outgoing.GetProperty("destinationUrl").GetString(), outgoing.GetProperty("status").GetString()));
         Assert.Contains(status.GetProperty("incoming").EnumerateArray(), r => r.GetProperty("mode").GetString() == "PushContent" && r.GetProperty("feeds").EnumerateArray().Any(f => f.GetProperty("feed").GetString() == source));
+
+        // the incoming feed's one client (this server) is listed, here and in /health/json
+        static JsonElement Incoming(JsonElement s, string feed) => s.GetProperty("incoming").EnumerateArray().SelectMany(r => r.GetProperty("feeds").EnumerateArray()).Single(f => f.GetProperty("feed").GetString() == feed);
+        Assert.Equal(1, Incoming(status, source).GetProperty("clients").GetArrayLength());
+        var jsonCache = typeof(WebApplication.SimpleHandlers.Api.HealthHandler).GetField("replicationStatus", BindingFlags.Static | BindingFlags.NonPublic)!.GetValue(null)!;
+        jsonCache.GetType().GetMethod("Invalidate")!.Invoke(jsonCache, null);
+        var json = JsonDocument.Parse(await (await anonymous.GetAsync("health/json")).Content.ReadAsStringAsync()).RootElement.GetProperty("replicationStatus");
+        Assert.Equal(1, Incoming(json, source).GetProperty("clients").GetArrayLength());
     }
 
     /// <summary>

@@ -247,7 +247,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api
                         if (repclients.Count > 0)
                         {
                             var centralServer = repclients.Where(c => (bool)c.EdgeNode_Indicator == false).ToList();
-                            if (centralServer.Count > 1)
+                            if (centralServer.Count > 0)
                             {
                                 feeddetail.clients = new List<ReplicationClient>();
                                 foreach (var cl in centralServer)

@@ -361,9 +361,7 @@ internal sealed class HealthHandler : SimpleAsyncHandler
                     if (repClients.Count > 0)
                     {
                         var serverNodes = repClients.Where(c => c.EdgeNode_Indicator == false).ToList();
-                        // Non-edge nodes are listed only when there is more than one; a single one
-                        // produces no clients list.
-                        if (serverNodes.Count > 1)
+                        if (serverNodes.Count > 0)
                         {
                             feed.clients = [];
                             foreach (var c in serverNodes)

@@ -217,7 +217,7 @@ public class ReplicationHealthHandler : SimpleAsyncHandler
                     {
                         var masterNodes = thisFeedClients.Where(c => c.EdgeNode_Indicator == false).ToList();
 
-                        if (masterNodes.Count > 1)
+                        if (masterNodes.Count > 0)
                         {
                             thisFeedDetail.clients = [];
 
