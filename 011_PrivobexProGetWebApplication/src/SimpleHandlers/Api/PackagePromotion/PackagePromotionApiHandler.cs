@@ -182,9 +182,9 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
 
             this.VerifyFromFeed(args, fromFeedData, feedConfig);
 
-            // When the source feed names a Promote To Feed target, that target always wins over
-            // args.ToFeed; VerifyFromFeed has already rejected a request that sets both.
-            var toFeedData = feedConfig?.PromoteToFeedId != null
+            // When promoting from a feed that names a Promote To Feed target, that target wins over
+            // args.ToFeed; VerifyFromFeed has already rejected a promotion that sets both.
+            var toFeedData = feedConfig?.PromoteToFeedId != null && !repackageOnly
                 ? Feeds_GetFeed(feedConfig.PromoteToFeedId, null)
                 : Feeds_GetFeed(null, args.ToFeed);
             this.VerifyToFeed(args, repackageOnly, fromFeedData, toFeedData);
@@ -293,7 +293,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
             if (feedConfig?.PromoteToFeedId == null && string.IsNullOrEmpty(args.ToFeed))
                 throw new HttpException(400, "toFeed must be set if fromFeed is set.");
 
-            if (feedConfig != null)
+            if (feedConfig != null && string.IsNullOrEmpty(args.Feed))
             {
                 if (feedConfig.PromoteToFeedId != null && !string.IsNullOrEmpty(args.ToFeed))
                     throw new HttpException(400, "toFeed cannot be used when the fromFeed has configured a target feed in the Promote To Feed setting.");
