@@ -196,7 +196,7 @@ internal sealed class RepackageApiHandler : ProGetApiKeySecuredHandler
                     // the start.
                     context.Request.InputStream.Position = 0;
 
-                    using (var reader = new System.IO.StreamReader(context.Request.InputStream, PrivobexLib.UTF8Encoding))
+                    using (var reader = new System.IO.StreamReader(context.Request.InputStream, PrivobexLib.UTF8Encoding, detectEncodingFromByteOrderMarks: true, bufferSize: -1, leaveOpen: true))
                     {
                         var content = reader.ReadToEnd();
                         input = JsonConvert.DeserializeObject<RepackageInput>(content)!;
