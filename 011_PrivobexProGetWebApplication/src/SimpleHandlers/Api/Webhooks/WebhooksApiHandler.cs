@@ -137,7 +137,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.Webhooks
                         GetHeadersBytes(webhook.Payload.Headers),
                         PrivobexLib.UTF8Encoding.GetBytes(webhook.Payload.Content ?? string.Empty),
                         (YNIndicator)(webhook.Active ?? true),
-                        null
+                        webhookId
                     );
 
                     db.CommitTransaction();
