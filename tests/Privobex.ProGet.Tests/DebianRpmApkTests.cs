@@ -270,6 +270,8 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         // An administrator may replace a version: the second upload overwrites the first.
         Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("debian-packages/upload/deb-legacy-rules/main/x.deb", new ByteArrayContent(Deb("x", "1", "all")))).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("debian-feeds/deb-legacy-rules/main/x/all/x_all_2.deb")).StatusCode);
+        // A package sent as the one file of a multipart form is read from the form.
+        Assert.Equal(HttpStatusCode.Created, (await api.PostAsync("debian-packages/upload/deb-legacy-rules/main/y.deb", new MultipartFormDataContent { { new ByteArrayContent(Deb("y", "1", "all")), "file", "y_1_all.deb" } })).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await api.GetAsync("debian-feeds/deb-legacy-rules/main/x/all/x_all_a:b:c.deb")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await api.GetAsync("dists/deb-legacy-rules/Release")).StatusCode);
         // With no key the signed forms and the public key are refused.

@@ -46,9 +46,10 @@ public sealed class DebianPackageUploadHandler : IHttpAsyncHandler
         var getFeedTask = DB.Feeds_GetFeedAsync(null, feedName);
 
         Stream packageStream;
-        // A request body of known length is taken as the raw package; otherwise the package must
-        // come as exactly one multipart file.
-        if (context.Request.InputStream?.Length >= 0)
+        // A non-multipart request body of known length is taken as the raw package; otherwise the
+        // package must come as exactly one multipart file.
+        if (context.Request.ContentType?.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) != true
+            && context.Request.InputStream?.Length >= 0)
         {
             packageStream = context.Request.InputStream;
         }

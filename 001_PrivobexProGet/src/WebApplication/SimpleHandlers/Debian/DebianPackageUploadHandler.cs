@@ -40,9 +40,9 @@ public sealed class DebianPackageUploadHandler : IHttpAsyncHandler
         // Starts the feed lookup now and awaits it only after the body has been validated.
         var feedTask = DB.Feeds_GetFeedAsync(null, feedName);
 
-        // Uses the raw body when its length can be read. Otherwise it takes the one uploaded form
-        // file, and zero or several files give null.
-        var stream = context.Request.InputStream?.Length >= 0
+        // Uses the raw body when it is not a multipart form and its length can be read. Otherwise
+        // it takes the one uploaded form file, and zero or several files give null.
+        var stream = context.Request.ContentType?.StartsWith("multipart/", StringComparison.OrdinalIgnoreCase) != true && context.Request.InputStream?.Length >= 0
             ? context.Request.InputStream
             : context.Request.Files.Count != 1
                 ? null
