@@ -52,19 +52,19 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
             using (var feed = DebianFeed.GetDebianFeed(feedName))
             {
                 context.Response.ContentType = "text/plain";
-                // A missing feed, a non-private feed and a caller without download rights are all
+                // A missing feed, a non-Debian feed and a caller without download rights are all
                 // handled alike here, so the response does not reveal which one applied.
                 if (feed == null
-                    || feed.FeedType != FeedType.Private
+                    || feed.FeedType != FeedType.Debian
                     || !auth.IsAuthorizedForTask(ProGetSecuredTask.DeployPackageDownload, feed.FeedId))
                 {
                     // Callers who can at least connect get a specific status; feed may be null
                     // here, so its id is passed as null.
                     if (auth.IsAuthorizedForTask(ProGetSecuredTask.Connect, feed?.FeedId))
                     {
-                        // Only a known private feed earns a 403; everything else reads as not
+                        // Only a known Debian feed earns a 403; everything else reads as not
                         // found.
-                        if (feed?.FeedType == FeedType.Private)
+                        if (feed?.FeedType == FeedType.Debian)
                         {
                             context.Response.StatusCode = 403;
                             context.Response.Write(auth.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
