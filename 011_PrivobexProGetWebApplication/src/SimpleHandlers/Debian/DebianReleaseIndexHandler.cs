@@ -44,14 +44,14 @@ public sealed class DebianReleaseIndexHandler : IHttpAsyncHandler
         {
             context.Response.ContentType = "text/plain";
 
-            // Only LegacyUniversal feeds with consume rights get an index. Everyone else gets 403
+            // Only Debian feeds with consume rights get an index. Everyone else gets 403
             // if they may view the feed, 404 if the feed is missing or of another type, and
             // otherwise a 401 challenge that does not reveal whether the feed exists.
-            if (feed == null || feed.FeedType != FeedType.LegacyUniversal || !apiContext.IsAuthorizedForTask(ProGetSecuredTask.CanConsume, feed.FeedId))
+            if (feed == null || feed.FeedType != FeedType.Debian || !apiContext.IsAuthorizedForTask(ProGetSecuredTask.CanConsume, feed.FeedId))
             {
                 if (apiContext.IsAuthorizedForTask(ProGetSecuredTask.FeedView, feed?.FeedId))
                 {
-                    if (feed != null && feed.FeedType == FeedType.LegacyUniversal)
+                    if (feed != null && feed.FeedType == FeedType.Debian)
                     {
                         context.Response.StatusCode = 403;
                         context.Response.Write(apiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
