@@ -7,8 +7,8 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
     internal sealed class DockerRepositoryHandler : DockerHandlerBase
     {
         /// <summary>
-        /// Example: "/repositories/lib/app/images" splits into "", "repositories", "lib",
-        /// "app/images" because at most 4 parts are kept.
+        /// Example: "/repositories/lib/app/images" drops its "/repositories" prefix and splits into
+        /// "", "lib", "app", "images" because at most 4 parts are kept.
         /// </summary>
         public override bool ProcessRequest(HttpContext context, string url, Feeds feed)
         {
@@ -16,7 +16,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
                 return false;
 
             // At most 4 parts, so anything after the third slash stays in the last part.
-            var parts = url.TrimEnd('/').Split(new[] { '/' }, 4);
+            var parts = url.Substring("/repositories".Length).TrimEnd('/').Split(new[] { '/' }, 4);
             if (parts.Length < 2)
                 return false;
 
