@@ -85,9 +85,9 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
             {
                 var hideUntil = UpdateCheckerConfig.HideUntil;
                 var latestUpdates = UpdateCheckerConfig.LatestUpdates;
-                // A HideUntil already in the past, or no stored update data, means no
+                // A HideUntil still in the future, or no stored update data, means no
                 // notification.
-                if ((hideUntil != null && hideUntil.Value < DateTime.UtcNow) || string.IsNullOrWhiteSpace(latestUpdates))
+                if ((hideUntil != null && hideUntil.Value > DateTime.UtcNow) || string.IsNullOrWhiteSpace(latestUpdates))
                 {
                     show = false;
                 }
