@@ -54,7 +54,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
         /// A deliberately small JSON subset: a flat object whose values are quoted strings,
         /// integers, null, true or false. Nested objects, arrays and decimals do not match.
         /// </summary>
-        private static readonly Regex JsonRegex = new Regex(@"\s*{\s*((?<key>[^:]+):\s*(?<value>('(\\'|[^'])*')|((""(\\""|[^""])*"")|\d+|null|true|false)\s*),?\s*)+}\s*", RegexOptions.Compiled |  RegexOptions.Singleline);
+        private static readonly Regex JsonRegex = new Regex(@"\s*{\s*((?>(?<key>[^:]+):\s*(?<value>('(\\'|[^'])*')|((""(\\""|[^""])*"")|\d+|null|true|false)\s*),?\s*))+}\s*", RegexOptions.Compiled |  RegexOptions.Singleline);
         private static void ProcessRequestInternal(HttpContext context)
         {
             string apiKey = ProGetConfig.ApiKey;
