@@ -119,9 +119,9 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Npm
                 }
             }
 
-            // Returns true even when no connector could serve the file, so the response stays an
-            // empty 200 rather than falling through.
-            return true;
+            // Reached for a local package after it was sent, or when no connector could serve the
+            // file, in which case the request falls through.
+            return metadata.IsLocal;
         }
 
         /// <summary>
