@@ -95,7 +95,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.NuGet
                         if (matchedFeed != null)
                         {
                             feed = matchedFeed;
-                            path = m.Groups[2].Value;
+                            path = m.Groups[2].Success ? m.Groups[2].Value.Substring(1) : string.Empty;
                         }
                         else
                         {
@@ -104,7 +104,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.NuGet
                     }
                     else
                     {
-                        path = context.Request.Url.AbsolutePath.Substring("/api/v2/".Length);
+                        path = string.Empty;
                     }
                 }
             }
