@@ -163,9 +163,11 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.NuGet
             // The key is per user because feed access is checked per user. Anonymous requests
             // share the empty name.
             var userName = WebUserContext.UserInfo?.Name ?? string.Empty;
+            // Gzip and plain replies are stored under separate keys.
+            var gzipPrefix = (HttpContext.Current?.Request.Headers["Accept-Encoding"] ?? string.Empty).IndexOf("gzip", StringComparison.OrdinalIgnoreCase) >= 0 ? "gz_" : string.Empty;
             // The length prefix keeps names containing ':' from colliding with other keys. For
             // example, user "a:b" gives odata_3:a:b:/nuget/…
-            return "odata_" + userName.Length.ToString() + ":" + userName + ":" + CacheKeyRegex.Replace(url, string.Empty);
+            return "odata_" + gzipPrefix + userName.Length.ToString() + ":" + userName + ":" + CacheKeyRegex.Replace(url, string.Empty);
         }
 
         private static async Task ProcessRequestInternalAsync(HttpContext context)
@@ -342,7 +344,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.NuGet
                     WriteError(
                         context,
                         401,
-                        $"You are not authorized to view this feed because the user {WebUserContext.UserInfo.Name} does not have the Feeds_ViewFeed privilege."
+                        $"You are not authorized to view this feed because the user {WebUserContext.UserInfo?.Name} does not have the Feeds_ViewFeed privilege."
                     );
 
                     context.AddHeader("WWW-Authenticate", $"Basic realm=\"ProGet Feed {feedName}\"");
@@ -1034,6 +1036,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.NuGet
                 private GZipStream gzipStream;
                 private TextWriter textWriter;
                 private Cache cache;
+                private bool extraHeaders;
 
                 public WrappedResponse(HttpContext context)
                     : base(context.Request.Url)
@@ -1082,10 +1085,11 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.NuGet
                 public override void AddHeader(string name, string value)
                 {
                     this.response.AddHeader(name, value);
+                    this.extraHeaders = true;
                 }
                 /// <summary>
-                /// Sends the buffered body, then completes whatever CachedResponse is stored under
-                /// this request's cache key.
+                /// Sends the buffered body, then, for a 200 reply without added headers, completes
+                /// whatever CachedResponse is stored under this request's cache key.
                 /// </summary>
                 public override void Complete()
                 {
@@ -1101,7 +1105,10 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.NuGet
                     this.response.AppendHeader("Content-Length", data.Length.ToString());
                     this.response.OutputStream.Write(data, 0, data.Length);
 
-                    (this.cache.Get(GetCacheKey(this.request.RawUrl)) as CachedResponse)?.Complete(data, this.ContentType, this.gzip);
+                    if (this.StatusCode == 200 && !this.extraHeaders)
+                    {
+                        (this.cache.Get(GetCacheKey(this.request.RawUrl)) as CachedResponse)?.Complete(data, this.ContentType, this.gzip);
+                    }
                 }
                 /// <summary>
                 /// Also runs after ClearResponse. The old GZipStream is disposed first, so that the
