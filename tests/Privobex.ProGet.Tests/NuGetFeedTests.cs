@@ -164,6 +164,9 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Contains("Old.Client", await GetTextAsync(http, "nuget/nuget-v2/Search()?$filter=IsLatestVersion&searchTerm='old'&targetFramework=''&includePrerelease=false&$skip=0&$top=30"));
         Assert.Contains("<d:Version>2.0.0</d:Version>", await GetTextAsync(http, "nuget/nuget-v2/GetUpdates()?packageIds='Old.Client'&versions='1.0.0'&includePrerelease=false&includeAllVersions=false&targetFrameworks=''&versionConstraints=''"));
 
+        // Without a version, a package the feed does not hold is not found.
+        await AssertStatusAsync(HttpStatusCode.NotFound, await http.GetAsync("nuget/nuget-v2/package/No.Such.Client"));
+
         // A $batch part answers its own query, and the signed-in answer is not shared-cacheable.
         var batch = new StringContent("--b1\r\nContent-Type: application/http\r\nContent-Transfer-Encoding: binary\r\n\r\nGET Packages(Id='Old.Client',Version='1.0.0') HTTP/1.1\r\n\r\n--b1--\r\n");
         batch.Headers.ContentType = MediaTypeHeaderValue.Parse("multipart/mixed; boundary=b1");

@@ -194,13 +194,16 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
 
             // When no version was requested, the version found by the latest-version query names
             // the file.
-            var packageVersionText = urlData.PackageVersion != null ? urlData.PackageVersion.OriginalString : package.Version.ToString();
-            var packageFileName = package.Id + "." + packageVersionText + ".nupkg";
+            var packageVersionText = urlData.PackageVersion != null ? urlData.PackageVersion.OriginalString : package?.Version.ToString();
+            var packageFileName = (package?.Id ?? urlData.PackageId) + "." + packageVersionText + ".nupkg";
             // Symbol files are removed only when this flag is false.
-            var stripSymbols = package.IsCached || feed.FeedType_Code != FeedTypes.NuGet || !(bool)(YNIndicator)feed.StripSymbolFiles_Indicator || string.Equals(context.Request.QueryString["includeSymbols"], YN.Yes, StringComparison.OrdinalIgnoreCase);
+            var stripSymbols = (package != null && package.IsCached) || feed.FeedType_Code != FeedTypes.NuGet || !(bool)(YNIndicator)feed.StripSymbolFiles_Indicator || string.Equals(context.Request.QueryString["includeSymbols"], YN.Yes, StringComparison.OrdinalIgnoreCase);
 
             if (!(bool)(YNIndicator)feed.Legacy_Indicator)
             {
+                if (package == null)
+                    throw new HandlerException(HttpStatusCode.NotFound, "The package could not be located.");
+
                 if (package.IsProjectPackage)
                 {
                     if (TransmitProjectPackageStream(context, urlData, feed, packageFileName))
@@ -329,7 +332,8 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
                             if (stream != null)
                             {
                                 context.Response.TransmitStream(stream, packageFileName, "application/zip");
-                                RecordPackageDownload(context, package, feed);
+                                if (package != null)
+                                    RecordPackageDownload(context, package, feed);
                                 return;
                             }
                         }
@@ -450,7 +454,9 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
             var info = StoredProcs.Projects_GetDeploymentInfo(
                 feed.Feed_Id,
                 urlData.PackageId,
-                urlData.PackageVersion.ToString()
+                urlData.PackageVersion != null
+                    ? urlData.PackageVersion.ToString()
+                    : packageFileName.Substring(0, packageFileName.Length - ".nupkg".Length).Substring(urlData.PackageId.Length + 1)
             ).Execute();
 
             var project = info.Projects_Extended.FirstOrDefault();

@@ -212,7 +212,7 @@ internal static partial class NuGetApi
                 versionString = allVersions.OrderByDescending(p => p.Version).FirstOrDefault()?.Version;
             }
 
-            var package = await feed.GetPackageAsync(NuGetFeed.CreatePUrl(urlData.PackageId, versionString), true);
+            var package = versionString == null ? null : await feed.GetPackageAsync(NuGetFeed.CreatePUrl(urlData.PackageId, versionString), true);
             if (package == null)
             {
                 NuGetApi.WriteError(context, feed, HttpStatusCode.NotFound, $"The package {urlData.PackageId} {versionString} on Feed (ID={feed.FeedId}) was not found at {context.Request.Url}.", "Not Found");
