@@ -37,11 +37,11 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
 
         /// <summary>
         /// Writes the OData EDMX service document that NuGet clients read; the Edmx root is written
-        /// without a namespace while the edmx prefix is declared on it.
+        /// in the edmx namespace, with the edmx prefix declared on it.
         /// </summary>
         private static void WriteData(XmlWriter xml)
         {
-            xml.WriteStartElement("Edmx");
+            xml.WriteStartElement("edmx", "Edmx", EdmxNamespace);
             xml.WriteAttributeString("xmlns", "edmx", null, EdmxNamespace);
 
             xml.WriteStartElement("DataServices", EdmxNamespace);
