@@ -164,7 +164,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
                 context.Response.ContentType = "text/xml";
                 using (XmlWriter xml = XmlWriter.Create(context.Response.Output))
                 {
-                    xml.WriteStartElement("Edmx");
+                    xml.WriteStartElement("edmx", "Edmx", EdmxNamespace);
                     xml.WriteAttributeString("xmlns", "edmx", null, EdmxNamespace);
                     xml.WriteStartElement("DataServices", EdmxNamespace);
                     xml.WriteAttributeString("xmlns", "m", null, DataServicesMetadataNamespace);
@@ -347,12 +347,12 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
                         context.Response.AppendHeader("x-pgconnectorerror", string.Join(Environment.NewLine, results.Errors.Select(x => x.Message)));
 
                     var searchUrl = context.Request.Url.ToString();
-                    // Cuts the request URL just before the first "Search()" (any casing), so the
-                    // formatters get the feed base, e.g. ".../nuget/Main/Search()?searchTerm='x'"
-                    // gives ".../nuget/Main/". The route regex also admits "Search" without
-                    // parentheses; then IndexOf returns -1 and Substring throws, which
-                    // ProcessRequest turns into a 500.
-                    searchUrl = searchUrl.Substring(0, searchUrl.IndexOf("Search()", StringComparison.OrdinalIgnoreCase));
+                    // Cuts the request URL just before the last "Search" (any casing) ahead of the
+                    // query string, so the formatters get the feed base, e.g.
+                    // ".../nuget/Main/Search()?searchTerm='x'" gives ".../nuget/Main/". The route
+                    // regex also admits "Search" without parentheses, which is cut the same way.
+                    int queryStart = searchUrl.IndexOf('?');
+                    searchUrl = searchUrl.Substring(0, searchUrl.LastIndexOf("Search", queryStart < 0 ? searchUrl.Length - 1 : queryStart, StringComparison.OrdinalIgnoreCase));
 
                     // The options are parsed a second time here, only so that InlineCount can be
                     // read.
