@@ -27,8 +27,8 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
                 {
                     context.Response.ContentType = "application/json";
 
-                    string url = context.Request.Url.ToString();
-                    url = url.Substring(0, url.IndexOf("Packages", StringComparison.OrdinalIgnoreCase));
+                    string url = context.Request.Url.GetLeftPart(UriPartial.Path);
+                    url = url.Substring(0, url.LastIndexOf("Packages", StringComparison.OrdinalIgnoreCase));
 
                     var q = QueryOptions.FromQueryString(context.Request.QueryString);
                     PackageJsonFormatter.WriteJsonData(PackageContext.Current.Query(q), context.Response.Output, url);
@@ -50,8 +50,8 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
 
         private static void WriteFeed(XmlWriter xml, HttpContext context)
         {
-            string url = context.Request.Url.ToString();
-            url = url.Substring(0, url.IndexOf("Packages", StringComparison.OrdinalIgnoreCase));
+            string url = context.Request.Url.GetLeftPart(UriPartial.Path);
+            url = url.Substring(0, url.LastIndexOf("Packages", StringComparison.OrdinalIgnoreCase));
 
             xml.WriteStartElement("feed", "http://www.w3.org/2005/Atom");
             xml.WriteAttributeString("xml", "base", null, url);
