@@ -48,7 +48,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.OData
 
                 using (var xml = XmlWriter.Create(context.Response.Output))
                 {
-                    xml.WriteStartElement("Edmx");
+                    xml.WriteStartElement("edmx", "Edmx", EdmxNamespace);
                     xml.WriteAttributeString("xmlns", "edmx", null, EdmxNamespace);
 
                     // DataServices
