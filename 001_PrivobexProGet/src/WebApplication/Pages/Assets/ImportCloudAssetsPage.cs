@@ -83,8 +83,8 @@ internal sealed class ImportCloudAssetsPage : ProGetSimplePage, IScopedByFeed
             return;
         }
 
-        // FileSystemType is assumed to be present here; the editor exposes only properties without
-        // HideFromImporterAttribute.
+        // FileSystemType is one of the supported providers here (checked above); the editor
+        // exposes only properties without HideFromImporterAttribute.
         var editor = CloudImportEditor.GetEditor(this.FileSystemType!);
         var txtTargetPath = new AhTextInput
         {
