@@ -60,10 +60,10 @@ internal readonly partial struct PackageDeploymentData : IPackageDeploymentData
     public static PackageDeploymentData? FromRequest(AhHttpRequest request)
     {
         PackageDeploymentData data;
-        // Parse throws when the content type is missing or badly formed.
-        var requestMediaType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse(request.ContentType);
+        // A missing or badly formed content type leaves the media type null.
+        System.Net.Http.Headers.MediaTypeHeaderValue.TryParse(request.ContentType, out var requestMediaType);
 
-        if (string.Equals(requestMediaType.MediaType, "application/json", System.StringComparison.OrdinalIgnoreCase))
+        if (string.Equals(requestMediaType?.MediaType, "application/json", System.StringComparison.OrdinalIgnoreCase))
         {
             // treat it as JSON
             using var jsonReader = new JsonTextReader(new StreamReader(request.InputStream, PrivobexLib.UTF8Encoding));
