@@ -138,6 +138,10 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
         var content = new ByteArrayContent(zip);
         Assert.Equal(HttpStatusCode.Created, (await http.PutAsync($"upack/{feed}/upload?group=zips&name=plain&version=1.0.0", content)).StatusCode);
         Assert.Equal("hello from plain 1.0.0", await http.GetStringAsync($"upack/{feed}/download-file/zips/plain/1.0.0?path=package/package/readme.txt"));
+        // A comma-separated tags argument becomes the manifest's tag list.
+        Assert.Equal(HttpStatusCode.Created, (await http.PutAsync($"upack/{feed}/upload?group=zips&name=tagged&version=1.0.0&tags=cli,net.core", new ByteArrayContent(zip))).StatusCode);
+        var tags = JsonDocument.Parse(Assert.Single(await DB.Universal_GetPackageVersionsAsync(feedId, "zips", "tagged")).Manifest_Bytes!).RootElement.GetProperty("tags");
+        Assert.Equal(["cli", "net.core"], tags.EnumerateArray().Select(t => t.GetString()).ToArray());
     }
 
     [Fact]

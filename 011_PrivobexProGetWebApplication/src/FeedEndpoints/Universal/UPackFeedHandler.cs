@@ -798,7 +798,9 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
                         if (this.metadata.Keys.Contains(key, StringComparer.OrdinalIgnoreCase))
                             throw new HttpException(400, $"Argument \"{key}\" was specified multiple times.");
 
-                        this.metadata.Add(key, value);
+                        this.metadata.Add(key, string.Equals(key, "tags", StringComparison.OrdinalIgnoreCase) && value is string tags
+                            ? tags.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Distinct(StringComparer.OrdinalIgnoreCase).ToArray()
+                            : value);
                     }
                 }
 

@@ -693,7 +693,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Universal
                 {
                     object value = args[name];
                     if (string.Equals(name, "tags", StringComparison.OrdinalIgnoreCase))
-                        value = ((string)value ?? string.Empty).Split('.').Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+                        value = ((string)value ?? string.Empty).Split(',').Where(t => !string.IsNullOrWhiteSpace(t)).Select(t => t.Trim()).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
                     await this.AddPropertyAsync(name, value).ConfigureAwait(false);
                 }
