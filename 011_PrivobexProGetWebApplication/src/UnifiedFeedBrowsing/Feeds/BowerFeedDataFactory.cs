@@ -65,10 +65,9 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
         public override Task<UnifiedPackageInfo> GetPackageAsync(BowerFeed feed, UnifiedPackageId packageId)
         {
             var package = feed.TryGetPackage(packageId.Name);
-            // A missing package returns a null Task rather than a Task holding null, so awaiting
-            // it throws.
+            // A missing package returns a Task holding null.
             if (package == null)
-                return null;
+                return Task.FromResult<UnifiedPackageInfo>(null);
 
             return Task.FromResult(new UnifiedPackageInfo
             {
