@@ -251,13 +251,13 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
             if (parts.Length != 2) return null;
             var packages = await debianFeed.GetPackageVersionsAsync(packageId.Group, parts[0], parts[1]).ConfigureAwait(false);
             if (!packages.Any()) return null;
-            // Min of DebianVersion is returned, and the stable flag plays no part in the choice.
-            return packages.Min(p => p.DebianVersion).ToString();
+            // Max of DebianVersion is returned, and the stable flag plays no part in the choice.
+            return packages.Max(p => p.DebianVersion).ToString();
         }
         public override UnifiedPackageId ParsePackageIdentifier(string urlPackageVersionIdentifier)
         {
             var parts = urlPackageVersionIdentifier.Split('/');
-            if (parts.Length <= 2)
+            if (parts.Length < 2)
                 return null;
 
             // The last segment is read as a semantic version from the URL form first, and only
