@@ -78,6 +78,8 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
         {
             var selectedVersion = NuGetVersion.Parse(packageId.Version);
             string apiUrl = feed.ProGetBaseUrl;
+            if (feed.FeedType == ProGetFeedType.Native && feed.ApiV3Enabled)
+                apiUrl += "v3/index.json";
 
             var allPackages = (await feed.GetPackageV3Async(packageId.Name).ConfigureAwait(false)).ToList();
             // If the requested version is absent, the last package in the returned list is shown
@@ -240,6 +242,8 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
 
             var selectedVersion = NuGetVersion.Parse(packageId.Version);
             string apiUrl = feed.ProGetBaseUrl;
+            if (feed.FeedType == ProGetFeedType.Native && feed.ApiV3Enabled)
+                apiUrl += "v3/index.json";
             var extraData = await feed.GetExtendedPackageInfoAsync(package.Id, package.Version);
             bool hasSymbols = (await new DB.Context().NuGetPackagesV2_GetPackageAsync(feed.FeedId, packageId.Name, packageId.Version)).Any(p => p.Symbols_Indicator == true);
 
@@ -466,10 +470,8 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
             else
                 args.Append("-Source ");
             args.Append(url);
-            // Native NuGet clients are pointed at the v3 service index, while Chocolatey gets the
-            // bare base URL.
-            if (feedType == ProGetFeedType.Native)
-                args.Append("v3/index.json");
+            // Native NuGet clients are pointed at the v3 service index when the feed serves it;
+            // the caller passes that URL in. Chocolatey gets the bare base URL.
 
             // Feed types other than Native, Gallery and Module yield no instructions.
             if (feedType == ProGetFeedType.Native)
