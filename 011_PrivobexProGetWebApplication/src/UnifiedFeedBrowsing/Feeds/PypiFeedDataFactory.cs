@@ -25,7 +25,7 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
             if (packageInfo == null)
                 return null;
 
-            var currentVersion = !string.IsNullOrWhiteSpace(packageId.Version) ? PypiVersion.Parse(packageId.Version) : null;
+            var currentVersion = !string.IsNullOrWhiteSpace(packageId.Version) ? PypiVersion.Parse(packageId.Version) : packageInfo.Info.Version;
             return new UnifiedPackageInfo
             {
                 Id = packageInfo.Info.Name,
@@ -132,13 +132,13 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
             return new UnifiedPackageId
             {
                 Name = split[0],
-                Version = split.Length > 1 ? SemanticVersion2.FromUri(split[1]) : null
+                Version = split.Length > 1 ? Uri.UnescapeDataString(split[1]) : null
             };
         }
 
         public override object ParseVersion(string versionText)
         {
-            return SemanticVersion2.Parse(versionText);
+            return PypiVersion.Parse(versionText);
         }
     }
 }
