@@ -96,7 +96,7 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
                         v => new UnifiedPackageVersion
                         {
                             VersionNumber = v.ToString(),
-                            ViewPackageUrl = !package.FullVersion.Equals(v)
+                            ViewPackageUrl = package.FullVersion.Equals(v)
                                 ? null
                                 : xOldPackageVersionPage.BuildRpmUrl(feed.FeedName, package.Architecture, package.Name, v.ToString())
                         }
