@@ -44,7 +44,12 @@ namespace Privobex.ProGet.WebApplication.UnifiedFeedBrowsing.Feeds
         }
         public override async Task<UnifiedPackageInfo> GetPackageAsync(VsixFeed feed, UnifiedPackageId packageId)
         {
-            var version = await feed.TryGetPackageVersionAsync(packageId.Name, VsixVersion.Parse(packageId.Version));
+            var namedVersions = packageId.Version == null ? await feed.GetPackageVersionsAsync(packageId.Name) : null;
+            if (namedVersions != null && !namedVersions.Any())
+                return null;
+
+            var requestedVersion = packageId.Version != null ? VsixVersion.Parse(packageId.Version) : namedVersions.Select(v => v.Version).Max();
+            var version = await feed.TryGetPackageVersionAsync(packageId.Name, requestedVersion);
             if (version == null)
                 return null;
 
