@@ -70,8 +70,10 @@ internal static class WUtil
         var dt = dateTime.Value;
         var tz = UserConfig.TimeZone;
 
-        // Unspecified kinds are treated as local time by ToUniversalTime before conversion.
-        if (dt.Kind != DateTimeKind.Utc)
+        // Unspecified kinds are taken as UTC; local kinds are converted to UTC before conversion.
+        if (dt.Kind == DateTimeKind.Unspecified)
+            dt = DateTime.SpecifyKind(dt, DateTimeKind.Utc);
+        else if (dt.Kind != DateTimeKind.Utc)
             dt = dt.ToUniversalTime();
 
         // Without a user time zone, the server's local zone is used.
