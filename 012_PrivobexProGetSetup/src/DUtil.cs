@@ -113,7 +113,7 @@ namespace Privobex.ProGet.Setup
             // AUTHORITY.
             if (userName == "LocalSystem")
             {
-                userName = "LOCAL SYSTEM";
+                userName = "SYSTEM";
                 domainName = "NT AUTHORITY";
             }
             else if (userName == "NetworkService")
