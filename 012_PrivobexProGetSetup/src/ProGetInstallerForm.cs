@@ -14,7 +14,7 @@ namespace Privobex.ProGet.Setup
         /// existing connection string and license key); otherwise it starts from defaults.
         /// </summary>
         public ProGetInstallerForm()
-            : base(ProGetInstallSettings.GetCurrentInstallation() ?? new ProGetInstallSettings())
+            : base(GetStartingSettings())
         {
             this.InitializeComponent();
         }
@@ -73,5 +73,17 @@ namespace Privobex.ProGet.Setup
         internal static readonly string DefaultText = "Install to: C:\\ProGet" + Environment.NewLine + "Use SQLExpress database instance";
         private static SetupPanel BackupDB() { return new BackupDatabase(); }
         private static SetupPanel Uninstall() { return new Uninstalling(); }
+
+        private static ProGetInstallSettings GetStartingSettings()
+        {
+            try
+            {
+                return ProGetInstallSettings.GetCurrentInstallation() ?? new ProGetInstallSettings();
+            }
+            catch (Exception)
+            {
+                return new ProGetInstallSettings();
+            }
+        }
     }
 }
