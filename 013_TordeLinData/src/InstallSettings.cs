@@ -79,9 +79,9 @@ public sealed partial class InstallSettings : ViewModel, IDataErrorInfo
     }
     public bool EmbeddedPostgres { get => this.embeddedPostgres; set => this.SetValue(ref this.embeddedPostgres, value); }
     /// <summary>
-    /// Reads ProductToInstall, so it needs a product to be set.
+    /// Reads ProductToInstall and returns false when no product is set.
     /// </summary>
-    public bool UsePostgres { get => this.usePostgres && this.ProductToInstall.SupportsPostgres; set => this.SetValue(ref this.usePostgres, value); }
+    public bool UsePostgres { get => this.usePostgres && this.ProductToInstall?.SupportsPostgres == true; set => this.SetValue(ref this.usePostgres, value); }
     public bool CeipEnabled { get => this.ceipEnabled; set => this.SetValue(ref this.ceipEnabled, value); }
     public InstallableProduct? ProductToInstall
     {
