@@ -495,6 +495,7 @@ public sealed class InstalledProduct : InstallableProduct
             this.OnPropertyChanged(nameof(this.IsBuildMaster62Upgrade));
             this.OnPropertyChanged(nameof(this.IsProGet53Upgrade));
             this.OnPropertyChanged(nameof(this.ProGetBlockedDueToLegacyFeatures));
+            this.OnPropertyChanged(nameof(this.UpgradeBlockedDueToIIS));
         }
     }
 
