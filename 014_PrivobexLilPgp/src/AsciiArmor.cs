@@ -17,6 +17,7 @@ public static class AsciiArmor
     private static ReadOnlySpan<byte> TrimBytes => " \t"u8;
     private static ReadOnlySpan<byte> BeginBytes => "-----BEGIN PGP"u8;
     private static ReadOnlySpan<byte> EndBytes => "-----END PGP"u8;
+    private static ReadOnlySpan<byte> SignedMessageBytes => "-----BEGIN PGP SIGNED MESSAGE"u8;
     private static ReadOnlySpan<byte> CrcPrefix => "="u8;
     private static ReadOnlySpan<byte> CanonicalNewLine => "\r\n"u8;
     /// <summary>
@@ -69,6 +70,8 @@ public static class AsciiArmor
 
             // Header and footer tests use the untrimmed line, so a BEGIN or END marker with
             // leading whitespace is treated as payload.
+            if (!encodedRead && line.StartsWith(SignedMessageBytes)) // Clear-text body follows
+                continue;
             if (line.StartsWith(BeginBytes)) // Start of header
             {
                 if (encodedRead)
@@ -83,7 +86,7 @@ public static class AsciiArmor
                 else
                     throw new FormatException("Unexpected PGP armor footer.");
             }
-            else if (encodedRead && !line.StartsWith(CrcPrefix))
+            else if (encodedRead && !line.StartsWith(CrcPrefix) && trimmedLineContent.IndexOf((byte)':') < 0)
             {
                 Span<byte> output = writer.GetSpan(Base64.GetMaxDecodedFromUtf8Length(trimmedLineContent.Length));
                 // Each line is decoded as a final block, so every line must hold a whole number of

@@ -23,6 +23,8 @@ public class PgpTests
         var message = PgpMessage.Load(Encoding.UTF8.GetBytes(output[output.IndexOf("-----BEGIN PGP SIGNATURE")..]));
         Assert.True(message.TryGetPacket<PgpSignaturePacket>(out var sig));
         Assert.Equal(Key.Fingerprint.ToArray(), sig.IssuerFingerprint.ToArray());
+        // the whole clear-signed text reads back as its signature
+        Assert.Equal(message.RawBytes.ToArray(), PgpMessage.Load(Encoding.UTF8.GetBytes(output)).RawBytes.ToArray());
 
         // v4 signature: the signed text (CRLF, no dash-escape, no trailing blanks) is hashed with
         // the packet's hashed part and the 0x04 0xFF length trailer.
@@ -48,7 +50,8 @@ public class PgpTests
         AsciiArmor.Encode(PgpMessage.Create(Key, uid), stream);
         Assert.StartsWith("-----BEGIN PGP PRIVATE KEY BLOCK-----\n\n", Encoding.UTF8.GetString(stream.ToArray()));
 
-        var loaded = PgpMessage.Load(stream.ToArray());
+        // an armor header line, as other tools write, is not payload
+        var loaded = PgpMessage.Load(Encoding.UTF8.GetBytes(Encoding.UTF8.GetString(stream.ToArray()).Replace("BLOCK-----\n", "BLOCK-----\nComment: feed key\n")));
         Assert.True(loaded.TryGetPacket<PgpRsaPrivateKeyPacket>(out var key));
         Assert.Equal((Key.N, Key.D, Key.P, Key.Q, Key.U), (key.N, key.D, key.P, key.Q, key.U));
         Assert.True(loaded.TryGetPacket<PgpUserIdPacket>(out var readUid));
