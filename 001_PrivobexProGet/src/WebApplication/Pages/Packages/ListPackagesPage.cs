@@ -529,12 +529,6 @@ internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
             }
         }
 
-        /// <summary>
-        /// Percent-encodes characters that could end a quoted CSS url() value or its declaration.
-        /// </summary>
-        private static string EncodeCssUrl(string url) =>
-            string.Concat(url.Select(c => c < 0x20 || c == 0x7F || "'\"\\()<>;{} ".Contains(c) ? $"%{(int)c:X2}" : c.ToString()));
-
         private async Task InitializeAsyncInternal()
         {
             using var db = new Data.DB.Context();
@@ -803,7 +797,7 @@ internal sealed class ListPackagesPage : ProGetSimplePage, IScopedByFeed
             // characters that could end it. Without an icon
             // URL the feed-type class alone styles the container.
             if (!string.IsNullOrEmpty(r.IconUrl))
-                iconContainer.Style = $"background-image: url('{EncodeCssUrl(r.IconUrl)}')";
+                iconContainer.Style = $"background-image: url('{PackageHeader.EncodeCssUrl(r.IconUrl)}')";
 
             // Virtual packages get their own badge. Every other state except Local is marked
             // as coming from a connector.

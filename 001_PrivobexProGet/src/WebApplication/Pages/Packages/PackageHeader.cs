@@ -77,12 +77,11 @@ internal sealed class PackageHeader : Div
         );
     }
 
-    internal static string EncodeCssUrl(string url)
-    {
-        return url.Replace("\\", "%5C").Replace("'", "%27").Replace("\"", "%22")
-            .Replace("(", "%28").Replace(")", "%29").Replace("\r", "%0D").Replace("\n", "%0A")
-            .Replace("\f", "%0C").Replace("<", "%3C").Replace(">", "%3E");
-    }
+    /// <summary>
+    /// Percent-encodes characters that could end a quoted CSS url() value or its declaration.
+    /// </summary>
+    internal static string EncodeCssUrl(string url) =>
+        string.Concat(url.Select(c => c < 0x20 || c == 0x7F || "'\"\\()<>;{} ".Contains(c) ? $"%{(int)c:X2}" : c.ToString()));
 
     protected override async Task InitializeAsync()
     {
