@@ -60,7 +60,7 @@ public sealed class InstalledApps : ViewModel
 
     private async Task LoadAsync()
     {
-        var feed = AlbeRel.Instance.GetFeedClient();
+        var feed = HubConfig.Instance.GetFeedClient();
         var versions = new Dictionary<KnownProduct, List<UniversalPackageVersion>>();
         foreach (var product in KnownProduct.AllProducts)
         {

@@ -43,7 +43,7 @@ namespace TordeLin
             try
             {
                 // A bad proxy setting only produces a warning, and startup continues.
-                AlbeRel.Instance.Proxy.Apply();
+                HubConfig.Instance.Proxy.Apply();
             }
             catch
             {
@@ -63,7 +63,7 @@ namespace TordeLin
 
             // A null Culture keeps the system culture. An unknown name throws here, outside any
             // try.
-            var culture = AlbeRel.Instance.Culture != null ? CultureInfo.GetCultureInfo(AlbeRel.Instance.Culture) : null;
+            var culture = HubConfig.Instance.Culture != null ? CultureInfo.GetCultureInfo(HubConfig.Instance.Culture) : null;
             if (culture != null)
             {
                 Thread.CurrentThread.CurrentCulture = culture;

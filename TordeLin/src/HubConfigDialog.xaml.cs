@@ -20,7 +20,7 @@ namespace TordeLin
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            var config = AlbeRel.Instance;
+            var config = HubConfig.Instance;
             // The last entry is the Custom placeholder. Any earlier index stores that feed's URL,
             // while Custom stores the trimmed text from the box.
             config.PackageSource = this.ddlSource.SelectedIndex < HubPackageSource.Values.Length - 1 ? ((HubPackageSource)this.ddlSource.SelectedValue).Url : this.txtFeed.Text.Trim();

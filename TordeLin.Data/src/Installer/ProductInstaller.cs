@@ -42,7 +42,7 @@ public class ProductInstaller : InstallOperation, IDisposable
             var packageFileName = Path.Combine(this.tempDirectory, $"{this.Product.Name}-{version}.upack");
 
             this.CurrentOperation = $"Downloading {this.Product.Name} {version}...";
-            using (var source = await AlbeRel.Instance.GetFeedClient().GetPackageStreamAsync(new UniversalPackageId("PrivobexReleases", this.Product.Name), version)
+            using (var source = await HubConfig.Instance.GetFeedClient().GetPackageStreamAsync(new UniversalPackageId("PrivobexReleases", this.Product.Name), version)
                 ?? throw new InvalidOperationException($"{this.Product.Name} {version} was not found in the feed."))
             using (var target = File.Create(packageFileName))
             {

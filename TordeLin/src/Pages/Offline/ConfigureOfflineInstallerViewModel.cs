@@ -66,7 +66,7 @@ public sealed class ConfigureOfflineInstallerViewModel : ViewModel
 
     public async Task InitializeAync()
     {
-        var client = AlbeRel.Instance.GetFeedClient();
+        var client = HubConfig.Instance.GetFeedClient();
 
         var versions = await GetAllPackageVersionsAsync();
         // The group match ignores case. Unless ShowCIBuilds is on, any prerelease tag containing
@@ -74,7 +74,7 @@ public sealed class ConfigureOfflineInstallerViewModel : ViewModel
         var filtered = versions.Where(
             p => string.Equals(p.Group, "PrivobexReleases", StringComparison.OrdinalIgnoreCase)
             && KnownProduct.IsKnownProduct(p.Name)
-            && (AlbeRel.Instance.ShowCIBuilds || (p.Version.Prerelease?.IndexOf("ci", StringComparison.OrdinalIgnoreCase) ?? -1) < 0)
+            && (HubConfig.Instance.ShowCIBuilds || (p.Version.Prerelease?.IndexOf("ci", StringComparison.OrdinalIgnoreCase) ?? -1) < 0)
         ).GroupBy(p => p.Name);
 
         var all = new List<OfflinePackageViewModel>();
@@ -105,7 +105,7 @@ public sealed class ConfigureOfflineInstallerViewModel : ViewModel
 
     internal static async Task<List<Privobex.UPack.Net.RemoteUniversalPackageVersion>> GetAllPackageVersionsAsync()
     {
-        var feed = AlbeRel.Instance.GetFeedClient();
+        var feed = HubConfig.Instance.GetFeedClient();
         // The three requests run one after another. If any of them throws, InitializeAync never
         // reaches Loading = false.
         var buildMasterVersions = await feed.ListPackageVersionsAsync(new Privobex.UPack.UniversalPackageId("PrivobexReleases", "BuildMaster"));

@@ -30,7 +30,7 @@ public partial class CreateOfflineInstallerPage : UserControl
         {
             MainWindow.CanClose = false;
             Directory.CreateDirectory(this.viewModel.OutputDirectory);
-            var feed = AlbeRel.Instance.GetFeedClient();
+            var feed = HubConfig.Instance.GetFeedClient();
             foreach (var package in this.viewModel.Packages.Where(p => p.Selected).ToList())
             {
                 this.txtStatus.Text = $"Downloading {package.Product} {package.Version}...";

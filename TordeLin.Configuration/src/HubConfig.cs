@@ -2,24 +2,24 @@ using System.Xml.Linq;
 
 namespace TordeLin.Configuration
 {
-    public sealed class AlbeRel
+    public sealed class HubConfig
     {
         /// <summary>
         /// Loaded lazily on first access to Instance, so file I/O happens once and later changes to
         /// the files are not seen.
         /// </summary>
-        private static readonly Lazy<AlbeRel> instance = new(Load);
+        private static readonly Lazy<HubConfig> instance = new(Load);
 
-        public AlbeRel(string configFileName, ProxyConfig proxyConfig)
+        public HubConfig(string configFileName, ProxyConfig proxyConfig)
         {
             this.ConfigFileName = configFileName;
             this.Proxy = proxyConfig;
         }
-        public AlbeRel(string configFileName) :this(configFileName, new())
+        public HubConfig(string configFileName) :this(configFileName, new())
         {
         }
 
-        public static AlbeRel Instance => instance.Value;
+        public static HubConfig Instance => instance.Value;
 
         public string ConfigFileName { get; }
         public string? PackageSource { get; set; }
@@ -52,7 +52,7 @@ namespace TordeLin.Configuration
         public string? Culture { get; set; }
         public ProxyConfig Proxy { get; }
 
-        public static AlbeRel CreateDefault() => new(GetDefaultConfigPath())
+        public static HubConfig CreateDefault() => new(GetDefaultConfigPath())
         {
             PackageSource = "https://feeds.example/upack/Products",
             RompExtensionsPath = AppContext.BaseDirectory,
@@ -63,7 +63,7 @@ namespace TordeLin.Configuration
         {
             return new Privobex.UPack.Net.UniversalFeedClient(
                 new Privobex.UPack.Net.UniversalFeedEndpoint(this.ResolvedPackageSource, true),
-                new Privobex.UPack.Net.DefaultApiTransport() { UserAgent = $"TordeLin/{typeof(AlbeRel).Assembly.GetName().Version}" }
+                new Privobex.UPack.Net.DefaultApiTransport() { UserAgent = $"TordeLin/{typeof(HubConfig).Assembly.GetName().Version}" }
             ); 
         }
 
@@ -108,7 +108,7 @@ namespace TordeLin.Configuration
         /// The file next to the executable takes precedence over the shared one; any read or parse
         /// failure falls back to built-in defaults rather than a partial load.
         /// </summary>
-        private static AlbeRel Load()
+        private static HubConfig Load()
         {
             try
             {
@@ -125,7 +125,7 @@ namespace TordeLin.Configuration
         /// Returns null when the file is missing or its root is not DesktopHubConfig, letting the
         /// caller try the next location.
         /// </summary>
-        private static AlbeRel? Load(string fileName)
+        private static HubConfig? Load(string fileName)
         {
             if (File.Exists(fileName))
             {
