@@ -36,7 +36,7 @@ namespace TordeLin.Pages
 
         private void IIS_Checked(object sender, RoutedEventArgs e)
         {
-            var dlg1 = new IISUninclusedDialog { Owner = Application.Current.MainWindow };
+            var dlg1 = new IISNotRecommendedDialog { Owner = Application.Current.MainWindow };
             // Declining either dialog re-checks the integrated web server, which makes
             // IIS_Checked's radio button uncheck and leaves UseIIS unchanged.
             if (!dlg1.ShowDialog().GetValueOrDefault())

@@ -6,11 +6,11 @@ using TordeLin.Properties;
 namespace TordeLin.Pages;
 
 /// <summary>
-/// Interaction logic for IISUninclusedDialog.xaml
+/// Interaction logic for IISNotRecommendedDialog.xaml
 /// </summary>
-public partial class IISUninclusedDialog : Window
+public partial class IISNotRecommendedDialog : Window
 {
-    public IISUninclusedDialog() => this.InitializeComponent();
+    public IISNotRecommendedDialog() => this.InitializeComponent();
 
     /// <summary>
     /// Setting DialogResult to true lets the ShowDialog caller tell this choice apart from simply
