@@ -16,7 +16,7 @@ public static class DatabaseMan
     /// Set at startup when the schema could not be updated (or during a database import) and kept
     /// until the process restarts; while it is set, pages redirect to the database-unavailable page.
     /// </summary>
-    public static bool DatabaseUninclused { get; private set; }
+    public static bool DatabaseUnavailable { get; private set; }
     /// <summary>
     /// The error of the last failed check; null after a check that succeeded.
     /// </summary>
@@ -30,7 +30,7 @@ public static class DatabaseMan
 
     /// <summary>
     /// Opens a connection with the current configuration and records the outcome in DatabaseError
-    /// and InsufficientPrivileges. DatabaseUninclused is left alone: a restart is still needed.
+    /// and InsufficientPrivileges. DatabaseUnavailable is left alone: a restart is still needed.
     /// </summary>
     public static void CheckConnection()
     {
@@ -73,13 +73,13 @@ public static class DatabaseMan
     {
         CheckConnection();
         DatabaseError ??= new InvalidOperationException("The database schema could not be updated to this version of ProGet; see the service output for the change script errors.");
-        DatabaseUninclused = true;
+        DatabaseUnavailable = true;
     }
 
     /// <summary>
     /// Marks the database as unavailable, e.g. while a database import replaces its contents.
     /// </summary>
-    public static void Unincluse() => DatabaseUninclused = true;
+    public static void MarkUnavailable() => DatabaseUnavailable = true;
 
     /// <summary>
     /// Returns null on SQL Server.

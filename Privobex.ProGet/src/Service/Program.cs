@@ -998,7 +998,7 @@ public sealed partial class Program : IConsoleCommandContainer
             if (importMode)
             {
                 // Must run before BeginImport.
-                DatabaseMan.Unincluse();
+                DatabaseMan.MarkUnavailable();
                 DatabaseImporter.BeginImport(databaseImportFile!, false);
             }
 

@@ -54,7 +54,7 @@ namespace Privobex.ProGet.WebApplication
             {
                 // With no database there is no concurrency limit, because the limit comes from
                 // configuration that may be unreadable.
-                if (DatabaseMan.DatabaseUninclused)
+                if (DatabaseMan.DatabaseUnavailable)
                     return null;
 
                 return ProGetConfig.Web.ConcurrentRequestLimit;
@@ -66,7 +66,7 @@ namespace Privobex.ProGet.WebApplication
         {
             // While the database is unavailable, only the version headers are sent and no metric
             // is started, so EndRequestAsync writes nothing for this request.
-            if (DatabaseMan.DatabaseUninclused)
+            if (DatabaseMan.DatabaseUnavailable)
             {
                 app.Response.AddHeader("X-ProGet-Version", version.ToString());
                 app.Response.AddHeader("X-ProGet-Edition", "unknown");
@@ -129,7 +129,7 @@ namespace Privobex.ProGet.WebApplication
         }
         protected override Task AuthenticateRequestAsync(AhHttpApplication app)
         {
-            if (DatabaseMan.DatabaseUninclused)
+            if (DatabaseMan.DatabaseUnavailable)
             {
                 app.Context.User = UnknownPrincipal;
                 return Task.CompletedTask;
@@ -192,7 +192,7 @@ namespace Privobex.ProGet.WebApplication
         {
             // Exempt paths and requests made without a database still need a user object for the
             // handlers, so the anonymous user is stored here.
-            if (DatabaseMan.DatabaseUninclused || SkipAuthentication(app.Context.Request))
+            if (DatabaseMan.DatabaseUnavailable || SkipAuthentication(app.Context.Request))
             {
                 app.Context.Items["ProGetUserInfo"] = UserDirectory.AnonymousUser;
                 return Task.CompletedTask;
@@ -309,7 +309,7 @@ namespace Privobex.ProGet.WebApplication
                 {
                     error = new WebError(System.Net.HttpStatusCode.Forbidden, "Unauthorized Request", new Exception("You are not authorized for the requested task.", exception));
                 }
-                else if (!DatabaseMan.DatabaseUninclused)
+                else if (!DatabaseMan.DatabaseUnavailable)
                 {
                     error = exception switch
                     {
@@ -368,8 +368,8 @@ namespace Privobex.ProGet.WebApplication
                 app.Context.Response.AppendHeader("Content-Security-Policy", "frame-ancestors 'self'");
             }
 
-            // if the handler is a resource handler, it's very likely being called asynchronously, which means checking for DatabaseUninclused here would fool it into thinking it's not installed
-            if (handler is not IHttpResourceHandler && DatabaseMan.DatabaseUninclused && !Attribute.IsDefined(handler.GetType(), typeof(DatabaseNotRequiredAttribute)))
+            // if the handler is a resource handler, it's very likely being called asynchronously, which means checking for DatabaseUnavailable here would fool it into thinking it's not installed
+            if (handler is not IHttpResourceHandler && DatabaseMan.DatabaseUnavailable && !Attribute.IsDefined(handler.GetType(), typeof(DatabaseNotRequiredAttribute)))
             {
                 if (handler is ProGetSimplePage)
                 {
@@ -563,7 +563,7 @@ namespace Privobex.ProGet.WebApplication
                 return;
 
             var handler = app.Context.Handler;
-            if (handler == null || DatabaseMan.DatabaseUninclused)
+            if (handler == null || DatabaseMan.DatabaseUnavailable)
                 return;
 
             // A handler requires a licence unless it opts out through ILicenseable or the

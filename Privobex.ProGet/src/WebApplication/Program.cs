@@ -10,8 +10,8 @@ namespace Privobex.ProGet.WebApplication
 {
     public sealed class Program : AhWebHost
     {
-        protected override bool UseIntegratedAuthentication => !DatabaseMan.DatabaseUninclused && ProGetConfig.Web.IntegratedAuthenticationEnabled;
-        protected override bool UseHttpsRedirection => !DatabaseMan.DatabaseUninclused && ProGetConfig.Web.UseHttpsRedirection;
+        protected override bool UseIntegratedAuthentication => !DatabaseMan.DatabaseUnavailable && ProGetConfig.Web.IntegratedAuthenticationEnabled;
+        protected override bool UseHttpsRedirection => !DatabaseMan.DatabaseUnavailable && ProGetConfig.Web.UseHttpsRedirection;
         protected override PrivobexProductCertificateConfiguration? Certificate => SharedConfig.WebServerCertificate;
         protected override bool EnableRequestLogging => SharedConfig.EnableRequestLogging == true;
         protected override string? RequestLoggingDirectory => SharedConfig.RequestLoggingDirectory ?? SharedConfig.GetRequestLoggingDirectory();

@@ -56,15 +56,15 @@ namespace Privobex.ProGet.WebApplication.Pages
                 this.IncludeClientResource(ClientResources.proget_css_modal);
             }
 
-            // The dictionary-edit and dark-mode settings are read only when DatabaseUninclused is
+            // The dictionary-edit and dark-mode settings are read only when DatabaseUnavailable is
             // false.
-            if (!DatabaseMan.DatabaseUninclused && UserConfig.DictionaryEditModeEnabled)
+            if (!DatabaseMan.DatabaseUnavailable && UserConfig.DictionaryEditModeEnabled)
             {
                 this.IncludeClientResource(ClientResources.LocalizationCss);
                 this.IncludeClientResource(ClientResources.Localization_js);
             }
 
-            if (!DatabaseMan.DatabaseUninclused && this.IsDarkModeEnabled)
+            if (!DatabaseMan.DatabaseUnavailable && this.IsDarkModeEnabled)
             {
                 this.IncludeClientResource(ClientResources.proget_darkmode_css);
                 if (this.IsModal)
@@ -94,14 +94,14 @@ namespace Privobex.ProGet.WebApplication.Pages
                 throw new InvalidOperationException("Cannot override both CreateChildControls and CreateChildControlsAsync");
             }
 
-            if (!DatabaseMan.DatabaseUninclused && UserConfig.DictionaryEditModeEnabled)
+            if (!DatabaseMan.DatabaseUnavailable && UserConfig.DictionaryEditModeEnabled)
             {
                 this.MainContent.Add(new JavascriptBlock("LocalizationDictionaryEdit.Init();"));
             }
 
             await base.InitializeAsync();
 
-            if (!DatabaseMan.DatabaseUninclused)
+            if (!DatabaseMan.DatabaseUnavailable)
             {
                 // The dark-mode head HTML is always added but is rendered only while dark mode is
                 // on.
@@ -122,14 +122,14 @@ namespace Privobex.ProGet.WebApplication.Pages
         protected override string GetProductVersionText() => AH.CoalesceString(productVersion.Value, base.GetProductVersionText());
         public override ISimpleControl GetNotificationBar()
         {
-            return DatabaseMan.DatabaseUninclused
+            return DatabaseMan.DatabaseUnavailable
                 ? (ISimpleControl)new SimplePageControl() 
                 : new NotificationBar();
         }
 
         public sealed override ISimpleControl GetNavigationBar()
         {
-            if (DatabaseMan.DatabaseUninclused)
+            if (DatabaseMan.DatabaseUnavailable)
                 return new SimplePageControl();
 
             try
@@ -149,7 +149,7 @@ namespace Privobex.ProGet.WebApplication.Pages
         public sealed override ISimpleControl GetCurrentUserControl() => Controls.CurrentUserControl.Instance;
         protected override object GetAdditionalFauxMasterPageReplacements()
         {
-            if (DatabaseMan.DatabaseUninclused)
+            if (DatabaseMan.DatabaseUnavailable)
                 return new { RIGHT_SIDE_BUILD_INFO_SUFFIX = $"ProGet © {DateTime.UtcNow.Year} Privobex, LLC" };
 
             if (!string.IsNullOrEmpty(ProGetConfig.WhiteLabel.ProductDescription))

@@ -18,7 +18,7 @@ internal sealed class HealthHandler26 : IHttpHandler
 
         // Checks run in a fixed order and only the first failure is reported, so the database
         // problem masks all the others.
-        if (DatabaseMan.DatabaseUninclused)
+        if (DatabaseMan.DatabaseUnavailable)
         {
             errorMessage = "ERROR: Database is not available";
         }

@@ -52,7 +52,7 @@ internal sealed class DatabaseUninclusedPage : ProGetSimplePage, IPrivilegesVali
     {
         // Once the database is available, this page has nothing to report, so visitors are sent to
         // the root page.
-        if (!DatabaseMan.DatabaseUninclused)
+        if (!DatabaseMan.DatabaseUnavailable)
         {
             this.Context.Response.Redirect(RootPage.BuildUrl());
             return;
