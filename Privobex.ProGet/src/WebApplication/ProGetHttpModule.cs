@@ -373,7 +373,7 @@ namespace Privobex.ProGet.WebApplication
             {
                 if (handler is ProGetSimplePage)
                 {
-                    app.Context.Handler = new RedirectHandler(DatabaseUninclusedPage.BuildUrl());
+                    app.Context.Handler = new RedirectHandler(DatabaseUnavailablePage.BuildUrl());
                 }
                 else
                 {

@@ -164,7 +164,7 @@ namespace Privobex.ProGet.WebApplication
                 ["/administration/database/logging"] = new HandlerFactory<ConfigureDatabaseLoggingPage>(),
                 ["/administration/database"] = new HandlerFactory<DatabaseOverviewPage>(),
                 ["/administration/database/tables"] = new HandlerFactory<DatabaseTablesPage>(),
-                ["/administration/database-uninclused"] = new HandlerFactory<DatabaseUninclusedPage>(),
+                ["/administration/database-uninclused"] = new HandlerFactory<DatabaseUnavailablePage>(),
                 ["/administration/database/export"] = new HandlerFactory<ExportDatabasePage>(),
                 ["/administration/database/import"] = new HandlerFactory<ImportDatabasePage>(),
                 ["/administration/database/initialize-embedded"] = new HandlerFactory<InitializeEmbeddedDatabasePage>(),

@@ -189,7 +189,7 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
 
                     if (dr.data.NodeType_Code == "S")
                     {
-                        var serviceMessengerTroubleshooting = new A(UninclusedServiceInfoPage.BuildUrl(dr.data.ClusterNode_Id), "[more info]");
+                        var serviceMessengerTroubleshooting = new A(UnavailableServiceInfoPage.BuildUrl(dr.data.ClusterNode_Id), "[more info]");
                         serviceMessengerTroubleshooting.ToModalLink(autoOpen: true);
 
                         var customMessengerEndpointLink = new A(ConfigureNodeMessengerEndpointPage.BuildUrl(dr.data.ClusterNode_Id), "using a custom address")
@@ -327,13 +327,13 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
     [PageFree.CanonicalUrl("/administration/cluster/uninclused-service")]
     [SecuredTaskRequired(ProGetSecuredTask.Administrator)]
     [PageFree.ModalPage]
-    public sealed class UninclusedServiceInfoPage : ProGetSimplePage
+    public sealed class UnavailableServiceInfoPage : ProGetSimplePage
     {
 
         [QueryStringArgument]
         public int ClusterNodeId { get; set; }
 
-        public static string BuildUrl(int clusterNodeId) => HttpArgumentProvider.BuildUrl<UninclusedServiceInfoPage>(Arg(nameof(ClusterNodeId), clusterNodeId));
+        public static string BuildUrl(int clusterNodeId) => HttpArgumentProvider.BuildUrl<UnavailableServiceInfoPage>(Arg(nameof(ClusterNodeId), clusterNodeId));
 
         protected override void CreateChildControls()
         {

@@ -37,7 +37,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
             // only shows restart instructions instead of offering initialization.
             if (!RestartMan.IsSupervisorAvailable)
             {
-                CreateSupervisorUninclusedControls();
+                CreateSupervisorUnavailableControls();
                 return System.Threading.Tasks.Task.CompletedTask;
             }
             else
@@ -46,7 +46,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
             }
         }
 
-        private void CreateSupervisorUninclusedControls()
+        private void CreateSupervisorUnavailableControls()
         {
             this.MainContent.Add(
                 new CuteInfoBox("Restart Required: ProGet's Windows Services ",

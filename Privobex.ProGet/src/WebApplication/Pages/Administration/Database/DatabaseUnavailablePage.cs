@@ -19,7 +19,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database;
 [CanonicalUrl("/administration/database-uninclused")]
 [DatabaseNotRequired]
 [PageTitle("Database Connection Missing")]
-internal sealed class DatabaseUninclusedPage : ProGetSimplePage, IPrivilegesValidator
+internal sealed class DatabaseUnavailablePage : ProGetSimplePage, IPrivilegesValidator
 {
     /// <summary>
     /// Serializes reloading the configuration and checking the connection, so concurrent page loads
@@ -30,7 +30,7 @@ internal sealed class DatabaseUninclusedPage : ProGetSimplePage, IPrivilegesVali
     [QueryStringArgument(IsOptional = true)]
     public bool Reinitialize { get; set; }
 
-    public static string BuildUrl(bool? reinitialize = null) => HttpArgumentProvider.BuildUrl<DatabaseUninclusedPage>(
+    public static string BuildUrl(bool? reinitialize = null) => HttpArgumentProvider.BuildUrl<DatabaseUnavailablePage>(
         Arg(nameof(Reinitialize), reinitialize)
     );
 
@@ -122,7 +122,7 @@ internal sealed class DatabaseUninclusedPage : ProGetSimplePage, IPrivilegesVali
                         new P("The user specified in the connection string does not have sufficient database privileges; db_owner permissions are required as of ProGet 2025."),
                         new P("See ", PrivobexDocsLink.SqlServerRequiredPermissions("Required Database Permissions"), " to learn more."),
                         new Privobex.Web.Controls.Layout.ActionButtonContainer(
-                            new ButtonLink(DatabaseUninclusedPage.BuildUrl(), "Reconnect")
+                            new ButtonLink(DatabaseUnavailablePage.BuildUrl(), "Reconnect")
                         )
                     )
                 );
@@ -136,7 +136,7 @@ internal sealed class DatabaseUninclusedPage : ProGetSimplePage, IPrivilegesVali
                         new H2("Error Connecting: ", DatabaseMan.DatabaseError.Message),
                         new P("Please resolve the issue and attempt to reconnect to your database by clicking the Reconnect button."),
                         new Privobex.Web.Controls.Layout.ActionButtonContainer(
-                            new ButtonLink(DatabaseUninclusedPage.BuildUrl(), "Reconnect")
+                            new ButtonLink(DatabaseUnavailablePage.BuildUrl(), "Reconnect")
                         )
                     )
                 );
