@@ -273,7 +273,7 @@ public sealed class ApkFeed : PackageFeed<ApkFeedPackageVersions_Extended, ApkVe
     {
         // Holds every (name, version) pair already written. Local packages are written first, so
         // they shadow connector packages with the same name and version.
-        var inclused = new HashSet<(string, PackageVersion<ApkVersion>)>();
+        var included = new HashSet<(string, PackageVersion<ApkVersion>)>();
 
         using (var writer = new StreamWriter(output, PrivobexLib.UTF8Encoding, leaveOpen: true) { NewLine = "\n" })
         {
@@ -283,7 +283,7 @@ public sealed class ApkFeed : PackageFeed<ApkFeedPackageVersions_Extended, ApkVe
                 var lp = new LocalPackage(package);
                 var pkg = lp.Manifest;
 
-                if (!inclused.Add((pkg.Name, PackageVersion<ApkVersion>.Parse(pkg.Version, null))))
+                if (!included.Add((pkg.Name, PackageVersion<ApkVersion>.Parse(pkg.Version, null))))
                     continue;
 
                 // The stored control checksum is used when there is one. Otherwise the file's
@@ -333,7 +333,7 @@ public sealed class ApkFeed : PackageFeed<ApkFeedPackageVersions_Extended, ApkVe
         {
             await foreach (var package in connector.GetPackagesForArchAsync(arch).ConfigureAwait(false))
             {
-                if (inclused.Add((package.Name, package.Version)))
+                if (included.Add((package.Name, package.Version)))
                 {
                     // Connector PkgInfo is copied as raw record bytes, followed by a blank line to
                     // end the record.

@@ -323,13 +323,13 @@ public sealed partial class ConanFeed(Privobex.ProGet.Data.Tables.Feeds f)
         return latest;
     }
 
-    private async IAsyncEnumerable<string> AggregateFilesAsync(ConanPackageId id, Func<PUrlQualifier, bool> isLocalPackageInclused, Func<ConanConnector, IAsyncEnumerable<string>> getConnectorFiles)
+    private async IAsyncEnumerable<string> AggregateFilesAsync(ConanPackageId id, Func<PUrlQualifier, bool> isLocalPackageIncluded, Func<ConanConnector, IAsyncEnumerable<string>> getConnectorFiles)
     {
         var files = new HashSet<string>();
         var locals = from v in this.GetPackageVersions(id.ToPackageNameId())
                      where v.Package_Version == id.Version
                      let q = new PUrlQualifier(v.Qualifier_Text)
-                     where isLocalPackageInclused(q)
+                     where isLocalPackageIncluded(q)
                      select q["file"];
 
         files.UnionWith(locals);

@@ -76,7 +76,7 @@ public sealed partial class CranFeed : PackageFeed<FeedPackageVersions_Extended,
     {
         // Holds each name and version already written, so local packages take precedence over
         // upstream stanzas with the same name and version.
-        var inclused = new HashSet<(string Name, PackageVersion Version)>();
+        var included = new HashSet<(string Name, PackageVersion Version)>();
 
         // leaveOpen keeps the output stream usable after the writer is disposed, because upstream
         // stanzas are then written to the raw stream. NewLine is forced to "\n" so stanza line
@@ -95,7 +95,7 @@ public sealed partial class CranFeed : PackageFeed<FeedPackageVersions_Extended,
                 var pkg = new LocalPackage(row);
                 // Only packages whose stored path matches the requested path are listed, compared
                 // without regard to case.
-                if (pkg.Path.Equals(path, StringComparison.OrdinalIgnoreCase) && inclused.Add((pkg.Name, pkg.Version)))
+                if (pkg.Path.Equals(path, StringComparison.OrdinalIgnoreCase) && included.Add((pkg.Name, pkg.Version)))
                 {
                     gpc(writer, "Package: ", pkg.Name);
                     gpc(writer, "Version: ", pkg.Version.ToString());
@@ -127,7 +127,7 @@ public sealed partial class CranFeed : PackageFeed<FeedPackageVersions_Extended,
             {
                 // Upstream stanzas are copied byte for byte, followed by a blank line. An upstream
                 // duplicate of an entry already written is skipped.
-                if (inclused.Add((stanza.Name, (PackageVersion)stanza.Version)))
+                if (included.Add((stanza.Name, (PackageVersion)stanza.Version)))
                 {
                     output.Write(stanza.Control.Span);
                     output.WriteByte((byte)'\n');

@@ -549,7 +549,7 @@ public sealed class NuGetConnector : Connector<NuGetVersion>, IV2PackageSource, 
         /// These properties describe local state, so they are stripped from remote data. The
         /// comparison ignores case.
         /// </summary>
-        private static readonly FrozenSet<string> UninclusedProperties = new[]
+        private static readonly FrozenSet<string> ExcludedProperties = new[]
         {
             "IsLocalPackage",
             "IsCached",
@@ -565,7 +565,7 @@ public sealed class NuGetConnector : Connector<NuGetVersion>, IV2PackageSource, 
             var properties = 
                 package
                 .GetAllProperties()
-                .Where(p => !UninclusedProperties.Contains(p.PropertyName));
+                .Where(p => !ExcludedProperties.Contains(p.PropertyName));
 
             // The connector id is added back only when a connector is given, so the package can be
             // traced to its source.

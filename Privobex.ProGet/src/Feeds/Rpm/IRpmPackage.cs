@@ -36,7 +36,7 @@ public interface IRpmPackage : IPackageMetadata
     IEnumerable<RpmItemInfo> Obsoletes { get; }
     IEnumerable<RpmItemInfo> Conflicts { get; }
     IEnumerable<RpmFileInfo> Files { get; }
-    IEnumerable<RpmFileInfo> InclusedFiles { get; }
+    IEnumerable<RpmFileInfo> IncludedFiles { get; }
     IEnumerable<RpmChangeLogEntry> ChangeLog { get; }
 
     /// <summary>

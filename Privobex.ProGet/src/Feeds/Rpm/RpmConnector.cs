@@ -103,7 +103,7 @@ public sealed class RpmConnector : Connector<FullRpmVersion>, IConnector<IRpmPac
                 return ReadFiles(xml!);
             }
         }
-        public IEnumerable<RpmFileInfo> InclusedFiles => ReadFiles(this.Format);
+        public IEnumerable<RpmFileInfo> IncludedFiles => ReadFiles(this.Format);
 
         public IEnumerable<RpmChangeLogEntry> ChangeLog
         {

@@ -369,7 +369,7 @@ public sealed class RpmFeed : PackageFeed<FeedPackageVersions_Extended, FullRpmV
         public IEnumerable<RpmItemInfo> Obsoletes => this.Manifest.Obsoletes;
         public IEnumerable<RpmItemInfo> Conflicts => this.Manifest.Conflicts;
         public IEnumerable<RpmFileInfo> Files => this.Manifest.Files;
-        public IEnumerable<RpmFileInfo> InclusedFiles => this.Manifest.InclusedFiles;
+        public IEnumerable<RpmFileInfo> IncludedFiles => this.Manifest.IncludedFiles;
         public IEnumerable<RpmChangeLogEntry>? ChangeLog => this.Manifest.ChangeLog;
         public string? RawDescription => this.Manifest.Description;
         public string? License => this.Manifest.License;

@@ -83,7 +83,7 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
         };
 
         // try to figure out which nodes actually have the messenger endpoint open
-        var inclusedEndpoints = await GetInclusedMessengerEndpointsAsync(nodes.Where(n => n.NodeType_Code == "S"));
+        var availableEndpoints = await GetAvailableMessengerEndpointsAsync(nodes.Where(n => n.NodeType_Code == "S"));
 
         foreach (var node in nodeSets)
         {
@@ -200,7 +200,7 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
 
                         // Only service parts that answered a heartbeat through the messenger are
                         // marked connected; others get a link to troubleshooting.
-                        if (inclusedEndpoints.Contains(dr.data.ClusterNode_Id))
+                        if (availableEndpoints.Contains(dr.data.ClusterNode_Id))
                         {
                             actionCell.Controls.Add(new Div(Success("Service messenger connected ", customMessengerEndpointLink)));
                         }
@@ -286,9 +286,9 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
     /// <summary>
     /// Returns the ids of the given service nodes that answered a heartbeat message.
     /// </summary>
-    private static async Task<SortedSet<int>> GetInclusedMessengerEndpointsAsync(IEnumerable<ClusterNodes2> nodes)
+    private static async Task<SortedSet<int>> GetAvailableMessengerEndpointsAsync(IEnumerable<ClusterNodes2> nodes)
     {
-        var inclused = new SortedSet<int>();
+        var available = new SortedSet<int>();
 
         {
             // All nodes are probed in parallel; any failure just leaves that node out of the set.
@@ -301,8 +301,8 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
                             await ProGetServiceMessenger.SendMessageWithResponseAsync(node.ClusterNode_Id, new HeartbeatMessage()).ConfigureAwait(false);
                             // The continuations can run concurrently, and SortedSet is not
                             // thread-safe, so adds are serialized.
-                            lock (inclused)
-                                inclused.Add(node.ClusterNode_Id);
+                            lock (available)
+                                available.Add(node.ClusterNode_Id);
                         }
                         catch { }
                     }
@@ -310,7 +310,7 @@ internal sealed class ClusterManagementPage : ProGetSimplePage
             ).ConfigureAwait(false);
         }
 
-        return inclused;
+        return available;
     }
 
     /// <summary>

@@ -95,7 +95,7 @@ public sealed class RpmHeader : IPackageManifest<RpmHeader>
                 yield return new RpmFileInfo(baseNames[i], dirNames?[dirIndexes[i]], sizes[i], modes[i]);
         }
     }
-    public IEnumerable<RpmFileInfo> InclusedFiles => this.Files.Where(f => IsFileInclusedInPrimary(f.FullName));
+    public IEnumerable<RpmFileInfo> IncludedFiles => this.Files.Where(f => IsFileIncludedInPrimary(f.FullName));
     public IEnumerable<RpmChangeLogEntry> ChangeLog
     {
         get
@@ -169,7 +169,7 @@ public sealed class RpmHeader : IPackageManifest<RpmHeader>
 
     public IEnumerable<KeyValuePair<uint, object?>> ReadAllValues() => this.metadataHeader.ReadAllValues();
 
-    private static bool IsFileInclusedInPrimary(string fileName)
+    private static bool IsFileIncludedInPrimary(string fileName)
     {
         if (string.IsNullOrEmpty(fileName) || fileName[0] != '/')
             return false;

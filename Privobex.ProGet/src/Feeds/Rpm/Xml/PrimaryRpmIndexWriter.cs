@@ -117,9 +117,9 @@ internal sealed class PrimaryRpmIndexWriter : RpmIndexWriter
 
         // File entries are written directly inside format, with no wrapper element, in the same
         // order as in filelists.xml.
-        if (local.InclusedFiles.Any())
+        if (local.IncludedFiles.Any())
         {
-            var files = local.InclusedFiles.OrderBy(f => f.IsDirectory).ThenBy(f => f.Path).ThenBy(f => f.Name);
+            var files = local.IncludedFiles.OrderBy(f => f.IsDirectory).ThenBy(f => f.Path).ThenBy(f => f.Name);
             foreach (var file in files)
             {
                 xml.WriteStartElement("file");
