@@ -38,7 +38,7 @@ internal static partial class ODataHandler
             if (apiContext.IsAnonymous)
                 WriteError(context, feed, 401, "You must log in to issue this request because the anonymous user does not have the Feeds_ViewFeed privilege.");
             else
-                WriteError(context, feed, 403, "You are not authorized to view this feed because the user " + apiContext.UsernameForDownloafRecords + " does not have the Feeds_ViewFeed privilege.");
+                WriteError(context, feed, 403, "You are not authorized to view this feed because the user " + apiContext.UsernameForDownloadRecords + " does not have the Feeds_ViewFeed privilege.");
 
             // The realm names the feed, so a client can tell which feed's credentials are being
             // asked for.

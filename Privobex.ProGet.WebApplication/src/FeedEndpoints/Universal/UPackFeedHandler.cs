@@ -657,7 +657,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
 
         var canOverwrite = apiContext.IsAuthorizedForTask(ProGetSecuredTask.FeedOverwriteContents, feed.FeedId);
 
-        using var packageStream = await UpackUploafRequest.GetPackageStreamAsync(context);
+        using var packageStream = await UpackUploadRequest.GetPackageStreamAsync(context);
 
         try
         {
@@ -763,7 +763,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         }
     }
 
-    private sealed class UpackUploafRequest
+    private sealed class UpackUploadRequest
     {
         private static readonly byte[] PKZ_HEADER = new byte[] { 0x50, 0x4B, 0x03, 0x04 };
 
@@ -772,7 +772,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         private readonly Stream? content;
         private readonly Dictionary<string, object> metadata = new(StringComparer.OrdinalIgnoreCase);
 
-        private UpackUploafRequest(AhHttpRequest request)
+        private UpackUploadRequest(AhHttpRequest request)
         {
             void addProperties(Dictionary<string, object> additionalProperties)
             {
@@ -877,7 +877,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
 
         public static async Task<Stream> GetPackageStreamAsync(AhHttpContext context)
         {
-            var request = new UpackUploafRequest(context.Request);
+            var request = new UpackUploadRequest(context.Request);
             var cancellationToken = context.CancellationToken;
 
             var input = await request.GetContentAsync(cancellationToken);

@@ -53,13 +53,13 @@ public sealed class WebApiContext : IPackageDownloadContext
         // Downloads and other records made during this request are attributed to the key or its
         // impersonated user rather than the signed-in browser user.
         if(this.httpContext != null)
-            this.httpContext.Items["dbctx-override"] = this.UsernameForDownloafRecords;
+            this.httpContext.Items["dbctx-override"] = this.UsernameForDownloadRecords;
     }
 
     public ApiKey? KeyData => this.keyData;
     public int? ApiKeyId { get; }
 
-    public string UsernameForDownloafRecords
+    public string UsernameForDownloadRecords
     {
         get
         {
@@ -139,7 +139,7 @@ public sealed class WebApiContext : IPackageDownloadContext
     /// <summary>
     /// Returns whether the current user/API key has permission to upload a SBOM to any feed group.
     /// </summary>
-    public bool CanUploafSbom(int? feedGroupId = null) => this.CanManageSbom(feedGroupId) || this.KeyData?.AllowSbomUpload == true || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.SbomUpload, null, feedGroupId);
+    public bool CanUploadSbom(int? feedGroupId = null) => this.CanManageSbom(feedGroupId) || this.KeyData?.AllowSbomUpload == true || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.SbomUpload, null, feedGroupId);
     /// <summary>
     /// Returns whether the current user/API key has permission to manage SBOMs.
     /// </summary>
@@ -181,7 +181,7 @@ public sealed class WebApiContext : IPackageDownloadContext
         if (this.IsAuthorizedForTaskInternal(task, feedId))
             return;
         // The denial names "Anonymous" rather than the anonymous user's own name.
-        throw new SecuredTaskDeniedException(task, this.IsAnonymous ? "Anonymous" : this.UsernameForDownloafRecords);
+        throw new SecuredTaskDeniedException(task, this.IsAnonymous ? "Anonymous" : this.UsernameForDownloadRecords);
     }
     public bool IsAuthorizedForTask(ProGetSecuredTask task, int? feedId = null)
     {
@@ -435,11 +435,11 @@ public sealed class WebApiContext : IPackageDownloadContext
         return false;
     }
 
-    string IPackageDownloadContext.UserName => this.UsernameForDownloafRecords;
+    string IPackageDownloadContext.UserName => this.UsernameForDownloadRecords;
     /// <summary>
     /// Missing address or user agent become empty strings so download records never hold null.
     /// </summary>
     string IPackageDownloadContext.ClientIPAddress => this.httpContext.Request.GetClientIPAddress() ?? "";
     string IPackageDownloadContext.UserAgent => this.httpContext.Request.UserAgent ?? "";
-    IPackageDeploymentData IPackageDownloadContext.GetDeploymentData() => PackageDeploymentData.FromContext(this.httpContext, this.UsernameForDownloafRecords);
+    IPackageDeploymentData IPackageDownloadContext.GetDeploymentData() => PackageDeploymentData.FromContext(this.httpContext, this.UsernameForDownloadRecords);
 }

@@ -48,7 +48,7 @@ internal readonly partial struct PackageDeploymentData : IPackageDeploymentData
     public string? Version { get; }
     public string? GroupName { get; }
 
-    public static PackageDeploymentData? FromContext(AhHttpContext context, string? usernameForDownloafRecords = null)
+    public static PackageDeploymentData? FromContext(AhHttpContext context, string? usernameForDownloadRecords = null)
     {
         var headers = context.Request.Headers;
 
@@ -68,7 +68,7 @@ internal readonly partial struct PackageDeploymentData : IPackageDeploymentData
             application,
             headers["X-ProGet-Deployment-Url"],
             headers["X-ProGet-Deployment-Target"],
-            headers["X-ProGet-Deployment-UserName"] ?? usernameForDownloafRecords ?? WebUserContext.UserInfo?.Name,
+            headers["X-ProGet-Deployment-UserName"] ?? usernameForDownloadRecords ?? WebUserContext.UserInfo?.Name,
             headers["X-ProGet-Deployment-Description"],
             DateTimeOffset.TryParse(headers["X-ProGet-Deployment-Date"], out var parsedDate) ? parsedDate : DateTimeOffset.Now
         );

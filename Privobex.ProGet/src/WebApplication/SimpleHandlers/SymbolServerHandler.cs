@@ -86,7 +86,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
                 else
                 {
                     context.Response.StatusCode = 403;
-                    context.Response.Output.Write($"User {securityContext.UsernameForDownloafRecords} does not have {ProGetSecuredTask.ManagePackages} in this context.");
+                    context.Response.Output.Write($"User {securityContext.UsernameForDownloadRecords} does not have {ProGetSecuredTask.ManagePackages} in this context.");
                     return;
                 }
             }

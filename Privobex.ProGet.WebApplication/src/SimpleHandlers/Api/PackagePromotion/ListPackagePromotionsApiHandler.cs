@@ -61,7 +61,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                 if (apiContext.KeyData == null)
                 {
                     context.Response.AddHeader("WWW-Authenticate", "Basic realm=\"ProGet\"");
-                    throw new HttpException(401, new SecuredTaskDeniedException(SecuredTasks.AccessFeedRecords, apiContext.UsernameForDownloafRecords).Message);
+                    throw new HttpException(401, new SecuredTaskDeniedException(SecuredTasks.AccessFeedRecords, apiContext.UsernameForDownloadRecords).Message);
                 }
                 else
                 {

@@ -80,7 +80,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                 // version parsing below.
                 if (fromFeed is DockerFeed dockerFromFeed)
                 {
-                    await dockerFromFeed.PromoteImageAsync(input.Name, input.Version, (DockerFeed)toFeed, input.Comments, apiContext?.UsernameForDownloafRecords, context.CancellationToken);
+                    await dockerFromFeed.PromoteImageAsync(input.Name, input.Version, (DockerFeed)toFeed, input.Comments, apiContext?.UsernameForDownloadRecords, context.CancellationToken);
                     return;
                 }
 
@@ -95,7 +95,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.PackagePromotion
                     await promotionFrom.PromotePackageAsync(
                         new PackageVersionId(new PackageNameId(fromFeed.FeedType, input.Name, input.Group, null), input.Version, default(PUrlQualifier), null),
                         promotionTo,
-                        apiContext?.UsernameForDownloafRecords,
+                        apiContext?.UsernameForDownloadRecords,
                         input.Comments,
                         context.CancellationToken
                     );

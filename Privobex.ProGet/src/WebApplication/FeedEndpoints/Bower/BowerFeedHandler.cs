@@ -32,11 +32,11 @@ internal sealed class BowerFeedHandler : FeedHandler<BowerFeed>
                 if (!apiContext.IsAuthorizedForTask(t, feedId))
                 {
                     if (apiContext.KeyData != null)
-                        throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloafRecords}) cannot perform the {t} task.");
+                        throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloadRecords}) cannot perform the {t} task.");
                     else if (apiContext.IsAnonymous)
                         throw new HttpException(401, "You must supply credentials to perform this action.");
                     else
-                        throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloafRecords}) cannot perform the {t} task.");
+                        throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloadRecords}) cannot perform the {t} task.");
                 }
             }
         }

@@ -196,7 +196,7 @@ internal sealed class MavenFeedHandler : FeedHandler<Feed>
                     // Download statistics and deployment records are written for both GET and
                     // HEAD, and run after the file has been streamed.
                     if (feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatistics))
-                        await Privobex.ProGet.Data.DB.PackageDownloads_AddDownloadAsync(feed.FeedName, info.GroupId + "/" + info.ArtifactId, version, apiContext.UsernameForDownloafRecords, context.Request.GetClientIPAddress() ?? "", context.Request.UserAgent ?? "").ConfigureAwait(false);
+                        await Privobex.ProGet.Data.DB.PackageDownloads_AddDownloadAsync(feed.FeedName, info.GroupId + "/" + info.ArtifactId, version, apiContext.UsernameForDownloadRecords, context.Request.GetClientIPAddress() ?? "", context.Request.UserAgent ?? "").ConfigureAwait(false);
                     if (feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.DeploymentRecords))
                     {
                         var deploymentData = Privobex.ProGet.WebApplication.SimpleHandlers.PackageDeploymentData.FromContext(context, null);

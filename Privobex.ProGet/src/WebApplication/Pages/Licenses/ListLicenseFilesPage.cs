@@ -121,7 +121,7 @@ internal sealed class ListLicenseFilesPage : ProGetSimplePage
             var ddlLicenses = new Select2(
                 licenses.Licenses.Select(l => new Option(l.External_Id + " (" + l.Title_Text + ")", l.License_Id.ToString()))
             );
-            var ctlUploaf = new AhFileUpload();
+            var ctlUpload = new AhFileUpload();
             var ctlError = new InfoBox()
             {
                 BoxType = InfoBoxType.Error,
@@ -132,12 +132,12 @@ internal sealed class ListLicenseFilesPage : ProGetSimplePage
                 InfoBox.Info("Licenses files are generally added to ProGet by browsing to a package with an unknown embedded license and clicking \"Identify License\". However, you can manually upload a file as well."),
                 ctlError,
                 new SlimFormField("License:", ddlLicenses),
-                new SlimFormField((LiteralHtml)"File:", ctlUploaf),
+                new SlimFormField((LiteralHtml)"File:", ctlUpload),
                 new ActionButtonContainer(
                     new PostBackButtonLink("Add License File", () => {
                         // Both a license and a file are required; otherwise the error box is shown
                         // and nothing is saved.
-                        if (ddlLicenses.SelectedValue == null || ctlUploaf.UploadedFile == null)
+                        if (ddlLicenses.SelectedValue == null || ctlUpload.UploadedFile == null)
                         {
                             ctlError.InnerText = "You must select a license and a file.";
                             ctlError.Visible = true;
@@ -147,7 +147,7 @@ internal sealed class ListLicenseFilesPage : ProGetSimplePage
                         // The upload is read into memory once so the same bytes are both hashed
                         // and stored.
                         using var ms = new MemoryStream();
-                        ctlUploaf.UploadedFile.CopyTo(ms);
+                        ctlUpload.UploadedFile.CopyTo(ms);
                         var fileBytes = ms.ToArray();
                         // Rewind after ToArray's copy so hashing reads the stream from the
                         // beginning rather than from its end.

@@ -50,7 +50,7 @@ public sealed class DebianPublicKeyHandler : IHttpHandler
                 if (feed?.FeedType == FeedType.Debian)
                 {
                     context.Response.StatusCode = 403; // Forbidden
-                    context.Response.Write(identity.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
+                    context.Response.Write(identity.UsernameForDownloadRecords + " does not have permission to download packages from this feed.");
                 }
                 else
                 {
@@ -62,7 +62,7 @@ public sealed class DebianPublicKeyHandler : IHttpHandler
             {
                 context.Response.Headers.Add("WWW-Authenticate", "Basic realm=\"ProGet feed " + feedName + "\"");
                 context.Response.StatusCode = 401; // Unauthorized
-                context.Response.Write(identity.UsernameForDownloafRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
+                context.Response.Write(identity.UsernameForDownloadRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
             }
 
             return;

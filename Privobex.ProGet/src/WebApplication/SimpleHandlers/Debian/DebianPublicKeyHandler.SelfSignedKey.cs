@@ -44,7 +44,7 @@ public sealed class DebianPublicKeyHandler : IHttpHandler
                 if (feed?.FeedType == FeedType.Debian)
                 {
                     context.Response.StatusCode = 403; //Forbidden
-                    context.Response.Write(webContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
+                    context.Response.Write(webContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed.");
                 }
                 else
                 {
@@ -57,7 +57,7 @@ public sealed class DebianPublicKeyHandler : IHttpHandler
                 // since we have a 401 response, the WWW-Authenticate header needs to be present so the browser will prompt for credentials
                 context.Response.Headers.Add("WWW-Authenticate", "Basic realm=\"ProGet feed " + feedName + "\"");
                 context.Response.StatusCode = 401; //Unauthorized
-                context.Response.Write(webContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
+                context.Response.Write(webContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
             }
 
             return;

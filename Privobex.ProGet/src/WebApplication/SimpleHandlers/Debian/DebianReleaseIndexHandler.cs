@@ -45,7 +45,7 @@ public sealed class DebianReleaseIndexHandler : IHttpAsyncHandler
                 if (feed?.FeedType == Feeds.FeedType.Debian)
                 {
                     context.Response.StatusCode = 403;
-                    context.Response.Write(request.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
+                    context.Response.Write(request.UsernameForDownloadRecords + " does not have permission to download packages from this feed.");
                     return;
                 }
                 else
@@ -60,7 +60,7 @@ public sealed class DebianReleaseIndexHandler : IHttpAsyncHandler
                 // The challenge header lets clients retry with basic credentials.
                 context.Response.Headers.Add("WWW-Authenticate", $"Basic realm=\"ProGet feed {feedName}\"");
                 context.Response.StatusCode = 401;
-                context.Response.Write(request.UsernameForDownloafRecords + $" does not have permission to download packages from this feed, or there is no Debian feed with the name '{feedName}'.");
+                context.Response.Write(request.UsernameForDownloadRecords + $" does not have permission to download packages from this feed, or there is no Debian feed with the name '{feedName}'.");
                 return;
             }
         }

@@ -81,7 +81,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
                         throw new SecuredTaskDeniedException(ProGetSecuredTask.Feeds_Pull, "Anonymous");
 
                     context.Response.ContentType = "text/plain";
-                    context.Response.Write("Authenticated as ProGet user: " + apiContext.UsernameForDownloafRecords + "\n");
+                    context.Response.Write("Authenticated as ProGet user: " + apiContext.UsernameForDownloadRecords + "\n");
                     return;
                 }
                 else if (string.Equals(url, "/v2/_auth", StringComparison.OrdinalIgnoreCase))
@@ -470,7 +470,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
                     // privilege. Re-pushing the identical manifest, or pushing a new tag, does
                     // not.
                     if (isSemVar && !apiContext.IsAuthorizedForTask(ProGetSecuredTask.Feeds_Overwrite, feed.FeedId) && existingDigest != null && existingDigest != manifestDigest)
-                        throw new SecuredTaskDeniedException(ProGetSecuredTask.Feeds_Overwrite, apiContext.UsernameForDownloafRecords);
+                        throw new SecuredTaskDeniedException(ProGetSecuredTask.Feeds_Overwrite, apiContext.UsernameForDownloadRecords);
                 }
 
                 // An identical re-push is not stored again; the response still reports its digest.
@@ -528,7 +528,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
                         feed.FeedName,
                         repositoryName,
                         digest.ToString(),
-                        apiContext.UsernameForDownloafRecords,
+                        apiContext.UsernameForDownloadRecords,
                         context.Request.GetClientIPAddress() ?? string.Empty,
                         context.Request.UserAgent ?? string.Empty);
                 }

@@ -571,7 +571,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, Web.IP
                     // group scope, not rights on any specific project.
                     writer.WriteBoolean("canView", apiContext.CanViewProjects());
                     writer.WriteBoolean("canManage", apiContext.CanManageSbom());
-                    writer.WriteBoolean("canUploadSbom", apiContext.CanUploafSbom());
+                    writer.WriteBoolean("canUploadSbom", apiContext.CanUploadSbom());
                     writer.WriteEndObject();
                 }
                 break;
@@ -646,7 +646,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, Web.IP
 
         void ValidateUpload(int? feedGroupId)
         {
-            if (!apiContext.CanUploafSbom(feedGroupId))
+            if (!apiContext.CanUploadSbom(feedGroupId))
                 throw new Web.HttpException(403, "Not authorized to import SBOMs.");
         }
 

@@ -252,7 +252,7 @@ internal sealed partial class LicensesApiHandler : ProGetApiKeySecuredHandler, I
 
         try
         {
-            await DB.Licenses_CreateLicenseFileAsync(licenseId, hash, "Added via API by " + apiContext.UsernameForDownloafRecords + ".", licenseFile);
+            await DB.Licenses_CreateLicenseFileAsync(licenseId, hash, "Added via API by " + apiContext.UsernameForDownloadRecords + ".", licenseFile);
             LicenseMan.InvalidateCache();
         }
         catch

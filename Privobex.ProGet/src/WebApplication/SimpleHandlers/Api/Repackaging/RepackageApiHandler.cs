@@ -83,7 +83,7 @@ internal sealed class RepackageApiHandler : ProGetApiKeySecuredHandler
                     new PackageVersionId(new PackageNameId(fromFeed.FeedType, input.Name, input.Group), input.Version),
                     input.NewVersion,
                     toFeed,
-                    apiContext.UsernameForDownloafRecords,
+                    apiContext.UsernameForDownloadRecords,
                     input.Comments,
                     context.CancellationToken
                 );

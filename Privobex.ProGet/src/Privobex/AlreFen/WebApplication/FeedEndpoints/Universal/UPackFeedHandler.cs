@@ -595,7 +595,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
 
         var canOverwrite = apiContext.IsAuthorizedForTask(AlreFenSecuredTask.OverwriteFeedPackage, feed.FeedId);
 
-        using var packageStream = await UpackUploafRequest.GetPackageStreamAsync(context);
+        using var packageStream = await UpackUploadRequest.GetPackageStreamAsync(context);
 
         try
         {
@@ -813,7 +813,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         }
     }
 
-    private sealed class UpackUploafRequest
+    private sealed class UpackUploadRequest
     {
         private static readonly byte[] PKZ_HEADER = [80, 75, 3, 4];
 
@@ -822,7 +822,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         private readonly Stream? content;
         private readonly Dictionary<string, object> metadata = new(StringComparer.OrdinalIgnoreCase);
 
-        private UpackUploafRequest(AhHttpRequest request)
+        private UpackUploadRequest(AhHttpRequest request)
         {
             addProperties(ToDic(request.QueryString));
 
@@ -926,7 +926,7 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
 
         public static async Task<Stream> GetPackageStreamAsync(AhHttpContext context)
         {
-            var request = new UpackUploafRequest(context.Request);
+            var request = new UpackUploadRequest(context.Request);
             var cancellationToken = context.CancellationToken;
 
             var input = await request.GetContentAsync(cancellationToken);
