@@ -373,7 +373,7 @@ namespace Privobex.ProGet.WebApplication
                 ["/conda-packages/add-package/upload"] = new HandlerFactory<UploadCondaPackagePage>(),
 
                 // /connector/
-                ["/connectors/add-additional-feed-connector"] = new HandlerFactory<AddAddtionalFeedConnectorPage>(),
+                ["/connectors/add-additional-feed-connector"] = new HandlerFactory<AddAdditionalFeedConnectorPage>(),
                 ["/connectors/add-filter-rule"] = new HandlerFactory<AddConnectorFilterRulePage>(),
                 ["/connectors/add-feed-connector"] = new HandlerFactory<AddFeedConnectorPage>(),
                 ["/connectors/edit-filter-rules"] = new HandlerFactory<BulkEditConnectorFilterRulesPage>(),
@@ -468,7 +468,7 @@ namespace Privobex.ProGet.WebApplication
                 ["/licenses/files/add"] = new HandlerFactory<AddLicenseFilePage>(),
                 ["/licenses/add-package-name"] = new HandlerFactory<AddLicensePackageNamePage>(),
                 ["/licenses/add-purl"] = new HandlerFactory<AddLicensePurlPage>(),
-                ["/licenses/add-spdx"] = new HandlerFactory<AddLicenseSdpxPage>(),
+                ["/licenses/add-spdx"] = new HandlerFactory<AddLicenseSpdxPage>(),
                 ["/licenses/add-url"] = new HandlerFactory<AddLicenseUrlPage>(),
                 ["/licenses/add-license"] = new HandlerFactory<CreateLicensePage>(),
                 ["/licenses/delete"] = new HandlerFactory<DeleteLicensePage>(),
@@ -480,7 +480,7 @@ namespace Privobex.ProGet.WebApplication
                 ["/licenses/packages"] = new HandlerFactory<ListLicensePackagesPage>(),
                 ["/licenses/types"] = new HandlerFactory<ListLicenseTypesPage>(),
                 ["/licenses/rebuild-database"] = new HandlerFactory<ListLicenseTypesPage.RebuildLicenseTypesPage>(),
-                ["/licenses/view-licenses-rule"] = new HandlerFactory<ViewicenseRulesPage>(),
+                ["/licenses/view-licenses-rule"] = new HandlerFactory<ViewLicenseRulesPage>(),
                 ["/licenses/files/view"] = new HandlerFactory<ViewLicenseFilePage>(),
 
 

@@ -222,7 +222,7 @@ internal sealed class EditLicenseDefinitionPage : ProGetSimplePage, IPrivilegesV
 
             new ActionButtonContainer(
                 new LeftAlignedButtonContainer(
-                    new ButtonLink(ViewicenseRulesPage.BuildUrl(this.LicenseId), "See Rules...") { Color = ButtonColor.NeutralLight }.ToSecuredLink(ProGetSecuredTask.ManageLicenses)
+                    new ButtonLink(ViewLicenseRulesPage.BuildUrl(this.LicenseId), "See Rules...") { Color = ButtonColor.NeutralLight }.ToSecuredLink(ProGetSecuredTask.ManageLicenses)
                 ),
                 new PostBackButtonLink("Save", Save).ToSecuredLink(ProGetSecuredTask.ManageLicenses),
                 new CloseModalButtonLink()

@@ -159,7 +159,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Licenses
                 usageTable.AddRow(new AhTableRow(
                     new A(EditLicenseDefinitionPage.BuildUrl(use.License_Id), use.External_Id) { Title = use.Title_Text }
                     .ToModalLink(new PartialRenderDirective([usageTable, issueContainer])),
-                    new A(licenseReason) { Href = ViewicenseRulesPage.BuildUrl(use.License_Id) }
+                    new A(licenseReason) { Href = ViewLicenseRulesPage.BuildUrl(use.License_Id) }
                     .ToModalLink(usageTable)
                     .ToSecuredLink(ProGetSecuredTask.ManageLicenses),
                     freeHide(linkOrZero(ListLicensePackagesPage.BuildUrl(use.External_Id, use.UsedByPackage_Count), use.UsedByPackage_Count)),

@@ -91,7 +91,7 @@ internal sealed class ListLicenseTypesPage : ProGetSimplePage
             table.AddRow(new AhTableRow
             (
                 jumpLink,
-                new SimpleHtml.A(analysisInfo) { Href = ViewicenseRulesPage.BuildUrl(def.Id) }.ToModalLink(table).ToSecuredLink(ProGetSecuredTask.FeedAdmin),
+                new SimpleHtml.A(analysisInfo) { Href = ViewLicenseRulesPage.BuildUrl(def.Id) }.ToModalLink(table).ToSecuredLink(ProGetSecuredTask.FeedAdmin),
                 new AhTableCell(tags.Select((c, i) => new SimplePageControl([i == 0 ? "" : ", ", c]))),
                 new ActionButtonContainer(
                     new SmallDeleteButton(DeleteLicensePage.BuildUrl(def.Id)) { Visible = !this.BulkEdit }

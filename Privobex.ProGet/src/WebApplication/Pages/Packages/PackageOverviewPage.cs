@@ -184,7 +184,7 @@ internal class PackageOverviewPage : PackagePageBase
                     span.Controls.Add(new A(AddLicenseFilePage.BuildUrl(this.FeedData.Feed_Id, this.PUrl, file.FileName), "Unknown File").ToModalLink());
                     break;
                 case PackageLicenseDeclaration.Spdx spdx:
-                    span.Controls.Add(new A(AddLicenseSdpxPage.BuildUrl(this.FeedData.Feed_Id, this.PUrl, spdx.SpdxCodes[0]), "Unknown SPDX (" + string.Join(", ", spdx.SpdxCodes) + ")").ToModalLink());
+                    span.Controls.Add(new A(AddLicenseSpdxPage.BuildUrl(this.FeedData.Feed_Id, this.PUrl, spdx.SpdxCodes[0]), "Unknown SPDX (" + string.Join(", ", spdx.SpdxCodes) + ")").ToModalLink());
                     break;
                 case PackageLicenseDeclaration.None:
                     span.Controls.Add(new A(AddLicensePurlPage.BuildUrl(this.FeedData.Feed_Id, this.PUrl), "None Specified").ToModalLink());

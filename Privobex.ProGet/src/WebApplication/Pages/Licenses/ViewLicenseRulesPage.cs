@@ -21,14 +21,14 @@ using Web = Privobex.Web;
 [Privobex.Web.PageFree.CanonicalUrl("/licenses/view-licenses-rule")]
 [Privobex.Web.PageFree.ModalPage]
 [SecuredTaskRequired(ProGetSecuredTask.ManageGlobalLicenseRules)]
-internal sealed class ViewicenseRulesPage(): ProGetSimplePage
+internal sealed class ViewLicenseRulesPage(): ProGetSimplePage
 {
     [QueryStringArgument]
     public int LicenseId { get; set; }
 
     public static string BuildUrl(int licenseId)
     {
-        return HttpArgumentProvider.BuildUrl<ViewicenseRulesPage>(Arg(nameof(LicenseId), licenseId));
+        return HttpArgumentProvider.BuildUrl<ViewLicenseRulesPage>(Arg(nameof(LicenseId), licenseId));
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Licenses;
 [CanonicalUrl("/licenses/add-spdx")]
 [ModalPage]
 [SecuredTaskRequired(ProGetSecuredTask.ManageFeeds)]
-internal sealed class AddLicenseSdpxPage : ProGetSimplePage
+internal sealed class AddLicenseSpdxPage : ProGetSimplePage
 {
     [QueryStringArgument]
     public int FeedId { get; set; }
@@ -22,7 +22,7 @@ internal sealed class AddLicenseSdpxPage : ProGetSimplePage
     [QueryStringArgument]
     public string Spdx { get; set; } = null!;
 
-    public static string BuildUrl(int feedId, PUrl purl, string spdx) => HttpArgumentProvider.BuildUrl<AddLicenseSdpxPage>(Arg("FeedId", feedId), Arg("Purl", purl.ToString()), Arg("Spdx", spdx));
+    public static string BuildUrl(int feedId, PUrl purl, string spdx) => HttpArgumentProvider.BuildUrl<AddLicenseSpdxPage>(Arg("FeedId", feedId), Arg("Purl", purl.ToString()), Arg("Spdx", spdx));
 
     protected override void CreateChildControls()
     {

@@ -18,11 +18,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors;
 [PageTitle("Select Feed")]
 [CanonicalUrl("/connectors/add-additional-feed-connector")]
 [ModalPage]
-internal sealed partial class AddAddtionalFeedConnectorPage : ManageConnectorPageBase
+internal sealed partial class AddAdditionalFeedConnectorPage : ManageConnectorPageBase
 {
     public static string BuildUrl(int connectorId)
     {
-        return HttpArgumentProvider.BuildUrl<AddAddtionalFeedConnectorPage>(Arg("ConnectorId", connectorId));
+        return HttpArgumentProvider.BuildUrl<AddAdditionalFeedConnectorPage>(Arg("ConnectorId", connectorId));
     }
 
     protected override void CreateChildControls()
