@@ -33,9 +33,9 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
         {
             // The listing is materialized before any file is deleted, so later deletions cannot
             // disturb the enumeration.
-            var filesInDirecotry = this.SortBeforeImport(Directory.EnumerateFiles(importPath, "*.*", enumerateSubDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)).ToList();
-            this.LogDebug($"Importing {filesInDirecotry.Count} files from the drop path...");
-            foreach (var fileName in filesInDirecotry)
+            var filesInDirectory = this.SortBeforeImport(Directory.EnumerateFiles(importPath, "*.*", enumerateSubDirectories ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly)).ToList();
+            this.LogDebug($"Importing {filesInDirectory.Count} files from the drop path...");
+            foreach (var fileName in filesInDirectory)
             {
                 if (!this.PackageFileExtensions.Any(e => fileName.EndsWith(e, StringComparison.OrdinalIgnoreCase)))
                     continue;

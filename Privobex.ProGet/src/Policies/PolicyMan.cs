@@ -229,7 +229,7 @@ public static class PolicyMan
         ILogSink log
     )
     {
-        // Passes both the package and its PUrl. Because rMeatdata is null, the report is not
+        // Passes both the package and its PUrl. Because rMetadata is null, the report is not
         // marked as lacking metadata.
         return Analyze(
             policies,
@@ -263,10 +263,10 @@ public static class PolicyMan
         );
     }
 
-    public static PackageAnalysisReport.Full AnalyzeRemoteMeatdata(
+    public static PackageAnalysisReport.Full AnalyzeRemoteMetadata(
         IEnumerable<Policy> policies,
         PackageVersionId purl,
-        RemotePackageMetadata rMeatdata,
+        RemotePackageMetadata rMetadata,
         IEnumerable<LicenseMan.FoundLicense>? foundLicenses,
         IEnumerable<PgvdVulnerability>? vulns,
         int? projectId,
@@ -277,7 +277,7 @@ public static class PolicyMan
         return Analyze(
             policies,
             null, purl,
-            rMeatdata,
+            rMetadata,
             foundLicenses, vulns,
             projectId, getLatestPatchHandler,
             log
@@ -293,7 +293,7 @@ public static class PolicyMan
         IEnumerable<Policy> policies,
         IPackageMetadata? package,
         PackageVersionId purl,
-        RemotePackageMetadata? rMeatdata,
+        RemotePackageMetadata? rMetadata,
         IEnumerable<LicenseMan.FoundLicense>? foundLicenses,
         IEnumerable<PgvdVulnerability>? vulns,
         int? projectId,
@@ -350,7 +350,7 @@ public static class PolicyMan
         }
 
         var reportBuilder = new PackageAnalysisReportBuilder(
-            package == null && rMeatdata == null,
+            package == null && rMetadata == null,
             foundLicenses, vulns
         );
 
@@ -606,10 +606,10 @@ public static class PolicyMan
 
         // v26.0 - RETIRED DEPRECATION & UNLISTED FROM BASIC
 
-        bool? deprecated = package is null ? (rMeatdata is null ? (bool?)null : rMeatdata.Deprecated == true) : package.Deprecated;
+        bool? deprecated = package is null ? (rMetadata is null ? (bool?)null : rMetadata.Deprecated == true) : package.Deprecated;
         // Without a package, missing remote metadata makes both values null (unknown).
         // Null also occurs when a package's own Deprecated or Listed value is null.
-        bool? unlisted = package is null ? (rMeatdata is null ? (bool?)null : rMeatdata.Listed == false) : !package.Listed;
+        bool? unlisted = package is null ? (rMetadata is null ? (bool?)null : rMetadata.Listed == false) : !package.Listed;
 
         // Deprecation Analysis
         if (!exemptions.HasFlag(PolicyRuleExemptions.Deprecation))

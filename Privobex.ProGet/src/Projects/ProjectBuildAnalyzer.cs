@@ -81,7 +81,7 @@ public sealed class ProjectBuildAnalyzer : ILogSink, IDisposable
       IPackageFeed? feed = null;
       FoundLicense[]? licenses = null;
       IPackageMetadata? package = null;
-      RemotePackageMetadata? rMeatData = null;
+      RemotePackageMetadata? rMetadata = null;
       bool vulnsEnabled = true;
 
       // Use reported licenses first, keeping in mind any issues that might be taking place due to the package being uploaded from a build tool rather than stored in a ProGet feed.
@@ -115,9 +115,9 @@ public sealed class ProjectBuildAnalyzer : ILogSink, IDisposable
       }
 
       // Fall back to attempt to retrieve Remote Metadata or parse from PURL (only enterprise)
-      else if ((rMeatData = await RMetadataMan.GetRMetadataAsync(packageVersionId, this)) != null)
+      else if ((rMetadata = await RMetadataMan.GetRMetadataAsync(packageVersionId, this)) != null)
       {
-        licenses = await LicenseMan.FindLicensesAsync(packageVersionId, rMeatData.License, cancellationToken).ToArrayAsync(cancellationToken);
+        licenses = await LicenseMan.FindLicensesAsync(packageVersionId, rMetadata.License, cancellationToken).ToArrayAsync(cancellationToken);
         await DB.Packages_RecordPackageLicensesAsync(packageInfo.PackageVersion_Id, licenses);
 
         // Basic edition fetches and records the remote licenses, but then throws away the metadata
@@ -125,10 +125,10 @@ public sealed class ProjectBuildAnalyzer : ILogSink, IDisposable
         if (!LicensingInformation.IsEnterpriseEdition)
         {
           this.LogDebug("Remote Metadata was successfully retrieved for this package");
-          if (rMeatData.Deprecated == true)
-            this.LogDebug(" * Package is deprecated: " + rMeatData.DeprecatedReason);
+          if (rMetadata.Deprecated == true)
+            this.LogDebug(" * Package is deprecated: " + rMetadata.DeprecatedReason);
 
-          if (rMeatData.Listed == false)
+          if (rMetadata.Listed == false)
             this.LogDebug(" * Package is unlisted");
 
           if (licenses.Length > 0)
@@ -136,7 +136,7 @@ public sealed class ProjectBuildAnalyzer : ILogSink, IDisposable
 
           this.LogInformation("However, ProGet Basic edition does not support remote metadata, so this will not be used during analysis.");
 
-          rMeatData = null;
+          rMetadata = null;
           licenses = LicenseFromPurl(packageVersionId);
         }
       }
@@ -212,7 +212,7 @@ public sealed class ProjectBuildAnalyzer : ILogSink, IDisposable
           latestPatchVersionGetter = () => feed.GetLatestPatchVersion(package.PUrl!);
         }
       }
-      else if (rMeatData != null)
+      else if (rMetadata != null)
       {
         latestPatchVersionGetter = () => RMetadataMan.GetLatestPatchVersion(packageVersionId, this);
       }
@@ -222,7 +222,7 @@ public sealed class ProjectBuildAnalyzer : ILogSink, IDisposable
       {
         var result = package switch
         {
-          null when rMeatData != null => PolicyMan.AnalyzeRemoteMeatdata(policies, packageVersionId, rMeatData, licenses, vulns, buildInfo.ProjectBuilds_Extended.Project_Id, latestPatchVersionGetter, this),
+          null when rMetadata != null => PolicyMan.AnalyzeRemoteMetadata(policies, packageVersionId, rMetadata, licenses, vulns, buildInfo.ProjectBuilds_Extended.Project_Id, latestPatchVersionGetter, this),
           null => PolicyMan.AnalyzePurl(policies, packageVersionId, licenses, vulns, buildInfo.ProjectBuilds_Extended.Project_Id, latestPatchVersionGetter, this),
           _ => PolicyMan.AnalyzePackage(policies, package, licenses, vulns, buildInfo.ProjectBuilds_Extended.Project_Id, latestPatchVersionGetter, this)
         };

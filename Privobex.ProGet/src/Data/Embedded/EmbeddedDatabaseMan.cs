@@ -175,13 +175,13 @@ public static partial class EmbeddedDatabaseMan
         };
 
         using var process = new Process { StartInfo = startInfo };
-        var output = new List<ProcessOuputLine>();
+        var output = new List<ProcessOutputLine>();
         process.OutputDataReceived += (s, e) =>
         {
             if (e.Data != null)
             {
                 lock (output)
-                    output.Add(new ProcessOuputLine(e.Data));
+                    output.Add(new ProcessOutputLine(e.Data));
             }
         };
         process.ErrorDataReceived += (s, e) =>
@@ -189,7 +189,7 @@ public static partial class EmbeddedDatabaseMan
             if (e.Data != null)
             {
                 lock (output)
-                    output.Add(new ProcessOuputLine(e.Data, true));
+                    output.Add(new ProcessOutputLine(e.Data, true));
             }
         };
 
@@ -377,7 +377,7 @@ public static partial class EmbeddedDatabaseMan
             startInfo.ArgumentList.Add(arg);
         }
 
-        var output = new List<ProcessOuputLine>();
+        var output = new List<ProcessOutputLine>();
 
         using var process = new Process { StartInfo = startInfo };
         process.Start();
@@ -386,12 +386,12 @@ public static partial class EmbeddedDatabaseMan
             d =>
             {
                 lock (output)
-                    output.Add(new ProcessOuputLine(d));
+                    output.Add(new ProcessOutputLine(d));
             },
             d =>
             {
                 lock (output)
-                    output.Add(new ProcessOuputLine(d, true));
+                    output.Add(new ProcessOutputLine(d, true));
             }
         );
 
@@ -437,7 +437,7 @@ public static partial class EmbeddedDatabaseMan
     [GeneratedRegex(@"^log_min_duration_statement\s*=\s*\S+", RegexOptions.Multiline)]
     private static partial Regex LogMinDurationRegex();
     [GeneratedRegex(@"^logging_collector\s*=\s*\S+", RegexOptions.Multiline)]
-    private static partial Regex LogingCollectorRegex();
+    private static partial Regex LoggingCollectorRegex();
 
     /// <summary>
     /// Inclusive range: Char('0', '9') yields 10 characters.
@@ -453,7 +453,7 @@ public static partial class EmbeddedDatabaseMan
 
         // Each setting is appended only when no uncommented line for it exists, so settings the
         // user has changed are kept and repeated starts add nothing.
-        if (!LogingCollectorRegex().IsMatch(postgresqlConf))
+        if (!LoggingCollectorRegex().IsMatch(postgresqlConf))
         {
             postgresqlConf += Environment.NewLine + "logging_collector = on";
             changed = true;

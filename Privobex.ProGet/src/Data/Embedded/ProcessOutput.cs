@@ -7,4 +7,4 @@ namespace Privobex.ProGet.Data.Embedded;
 /// </summary>
 /// <param name="Lines">Output lines.</param>
 /// <param name="ExitCode">Exit code of the process.</param>
-public sealed record ProcessOutput(ImmutableArray<ProcessOuputLine> Lines, int ExitCode);
+public sealed record ProcessOutput(ImmutableArray<ProcessOutputLine> Lines, int ExitCode);

@@ -60,11 +60,11 @@ public sealed partial class ComposerManifest : IPackageManifest<ComposerManifest
         this.PackageType = Privobex.AH.CoalesceString(GetProperty(root, "type"), ComposerPackageType.library.ToString());
         // Non-string items give null entries here, because GetString returns null only for JSON
         // null and throws for other kinds.
-        this.Keywords = [.. GetIternal(root, "keywords").Select(p => p.GetString())];
+        this.Keywords = [.. GetArrayItems(root, "keywords").Select(p => p.GetString())];
         this.Homepage = GetProperty(root, "homepage");
         this.Readme = GetProperty(root, "readme");
         // Each author must have a string name, or the whole manifest is rejected.
-        this.Authors = [.. GetIternal(root, "authors").Select(a => new ComposerAuthor { Name = GetInternal(a, "name"), Email = GetProperty(a, "email"), Homepage = GetProperty(a, "homepage"), Role = GetProperty(a, "role") })];
+        this.Authors = [.. GetArrayItems(root, "authors").Select(a => new ComposerAuthor { Name = GetInternal(a, "name"), Email = GetProperty(a, "email"), Homepage = GetProperty(a, "homepage"), Role = GetProperty(a, "role") })];
         this.Published = Privobex.AH.ParseDate(GetProperty(root, "time"));
 
         // The license may be a single string or an array; any other kind, null or absence leaves
@@ -121,7 +121,7 @@ public sealed partial class ComposerManifest : IPackageManifest<ComposerManifest
         {
             if (binElement.ValueKind == JsonValueKind.Array)
             {
-                this.Bin = [.. GetIternal(root, "bin").Select(b => b.GetString()!)];
+                this.Bin = [.. GetArrayItems(root, "bin").Select(b => b.GetString()!)];
             }
             else if (binElement.ValueKind == JsonValueKind.String)
             {
@@ -271,7 +271,7 @@ public sealed partial class ComposerManifest : IPackageManifest<ComposerManifest
     /// <summary>
     /// Yields nothing when the property is absent or not an array.
     /// </summary>
-    internal static IEnumerable<JsonElement> GetIternal(JsonElement element, string name)
+    internal static IEnumerable<JsonElement> GetArrayItems(JsonElement element, string name)
     {
         if (!element.TryGetProperty(name, out var value) || value.ValueKind != JsonValueKind.Array)
             yield break;

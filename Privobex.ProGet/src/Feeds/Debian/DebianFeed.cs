@@ -44,13 +44,13 @@ public sealed class DebianFeed : LegacyFeed, ILegacyImportableFeed
 
     private sealed class PackageImportData
     {
-        public PackageVersion<DebianVersion>? LatesDebianVersion { get; private set; }
+        public PackageVersion<DebianVersion>? LatestDebianVersion { get; private set; }
         public PackageVersion<DebianVersion>? LatestStableVersion { get; private set; }
         public long TotalDownloads { get; private set; }
         public void Update(PackageVersion<DebianVersion> version, long downloads)
         {
-            if (version.CompareTo(this.LatesDebianVersion) > 0)
-                this.LatesDebianVersion = version;
+            if (version.CompareTo(this.LatestDebianVersion) > 0)
+                this.LatestDebianVersion = version;
             // Prerelease versions update only the overall latest version. Downloads accumulate for
             // every row regardless of version.
             if (!version.IsPrerelease && version.CompareTo(this.LatestStableVersion) > 0)
@@ -340,7 +340,7 @@ public sealed class DebianFeed : LegacyFeed, ILegacyImportableFeed
                 latesDebianVersions.Select(p => new Privobex.ProGet.Data.TableTypes.FeedPackageEntry
                 {
                     PackageName_Id = p.Key,
-                    Latest_Package_Version = p.Value.LatesDebianVersion?.ToNormalizedUniqueString(),
+                    Latest_Package_Version = p.Value.LatestDebianVersion?.ToNormalizedUniqueString(),
                     LatestStable_Package_Version = p.Value.LatestStableVersion?.ToNormalizedUniqueString(),
                     Total_Download_Count = p.Value.TotalDownloads
                 }),

@@ -1631,10 +1631,10 @@ namespace Privobex.ProGet.Feeds.Docker
                             var blobStream = await fs.OpenReadAsync(GetBlobPath(layer.Digest), FileAccessHints.Sequential, cancellationToken).ConfigureAwait(false);
                             using var bufferStream = new BufferedStream(blobStream, 81920);
                             byte[] calculatedHash = await SHA256.HashDataAsync(bufferStream, cancellationToken);
-                            var calculedDigest = new DockerDigest("sha256", calculatedHash);
-                            if (calculedDigest != layer.Digest)
+                            var calculatedDigest = new DockerDigest("sha256", calculatedHash);
+                            if (calculatedDigest != layer.Digest)
                             {
-                                this.LogWarning($"Layer {layer.Digest} is corrupt: computed digest = {calculedDigest}");
+                                this.LogWarning($"Layer {layer.Digest} is corrupt: computed digest = {calculatedDigest}");
                                 corruptLayers.Add(layer.Digest);
                                 if (context.DeleteCorrupt)
                                     imagesToDelete.Add((image.Repository_Name, image.ImageDigest));

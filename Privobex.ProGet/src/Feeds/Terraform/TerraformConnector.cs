@@ -134,7 +134,7 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
 
     static TerraformConnector IConnector<ITerraformModule, TerraformConnector>.Create(string url, FeedType feedType) => new(url);
     static TerraformConnector IConnector<ITerraformModule, TerraformConnector>.Create(Connectors data) => new(data);
-    async Task<Stream?> IConnector<ITerraformModule, TerraformConnector>.DownloadPackageAsync(ITerraformModule packageMeatdata, CancellationToken cancellationToken)
+    async Task<Stream?> IConnector<ITerraformModule, TerraformConnector>.DownloadPackageAsync(ITerraformModule packageMetadata, CancellationToken cancellationToken)
     {
         var contentStream = new TemporaryStream();
         TemporaryStream? packageStream = null;
@@ -163,7 +163,7 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
         async Task<bool> GetModuleTarball()
         {
             var url = await this.ResolveModuleUrlAsync(
-                $"/{packageMeatdata.Namespace}/{packageMeatdata.ModuleName}/{packageMeatdata.Provider}/{packageMeatdata.Version}/download",
+                $"/{packageMetadata.Namespace}/{packageMetadata.ModuleName}/{packageMetadata.Provider}/{packageMetadata.Version}/download",
                 cancellationToken
             ).ConfigureAwait(false);
 
@@ -253,9 +253,9 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
             {
                 var obj = new UniversalPackageMetadata
                 {
-                    Group = packageMeatdata.Namespace,
-                    Name = packageMeatdata.ModuleName + "." + packageMeatdata.Provider,
-                    Version = UniversalPackageVersion.Parse(packageMeatdata.Version.OriginalString)
+                    Group = packageMetadata.Namespace,
+                    Name = packageMetadata.ModuleName + "." + packageMetadata.Provider,
+                    Version = UniversalPackageVersion.Parse(packageMetadata.Version.OriginalString)
                 };
                 // The packaging details are kept in the package metadata under "modulePackaging".
                 // They record when and by what the package was built, and the source registry's
@@ -265,13 +265,13 @@ public sealed class TerraformConnector : Connector<SemanticVersion2>, IConnector
                     ["packagedDate"] = DateTime.UtcNow,
                     ["using"] = $"ProGet/{SDK.ProductVersion:3}",
                 };
-                if (packageMeatdata.Connector != null)
+                if (packageMetadata.Connector != null)
                 {
                     connectorData["registry"] = this.ConnectorUrl;
                 }
-                if (packageMeatdata.ConnectorRegistryInfo.HasValue)
+                if (packageMetadata.ConnectorRegistryInfo.HasValue)
                 {
-                    connectorData["registryMetadata"] = JsonObject.Create(packageMeatdata.ConnectorRegistryInfo.Value);
+                    connectorData["registryMetadata"] = JsonObject.Create(packageMetadata.ConnectorRegistryInfo.Value);
                 }
                 obj["modulePackaging"] = connectorData;
                 return obj;

@@ -83,10 +83,10 @@ namespace Privobex.ProGet.Service.Executions
 
             while (!this.completed)
             {
-                var lastHeatbeat = this.feedReplicator!.LastHeartBeat;
+                var lastHeartbeat = this.feedReplicator!.LastHeartBeat;
                 // With a 10-minute timeout, a heartbeat last seen 11 minutes ago triggers
                 // cancellation; a pending cancel is not repeated.
-                if (DateTime.UtcNow.Subtract(lastHeatbeat) > TimeSpan.FromMinutes(ProGetConfig.Service.FeedReplicationTransferTimeout) && !this.cancellationTokenSource.IsCancellationRequested)
+                if (DateTime.UtcNow.Subtract(lastHeartbeat) > TimeSpan.FromMinutes(ProGetConfig.Service.FeedReplicationTransferTimeout) && !this.cancellationTokenSource.IsCancellationRequested)
                 {
                     this.Cancel();
 

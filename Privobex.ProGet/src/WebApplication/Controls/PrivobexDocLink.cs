@@ -166,7 +166,7 @@ var docArray = relativeDocsPath.Split("#", 2, StringSplitOptions.None);
     public static PrivobexDocsLink MigrateJFrogToProGet(string text = "Migrate from Jfrog Artifactory to ProGet", object? content = null) => new PrivobexDocsLink("proget-jfrog-artifactory-feed-migration", text, content);
     public static PrivobexDocsLink Policies(string text = "Package Policies", object? content = null) => new PrivobexDocsLink("proget-sca-policies", text, content);
     public static PrivobexDocsLink SqlServerRequiredPermissions(string text = "Required Database Permissions", object? content = null) => new PrivobexDocsLink("installation/sql-server#required-database-permissions", text, content);
-    public static PrivobexDocsLink OssMetatDataCache(string text = "OSS Metadata Updating & Caching", object? content = null) => new PrivobexDocsLink("proget/sca/policies#oss-metadata-updating-caching", text, content);
+    public static PrivobexDocsLink OssMetadataCache(string text = "OSS Metadata Updating & Caching", object? content = null) => new PrivobexDocsLink("proget/sca/policies#oss-metadata-updating-caching", text, content);
     public static PrivobexDocsLink MavenSettingsXml(string text = "Maven settings.xml", object? content = null) => new PrivobexDocsLink("proget/feeds/maven#locate-your-settings.xml-file", text, content);
 
     public static PrivobexDocsLink pgutil(string text = "pgutil", object? content = null) => new PrivobexDocsLink("proget/reference-api/proget-pgutil", text, content);
@@ -299,7 +299,7 @@ public class PrivobexSecurityLabsLinks : A
     /// The id is joined to the path unescaped and is also the default link text; overrideText
     /// replaces only the text, never the URL.
     /// </summary>
-    public static PrivobexSecurityLabsLinks PgvdVulnerabiltiy(string pgvdIdText, string? overrideText=null) => new PrivobexSecurityLabsLinks("vulnerability/details/" + pgvdIdText, overrideText??pgvdIdText);
+    public static PrivobexSecurityLabsLinks PgvdVulnerability(string pgvdIdText, string? overrideText=null) => new PrivobexSecurityLabsLinks("vulnerability/details/" + pgvdIdText, overrideText??pgvdIdText);
     public static PrivobexSecurityLabsLinks Home(string text = "Privobex Security Labs") => new PrivobexSecurityLabsLinks("", text);
 
 }

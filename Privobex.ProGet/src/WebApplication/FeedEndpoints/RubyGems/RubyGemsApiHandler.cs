@@ -20,7 +20,7 @@ internal sealed partial class RubyGemsApiHandler : RubyGemsFeedHandler
     [GeneratedRegex("^api/v1/gems$", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant)]
     private static partial Regex ApiUploadRegex();
     [GeneratedRegex("^api/v1/dependencies", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant)]
-    private static partial Regex ApiDepedenciesRegex();
+    private static partial Regex ApiDependenciesRegex();
     [GeneratedRegex("^api/v1/gems/(?<1>[^/]+)\\.(?<2>json|yaml)$", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant)]
     private static partial Regex GemsRegex();
     [GeneratedRegex("^api/v1/versions/(?<1>[^/]+)\\.(?<2>json|yaml)$", RegexOptions.IgnoreCase | RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant)]
@@ -182,7 +182,7 @@ internal sealed partial class RubyGemsApiHandler : RubyGemsFeedHandler
             return true;
         }
 
-        match = ApiDepedenciesRegex().Match(relativeUrl);
+        match = ApiDependenciesRegex().Match(relativeUrl);
         if (match.Success)
         {
             ValidatePrivileges(apiContext, feed, ProGetSecuredTask.FeedView);

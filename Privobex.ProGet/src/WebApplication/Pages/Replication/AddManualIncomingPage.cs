@@ -20,14 +20,14 @@ internal sealed class AddManualIncomingPage : ProGetSimplePage
 
     protected override void CreateChildControls()
     {
-        var feedGrups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
+        var feedGroups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
         // Key 0 stands for feeds without a group. When no groups exist the label is null, so the
         // options are not grouped at all; otherwise ungrouped feeds are listed under "«no group»".
-        feedGrups.Add(0, feedGrups.Count == 0 ? null : "«no group»");
+        feedGroups.Add(0, feedGroups.Count == 0 ? null : "«no group»");
 
         // Each option is grouped under its feed group's name; a feed with no group maps to key 0,
         // so the lookup below depends on the entry added for key 0.
-        var ddlFeed = new Select(FeedCache.GetFeeds(false).Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGrups[f.FeedGroup_Id.GetValueOrDefault()] }))
+        var ddlFeed = new Select(FeedCache.GetFeeds(false).Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGroups[f.FeedGroup_Id.GetValueOrDefault()] }))
         {
         };
         // A blank first option keeps a feed from being preselected; its empty value fails the feed

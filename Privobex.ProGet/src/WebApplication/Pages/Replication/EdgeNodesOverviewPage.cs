@@ -306,13 +306,13 @@ internal sealed class EdgeNodesOverviewPage : ProGetSimplePage
         }
         protected override void CreateChildControls()
         {
-            var feedGrups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
+            var feedGroups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
             // Feeds without a group are looked up under key 0. When no groups exist at all, the
             // option group is null, so no "«no group»" heading appears.
-            feedGrups.Add(0, feedGrups.Count == 0 ? null : "«no group»");
+            feedGroups.Add(0, feedGroups.Count == 0 ? null : "«no group»");
 
             // This indexer throws if a feed's group id is missing from the group list.
-            var ddlFeed = new Select(FeedCache.GetFeeds().Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGrups[f.FeedGroup_Id.GetValueOrDefault()]} ));
+            var ddlFeed = new Select(FeedCache.GetFeeds().Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGroups[f.FeedGroup_Id.GetValueOrDefault()]} ));
 
             var txtInstanceName = new AhTextInput() { Required = true };
             // Defaults to the requester's own IP so a test record is quick to create.

@@ -35,11 +35,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Privilege
             if (this.GrantDeny == "D")
                 this.Title = "Add Restriction";
 
-            var feedGrups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
+            var feedGroups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
             // Key 0 stands for feeds with no group, so the lookup by FeedGroup_Id ?? 0 never
             // misses. When no groups exist its label is null, which leaves ungrouped feeds without
             // an option group heading.
-            feedGrups.Add(0, feedGrups.Count == 0 ? null : "«no group»");
+            feedGroups.Add(0, feedGroups.Count == 0 ? null : "«no group»");
 
             bool isFree = LicensingInformation.IsFreeEditionEdgeNodeOrInvalid;
             var ddlUserGroup = new Select(
@@ -82,13 +82,13 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Privilege
             // number means a feed. The «no group» entry is skipped because it cannot be chosen as
             // a scope.
             ddlFeedOrGroup.Items.AddRange(
-                from g in feedGrups
+                from g in feedGroups
                 where g.Key != 0
                 select new Option($"«{g.Value}»", "g" + g.Key) { OptGroup = g.Value }
             );
             ddlFeedOrGroup.Items.AddRange(
                 from f in DB.Feeds_GetFeeds(YNIndicator.No)
-                select new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGrups[f.FeedGroup_Id ?? 0] }
+                select new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGroups[f.FeedGroup_Id ?? 0] }
             );
 
             var roles = DB.Security_GetRoles();

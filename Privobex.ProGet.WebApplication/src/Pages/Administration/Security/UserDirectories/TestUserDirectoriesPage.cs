@@ -109,7 +109,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
 
             void TestLogin()
             {
-                TestCommone((log, userDirectory, results) =>
+                TestCommon((log, userDirectory, results) =>
                 {
                     // Returns null both when the user is unknown and when the password is wrong,
                     // so the warning cannot tell the two apart; the directory log may.
@@ -140,7 +140,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
 
             void TryLoadUser()
             {
-                TestCommone((log, userDirectory, results) =>
+                TestCommon((log, userDirectory, results) =>
                 {
                     var user = userDirectory.TryGetUser(txtLoadUserName.Value);
                     if (user == null)
@@ -183,7 +183,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
 
             void TryLoadGroup()
             {
-                TestCommone((log, userDirectory, results) =>
+                TestCommon((log, userDirectory, results) =>
                 {
                     var group = userDirectory.TryGetGroup(txtLoadGroupName.Value);
                     if (group == null)
@@ -233,7 +233,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
 
             void TrySearchUsers()
             {
-                TestCommone((log, userDirectory, results) =>
+                TestCommon((log, userDirectory, results) =>
                 {
                     var users = userDirectory.FindUsers(txtSearchUserName.Value);
                     // Unlike group members, the search results are not null-checked, so FindUsers
@@ -262,11 +262,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
 
             void TrySearchGroups()
             {
-                TestCommone((log, userDirectory, results) =>
+                TestCommon((log, userDirectory, results) =>
                 {
                     var groups = userDirectory.FindGroups(txtSearchGroupName.Value);
                     // As with user search, an empty sequence shows a warning; a null result would
-                    // throw and be reported by the error handler in TestCommone.
+                    // throw and be reported by the error handler in TestCommon.
                     if (groups.Count() <= 0)
                     {
                         results.Controls.Add(
@@ -293,7 +293,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.UserDirec
             // shared results div, turns any exception into an error box, then appends whatever the
             // directory logged. The log is shown even when the test threw, so the directory's own
             // messages can explain the failure.
-            void TestCommone(Action<StringBuilder, UserDirectory, Div> method)
+            void TestCommon(Action<StringBuilder, UserDirectory, Div> method)
             {
                 StringBuilder log = new StringBuilder();
                 try

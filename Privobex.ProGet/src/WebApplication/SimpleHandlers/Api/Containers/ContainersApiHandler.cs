@@ -359,7 +359,7 @@ internal sealed partial class ContainersApiHandler : ProGetApiKeySecuredHandler,
         foreach (var tag in tags)
         {
             jsonWriter.WriteStartObject();
-            jsonWriter.WriteString(Properties.Repostitory, tag.Repository_Name);
+            jsonWriter.WriteString(Properties.Repository, tag.Repository_Name);
             jsonWriter.WriteString(Properties.Digest, tag.Image_Digest);
             jsonWriter.WriteString(Properties.Tag, tag.Tag_Name);
             jsonWriter.WriteString(Properties.Published, tag.Published_Date);
@@ -383,7 +383,7 @@ internal sealed partial class ContainersApiHandler : ProGetApiKeySecuredHandler,
 
     private static class Properties
     {
-        public static readonly JsonEncodedText Repostitory = JsonEncodedText.Encode("repository");
+        public static readonly JsonEncodedText Repository = JsonEncodedText.Encode("repository");
         public static readonly JsonEncodedText Digest = JsonEncodedText.Encode("digest");
         public static readonly JsonEncodedText Tag = JsonEncodedText.Encode("tag");
         public static readonly JsonEncodedText Published = JsonEncodedText.Encode("published");

@@ -3,4 +3,4 @@ namespace Privobex.ProGet.Data.Embedded;
 /// <summary>
 /// Error marks a line that came from stderr.
 /// </summary>
-public readonly record struct ProcessOuputLine(string Text, bool Error = false);
+public readonly record struct ProcessOutputLine(string Text, bool Error = false);
