@@ -97,23 +97,23 @@ public sealed partial class CranFeed : PackageFeed<FeedPackageVersions_Extended,
                 // without regard to case.
                 if (pkg.Path.Equals(path, StringComparison.OrdinalIgnoreCase) && included.Add((pkg.Name, pkg.Version)))
                 {
-                    gpc(writer, "Package: ", pkg.Name);
-                    gpc(writer, "Version: ", pkg.Version.ToString());
-                    gpc(writer, "Priority: ", pkg.Data.GetValueOrDefault("Priority"));
-                    gpc(writer, "Depends: ", pkg.Data.GetValueOrDefault("Depends"));
-                    gpc(writer, "Imports: ", pkg.Data.GetValueOrDefault("Imports"));
-                    gpc(writer, "LinkingTo: ", pkg.Data.GetValueOrDefault("LinkingTo"));
-                    gpc(writer, "Suggests: ", pkg.Data.GetValueOrDefault("Suggests"));
-                    gpc(writer, "Enhances: ", pkg.Data.GetValueOrDefault("Enhances"));
-                    gpc(writer, "OS_type: ", pkg.Data.GetValueOrDefault("OS_type"));
+                    WriteField(writer, "Package: ", pkg.Name);
+                    WriteField(writer, "Version: ", pkg.Version.ToString());
+                    WriteField(writer, "Priority: ", pkg.Data.GetValueOrDefault("Priority"));
+                    WriteField(writer, "Depends: ", pkg.Data.GetValueOrDefault("Depends"));
+                    WriteField(writer, "Imports: ", pkg.Data.GetValueOrDefault("Imports"));
+                    WriteField(writer, "LinkingTo: ", pkg.Data.GetValueOrDefault("LinkingTo"));
+                    WriteField(writer, "Suggests: ", pkg.Data.GetValueOrDefault("Suggests"));
+                    WriteField(writer, "Enhances: ", pkg.Data.GetValueOrDefault("Enhances"));
+                    WriteField(writer, "OS_type: ", pkg.Data.GetValueOrDefault("OS_type"));
                     // Both the "License" and "Licence" spellings are accepted, and "License" wins
                     // if both are present.
-                    gpc(writer, "License: ", pkg.Data.GetValueOrDefault("License") ?? pkg.Data.GetValueOrDefault("Licence"));
-                    gpc(writer, "Archs: ", pkg.Data.GetValueOrDefault("Archs"));
-                    gpc(writer, "MD5sum: ", pkg.MD5?.FormatHex());
-                    gpc(writer, "NeedsCompilation: ", pkg.Data.GetValueOrDefault("NeedsCompilation"));
-                    gpc(writer, "File: ", pkg.Data.GetValueOrDefault("File"));
-                    gpc(writer, "Path: ", pkg.Data.GetValueOrDefault("Path"));
+                    WriteField(writer, "License: ", pkg.Data.GetValueOrDefault("License") ?? pkg.Data.GetValueOrDefault("Licence"));
+                    WriteField(writer, "Archs: ", pkg.Data.GetValueOrDefault("Archs"));
+                    WriteField(writer, "MD5sum: ", pkg.MD5?.FormatHex());
+                    WriteField(writer, "NeedsCompilation: ", pkg.Data.GetValueOrDefault("NeedsCompilation"));
+                    WriteField(writer, "File: ", pkg.Data.GetValueOrDefault("File"));
+                    WriteField(writer, "Path: ", pkg.Data.GetValueOrDefault("Path"));
                     // A blank line ends each stanza.
                     writer.WriteLine();
                 }
@@ -155,7 +155,7 @@ public sealed partial class CranFeed : PackageFeed<FeedPackageVersions_Extended,
     /// whitespace after it, becomes a newline plus eight spaces, so multi-line values stay
     /// continuation lines and cannot start a new field or stanza.
     /// </summary>
-    internal static void gpc(StreamWriter writer, string name, string? value) // internal for unit test access
+    internal static void WriteField(StreamWriter writer, string name, string? value) // internal for unit test access
     {
         if (!string.IsNullOrEmpty(value))
         {

@@ -89,7 +89,7 @@ public abstract class RubyGemVersion : IEquatable<RubyGemVersion>, IComparable<R
         var r = s;
         for (var i = 0; i < parts.Length; i++)
         {
-            if (r.IsEmpty || !geo(ref r, out parts[i]))
+            if (r.IsEmpty || !TryConsumeNumericPart(ref r, out parts[i]))
                 break;
         }
 
@@ -126,7 +126,7 @@ public abstract class RubyGemVersion : IEquatable<RubyGemVersion>, IComparable<R
     /// Consumes one numeric part and its trailing dot from s. Returns false without advancing on a
     /// leading '-', a leading zero followed by more digits ("01"), an empty part or a non-number.
     /// </summary>
-    internal static bool geo(ref ReadOnlySpan<char> s, out int n)
+    internal static bool TryConsumeNumericPart(ref ReadOnlySpan<char> s, out int n)
     {
         if (s.IsEmpty)
         {

@@ -28,7 +28,7 @@ internal sealed partial class AddConnectorFilterRulePage : ManageConnectorPageBa
     {
         // Appends one rule without removing duplicates, so adding the same name twice stores it
         // twice. A null or empty array becomes a one-element array.
-        static string[] fth(string[] array, string value)
+        static string[] AppendRule(string[] array, string value)
         {
             if (array == null || array.Length == 0)
                 return new[] { value };
@@ -76,11 +76,11 @@ internal sealed partial class AddConnectorFilterRulePage : ManageConnectorPageBa
                     // Any value other than "allow" is treated as a block rule.
                     if (ddlBehavior.SelectedValue == "allow")
                     {
-                        config.AllowFilter = fth(config.AllowFilter, txtName.Value);   
+                        config.AllowFilter = AppendRule(config.AllowFilter, txtName.Value);   
                     }
                     else
                     {
-                        config.DenyFilter = fth(config.DenyFilter, txtName.Value);
+                        config.DenyFilter = AppendRule(config.DenyFilter, txtName.Value);
                     }
 
                     // Name, URL and feed type are passed back unchanged; only the configuration

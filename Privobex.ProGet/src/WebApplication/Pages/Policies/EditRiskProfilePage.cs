@@ -179,26 +179,26 @@ internal sealed class EditRiskProfilePage : EditPolicyPageBase, IScopedByFeed
                 ) : null,
             new SlimFormField("Network Exposure", ddlNetwork)
             {
-                HelpText = fom("How are users acessing this application?")
+                HelpText = NetworkExposureHelp("How are users acessing this application?")
             },
             new SlimFormField("Access Interface", ddlAccess)
             {
-                HelpText = fon("What is the primary type of application?")
+                HelpText = AccessInterfaceHelp("What is the primary type of application?")
             },
             new SlimFormField("Service Outage", ddlOutage)
             {
                 Category = "Impact",
-                HelpText = foo("What would be the impact of a Service Outage?")
+                HelpText = ImpactHelp("What would be the impact of a Service Outage?")
             },
             new SlimFormField("Data Breach", ddlBreach)
             {
                 Category = "Impact",
-                HelpText = foo("What would be the impact of a Data Breach?")
+                HelpText = ImpactHelp("What would be the impact of a Data Breach?")
             },
             new SlimFormField("Data Tampering", ddlTamper)
             {
                 Category = "Impact",
-                HelpText = foo("What would be the impact of a Data Tampering?")
+                HelpText = ImpactHelp("What would be the impact of a Data Tampering?")
             },
             new ActionButtonContainer(
                 save,
@@ -221,7 +221,7 @@ internal sealed class EditRiskProfilePage : EditPolicyPageBase, IScopedByFeed
     /// Help text for the network dropdown; the listed names must match the NetworkExposure options
     /// offered above.
     /// </summary>
-    internal static LiteralHtml fom(object description) => new(new Div(
+    internal static LiteralHtml NetworkExposureHelp(object description) => new(new Div(
         description,
         new Ul(
             new Li(new B("External"), " - accessable from the public internet"),
@@ -232,7 +232,7 @@ internal sealed class EditRiskProfilePage : EditPolicyPageBase, IScopedByFeed
     /// <summary>
     /// Help text for the access dropdown, listing the same two choices as its options.
     /// </summary>
-    internal static LiteralHtml fon(object description) => new(new Div(
+    internal static LiteralHtml AccessInterfaceHelp(object description) => new(new Div(
         description,
         new Ul(
             new Li(new B("Web Browser"), " - primarily web-based applications"),
@@ -243,7 +243,7 @@ internal sealed class EditRiskProfilePage : EditPolicyPageBase, IScopedByFeed
     /// <summary>
     /// Shared help text for the three impact dropdowns, which all offer the same RiskLevel values.
     /// </summary>
-    internal static LiteralHtml foo(object description) => new(new Div(
+    internal static LiteralHtml ImpactHelp(object description) => new(new Div(
         description,
         new Ul(
             new Li(new B("Disruptive"), " - operations would be impacted"),

@@ -270,7 +270,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
 
             ModalHyperLink mhl;
             // Only Debian, NuGet and Apk feeds get an action link on the Type row. NuGet's link
-            // refreshes the whole container, but frx rebinds it to the table.
+            // refreshes the whole container, but AddPropertyRow rebinds it to the table.
             switch (feed)
             {
                 case DebianFeed:
@@ -287,8 +287,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                     break;
             }
 
-            frx(featuresTable, "Type", new Span(new FeedIcon(feed.FeedType), " ", feed.FeedType), mhl);
-            frx(featuresTable, "Name", feed.FeedName, new ModalHyperLink(RenameFeedPage.BuildUrl(this.FeedId), "rename") { UpdateOnClose = container });
+            AddPropertyRow(featuresTable, "Type", new Span(new FeedIcon(feed.FeedType), " ", feed.FeedType), mhl);
+            AddPropertyRow(featuresTable, "Name", feed.FeedName, new ModalHyperLink(RenameFeedPage.BuildUrl(this.FeedId), "rename") { UpdateOnClose = container });
             // Legacy feeds get no Integrity row. Otherwise the newest health record decides the
             // status, and a missing or invalid report shows "Unknown (Not Run)".
             if (feed is not LegacyFeed)
@@ -302,15 +302,15 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 );
 
                 inb.Solid = false;
-                frx(featuresTable, "Integrity", inb, new A(FeedHealthReportPage.BuildUrl(this.FeedId), "details"));
+                AddPropertyRow(featuresTable, "Integrity", inb, new A(FeedHealthReportPage.BuildUrl(this.FeedId), "details"));
             }
 
             // When the group id matches no group, including a feed with no group, the value shown
             // is "(none)".
             var group = DB.FeedGroups_GetGroups().FirstOrDefault(g => g.FeedGroup_Id == feed.Data.FeedGroup_Id);
-            frx(featuresTable, "Feed Group", group?.FeedGroup_Name ?? "(none)", new ModalHyperLink(SetFeedGroupPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+            AddPropertyRow(featuresTable, "Feed Group", group?.FeedGroup_Name ?? "(none)", new ModalHyperLink(SetFeedGroupPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
 
-            frx(featuresTable, "Description", !string.IsNullOrEmpty(feed.Data.Feed_Description) ? new MarkdownTextElement(feed.Data.Feed_Description) : new I("none"), new ModalHyperLink(SetFeedDescriptionPage.BuildUrl(feed.FeedId), "edit") { UpdateOnClose = container });
+            AddPropertyRow(featuresTable, "Description", !string.IsNullOrEmpty(feed.Data.Feed_Description) ? new MarkdownTextElement(feed.Data.Feed_Description) : new I("none"), new ModalHyperLink(SetFeedDescriptionPage.BuildUrl(feed.FeedId), "edit") { UpdateOnClose = container });
 
             if (feed is Debian2Feed d2f)
             {
@@ -321,22 +321,22 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 // warning (not configured), and no key with a warning (error).
                 if (d2f.FeedConfig.TryGetPrivateKey(out var key, out _, out var warning))
                 {
-                    frx(d2fTable, "Signing Key", new InfoBlock(InfoBlockType.Success, "Configured") { Solid = false }, new A(Debian2.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink(), new A(d2f.PublicKeyUrl, "public key"));
+                    AddPropertyRow(d2fTable, "Signing Key", new InfoBlock(InfoBlockType.Success, "Configured") { Solid = false }, new A(Debian2.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink(), new A(d2f.PublicKeyUrl, "public key"));
                 }
                 else if (string.IsNullOrEmpty(warning))
                 {
-                    frx(d2fTable, "Signing Key", new InfoBlock(InfoBlockType.Warning, "Not configured") { Solid = false }, new A(Debian2.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink());
+                    AddPropertyRow(d2fTable, "Signing Key", new InfoBlock(InfoBlockType.Warning, "Not configured") { Solid = false }, new A(Debian2.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink());
                 }
                 else
                 {
-                    frx(d2fTable, "Signing Key", new InfoBlock(InfoBlockType.Error, "Error") { Solid = false }, new A(Debian2.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink());
+                    AddPropertyRow(d2fTable, "Signing Key", new InfoBlock(InfoBlockType.Error, "Error") { Solid = false }, new A(Debian2.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink());
                 }
 
                 var cfg = d2f.FeedConfig;
                 // A poll rate of zero or less means indexes are built per request. Any positive
                 // rate means they are built in the background.
-                frx(d2fTable, "Index File Generation", cfg.IndexPollRate <= 0 ? "Update on request" : "Update in background", new A(SetIndexGenerationModePage.BuildUrl(this.FeedId), "configure").ToModalLink(container));
-                frx(
+                AddPropertyRow(d2fTable, "Index File Generation", cfg.IndexPollRate <= 0 ? "Update on request" : "Update in background", new A(SetIndexGenerationModePage.BuildUrl(this.FeedId), "configure").ToModalLink(container));
+                AddPropertyRow(
                     d2fTable,
                     "Release Headers",
                     cfg.AdditionalHeaders?.Count is not (null or 0)
@@ -355,11 +355,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
 
                 if (cfg.FeedSigningKey is { Length: > 0 })
                 {
-                    frx(openVsxFeedTable, "Signing Key", new InfoBlock(InfoBlockType.Success, "Configured") { Solid = false }, new A(OpenVsx.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink());
+                    AddPropertyRow(openVsxFeedTable, "Signing Key", new InfoBlock(InfoBlockType.Success, "Configured") { Solid = false }, new A(OpenVsx.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink());
                 }
                 else
                 {
-                    frx(openVsxFeedTable, "Signing Key", new InfoBlock(InfoBlockType.Success, "Not configured") { Solid = false }, new A(OpenVsx.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink());
+                    AddPropertyRow(openVsxFeedTable, "Signing Key", new InfoBlock(InfoBlockType.Success, "Not configured") { Solid = false }, new A(OpenVsx.Feeds.ConfigureFeedSigningKeyPage.BuildUrl(feed.FeedId), "configure").ToModalLink());
                 }
 
             }
@@ -377,10 +377,10 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 if (!cfg.DisableApiV2) apis.Add("v2");
                 if (cfg.UseApiV3) apis.Add("v3");
 
-                frx(nugetTable, "Supported API", string.Join(" and ", apis), new ModalHyperLink(SetSupportedNuGetApiPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
-                frx(nugetTable, "De-listed packages", nuFeed.ExcludeAllDelistedPackages ? frv(InfoBlockType.Warning, "aggressive filtering (may impact performance)") : frv(InfoBlockType.Information, "standard filtering (recommended)"), new ModalHyperLink(SetDelistedPackageOptionsPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
-                frx(nugetTable, "Proxy icons", nuFeed.ProxyIcons ? frv(InfoBlockType.Warning, "icon requests are proxied through ProGet (may impact performance)") : frv(InfoBlockType.Information, "icon proxy disabled (recommended)"), new ModalHyperLink(SetProxyIconsPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
-                frx(nugetTable, "Invalid API Keys", nuFeed.IgnoreInvalidApiKeys ? frv(InfoBlockType.Warning, "Ignore invalid API keys if already authenticated") : frv(InfoBlockType.Success, "Reject Requests with invalid API keys"), new ModalHyperLink(SetInvalidApiKeysPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
+                AddPropertyRow(nugetTable, "Supported API", string.Join(" and ", apis), new ModalHyperLink(SetSupportedNuGetApiPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
+                AddPropertyRow(nugetTable, "De-listed packages", nuFeed.ExcludeAllDelistedPackages ? InfoValue(InfoBlockType.Warning, "aggressive filtering (may impact performance)") : InfoValue(InfoBlockType.Information, "standard filtering (recommended)"), new ModalHyperLink(SetDelistedPackageOptionsPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
+                AddPropertyRow(nugetTable, "Proxy icons", nuFeed.ProxyIcons ? InfoValue(InfoBlockType.Warning, "icon requests are proxied through ProGet (may impact performance)") : InfoValue(InfoBlockType.Information, "icon proxy disabled (recommended)"), new ModalHyperLink(SetProxyIconsPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
+                AddPropertyRow(nugetTable, "Invalid API Keys", nuFeed.IgnoreInvalidApiKeys ? InfoValue(InfoBlockType.Warning, "Ignore invalid API keys if already authenticated") : InfoValue(InfoBlockType.Success, "Reject Requests with invalid API keys"), new ModalHyperLink(SetInvalidApiKeysPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
             }
 
             if (feed is DockerFeed docker)
@@ -390,9 +390,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 // Strict versioning with no permitted informational tags is shown as pure SemVer2.
                 // With tags it is shown as mixed and lists them. Without strict versioning it is
                 // shown as loose.
-                frx(dockerTable, "Tag Versioning", docker.EnableStrictVersioning ? (docker.PermittedInformationalTags.Count == 0 ? frv(InfoBlockType.Success, "Strict (SemVer2 Required)") : frv(InfoBlockType.Information, "Mixed (SemVer2 and ", tagList(docker.PermittedInformationalTags), " allowed)")) : frv(InfoBlockType.Warning, "Loose (any tags allowed)"), new ModalHyperLink(Administration.Feeds.Management.DockerProperties.ConfigureVersioningPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
-                frx(dockerTable, "External Layers", docker.FeedConfig.BlockExternalLayers ? "blocked" : "allowed", new ModalHyperLink(ConfigureExternalLayersPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
-                frx(dockerTable, "Layer Scanning", docker.FeedConfig.EnableLayerScanning ? "enabled" : "disabled", new ModalHyperLink(ConfigureLayerScanningPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(dockerTable, "Tag Versioning", docker.EnableStrictVersioning ? (docker.PermittedInformationalTags.Count == 0 ? InfoValue(InfoBlockType.Success, "Strict (SemVer2 Required)") : InfoValue(InfoBlockType.Information, "Mixed (SemVer2 and ", tagList(docker.PermittedInformationalTags), " allowed)")) : InfoValue(InfoBlockType.Warning, "Loose (any tags allowed)"), new ModalHyperLink(Administration.Feeds.Management.DockerProperties.ConfigureVersioningPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(dockerTable, "External Layers", docker.FeedConfig.BlockExternalLayers ? "blocked" : "allowed", new ModalHyperLink(ConfigureExternalLayersPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(dockerTable, "Layer Scanning", docker.FeedConfig.EnableLayerScanning ? "enabled" : "disabled", new ModalHyperLink(ConfigureLayerScanningPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
             }
 
             if (feed is NpmFeed npm)
@@ -401,14 +401,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 container.Controls.Add(new TitledContainer("npm Settings", npmTable));
                 // A disabled audit takes precedence. Otherwise an empty proxy URL means ProGet
                 // answers audits itself.
-                frx(npmTable, "npm Audit", npm.FeedConfig.DisableAuditRequests ? "disabled (raise an error)" : string.IsNullOrEmpty(npm.FeedConfig.AuditRequestProxyUrl) ? "enabled (use ProGet's vulnerabilities and assessments)" : "proxy to " + npm.FeedConfig.AuditRequestProxyUrl, new ModalHyperLink(SetAuditSettingsPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(npmTable, "npm Audit", npm.FeedConfig.DisableAuditRequests ? "disabled (raise an error)" : string.IsNullOrEmpty(npm.FeedConfig.AuditRequestProxyUrl) ? "enabled (use ProGet's vulnerabilities and assessments)" : "proxy to " + npm.FeedConfig.AuditRequestProxyUrl, new ModalHyperLink(SetAuditSettingsPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
             }
 
             if (feed is RubyGemsFeed ruby)
             {
                 var rubyTable = new AhTable();
                 container.Controls.Add(new TitledContainer("RubyGems Settings", rubyTable));
-                frx(rubyTable, "Dependencies API (deprecated)", ruby.FeedConfig.EnableDependenciesApi ? "enabled" : "disabled (default)", new ModalHyperLink(SetDependenciesApiEnabledPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(rubyTable, "Dependencies API (deprecated)", ruby.FeedConfig.EnableDependenciesApi ? "enabled" : "disabled (default)", new ModalHyperLink(SetDependenciesApiEnabledPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
             }
 
             if (feed is Maven2Feed maven)
@@ -416,9 +416,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 var mavenTable = new AhTable();
                 container.Controls.Add(new TitledContainer("Maven Settings", mavenTable));
                 // Only an explicit true counts as allowing; null and false both show as blocked.
-                frx(mavenTable, "Invalid Versions", maven.FeedConfig.AllowInvalidVersions == true ? frv(InfoBlockType.Warning, "Not Blocked (allow deployment to feed)") : frv(InfoBlockType.Success, "Blocked (prevent deployment to feed)"), new ModalHyperLink(SetInvalidVersionsPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
-                frx(mavenTable, "Nonstandard Files", maven.FeedConfig.AllowNonStandardFiles == true ? frv(InfoBlockType.Warning, "Not Blocked (allow deployment to feed)") : frv(InfoBlockType.Success, "Blocked (prevent deployment to feed)"), new ModalHyperLink(SetNonstandardFilesPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
-                frx(mavenTable, "Latest Release", maven.FeedConfig.UseClientManagedReleaseVersion == true ? "Client-Managed (user can set version)" : "ProGet-Managed (recommended)", new ModalHyperLink(SetClientManagedVersionsPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(mavenTable, "Invalid Versions", maven.FeedConfig.AllowInvalidVersions == true ? InfoValue(InfoBlockType.Warning, "Not Blocked (allow deployment to feed)") : InfoValue(InfoBlockType.Success, "Blocked (prevent deployment to feed)"), new ModalHyperLink(SetInvalidVersionsPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(mavenTable, "Nonstandard Files", maven.FeedConfig.AllowNonStandardFiles == true ? InfoValue(InfoBlockType.Warning, "Not Blocked (allow deployment to feed)") : InfoValue(InfoBlockType.Success, "Blocked (prevent deployment to feed)"), new ModalHyperLink(SetNonstandardFilesPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(mavenTable, "Latest Release", maven.FeedConfig.UseClientManagedReleaseVersion == true ? "Client-Managed (user can set version)" : "ProGet-Managed (recommended)", new ModalHyperLink(SetClientManagedVersionsPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
             }
 
             if (feed is AssetFeed asset)
@@ -427,8 +427,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 container.Controls.Add(new TitledContainer("Asset Directory Settings", assetTable));
                 // The flag is inverted for display, so case sensitivity reads "enabled" when
                 // CaseInsensitiveMode is false.
-                frx(assetTable, "Case Sensitivity", !asset.CaseInsensitiveMode ? "enabled" : "disabled", new ModalHyperLink(SetCaseSensitivityModePage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
-                frx(assetTable, "Versioning", asset.VersioningEnabled ? "enabled" : "disabled", new ModalHyperLink(Administration.Feeds.Management.AssetProperties.ConfigureVersioningPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(assetTable, "Case Sensitivity", !asset.CaseInsensitiveMode ? "enabled" : "disabled", new ModalHyperLink(SetCaseSensitivityModePage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(assetTable, "Versioning", asset.VersioningEnabled ? "enabled" : "disabled", new ModalHyperLink(Administration.Feeds.Management.AssetProperties.ConfigureVersioningPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
             }
 
             if (feed is UPackFeed upack)
@@ -436,7 +436,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 var upackTable = new AhTable();
                 container.Controls.Add(new TitledContainer("Universal Feed Settings", upackTable));
                 var cfg = upack.FeedConfig;
-                frx(upackTable, "Virtual Packages", cfg.CacheConstructedVirtualPackages ? "Stored (cached) after first construction" : "Constructed on demand (not stored)", new A(SetVirtualPackageConstructionPage.BuildUrl(this.FeedId), "configure").ToModalLink(container));
+                AddPropertyRow(upackTable, "Virtual Packages", cfg.CacheConstructedVirtualPackages ? "Stored (cached) after first construction" : "Constructed on demand (not stored)", new A(SetVirtualPackageConstructionPage.BuildUrl(this.FeedId), "configure").ToModalLink(container));
             }
 
             if (feed is CargoFeed cargo)
@@ -445,7 +445,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 container.Controls.Add(new TitledContainer("Cargo Settings", cargoTable));
                 // Overriding all resolution takes precedence over forcing it only for unspecified
                 // registries.
-                frx(cargoTable, "Dependency Resolution", cargo.OverrideAllDependencyResolutionThroughFeed ? "override registry to always use this feed" : cargo.ForceUnspecifiedDependencyResolutionThroughFeed ? "always use this feed when the registry is unspecified" : "standard (default)", new ModalHyperLink(SetCargoDependencyResolutionPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
+                AddPropertyRow(cargoTable, "Dependency Resolution", cargo.OverrideAllDependencyResolutionThroughFeed ? "override registry to always use this feed" : cargo.ForceUnspecifiedDependencyResolutionThroughFeed ? "always use this feed when the registry is unspecified" : "standard (default)", new ModalHyperLink(SetCargoDependencyResolutionPage.BuildUrl(this.FeedId), "configure") { UpdateOnClose = container });
             }
 
             var properties = new AhTable();
@@ -454,12 +454,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
             // Download statistics have three states: disabled, enabled, or enabled for admins
             // only, where the restricted flag matters only when statistics are on. License and
             // vulnerability rows appear only when the feed type supports them.
-            frx(properties, "Feed Features", new SimplePageControl(
-                new Div(frv(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatistics) ? InfoBlockType.Success : InfoBlockType.Information, "Download statistics ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatistics) ? (feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatisticsRestricted) ? "enabled (only admins can view)" : "enabled") : "disabled")),
-                new Div(frv(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.DeploymentRecords) ? InfoBlockType.Success : InfoBlockType.Information, "Deployment records ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.DeploymentRecords) ? "enabled" : "disabled")),
-                new Div(frv(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.UsageRecords) ? InfoBlockType.Success : InfoBlockType.Information, "Active usage records ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.UsageRecords) ? "enabled" : "disabled")),
-                new Div(frv(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.LicenseDetection) ? InfoBlockType.Success : InfoBlockType.Information, "License detection ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.LicenseDetection) ? "enabled" : "disabled")) { Visible = feed.TypeInfo.SupportsLicenses },
-                new Div(frv(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.VulnerabilityScanning) ? InfoBlockType.Success : InfoBlockType.Information, "Vulnerability detection ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.VulnerabilityScanning) ? "enabled" : "disabled")) { Visible = feed.TypeInfo.SupportsVulnerabilities }
+            AddPropertyRow(properties, "Feed Features", new SimplePageControl(
+                new Div(InfoValue(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatistics) ? InfoBlockType.Success : InfoBlockType.Information, "Download statistics ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatistics) ? (feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.PackageDownloadStatisticsRestricted) ? "enabled (only admins can view)" : "enabled") : "disabled")),
+                new Div(InfoValue(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.DeploymentRecords) ? InfoBlockType.Success : InfoBlockType.Information, "Deployment records ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.DeploymentRecords) ? "enabled" : "disabled")),
+                new Div(InfoValue(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.UsageRecords) ? InfoBlockType.Success : InfoBlockType.Information, "Active usage records ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.UsageRecords) ? "enabled" : "disabled")),
+                new Div(InfoValue(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.LicenseDetection) ? InfoBlockType.Success : InfoBlockType.Information, "License detection ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.LicenseDetection) ? "enabled" : "disabled")) { Visible = feed.TypeInfo.SupportsLicenses },
+                new Div(InfoValue(feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.VulnerabilityScanning) ? InfoBlockType.Success : InfoBlockType.Information, "Vulnerability detection ", feed.FeedConfig.FeedFeatures.HasFlag(FeedFeatures.VulnerabilityScanning) ? "enabled" : "disabled")) { Visible = feed.TypeInfo.SupportsVulnerabilities }
             ), new ModalHyperLink(SetFeedFeaturesPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = container });
 
             // Promotion targets only exist when at least two feeds share this feed's type name.
@@ -480,43 +480,43 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                         // If the target id no longer resolves to a feed, the name part renders
                         // empty through the null-conditional, and the icon and "change" link are
                         // still shown.
-                        frx(properties, "Promote To Feed", new Span(new FeedIcon(feed.FeedType), " ", FeedCache.GetFeed(feed.FeedConfig.PromoteToFeedId.Value)?.Feed_Name), new ModalHyperLink(ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = container });
+                        AddPropertyRow(properties, "Promote To Feed", new Span(new FeedIcon(feed.FeedType), " ", FeedCache.GetFeed(feed.FeedConfig.PromoteToFeedId.Value)?.Feed_Name), new ModalHyperLink(ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = container });
                     }
                     catch (Exception)
                     {
-                        frx(properties, "Promote To Feed", new InfoBlock("Could not load promote to feed") { BlockType = InfoBlockType.Error }, new ModalHyperLink(ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = container });
+                        AddPropertyRow(properties, "Promote To Feed", new InfoBlock("Could not load promote to feed") { BlockType = InfoBlockType.Error }, new ModalHyperLink(ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = container });
 
                     }
                 }
                 else if (promoteToFeedId != null && promoteToFeedId == -1)
                 {
-                    frx(properties, "Promote To Feed", new InfoBlock("Disabled (block promotion from this feed)") { BlockType = InfoBlockType.Warning }, new ModalHyperLink(ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = container });
+                    AddPropertyRow(properties, "Promote To Feed", new InfoBlock("Disabled (block promotion from this feed)") { BlockType = InfoBlockType.Warning }, new ModalHyperLink(ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = container });
                 }
                 else
                 {
-                    frx(properties, "Promote To Feed", new Span($"promote to any {feed.FeedType} feed"), new ModalHyperLink(ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = container });
+                    AddPropertyRow(properties, "Promote To Feed", new Span($"promote to any {feed.FeedType} feed"), new ModalHyperLink(ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = container });
                 }
             }
             else
             {
-                frx(properties, "Promote To Feed", new I($"there are no other {feed.FeedType} feeds"));
+                AddPropertyRow(properties, "Promote To Feed", new I($"there are no other {feed.FeedType} feeds"));
             }
 
             if (feed is not DockerFeed and not AssetFeed)
             {
                 // The tile view shows the stored package count, or 50 when none is set. Docker and
                 // asset feeds have no layout row.
-                frx(properties, "Feed Page Layout", feed.FeedConfig?.LayoutConfig?.UseTileLayout == true ?
+                AddPropertyRow(properties, "Feed Page Layout", feed.FeedConfig?.LayoutConfig?.UseTileLayout == true ?
                     new Span($"tile view (show up to {feed.FeedConfig?.LayoutConfig?.PackageCount ?? 50} packages)")
                     : new I("list view (default)"), new ModalHyperLink(ConfigureFeedLayoutPage.BuildUrl(this.FeedId), "change"));
             }
 
             // Active_Indicator is cast to bool, and the action link sends its negation so the
             // handler sets the opposite state.
-            frx(properties, "Feed Status",
+            AddPropertyRow(properties, "Feed Status",
                 (bool)feed.Data.Active_Indicator ?
-                 frv(InfoBlockType.Success, "Active") :
-                 frv(InfoBlockType.Error, "Deactivated"),
+                 InfoValue(InfoBlockType.Success, "Active") :
+                 InfoValue(InfoBlockType.Error, "Deactivated"),
                  new ModalHyperLink(DeleteFeedPage.BuildUrl(this.FeedId), "delete"),
             new ActionHyperLink
             {
@@ -537,13 +537,13 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
         /// this page shares the same unfilled style. The params array lets callers mix text and
         /// controls, as in the Docker "Mixed (...)" row.
         /// </summary>
-        internal static object frv(InfoBlockType type, params object[] info) => new InfoBlock(info) { BlockType = type, Solid = false };
+        internal static object InfoValue(InfoBlockType type, params object[] info) => new InfoBlock(info) { BlockType = type, Solid = false };
         /// <summary>
         /// Adds one three-cell row to the table: the label, the value, and an actions cell. The
         /// actions cell is empty when neither link is supplied, for example on the "no other feeds"
         /// promote row.
         /// </summary>
-        internal static void frx(AhTable tbl, string name, object content, A link1 = null, A link2 = null)
+        internal static void AddPropertyRow(AhTable tbl, string name, object content, A link1 = null, A link2 = null)
         {
             var actionsArea = new AhTableCell();
             // link2 is added before link1 and followed by a " | " separator, so when both are
