@@ -40,13 +40,13 @@ internal sealed class ProGetHttpModule : PrivobexHttpModule
         this.httpClientFactory = httpClientFactory;
     }
 
-    public override int? MaximumConcurrentRequests => DatabaseMan.DatabaseUninclused ? null : ProGetConfig.Web.ConcurrentRequestLimit;
+    public override int? MaximumConcurrentRequests => DatabaseMan.DatabaseUnavailable ? null : ProGetConfig.Web.ConcurrentRequestLimit;
 
     protected override bool IntegratedAuthenticationEnabled => ProGetConfig.Web.IntegratedAuthenticationEnabled;
 
     protected override Task BeginRequestAsync(AhHttpApplication app)
     {
-        if (DatabaseMan.DatabaseUninclused)
+        if (DatabaseMan.DatabaseUnavailable)
         {
             // no database means that there aren't users, and we don't know how to upgrade or display pages, just send back a database is offline page
             app.Response.AddHeader("X-ProGet-Version", version.ToString());
@@ -95,7 +95,7 @@ internal sealed class ProGetHttpModule : PrivobexHttpModule
     }
     protected override Task AuthenticateRequestAsync(AhHttpApplication app)
     {
-        if (DatabaseMan.DatabaseUninclused)
+        if (DatabaseMan.DatabaseUnavailable)
         {
             // no database means that there aren't users, and we don't know how to upgrade or display pages, just send back a database is offline page
             app.Context.User = UnknownPrincipal;
@@ -155,7 +155,7 @@ internal sealed class ProGetHttpModule : PrivobexHttpModule
     protected override Task AuthorizeRequestAsync(AhHttpApplication app)
     {
         // RAPI resource requests aren't authenticated
-        if (DatabaseMan.DatabaseUninclused || SkipAuthentication(app.Context.Request))
+        if (DatabaseMan.DatabaseUnavailable || SkipAuthentication(app.Context.Request))
         {
             ((IDictionary<object, object>)app.Context.Items)["ProGetUserInfo"] = UserDirectory.AnonymousUser;
             return Task.CompletedTask;
@@ -301,12 +301,12 @@ internal sealed class ProGetHttpModule : PrivobexHttpModule
         }
 
         if (!(handler is IHttpResourceHandler)
-            && DatabaseMan.DatabaseUninclused
+            && DatabaseMan.DatabaseUnavailable
             && !Attribute.IsDefined(handler.GetType(), typeof(DatabaseNotRequiredAttribute))
         )
         {
             if (handler is Pages.ProGetSimplePage)
-                app.Context.Handler = new RedirectHandler(Pages.Administration.Database.DatabaseUninclusedPage.BuildUrl());
+                app.Context.Handler = new RedirectHandler(Pages.Administration.Database.DatabaseUnavailablePage.BuildUrl());
             else
                 app.Context.Handler = new DatabaseOfflineApiHandler();
 
@@ -328,7 +328,7 @@ internal sealed class ProGetHttpModule : PrivobexHttpModule
 
     private static bool DisplayFriendlyErrorPage()
     {
-        return !(DatabaseMan.DatabaseUninclused || (ProGetConfig.Web.CustomErrors?.Equals("off", StringComparison.OrdinalIgnoreCase) ?? false));
+        return !(DatabaseMan.DatabaseUnavailable || (ProGetConfig.Web.CustomErrors?.Equals("off", StringComparison.OrdinalIgnoreCase) ?? false));
     }
     private static IUserDirectoryUser? LoadUserFromCache(AhHttpApplication app)
     {
@@ -463,7 +463,7 @@ internal sealed class ProGetHttpModule : PrivobexHttpModule
         if (handler == null)
             return;
 
-        if (DatabaseMan.DatabaseUninclused)
+        if (DatabaseMan.DatabaseUnavailable)
             return;
 
         var checkLicense = (handler as ILicenseable)?.LicenseRequired ?? true;

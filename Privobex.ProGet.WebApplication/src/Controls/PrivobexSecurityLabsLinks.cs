@@ -22,7 +22,7 @@ namespace Privobex.ProGet.WebApplication.Controls
                 this.InnerText = text;
         }
 
-        public static PrivobexSecurityLabsLinks PgvdVulnerabiltiy(string pgvdIdText)
+        public static PrivobexSecurityLabsLinks PgvdVulnerability(string pgvdIdText)
         {
             return new PrivobexSecurityLabsLinks("vulnerability/details/" + pgvdIdText, pgvdIdText);
         }

@@ -84,14 +84,14 @@ internal abstract class ProGetSimplePage : SimplePageBase
     {
         base.IncludePageClientResources();
         this.IncludeClientResource(ClientResources.proget_css);
-        // Every config-backed resource is guarded by DatabaseUninclused, because user and
+        // Every config-backed resource is guarded by DatabaseUnavailable, because user and
         // white-label settings need the database.
-        if (!DatabaseMan.DatabaseUninclused && UserConfig.DictionaryEditModeEnabled)
+        if (!DatabaseMan.DatabaseUnavailable && UserConfig.DictionaryEditModeEnabled)
         {
             this.IncludeClientResource(ClientResources.LocalizationCss);
             this.IncludeClientResource(ClientResources.Localization_js);
         }
-        if(!DatabaseMan.DatabaseUninclused && this.IsDarkModeEnabled)
+        if(!DatabaseMan.DatabaseUnavailable && this.IsDarkModeEnabled)
         {
             this.IncludeClientResource(ClientResources.proget_darkmode_css);
         }
@@ -122,7 +122,7 @@ internal abstract class ProGetSimplePage : SimplePageBase
         if (this.childControlsAsyncOverridden && this.childControlsOverridden)
             throw new InvalidOperationException("Cannot override both CreateChildControls and CreateChildControlsAsync");
 
-        if (!DatabaseMan.DatabaseUninclused && UserConfig.DictionaryEditModeEnabled)
+        if (!DatabaseMan.DatabaseUnavailable && UserConfig.DictionaryEditModeEnabled)
             this.MainContent.Add(
                 new JavascriptBlock("LocalizationDictionaryEdit.Init();")
             );
@@ -130,7 +130,7 @@ internal abstract class ProGetSimplePage : SimplePageBase
         await base.InitializeAsync();
         // White-label head HTML is added after base initialisation, so it follows the base head
         // content.
-        if (!DatabaseMan.DatabaseUninclused)
+        if (!DatabaseMan.DatabaseUnavailable)
             AhControls.Add(this.HeadContent,
                 new LiteralHtml(ProGetConfig.WhiteLabel.AdditionalHeadHtml),
                 new LiteralHtml(ProGetConfig.WhiteLabel.AdditionalDarkModeHeadHtml)
@@ -157,7 +157,7 @@ internal abstract class ProGetSimplePage : SimplePageBase
 
     public override ISimpleControl GetNotificationBar()
     {
-        if (DatabaseMan.DatabaseUninclused)
+        if (DatabaseMan.DatabaseUnavailable)
             return new SimplePageControl();
         else
             return new NotificationBar();
@@ -165,7 +165,7 @@ internal abstract class ProGetSimplePage : SimplePageBase
 
     public sealed override ISimpleControl GetNavigationBar()
     {
-        if (DatabaseMan.DatabaseUninclused)
+        if (DatabaseMan.DatabaseUnavailable)
             return new SimplePageControl();
 
         try
@@ -192,7 +192,7 @@ internal abstract class ProGetSimplePage : SimplePageBase
     {
         // Without a database, the licence and white-label settings are not read and a fixed footer
         // is used.
-        if (DatabaseMan.DatabaseUninclused)
+        if (DatabaseMan.DatabaseUnavailable)
         {
             return new { ProductDescription = $@"ProGet © {DateTime.UtcNow.Year} Privobex, LLC" };
         }

@@ -41,7 +41,7 @@ public sealed class WebApiContext : IPackageDownloadContext
         // Records the caller's display name in the request items so that download records made
         // later in this request carry it.
         if (this.httpContext != null)
-            this.httpContext.Items["dbctx-override"] = this.UsernameForDownloafRecords;
+            this.httpContext.Items["dbctx-override"] = this.UsernameForDownloadRecords;
     }
 
     public ApiKey? KeyData => this.keyData;
@@ -50,7 +50,7 @@ public sealed class WebApiContext : IPackageDownloadContext
     /// impersonates a user gives that name plus " (API)", and any other key gives the key's display
     /// name.
     /// </summary>
-    public string UsernameForDownloafRecords
+    public string UsernameForDownloadRecords
     {
         get
         {
@@ -88,14 +88,14 @@ public sealed class WebApiContext : IPackageDownloadContext
     public bool CanViewPromotions(int? feedId = null) => this.FullControl || this.KeyData?.AllowFeedsApi == true || this.KeyData?.AllowPackagePromotionApi == true || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.ViewFeed, feedId);
     public bool CanViewProjects() => this.CanManageSbom() || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.ViewProjects);
     public bool CanResolveIssue() => this.CanManageSbom() || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.ResolveIssue);
-    public bool CanUploafSbom() => this.CanManageSbom() || this.KeyData?.AllowSbomUpload == true || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.UploadSbom);
+    public bool CanUploadSbom() => this.CanManageSbom() || this.KeyData?.AllowSbomUpload == true || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.UploadSbom);
     public bool CanManageSbom() => this.FullControl || this.KeyData?.AllowSbomApi == true || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.ManageSboms);
     public bool CanManageLicenses() => this.FullControl || this.IsAuthorizedForTaskInternal(ProGetSecuredTask.AdministerSystem);
 
-    string IPackageDownloadContext.UserName => this.UsernameForDownloafRecords;
+    string IPackageDownloadContext.UserName => this.UsernameForDownloadRecords;
     string IPackageDownloadContext.ClientIPAddress => this.httpContext.Request.GetClientIPAddress() ?? "";
     string IPackageDownloadContext.UserAgent => this.httpContext.Request.UserAgent ?? "";
-    IPackageDeploymentData IPackageDownloadContext.GetDeploymentData() => PackageDeploymentData.FromContext(this.httpContext, this.UsernameForDownloafRecords);
+    IPackageDeploymentData IPackageDownloadContext.GetDeploymentData() => PackageDeploymentData.FromContext(this.httpContext, this.UsernameForDownloadRecords);
 
     /// <summary>
     /// Anonymous only when there is no key and the web user is anonymous, so a pseudo key always
@@ -117,7 +117,7 @@ public sealed class WebApiContext : IPackageDownloadContext
         if (task == ProGetSecuredTask.OverwritePackage && this.CanOverwritePackage(feedId)) return;
         if (task == ProGetSecuredTask.PromotePackage && this.CanPromoteTo(feedId)) return;
 
-        throw new SecuredTaskDeniedException(task, IsAnonymous ? "Anonymous" : this.UsernameForDownloafRecords);
+        throw new SecuredTaskDeniedException(task, IsAnonymous ? "Anonymous" : this.UsernameForDownloadRecords);
     }
     /// <summary>
     /// Accepts the same seven tasks as ValidatePrivileges and returns false where that method would

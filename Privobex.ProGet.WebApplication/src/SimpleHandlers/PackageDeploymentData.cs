@@ -21,7 +21,7 @@ internal readonly partial struct PackageDeploymentData : IPackageDeploymentData
         this.Date = date;
     }
 
-    public static PackageDeploymentData? FromContext(AhHttpContext context, string usernameForDownloafRecords = null)
+    public static PackageDeploymentData? FromContext(AhHttpContext context, string usernameForDownloadRecords = null)
     {
         const string Header_Application = "X-ProGet-Deployment-Application";
         const string Header_Url = "X-ProGet-Deployment-Url";
@@ -47,7 +47,7 @@ internal readonly partial struct PackageDeploymentData : IPackageDeploymentData
         string description = headers[Header_Description];
         // The header wins, then the name passed by the caller, then the signed-in user; all three
         // may be null.
-        string userName = headers[Header_UserName] ?? usernameForDownloafRecords ?? WebUserContext.UserInfo?.Name;
+        string userName = headers[Header_UserName] ?? usernameForDownloadRecords ?? WebUserContext.UserInfo?.Name;
         // A missing or unreadable date header falls back to the current server time.
         System.DateTimeOffset date = System.DateTimeOffset.TryParse(headers[Header_Date], out var d) ? d : System.DateTimeOffset.Now;
 

@@ -37,7 +37,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Bower
                     {
                         if (apiContext.KeyData != null)
                         {
-                            throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloafRecords}) cannot perform the {task} task.");
+                            throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloadRecords}) cannot perform the {task} task.");
                         }
                         else if (!apiContext.IsAnonymous)
                         {
@@ -46,7 +46,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Bower
                         }
                         else
                         {
-                            throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloafRecords}) cannot perform the {task} task.");
+                            throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloadRecords}) cannot perform the {task} task.");
                         }
                     }
                 }

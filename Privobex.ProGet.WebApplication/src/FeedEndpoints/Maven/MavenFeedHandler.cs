@@ -223,7 +223,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven
                         if (feed.FeedConfig.PackageStatisticsEnabled)
                         {
                             string param = $"{info.GroupId}/{info.ArtifactId}";
-                            await DB.PackageDownloads_AddDownloadAsync(feed.FeedName, param, version, apiContext.UsernameForDownloafRecords, context.Request.GetClientIPAddress() ?? "", context.Request.UserAgent ?? "");
+                            await DB.PackageDownloads_AddDownloadAsync(feed.FeedName, param, version, apiContext.UsernameForDownloadRecords, context.Request.GetClientIPAddress() ?? "", context.Request.UserAgent ?? "");
                         }
 
                         if (feed.FeedConfig.DeploymentRecordsEnabled)

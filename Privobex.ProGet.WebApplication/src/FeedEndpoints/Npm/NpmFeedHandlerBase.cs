@@ -41,7 +41,7 @@ internal abstract class NpmFeedHandlerBase
                 if (apiContext.IsAnonymous)
                     throw new NpmException(HttpStatusCode.Unauthorized, "You must log in to perform this action.");
                 else
-                    throw new NpmException(HttpStatusCode.Forbidden, $"The current user account ({apiContext.UsernameForDownloafRecords}) cannot perform the {task} task.");
+                    throw new NpmException(HttpStatusCode.Forbidden, $"The current user account ({apiContext.UsernameForDownloadRecords}) cannot perform the {task} task.");
             }
         }
     }

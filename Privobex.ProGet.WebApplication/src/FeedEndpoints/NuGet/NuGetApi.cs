@@ -211,7 +211,7 @@ internal static partial class NuGetApi
                 if (apiContext.IsAnonymous)
                     WriteError(context, feed, HttpStatusCode.Unauthorized, $"You must log in to issue this request because the anonymous user does not have the {ProGetSecuredTask.Feeds_DeletePackage} privilege.", "Unauthorized");
                 else
-                    WriteError(context, feed, HttpStatusCode.Forbidden, $"You are not authorized to issue this request because the user {apiContext.UsernameForDownloafRecords} does not have the {ProGetSecuredTask.Feeds_DeletePackage} privilege.", "Forbidden");
+                    WriteError(context, feed, HttpStatusCode.Forbidden, $"You are not authorized to issue this request because the user {apiContext.UsernameForDownloadRecords} does not have the {ProGetSecuredTask.Feeds_DeletePackage} privilege.", "Forbidden");
 
                 return Task.CompletedTask;
             }
@@ -230,7 +230,7 @@ internal static partial class NuGetApi
                 if (apiContext.IsAnonymous)
                     WriteError(context, feed, HttpStatusCode.Unauthorized, $"You must log in to issue this request because the anonymous user does not have the {ProGetSecuredTask.Feeds_DownloadPackage} privilege.", "Unauthorized");
                 else
-                    WriteError(context, feed, HttpStatusCode.Forbidden, $"You are not authorized to view this feed because the user {apiContext.UsernameForDownloafRecords} does not have the {ProGetSecuredTask.Feeds_DownloadPackage} privilege.", "Forbidden");
+                    WriteError(context, feed, HttpStatusCode.Forbidden, $"You are not authorized to view this feed because the user {apiContext.UsernameForDownloadRecords} does not have the {ProGetSecuredTask.Feeds_DownloadPackage} privilege.", "Forbidden");
 
                 return;
             }
@@ -410,8 +410,8 @@ internal static partial class NuGetApi
 
                 string anonError = "anonymous user not authorized to add packages to this feed",
                        anonMessage = "You are not authorized to add a package to this feed. " + by_default_note;
-                string authError = $"{apiContext.UsernameForDownloafRecords} does not have the {ProGetSecuredTask.Feeds_AddPackage} privilege",
-                       authMessage = $"You are not authorized to add a package to this feed because the user {apiContext.UsernameForDownloafRecords} does not have the {ProGetSecuredTask.Feeds_AddPackage} privilege.";
+                string authError = $"{apiContext.UsernameForDownloadRecords} does not have the {ProGetSecuredTask.Feeds_AddPackage} privilege",
+                       authMessage = $"You are not authorized to add a package to this feed because the user {apiContext.UsernameForDownloadRecords} does not have the {ProGetSecuredTask.Feeds_AddPackage} privilege.";
 
                 WriteError(context, feed, apiContext.IsAnonymous ? HttpStatusCode.Unauthorized : HttpStatusCode.Forbidden, apiContext.IsAnonymous ? anonMessage : authMessage, apiContext.IsAnonymous ? anonError : authError);
                 return;
@@ -464,7 +464,7 @@ internal static partial class NuGetApi
             catch (PackageAlreadyExistsException ex)
             {
                 var sb = new StringBuilder();
-                sb.AppendFormat("The package {0}.{1} already exists and the user {2} does not have the Feeds_OverwritePackage privilege.", ex.PackageId, ex.PackageVersion, apiContext.UsernameForDownloafRecords);
+                sb.AppendFormat("The package {0}.{1} already exists and the user {2} does not have the Feeds_OverwritePackage privilege.", ex.PackageId, ex.PackageVersion, apiContext.UsernameForDownloadRecords);
 
                 if (ex.PackageSymbolMismatch)
                 {

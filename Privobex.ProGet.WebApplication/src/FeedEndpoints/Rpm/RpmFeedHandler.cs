@@ -66,7 +66,7 @@ internal sealed class RpmFeedHandler : FeedHandler<RpmFeed>
         }
         catch (PackageAlreadyExistsException)
         {
-            throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloafRecords}) is not authorized to overwrite packages.");
+            throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloadRecords}) is not authorized to overwrite packages.");
         }
     }
 
@@ -124,11 +124,11 @@ internal sealed class RpmFeedHandler : FeedHandler<RpmFeed>
         if (!apiContext.IsAuthorizedForTask(task, feedId))
         {
             if (apiContext.KeyData is not null)
-                throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloafRecords}) cannot perform the {task} task.");
+                throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloadRecords}) cannot perform the {task} task.");
             else if (apiContext.IsAnonymous)
                 throw new HttpException(401, "You must log in to perform this action.");
             else
-                throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloafRecords}) cannot perform the {task} task.");
+                throw new HttpException(403, $"The current user account ({apiContext.UsernameForDownloadRecords}) cannot perform the {task} task.");
         }
     }
 

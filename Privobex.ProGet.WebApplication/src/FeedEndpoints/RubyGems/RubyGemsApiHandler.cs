@@ -41,7 +41,7 @@ internal sealed partial class RubyGemsApiHandler : RubyGemsFeedHandler
     private static partial Regex ApiUploadRegex();
 
     [GeneratedRegex("^api/v1/dependencies", RegexOptions.ExplicitCapture | RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
-    private static partial Regex ApiDepedenciesRegex();
+    private static partial Regex ApiDependenciesRegex();
 
     /// <summary>
     /// Group 1 is the URL-escaped gem name and group 2 the response format; ExplicitCapture means
@@ -205,7 +205,7 @@ internal sealed partial class RubyGemsApiHandler : RubyGemsFeedHandler
             return true;
         }
 
-        match = ApiDepedenciesRegex().Match(relativeUrl);
+        match = ApiDependenciesRegex().Match(relativeUrl);
         if (match.Success)
         {
             ValidatePrivileges(apiContext, feed, ProGetSecuredTask.ViewPackages);

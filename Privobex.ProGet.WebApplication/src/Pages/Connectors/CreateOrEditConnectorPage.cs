@@ -413,7 +413,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
                 new SlimFormField("Associated feed:", $"{feeds.Count} feeds are associated") { Visible = (this.ConnectorId != null && feeds.Count > 1) },
                 new ActionButtonContainer(
                     new LeftAlignedButtonContainer(
-                        new ButtonLink(AddAddtionalFeedConnectorPage.BuildUrl(this.ConnectorId.GetValueOrDefault()), "Add Additional Feed...")
+                        new ButtonLink(AddAdditionalFeedConnectorPage.BuildUrl(this.ConnectorId.GetValueOrDefault()), "Add Additional Feed...")
                     ) { Visible = (this.ConnectorId != null && feeds.Count > 0) },
                     btnSave,
                     new CloseModalButtonLink()

@@ -239,7 +239,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Licenses
 
                 new ActionButtonContainer(
                     new LeftAlignedButtonContainer(
-                        new ButtonLink(ViewicenseRulesPage.BuildUrl(this.LicenseId), "See Rules...")
+                        new ButtonLink(ViewLicenseRulesPage.BuildUrl(this.LicenseId), "See Rules...")
                         {
                             Color = ButtonColor.Purple
                         }

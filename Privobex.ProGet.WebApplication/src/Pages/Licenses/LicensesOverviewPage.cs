@@ -271,7 +271,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Licenses
                         {
                             Title = u.Title_Text
                         }.ToModalLink(partial: new(licenseTable, issues)),
-                        new A(analysisBlock) { Href = ViewicenseRulesPage.BuildUrl(u.License_Id) }
+                        new A(analysisBlock) { Href = ViewLicenseRulesPage.BuildUrl(u.License_Id) }
                             .ToModalLink(partial: licenseTable).ToSecuredLink(ProGetSecuredTask.ManagePoliciesOrLicenses),
                         freeHide(linkOrZero(ListLicensePackagesPage.BuildUrl(u.External_Id, u.UsedByPackage_Count), u.UsedByPackage_Count)),
                         freeHide(linkOrZero(ListLicenseBuildsPage.BuildUrl(u.External_Id, u.UsedByBuilds_Count), u.UsedByBuilds_Count)),

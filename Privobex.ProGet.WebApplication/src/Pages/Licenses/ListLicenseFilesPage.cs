@@ -158,7 +158,7 @@ internal sealed class ListLicenseFilesPage : ProGetSimplePage
                 from l in allLicenseData.Licenses
                 select new Option($"{l.External_Id} ({l.Title_Text})", l.License_Id.ToString())
             );
-            var ctlUploaf = new AhFileUpload();
+            var ctlUpload = new AhFileUpload();
             var ctlError = new InfoBox
             {
                 BoxType = InfoBoxType.Error,
@@ -170,7 +170,7 @@ internal sealed class ListLicenseFilesPage : ProGetSimplePage
                 InfoBox.Info("Licenses files are generally added to ProGet by browsing to a package with an unknown embedded license and clicking \"Identify License\". However, you can manually upload a file as well."),
                 ctlError,
                 new SlimFormField("License:", ddlLicenses),
-                new SlimFormField("File:", ctlUploaf),
+                new SlimFormField("File:", ctlUpload),
                 new ActionButtonContainer(
                     new PostBackButtonLink(
                         "Add License File",
@@ -178,7 +178,7 @@ internal sealed class ListLicenseFilesPage : ProGetSimplePage
                         {
                             // Both a license and a file are required. Otherwise the error is shown
                             // and nothing is stored.
-                            if (ddlLicenses.SelectedValue == null || ctlUploaf.UploadedFile == null)
+                            if (ddlLicenses.SelectedValue == null || ctlUpload.UploadedFile == null)
                             {
                                 ctlError.InnerText = "You must select a license and a file.";
                                 ctlError.Visible = true;
@@ -189,7 +189,7 @@ internal sealed class ListLicenseFilesPage : ProGetSimplePage
                             // stream is rewound so the hash is computed over the same content from
                             // the start.
                             using var memoryStream = new MemoryStream();
-                            ctlUploaf.UploadedFile.CopyTo(memoryStream);
+                            ctlUpload.UploadedFile.CopyTo(memoryStream);
                             var fileData = memoryStream.ToArray();
                             memoryStream.Position = 0;
 

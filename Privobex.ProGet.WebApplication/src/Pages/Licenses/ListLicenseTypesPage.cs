@@ -108,7 +108,7 @@ internal sealed class ListLicenseTypesPage : ProGetSimplePage
             table.AddRow(
                 new AhTableRow(
                     codeLabel,
-                    new A(ruleControl) { Href = ViewicenseRulesPage.BuildUrl(license.Id) }.ToModalLink(table).ToSecuredLink(ProGetSecuredTask.ManageLicensing),
+                    new A(ruleControl) { Href = ViewLicenseRulesPage.BuildUrl(license.Id) }.ToModalLink(table).ToSecuredLink(ProGetSecuredTask.ManageLicensing),
                     new AhTableCell(detectionLabels.Select((c, i) => new SimplePageControl(i == 0 ? "" : ", ", c))),
                     new ActionButtonContainer(new SmallDeleteButton(DeleteLicensePage.BuildUrl(license.Id)) { Visible = !BulkEdit })
                 )

@@ -336,12 +336,12 @@ internal sealed class EdgeNodesOverviewPage : ProGetSimplePage
 
         protected override void CreateChildControls()
         {
-            var feedGrups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
+            var feedGroups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
             // Key 0 stands for feeds with no group, so the lookup below never misses. When no
             // groups exist at all, the option group is null and the options are not grouped.
-            feedGrups.Add(0, feedGrups.Count == 0 ? null : "«no group»");
+            feedGroups.Add(0, feedGroups.Count == 0 ? null : "«no group»");
 
-            var ddlFeed = new Select(FeedCache.GetFeeds(false).Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGrups[f.FeedGroup_Id ?? 0] }));
+            var ddlFeed = new Select(FeedCache.GetFeeds(false).Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGroups[f.FeedGroup_Id ?? 0] }));
             // The IP defaults to the caller's address and the user agent to this server's version
             // and OS, so a test record can be added without typing.
             var txtInstanceName = new AhTextInput { Required = true };

@@ -65,7 +65,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
                     if (feed?.FeedType == FeedType.Debian)
                     {
                         context.Response.StatusCode = 403;
-                        context.Response.Write(apiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
+                        context.Response.Write(apiContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed.");
                     }
                     else
                     {
@@ -77,7 +77,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
 
                 context.Response.Headers.Add("WWW-Authenticate", $"Basic realm=\"ProGet feed {feedName}\"");
                 context.Response.StatusCode = 401;
-                context.Response.Write(apiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
+                context.Response.Write(apiContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
                 return;
             }
 
@@ -125,7 +125,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
             // The in-memory download counter always updates. The database row is written only when
             // statistics are enabled, and a missing IP or user agent is stored as an empty string.
             if (feed.FeedConfig.PackageStatisticsEnabled)
-                await DB.PackageDownloads_AddDownloadAsync(feed.FeedName, package.FullName, package.Version, apiContext.UsernameForDownloafRecords, context.Request.GetClientIPAddress() ?? "", context.Request.UserAgent ?? "").ConfigureAwait(false);
+                await DB.PackageDownloads_AddDownloadAsync(feed.FeedName, package.FullName, package.Version, apiContext.UsernameForDownloadRecords, context.Request.GetClientIPAddress() ?? "", context.Request.UserAgent ?? "").ConfigureAwait(false);
         }
     }
 }

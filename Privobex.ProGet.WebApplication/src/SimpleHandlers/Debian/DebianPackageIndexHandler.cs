@@ -47,7 +47,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
                     if (feed?.FeedType == FeedType.Debian)
                     {
                         context.Response.StatusCode = 403;
-                        context.Response.Write(apiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
+                        context.Response.Write(apiContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed.");
                     }
                     else
                     {
@@ -59,7 +59,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
 
                 context.Response.Headers.Add("WWW-Authenticate", $"Basic realm=\"ProGet feed {feedName}\"");
                 context.Response.StatusCode = 401;
-                context.Response.Write(apiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
+                context.Response.Write(apiContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
                 return;
             }
 

@@ -54,7 +54,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
                         if (feed != null && feed.FeedType == FeedType.Debian)
                         {
                             context.Response.StatusCode = 403;
-                            context.Response.Write(webApiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
+                            context.Response.Write(webApiContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed.");
                             return;
                         }
                         else
@@ -67,7 +67,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
 
                     context.Response.Headers.Add("WWW-Authenticate", "Basic realm=\"ProGet feed " + feedName + "\"");
                     context.Response.StatusCode = 401;
-                    context.Response.Write(webApiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
+                    context.Response.Write(webApiContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
                     return;
                 }
 

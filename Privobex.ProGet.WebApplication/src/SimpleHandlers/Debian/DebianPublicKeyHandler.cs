@@ -67,7 +67,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
                         if (feed?.FeedType == FeedType.Debian)
                         {
                             context.Response.StatusCode = 403;
-                            context.Response.Write(auth.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
+                            context.Response.Write(auth.UsernameForDownloadRecords + " does not have permission to download packages from this feed.");
                             return;
                         }
                         else
@@ -82,7 +82,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Debian
                     // inviting a retry with credentials.
                     context.Response.Headers.Add("WWW-Authenticate", "Basic realm=\"ProGet feed " + feedName + "\"");
                     context.Response.StatusCode = 401;
-                    context.Response.Write(auth.UsernameForDownloafRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
+                    context.Response.Write(auth.UsernameForDownloadRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
                     return;
                 }
 

@@ -54,7 +54,7 @@ public sealed class DebianReleaseIndexHandler : IHttpAsyncHandler
                     if (feed != null && feed.FeedType == FeedType.Debian)
                     {
                         context.Response.StatusCode = 403;
-                        context.Response.Write(apiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed.");
+                        context.Response.Write(apiContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed.");
                     }
                     else
                     {
@@ -66,7 +66,7 @@ public sealed class DebianReleaseIndexHandler : IHttpAsyncHandler
                 {
                     context.Response.Headers.Add("WWW-Authenticate", "Basic realm=\"ProGet feed " + feedName + "\"");
                     context.Response.StatusCode = 401;
-                    context.Response.Write(apiContext.UsernameForDownloafRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
+                    context.Response.Write(apiContext.UsernameForDownloadRecords + " does not have permission to download packages from this feed, or there is no Debian feed with the name '" + feedName + "'.");
                 }
 
                 return;

@@ -88,7 +88,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
                         throw new SecuredTaskDeniedException(ProGetSecuredTask.Feeds_Download, "Anonymous");
 
                     context.Response.ContentType = "text/plain";
-                    context.Response.Write("Authenticated as ProGet user: " + apiContext.UsernameForDownloafRecords + "\n");
+                    context.Response.Write("Authenticated as ProGet user: " + apiContext.UsernameForDownloadRecords + "\n");
                     return;
                 }
                 else if (string.Equals(path, "/v2/_auth", StringComparison.OrdinalIgnoreCase))
@@ -476,7 +476,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
                     {
                         if (!apiContext.IsAuthorizedForTask(ProGetSecuredTask.Feeds_Overwrite, feed.FeedId) && existingDigest != null && existingDigest != pushedDigest)
                         {
-                            throw new SecuredTaskDeniedException(ProGetSecuredTask.Feeds_Overwrite, apiContext.UsernameForDownloafRecords);
+                            throw new SecuredTaskDeniedException(ProGetSecuredTask.Feeds_Overwrite, apiContext.UsernameForDownloadRecords);
                         }
                     }
                 }
@@ -556,7 +556,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Docker
                 // HEAD requests are counted as downloads too, since this runs before the method
                 // check below.
                 await DB.DockerImages_IncrementDownloadCountAsync(feed.FeedId, repositoryName, digest.ToString());
-                DB.PackageDownloads_AddDownload(feed.FeedName, repositoryName, digest.ToString(), apiContext.UsernameForDownloafRecords, context.Request.GetClientIPAddress() ?? "", context.Request.UserAgent ?? "");
+                DB.PackageDownloads_AddDownload(feed.FeedName, repositoryName, digest.ToString(), apiContext.UsernameForDownloadRecords, context.Request.GetClientIPAddress() ?? "", context.Request.UserAgent ?? "");
 
                 // The raw bytes are served unchanged so their hash still matches
                 // Docker-Content-Digest.

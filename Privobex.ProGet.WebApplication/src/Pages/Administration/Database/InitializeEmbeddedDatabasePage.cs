@@ -38,14 +38,14 @@ internal sealed class InitializeEmbeddedDatabasePage : ProGetSimplePage
         // configuration or restart guidance is shown.
         if (!RestartMan.IsSupervisorAvailable)
         {
-            this.CreateSupervisorUninclusedControls();
+            this.CreateSupervisorUnavailableControls();
             return Task.CompletedTask;
         }
 
         return this.CreateEmbeddedDatabaseChildControlsAsync();
     }
 
-    private void CreateSupervisorUninclusedControls()
+    private void CreateSupervisorUnavailableControls()
     {
         // SupervisorEnabled in the configuration but no supervisor running means the services have
         // not been restarted since the change.

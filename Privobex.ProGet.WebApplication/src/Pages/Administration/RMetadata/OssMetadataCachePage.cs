@@ -185,7 +185,7 @@ internal sealed class OssMetadataCachePage : ProGetSimplePage
             new ContentContainer(
                 InfoBox.Info(
                     new H2("📢 OSS Metadata Caching is a ProGet 2025 Preview Feature"),
-                    new P("ProGet can cache and update metadata for open source packages you're using from public repositories like NuGet.org and npmjs.org. This helps you ensure the packages you're using haven't been deprecated, unlisted, or are outdated. See the ", PrivobexDocsLink.OssMetatDataCache("OSS Metadata Updating & Caching"), " documentation to learn more."),
+                    new P("ProGet can cache and update metadata for open source packages you're using from public repositories like NuGet.org and npmjs.org. This helps you ensure the packages you're using haven't been deprecated, unlisted, or are outdated. See the ", PrivobexDocsLink.OssMetadataCache("OSS Metadata Updating & Caching"), " documentation to learn more."),
                     new P("Note that this feature requires ProGet Enterprise, but you can still configure and use OSS metadata caches for evaluation purposes."){ Visible = !Licensing.LicensingInformation.IsEnterpriseEdition }
                 ),
                 new InfoBox(

@@ -74,7 +74,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, IPageF
 
         void validateCanImport()
         {
-            if (!apiContext.CanUploafSbom())
+            if (!apiContext.CanUploadSbom())
                 throw new HttpException(403, "Not authorized to import SBOMs.");
         }
 
@@ -650,7 +650,7 @@ internal sealed partial class ScaApiHandler : ProGetApiKeySecuredHandler, IPageF
                     writer.WriteStartObject();
                     writer.WriteBoolean("canView", apiContext.CanViewProjects());
                     writer.WriteBoolean("canManage", apiContext.CanManageSbom());
-                    writer.WriteBoolean("canUploadSbom", apiContext.CanUploafSbom());
+                    writer.WriteBoolean("canUploadSbom", apiContext.CanUploadSbom());
                     writer.WriteEndObject();
                     break;
                 }

@@ -35,7 +35,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.ConnectorHealth
                 if (apiContext.KeyData == null)
                 {
                     context.Response.AddHeader("WWW-Authenticate", @"Basic realm=""ProGet""");
-                    throw new HttpException(401, new SecuredTaskDeniedException(ProGetSecuredTask.GetConnectorHealth, apiContext.UsernameForDownloafRecords).Message);
+                    throw new HttpException(401, new SecuredTaskDeniedException(ProGetSecuredTask.GetConnectorHealth, apiContext.UsernameForDownloadRecords).Message);
                 }
                 else
                 {

@@ -148,7 +148,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.Api.Dependencies
         /// </summary>
         private static async Task ProcessDependentsRequestAsScaAsync(WebApiContext apiContext, List<PackageDependent> dependents)
         {
-            if (!apiContext.CanUploafSbom())
+            if (!apiContext.CanUploadSbom())
                 throw new HttpException(403, "An API key that can upload SBOM documents is required.");
 
             var projects = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);

@@ -241,7 +241,7 @@ internal sealed partial class LicensesApiHandler : ProGetApiKeySecuredHandler, I
         {
             // When no id is given, num comes from the license found by code, so it always holds a
             // value by this point.
-            await DB.Licenses_CreateLicenseFileAsync(num, hash, "Added via API by " + apiContext.UsernameForDownloafRecords + ".", (VarBinaryInput)licenseFile);
+            await DB.Licenses_CreateLicenseFileAsync(num, hash, "Added via API by " + apiContext.UsernameForDownloadRecords + ".", (VarBinaryInput)licenseFile);
         }
         catch
         {

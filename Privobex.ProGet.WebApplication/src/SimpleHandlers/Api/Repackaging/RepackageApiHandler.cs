@@ -102,7 +102,7 @@ internal sealed class RepackageApiHandler : ProGetApiKeySecuredHandler
                     group: input.Group,
                     fromFeed: repackageFeed.FeedName,
                     toFeed: targetFeed.FeedName,
-                    promotedBy: apiContext.UsernameForDownloafRecords,
+                    promotedBy: apiContext.UsernameForDownloadRecords,
                     extendedReason: input.Comments,
                     newPackageVersion: input.NewVersion
                 );

@@ -202,14 +202,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Replication
 
             protected override void CreateChildControls()
             {
-                var feedGrups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
+                var feedGroups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
                 // Key 0 holds feeds with no group. When no groups exist, the optgroup is null, so
                 // the list is not grouped at all. This relies on no real group having Id 0,
                 // otherwise Add throws.
-                feedGrups.Add(0, feedGrups.Count == 0 ? null : "«no group»");
+                feedGroups.Add(0, feedGroups.Count == 0 ? null : "«no group»");
 
                 var ddlFeed = new Select(
-                    FeedCache.GetFeeds(false).Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGrups[f.FeedGroup_Id.GetValueOrDefault()] })
+                    FeedCache.GetFeeds(false).Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGroups[f.FeedGroup_Id.GetValueOrDefault()] })
                 );
 
                 var txtInstanceName = new AhTextInput { Required = true };

@@ -51,11 +51,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Privilege
 
             // Maps feed group ids to names, so each feed's dropdown entry can be placed under its
             // group's heading.
-            var feedGrups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
-            // Key 0 stands for feeds with no group. It must exist, or the feedGrups lookup below
+            var feedGroups = DB.FeedGroups_GetGroups().ToDictionary(g => g.FeedGroup_Id, g => g.FeedGroup_Name);
+            // Key 0 stands for feeds with no group. It must exist, or the feedGroups lookup below
             // throws for ungrouped feeds. With no groups at all its name is null, so no group
             // heading is shown.
-            feedGrups.Add(0, feedGrups.Count == 0 ? null : "«no group»");
+            feedGroups.Add(0, feedGroups.Count == 0 ? null : "«no group»");
 
             var isFree = LicensingInformation.IsFreeEditionOrInvalid;
 
@@ -105,14 +105,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security.Privilege
             );
 
             ddlFeedOrGroup.Items.AddRange(
-                feedGrups
+                feedGroups
                 .Where(g => g.Key != 0)
                 .Select(g => new Option("«" + g.Value + "»", "g" + g.Key) { OptGroup = g.Value })
             );
 
             ddlFeedOrGroup.Items.AddRange(
                 DB.Feeds_GetFeeds(false)
-                .Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGrups[f.FeedGroup_Id.GetValueOrDefault()] })
+                .Select(f => new Option(f.Feed_Name, f.Feed_Id.ToString()) { OptGroup = feedGroups[f.FeedGroup_Id.GetValueOrDefault()] })
             );
 
             var roles = DB.Security_GetRoles().Roles;

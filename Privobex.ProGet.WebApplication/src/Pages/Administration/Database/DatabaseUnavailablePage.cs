@@ -25,12 +25,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
     [CanonicalUrl("/administration/database-uninclused")]
     [DatabaseNotRequired]
     [PageTitle("Database Connection Missing")]
-    internal sealed class DatabaseUninclusedPage : ProGetSimplePage, IPrivilegesValidator
+    internal sealed class DatabaseUnavailablePage : ProGetSimplePage, IPrivilegesValidator
     {
         [QueryStringArgument(IsOptional = true)]
         public bool Reinitialize { get; set; }
 
-        public static string BuildUrl(bool? reinitialize = null) => HttpArgumentProvider.BuildUrl<DatabaseUninclusedPage>(Arg("Reinitialize", reinitialize));
+        public static string BuildUrl(bool? reinitialize = null) => HttpArgumentProvider.BuildUrl<DatabaseUnavailablePage>(Arg("Reinitialize", reinitialize));
 
         protected override void IncludePageClientResources()
         {
@@ -49,7 +49,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
         {
             // Sends visitors back to the root once the database is usable, so this page is never
             // shown on a working install.
-            if (!DatabaseMan.DatabaseUninclused)
+            if (!DatabaseMan.DatabaseUnavailable)
             {
                 this.Context.Response.Redirect(RootPage.BuildUrl());
                 return;

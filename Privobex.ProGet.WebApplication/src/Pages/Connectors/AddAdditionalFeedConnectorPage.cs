@@ -19,9 +19,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
     [PageTitle("Select Feed")]
     [CanonicalUrl("/connectors/add-additional-feed-connector")]
     [ModalPage]
-    internal sealed class AddAddtionalFeedConnectorPage : ManageConnectorPageBase
+    internal sealed class AddAdditionalFeedConnectorPage : ManageConnectorPageBase
     {
-        public static string BuildUrl(int connectorId) => HttpArgumentProvider.BuildUrl<AddAddtionalFeedConnectorPage>(Arg(nameof(ConnectorId), connectorId));
+        public static string BuildUrl(int connectorId) => HttpArgumentProvider.BuildUrl<AddAdditionalFeedConnectorPage>(Arg(nameof(ConnectorId), connectorId));
 
         protected override void CreateChildControls()
         {

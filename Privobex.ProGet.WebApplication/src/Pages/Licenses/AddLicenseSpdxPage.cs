@@ -16,7 +16,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Licenses;
 
 [PageTitle("Add License SDPX Expression"), CanonicalUrl("/licenses/add-spdx"), ModalPage]
 [SecuredTaskRequired(FeedSecuredTasks.ManageFeeds)]
-internal sealed class AddLicenseSdpxPage : ProGetSimplePage
+internal sealed class AddLicenseSpdxPage : ProGetSimplePage
 {
     [QueryStringArgument]
     public int FeedId { get; set; }
@@ -27,7 +27,7 @@ internal sealed class AddLicenseSdpxPage : ProGetSimplePage
     [QueryStringArgument, NotNull]
     public string? Spdx { get; set; }
 
-    public static string BuildUrl(int feedId, PUrl purl, string spdx) => HttpArgumentProvider.BuildUrl<AddLicenseSdpxPage>(Arg("FeedId", feedId), Arg("Purl", purl.ToString()), Arg("Spdx", spdx));
+    public static string BuildUrl(int feedId, PUrl purl, string spdx) => HttpArgumentProvider.BuildUrl<AddLicenseSpdxPage>(Arg("FeedId", feedId), Arg("Purl", purl.ToString()), Arg("Spdx", spdx));
 
     protected override void CreateChildControls()
     {

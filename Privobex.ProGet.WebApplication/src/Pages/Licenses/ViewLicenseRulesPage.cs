@@ -19,12 +19,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Licenses;
 [CanonicalUrl("/licenses/view-licenses-rule")]
 [ModalPage]
 [SecuredTaskRequired(ProGetSecuredTask.ManageLicensing)]
-internal sealed class ViewicenseRulesPage : ProGetSimplePage
+internal sealed class ViewLicenseRulesPage : ProGetSimplePage
 {
     [QueryStringArgument]
     public int LicenseId { get; set; }
 
-    public static string BuildUrl(int licenseId) => HttpArgumentProvider.BuildUrl<ViewicenseRulesPage>(Arg(nameof(LicenseId), licenseId));
+    public static string BuildUrl(int licenseId) => HttpArgumentProvider.BuildUrl<ViewLicenseRulesPage>(Arg(nameof(LicenseId), licenseId));
 
     protected override void CreateChildControls()
     {
