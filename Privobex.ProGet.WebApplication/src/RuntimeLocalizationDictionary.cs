@@ -135,7 +135,7 @@ public sealed partial class RuntimeLocalizationDictionary
     private static RuntimeLocalizationDictionary LoadDefault()
     {
         var resourceName = $"{typeof(RuntimeLocalizationDictionary).Namespace}.Localization.Languages.en-US.xml.gz";
-        // 001's build gzips and embeds src/WebApplication/Localization/Languages/en-US.xml under this name; without it every entry reads as missing.
+        // Privobex.ProGet's build gzips and embeds src/WebApplication/Localization/Languages/en-US.xml under this name; without it every entry reads as missing.
         var stream = typeof(RuntimeLocalizationDictionary).Assembly.GetManifestResourceStream(resourceName);
         if (stream is null)
             return new("en-US", "English", new Dictionary<string, string>());

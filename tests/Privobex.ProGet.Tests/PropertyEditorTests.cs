@@ -8,7 +8,7 @@ using Privobex.Serialization;
 namespace Privobex.ProGet.Tests;
 
 /// <summary>
-/// The settings forms of the administration pages, whose fields are 007's property editors.
+/// The settings forms of the administration pages, whose fields are the property editors.
 /// </summary>
 [Collection("shared configuration")]
 public sealed class PropertyEditorTests(LicensedWebApplication app) : IClassFixture<LicensedWebApplication>

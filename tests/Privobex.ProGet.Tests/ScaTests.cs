@@ -543,7 +543,7 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
     }
 
     /// <summary>
-    /// Writes the vulnerability database with 006's writer where the downloader leaves it and has it taken in.
+    /// Writes the vulnerability database with Privobex.LilDb's writer where the downloader leaves it and has it taken in.
     /// </summary>
     private static async Task GiveVulnerabilityDatabaseAsync(Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
     {

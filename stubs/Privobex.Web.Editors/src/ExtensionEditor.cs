@@ -1,6 +1,6 @@
 // Stand-in for the maker's web framework: forms that edit the persistent properties of an
 // extension (a file system, user directory, credentials, container scanner, ...). Each field is one
-// of the property editors of 007 (Privobex.ProGet.Web.Controls.Extensions.PropertyEditors).
+// of the property editors (Privobex.ProGet.Web.Controls.Extensions.PropertyEditors).
 using System.ComponentModel;
 using System.Reflection;
 using System.Security;

@@ -34,7 +34,7 @@ namespace Privobex.ProGet.WebApplication.Controls
 
         public TopNavigationBar(Privobex.Web.PageFree.SimplePageBase page)
         {
-            // Pages on 011's older ProGetSimplePageBase carry the same localized title.
+            // Pages on the older ProGetSimplePageBase carry the same localized title.
             var localizedTitle = (page as ProGetSimplePage)?.LocalizedTitle ?? (page as ProGetSimplePageBase)?.LocalizedTitle;
             this.div = new Div();
             this.div.Classes.Add("content");

@@ -1,4 +1,4 @@
-// Stand-in for the maker's web framework: the text box and checkbox the property editors (007) are
+// Stand-in for the maker's web framework: the text box and checkbox the property editors are
 // written on, and the composite control that renders only its children.
 namespace Privobex.Web.Controls;
 
