@@ -4,13 +4,13 @@ public readonly struct Color : IEquatable<Color>
 {
     public static readonly Color
         Black = new(0),
-        MidDark = new(unchecked((int)0x00333333)),
-        White = new(unchecked((int)0x00FFFFFF)),
-        OtterPurple = new(unchecked((int)0x009163AA)),
-        LightOrange = new(unchecked((int)0x00EE9D66)),
-        LightRed = new(unchecked((int)0x00DE5948)),
-        LightGrey = new(unchecked((int)0x00A6ADB6)),
-        LightBule = new(unchecked((int)0x0048729D));
+        MidDark = new(0x00333333),
+        White = new(0x00FFFFFF),
+        OtterPurple = new(0x009163AA),
+        LightOrange = new(0x00EE9D66),
+        LightRed = new(0x00DE5948),
+        LightGrey = new(0x00A6ADB6),
+        LightBule = new(0x0048729D);
 
     public Color(int c) => this.RawValue = c & 0xFFFFFF;
     public Color(byte r, byte g, byte b) : this((r << 16) | (g << 8) | b) { }

@@ -326,7 +326,7 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         var rpm = Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(rpmId));
         Assert.Equal(("old-rpm", "2.0-1", "arch=x86_64", "old-rpm-2.0-1.x86_64.rpm"), (rpm.Package_Name, rpm.Package_Version, rpm.Qualifier_Text, rpm.FileName_Text));
         var nuget = Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(nugetId));
-        Assert.Equal(("Old.NuGet", "3.0.0", 5L), (nuget.Package_Name, nuget.Package_Version, (long)nuget.Download_Count));
+        Assert.Equal(("Old.NuGet", "3.0.0", 5L), (nuget.Package_Name, nuget.Package_Version, nuget.Download_Count));
         // The legacy .snupkg row is moved onto the imported version.
         var snupkg = Assert.Single(await DB.NuGet_GetSymbolPackageVersionsAsync(nugetId));
         Assert.Equal((nuget.PackageVersion_Id, 7L), (snupkg.PackageVersion_Id, snupkg.Package_Size));

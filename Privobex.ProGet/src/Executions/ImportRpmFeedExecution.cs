@@ -67,7 +67,7 @@ public sealed class ImportRpmFeedExecution : ManualExecution
             getPackagesLog.LogDebug("Downloading " + packagePath + "...");
 
             var request = WebRequest.CreateHttp(url + packagePath);
-            using var response = (HttpWebResponse)await request.GetResponseAsync(context.CancellationToken);
+            using var response = await request.GetResponseAsync(context.CancellationToken);
             using var responseStream = response.GetResponseStream();
 
             try
@@ -100,7 +100,7 @@ public sealed class ImportRpmFeedExecution : ManualExecution
         try
         {
             var request = WebRequest.CreateHttp(url + "repodata/repomd.xml");
-            using (var response = (HttpWebResponse)await request.GetResponseAsync(context.CancellationToken))
+            using (var response = await request.GetResponseAsync(context.CancellationToken))
             using (var responseStream = response.GetResponseStream())
             {
                 repoManDoc = XDocument.Load(responseStream);
@@ -145,7 +145,7 @@ public sealed class ImportRpmFeedExecution : ManualExecution
             // Streaming without buffering keeps a large index from being held in memory before it
             // is copied.
             request.AllowReadStreamBuffering = false;
-            using (var response = (HttpWebResponse)await request.GetResponseAsync(context.CancellationToken))
+            using (var response = await request.GetResponseAsync(context.CancellationToken))
             using (var responseStream = response.GetResponseStream())
             {
                 Stream tempStream = TemporaryStream.Create(indexSize);

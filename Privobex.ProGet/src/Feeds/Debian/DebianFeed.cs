@@ -402,7 +402,7 @@ public sealed class DebianFeed : LegacyFeed, ILegacyImportableFeed
     private (int PackageVersionId, int PackageNameId) ImportPackageIntoDB(PUrl myPurl, Privobex.ProGet.Data.DB.Context db, DateTime? publishDate = null, string publishedBy = null, long? packageSize = null, bool? cached = null, bool? listed = null, bool? allow = null, byte[] manifest = null, byte[] md5 = null, byte[] sha1 = null, byte[] sha256 = null, byte[] sha512 = null, string fileName = null, string originUrl = null)
     {
         var packageNameId = db.PackageNameIds_GetOrCreatePackageNameId(myPurl.PackageType, myPurl.PackageGroupName, myPurl.PackageName, true).Value;
-        var packageVersionId = db.PackageVersionIds_GetOrCreatePackageVersionId(packageNameId, myPurl.PackageVersion, (string)myPurl.Qualifier, true).Value;
+        var packageVersionId = db.PackageVersionIds_GetOrCreatePackageVersionId(packageNameId, myPurl.PackageVersion, myPurl.Qualifier, true).Value;
         db.FeedPackageVersions_CreateOrUpdatePackageVersion(this.FeedId, packageVersionId, publishDate: publishDate, publishedBy: publishedBy, Package_Size: packageSize, cached: cached, listed: listed, allow: allow, manifest: manifest, md5: md5, sha1: sha1, sha256: sha256, sha512: sha512, fileName: fileName, originUrl: originUrl);
         this.SetLatesDebianVersions(db, packageNameId, db.FeedPackageVersions_GetPackageVersions(this.FeedId, packageNameId));
         return (packageVersionId, packageNameId);

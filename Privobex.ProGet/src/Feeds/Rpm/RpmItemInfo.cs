@@ -15,7 +15,7 @@ namespace Privobex.ProGet.Feeds.Rpm
             this.Name = name;
             // Only the low four bits carry the comparison; for example raw flags 0x0C
             // (GreaterThan|Equal) give GreaterThanOrEqual.
-            var flagValues = (uint)((flags ?? 0) & 0x0F);
+            var flagValues = (flags ?? 0) & 0x0F;
             // LessThan wins if both the less and greater bits are set, because the else branch is
             // then skipped.
             if ((flagValues & (1 << 1)) != 0)

@@ -56,11 +56,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Assets
             // The feed id comes from the query string the page built, and privileges are checked
             // here again because this static handler can be called directly, bypassing the page
             // attributes.
-            var feedId = int.Parse((string)context.Request.QueryString["feedId"]);
+            var feedId = int.Parse(context.Request.QueryString["feedId"]);
             WebUserContext.ValidatePrivileges(ProGetSecuredTask.CreateQuickReport, feedId);
             // A leading slash is stripped and an empty path becomes null, so "/" and no path both
             // search the whole feed.
-            var path = ((string)context.Request.QueryString["path"])?.TrimStart('/').NullIf("");
+            var path = context.Request.QueryString["path"]?.TrimStart('/').NullIf("");
 
             using (var input = new StreamReader(context.Request.InputStream))
             using (var output = new SlimHtmlTextWriter(context.Response.Output))

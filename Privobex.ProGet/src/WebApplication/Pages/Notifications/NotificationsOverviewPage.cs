@@ -106,7 +106,7 @@ internal sealed class NotificationsOverviewPage : ProGetSimplePage
                         }
 
                         this.Context.Response.Redirect(BuildUrl());
-                    }) { Visible = notifications.Any(n => (bool)!n.Read_Indicator) }
+                    }) { Visible = notifications.Any(n => !n.Read_Indicator) }
                 ),
                 tableNotifications
             )

@@ -97,7 +97,7 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven.SubHandlers
                     metadataOutputStream.Position = 0;
 
                     // Any extension other than sha1, sha256 or sha512 is hashed with MD5.
-                    using (var hasher = parsedUrl.HashExtension switch { ".sha1" => HashFactory.GetSHA1(), ".sha256" => HashFactory.GetSHA256(), ".sha512" => HashFactory.GetSHA512(), _ => (HashAlgorithm)HashFactory.GetMD5() })
+                    using (var hasher = parsedUrl.HashExtension switch { ".sha1" => HashFactory.GetSHA1(), ".sha256" => HashFactory.GetSHA256(), ".sha512" => HashFactory.GetSHA512(), _ => HashFactory.GetMD5() })
                         context.Response.Output.Write(new HexString(hasher.ComputeHash(metadataOutputStream)).ToString());
                 }
             }

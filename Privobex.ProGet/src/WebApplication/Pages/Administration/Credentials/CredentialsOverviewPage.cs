@@ -99,7 +99,7 @@ internal sealed class CredentialsOverviewPage : ProGetSimplePage
         // FeedImportService.
         var credentials = DB.Credentials_GetCredentials()
             .Where(c => Persistence.IsTypeOrSubclass<SecureCredentials>(c.Configuration_Xml, throwIfInvalid: false))
-            .Select(c => (Entity: c, Runtime: (object?)Persistence.DeserializeFromPersistedObjectXml(c.Configuration_Xml)))
+            .Select(c => (Entity: c, Runtime: Persistence.DeserializeFromPersistedObjectXml(c.Configuration_Xml)))
             .Where(c => 
                 this.ShowFeedImportServicesOnly && c.Runtime is FeedImportService
                 || !this.ShowFeedImportServicesOnly && c.Runtime is not FeedImportService

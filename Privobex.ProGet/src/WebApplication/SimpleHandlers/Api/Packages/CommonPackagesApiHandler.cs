@@ -181,7 +181,7 @@ internal sealed partial class CommonPackagesApiHandler : ProGetApiKeySecuredHand
 
             var purl = GetPUrl(queryFeed, context.Request.QueryString);
 
-            using var package = await queryFeed.OpenPackageAsync((PackageVersionId)purl, context.CancellationToken) ?? throw new HttpException(404, $"Package {purl} not found.");
+            using var package = await queryFeed.OpenPackageAsync(purl, context.CancellationToken) ?? throw new HttpException(404, $"Package {purl} not found.");
 
             // Headers are set before any body bytes are copied, since they can't be changed once
             // output starts.
