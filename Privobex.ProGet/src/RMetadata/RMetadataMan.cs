@@ -406,7 +406,7 @@ namespace Privobex.ProGet.RMetadata
             var items = await connector.GetManifestsAsync(packageName, null, default).ToListAsync();
             foreach (var item in items)
             {
-                yield return KeyValuePair.Create<PackageVersion, RemotePackageMetadata?>((PackageVersion)item.Version, new RemotePackageMetadata { License = item.LicenseDeclaration });
+                yield return KeyValuePair.Create<PackageVersion, RemotePackageMetadata?>(item.Version, new RemotePackageMetadata { License = item.LicenseDeclaration });
             }
         }
 

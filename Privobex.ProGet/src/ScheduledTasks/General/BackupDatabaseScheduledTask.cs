@@ -46,7 +46,7 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
             try
             {
                 Privobex.Diagnostics.LogSink.LogInformation(
-                    (Privobex.Diagnostics.ILogSink)this,
+                    this,
                     "Saving a backup of the ProGet database to file " + backupPath + "...");
                 using (FileStream fileStream = new FileStream(tempPath, FileMode.Create, FileAccess.Write))
                 {
@@ -56,7 +56,7 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
                         throw new InvalidOperationException("pg_dump failed.");
                 }
                 Privobex.Diagnostics.LogSink.LogInformation(
-                    (Privobex.Diagnostics.ILogSink)this,
+                    this,
                     "Moving " + tempPath + " to " + backupPath + "...");
                 // File.Move throws if a file with the target name already exists, and that throw
                 // goes to the catch below.
@@ -82,28 +82,28 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
         catch (SqlException sqlEx) when (sqlEx.Number == 926)
         {
             LogSink.LogError(
-                (ILogSink)this,
+                this,
                 "Script execution failed. " + sqlEx.Message);
             DisableJob();
         }
         catch (SqlException sqlEx) when (sqlEx.Number == 5011)
         {
             LogSink.LogError(
-                (ILogSink)this,
+                this,
                 "Script execution failed. " + sqlEx.Message);
             DisableJob();
         }
         catch (SqlException sqlEx) when (sqlEx.Number == 916)
         {
             LogSink.LogError(
-                (ILogSink)this,
+                this,
                 "Script execution failed. " + sqlEx.Message);
             DisableJob();
         }
         catch (Exception ex)
         {
             LogSink.LogError(
-                (ILogSink)this,
+                this,
                 "Script execution failed. " + ex.Message);
             DisableJob();
         }
@@ -111,13 +111,13 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
         // Saves the task as inactive while keeping its id and cron text.
         void DisableJob()
         {
-            Privobex.Diagnostics.LogSink.LogDebug((Privobex.Diagnostics.ILogSink)this, "Disabling job...");
+            Privobex.Diagnostics.LogSink.LogDebug(this, "Disabling job...");
             int? id = context.Data.ScheduledTask_Id;
             string text = context.Data.CronExpression_Text;
             YNIndicator? isActiveIndicator = (YNIndicator)false;
             DB.ScheduledTasks_UpdateScheduledTask(id, text, isActiveIndicator);
             Privobex.Diagnostics.LogSink.LogDebug(
-                (Privobex.Diagnostics.ILogSink)this,
+                this,
                 "Scheduled Task has been set to Inactive");
         }
     }
@@ -148,7 +148,7 @@ public sealed partial class BackupDatabaseScheduledTask : ScheduledTaskBase
             {
                 string backupPath = Path.Combine(backupDirectory, filename);
                 Privobex.Diagnostics.LogSink.LogInformation(
-                    (Privobex.Diagnostics.ILogSink)this,
+                    this,
                     "Removing old backup file " + backupPath + "...");
                 System.IO.File.Delete(backupPath);
             }

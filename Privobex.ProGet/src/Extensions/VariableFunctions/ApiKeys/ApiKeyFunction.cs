@@ -25,7 +25,7 @@ public sealed class ApiKeyFunction : VectorVariableFunction
         if (apiKeys is null)
             throw new ExecutionFailureException("@ApiKeys can only be used when there is an API Key in context.");
 
-        return apiKeys.Select(i => new RuntimeValue((IDictionary<string, RuntimeValue>)new Dictionary<string, RuntimeValue>
+        return apiKeys.Select(i => new RuntimeValue(new Dictionary<string, RuntimeValue>
         {
             // Unnamed keys fall back to their id, so every entry still has a non-null Name.
             ["Name"] = i.ApiKey_Name ?? $"(id={i.ApiKey_Id})",

@@ -174,7 +174,7 @@ internal static partial class NuGetApi
                 else
                 {
                     description = "Forbidden";
-                    WriteError(context, feed, HttpStatusCode.Forbidden, "You are not authorized to issue this request because the user " + apiContext.UsernameForDownloadRecords + " does not have the " + (object)ProGetSecuredTask.Feeds_DeletePackage + " privilege.", description);
+                    WriteError(context, feed, HttpStatusCode.Forbidden, "You are not authorized to issue this request because the user " + apiContext.UsernameForDownloadRecords + " does not have the " + ProGetSecuredTask.Feeds_DeletePackage + " privilege.", description);
                 }
                 return Task.CompletedTask;
             }
@@ -198,7 +198,7 @@ internal static partial class NuGetApi
                 else
                 {
                     description = "Forbidden";
-                    WriteError(context, feed, HttpStatusCode.Forbidden, "You are not authorized to view this feed because the user " + apiContext.UsernameForDownloadRecords + " does not have the " + (object)ProGetSecuredTask.Feeds_DownloadPackage + " privilege.", description);
+                    WriteError(context, feed, HttpStatusCode.Forbidden, "You are not authorized to view this feed because the user " + apiContext.UsernameForDownloadRecords + " does not have the " + ProGetSecuredTask.Feeds_DownloadPackage + " privilege.", description);
                 }
                 return;
             }
@@ -394,7 +394,7 @@ internal static partial class NuGetApi
             catch (PackageAlreadyExistsException ex)
             {
                 var sb = new StringBuilder();
-                sb.AppendFormat("The package {0}.{1} already exists and the user {2} does not have the Feeds_OverwritePackage privilege.", (object)ex.PackageId, (object)ex.PackageVersion, (object)apiContext.UsernameForDownloadRecords);
+                sb.AppendFormat("The package {0}.{1} already exists and the user {2} does not have the Feeds_OverwritePackage privilege.", ex.PackageId, ex.PackageVersion, apiContext.UsernameForDownloadRecords);
                 if (ex.PackageSymbolMismatch)
                     sb.Append(" If you are trying to push a symbol package, note that ProGet only requires the symbol package to be pushed; there is no need for a package with no symbols. See https://docs.example/kb/symbol-server for more information.");
                 NuGetApi.WriteError(context, feed, HttpStatusCode.Conflict, sb.ToString(), "Package Already Exists");

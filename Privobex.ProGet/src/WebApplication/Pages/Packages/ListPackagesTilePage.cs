@@ -119,7 +119,7 @@ internal sealed class ListPackagesTilePage : ProGetSimplePage, IScopedByFeed
             }
             catch (Exception ex)
             {
-                Privobex.Diagnostics.LogSink.LogError((Privobex.Diagnostics.ILogSink)page, ex);
+                Privobex.Diagnostics.LogSink.LogError(page, ex);
 
                 Controls.Add(InfoBox.Error(Localization.ListPackagesPage.PackageList.ErrorListingPackages(ex.Message)));
             }

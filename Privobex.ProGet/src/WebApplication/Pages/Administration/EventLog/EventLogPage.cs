@@ -91,7 +91,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.EventLog
                 .ToList();
 
             if (events.Count == 0)
-                events.Add(new StyledTableRow((object)new StyledTableCell("There are no events to display.") { ColumnSpan = 4 }));
+                events.Add(new StyledTableRow(new StyledTableCell("There are no events to display.") { ColumnSpan = 4 }));
 
             return new StyledTable(new StyledTableHeaderRow("Event", "Feed", "User", "Date"), events) { ID = "tblEvents" };
         }

@@ -40,7 +40,7 @@ internal class ManageFeedSymbolServerPage : ManageFeedPageBase
         // no further content.
         if (this.Feed.FeedType != FeedType.NuGet)
         {
-            content.Controls.Add((ISimpleControl)InfoBox.Error($"{this.Feed.FeedType} feeds do not support symbol servers."));
+            content.Controls.Add(InfoBox.Error($"{this.Feed.FeedType} feeds do not support symbol servers."));
             return Task.CompletedTask;
         }
 
