@@ -70,10 +70,9 @@ namespace Privobex.Web.Handlers
 
             var separator = name.LastIndexOf("::", StringComparison.Ordinal);
             var type = separator > 0 ? Type.GetType(name[..separator], false) : null;
-            var method = type?.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
+            return type?.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)
                 .FirstOrDefault(m => m.Name == name[(separator + 2)..] && m.IsDefined(typeof(AjaxMethodAttribute)))
                 ?? throw new HttpException(404, "Unknown method " + name + ".");
-            return method;
         }
 
         /// <summary>
