@@ -49,7 +49,7 @@ public sealed class ApiTests(LicensedWebApplication app) : IClassFixture<License
 
         using var http = AdminClient();
         var update = await http.PostAsync("api/management/feeds/update/conn-feed", Json(new { connectors = new[] { "no-such-connector" } }));
-        Assert.Equal((HttpStatusCode)422, update.StatusCode);
+        Assert.Equal(HttpStatusCode.UnprocessableEntity, update.StatusCode);
         Assert.Equal(["conn-kept"], DB.Feeds_GetFeedConnectors(feedId).Select(c => c.Connector_Name));
     }
 
