@@ -68,12 +68,12 @@ internal sealed partial class TerraformFeedHandler : CanonicalFeedHandler<Terraf
             var moduleVersions = feed.GetModuleVersionsAsync(groups["ns"], groups["nm"], groups["pv"], context.CancellationToken);
             await OutputJsonAsync(moduleVersions);
         }
-        else if (TryMatchGroups(DownloadModuleVersionRegex, out var downloaf))
+        else if (TryMatchGroups(DownloadModuleVersionRegex, out var download))
         {
-            var module = await feed.GetModuleAsync(downloaf["ns"], downloaf["nm"], downloaf["pv"], downloaf["ver"], context.CancellationToken)
+            var module = await feed.GetModuleAsync(download["ns"], download["nm"], download["pv"], download["ver"], context.CancellationToken)
                 ?? throw new HttpException(404, "Module not found");
 
-            if (downloaf["cmd"] == "download")
+            if (download["cmd"] == "download")
             {
                 // Terraform follows the X-Terraform-Get location without resending the
                 // Authorization header, so the key is carried in a short-lived encrypted ticket on
@@ -103,7 +103,7 @@ internal sealed partial class TerraformFeedHandler : CanonicalFeedHandler<Terraf
                 ?? throw new HttpException(404, "Module content not found");
 
             // The upack is itself a zip and is sent unchanged.
-            if (downloaf["cmd"] == "content.upack")
+            if (download["cmd"] == "content.upack")
             {
                 await context.Response.TransmitStreamAsync(content, module.FileName, "application/zip", content.CanSeek ? content.Length : null);
             }

@@ -71,9 +71,9 @@ namespace Privobex.ProGet.WebApplication.Pages.NuGet.Packages.Details
             string DownloadUrl { get; set; }
             int? DownloadCount { get; set; }
 
-            public DownloadInfo(string feedName, string packageId, SemanticVersion packageVersion, int? downloafCount)
+            public DownloadInfo(string feedName, string packageId, SemanticVersion packageVersion, int? downloadCount)
             {
-                this.DownloadCount = downloafCount;
+                this.DownloadCount = downloadCount;
                 this.DownloadUrl = string.Format("/api/v2/package/{0}/{1}/{2}", HttpUtility.UrlEncode(feedName), HttpUtility.UrlEncode(packageId), HttpUtility.UrlEncode(packageVersion.ToString()));
             }
 
