@@ -10,7 +10,7 @@ public readonly struct Color : IEquatable<Color>
         LightOrange = new(0x00EE9D66),
         LightRed = new(0x00DE5948),
         LightGrey = new(0x00A6ADB6),
-        LightBule = new(0x0048729D);
+        LightBlue = new(0x0048729D);
 
     public Color(int c) => this.RawValue = c & 0xFFFFFF;
     public Color(byte r, byte g, byte b) : this((r << 16) | (g << 8) | b) { }

@@ -111,7 +111,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Sca
                     {
                         "Critical" => Color.LightRed,
                         "High" => Color.LightOrange,
-                        "Medium" => Color.LightBule,
+                        "Medium" => Color.LightBlue,
                         _ => Color.LightGrey
                     };
                     // A null count is charted as zero so one missing figure does not drop the
