@@ -196,7 +196,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                                     new Breadcrumb
                                     {
                                         { "Feeds", Feeds.ListFeedsPage.BuildUrl() },
-                                        { this.getFeedName.Value, Feeds.BrowseFeedPage_UNINCLUSE.BuildUrl(this.getFeedName.Value) }
+                                        { this.getFeedName.Value, Feeds.BrowseFeedPage_UNUSED.BuildUrl(this.getFeedName.Value) }
                                     },
                                     new H1(this.Title)
                                 )
@@ -204,7 +204,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                             new ContentContainer(
                                 InfoBox.Error(
                                     "Package " + this.getUrlPackageVersionIdentifier.Value + " could not be found.",
-                                    new ActionButtonContainer(new ButtonLink(Feeds.BrowseFeedPage_UNINCLUSE.BuildUrl(this.getFeedName.Value), "Browse Feed"))
+                                    new ActionButtonContainer(new ButtonLink(Feeds.BrowseFeedPage_UNUSED.BuildUrl(this.getFeedName.Value), "Browse Feed"))
                                 )
                             )
                         );
@@ -628,7 +628,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
             public string FeedType { get; }
             public string PackageName { get; }
             public string PackageTypeName { get; }
-            public string BrowseFeedUrl => Feeds.BrowseFeedPage_UNINCLUSE.BuildUrl(this.FeedName);
+            public string BrowseFeedUrl => Feeds.BrowseFeedPage_UNUSED.BuildUrl(this.FeedName);
             public bool FeedActive { get; }
             public bool FeedCanCache { get; }
             public bool PromotionsAndDeploymentsSupported { get; }

@@ -17,7 +17,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds;
 /// paths go elsewhere.
 /// </summary>
 [RegexUrl("/feeds", "(?>/[^/]+/?)$")]
-internal sealed class BrowseFeedPage_UNINCLUSE : SimpleHandler
+internal sealed class BrowseFeedPage_UNUSED : SimpleHandler
 {
     /// <summary>
     /// Group 1 is the second path segment, the feed name after "/feeds/"; it is unescaped because
