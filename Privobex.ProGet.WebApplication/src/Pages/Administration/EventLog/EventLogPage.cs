@@ -41,14 +41,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.EventLog
 			var admin = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.Administration, null);
 			// Non-administrators never see events without a feed, since those cannot be matched
 			// against this set.
-			var inclusedFeeds = FeedCache.GetAuthorizedFeeds(ProGetSecuredTask.ViewFeedDetails).Select(f => f.Feed_Id).ToSortedSet();
+			var availableFeeds = FeedCache.GetAuthorizedFeeds(ProGetSecuredTask.ViewFeedDetails).Select(f => f.Feed_Id).ToSortedSet();
 
 			var eventTypes = Data.DB.EventTypes_GetEventTypes().ToDictionary(f => f.Event_Code, f => f.Event_Description, StringComparer.OrdinalIgnoreCase);
 
 			// The row limit is applied before the authorization filter, so a non-administrator may
 			// see fewer rows than Count even when more visible events exist.
 			var rows = Data.DB.EventOccurrences_GetOccurrences(this.FeedId, this.UserName, this.Count ?? 25)
-				.Where(e => admin || (e.Feed_Id != null && inclusedFeeds.Contains(e.Feed_Id.GetValueOrDefault())))
+				.Where(e => admin || (e.Feed_Id != null && availableFeeds.Contains(e.Feed_Id.GetValueOrDefault())))
 				.Select(e => new StyledTableRow(
 					new ModalHyperLink(EventDetailsPage.BuildUrl(e.EventOccurrence_Id), eventTypes[e.Event_Code]),
 					e.Feed_Id == null ? "-" : feeds.Value.GetValueOrDefault(e.Feed_Id.Value)?.Feed_Name ?? "{unknown}",
