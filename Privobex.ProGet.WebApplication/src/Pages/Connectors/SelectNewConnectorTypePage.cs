@@ -33,8 +33,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
             // The full list skips "Asset" and sorts by domain value; ToFeedType(v).Value throws if
             // a listed value has no FeedType mapping.
             var picks = ShowAll
-                ? Data.Domains.FeedTypes.GetValues().Where(v => v != "Asset").OrderBy(v => v).Select(v => Cho(Data.Domains.FeedTypes.ToFeedType(v).Value)).ToArray()
-                : new[] { Cho(FeedType.ApiRepository), Cho(FeedType.Container), Cho(FeedType.ReleaseRepository), Cho(FeedType.NuGet), Cho(FeedType.Maven), Cho(FeedType.Npm), Cho(FeedType.RubyGems) };
+                ? Data.Domains.FeedTypes.GetValues().Where(v => v != "Asset").OrderBy(v => v).Select(v => GetPickListItem(Data.Domains.FeedTypes.ToFeedType(v).Value)).ToArray()
+                : new[] { GetPickListItem(FeedType.ApiRepository), GetPickListItem(FeedType.Container), GetPickListItem(FeedType.ReleaseRepository), GetPickListItem(FeedType.NuGet), GetPickListItem(FeedType.Maven), GetPickListItem(FeedType.Npm), GetPickListItem(FeedType.RubyGems) };
 
             // The "Other Connector Types" button is hidden once ShowAll is set, since the full
             // list is already showing.
@@ -55,7 +55,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
         }
         protected override void AddSideBySideResources() => this.IncludeClientResource(new StylesheetResource("/pages/connectors/selectnewconnectortypepage.cs.css"));
 
-        internal static PickListItem2 Cho(FeedType feedType)
+        internal static PickListItem2 GetPickListItem(FeedType feedType)
         {
             // Throws rather than returning null when no FeedTypeInfo entry matches, so a feed type
             // with no registered info fails the page load instead of rendering a broken pick.

@@ -411,7 +411,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 },
                 InfoBox.Success(
                     scanners.Count == 1
-                        ? new P("This feed uses ", boy(scanners.Single()), " as a usage scanner, and last ran a scan: ", boz(scanners.Single()), ".")
+                        ? new P("This feed uses ", GetScannerTitle(scanners.Single()), " as a usage scanner, and last ran a scan: ", GetLastScanStatus(scanners.Single()), ".")
                         : new P("This feed has multiple usage scanners configured."),
                     new ActionButtonContainer(
                         new OpenModalButtonLink(
@@ -430,8 +430,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                         new StyledTableHeaderRow("Scanner Name", "Last Scan", string.Empty),
                         from s in scanners
                         select new StyledTableRow(
-                            boy(s),
-                            boz(s),
+                            GetScannerTitle(s),
+                            GetLastScanStatus(s),
                             new SmallDeleteActionButton(ActionHandlerDirective.Create(DeletePackageContainerScanner, this.FeedId.Id, s.PackageContainerScanner_Id), "Are you sure you want to remove this scanner from the feed? Note that it will not delete the scanner, just disassociate it.")
                             {
                                 UpdateOnClose = content
@@ -558,7 +558,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
             IncludeClientResource(new StylesheetResource("/pages/feeds/manage/managefeeddetectionandblockingpage.cs.css"));
         }
         
-        internal static object boy(PackageContainerScanners s)
+        internal static object GetScannerTitle(PackageContainerScanners s)
         {
             try
             {
@@ -573,7 +573,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds.Manage
                 return $"(scanner #{s.PackageContainerScanner_Id})";
             }
         }
-        internal static object boz(PackageContainerScanners s)
+        internal static object GetLastScanStatus(PackageContainerScanners s)
         {
             if (s.LastScan_Date == null)
                 return new I("not yet run");

@@ -267,9 +267,9 @@ internal sealed class ManageFeedPropertiesPage : ManageFeedPageBase
                 _ => null
             };
 
-            cgf(feedPropsTable, "Type", new Span(new FeedIcon(feed.FeedType), " ", Domains.FeedTypes.GetName(feed.FeedTypeName)), typePropsLink);
+            AddPropertyRow(feedPropsTable, "Type", new Span(new FeedIcon(feed.FeedType), " ", Domains.FeedTypes.GetName(feed.FeedTypeName)), typePropsLink);
 
-            cgf(feedPropsTable, "Name", feed.FeedName, new ModalHyperLink(RenameFeedPage.BuildUrl(FeedId.Id), "rename") { UpdateOnClose = outerContainer });
+            AddPropertyRow(feedPropsTable, "Name", feed.FeedName, new ModalHyperLink(RenameFeedPage.BuildUrl(FeedId.Id), "rename") { UpdateOnClose = outerContainer });
 
             if (feed is IHealthCheckFeed && ProGetConfig.Feeds.RunHealthChecks)
             {
@@ -280,13 +280,13 @@ internal sealed class ManageFeedPropertiesPage : ManageFeedPageBase
 
                 integrityValue.Solid = false;
 
-                cgf(feedPropsTable, "Integrity", integrityValue, new A(FeedHealthReportPage.BuildUrl(FeedId), "details"));
+                AddPropertyRow(feedPropsTable, "Integrity", integrityValue, new A(FeedHealthReportPage.BuildUrl(FeedId), "details"));
             }
 
             var group = DB.FeedGroups_GetGroups().FirstOrDefault(g => g.FeedGroup_Id == feed.FeedGroupId);
-            cgf(feedPropsTable, "Feed Group", group?.FeedGroup_Name ?? "(none)", new ModalHyperLink(SetFeedGroupPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+            AddPropertyRow(feedPropsTable, "Feed Group", group?.FeedGroup_Name ?? "(none)", new ModalHyperLink(SetFeedGroupPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
 
-            cgf(feedPropsTable, "Description", !string.IsNullOrEmpty(feed.FeedDescription) ? new MarkdownTextElement(feed.FeedDescription) : new I("none"), new ModalHyperLink(SetFeedDescriptionPage.BuildUrl(feed.FeedId), "edit") { UpdateOnClose = outerContainer });
+            AddPropertyRow(feedPropsTable, "Description", !string.IsNullOrEmpty(feed.FeedDescription) ? new MarkdownTextElement(feed.FeedDescription) : new I("none"), new ModalHyperLink(SetFeedDescriptionPage.BuildUrl(feed.FeedId), "edit") { UpdateOnClose = outerContainer });
 
             if (feed is NuGetFeed nuGetFeed)
             {
@@ -300,10 +300,10 @@ internal sealed class ManageFeedPropertiesPage : ManageFeedPageBase
                 if (config.UseApiV3)
                     supportedVersions.Add("v3");
 
-                cgf(feedTable, "Supported API", string.Join(" and ", supportedVersions), new ModalHyperLink(SetSupportedNuGetApiPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = outerContainer });
-                cgf(feedTable, "De-listed packages", nuGetFeed.ExcludeAllDelistedPackages ? info(InfoBlockType.Warning, "aggressive filtering (may impact performance)") : info(InfoBlockType.Unknown, "standard filtering (recommended)"), new ModalHyperLink(SetDelistedPackageOptionsPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = outerContainer });
-                cgf(feedTable, "Proxy icons", nuGetFeed.ProxyIcons ? info(InfoBlockType.Warning, "icon requests are proxied through ProGet (may impact performance)") : info(InfoBlockType.Unknown, "icon proxy disabled (recommended)"), new ModalHyperLink(SetProxyIconsPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = outerContainer });
-                cgf(feedTable, "Invalid API Keys", nuGetFeed.IgnoreInvalidApiKeys ? info(InfoBlockType.Warning, "Ignore invalid API keys if already authenticated") : info(InfoBlockType.Success, "Reject Requests with invalid API keys"), new ModalHyperLink(SetInvalidApiKeysPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Supported API", string.Join(" and ", supportedVersions), new ModalHyperLink(SetSupportedNuGetApiPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "De-listed packages", nuGetFeed.ExcludeAllDelistedPackages ? info(InfoBlockType.Warning, "aggressive filtering (may impact performance)") : info(InfoBlockType.Unknown, "standard filtering (recommended)"), new ModalHyperLink(SetDelistedPackageOptionsPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Proxy icons", nuGetFeed.ProxyIcons ? info(InfoBlockType.Warning, "icon requests are proxied through ProGet (may impact performance)") : info(InfoBlockType.Unknown, "icon proxy disabled (recommended)"), new ModalHyperLink(SetProxyIconsPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Invalid API Keys", nuGetFeed.IgnoreInvalidApiKeys ? info(InfoBlockType.Warning, "Ignore invalid API keys if already authenticated") : info(InfoBlockType.Success, "Reject Requests with invalid API keys"), new ModalHyperLink(SetInvalidApiKeysPage.BuildUrl(feed.FeedId), "change") { UpdateOnClose = outerContainer });
             }
 
             if (feed is DockerFeed dockerFeed)
@@ -311,53 +311,53 @@ internal sealed class ManageFeedPropertiesPage : ManageFeedPageBase
                 var feedTable = new AhTable();
                 outerContainer.Controls.Add(new TitledContainer("Docker Settings", feedTable));
 
-                cgf(feedTable, "Tag Versioning", dockerFeed.EnableStrictVersioning ? dockerFeed.PermittedInformationalTags.Count == 0 ? info(InfoBlockType.Success, "Strict (SemVer2 Required)") : info(InfoBlockType.Unknown, "Mixed (SemVer2 and ", tagList(dockerFeed.PermittedInformationalTags), " allowed)") : info(InfoBlockType.Warning, "Loose (any tags allowed)"), new ModalHyperLink(ConfigureVersioningPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
-                cgf(feedTable, "External Layers", dockerFeed.FeedConfig.BlockExternalLayers ? "blocked" : "allowed", new ModalHyperLink(ConfigureExternalLayersPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
-                cgf(feedTable, "Layer Scanning", dockerFeed.FeedConfig.EnableLayerScanning ? "enabled" : "disabled", new ModalHyperLink(ConfigureLayerScanningPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Tag Versioning", dockerFeed.EnableStrictVersioning ? dockerFeed.PermittedInformationalTags.Count == 0 ? info(InfoBlockType.Success, "Strict (SemVer2 Required)") : info(InfoBlockType.Unknown, "Mixed (SemVer2 and ", tagList(dockerFeed.PermittedInformationalTags), " allowed)") : info(InfoBlockType.Warning, "Loose (any tags allowed)"), new ModalHyperLink(ConfigureVersioningPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "External Layers", dockerFeed.FeedConfig.BlockExternalLayers ? "blocked" : "allowed", new ModalHyperLink(ConfigureExternalLayersPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Layer Scanning", dockerFeed.FeedConfig.EnableLayerScanning ? "enabled" : "disabled", new ModalHyperLink(ConfigureLayerScanningPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
             }
 
             if (feed is NpmFeed npmFeed)
             {
                 var feedTable = new AhTable();
                 outerContainer.Controls.Add(new TitledContainer("npm Settings", feedTable));
-                cgf(feedTable, "npm Audit", npmFeed.FeedConfig.DisableAuditRequests ? "disabled (raise an error)" : string.IsNullOrEmpty(npmFeed.FeedConfig.AuditRequestProxyUrl) ? "enabled (use ProGet's vulnerabilities and assessments)" : "proxy to " + npmFeed.FeedConfig.AuditRequestProxyUrl, new ModalHyperLink(SetAuditSettingsPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "npm Audit", npmFeed.FeedConfig.DisableAuditRequests ? "disabled (raise an error)" : string.IsNullOrEmpty(npmFeed.FeedConfig.AuditRequestProxyUrl) ? "enabled (use ProGet's vulnerabilities and assessments)" : "proxy to " + npmFeed.FeedConfig.AuditRequestProxyUrl, new ModalHyperLink(SetAuditSettingsPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
             }
 
             if (feed is RubyGemsFeed rubyGemsFeed)
             {
                 var feedTable = new AhTable();
                 outerContainer.Controls.Add(new TitledContainer("RubyGems Settings", feedTable));
-                cgf(feedTable, "Dependencies API (deprecated)", rubyGemsFeed.FeedConfig.EnableDependenciesApi ? "enabled" : "disabled (default)", new ModalHyperLink(SetDependenciesApiEnabledPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Dependencies API (deprecated)", rubyGemsFeed.FeedConfig.EnableDependenciesApi ? "enabled" : "disabled (default)", new ModalHyperLink(SetDependenciesApiEnabledPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
             }
 
             if (feed is Maven2Feed maven2Feed)
             {
                 var feedTable = new AhTable();
                 outerContainer.Controls.Add(new TitledContainer("Maven Settings", feedTable));
-                cgf(feedTable, "Invalid Versions", maven2Feed.FeedConfig.AllowInvalidVersions == true ? info(InfoBlockType.Warning, "Not Blocked (allow deployment to feed)") : info(InfoBlockType.Success, "Blocked (prevent deployment to feed)"), new ModalHyperLink(SetInvalidVersionsPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
-                cgf(feedTable, "Nonstandard Files", maven2Feed.FeedConfig.AllowNonStandardFiles == true ? info(InfoBlockType.Warning, "Not Blocked (allow deployment to feed)") : info(InfoBlockType.Success, "Blocked (prevent deployment to feed)"), new ModalHyperLink(SetNonstandardFilesPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
-                cgf(feedTable, "Latest Release", maven2Feed.FeedConfig.UseClientManagedReleaseVersion == true ? "Client-Managed (user can set version)" : "ProGet-Managed (recommended)", new ModalHyperLink(SetClientManagedVersionsPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Invalid Versions", maven2Feed.FeedConfig.AllowInvalidVersions == true ? info(InfoBlockType.Warning, "Not Blocked (allow deployment to feed)") : info(InfoBlockType.Success, "Blocked (prevent deployment to feed)"), new ModalHyperLink(SetInvalidVersionsPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Nonstandard Files", maven2Feed.FeedConfig.AllowNonStandardFiles == true ? info(InfoBlockType.Warning, "Not Blocked (allow deployment to feed)") : info(InfoBlockType.Success, "Blocked (prevent deployment to feed)"), new ModalHyperLink(SetNonstandardFilesPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Latest Release", maven2Feed.FeedConfig.UseClientManagedReleaseVersion == true ? "Client-Managed (user can set version)" : "ProGet-Managed (recommended)", new ModalHyperLink(SetClientManagedVersionsPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
             }
 
             if (feed is AssetFeed assetFeed)
             {
                 var feedTable = new AhTable();
                 outerContainer.Controls.Add(new TitledContainer("Asset Directory Settings", feedTable));
-                cgf(feedTable, "Case Sensitivity", !assetFeed.CaseInsensitiveMode ? "enabled" : "disabled", new ModalHyperLink(Management.AssetProperties.SetCaseSensitivityModePage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
-                cgf(feedTable, "Versioning", assetFeed.VersioningEnabled ? "enabled" : "disabled", new ModalHyperLink(Management.AssetProperties.ConfigureVersioningPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Case Sensitivity", !assetFeed.CaseInsensitiveMode ? "enabled" : "disabled", new ModalHyperLink(Management.AssetProperties.SetCaseSensitivityModePage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
+                AddPropertyRow(feedTable, "Versioning", assetFeed.VersioningEnabled ? "enabled" : "disabled", new ModalHyperLink(Management.AssetProperties.ConfigureVersioningPage.BuildUrl(FeedId.Id), "configure") { UpdateOnClose = outerContainer });
             }
 
             if (feed is UPackFeed uPackFeed)
             {
                 var feedTable = new AhTable();
                 outerContainer.Controls.Add(new TitledContainer("Universal Feed Settings", feedTable));
-                cgf(feedTable, "Virtual Packages", uPackFeed.FeedConfig.CacheConstructedVirtualPackages ? "Stored (cached) after first construction" : "Constructed on demand (not stored)", new A(SetVirtualPackageConstructionPage.BuildUrl(FeedId.Id), "configure").ToModalLink(outerContainer));
+                AddPropertyRow(feedTable, "Virtual Packages", uPackFeed.FeedConfig.CacheConstructedVirtualPackages ? "Stored (cached) after first construction" : "Constructed on demand (not stored)", new A(SetVirtualPackageConstructionPage.BuildUrl(FeedId.Id), "configure").ToModalLink(outerContainer));
             }
 
             var featuresTable = new AhTable();
             outerContainer.Controls.Add(new TitledContainer("Other settings", featuresTable));
 
-            cgf(featuresTable, "Feed Features", new SimplePageControl(
+            AddPropertyRow(featuresTable, "Feed Features", new SimplePageControl(
                 new Div(info(this.Feed.FeedConfig.PackageStatisticsEnabled ? InfoBlockType.Success : InfoBlockType.Unknown, "Download statistics ", this.Feed.FeedConfig.PackageStatisticsEnabled ? this.Feed.FeedConfig.RestrictPackageStatistics ? "enabled (only admins can view)" : "enabled" : "disabled")),
                 new Div(info(this.Feed.FeedConfig.DeploymentRecordsEnabled ? InfoBlockType.Success : InfoBlockType.Unknown, "Deployment records ", this.Feed.FeedConfig.DeploymentRecordsEnabled ? "enabled" : "disabled")),
                 new Div(info(this.Feed.FeedConfig.UsageRecordsEnabled ? InfoBlockType.Success : InfoBlockType.Unknown, "Active usage records ", this.Feed.FeedConfig.UsageRecordsEnabled ? "enabled" : "disabled")),
@@ -371,34 +371,34 @@ internal sealed class ManageFeedPropertiesPage : ManageFeedPageBase
                 {
                     try
                     {
-                        cgf(featuresTable, "Promote To Feed", new Span(new FeedIcon(feed.FeedType), " ", Privobex.ProGet.Feeds.Feed.GetFeed((FeedId)feed.FeedConfig.PromoteToFeedId!).FeedName), new ModalHyperLink(Management.FeedProperties.ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = outerContainer });
+                        AddPropertyRow(featuresTable, "Promote To Feed", new Span(new FeedIcon(feed.FeedType), " ", Privobex.ProGet.Feeds.Feed.GetFeed((FeedId)feed.FeedConfig.PromoteToFeedId!).FeedName), new ModalHyperLink(Management.FeedProperties.ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = outerContainer });
                     }
                     catch (Exception)
                     {
-                        cgf(featuresTable, "Promote To Feed", new InfoBlock("Could not load promote to feed") { BlockType = InfoBlockType.Error }, new ModalHyperLink(Management.FeedProperties.ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = outerContainer });
+                        AddPropertyRow(featuresTable, "Promote To Feed", new InfoBlock("Could not load promote to feed") { BlockType = InfoBlockType.Error }, new ModalHyperLink(Management.FeedProperties.ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = outerContainer });
                     }
                 }
                 else if (feed.FeedConfig.PromoteToFeedId != null && feed.FeedConfig.PromoteToFeedId == -1)
                 {
-                    cgf(featuresTable, "Promote To Feed", new InfoBlock("Disabled (block promotion from this feed)") { BlockType = InfoBlockType.Warning }, new ModalHyperLink(Management.FeedProperties.ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = outerContainer });
+                    AddPropertyRow(featuresTable, "Promote To Feed", new InfoBlock("Disabled (block promotion from this feed)") { BlockType = InfoBlockType.Warning }, new ModalHyperLink(Management.FeedProperties.ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = outerContainer });
                 }
                 else
                 {
-                    cgf(featuresTable, "Promote To Feed", new Span($"promote to any {feed.FeedType} feed"), new ModalHyperLink(Management.FeedProperties.ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = outerContainer });
+                    AddPropertyRow(featuresTable, "Promote To Feed", new Span($"promote to any {feed.FeedType} feed"), new ModalHyperLink(Management.FeedProperties.ConfigurePromoteToFeedPage.BuildUrl(this.Feed.FeedId), "change") { UpdateOnClose = outerContainer });
                 }
             }
             else
             {
-                cgf(featuresTable, "Promote To Feed", new I($"there are no other {feed.FeedType} feeds"));
+                AddPropertyRow(featuresTable, "Promote To Feed", new I($"there are no other {feed.FeedType} feeds"));
             }
 
             if (feed is not (DockerFeed or AssetFeed))
             {
                 object? layoutValue = feed.FeedConfig?.LayoutConfig?.UseTileLayout == true ? new Span($"tile view (show up to {feed.FeedConfig?.LayoutConfig?.PackageCount ?? 50} packages)") : new I("list view (default)");
-                cgf(featuresTable, "Feed Page Layout", layoutValue, new ModalHyperLink(ConfigureFeedLayoutPage.BuildUrl(this.FeedId), "change"));
+                AddPropertyRow(featuresTable, "Feed Page Layout", layoutValue, new ModalHyperLink(ConfigureFeedLayoutPage.BuildUrl(this.FeedId), "change"));
             }
 
-            cgf(featuresTable, "Feed Status", feed.IsActive ? info(InfoBlockType.Success, "Active") : info(InfoBlockType.Error, "Deactivated"), new ModalHyperLink(Management.DeleteFeedPage.BuildUrl(this.FeedId.Id), "delete"), new ActionHyperLink() { ActionHandler = ActionHandlerDirective.CreateAsync<int, bool>(ToggleActiveIndicatorAsync, this.FeedId.Id, !feed.IsActive), InnerText = feed.IsActive ? "deactivate" : "activate", ConfirmationMessage = "Are you sure you want to " + (feed.IsActive ? "deactivate" : "activate") + " this feed?", UpdateOnClose = outerContainer });
+            AddPropertyRow(featuresTable, "Feed Status", feed.IsActive ? info(InfoBlockType.Success, "Active") : info(InfoBlockType.Error, "Deactivated"), new ModalHyperLink(Management.DeleteFeedPage.BuildUrl(this.FeedId.Id), "delete"), new ActionHyperLink() { ActionHandler = ActionHandlerDirective.CreateAsync<int, bool>(ToggleActiveIndicatorAsync, this.FeedId.Id, !feed.IsActive), InnerText = feed.IsActive ? "deactivate" : "activate", ConfirmationMessage = "Are you sure you want to " + (feed.IsActive ? "deactivate" : "activate") + " this feed?", UpdateOnClose = outerContainer });
         }
 
         return outerContainer;
@@ -531,7 +531,7 @@ internal sealed class ManageFeedPropertiesPage : ManageFeedPageBase
         this.IncludeClientResource(new StylesheetResource("/pages/feeds/manage/managefeedpropertiespage.cs.css"));
     }
 
-    internal static void cgf(AhTable tbl, string name, object content, A? link1 = null, A? link2 = null)
+    internal static void AddPropertyRow(AhTable tbl, string name, object content, A? link1 = null, A? link2 = null)
     {
         var cell = new AhTableCell();
         if (link2 != null)
