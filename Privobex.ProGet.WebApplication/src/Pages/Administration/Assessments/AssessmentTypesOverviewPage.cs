@@ -17,9 +17,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Assessments
     [CanonicalUrl("/administration/assessment-types")]
     [PageTitle("Manage Assessment Types")]
     [SecuredTaskRequired(ProGetSecuredTask.ManageLogs)]
-    internal sealed class AssementTypesOverviewPage : ProGetSimplePage
+    internal sealed class AssessmentTypesOverviewPage : ProGetSimplePage
     {
-        public static string BuildUrl() => HttpArgumentProvider.BuildUrl<AssementTypesOverviewPage>();
+        public static string BuildUrl() => HttpArgumentProvider.BuildUrl<AssessmentTypesOverviewPage>();
 
         protected override void CreateChildControls()
         {
