@@ -22,7 +22,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.RubyGems
         /// </summary>
         private static readonly RubyGemsFeedHandler[] Handlers = {
             new RubyGemsSpecsHandler(),
-            new RubyGemsDepedenciesHandler(),
+            new RubyGemsDependenciesHandler(),
             new RubyGemsDownloadHandler(),
             new RubyGemsMarshalGemspecHandler(),
             new RubyGemsUploadHandler(),

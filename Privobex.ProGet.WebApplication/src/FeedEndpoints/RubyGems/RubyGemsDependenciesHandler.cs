@@ -8,7 +8,7 @@ using Privobex.Web;
 
 namespace Privobex.ProGet.WebApplication.FeedEndpoints.RubyGems;
 
-internal sealed class RubyGemsDepedenciesHandler : RubyGemsFeedHandler
+internal sealed class RubyGemsDependenciesHandler : RubyGemsFeedHandler
 {
     public override async Task<bool> ProcessRequestAsync(AhHttpContext context, WebApiContext apiContext, RubyGemsFeed feed, string relativeUrl)
     {

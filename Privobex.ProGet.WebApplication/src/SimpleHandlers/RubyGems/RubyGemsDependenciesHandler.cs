@@ -11,7 +11,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.RubyGems
     /// <summary>
     /// Claims only the exact path api/v1/dependencies, compared without regard to case.
     /// </summary>
-    internal sealed class RubyGemsDepedenciesHandler : RubyGemsFeedHandler
+    internal sealed class RubyGemsDependenciesHandler : RubyGemsFeedHandler
     {
         public override async Task<bool> ProcessRequestAsync(HttpContext context, RubyGemsFeed feed, string relativeUrl)
         {
