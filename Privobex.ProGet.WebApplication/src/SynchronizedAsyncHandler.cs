@@ -15,7 +15,7 @@ namespace Privobex.ProGet.WebApplication
     {
         private readonly IHttpAsyncHandler asyncHandler;
         private readonly ConcurrentQueue<Action> queue = new ConcurrentQueue<Action>();
-        private SyncrhonizationContextThatWorksOnLinux syncContext;
+        private SynchronizationContextThatWorksOnLinux syncContext;
         private ManualResetEventSlim actionReady;
 
         public SynchronizedAsyncHandler(IHttpAsyncHandler asyncHandler)
@@ -33,7 +33,7 @@ namespace Privobex.ProGet.WebApplication
             {
                 using (actionReady = new ManualResetEventSlim())
                 {
-                    syncContext = new SyncrhonizationContextThatWorksOnLinux(this);
+                    syncContext = new SynchronizationContextThatWorksOnLinux(this);
                     SynchronizationContext.SetSynchronizationContext(syncContext);
                     asyncResult = asyncHandler.BeginProcessRequest(context, null, null);
                     do
@@ -83,11 +83,11 @@ namespace Privobex.ProGet.WebApplication
             }
         }
 
-        private sealed class SyncrhonizationContextThatWorksOnLinux : SynchronizationContext
+        private sealed class SynchronizationContextThatWorksOnLinux : SynchronizationContext
         {
             private readonly SynchronizedAsyncHandler handler;
 
-            public SyncrhonizationContextThatWorksOnLinux(SynchronizedAsyncHandler handler)
+            public SynchronizationContextThatWorksOnLinux(SynchronizedAsyncHandler handler)
             {
                 this.handler = handler;
             }

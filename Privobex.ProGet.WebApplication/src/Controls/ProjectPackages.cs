@@ -170,7 +170,7 @@ namespace Privobex.ProGet.WebApplication.Controls
             {
                 return UpdateProjectPackagePage.BuildUrl(this.ProjectId, this.PackageId);
             }
-            protected string BuildDeploymentPackageDetialsUrl()
+            protected string BuildDeploymentPackageDetailsUrl()
             {
                 // A null version is passed to the details URL, so it is not tied to a particular
                 // version.
@@ -211,7 +211,7 @@ namespace Privobex.ProGet.WebApplication.Controls
                             },
                             new A(BuildStepName())
                             {
-                                Href = BuildDeploymentPackageDetialsUrl()
+                                Href = BuildDeploymentPackageDetailsUrl()
                             }
                         )
                         {

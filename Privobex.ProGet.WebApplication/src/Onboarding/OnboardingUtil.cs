@@ -25,11 +25,11 @@ namespace Privobex.ProGet.WebApplication.Onboarding
         /// <summary>
         /// Encapsulates onboarding page + feed info.
         /// </summary>
-        /// <param name="pageinContext">ProGetSimplePage</param>
+        /// <param name="pageInContext">ProGetSimplePage</param>
         /// <param name="feedInContext">Feed (optional)</param>
-        public OnboardingUtil(ProGetSimplePage pageinContext, Feeds.Feed feedInContext)
+        public OnboardingUtil(ProGetSimplePage pageInContext, Feeds.Feed feedInContext)
         {
-            this.page = pageinContext;
+            this.page = pageInContext;
             this.feed = feedInContext;
         }
 

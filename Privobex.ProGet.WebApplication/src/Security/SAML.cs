@@ -26,12 +26,12 @@ internal static class SAML
             )
         );
 
-        var xmlResuest = xml.ToString();
+        var xmlRequest = xml.ToString();
 
         using var ms = new MemoryStream();
         using (var ds = new DeflateStream(ms, CompressionMode.Compress, true))
         {
-            var bytes = PrivobexLib.UTF8Encoding.GetBytes(xmlResuest);
+            var bytes = PrivobexLib.UTF8Encoding.GetBytes(xmlRequest);
             ds.Write(bytes, 0, bytes.Length);
         }
 

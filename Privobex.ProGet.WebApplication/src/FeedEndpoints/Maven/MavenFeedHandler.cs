@@ -259,10 +259,10 @@ namespace Privobex.ProGet.WebApplication.FeedEndpoints.Maven
                         // nothing stored.
                         if (xdoc.Element("metadata")?.Element("versioning") is XElement versioningElement)
                         {
-                            string releaeVersionString = (string)versioningElement.Element("release");
-                            if (!string.IsNullOrWhiteSpace(releaeVersionString))
+                            string releaseVersionString = (string)versioningElement.Element("release");
+                            if (!string.IsNullOrWhiteSpace(releaseVersionString))
                             {
-                                await DB.MavenArtifacts_SetReleaseVersionAsync(feed.FeedId, info.GroupId, info.ArtifactId, releaeVersionString.Trim());
+                                await DB.MavenArtifacts_SetReleaseVersionAsync(feed.FeedId, info.GroupId, info.ArtifactId, releaseVersionString.Trim());
                             }
                         }
 

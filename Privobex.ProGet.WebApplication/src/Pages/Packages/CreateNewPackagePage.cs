@@ -66,7 +66,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
             var txtPackageId = new ValidatingTextBox();
             var txtPackageVersion = new ValidatingTextBox();
             var txtPackageTitle = new ValidatingTextBox();
-            var txtPackageDescrption = new ValidatingTextBox();
+            var txtPackageDescription = new ValidatingTextBox();
             var txtPackageAuthor = new ValidatingTextBox();
             var txtPackageTags = new ValidatingTextBox();
             var txtFrameworkVersion = new ValidatingTextBox();
@@ -98,7 +98,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                     new StyledFormField
                     {
                         LabelText = "Description:",
-                        Controls = { txtPackageDescrption }
+                        Controls = { txtPackageDescription }
                     },
                     new StyledFormField
                     {
@@ -168,7 +168,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                     txtPackageId.Text = existing.Identifier;
                     txtPackageVersion.Text = existing.Version;
                     txtPackageTitle.Text = existing.Title;
-                    txtPackageDescrption.Text = existing.Description;
+                    txtPackageDescription.Text = existing.Description;
                     txtPackageAuthor.Text = existing.Creator;
                     txtPackageTags.Text = existing.Keywords;
                     txtFrameworkVersion.Text = existing.FrameworkVersion;
@@ -204,7 +204,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages
                                 Identifier = txtPackageId.Text,
                                 Version = txtPackageVersion.Text,
                                 Title = txtPackageTitle.Text,
-                                Description = txtPackageDescrption.Text,
+                                Description = txtPackageDescription.Text,
                                 Creator = txtPackageAuthor.Text,
                                 Keywords = txtPackageTags.Text,
                                 FrameworkVersion = txtFrameworkVersion.Text

@@ -334,11 +334,11 @@ internal sealed class PackageFilesPage : PackagePageBase
                 // group= still counts as present and skips the split.
                 if (group == null)
                 {
-                    var groupDelimeterIndex = packageId.LastIndexOf('/');
-                    if (groupDelimeterIndex > -1)
+                    var groupDelimiterIndex = packageId.LastIndexOf('/');
+                    if (groupDelimiterIndex > -1)
                     {
-                        group = packageId[..groupDelimeterIndex];
-                        packageId = packageId[(groupDelimeterIndex + 1)..];
+                        group = packageId[..groupDelimiterIndex];
+                        packageId = packageId[(groupDelimiterIndex + 1)..];
                     }
                 }
 

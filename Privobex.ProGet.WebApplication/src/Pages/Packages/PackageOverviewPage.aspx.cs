@@ -43,7 +43,7 @@ internal class PackageOverviewPage : PackagePageBase
 {
     private void AddConanRecipes(ContentContainer content)
     {
-        var releaseRelevisionDates = Package.StandardCanonicalPackages
+        var releaseRevisionDates = Package.StandardCanonicalPackages
             .Where(p => string.IsNullOrEmpty(p.PUrl.Qualifier["pid"]))
             .GroupBy(p => p.PUrl.Qualifier["rrev"])
             .Select(g => (releaseRevision: g.Key, published: g.Max(p => p.Published)))
@@ -52,11 +52,11 @@ internal class PackageOverviewPage : PackagePageBase
 
         var table = new AhTable();
 
-        for (int i = 0; i < releaseRelevisionDates.Count; i++)
+        for (int i = 0; i < releaseRevisionDates.Count; i++)
         {
             table.AddRow(
-                new A(ConanPackagesPage.BuildUrl(Feed.FeedId, Package.Id, releaseRelevisionDates[i].releaseRevision), releaseRelevisionDates[i].releaseRevision),
-                new AhTableCell(WUtil.FormatUtcDateTime(releaseRelevisionDates[i].published, DateTimeFormat.Full), new B(" (latest)") { Visible = i == 0}) { Style = "text-align: right;" }
+                new A(ConanPackagesPage.BuildUrl(Feed.FeedId, Package.Id, releaseRevisionDates[i].releaseRevision), releaseRevisionDates[i].releaseRevision),
+                new AhTableCell(WUtil.FormatUtcDateTime(releaseRevisionDates[i].published, DateTimeFormat.Full), new B(" (latest)") { Visible = i == 0}) { Style = "text-align: right;" }
             );
         }
         content.Controls.Add(new TitledContainer("Revisions", table));

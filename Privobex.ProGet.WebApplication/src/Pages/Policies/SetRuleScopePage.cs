@@ -73,11 +73,11 @@ internal sealed class SetRuleScopePage : ProGetSimplePage, IScopedByFeed
                     {
                         // The policy is created only when this item is picked, not when the page
                         // renders, so opening the modal never writes to the database.
-                        var newPoliyId = DB.Policies_CreateOrUpdatePolicy(FeedId.Name, null, null, null);
+                        var newPolicyId = DB.Policies_CreateOrUpdatePolicy(FeedId.Name, null, null, null);
                         // The cache is cleared before redirecting so the editor sees the new
                         // policy.
                         PolicyMan.InvalidateCache();
-                        this.Context.Response.Redirect(BuildPageUrl(newPoliyId!.Value));
+                        this.Context.Response.Redirect(BuildPageUrl(newPolicyId!.Value));
                     }
                 )
             );

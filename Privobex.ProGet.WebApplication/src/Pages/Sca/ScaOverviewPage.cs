@@ -97,7 +97,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Sca
         {
             // Feeds with no stored configuration are skipped; the rest are deserialized on every
             // call to read the vulnerability flag.
-            var feedsWithVulnerbilities = FeedCache.GetFeeds(false)
+            var feedsWithVulnerabilities = FeedCache.GetFeeds(false)
                 .Where(f => f.FeedConfiguration_Xml != null && Persistence.DeserializeFromPersistedObjectXml<FeedConfig>(f.FeedConfiguration_Xml, true).VulnerabilitiesEnabled)
                 .ToList();
             var severityCounts = await DB.PgvdVulnerabilities_GetStatisticsSeveritiesAsync();

@@ -38,7 +38,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement
                 Type = ValidationType.INT32
             };
 
-            var txtMessangerPort = new AhTextInput
+            var txtMessengerPort = new AhTextInput
             {
                 Value = AH.NullIf(ProGetConfig.Service.MessengerPort.ToString(), "33237"),
                 Placeholder = "Default (TCP port 33237)",
@@ -66,8 +66,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement
                     ProGetConfig.Service.FailoverStaleTimer = int.Parse(txtStaleMinutes.Value);
                 if (!string.IsNullOrEmpty(txtHeartbeat.Value))
                     ProGetConfig.Service.FailoverHeartbeat = int.Parse(txtHeartbeat.Value);
-                if (!string.IsNullOrEmpty(txtMessangerPort.Value))
-                    ProGetConfig.Service.MessengerPort = int.Parse(txtMessangerPort.Value);
+                if (!string.IsNullOrEmpty(txtMessengerPort.Value))
+                    ProGetConfig.Service.MessengerPort = int.Parse(txtMessengerPort.Value);
 
                 // Both high-availability flags are stored as false outside the enterprise edition,
                 // whatever the checkbox holds, so a non-enterprise save always clears them.
@@ -119,7 +119,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.ClusterManagement
                         ) { Class = "slim-form-field", Style = "margin:0; padding:0", Attributes = { { "data-category", "Advanced" } } },
                     new SlimFormField("Heartbeat (seconds):", txtHeartbeat) { Category = "Advanced" },
                     new SlimFormField("Stale timer (minutes):", txtStaleMinutes) { Category = "Advanced" },
-                    new SlimFormField("Messenger port:", txtMessangerPort) { Category = "Advanced" }
+                    new SlimFormField("Messenger port:", txtMessengerPort) { Category = "Advanced" }
                     )
                 ),
                 new ActionButtonContainer(saveButton, new CloseModalButtonLink())

@@ -51,7 +51,7 @@ internal sealed class OssMetadataCachePage : ProGetSimplePage
         var gemExists = false;
         var rExists = false;
         var cargoExists = false;
-        var composertExists = false;
+        var composerExists = false;
         var conanExists = false;
         foreach (var provider in providers)
         {
@@ -85,7 +85,7 @@ internal sealed class OssMetadataCachePage : ProGetSimplePage
             gemExists |= provider.Url_Text == "https://api.rubygems.org/";
             rExists |= provider.Url_Text == "https://cran.r-project.org/";
             cargoExists |= provider.Url_Text == "https://index.crates.io";
-            composertExists |= provider.Url_Text == "https://packagist.org";
+            composerExists |= provider.Url_Text == "https://packagist.org";
             conanExists |= provider.Url_Text == "https://center2.conan.io";
 
             // Both links call DeleteProvider, and only one is shown through Visible. "disable" on
@@ -167,7 +167,7 @@ internal sealed class OssMetadataCachePage : ProGetSimplePage
             list.AddRow(CreateDefaultProviderRow("cargo", "https://index.crates.io"));
         }
 
-        if (!composertExists)
+        if (!composerExists)
         {
             list.AddRow(CreateDefaultProviderRow("composer", "https://packagist.org"));
         }

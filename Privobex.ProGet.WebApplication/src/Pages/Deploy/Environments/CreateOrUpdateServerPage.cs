@@ -48,14 +48,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Environments
             // query string fails the page.
             if (this.EnvironmentId != null)
                 txtEnvironments.SelectedTags.Add(allEnvironments.Where(e => e.Environment_Id == this.EnvironmentId).Select(e => e.Environment_Name).First());
-            var otherEnvironmetnNames = Enumerable.Empty<string>();
+            var otherEnvironmentNames = Enumerable.Empty<string>();
 
             if (this.ServerId != null)
             {
                 var server = StoredProcs.Servers_GetServer(this.ServerId).Execute();
                 var values = server.Servers.First();
                 var targets = server.ServerTargets.Select(t => t.Server_Target);
-                otherEnvironmetnNames = server.EnvironmentServers_Extended.Select(e => e.Environment_Name);
+                otherEnvironmentNames = server.EnvironmentServers_Extended.Select(e => e.Environment_Name);
 
                 txtName.Text = values.Server_Name;
                 txtAddress.Text = values.Server_Address;
@@ -68,7 +68,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Environments
                 // save the empty text is what gets stored.
                 txtChocolateyPath.Text = (values.ChocolateyBin_Path != txtChocolateyPath.DefaultText) ? values.ChocolateyBin_Path : string.Empty;
                 txtTargets.SelectedTags.AddRange(targets);
-                txtEnvironments.SelectedTags.AddRange(otherEnvironmetnNames);
+                txtEnvironments.SelectedTags.AddRange(otherEnvironmentNames);
                 this.Title = "Edit " + values.Server_Name + " Server";
             }
 

@@ -32,7 +32,7 @@ internal abstract class ListPackageVersionsPageBase : ProGetSimplePage, IScopedB
     internal BrowsablePackageInfo? LatestPackageDetails { get; private set; }
     internal BrowsablePackageInfo? LatestPreReleasePackageDetails { get; private set; }
     internal BrowsablePackageInfo? LatestReleasePackageDetails { get; private set; }
-    private LazyAsync<DB.Outputs.PgvdVulnerabilities_GetVulnerabilitiesForPackage> PgvdPackageVulneribilities { get; set; }
+    private LazyAsync<DB.Outputs.PgvdVulnerabilities_GetVulnerabilitiesForPackage> PgvdPackageVulnerabilities { get; set; }
 
     protected Lazy<Boolean> ShowVulnerabilityStatus { get; private set; }
 
@@ -107,7 +107,7 @@ internal abstract class ListPackageVersionsPageBase : ProGetSimplePage, IScopedB
 
         // Only the async path is supported, so callers must use ValueAsync. The lookup runs once
         // per page, on the first status request, and its result is shared by every version row.
-        this.PgvdPackageVulneribilities = new LazyAsync<DB.Outputs.PgvdVulnerabilities_GetVulnerabilitiesForPackage>(
+        this.PgvdPackageVulnerabilities = new LazyAsync<DB.Outputs.PgvdVulnerabilities_GetVulnerabilitiesForPackage>(
             () => throw new NotSupportedException(),
             async () =>
             {
@@ -151,7 +151,7 @@ internal abstract class ListPackageVersionsPageBase : ProGetSimplePage, IScopedB
         if (!this.ShowVulnerabilityStatus.Value)
             return null;
 
-        var vulnerabilities = await this.PgvdPackageVulneribilities.ValueAsync;
+        var vulnerabilities = await this.PgvdPackageVulnerabilities.ValueAsync;
 
         // Each advisory is kept only if its affected range covers this version, and it is paired
         // with the vulnerabilities that share its Pgvd_Id.
