@@ -73,7 +73,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.EventLog
         private Element CreateTable()
         {
             var admin = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.OperationsManage);
-            var inclusedFeeds = FeedCache.GetAuthorizedFeeds(ProGetSecuredTask.FeedInspect).Select(f => f.Feed_Id).ToSortedSet();
+            var availableFeeds = FeedCache.GetAuthorizedFeeds(ProGetSecuredTask.FeedInspect).Select(f => f.Feed_Id).ToSortedSet();
 
             var eventTypes = DB.EventTypes_GetEventTypes().ToDictionary(f => f.Event_Code, f => f.Event_Description, StringComparer.OrdinalIgnoreCase);
 
@@ -81,7 +81,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.EventLog
             // admin-only. The filter runs after the count limit, so fewer rows than Count may
             // show.
             var events = DB.EventOccurrences_GetOccurrences(this.FeedId, this.UserName, this.Count ?? 25)
-                .Where(e => admin || (e.Feed_Id != null && inclusedFeeds.Contains(e.Feed_Id.GetValueOrDefault())))
+                .Where(e => admin || (e.Feed_Id != null && availableFeeds.Contains(e.Feed_Id.GetValueOrDefault())))
                 .Select(e => new StyledTableRow(
                     new ModalHyperLink(EventDetailsPage.BuildUrl(e.EventOccurrence_Id), eventTypes[e.Event_Code]),
                     e.Feed_Id == null ? "-" : feeds.Value.GetValueOrDefault(e.Feed_Id.Value)?.Feed_Name ?? "{unknown}",
