@@ -174,7 +174,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Executions
                 this.seq = logScope.Scope_Sequence;
                 // A missing parent maps to 0, and LogTree looks up top-level scopes under key 0,
                 // so 0 acts as the "no parent" marker.
-                this.parentSeq = (int)(logScope.Parent_Scope_Sequence ?? 0);
+                this.parentSeq = logScope.Parent_Scope_Sequence ?? 0;
                 this.name = PrivobexLib.UTF8Encoding.GetString(logScope.Scope_Name);
                 this.start = WUtil.FormatUtcDateTime(logScope.Start_Date, DateTimeFormat.Full);
                 this.end = WUtil.FormatUtcDateTime(logScope.End_Date, DateTimeFormat.Full);

@@ -189,9 +189,9 @@ internal sealed class EdgeNodeDataHandler : ApiHandlerBase
         string IEdgeNodePackageStatEntry.Package_Name => this.PUrl.PackageName;
         string IEdgeNodePackageStatEntry.Package_Version => this.PUrl.PackageVersion;
         /// <summary>
-        /// Explicit cast from the qualifier to the string the stat entry expects.
+        /// The qualifier as the string the stat entry expects.
         /// </summary>
-        string IEdgeNodePackageStatEntry.Qualifier_Text => (string)this.PUrl.Qualifier;
+        string IEdgeNodePackageStatEntry.Qualifier_Text => this.PUrl.Qualifier;
         long IEdgeNodePackageStatEntry.Download_Count => this.Downloads;
         DateTime? IEdgeNodePackageStatEntry.LastDownloaded_Date => this.DownloadDate;
     }

@@ -169,7 +169,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Database
                         // checklist and warnings are shown.
                         Color = ButtonColor.Red,
                         Solid = true,
-                        Visible = (bool)(ProGetConfig.Diagnostics.SqlServerDbo != true && dbo && editRights)
+                        Visible = ProGetConfig.Diagnostics.SqlServerDbo != true && dbo && editRights
                     },
                     
                     new CloseModalButtonLink()

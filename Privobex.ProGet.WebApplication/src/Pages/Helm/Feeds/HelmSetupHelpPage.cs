@@ -29,9 +29,8 @@ internal sealed class HelmSetupHelpPage : ProGetSimplePageBase, IScopedByFeed
 
     protected override void CreateChildControls()
     {
-        // The cast throws if the feed id is not a Helm feed; the feed is disposed when rendering
-        // ends.
-        using var feed = (HelmFeed)HelmFeed.GetHelmFeed(this.FeedId);
+        // The feed is disposed when rendering ends.
+        using var feed = HelmFeed.GetHelmFeed(this.FeedId);
 
         this.MainContent.Add(
             InfoBox.Info(new P("To add the ", feed.FeedName, " repository to your local list of chart repositories:")),
