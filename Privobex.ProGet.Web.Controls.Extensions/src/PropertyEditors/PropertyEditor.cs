@@ -201,7 +201,7 @@ namespace Privobex.ProGet.Web.Controls.Extensions.PropertyEditors
         {
             ((Select)this.EditorControl).Items.AddRange(
                 this.Property.PropertyType.GetFields(BindingFlags.Public | BindingFlags.Static)
-                .Select(f => new { Name = f.Name, TextAttribute = (DescriptionAttribute)f.GetCustomAttribute<DescriptionAttribute>(), Value = (int)f.GetValue(null) })
+                .Select(f => new { Name = f.Name, TextAttribute = f.GetCustomAttribute<DescriptionAttribute>(), Value = (int)f.GetValue(null) })
                 .Select(f => new { Name = f.TextAttribute != null ? f.TextAttribute.Description : f.Name, Value = f.Value })
                 .Select(f => new Option(f.Name, f.Value.ToString()))
                 .ToArray()

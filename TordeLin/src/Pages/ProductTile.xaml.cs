@@ -33,7 +33,7 @@ public partial class ProductTile : UserControl
     }
     public object? ContentPanel
     {
-        get { return (object?)GetValue(ContentPanelProperty); }
+        get { return GetValue(ContentPanelProperty); }
         set { SetValue(ContentPanelProperty, value); }
     }
 }
