@@ -61,7 +61,7 @@ public sealed class UniversalPackageMetadata : IDictionary<string, object?>
 
         static object? Read(JsonElement e) => e.ValueKind switch
         {
-            JsonValueKind.Object => e.EnumerateObject().ToDictionary(p => p.Name, p => Read(p.Value), StringComparer.OrdinalIgnoreCase) as IDictionary<string, object?>,
+            JsonValueKind.Object => e.EnumerateObject().ToDictionary(p => p.Name, p => Read(p.Value), StringComparer.OrdinalIgnoreCase),
             JsonValueKind.Array => e.EnumerateArray().Select(Read).ToList(),
             JsonValueKind.String => e.GetString(),
             JsonValueKind.Number => e.TryGetInt64(out var l) ? l : e.GetDouble(),
