@@ -71,7 +71,7 @@ public sealed partial class LocalizedString : ISimpleControl
         using (var f = new SlimHtmlTextWriter(sw))
         {
             f.DisableFormatting = disableFormatting;
-            ((ISimpleControl)this).WriteHtml(f);
+            this.WriteHtml(f);
         }
 
         return sw.ToString();

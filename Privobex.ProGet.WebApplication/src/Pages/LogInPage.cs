@@ -306,7 +306,7 @@ internal sealed class LogInPage : ProGetSimplePage, IPrivilegesValidator
 
                 // The auth ticket is issued under the directory principal's name, not the raw
                 // logon string.
-                var authTicketUserName = ((IUserDirectoryPrincipal)logonDomainUser).Name;
+                var authTicketUserName = logonDomainUser.Name;
 
                 AhAuthentication.SetAuthCookie(authTicketUserName, false);
 
@@ -397,7 +397,7 @@ internal sealed class LogInPage : ProGetSimplePage, IPrivilegesValidator
                     return;
                 }
 
-                AhAuthentication.SetAuthCookie(((IUserDirectoryPrincipal)authTicketUser).Name, false);
+                AhAuthentication.SetAuthCookie(authTicketUser.Name, false);
 
                 // Same redirect rule as the Windows-credentials handler: only local paths other
                 // than "/" are followed.
