@@ -31,7 +31,7 @@ namespace TordeLin.Pages
             {
                 MessageBox.Show(
                     Application.Current.MainWindow,
-                    string.Format(Properties.Resources.IncompatibleSqlServerMessage, ((InstallableProduct)InstallSettings.Instance.ProductToUpgrade).Name),
+                    string.Format(Properties.Resources.IncompatibleSqlServerMessage, InstallSettings.Instance.ProductToUpgrade.Name),
                     Properties.Resources.IncompatibleSqlServerTitle,
                     MessageBoxButton.OK,
                     MessageBoxImage.Error
@@ -65,7 +65,7 @@ namespace TordeLin.Pages
 
             // The DBO requirement applies only when the target major version is 25 or higher; for
             // example, installed 24.x to 25.0 is blocked, 24.1 to 24.3 is not.
-            if (InstallSettings.Instance.ProductToUpgrade.BlockedDueToNoDbo && ((InstallableProduct)InstallSettings.Instance.ProductToUpgrade).VersionToInstall.Major >= 25)
+            if (InstallSettings.Instance.ProductToUpgrade.BlockedDueToNoDbo && InstallSettings.Instance.ProductToUpgrade.VersionToInstall.Major >= 25)
             {
                 MessageBox.Show(
                     Application.Current.MainWindow,
@@ -85,7 +85,7 @@ namespace TordeLin.Pages
 
             // A major jump, such as 23.x to 24.0, needs explicit confirmation in the warning
             // dialog.
-            if (InstallSettings.Instance.ProductToUpgrade.InstalledVersion.Major < ((InstallableProduct)InstallSettings.Instance.ProductToUpgrade).VersionToInstall.Major)
+            if (InstallSettings.Instance.ProductToUpgrade.InstalledVersion.Major < InstallSettings.Instance.ProductToUpgrade.VersionToInstall.Major)
             {
                 var dialog = new MajorUpgradeWarningDialog { Owner = Application.Current.MainWindow, DataContext = InstallSettings.Instance };
                 try
@@ -101,11 +101,11 @@ namespace TordeLin.Pages
                 }
             }
             else if (InstallSettings.Instance.ProductToUpgrade.InstalledVersion.Prerelease == null
-                && ((InstallableProduct)InstallSettings.Instance.ProductToUpgrade).VersionToInstall.Prerelease != null)
+                && InstallSettings.Instance.ProductToUpgrade.VersionToInstall.Prerelease != null)
             {
                 var result = MessageBox.Show(
                     Application.Current.MainWindow,
-                    string.Format(Properties.Resources.PrereleaseVersionSelectedMessage, ((InstallableProduct)InstallSettings.Instance.ProductToUpgrade).VersionToInstall),
+                    string.Format(Properties.Resources.PrereleaseVersionSelectedMessage, InstallSettings.Instance.ProductToUpgrade.VersionToInstall),
                     Properties.Resources.PrereleaseVersionSelectedTitle,
                     MessageBoxButton.YesNo,
                     MessageBoxImage.Warning,
