@@ -40,7 +40,7 @@ public class IndexedDataTableWriterMan<TRow, TKey> : DataTableWriterMan<TRow>
     {
         // Writes a 1 byte marker, then the index size as a 4-byte int; CopyTo throws if the size
         // does not fit an int.
-        stream.WriteByte((byte)1);
+        stream.WriteByte(1);
         stream.Write(BitConverter.GetBytes(checked((int)this.indexSize)));
 
         this.indexWriter.CopyTo(stream);
