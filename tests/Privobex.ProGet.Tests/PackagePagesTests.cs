@@ -224,6 +224,19 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         using var http = await app.SignInAsync();
 
         var ids = string.Join(",", (await SelectedIdsAsync(http, feed)).Where(id => id.Contains(":gone")));
+
+        // A user who may only view the feed is told the packages are not theirs to delete.
+        DB.Users_CreateOrUpdateUser("bulk-viewer", "bulk-viewer", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("bulk-viewer", "pw");
+        DB.Security_AddPrivilege(null, "bulk-viewer", "U", DB.Security_CreateOrUpdateRole(null, "View " + feed, null, "1"), FeedIdOf(feed), null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+        using (var viewer = await app.SignInAsync("bulk-viewer", "pw"))
+        {
+            var refused = await PostIdsAsync(viewer, "packages/bulk-delete", ids);
+            Assert.Contains("You do not have permission to delete the following packages", refused);
+            Assert.DoesNotContain("Are you sure", refused);
+        }
+
         var page = await PostIdsAsync(http, "packages/bulk-delete", ids);
         Assert.Contains("Are you sure you want to delete 2?", page);
         await PostButtonAsync(http, "packages/bulk-delete", "Delete Packages", page, ("ids", ids));

@@ -42,7 +42,7 @@ internal sealed class BulkDeletePackagesPage : ProGetSimplePage, IPrivilegesVali
         }
 
         var unauthorizedIds = ids.Select(parseDataId)
-            .Where(d => !WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedView, d.FeedId))
+            .Where(d => !WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.DeletePackage, d.FeedId))
             .ToList();
 
         if (unauthorizedIds.Count > 0)
@@ -67,7 +67,7 @@ internal sealed class BulkDeletePackagesPage : ProGetSimplePage, IPrivilegesVali
 
                     var (feedId, package) = parseDataId(id);
 
-                    if (WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedView, feedId))
+                    if (WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.DeletePackage, feedId))
                     {
                         using var feed = Feed.GetFeed(feedId.Value);
                         var packageVersion = new PackageVersionId(
