@@ -181,6 +181,33 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Equal(HttpStatusCode.OK, (await pypi.GetAsync(download)).StatusCode);
     }
 
+    [Fact]
+    public async Task SharedPolicyIsCreatedOnlyWhereTheUserManagesPolicies()
+    {
+        var feedName = "sca" + Guid.NewGuid().ToString("N")[..8];
+        var feedId = Feed.CreateNewFeed(feedName, FeedTypeInfo.Infos[FeedType.Pypi].DomainTypeName, new FeedConfig());
+        FeedCache.Invalidate();
+        DB.Users_CreateOrUpdateUser("feed-policies", "feed-policies", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("feed-policies", "pw");
+        DB.Security_AddPrivilege(null, "feed-policies", "U", DB.Security_CreateOrUpdateRole(null, "Policies of " + feedName, null, "19"), feedId, null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+        using var admin = await app.SignInAsync();
+        using var user = await app.SignInAsync("feed-policies", "pw");
+
+        // Not as a shared policy of every feed, as the policy list opens the page.
+        var form = await FeedsTests.GetFormAsync(admin, "administration/policies/new");
+        var refused = await form.PostAsync(user, "Create Policy", (form.IdAfter("Policy name:"), "not-shared"));
+        Assert.Equal(HttpStatusCode.Forbidden, refused.StatusCode);
+        PolicyMan.InvalidateCache();
+        Assert.DoesNotContain(PolicyMan.AllPolicies, p => p.Name == "not-shared");
+
+        // But from the user's feed, as its rule scope page opens it.
+        form = await FeedsTests.GetFormAsync(user, $"administration/policies/new?FeedId={feedId}");
+        Assert.Equal(HttpStatusCode.OK, (await form.PostAsync(user, "Create Policy", (form.IdAfter("Policy name:"), "shared-from-feed"))).StatusCode);
+        PolicyMan.InvalidateCache();
+        Assert.Contains(PolicyMan.AllPolicies, p => p.Name == "shared-from-feed");
+    }
+
     // --- Licences: /api/licenses and the licence pages ---
 
     [Fact]

@@ -140,5 +140,6 @@ internal sealed class CreateSharedPolicyPage : ProGetSimplePage, IScopedByFeed, 
     }
     void IPrivilegesValidator.ValidatePrivileges()
     {
+        WebUserContext.ValidatePrivileges(ProGetSecuredTask.ManagePolicies, this.FeedId);
     }
 }
