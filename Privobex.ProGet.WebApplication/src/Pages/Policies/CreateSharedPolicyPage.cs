@@ -110,5 +110,6 @@ internal sealed class CreateSharedPolicyPage : ProGetSimplePage, IScopedByFeed, 
     }
     void IPrivilegesValidator.ValidatePrivileges()
     {
+        WebUserContext.ValidatePrivileges(ProGetSecuredTask.PoliciesWrite, this.FeedId);
     }
 }
