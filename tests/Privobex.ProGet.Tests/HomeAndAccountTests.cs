@@ -174,6 +174,15 @@ public sealed partial class HomeAndAccountTests(LicensedWebApplication app) : IC
         Assert.NotEqual(oldKey, newKey);
         Assert.Equal(HttpStatusCode.OK, await ListKeysStatusAsync(newKey));
         Assert.NotEqual(HttpStatusCode.OK, await ListKeysStatusAsync(oldKey));
+
+        // A user who may not manage API keys rotates their own personal key, but not another's.
+        using var user = await SignInNewUserAsync("rotator");
+        await CreatePersonalKeyAsync(user, "rotator key");
+        var ownKeyId = DB.ApiKeys_GetApiKeys().ApiKeys.Single(k => k.ApiKey_Name == "rotator key").ApiKey_Id;
+        KeyFromDisplayUrl(await user.PostAsync($"administration/api-keys/rotate?ApiKeyId={ownKeyId}", LicensedWebApplication.PageForm(ButtonId(rotatePage, "Rotate Key"), "click")));
+        var refused = await user.PostAsync($"administration/api-keys/rotate?ApiKeyId={keyId}", LicensedWebApplication.PageForm(ButtonId(rotatePage, "Rotate Key"), "click"));
+        Assert.NotEqual(HttpStatusCode.Found, refused.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, await ListKeysStatusAsync(newKey));
     }
 
     [Fact]
@@ -190,6 +199,16 @@ public sealed partial class HomeAndAccountTests(LicensedWebApplication app) : IC
     }
 
     // ---- helpers
+
+    /// <summary>
+    /// Signs in a new user of the built-in directory who holds no privileges.
+    /// </summary>
+    private async Task<HttpClient> SignInNewUserAsync(string name)
+    {
+        DB.Users_CreateOrUpdateUser(name, name, null, "<groups></groups>");
+        BuiltInUserDirectory.SetPassword(name, "pw");
+        return await app.SignInAsync(name, "pw");
+    }
 
     private const string DeleteMethodName = "Privobex.ProGet.WebApplication.Pages.Users.ListPersonalApiKeysPage, proget::Delete";
 

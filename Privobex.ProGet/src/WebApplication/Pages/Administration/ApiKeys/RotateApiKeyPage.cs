@@ -1,6 +1,7 @@
 using Privobex.ProGet.ApiKeys;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.WebApplication.Controls;
+using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
@@ -51,5 +52,12 @@ internal sealed class RotateApiKeyPage : ProGetSimplePage, IPrivilegesValidator
 
     void IPrivilegesValidator.ValidatePrivileges()
     {
+        // The owner of a personal key may rotate it from their own key page; any other key needs
+        // the right to manage API keys.
+        var apiKey = DB.ApiKeys_GetApiKey(ApiKeyId);
+        if (ProGetConfig.Web.PersonalApiKeysEnabled && !WebUserContext.IsAnonymous && apiKey?.ApiKey?.ImpersonateUser == WebUserContext.UserInfo.Name)
+            return;
+
+        WebUserContext.ValidatePrivileges(ProGetSecuredTask.ManageApiKeys);
     }
 }
