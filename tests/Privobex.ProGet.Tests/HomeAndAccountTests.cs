@@ -157,6 +157,23 @@ public sealed partial class HomeAndAccountTests(LicensedWebApplication app) : IC
 
         Assert.Null(DB.ApiKeys_GetApiKey(keyId));
         Assert.NotEqual(HttpStatusCode.OK, (await api.GetAsync("api/api-keys/list")).StatusCode);
+
+        // With personal keys turned off, only an administrator still makes one.
+        using var user = await SignInNewUserAsync("keyless");
+        var page = await GetPageAsync(http, "users/api-key/edit");
+        var fields = FieldNames(page);
+        ProGetConfig.Web.PersonalApiKeysEnabled = false;
+        try
+        {
+            var refused = await user.PostAsync("users/api-key/edit", LicensedWebApplication.PageForm(ButtonId(page, "Create API Key"), "click", (fields[0], "refused key"), (fields[1], ""), (fields[2], "")));
+            Assert.NotEqual(HttpStatusCode.Found, refused.StatusCode);
+            Assert.DoesNotContain(DB.ApiKeys_GetApiKeys().ApiKeys, k => k.ApiKey_Name == "refused key");
+            await CreatePersonalKeyAsync(http, "key while turned off");
+        }
+        finally
+        {
+            ProGetConfig.Web.PersonalApiKeysEnabled = true;
+        }
     }
 
     [Fact]

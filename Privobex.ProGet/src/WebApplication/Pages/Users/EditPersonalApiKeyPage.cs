@@ -4,6 +4,7 @@ using Privobex.ProGet.Data;
 using Privobex.ProGet.Licensing;
 using Privobex.ProGet.WebApplication.Pages.Administration.ApiKeys;
 using Privobex.ProGet.WebApplication.Security;
+using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
@@ -179,5 +180,9 @@ internal sealed class EditPersonalApiKeyPage : ProGetSimplePage, IPrivilegesVali
 
     void IPrivilegesValidator.ValidatePrivileges()
     {
+        // As on the list of personal keys, only administrators keep the page once the feature is
+        // turned off.
+        if (!ProGetConfig.Web.PersonalApiKeysEnabled)
+            WebUserContext.ValidatePrivileges(ProGetSecuredTask.Administration_ConfigureProGet);
     }
 }
