@@ -38,7 +38,7 @@ internal sealed class EditPersonalApiKeyPage : ProGetSimplePage, IPrivilegesVali
     protected override void CreateChildControls()
     {
         // Access is checked here rather than by privileges, since ValidatePrivileges accepts
-        // everyone.
+        // everyone while the feature is on.
         if (WebUserContext.IsAnonymous)
         {
             this.MainContent.Add(InfoBox.Error("You must be logged in."));
@@ -169,5 +169,10 @@ internal sealed class EditPersonalApiKeyPage : ProGetSimplePage, IPrivilegesVali
         return RandomNumberGenerator.GetHexString(40, true);
     }
 
-    void IPrivilegesValidator.ValidatePrivileges() { /* no specific permission required (only need to be logged in) */ }
+    void IPrivilegesValidator.ValidatePrivileges()
+    {
+        // no specific permission required (only need to be logged in), unless the feature is turned off
+        if (!ProGetConfig.Web.PersonalApiKeysEnabled)
+            WebUserContext.ValidatePrivileges(ProGetSecuredTask.ManageServerSettings);
+    }
 }
