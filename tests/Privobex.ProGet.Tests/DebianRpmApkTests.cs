@@ -489,6 +489,18 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Single(DB.FeedPackageVersions_GetPackageVersionsByQualifier(debId, "arch=all&distro=stable"));
         foreach (var feedId in new[] { rpmId, apkId })
             Assert.Single(await DB.FeedPackageVersions_GetPackageVersionsAsync(feedId, null, null, null, "paged"));
+
+        // The APK upload page asks for the task its add dialog asks for: a user who may only add
+        // packages to the feed is refused it, and nothing is added.
+        DB.Users_CreateOrUpdateUser("apk-adder", "apk-adder", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("apk-adder", "pw");
+        DB.Security_AddPrivilege(null, "apk-adder", "U", DB.Security_CreateOrUpdateRole(roleId: null, name: "Add apk-pages", description: null, taskIds: "1,2,4"), apkId, null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+        using var adder = await app.SignInAsync("apk-adder", "pw");
+        var uploadForm = await HomeAndAccountTests.GetPageAsync(http, $"apk-packages/add-package/upload?FeedId={apkId}");
+        var refused = await adder.PostAsync($"apk-packages/add-package/upload?FeedId={apkId}", new MultipartFormDataContent { { new StringContent(HomeAndAccountTests.ButtonId(uploadForm, "Upload File")), "__AhEventTarget" }, { new StringContent("click"), "__AhEventName" }, { new ByteArrayContent(Apk("refused", "1.0-r0", "x86_64")), HomeAndAccountTests.FieldNames(uploadForm)[^1], "refused.apk" } });
+        Assert.NotEqual(HttpStatusCode.OK, refused.StatusCode);
+        Assert.Empty(await DB.FeedPackageVersions_GetPackageVersionsAsync(apkId, null, null, null, "refused"));
     }
 
     // ---- helpers

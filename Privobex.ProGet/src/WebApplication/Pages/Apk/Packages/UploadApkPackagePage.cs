@@ -19,7 +19,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Apk.Packages
     /// inline.
     /// </summary>
     [CanonicalUrl("/apk-packages/add-package/upload"), ModalPage(Width = 640, Height = 480)]
-    [PageTitle("Upload APK Package"), SecuredTaskRequired(ProGetSecuredTask.APIKeyUser)]
+    [PageTitle("Upload APK Package"), SecuredTaskRequired(ProGetSecuredTask.ManagePackages)]
     internal sealed class UploadApkPackagePage : ProGetSimplePage, IScopedByFeed
     {
         [QueryStringArgument]
