@@ -14,12 +14,12 @@ using Privobex.Web.Controls.SimpleHtml;
 namespace Privobex.ProGet.WebApplication.Pages.Maven.Artifacts
 {
     /// <summary>
-    /// Modal confirmation that permanently deletes one Maven artifact version, gated by the feed
-    /// promote task and scoped to the feed in the query string.
+    /// Modal confirmation that permanently deletes one Maven artifact version, gated by the
+    /// manage-packages task and scoped to the feed in the query string.
     /// </summary>
     [ModalPage(MinimumWidth = 640, MinimumHeight = 200)]
     [PageTitle("Delete Artifact")]
-    [SecuredTaskRequired(ProGetSecuredTask.FeedPromote)]
+    [SecuredTaskRequired(ProGetSecuredTask.ManagePackages)]
     [CanonicalUrl("/maven-artifacts/delete")]
     internal sealed class DeleteMavenArtifactPage : ProGetSimplePageBase, IScopedByFeed
     {
