@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Maven;
@@ -75,6 +76,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Maven.Artifacts
                         using (var packageStream = ctlPackageFile.UploadedFile)
                         {
                             var feed = MavenFeed.GetMavenFeed(this.FeedId);
+                            // As in the POM step, replacing a file of this type that already
+                            // exists needs the overwrite privilege; the catch below shows the error.
+                            var existing = await feed.GetArtifactVersionAsync(this.GroupId, this.ArtifactId, this.Version);
+                            if (existing?.Packages?.Any(p => p.FileName == this.ArtifactId + "-" + this.Version && p.Type == txtPackageType.Value) == true)
+                                WebUserContext.ValidatePrivileges(ProGetSecuredTask.OverwritePackages, feed.FeedId);
                             await feed.InstallPackageAsync(this.GroupId, this.ArtifactId, this.Version, txtPackageType.Value, packageStream);
                             // On success the modal closes and the caller is sent to the package
                             // overview; the version string is parsed here, so a value that will
