@@ -1,6 +1,7 @@
 using Privobex.ProGet.WebApplication.Controls;
 using Privobex.ProGet.WebApplication.Pages.Help;
 using Privobex.ProGet.WebApplication.Pages.NpmPackages;
+using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
@@ -8,6 +9,7 @@ using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 using System;
 using System.Linq;
+using System.Security;
 using System.Text.RegularExpressions;
 
 namespace Privobex.ProGet.WebApplication.Pages.NpmFeeds
@@ -104,12 +106,15 @@ namespace Privobex.ProGet.WebApplication.Pages.NpmFeeds
         }
 
         /// <summary>
-        /// Unlike the page, this reads the package with the cache and does not check for null, so
-        /// the package must exist in the feed.
+        /// Script-facing, so access is checked here. Unlike the page, this reads the package with
+        /// the cache and does not check for null, so the package must exist in the feed.
         /// </summary>
         [AjaxMethod]
         private static object GetFullPackageInfo(int feedId, string name, string version)
         {
+            if (!WebUserContext.IsAuthorizedForTask(SecuredTask.Feeds_ViewFeed, feedId))
+                throw new SecurityException();
+
             var feed = Npm.NpmFeed.GetFeed(feedId);
             var package = feed.TryGetPackage(name, true);
             package = package.ChangeVersion(Npm.NpmVersion.Parse(version));
