@@ -160,6 +160,29 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     }
 
     [Fact]
+    public async Task ImportTakesAFileOnlyFromTheFeedsDropPath()
+    {
+        var (feed, feedId) = LicensedWebApplication.CreateFeed();
+        var drop = Directory.CreateTempSubdirectory("upack-drop").FullName;
+        await DB.Feeds_SetFeedPropertyAsync(feedId, dropPath: drop);
+        using var http = this.Client(AdminBasic);
+        Task<HttpResponseMessage> ImportAsync(string from) => http.PostAsync($"upack/{feed}/import", new StringContent(JsonSerializer.Serialize(new { from }), Encoding.UTF8, "application/json"));
+
+        var outside = Path.Combine(Directory.CreateTempSubdirectory("upack-elsewhere").FullName, "nail-1.0.0.upack");
+        await File.WriteAllBytesAsync(outside, Upack("", "nail", "1.0.0"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await ImportAsync(outside)).StatusCode);
+        Assert.True(File.Exists(outside));
+        Assert.Empty(await DB.Universal_GetPackageVersionsAsync(feedId, null, null));
+
+        var inside = Path.Combine(drop, "nail-1.0.0.upack");
+        await File.WriteAllBytesAsync(inside, Upack("", "nail", "1.0.0"));
+        var imported = await ImportAsync(inside);
+        Assert.True(imported.IsSuccessStatusCode, await imported.Content.ReadAsStringAsync());
+        Assert.False(File.Exists(inside));
+        Assert.Single(await DB.Universal_GetPackageVersionsAsync(feedId, null, "nail"));
+    }
+
+    [Fact]
     public async Task CreatePackagePageAndUploaderBuildAPackage()
     {
         var (feed, feedId) = LicensedWebApplication.CreateFeed();

@@ -517,14 +517,20 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         }
         else
         {
-            if (!File.Exists(args.From))
+            // A file on the server is taken only from within the feed's drop path.
+            var dropPath = string.IsNullOrEmpty(feed.Data.DropPath_Text) ? null : Path.TrimEndingDirectorySeparator(Path.GetFullPath(feed.Data.DropPath_Text));
+            var fromPath = dropPath == null ? null : Path.GetFullPath(args.From, dropPath);
+            if (fromPath == null || !fromPath.StartsWith(dropPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new HttpException(400, $"Package file at {args.From} is not within the feed's drop path.");
+
+            if (!File.Exists(fromPath))
                 throw new HttpException(400, $"Package file not found at {args.From}.");
 
-            using (var localFile = File.OpenRead(args.From))
+            using (var localFile = File.OpenRead(fromPath))
                 await feed.AddPackageAsync(localFile, !apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.CreateOnly : InstallPackageOptions.None);
 
             if (move)
-                File.Delete(args.From);
+                File.Delete(fromPath);
         }
     }
     private static async Task ProcessInfoRequestAsync(UPackFeed feed, AhHttpContext context, Security.WebApiContext apiContext, string url)
