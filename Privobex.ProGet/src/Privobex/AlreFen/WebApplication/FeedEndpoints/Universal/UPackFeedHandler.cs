@@ -465,17 +465,22 @@ internal sealed class UPackFeedHandler : FeedHandler<UPackFeed>
         }
         else
         {
-            // package file is on the absolute path accessible from the server
-            if (!File.Exists(args.From))
+            // package file is on a path accessible from the server, within the feed's drop path
+            var dropPath = string.IsNullOrEmpty(feed.Data.DropPath_Text) ? null : Path.TrimEndingDirectorySeparator(Path.GetFullPath(feed.Data.DropPath_Text));
+            var fromPath = dropPath == null ? null : Path.GetFullPath(args.From, dropPath);
+            if (fromPath == null || !fromPath.StartsWith(dropPath + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                throw new HttpException(400, $"Package file at {args.From} is not within the feed's drop path.");
+
+            if (!File.Exists(fromPath))
                 throw new HttpException(400, $"Package file not found at {args.From}.");
 
-            using (var stream = File.OpenRead(args.From))
+            using (var stream = File.OpenRead(fromPath))
             {
                 await feed.AddPackageAsync(stream, apiContext.CanOverwritePackage(feed.FeedId) ? InstallPackageOptions.OverwriteExisting : InstallPackageOptions.ThrowIfExists);
             }
 
             if (move)
-                File.Delete(args.From);
+                File.Delete(fromPath);
         }
     }
 
