@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web;
 using System.Xml;
 using Privobex.ProGet.Controls.ProGet;
@@ -7,6 +8,7 @@ using Privobex.ProGet.Extensibility.RuntimeConfiguration;
 using Privobex.ProGet.WebApplication.Pages.Feeds;
 using Privobex.ProGet.WebApplication.Security;
 using Privobex.ProGet.WebApplication.SimpleHandlers.NuGet;
+using Privobex.Security;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 
@@ -28,8 +30,8 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.NuGetExt
                 writer.WriteStartElement("feedList", "http://nugetext.org/schemas/nuget-feed-discovery/1.0.0");
 
                 // Child elements are written without a namespace argument, so they inherit the
-                // feedList default namespace.
-                foreach (var feed in StoredProcs.Feeds_GetFeeds(Data.Domains.YN.No).Execute())
+                // feedList default namespace. Only feeds the caller may view are listed.
+                foreach (var feed in StoredProcs.Feeds_GetFeeds(Data.Domains.YN.No).Execute().Where(f => WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ViewFeed, f.Feed_Id)))
                 {
                     writer.WriteStartElement("feed");
                     // Builds a stable GUID from the feed id with all other fields zero, so the
