@@ -18,7 +18,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects.Builds;
 [ModalPage]
 [PageTitle("Create Build")]
 [CanonicalUrl("/projects/builds/edit")]
-[SecuredTaskRequired(ProGetSecuredTask.managePackages)]
+[SecuredTaskRequired(ProGetSecuredTask.BuildEdit)]
 internal sealed class CreateOrEditBuildPage : ProGetSimplePage, IScopedByFeedGroup
 {
     [QueryStringArgument(IsOptional = true)]
@@ -218,7 +218,7 @@ internal sealed class CreateOrEditBuildPage : ProGetSimplePage, IScopedByFeedGro
     }
 
     [AjaxMethod]
-    [SecuredTaskRequired(ProGetSecuredTask.managePackages)]
+    [SecuredTaskRequired(ProGetSecuredTask.BuildEdit)]
     private static void DeleteSbom(int sbomId)
     {
         DB.Projects_DeleteBuildSbom(sbomId);
@@ -290,7 +290,7 @@ internal sealed class CreateOrEditBuildPage : ProGetSimplePage, IScopedByFeedGro
 
     [ModalPage]
     [CanonicalUrl("/projects/builds/packages/edit")]
-    [SecuredTaskRequired(ProGetSecuredTask.managePackages)]
+    [SecuredTaskRequired(ProGetSecuredTask.BuildEdit)]
     internal sealed class EditBuildPackagesPage : ProGetSimplePage
     {
         [QueryStringArgument]
