@@ -61,6 +61,20 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         info = DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!;
         Assert.NotNull(info.ProjectIssues_Extended.Single().ResolvedOn_Date);
         Assert.Equal($"Resolved issues (#{issue.Issue_Sequence}): accepted", info.ProjectBuildComments.Single().Comment_Text);
+
+        // A user who may manage feeds but not projects is refused the build and comment pages.
+        DB.Users_CreateOrUpdateUser("packager", "packager", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("packager", "packager");
+        DB.Security_AddPrivilege(null, "packager", "U", DB.Security_CreateOrUpdateRole(null, "Manage feeds (builds test)", null, "7"), null, null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+        using var packager = await app.SignInAsync("packager", "packager");
+        form = await FeedsTests.GetFormAsync(http, $"projects/builds/edit?ProjectBuildId={build.ProjectBuild_Id}");
+        Assert.NotEqual(HttpStatusCode.OK, (await form.PostAsync(packager, "Save", (form.IdAfter("Build number:"), "9.9.9"))).StatusCode);
+        form = await FeedsTests.GetFormAsync(http, $"projects2/builds/comment?ProjectBuildId={build.ProjectBuild_Id}");
+        Assert.NotEqual(HttpStatusCode.OK, (await form.PostAsync(packager, "Save", (form.IdAfter("Comment:"), "by a packager"))).StatusCode);
+        await form.PostAsync(http, "Save", (form.IdAfter("Comment:"), "looks fine"));
+        Assert.Equal("1.0.0", DB.Projects_GetBuild(build.ProjectBuild_Id)!.Build_Number);
+        Assert.Equal(["looks fine", $"Resolved issues (#{issue.Issue_Sequence}): accepted"], DB.Projects_GetBuildInfo(build.ProjectBuild_Id)!.ProjectBuildComments.Select(c => c.Comment_Text).Order());
     }
 
     // --- Build packages page: each row counts its own package's vulnerabilities ---

@@ -12,7 +12,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects.Builds;
 [ModalPage]
 [PageTitle("Add Comment")]
 [CanonicalUrl("/projects2/builds/comment")]
-[SecuredTaskRequired(ProGetSecuredTask.managePackages)]
+[SecuredTaskRequired(ProGetSecuredTask.BuildEdit)]
 internal sealed class CreateOrEditCommentPage(
 ) : ProjectBuildPageBase
 {
