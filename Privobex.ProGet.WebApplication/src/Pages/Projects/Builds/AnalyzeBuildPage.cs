@@ -17,7 +17,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects.Builds
     [ModalPage]
     [PageTitle("On-demand Analysis")]
     [CanonicalUrl("/projects/builds/analyze")]
-    [SecuredTaskRequired(ProGetSecuredTask.ProjectsView)]
+    [SecuredTaskRequired(ProGetSecuredTask.ManageBuilds)]
     internal sealed class AnalyzeBuildPage : ProGetSimplePage
     {
         [QueryStringArgument]
