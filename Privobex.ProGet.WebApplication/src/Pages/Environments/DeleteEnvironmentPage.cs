@@ -15,7 +15,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Environments
     [ModalPage]
     [PageTitle("Delete Environment")]
     [CanonicalUrl("/environments/delete")]
-    [SecuredTaskRequired(SecuredTask.Admin_ManageServers)]
+    [SecuredTaskRequired(SecuredTask.Admin_ManageEnvironments)]
     internal sealed class DeleteEnvironmentPage : ProGetPageBase
     {
         public override ResourceVersion TargetClientResourceVersion => PrivobexLibCR.Versions.jq171;
