@@ -15,7 +15,7 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.ProGet.WebApplication.Pages.Deploy.Environments
 {
-    [SecuredTaskRequired(SecuredTask.Admin_ManageServers)]
+    [SecuredTaskRequired(SecuredTask.Admin_ManageEnvironments)]
     [ModalPage]
     [CanonicalUrl("/environments/delete")]
     [PageTitle("Delete Environment")]
