@@ -10,6 +10,7 @@ using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.Messaging;
 using Privobex.ProGet.Remoting;
 using Privobex.ProGet.WebApplication.Controls;
+using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -133,6 +134,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Environments
         }
 
         [WriteExceptionsAsText]
+        [SecuredTaskRequired(SecuredTask.Admin_ManageEnvironments)]
         public static void ReorderEnvironment(HttpContext context)
         {
             var id = int.Parse(context.Request.Form["environmentId"]);
