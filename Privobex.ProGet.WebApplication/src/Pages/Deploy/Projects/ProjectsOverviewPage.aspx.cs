@@ -6,6 +6,7 @@ using Privobex.Data;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.WebApplication.Controls;
+using Privobex.ProGet.WebApplication.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -105,6 +106,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Projects
             /// Runs as a dynamic request handler. It turns the deploy features off in the
             /// application settings for every user, then redirects to the root page.
             /// </summary>
+            [SecuredTaskRequired(SecuredTask.Admin_ConfigureProGet)]
             private static void HideDeployFeatures(System.Web.HttpContext context)
             {
                 WebAppConfig.ShowDeployFeatures = false;
