@@ -6,6 +6,7 @@ using Privobex.ProGet.Data.Domains;
 using Privobex.ProGet.Data.StoredProcedures;
 using Privobex.ProGet.Data.Tables;
 using Privobex.ProGet.WebApplication.Controls;
+using Privobex.ProGet.WebApplication.Security;
 using Privobex.ProGet.WebApplication.Pages.Feeds;
 using Privobex.ProGet.WebApplication.Pages.Packages.Details;
 using Privobex.Web;
@@ -146,6 +147,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects
             /// Turns off the deploy features setting for the whole application, then sends the user
             /// to the root page.
             /// </summary>
+            [SecuredTaskRequired(SecuredTask.Admin_ConfigureProGet)]
             private static void HideDeployFeatures(System.Web.HttpContext context)
             {
                 WebAppConfig.ShowDeployFeatures = false;
