@@ -70,6 +70,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Projects.Deployments
             };
             updateButton.Click += (s, e) =>
             {
+                WebUserContext.ValidatePrivileges(SecuredTask.Admin_ConfigureProGet);
                 ProGetConfig.ODataBaseUrl = newODataBaseUrl;
                 this.RedirectAndCompleteRequest(this.Request.RawUrl);
             };
