@@ -22,6 +22,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Feeds.Connectors
     [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
     [PageTitle("Create Connector")]
     [CanonicalUrl("/administration/feeds/edit-nuget-connector")]
+    [SecuredTaskRequired(SecuredTask.Admin_ManageConnectors)]
     internal sealed class CreateOrEditNuGetConnectorPage : ProGetPageBase, IScopedByFeed
     {
         [QueryStringArgument]
