@@ -146,9 +146,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Security
 
                 var revertLink = new PostBackButtonLink("Revert to Single-Directory Mode", () =>
                 {
-                    // Credentials are checked against the built-in directory whatever directory is
-                    // selected; a null result means no match.
-                    var builtInUser = BuiltInUserDirectory.GetUser(txtUserName.Value, AH.Unprotect(txtPassword.Password));
+                    // Credentials are checked against the selected directory; a null result means
+                    // no match.
+                    var builtInUser = Factory.CreateUserDirectory(int.Parse(ddlDirectories.SelectedValue)).TryGetAndValidateUser(txtUserName.Value, AH.Unprotect(txtPassword.Password));
                     if (builtInUser == null)
                     {
                         // The error box starts hidden and is only shown on a failed attempt.
