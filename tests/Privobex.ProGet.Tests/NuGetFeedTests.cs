@@ -158,6 +158,13 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         var all = await GetTextAsync(http, "nuget/nuget-v2/Packages()?$filter=IsLatestVersion&$top=30");
         Assert.Contains("<d:Version>2.0.0</d:Version>", all);
         Assert.DoesNotContain("<d:Version>1.0.0</d:Version>", all);
+        // Comparisons bind tighter than "and", and "and" tighter than "or".
+        var one = await GetTextAsync(http, "nuget/nuget-v2/Packages()?$filter=" + Uri.EscapeDataString("Id eq 'Old.Client' and Version eq '1.0.0'"));
+        Assert.Contains("<d:Version>1.0.0</d:Version>", one);
+        Assert.DoesNotContain("<d:Version>2.0.0</d:Version>", one);
+        var either = await GetTextAsync(http, "nuget/nuget-v2/Packages()?$filter=" + Uri.EscapeDataString("Version eq '1.0.0' or Version eq '2.0.0' and IsLatestVersion"));
+        Assert.Contains("<d:Version>1.0.0</d:Version>", either);
+        Assert.Contains("<d:Version>2.0.0</d:Version>", either);
         var byId = await GetTextAsync(http, "nuget/nuget-v2/FindPackagesById()?id='Old.Client'&semVerLevel=2.0.0");
         Assert.Contains("<d:Version>1.0.0</d:Version>", byId);
         Assert.Contains("<d:Version>2.0.0</d:Version>", byId);

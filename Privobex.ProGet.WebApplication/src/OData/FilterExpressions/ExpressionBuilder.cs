@@ -235,8 +235,8 @@ namespace Privobex.ProGet.WebApplication.OData.FilterExpressions
 
 		private static int GetPrecedence(string op)
 		{
-			// Comparisons get the largest number, so they bind loosest, and mod gets the smallest,
-			// so it binds tightest.
+			// "or" gets the largest number, so it binds loosest, then "and", then the comparisons;
+			// mod gets the smallest, so it binds tightest.
 			switch (op)
 			{
 				case "eq":
@@ -245,10 +245,11 @@ namespace Privobex.ProGet.WebApplication.OData.FilterExpressions
 				case "ge":
 				case "lt":
 				case "le":
-					return 10;
-				case "and":
-				case "or":
 					return 9;
+				case "and":
+					return 10;
+				case "or":
+					return 11;
 				case "not":
 					return 8;
 				case "add":
