@@ -175,14 +175,13 @@ namespace TordeLin.Configuration
                 this.BypassLocal = (bool?)proxyElement.Attribute(nameof(BypassLocal)) ?? true;
                 this.ProxyAddress = (string?)proxyElement.Attribute(nameof(ProxyAddress));
                 // Whitespace-only addresses are stored as null, so a blank attribute counts as "no
-                // address" for IsDefault and for the UseSystemDefault fallback below.
+                // address" for IsDefault.
                 if (string.IsNullOrWhiteSpace(this.ProxyAddress))
                     this.ProxyAddress = null;
 
-                // With no UseSystemDefault attribute, the system proxy is used only when an
-                // explicit address is present and the proxy is enabled; an element without an
-                // address falls back to a custom proxy with no address.
-                this.UseSystemDefault = (bool?)proxyElement.Attribute(nameof(UseSystemDefault)) ?? (!string.IsNullOrEmpty(this.ProxyAddress) && this.Enabled);
+                // With no UseSystemDefault attribute, the system proxy is used: ToXElement omits
+                // the attribute when it is true.
+                this.UseSystemDefault = (bool?)proxyElement.Attribute(nameof(UseSystemDefault)) ?? true;
 
                 foreach (var el in proxyElement.Elements("Bypass"))
                 {

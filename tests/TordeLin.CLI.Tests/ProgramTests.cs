@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Xml.Linq;
 using Privobex.UPack;
+using TordeLin.Configuration;
 using TordeLin.Data;
 
 namespace TordeLin.CLI.Tests;
@@ -34,6 +36,23 @@ public sealed class ProgramTests
         Assert.Contains("  ProGet 24.0.10", available);
         Assert.Contains("  BuildMaster 2.0.0-rc.1", available);
         Assert.DoesNotContain("Otter", available);
+    }
+
+    [Fact]
+    public void ProxySettings_ReadBackAsSaved()
+    {
+        // The system proxy with a bypass entry: saved without the attributes left at their defaults.
+        var fileName = Path.GetTempFileName();
+        var saved = new HubConfig.ProxyConfig();
+        saved.BypassList.Add("intranet.example");
+        new HubConfig(fileName, saved).Save();
+
+        var loaded = new HubConfig.ProxyConfig(XDocument.Load(fileName).Root!.Element("Proxy")!);
+        File.Delete(fileName);
+
+        Assert.True(loaded.UseSystemDefault);
+        Assert.Null(loaded.ProxyAddress);
+        Assert.Equal(["intranet.example"], loaded.BypassList);
     }
 
     [Fact]
