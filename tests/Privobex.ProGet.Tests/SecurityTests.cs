@@ -168,6 +168,20 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
     }
 
     [Fact]
+    public async Task ErrorPagesRestartTheWebApplicationOnlyForAnAdministrator()
+    {
+        // Clicking "Restart Web Application" on the user error page without signing in.
+        using var anonymous = app.CreateClient();
+        foreach (var (path, page) in new[] { ("errors/directory", "UserDirectoryErrorPage") })
+        {
+            var restart = await anonymous.GetAsync(path + "?__AhAjax=" + Uri.EscapeDataString($"Privobex.ProGet.WebApplication.Pages.Errors.{page}, proget::RestartWeb"));
+            // Refused, the click shows the error page instead of stopping the application.
+            Assert.StartsWith("/error?", restart.Headers.Location?.OriginalString);
+            Assert.Equal(HttpStatusCode.Forbidden, (await anonymous.GetAsync(restart.Headers.Location)).StatusCode);
+        }
+    }
+
+    [Fact]
     public async Task BuiltInDirectoryIsListedAndTestedOnTheUserDirectoriesPages()
     {
         using var admin = await app.SignInAsync();

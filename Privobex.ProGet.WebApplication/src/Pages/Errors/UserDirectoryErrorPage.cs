@@ -1,6 +1,7 @@
 using Privobex.Licensing;
 using Privobex.ProGet.Web.Security;
 using Privobex.ProGet.WebApplication.Security;
+using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -64,6 +65,7 @@ internal sealed class UserDirectoryErrorPage : ProGetSimplePage, IPrivilegesVali
     [AjaxMethod]
     private static void RestartWeb(AhHttpContext c)
     {
+        WebUserContext.ValidatePrivileges(ProGetSecuredTask.ManageAdminSettings);
         AhHostingEnvironment.InitiateShutdown();
         c.Response.Redirect("/");
     }

@@ -70,6 +70,7 @@ internal sealed class UserDirectoryErrorPage : ProGetSimplePage, IPrivilegesVali
     [AjaxMethod]
     private static void RestartWeb(AhHttpContext c)
     {
+        WebUserContext.ValidatePrivileges(ProGetSecuredTask.ManageAdminSettings);
         AhHostingEnvironment.InitiateShutdown();
         c.Response.Redirect("/");
     }
