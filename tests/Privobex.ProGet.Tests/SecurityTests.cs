@@ -168,11 +168,11 @@ public sealed partial class SecurityTests(LicensedWebApplication app) : IClassFi
     }
 
     [Fact]
-    public async Task ErrorPagesRestartTheWebApplicationOnlyForAnAdministrator()
+    public async Task ErrorPagesRefuseAnAnonymousRestartOfTheWebApplication()
     {
-        // Clicking "Restart Web Application" on the user error page without signing in.
+        // Clicking "Restart Web Application" on the user error pages without signing in.
         using var anonymous = app.CreateClient();
-        foreach (var (path, page) in new[] { ("errors/directory", "UserDirectoryErrorPage") })
+        foreach (var (path, page) in new[] { ("errors/directory", "UserDirectoryErrorPage"), ("errors/user-not-found", "UserNotFoundErrorPage") })
         {
             var restart = await anonymous.GetAsync(path + "?__AhAjax=" + Uri.EscapeDataString($"Privobex.ProGet.WebApplication.Pages.Errors.{page}, proget::RestartWeb"));
             // Refused, the click shows the error page instead of stopping the application.

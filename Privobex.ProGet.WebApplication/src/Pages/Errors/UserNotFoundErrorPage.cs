@@ -1,6 +1,8 @@
 using System.Web;
 using Privobex.Diagnostics;
 using Privobex.Licensing;
+using Privobex.ProGet.WebApplication.Security;
+using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -65,6 +67,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Errors
         [AjaxMethod]
         private static void RestartWeb(AhHttpContext c)
         {
+            WebUserContext.ValidatePrivileges(ProGetSecuredTask.ManageAdminSettings);
             AhHostingEnvironment.InitiateShutdown();
             c.Response.Redirect("/");
         }

@@ -1,6 +1,7 @@
 using Privobex.Documentation;
 using Privobex.Licensing;
 using Privobex.ProGet.Web.Security;
+using Privobex.ProGet.WebApplication.Security;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
@@ -67,6 +68,7 @@ internal sealed class UserNotFoundErrorPage : ProGetSimplePage, IPrivilegesValid
     [AjaxMethod]
     private static void RestartWeb(AhHttpContext c)
     {
+        WebUserContext.ValidatePrivileges(ProGetSecuredTask.ManageAdminSettings);
         AhHostingEnvironment.InitiateShutdown();
         c.Response.Redirect("/");
     }
