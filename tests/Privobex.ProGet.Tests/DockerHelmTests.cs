@@ -257,6 +257,16 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
     }
 
     [Fact]
+    public async Task ConnectorPassesOnTheRegistrysErrorCode()
+    {
+        var (feed, _) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());
+        var connector = (DockerConnector)Connector.CreateConnector(FeedType.Docker, new Uri(app.BaseAddress, feed).ToString(), "Admin", "Admin");
+
+        var ex = await Assert.ThrowsAsync<DockerException>(() => connector.GetManifestAsync(DockerRepositoryName.Parse("tools/none"), "1.0.0"));
+        Assert.Equal((404, "MANIFEST_UNKNOWN"), (ex.StatusCode, ex.ErrorCode));
+    }
+
+    [Fact]
     public async Task CrossMountStartsAnUploadAndTheFeedsBlobsServeEveryRepository()
     {
         var (feed, _) = LicensedWebApplication.CreateFeed("Docker", new DockerFeedConfig());

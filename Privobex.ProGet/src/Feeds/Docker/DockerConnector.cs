@@ -118,8 +118,8 @@ public sealed class DockerConnector : Connector
     }
 
     /// <summary>
-    /// Returns null when the repository is excluded or the registry answers 404. Other failures
-    /// propagate. The returned stream owns the response and disposes it.
+    /// Returns null when the repository is excluded or the registry answers 404 without a registry
+    /// error body. Other failures propagate. The returned stream owns the response and disposes it.
     /// </summary>
     public async Task<(Stream Stream, string MediaType)?> GetBlobAndMediaTypeAsync(DockerRepositoryName repositoryName, DockerDigest digest)
     {

@@ -77,10 +77,10 @@ public class DockerException : Exception
         {
             // ignore deserialization errors
         }
-        catch
+        catch (Exception ex) when (ex is not DockerException and not AggregateException)
         {
-            // Every other failure, including the DockerExceptions thrown just above, lands here as
-            // well, so the caller sees innerException instead of the typed error.
+            // Every other failure lands here, so the caller sees innerException; the typed errors
+            // thrown just above pass through.
             throw innerException;
         }
     }
