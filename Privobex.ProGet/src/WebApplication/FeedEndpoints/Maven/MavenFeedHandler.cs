@@ -180,15 +180,13 @@ internal sealed class MavenFeedHandler : FeedHandler<Feed>
 
                     context.Response.ContentType = "application/octet-stream";
                     await using var stream = await feed.OpenFileAsync(info.GroupId, info.ArtifactId, version, info.PackageType, file).ConfigureAwait(false);
+                    if (stream == null)
+                        throw new HttpException(404, "File not found.");
 
                     if (isGetRequest)
                     {
-                        // For HEAD a missing stream is not checked, so HEAD gets the headers
-                        // without a 404. The download count is only incremented for GET requests
-                        // that actually stream the file.
-                        if (stream == null)
-                            throw new HttpException(404, "File not found.");
-
+                        // The download count is only incremented for GET requests that actually
+                        // stream the file.
                         await Privobex.ProGet.Data.DB.MavenArtifacts_IncrementDownloadCountAsync(feed.FeedId, info.GroupId, info.ArtifactId, version, info.PackageType, file).ConfigureAwait(false);
                         await stream.CopyToAsync(context.Response.OutputStream).ConfigureAwait(false);
                     }
