@@ -131,6 +131,23 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
     }
 
     [Fact]
+    public async Task NuGetV3ServesTheVulnerabilityIndexOfAScannedFeed()
+    {
+        CreateFeed("nuget-v3-vulns", FeedTypes.NuGet, vulnerabilityScanning: true);
+        using var http = app.BasicClient();
+        var url = (await GetJsonAsync(http, "nuget/nuget-v3-vulns/v3/vulnerabilities/index.json"))[0].GetProperty("@id").GetString()!;
+
+        // The index is served as stored to a client that accepts Brotli: a complete stream.
+        var request = new HttpRequestMessage(HttpMethod.Get, url);
+        request.Headers.AcceptEncoding.ParseAdd("br");
+        var br = await http.SendAsync(request);
+        await AssertStatusAsync(HttpStatusCode.OK, br);
+        var json = new byte[1 << 20];
+        Assert.True(BrotliDecoder.TryDecompress(await br.Content.ReadAsByteArrayAsync(), json, out var length));
+        Assert.Equal(JsonValueKind.Object, JsonDocument.Parse(json.AsMemory(0, length)).RootElement.ValueKind);
+    }
+
+    [Fact]
     public async Task NuGetV3RegistrationKeepsAnExclusiveMinimumDependencyRange()
     {
         CreateFeed("nuget-ranges", FeedTypes.NuGet);

@@ -123,7 +123,7 @@ internal sealed partial class VulnerabilitiesHandler : NuGetV3Resource
     private static FeedVulnerabilityIndex CreateIndex(Feed feed)
     {
         using var stream = new MemoryStream();
-        using var brotli = new BrotliStream(stream, CompressionLevel.Fastest);
+        using var brotli = new BrotliStream(stream, CompressionLevel.Fastest, true);
 
         using (var writer = new Utf8JsonWriter(brotli))
         {
@@ -180,8 +180,9 @@ internal sealed partial class VulnerabilitiesHandler : NuGetV3Resource
             writer.WriteEndObject();
         }
 
-        // The brotli stream and the JSON writer are not disposed until the method exits, after
-        // ToArray has run.
+        // The brotli stream is disposed before ToArray so that its final block is written; it
+        // leaves the memory stream open.
+        brotli.Dispose();
         stream.Position = 0;
         return new FeedVulnerabilityIndex(stream.ToArray(), DateTime.UtcNow);
 
