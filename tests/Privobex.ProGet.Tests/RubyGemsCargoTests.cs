@@ -160,6 +160,27 @@ public sealed class RubyGemsCargoTests(LicensedWebApplication app) : IClassFixtu
     }
 
     [Fact]
+    public async Task GemPushWithAKeyThatMayNotOverwriteKeepsTheStoredVersion()
+    {
+        var (feed, feedId) = LicensedWebApplication.CreateFeed("RubyGems");
+        var key = Privobex.ProGet.ApiKeys.ProGetApiKey.GenerateKey();
+        Privobex.ProGet.ApiKeys.ProGetApiKey.CreateOrUpdateApiKey(null, key, null, "gem key", null, null, new Privobex.ProGet.ApiKeys.FeedApiKeyOptions([feedId], [], true, true, false, false), null);
+        using var http = this.Client(key);
+        var gem = Gem("steadfast", "1.0.0");
+
+        Assert.True((await PushGemAsync(http, feed, gem)).IsSuccessStatusCode);
+        var changed = Gem("steadfast", "1.0.0", dependencies: "[]\n# changed");
+        var again = await PushGemAsync(http, feed, changed);
+        Assert.False(again.IsSuccessStatusCode);
+        Assert.Equal(gem, await http.GetByteArrayAsync($"rubygems/{feed}/gems/steadfast-1.0.0.gem"));
+
+        // A caller who may overwrite replaces the version.
+        using var admin = this.Client();
+        Assert.True((await PushGemAsync(admin, feed, changed)).IsSuccessStatusCode);
+        Assert.Equal(changed, await http.GetByteArrayAsync($"rubygems/{feed}/gems/steadfast-1.0.0.gem"));
+    }
+
+    [Fact]
     public async Task PrereleaseSpecsTakeOnlyPrereleasesFromAConnector()
     {
         var (source, _) = LicensedWebApplication.CreateFeed("RubyGems");

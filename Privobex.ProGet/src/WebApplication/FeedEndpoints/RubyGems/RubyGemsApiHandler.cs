@@ -52,9 +52,9 @@ internal sealed partial class RubyGemsApiHandler : RubyGemsFeedHandler
             // The caller must be allowed to add packages before the body is read.
             ValidatePrivileges(apiContext, feed, ProGetSecuredTask.AddPackageFeed);
 
-            // Callers who already hold the install privilege on this feed may replace an existing
+            // Callers who hold the overwrite privilege on this feed may replace an existing
             // version. Everyone else gets CreateOnly.
-            var installOptions = apiContext.IsAuthorizedForTask(ProGetSecuredTask.FeedPackageInstall, feed.FeedId)
+            var installOptions = apiContext.CanOverwritePackage(feed.FeedId)
                 ? InstallPackageOptions.None
                 : InstallPackageOptions.CreateOnly;
 
