@@ -156,6 +156,23 @@ public sealed class ApiTests(LicensedWebApplication app) : IClassFixture<License
         Assert.Contains("Missing required query argument: feed", await post.Content.ReadAsStringAsync());
     }
 
+    [Fact]
+    public async Task StorageApiKeepsTheSecretWhenTheMaskedSettingsArePostedBack()
+    {
+        await CreateFeedAsync("secret-store");
+        using var http = AdminClient();
+        var set = await http.PostAsync("api/storage?feed=secret-store", Json(new { id = "keyed", properties = new { Bucket = "pkgs", SecretKey = "s3cret" } }));
+        Assert.True(set.IsSuccessStatusCode, await set.Content.ReadAsStringAsync());
+
+        var got = await http.GetStringAsync("api/storage?feed=secret-store");
+        Assert.Equal("*****", (string?)JObject.Parse(got)["properties"]!["SecretKey"]);
+        var back = await http.PostAsync("api/storage?feed=secret-store", new StringContent(got, Encoding.UTF8, "application/json"));
+        Assert.True(back.IsSuccessStatusCode, await back.Content.ReadAsStringAsync());
+
+        var store = Assert.IsType<KeyedFileSystem>(Privobex.Serialization.Persistence.DeserializeFromPersistedObjectXml(DB.Feeds_GetFeed(null, "secret-store")!.PackageStoreConfiguration_Xml));
+        Assert.Equal(("pkgs", "s3cret"), (store.Bucket, store.SecretKey));
+    }
+
     private static async Task AssertAnswerAsync(HttpStatusCode status, string message, Task<HttpResponseMessage> request)
     {
         var response = await request;
@@ -221,4 +238,22 @@ public sealed class ApiTests(LicensedWebApplication app) : IClassFixture<License
     }
 
     private static StringContent Json(object body) => new(Newtonsoft.Json.JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
+
+    /// <summary>
+    /// A package store with a plain and an encrypted setting, as the storage API lists it ("keyed").
+    /// </summary>
+    public sealed class KeyedFileSystem : Privobex.Extensibility.FileSystems.FileSystem
+    {
+        [Privobex.Serialization.Persistent] public string? Bucket { get; set; }
+        [Privobex.Serialization.Persistent(Encrypted = true)] public string? SecretKey { get; set; }
+
+        public override bool CaseSensitive => true;
+        public override Task<Stream?> OpenReadAsync(string fileName, Privobex.Extensibility.FileSystems.FileAccessHints hints = default, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public override Task<Stream> CreateFileAsync(string fileName, Privobex.Extensibility.FileSystems.FileAccessHints hints = default, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public override Task DeleteFileAsync(string fileName, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public override Task CreateDirectoryAsync(string directoryName, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public override Task DeleteDirectoryAsync(string directoryName, bool recursive, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public override Task<Privobex.Extensibility.FileSystems.FileSystemItem?> GetInfoAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public override IAsyncEnumerable<Privobex.Extensibility.FileSystems.FileSystemItem> ListContentsAsync(string path, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
 }

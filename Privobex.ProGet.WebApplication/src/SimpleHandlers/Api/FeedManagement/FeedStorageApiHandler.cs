@@ -180,16 +180,21 @@ internal sealed class FeedStorageApiHandler : ProGetApiKeySecuredHandler
                     .FirstOrDefault(c => string.Equals(GetFileSystemId(c), fsId, StringComparison.OrdinalIgnoreCase))
                     ?? throw new HttpException(400, "Unknown storage type id: " + fsId);
                 using var fs = (FileSystem)Activator.CreateInstance(fsType);
+                // The feed's stored store, whose encrypted values the GET branch sends as "*****".
+                using var storedFs = Serialization.Persistence.DeserializeFromPersistedObjectXml<FileSystem>(feed.PackageStoreConfiguration_Xml);
                 foreach (var property in Serialization.Persistence.GetPersistentProperties(fs.GetType(), false))
                 {
                     // Properties the request omits, or sends as null, keep the default from the
-                    // new instance. Nothing carries over from the feed's previous storage.
+                    // new instance. Only an encrypted value posted back as the mask carries over
+                    // from the feed's previous storage.
                     if (properties.ValueKind == JsonValueKind.Object && properties.TryGetProperty(property.Name, out var propertyValue))
                     {
                         // Non-boolean values are passed to SetValue as strings, so a property of
                         // any other type will fail here.
                         if (propertyValue.ValueKind is JsonValueKind.True or JsonValueKind.False)
                             property.SetValue(fs, propertyValue.GetBoolean());
+                        else if (propertyValue.ValueKind == JsonValueKind.String && propertyValue.GetString() == "*****" && property.GetCustomAttribute<Serialization.PersistentAttribute>().Encrypted && storedFs?.GetType() == fsType)
+                            property.SetValue(fs, property.GetValue(storedFs));
                         else if (propertyValue.ValueKind != JsonValueKind.Null)
                             property.SetValue(fs, propertyValue.ToString());
                     }

@@ -203,8 +203,10 @@ internal sealed class FeedStorageApiHandler : ProGetApiKeySecuredHandler
 
                     // A fresh instance is built, so any persistent property left out of
                     // "properties" keeps the type's default rather than its previously saved
-                    // value, including encrypted ones shown as "*****".
+                    // value, including encrypted ones.
                     using var ps = (FileSystem)Activator.CreateInstance(type)!;
+                    // The feed's stored store, whose encrypted values the GET branch sends as "*****".
+                    using var stored = Persistence.DeserializeFromPersistedObjectXml<FileSystem>(feed.PackageStoreConfiguration_Xml);
 
                     foreach (var p in Persistence.GetPersistentProperties(ps.GetType(), false))
                     {
@@ -222,6 +224,10 @@ internal sealed class FeedStorageApiHandler : ProGetApiKeySecuredHandler
                                 // clearing it.
                                 case JsonValueKind.Undefined:
                                 case JsonValueKind.Null:
+                                    break;
+                                // The mask posted back for an encrypted value keeps the stored secret.
+                                case JsonValueKind.String when property.GetString() == "*****" && p.GetCustomAttribute<PersistentAttribute>().Encrypted && stored?.GetType() == type:
+                                    p.SetValue(ps, p.GetValue(stored));
                                     break;
                                 // Numbers, objects and arrays are stored as their raw JSON text;
                                 // this assumes the property accepts a string.
