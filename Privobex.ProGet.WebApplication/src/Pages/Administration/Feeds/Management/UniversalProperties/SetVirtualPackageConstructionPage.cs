@@ -44,6 +44,9 @@ internal sealed class SetVirtualPackageConstructionPage : ProGetSimplePage, ISco
             return;
         }
 
+        // The Save callback runs after the feed is disposed, so it keeps only the config.
+        var config = feed.FeedConfig;
+
         var chkEnabled = new AhCheckboxInput("Store constructed virtual packages")
         {
             Checked = feed.FeedConfig.CacheConstructedVirtualPackages
@@ -57,10 +60,10 @@ internal sealed class SetVirtualPackageConstructionPage : ProGetSimplePage, ISco
                 {
                     // The whole config object loaded when the page was built is serialized back,
                     // so any config changes saved by others in the meantime are overwritten.
-                    feed.FeedConfig.CacheConstructedVirtualPackages = chkEnabled.Checked;
+                    config.CacheConstructedVirtualPackages = chkEnabled.Checked;
                     DB.Feeds_SetFeedProperty(
                         feed_Id: this.FeedId,
-                        feedConfiguration_Xml: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
+                        feedConfiguration_Xml: Persistence.SerializeToPersistedObjectXml(config)
                     );
 
                     // No cache invalidation happens here, unlike the shared property page base.

@@ -38,6 +38,9 @@ internal sealed class SetVirtualPackageConstructionPage : ProGetSimplePage, ISco
             return;
         }
 
+        // The Save callback runs after the feed is disposed, so it keeps only the config.
+        var config = feed.FeedConfig;
+
         var chkEnabled = new AhCheckboxInput("Store constructed virtual packages")
         {
             Checked = feed.FeedConfig.CacheConstructedVirtualPackages
@@ -53,12 +56,12 @@ internal sealed class SetVirtualPackageConstructionPage : ProGetSimplePage, ISco
                     {
                         // The Save callback mutates the FeedConfig captured when the page was
                         // built, so any changes written in between are overwritten.
-                        feed.FeedConfig.CacheConstructedVirtualPackages = chkEnabled.Checked;
+                        config.CacheConstructedVirtualPackages = chkEnabled.Checked;
 
                         // The whole configuration is serialized back, not just this flag.
                         DB.Feeds_SetFeedProperty(
                             feedId: this.FeedId,
-                            feedConfig: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig)
+                            feedConfig: Persistence.SerializeToPersistedObjectXml(config)
                         );
 
                         CloseModalWindow(false);
