@@ -320,6 +320,8 @@ public sealed class ReplicationTests : IClassFixture<LicensedWebApplication>, ID
         html = await http.GetStringAsync(url);
         step = await http.PostAsync(url, BrowserForm(html, "Add New Replication"));
         Assert.True(step.StatusCode is HttpStatusCode.OK or HttpStatusCode.Found, await step.Content.ReadAsStringAsync());
+        // the summary reopened from the browser's history: its Cancel leaves the added replication
+        Assert.False((await http.PostAsync(url, BrowserForm(html, "Cancel"))).IsSuccessStatusCode);
 
         var saved = Assert.Single(DB.FeedReplications_GetReplications(), r => r.Configuration.FeedIds?.Contains(feedId) == true);
         Assert.Equal(YNIndicator.No, saved.Draft_Indicator);

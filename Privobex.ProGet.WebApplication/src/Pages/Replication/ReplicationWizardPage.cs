@@ -100,9 +100,10 @@ namespace Privobex.ProGet.WebApplication.Pages.Replication
                     throw new InvalidOperationException($"Step {this.Step} is invalid.");
 
                 // After a commit or undo, ReplacesFeedReplicationId is set equal to
-                // FeedReplicationId. A later request carrying the two equal ids has already
-                // finished, so it is rejected rather than editing a row that is no longer a draft.
-                if (this.ReplacesFeedReplicationId == this.FeedReplicationId)
+                // FeedReplicationId, and a committed draft is no longer a draft row. A later
+                // request carrying equal ids or a committed row's id has already finished, so it
+                // is rejected rather than editing a row that is no longer a draft.
+                if (this.ReplacesFeedReplicationId == this.FeedReplicationId || DB.FeedReplications_GetReplication(this.FeedReplicationId) is { } stored && !stored.Draft_Indicator)
                     throw new InvalidOperationException($"Replication changes have already been committed (ID={this.FeedReplicationId}).");
 
                 // Every step after the first reloads the configuration from the draft row, so the

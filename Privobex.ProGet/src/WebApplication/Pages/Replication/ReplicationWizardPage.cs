@@ -93,11 +93,9 @@ internal class ReplicationWizardPage : ProGetSimplePage
             if (!steps.TryGetValue(this.Step, out var step))
                 throw new InvalidOperationException($"Step {this.Step} is invalid.");
 
-            // After CommitChanges or UndoChanges, ReplacesFeedReplicationId is set equal to
-            // FeedReplicationId and carried in redirect URLs. Equal IDs therefore mark a wizard
-            // whose draft has already been committed or discarded, so a stale step URL cannot edit
-            // it again.
-            if (this.ReplacesFeedReplicationId == this.FeedReplicationId)
+            // Equal IDs mark a wizard whose draft has already been committed or discarded, and a
+            // committed draft is no longer a draft row, so a stale step URL cannot edit it again.
+            if (this.ReplacesFeedReplicationId == this.FeedReplicationId || DB.FeedReplications_GetReplication(this.FeedReplicationId) is { } stored && !stored.Draft_Indicator)
                 throw new InvalidOperationException($"Replication changes have already been committed (ID={this.FeedReplicationId}).");
 
             // Every step after the first reloads the working state from the stored draft. Unsaved
@@ -182,8 +180,8 @@ internal class ReplicationWizardPage : ProGetSimplePage
             );
             context.CommitTransaction();
 
-            // Marks this wizard as committed. Any later request carrying these IDs fails the
-            // equality check in CreateChildControls.
+            // Marks this wizard as committed. A later request from an old step URL finds the row
+            // no longer a draft and fails the check in CreateChildControls.
             this.ReplacesFeedReplicationId = this.FeedReplicationId;
         }
         else
