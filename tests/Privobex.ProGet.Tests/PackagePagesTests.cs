@@ -151,6 +151,10 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
 
         var again = await GetPageAsync(http, url);
         Assert.Contains("use 2.0", again);
+
+        // a new reason for the still deprecated version replaces the old one
+        await PostButtonAsync(http, url, "Set Status", again, (deprecated, "true"), (Attribute(reason, "name"), "use 3.0"));
+        Assert.Equal("use 3.0", DB.FeedPackageVersions_GetPackageVersions(FeedIdOf(feed)).Single().DeprecationReason_Text);
     }
 
     // promote and bulk promote

@@ -119,7 +119,7 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                     if (packagesByState[FeedPackageState.Remote].Count() == g.Count() && cachedPackages.TryGetValue(g.Key, out var cachedPackage))
                     {
                         // haven't seen in CacheVersions
-                        if (!g.Any(p => p.PUrl.Equals(cachedPackage)))
+                        if (!packagesByState[FeedPackageState.Cached].Any(p => p.PUrl.Equals(cachedPackage)))
                         {
                             // version does exist
                             if (packagesByState[FeedPackageState.Remote].ToDictionary(p => p.PUrl).TryGetValue(cachedPackage, out var newlyFeaturedPackage))
@@ -362,15 +362,15 @@ public abstract partial class PackageFeed<TPackageVersionRow, TVersion, TManifes
                 deprecationReason = status.DeprecationReason;
             }
 
-            // When the deprecation flag does not change and the package is already deprecated, the
-            // reason text is cleared. This clearing happens after the reason may have been set
-            // just above.
+            // When the deprecation flag does not change, the package is already deprecated and the
+            // request brings no reason, no reason is passed on (null keeps the stored text). A
+            // reason set just above is passed on.
             if (deprecated != status.Deprecated)
             {
                 changes.Add($"deprecation = {status.Deprecated}");
                 deprecated = status.Deprecated;
             }
-            else if (deprecated is true)
+            else if (deprecated is true && status.DeprecationReason == null)
             {
                 deprecationReason = null;
             }
