@@ -131,6 +131,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Administration.Webhooks
                 ddlEventType.SelectedValue = webhook.EventType_Name;
                 txtTargetUrl.Value = webhook.Target_Url;
                 ddlMethodName.SelectedValue = webhook.Method_Name;
+                txtCondition.Value = webhook.Condition_Text;
                 // Headers and content are stored as UTF-8 bytes and decoded here for editing;
                 // saving encodes them back the same way.
                 txtHeaders.Value = PrivobexLib.UTF8Encoding.GetString(webhook.Headers_Bytes);
