@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text.RegularExpressions;
 using Npgsql;
+using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Diagnostics;
@@ -113,6 +114,25 @@ public sealed class AdministrationTests(LicensedWebApplication app) : IClassFixt
         refused = await (await credential.PostAsync(http, "Save Credential", (credential.IdAfter("Credential name:"), ""))).Content.ReadAsStringAsync();
         Assert.Contains("Credential names must be at least 1 character in length.", refused);
         Assert.DoesNotContain(DB.Credentials_GetCredentials(), c => string.IsNullOrEmpty(c.Credential_Name));
+    }
+
+    [Fact]
+    public async Task EditedAssessmentTypeKeepsTheDefaultExpiryNotRetyped()
+    {
+        var http = await app.SignInAsync();
+        var name = "expiring-" + Guid.NewGuid().ToString("N")[..8];
+        var id = DB.PgvdAssessmentTypes_CreateOrUpdateAssessmentType(name, 30, "M", null, null, YNIndicator.Yes, null, null)!.Value;
+        try
+        {
+            var edit = await FeedsTests.GetFormAsync(http, "administration/assessment-types/edit?AssessmentTypeId=" + id);
+            Assert.True((await edit.PostAsync(http, "Save", (edit.IdAfter("Description:"), "described"))).IsSuccessStatusCode);
+            var saved = DB.PgvdAssessmentTypes_GetPgvdAssessmentTypes(YNIndicator.Yes).Single(t => t.AssessmentType_Id == id);
+            Assert.Equal(("described", (int?)30), (saved.Description_Text, saved.Expiration_Days));
+        }
+        finally
+        {
+            DB.PgvdAssessmentTypes_DeleteAssessmentType(id);
+        }
     }
 
     private static async Task<int> DeleteFeedExecutionAsync(HttpClient http)

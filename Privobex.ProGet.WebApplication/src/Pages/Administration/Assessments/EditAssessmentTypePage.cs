@@ -92,9 +92,9 @@ internal sealed class EditAssessmentTypePage : ProGetSimplePage
             }
         }
 
-        // The field is not filled from the existing type, so saving an edit without re-entering a
-        // value clears any stored expiry.
-        var txtExpiration = new AhTextInput() { Type = ValidationType.Integer, Placeholder = "does not expire" };
+        // The field is filled from the existing type, so saving an edit without re-entering a
+        // value keeps the stored expiry.
+        var txtExpiration = new AhTextInput() { Type = ValidationType.Integer, Placeholder = "does not expire", Value = existing?.Expiration_Days?.ToString() };
 
         var btnOK = new PostBackButtonLink("Save", () =>
         {

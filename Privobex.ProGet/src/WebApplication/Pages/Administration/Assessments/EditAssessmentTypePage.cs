@@ -170,12 +170,13 @@ internal sealed class EditAssessmentTypePage : ProGetSimplePage
             ddlAutoAssessPvrs.SelectedValue = "custom";
         }
 
-        // The expiry field is never filled from the stored type, so it always loads empty, and
-        // saving without re-entering a value stores no expiry.
+        // The expiry field is filled from the stored type, so saving without re-entering a value
+        // keeps the stored expiry.
         var txtExpiration = new Privobex.Web.Controls.AhTextInput
         {
             Type = Privobex.Web.ValidationType.Integer,
-            Placeholder = "does not expire"
+            Placeholder = "does not expire",
+            Value = assType?.Expiration_Days?.ToString()
         };
 
         var chkInactive = new Privobex.Web.Controls.AhCheckboxInput("Deactivate and hide from lists.")
