@@ -56,6 +56,20 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         Assert.Contains("Package is Compliant", version);
     }
 
+    [Fact]
+    public async Task DependenciesPageOpensForAFeedViewer()
+    {
+        var feed = CreateFeed();
+        await AddPackageAsync(feed, "dep-app", "1.0.0");
+        DB.Users_CreateOrUpdateUser("deps-viewer", "deps-viewer", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("deps-viewer", "pw");
+        DB.Security_AddPrivilege(null, "deps-viewer", "U", DB.Security_CreateOrUpdateRole(null, "View " + feed, null, "1"), FeedIdOf(feed), null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+        using var viewer = await app.SignInAsync("deps-viewer", "pw");
+
+        Assert.Contains("no dependencies", await GetPageAsync(viewer, $"feeds/{feed}/dep-app/1.0.0/dependencies"));
+    }
+
     // file download
 
     [Fact]

@@ -16,7 +16,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Packages;
 /// references.
 /// </summary>
 [PackagePageUrl("dependencies")]
-[SecuredTaskRequired(ProGetSecuredTask.ManagePackages)]
+[SecuredTaskRequired(ProGetSecuredTask.FeedView)]
 internal class PackageDependenciesPage : PackagePageBase
 {
     protected override string WhiteLabelClasses => "package-dependencies";
