@@ -100,6 +100,31 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
         }
     }
 
+    [Fact]
+    public async Task BuildVulnerabilitiesSortByTitle()
+    {
+        // The titles sort the other way round from the package names.
+        await GiveVulnerabilityDatabaseAsync(new("PGV-TEST-7", "Zeta flaw", null, null, null, DateTime.UtcNow, null, null, [], false),
+            new Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage("PGV-TEST-7", "pkg:pypi/title-a", ["[1.0,2.0)"]),
+            (new("PGV-TEST-6", "Alpha flaw", null, null, null, DateTime.UtcNow, null, null, [], false), new("PGV-TEST-6", "pkg:pypi/title-b", ["[1.0,2.0)"])));
+        try
+        {
+            var sbom = """{"bomFormat":"CycloneDX","specVersion":"1.4","version":1,"metadata":{"component":{"type":"application","name":"titles-app","version":"1.0.0"}},"components":[{"type":"library","name":"title-a","version":"1.2.0","purl":"pkg:pypi/title-a@1.2.0"},{"type":"library","name":"title-b","version":"1.2.0","purl":"pkg:pypi/title-b@1.2.0"}]}""";
+            Assert.True((await this.KeyClient(sbomUpload: true).PostAsync("api/sca/import", new StringContent(sbom, Encoding.UTF8, "application/json"))).IsSuccessStatusCode);
+            var build = DB.Projects_GetBuildByProject((await DB.Projects_GetProjectAsync(null, "titles-app"))!.Project_Id, "1.0.0")!;
+
+            using var http = await app.SignInAsync();
+            var url = $"projects2/vulnerabilities?BuildId={build.ProjectBuild_Id}";
+            var tableId = Regex.Match(await http.GetStringAsync(url), @"<div id=""([^""]+)"" class=""ah-table""").Groups[1].Value;
+            var rows = await http.PostAsync(url + "&__AhCallback=" + tableId, LicensedWebApplication.PageForm("", "ahTable", ("__AhEventArgument", """{"skip":0,"take":50,"orderBy":"Name","descending":false}""")));
+            Assert.Equal(["PGV-TEST-6", "PGV-TEST-7"], Regex.Matches(await rows.Content.ReadAsStringAsync(), @"PGV-TEST-\d").Select(m => m.Value).Distinct());
+        }
+        finally
+        {
+            await GiveVulnerabilityDatabaseAsync(null, null);
+        }
+    }
+
     // --- SBOMs: import through the page (JSON) and the API (XML), export lists the same components ---
 
     [Fact]
@@ -586,13 +611,13 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
     /// <summary>
     /// Writes the vulnerability database with Privobex.LilDb's writer where the downloader leaves it and has it taken in.
     /// </summary>
-    private static async Task GiveVulnerabilityDatabaseAsync(Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
+    private static async Task GiveVulnerabilityDatabaseAsync(Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package, params (Privobex.ProGet.Vulnerabilities.LilDbVulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage)[] more)
     {
-        WriteVulnerabilityDatabase(Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.DownloadedDatabasePath + ".tmp", vulnerability, package);
+        WriteVulnerabilityDatabase(Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.DownloadedDatabasePath + ".tmp", vulnerability, package, more);
         await Privobex.ProGet.Vulnerabilities.VulnerabilityDbMan.UpdateWithRetryAsync(CancellationToken.None);
     }
 
-    private static void WriteVulnerabilityDatabase(string fileName, Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package)
+    private static void WriteVulnerabilityDatabase(string fileName, Privobex.ProGet.Vulnerabilities.LilDbVulnerability? vulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage? package, params (Privobex.ProGet.Vulnerabilities.LilDbVulnerability, Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage)[] more)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(fileName)!);
         using (var db = Privobex.LilDb.DataMan.Create(fileName))
@@ -600,9 +625,13 @@ public sealed class ScaTests(LicensedWebApplication app) : IClassFixture<License
             var vulnerabilities = db.AddIndexedTable<Privobex.ProGet.Vulnerabilities.LilDbVulnerability, Privobex.ProGet.Vulnerabilities.PgvdIdKey>("vulnerabilities", Privobex.LilDb.IndexType.SortedXxHash3);
             if (vulnerability != null)
                 vulnerabilities.WriteRow(vulnerability);
+            foreach (var (v, _) in more)
+                vulnerabilities.WriteRow(v);
             var packages = db.AddTable<Privobex.ProGet.Vulnerabilities.LilDbVulnerabilityPackage>("packages");
             if (package != null)
                 packages.WriteRow(package);
+            foreach (var (_, p) in more)
+                packages.WriteRow(p);
         }
     }
 

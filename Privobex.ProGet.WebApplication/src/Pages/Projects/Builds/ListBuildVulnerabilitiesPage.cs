@@ -85,12 +85,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Projects.Builds
                     if (!string.IsNullOrWhiteSpace(input.OrderByKey))
                     {
                         // A sort key from the request replaces the default package-name order; an
-                        // unknown key falls back to package name, and "Name" (Title) has no case
-                        // here so it also sorts by package name.
+                        // unknown key falls back to package name.
                         joinedData = input.OrderByKey switch
                         {
                             "PackageName" => input.Descending ? joinedData.OrderByDescending(v => v.package.Package_Name) : joinedData.OrderBy(v => v.package.Package_Name),
                             "PackageVersion" => input.Descending ? joinedData.OrderByDescending(v => v.package.Package_Version) : joinedData.OrderBy(v => v.package.Package_Version),
+                            "Name" => input.Descending ? joinedData.OrderByDescending(v => v.vuln.PgvdId_Text) : joinedData.OrderBy(v => v.vuln.PgvdId_Text),
                             "Assessment" => input.Descending ? joinedData.OrderByDescending(v => v.assessment?.AssessmentType_Name ?? string.Empty) : joinedData.OrderBy(v => v.assessment?.AssessmentType_Name ?? string.Empty),
                             "Expiry" => input.Descending ? joinedData.OrderByDescending(v => (v.assessment?.Expiry_Date).GetValueOrDefault(DateTime.MinValue)) : joinedData.OrderBy(v => (v.assessment?.Expiry_Date).GetValueOrDefault(DateTime.MinValue)),
                             "Score" => input.Descending ? joinedData.OrderByDescending(v => v.vuln.Score) : joinedData.OrderBy(v => v.vuln.Score),

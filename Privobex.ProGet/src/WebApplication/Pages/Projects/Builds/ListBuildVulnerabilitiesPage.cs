@@ -91,6 +91,9 @@ internal sealed class ListBuildVulnerabilitiesPage : BuildPageBase
                         "PackageVersion" => input.Descending
                             ? vulnGroups.OrderByDescending(v => v.package.Package_Version)
                             : vulnGroups.OrderBy(v => v.package.Package_Version),
+                        "Name" => input.Descending
+                            ? vulnGroups.OrderByDescending(v => v.vuln.PgvdId)
+                            : vulnGroups.OrderBy(v => v.vuln.PgvdId),
                         "Assessment" => input.Descending
                             ? vulnGroups.OrderByDescending(v => v.ass.PgvdAssessment?.Name ?? string.Empty)
                             : vulnGroups.OrderBy(v => v.ass.PgvdAssessment?.Name ?? string.Empty),
