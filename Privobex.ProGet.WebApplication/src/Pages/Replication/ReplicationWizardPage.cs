@@ -103,12 +103,13 @@ namespace Privobex.ProGet.WebApplication.Pages.Replication
                 // FeedReplicationId, and a committed draft is no longer a draft row. A later
                 // request carrying equal ids or a committed row's id has already finished, so it
                 // is rejected rather than editing a row that is no longer a draft.
-                if (this.ReplacesFeedReplicationId == this.FeedReplicationId || DB.FeedReplications_GetReplication(this.FeedReplicationId) is { } stored && !stored.Draft_Indicator)
+                var stored = DB.FeedReplications_GetReplication(this.FeedReplicationId);
+                if (this.ReplacesFeedReplicationId == this.FeedReplicationId || stored != null && !stored.Draft_Indicator)
                     throw new InvalidOperationException($"Replication changes have already been committed (ID={this.FeedReplicationId}).");
 
                 // Every step after the first reloads the configuration from the draft row, so the
                 // draft in the database is the only state carried between requests.
-                this.WorkingConfiguration = DB.FeedReplications_GetReplication(this.FeedReplicationId)?.Configuration
+                this.WorkingConfiguration = stored?.Configuration
                     ?? throw new InvalidOperationException($"Invalid replication configuration (ID={this.FeedReplicationId}).");
             }
 

@@ -95,12 +95,13 @@ internal class ReplicationWizardPage : ProGetSimplePage
 
             // Equal IDs mark a wizard whose draft has already been committed or discarded, and a
             // committed draft is no longer a draft row, so a stale step URL cannot edit it again.
-            if (this.ReplacesFeedReplicationId == this.FeedReplicationId || DB.FeedReplications_GetReplication(this.FeedReplicationId) is { } stored && !stored.Draft_Indicator)
+            var stored = DB.FeedReplications_GetReplication(this.FeedReplicationId);
+            if (this.ReplacesFeedReplicationId == this.FeedReplicationId || stored != null && !stored.Draft_Indicator)
                 throw new InvalidOperationException($"Replication changes have already been committed (ID={this.FeedReplicationId}).");
 
             // Every step after the first reloads the working state from the stored draft. Unsaved
             // edits live only in the posted form until UpdateWorkingConfiguration runs.
-            this.WorkingConfiguration = DB.FeedReplications_GetReplication(this.FeedReplicationId)?.Configuration;
+            this.WorkingConfiguration = stored?.Configuration;
             if (this.WorkingConfiguration == null)
             {
                 throw new InvalidOperationException($"Invalid replication configuration (ID={this.FeedReplicationId}).");
