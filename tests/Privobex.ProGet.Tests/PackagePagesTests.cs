@@ -61,11 +61,7 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
     {
         var feed = CreateFeed();
         await AddPackageAsync(feed, "dep-app", "1.0.0");
-        DB.Users_CreateOrUpdateUser("deps-viewer", "deps-viewer", null, "<groups></groups>");
-        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("deps-viewer", "pw");
-        DB.Security_AddPrivilege(null, "deps-viewer", "U", DB.Security_CreateOrUpdateRole(null, "View " + feed, null, "1"), FeedIdOf(feed), null, "G");
-        WebApplication.Security.WebUserContext.ClearCache();
-        using var viewer = await app.SignInAsync("deps-viewer", "pw");
+        using var viewer = await this.SignInFeedViewerAsync(feed, "deps-viewer");
 
         Assert.Contains("no dependencies", await GetPageAsync(viewer, $"feeds/{feed}/dep-app/1.0.0/dependencies"));
     }
@@ -244,11 +240,7 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
         var ids = string.Join(",", (await SelectedIdsAsync(http, feed)).Where(id => id.Contains(":gone")));
 
         // A user who may only view the feed is told the packages are not theirs to delete.
-        DB.Users_CreateOrUpdateUser("bulk-viewer", "bulk-viewer", null, "<groups></groups>");
-        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("bulk-viewer", "pw");
-        DB.Security_AddPrivilege(null, "bulk-viewer", "U", DB.Security_CreateOrUpdateRole(null, "View " + feed, null, "1"), FeedIdOf(feed), null, "G");
-        WebApplication.Security.WebUserContext.ClearCache();
-        using (var viewer = await app.SignInAsync("bulk-viewer", "pw"))
+        using (var viewer = await this.SignInFeedViewerAsync(feed, "bulk-viewer"))
         {
             var refused = await PostIdsAsync(viewer, "packages/bulk-delete", ids);
             Assert.Contains("You do not have permission to delete the following packages", refused);
@@ -548,6 +540,18 @@ public sealed class PackagePagesTests(LicensedWebApplication app) : IClassFixtur
     private static string Attribute(string tag, string name) => Regex.Match(tag, name + @"=""([^""]*)""").Groups[1].Value;
 
     private static int FeedIdOf(string feedName) => FeedCache.GetFeed(feedName)!.Feed_Id;
+
+    /// <summary>
+    /// Signs in a new user (password "pw") who may only view the feed.
+    /// </summary>
+    private async Task<HttpClient> SignInFeedViewerAsync(string feed, string userName)
+    {
+        DB.Users_CreateOrUpdateUser(userName, userName, null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword(userName, "pw");
+        DB.Security_AddPrivilege(null, userName, "U", DB.Security_CreateOrUpdateRole(null, "View " + feed, null, "1"), FeedIdOf(feed), null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+        return await app.SignInAsync(userName, "pw");
+    }
 
     private static List<string> Versions(string feedName, string name) => DB.FeedPackageVersions_GetPackageVersions(FeedIdOf(feedName)).Where(v => v.Package_Name == name).Select(v => v.Package_Version).Order().ToList();
 
