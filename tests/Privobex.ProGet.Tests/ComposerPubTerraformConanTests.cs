@@ -123,6 +123,24 @@ public sealed class ComposerPubTerraformConanTests(LicensedWebApplication app) :
         Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"composer/{feed}/packages.json")).StatusCode);
     }
 
+    [Fact]
+    public async Task ComposerUploadPageTakesAUserWhoMayAddPackages()
+    {
+        var (_, feedId) = LicensedWebApplication.CreateFeed("Composer");
+        DB.Users_CreateOrUpdateUser("composer-adder", "composer-adder", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("composer-adder", "pw");
+        DB.Security_AddPrivilege(null, "composer-adder", "U", DB.Security_CreateOrUpdateRole(null, "Add composer-upload", null, "1,2,4"), feedId, null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+        using var adder = await app.SignInAsync("composer-adder", "pw");
+
+        // The add picker offers browser upload to this user, so the upload page takes the file.
+        Assert.Contains("composer-packages/add-package/upload", await PageAsync(await adder.GetAsync($"composer-packages/add-package?FeedId={feedId}")));
+        await PageAsync(await adder.PostAsync($"composer-packages/add-package/upload?FeedId={feedId}", UploadForm("ah2", "ah1", "added-1.0.0.zip", ComposerZip("acme", "added", "1.0.0"))));
+        Assert.Equal("added", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Package_Name);
+        // Adding is not replacing: the same version again is refused, as pgutil refuses it.
+        Assert.Contains("not a valid Composer package", await PageAsync(await adder.PostAsync($"composer-packages/add-package/upload?FeedId={feedId}", UploadForm("ah2", "ah1", "added-1.0.0.zip", ComposerZip("acme", "added", "1.0.0")))));
+    }
+
     #endregion
     #region Pub
 

@@ -17,19 +17,19 @@ namespace Privobex.ProGet.WebApplication.Pages.Composer.Packages;
 
 /// <summary>
 /// Modal page that takes one Composer package file from the browser and adds it to the feed given
-/// by FeedId; requires the package-management task for that feed.
+/// by FeedId; requires the add-package task for that feed.
 /// </summary>
 [ModalPage(Width = 640, Height = 480)]
 [PageTitle("Upload Composer Package")]
 [CanonicalUrl("/composer-packages/add-package/upload")]
-[SecuredTaskRequired(ProGetSecuredTask.ManagePackages)]
+[SecuredTaskRequired(ProGetSecuredTask.AddPackages)]
 internal sealed class UploadComposerPackagePage : ProGetSimplePage, IScopedByFeed
 {
     [QueryStringArgument]
     public int FeedId { get; set; }
 
     /// <summary>
-    /// Exposes the feed to the security check so the ManagePackages requirement is evaluated
+    /// Exposes the feed to the security check so the AddPackages requirement is evaluated
     /// against this feed rather than globally.
     /// </summary>
     int? IScopedByFeed.FeedId => FeedId;
@@ -77,7 +77,7 @@ internal sealed class UploadComposerPackagePage : ProGetSimplePage, IScopedByFee
                         // stream.
                         await feed.AddPackageAsync(
                             ctlFile.UploadedFile,
-                            InstallPackageOptions.None,
+                            WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.OverwritePackages, FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly,
                             new PackageInstallContext()
                             {
                                 FileName = ctlFile.FileName

@@ -14,11 +14,11 @@ namespace Privobex.ProGet.WebApplication.Pages.Composer.Packages;
 
 /// <summary>
 /// Modal page for uploading a single Composer package file into a feed; callers need the
-/// ManageFeeds task and must supply a FeedId.
+/// AddPackages task and must supply a FeedId.
 /// </summary>
 [ModalPage(Width = 640, Height = 480), PageTitle("Upload Composer Package")]
 [CanonicalUrl("/composer-packages/add-package/upload")]
-[SecuredTaskRequired(ProGetSecuredTask.ManageFeeds)]
+[SecuredTaskRequired(ProGetSecuredTask.AddPackages)]
 internal sealed class UploadComposerPackagePage : ProGetSimplePage, IScopedByFeed
 {
     [QueryStringArgument]
@@ -68,7 +68,7 @@ internal sealed class UploadComposerPackagePage : ProGetSimplePage, IScopedByFee
                     using var feed = ComposerFeed.GetComposerFeed(this.FeedId);
                     await feed.AddPackageAsync(
                         ctlFile.UploadedFile,
-                        InstallPackageOptions.Default,
+                        WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.OverwritePackages, this.FeedId) ? InstallPackageOptions.Default : InstallPackageOptions.CreateOnly,
                         new PackageInstallMetadata { FileName = ctlFile.FileName },
                         this.Context.CancellationToken
                     );
