@@ -163,6 +163,49 @@ public sealed class NpmBowerFeedTests(LicensedWebApplication app) : IClassFixtur
             await AssertStatusAsync(HttpStatusCode.OK, await http.GetAsync(page + "?FeedId=" + bowerFeedId));
     }
 
+    [Fact]
+    public async Task NpmUploadPageAppliesTheTagsEntered()
+    {
+        var feedId = CreateFeed("npm-upload-tags", FeedTypes.Npm);
+        using var http = await app.SignInAsync();
+        var url = "npm-packages/add-package/upload?FeedId=" + feedId;
+        await AssertStatusAsync(HttpStatusCode.OK, await http.PostAsync(url, UploadForm(await GetTextAsync(http, url), "latest, next", Tarball("tag-me", "1.0.0"))));
+
+        using var npm = app.BasicClient();
+        var distTags = await GetJsonAsync(npm, "npm/npm-upload-tags/-/package/tag-me/dist-tags");
+        Assert.Equal(["latest=1.0.0", "next=1.0.0"], distTags.EnumerateObject().Select(t => t.Name + "=" + t.Value.GetString()).Order());
+    }
+
+    [Fact]
+    public async Task NpmUploadPageTakesAUserWhoMayPush()
+    {
+        var feedId = CreateFeed("npm-upload-pusher", FeedTypes.Npm);
+        DB.Users_CreateOrUpdateUser("npm-pusher", "npm-pusher", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("npm-pusher", "pw");
+        DB.Security_AddPrivilege(null, "npm-pusher", "U", DB.Security_CreateOrUpdateRole(null, "Push npm-upload-pusher", null, "1,2,4"), feedId, null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+        using var pusher = await app.SignInAsync("npm-pusher", "pw");
+
+        // The add dialog offers browser upload to a user who may push, so the upload page takes the file.
+        Assert.Contains("npm-packages/add-package/upload", await GetTextAsync(pusher, "packages/add-npm-package?FeedId=" + feedId));
+        var url = "npm-packages/add-package/upload?FeedId=" + feedId;
+        await AssertStatusAsync(HttpStatusCode.OK, await pusher.PostAsync(url, UploadForm(await GetTextAsync(pusher, url), "latest", Tarball("pushed", "1.0.0"))));
+        Assert.Equal("pushed", Assert.Single(DB.FeedPackageVersions_GetPackageVersions(feedId)).Package_Name);
+        // Pushing is not replacing: the same version again is refused, as npm publish refuses it.
+        Assert.Contains("not a valid npm package", await (await pusher.PostAsync(url, UploadForm(await GetTextAsync(pusher, url), "latest", Tarball("pushed", "1.0.0")))).Content.ReadAsStringAsync());
+    }
+
+    /// <summary>
+    /// The npm upload page's postback with the Tags box and the tarball, as a browser sends it.
+    /// </summary>
+    private static MultipartFormDataContent UploadForm(string form, string tags, byte[] tgz) => new()
+    {
+        { new StringContent(ButtonId(form, "Upload File")), "__AhEventTarget" },
+        { new StringContent("click"), "__AhEventName" },
+        { new StringContent(tags), FieldNames(form, "text")[0] },
+        { new ByteArrayContent(tgz), FieldNames(form, "file")[0], "package.tgz" },
+    };
+
     internal static StringContent PublishDocument(string name, string version, byte[] tgz, string tag = "latest")
     {
         // As npm publish sends it: the package document with the tarball attached in base64.

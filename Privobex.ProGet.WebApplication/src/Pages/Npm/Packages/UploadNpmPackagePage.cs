@@ -1,4 +1,5 @@
 using System;
+using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Npm;
 using Privobex.ProGet.WebApplication.Security;
@@ -17,7 +18,7 @@ namespace Privobex.ProGet.WebApplication.Pages.Npm.Packages
     [CanonicalUrl("/npm-packages/add-package/upload")]
     [ModalPage(Width = 640, Height = 480)]
     [PageTitle("Upload npm Package")]
-    [SecuredTaskRequired(ProGetSecuredTask.ManageFeed)]
+    [SecuredTaskRequired(ProGetSecuredTask.PushPackages)]
     internal sealed class UploadNpmPackagePage : ProGetSimplePage, IScopedByFeed
     {
         [QueryStringArgument]
@@ -71,7 +72,9 @@ namespace Privobex.ProGet.WebApplication.Pages.Npm.Packages
                         // An upload made by someone without ManageFeedPackage rights on the feed
                         // is added as unapproved.
                         bool isApproved = WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.ManageFeedPackage, this.FeedId);
-                        await feed.AddPackageAsync(ctlFile.UploadedFile, isApproved ? InstallPackageOptions.None : InstallPackageOptions.Unapproved);
+                        var package = await feed.AddPackageAsync(ctlFile.UploadedFile, isApproved ? InstallPackageOptions.None : InstallPackageOptions.Unapproved);
+                        foreach (var tag in txtTags.Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                            await DB.Npm_SetTagVersionAsync(this.FeedId, package.PUrl.Name.Id, tag, package.PUrl.Version);
                     }
                     catch
                     {

@@ -1,3 +1,4 @@
+using Privobex.ProGet.Data;
 using Privobex.ProGet.Feeds;
 using Privobex.ProGet.Feeds.Npm;
 using Privobex.ProGet.WebApplication.Security;
@@ -16,7 +17,7 @@ using Web = Privobex.Web;
 [ModalPage(Width = 640, Height = 480)]
 [PageTitle("Upload npm Package")]
 [CanonicalUrl("/npm-packages/add-package/upload")]
-[SecuredTaskRequired(ProGetSecuredTask.FeedManage)]
+[SecuredTaskRequired(ProGetSecuredTask.PushPackages)]
 internal sealed class UploadNpmPackagePage : ProGetSimplePage, IScopedByFeed
 {
     [QueryStringArgument]
@@ -54,7 +55,9 @@ internal sealed class UploadNpmPackagePage : ProGetSimplePage, IScopedByFeed
                 {
                     using (var feed = NpmFeed.GetNpmFeed(this.FeedId))
                     {
-                        await feed.AddPackageAsync(ctlFile.UploadedFile, WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.FeedListAll, this.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly);
+                        var package = await feed.AddPackageAsync(ctlFile.UploadedFile, WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.OverwritePackages, this.FeedId) ? InstallPackageOptions.None : InstallPackageOptions.CreateOnly);
+                        foreach (var tag in ctlTags.Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                            await DB.Npm_SetTagVersionAsync(this.FeedId, package.PUrl.Name.Id, tag, package.PUrl.Version);
                     }
                 }
                 catch
