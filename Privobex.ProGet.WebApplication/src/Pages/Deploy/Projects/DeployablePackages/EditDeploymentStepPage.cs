@@ -63,6 +63,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Projects.DeployablePackage
             {
                 var result = StoredProcs.DeploymentSteps_GetStep(this.DeploymentStepId).Execute();
                 step = result.DeploymentSteps_Extended.First();
+                // Opened by the step id alone, the query carries none of these; the save takes them from the loaded step.
+                this.DeploymentStepType ??= step.DeploymentStepType_Code;
+                this.ScriptId ??= step.Script_Id;
+                this.ProjectId ??= step.Project_Id;
+                this.PackageName ??= step.Package_Name;
+                if (this.FeedId == 0) this.FeedId = step.Feed_Id;
                 scriptName = step.Script_Name;
                 args = result.DeploymentStepParameters_Extended.OrderBy(p => p.Parameter_Sequence_Number).Select(ArgInfo.CreateInstance).ToList();
             }
