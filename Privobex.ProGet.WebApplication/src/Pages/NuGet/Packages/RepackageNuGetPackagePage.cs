@@ -180,8 +180,8 @@ namespace Privobex.ProGet.WebApplication.Pages.NuGet.Packages
                         // before the target feed reads it as a package.
                         stream.Position = 0;
                         // Overwrite rights decide the install options: users who may overwrite
-                        // install with no extra options, while the rest get OmitPromotionRecord.
-                        await targetFeed.InstallPackageAsync(stream, WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.OverwritePackages, targetFeedId) ? InstallPackageOptions.None : InstallPackageOptions.OmitPromotionRecord);
+                        // replace an existing version, while the rest may only create a new one.
+                        await targetFeed.InstallPackageAsync(stream, WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.OverwritePackages, targetFeedId) ? InstallPackageOptions.Overwrite : InstallPackageOptions.CreateOnly);
 
                         if (this.FeedId != targetFeedId)
                         {
