@@ -75,7 +75,7 @@ namespace Privobex.ProGet.WebApplication.Pages.RubyGems.Feeds
                             Local = gem.IsLocal,
 
                             Description = new FormattedText { Text = gem.Description, Format = TextFormat.Markdown },
-                            LastUpdatedDate = WUtil.FormatUtcDateTime(DateTime.UtcNow, DateTimeFormat.Full),
+                            LastUpdatedDate = WUtil.FormatUtcDateTime(gem.CreatedAt.UtcDateTime, DateTimeFormat.Full),
                             DownloadCount = gem.DownloadCount,
                             DownloadUrl = feed.ProGetBaseUrl + gem.FeedRelativeGemUrl(),
                             EditUrl = EditGemExtendedDataPage.BuildUrl(feed.FeedId, gem.Name),
