@@ -296,7 +296,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers.ProGetRepository
             var name = urlArguments[urlArguments.Count - 2];
             var group = string.Empty;
             if (urlArguments.Count > 2)
-                group = string.Join(".", urlArguments.Take(urlArguments.Count - 2));
+                group = string.Join("/", urlArguments.Take(urlArguments.Count - 2));
 
             var package = feed.TryGetPackageVersion(group, name, version);
             if (package == null)
