@@ -9,6 +9,7 @@ using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Diagnostics;
 using Privobex.ProGet.Feeds;
+using Privobex.ProGet.Messaging;
 using Privobex.ProGet.Service;
 using Privobex.ProGet.WebApplication;
 
@@ -116,6 +117,23 @@ public sealed class ServiceTests(LicensedWebApplication app) : IClassFixture<Lic
 
         await RunServiceAsync(async () => await CountAsync("SELECT count(*) FROM \"NodeMessages\"") == 1, "Node Message Cleanup");
         Assert.Equal(1, await CountAsync("SELECT count(*) FROM \"NodeMessages\" WHERE \"Message_Bytes\" = '\\x03'"));
+    }
+
+    [Fact]
+    public async Task DatabaseMessageQueueGoesOnAfterAHandlerFails()
+    {
+        int asker = (await DB.ClusterNodes_CreateOrUpdateAsync("FAKEASKER", "W", ""))!.Value;
+        int answerer = (await DB.ClusterNodes_CreateOrUpdateAsync("FAKEANSWERER", "W", ""))!.Value;
+        var failed = new TaskCompletionSource();
+        using var answering = new DatabaseMessageQueue(answerer, m => failed.TrySetResult() ? throw new InvalidOperationException() : Task.FromResult<object?>(m));
+        answering.StartListening();
+        using var asking = new DatabaseMessageQueue(asker, _ => Task.FromResult<object?>(null));
+        asking.StartListening();
+
+        // The first message's handler throws; the next message is still answered.
+        await asking.SendMessageAsync("first", answerer);
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        Assert.Equal("second", await asking.SendMessageWithResponseAsync("second", answerer));
     }
 
     // --- Scheduled jobs: /administration/scheduled-tasks, run now, the execution and its log ---

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using Privobex.Data;
+using Privobex.Diagnostics;
 using Privobex.ProGet.Data;
 using Privobex.ProGet.Data.Tables;
 using Privobex.Serialization;
@@ -75,14 +76,24 @@ public sealed class DatabaseMessageQueue : IDisposable
             pendingResponses[m.NodeMessage_Id] = tcs;
         }
 
-        // process as each responds (in whatever order that happens)
-        var remaining = tcsList.Select(t => t.Task).ToList();
-        while (remaining.Count > 0)
+        try
         {
-            var done = await Task.WhenAny(remaining).ConfigureAwait(false);
-            remaining.Remove(done);
-            // A cancelled task throws here, so replies not yet received are never yielded.
-            yield return done.Result; // throws if TCS was faulted
+            // process as each responds (in whatever order that happens)
+            var remaining = tcsList.Select(t => t.Task).ToList();
+            while (remaining.Count > 0)
+            {
+                var done = await Task.WhenAny(remaining).ConfigureAwait(false);
+                remaining.Remove(done);
+                // A cancelled task throws here, so replies not yet received are never yielded.
+                yield return done.Result; // throws if TCS was faulted
+            }
+        }
+        finally
+        {
+            // Removes the waiters on timeout or cancellation too, so late replies are ignored and
+            // the dictionary does not grow.
+            foreach (var m in messages)
+                this.pendingResponses.TryRemove(m.NodeMessage_Id, out _);
         }
     }
     public async Task<object?> SendMessageWithResponseAsync(object message, int? targetNodeId = null, CancellationToken cancellationToken = default)
@@ -161,43 +172,52 @@ public sealed class DatabaseMessageQueue : IDisposable
                 if (this.notifyReceived != null && this.notifyReceived.Task.IsCompleted)
                     this.notifyReceived = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
-                var messages = await DB.NodeMessages_GetMessagesForNodeAsync(this.ListenNodeId).ConfigureAwait(false);
-                // Ascending id order handles messages in the order they were created.
-                foreach (var message in messages.OrderBy(m => m.NodeMessage_Id))
+                try
                 {
-                    // Requests older than one minute are skipped unhandled; replies are always
-                    // delivered whatever their age, since a caller may still be waiting on them.
-                    if (message.ResponseTo_NodeMessage_Id == null && DateTime.UtcNow.Subtract(message.Created_Date) >= TimeSpan.FromMinutes(1))
-                        continue;
+                    var messages = await DB.NodeMessages_GetMessagesForNodeAsync(this.ListenNodeId).ConfigureAwait(false);
+                    // Ascending id order handles messages in the order they were created.
+                    foreach (var message in messages.OrderBy(m => m.NodeMessage_Id))
+                    {
+                        // Requests older than one minute are skipped unhandled; replies are always
+                        // delivered whatever their age, since a caller may still be waiting on them.
+                        if (message.ResponseTo_NodeMessage_Id == null && DateTime.UtcNow.Subtract(message.Created_Date) >= TimeSpan.FromMinutes(1))
+                            continue;
 
-                    var deserialized = SlimBinaryFormatter.DeserializeFromByteArray(message.Message_Bytes);
-                    if (message.ResponseTo_NodeMessage_Id != null)
-                    {
-                        // TryRemove ensures a reply completes its waiter at most once, even if the
-                        // same message is returned again on a later poll; replies with no waiter
-                        // are dropped.
-                        if (this.pendingResponses.TryRemove(message.ResponseTo_NodeMessage_Id.Value, out var tcs))
+                        var deserialized = SlimBinaryFormatter.DeserializeFromByteArray(message.Message_Bytes);
+                        if (message.ResponseTo_NodeMessage_Id != null)
                         {
-                            tcs.TrySetResult(deserialized);
+                            // TryRemove ensures a reply completes its waiter at most once, even if the
+                            // same message is returned again on a later poll; replies with no waiter
+                            // are dropped.
+                            if (this.pendingResponses.TryRemove(message.ResponseTo_NodeMessage_Id.Value, out var tcs))
+                            {
+                                tcs.TrySetResult(deserialized);
+                            }
+                        }
+                        else
+                        {
+                            // Requests are handled one at a time, so a slow handler delays every
+                            // message after it in this pass.
+                            var response = await this.handleMessage(deserialized).ConfigureAwait(false);
+                            if (message.ResponseExpected_Indicator)
+                            {
+                                await DB.NodeMessages_CreateMessageAsync(
+                                    sourceNodeId: this.ListenNodeId,
+                                    targetNodeId: message.Source_ClusterNode_Id,
+                                    messageBytes: SlimBinaryFormatter.SerializeToByteArray(response),
+                                    responseTo_NodeMessage_Id: message.NodeMessage_Id,
+                                    ResponseExpected: null,
+                                    sentViaPostgreSQL_NodeId: null
+                                ).ConfigureAwait(false);
+                            }
                         }
                     }
-                    else
-                    {
-                        // Requests are handled one at a time, so a slow handler delays every
-                        // message after it in this pass.
-                        var response = await this.handleMessage(deserialized).ConfigureAwait(false);
-                        if (message.ResponseExpected_Indicator)
-                        {
-                            await DB.NodeMessages_CreateMessageAsync(
-                                sourceNodeId: this.ListenNodeId,
-                                targetNodeId: message.Source_ClusterNode_Id,
-                                messageBytes: SlimBinaryFormatter.SerializeToByteArray(response),
-                                responseTo_NodeMessage_Id: message.NodeMessage_Id,
-                                ResponseExpected: null,
-                                sentViaPostgreSQL_NodeId: null
-                            ).ConfigureAwait(false);
-                        }
-                    }
+                }
+                catch (Exception ex)
+                {
+                    // A failed poll or message is logged (the messages after it in this pass are not
+                    // handled), and polling goes on.
+                    Logger.Log(MessageLevel.Error, "Failed to process node messages: " + ex.Message, "Cluster Nodes", ex.ToString(), ex);
                 }
 
                 // Waits up to 5 seconds, or less when a PostgreSQL notification completes the
