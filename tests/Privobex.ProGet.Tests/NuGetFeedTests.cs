@@ -205,6 +205,24 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         Assert.Contains("<version>1.0.0</version>", new StreamReader(zip.GetEntry("Old.Client.nuspec")!.Open()).ReadToEnd());
     }
 
+    [Fact]
+    public async Task NuGetV2FilterReadsADecimalTheSameForAUserWithACommaLocale()
+    {
+        var feedId = CreateFeed("nuget-v2-locale", FeedTypes.NuGet);
+        using (var admin = app.BasicClient())
+            await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(admin, "nuget-v2-locale/", Nupkg("Half.Size", "1.0.0"), "Admin:Admin"));
+        // A reader whose locale (Preferences) writes 0,5 for a half.
+        DB.Users_CreateOrUpdateUser("de-reader", "de-reader", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("de-reader", "pw");
+        DB.Security_AddPrivilege(null, "de-reader", "U", DB.Security_CreateOrUpdateRole(null, "View nuget-v2-locale", null, "1"), feedId, null, "G");
+        DB.UserConfiguration_SetValue("de-reader", "ThreadCulture", "de-DE");
+        WebApplication.Security.WebUserContext.ClearCache();
+        using var http = await app.SignInAsync("de-reader", "pw");
+
+        var half = await GetTextAsync(http, "nuget/nuget-v2-locale/Packages()?$filter=" + Uri.EscapeDataString("PackageSize mul 0.5 lt PackageSize"));
+        Assert.Contains("<d:Version>1.0.0</d:Version>", half);
+    }
+
     // ---- NuGet: symbol server ----
 
     [Fact]

@@ -220,7 +220,7 @@ namespace Privobex.ProGet.WebApplication.OData.FilterExpressions
 
 			// Try to parse decimal
 			decimal @decimal;
-			if (decimal.TryParse(value, out @decimal))
+			if (decimal.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, out @decimal))
 				return new LiteralFilterExpression<decimal>(@decimal);
 
 			// Try to parse boolean
