@@ -231,6 +231,22 @@ public sealed class UniversalFeedTests(LicensedWebApplication app) : IClassFixtu
     }
 
     [Fact]
+    public async Task VirtualPackageSettingReachesTheCachedFeed()
+    {
+        var (_, feedId) = LicensedWebApplication.CreateFeed();
+        using var http = await app.SignInAsync();
+
+        var url = $"administration/feeds/upack/set-vpack-build-mode?FeedId={feedId}";
+        var form = await http.GetStringAsync(url);
+        var checkbox = System.Text.RegularExpressions.Regex.Match(form, "<input[^>]*type=\"checkbox\"[^>]*name=\"([^\"]+)\"").Groups[1].Value;
+        var save = System.Text.RegularExpressions.Regex.Match(form, "<a id=\"(ah\\d+)\"[^>]*>Save</a>").Groups[1].Value;
+        await http.PostAsync(url, LicensedWebApplication.PageForm(save, "click", (checkbox, "on")));
+
+        // Pages and endpoints that read the feed from the cache see the saved setting.
+        Assert.True((FeedCache.GetFeed(feedId)!.FeedConfiguration as Feeds.Universal.UniversalFeedConfig)?.CacheConstructedVirtualPackages);
+    }
+
+    [Fact]
     public async Task HubListsTheProductsOfTheFeed()
     {
         var (feed, feedId) = LicensedWebApplication.CreateFeed();

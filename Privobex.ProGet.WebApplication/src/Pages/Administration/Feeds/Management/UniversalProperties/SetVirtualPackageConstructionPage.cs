@@ -66,7 +66,8 @@ internal sealed class SetVirtualPackageConstructionPage : ProGetSimplePage, ISco
                         feedConfiguration_Xml: Persistence.SerializeToPersistedObjectXml(config)
                     );
 
-                    // No cache invalidation happens here, unlike the shared property page base.
+                    // Cached feeds are dropped so later requests see the new setting.
+                    FeedCache.Invalidate();
                     this.CloseModalWindow();
                 }),
                 new CloseModalButtonLink()

@@ -63,6 +63,7 @@ internal sealed class SetVirtualPackageConstructionPage : ProGetSimplePage, ISco
                             feedId: this.FeedId,
                             feedConfig: Persistence.SerializeToPersistedObjectXml(config)
                         );
+                        FeedCache.Invalidate();
 
                         CloseModalWindow(false);
                     }
