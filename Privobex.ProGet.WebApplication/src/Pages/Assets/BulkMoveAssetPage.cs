@@ -58,15 +58,16 @@ namespace Privobex.ProGet.WebApplication.Pages.Assets
                 async () =>
                 {
                     var existingItems = new List<string>();
-                    // First pass: each item is moved, and every one that already exists at the
-                    // destination is collected instead of stopping the loop.
+                    // First pass: each item is tried as a dry run, and every one that already
+                    // exists at the destination is collected instead of stopping the loop; nothing
+                    // is moved yet.
                     foreach (var v in this.Values)
                     {
                         var item = await feed.GetItemAsync(v);
 
                         try
                         {
-                            await feed.MoveItemAsync(item, txtDestinationPath.Value, overwrite: true);
+                            await feed.MoveItemAsync(item, txtDestinationPath.Value, dryRun: true);
                         }
                         catch (AssetAlreadyExistsException)
                         {
@@ -83,13 +84,12 @@ namespace Privobex.ProGet.WebApplication.Pages.Assets
                         return;
                     }
 
-                    // Second pass: the same items are moved again only when the first pass
-                    // reported no clash.
+                    // Second pass: the items are moved only when the first pass reported no clash.
                     foreach (var v in this.Values)
                     {
                         var item = await feed.GetItemAsync(v);
 
-                        await feed.MoveItemAsync(item, txtDestinationPath.Value, overwrite: true);
+                        await feed.MoveItemAsync(item, txtDestinationPath.Value, dryRun: false);
                     }
 
                     this.CloseModalWindow(true);
