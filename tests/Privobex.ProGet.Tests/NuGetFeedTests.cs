@@ -281,6 +281,28 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
     }
 
     [Fact]
+    public async Task NuGetSymbolFileServedToAFeedReader()
+    {
+        var feedId = CreateFeed("nuget-reader-symbols", FeedTypes.NuGet, SymbolServerSupport.Legacy);
+        var pdb = await File.ReadAllBytesAsync(Path.ChangeExtension(typeof(NuGetFeedTests).Assembly.Location, ".pdb"));
+        using var provider = MetadataReaderProvider.FromPortablePdbImage(ImmutableArray.Create(pdb));
+        var guid = new Guid(provider.GetMetadataReader().DebugMetadataHeader!.Id.AsSpan(0, 16)).ToString("N");
+        using var admin = app.BasicClient();
+        await AssertStatusAsync(HttpStatusCode.Created, await PushAsync(admin, "nuget-reader-symbols/", Nupkg("Read.Lib", "1.0.0", files: [("lib/net8.0/Read.Lib.pdb", pdb)]), "Admin:Admin"));
+
+        // A user who may view the feed and download its packages, but not manage them.
+        DB.Users_CreateOrUpdateUser("symbol-reader", "symbol-reader", null, "<groups></groups>");
+        Privobex.ProGet.Extensions.UserDirectories.BuiltInUserDirectory.SetPassword("symbol-reader", "pw");
+        DB.Security_AddPrivilege(null, "symbol-reader", "U", DB.Security_CreateOrUpdateRole(null, "View nuget-reader-symbols", null, "1,2"), feedId, null, "G");
+        WebApplication.Security.WebUserContext.ClearCache();
+
+        using var reader = app.BasicClient("symbol-reader", "pw");
+        var served = await reader.GetAsync($"symbols/nuget-reader-symbols/Read.Lib.pdb/{guid}FFFFFFFF/Read.Lib.pdb");
+        await AssertStatusAsync(HttpStatusCode.OK, served);
+        Assert.Equal(pdb, await served.Content.ReadAsByteArrayAsync());
+    }
+
+    [Fact]
     public async Task NuGetSymbolPackageRefusedWithoutTheSymbolServer()
     {
         CreateFeed("nuget-nosymbols", FeedTypes.NuGet);

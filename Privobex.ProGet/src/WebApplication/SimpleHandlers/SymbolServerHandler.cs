@@ -70,7 +70,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
             using var feed = NuGetFeed.GetNuGetFeed(this.match.Groups[1].Value);
             // The feed lookup and permission check run before the disabled-feed check, so a caller
             // without access gets 401/403 rather than learning whether symbols are enabled.
-            if (feed != null && !securityContext.IsAuthorizedForTask(ProGetSecuredTask.ManagePackages, feed.FeedId))
+            if (feed != null && !securityContext.IsAuthorizedForTask(ProGetSecuredTask.Feeds_DownloadPackage, feed.FeedId))
             {
                 context.Response.Clear();
                 context.Response.ContentType = "text/plain";
@@ -86,7 +86,7 @@ namespace Privobex.ProGet.WebApplication.SimpleHandlers
                 else
                 {
                     context.Response.StatusCode = 403;
-                    context.Response.Output.Write($"User {securityContext.UsernameForDownloadRecords} does not have {ProGetSecuredTask.ManagePackages} in this context.");
+                    context.Response.Output.Write($"User {securityContext.UsernameForDownloadRecords} does not have {ProGetSecuredTask.Feeds_DownloadPackage} in this context.");
                     return;
                 }
             }
