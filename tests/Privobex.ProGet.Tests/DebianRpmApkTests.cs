@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Org.BouncyCastle.Bcpg;
@@ -452,6 +453,20 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
 
         // A release candidate comes before its release.
         Assert.True(Feeds.Apk.ApkVersion.Parse("1.0_rc1-r0") < Feeds.Apk.ApkVersion.Parse("1.0-r0"));
+    }
+
+    [Fact]
+    public async Task ApkLatestVersionFollowsTheSuffixOrderAndNumbers()
+    {
+        DB.Feeds_CreateFeed("apk-order", "APK", null);
+        FeedCache.Invalidate();
+        using var api = AdminClient();
+        foreach (var version in new[] { "1.0_rc9-r0", "1.0_p1-r0", "1.0-r0", "1.0_rc10-r0" })
+            Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("apk/apk-order/", new ByteArrayContent(Apk("ordered", version, "x86_64")))).StatusCode);
+
+        // apk's order: rc before the release, the release before a patch; suffix numbers by value.
+        var latest = Assert.Single(JsonDocument.Parse(await api.GetStringAsync("api/packages/apk-order/latest?name=ordered")).RootElement.EnumerateArray());
+        Assert.Equal(["1.0_p1-r0", "1.0-r0", "1.0_rc10-r0", "1.0_rc9-r0"], latest.GetProperty("versions").EnumerateArray().Select(v => v.GetString()));
     }
 
     // ---- package pages

@@ -13,6 +13,11 @@ public sealed partial class ApkVersion : IComparable<ApkVersion>, IEquatable<Apk
     private readonly int suffixOffset;
     private readonly int suffixLength;
 
+    /// <summary>
+    /// apk's suffix kinds in their order; the empty string stands for no suffix.
+    /// </summary>
+    private static readonly string[] SuffixOrder = ["alpha", "beta", "pre", "rc", "", "cvs", "svn", "git", "hg", "p"];
+
     private ApkVersion(string raw, int suffixOffset = -1, int suffixLength = 0)
     {
         this.OriginalString = raw;
@@ -101,8 +106,8 @@ public sealed partial class ApkVersion : IComparable<ApkVersion>, IEquatable<Apk
         return v1.OriginalString == v2.OriginalString;
     }
     /// <summary>
-    /// Order: numeric dot parts, then a version with a '_' suffix before one that has none, then
-    /// letters, then suffix text, then the -r number.
+    /// Order: numeric dot parts, then a '_' suffix against none by SuffixOrder, then letters, then
+    /// the suffix by SuffixOrder and its number, then the -r number.
     /// </summary>
     public static int Compare(ApkVersion v1, ApkVersion v2) // 0.23.5_p2_pre2-r3
     {
@@ -114,8 +119,8 @@ public sealed partial class ApkVersion : IComparable<ApkVersion>, IEquatable<Apk
         if (v2 is null)
             return 1;
 
-        // Only OriginalString is used, never the stored suffix offsets, except for the emptiness
-        // test below.
+        // Only OriginalString is used, never the stored suffix offsets, except below where only
+        // one side has a suffix.
         ReadOnlySpan<char> s1 = v1.OriginalString, s2 = v2.OriginalString;
         ReadOnlySpan<char> l1, l2, suffix1, suffix2;
 
@@ -134,10 +139,9 @@ public sealed partial class ApkVersion : IComparable<ApkVersion>, IEquatable<Apk
         if (TryGetNextDigit(ref s2, out var _))
             return -1;
 
-        // Only one side has a suffix: the one without it sorts after, so 1.0_rc1 < 1.0 even though
-        // "rc" is a pre-release and "p" is not.
+        // Only one side has a suffix: it sorts against none by SuffixOrder, so 1.0_rc1 < 1.0 < 1.0_p1.
         if (v1.Suffix.IsEmpty != v2.Suffix.IsEmpty)
-            return v1.Suffix.IsEmpty.CompareTo(v2.Suffix.IsEmpty);
+            return CompareSuffixes(v1.Suffix, v2.Suffix);
 
         // if it's both blank
         if (s1.IsEmpty && s2.IsEmpty)
@@ -158,8 +162,8 @@ public sealed partial class ApkVersion : IComparable<ApkVersion>, IEquatable<Apk
         // compare _pre _p suffix values
         suffix1 = GetSuffix(ref s1);
         suffix2 = GetSuffix(ref s2);
-        // Ordinal text compare of the whole suffix, so "rc10" < "rc9".
-        suffixComp = suffix1.CompareTo(suffix2, StringComparison.Ordinal);
+        // By kind in SuffixOrder, then by number, so "rc9" < "rc10" < "p1".
+        suffixComp = CompareSuffixes(suffix1, suffix2);
         if (suffixComp != 0)
             return suffixComp;
 
@@ -249,6 +253,23 @@ public sealed partial class ApkVersion : IComparable<ApkVersion>, IEquatable<Apk
 
             return suffix;
         }
+    }
+
+    private static int CompareSuffixes(ReadOnlySpan<char> suffix1, ReadOnlySpan<char> suffix2)
+    {
+        // A kind not in SuffixOrder sorts before all of them, and among such kinds by text.
+        var kind1 = suffix1.TrimEnd("0123456789");
+        var kind2 = suffix2.TrimEnd("0123456789");
+        var comp = Array.IndexOf(SuffixOrder, kind1.ToString()).CompareTo(Array.IndexOf(SuffixOrder, kind2.ToString()));
+        if (comp == 0)
+            comp = kind1.CompareTo(kind2, StringComparison.Ordinal);
+        if (comp != 0)
+            return comp;
+
+        // A missing number counts as 0.
+        BigInteger.TryParse(suffix1[kind1.Length..], out var n1);
+        BigInteger.TryParse(suffix2[kind2.Length..], out var n2);
+        return n1.CompareTo(n2);
     }
 
     string IPackageVersion.ToNormalizedUniqueString() => this.ToString();
