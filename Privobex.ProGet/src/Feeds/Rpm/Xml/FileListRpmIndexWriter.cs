@@ -18,11 +18,10 @@ internal class FileListRpmIndexWriter : RpmIndexWriter
         xml.WriteAttributeString("name", package.Name);
         xml.WriteAttributeString("arch", package.Arch);
 
-        var version = PackageVersion<FullRpmVersion>.Parse(package.Manifest.Version, null);
         xml.WriteStartElement("version");
-        xml.WriteAttributeString("epoch", version.ParsedVersion.Epoch.ToString());
-        xml.WriteAttributeString("ver", version.ParsedVersion.Version.ToString());
-        xml.WriteAttributeString("rel", version.ParsedVersion.Release.ToString());
+        xml.WriteAttributeString("epoch", package.Manifest.Epoch.ToString());
+        xml.WriteAttributeString("ver", package.Manifest.Version);
+        xml.WriteAttributeString("rel", package.Manifest.Release);
         xml.WriteEndElement();
 
         // Plain files come before directories, because false sorts before true, and each group is
