@@ -374,9 +374,10 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Equal("/usr/bin/hello-rpm", (string)package.Element(common + "format")!.Element(common + "file")!);
         Assert.Equal("MIT", (string)package.Element(common + "format")!.Element(rpmNs + "license")!);
         Assert.Contains("/usr/bin/hello-rpm", files["filelists"].ToString());
-        // filelists.xml gives the package the epoch, ver and rel primary.xml gives.
+        // filelists.xml and other.xml give the package the epoch, ver and rel primary.xml gives.
         string[] VersionIn(string type) => files[type].Descendants().First(e => e.Name.LocalName == "version").Attributes().Select(a => a.ToString()).ToArray();
         Assert.Equal(VersionIn("primary"), VersionIn("filelists"));
+        Assert.Equal(VersionIn("primary"), VersionIn("other"));
 
         var href = (string)package.Element(common + "location")!.Attribute("href")!;
         Assert.Equal("packages/x86_64/hello-rpm/hello-rpm-1.2-3.x86_64.rpm", href);

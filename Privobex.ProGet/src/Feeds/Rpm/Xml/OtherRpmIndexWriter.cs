@@ -17,13 +17,11 @@ namespace Privobex.ProGet.Feeds.Rpm.Xml
             xml.WriteAttributeString("name", package.Name);
             xml.WriteAttributeString("arch", package.Arch);
 
-            // The version is parsed from the manifest's version text, whose epoch and release
-            // parts go into separate attributes.
-            var version = PackageVersion<FullRpmVersion>.Parse(package.Manifest.Version, null);
+            // The epoch, version and release come from the manifest, as primary.xml gives them.
             xml.WriteStartElement("version");
-            xml.WriteAttributeString("epoch", version.ParsedVersion.Epoch.ToString());
-            xml.WriteAttributeString("ver", version.ParsedVersion.Version.ToString());
-            xml.WriteAttributeString("rel", version.ParsedVersion.Release.ToString());
+            xml.WriteAttributeString("epoch", package.Manifest.Epoch.ToString());
+            xml.WriteAttributeString("ver", package.Manifest.Version);
+            xml.WriteAttributeString("rel", package.Manifest.Release);
             xml.WriteEndElement();
 
             // Changelog entries are written oldest first, and dates are given as Unix seconds.
