@@ -145,6 +145,16 @@ public sealed class NuGetFeedTests(LicensedWebApplication app) : IClassFixture<L
         var json = new byte[1 << 20];
         Assert.True(BrotliDecoder.TryDecompress(await br.Content.ReadAsByteArrayAsync(), json, out var length));
         Assert.Equal(JsonValueKind.Object, JsonDocument.Parse(json.AsMemory(0, length)).RootElement.ValueKind);
+
+        // A client that accepts gzip but not Brotli gets the whole index gzipped, and one that
+        // accepts neither gets it as plain JSON.
+        var gzipRequest = new HttpRequestMessage(HttpMethod.Get, url);
+        gzipRequest.Headers.AcceptEncoding.ParseAdd("gzip");
+        var gzip = await http.SendAsync(gzipRequest);
+        await AssertStatusAsync(HttpStatusCode.OK, gzip);
+        using var gunzip = new GZipStream(await gzip.Content.ReadAsStreamAsync(), CompressionMode.Decompress);
+        Assert.Equal(JsonValueKind.Object, JsonDocument.Parse(gunzip).RootElement.ValueKind);
+        Assert.Equal(JsonValueKind.Object, JsonDocument.Parse(await GetTextAsync(http, url)).RootElement.ValueKind);
     }
 
     [Fact]

@@ -101,7 +101,6 @@ internal sealed partial class VulnerabilitiesHandler : NuGetV3Resource
                 if (acceptEncoding.Contains("gzip", StringComparison.OrdinalIgnoreCase))
                 {
                     using var gzipStream = new GZipStream(context.Response.OutputStream, CompressionLevel.Fastest);
-                    context.Response.AppendHeader("Content-Length", "0");
                     context.Response.AppendHeader("Content-Encoding", "gzip");
 
                     await broccoliStream.CopyToAsync(gzipStream);
@@ -109,7 +108,6 @@ internal sealed partial class VulnerabilitiesHandler : NuGetV3Resource
                 }
                 else
                 {
-                    context.Response.AppendHeader("Content-Length", "0");
                     await broccoliStream.CopyToAsync(context.Response.OutputStream);
                 }
             }
