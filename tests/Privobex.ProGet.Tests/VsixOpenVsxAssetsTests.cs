@@ -272,6 +272,10 @@ public sealed class VsixOpenVsxAssetsTests(LicensedWebApplication app) : IClassF
         Assert.Equal(vsix, await http.GetByteArrayAsync("endpoints/openvsx-feed/asset/privobex/sample-ext/0.4.1/Microsoft.VisualStudio.Services.VSIXPackage"));
         Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], await http.GetByteArrayAsync("endpoints/openvsx-feed/asset/privobex/sample-ext/0.4.1/Microsoft.VisualStudio.Services.Icons.Default"));
         Assert.Equal([0x89, (byte)'P', (byte)'N', (byte)'G'], await http.GetByteArrayAsync("endpoints/openvsx-feed/api/-/icons/privobex/sample-ext/0.4.1/universal"));
+
+        // The signature asset is the archive the upload stored beside the package.
+        using var signature = new ZipArchive(new MemoryStream(await http.GetByteArrayAsync("endpoints/openvsx-feed/asset/privobex/sample-ext/0.4.1/Microsoft.VisualStudio.Services.VsixSignature")));
+        Assert.Equal([".signature.manifest", ".signature.p7s", ".signature.sig"], signature.Entries.Select(e => e.FullName));
     }
 
     [Fact]

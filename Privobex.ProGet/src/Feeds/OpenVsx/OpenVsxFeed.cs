@@ -286,7 +286,7 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
                 "readme" => localPackage.Manifest.ReadmePath,
                 "changelog" => localPackage.Manifest.ChangeLogPath,
                 "license" => localPackage.Manifest.LicensePath,
-                "signature" => GetStoragePath(package.PUrl)[..^4] + ".sigzip",
+                "signature" => GetStoragePath(package.PUrl)[..^4] + "sigzip",
                 _ => null,
             };
 
@@ -294,6 +294,10 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
             {
                 return null;
             }
+
+            // The signature is the sidecar archive stored beside the package, not a file inside it.
+            if (asset == "signature")
+                return await this.FileSystem.OpenReadAsync(path, cancellationToken: cancellationToken) is { } sigzip ? new SignatureAsset(sigzip) : null;
 
             if (await this.GetFileWithinPackageAsync(package.PUrl, path!, cancellationToken) is not { } f)
             {
@@ -398,6 +402,17 @@ public sealed class OpenVsxFeed(Data.Tables.Feeds f) : PackageFeed<
         public Stream GetContent() => file.Open();
 
         public void Dispose() => file.Dispose();
+    }
+
+    private sealed class SignatureAsset(Stream stream) : IOpenVsxPackageAsset
+    {
+        public string ContentType => "application/zip";
+        public long? ContentLength => null;
+        public string FileName => "signature.sigzip";
+
+        public Stream GetContent() => stream;
+
+        public void Dispose() => stream.Dispose();
     }
 
     private sealed class PublicKeyAsset : IOpenVsxPackageAsset
