@@ -68,7 +68,8 @@ namespace Privobex.ProGet.WebApplication.Pages.Deploy.Projects.DeployablePackage
                 this.ScriptId ??= step.Script_Id;
                 this.ProjectId ??= step.Project_Id;
                 this.PackageName ??= step.Package_Name;
-                if (this.FeedId == 0) this.FeedId = step.Feed_Id;
+                if (this.FeedId == 0)
+                    this.FeedId = step.Feed_Id;
                 scriptName = step.Script_Name;
                 args = result.DeploymentStepParameters_Extended.OrderBy(p => p.Parameter_Sequence_Number).Select(ArgInfo.CreateInstance).ToList();
             }
