@@ -169,6 +169,14 @@ public sealed partial class DebianRpmApkTests(LicensedWebApplication app) : ICla
         Assert.Contains("Origin: Acme Repo\n", release);
         var packages = await GetBytesAsync(api, "debian/deb-modes/dists/stable/main/binary-all/Packages");
         Assert.Matches($" {Convert.ToHexStringLower(SHA256.HashData(packages))} +{packages.Length} main/binary-all/Packages\n", release);
+        Assert.True(DebianIndexMan.GetLastUpdateCheck(feedId) > DateTime.UtcNow.AddMinutes(-5));
+        // Once the requests' handles are closed, a rebuild frees the replaced index's streams.
+        var held = DebianIndexMan.GetRelease(feedId, "stable", out _)!;
+        held.Dispose();
+        Assert.True(held.ReleaseFile.TryGetPackageIndex("main", "all", out var oldIndex));
+        Assert.Equal(HttpStatusCode.Created, (await api.PutAsync("debian/deb-modes/upload/stable/main", new ByteArrayContent(Deb("moded", "2", "all")))).StatusCode);
+        await DebianIndexMan.UpdateAsync(feedId, Privobex.Diagnostics.LogSink.Null);
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => oldIndex.WriteAsync(Stream.Null, default));
 
         // Unchecked, the box's number is not kept: indexes are built on request again.
         Assert.Equal(HttpStatusCode.OK, (await http.PostAsync($"administration/feeds/debian2/set-index-build-mode?FeedId={feedId}", LicensedWebApplication.PageForm(HomeAndAccountTests.ButtonId(mode, "Save"), "click", (modeFields[1], "15")))).StatusCode);

@@ -34,25 +34,28 @@ internal static class DebianIndexMan
     {
         // The cache's own reference, dropped when a newer index replaces this one.
         private volatile int acquiredCount = 1;
-        private bool disposed;
 
         public DebianReleaseFile ReleaseFile { get; } = releaseFile;
         public DateTime LastUpdateCheck { get; set; }
 
-        public void AddReference() => Interlocked.Increment(ref this.acquiredCount);
+        // Fails once the count has reached zero: the index is then released and no longer cached.
+        public bool TryAddReference()
+        {
+            for (var count = this.acquiredCount; count > 0; count = this.acquiredCount)
+            {
+                if (Interlocked.CompareExchange(ref this.acquiredCount, count + 1, count) == count)
+                    return true;
+            }
+
+            return false;
+        }
 
         public void Dispose()
         {
-            // Guards against a second Dispose on the same handle decrementing the count twice.
-            if (!this.disposed)
-            {
-                // The underlying file is released only when the count reaches zero, so the last
-                // holder of the index frees it.
-                if (Interlocked.Decrement(ref this.acquiredCount) <= 0)
-                    this.ReleaseFile.Release();
-
-                this.disposed = true;
-            }
+            // Each holder disposes this shared object once, dropping one reference; the underlying
+            // file is released only when the count reaches zero, so the last holder frees it.
+            if (Interlocked.Decrement(ref this.acquiredCount) <= 0)
+                this.ReleaseFile.Release();
         }
     }
 
@@ -65,11 +68,13 @@ internal static class DebianIndexMan
         var key = new IndexKey(feedId, distro);
 
         building = distrosInProgress.Contains(key);
-        if (cache.TryGetValue(key, out var releaseFile))
+        // An index released by an update since the lookup has already been replaced, so the
+        // lookup is repeated.
+        while (cache.TryGetValue(key, out var releaseFile))
         {
             // The caller now owns a reference and must dispose the returned handle.
-            releaseFile.AddReference();
-            return releaseFile;
+            if (releaseFile.TryAddReference())
+                return releaseFile;
         }
 
         return null;
@@ -106,6 +111,7 @@ internal static class DebianIndexMan
                 {
                     // if previously created release file has a file timestamp public indices equal to db, it is valid
                     // and can be skipped.
+                    existingReleaseFile.LastUpdateCheck = DateTime.UtcNow;
                     continue;
                 }
 
@@ -119,7 +125,7 @@ internal static class DebianIndexMan
                     LogSink.LogDebug(log, $"Updating release index for {feed.FeedName} {distro}...");
 
                     var releaseFileData = await DebianReleaseFile.BuildAsync(feed, distro);
-                    var newReleaseFile = new OpenReleaseFile(releaseFileData);
+                    var newReleaseFile = new OpenReleaseFile(releaseFileData) { LastUpdateCheck = DateTime.UtcNow };
                     LogSink.LogDebug(log, $"Release index for {feed.FeedName} {distro} finished generation.");
 
                     // Publish the new index before disposing the old one, so a concurrent
