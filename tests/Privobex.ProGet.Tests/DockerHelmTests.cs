@@ -264,6 +264,8 @@ public sealed partial class DockerHelmTests(LicensedWebApplication app) : IClass
 
         var ex = await Assert.ThrowsAsync<DockerException>(() => connector.GetManifestAsync(DockerRepositoryName.Parse("tools/none"), "1.0.0"));
         Assert.Equal((404, "MANIFEST_UNKNOWN"), (ex.StatusCode, ex.ErrorCode));
+        // A missing blob is no failure: the connector answers null, and the next connector is tried.
+        Assert.Null(await connector.GetBlobAndMediaTypeAsync(DockerRepositoryName.Parse("tools/none"), DockerDigest.Parse(Digest([7, 8, 9]))));
     }
 
     [Fact]

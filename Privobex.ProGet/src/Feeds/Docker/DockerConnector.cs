@@ -118,8 +118,8 @@ public sealed class DockerConnector : Connector
     }
 
     /// <summary>
-    /// Returns null when the repository is excluded or the registry answers 404 without a registry
-    /// error body. Other failures propagate. The returned stream owns the response and disposes it.
+    /// Returns null when the repository is excluded or the registry answers 404, with or without a
+    /// registry error body. Other failures propagate. The returned stream owns the response and disposes it.
     /// </summary>
     public async Task<(Stream Stream, string MediaType)?> GetBlobAndMediaTypeAsync(DockerRepositoryName repositoryName, DockerDigest digest)
     {
@@ -134,7 +134,7 @@ public sealed class DockerConnector : Connector
             // the raw network stream cannot seek.
             return (new DisposingStream(new PositionStream(response.GetContentStream(), response.ContentLength), response), response.ContentType);
         }
-        catch (WebException wex1) when (wex1.Response is HttpWebResponse response && response.StatusCode == HttpStatusCode.NotFound)
+        catch (Exception ex) when (ex is WebException { Response: HttpWebResponse { StatusCode: HttpStatusCode.NotFound } } or DockerException { StatusCode: 404 })
         {
             return null;
         }
