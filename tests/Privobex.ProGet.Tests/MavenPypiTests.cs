@@ -143,6 +143,9 @@ public sealed class MavenPypiTests(LicensedWebApplication app) : IClassFixture<L
         await SetFeedPropertyAsync($"administration/feeds/maven2/set-client-managed-versions?FeedId={DB.Feeds_GetFeed(null, "maven-release")!.Feed_Id}");
         await PutAsync(mvn, dir + "maven-metadata.xml", metadata);
         Assert.Equal("1.0.0", XDocument.Parse(await GetOkAsync(mvn, dir + "maven-metadata.xml")).Root!.Element("versioning")!.Element("release")!.Value);
+
+        // a pre-release sorts below its release
+        Assert.True(PackageVersion<Feeds.Maven2.Maven2Version>.Parse("2.0.0-SNAPSHOT") < PackageVersion<Feeds.Maven2.Maven2Version>.Parse("2.0.0"));
     }
 
     // ---- the legacy Maven artifacts a migrated feed keeps: the revert page sees them, the delete page removes them

@@ -126,8 +126,13 @@ public sealed partial class Maven2Version : IEquatable<Maven2Version>, IComparab
             }
         }
 
+        // A plain release sorts above the same version with a text qualifier, such as "SNAPSHOT"
+        // or "alpha".
+        if (v1.Qualifier == null || v2.Qualifier == null)
+            return v1.Qualifier == null ? 1 : -1;
+
         // Ordinal comparison makes "alpha" < "beta" < "rc" by letter only. This is not Maven's
-        // qualifier ordering, so "SNAPSHOT" and release qualifiers sort alphabetically.
+        // qualifier ordering, so "SNAPSHOT" and other qualifiers sort alphabetically.
         return string.Compare(v1.Qualifier ?? "0", v2.Qualifier ?? "0", StringComparison.OrdinalIgnoreCase);
     }
 
