@@ -95,8 +95,14 @@ namespace Privobex.ProGet.WebApplication.Pages.Maven2.Artifacts
                             try
                             {
                                 using var feed = Maven2Feed.GetMaven2Feed(FeedId);
+                                var nameId = new PackageNameId(FeedType.Maven2, txtArtifactId.Value, txtGroupId.Value);
 
-                                await foreach (var foundPackage in feed.GetPackagesAsync(new PackageNameId(FeedType.Maven2, txtArtifactId.Value, txtGroupId.Value), txtVersion.Value))
+                                // A typed repository URL is searched instead of the feed's connectors.
+                                var foundPackages = !string.IsNullOrWhiteSpace(txtRepositoryUrl.Value)
+                                    ? ((IConnector<IMaven2Artifact, Maven2Connector>)new Maven2Connector(txtRepositoryUrl.Value.Trim())).GetPackagesAsync(nameId, txtVersion.Value, this.Context.CancellationToken)
+                                    : feed.GetPackagesAsync(nameId, txtVersion.Value);
+
+                                await foreach (var foundPackage in foundPackages)
                                 {
                                     if (foundPackage.PackageState == FeedPackageState.Remote)
                                         await feed.PullPackageAsync(foundPackage, this.Context.CancellationToken);
