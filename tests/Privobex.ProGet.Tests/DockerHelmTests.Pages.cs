@@ -266,6 +266,9 @@ public sealed partial class DockerHelmTests
             var url = $"administration/feeds/docker/configure-{page}?FeedId={feedId}";
             var html = await ReadAsync(await browser.GetAsync(url), HttpStatusCode.OK);
             await ReadAsync(await browser.PostAsync(url, LicensedWebApplication.PageForm(ButtonId(html, "Save"), "click", (Name(html, "<input [^>]*type=\"checkbox\"[^>]*>"), "on"))), HttpStatusCode.OK);
+            // The upload path reads the feed from the cache, which holds the saved setting.
+            if (page == "layer-scanning")
+                Assert.True(((DockerFeedConfig)FeedCache.GetFeed(feedId)!.FeedConfiguration).EnableLayerScanning);
         }
         using var saved = DockerFeed.GetDockerFeed(feedId)!;
         Assert.Equal((false, true, true, true), (saved.FeedConfig.UseCommonBlobStorage, saved.FeedConfig.BlockExternalLayers, saved.FeedConfig.EnableLayerScanning, saved.FeedConfig.EnableStrictVersioning));

@@ -47,6 +47,7 @@ internal sealed class ConfigureLayerScanningPage : ProGetSimplePage, IScopedByFe
                         bool scanNow = !feed.FeedConfig.EnableLayerScanning && chkEnableLayerScanning.Checked;
                         feed.FeedConfig.EnableLayerScanning = chkEnableLayerScanning.Checked;
                         DB.Feeds_SetFeedProperty(feed.FeedId, FeedConfigPersisted: Persistence.SerializeToPersistedObjectXml(feed.FeedConfig));
+                        FeedCache.Invalidate();
 
                         if (scanNow)
                         {

@@ -75,6 +75,7 @@ internal sealed class ConfigureLayerScanningPage : ProGetSimplePage, IScopedByFe
 
                         dockerFeed.FeedConfig.EnableLayerScanning = chkEnableLayerScanning.Checked;
                         DB.Feeds_SetFeedProperty(feedId: this.FeedId, feedConfig: Persistence.SerializeToPersistedObjectXml(dockerFeed.FeedConfig));
+                        FeedCache.Invalidate();
 
                         if (shouldRescan)
                         {
