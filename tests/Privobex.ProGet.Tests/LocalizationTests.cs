@@ -78,8 +78,11 @@ public sealed class LocalizationTests(LicensedWebApplication app) : IClassFixtur
         // Deleting removes it.
         var delete = $"administration/localization/delete-language?CustomLanguageId={newId}";
         form = await (await http.GetAsync(delete)).Content.ReadAsStringAsync();
+        Assert.NotSame(RuntimeLocalizationDictionary.Default, LanguageCache.GetDictionary(newId));
         await http.PostAsync(delete, LicensedWebApplication.PageForm(ButtonId(form, "Delete Custom Language"), "click"));
         Assert.Null(DB.CustomLanguages_GetLanguage(newId));
+        // A user who chose it gets the default dictionary, no longer the deleted one.
+        Assert.Same(RuntimeLocalizationDictionary.Default, LanguageCache.GetDictionary(newId));
     }
 
     [Fact]

@@ -36,6 +36,7 @@ internal sealed class DeleteLanguagePage : ProGetSimplePage
                 new PostBackButtonLink("Delete Custom Language", () =>
                 {
                     Data.DB.CustomLanguages_DeleteLanguage(this.CustomLanguageId);
+                    LanguageCache.Invalidate();
                     // Returning true tells the opener that something changed.
                     this.CloseModalWindow(true);
                 }),

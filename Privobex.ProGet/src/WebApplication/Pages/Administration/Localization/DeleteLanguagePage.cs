@@ -33,6 +33,7 @@ internal sealed class DeleteLanguagePage : ProGetSimplePage
                 {
                     // Deletes by the query-string id, not the loaded record.
                     DB.CustomLanguages_DeleteLanguage(this.CustomLanguageId);
+                    LanguageCache.Invalidate();
                     this.CloseModalWindow();
                 }),
                 new CloseModalButtonLink()
