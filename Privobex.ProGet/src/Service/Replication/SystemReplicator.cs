@@ -415,7 +415,7 @@ public sealed class SystemReplicator: ILogSink
                         Comments = this.LocalComments.TryGetValue(ass.Vulnerability_Id, out var coms) ? [.. coms.Select(c => new SystemSync.CommentMetadata { Sequence = c.Comment_Sequence, Comment = c.Comment_Text, Date = c.Comment_Date, UserName = c.Comment_User_Name })] : []
                     });
                 }
-                else if (!match.PgvdText.Equals(ass.PgvdId_Text) || match.TypeName != ass.AssessmentType_Name || match.Date != ass.Assessment_Date || match.UserName != ass.AssessedBy_User_Name || match.Expiry != ass.Expiry_Date)
+                else if (!match.PgvdText.Equals(ass.PgvdId_Text) || match.TypeName != ass.AssessmentType_Name || ass.Assessment_Date > match.Date || match.UserName != ass.AssessedBy_User_Name || match.Expiry != ass.Expiry_Date)
                 {
                     this.AssessmentAdds.Enqueue(new SystemSync.AssessmentMetadata
                     {
@@ -488,13 +488,15 @@ public sealed class SystemReplicator: ILogSink
 
             // Comments are not compared here either, so a change only in comments does not cause a
             // pull.
+            // A copied assessment is dated when it is written (the remote date cannot be stored), so
+            // only a remote assessment made after the local copy is pulled again; pushing likewise.
             foreach (var (pgvdText, ass) in this.RemoteAssessments)
             {
                 if (!this.LocalAssessments.TryGetValue(pgvdText, out var match))
                 {
                     this.AssessmentAdds.Enqueue(ass);
                 }
-                else if (!ass.PgvdText.Equals(match.PgvdId_Text) || ass.TypeName != match.AssessmentType_Name || ass.Date != match.Assessment_Date || ass.UserName != match.AssessedBy_User_Name || ass.Expiry != match.Expiry_Date)
+                else if (!ass.PgvdText.Equals(match.PgvdId_Text) || ass.TypeName != match.AssessmentType_Name || ass.Date > match.Assessment_Date || ass.UserName != match.AssessedBy_User_Name || ass.Expiry != match.Expiry_Date)
                 {
                     this.AssessmentAdds.Enqueue(ass);
                 }
