@@ -231,8 +231,6 @@ namespace TordeLin.Configuration
 
             public void Apply()
             {
-                // A disabled proxy clears WebRequest.DefaultWebProxy but leaves
-                // HttpClient.DefaultProxy as it was.
                 if (this.Enabled)
                 {
                     if (this.UseSystemDefault)
@@ -253,6 +251,7 @@ namespace TordeLin.Configuration
                 }
                 else
                 {
+                    System.Net.Http.HttpClient.DefaultProxy = new System.Net.WebProxy();
                     System.Net.WebRequest.DefaultWebProxy = null;
                 }
 

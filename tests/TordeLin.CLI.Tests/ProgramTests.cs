@@ -53,6 +53,12 @@ public sealed class ProgramTests
         Assert.True(loaded.UseSystemDefault);
         Assert.Null(loaded.ProxyAddress);
         Assert.Equal(["intranet.example"], loaded.BypassList);
+
+        // A disabled proxy stops HttpClient traffic from going through one.
+        HttpClient.DefaultProxy = new WebProxy("http://proxy.example:8080");
+        loaded.Enabled = false;
+        loaded.Apply();
+        Assert.True(HttpClient.DefaultProxy.IsBypassed(new Uri("http://example.org/")));
     }
 
     [Fact]
