@@ -170,6 +170,10 @@ namespace Privobex.LilPgp
                 if (providedChecksum != caculatedChecksum)
                     throw new InvalidDataException("Private key checksum validation failed; packet may be corrupt.");
             }
+            else
+            {
+                throw new InvalidDataException(s2kType != 0 ? "Private key checksum validation failed; passphrase may be incorrect." : "Private key checksum validation failed; packet may be corrupt.");
+            }
 
             return new PgpRsaPrivateKeyPacket
             {

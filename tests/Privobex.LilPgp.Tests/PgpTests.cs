@@ -56,6 +56,11 @@ public class PgpTests
         Assert.Equal((Key.N, Key.D, Key.P, Key.Q, Key.U), (key.N, key.D, key.P, key.Q, key.U));
         Assert.True(loaded.TryGetPacket<PgpUserIdPacket>(out var readUid));
         Assert.Equal(uid.UserId, readUid.UserId);
+
+        // a key packet cut short by one checksum byte is corrupt, not a key
+        var cut = PgpMessage.Create(Key).RawBytes.ToArray()[..^1];
+        BinaryPrimitives.WriteUInt16BigEndian(cut.AsSpan(1), (ushort)(cut.Length - 3));
+        Assert.Throws<InvalidDataException>(() => new PgpMessage(cut).TryGetPacket<PgpRsaPrivateKeyPacket>(out _));
     }
 
     [Fact]
