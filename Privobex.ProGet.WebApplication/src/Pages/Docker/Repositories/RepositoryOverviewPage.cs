@@ -11,7 +11,7 @@ using Privobex.ProGet.WebApplication.Pages.Docker.Repositories.Tags;
 namespace Privobex.ProGet.WebApplication.Pages.Docker.Repositories;
 
 [DockerPageUrl("overview")]
-[SecuredTaskRequired(ProGetSecuredTask.ManageContainers)]
+[SecuredTaskRequired(ProGetSecuredTask.BrowseFeeds)]
 internal sealed class RepositoryOverviewPage : DockerRepositoryPageBase
 {
     protected override RepositoryHeader.RepositoryTabs RepositoryTab => RepositoryHeader.RepositoryTabs.Overview;
