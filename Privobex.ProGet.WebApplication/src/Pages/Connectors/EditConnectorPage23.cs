@@ -302,12 +302,26 @@ namespace Privobex.ProGet.WebApplication.Pages.Connectors
 
                             var connectorId = st.Connectors_CreateOrUpdateConnector(this.FeedType, txtConnectorName.Value, txtConnectorUrl.Value, cLink.ToXml(), this.ConnectorId);
                             
-                            // Only the AddToFeedId feed is linked here. The selections in the
-                            // associated-feeds list are not written in this handler.
+                            // When opened from a feed, only that feed is linked; otherwise the
+                            // associated-feeds list is diffed against the feeds loaded above.
                             if (this.AddToFeedId != null)
                             {
                                 // if adding to feed, add connector to that feed only
                                 st.Feeds_AddFeedConnector(this.AddToFeedId, connectorId);
+                            }
+                            else
+                            {
+                                var selectedFeedIds = sel2.SelectedValues.Select(int.Parse).ToArray();
+                                foreach (var feedId in selectedFeedIds)
+                                {
+                                    if (!connectorFeeds.Any(f => f.Feed_Id == feedId) && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.CreateEditConnectors, feedId))
+                                        st.Feeds_AddFeedConnector(feedId, connectorId);
+                                }
+                                foreach (var feed in connectorFeeds)
+                                {
+                                    if (!selectedFeedIds.Contains(feed.Feed_Id) && WebUserContext.IsAuthorizedForTask(ProGetSecuredTask.CreateEditConnectors, feed.Feed_Id))
+                                        st.Feeds_DeleteFeedConnector(feed.Feed_Id, connectorId);
+                                }
                             }
                             
                             st.CommitTransaction();
