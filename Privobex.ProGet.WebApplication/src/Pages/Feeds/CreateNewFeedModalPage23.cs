@@ -571,12 +571,27 @@ namespace Privobex.ProGet.WebApplication.Pages.Feeds
                                 // approved feed is meant to be filled by promotion.
                                 db.Feeds_AddFeedConnector(createFeedId, connectorId.Value);
                             }
-                            else if (this.Step == NavigationStep.ProGetSelfNameFeed || this.Step == NavigationStep.AnotherFeedName)
+                            else if (this.Step == NavigationStep.ProGetSelfNameFeed)
                             {
-                                // For these steps ConnectToFeed comes from the query string set by
-                                // the previous step; for ProGetSelfNameFeed it holds a feed id and
-                                // for AnotherFeedName a connector id, and both are passed as the
-                                // connector argument. If the URL lacks it, Value throws.
+                                // ConnectToFeed holds the chosen feed's id here; a connector to that
+                                // feed's endpoint is reused by URL, or else created, and attached.
+                                var otherFeed = Feed.GetFeed(this.ConnectToFeed!.Value);
+                                string url = otherFeed is DockerFeed dkf
+                                    ? this.Context.Request.Url.Scheme + "://" + dkf.ProGetBaseUrl
+                                    : otherFeed.ApiEndpointUrl;
+                                var connectorId = db.Connectors_GetConnectors(null).FirstOrDefault(c => string.Equals(c.Connector_Url, url, StringComparison.OrdinalIgnoreCase))?.Connector_Id;
+                                if (connectorId == null)
+                                {
+                                    connectorId = db.Connectors_CreateOrUpdateConnector(feedInfo.DomainTypeName, otherFeed.FeedName, url, new ConnectorConfig { FilterMode = ConnectorFilterMode.SpecificFeed }.ToXml());
+                                    ProGetServiceMessenger.RunExecuter("Scheduled Job Dispatcher");
+                                }
+
+                                db.Feeds_AddFeedConnector(createFeedId, connectorId.Value);
+                            }
+                            else if (this.Step == NavigationStep.AnotherFeedName)
+                            {
+                                // ConnectToFeed holds the connector id made by the previous step. If
+                                // the URL lacks it, Value throws.
                                 db.Feeds_AddFeedConnector(createFeedId, this.ConnectToFeed!.Value);
                             }
 
